@@ -1,0 +1,38 @@
+namespace dorrador.Sys.Main
+{
+	//'--------------------------------------------------------------------------------------------------------
+	//' Allgemeine Enum-Type
+	//'--------------------------------------------------------------------------------------------------------
+	
+	
+	public class PublicEnums
+	{
+		#region wfEnumPageSize (enum)
+
+		/// <summary>
+		/// Page size categories, used by browser views and by reporting.
+		/// </summary>
+		public enum wfEnumPageSize
+		{
+			wfPageSizeBrowser = 1,
+			wfPageSizeReporting = 2
+		}
+
+		#endregion
+
+		#region wfEnumSysLockTypes (enum)
+
+		/// <summary>
+		/// Lock modes, from shared (0) up to exclusive (2).
+		/// </summary>
+		public enum wfEnumSysLockTypes
+		{
+			wfSysLockTypeShared = 0,
+			wfSysLockTypePrivate = 1,
+			wfSysLockTypeExclusive = 2
+		}
+
+		#endregion		
+
+	}
+}
