@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<html><body>dorrador: <%= Application["AppName"] %></body></html>
