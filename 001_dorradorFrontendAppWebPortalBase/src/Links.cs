@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 using Newtonsoft.Json;
 using dorrador.Sys.Tools;
 using dorrador.Subsystems.MailTools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Base
 {

@@ -324,7 +324,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 					dorrador.Sys.Tools.FastString oS = new dorrador.Sys.Tools.FastString();
 					if (lContactID != 0)
 					{
-						oRs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(this.moClientInfo, "CatalogID", "tdCMSUserCatalogMembers", "AccountType=1050 AND AccountID=" + lContactID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRecentData);
+						oRs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(this.moClientInfo, "CatalogID", "tdCMSUserCatalogMembers", "AccountType=1050 AND AccountID=" + lContactID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (!oRs.EOF)
 						{
 							// The result is wrapped in separators, for example ";12;34;", so a
@@ -346,7 +346,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 					}
 					if (lAddressID != 0)
 					{
-						oRs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(this.moClientInfo, "CatalogID", "tdCMSUserCatalogMembers", "AccountType=1000 AND AccountID=" + lAddressID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRecentData);
+						oRs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(this.moClientInfo, "CatalogID", "tdCMSUserCatalogMembers", "AccountType=1000 AND AccountID=" + lAddressID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (!oRs.EOF)
 						{
 							oS.bAppend(";");

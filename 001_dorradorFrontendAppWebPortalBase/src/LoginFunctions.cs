@@ -9,6 +9,7 @@ using dorrador.Sys.Email;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Base
 {
@@ -67,7 +68,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 sUserInitials = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "UserInitials",
                     "tsUsers",
                     "InActive=0 AND UserName=" + DataTools.gsStr2Sql(sLogin), "",
-                    PublicEnums.wfEnumDataSources.wfSrcView);
+                    PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 if (Extensions.bIsNotNullOrEmpty(sUserInitials))
                 {
@@ -76,7 +77,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                         "tsUserDatabases",
                         "UserID=" + DataTools.gsStr2Sql(sUserInitials) +
                         " AND DatabaseName=" + DataTools.gsStr2Sql(
-                            oPortalInfo.oClientInfo.oClientProperties.get_sCurrentDatabase(false)), PublicEnums.wfEnumDataSources.wfSrcView);
+                            oPortalInfo.oClientInfo.oClientProperties.get_sCurrentDatabase(false)), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                     if (!bTemp)
                         sUserInitials = "";
@@ -90,19 +91,19 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     lUserID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "EmployeeID", "tdEmployees",
                         "IsDisabled=0 AND UserAccount=" +
                         DataTools.gsStr2Sql(sUserInitials), 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lUserID != 0)
                     {
                         lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdEmployees",
                             "IsDisabled=0 AND EmployeeID=" + lUserID,
-                            0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                            0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         lRepresentativeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "RepresentativeID",
                             "tdRepresentatives",
                             "InActive=0 AND AddressID=" +
                             lAddressID, 0,
-                            PublicEnums.wfEnumDataSources.wfSrcTable);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     }
                     oPortalInfo.oLogInInfo.bLoggedIn = true;
@@ -118,14 +119,14 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 lUserID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "EmployeeID", "tdEmployees",
                     "IsDisabled=0 AND EmployeeNumber=" +
                     DataTools.gsStr2Sql(sLogin), 0,
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (lUserID != 0)
                 {
                     bContact = true;
                     lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdEmployees",
                         "IsDisabled=0 AND EmployeeID=" + lUserID, 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 if (!bContact)
@@ -134,7 +135,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                         "tdRepresentatives",
                         "InActive=0 AND RepresentativeNumber=" +
                         DataTools.gsStr2Sql(sLogin), 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lRepresentativeID != 0)
                     {
@@ -143,7 +144,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                             "tdRepresentatives",
                             "InActive=0 AND RepresentativeID=" +
                             lRepresentativeID, 0,
-                            PublicEnums.wfEnumDataSources.wfSrcTable);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                 }
 
@@ -153,7 +154,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                         "tdCustomers",
                         "InActive=0 AND CustomerNumber=" +
                         DataTools.gsStr2Sql(sLogin), 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lCustomerID != 0)
                     {
@@ -162,7 +163,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                             "tdCustomers",
                             "InActive=0 AND CustomerID=" +
                             lCustomerID, 0,
-                            PublicEnums.wfEnumDataSources.wfSrcTable);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                 }
 
@@ -173,7 +174,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                         "tdSuppliers",
                         "InActive=0 AND SupplierNumber=" +
                         DataTools.gsStr2Sql(sLogin), 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     
                     if (lSupplierID != 0)
                     {
@@ -182,7 +183,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                             "tdSuppliers",
                             "InActive=0 AND SupplierID=" +
                             lSupplierID, 0,
-                            PublicEnums.wfEnumDataSources.wfSrcTable);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                 }
 
@@ -192,7 +193,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                         "tdAddresses",
                         "InActive=0 AND AddressNumber=" +
                         DataTools.gsStr2Sql(sLogin), 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lAddressID != 0)
                     {
@@ -204,7 +205,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 {
                     bTemp = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "CMSEntry", "tdAddresses",
                         "AddressID=" + lAddressID, false,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (bTemp)
                         bTemp = mbExistsPortalUser(oPortalInfo, lAddressID, false);
@@ -257,7 +258,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     "c.InActive=0 AND c.CMSEntry=-1 " +
                     " AND a.InActive=0 AND a.CMSEntry=-1 " +
                     " AND c.EMail=" + DataTools.gsStr2Sql(sLogin), "", "",
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!oFRS.EOF)
                 {
@@ -300,7 +301,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     oFRS = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "a.AddressID", "tdAddresses a",
                         "a.InActive=0 AND a.CMSEntry=-1 " +
                         " AND a.EMail=" + DataTools.gsStr2Sql(sLogin), "", "",
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     while (!oFRS.EOF)
                     {
@@ -360,30 +361,30 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
                     int sCurrentShopID = mlGetCurrentShopID(oPortalInfo);
                     int lDivisionNr = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DivisionNr", "tdWPShops",
-                        "ShopID=" + sCurrentShopID, "", PublicEnums.wfEnumDataSources.wfSrcTable));
+                        "ShopID=" + sCurrentShopID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
                     oPortalInfo.oLogInInfo.lCustomerID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CustomerID",
                         "tdCustomers", "Division=" + lDivisionNr + " AND InActive=0 AND AddressID=" + lAddressID, 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (oPortalInfo.oLogInInfo.lCustomerID == 0)
                     {
                         oPortalInfo.oLogInInfo.lCustomerID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CustomerID",
                             "tdCustomers", "InActive=0 AND AddressID=" + lAddressID, 0,
-                            PublicEnums.wfEnumDataSources.wfSrcTable);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
 
                     oPortalInfo.oLogInInfo.lEmployeeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "EmployeeID",
                         "tdEmployees", "IsDisabled=0 AND AddressID=" + lAddressID, 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     oPortalInfo.oLogInInfo.lRepresentativeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "RepresentativeID",
                         "tdRepresentatives", "InActive=0 AND AddressID=" + lAddressID, 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     oPortalInfo.oLogInInfo.lSupplierID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SupplierID",
                         "tdSuppliers", "InActive=0 AND AddressID=" + lAddressID, 0,
-                        PublicEnums.wfEnumDataSources.wfSrcTable);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 SysEvents.gbRaiseAfterEventObject(oPortalInfo.oClientInfo, "WebPortal",
@@ -396,7 +397,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             {
                 oPortalInfo.oLogInInfo.lProspectID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ProspectID",
                   "tdProspects", "InActive=0 AND AddressID=" + lAddressID, 0,
-                  PublicEnums.wfEnumDataSources.wfSrcTable);
+                  PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             lAddressID = oPortalInfo.oLogInInfo.lAddressID;
@@ -405,7 +406,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (oPortalInfo.lLogID != 0 && lAddressID != 0)
             {
                 int lAddressIDOld = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdWPLog",
-                    "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 string sUpdValues = "AddressID=" + lAddressID;
                 if (lAddressIDOld != lAddressID || lContactID != 0)
@@ -438,11 +439,11 @@ namespace dorrador.FrontendApp.WebPortal.Base
             {
                 sCurrentShopID = DataMethods.glGetDBValuePQ(oPortalInfo.oClientInfo, "FallbackShopID",
                     "tdWPPortals", "PortalID=@PortalID",
-                    new QueryParams("PortalID", oPortalInfo.lPortalID), 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                    new QueryParams("PortalID", oPortalInfo.lPortalID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sCurrentShopID == 0)
                 {
                     sCurrentShopID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShopID", "tdWPShops ORDER BY ShopID",
-                        "", 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                        "", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
             return sCurrentShopID;
@@ -464,7 +465,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (lContactID > 0)
             {
                 string sExisitingHash = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "PortalURLLoginHash", "tdContacts",
-                    "ContactID=" + lContactID, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "ContactID=" + lContactID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sSysHash != sExisitingHash)
                     return false;
 
@@ -473,7 +474,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             else if (lAddressID > 0)
             {
                 string sExisitingHash = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "PortalURLLoginHash", "tdAddresses",
-                    "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sSysHash != sExisitingHash)
                     return false;
 
@@ -495,28 +496,28 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             oPortalInfo.oLogInInfo.lCustomerID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CustomerID",
                 "tdCustomers", "InActive=0 AND AddressID=" + lAddressID, 0,
-                PublicEnums.wfEnumDataSources.wfSrcTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oPortalInfo.oLogInInfo.lEmployeeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "EmployeeID",
                 "tdEmployees", "IsDisabled=0 AND AddressID=" + lAddressID, 0,
-                PublicEnums.wfEnumDataSources.wfSrcTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oPortalInfo.oLogInInfo.lRepresentativeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "RepresentativeID",
                 "tdRepresentatives", "InActive=0 AND AddressID=" + lAddressID, 0,
-                PublicEnums.wfEnumDataSources.wfSrcTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oPortalInfo.oLogInInfo.lSupplierID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SupplierID",
                 "tdSuppliers", "InActive=0 AND AddressID=" + lAddressID, 0,
-                PublicEnums.wfEnumDataSources.wfSrcTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oPortalInfo.oLogInInfo.lProspectID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ProspectID",
               "tdProspects", "InActive=0 AND AddressID=" + lAddressID, 0,
-              PublicEnums.wfEnumDataSources.wfSrcTable);
+              PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (oPortalInfo.lLogID != 0 && lAddressID != 0)
             {
                 int lAddressIDOld = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdWPLog",
-                    "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 string sUpdValues = "AddressID=" + lAddressID;
                 if (lAddressIDOld != lAddressID || lContactID != 0)
@@ -552,7 +553,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     "c.InActive=0 AND c.CMSEntry=-1 " +
                     " AND a.InActive=0 AND a.CMSEntry=-1 " +
                     " AND c.EMail=" + DataTools.gsStr2Sql(sEMail), "", "",
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!oFRS.EOF)
             {
@@ -568,7 +569,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 oFRS = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "a.AddressID", "tdAddresses a",
                     "a.InActive=0 AND a.CMSEntry=-1 " +
                     " AND a.EMail=" + DataTools.gsStr2Sql(sEMail), "", "",
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!oFRS.EOF)
                 {
@@ -580,7 +581,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             if (!bFound)
                 lCountOfFoundEMails = (int)DataMethods.glGetDBCount(oPortalInfo.oClientInfo, "tdAddresses a LEFT JOIN tdContacts c ON c.AddressID=a.AddressID",
-                        "a.Email=" + sEMail.gs2Sql() + " OR c.EMail=" + sEMail.gs2Sql(), "*", PublicEnums.wfEnumDataSources.wfSrcTable);
+                        "a.Email=" + sEMail.gs2Sql() + " OR c.EMail=" + sEMail.gs2Sql(), "*", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             if (bFound)
@@ -590,19 +591,19 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 oPortalInfo.oLogInInfo.lContactID = lContactID;
                 oPortalInfo.oLogInInfo.lCustomerID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CustomerID",
                     "tdCustomers", "InActive=0 AND AddressID=" + lAddressID, 0,
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 oPortalInfo.oLogInInfo.lEmployeeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "EmployeeID",
                     "tdEmployees", "IsDisabled=0 AND AddressID=" + lAddressID, 0,
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 oPortalInfo.oLogInInfo.lRepresentativeID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "RepresentativeID",
                     "tdRepresentatives", "InActive=0 AND AddressID=" + lAddressID, 0,
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 oPortalInfo.oLogInInfo.lSupplierID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SupplierID",
                     "tdSuppliers", "InActive=0 AND AddressID=" + lAddressID, 0,
-                    PublicEnums.wfEnumDataSources.wfSrcTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
@@ -611,7 +612,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (oPortalInfo.lLogID != 0 && lAddressID != 0)
                 {
                     int lAddressIDOld = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdWPLog",
-                        "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                        "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     string sUpdValues = "AddressID=" + lAddressID;
                     if (lAddressIDOld != lAddressID || lContactID != 0)
@@ -726,7 +727,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             string sPWDHash = LogInFunctions.msGetPWDHash(oClientInfo, sPWD, lID, lAccoutType);
 
-            if (DataMethods.gbDBExists(oClientInfo, "CMSAccount", "tdCMSUsersPassword", sWhere, PublicEnums.wfEnumDataSources.wfSrcTable))
+            if (DataMethods.gbDBExists(oClientInfo, "CMSAccount", "tdCMSUsersPassword", sWhere, PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 sSql = "Password=" + DataTools.gsStr2Sql(sPWDHash);
                 if (!bKeepDate)
@@ -811,7 +812,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 sWhere = sWhere + " AND CMSAccountType=" + (int)Portal.wfEnumPublicPortalCMSType.Addresses;
 
             sHash = DataMethods.gsGetDBValue(oClientInfo, "Password", "tdCMSUsersPassword",
-                 sWhere, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                 sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (StringFunctions.Left(sHash, 7) == "<wfXML>")
             {
@@ -836,7 +837,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             string sWhere = "CMSAccount=" + lID + " AND CMSAccountType=" + lAccountType;
 
             string sHash = DataMethods.gsGetDBValue(oClientInfo, "Password", "tdCMSUsersPassword",
-                 sWhere, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                 sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (StringFunctions.Left(sHash, 7) == "<wfXML>")
             {
@@ -855,7 +856,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             else
                 sWhere = sWhere + " AND CMSAccountType=" + (int)Portal.wfEnumPublicPortalCMSType.Addresses;
 
-            return DataMethods.gbDBExists(oPortalInfo.oClientInfo, "CMSAccount", "tdCMSUsers", sWhere, PublicEnums.wfEnumDataSources.wfSrcTable);
+            return DataMethods.gbDBExists(oPortalInfo.oClientInfo, "CMSAccount", "tdCMSUsers", sWhere, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
 
@@ -872,7 +873,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (oPortalInfo.lLogID != 0 && lAddressID != 0)
             {
                 int lAddressIDOld = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdWPLog",
-                    "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "LogID=" + oPortalInfo.lLogID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (lAddressIDOld == 0)
                 {
@@ -910,7 +911,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 
                 DateTime dtChangeDate = DataMethods.gdtGetDBValue(oPortalInfo.oClientInfo, "ChangeDate", "tdCMSUsersPassword",
-                   sWhere, new DateTime(0),  PublicEnums.wfEnumDataSources.wfSrcTable);
+                   sWhere, new DateTime(0),  PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!DataTypeFunctions.gbDate(dtChangeDate))
                     return 10000;
@@ -961,7 +962,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             string sUpd;
 
             DateTime dtPrevFailedAttempt = DataMethods.gdtGetDBValue(oPortalInfo.oClientInfo, "LastFailedAttempt", "tdCMSUsersPassword",
-                sWhere, new DateTime(0), PublicEnums.wfEnumDataSources.wfSrcTable);
+                sWhere, new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (dtPrevFailedAttempt.AddMinutes(lLockTimeSpanCheck) > DateTime.Now || lLockTimeSpanCheck == 0)
             {
@@ -975,7 +976,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             DataMethods2.glDBUpdate(oPortalInfo.oClientInfo, "tdCMSUsersPassword", sUpd, sWhere);
 
             int lFailedLogins = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "FailedLogins", "tdCMSUsersPassword",
-                sWhere, 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lFailedLogins >= lMaxTries)
             {
@@ -1020,7 +1021,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             dtLockedUntil = DataMethods.gdtGetDBValue(oPortalInfo.oClientInfo, "LockedUntil", "tdCMSUsersPassword",
                 "CMSAccount=" + lID + " AND CMSAccountType=" + lType, new DateTime(0),
-                PublicEnums.wfEnumDataSources.wfSrcTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (dtLockedUntil > DateTime.Now)
                 return false;
@@ -1042,13 +1043,13 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (bContact)
             {
                 aclMailAdress.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdContacts",
-                    "ContactID=" + lID, 0, PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "ContactID=" + lID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 aclMailAdress.lContactID = lID;
 
                 if (Extensions.bIsNullOrEmpty(sLogin))
                     sLogin = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts",
-                      "ContactID=" + lID, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                      "ContactID=" + lID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else
             {
@@ -1056,7 +1057,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 aclMailAdress.lContactID = 0;
                 if (Extensions.bIsNullOrEmpty(sLogin))
                     sLogin = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses",
-                       "AddressID=" + lID, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                       "AddressID=" + lID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
@@ -1123,7 +1124,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 
             sFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", 
-                "MailTemplateID=" + lMailTemplate, "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                "MailTemplateID=" + lMailTemplate, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (Extensions.bIsNullOrEmpty(sFrom))
                 sFrom = "info@portal.example";
 
@@ -1150,7 +1151,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             string sResult = "";
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, 
                     "CreateContact,ContactDesc,ContactResult,ContactTopic,ContactType", "tdMailTemplates", 
-                    "MailTemplateID=" + lMailTemplate, "", "", PublicEnums.wfEnumDataSources.wfSrcTable);
+                    "MailTemplateID=" + lMailTemplate, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rs.EOF)
             {
                 if (rs["CreateContact"].bValue)

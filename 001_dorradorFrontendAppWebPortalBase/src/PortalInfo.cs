@@ -179,7 +179,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		{
 			// Columns are read by position below, so the order in this field list must match the
 			// indexes 0 to 22.
-			var oRs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(this.oClientInfo, "LinkURL,LinkURLSSL,UseAbsoluteLinks,ProductDetailPage,ProductCatalogHierarchy,UsePageLeaveLogging,SetCatalogID,LabelTag,MultipleProductDetailPages,AddJQueryFirst,RedirectOtherDomains,BadURLSuffix,StartPage,ErrorPageNotFound,PasswordSetByUserRequired,PasswordChangePageID,FixRedirectPageID, UseFrameAncestors, HostCountryID, UseApprovals, UseProductSearchCache, ErrorPagePermission,UseGlobalCache", "tdWPPortals", "PortalID=" + lPortalID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRecentData);
+			var oRs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(this.oClientInfo, "LinkURL,LinkURLSSL,UseAbsoluteLinks,ProductDetailPage,ProductCatalogHierarchy,UsePageLeaveLogging,SetCatalogID,LabelTag,MultipleProductDetailPages,AddJQueryFirst,RedirectOtherDomains,BadURLSuffix,StartPage,ErrorPageNotFound,PasswordSetByUserRequired,PasswordChangePageID,FixRedirectPageID, UseFrameAncestors, HostCountryID, UseApprovals, UseProductSearchCache, ErrorPagePermission,UseGlobalCache", "tdWPPortals", "PortalID=" + lPortalID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (!oRs.EOF)
 			{
 				sLinkURL = oRs[0].sValue;

@@ -5,7 +5,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.LogicLayer;
-using dorrador.Sys.CMS;
 
 namespace dorrador.FrontendApp.WebPortal.Base
 {
@@ -54,7 +53,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             gGetCMSAccountInfos(oPortalInfo, ref lCMSAccountType, ref lCMSAccount);
             // When no row exists for the account, the default 0 yields NotSelected.
             wfEnumTwoFactorAuthenticationState euState = (wfEnumTwoFactorAuthenticationState)DataMethods.glGetDBValue(oClientInfo, "TwoFactorAuthenticationState",
-                "tdCMSUsersPassword", "CMSAccount=" + lCMSAccount.ToString()+ " AND CMSAccountType=" + lCMSAccountType.ToString(), 0, PublicEnums.wfEnumDataSources.Memory);
+                "tdCMSUsersPassword", "CMSAccount=" + lCMSAccount.ToString()+ " AND CMSAccountType=" + lCMSAccountType.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
             return euState;
         }

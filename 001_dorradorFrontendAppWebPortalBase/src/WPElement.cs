@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Xml;
-using dorrador.Sys.Controls;
 using dorrador.LogicLayer;
 
 
@@ -67,7 +66,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
         {
             // Zero is the "not loaded" marker, so the lookup runs again on each access while the
             // stored PageID is 0.
-            get { if (mlPageID == 0) mlPageID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PageID", "tdWPElements", "ElementID=" + mlElementID.ToString(),0,PublicEnums.wfEnumDataSources.Memory); return mlPageID; }
+            get { if (mlPageID == 0) mlPageID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PageID", "tdWPElements", "ElementID=" + mlElementID.ToString(),0,PublicEnums.wfEnumDataSources.wfDataSourceCache); return mlPageID; }
         }
 
         public virtual bool bDraw(FastString osHTML)
@@ -103,7 +102,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortalElement", "ChildElements", "Security_" + lElementID.ToString(), lSecurityCounter);
 
             frs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "et.BusinessComponent,et.BusinessTaskFullName, e.ElementName, e.ElementType",
-                                                        "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "ElementID=" + lElementID.ToString(), "", "", PublicEnums.wfEnumDataSources.Memory);
+                                                        "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "ElementID=" + lElementID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
             // An unknown element ID draws nothing and returns false; every other path returns true
             // even if the element was not drawn.
@@ -179,7 +178,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             oQP.AddParamLong("ElementID", mlElementID);
             // Children are drawn in ElementIndex order, with ElementID breaking ties.
             frsChildren = DataMethods.gfrsGetFastRecordsetPQ(moPortalInfo.oClientInfo, "e.ElementID,e.ElementName,et.BusinessComponent,et.BusinessTaskFullName,e.ElementType,e.OverwriteElementID,e.InheritMode",
-                                                        "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "ParentElement=@ElementID", oQP, "", "ElementIndex,ElementID", PublicEnums.wfEnumDataSources.Memory);
+                                                        "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "ParentElement=@ElementID", oQP, "", "ElementIndex,ElementID", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
             while (!frsChildren.EOF)
             {
@@ -217,7 +216,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     if (lInheritElementID != 0)
                     {
                         frs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "e.ElementID,e.ElementName,et.BusinessComponent,et.BusinessTaskFullName,e.ElementType",
-                                              "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "e.ElementID=" + lInheritElementID.ToString(), "", "", PublicEnums.wfEnumDataSources.Memory);
+                                              "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "e.ElementID=" + lInheritElementID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
                         if (!frs.EOF)
                         {
                             lElementID = frs[0].lValue;
@@ -308,7 +307,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     oQP.AddParam("ElementID", lElementID);
 
                     sValue = DataMethods.gsGetDBValuePQ(moPortalInfo.oClientInfo, "TextContent", "tdWPElementTexts", "ElementID=@ElementID AND TextName=@TextName AND LanguageID=@LanguageID",
-                                                    oQP, "", PublicEnums.wfEnumDataSources.Memory);
+                                                    oQP, "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                     DynamicObject o = new DynamicObject();
                     o.set_Prop("TextContent", sValue);
@@ -332,7 +331,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             // An element without texts in the language gets an empty list, which still marks the
             // texts as read.
-            Recordset rs = DataMethods.grsGetDBRecordsetCachePQ(moPortalInfo.oClientInfo, "TextName,TextContent", "tdWPElementTexts", "ElementID=@ElementID AND LanguageID=@LanguageID", oQP,"","",PublicEnums.wfEnumDataSources.Memory);
+            Recordset rs = DataMethods.grsGetDBRecordsetCachePQ(moPortalInfo.oClientInfo, "TextName,TextContent", "tdWPElementTexts", "ElementID=@ElementID AND LanguageID=@LanguageID", oQP,"","",PublicEnums.wfEnumDataSources.wfDataSourceCache);
             moShortTexts=rs.goDynObjectList();
             return true;
         }
@@ -397,7 +396,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             // A missing element row means the element is never shown.
             frs = DataMethods.gfrsGetFastRecordsetCachePQ(oPortalInfo.oClientInfo, "ShowDateFrom,ShowDateTo,ShowCondition,CheckRights",
-                                                       "tdWPElements", "ElementID=@ElementID", new QueryParams("ElementID",lElementID), "", "", PublicEnums.wfEnumDataSources.Memory);
+                                                       "tdWPElements", "ElementID=@ElementID", new QueryParams("ElementID",lElementID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
             if (frs.EOF)
                 return false;

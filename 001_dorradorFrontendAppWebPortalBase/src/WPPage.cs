@@ -8,6 +8,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Document;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.WebPortal.Base
@@ -144,7 +145,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             try
             {
-                moPortalInfo.sDocType = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DocType", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                moPortalInfo.sDocType = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DocType", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // bXHTML is set only for "x1". An unknown or empty DocType writes no doctype line
                 // at all.
@@ -172,7 +173,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                         break;
                 }
 
-                string sLabelTag = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "LabelTag", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                string sLabelTag = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "LabelTag", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // An empty LabelTag keeps the value already on PortalInfo.
                 if (sLabelTag.bIsNotNullOrEmpty()) moPortalInfo.sLabelTag = sLabelTag;
 
@@ -192,7 +193,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 }
 
 
-                FastRecordset orsPortal = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "HTMLTagAdd,AddLanguageMetaTag,HTMLPreHeaderText", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                FastRecordset orsPortal = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "HTMLTagAdd,AddLanguageMetaTag,HTMLPreHeaderText", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The three columns are read by index: 0 HTMLTagAdd, 1 AddLanguageMetaTag, 2
                 // HTMLPreHeaderText. Changing the column list shifts these indexes.
                 if (orsPortal.EOF)
@@ -214,7 +215,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     // each followed by a space. For example: frame-ancestors 'self' root urlA
                     // urlB.
                     string AncesetorURLs = "'self' " + SysOptions.get_sWebRootName(moPortalInfo.oClientInfo.bSSLRequest, moPortalInfo.oClientInfo.sAppName) + " ";
-                    List<DynamicObject> oURLList = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "AncestorURL", "tdWPPortalFrameAncestor", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB).goDynObjectList();
+                    List<DynamicObject> oURLList = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "AncestorURL", "tdWPPortalFrameAncestor", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient).goDynObjectList();
                     foreach (DynamicObject oURL in oURLList)
                     {
                         AncesetorURLs += oURL.get_sProp("AncestorURL", "") + " ";
@@ -235,7 +236,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     {
                         // The country part comes from IntraCountry. If no value is found, the host
                         // country ID itself is used.
-                        sLang += "-" + DataMethods.gsGetDBValueCache(moPortalInfo.oClientInfo, "IntraCountry", "tdCountries", "CountryID=" + moPortalInfo.sHostCountryID.gs2Sql(), moPortalInfo.sHostCountryID, PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                        sLang += "-" + DataMethods.gsGetDBValueCache(moPortalInfo.oClientInfo, "IntraCountry", "tdCountries", "CountryID=" + moPortalInfo.sHostCountryID.gs2Sql(), moPortalInfo.sHostCountryID, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                     osHTML.bAppend(" lang=\"" + sLang + "\" ");
                 }
@@ -358,7 +359,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lShopID != 0 && (moPortalInfo.lStartPageID > 0 || moPortalInfo.lErrorPageNotFoundID > 0))
                 {
                     FastRecordset orsShopCatalog;
-                    orsShopCatalog = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "StartCatalog,RedirectPageType", "tdWPShops", "ShopID=" + lShopID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    orsShopCatalog = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "StartCatalog,RedirectPageType", "tdWPShops", "ShopID=" + lShopID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // StartCatalog and RedirectPageType must both be positive. Otherwise no
                     // product or catalog is ever rejected.
                     if (!orsShopCatalog.EOF && orsShopCatalog[0].lValue > 0 && orsShopCatalog[1].lValue > 0)
@@ -376,20 +377,20 @@ namespace dorrador.FrontendApp.WebPortal.Base
                             if (lProductID > 0)
                                 bInvalidCatalog = !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdProductCatalogProducts PCP", "PCP.ProductID = " + lProductID + " AND PCP.CatalogID IN " +
                                                                      "(SELECT C.CatalogID FROM tdProductCatalogs C WHERE C.CatalogTree like (SELECT C2.CatalogTree +'%' " +
-                                                                                                                        "FROM tdProductCatalogs C2 WHERE C2.CatalogID = " + orsShopCatalog[0].lValue + "))", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                                                                                                                        "FROM tdProductCatalogs C2 WHERE C2.CatalogID = " + orsShopCatalog[0].lValue + "))", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (lCurrentCatalogID > 0 && !bInvalidCatalog)
                                 bInvalidCatalog = !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdProductCatalogs C", "C.CatalogID = " + lCurrentCatalogID + " AND C.CatalogTree like" +
-                                                                     "(SELECT C2.CatalogTree + '%' FROM tdProductCatalogs C2 WHERE C2.CatalogID = " + orsShopCatalog[0].lValue + " )", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                                                                     "(SELECT C2.CatalogTree + '%' FROM tdProductCatalogs C2 WHERE C2.CatalogID = " + orsShopCatalog[0].lValue + " )", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             // When the shop has catalog assignments, the catalog must also pass
                             // them. SubCatalogs=0 allows only the assigned catalog itself.
                             // SubCatalogs=-1 also allows every catalog under it by tree prefix.
-                            if (!bInvalidCatalog && lCurrentCatalogID > 0 && DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdWebShopCatalogAssigns", "ShopID=" + lShopID, PublicEnums.wfEnumDataSources.wfSourceAppDB))
+                            if (!bInvalidCatalog && lCurrentCatalogID > 0 && DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdWebShopCatalogAssigns", "ShopID=" + lShopID, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             {
                                 string sCond = "tdProductCatalogs.CatalogID= " + lCurrentCatalogID;
                                 sCond += " AND (tdProductCatalogs.CatalogID IN (SELECT tdWebShopCatalogAssigns.CatalogID FROM tdWebShopCatalogAssigns WHERE ShopID=" + lShopID + " AND tdWebShopCatalogAssigns.SubCatalogs=0)";
                                 sCond += "OR EXISTS (SELECT CatalogID FROM tdProductCatalogs pc1 WHERE tdProductCatalogs.CatalogTree LIKE pc1.CatalogTree + '%' and pc1.CatalogID IN " +
                                 " (SELECT CatalogID FROM tdWebShopCatalogAssigns WHERE tdWebShopCatalogAssigns.ShopID=" + lShopID + " AND tdWebShopCatalogAssigns.SubCatalogs=-1))) ";
-                                bInvalidCatalog = !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdProductCatalogs", sCond, PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                                bInvalidCatalog = !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdProductCatalogs", sCond, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             }
                             // The whole page has already been rendered into osHTML at this point.
                             // The redirect changes only the response status and Location. The
@@ -467,7 +468,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             }
 
             
-            string sCharset = DataMethods.gsGetDBValue(oClientInfo, "Charset", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            string sCharset = DataMethods.gsGetDBValue(oClientInfo, "Charset", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (moPortalInfo.sDocType == "5")
             {
@@ -491,7 +492,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 mDrawJQueryIncludes(osHTML);
             }
 
-            string sHeaderTexts = DataMethods.gsGetDBValue(oClientInfo, "HTMLHeaderText1", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            string sHeaderTexts = DataMethods.gsGetDBValue(oClientInfo, "HTMLHeaderText1", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             sHeaderTexts = Toolfunctions.gsReplaceWPParams(moPortalInfo, sHeaderTexts);
             osHTML.bAppend(sHeaderTexts);
@@ -499,7 +500,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 
             //****************** Metatags einfügen
-            FastRecordset orsText = DataMethods.gfrsGetFastRecordset(oClientInfo, "TextName,TextContentLong,TextContent", "tdWPPageTexts", "PageID=" + mlPageID.ToString() + " AND TextName Like 'metatag_%'  AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage) + " AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            FastRecordset orsText = DataMethods.gfrsGetFastRecordset(oClientInfo, "TextName,TextContentLong,TextContent", "tdWPPageTexts", "PageID=" + mlPageID.ToString() + " AND TextName Like 'metatag_%'  AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage) + " AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			string sName;
 			string textcontent;
 			string sTextContentLong;
@@ -542,7 +543,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             // replaced in either one.
             if (sTitle.bIsNullOrEmpty())
             {
-                sTitle = DataMethods.gsGetDBValue(oClientInfo, "DefaultTitle", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                sTitle = DataMethods.gsGetDBValue(oClientInfo, "DefaultTitle", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
@@ -557,7 +558,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             
 
-            if (DataMethods.gbGetDBValue(oClientInfo, "AddLanguageMetaTag", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), false, PublicEnums.wfEnumDataSources.wfSourceAppDB) && moPortalInfo.sDocType != "5")
+            if (DataMethods.gbGetDBValue(oClientInfo, "AddLanguageMetaTag", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient) && moPortalInfo.sDocType != "5")
             {
                 string alpha2 = Toolfunctions.gsGetPortalLanguageAlpha2(moPortalInfo);
                 osHTML.bAppend("<meta http-equiv=\"Content-Language\" content=\"" + alpha2 + "\">");
@@ -633,9 +634,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lProductIDFor > 0)
                 {
                     //WP-Sprache
-                    bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DirectCallName", "tdWebShopProductDirectNames", "ProductID=" + lProductIDFor + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DirectCallName", "tdWebShopProductDirectNames", "ProductID=" + lProductIDFor + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     //Webshop-spezifisch
-                    if (bewKennz.bIsNullOrEmpty()) bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DirectCallName", "tdWebShopProducts", "ProductID=" + lProductIDFor, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    if (bewKennz.bIsNullOrEmpty()) bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DirectCallName", "tdWebShopProducts", "ProductID=" + lProductIDFor, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 // If no direct name is found, the placeholder stays in the URL as it is. The title
                 // placeholders, by contrast, are replaced with an empty string.
@@ -663,7 +664,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 int lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
                 // "First catalog" is whatever single CatalogID the value lookup returns for the
                 // product. A product ID of 0 is passed on as it stands.
-                int lCatalogID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                int lCatalogID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 bewKennz = Links.gsGetCatalogDirectName(moPortalInfo, lCatalogID, false, "");
                 if (!string.IsNullOrEmpty(bewKennz)) sReturn = sReturn.Replace("$DirectnameFirstProductCatalog$", bewKennz);
 
@@ -671,14 +672,14 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (sReturn.Contains("$DirectnameFirstProductCatalogTree$"))
             {
                 int lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
-                int lCatalogID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                int lCatalogID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 bewKennz = Links.gsGetCatalogDirectName(moPortalInfo, lCatalogID, true, "");
                 if (!string.IsNullOrEmpty(bewKennz)) sReturn = sReturn.Replace("$DirectnameFirstProductCatalogTree$", bewKennz);
 
             }
             if (sReturn.Contains("$DirectnamePage$"))
             {
-                bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "PageName", "tdWPPageNames", "PageID=" + mlPageID + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "PageName", "tdWPPageNames", "PageID=" + mlPageID + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!string.IsNullOrEmpty(bewKennz)) sReturn = sReturn.Replace("$DirectnamePage$", bewKennz);
             }
 
@@ -686,7 +687,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (sReturn.Contains("$DirectnamePortalText$"))
             {
                 int lPortalTextID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "TextID");
-                bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DirectCallName", "tdWPTextContents", "TextID=" + lPortalTextID + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                bewKennz = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DirectCallName", "tdWPTextContents", "TextID=" + lPortalTextID + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!string.IsNullOrEmpty(bewKennz)) sReturn = sReturn.Replace("$DirectnamePortalText$", bewKennz);
 
             }
@@ -731,7 +732,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             }
 
             string sIncludePath = "";
-            FastRecordset orsVar = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + mlPageID.ToString() + " AND TextName Like 'StyleInclude_%'  AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            FastRecordset orsVar = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + mlPageID.ToString() + " AND TextName Like 'StyleInclude_%'  AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!orsVar.EOF)
             {
                 string FullStyleName = orsVar[0].sValue;
@@ -778,7 +779,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 osHTML.bAppend("</style>" + StringFunctions.vbCrLf());
             }
 
-            orsVar = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + mlPageID.ToString() + " AND TextName Like 'ScriptInclude_%'  AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            orsVar = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + mlPageID.ToString() + " AND TextName Like 'ScriptInclude_%'  AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!orsVar.EOF)
             {
 
@@ -823,12 +824,12 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             //********************Einheitlich die JQuery Files dazubinden
 
-            FastRecordset orsIncludes = DataMethods.gfrsGetFastRecordset(oClientInfo, "JQueryInclude,JQueryUIInclude,JQueryUITheme", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            FastRecordset orsIncludes = DataMethods.gfrsGetFastRecordset(oClientInfo, "JQueryInclude,JQueryUIInclude,JQueryUITheme", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!orsIncludes.EOF)
             {
                 if (orsIncludes[0].lValue != 0)
                 {
-                    incpath = DataMethods.gsGetDBValue(oClientInfo, "IncludePath", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[0].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    incpath = DataMethods.gsGetDBValue(oClientInfo, "IncludePath", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[0].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (incpath.bIsNotNullOrEmpty())
                     {
                         // The prefix check is case-insensitive. A path starting with "/web/" is
@@ -846,14 +847,14 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
                 if (orsIncludes[1].lValue != 0)
                 {
-                    incpath = DataMethods.gsGetDBValue(oClientInfo, "IncludePath", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[1].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    incpath = DataMethods.gsGetDBValue(oClientInfo, "IncludePath", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[1].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (incpath.bIsNotNullOrEmpty())
                     {
                         if (StringFunctions.LCase(StringFunctions.Left(incpath, 5)) == "/web/")
                         {
                             incpath = oClientInfo.sWebPageRoot + incpath;
                         }
-                        JQVersion = DataMethods.gsGetDBValue(oClientInfo, "IncludeDesc", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[1].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                        JQVersion = DataMethods.gsGetDBValue(oClientInfo, "IncludeDesc", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[1].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         osHTML.bAppend("<script type=\"text/javascript\" src=\"" + incpath + "\" ></script>" + StringFunctions.vbCrLf());
                     }
                 }
@@ -861,14 +862,14 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
                 if (orsIncludes[2].lValue != 0)
                 {
-                    incpath = DataMethods.gsGetDBValue(oClientInfo, "IncludePath", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[2].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    incpath = DataMethods.gsGetDBValue(oClientInfo, "IncludePath", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[2].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (incpath.bIsNotNullOrEmpty())
                     {
                         if (StringFunctions.LCase(StringFunctions.Left(incpath, 5)) == "/web/")
                         {
                             incpath = oClientInfo.sWebPageRoot + incpath;
                         }
-                        JQDesc = DataMethods.gsGetDBValue(oClientInfo, "IncludeDesc", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[2].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                        JQDesc = DataMethods.gsGetDBValue(oClientInfo, "IncludeDesc", "tdWPPortalJQueryIncludes", "IncludeID=" + orsIncludes[2].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // The theme path may hold $Version$ and $Name$. $Version$ comes from the
                         // UI include's description and stays empty when no UI include is
                         // configured.
@@ -912,7 +913,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             // linked instead of Comp.css.
             if (GeneralProperties.glGetGeneralProperty(oClientInfo, "PortalHasCompressedCSS_" + moPortalInfo.lPortalID.ToString(), null, 0, 0) == 0)
             {
-                orsText = DataMethods.gfrsGetFastRecordset(oClientInfo, "TextContentLong", "tdWPPortalTexts", "PortalID=" + moPortalInfo.lPortalID.ToString() + " AND TextName Like 'StyleInclude_%'  AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                orsText = DataMethods.gfrsGetFastRecordset(oClientInfo, "TextContentLong", "tdWPPortalTexts", "PortalID=" + moPortalInfo.lPortalID.ToString() + " AND TextName Like 'StyleInclude_%'  AND TextContentLong IS NOT NULL ", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!orsText.EOF)
                 {
                     sContentText = orsText[0].sValue;
@@ -948,7 +949,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             // The portal HTMLHeaderText follows the portal scripts at position 0. The page's own
             // HTMLHeaderText is appended later in bDraw.
-            string HTMLHeadText = DataMethods.gsGetDBValue(oClientInfo, "HTMLHeaderText", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            string HTMLHeadText = DataMethods.gsGetDBValue(oClientInfo, "HTMLHeaderText", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             HTMLHeadText = Toolfunctions.gsReplaceWPParams(moPortalInfo, HTMLHeadText);
             osHTML.bAppend(HTMLHeadText);
@@ -966,7 +967,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             // IncludePosition 0 is drawn in the head, 1 right after the body opens, and 2 just
             // before the body closes. Within each position the scripts follow SortIndex.
-            orsText = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPortalTexts", "IncludePosition=" + lIncludePosition + " AND PortalID=" + moPortalInfo.lPortalID.ToString() + " AND TextName Like 'ScriptInclude_%'  AND TextContentLong IS NOT NULL ", "", "SortIndex", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+            orsText = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPortalTexts", "IncludePosition=" + lIncludePosition + " AND PortalID=" + moPortalInfo.lPortalID.ToString() + " AND TextName Like 'ScriptInclude_%'  AND TextContentLong IS NOT NULL ", "", "SortIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!orsText.EOF)
             {
                 sContentText = orsText[0].sValue;
@@ -1028,7 +1029,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             // Vererbung: sobald ein Element überschrieben wurde, wird es in der Vererbungsseite nicht mehr geladen
             orsText = DataMethods.gfrsGetFastRecordsetPQ(moPortalInfo.oClientInfo, "e.ElementID,e.ElementName,et.BusinessComponent," +
                                                                 "et.BusinessTaskFullName,e.ElementType,e.OverwriteElementID,e.InheritMode", "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID",
-                                                                "ParentElement=0 AND PageID=@PageID", oQueryParams, "", "ElementIndex,ElementID", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                                                                "ParentElement=0 AND PageID=@PageID", oQueryParams, "", "ElementIndex,ElementID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             while (!orsText.EOF)
@@ -1071,7 +1072,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     // mode and the position still come from the parent's row.
                     if (lOvrElementID != 0)
                     {
-                        orsElementType = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "e.ElementID,e.ElementName,et.BusinessComponent," + "et.BusinessTaskFullName,e.ElementType", "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "e.ElementID=" + lOvrElementID, "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                        orsElementType = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "e.ElementID,e.ElementName,et.BusinessComponent," + "et.BusinessTaskFullName,e.ElementType", "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "e.ElementID=" + lOvrElementID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!orsElementType.EOF)
                         {
                             lElementID = orsElementType[0].lValue;
@@ -1218,7 +1219,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             FastRecordset orsPage = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "StyleText,ParentPage,InheritsLayout,InheritContainer,CheckRights,DrawOnlyElements," +
                                                                                              "AllowPortalURLLogin,TextGroupASPageName,UseParentPageDirectName", "tdWPPages",
-                                                                                             "PageID=" + mlPageID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                                                                                             "PageID=" + mlPageID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (orsPage.EOF) return false;
             msStyleText = orsPage[0].sValue;
             mlParentPageID = orsPage[1].lValue;
@@ -1258,7 +1259,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 oQueryParams.AddParamLong("PageID", moChildPage.mlPageID);
                 oQueryParams.AddParamLong("ElementID", lElementID);
 
-                lReturnID = DataMethods.glGetDBValuePQ(moPortalInfo.oClientInfo, "e.ElementID", "tdWPElements e", "e.PageID=@PageID AND e.OverwriteElementID=@ElementID", oQueryParams, 0, PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                lReturnID = DataMethods.glGetDBValuePQ(moPortalInfo.oClientInfo, "e.ElementID", "tdWPElements e", "e.PageID=@PageID AND e.OverwriteElementID=@ElementID", oQueryParams, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (lReturnID != 0)
                 {
@@ -1302,15 +1303,15 @@ namespace dorrador.FrontendApp.WebPortal.Base
                     string sLanguageID = moPortalInfo.sLanguage;
 
                     //den existierenden Seitentitel verwenden
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "PageTitle", "tdWebShopProductDirectNames", "ProductID=" + lProductID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "PageTitle", "tdWebShopProductDirectNames", "ProductID=" + lProductID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     //den erste Titel des Webshops versuchen
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     //den globalen Titel des Webshops versuhen
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     //den Haupttitel in der aktuellen Sprache versuchen
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     //den Haupttitel allgemein versuchen
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 //Ersetzen
                 sTitle = StringFunctions.Replace(sTitle, "$ProductDesc$", sText, false);
@@ -1321,7 +1322,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 int lProductID;
                 String sText = "";
                 lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
-                if (lProductID != 0) sText = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lProductID != 0) sText = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sTitle = StringFunctions.Replace(sTitle, "$ProductNumber$", sText, false);
 
 
@@ -1348,8 +1349,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 {
 
                     string sLanguageID = moPortalInfo.sLanguage;
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogDesc", "CatalogID=" + lCatalogID.ToString() + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogDesc", "CatalogID=" + lCatalogID.ToString() + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 sTitle = StringFunctions.Replace(sTitle, "$ProductCatalogDesc$", sText, false);
@@ -1363,8 +1364,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lCatalogID != 0)
                 {
                     string sLanguageID = moPortalInfo.sLanguage;
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogTitle", "tdProductCatalogDesc", "CatalogID=" + lCatalogID.ToString() + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogTitle", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogTitle", "tdProductCatalogDesc", "CatalogID=" + lCatalogID.ToString() + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "CatalogTitle", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 sTitle = StringFunctions.Replace(sTitle, "$ProductCatalogTitle$", sText, false);
             }
@@ -1377,8 +1378,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lKnowledgeBaseID != 0)
                 {
                     string sLanguageID = moPortalInfo.sLanguage;
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBaseTexts", "KnowledgebaseID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBase", "KnowledgebaseID=" + lKnowledgeBaseID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBaseTexts", "KnowledgebaseID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBase", "KnowledgebaseID=" + lKnowledgeBaseID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 sTitle = StringFunctions.Replace(sTitle, "$KnowledgeBaseEntryDesc$", sText, false);
             }
@@ -1392,7 +1393,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lTextID != 0)
                 {
                     string sLanguageID = moPortalInfo.sLanguage;
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "TextDesc", "tdWPTexts", "TextID=" + lTextID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "TextDesc", "tdWPTexts", "TextID=" + lTextID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // The stored text is passed through the dictionary for the portal language.
                     sText = Dictionary.gsTranslateUserLanguage(oClientInfo, sText, sLanguageID);
                 }
@@ -1407,7 +1408,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lTextID != 0)
                 {
                     string sLanguageID = moPortalInfo.sLanguage;
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "TextHeader", "tdWPTextContents", "TextID=" + lTextID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "TextHeader", "tdWPTextContents", "TextID=" + lTextID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 }
                 sTitle = StringFunctions.Replace(sTitle, "$TextHeader$", sText, false);
@@ -1419,12 +1420,12 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 string sHelpTopicDesc = string.Empty;
                 if (lHelpTopicID > 0)
                 {
-                    sHelpTopicDesc = DataMethods.gsGetDBValue(oClientInfo, "TopicDesc", "tdHelpTopicDesc", "TopicID=" + lHelpTopicID.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sHelpTopicDesc = DataMethods.gsGetDBValue(oClientInfo, "TopicDesc", "tdHelpTopicDesc", "TopicID=" + lHelpTopicID.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sHelpTopicDesc.bIsNullOrEmpty())
                     {
                         // The topic name is used only when there is no language-specific
                         // description, and it is then translated.
-                        sHelpTopicDesc = DataMethods.gsGetDBValue(oClientInfo, "TopicName", "tdHelpTopics", "TopicID=" + lHelpTopicID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                        sHelpTopicDesc = DataMethods.gsGetDBValue(oClientInfo, "TopicName", "tdHelpTopics", "TopicID=" + lHelpTopicID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         sHelpTopicDesc = Dictionary.gsTranslateUserLanguage(oClientInfo, sHelpTopicDesc, moPortalInfo.sLanguage);
                     }
                 }
@@ -1437,7 +1438,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 string sHelpTopicDesc = string.Empty;
                 if (lHelpTopicID > 0)
                 {
-                    sHelpTopicDesc = DataMethods.gsGetDBValue(oClientInfo, "DirectCallName", "tdHelpTopicDesc", "TopicID=" + lHelpTopicID.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sHelpTopicDesc = DataMethods.gsGetDBValue(oClientInfo, "DirectCallName", "tdHelpTopicDesc", "TopicID=" + lHelpTopicID.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 }
                 sTitle = StringFunctions.Replace(sTitle, "$HelpTopicDirectCallname$", sHelpTopicDesc, false);
@@ -1451,7 +1452,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lCRMEventID != 0)
                 {
                     string sLanguageID = moPortalInfo.sLanguage;
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "CRMEventName", "tdCRMEvents", "CRMEventID=" + lCRMEventID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "CRMEventName", "tdCRMEvents", "CRMEventID=" + lCRMEventID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sText = Dictionary.gsTranslateUserLanguage(oClientInfo, sText, sLanguageID);
                 }
                 sTitle = StringFunctions.Replace(sTitle, "$CRMEventName$", sText, false);
@@ -1470,7 +1471,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (StringFunctions.InStr(-1, sContent, "$ProductDescription$", false) != 0)
             {
                 lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
-                if (lProductID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWebShopProductDirectNames", "ProductID=" + lProductID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lProductID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWebShopProductDirectNames", "ProductID=" + lProductID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$ProductDescription$", text, false);
                 text = "";
             }
@@ -1480,7 +1481,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 // A product ID already read for an earlier placeholder is reused. It is read again
                 // only while it is still 0.
                 if (lProductID == 0) lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
-                if (lProductID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWebShopProductDirectNames", "ProductID=" + lProductID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lProductID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWebShopProductDirectNames", "ProductID=" + lProductID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$ProductKeywords$", text, false);
                 text = "";
             }
@@ -1491,10 +1492,10 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lProductID == 0) lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
                 if (lProductID != 0)
                 {
-                    lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (lsWebDescription.bIsNullOrEmpty()) lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (lsWebDescription.bIsNullOrEmpty()) lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (lsWebDescription.bIsNullOrEmpty()) lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (lsWebDescription.bIsNullOrEmpty()) lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (lsWebDescription.bIsNullOrEmpty()) lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (lsWebDescription.bIsNullOrEmpty()) lsWebDescription = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 sContent = StringFunctions.Replace(sContent, "$ProductDesc$", lsWebDescription, false);
             }
@@ -1516,8 +1517,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lProductID == 0) lProductID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
                 if (lProductID != 0)
                 {
-                    sText = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sText = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (sText.bIsNullOrEmpty()) sText = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 sContent = StringFunctions.Replace(sContent, "$ProductDesc2$", sText, false);
             }
@@ -1540,7 +1541,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
                     sSQLString = sSQLString.gsClauseAnd(" WSPD.Detail=-1  AND WSPD.ProductID=" + lProductID + " ");
 
-                    FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oClientInfo, sSorting, sTablename, sSQLString, "", " WSPD.PosID ", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oClientInfo, sSorting, sTablename, sSQLString, "", " WSPD.PosID ", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!oRS.EOF)
                     {
                         string sDocURL = "";
@@ -1563,7 +1564,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (StringFunctions.InStr(-1, sContent, "$ProductCatalogDescription$", false) != 0)
             {
                 lCatalogID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
-                if (lCatalogID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdProductCatalogDesc", "CatalogID=" + lCatalogID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lCatalogID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdProductCatalogDesc", "CatalogID=" + lCatalogID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$ProductCatalogDescription$", text, false);
                 text = "";
             }
@@ -1571,7 +1572,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (StringFunctions.InStr(-1, sContent, "$ProductCatalogKeywords$", false) != 0)
             {
                 if (lCatalogID == 0) lCatalogID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
-                if (lCatalogID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdProductCatalogDesc", "CatalogID=" + lCatalogID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lCatalogID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdProductCatalogDesc", "CatalogID=" + lCatalogID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$ProductCatalogKeywords$", text, false);
                 text = "";
             }
@@ -1582,8 +1583,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 if (lCatalogID == 0) lCatalogID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
                 if (lCatalogID != 0)
                 {
-                    lsCatDesc = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogDesc", "CatalogID=" + lCatalogID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (lsCatDesc.bIsNullOrEmpty()) lsCatDesc = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    lsCatDesc = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogDesc", "CatalogID=" + lCatalogID + " AND Language=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (lsCatDesc.bIsNullOrEmpty()) lsCatDesc = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 sContent = StringFunctions.Replace(sContent, "$ProductCatalogDesc$", lsCatDesc, false);
             }
@@ -1596,28 +1597,28 @@ namespace dorrador.FrontendApp.WebPortal.Base
             int lTextID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "TextID");
             if (StringFunctions.InStr(-1, sContent, "$PortalTextDescription$", false) != 0)
             {
-                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$PortalTextDescription$", text, false);
                 text = "";
             }
 
             if (StringFunctions.InStr(-1, sContent, "$PortalTextKeywords$", false) != 0)
             {
-                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$PortalTextKeywords$", text, false);
                 text = "";
             }
 
             if (StringFunctions.InStr(-1, sContent, "$TextDesc$", false) != 0)
             {
-                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "TextDesc", "tdWPTexts", "TextID=" + lTextID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "TextDesc", "tdWPTexts", "TextID=" + lTextID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$TextDesc$", text, false);
                 text = "";
             }
 
             if (StringFunctions.InStr(-1, sContent, "$TextHeader$", false) != 0)
             {
-                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "TextHeader", "tdWPTextContents", "TextID=" + lTextID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lTextID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "TextHeader", "tdWPTextContents", "TextID=" + lTextID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$TextHeader$", text, false);
                 text = "";
             }
@@ -1626,7 +1627,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             string sTextGroup = Toolfunctions.gsGetWebPortalParam(moPortalInfo, "TextGroup");
             if (StringFunctions.InStr(-1, sContent, "$PortalTextGroupDescription$", false) != 0)
             {
-                if (!String.IsNullOrEmpty(sTextGroup)) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (!String.IsNullOrEmpty(sTextGroup)) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$PortalTextGroupDescription$", text, false);
                 text = "";
             }
@@ -1634,7 +1635,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             if (StringFunctions.InStr(-1, sContent, "$PortalTextGroupKeywords$", false) != 0)
             {
-                if (!String.IsNullOrEmpty(sTextGroup)) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (!String.IsNullOrEmpty(sTextGroup)) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$PortalTextGroupKeywords$", text, false);
                 text = "";
             }
@@ -1645,9 +1646,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 // The text ID takes priority. The text group is used only when no text ID is
                 // present.
                 if (lTextID > 0)
-                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else if (!String.IsNullOrEmpty(sTextGroup))
-                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$PortalTextOrGroupKeywords$", text, false);
                 text = "";
             }
@@ -1656,9 +1657,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
             if (StringFunctions.InStr(-1, sContent, "$PortalTextOrGroupDescription$", false) != 0)
             {
                 if (lTextID > 0)
-                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextContents", "TextID=" + lTextID + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else if (!String.IsNullOrEmpty(sTextGroup))
-                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPTextGroupDirectNames", "TextGroupName=" + sTextGroup.gs2Sql() + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 sContent = StringFunctions.Replace(sContent, "$PortalTextOrGroupDescription$", text, false);
                 text = "";
@@ -1667,7 +1668,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             int lEventID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "CRMEventID");
             if (StringFunctions.InStr(-1, sContent, "$EventDescription$", false) != 0)
             {
-                if (lEventID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdCRMEvents", "CRMEventID=" + lEventID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lEventID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdCRMEvents", "CRMEventID=" + lEventID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$EventDescription$", text, false);
                 text = "";
 
@@ -1675,7 +1676,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             if (StringFunctions.InStr(-1, sContent, "$EventKeywords$", false) != 0)
             {
-                if (lEventID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdCRMEvents", "CRMEventID=" + lEventID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lEventID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdCRMEvents", "CRMEventID=" + lEventID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$EventKeywords$", text, false);
                 text = "";
             }
@@ -1685,7 +1686,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             if (StringFunctions.InStr(-1, sContent, "$KnowledgeBaseKeywords$", false) != 0)
             {
-                if (lKnowledgeBaseID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPGeneralDirectNames", "EntityID=7900 AND RecordID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lKnowledgeBaseID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaKeywords", "tdWPGeneralDirectNames", "EntityID=7900 AND RecordID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$KnowledgeBaseKeywords$", text, false);
                 text = "";
 
@@ -1693,7 +1694,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
             if (StringFunctions.InStr(-1, sContent, "$KnowledgeBaseDescription$", false) != 0)
             {
-                if (lKnowledgeBaseID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPGeneralDirectNames", "EntityID=7900 AND RecordID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                if (lKnowledgeBaseID != 0) text = DataMethods.gsGetDBValue(oClientInfo, "MetaDescription", "tdWPGeneralDirectNames", "EntityID=7900 AND RecordID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sContent = StringFunctions.Replace(sContent, "$KnowledgeBaseDescription$", text, false);
                 text = "";
             }
@@ -1703,8 +1704,8 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 String lsBody = "";
                 if (lKnowledgeBaseID != 0)
                 {
-                    lsBody = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBaseTexts", "KnowledgebaseID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
-                    if (lsBody.bIsNullOrEmpty()) lsBody = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBase", "KnowledgebaseID=" + lKnowledgeBaseID.ToString(), "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    lsBody = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBaseTexts", "KnowledgebaseID=" + lKnowledgeBaseID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(sLanguageID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (lsBody.bIsNullOrEmpty()) lsBody = DataMethods.gsGetDBValue(oClientInfo, "EntryDesc", "tdKnowledgeBase", "KnowledgebaseID=" + lKnowledgeBaseID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 sContent = StringFunctions.Replace(sContent, "$KnowledgeBaseEntryDesc$", lsBody, false);
             }
@@ -1761,7 +1762,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
                 {
                     // A missing attribute column is logged as an exception. The placeholder is
                     // then replaced with an empty string.
-                    sReplaceValue = DataMethods.gsGetDBValue(oClientInfo, "Attr_" + sAttrKeyName, "tdAttributeValues", "EntityID=" + lEntityID + " AND RecordID=" + lRecordID, "", PublicEnums.wfEnumDataSources.wfSourceAppDB);
+                    sReplaceValue = DataMethods.gsGetDBValue(oClientInfo, "Attr_" + sAttrKeyName, "tdAttributeValues", "EntityID=" + lEntityID + " AND RecordID=" + lRecordID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 }
                 catch 

@@ -5,7 +5,7 @@ using System.Text;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Assets
 {
@@ -188,7 +188,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             {
                 string s = Dictionary.gsTranslate(oClientInfo, "Das Anlagenkonto des Anlagegutes mit der Nummer $1 ist ungültig.");
                 s = StringFunctions.Replace(s, "$1", sAssetNumber, true);
-                oClientInfo.LogSysEvent(s, wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(s, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 AssetFunctions.IncreaseClientValue(oClientInfo, "AssetBookingAccrual_BookingInvalid");
                 AssetFunctions.mInvalidBooking(oClientInfo, lAssetBookingBatchID, lAssetID, Dictionary.gsTranslate(oClientInfo, "Das Anlagenkonto ist ungültig."));
                 return true;
@@ -221,7 +221,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                     && DataMethods.gbDBExists(oClientInfo, "1", "tdAssetAccrualVariants",
                         "AccrualType=" + ((long)wfEnumAssetAccrualTypes.AccrualLinear).ToString()
                         + " AND AssetAccrualVariantName=" + sLinearVarName.gs2Sql()
-                        + " AND BookingInterval=" + lBookingInterval.ToString(), wfEnumDataSources.eAdoConnection))
+                        + " AND BookingInterval=" + lBookingInterval.ToString(), wfEnumDataSources.wfDataSourceClient))
                 {
                     // The switch is checked for yearly intervals (0), or for monthly intervals (1)
                     // only in the first period of the accrual year.
@@ -269,7 +269,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                 // The switch is skipped if accrual bookings already exist on or
                                 // after the change date, because those bookings were made under
                                 // the declining method.
-                                if (!DataMethods.gbDBExists(oClientInfo, "AssetBookingID", "tdAssetBookings", sWhere, wfEnumDataSources.eAdoConnection))
+                                if (!DataMethods.gbDBExists(oClientInfo, "AssetBookingID", "tdAssetBookings", sWhere, wfEnumDataSources.wfDataSourceClient))
                                 {
                                     // The in-memory record and lAccrualType are updated only when
                                     // exactly one row changed, so the booking below uses the new
@@ -297,7 +297,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 {
                     string s = Dictionary.gsTranslate(oClientInfo, "Die Abschreibungsvariante des Anlagegutes mit der Nummer $1 ist ungültig.");
                     s = StringFunctions.Replace(s, "$1", sAssetNumber, true);
-                    oClientInfo.LogSysEvent(s, wfEnumEventLogEntryTypes.Error);
+                    oClientInfo.LogSysEvent(s, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     AssetFunctions.IncreaseClientValue(oClientInfo, "AssetBookingAccrual_BookingInvalid");
                     AssetFunctions.mInvalidBooking(oClientInfo, lAssetBookingBatchID, lAssetID, Dictionary.gsTranslate(oClientInfo, "Die Abschreibungsvariante ist ungültig."));
                     return true;
@@ -467,7 +467,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                         // correction scales with that count: amount × count ×
                                         // percent / 100 / 12.
                                         int lPeriodCount = DataMethods.glGetDBCount(oClientInfo, "tdAssetBookings", "BookingType=" + ((long)wfEnumAssetBookingType.AssetAccrual).ToString()
-                                          + " AND AssetID=" + lAssetID.ToString() + " AND BookingPeriod>" + sYear + "000 AND BookingPeriod<" + sYear + "999", "*", wfEnumDataSources.eAdoConnection);
+                                          + " AND AssetID=" + lAssetID.ToString() + " AND BookingPeriod>" + sYear + "000 AND BookingPeriod<" + sYear + "999", "*", wfEnumDataSources.wfDataSourceClient);
                                         if (lPeriodCount > 0)
                                         {
                                             decimal cLifetimePercent = AssetAccrualFunctions.gcGetRealLifetimePercental(oClientInfo, lAssetID, rsAsset["LifetimePercental"].cValue);
@@ -628,12 +628,12 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // Measures against the last period before lPeriod. With no earlier period an empty
             // dictionary is returned.
             DateTime dtMaxStartDate = DataMethods.gdtGetDBValue(oClientInfo, "max(StartDate)", "tdPeriods",
-                    "Period<" + lPeriod.ToString(), DateTime.MinValue, wfEnumDataSources.eAdoConnection);
+                    "Period<" + lPeriod.ToString(), DateTime.MinValue, wfEnumDataSources.wfDataSourceClient);
 
             if (dtMaxStartDate == DateTime.MinValue) return dict;
 
             int lPeriodMax = DataMethods.glGetDBValue(oClientInfo, "max(Period)", "tdPeriods",
-                "Period<" + lPeriod.ToString(), 0, wfEnumDataSources.eAdoConnection);
+                "Period<" + lPeriod.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             if (lPeriodMax == 0) return dict;
 
@@ -655,7 +655,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             string sFields = "tdAssets.AssetID,tdAssets.AssetNumber,tdAssets.AccrualVariantChangeDate,tdAssets.LastCarryingAmount,tdAssets.CurrentValue,tdAssetAccrualVariants.AccrualType";
 
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sFrom, sWhere, "", "", wfEnumDataSources.eAdoConnection);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sFrom, sWhere, "", "", wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 int lAssetID = rs["AssetID"].lValue;

@@ -4,7 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Accounting.Main;
-using dorrador.Sys.Data.CustomSql;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Assets
 {
@@ -84,7 +84,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                  " AND BookingJournalID=" + lBookingJournalID + " AND BookingPeriod=" + lBookingPeriod + " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr +
                                  " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " AND SessionDesc=" + DataTools.gsStr2Sql(sNewSessionDesc);
 
-            Int32 lSessionID = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdBookingSessions", sSessionSql, 0, wfEnumDataSources.wfEnumDataSourceJournal);
+            Int32 lSessionID = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdBookingSessions", sSessionSql, 0, wfEnumDataSources.wfDataSourceClient);
 
             if (lSessionID == 0)
             {
@@ -152,7 +152,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             }
 
             String sOrderBy = "BookingDate,AssetBookingID";
-            FastRecordset rsFast = DataMethods.gfrsGetFastRecordset(oClientInfo, "AssetBookingID", "tdAssetBookings", sItemListSql, "", sOrderBy, wfEnumDataSources.wfEnumDataSourceJournal);
+            FastRecordset rsFast = DataMethods.gfrsGetFastRecordset(oClientInfo, "AssetBookingID", "tdAssetBookings", sItemListSql, "", sOrderBy, wfEnumDataSources.wfDataSourceClient);
 
             FastString sFastItems = new FastString();
             if (rsFast.EOF == false)
@@ -206,7 +206,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
         {
             Int32 lAssetBookingID = DataTypeFunctions.glCInt(sItemID);
             Recordset rsAssetBooking = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAssetBookings", "AssetBookingID=" + lAssetBookingID,
-                                                                     "", "", wfEnumDataSources.wfEnumDataSourceJournal);
+                                                                     "", "", wfEnumDataSources.wfDataSourceClient);
 
             if (rsAssetBooking.EOF)
             {
@@ -214,14 +214,14 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 return false;
             }
 
-            Recordset rsAsset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAssets", "AssetID=" + rsAssetBooking["AssetID"].lValue, "", "", wfEnumDataSources.wfEnumDataSourceJournal);
+            Recordset rsAsset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAssets", "AssetID=" + rsAssetBooking["AssetID"].lValue, "", "", wfEnumDataSources.wfDataSourceClient);
             if (rsAsset.EOF)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen der Anlage."));
                 return false;
             }
 
-            Recordset rsBookingType = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAssetBookingTypes", "TypeID=" + rsAssetBooking["BookingType"].lValue, "", "", wfEnumDataSources.wfEnumDataSourceJournal);
+            Recordset rsBookingType = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAssetBookingTypes", "TypeID=" + rsAssetBooking["BookingType"].lValue, "", "", wfEnumDataSources.wfDataSourceClient);
             if (rsBookingType.EOF)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen des Buchungstypen."));
@@ -236,7 +236,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             if (lBookingTemplateIDFromBookingType != 0)
             {
                 lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "TemplateID", "tdBookingTemplates", "TemplateID=" + lBookingTemplateIDFromBookingType,
-                                                              0, wfEnumDataSources.wfEnumDataSourceJournal);
+                                                              0, wfEnumDataSources.wfDataSourceClient);
                 if (lBookingTemplateID == 0)
                 {
                     AssetFunctions.IncreaseClientValue(oClientInfo, "AssetBookingTransfer_MissingBookingTemplate");
@@ -399,10 +399,10 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 Int32 lBookingPeriod = DataTypeFunctions.glCInt(sParams);
                 String sMinMaxSqlFilter = "NotTransferable=0 AND BookingPeriod=" + lBookingPeriod;
                                           
-                DateTime dtDateFrom = DataMethods.gdtGetDBValue(oClientInfo, "MIN(BookingDate)", "tdAssetBookings", sMinMaxSqlFilter, default(DateTime), wfEnumDataSources.wfEnumDataSourceJournal);
+                DateTime dtDateFrom = DataMethods.gdtGetDBValue(oClientInfo, "MIN(BookingDate)", "tdAssetBookings", sMinMaxSqlFilter, default(DateTime), wfEnumDataSources.wfDataSourceClient);
                 ClientValues.gbSetClientValue(oClientInfo, "AssetBookingTransfer_DateFrom", dtDateFrom);
 
-                DateTime dtDateTo = DataMethods.gdtGetDBValue(oClientInfo, "MAX(BookingDate)", "tdAssetBookings", sMinMaxSqlFilter, default(DateTime), wfEnumDataSources.wfEnumDataSourceJournal);
+                DateTime dtDateTo = DataMethods.gdtGetDBValue(oClientInfo, "MAX(BookingDate)", "tdAssetBookings", sMinMaxSqlFilter, default(DateTime), wfEnumDataSources.wfDataSourceClient);
                 ClientValues.gbSetClientValue(oClientInfo, "AssetBookingTransfer_DateTo", dtDateTo);
             }
 

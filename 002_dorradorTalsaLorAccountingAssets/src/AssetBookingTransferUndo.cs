@@ -4,6 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Accounting.Main;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Assets
 {
@@ -70,7 +71,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 sItemListSql += " AND AssetID IN (select AssetID from tdAssets where DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr + ")";
             }
 
-            FastRecordset rsFast = DataMethods.gfrsGetFastRecordset(oClientInfo, "AssetBookingID", "tdAssetBookings", sItemListSql, "", "", wfEnumDataSources.wfEnumDataSourceJournal);
+            FastRecordset rsFast = DataMethods.gfrsGetFastRecordset(oClientInfo, "AssetBookingID", "tdAssetBookings", sItemListSql, "", "", wfEnumDataSources.wfDataSourceClient);
 
             FastString sFastItems = new FastString();
             if (rsFast.EOF == false)
@@ -105,14 +106,14 @@ namespace dorrador.TalsaLor.Accounting.Assets
         {
             Int32 lAssetBookingID = DataTypeFunctions.glCInt(sItemID);
             Int32 lBookingPosID = DataMethods.glGetDBValue(oClientInfo, "BookingPosID", "tdAssetBookings", "AssetBookingID=" + lAssetBookingID,
-                                                           0, wfEnumDataSources.wfEnumDataSourceJournal);
+                                                           0, wfEnumDataSources.wfDataSourceClient);
             Boolean bErr = false;
 
             // A posting whose BookingPosID is 0 or missing skips deletion and is simply unlinked
             // and counted as OK.
             if (lBookingPosID > 0)
             {
-                Int32 lSessionPosSource = DataMethods.glGetDBValue(oClientInfo, "SessionPosSource", "tdBookingSessionPos", "PosID=" + lBookingPosID, 0, wfEnumDataSources.wfEnumDataSourceJournal);
+                Int32 lSessionPosSource = DataMethods.glGetDBValue(oClientInfo, "SessionPosSource", "tdBookingSessionPos", "PosID=" + lBookingPosID, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // Only positions that originated from the asset transfer are undone. A position
                 // from another source is left alone and is not counted at all.

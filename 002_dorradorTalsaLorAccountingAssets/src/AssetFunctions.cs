@@ -231,7 +231,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             }
             catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
         }
 

@@ -83,7 +83,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             }
             catch (System.Exception ex)
             {
-                oClientInfo.LogSysEvent("glGetOrCreateVirtualPoolAsset error: " + ex.Message.ToString() + ex.InnerException?.ToString(),wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent("glGetOrCreateVirtualPoolAsset error: " + ex.Message.ToString() + ex.InnerException?.ToString(),wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 lAssetID = 0;
             }
             return lAssetID;

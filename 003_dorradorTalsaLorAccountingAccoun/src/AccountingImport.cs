@@ -1,15 +1,6 @@
 using dorrador.TalsaLor.Accounting.Main;
 using dorrador.Sys.Data;
-using dorrador.Sys.Forms;
-using dorrador.Sys.GUI;
-using dorrador.Sys.Tasks;
-using dorrador.Sys.DocProcessing;
-using dorrador.Sys.FileAccess;
 using dorrador.Sys.Main;
-using dorrador.Sys.Permission;
-using dorrador.Sys.SysInfoService;
-using dorrador.Sys.System;
-using dorrador.Sys.UserInputService;
 using dorrador.Sys.Xml;
 using System;
 using System.Collections.Generic;
@@ -18,13 +9,8 @@ using System.Linq;
 using System.Text;
 using dorrador.Sys.PublicEnums;
 using dorrador.TalsaLor.Main;
-using dorrador.Sys.Interface;
-using dorrador.Sys.COMAgents;
 using dorrador.TalsaLor.SalesOrderTools;
-using dorrador.Sys.Web;
-using dorrador.Sys.Globalization;
 using dorrador.KonfiPay.Application.Import;
-using dorrador.Sys.Monitoring;
 using System.Linq.Expressions;
 
 namespace dorrador.TalsaLor.Accounting.AccountingImport

@@ -1,7 +1,6 @@
 using System;
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.SqlGen;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -10,6 +9,7 @@ using dorrador.TalsaLor.Accounting.Payments;
 using dorrador.TalsaLor.Accounting.Import;
 using dorrador.TalsaLor.Base.Attributes;
 using static dorrador.Sys.Data.PublicEnums;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.AccountingImport
 {
@@ -23,7 +23,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			string sOrder = "BookingDate";
 			// Items are the temp rows of the current user only, ordered by booking date so that
 			// sessions are found or created in date order.
-			FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ImportPosID", "tsTempImportBookingSession", "ImportUserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", sOrder, PublicEnums.wfEnumDataSources.wfBestDataSource);
+			FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ImportPosID", "tsTempImportBookingSession", "ImportUserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", sOrder, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			while (!frs.EOF)
 			{
 				if (bFirst) sItemListBuilder.bAppend(";");
@@ -47,7 +47,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 		{
 			int lID = DataTypeFunctions.glCInt(sItemID);
 			string sWhere = "ImportPosID=" + lID;
-			Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempImportBookingSession", sWhere, "", "", wfEnumDataSources.wfBestDataSource);
+			Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempImportBookingSession", sWhere, "", "", wfEnumDataSources.wfDataSourceDefault);
 			if (rs.EOF) return false;
 
 			DateTime dtBooking = rs["BookingDate"].dtValue;
@@ -103,8 +103,8 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 				// The template is matched first by description, then by short name, only among
 				// active templates; with no match the values come from the accounts, just as with
 				// no template given.
-				lTemplateID = DataMethods.glGetDBValue(oClientInfo, "TemplateID", "tdBookingTemplates", "InActive=0 AND TemplateDesc=" + rs["BookingTemplate"].sValue.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfBestDataSource);
-				if (lTemplateID == 0) lTemplateID = DataMethods.glGetDBValue(oClientInfo, "TemplateID", "tdBookingTemplates", "InActive=0 AND ShortName=" + rs["BookingTemplate"].sValue.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfBestDataSource);
+				lTemplateID = DataMethods.glGetDBValue(oClientInfo, "TemplateID", "tdBookingTemplates", "InActive=0 AND TemplateDesc=" + rs["BookingTemplate"].sValue.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
+				if (lTemplateID == 0) lTemplateID = DataMethods.glGetDBValue(oClientInfo, "TemplateID", "tdBookingTemplates", "InActive=0 AND ShortName=" + rs["BookingTemplate"].sValue.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				if (lTemplateID > 0)
 					oSessionPos.bInitTemplateValues(oClientInfo, lTemplateID);
 				else
@@ -204,7 +204,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 																				   "PosID=" + lID,
 																				   "",
 																				   "",
-																				   PublicEnums.wfEnumDataSources.wfBestDataSource);
+																				   PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 					while (!frsAttributes.EOF)
 					{
 						// The stored attribute name carries a five-character prefix that is
@@ -312,36 +312,36 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			// Sachkonto
 			QueryParams oParams = new QueryParams("Account", sAccountNumber);
 			oParams.AddParamInt("DivisionNr", lDivisionNr);
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=@DivisionNr AND @Account=AccountNumber", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=@DivisionNr AND @Account=AccountNumber", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
 
 			// DATEV Nummern beachten.
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=@DivisionNr AND @Account=DATEVAccount", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=@DivisionNr AND @Account=DATEVAccount", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
 
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=0 AND @Account=AccountNumber", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=0 AND @Account=AccountNumber", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
 
 			// DATEV Nummern beachten.
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=0 AND @Account=DATEVAccount", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=0 AND @Account=DATEVAccount", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
 
 
 			// Debitor
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "CustomerNumber=@Account", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "CustomerNumber=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDebtor;
 
 			// DATEV Nummern beachten.
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "DatevAccount=@Account", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "DatevAccount=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDebtor;
 
 
 			// Kreditor
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "SupplierNumber=@Account", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "SupplierNumber=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeCreditor;
 
 			// DATEV Nummern beachten.
-			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "DatevAccount=@Account", oParams, 0, wfEnumDataSources.wfBestDataSource);
+			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "DatevAccount=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeCreditor;
 
 
@@ -352,14 +352,14 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 		{
 			if (string.IsNullOrWhiteSpace(sCostCenterNumber)) return 0;
 
-			return DataMethods.glGetDBValue(oClientInfo, "CostCenterID", "tdCostCenter", "CostCenterNumber=" + sCostCenterNumber.gs2Sql(), 0, wfEnumDataSources.wfBestDataSource);
+			return DataMethods.glGetDBValue(oClientInfo, "CostCenterID", "tdCostCenter", "CostCenterNumber=" + sCostCenterNumber.gs2Sql(), 0, wfEnumDataSources.wfDataSourceDefault);
 		}
 
 		public static int glGetCostObjectivesId(ClientInfo oClientInfo, string sCostObjectiveNumber)
 		{
 			if (string.IsNullOrWhiteSpace(sCostObjectiveNumber)) return 0;
 
-			return DataMethods.glGetDBValue(oClientInfo, "CostObjectiveID", "tdCostObjectives", "CostObjectiveNumber=" + sCostObjectiveNumber.gs2Sql(), 0, wfEnumDataSources.wfBestDataSource);
+			return DataMethods.glGetDBValue(oClientInfo, "CostObjectiveID", "tdCostObjectives", "CostObjectiveNumber=" + sCostObjectiveNumber.gs2Sql(), 0, wfEnumDataSources.wfDataSourceDefault);
 		}
 
 		public static int glGetTaxKey(ClientInfo oClientInfo, string sTaxKeyName)
@@ -393,17 +393,17 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 																 "BookingTemplateID=@TemplateID AND DivisionNr=@DivisionNr AND Code=@Code",
 																 oParamsB,
 																 0,
-																 wfEnumDataSources.wfBestDataSource);
+																 wfEnumDataSources.wfDataSourceDefault);
 				}
 
 				if (lTaxKey == 0)
 				{
 					QueryParams oParams = new QueryParams("Code", sTaxKeyName);
-					lTaxKey = DataMethods.glGetDBValuePQ(oClientInfo, "TaxKey", "tdTaxKeys", "TaxKeyName=@Code", oParams, 0, wfEnumDataSources.wfBestDataSource);
+					lTaxKey = DataMethods.glGetDBValuePQ(oClientInfo, "TaxKey", "tdTaxKeys", "TaxKeyName=@Code", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 
-					if (lTaxKey == 0 && DataTypeFunctions.IsNumeric(sTaxKeyName)) lTaxKey = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", "TaxKey=" + DataTypeFunctions.glCInt(sTaxKeyName).ToString(), 0, wfEnumDataSources.wfBestDataSource);
+					if (lTaxKey == 0 && DataTypeFunctions.IsNumeric(sTaxKeyName)) lTaxKey = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", "TaxKey=" + DataTypeFunctions.glCInt(sTaxKeyName).ToString(), 0, wfEnumDataSources.wfDataSourceDefault);
 
-					if (lTaxKey == 0) lTaxKey = DataMethods.glGetDBValuePQ(oClientInfo, "TaxKey", "tdTaxKeys", "TaxKeyNameExtern=@Code", oParams, 0, wfEnumDataSources.wfBestDataSource);
+					if (lTaxKey == 0) lTaxKey = DataMethods.glGetDBValuePQ(oClientInfo, "TaxKey", "tdTaxKeys", "TaxKeyNameExtern=@Code", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
 				}
 			}
 

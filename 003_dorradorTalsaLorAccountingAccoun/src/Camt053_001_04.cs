@@ -149,7 +149,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
         /// </summary>
         public void InitSettings(ClientInfo oClientInfo)
         {
-            mbShowChargesDiscrete = !DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='NotShowChargesDiscrete' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), false, PublicEnums.wfEnumDataSources.wfDatabase);
+            mbShowChargesDiscrete = !DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='NotShowChargesDiscrete' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         }
 

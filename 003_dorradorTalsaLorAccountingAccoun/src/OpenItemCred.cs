@@ -1,4 +1,3 @@
-using dorrador.Sys.Common;
 using dorrador.TalsaLor.Accounting.Main;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;

@@ -1,4 +1,3 @@
-using dorrador.Sys.Common;
 using Accounting = dorrador.TalsaLor.Accounting;
 using dorrador.TalsaLor.Accounting.Main;
 using dorrador.Sys.Data;

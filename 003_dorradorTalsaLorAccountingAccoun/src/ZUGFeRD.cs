@@ -7,6 +7,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Email;
 using dorrador.Sys.Document;
 using dorrador.Sys.Permissions;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.AccountingImport
 {
@@ -95,7 +96,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 				bIsMailImport = true;
 			}
 
-			Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "TempAccountingImportID,BookingDate,DocumentDate,SupplierID,TotalAmount,CurrUnit,PaymentConditionID,idcDtaRefNr,OrigOrderNumber,BookingText,DocumentID,BookingJournalID,SessionID,MailID", "tdZUGFeRDTempAccountingImport", sWhere, "", "", PublicEnums.wfEnumDataSources.ListenADODB);
+			Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "TempAccountingImportID,BookingDate,DocumentDate,SupplierID,TotalAmount,CurrUnit,PaymentConditionID,idcDtaRefNr,OrigOrderNumber,BookingText,DocumentID,BookingJournalID,SessionID,MailID", "tdZUGFeRDTempAccountingImport", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (rsTemp.EOF)
 			{
@@ -115,7 +116,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			int lPaymentConditionID = rsTemp["PaymentConditionID"].lValue;
 			if (lPaymentConditionID == 0)
 			{
-				lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID, 0, PublicEnums.wfEnumDataSources.ListenADODB);
+				lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lPaymentConditionID == 0)
 				{
 					oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Keine Zahlungskondition festgelegt."));
@@ -162,7 +163,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			// Re-read the ID from the row, because it is 0 when the row was chosen by user.
 			lTempAccountingImportID = rsTemp["TempAccountingImportID"].lValue;
 
-			Recordset rsPos = DataMethods.grsGetDBRecordset(oClientInfo, sPosColumns, sPosTables, "zai.TempAccountingImportID = " + lTempAccountingImportID, sPosGroup, "", PublicEnums.wfEnumDataSources.ListenADODB);
+			Recordset rsPos = DataMethods.grsGetDBRecordset(oClientInfo, sPosColumns, sPosTables, "zai.TempAccountingImportID = " + lTempAccountingImportID, sPosGroup, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (rsPos.EOF)
 			{
@@ -387,7 +388,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			if (lMailID > 0)
 			{
 				//Betreff hinzufügen:
-				string sSubject = DataMethods.gsGetDBValue(oClientInfo, "Subject", "tdMailInfos", "MailID=" + lMailID, "", PublicEnums.wfEnumDataSources.ListenADODB);
+				string sSubject = DataMethods.gsGetDBValue(oClientInfo, "Subject", "tdMailInfos", "MailID=" + lMailID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				oSessionPos.oMember.set_Prop("BookingMemo", sSubject);
 				// "$5" in the booking text is replaced by the mail subject.
 				if (sBookingText2.Contains("$5"))
@@ -435,7 +436,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 					if (!string.IsNullOrEmpty(sDocumentGroup))
 					{
 						oGroupQp = new QueryParams("Group", sDocumentGroup);
-						if (!DataMethods.gbDBExistsPQ(oClientInfo, "1", "tdDocumentGroups", "DocumentGroupName=@Group", oGroupQp, PublicEnums.wfEnumDataSources.ListenADODB))
+						if (!DataMethods.gbDBExistsPQ(oClientInfo, "1", "tdDocumentGroups", "DocumentGroupName=@Group", oGroupQp, PublicEnums.wfEnumDataSources.wfDataSourceClient))
 						{
 							sDocumentGroup = null;
 						}

@@ -1,7 +1,7 @@
 using System;
 using wfOpenItemAccounting;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 

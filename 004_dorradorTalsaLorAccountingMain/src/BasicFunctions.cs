@@ -113,7 +113,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             // ValidFrom not after the date.
             string sWhere = "TaxKey=" + lTaxKey + " AND (DivisionNr=" + lDivisionNr + ") AND (ValidFrom IS NULL OR ValidFrom<=" + DataTools.gsDate2Sql(dtDate) + ")";
             sWhere = sWhere + " ORDER BY ValidFrom DESC";
-            int lRet = DataMethods.glGetDBValue(oClientInfo, sField, "tdBookingDefaultAccounts", sWhere, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lRet = DataMethods.glGetDBValue(oClientInfo, sField, "tdBookingDefaultAccounts", sWhere, 0, wfEnumDataSources.wfDataSourceClient);
             if (lRet == 0)
             {
                 int lAccountDivisions = GeneralProperties.glGetGeneralProperty(oClientInfo, "Accounting_AccountDivisions", null, 0, 0);
@@ -123,18 +123,18 @@ namespace dorrador.TalsaLor.Accounting.Main
                 {
                     sWhere = "TaxKey=" + lTaxKey + " AND DivisionNr=0 AND (ValidFrom IS NULL OR ValidFrom<=" + DataTools.gsDate2Sql(dtDate) + ")";
                     sWhere = sWhere + " ORDER BY ValidFrom DESC";
-                    lRet = DataMethods.glGetDBValue(oClientInfo, sField, "tdBookingDefaultAccounts", sWhere, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    lRet = DataMethods.glGetDBValue(oClientInfo, sField, "tdBookingDefaultAccounts", sWhere, 0, wfEnumDataSources.wfDataSourceClient);
                 }
             }
             if (lRet != 0)
             {
                 QueryParams oParams = new QueryParams("AccountID", lRet);
-                int lAccountDivision = DataMethods.glGetDBValuePQ(oClientInfo, "DivisionNr", "tdImpersonalAccounts", "AccountID=@AccountID", oParams, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                int lAccountDivision = DataMethods.glGetDBValuePQ(oClientInfo, "DivisionNr", "tdImpersonalAccounts", "AccountID=@AccountID", oParams, 0, wfEnumDataSources.wfDataSourceClient);
                 // An account bound to another division cannot take bookings from this one.
                 // Accounts with division 0 are allowed anywhere.
                 if ((lAccountDivision != 0) && (lAccountDivision != lDivisionNr))
                 {
-                    string sAccountNumber = DataMethods.gsGetDBValuePQ(oClientInfo, "AccountNumber", "tdImpersonalAccounts", "AccountID=@AccountID", oParams, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    string sAccountNumber = DataMethods.gsGetDBValuePQ(oClientInfo, "AccountNumber", "tdImpersonalAccounts", "AccountID=@AccountID", oParams, "", wfEnumDataSources.wfDataSourceClient);
                     string sMessage = Dictionary.gsTranslate(oClientInfo, "Das Standardkonto $1 kann nicht von der Betriebsstätte $2 bebucht werden. Bitte prüfen Sie die Konfigutation der Standardkonten.");
                     sMessage = StringFunctions.Replace(sMessage, "$1", sAccountNumber + " (" + lRet + ")", true);
                     sMessage = StringFunctions.Replace(sMessage, "$2", lDivisionNr, true);
@@ -157,7 +157,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             {
                 return false;
             }
-            int lRet = DataMethods.glGetDBValue(oClientInfo, "CostAcc", "tdImpersonalAccounts", "AccountID=" + lAccountID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lRet = DataMethods.glGetDBValue(oClientInfo, "CostAcc", "tdImpersonalAccounts", "AccountID=" + lAccountID, 0, wfEnumDataSources.wfDataSourceClient);
             // CostAcc on the account has three states: 2 means no, -1 means yes, and anything else
             // defers to the account type.
             if (lRet == 2)
@@ -168,12 +168,12 @@ namespace dorrador.TalsaLor.Accounting.Main
             {
                 return true;
             }
-            int lAccountType = DataMethods.glGetDBValue(oClientInfo, "AccountType", "tdImpersonalAccounts", "AccountID=" + lAccountID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lAccountType = DataMethods.glGetDBValue(oClientInfo, "AccountType", "tdImpersonalAccounts", "AccountID=" + lAccountID, 0, wfEnumDataSources.wfDataSourceClient);
             if (lAccountType == 0)
             {
                 return false;
             }
-            lRet = DataMethods.glGetDBValue(oClientInfo, "CostAcc", "tdImpersonalAccountTypes", "TypeID=" + lAccountType, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            lRet = DataMethods.glGetDBValue(oClientInfo, "CostAcc", "tdImpersonalAccountTypes", "TypeID=" + lAccountType, 0, wfEnumDataSources.wfDataSourceClient);
             if (lRet != 0)
             {
                 return true;
@@ -197,7 +197,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             {
                 return false;
             }
-            dorrador.Sys.Data.FastRecordset fastRecordset = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "CostCenter,CostObjective", "tdImpersonalAccounts", "AccountID=" + lAccountID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            dorrador.Sys.Data.FastRecordset fastRecordset = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "CostCenter,CostObjective", "tdImpersonalAccounts", "AccountID=" + lAccountID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (fastRecordset.EOF)
             {
                 return false;
@@ -217,7 +217,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
         public static string gsGetAccountCurr(ClientInfo oClientInfo, int lAccountID)
         {
-            return DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdImpersonalAccounts", "AccountID=" + lAccountID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            return DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdImpersonalAccounts", "AccountID=" + lAccountID, "", wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             string whereClause = "AccountType=" + ((int)lAccountType) + " AND AccountID=" + lAccountID;
             whereClause = DataTools.gsClauseAnd(whereClause, " BookingDate>=" + DataTools.gsDate2Sql(dtStartDate), dorrador.Sys.Tools.DataTypeFunctions.gbDate(dtStartDate));
             whereClause = DataTools.gsClauseAnd(whereClause, " BookingDate<=" + DataTools.gsDate2Sql(dtEndDate), dorrador.Sys.Tools.DataTypeFunctions.gbDate(dtEndDate));
-            Recordset recordset = DataMethods.grsGetDBRecordset(oClientInfo, "CurrUnit", "tdBookingJournalPos", whereClause, "CurrUnit", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            Recordset recordset = DataMethods.grsGetDBRecordset(oClientInfo, "CurrUnit", "tdBookingJournalPos", whereClause, "CurrUnit", "", wfEnumDataSources.wfDataSourceClient);
             string sCurrUnit = "";
             // Exactly one distinct currency is returned as it is.
             if (recordset.RecordCount == 1)
@@ -262,13 +262,13 @@ namespace dorrador.TalsaLor.Accounting.Main
                 switch (lAccountType)
                 {
                     case wfEnumAccountTypes.wfEnumAccountTypeImpersonal:
-                        return DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdImpersonalAccounts", "AccountID=" + lAccountID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        return DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdImpersonalAccounts", "AccountID=" + lAccountID, "", wfEnumDataSources.wfDataSourceClient);
 
                     case wfEnumAccountTypes.wfEnumAccountTypeDebitor:
-                        return DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lAccountID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        return DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lAccountID, "", wfEnumDataSources.wfDataSourceClient);
 
                     case wfEnumAccountTypes.wfEnumAccountTypeCreditor:
-                        return DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdSuppliers", "SupplierID=" + lAccountID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        return DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdSuppliers", "SupplierID=" + lAccountID, "", wfEnumDataSources.wfDataSourceClient);
                 }
             }
             return sCurrUnit;
@@ -278,7 +278,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         {
             // if period is already closed, return
             if (dorrador.Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "PeriodClosed", "tdPeriods", "Period=" + lPeriod,
-                false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections))
+                false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Diese Periode ist bereits abgeschlossen."));
                 return false;
@@ -290,7 +290,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             // A period can be closed only after every earlier period of the same fiscal year is
             // closed.
             string sWhere = "Period>=" + lFirstPeriod + "001 AND Period<" + lPeriod + " AND PeriodClosed=0";
-            if (dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections))
+            if (dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Diese Periode kann nicht abgeschlossen werden, da im gleichen Geschäftsjahr noch vorangegangene offene Perioden existieren."));
                 return false;
@@ -299,7 +299,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             int sessions = 0;
             dorrador.Sys.Data.Recordset rsSession = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo,
                 "SessionID", "tdBookingSessions", "BookingPeriod=" + lPeriod + " AND IsFixed=0", "", "",
-                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Every session of the period that is not yet fixed is journalised first. Failures are
             // counted, and the loop does not stop at the first one.
@@ -336,7 +336,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             // number.
             int year = (lPeriod / 1000);
             // if fiscal year is already closed return with error
-            if (dorrador.Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "MIN(IsClosed)", "tdYearsClosed", "YearNumber=" + year, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections) )
+            if (dorrador.Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "MIN(IsClosed)", "tdYearsClosed", "YearNumber=" + year, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) )
             {
                 string alert = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Das Geschäftsjahr $1 wurde bereits abgeschlossen, daher kann die Periode nicht geöffnet werden.");
                 alert = dorrador.Sys.Tools.StringFunctions.Replace(alert, "$1", year.ToString(), true);
@@ -346,7 +346,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             
             // if period is not closed return
             if (!dorrador.Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "PeriodClosed", "tdPeriods", "Period=" + lPeriod,
-                false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections))
+                false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Diese Periode ist nicht abgeschlossen."));
                 return false;
@@ -354,7 +354,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
             // check if period to unclose is the last closed one
             string sWhere = "Period>" + lPeriod + " AND Period<=" + year + "999 AND PeriodClosed=-1";
-            if (dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEnumDataSourcesBothConnections))
+            if (dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Nur die jeweils letzte Periode kann entsperrt werden."));
                 return false;
@@ -388,19 +388,19 @@ namespace dorrador.TalsaLor.Accounting.Main
             CashDiscountSplit split;
             // -2 is the default returned when no open item matches. In that case an empty
             // collection is returned.
-            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND CustomerID=" + lCustomerID.ToString(), -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND CustomerID=" + lCustomerID.ToString(), -2, wfEnumDataSources.wfDataSourceClient);
             if (lID == -2)
             {
                 return collection;
             }
             // The booking line is taken only from rows with BookingSource=1. The same -2 default
             // applies when no such row exists, and -2 is never greater than 0.
-            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND CustomerID=" + lCustomerID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND CustomerID=" + lCustomerID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfDataSourceClient);
             string sCurrUnit = string.Empty;
             string sCurrUnitInternal = string.Empty;
             if (lSessionPosID > 0)
             {
-                sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfDataSourceClient);
                 // Without a currency unit on the booking line, rounding would have no unit to use.
                 // The line is therefore treated as absent, and the split paths below are skipped.
                 if (string.IsNullOrEmpty(sCurrUnit))
@@ -409,7 +409,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 }
                 else
                 {
-                    int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfDataSourceClient);
                     sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, lPeriod);
                 }
             }
@@ -451,12 +451,12 @@ namespace dorrador.TalsaLor.Accounting.Main
                 };
                 if (bPrimaryCostCenter | bPrimaryCostObjective)
                 {
-                    Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
                     // If the booking line has no cost accounting rows, the split rows of the same
                     // line are used as the source of cost assignment instead.
                     if (rsCost.EOF)
                     {
-                        rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(BookingAmount) AS Amount,ABS(BookingAmountInternal) AS AmountInternal", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(BookingAmount) AS Amount,ABS(BookingAmountInternal) AS AmountInternal", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
                     }
                     // With exactly one cost row, the whole discount goes to that row's cost centre
                     // and cost objective. A zero in either is replaced by the configured
@@ -593,12 +593,12 @@ namespace dorrador.TalsaLor.Accounting.Main
             {
                 return collection;
             }
-            Recordset rsSplit = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,CostCenter,CostObjective", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            Recordset rsSplit = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,CostCenter,CostObjective", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
             // With no split rows, the tax key of the booking line itself is used. -1 is the
             // default when that line has no tax key.
             if (rsSplit.EOF)
             {
-                int lPosTaxKey = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdBookingSessionPos", "PosID=" + lSessionPosID, -1, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                int lPosTaxKey = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdBookingSessionPos", "PosID=" + lSessionPosID, -1, wfEnumDataSources.wfDataSourceClient);
                 if (lPosTaxKey > -1)
                 {
                     split = new CashDiscountSplit
@@ -609,7 +609,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     };
                     if (bPrimaryCostCenter | bPrimaryCostObjective)
                     {
-                        Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
                         if (rsCost.RecordCount == 1)
                         {
                             split.lCostCenter = rsCost["CostCenter"].lValue;
@@ -804,7 +804,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         {
             Sys.Tools.Collection collection = new Sys.Tools.Collection();
             CashDiscountSplit split;
-            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND SupplierID=" + lSupplierID.ToString(), -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND SupplierID=" + lSupplierID.ToString(), -2, wfEnumDataSources.wfDataSourceClient);
             if (lID == -2)
             {
                 return collection;
@@ -815,17 +815,17 @@ namespace dorrador.TalsaLor.Accounting.Main
             int lCODefaultReplacement = 0;
             string sCurrUnit = string.Empty;
             string sCurrUnitInternal = string.Empty;
-            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND SupplierID=" + lSupplierID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(sOpenItemNumber) + " AND SupplierID=" + lSupplierID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfDataSourceClient);
             if (lSessionPosID > 0)
             {
-                sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfDataSourceClient);
                 if (string.IsNullOrEmpty(sCurrUnit))
                 {
                     lSessionPosID = 0;
                 }
                 else
                 {
-                    int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfDataSourceClient);
                     sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, lPeriod);
                 }
             }
@@ -859,10 +859,10 @@ namespace dorrador.TalsaLor.Accounting.Main
                 };
                 if (bPrimaryCostCenter | bPrimaryCostObjective)
                 {
-                    Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
                     if (rsCost.EOF)
                     {
-                        rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(BookingAmount) AS Amount,ABS(BookingAmountInternal) AS AmountInternal", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(BookingAmount) AS Amount,ABS(BookingAmountInternal) AS AmountInternal", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
                     }
                     if (rsCost.RecordCount == 1)
                     {
@@ -975,10 +975,10 @@ namespace dorrador.TalsaLor.Accounting.Main
             {
                 return collection;
             }
-            Recordset rsSplit = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,CostCenter,CostObjective,ProjectID", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            Recordset rsSplit = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,CostCenter,CostObjective,ProjectID", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
             if (rsSplit.EOF)
             {
-                int lPosTaxKey = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdBookingSessionPos", "PosID=" + lSessionPosID, -1, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                int lPosTaxKey = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdBookingSessionPos", "PosID=" + lSessionPosID, -1, wfEnumDataSources.wfDataSourceClient);
                 if (lPosTaxKey > -1)
                 {
                     split = new CashDiscountSplit
@@ -989,7 +989,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     };
                     if (bPrimaryCostCenter | bPrimaryCostObjective)
                     {
-                        Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                        Recordset rsCost = DataMethods.grsGetDBRecordset(oClientInfo, "CostCenter,CostObjective,ABS(DebitAmount-CreditAmount) AS Amount,ABS(DebitAmountInternal-CreditAmountInternal) AS AmountInternal", "tdBookingSessionPosCostAcc", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
                         if (rsCost.RecordCount == 1)
                         {
                             split.lCostCenter = rsCost["CostCenter"].lValue;
@@ -1219,7 +1219,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         {
             Sys.Tools.Collection collection = new Sys.Tools.Collection();
             OpenItemPaymentSplit split;
-            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID + " AND CustomerID=" + lCustomerID.ToString(), -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID + " AND CustomerID=" + lCustomerID.ToString(), -2, wfEnumDataSources.wfDataSourceClient);
             if (lID == -2)
             {
                 return collection;
@@ -1239,22 +1239,22 @@ namespace dorrador.TalsaLor.Accounting.Main
                 collection.Add(split, "", -1, -1);
                 return collection;
             }
-            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID + " AND CustomerID=" + lCustomerID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID + " AND CustomerID=" + lCustomerID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfDataSourceClient);
             string sCurrUnit = string.Empty;
             string sCurrUnitInternal = string.Empty;
             bool SplitNet = false;
             if (lSessionPosID > 0)
             {
-                sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfDataSourceClient);
                 if (string.IsNullOrEmpty(sCurrUnit))
                 {
                     lSessionPosID = 0;
                 }
                 else
                 {
-                    int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfDataSourceClient);
                     sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, lPeriod);
-                    SplitNet = DataMethods.gbGetDBValue(oClientInfo, "BookingSplitNet", "tdBookingSessionPos", "PosID=" + lSessionPosID, false, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+                    SplitNet = DataMethods.gbGetDBValue(oClientInfo, "BookingSplitNet", "tdBookingSessionPos", "PosID=" + lSessionPosID, false, wfEnumDataSources.wfDataSourceClient);
                 }
             }
             OpenItemPaymentSplit key = null;
@@ -1270,7 +1270,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             {
                 return collection;
             }
-            Recordset recordset = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,TaxAmount,TaxAmountInternal,CostCenter,CostObjective", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            Recordset recordset = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,TaxAmount,TaxAmountInternal,CostCenter,CostObjective", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
             while (!recordset.EOF)
             {
                 bFound = false;
@@ -1359,7 +1359,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         {
             // The customer is read from the open item itself, and only the internal payment is
             // passed, so the external payment is 0.
-            Sys.Tools.Collection colSplits = mcolGetOpenItemPaymentSplitCust(oClientInfo, lOpenItemID, DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections), cPaymentAmountInternal);
+            Sys.Tools.Collection colSplits = mcolGetOpenItemPaymentSplitCust(oClientInfo, lOpenItemID, DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID, 0, wfEnumDataSources.wfDataSourceClient), cPaymentAmountInternal);
             decimal cTax = 0M;
             // Period -1 is passed to get the internal currency unit used for rounding.
             string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, -1);
@@ -1405,7 +1405,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         {
             Sys.Tools.Collection collection = new Sys.Tools.Collection();
             OpenItemPaymentSplit split;
-            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID + " AND SupplierID=" + lSupplierID.ToString(), -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lID = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID + " AND SupplierID=" + lSupplierID.ToString(), -2, wfEnumDataSources.wfDataSourceClient);
             if (lID == -2)
             {
                 return collection;
@@ -1427,17 +1427,17 @@ namespace dorrador.TalsaLor.Accounting.Main
             decimal PaymentSumExternal = 0M;
             decimal RoundedSumExternal = 0M;
             OpenItemPaymentSplit keyMax = null;
-            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID + " AND SupplierID=" + lSupplierID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            int lSessionPosID = DataMethods.glGetDBValue(oClientInfo, "BookingID", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID + " AND SupplierID=" + lSupplierID.ToString() + " AND BookingSource=1", -2, wfEnumDataSources.wfDataSourceClient);
             // Only a booking line of 0 ends the split here.
             if (lSessionPosID == 0)
             {
                 return collection;
             }
-            string sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
-            int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections);
-            bool SplitNet = DataMethods.gbGetDBValue(oClientInfo, "BookingSplitNet", "tdBookingSessionPos", "PosID=" + lSessionPosID, false, wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            string sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + lSessionPosID, "", wfEnumDataSources.wfDataSourceClient);
+            int lPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdBookingSessionPos", "PosID=" + lSessionPosID, 0, wfEnumDataSources.wfDataSourceClient);
+            bool SplitNet = DataMethods.gbGetDBValue(oClientInfo, "BookingSplitNet", "tdBookingSessionPos", "PosID=" + lSessionPosID, false, wfEnumDataSources.wfDataSourceClient);
             string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, lPeriod);
-            Recordset recordset = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,TaxAmount,TaxAmountInternal", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfEnumDataSourcesBothConnections);
+            Recordset recordset = DataMethods.grsGetDBRecordset(oClientInfo, "BookingAmount,BookingAmountInternal,TaxKey,TaxAmount,TaxAmountInternal", "tdBookingSessionPosSplit", "SessionPosID=" + lSessionPosID, "", "", wfEnumDataSources.wfDataSourceClient);
             while (!recordset.EOF)
             {
                 bFound = false;
@@ -1513,7 +1513,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         public static decimal gcGetOpenItemSuppTaxSum(ClientInfo oClientInfo, int lOpenItemID, decimal cPaymentAmountInternal)
         {
             // The supplier is read from the open item, and only the internal amount is split.
-            Sys.Tools.Collection colSplits = mcolGetOpenItemPaymentSplitSupp(oClientInfo, lOpenItemID, DataMethods.glGetDBValue(oClientInfo, "SupplierID", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID, 0, wfEnumDataSources.wfEnumDataSourcesBothConnections), cPaymentAmountInternal);
+            Sys.Tools.Collection colSplits = mcolGetOpenItemPaymentSplitSupp(oClientInfo, lOpenItemID, DataMethods.glGetDBValue(oClientInfo, "SupplierID", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID, 0, wfEnumDataSources.wfDataSourceClient), cPaymentAmountInternal);
             decimal cTax = 0M;
             string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, -1);
             decimal cTaxSum = 0M;

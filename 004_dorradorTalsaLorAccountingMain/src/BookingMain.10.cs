@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -114,7 +114,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 , "SumInvoiced,SumPayed,SumCashDiscount,CurrUnit,VATNotDue"
                                 , "tdOpenItemsDebtMain", "OpenItemNr=" + dorrador.Sys.Data.DataTools.gsStr2Sql(oSessionPosOpenItem.oMember.get_sProp("OpenItemNumber", "")) +
                                 " AND CustomerID=" + lCustomerID.ToString()
-                                , "", "", wfEnumDataSources.wfEnumDataSourceBase);
+                                , "", "", wfEnumDataSources.wfDataSourceClient);
                         }
                         else
                         {
@@ -122,7 +122,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 , "SumInvoiced,SumPayed,SumCashDiscount,CurrUnit"
                                 , "tdOpenItemsCredMain", "OpenItemNr=" + dorrador.Sys.Data.DataTools.gsStr2Sql(oSessionPosOpenItem.oMember.get_sProp("OpenItemNumber", "")) +
                                 " AND SupplierID=" + lSupplierID.ToString()
-                                , "", "", wfEnumDataSources.wfEnumDataSourceBase);
+                                , "", "", wfEnumDataSources.wfDataSourceClient);
                         }
                         if (oOpenItemRS.EOF)
                         {
@@ -159,7 +159,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     lBruttoAccountID = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo
                                         , "ImpersonalAccountID", "tdBookingAccounts"
                                         , "AccountName='PrePayReq' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0).ToString()
-                                        , 0, wfEnumDataSources.wfEnumDataSourceBase);
+                                        , 0, wfEnumDataSources.wfDataSourceClient);
                                 else
                                     lBruttoAccountID = BasicFunctions.glGetDefaultAccount(oClientInfo
                                         , wfEnumDefaultAccountTypes.wfEnumDefaultAccountTypeSalesOIComplete

@@ -209,7 +209,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			// -----------------------------
 			// Runden
 			// -----------------------------
-			cWinLoss = DataTypeFunctions.gcRound(cWinLoss, 2, DataTypeFunctions.wfEnumRoundMode.krmSignificant);
+			cWinLoss = DataTypeFunctions.gcRound(cWinLoss, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
 			// From here the sign of cWinLoss picks the account. It is flipped for negative booking
 			// amounts (reversals) and then multiplied by j, so a positive value always means the

@@ -3,7 +3,6 @@ using System.Dynamic;
 
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.OleDb;
 using dorrador.Sys.Main;
 
 using dorrador.TalsaLor.OpenItemAccounting.OpenItems;

@@ -7,6 +7,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -234,7 +235,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                                         "TOP 1 spo.PayedAmountInternal",
                                                                         "tdBookingSessionPos sp INNER JOIN tdBookingSessionPosOpenItems spo ON sp.PosID=spo.SessionPosID",
                                                                         sWhere, "", "spo.OpenItemPosID Desc",
-                                                                        PublicEnums.wfEnumDataSources.dsViewOnly);
+                                                                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (!oRstOI.EOF)
                                 {
                                     // Worked example: split BookingAmountInternal -95 and matched
@@ -247,7 +248,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 // Differences under one cent are dropped before rounding, so
                                 // rounding noise produces no adjustment lines.
                                 if (DataTypeFunctions.Abs(cCurrDifference) < 0.01M) cCurrDifference = 0;
-                                cCurrDifference = DataTypeFunctions.gcRound(cCurrDifference, 2, DataTypeFunctions.wfEnumRoundMode.rndCommon);
+                                cCurrDifference = DataTypeFunctions.gcRound(cCurrDifference, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                                 cCurrDifference = -cCurrDifference;
 
                                 if (cCurrDifference != 0)
@@ -270,7 +271,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                                                 "ImpersonalAccountID",
                                                                                 "tdBookingAccounts",
                                                                                 "AccountName='CurrWin' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0),
-                                                                                0, PublicEnums.wfEnumDataSources.dsViewOnly);
+                                                                                0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         if (lImpersAccID == 0)
                                         {
                                             sErr = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Festkonto für Kursgewinne nicht angegeben.");
@@ -283,7 +284,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                                                 "ImpersonalAccountID",
                                                                                 "tdBookingAccounts",
                                                                                 "AccountName='CurrLoss' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0),
-                                                                                0, PublicEnums.wfEnumDataSources.dsViewOnly);
+                                                                                0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         if (lImpersAccID == 0)
                                         {
                                             sErr = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Festkonto für Kursverluste nicht angegeben.");

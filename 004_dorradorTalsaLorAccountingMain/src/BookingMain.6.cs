@@ -1,6 +1,4 @@
 using System;
-using dorrador.Sys.Message;
-using dorrador.Sys.Crypto;
 using System.Collections.Generic;
 using dorrador.Sys.Main;
 using dorrador.Sys.Data;
@@ -8,6 +6,7 @@ using dorrador.Sys.Tools;
 using dorrador.TalsaLor.dtOpenItems;
 using dorrador.TalsaLor.OpenItems;
 using dorrador.TalsaLor.OpenItems.Accounting;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -100,7 +99,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     // The debtor ID is matched against SupplierID in tdOpenItemsCredMain. A result
                     // of 0 means no item with this number exists yet for that account.
                     lXXXID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(oSPOI.oMember.get_sProp("OpenItemNumber", "")) +
-                        " AND SupplierID=" + lBuDebtorID, 0, wfEnumDataSources.wfDS_Connect);
+                        " AND SupplierID=" + lBuDebtorID, 0, wfEnumDataSources.wfDataSourceClient);
 
                     OpenItem oNewOpenItem = new OpenItem();
                     oNewOpenItem.sOpenItemNr = oSPOI.oMember.get_sProp("OpenItemNumber", "");
@@ -117,7 +116,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                     oNewOpenItem.lAccountID = lBuDebtorID;
                     oNewOpenItem.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierID=" + lBuDebtorID,
-                        0, wfEnumDataSources.wfDS_Connect);
+                        0, wfEnumDataSources.wfDataSourceClient);
 
                     oNewOpenItem.sDocumentNr = oSessionPos.oMember.get_sProp("DocumentNumber", "");
                     oNewOpenItem.dtDocumentDate = oSessionPos.oMember.get_dtProp("DocumentDate", (DateTime)default(DateTime));
@@ -246,7 +245,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     // from the table, the account and the fields below, this branch mirrors the
                     // debtor branch.
                     lXXXID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(oSPOI.oMember.get_sProp("OpenItemNumber", "")) +
-                        " AND CustomerID=" + lBuCrediterID, 0, wfEnumDataSources.wfDS_Connect);
+                        " AND CustomerID=" + lBuCrediterID, 0, wfEnumDataSources.wfDataSourceClient);
 
                     OpenItem oNewOpenItem = new OpenItem();
 
@@ -267,7 +266,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                     oNewOpenItem.lAccountID = lBuCrediterID;
                     oNewOpenItem.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lBuCrediterID,
-                        0, wfEnumDataSources.wfDS_Connect);
+                        0, wfEnumDataSources.wfDataSourceClient);
 
                     oNewOpenItem.sDocumentNr = oSessionPos.oMember.get_sProp("DocumentNumber", "");
                     oNewOpenItem.dtDocumentDate = oSessionPos.oMember.get_dtProp("DocumentDate", (DateTime)default(DateTime));
@@ -429,7 +428,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 // means a new item is needed.
                 int lOpenItemID = DataMethods.glGetDBValuePQ(oClientInfo, "OpenItemID", "tdOpenItemsImpAcMain",
                                                     "OpenItemNr=@OpenItemNr AND AccountID=@Account",
-                                                    paramsListExistentOI, 0, wfEnumDataSources.wfDS_Connect);
+                                                    paramsListExistentOI, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // Invoiced amounts become the debit and paid amounts become the credit of the
                 // clearing item. Cash discount is not carried here.

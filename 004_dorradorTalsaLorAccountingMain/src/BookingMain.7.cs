@@ -2,6 +2,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using System;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -76,11 +77,11 @@ namespace dorrador.TalsaLor.Accounting.Main
                 {
                     // The open item is found by its number together with the supplier. When no row
                     // matches, the lookup default 0 is used.
-                    lOpenItemID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(oPosOpenItem.oMember.get_sProp("OpenItemNumber", "")) + " AND SupplierID=" + lSupplier, 0, PublicEnums.wfEnumDataSources.wfEnumDBData);
+                    lOpenItemID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsCredMain", "OpenItemNr=" + DataTools.gsStr2Sql(oPosOpenItem.oMember.get_sProp("OpenItemNumber", "")) + " AND SupplierID=" + lSupplier, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // For suppliers VATNotDue is read as a flag, while the customer branch reads
                     // it as an option value.
-                    if (DataMethods.gbGetDBValue(oClientInfo, "VATNotDue", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID, false, PublicEnums.wfEnumDataSources.wfEnumDBData))
+                    if (DataMethods.gbGetDBValue(oClientInfo, "VATNotDue", "tdOpenItemsCredMain", "OpenItemID=" + lOpenItemID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         // The split returns one entry per tax key, with that key's share of the
                         // payment in both currencies.
@@ -202,10 +203,10 @@ namespace dorrador.TalsaLor.Accounting.Main
                 }
                 else if ((lCustomer > 0) && (oPosOpenItem.oMember.get_cProp("PayedAmountInternal", 0) != 0))
                 {
-                    lOpenItemID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(oPosOpenItem.oMember.get_sProp("OpenItemNumber", "")) + " AND CustomerID=" + lCustomer, 0, PublicEnums.wfEnumDataSources.wfEnumDBData);
+                    lOpenItemID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + DataTools.gsStr2Sql(oPosOpenItem.oMember.get_sProp("OpenItemNumber", "")) + " AND CustomerID=" + lCustomer, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // For customers VATNotDue is an option value. Nonzero means tax becomes due on
                     // payment, and the WithCash value also makes tax on cash discount due.
-                    int lVATNotDueOption = DataMethods.glGetDBValue(oClientInfo, "VATNotDue", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID, 0, PublicEnums.wfEnumDataSources.wfEnumDBData);
+                    int lVATNotDueOption = DataMethods.glGetDBValue(oClientInfo, "VATNotDue", "tdOpenItemsDebtMain", "OpenItemID=" + lOpenItemID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lVATNotDueOption != 0)
                     {
@@ -356,7 +357,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                              "tdOpenItemsDebtMain",
                                                              "OpenItemID=" + lOpenItemID,
                                                              0,
-                                                             PublicEnums.wfEnumDataSources.wfEnumDBData) == (int)wfEnumOpenItemVATNotDue.wfEnumOpenItemVATNotDueWithCash)
+                                                             PublicEnums.wfEnumDataSources.wfDataSourceClient) == (int)wfEnumOpenItemVATNotDue.wfEnumOpenItemVATNotDueWithCash)
                                 {
                                     // PrePayReq is the fixed account for requested prepayments in
                                     // this division. Without it the method stops with a setup
@@ -366,7 +367,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                                                   "tdBookingAccounts",
                                                                                   "AccountName='PrePayReq' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0),
                                                                                   0,
-                                                                                  PublicEnums.wfEnumDataSources.wfEnumDBData);
+                                                                                  PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     if (lAccountMiscID == 0)
                                     {
                                         sErr = Dictionary.gsTranslate(oClientInfo, "Bitte hinterlegen Sie unter Rechnungswesen/Finanzbuchhaltung/Grundlagen/Festkonten das Konto für \"Angeforderte Anzahlungen\".");
@@ -489,7 +490,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                                                               "OpenItemID=" + lOpenItemID + " AND CustomerID=" + lCustomer,
                                                                                               "",
                                                                                               "",
-                                                                                              PublicEnums.wfEnumDataSources.wfEnumDBData);
+                                                                                              PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                         // The difference is only computed when the open item is
                                         // found and has the same currency as the booking.
@@ -549,7 +550,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         if (DataTypeFunctions.Abs(cAmount) < 0.01m)
                                             cAmount = 0;
 
-                                        cAmount = DataTypeFunctions.gcRound(cAmount, 2, DataTypeFunctions.wfEnumRoundMode.wfEnumRoundModeRound);
+                                        cAmount = DataTypeFunctions.gcRound(cAmount, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                                         // The sign is inverted, so a positive difference from 438
                                         // ends up on the loss account and a negative one on the
                                         // gain account. For example, 10 becomes -10, which selects
@@ -577,7 +578,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                             // the division.
                                             if (cAmount > 0)
                                             {
-                                                lAccIDCurr = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts", "AccountName='CurrWin' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0), 0, PublicEnums.wfEnumDataSources.wfEnumDBData);
+                                                lAccIDCurr = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts", "AccountName='CurrWin' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                                 if (lAccIDCurr == 0)
                                                 {
@@ -587,7 +588,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                             }
                                             else
                                             {
-                                                lAccIDCurr = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts", "AccountName='CurrLoss' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0), 0, PublicEnums.wfEnumDataSources.wfEnumDBData);
+                                                lAccIDCurr = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts", "AccountName='CurrLoss' AND DivisionNr=" + oSessionPos.oMember.get_lProp("DivisionNr", 0), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                                 if (lAccIDCurr == 0)
                                                 {

@@ -3,6 +3,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Cost;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -105,7 +106,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     if (!Period.gbPeriodClosed(oClientInfo, lPeriodNr))
                     {
                         bNotPeriodClosed = true;
-                        oClientInfo.oErrors.bAdd(0, StringFunctions.Replace((Dictionary.gsTranslate(oClientInfo, "Die Periode $1 ist noch nicht abgeschlossen. Die Umsatzsteuervoranmeldung ist vorläufig erstellt und kann nicht übertragen werden.")), "$1", lPeriodNr, true), "", PublicEnums.wfEnumErrorTypes.wfEnumErrorTypeWarning);
+                        oClientInfo.oErrors.bAdd(0, StringFunctions.Replace((Dictionary.gsTranslate(oClientInfo, "Die Periode $1 ist noch nicht abgeschlossen. Die Umsatzsteuervoranmeldung ist vorläufig erstellt und kann nicht übertragen werden.")), "$1", lPeriodNr, true), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeWarning);
                         break;
                     }
                 }
@@ -342,7 +343,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             }
 
             // Rounds to whole units using the 50-cent mode.
-            if (!bIsTaxPos && !bDoNotRoundValues) cAmount = DataTypeFunctions.gcRound(cAmount, 0, DataTypeFunctions.wfEnumRoundMode.wfEnumRoundMode50Cent);
+            if (!bIsTaxPos && !bDoNotRoundValues) cAmount = DataTypeFunctions.gcRound(cAmount, 0, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
             return cAmount;
         }

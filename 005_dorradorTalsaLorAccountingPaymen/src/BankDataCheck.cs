@@ -20,7 +20,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			string sWhere = gsGetClause(oClientInfo, sParams);
 			string sFrom = "tdBankData bd INNER JOIN tdCustomers c ON bd.CustomerID=c.CustomerID";
 			FastRecordset frs;
-			frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "bd.BankDataID", sFrom, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+			frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "bd.BankDataID", sFrom, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			StringBuilder sbItemList = new StringBuilder();
 			while (!frs.EOF)
 			{
@@ -44,8 +44,8 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 		{
 			int iBankDataID = DataTypeFunctions.glCInt(sItemID);
 			QueryParams qryParms = new QueryParams("BankDataID", iBankDataID);
-			string sMandate = DataMethods.gsGetDBValuePQ(oClientInfo, "SEPAMandat", "tdBankData", "BankDataID=@BankDataID", qryParms, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
-			DateTime dtMandateIssuedAt = DataMethods.gdtGetDBValuePQ(oClientInfo, "SEPADate", "tdBankData", "BankDataID=@BankDataID", qryParms, DateTime.MinValue, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+			string sMandate = DataMethods.gsGetDBValuePQ(oClientInfo, "SEPAMandat", "tdBankData", "BankDataID=@BankDataID", qryParms, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			DateTime dtMandateIssuedAt = DataMethods.gdtGetDBValuePQ(oClientInfo, "SEPADate", "tdBankData", "BankDataID=@BankDataID", qryParms, DateTime.MinValue, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// One timestamp is used for the check and the stored date, so MandateCheckDate matches
 			// the moment the code was computed.
 			DateTime dtCheckDate = DateTime.Now;
@@ -101,13 +101,13 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			// by ID; an unknown ID adds no bound.
 			if (lCustomerFrom > 0) 
 			{
-				string sCustomerNumberFrom = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lCustomerFrom.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+				string sCustomerNumberFrom = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lCustomerFrom.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				sClause = sClause.gsClauseAnd("CustomerNumber>=" + sCustomerNumberFrom.gs2Sql(), sCustomerNumberFrom.bIsNotNullOrEmpty());
 			}
 
 			if (lCustomerTo > 0) 
 			{
-				string sCustomerNumberTo = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lCustomerTo.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+				string sCustomerNumberTo = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lCustomerTo.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				sClause = sClause.gsClauseAnd("CustomerNumber<=" + sCustomerNumberTo.gs2Sql(), sCustomerNumberTo.bIsNotNullOrEmpty());
 			}
 			
@@ -120,7 +120,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 				{
 					// With subgroups, every group whose tree path starts with this group's path is
 					// included; if the group has no tree path, only the exact group matches.
-					string sCustomerGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sCustomerGroup, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+					string sCustomerGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sCustomerGroup, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (sCustomerGroupTree.bIsNotNullOrEmpty())
 						sClause = DataTools.gsClauseAnd(sClause, "c.CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " + (sCustomerGroupTree + "%").gs2Sql() + ")");
 					else

@@ -61,7 +61,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 
 			int BankAccountID = oDynParam.get_lProp("BankAccountID", 0);
 			sIBAN = DataMethods.gsGetDBValue(oClientInfo, "IBAN", "tdBankAccounts", "BankAccountID=" + BankAccountID.ToString(),
-				"", PublicEnums.wfEnumDataSources.DS_ForceDB);
+				"", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (!SEPATools.gbCheckIBAN(sIBAN)) {
 				oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "SEPA: Die IBAN ist nicht korrekt angegeben (Prüfziffern)."));
 				oDynParam.set_Prop("Error", true);
@@ -80,7 +80,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 				sBIC = string.Empty;
 			} else {
 				sBIC = DataMethods.gsGetDBValue(oClientInfo, "BIC", "tdBankAccounts", "BankAccountID=" + BankAccountID.ToString(),
-				"", PublicEnums.wfEnumDataSources.DS_ForceDB);
+				"", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if( !SEPATools.gbCheckBIC(sBIC))
 				{
 					if (lParam == -1)
@@ -110,7 +110,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			// Optional header tag. It is only passed on when it is not empty.
 			string sHeaderTag =  DataMethods.gsGetDBValue(oClientInfo, "BankXSD2",
 				  "tdBankAccounts", "BankAccountID=" + BankAccountID.ToString()
-				  , "", PublicEnums.wfEnumDataSources.DS_ForceDB);
+				  , "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			DateTime dtBookingDate = oDynParam.get_dtProp("BookingDate", new DateTime());
 			if( !DataTypeFunctions.gbDate(dtBookingDate))
 			{
@@ -125,14 +125,14 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			sCondition = "BatchID=" + BatchID.ToString();
 			string sBatchNumber =
 					DataMethods.gsGetDBValue(oClientInfo, "BatchNumber",
-					"tdDebitAdviceBatches", sCondition, "", PublicEnums.wfEnumDataSources.DS_ForceDB);
+					"tdDebitAdviceBatches", sCondition, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			string sBankAccountOwner = SEPATools.getSenderName(oClientInfo, BankAccountID);
 			string CompanyIdentifier =
 					DataMethods.gsGetDBValue(oClientInfo, "CompanyIdentifier",
-					"tdBankAccounts", "BankAccountID=" + BankAccountID.ToString(), "", PublicEnums.wfEnumDataSources.DS_ForceDB);
+					"tdBankAccounts", "BankAccountID=" + BankAccountID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			string CMMNumber =
 					DataMethods.gsGetDBValue(oClientInfo, "CMMNumber",
-					"tdBankAccounts", "BankAccountID=" + BankAccountID.ToString(), "", PublicEnums.wfEnumDataSources.DS_ForceDB);
+					"tdBankAccounts", "BankAccountID=" + BankAccountID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Sender
 			xSEPAAdvices.setAdviceSender(sBankAccountOwner, sIBAN, sBIC, sCI, CompanyIdentifier, CMMNumber);
@@ -151,7 +151,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			//optional Postadresse für den Sender
 			bool bAddPostalAddress =
 					DataMethods.gbGetDBValue(oClientInfo, "SEPA_AddPostalAddress",
-						"tdBankAccounts", "BankAccountID=" + oDynParam.get_lProp("BankAccountID", 0).ToString(), false,  PublicEnums.wfEnumDataSources.DS_ForceDB);
+						"tdBankAccounts", "BankAccountID=" + oDynParam.get_lProp("BankAccountID", 0).ToString(), false,  dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (bAddPostalAddress)
 				xSEPAAdvices.setPostalAddress(oClientInfo, BankAccountID);
 
@@ -174,10 +174,10 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			Recordset rsDebitAdviceBatchPos =
 					DataMethods.grsGetDBRecordset( oClientInfo,
 								sPosPublicFields, sPosTables,
-							 sCondition, "", sPosFields, PublicEnums.wfEnumDataSources.DS_ForceDB);
+							 sCondition, "", sPosFields, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			string sDescBaseData = DataMethods.gsGetDBValue(oClientInfo, "BaseDataValue",
 					"tdDebitAdviceBaseData", "BaseDataName='DebitAdviceDesc' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, "",
-							PublicEnums.wfEnumDataSources.DS_ForceDB);
+							dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			int lCombineOpenItems = oDynParam.get_lProp("CombineOpenItems", 0);
 			// Merging only makes sense with at least two rows, so a single row is always written
@@ -387,7 +387,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 				}
 			}
 
-			DateTime dtDueDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdDebitAdviceBatches", sCondition, new DateTime(), PublicEnums.wfEnumDataSources.DS_ForceDB);
+			DateTime dtDueDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdDebitAdviceBatches", sCondition, new DateTime(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// The batch due date is used as the send date of the file.
 			xSEPAAdvices.setSendDate(dtDueDate);
 			xSEPAAdvices.setAdviceType(SEPAAdviceType);
@@ -439,14 +439,14 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			xReport.bAppend("<BatchNumber>");
 			xReport.bAppend(DataMethods.gsGetDBValue(oClientInfo, "BatchNumber",
                                     "tdDebitAdviceBatches", sCondition, "",
-                                        PublicEnums.wfEnumDataSources.DS_ForceDB));
+                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 			xReport.bAppend("</BatchNumber>" + StringFunctions.vbCrLf());
 			xReport.bAppend("<BookingDate>");
 			// The report's booking date is the current date, not the booking date passed in.
 			xReport.bAppend(DateTime.Now.ToString("dd.MM.yyyy"));
 			xReport.bAppend("</BookingDate>" + StringFunctions.vbCrLf());
 			DateTime dtDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdDebitAdviceBatches", sCondition, new DateTime(),
-					PublicEnums.wfEnumDataSources.DS_ForceDB);
+					dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// With no valid due date in the batch, the report shows the current date.
 			if( ! DataTypeFunctions.gbDate(dtDate))
 				dtDate = DateTime.Now;
@@ -516,7 +516,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 				 + " INNER JOIN tdBankData b ON b.CustomerID=c.CustomerID"
 				 + " LEFT JOIN tdCountries co ON co.CountryID=a.Country",
 			   "b.BankDataID=" + rsDebitAdviceBatchPos["CustomerBankID"].lValue.ToString(), "", "",
-			   PublicEnums.wfEnumDataSources.DS_ForceDB);
+			   dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (!rsBank.EOF) {
 				DynamicObject oDynParamsSEPA = new DynamicObject();
 				oDynParamsSEPA.set_Prop("rsBank", rsBank);
@@ -637,7 +637,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 						   "b.BatchState=-1 and b.OutputType=2 and bd.BankDataID=@BankDataID",
 						   qp,
 						   new DateTime(),
-						   PublicEnums.wfEnumDataSources.DS_ForceDB);
+						   dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 		}
 		/// <summary>

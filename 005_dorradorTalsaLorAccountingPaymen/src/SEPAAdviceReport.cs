@@ -36,7 +36,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
             clsRptHeader myRptHeader = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader();
 
             // dummy:
-			myRptHeader.gAddItem("*", "", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft, "", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumPrintType.wfPlain);
+			myRptHeader.gAddItem("*", "", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumPrintType.wfPlain);
 
             return myRptHeader;
         }
@@ -48,7 +48,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
             // The batch ID is turned into an int before it is concatenated into the filter, so
             // only digits reach the query text.
             Recordset rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "OutputReportData", 
-                                    "tdDebitAdviceBatches", "BatchID=" + lBatchID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfMaster);
+                                    "tdDebitAdviceBatches", "BatchID=" + lBatchID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             // With no matching batch the recordset comes back empty and unchanged;
             // glGetRptPageCount already returns 0 pages in that case.
             if (!rs.EOF)
@@ -105,7 +105,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
             else
             {
                 string sData = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "OutputReportData", 
-                                    "tdDebitAdviceBatches", "BatchID=" + lBatchID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfMaster);
+                                    "tdDebitAdviceBatches", "BatchID=" + lBatchID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 // Exactly one page is reported when stored data exists, which matches the single
                 // sheet built in grsGetRptBody.
                 if (sData.bIsNullOrEmpty()) return 0;

@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                 lSEPAVersion = oSEPAPayments.SEPAVersion;
 
                 int lBatchID = oDynP.get_lProp("BatchID", 0);
-                string sIBAN = DataMethods.gsGetDBValue(oClientInfo, "IBAN", "tdBankAccounts", "BankAccountID=" + oDynP.get_lProp("BankAccountID", 0), "", PublicEnums.wfEnumDataSources.DB_SOURCE);
+                string sIBAN = DataMethods.gsGetDBValue(oClientInfo, "IBAN", "tdBankAccounts", "BankAccountID=" + oDynP.get_lProp("BankAccountID", 0), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // The house bank IBAN is validated by its check digits. An empty or unknown
                 // BankAccountID yields an empty IBAN and cancels here.
@@ -95,7 +95,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                 }
                 else
                 {
-                    sBIC = DataMethods.gsGetDBValue(oClientInfo, "BIC", "tdBankAccounts", "BankAccountID=" + oDynP.get_lProp("BankAccountID", 0), "", PublicEnums.wfEnumDataSources.DB_SOURCE);
+                    sBIC = DataMethods.gsGetDBValue(oClientInfo, "BIC", "tdBankAccounts", "BankAccountID=" + oDynP.get_lProp("BankAccountID", 0), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!SEPATools.gbCheckBIC(sBIC))
                     {
                         if (lCheckBIC == -1)
@@ -112,7 +112,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                     }
                 }
 
-                string sSEPAHeader = DataMethods.gsGetDBValue(oClientInfo, "BankXSD", "tdBankAccounts", "BankAccountID=" + oDynP.get_lProp("BankAccountID", 0), "", PublicEnums.wfEnumDataSources.DB_SOURCE);
+                string sSEPAHeader = DataMethods.gsGetDBValue(oClientInfo, "BankXSD", "tdBankAccounts", "BankAccountID=" + oDynP.get_lProp("BankAccountID", 0), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 DateTime dtBooking = oDynP.get_dtProp("BookingDate", new DateTime(0));
 
@@ -127,16 +127,16 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                 }
 
                 string sWhere = "BatchID=" + lBatchID;
-                string sBatchNr = DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentDebtBatches", sWhere, "", PublicEnums.wfEnumDataSources.DB_SOURCE);
+                string sBatchNr = DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentDebtBatches", sWhere, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 int lBankAccountID = (int)oDynP.get_lProp("BankAccountID", 0);
                 string sSenderName = SEPATools.getSenderName(oClientInfo, lBankAccountID);
-                string sSenderOrgId = DataMethods.gsGetDBValue(oClientInfo, "CompanyIdentifier", "tdBankAccounts", "BankAccountID=" + lBankAccountID, "", PublicEnums.wfEnumDataSources.DB_SOURCE);
-                string sSenderCMMNumber = DataMethods.gsGetDBValue(oClientInfo, "CMMNumber", "tdBankAccounts", "BankAccountID=" + lBankAccountID, "", PublicEnums.wfEnumDataSources.DB_SOURCE);
-                string sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBankAccounts", "BankAccountID=" + lBankAccountID, "", PublicEnums.wfEnumDataSources.DB_SOURCE);
+                string sSenderOrgId = DataMethods.gsGetDBValue(oClientInfo, "CompanyIdentifier", "tdBankAccounts", "BankAccountID=" + lBankAccountID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                string sSenderCMMNumber = DataMethods.gsGetDBValue(oClientInfo, "CMMNumber", "tdBankAccounts", "BankAccountID=" + lBankAccountID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                string sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBankAccounts", "BankAccountID=" + lBankAccountID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Anschrift nur bei SEPA-DD-Lastschriften mitschicken
-                bool bWithPostalAddress = (lOutputType == 3 || DataMethods.gbGetDBValue(oClientInfo, "SEPA_AddPostalAddress", "tdBankAccounts", "BankAccountID=" + lBankAccountID, false, PublicEnums.wfEnumDataSources.DB_SOURCE));
+                bool bWithPostalAddress = (lOutputType == 3 || DataMethods.gbGetDBValue(oClientInfo, "SEPA_AddPostalAddress", "tdBankAccounts", "BankAccountID=" + lBankAccountID, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 // The country stays null unless postal addresses are sent. Output type 3 always
                 // sends them.
                 string sSenderCountryISO2 = null;
@@ -146,7 +146,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                                                     "COALESCE (co.CountryISO2, co.TaxEUCountry)"  // ISO-Code bevorzugen, falls gepflegt
                                                     , "tdBankAccounts ba INNER JOIN tdAddresses a ON ba.AddressID=a.AddressID INNER JOIN tdCountries co ON co.CountryID=a.Country"
                                                     , "BankAccountID=" + lBankAccountID
-                                                    , "", PublicEnums.wfEnumDataSources.DB_SOURCE);
+                                                    , "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 oSEPAPayments.setPaymentSender(sSenderName, sIBAN, sBIC, sSenderOrgId, sSenderCMMNumber, sCurrUnit, sSenderCountryISO2);
@@ -166,7 +166,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                 // rest are set to empty strings below rather than left null.
                 string[] asPaymentDesc = new string[16];
 
-                DateTime dtSendDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentDebtBatches", sWhere, new DateTime(0), PublicEnums.wfEnumDataSources.DB_SOURCE);
+                DateTime dtSendDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentDebtBatches", sWhere, new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 for (int x = 0; x <= 15; x++) asPaymentDesc[x] = "";
 
@@ -182,7 +182,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                 string sFrom = "tdPaymentDebtBatchPos p INNER JOIN tdOpenItemsDebtMain m ON p.OpenItemID=m.OpenItemID INNER JOIN tdCustomers s ON m.CustomerID=s.CustomerID";
                 string sFields = "p.PosID,p.OpenItemID,p.CustomerBankID,p.PaymentDesc,p.CurrUnit,p.PaymentAmount,s.CustomerNumber,m.OpenItemNr";
 
-                Recordset rsPos = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sFrom, sWhere, "", sOrderBy, PublicEnums.wfEnumDataSources.DB_SOURCE);
+                Recordset rsPos = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sFrom, sWhere, "", sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 DynamicObject oDynSumPos = null;
                 int lCombineOpenItems = oDynP.get_lProp("CombineOpenItems", 0);   // sollen alle offenen Posten einer Bank/Richtigung zusammengefasst werden ?
@@ -417,12 +417,12 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                 // The report data is a small XML block. Its values are appended without escaping.
                 sReportData.bAppend("<OutputReportData>" + StringFunctions.vbCrLf());
                 sReportData.bAppend("<BatchNumber>");
-                sReportData.bAppend(DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentDebtBatches", sWhere, "", PublicEnums.wfEnumDataSources.DB_SOURCE));
+                sReportData.bAppend(DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentDebtBatches", sWhere, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 sReportData.bAppend("</BatchNumber>" + StringFunctions.vbCrLf());
                 sReportData.bAppend("<BookingDate>");
                 sReportData.bAppend(DateTime.Now.ToString("dd.MM.yyyy"));
                 sReportData.bAppend("</BookingDate>" + StringFunctions.vbCrLf());
-                DateTime dtDue = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentDebtBatches", sWhere, new DateTime(0), PublicEnums.wfEnumDataSources.DB_SOURCE);
+                DateTime dtDue = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentDebtBatches", sWhere, new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // A missing due date is reported as today's date.
                 if (!DataTypeFunctions.gbDate(dtDue))
                     dtDue = DateTime.Now;
@@ -506,7 +506,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                                                             , "b.BankDataID=" + lCustomerBankID
                                                             , ""
                                                             , ""
-                                                            , PublicEnums.wfEnumDataSources.DB_SOURCE);
+                                                            , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return rsQuerry;
         }
 
@@ -522,7 +522,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
                                                             , "b.BankDataID=" + lCustomerBankID
                                                             , ""
                                                             , ""
-                                                            , PublicEnums.wfEnumDataSources.DB_SOURCE);
+                                                            , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return rsQuerry;
         }
 

@@ -50,7 +50,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			
 			int lBatchID = oCntl.get_lProp("BatchID", 0);
 			
-			string sIBAN = DataMethods.gsGetDBValue(oClientInfo, "IBAN", "tdBankAccounts", "BankAccountID=" + oCntl.get_lProp("BankAccountID", 0).ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
+			string sIBAN = DataMethods.gsGetDBValue(oClientInfo, "IBAN", "tdBankAccounts", "BankAccountID=" + oCntl.get_lProp("BankAccountID", 0).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if (! SEPATools.gbCheckIBAN(sIBAN))
 			{
@@ -73,7 +73,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			}
 			else
 			{
-				sBICHouseBank = DataMethods.gsGetDBValue(oClientInfo, "BIC", "tdBankAccounts", "BankAccountID=" + oCntl.get_lProp("BankAccountID", 0).ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
+				sBICHouseBank = DataMethods.gsGetDBValue(oClientInfo, "BIC", "tdBankAccounts", "BankAccountID=" + oCntl.get_lProp("BankAccountID", 0).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (! SEPATools.gbCheckBIC(sBICHouseBank))
 				{
 					if (lCheckBIC == - 1)
@@ -88,7 +88,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 				}
 			}
 			
-			string sXSDInit = DataMethods.gsGetDBValue(oClientInfo, "BankXSD", "tdBankAccounts", "BankAccountID=" + oCntl.get_lProp("BankAccountID", 0).ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
+			string sXSDInit = DataMethods.gsGetDBValue(oClientInfo, "BankXSD", "tdBankAccounts", "BankAccountID=" + oCntl.get_lProp("BankAccountID", 0).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			DateTime dteBookingDate = oCntl.get_dtProp("BookingDate", new DateTime(0));
 			
@@ -102,25 +102,25 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			
 			string sWhereBatch = "BatchID=" + lBatchID.ToString();
 			
-			string sBatchNumber = DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentBatches", sWhereBatch, "", PublicEnums.wfEnumDataSources.ReplApp);
+			string sBatchNumber = DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentBatches", sWhereBatch, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			int lBankAccountID = oCntl.get_lProp("BankAccountID", 0);
 			
 			string sHouseBankOwner = SEPATools.getSenderName(oClientInfo, lBankAccountID);
 			
-			string sCompanyIdentifier = DataMethods.gsGetDBValue(oClientInfo, "CompanyIdentifier", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
-			string sCMMID = DataMethods.gsGetDBValue(oClientInfo, "CMMNumber", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
-			string sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
+			string sCompanyIdentifier = DataMethods.gsGetDBValue(oClientInfo, "CompanyIdentifier", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			string sCMMID = DataMethods.gsGetDBValue(oClientInfo, "CMMNumber", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			string sCurrUnit = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			// Header position 9 (output type 3) always adds postal addresses; otherwise a
 			// per-account flag decides. The same switch also controls the supplier addresses in
 			// the loop.
-			bool bAddHouseBankAddress = lSEPAXSDInitPos == 9 || DataMethods.gbGetDBValue(oClientInfo, "SEPA_AddPostalAddress", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), false, PublicEnums.wfEnumDataSources.ReplApp);
+			bool bAddHouseBankAddress = lSEPAXSDInitPos == 9 || DataMethods.gbGetDBValue(oClientInfo, "SEPA_AddPostalAddress", "tdBankAccounts", "BankAccountID=" + lBankAccountID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			string sCountry = null;
 			if (bAddHouseBankAddress)
 				sCountry = DataMethods.gsGetDBValue(oClientInfo, "COALESCE (co.CountryISO2, co.TaxEUCountry)", "tdBankAccounts ba INNER JOIN tdAddresses a ON ba.AddressID=a.AddressID INNER JOIN tdCountries co ON co.CountryID=a.Country",
-			                                    "BankAccountID=" + lBankAccountID.ToString(), "", PublicEnums.wfEnumDataSources.ReplApp);
+			                                    "BankAccountID=" + lBankAccountID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			payment.setPaymentSender(sHouseBankOwner, sIBAN, sBICHouseBank, sCompanyIdentifier, sCMMID, sCurrUnit, sCountry);
 			
@@ -136,7 +136,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 				payment.setSEPAHeader(sXSDInit);
 			
 			string[] sDescLines = new string[16];
-			DateTime dteDueDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentBatches", sWhereBatch, new DateTime(0), PublicEnums.wfEnumDataSources.ReplApp);
+			DateTime dteDueDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentBatches", sWhereBatch, new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			for (int i = 0; i <= 15; i++)
 			{
@@ -154,8 +154,8 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			// Rows are ordered by SupplierBankID and CurrUnit, so positions for the same supplier
 			// bank arrive consecutively; combining depends on this order because only the current
 			// group is compared.
-			Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sWhereBatch, "", sFields1, PublicEnums.wfEnumDataSources.ReplApp);
-			string sDescBaseData = DataMethods.gsGetDBValue(oClientInfo, "BaseDataValue", "tdDebitAdviceBaseData", "BaseDataName='PaymentDesc' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, "", PublicEnums.wfEnumDataSources.ReplApp);
+			Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sWhereBatch, "", sFields1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			string sDescBaseData = DataMethods.gsGetDBValue(oClientInfo, "BaseDataValue", "tdDebitAdviceBaseData", "BaseDataName='PaymentDesc' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			DynamicObject oDynSumPos      = null;
 			int       lCombineOpenItems = oCntl.get_lProp("CombineOpenItems", 0);
@@ -372,7 +372,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			myReportData.bAppend("<OutputReportData>" + StringFunctions.vbCrLf());
 			
 			myReportData.bAppend("<BatchNumber>");
-			myReportData.bAppend(DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentBatches", sWhereBatch, "", PublicEnums.wfEnumDataSources.ReplApp));
+			myReportData.bAppend(DataMethods.gsGetDBValue(oClientInfo, "BatchNumber", "tdPaymentBatches", sWhereBatch, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 			myReportData.bAppend("</BatchNumber>" + StringFunctions.vbCrLf());
 			myReportData.bAppend("<BookingDate>");
 			// BookingDate in the summary is the creation time, not the validated booking date
@@ -380,7 +380,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			myReportData.bAppend(DateTime.Now.ToString("dd.MM.yyyy"));
 			myReportData.bAppend("</BookingDate>" + StringFunctions.vbCrLf());
 			
-			DateTime sPaymentDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentBatches", sWhereBatch, new DateTime(0), PublicEnums.wfEnumDataSources.ReplApp);
+			DateTime sPaymentDate = DataMethods.gdtGetDBValue(oClientInfo, "DueDate", "tdPaymentBatches", sWhereBatch, new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			// The summary falls back to today when the batch has no valid due date.
 			if (! DataTypeFunctions.gbDate(sPaymentDate))
@@ -467,7 +467,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			string fields = "b.BankIBAN, b.BankBIC, COALESCE(b.BankAccountOwner, a.Name1) AS BankAccountOwner";
 			string tables = "tdSuppliers s INNER JOIN tdAddresses a ON s.AddressID=a.AddressID INNER JOIN tdBankDataS b ON b.SupplierID=s.SupplierID";
 			string where = "b.BankDataID=" + lSupplierBankID.ToString();
-			return DataMethods.grsGetDBRecordset(oClientInfo, fields, tables, where, "", "", PublicEnums.wfEnumDataSources.ReplApp);
+			return DataMethods.grsGetDBRecordset(oClientInfo, fields, tables, where, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 
 		internal static dorrador.Sys.Data.Recordset mrsGetSupplierData(dorrador.Sys.Data.ClientInfo oClientInfo, int lSupplierBankID)
@@ -477,7 +477,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			// data with an empty country.
 			string tables = "tdSuppliers s INNER JOIN tdAddresses a ON s.AddressID=a.AddressID LEFT JOIN tdCountries co ON co.CountryID=a.Country INNER JOIN tdBankDataS b ON b.SupplierID=s.SupplierID";
 			string where = "b.BankDataID=" + lSupplierBankID.ToString();
-			return DataMethods.grsGetDBRecordset(oClientInfo, fields, tables, where, "", "", PublicEnums.wfEnumDataSources.ReplApp);
+			return DataMethods.grsGetDBRecordset(oClientInfo, fields, tables, where, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 		
 		public static string gsCheckBankData(ClientInfo oClientInfo, Recordset rsBank)

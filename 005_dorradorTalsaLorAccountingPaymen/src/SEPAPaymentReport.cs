@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 		{
 			int lBatchID = mlGetBatchID(oClientInfo, sParams);
 			
-			Recordset rsBatch = DataMethods.grsGetDBRecordset(oClientInfo, "OutputReportData", "tdPaymentBatches", "BatchID=" + lBatchID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReplApp);
+			Recordset rsBatch = DataMethods.grsGetDBRecordset(oClientInfo, "OutputReportData", "tdPaymentBatches", "BatchID=" + lBatchID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (! rsBatch.EOF) {
 				FastString myReportData = new FastString();
 				
@@ -96,7 +96,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			if (lBatchID == 0)
 				return 0;
 			
-			string sReport = DataMethods.gsGetDBValue(oClientInfo, "OutputReportData", "tdPaymentBatches", "BatchID=" + lBatchID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ReplApp);
+			string sReport = DataMethods.gsGetDBValue(oClientInfo, "OutputReportData", "tdPaymentBatches", "BatchID=" + lBatchID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if (sReport.bIsNullOrEmpty())
 				return 0;

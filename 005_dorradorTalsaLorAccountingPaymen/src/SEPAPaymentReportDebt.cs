@@ -17,7 +17,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			int lBatchID = mlGetBatchID(oClientInfo, sParams);
 			Recordset rsResult = DataMethods.grsGetDBRecordset(oClientInfo, "OutputReportData", "tdPaymentDebtBatches", 
 				"BatchID=" + lBatchID,
-				"", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+				"", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if (!rsResult.EOF)
 			{
@@ -73,7 +73,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 		{
 			dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader oClsRptHeader = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader();
 			// A single "*" column lets the HTML body fill the page.
-			oClsRptHeader.gAddItem("*", "", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfTextAlignLeft, "", 0);
+			oClsRptHeader.gAddItem("*", "", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			return oClsRptHeader;
 		}
 
@@ -88,7 +88,7 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 			// No batch or no stored header gives zero pages; otherwise the sheet is always one
 			// page.
 			if (lBatchID==0) return 0;
-			string sxmlMessageHeader = DataMethods.gsGetDBValue(oClientInfo, "OutputReportData", "tdPaymentDebtBatches", "BatchID=" + lBatchID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfTTRead);
+			string sxmlMessageHeader = DataMethods.gsGetDBValue(oClientInfo, "OutputReportData", "tdPaymentDebtBatches", "BatchID=" + lBatchID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (sxmlMessageHeader.bIsNullOrEmpty()) 
 			{
 				return 0;

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 {
@@ -170,16 +170,16 @@ namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 
             // 1. Choice: Bank Account --> Address --> PrimaryName
             int lAddressID =  dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdBankAccounts", "BankAccountID = " + 
-                lBankAccountID.ToString(), 0, wfEnumDataSources.vENUM_DATASOURCE_DB);
+                lBankAccountID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             // Name1 and Name2 are joined with a space and trimmed, so an address with both empty
             // yields an empty string and falls through to the next choice.
             if (lAddressID > 0) sRetVal = StringFunctions.Trim(DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdAddresses", "AddressID = " + lAddressID.ToString(), "", 
-                wfEnumDataSources.vENUM_DATASOURCE_DB) + " " + DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdAddresses", "AddressID = " + lAddressID.ToString(), "", 
-                wfEnumDataSources.vENUM_DATASOURCE_DB));
+                wfEnumDataSources.wfDataSourceClient) + " " + DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdAddresses", "AddressID = " + lAddressID.ToString(), "", 
+                wfEnumDataSources.wfDataSourceClient));
 
             // 2. Choice: Bank Account --> AccountHolder, else BankAccountDesc
             if (sRetVal.bIsNullOrEmpty()) sRetVal = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(AccountHolder, BankAccountDesc)", "tdBankAccounts", 
-                                    "BankAccountID = " + lBankAccountID.ToString(), "", wfEnumDataSources.vENUM_DATASOURCE_DB);     
+                                    "BankAccountID = " + lBankAccountID.ToString(), "", wfEnumDataSources.wfDataSourceClient);     
             // Last fallback when the bank account gives neither holder nor description.
             if (sRetVal.bIsNullOrEmpty()) sRetVal = GeneralProperties.gsGetGeneralProperty(oClientInfo, "DatabaseDesc");
 

@@ -700,14 +700,14 @@ namespace dorrador
                                     // string.
                                     switch (oNewRs.get_Item(sFieldName).Type)
                                     {
-                                        case DataTypeFunctions.wfEnumDataTypes.wfInteger:
+                                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                                             sValue = System.Convert.ToString(glCInt(sValue));
                                             break;
-                                        case DataTypeFunctions.wfEnumDataTypes.wfCurrency:
+                                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                             sValue = System.Convert.ToString(gcCCur(sValue));
                                             break;
-                                        case DataTypeFunctions.wfEnumDataTypes.wfDate_Time:
-                                        case DataTypeFunctions.wfEnumDataTypes.wfDateOnly:
+                                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
+                                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
                                             sValue = DataTools.gsDate2Sql(gdtCDate(sValue));
                                             break;
                                         default:

@@ -64,7 +64,7 @@ namespace dorrador.FrontendApp.AspGeneral
             if (lValue == -1) return true;
             if (lValue == 2) return false;
             // A missing user row yields the default false, so two-factor is not required.
-            bool bUsed = DataMethods.gbGetDBValue(oClientInfo, "UseTwoFactorAuth", "tsUsers", "UserInitials=" + sUserInitials.gs2Sql(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.eDataSource_DB);
+            bool bUsed = DataMethods.gbGetDBValue(oClientInfo, "UseTwoFactorAuth", "tsUsers", "UserInitials=" + sUserInitials.gs2Sql(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return bUsed;
         }
 

@@ -3,6 +3,7 @@ using System;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.AspGeneral
 {
@@ -77,7 +78,7 @@ namespace dorrador.FrontendApp.AspGeneral
                 ClientValues.gbSetClientValue(oClientInfo, "BusinessSearch_LastSearchText", sSearchText);
 
                 oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsBusinessSearch", "EntityName<>'ChatBot'",
-                    "", "SearchIndex", PublicEnums.wfEnumDataSources.wfShowDatabase);
+                    "", "SearchIndex", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 while (!oRs.EOF)
                 {
@@ -97,7 +98,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     if (bHasAddInModule)
                     {
                         sEntityName = oRs.get_Item("EntityName").sValue;
-                        iEntityID = DataMethods.glGetDBValue(oClientInfo, "EntityID", "tsEntities", "EntityName=" + Extensions.gs2Sql(sEntityName), 0, PublicEnums.wfEnumDataSources.wfShowDatabase);
+                        iEntityID = DataMethods.glGetDBValue(oClientInfo, "EntityID", "tsEntities", "EntityName=" + Extensions.gs2Sql(sEntityName), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                         oRs2 = Entities.grsGetBusinessSearch(oClientInfo, sEntityName, sSearchText);
                         if (oRs2 != null)
@@ -168,7 +169,7 @@ namespace dorrador.FrontendApp.AspGeneral
                 
                 // Builds a semicolon list in SearchIndex order, for example "A;B;C"; no default
                 // rows give an empty string.
-                Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "EntityName", "tsBusinessSearch", "IsDefault=-1", "", "SearchIndex", PublicEnums.wfEnumDataSources.wfShowDatabase);
+                Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "EntityName", "tsBusinessSearch", "IsDefault=-1", "", "SearchIndex", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 while (!oRs.EOF)
                 {
                     if (sEntities.bIsNotNullOrEmpty())

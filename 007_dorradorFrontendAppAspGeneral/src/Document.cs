@@ -3,7 +3,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.FrontendSystem.AspTools;
 
 namespace dorrador.FrontendApp.AspGeneral
@@ -42,7 +42,7 @@ namespace dorrador.FrontendApp.AspGeneral
 
             // The group name passed as parent ID is looked up to get its tree path; an empty
             // result falls through to the root or top-level branches below.
-            sDocumentGroupTree = DataMethods.gsGetDBValue(oClientInfo, "DocumentGroupTree", "tdDocumentGroups", "DocumentGroupName =" + DataTools.gsStr2Sql(sParentNodeID), "", wfEnumDataSources.wfSysDataSystem);
+            sDocumentGroupTree = DataMethods.gsGetDBValue(oClientInfo, "DocumentGroupTree", "tdDocumentGroups", "DocumentGroupName =" + DataTools.gsStr2Sql(sParentNodeID), "", wfEnumDataSources.wfDataSourceSystem);
 
             if ((!sParentNodeID.bIsNullOrEmpty()) && (!sDocumentGroupTree.bIsNullOrEmpty()))
             {
@@ -79,7 +79,7 @@ namespace dorrador.FrontendApp.AspGeneral
             // to see, and child nodes are also filtered.
             sClause = DataTools.gsClauseAnd(sClause, Sys.Permissions.EntityPermissions.gsGetEntityPermissionClause(oClientInfo, "DocumentGroups"));
 
-            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDocumentGroups", sClause, "", "DocumentGroupTree,DocumentGroupDesc", wfEnumDataSources.wfSysDataSystem);
+            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDocumentGroups", sClause, "", "DocumentGroupTree,DocumentGroupDesc", wfEnumDataSources.wfDataSourceSystem);
 
             while (!oRecordset.EOF)
             {
@@ -88,7 +88,7 @@ namespace dorrador.FrontendApp.AspGeneral
                 // may show an expander even when all of its children are hidden from this user.
                 if (oRecordset.Fields("DocumentGroupTree").sValue.bIsNotNullOrEmpty()
                     && DataMethods.glGetDBCount(oClientInfo, "tdDocumentGroups",
-                                         "DocumentGroupTree Like " + (oRecordset.Fields("DocumentGroupTree").sValue + "____.").gs2Sql(), "*", wfEnumDataSources.wfSysDataSystem) > 0)
+                                         "DocumentGroupTree Like " + (oRecordset.Fields("DocumentGroupTree").sValue + "____.").gs2Sql(), "*", wfEnumDataSources.wfDataSourceSystem) > 0)
                 {
                     bHasChild = true;
                 }

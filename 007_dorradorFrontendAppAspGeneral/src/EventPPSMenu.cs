@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using dorrador.Sys.Main;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.FrontendSystem.AspTools;
 
@@ -67,14 +67,14 @@ namespace dorrador.FrontendApp.AspGeneral
             // The old manufacturing menu is hidden when it is configured off, or when there are no
             // production orders at all.
             bool bHideOldPPS = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdPPSGeneralProperties",
-                "PropertyName='HideOldPPS'", false, wfEnumDataSources.wfSysDataSystem);
+                "PropertyName='HideOldPPS'", false, wfEnumDataSources.wfDataSourceSystem);
             if (bHideOldPPS == false) bHideOldPPS = !DataMethods.gbDBExists(oClientInfo, "ProductionOrderID", "tdProductionOrders");
 
             // "ShowAOP" or "UsePPSOrders" alone is enough to keep the PPS node.
             bEnabled = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdPPSGeneralProperties",
-                "PropertyName='ShowAOP'", false, wfEnumDataSources.wfSysDataSystem);
+                "PropertyName='ShowAOP'", false, wfEnumDataSources.wfDataSourceSystem);
             if (bEnabled == false) bEnabled = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdPPSGeneralProperties",
-                "PropertyName='UsePPSOrders'", false, wfEnumDataSources.wfSysDataSystem);
+                "PropertyName='UsePPSOrders'", false, wfEnumDataSources.wfDataSourceSystem);
 
             foreach (AspTreeViewNode oNode in oCol)
             {

@@ -4,7 +4,7 @@ using System.Web;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.FrontendSystem.AspTools;
 
 using Google.Authenticator;
@@ -23,7 +23,7 @@ namespace dorrador.FrontendApp.AspGeneral
             string sTitle = "dorrador / " + Dictionary.gsTranslate(oClientInfo, "Instanz") + ": " + oClientInfo.sAppName;
             // Spaces are removed from the account label shown in the authenticator app; the e-mail
             // is used when present, otherwise the user name.
-            string sUser = DataMethods.gsGetDBValue(oClientInfo, "isNull(UserEMail,UserName)", "tsUsers", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", wfEnumDataSources.wfSysDataADMIN).Replace(" ", "");
+            string sUser = DataMethods.gsGetDBValue(oClientInfo, "isNull(UserEMail,UserName)", "tsUsers", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", wfEnumDataSources.wfDataSourceSystem).Replace(" ", "");
 
             string sSecretKey = msGetAccountSecretKey(oClientInfo);
             SetupCode oSetupInfo = TwoFactorAuthenticator.GenerateSetupCode(sTitle, sUser, sSecretKey, false, 3);
@@ -31,13 +31,13 @@ namespace dorrador.FrontendApp.AspGeneral
 
             // New emergency codes are generated only once every existing code is used up.
             if (DataMethods.gbDBExists(oClientInfo, "CodeID", "tsTwoFactorEmergencyCodes",
-                                            "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0", wfEnumDataSources.wfSysDataADMIN) == false)
+                                            "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0", wfEnumDataSources.wfDataSourceSystem) == false)
                     TwoFactorAuthenticatorMethods.gbCreateEmergencyCodes(oClientInfo, "");
 
             string sECodes = "";
             Recordset oRS;
             oRS = DataMethods.grsGetDBRecordset(oClientInfo, "CodeIndex,Code,CodeUsed", "tsTwoFactorEmergencyCodes",
-                                            "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", "CodeIndex", wfEnumDataSources.wfSysDataADMIN);
+                                            "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", "CodeIndex", wfEnumDataSources.wfDataSourceSystem);
             while (oRS.EOF == false)
             {
                 // Used codes stay in the list but are struck through.
@@ -73,7 +73,7 @@ namespace dorrador.FrontendApp.AspGeneral
             string sGoogleAuthSecretKey = "";
             
             // 2FA-Setup nach 2021.35.49    
-            sGoogleAuthSecretKey = DataMethods.gsGetDBValue(oClientInfo, "TwoFactorAuthSecretKey", "tsUsers", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", wfEnumDataSources.wfSysDataADMIN);
+            sGoogleAuthSecretKey = DataMethods.gsGetDBValue(oClientInfo, "TwoFactorAuthSecretKey", "tsUsers", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", wfEnumDataSources.wfDataSourceSystem);
             if (sGoogleAuthSecretKey.bIsNotNullOrEmpty()) return sGoogleAuthSecretKey;
 
             // 2FA-Key-Setup auf eigene zufällige pro Benutzer-Keys geändert (statt eines gemeinsamen Keys "2FASecretKey")
@@ -83,7 +83,7 @@ namespace dorrador.FrontendApp.AspGeneral
             {
                 // The shared key is copied to every user who has 2FA enabled and no key yet, then
                 // cleared, so this step runs only once.
-                DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "TwoFactorAuthSecretKey=" + sGoogleAuthSecretKey.gs2Sql(), "UseTwoFactorAuth=-1 AND TwoFactorAuthSecretKey IS NULL", wfEnumDataSources.wfSysDataADMIN);
+                DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "TwoFactorAuthSecretKey=" + sGoogleAuthSecretKey.gs2Sql(), "UseTwoFactorAuth=-1 AND TwoFactorAuthSecretKey IS NULL", wfEnumDataSources.wfDataSourceSystem);
                 Settings.gbSetSetting(oClientInfo, "2FASecretKey", "");
                 return sGoogleAuthSecretKey;
             }
@@ -91,7 +91,7 @@ namespace dorrador.FrontendApp.AspGeneral
             {
                 // Zufälligen Key generieren...
                 sGoogleAuthSecretKey = Guid.NewGuid().ToString().Replace("-", string.Empty).gsLeft(12);
-                DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "TwoFactorAuthSecretKey=" + sGoogleAuthSecretKey.gs2Sql(), "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), wfEnumDataSources.wfSysDataADMIN);
+                DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "TwoFactorAuthSecretKey=" + sGoogleAuthSecretKey.gs2Sql(), "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), wfEnumDataSources.wfDataSourceSystem);
                 return sGoogleAuthSecretKey;
             }
         }
@@ -141,7 +141,7 @@ namespace dorrador.FrontendApp.AspGeneral
             string sAuthenticatorCode = (oRequest.QueryString["AuthenticatorCode"]).gsCStr();
 
             if (sAuthenticatorCode.bIsNullOrEmpty()) sAuthenticatorCode = (oRequest.Form["AuthenticatorCode"]).gsCStr();
-            string sLastUsedCode = DataMethods.gsGetDBValue(oClientInfo, "LastAuthenticationCode", "tsUsers", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", wfEnumDataSources.wfSysDataADMIN);
+            string sLastUsedCode = DataMethods.gsGetDBValue(oClientInfo, "LastAuthenticationCode", "tsUsers", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", wfEnumDataSources.wfDataSourceSystem);
             // A code that was just accepted cannot be used again while it is still valid; this
             // blocks replay of the same TOTP.
             if (sLastUsedCode.bIsNotNullOrEmpty() && sLastUsedCode == sAuthenticatorCode)
@@ -160,7 +160,7 @@ namespace dorrador.FrontendApp.AspGeneral
                 bool bEmergency = false;
                 Recordset oRS;
                 oRS = DataMethods.grsGetDBRecordset(oClientInfo, "CodeID,Code", "tsTwoFactorEmergencyCodes",
-                                                "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0" , "", "CodeIndex", wfEnumDataSources.wfSysDataADMIN);
+                                                "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0" , "", "CodeIndex", wfEnumDataSources.wfDataSourceSystem);
                 // Only the first unused code by CodeIndex is compared, so emergency codes must be
                 // entered in list order.
                 if (oRS.EOF == false)
@@ -171,8 +171,8 @@ namespace dorrador.FrontendApp.AspGeneral
                         bIsCorrectPIN = true;
                         // The code is marked as used immediately, so each emergency code works
                         // only once.
-                        DataMethods2.glDBUpdate(oClientInfo, "tsTwoFactorEmergencyCodes", "CodeUsed=-1", "CodeID=" + oRS.Fields("CodeID").lValue, wfEnumDataSources.wfSysDataADMIN); //Code verbrennen...
-                        int iAnz = DataMethods.glGetDBCount(oClientInfo, "tsTwoFactorEmergencyCodes","UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0","CodeID", wfEnumDataSources.wfSysDataADMIN);
+                        DataMethods2.glDBUpdate(oClientInfo, "tsTwoFactorEmergencyCodes", "CodeUsed=-1", "CodeID=" + oRS.Fields("CodeID").lValue, wfEnumDataSources.wfDataSourceSystem); //Code verbrennen...
+                        int iAnz = DataMethods.glGetDBCount(oClientInfo, "tsTwoFactorEmergencyCodes","UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0","CodeID", wfEnumDataSources.wfDataSourceSystem);
                         if (iAnz == 0) sValidationMsg = "Der letzte Notfallcode wurde akzeptiert. Bitte holen Sie sich über die Benutzereinstellungen die neuen Notfallcodes.";
                         else sValidationMsg = "Der Notfallcode wurde akzeptiert. Bitte streichen Sie den Code von Ihrer Liste.";
 
@@ -183,7 +183,7 @@ namespace dorrador.FrontendApp.AspGeneral
             }
             // The entered code is stored even when it failed, so the same wrong input is rejected
             // next time with the "already used" message.
-            DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "LastAuthenticationCode=" + sAuthenticatorCode.gs2Sql(), "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), wfEnumDataSources.wfSysDataADMIN);
+            DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "LastAuthenticationCode=" + sAuthenticatorCode.gs2Sql(), "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), wfEnumDataSources.wfDataSourceSystem);
 
             if (bIsCorrectPIN)
             {

@@ -32,7 +32,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                     "EntityName=" + Extensions.gs2Sql(sEntityName),
                                                     "",
                                                     "PosIndex",
-                                                    PublicEnums.wfEnumDataSources.wfDataManagement);
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             while (!rs.EOF)
             {
                 // Optional fields whose partner module is not available are left out of the list,
@@ -69,7 +69,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                     "at.AttributeEntity=" + EntityID.ToString(),
                                                     "",
                                                     "",
-                                                    PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 item = new dorrador.Sys.Tools.DynamicObject();
@@ -111,7 +111,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                             "tsEntityOptionalFields",
                                                             sWhere,
                                                             "",
-                                                            PublicEnums.wfEnumDataSources.wfDataManagement);
+                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     break;
 
                 case "AF_":
@@ -121,7 +121,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                             "tdAttributes",
                                                             sWhere,
                                                             "",
-                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
 
                 case "UF_":
@@ -161,7 +161,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                             sTableName,
                                             sWhere,
                                             qp,
-                                            PublicEnums.wfEnumDataSources.wfGeneralData))
+                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
 
 
@@ -174,7 +174,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                         "EntityID=@EntityID",
                                                         qp,
                                                         0,
-                                                        PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             lPosIndex++;
             // The description is stored untranslated, so it can be translated per user when the
             // page is rendered.
@@ -227,7 +227,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                         "EntityID=" + lEntityID.ToString(),
                                                         "",
                                                         "PosIndex",
-                                                        PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sb.bAppend("<table>");
             string sFieldDesc;
             while (!rsFields.EOF)
@@ -296,7 +296,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                 "EntityID=" + lEntityID.ToString(),
                                                                 "",
                                                                 "",
-                                                                PublicEnums.wfEnumDataSources.wfDataManagement);
+                                                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     // When the entity or the optional field definition is missing, the value stays
                     // empty.
                     if (!rsEntity.EOF)
@@ -308,7 +308,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                     "EntityName=" + Extensions.gs2Sql(sEntityName) + " AND PosIndex=" + DataTypeFunctions.glCInt(sFieldID).ToString(),
                                                                     "",
                                                                     "",
-                                                                    PublicEnums.wfEnumDataSources.wfDataManagement);
+                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                         if (!rsFields.EOF)
                         {
@@ -338,7 +338,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                                         sTable,
                                                                                         sWhere,
                                                                                         DateTime.MinValue,
-                                                                                        PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     // DateTime.MinValue is the fallback when no row exists. Only
                                     // values accepted by gbDate are formatted; otherwise the value
                                     // stays empty.
@@ -352,7 +352,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                         sTable,
                                                                         sWhere,
                                                                         "",
-                                                                        PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     break;
                             }
 
@@ -376,7 +376,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                 "tdEmployees",
                                                                 "EmployeeID=" + lRecordID.ToString(),
                                                                 0,
-                                                                PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         lEntityID = (int)Entities.wfEnumEntities.Addresses;
                     }
 
@@ -387,7 +387,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                 sWhere,
                                                                 "",
                                                                 "",
-                                                                PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!rsAttributes.EOF)
                     {
                         // Attribute values live in one row per record and entity, with one "Attr_"
@@ -401,7 +401,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                                     "tdAttributeValues",
                                                                                     sWhere,
                                                                                     DateTime.MinValue,
-                                                                                    PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (DataTypeFunctions.gbDate(dtmFieldValue))
                                     sValue = dtmFieldValue.ToShortDateString();
                                 break;
@@ -412,7 +412,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                     "tdAttributeValues",
                                                                     sWhere,
                                                                     "",
-                                                                    PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 // Boolean attributes show "x" when true and nothing otherwise.
                                 if (DataTypeFunctions.gbCBool(sValue))
                                     sValue = "x";
@@ -426,7 +426,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                     "tdAttributeValues",
                                                                     sWhere,
                                                                     "",
-                                                                    PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 // Entity attributes store a key of another entity. That key is
                                 // replaced by the entity's short description.
                                 sValue = Entities.gsGetEntityDesc(oClientInfo,
@@ -441,7 +441,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                     "tdAttributeValues",
                                                                     sWhere,
                                                                     "",
-                                                                    PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 break;
                         }
                     }
@@ -509,7 +509,7 @@ namespace dorrador.FrontendApp.AspGeneral
 
                     // One turnover field is listed per fiscal year above 2011, in ascending year
                     // order. The field name carries the year number, e.g. "UF_MF_Turnover_2020".
-                    Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", PublicEnums.wfEnumDataSources.wfGeneralData);
+                    Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!rs.EOF)
                     {
                         item = new dorrador.Sys.Tools.DynamicObject();
@@ -533,7 +533,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     // "MIS4" passes. The same year list is read again for them.
                     if (dorrador.Sys.Permissions.Editions.gbCheckDBEditions(oClientInfo, "MIS4"))
                     {
-                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             item = new dorrador.Sys.Tools.DynamicObject();
@@ -546,7 +546,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     break;
 
                 case (int)Entities.wfEnumEntities.Products:
-                    rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", PublicEnums.wfEnumDataSources.wfGeneralData);
+                    rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!rs.EOF)
                     {
                         item = new dorrador.Sys.Tools.DynamicObject();
@@ -561,7 +561,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     int lMax = GeneralProperties.glGetGeneralProperty(oClientInfo, "InfoPageProductsMaxPriceLists");
                     if (lMax < 1)
                         lMax = 300;
-                    rs = DataMethods.grsGetDBRecordset(oClientInfo, "TOP " + lMax.ToString() + " PriceListID", "tdPriceLists", "InActive=0", "", "PriceListDesc", PublicEnums.wfEnumDataSources.wfGeneralData);
+                    rs = DataMethods.grsGetDBRecordset(oClientInfo, "TOP " + lMax.ToString() + " PriceListID", "tdPriceLists", "InActive=0", "", "PriceListDesc", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!rs.EOF)
                     {
                         item = new dorrador.Sys.Tools.DynamicObject();
@@ -573,7 +573,7 @@ namespace dorrador.FrontendApp.AspGeneral
 
                     if (dorrador.Sys.Permissions.Editions.gbCheckDBEditions(oClientInfo, "MIS4"))
                     {
-                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "FiscalYear", "vwFiscalYears", "FiscalYear>2011", "", "FiscalYear", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             item = new dorrador.Sys.Tools.DynamicObject();
@@ -743,7 +743,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     {
                         // Every active customer of the address contributes its number, sorted by
                         // number and joined with ", ".
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "CustomerNumber", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "CustomerNumber", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             if (Extensions.bIsNotNullOrEmpty(sValue))
@@ -755,7 +755,7 @@ namespace dorrador.FrontendApp.AspGeneral
 
                     if (sFieldName == "UF_MF_LastTurnover")
                     {
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "LastActivity", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "LastActivity", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             if (Extensions.bIsNotNullOrEmpty(sValue))
@@ -766,7 +766,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     }
                     else if (sFieldName == "UF_MF_SupplierNumber")
                     {
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "SupplierNumber", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "SupplierNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "SupplierNumber", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "SupplierNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             if (Extensions.bIsNotNullOrEmpty(sValue))
@@ -793,9 +793,9 @@ namespace dorrador.FrontendApp.AspGeneral
                         foreach (string sTableName in sArrTables)
                         {
                             if (lCntPersons > 1)
-                                sSortAddField = ", " + DataMethods.gsGetDBValue(oClientInfo, "ExternalIndexField", "tsEntities", "EntityID > 0 AND DBTableName = " + Extensions.gs2Sql(sTableName), "", PublicEnums.wfEnumDataSources.wfDataManagement);
+                                sSortAddField = ", " + DataMethods.gsGetDBValue(oClientInfo, "ExternalIndexField", "tsEntities", "EntityID > 0 AND DBTableName = " + Extensions.gs2Sql(sTableName), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
-                            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ABCCategory" + sSortAddField, sTableName, sTableName + sWhere, "", "ABCCategory", PublicEnums.wfEnumDataSources.wfGeneralData);
+                            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ABCCategory" + sSortAddField, sTableName, sTableName + sWhere, "", "ABCCategory", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             while (!rs.EOF)
                             {
                                 // Blank categories are skipped, so they neither add a value nor a
@@ -824,12 +824,12 @@ namespace dorrador.FrontendApp.AspGeneral
                         foreach (string sTableName in sArrTables)
                         {
                             if (lCntPersons > 1)
-                                sSortAddField = ", " + DataMethods.gsGetDBValue(oClientInfo, "ExternalIndexField", "tsEntities", "EntityID > 0 AND DBTableName = " + Extensions.gs2Sql(sTableName), "", PublicEnums.wfEnumDataSources.wfDataManagement);
+                                sSortAddField = ", " + DataMethods.gsGetDBValue(oClientInfo, "ExternalIndexField", "tsEntities", "EntityID > 0 AND DBTableName = " + Extensions.gs2Sql(sTableName), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                             // Payment conditions come through a join on the customer's or
                             // supplier's PaymentConditions column. Rows without a matching
                             // condition drop out of the join.
-                            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ConditionDesc" + sSortAddField, sTableName + " JOIN tdPaymentConditions ON PaymentConditions = ConditionID", sTableName + sWhere, "", "ConditionDesc", PublicEnums.wfEnumDataSources.wfGeneralData);
+                            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ConditionDesc" + sSortAddField, sTableName + " JOIN tdPaymentConditions ON PaymentConditions = ConditionID", sTableName + sWhere, "", "ConditionDesc", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             while (!rs.EOF)
                             {
                                 if (Extensions.bIsNotNullOrEmpty(rs[0].sValue))
@@ -846,7 +846,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     }
                     else if (sFieldName == "UF_MF_PaymentBehavior")
                     {
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PaymentBehavior", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PaymentBehavior", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             if (Extensions.bIsNotNullOrEmpty(sValue))
@@ -858,7 +858,7 @@ namespace dorrador.FrontendApp.AspGeneral
                     else if (sFieldName == "UF_MF_RepresentativeDesc")
                     {
                         string sRepIDs = "";
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "Representative", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "Representative", "tdCustomers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "CustomerNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             int lRepID = rs[0].lValue;
@@ -877,7 +877,7 @@ namespace dorrador.FrontendApp.AspGeneral
                         // Prospects and suppliers are merged into the same deduplicated ID list,
                         // so a representative shared by customer, prospect and supplier is listed
                         // once.
-                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "Representative", "tdProspects", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "ProspectNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "Representative", "tdProspects", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "ProspectNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             int lRepID = rs[0].lValue;
@@ -889,7 +889,7 @@ namespace dorrador.FrontendApp.AspGeneral
                             }
                             rs.MoveNext();
                         }
-                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "Representative", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "SupplierNumber", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        rs = DataMethods.grsGetDBRecordset(oClientInfo, "Representative", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString(), "", "SupplierNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rs.EOF)
                         {
                             int lRepID = rs[0].lValue;
@@ -943,7 +943,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdStatSalesCustomers s INNER JOIN tdCustomers c ON s.CustomerID=c.CustomerID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND s.SalesPeriod>" + lYear.ToString() + "000 AND s.SalesPeriod<=" + lYear.ToString() + "999",
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sValue = DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
                         else if (DataMethods.gbDBExists(oClientInfo, "SupplierID", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString()))
@@ -953,7 +953,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdStatPurchaseSuppliers s INNER JOIN tdSuppliers c ON s.SupplierID=c.SupplierID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND s.PurchasePeriod>" + lYear.ToString() + "000 AND s.PurchasePeriod<=" + lYear.ToString() + "999",
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             // Purchase figures get a translated "EK" prefix in parentheses, so
                             // they can be told apart from sales figures in the same field.
                             sValue = "(" + Dictionary.gsTranslate(oClientInfo, "EK") + ") " + DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
@@ -977,7 +977,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdBudgetSalesCustomers s INNER JOIN tdCustomers c ON s.CustomerID=c.CustomerID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND s.SalesPeriod>" + lYear.ToString() + "000 AND s.SalesPeriod<=" + lYear.ToString() + "999",
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (cTurnover != 0)
                                 sValue = DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
@@ -988,7 +988,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdBudgetPurchaseSuppliers s INNER JOIN tdSuppliers c ON s.SupplierID=c.SupplierID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND s.PurchasePeriod>" + lYear.ToString() + "000 AND s.PurchasePeriod<=" + lYear.ToString() + "999",
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (cTurnover != 0)
                                 sValue = "(" + Dictionary.gsTranslate(oClientInfo, "EK") + ") " + DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
@@ -1008,7 +1008,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdOpenItemsDebtMain oi INNER JOIN tdCustomers c ON oi.CustomerID=c.CustomerID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND oi.Completed=0",
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sValue = DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
                         else if (DataMethods.gbDBExists(oClientInfo, "SupplierID", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString()))
@@ -1018,7 +1018,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdOpenItemsCredMain oi INNER JOIN tdSuppliers c ON oi.SupplierID=c.SupplierID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND oi.Completed=0",
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sValue = "(" + Dictionary.gsTranslate(oClientInfo, "EK") + ") " + DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
                         else
@@ -1038,7 +1038,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdOpenItemsDebtMain oi INNER JOIN tdCustomers c ON oi.CustomerID=c.CustomerID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND oi.Completed=0 AND DueDate<=" + Extensions.gs2Sql(DateTime.Today),
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sValue = DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
                         else if (DataMethods.gbDBExists(oClientInfo, "SupplierID", "tdSuppliers", "InActive=0 AND AddressID=" + lRecordID.ToString()))
@@ -1048,7 +1048,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                             "tdOpenItemsCredMain oi INNER JOIN tdSuppliers c ON oi.SupplierID=c.SupplierID",
                                                                             "c.AddressID=" + lRecordID.ToString() + " AND oi.Completed=0 AND DueDate<=" + Extensions.gs2Sql(DateTime.Today),
                                                                             (decimal)0,
-                                                                            PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sValue = "(" + Dictionary.gsTranslate(oClientInfo, "EK") + ") " + DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                         }
                         else
@@ -1070,7 +1070,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                         "tdStatSalesProducts",
                                                                         "CombinationsMark<2 AND ProductID=" + lRecordID.ToString() + " AND SalesPeriod>" + lYear.ToString() + "000 AND SalesPeriod<=" + lYear.ToString() + "999",
                                                                         (decimal)0,
-                                                                        PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         sValue = DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                     }
                     else if (StringFunctions.Left(sFieldName, 19) == "UF_MF_PlanTurnover_")
@@ -1086,7 +1086,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                                                         "tdBudgetSalesProducts s",
                                                                         "CombinationsMark<2 AND s.ProductID=" + lRecordID.ToString() + " AND s.SalesPeriod>" + lYear.ToString() + "000 AND s.SalesPeriod<=" + lYear.ToString() + "999",
                                                                         (decimal)0,
-                                                                        PublicEnums.wfEnumDataSources.wfGeneralData);
+                                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (cTurnover != 0)
                             sValue = DataTypeFunctions.gsFormatNumber(cTurnover, 0) + " " + Currencies.gsCurrUnitInternal(oClientInfo);
                     }
@@ -1095,12 +1095,12 @@ namespace dorrador.FrontendApp.AspGeneral
                         // With no matching price list, the value stays empty.
                         int lPriceListID = DataTypeFunctions.glCInt(StringFunctions.Mid(sFieldName, 17));
 
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PriceType,PriceDecimals,CurrUnit", "tdPriceLists", "PriceListID=" + lPriceListID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfGeneralData);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PriceType,PriceDecimals,CurrUnit", "tdPriceLists", "PriceListID=" + lPriceListID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!rs.EOF)
                         {
                             // The where text carries "ORDER BY Quantity", so the price rows for
                             // this product and list come lowest quantity first.
-                            decimal cPrice = DataMethods.gcGetDBValue(oClientInfo, "Price", "tdPriceListProducts", "PriceListID=" + lPriceListID.ToString() + " AND ProductID=" + lRecordID.ToString() + " ORDER BY Quantity", (decimal)0, PublicEnums.wfEnumDataSources.wfGeneralData);
+                            decimal cPrice = DataMethods.gcGetDBValue(oClientInfo, "Price", "tdPriceListProducts", "PriceListID=" + lPriceListID.ToString() + " AND ProductID=" + lRecordID.ToString() + " ORDER BY Quantity", (decimal)0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             int lDecimals = rs[1].lValue;
                             // A PriceDecimals of -1 on the price list means two decimals are used.

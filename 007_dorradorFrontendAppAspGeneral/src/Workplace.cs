@@ -144,7 +144,7 @@ namespace dorrador.FrontendApp.AspGeneral
 				
             #region 12, DIRTY, run the menu tree query, manually filter "under construction" tasks,
             //continue building the treeview while documenting the node relationships in list
-            oRecSet = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo,"*","tsMenuTree",sFilter,"","ItemIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfSystemDB);
+            oRecSet = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo,"*","tsMenuTree",sFilter,"","ItemIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             while (!oRecSet.EOF)
             {
                 bShowItem = false;
@@ -708,7 +708,7 @@ namespace dorrador.FrontendApp.AspGeneral
 
                 if (xmlDoc.loadXML(sResultado))
                 {
-                    bool bIsOnlineHelpServer = Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='IsOnlineHelpServer'", false, Sys.Data.PublicEnums.wfEnumDataSources.wfSettingsDB);
+                    bool bIsOnlineHelpServer = Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='IsOnlineHelpServer'", false, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                     // The cached rows are only replaced when this is not the "help" application,
                     // or when the settings do not mark this installation as the online help
                     // server.
@@ -717,7 +717,7 @@ namespace dorrador.FrontendApp.AspGeneral
                         // All cached news rows are deleted before the new ones are inserted,
                         // whatever their NewsType. This includes types other than the lNewsType
                         // requested here, so the feed has to carry every type.
-                        Sys.Data.DataMethods2.glDBDelete(oClientInfo, "tsdorradorNews", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSettingsDB);                        
+                        Sys.Data.DataMethods2.glDBDelete(oClientInfo, "tsdorradorNews", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);                        
 
                         Sys.Xml.XmlNodeList docElem = xmlDoc.documentElement.selectNodes("//News");
                         foreach (Sys.Xml.XmlNode oXMLNode in docElem)
@@ -733,7 +733,7 @@ namespace dorrador.FrontendApp.AspGeneral
                             // Each row gets its key from the RecordID sequence of the settings
                             // database. Every text field goes through gs2Sql before it is put into
                             // the INSERT text, and the Released column is always written as -1.
-                            string sFactoryNewsValues = "(" + dorrador.Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tsdorradorNews", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSettingsDB).ToString();
+                            string sFactoryNewsValues = "(" + dorrador.Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tsdorradorNews", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal).ToString();
                             sFactoryNewsValues = sFactoryNewsValues + "," + Sys.Data.Extensions.gs2Sql(sNewsText);
                             sFactoryNewsValues = sFactoryNewsValues + "," + Sys.Data.Extensions.gs2Sql(sNewsLink);
                             sFactoryNewsValues = sFactoryNewsValues + "," + Sys.Data.Extensions.gs2Sql(sNewsImage);
@@ -742,7 +742,7 @@ namespace dorrador.FrontendApp.AspGeneral
                             sFactoryNewsValues = sFactoryNewsValues + ")";
 
                             Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsdorradorNews " + sFactoryNewsTable +
-                                     " VALUES " + sFactoryNewsValues, Sys.Data.PublicEnums.wfEnumDataSources.wfSettingsDB);
+                                     " VALUES " + sFactoryNewsValues, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                         }
                     }
                 }
@@ -750,7 +750,7 @@ namespace dorrador.FrontendApp.AspGeneral
             // The read is filtered by the requested type and by Released=-1, and it returns the
             // seven newest entries. On days without a fetch, this read is served from the cached
             // table only.
-            rsRes = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "TOP 7 *", "tsdorradorNews", sFilter, "", "NewsDate DESC", Sys.Data.PublicEnums.wfEnumDataSources.wfSettingsDB);
+            rsRes = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "TOP 7 *", "tsdorradorNews", sFilter, "", "NewsDate DESC", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
             return rsRes;
         }

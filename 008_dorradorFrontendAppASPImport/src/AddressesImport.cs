@@ -458,12 +458,12 @@ namespace dorrador.FrontendApp.ASPImport
                     //switch on data type
                     switch ((dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                     {
-                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.CChar:
+                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                             sStmtPart = DT.gsStr2Sql(sStmtPart);
                             break;
-                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.CDate:
-                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.CDateTime:
-                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.CTime:
+                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
+                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
+                        case dorrador.Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
                             if (sTable != "tdAttributeValues") sStmtPart = DT.gsStr2Sql(sStmtPart);
                             break;
                         default:
@@ -681,7 +681,7 @@ namespace dorrador.FrontendApp.ASPImport
                             sData = StringFunctions.Split(sDataAddr[iPos], ":");
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     sContent = aData[lFakeSpecial];
                                     // format!
                                     if ((iPos == 0) && sData[2] == "tdAddresses.AddressNumber")
@@ -689,12 +689,12 @@ namespace dorrador.FrontendApp.ASPImport
 
                                     sContent = StringFunctions.Left(sContent, DataTypeFunctions.glCInt(sData[1]));
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     try
                                     {
                                         sContent = aData[lFakeSpecial];
@@ -746,16 +746,16 @@ namespace dorrador.FrontendApp.ASPImport
 
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     sContent = StringFunctions.Left(DataTypeFunctions.gsCStr(aData[lFakeSpecial]), DataTypeFunctions.glCInt(sData[1]));
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     try
                                     {
                                         sContent = aData[lFakeSpecial];
@@ -806,7 +806,7 @@ namespace dorrador.FrontendApp.ASPImport
 
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     try
                                     {
                                         sContent = StringFunctions.Left(DataTypeFunctions.gsCStr(aData[lFakeSpecial]), DataTypeFunctions.glCInt(sData[1]));
@@ -817,13 +817,13 @@ namespace dorrador.FrontendApp.ASPImport
                                     }
 
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     try
                                     {
                                         sContent = aData[lFakeSpecial];
@@ -876,7 +876,7 @@ namespace dorrador.FrontendApp.ASPImport
                             sData = StringFunctions.Split(sDataContacts[iPos], ":");
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     try
                                     {
                                         sContactNumber = aData[lFakeSpecial];
@@ -887,12 +887,12 @@ namespace dorrador.FrontendApp.ASPImport
                                         sContent = "";
                                     }
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     try
                                     {
                                         sContent = aData[lFakeSpecial];
@@ -946,7 +946,7 @@ namespace dorrador.FrontendApp.ASPImport
                             sData = StringFunctions.Split(sDataPros[iPos], ":");
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     sContent = aData[lFakeSpecial];
 
                                     // format!
@@ -955,19 +955,19 @@ namespace dorrador.FrontendApp.ASPImport
 
                                     sContent = StringFunctions.Left(sContent, DataTypeFunctions.glCInt(sData[1]));
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     sContent = aData[lFakeSpecial];
                                     if (DataTypeFunctions.IsNumeric(sContent)) sContent = DataTypeFunctions.Str(Convert.ToDecimal(sContent));
                                     else sContent = "0";
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CDate:
-                                case DataTypeFunctions.wfEnumDataTypes.CDateTime:
-                                case DataTypeFunctions.wfEnumDataTypes.CTime:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
 
                                     sContent = aData[lFakeSpecial];
                                     if (DataTypeFunctions.IsDate(sContent)) sContent = DT.gsDate2Sql(sContent).Replace("'", "");
@@ -1025,7 +1025,7 @@ namespace dorrador.FrontendApp.ASPImport
                             sData = StringFunctions.Split(sDataSupplier[iPos], ":");
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     sContent = aData[lFakeSpecial];
 
                                     // format!
@@ -1037,12 +1037,12 @@ namespace dorrador.FrontendApp.ASPImport
                                     }
                                     else sContent = StringFunctions.Left(sContent, DataTypeFunctions.glCInt(sData[1]));
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     try
                                     {
                                         sContent = aData[lFakeSpecial];
@@ -1094,7 +1094,7 @@ namespace dorrador.FrontendApp.ASPImport
 
                                 switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                                 {
-                                    case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                         try
                                         {
                                             sContent = StringFunctions.Left(DataTypeFunctions.gsCStr(aData[lFakeSpecial]), DataTypeFunctions.glCInt(sData[1]));
@@ -1105,12 +1105,12 @@ namespace dorrador.FrontendApp.ASPImport
                                         }
 
                                         break;
-                                    case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                         int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
                                         sContent = lEnum.ToString();
                                         break;
-                                    case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                         try
                                         {
                                             sContent = aData[lFakeSpecial];
@@ -1198,7 +1198,7 @@ namespace dorrador.FrontendApp.ASPImport
 
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     sContent = aData[lFakeSpecial];
 
                                     // format!
@@ -1211,20 +1211,20 @@ namespace dorrador.FrontendApp.ASPImport
                                     else sContent = StringFunctions.Left(sContent, DataTypeFunctions.glCInt(sData[1]));
 
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
 
                                     sContent = lEnum.ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                     sContent = aData[lFakeSpecial];
                                     if (DataTypeFunctions.IsNumeric(sContent)) sContent = DataTypeFunctions.Str(Convert.ToDecimal(sContent));
                                     else sContent = "0";
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.CDate:
-                                case DataTypeFunctions.wfEnumDataTypes.CDateTime:
-                                case DataTypeFunctions.wfEnumDataTypes.CTime:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
 
                                     sContent = aData[lFakeSpecial];
                                     if (DataTypeFunctions.IsDate(sContent)) sContent = DT.gsDate2Sql(sContent).Replace("'", "");
@@ -1272,7 +1272,7 @@ namespace dorrador.FrontendApp.ASPImport
 
                                 switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(sData[0]))
                                 {
-                                    case DataTypeFunctions.wfEnumDataTypes.CChar:
+                                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                         try
                                         {
                                             sContent = StringFunctions.Left(DataTypeFunctions.gsCStr(aData[lFakeSpecial]), DataTypeFunctions.glCInt(sData[1]));
@@ -1283,12 +1283,12 @@ namespace dorrador.FrontendApp.ASPImport
                                         }
 
                                         break;
-                                    case DataTypeFunctions.wfEnumDataTypes.CNumber:
+                                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                         int lEnum = DataTypeFunctions.glCInt(aData[lFakeSpecial]);
 
                                         sContent = lEnum.ToString();
                                         break;
-                                    case DataTypeFunctions.wfEnumDataTypes.CCurrency:
+                                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                                         try
                                         {
                                             sContent = aData[lFakeSpecial];

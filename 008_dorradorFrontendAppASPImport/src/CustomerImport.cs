@@ -6,6 +6,7 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using System.Web;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.ASPImport
 {
@@ -51,7 +52,7 @@ namespace dorrador.FrontendApp.ASPImport
             if (Editions.gbCheckAppEditions(oClientInfo, "ASP1") == true)
                 PackID = DataMethods.glGetDBValue(oClientInfo, "PackageID", "tsDatabases",
                     "DatabaseName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)), 0,
-                    PublicEnums.wfEnumDataSources.wfAll);
+                    PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             switch (PackID)
             {
                 case 1:
@@ -287,7 +288,7 @@ namespace dorrador.FrontendApp.ASPImport
 
                     switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(aTypes[0]))
                     {
-                        case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeString:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                             sContent = DataTools.gsStr2Sql(sContent);
                             break;
 
@@ -431,13 +432,13 @@ namespace dorrador.FrontendApp.ASPImport
                             aType = StringFunctions.Split(aTypesAddress[iCount], ":");
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(aType[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeString:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     sContent = StringFunctions.Left(DataTypeFunctions.gsCStr(aLine[iI]), DataTypeFunctions.glCInt(aType[1]));
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeInt:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                                     sContent = DataTypeFunctions.glCInt(aLine[iI]).ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeFloat:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
 
                                     sContent = aLine[iI];
                                     if (DataTypeFunctions.IsNumeric(sContent))
@@ -595,7 +596,7 @@ namespace dorrador.FrontendApp.ASPImport
                             aType = StringFunctions.Split(aTypesCustomer[iCount], ":");
                             switch ((DataTypeFunctions.wfEnumDataTypes)DataTypeFunctions.glCInt(aType[0]))
                             {
-                                case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeString:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                     if (iCount == 0)
                                     {
                                         // this is the number field, so we can automatic convert this
@@ -610,10 +611,10 @@ namespace dorrador.FrontendApp.ASPImport
                                     }
                                     sContent = StringFunctions.Left(DataTypeFunctions.gsCStr(aLine[iI]), DataTypeFunctions.glCInt(aType[1]));
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeInt:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                                     sContent = DataTypeFunctions.glCInt(aLine[iI]).ToString();
                                     break;
-                                case DataTypeFunctions.wfEnumDataTypes.gclngDataTypeFloat:
+                                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                     sContent = aLine[iI];
                                     if (DataTypeFunctions.IsNumeric(sContent))
                                     {
@@ -686,14 +687,14 @@ namespace dorrador.FrontendApp.ASPImport
             // First of all we try to find a customer group with same description.
 
             string sDBValue = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupName", "tdCustomerGroups", "CustomerGroupDesc=" + DataTools.gsStr2Sql(sContent), "",
-                PublicEnums.wfEnumDataSources.wfTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if(sDBValue.bIsNullOrEmpty())
             {
                 // Now we propose a name...
 
                 sDBValue = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupName", "tdCustomerGroups", "CustomerGroupName=" + DataTools.gsStr2Sql(StringFunctions.Trim(StringFunctions.Left(sContent, 10))), "",
-                    PublicEnums.wfEnumDataSources.wfTable);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (sDBValue.bIsNullOrEmpty())
                 {
@@ -716,7 +717,7 @@ namespace dorrador.FrontendApp.ASPImport
             string sSQL;
 
             string sDBValue = StringFunctions.Trim(StringFunctions.Left(sContent, 10));
-            if (!DataMethods.gbDBExists(oClientInfo, "TitleID", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(sDBValue), PublicEnums.wfEnumDataSources.wfTable))
+            if (!DataMethods.gbDBExists(oClientInfo, "TitleID", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(sDBValue), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 sSQL = "Insert Into tdAddressTitles(TitleID) Values(" + DataTools.gsStr2Sql(sDBValue) + ")";
                 DataMethods2.glDBExecute(oClientInfo, sSQL);
@@ -749,14 +750,14 @@ namespace dorrador.FrontendApp.ASPImport
             string sTable = "tdCustomers";
 
             rsData = DataMethods.grsGetDBRecordset(oClientInfo, "*", sTable, "0=1", "", "",
-                PublicEnums.wfEnumDataSources.wfTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
             foreach (Field oField in rsData.Fields)
                 colDataTypes.Add(DataTypeFunctions.gsCStr(((int)oField.Type).ToString() + ":" + oField.Size.ToString()),
                     sTable + "." + oField.Name);
 
             sTable = "tdAddresses";
             rsData = DataMethods.grsGetDBRecordset(oClientInfo, "*", sTable, "0=1", "", "",
-                PublicEnums.wfEnumDataSources.wfTable);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
             foreach (Field oField in rsData.Fields)
                 colDataTypes.Add(DataTypeFunctions.gsCStr(((int)oField.Type).ToString() + ":" + oField.Size.ToString() + ":" +
                                                           sTable + "." + oField.Name),

@@ -4,6 +4,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.ASPImport
@@ -104,7 +105,7 @@ namespace dorrador.FrontendApp.ASPImport
 			// cleared when no menu is given.
 			string sKey = sImport + BasicFunctions.IIf(!DataTypeFunctions.IsDBNull(sMenuID), sMenuID, "") + "%";
 			string sWhere = "ClientID = " + oClientInfo.sClientID.gs2Sql() + " AND ValueName LIKE " + sKey.gs2Sql();
-			DataMethods2.glDBDelete( oClientInfo,"tsClientValues", sWhere, PublicEnums.wfEnumDataSources.weDataSourceSystem );
+			DataMethods2.glDBDelete( oClientInfo,"tsClientValues", sWhere, PublicEnums.wfEnumDataSources.wfDataSourceSystem );
 		}
 
 		/// <summary>

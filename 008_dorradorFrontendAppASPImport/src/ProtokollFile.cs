@@ -3,7 +3,7 @@ namespace dorrador.FrontendApp.ASPImport
     using System.Text;
 
     using dorrador.Sys.Data;
-    using dorrador.Sys.Data.PublicEnums;
+    using static dorrador.Sys.Data.PublicEnums;
     using dorrador.Sys.Tools;
 
 
@@ -30,7 +30,7 @@ namespace dorrador.FrontendApp.ASPImport
         
         public bool gbRowsExists(ClientInfo oClientInfo, int lImportID)
         {
-            return DataMethods.gbDBExists(oClientInfo, "1", msTable, "ImportID=" + lImportID, wfEnumDataSources.wfESPackage);
+            return DataMethods.gbDBExists(oClientInfo, "1", msTable, "ImportID=" + lImportID, wfEnumDataSources.wfDataSourceClient);
         }
 
         public byte[] goGetFile(ClientInfo oClientInfo, int lImportID)

@@ -555,7 +555,7 @@ namespace dorrador.Sys.Print.PdfDocument
             {
                 _mlSmartReportID = lSmartReportID;
                 if (lSmartReportID > 0)
-                    _mbSmartReportNoBackgroundColors = DataMethods.gbGetDBValue(oClientInfo, "PDFNoBackgroundColors", "tdSmartReports", "ReportID=" + lSmartReportID.ToString(), false, PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                    _mbSmartReportNoBackgroundColors = DataMethods.gbGetDBValue(oClientInfo, "PDFNoBackgroundColors", "tdSmartReports", "ReportID=" + lSmartReportID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 int lQuality = GeneralProperties.glGetGeneralProperty(oClientInfo, "PDFImageQuality");
                 // Zero or negative quality becomes 101.
@@ -608,7 +608,7 @@ namespace dorrador.Sys.Print.PdfDocument
                 // Chrome is enabled.
                 if (bUseChrome && lSmartReportID > 0)
                 {
-                    if (DataMethods.gbGetDBValue(oClientInfo, "UseIEEngine", "tdSmartReports", "ReportID=" + lSmartReportID.ToString(), false, PublicEnums.wfEnumDataSources.DataSourceDatabase))
+                    if (DataMethods.gbGetDBValue(oClientInfo, "UseIEEngine", "tdSmartReports", "ReportID=" + lSmartReportID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         bUseChrome = false;
                     }
@@ -660,7 +660,7 @@ namespace dorrador.Sys.Print.PdfDocument
                 {
                     // Was ist in der Formular-Tabelle als Grundeinstellung eingestellt
 
-                    Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPrintForms", "FormID=" + _mlPrintFormId.ToString(), "", "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                    Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPrintForms", "FormID=" + _mlPrintFormId.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Umrandungseinstellungen für dieses Formular
                     if (oRs.RecordCount > 0)
                     {
@@ -700,7 +700,7 @@ namespace dorrador.Sys.Print.PdfDocument
                 if (_mlPrintFormId != 0)
                 {
                     // Was ist in der Formular-Tabelle als Grundeinstellung eingetagen
-                    Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPrintForms", "FormID=" + _mlPrintFormId.ToString(), "", "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                    Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPrintForms", "FormID=" + _mlPrintFormId.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Umrandungseinstellungen für dieses Formular
                     if (oRs.RecordCount > 0)
                     {
@@ -1125,7 +1125,7 @@ namespace dorrador.Sys.Print.PdfDocument
             }
 
             //Das Hintergrunddokument...
-            lDocId = DataMethods.glGetDBValue(oClientInfo, "PDFBackgroundDoc", sTablename, sWhere, 0, PublicEnums.wfEnumDataSources.DataSourceDatabase);
+            lDocId = DataMethods.glGetDBValue(oClientInfo, "PDFBackgroundDoc", sTablename, sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Background, first-page background and append document are looked up in this order,
             // and the method stops at the first one that returns false.
             if (lDocId != 0)
@@ -1134,14 +1134,14 @@ namespace dorrador.Sys.Print.PdfDocument
                 return false;
 
             //Das Hintergrunddokument für die erste Seite...
-            lDocId = DataMethods.glGetDBValue(oClientInfo, "PDFBackgroundDocFirstPage", sTablename, sWhere, 0, PublicEnums.wfEnumDataSources.DataSourceDatabase);
+            lDocId = DataMethods.glGetDBValue(oClientInfo, "PDFBackgroundDocFirstPage", sTablename, sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lDocId != 0)
                 bRet = bAddDocumentDocFirstPage(oClientInfo, lDocId);
             if (bRet == false)
                 return false;
 
             //Das PDF zum Anhängen...
-            lDocId = DataMethods.glGetDBValue(oClientInfo, "PDFAppendDoc", sTablename, sWhere, 0, PublicEnums.wfEnumDataSources.DataSourceDatabase);
+            lDocId = DataMethods.glGetDBValue(oClientInfo, "PDFAppendDoc", sTablename, sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lDocId != 0)
                 bRet = bAddDocumentAppend(oClientInfo, lDocId);
             return bRet;

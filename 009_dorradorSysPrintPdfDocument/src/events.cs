@@ -31,7 +31,7 @@ namespace dorrador.Sys.Print.PdfDocument {
                 }
 
                 // The PDF file is named after the order number. A missing OrderID is read as 0.
-                sFileName = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", sOrderName, "OrderID=" + oEvent.get_lProp("OrderID", 0), "", PublicEnums.wfEnumDataSources.ConnectionPool);
+                sFileName = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", sOrderName, "OrderID=" + oEvent.get_lProp("OrderID", 0), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 var sHTML = oEvent.get_sProp("PageHTML", "");
 
                 var pdfDoc = new PDFDocument();

@@ -201,7 +201,7 @@ namespace dorrador.FrontendApp.ASPRegistration
         #region Logging
         public void LogSysEvent(string sMessage)
         {
-            LogSysEvent(sMessage, wfEnumEventLogEntryTypes.Error);
+            LogSysEvent(sMessage, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
         }
         public void LogSysEvent(string sMessage, wfEnumEventLogEntryTypes lEventType)
         {
@@ -225,7 +225,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 
         public void LogSysEvent(System.Exception oException, string sProlog)
         {
-            LogSysEvent(oException, sProlog, wfEnumEventLogEntryTypes.Error, wfEnumLogEventCategories.Other);
+            LogSysEvent(oException, sProlog, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, wfEnumLogEventCategories.Other);
         }
 
         public void LogSysEvent(System.Exception oException, string sProlog, wfEnumEventLogEntryTypes lEventType, wfEnumLogEventCategories lEventID)

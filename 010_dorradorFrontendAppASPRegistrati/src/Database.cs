@@ -145,7 +145,7 @@ namespace dorrador.FrontendApp.ASPRegistration
             catch
             {
                 // The log entry repeats the connection details without the password.
-                BasicFunctions.LogSysEvent("Error connecting:" + "Data Source=" + msServer + ";Initial Catalog=" + msDBName + ";User ID=" + this.moAdminInfo.sDBUser, "dorrador", wfEnumEventLogEntryTypes.wfEventError, 0);
+                BasicFunctions.LogSysEvent("Error connecting:" + "Data Source=" + msServer + ";Initial Catalog=" + msDBName + ";User ID=" + this.moAdminInfo.sDBUser, "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
             }
             // The outcome is recorded whether or not Open succeeded, and a failed attempt leaves
             // mbValid false.

@@ -10,7 +10,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Email;
 using wfXmlDocument = dorrador.Sys.Xml.XmlDocument;
 using wfXmlNode = dorrador.Sys.Xml.XmlNode;
-using wfXmlMethods = dorrador.Sys.Xml.XmlMethods;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.ASPRegistration {
 	public class DatabaseUser {
@@ -219,9 +219,9 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			string sRet;
 			Recordset ors;
 
-			int lPackageID = DataMethods.glGetDBValue(oClientInfo,"PackageID","tdHosting","ContactUserName=" + DataTools.gsStr2Sql(sUserName),0,PublicEnums.wfEnumDataSources.wfDSFixData);
+			int lPackageID = DataMethods.glGetDBValue(oClientInfo,"PackageID","tdHosting","ContactUserName=" + DataTools.gsStr2Sql(sUserName),0,PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-			msUserLanguage = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSUserLanguage'","",PublicEnums.wfEnumDataSources.wfDSSystemData);
+			msUserLanguage = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSUserLanguage'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 			if (msUserLanguage.bIsNullOrEmpty()) {
 				msUserLanguage = "D";
 			}
@@ -255,10 +255,10 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			sRet += "<Edition>" + ToolFunctions.gsDetermineEdition(lPackageID) + "<Edition>" + StringFunctions.vbCrLf();
 			sRet += "</tsUserEditions>" + StringFunctions.vbCrLf();
 			
-			if (DataMethods.gbDBExists(oClientInfo,"HostingID","tdHosting","ContactUserName=" + DataTools.gsStr2Sql(sUserName),PublicEnums.wfEnumDataSources.wfDSFixData)) {
+			if (DataMethods.gbDBExists(oClientInfo,"HostingID","tdHosting","ContactUserName=" + DataTools.gsStr2Sql(sUserName),PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
 				sRet = "<DlgParams>" + StringFunctions.vbCrLf();
 				sRet += "<tdHosting>" + StringFunctions.vbCrLf();
-				ors = DataMethods.grsGetDBRecordset(oClientInfo,"*","tdHosting","ContactUserName=" + DataTools.gsStr2Sql(sUserName),"","",PublicEnums.wfEnumDataSources.wfDSFixData);
+				ors = DataMethods.grsGetDBRecordset(oClientInfo,"*","tdHosting","ContactUserName=" + DataTools.gsStr2Sql(sUserName),"","",PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				sRet += DataTools.gsRecord2Xml(ors,true);
 				ors.Close();
 				sRet += "</tdHosting>" + StringFunctions.vbCrLf();
@@ -314,12 +314,12 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					msPWD = sUserPWD;
 				}
 				if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "DatabaseUser", "AddNewMasterUser", "", oDyn, ref sParams)) {
-					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return sParams;
 				}
 				// Write new Address
-				ors = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHosting", "HostingID=" + DataTypeFunctions.gsCStr(lHostingID), "", "", PublicEnums.wfEnumDataSources.wfDSFixData);
-				bHostingLogIn = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				ors = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHosting", "HostingID=" + DataTypeFunctions.gsCStr(lHostingID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				bHostingLogIn = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (bHostingLogIn) {
 					oHostingClientInfo = moCreateClientInfo(msGetAppName(oClientInfo));
 					Hosting.bCheckUserName(oHostingClientInfo, sUserName);
@@ -333,7 +333,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					}
 				}
 				// Gett Language
-				msUserLanguage = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSUserLanguage'","",PublicEnums.wfEnumDataSources.wfDSSystemData);
+				msUserLanguage = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSUserLanguage'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (msUserLanguage.bIsNullOrEmpty()) {
 					msUserLanguage = "D";
 				}
@@ -398,7 +398,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 								DataTools.gsStr2Sql(msFirstName) + "," +
 								DataTools.gsStr2Sql(msLastName);
 				sTableName = "INSERT INTO tsUsers (" + sFields + ") VALUES (" + sValues + ")";
-				DataMethods2.glDBExecute(oClientInfo,sTableName, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				DataMethods2.glDBExecute(oClientInfo,sTableName, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				//Adresse
 				lAddressNumber = 1;
@@ -436,16 +436,16 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				DataMethods2.glDBExecute(oClientInfo, sTableName);
 
 				//Customers
-				sCustomerGroup = DataMethods.gsGetDBValue(oClientInfo,"TOP 1 CustomerGroupName","tdCustomerGroups","","",PublicEnums.wfEnumDataSources.wfDSFixData);
-				sGroup = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='HostingCustomerGroup'",sCustomerGroup,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sCustomerGroup = DataMethods.gsGetDBValue(oClientInfo,"TOP 1 CustomerGroupName","tdCustomerGroups","","",PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				sGroup = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='HostingCustomerGroup'",sCustomerGroup,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (sGroup.bIsNullOrEmpty()) {
 					oClientInfo.LogSysEvent("There is no HostingCustomerGroup-entry in tsSettings!");
 				}
-				lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPaymentConditionID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPaymentConditionID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (lPaymentConditionID == 0) {
 					oClientInfo.LogSysEvent("There is no SaaSPaymentConditionID-entry in tsSettings!");
 				}
-				lPriceListID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPriceListID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lPriceListID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPriceListID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (lPriceListID == 0) {
 					oClientInfo.LogSysEvent("There is no SaaSPriceListID-entry in tsSettings!");
 				}
@@ -493,7 +493,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 						oClientInfo.LogSysEvent("wfASPRegistration.DatabaseUser.gsAddNewMasterUser:" + ex.Message);
 					}				
 				}
-				lRecordCount = DataMethods.glGetDBCount(oClientInfo,"tdContacts","AddressID=" + DataTypeFunctions.gsCStr(lAddressID),"*",PublicEnums.wfEnumDataSources.wfDSFixData);
+				lRecordCount = DataMethods.glGetDBCount(oClientInfo,"tdContacts","AddressID=" + DataTypeFunctions.gsCStr(lAddressID),"*",PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				sInitials = DataTypeFunctions.gsCStr(varNextID) + "." + lRecordCount.ToString() + ("1");
 				switch (StringFunctions.LCase(msAddrTitle)) {
@@ -538,17 +538,17 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				DataMethods2.glDBExecute(oClientInfo,sTableName);
 						
 				//SalesOrderContract
-				lContractType = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractType'",1,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lContractType = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractType'",1,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				lWelcomeID = RecordID.glGetNextRecordID(oClientInfo,"tdSalesOrderContracts");
 				sWelcomeName = StringFunctions.Left(BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo,"SAAS" + lWelcomeID.ToString(),"Contracts"),30);
 				sFields = "ContractID,ContractDesc,ContractNumber,ContractTypeName,CustomerID,OrderID,CancelID,StartDate,EndDate,Active,PositionType,AddheadText,CreationDate,CreationUser,DocumentsSent,DocumentsReceived,ContractVersionID";
 				sWelcomeDesc = StringFunctions.Left("SaaS " + msPackageName + " - " + msCompany,50);
-				string sContractTypeName = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractTypeName'","",PublicEnums.wfEnumDataSources.wfDSSystemData),10);
-				string nOrderID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSOrderID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData));
-				string nCancelID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSCancelID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData));
-				string nPositionType = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPositionType'",0,PublicEnums.wfEnumDataSources.wfDSSystemData));
-				sAddheadText = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSAddheadText'","",PublicEnums.wfEnumDataSources.wfDSSystemData);
-				lContractVersionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractVersionID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				string sContractTypeName = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractTypeName'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem),10);
+				string nOrderID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSOrderID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem));
+				string nCancelID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSCancelID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem));
+				string nPositionType = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPositionType'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem));
+				sAddheadText = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSAddheadText'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+				lContractVersionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractVersionID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				varEndDate = DateTime.MinValue;
 				// vertragsbeginn ist immer der erste im Monat
 				varStartDate = new DateTime(DateTime.Today.Year,DateTime.Today.Month,1);
@@ -579,17 +579,17 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				sTableName = "INSERT INTO tdSalesOrderContracts(" + sFields + ") VALUES (" + sValues + ")";
 				DataMethods2.glDBExecute(oClientInfo,sTableName);
 
-				sEmailSales  = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='Email_UserAccounts'","abo@portal.example",PublicEnums.wfEnumDataSources.wfDSSystemData);
-				DataMethods2.glDBExecute(oClientInfo,"INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(msUserInitials) + "," + sDatabaseName.gs2Sql()+ ")",PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sEmailSales  = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='Email_UserAccounts'","abo@portal.example",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+				DataMethods2.glDBExecute(oClientInfo,"INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(msUserInitials) + "," + sDatabaseName.gs2Sql()+ ")",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				DataTools.gbBuildInsertExpression(gsXml(),oClientInfo.sAppPath + "\\ie50\\useraccounts\\tableUserAccountData.xml",ref sFields,ref sValues,ref sParams);
 				if (sParams.bIsNotNullOrEmpty()) { 
 					return sParams;
 				}
-				lRecordID = DataMethods.glGetDBValue(oClientInfo,"MAX(ID)","tsUserAccountData","",0,PublicEnums.wfEnumDataSources.wfDSSystemData) + 1;
+				lRecordID = DataMethods.glGetDBValue(oClientInfo,"MAX(ID)","tsUserAccountData","",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem) + 1;
 				sTableName = "INSERT INTO tsUserAccountData(ID," + sFields + ") VALUES(" + lRecordID.ToString() + "," + sValues + ")";
-				if (DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDSSystemData) > 0) {
-					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserAccountCreated=1","ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDSSystemData);
-					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo,msUserInitials,msPWD)),"ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDSSystemData);
+				if (DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDataSourceSystem) > 0) {
+					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserAccountCreated=1","ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo,msUserInitials,msPWD)),"ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					
 					// Bruttopreis für die MasterMail ermitteln
 					string sBruttoPrice = msPackagePrice;
@@ -632,19 +632,19 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					if (msEdition.bIsNullOrEmpty()) {
 						msEdition = "x";
 					}
-					if (!DataMethods.gbDBExists(oClientInfo,"UserName","tsUserEditions","UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+					if (!DataMethods.gbDBExists(oClientInfo,"UserName","tsUserEditions","UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 						if (lMailType == 2) { 
 							sFields = "UserName,UserType,Edition";
 							sValues = msUserInitials.gs2Sql() +",0," + msEdition.gs2Sql();
 							sTableName = "INSERT INTO tsUserEditions (" + sFields + ") VALUES (" + sValues + ")";
-							DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDSSystemData);
+							DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 						}
 					} else { 	
 						sFields = "UserType=0" + ",Edition=" + msEdition.gs2Sql();
-						DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sFields,"UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDSSystemData);
+						DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sFields,"UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					}
 				}
-				lTransferBusinessLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSTransferBusinessLink'", 0, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lTransferBusinessLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSTransferBusinessLink'", 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				//Business-Track lead
 				if (lTransferBusinessLink == -1) {
 					//Create Lead in 60
@@ -665,7 +665,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					gSendMail(oClientInfo,msUserEmail,sSubject,sBody,true,1);
 				}
 				if (bHostingLogIn) {
-					Recordset orsuser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", PublicEnums.wfEnumDataSources.wfDSSystemData);
+					Recordset orsuser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					string sXmlData = "<tsUsers>" + DataTools.gsRecord2Xml(orsuser) + "</tsUsers>";
 					msUserID = Hosting.sCreateUser(oHostingClientInfo, sXmlData);
 					if (StringFunctions.Left(msUserID, 5) == "ERROR") {
@@ -677,7 +677,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				oDyn = new DynamicObject();
 				oDyn.set_Prop("DatabaseUserXML", gsXml());
 				if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "DatabaseUser", "AddNewMasterUser", "", oDyn, ref sParams)) {
-					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return sParams;
 				}
 				return "OK";
@@ -711,7 +711,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				msPackageName = ToolFunctions.gsGetPackageName(mlPackageID);
 				mbNewsHTMLFormat = true;
 				if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "DatabaseUser", "AddNewDatabaseUser", "", oDyn, ref sParams)) {
-					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return sParams;
 				}
 				if (msUserID.bIsNullOrEmpty()){
@@ -720,7 +720,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				else if (msUserID.Length < 2){
 				 return Dictionary.gsTranslate(oClientInfo,"Der Benutzernamen muss mindestens 2 Zeichen lang sein!");
 				}
-				bHostingLogIn = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				bHostingLogIn = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (bHostingLogIn) {
 					oHostingClientInfo = moCreateClientInfo(msGetAppName(oClientInfo));
 					if (!Hosting.bCheckUserName(oHostingClientInfo, msUserID)) { 
@@ -728,7 +728,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 						return Dictionary.gsTranslate(oClientInfo, "Leider ist dieser Benutzername bereits vergeben. Wir bitten Sie daher, einen anderen Benutzernamen zu wählen!");
 					}
 				} else { 
-					if (DataMethods.gbDBExists(oClientInfo,"UserName","tsUsers","UserName=" + DataTools.gsStr2Sql(msUserID),PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+					if (DataMethods.gbDBExists(oClientInfo,"UserName","tsUsers","UserName=" + DataTools.gsStr2Sql(msUserID),PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 						return Dictionary.gsTranslate(oClientInfo,"Leider ist dieser Benutzername bereits vergeben. Wir bitten Sie daher, einen anderen Benutzernamen zu wählen!");
 					}
 				}
@@ -741,7 +741,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				if (BasicFunctions.gbCheckEmailAdress(msUserEmail) == false){
 					return Dictionary.gsTranslate(oClientInfo,"Sie haben keine gültige E-Mailadresse angegeben!");
 				}
-				if (DataMethods.gbDBExists(oClientInfo,"UserEMail","tsUsers",("UserEMail=" + msUserEmail.gs2Sql()),PublicEnums.wfEnumDataSources.wfDSSystemData)){
+				if (DataMethods.gbDBExists(oClientInfo,"UserEMail","tsUsers",("UserEMail=" + msUserEmail.gs2Sql()),PublicEnums.wfEnumDataSources.wfDataSourceSystem)){
 					return Dictionary.gsTranslate(oClientInfo,"Leider ist diese E-Mail-Adresse bereits vergeben. Wir bitten Sie daher, eine andere E-Mail-Adresse zu wählen!");
 				}
 
@@ -774,21 +774,21 @@ namespace dorrador.FrontendApp.ASPRegistration {
 								DataTools.gsStr2Sql(msUserPhone) + "," +
 								DataTools.gsStr2Sql(msFaxNr);
 				sTableName = "INSERT INTO tsUsers (" + sFields + ") VALUES (" + sValues + ")";
-				DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				// Write Email-Adress of sales..
-				sEmailSales  = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='Email_UserAccounts'","abo@portal.example",PublicEnums.wfEnumDataSources.wfDSSystemData);
-				DataMethods2.glDBExecute(oClientInfo,"INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(msUserInitials) + "," + sDatabaseName.gs2Sql()+ ")",PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sEmailSales  = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='Email_UserAccounts'","abo@portal.example",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+				DataMethods2.glDBExecute(oClientInfo,"INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(msUserInitials) + "," + sDatabaseName.gs2Sql()+ ")",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				DataTools.gbBuildInsertExpression(gsXml(),oClientInfo.sAppPath + "\\ie50\\useraccounts\\tableUserAccountData.xml",ref sFields,ref sValues,ref sParams);
 				if (sParams.bIsNotNullOrEmpty()) { 
 					return sParams;
 				}
-				lRecordID = DataMethods.glGetDBValue(oClientInfo,"MAX(ID)","tsUserAccountData","",0,PublicEnums.wfEnumDataSources.wfDSSystemData) + 1;
+				lRecordID = DataMethods.glGetDBValue(oClientInfo,"MAX(ID)","tsUserAccountData","",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem) + 1;
 				sTableName = "INSERT INTO tsUserAccountData(ID," + sFields + ") VALUES(" + lRecordID.ToString() + "," + sValues + ")";
-				if (DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDSSystemData) > 0) {
-					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserAccountCreated=1","ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDSSystemData);
-					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo,msUserInitials,msPWD)),"ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDSSystemData);
+				if (DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDataSourceSystem) > 0) {
+					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserAccountCreated=1","ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo,msUserInitials,msPWD)),"ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 			
 					// Welcome Mail 
 					if (StringFunctions.LCase(msAddrTitle) == "herr") {
@@ -810,16 +810,16 @@ namespace dorrador.FrontendApp.ASPRegistration {
 						sUserEdition = "x";
 					}
 					// Write Edition
-					if (!DataMethods.gbDBExists(oClientInfo,"UserName","tsUserEditions","UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+					if (!DataMethods.gbDBExists(oClientInfo,"UserName","tsUserEditions","UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 						if (lUserType == 0) { 
 							sFields = "UserName,UserType,Edition";
 							sValues = msUserInitials.gs2Sql() +",0," + sUserEdition.gs2Sql();
 							sTableName = "INSERT INTO tsUserEditions (" + sFields + ") VALUES (" + sValues + ")";
-							DataMethods2.glDBExecute(oClientInfo, sTableName, PublicEnums.wfEnumDataSources.wfDSSystemData);
+							DataMethods2.glDBExecute(oClientInfo, sTableName, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 						}
 					} else { 
 						sFields = "UserType=0" + ",Edition=" + sUserEdition.gs2Sql();
-						DataMethods2.glDBUpdate(oClientInfo,"tsUserEditions",sFields,"UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDSSystemData);
+						DataMethods2.glDBUpdate(oClientInfo,"tsUserEditions",sFields,"UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					}
 				}
 		//Write in DatabaseUsers
@@ -833,7 +833,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				//Userdata für Contact und Employee
 				mCreateUserData(oClientInfo,msUserID);
 				if (bHostingLogIn) {
-				Recordset orsuser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", PublicEnums.wfEnumDataSources.wfDSSystemData);
+				Recordset orsuser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					string sXmlData = "<tsUsers>" + DataTools.gsRecord2Xml(orsuser) + "</tsUsers>";
 					msUserID = Hosting.sCreateUser(oHostingClientInfo, sXmlData);
 					ClientLogin.gbLogoff(oHostingClientInfo);
@@ -844,7 +844,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				oDyn = new DynamicObject();
 				oDyn.set_Prop("DatabaseUserXML", gsXml());
 				if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "DatabaseUser", "AddNewDatabaseUser", "", oDyn, ref sParams)) {
-					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return sParams;
 				}
 				return "OK";
@@ -854,7 +854,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		}
 
 		private bool mbInitFromGeneralProperties(ClientInfo oClientInfo) { 
-			Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo,"PropertyName,PropertyValue","tdGeneralProperties","FiscalYear=0 AND DivisionNr=0","","",PublicEnums.wfEnumDataSources.wfDSFixData);
+			Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo,"PropertyName,PropertyValue","tdGeneralProperties","FiscalYear=0 AND DivisionNr=0","","",PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while(!ors.EOF) {
 				switch (ors.get_Item("PropertyName").sValue) {
 					case "Street":
@@ -881,7 +881,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			string sVal;
 
 			// Read Infos from Usertable
-			ors = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsUsers","UserName=" + DataTools.gsStr2Sql(sUserName),"","",PublicEnums.wfEnumDataSources.wfDSSystemData);
+			ors = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsUsers","UserName=" + DataTools.gsStr2Sql(sUserName),"","",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 			if (ors.EOF) {
 				ors.Close();
 				return false;
@@ -1081,7 +1081,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			//<---- End Umlaut transformation
 
 			string sLikeInitials = StringFunctions.Replace(sArgInitials,"_","[_]",true);
-			Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo,"UserInitials","tsUsers","UserInitials LIKE " + (sLikeInitials + "___").gs2Sql(),"","UserInitials",PublicEnums.wfEnumDataSources.wfDSSystemData);
+			Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo,"UserInitials","tsUsers","UserInitials LIKE " + (sLikeInitials + "___").gs2Sql(),"","UserInitials",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			int nVal;
 			var nLastVal = 0;
@@ -1103,11 +1103,11 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		}
 
 		public string gsGetInitialsByUserName(ClientInfo oClientInfo,string sLogIn) {
-			return DataMethods.gsGetDBValue(oClientInfo,"UserInitials","tsUsers","UserName=" + sLogIn.gs2Sql(),"",PublicEnums.wfEnumDataSources.wfDSSystemData);
+			return DataMethods.gsGetDBValue(oClientInfo,"UserInitials","tsUsers","UserName=" + sLogIn.gs2Sql(),"",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 		}
 
 		public string gsGetUserNameByInitials(ClientInfo oClientInfo,string sUserIni) {
-			return DataMethods.gsGetDBValue(oClientInfo,"UserName","tsUsers","UserInitials=" + sUserIni.gs2Sql(),"",PublicEnums.wfEnumDataSources.wfDSSystemData);
+			return DataMethods.gsGetDBValue(oClientInfo,"UserName","tsUsers","UserInitials=" + sUserIni.gs2Sql(),"",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 		}
 
 		public string gsGetPasswordbyLogIn(ClientInfo oClientInfo,string sLogIn) {
@@ -1177,7 +1177,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			DynamicObject oDyn;
 
 			strCurWebRoot = SysOptions.get_sWebRootName(false,oClientInfo.sAppName);
-			sProdServer = DataMethods.gsGetDBValue(oClientInfo,"Guid","tdHosting","HostingID=" + lHostingID.ToString(),"",PublicEnums.wfEnumDataSources.wfDSFixData);
+			sProdServer = DataMethods.gsGetDBValue(oClientInfo,"Guid","tdHosting","HostingID=" + lHostingID.ToString(),"",PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			sBodyAdd = "Der Vertrag wird geschlossen mit der dorrador International GmbH, Musterstraße 1,"  + StringFunctions.vbCrLf() + "12345 Musterstadt, vertreten durch die Geschäftsführer Max Mustermann, Erika Mustermann. Er kommt zustande, wenn" + StringFunctions.vbCrLf() + "die dorrador International GmbH dem Kunden die Registrierungsbestätigung und das" + StringFunctions.vbCrLf() + "Passwort für den Zugang zugesendet hat." + StringFunctions.vbCrLf() + StringFunctions.vbCrLf() + "Für den Vertrag gelten die Allgemeinen Nutzungsbedingungen der dorrador International GmbH" + StringFunctions.vbCrLf() + "für die Nutzung von ASP-Diensten. Diese enthalten wichtige Informationen, u.a. zu" + StringFunctions.vbCrLf() + StringFunctions.vbCrLf() + "-  den Merkmalen der zu erbringenden Dienstleistungen," + StringFunctions.vbCrLf() + "-  zur Laufzeit des Vertrages und den Kündigungsbedingungen," + StringFunctions.vbCrLf() + "-  zu den Einzelheiten der Zahlung und Erfüllung," + StringFunctions.vbCrLf() + "-  zu den sonstigen Kosten," + StringFunctions.vbCrLf() + "-  zu Gewährleistungsbedingungen" + StringFunctions.vbCrLf() + "-  und Leistungsvorbehalten" + StringFunctions.vbCrLf() + StringFunctions.vbCrLf() + "Nehmen Sie die Allgemeinen Nutzungsbedingungen daher bitte unbedingt zur Kenntnis. Sie sind" + StringFunctions.vbCrLf() + "dieser E-Mail als Anlage beigefügt." + StringFunctions.vbCrLf() + StringFunctions.vbCrLf() + "Die Anmeldung können Sie ohne Angabe von Gründen innerhalb von 2 Wochen gegenüber der " + StringFunctions.vbCrLf() + "dorrador International GmbH, Musterstraße 1, 12345 Musterstadt schriftlich" + StringFunctions.vbCrLf() + "widerrufen. Die Frist beginnt, nachdem wir Ihnen die Registrierungsbestätigung zusammen mit" + StringFunctions.vbCrLf() + "weiteren Hinweisen per E-Mail zugesandt haben. Das Widerrufsrecht erlischt, wenn wir mit der" + StringFunctions.vbCrLf() + "Ausführung der Dienstleistungen mit Ihrer Zustimmung vor Ende der Widerrufsfrist begonnen" + StringFunctions.vbCrLf() + "haben oder Sie die Ausführung selbst veranlaßt haben.";
 			Dictionary.gsTranslate(oClientInfo,sBodyAdd);
 			if (bHTMLMailFormat) { 
@@ -1298,7 +1298,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				strBody = strBody + "<TR><TD>" + Dictionary.gsTranslate(oClientInfo,"Benutzerkennung:") + "&nbsp;" + sLogIn + "</TD><TD></TD></TR>";
 				
 				strBody = strBody + "<TR><TD>" + Dictionary.gsTranslate(oClientInfo,"Sprache:") + "&nbsp;" + 
-					DataMethods.gsGetDBValue(oClientInfo,"UserLanguage","tsUserAccountData","UserLogin=" + sLogIn.gs2Sql() + " AND UserAccountCreated=1","D",PublicEnums.wfEnumDataSources.wfDSSystemData) + "</TD><TD></TD></TR>";
+					DataMethods.gsGetDBValue(oClientInfo,"UserLanguage","tsUserAccountData","UserLogin=" + sLogIn.gs2Sql() + " AND UserAccountCreated=1","D",PublicEnums.wfEnumDataSources.wfDataSourceSystem) + "</TD><TD></TD></TR>";
 
 				strBody = strBody + "<TR><TD>" + Dictionary.gsTranslate(oClientInfo,"Anrede:") + "&nbsp;" + oMember.get_sProp("UserTitle") + "</TD><TD></TD></TR>";
 				strBody = strBody + "<TR><TD>" + Dictionary.gsTranslate(oClientInfo,"Titel:") + "&nbsp;" + oMember.get_sProp("UserProfession") + "</TD><TD></TD></TR>";
@@ -1333,7 +1333,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			oDyn.set_Prop("DatabaseUser", this);
 			oDyn.set_Prop("Body", strBody);
 			if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "DatabaseUser", "CreateEmailBody", "", oDyn, ref sParams)) {
-				oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+				oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return sParams;
 			}
 			strBody = oDyn.get_sProp("Body");
@@ -1399,7 +1399,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		oDyn.set_Prop("DatabaseUser", this);
 		oDyn.set_Prop("Body", strBody);
 		if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "DatabaseUser", "CreateEmailBodyPwdMail", "", oDyn, ref sParams)) {
-			oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+			oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 			return sParams;
 		}
 		strBody = oDyn.get_sProp("Body");
@@ -1412,9 +1412,9 @@ namespace dorrador.FrontendApp.ASPRegistration {
 
 			sBCC = "";
 			if (lMailType == 0) {
-				sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Welcome'", "", PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Welcome'", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (sFrom.bIsNullOrEmpty()) {
-					sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Abo'", "abo@portal.example", PublicEnums.wfEnumDataSources.wfDSSystemData);
+					sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Abo'", "abo@portal.example", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				}
 				sBCC = "abo@portal.example";
 				if (sFrom.bIsNotNullOrEmpty() && sFrom != "abo@portal.example") {
@@ -1423,7 +1423,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				sTo = sEmail;
 			} else {
 				sFrom = sEmail;
-				sTo = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccounts'", "abo@portal.example", PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sTo = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccounts'", "abo@portal.example", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 			}
 			var oEmailClient = oEmail;
 			if (bHTMLFormat) { 
@@ -1469,7 +1469,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		}
 
 		private string msCheckUserID(ClientInfo oClientInfo, string sUserID) {
-			if (DataMethods.gbDBExists(oClientInfo,"UserName","tsUsers","UserName=" + DataTools.gsStr2Sql(sUserID),PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+			if (DataMethods.gbDBExists(oClientInfo,"UserName","tsUsers","UserName=" + DataTools.gsStr2Sql(sUserID),PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 				sUserID = StringFunctions.ReplaceFirst(sUserID,"Admin","",true);
 				if (sUserID.Substring(0, 1) == "_") {
 					sUserID = "Admin1" + sUserID;
@@ -1483,7 +1483,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		}
 
 		private string msCheckUserID2(ClientInfo oClientInfo, string sUserID) {
-			if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserID), PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+			if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserID), PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 				if (DataTypeFunctions.IsNumeric(StringFunctions.Right(sUserID, 1))) {
 					string sTestUserID;
 					int lHelp = DataTypeFunctions.glCInt(StringFunctions.Right(sUserID, 1)) + 1;
@@ -1507,7 +1507,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		}
 
 		private static string msCheckUserIDShared(ClientInfo oClientInfo, string sUserID) {
-			if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserID), PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+			if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserID), PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 				string sTestUserID;
 				if (DataTypeFunctions.IsNumeric(StringFunctions.Right(sUserID, 1))) {
 					int lHelp = DataTypeFunctions.glCInt(StringFunctions.Right(sUserID, 1)) + 1;
@@ -1531,7 +1531,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			string sEmployeeNumber;
 			int lSex;
 
-			if (DataMethods.gbDBExists(oClientInfo,"UserName","tsUsers","UserName=" + DataTools.gsStr2Sql(msUserID),PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+			if (DataMethods.gbDBExists(oClientInfo,"UserName","tsUsers","UserName=" + DataTools.gsStr2Sql(msUserID),PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 				
 				varNextID = BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo,"*","Addresses");
 				lAddressID = RecordID.glGetNextRecordID(oClientInfo,"tdAddresses");
@@ -1636,7 +1636,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		
 		private bool mbCheckEmployeeGroup(ClientInfo oClientInfo, string sGroupName) {
 			string sSQL;
-				if (!DataMethods.gbDBExists(oClientInfo,"EmployeeGroupName","tdEmployeeGroups","EmployeeGroupName=" + DataTools.gsStr2Sql(sGroupName),PublicEnums.wfEnumDataSources.wfDSFixData)) {
+				if (!DataMethods.gbDBExists(oClientInfo,"EmployeeGroupName","tdEmployeeGroups","EmployeeGroupName=" + DataTools.gsStr2Sql(sGroupName),PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
       sSQL = "INSERT INTO tdEmployeeGroups(EmployeeGroupName, EmployeeGroupDesc) VALUES (" +
              DataTools.gsStr2Sql(sGroupName) + "," +
              DataTools.gsStr2Sql(sGroupName) + ")";
@@ -1646,7 +1646,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 		}
 
         private string msGetAppName(ClientInfo oClientInfo) {
-            string sAppName = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingAppName'", "dorrador", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSSystemData);
+            string sAppName = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingAppName'", "dorrador", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return sAppName;
         }
 
@@ -1779,7 +1779,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
                 sEditions = "x";
             sSQL = "Edition=" + DataTools.gsStr2Sql(sEditions);
             if (sSQL.bIsNotNullOrEmpty())
-                DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sSQL, "Username = " + DataTools.gsStr2Sql(sUserInitials), PublicEnums.wfEnumDataSources.wfDSSystemData);
+                DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sSQL, "Username = " + DataTools.gsStr2Sql(sUserInitials), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return true;
         }
 
@@ -1861,12 +1861,12 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					msPWD = sUserPwd;
 				}
 				if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "DatabaseUser", "AddNewMasterUser", "", oDyn, ref sParams)) {
-					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return sParams;
 				}
 				// Write new Address
-				ors = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHosting", "HostingID=" + DataTypeFunctions.gsCStr(lHostingID), "", "", PublicEnums.wfEnumDataSources.wfDSFixData);
-				bHostingLogIn = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				ors = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHosting", "HostingID=" + DataTypeFunctions.gsCStr(lHostingID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				bHostingLogIn = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (bHostingLogIn) {
 					oHostingClientInfo = moCreateClientInfo(msGetAppName(oClientInfo));
 					Hosting.bCheckUserName(oHostingClientInfo, sUserName);
@@ -1880,7 +1880,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					}
 				}
 				// Gett Language
-				msUserLanguage = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSUserLanguage'","",PublicEnums.wfEnumDataSources.wfDSSystemData);
+				msUserLanguage = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSUserLanguage'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (msUserLanguage.bIsNullOrEmpty()) {
 					msUserLanguage = "D";
 				}
@@ -1944,7 +1944,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 								DataTools.gsStr2Sql(msFirstName) + "," +
 								DataTools.gsStr2Sql(msLastName);
 				sTableName = "INSERT INTO tsUsers (" + sFields + ") VALUES (" + sValues + ")";
-				DataMethods2.glDBExecute(oClientInfo,sTableName, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				DataMethods2.glDBExecute(oClientInfo,sTableName, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				//Adresse
 				lAddressNumber = 1;
@@ -1977,16 +1977,16 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				DataMethods2.glDBExecute(oClientInfo, sTableName); 
 
 				//Customers
-				sCustomerGroup = DataMethods.gsGetDBValue(oClientInfo,"TOP 1 CustomerGroupName","tdCustomerGroups","","",PublicEnums.wfEnumDataSources.wfDSFixData);
-				sGroup = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='HostingCustomerGroup'",sCustomerGroup,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sCustomerGroup = DataMethods.gsGetDBValue(oClientInfo,"TOP 1 CustomerGroupName","tdCustomerGroups","","",PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				sGroup = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='HostingCustomerGroup'",sCustomerGroup,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (sGroup.bIsNullOrEmpty()) {
 					oClientInfo.LogSysEvent("There is no HostingCustomerGroup-entry in tsSettings!");
 				}
-				lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPaymentConditionID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPaymentConditionID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (lPaymentConditionID == 0) {
 					oClientInfo.LogSysEvent("There is no SaaSPaymentConditionID-entry in tsSettings!");
 				}
-				lPriceListID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPriceListID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lPriceListID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPriceListID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (lPriceListID == 0) {
 					oClientInfo.LogSysEvent("There is no SaaSPriceListID-entry in tsSettings!");
 				}
@@ -2032,7 +2032,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					oClientInfo.LogSysEvent("wfASPRegistration.DatabaseUser.gsAddNewMasterUser:" + ex.Message);
 				}				
 
-				lRecordCount = DataMethods.glGetDBCount(oClientInfo,"tdContacts","AddressID=" + DataTypeFunctions.gsCStr(lAddressID),"*",PublicEnums.wfEnumDataSources.wfDSFixData);
+				lRecordCount = DataMethods.glGetDBCount(oClientInfo,"tdContacts","AddressID=" + DataTypeFunctions.gsCStr(lAddressID),"*",PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				string sInitToND = varNextID + "." + lRecordCount.ToString() + ("1");
 
 				switch (StringFunctions.LCase(msAddrTitle)) {
@@ -2082,12 +2082,12 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				sWelcomeName = StringFunctions.Left(BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo,"SAAS" + lWelcomeID.ToString(),"Contracts"),30);
 				sFields = "ContractID,ContractDesc,ContractNumber,ContractTypeName,CustomerID,OrderID,CancelID,StartDate,EndDate,Active,PositionType,AddheadText,CreationDate,CreationUser,DocumentsSent,DocumentsReceived,ContractVersionID";
 				sWelcomeDesc = StringFunctions.Left("SaaS " + msPackageName + " - " + msCompany,50);
-				string sContractTypeName = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractTypeName'","",PublicEnums.wfEnumDataSources.wfDSSystemData),10);
-				string nOrderID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSOrderID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData));
-				string nCancelID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSCancelID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData));
-				string nPositionType = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPositionType'",0,PublicEnums.wfEnumDataSources.wfDSSystemData));
-				sAddheadText = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSAddheadText'","",PublicEnums.wfEnumDataSources.wfDSSystemData);
-				lContractVersionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractVersionID'",0,PublicEnums.wfEnumDataSources.wfDSSystemData);
+				string sContractTypeName = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractTypeName'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem),10);
+				string nOrderID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSOrderID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem));
+				string nCancelID = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSCancelID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem));
+				string nPositionType = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSPositionType'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem));
+				sAddheadText = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSAddheadText'","",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+				lContractVersionID = DataMethods.glGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='SaaSContractVersionID'",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				varEndDate = DateTime.MinValue;
 				// vertragsbeginn ist immer der erste im Monat
 				varStartDate = new DateTime(DateTime.Today.Year,DateTime.Today.Month,1);
@@ -2118,18 +2118,18 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				sTableName = "INSERT INTO tdSalesOrderContracts(" + sFields + ") VALUES (" + sValues + ")";
 				DataMethods2.glDBExecute(oClientInfo,sTableName);
 
-				sEmailSales  = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='Email_UserAccounts'","abo@portal.example",PublicEnums.wfEnumDataSources.wfDSSystemData);
-				DataMethods2.glDBExecute(oClientInfo,"INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(msUserInitials) + "," + sDatabaseName.gs2Sql()+ ")",PublicEnums.wfEnumDataSources.wfDSSystemData);
+				sEmailSales  = DataMethods.gsGetDBValue(oClientInfo,"SettingValue","tsSettings","Setting='Email_UserAccounts'","abo@portal.example",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+				DataMethods2.glDBExecute(oClientInfo,"INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(msUserInitials) + "," + sDatabaseName.gs2Sql()+ ")",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				
 				DataTools.gbBuildInsertExpression(gsXml(),oClientInfo.sAppPath + "\\ie50\\useraccounts\\tableUserAccountData.xml",ref sFields,ref sValues,ref sParams);
 				if (sParams.bIsNotNullOrEmpty()) { 
 					return sParams;
 				}
-				lRecordID = DataMethods.glGetDBValue(oClientInfo,"MAX(ID)","tsUserAccountData","",0,PublicEnums.wfEnumDataSources.wfDSSystemData) + 1;
+				lRecordID = DataMethods.glGetDBValue(oClientInfo,"MAX(ID)","tsUserAccountData","",0,PublicEnums.wfEnumDataSources.wfDataSourceSystem) + 1;
 				sTableName = "INSERT INTO tsUserAccountData(ID," + sFields + ") VALUES(" + lRecordID.ToString() + "," + sValues + ")";
-				if (DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDSSystemData) > 0) {
-					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserAccountCreated=1","ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDSSystemData);
-					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo,msUserInitials,msPWD)),"ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDSSystemData);
+				if (DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDataSourceSystem) > 0) {
+					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserAccountCreated=1","ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+					DataMethods2.glDBUpdate(oClientInfo,"tsUserAccountData","UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo,msUserInitials,msPWD)),"ID=" + lRecordID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					
 					// Bruttopreis für die MasterMail ermitteln
 					string sBruttoPrice = msPackagePrice;
@@ -2173,19 +2173,19 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					if (msEdition.bIsNullOrEmpty()) {
 						msEdition = "x";
 					}
-					if (!DataMethods.gbDBExists(oClientInfo,"UserName","tsUserEditions","UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDSSystemData)) {
+					if (!DataMethods.gbDBExists(oClientInfo,"UserName","tsUserEditions","UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
 						if (lMailType == 2) { 
 							sFields = "UserName,UserType,Edition";
 							sValues = msUserInitials.gs2Sql() +",0," + msEdition.gs2Sql();
 							sTableName = "INSERT INTO tsUserEditions (" + sFields + ") VALUES (" + sValues + ")";
-							DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDSSystemData);
+							DataMethods2.glDBExecute(oClientInfo,sTableName,PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 						}
 					} else { 	
 						sFields = "UserType=0" + ",Edition=" + msEdition.gs2Sql();
-						DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sFields,"UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDSSystemData);
+						DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sFields,"UserName=" + msUserInitials.gs2Sql(),PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					}
 				}
-				lTransferBusinessLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSTransferBusinessLink'", 0, PublicEnums.wfEnumDataSources.wfDSSystemData);
+				lTransferBusinessLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSTransferBusinessLink'", 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				//Business-Track lead
 				if (lTransferBusinessLink == -1) {
 					//Create Lead in 60
@@ -2204,7 +2204,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 					gSendMail(oClientInfo,msUserEmail,sSubject,sBody,true,1);
 				}
 				if (bHostingLogIn) {
-					Recordset orsuser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", PublicEnums.wfEnumDataSources.wfDSSystemData);
+					Recordset orsuser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					string sXmlData = "<tsUsers>" + DataTools.gsRecord2Xml(orsuser) + "</tsUsers>";
 					msUserID = Hosting.sCreateUser(oHostingClientInfo, sXmlData);
 					if (StringFunctions.Left(msUserID, 5) == "ERROR") {
@@ -2216,7 +2216,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				oDyn = new DynamicObject();
 				oDyn.set_Prop("DatabaseUserXML", gsXml());
 				if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "DatabaseUser", "AddNewMasterUser", "", oDyn, ref sParams)) {
-					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorCritical);
+					oClientInfo.oErrors.bAdd(0, sParams, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return sParams;
 				}
 				return "OK";

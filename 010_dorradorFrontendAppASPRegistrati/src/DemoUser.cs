@@ -2,9 +2,8 @@ using System;
 using System.Security.Cryptography;
 using System.Threading;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Email;
-using dorrador.Sys.File;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -218,13 +217,13 @@ namespace dorrador.FrontendApp.ASPRegistration
 						return Dictionary.gsTranslate(oClientInfo, "Bitte verwenden Sie im Benutzernamen keine Sonderzeichen");
 				}
 				bool bSaaS;
-				bSaaS = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, wfEnumDataSources.dsDorradorUser);
+				bSaaS = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='SaaSStoreUserInside'", false, wfEnumDataSources.wfDataSourceSystem);
 				if (bSaaS) {
 					if (Hosting.bCheckUserName(oClientInfo, msUserID) == false)
 						return Dictionary.gsTranslate(oClientInfo, "Bitte wählen Sie einen anderen Benutzernamen!");
 				}
 				else {
-					if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), wfEnumDataSources.dsDorradorUser) == true)
+					if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), wfEnumDataSources.wfDataSourceSystem) == true)
 						return Dictionary.gsTranslate(oClientInfo, "Bitte wählen Sie einen anderen Benutzernamen!");
 				}
 				if (msUserLanguage.bIsNullOrEmpty())
@@ -242,12 +241,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 				sErp = "UserName,UserPWD,UserDesc,UserInitials,UserEMail,UserLanguage,UserNewsletter,UserAddrTitle";
 				sBody = DataTools.gsStr2Sql(msUserID) + "," + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo, msUserInitials, msPWD)) + "," + DataTools.gsStr2Sql(StringFunctions.Left(msFirstName + " " + msLastName, 50)) + "," + DataTools.gsStr2Sql(msUserInitials) + "," + DataTools.gsStr2Sql(StringFunctions.Left(msEmail, 100)) + "," + DataTools.gsStr2Sql(msUserLanguage) + "," + DataTypeFunctions.glCInt(mbNewsletter).ToString() + "," + DataTools.gsStr2Sql(StringFunctions.Left(msUserTitle, 6));
 				sQuery = "INSERT INTO tsUsers (" + sErp + ") VALUES (" + sBody + ")";
-				DataMethods2.glDBExecute(oClientInfo, sQuery, wfEnumDataSources.dsDorradorUser);
+				DataMethods2.glDBExecute(oClientInfo, sQuery, wfEnumDataSources.wfDataSourceSystem);
 				string sNewUserInitials = msUserInitials;
-				sDatabase = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='DemoDB_UserAccounts'", "wfData", wfEnumDataSources.dsDorradorUser);
-				string sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='Email_UserAccounts'", "abo@dorrador.example", wfEnumDataSources.dsDorradorUser);
-				string sNewEditions = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='UsrAccntDemoEdition'", "CRM511,WWS8191,ECO511,CMS511,MIS511,PPS511,HRM511,POS511,FMS511", wfEnumDataSources.dsDorradorUser);
-				DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(sNewUserInitials) + "," + DataTools.gsStr2Sql(sDatabase) + ")", wfEnumDataSources.dsDorradorUser);
+				sDatabase = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='DemoDB_UserAccounts'", "wfData", wfEnumDataSources.wfDataSourceSystem);
+				string sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='Email_UserAccounts'", "abo@dorrador.example", wfEnumDataSources.wfDataSourceSystem);
+				string sNewEditions = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='UsrAccntDemoEdition'", "CRM511,WWS8191,ECO511,CMS511,MIS511,PPS511,HRM511,POS511,FMS511", wfEnumDataSources.wfDataSourceSystem);
+				DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsUserDatabases (UserID,DatabaseName) VALUES (" + DataTools.gsStr2Sql(sNewUserInitials) + "," + DataTools.gsStr2Sql(sDatabase) + ")", wfEnumDataSources.wfDataSourceSystem);
 				if (StringFunctions.Len(msCompany) > 50)
 					sCompany = StringFunctions.Left(sCompany, 50);
 				if (StringFunctions.Len(msUserPhone) > 20)
@@ -257,11 +256,11 @@ namespace dorrador.FrontendApp.ASPRegistration
 				if (sInsertError.bIsNotNullOrEmpty()) {
 					return sInsertError;
 				}
-				lUserID = DataMethods.glGetDBValue(oClientInfo, "MAX(ID)", "tsUserAccountData", "", 0, wfEnumDataSources.dsDorradorUser) + 1;
+				lUserID = DataMethods.glGetDBValue(oClientInfo, "MAX(ID)", "tsUserAccountData", "", 0, wfEnumDataSources.wfDataSourceSystem) + 1;
 				sQuery = "INSERT INTO tsUserAccountData(ID," + sErp + ") VALUES(" + lUserID + "," + sBody + ")";
-				if ((DataMethods2.glDBExecute(oClientInfo, sQuery, wfEnumDataSources.dsDorradorUser) > 0)) {
-					DataMethods2.glDBUpdate(oClientInfo, "tsUserAccountData", "UserAccountCreated=1", "ID=" + lUserID, wfEnumDataSources.dsDorradorUser);
-					DataMethods2.glDBUpdate(oClientInfo, "tsUserAccountData", "UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo, msUserInitials, msPWD)), "ID=" + lUserID, wfEnumDataSources.dsDorradorUser);
+				if ((DataMethods2.glDBExecute(oClientInfo, sQuery, wfEnumDataSources.wfDataSourceSystem) > 0)) {
+					DataMethods2.glDBUpdate(oClientInfo, "tsUserAccountData", "UserAccountCreated=1", "ID=" + lUserID, wfEnumDataSources.wfDataSourceSystem);
+					DataMethods2.glDBUpdate(oClientInfo, "tsUserAccountData", "UserPwd=" + DataTools.gsStr2Sql(UserPwd.gsGetPWDHash(oClientInfo, msUserInitials, msPWD)), "ID=" + lUserID, wfEnumDataSources.wfDataSourceSystem);
 					sSubject = "Ihre Zugangsdaten zur dorrador Demo";
 					if (oMember.get_sProp("UserTitle", "").bIsNullOrEmpty())
 						oMember.set_Prop("UserTitle", "Herr/Frau");
@@ -286,17 +285,17 @@ namespace dorrador.FrontendApp.ASPRegistration
 					sDirect = gsCreateBody(oClientInfo, sBody, msUserID, msPWD, lUserType, 0, mbNewsHTMLFormat, "dorrador");
 					if (bSendConfirmationEmail)
 						gSendMail(oClientInfo, msEmail, sSubject, sDirect, mbNewsHTMLFormat, 0);
-					if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUserEditions", "UserName=" + msUserInitials.gs2Sql(), wfEnumDataSources.dsDorradorUser) == false) {
+					if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsUserEditions", "UserName=" + msUserInitials.gs2Sql(), wfEnumDataSources.wfDataSourceSystem) == false) {
 						if (lUserType == 1) {
 							sErp = "UserName,UserType,Edition";
 							sBody = msUserInitials.gs2Sql() + ",0," + sNewEditions.gs2Sql();
 							sQuery = "INSERT INTO tsUserEditions (" + sErp + ") VALUES (" + sBody + ")";
-							DataMethods2.glDBExecute(oClientInfo, sQuery, wfEnumDataSources.dsDorradorUser);
+							DataMethods2.glDBExecute(oClientInfo, sQuery, wfEnumDataSources.wfDataSourceSystem);
 						}
 					}
 					else {
 						sQuery = "UserType=0,Edition=" + sNewEditions.gs2Sql();
-						DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sQuery, "UserName=" + msUserInitials.gs2Sql(), wfEnumDataSources.dsDorradorUser);
+						DataMethods2.glDBUpdate(oClientInfo, "tsUserEditions", sQuery, "UserName=" + msUserInitials.gs2Sql(), wfEnumDataSources.wfDataSourceSystem);
 					}
 				}
 
@@ -308,7 +307,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 				string sAdmin;
 				sAdmin = gsCreateBody(oClientInfo, sBody, msUserID, msPWD, lUserType, 1, true, "dorrador");
 				gSendMail(oClientInfo, msEmail, sSubject, sAdmin, true, 1);
-				int lTransferBLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserTransferBusinessLink"), 0, wfEnumDataSources.dsDorradorUser);
+				int lTransferBLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserTransferBusinessLink"), 0, wfEnumDataSources.wfDataSourceSystem);
 				if (lTransferBLink == -1) {
 					if (oClientInfoHosting != null) {
 						int lAddressID = mlCreateProspect(oClientInfoHosting);
@@ -318,7 +317,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 						oClientInfo.LogSysEvent("ASPRegistration.gsAddNewDemoUser: can't change to oClientInfoHosting");
 				}
 				if (bSaaS) {
-					Recordset rsUser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", wfEnumDataSources.dsDorradorUser);
+					Recordset rsUser = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(msUserID), "", "", wfEnumDataSources.wfDataSourceSystem);
 					string sXmlRecord = "<tsUsers>" + DataTools.gsRecord2Xml(rsUser) + "</tsUsers>";
 					msUserID = Hosting.sCreateUser(oClientInfo, sXmlRecord);
 					if (StringFunctions.Left(msUserID, 5) == "ERROR")
@@ -484,7 +483,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//ein tiefer Strich ist ein Wildcard in SQL und muss maskiert werden
 		string sLike;
 		sLike = StringFunctions.Replace(sInitials, "_", "[_]", true);
-		Recordset rsUsers = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials", "tsUsers", "UserInitials LIKE " + (sLike + "___").gs2Sql(), "", "UserInitials", wfEnumDataSources.dsDorradorUser);
+		Recordset rsUsers = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials", "tsUsers", "UserInitials LIKE " + (sLike + "___").gs2Sql(), "", "UserInitials", wfEnumDataSources.wfDataSourceSystem);
 		int lOld;
 		// need to init to avoid error in net 1.1
 		int lNew = 0;
@@ -506,12 +505,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 	
 	public string gsGetInitialsByUserName(ClientInfo oClientInfo, string sLogIn)
 	{
-		return DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserName=" + sLogIn.gs2Sql(), "", wfEnumDataSources.dsDorradorUser);
+		return DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserName=" + sLogIn.gs2Sql(), "", wfEnumDataSources.wfDataSourceSystem);
 	}
 	
 	public string gsGetUserNameByInitials(ClientInfo oClientInfo, string sUserIni)
 	{
-		return DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsUsers", "UserInitials=" + sUserIni.gs2Sql(), "", wfEnumDataSources.dsDorradorUser);
+		return DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsUsers", "UserInitials=" + sUserIni.gs2Sql(), "", wfEnumDataSources.wfDataSourceSystem);
 	}
 	
 	public string gsGetPasswordbyLogIn(ClientInfo oClientInfo, string sLogIn)
@@ -630,14 +629,14 @@ namespace dorrador.FrontendApp.ASPRegistration
 
 			//ID-Karte
 			string sUserType;
-			sUserType = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo, "UserInterestType", "tsUserAccountData", "UserLogin=" + sLogIn.gs2Sql() + " AND UserAccountCreated=1", -1, wfEnumDataSources.dsDorradorUser));
+			sUserType = DataTypeFunctions.gsCStr(DataMethods.glGetDBValue(oClientInfo, "UserInterestType", "tsUserAccountData", "UserLogin=" + sLogIn.gs2Sql() + " AND UserAccountCreated=1", -1, wfEnumDataSources.wfDataSourceSystem));
 			if (Convert.ToDouble(sUserType) == 1)
 				sUserType = Dictionary.gsTranslate(oClientInfo, "Anwender");
 			else if (Convert.ToDouble(sUserType) == 2)
 				sUserType = Dictionary.gsTranslate(oClientInfo, "Partner");
 			else if (Convert.ToDouble(sUserType) == -1)
 				sUserType = Dictionary.gsTranslate(oClientInfo, "keine Angabe");
-			sText = "<TABLE><TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Produkt:") + "&nbsp;" + sProdName + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Benutzerkennung:") + "&nbsp;" + sLogIn + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Server:") + "&nbsp;" + sWeb + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Interessententyp:") + "&nbsp;" + sUserType + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Sprache:") + "&nbsp;" + DataMethods.gsGetDBValue(oClientInfo, "UserLanguage", "tsUserAccountData", "UserLogin=" + sLogIn.gs2Sql() + " AND UserAccountCreated=1", "D", wfEnumDataSources.dsDorradorUser) + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Systempartner:") + "&nbsp;" + oMember.get_sProp("Systempartner", "") + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Firma:") + "&nbsp;" + sCompany + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Position:") + "&nbsp;" + sPosition + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Anrede:") + "&nbsp;" + sUserTitle + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Titel:") + "&nbsp;" + oMember.get_sProp("UserProfession", "") + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Vorname:") + "&nbsp;" + sFirstName + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Nachname:") + "&nbsp;" + sLastName + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Strasse:") + "&nbsp;" + sStreet + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Plz:") + "&nbsp;" + sPostalCode + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Stadt:") + "&nbsp;" + sCity + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Land:") + "&nbsp;" + sCountry + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Email:") + "&nbsp;" + sEmail + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Username:") + "&nbsp;" + sUserID + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Webseite:") + "&nbsp;" + sWebsite + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Telefon:") + "&nbsp;" + sUserPhone + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Branche:") + "&nbsp;" +DataMethods.gsGetDBValue(oClientInfo, "SectorName", "tdIndustrySectors", "SectorID=" + DataTypeFunctions.gsCStr(lUserIndustrySectorID), "", wfEnumDataSources.dsCustomerClient) +  "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Aufmerksam geworden durch:") + "&nbsp;" + sWhoPointedTo + "</TD><TD></TD></TR></TABLE>";
+			sText = "<TABLE><TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Produkt:") + "&nbsp;" + sProdName + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Benutzerkennung:") + "&nbsp;" + sLogIn + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Server:") + "&nbsp;" + sWeb + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Interessententyp:") + "&nbsp;" + sUserType + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Sprache:") + "&nbsp;" + DataMethods.gsGetDBValue(oClientInfo, "UserLanguage", "tsUserAccountData", "UserLogin=" + sLogIn.gs2Sql() + " AND UserAccountCreated=1", "D", wfEnumDataSources.wfDataSourceSystem) + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Systempartner:") + "&nbsp;" + oMember.get_sProp("Systempartner", "") + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Firma:") + "&nbsp;" + sCompany + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Position:") + "&nbsp;" + sPosition + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Anrede:") + "&nbsp;" + sUserTitle + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Titel:") + "&nbsp;" + oMember.get_sProp("UserProfession", "") + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Vorname:") + "&nbsp;" + sFirstName + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Nachname:") + "&nbsp;" + sLastName + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Strasse:") + "&nbsp;" + sStreet + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Plz:") + "&nbsp;" + sPostalCode + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Stadt:") + "&nbsp;" + sCity + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Land:") + "&nbsp;" + sCountry + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Email:") + "&nbsp;" + sEmail + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Username:") + "&nbsp;" + sUserID + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Webseite:") + "&nbsp;" + sWebsite + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Telefon:") + "&nbsp;" + sUserPhone + "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Branche:") + "&nbsp;" +DataMethods.gsGetDBValue(oClientInfo, "SectorName", "tdIndustrySectors", "SectorID=" + DataTypeFunctions.gsCStr(lUserIndustrySectorID), "", wfEnumDataSources.wfDataSourceClient) +  "</TD><TD></TD></TR><TR><TD>" + Dictionary.gsTranslate(oClientInfo, "Aufmerksam geworden durch:") + "&nbsp;" + sWhoPointedTo + "</TD><TD></TD></TR></TABLE>";
 		}
 
 		if (bHTMLMailFormat)
@@ -665,16 +664,16 @@ namespace dorrador.FrontendApp.ASPRegistration
 		string sBCC = "";
 		try {
 			if (lMailType == 0) {
-			    sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Welcome'", "", wfEnumDataSources.dsDorradorUser);
+			    sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Welcome'", "", wfEnumDataSources.wfDataSourceSystem);
 			    if (sFrom.bIsNullOrEmpty())
-			        sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Abo'", "abo@dorrador.example", wfEnumDataSources.dsDorradorUser);
+			        sFrom = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Abo'", "abo@dorrador.example", wfEnumDataSources.wfDataSourceSystem);
 				sBCC = "abo@dorrador.example";
 				sTo = sEmail;
 			}
 			else {
 				sFrom = sEmail;
-				sTo = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccounts'", "support@dorrador.example", wfEnumDataSources.dsDorradorUser);
-				sAbo = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccountsAdd'", "", wfEnumDataSources.dsDorradorUser);
+				sTo = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccounts'", "support@dorrador.example", wfEnumDataSources.wfDataSourceSystem);
+				sAbo = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccountsAdd'", "", wfEnumDataSources.wfDataSourceSystem);
 				if (sAbo.bIsNotNullOrEmpty())
 					sTo = sTo + ";" + sAbo;
 			}
@@ -752,7 +751,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		Recordset rsLeadCompa;
 		Recordset rsCont;
 		
-		int lLeadID = DataMethods.glGetDBValue(oClientInfo, "LeadID", "tdLeads", "AddressID="+lAddressID, 0, wfEnumDataSources.dsCustomerClient);
+		int lLeadID = DataMethods.glGetDBValue(oClientInfo, "LeadID", "tdLeads", "AddressID="+lAddressID, 0, wfEnumDataSources.wfDataSourceClient);
 		// Attribut
 		sMAttrib = " tdMarketingAttributes MA INNER JOIN " + " tdAddresses A ON MA.AttributeName = A.MarketingAttribute";
 		// AdressGruppe
@@ -793,61 +792,61 @@ namespace dorrador.FrontendApp.ASPRegistration
 		sCompFields = " C.AddressID, C.MatchcodeAdd, C.CompetitorID, C.CompetitorNumber,  LC.DescText, LC.MemoText, LC.PriceText, LC.ProductText, LC.BenefitText, LC.PenaltyText";
 		string sXMLRecord;
 		sXMLRecord = "<DlgParams>" + StringFunctions.vbCrLf() + "<RecordAddress>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordAddress>" + StringFunctions.vbCrLf();
 		//Marketing Attribute
 		sXMLRecord = sXMLRecord + "<RecordMarketingAttributes>" + StringFunctions.vbCrLf();
-		rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sMAttrib, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sMAttrib, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCGrp, true);
 		rsContCGrp.Close();
 		sXMLRecord = sXMLRecord + "</RecordMarketingAttributes>" + StringFunctions.vbCrLf();
 		//Adress Group
 		sXMLRecord = sXMLRecord + "<RecordAddressGroup>" + StringFunctions.vbCrLf();
-		rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sAddrGrp, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sAddrGrp, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCGrp, true);
 		rsContCGrp.Close();
 		sXMLRecord = sXMLRecord + "</RecordAddressGroup>" + StringFunctions.vbCrLf();
 		//Addresssource
 		sXMLRecord = sXMLRecord + "<RecordAddressSource>" + StringFunctions.vbCrLf();
-		rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "ASS.AddressSourceName,ASS.AddressSourceDesc", sAddrSrc, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "ASS.AddressSourceName,ASS.AddressSourceDesc", sAddrSrc, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCGrp, true);
 		rsContCGrp.Close();
 		sXMLRecord = sXMLRecord + "</RecordAddressSource>" + StringFunctions.vbCrLf();
 		sXMLRecord = sXMLRecord + "<RecordContacts>";
-		rsConts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsConts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		while (!(rsConts.EOF)) {
 			lContID = rsConts.get_Item("ContactID").lValue;
 			sXMLRecord = sXMLRecord + "<RECORD" + lContID + ">";
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsConts, true);
 			sXMLRecord = sXMLRecord + "<RecordContactGroups>" + StringFunctions.vbCrLf();
-			rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sContGrp, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sContGrp, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCGrp, true);
 			rsContCGrp.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactGroups>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactAddrTitles>" + StringFunctions.vbCrLf();
-			rsContATitle = DataMethods.grsGetDBRecordset(oClientInfo, "AT.TitleID", sATitle, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContATitle = DataMethods.grsGetDBRecordset(oClientInfo, "AT.TitleID", sATitle, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContATitle, true);
 			rsContATitle.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactAddrTitles>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactTitles>" + StringFunctions.vbCrLf();
-			rsContCTitle = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sCTitle, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContCTitle = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sCTitle, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCTitle, true);
 			rsContCTitle.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactTitles>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactPositions>" + StringFunctions.vbCrLf();
-			rsContPos = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sPosi, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContPos = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sPosi, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContPos, true);
 			rsContPos.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactPositions>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactDepartments>" + StringFunctions.vbCrLf();
-			rsContDept = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sDept, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContDept = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sDept, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContDept, true);
 			rsContDept.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactDepartments>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactProfessions>" + StringFunctions.vbCrLf();
-			rsContProf = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sProf, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContProf = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sProf, "AddressID=" + lAddressID + " AND ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContProf, true);
 			rsContProf.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactProfessions>" + StringFunctions.vbCrLf();
@@ -861,7 +860,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//Prospect
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordProspect>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "P.ProspectID , P.AddressID, P.ProspectNumber, P.MatchcodeAdd, P.ProspectGroup, P.Representative, P.ProspectSource, P.Division, P.TemplateCustomer", "tdProspects P INNER JOIN " + "tdAddresses A ON P.AddressID = A.AddressID ", "P.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "P.ProspectID , P.AddressID, P.ProspectNumber, P.MatchcodeAdd, P.ProspectGroup, P.Representative, P.ProspectSource, P.Division, P.TemplateCustomer", "tdProspects P INNER JOIN " + "tdAddresses A ON P.AddressID = A.AddressID ", "P.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordProspect>" + StringFunctions.vbCrLf();
@@ -881,7 +880,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//SalesOpportunity
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordSalesOpportunity>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, sOppoFields, sOppo, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, sOppoFields, sOppo, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordSalesOpportunity>" + StringFunctions.vbCrLf();
@@ -889,7 +888,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//SalesOpportunityAddress
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordSalesOpportunityAddress>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "A.*", sOpAddr, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "A.*", sOpAddr, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordSalesOpportunityAddress>" + StringFunctions.vbCrLf();
@@ -897,7 +896,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//SalesOpportunityMarketingAttributes
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordSalesOpportunityMarketingAttributes>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sOpAdrrMAttrib, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sOpAdrrMAttrib, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordSalesOpportunityMarketingAttributes>" + StringFunctions.vbCrLf();
@@ -905,7 +904,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//SalesOpportunityAddressGroup
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordSalesOpportunityAddressGroup>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sOpAdrrGrp, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sOpAdrrGrp, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordSalesOpportunityAddressGroup>" + StringFunctions.vbCrLf();
@@ -913,38 +912,38 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//SalesOpportunitySalesPhase
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordSalesOpportunitySalesPhase>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "SOSP.PhaseDesc,SOSP.PhaseValue,SOSP.PhaseRatingValue", sOpPhase, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "SOSP.PhaseDesc,SOSP.PhaseValue,SOSP.PhaseRatingValue", sOpPhase, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordSalesOpportunitySalesPhase>" + StringFunctions.vbCrLf();
 		sXMLRecord = sXMLRecord + "<RecordContactsOpp>";
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "C.*", sOpCont, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "C.*", sOpCont, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		while (!(rsCont.EOF)) {
 			lContID = rsCont.get_Item("ContactID").lValue;
 			sXMLRecord = sXMLRecord + "<RECORD" + lContID + ">";
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 			sXMLRecord = sXMLRecord + "<RecordContactGroupsOpp>" + StringFunctions.vbCrLf();
-			rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sContGrp, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sContGrp, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCGrp, true);
 			rsContCGrp.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactGroupsOpp>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactTitlesOpp>" + StringFunctions.vbCrLf();
-			rsContCTitle = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sCTitle, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContCTitle = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sCTitle, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCTitle, true);
 			rsContCTitle.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactTitlesOpp>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactPositionsOpp>" + StringFunctions.vbCrLf();
-			rsContPos = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sPosi, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContPos = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sPosi, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContPos, true);
 			rsContPos.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactPositionsOpp>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactDepartmentsOpp>" + StringFunctions.vbCrLf();
-			rsContDept = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sDept, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContDept = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sDept, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContDept, true);
 			rsContDept.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactDepartmentsOpp>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordContactProfessionsOpp>" + StringFunctions.vbCrLf();
-			rsContProf = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sProf, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsContProf = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sProf, "C.ContactID=" + rsCont.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContProf, true);
 			rsContProf.Close();
 			sXMLRecord = sXMLRecord + "</RecordContactProfessionsOpp>" + StringFunctions.vbCrLf();
@@ -954,12 +953,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 		sXMLRecord = sXMLRecord + "</RecordContactsOpp>" + StringFunctions.vbCrLf();
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "<RecordLeadSource>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "LS.SourceID, LS.SourceDesc", sLeadSrc, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "LS.SourceID, LS.SourceDesc", sLeadSrc, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordLeadSource>" + StringFunctions.vbCrLf();
 		sXMLRecord = sXMLRecord + "<RecordLeadState>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "LS.StateID, LS.StateDesc", sLeadState, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "LS.StateID, LS.StateDesc", sLeadState, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordLeadState>" + StringFunctions.vbCrLf();
@@ -967,7 +966,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//Lead
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordLead>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 		rsCont.Close();
 		sXMLRecord = sXMLRecord + "</RecordLead>" + StringFunctions.vbCrLf();
@@ -975,12 +974,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//LeadBusinessLinks
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordLeadBusinessLinks>" + StringFunctions.vbCrLf();
-		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeadBusinessLinks", "InternalAddressID=" + lAddressID + " AND InternalLeadID=" + lLeadID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeadBusinessLinks", "InternalAddressID=" + lAddressID + " AND InternalLeadID=" + lLeadID, "", "", wfEnumDataSources.wfDataSourceClient);
 		if (!(rsCont.EOF)) {
 			int lBLPartnerID = rsCont.get_Item("InternalPartnerID").lValue;
 			string sBLRefNr = "";
 			if (lBLPartnerID != 0)
-				sBLRefNr = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdPartners", "PartnerID=" + lBLPartnerID, "", wfEnumDataSources.dsCustomerClient);
+				sBLRefNr = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdPartners", "PartnerID=" + lBLPartnerID, "", wfEnumDataSources.wfDataSourceClient);
 			if (sBLRefNr.bIsNotNullOrEmpty())
 				rsCont.get_Item("InternalPartnerID").Value = sBLRefNr;
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
@@ -991,42 +990,42 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//Competitors
 		//****************************
 		sXMLRecord = sXMLRecord + "<RecordLeadCompetitors>";
-		rsLeadCompa = DataMethods.grsGetDBRecordset(oClientInfo, sCompFields, sContCompa, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.dsCustomerClient);
+		rsLeadCompa = DataMethods.grsGetDBRecordset(oClientInfo, sCompFields, sContCompa, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 		while (!(rsLeadCompa.EOF)) {
 			lCompID = rsLeadCompa.get_Item("CompetitorID").lValue;
 			sXMLRecord = sXMLRecord + "<RECORD" + lCompID + ">";
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsLeadCompa, true);
 			sXMLRecord = sXMLRecord + "<RecordLeadCompetitorsAddress>" + StringFunctions.vbCrLf();
-			rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 			sXMLRecord = sXMLRecord + "<RecordContactsComp>";
-			rsConts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsConts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			while (!(rsConts.EOF)) {
 				lContID = rsConts.get_Item("ContactID").lValue;
 				sXMLRecord = sXMLRecord + "<RECORD" + lContID + ">";
 				sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsConts, true);
 				sXMLRecord = sXMLRecord + "<RecordContactGroupsComp>" + StringFunctions.vbCrLf();
-				rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sContGrp, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+				rsContCGrp = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sContGrp, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCGrp, true);
 				rsContCGrp.Close();
 				sXMLRecord = sXMLRecord + "</RecordContactGroupsComp>" + StringFunctions.vbCrLf();
 				sXMLRecord = sXMLRecord + "<RecordContactTitlesComp>" + StringFunctions.vbCrLf();
-				rsContCTitle = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sCTitle, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+				rsContCTitle = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sCTitle, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContCTitle, true);
 				rsContCTitle.Close();
 				sXMLRecord = sXMLRecord + "</RecordContactTitlesComp>" + StringFunctions.vbCrLf();
 				sXMLRecord = sXMLRecord + "<RecordContactPositionsComp>" + StringFunctions.vbCrLf();
-				rsContPos = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sPosi, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+				rsContPos = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sPosi, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContPos, true);
 				rsContPos.Close();
 				sXMLRecord = sXMLRecord + "</RecordContactPositionsComp>" + StringFunctions.vbCrLf();
 				sXMLRecord = sXMLRecord + "<RecordContactDepartmentsComp>" + StringFunctions.vbCrLf();
-				rsContDept = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sDept, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+				rsContDept = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sDept, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContDept, true);
 				rsContDept.Close();
 				sXMLRecord = sXMLRecord + "</RecordContactDepartmentsComp>" + StringFunctions.vbCrLf();
 				sXMLRecord = sXMLRecord + "<RecordContactProfessionsComp>" + StringFunctions.vbCrLf();
-				rsContProf = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sProf, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+				rsContProf = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sProf, "C.ContactID=" + rsConts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsContProf, true);
 				rsContProf.Close();
 				sXMLRecord = sXMLRecord + "</RecordContactProfessionsComp>" + StringFunctions.vbCrLf();
@@ -1038,12 +1037,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 			rsCont.Close();
 			rsConts.Close();
 			sXMLRecord = sXMLRecord + "<RecordLeadCompetitorsAddressGroup>" + StringFunctions.vbCrLf();
-			rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sAddrGrp, "A.AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsCont = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sAddrGrp, "A.AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsCont, true);
 			rsCont.Close();
 			sXMLRecord = sXMLRecord + "</RecordLeadCompetitorsAddressGroup>" + StringFunctions.vbCrLf();
 			sXMLRecord = sXMLRecord + "<RecordLeadCompetitorsMA>" + StringFunctions.vbCrLf();
-			rsConts = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sMAttrib, "A.AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.dsCustomerClient);
+			rsConts = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sMAttrib, "A.AddressID=" + rsLeadCompa.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXMLRecord = sXMLRecord + DataTools.gsRecord2Xml(rsConts, true);
 			rsConts.Close();
 			sXMLRecord = sXMLRecord + "</RecordLeadCompetitorsMA>" + StringFunctions.vbCrLf();
@@ -1068,13 +1067,13 @@ namespace dorrador.FrontendApp.ASPRegistration
 		sCommand = "INSERT INTO tdAddresses (" + sTableName + ") VALUES (" + sValues + ")";
 		DataMethods2.glDBExecute(oClientInfo, sCommand);
 		
-		string sPrspGroup = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectGroupName", "tdProspectGroups", "", "", wfEnumDataSources.dsCustomerClient);
-		string sHosting = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingProspectGroup'", sPrspGroup, wfEnumDataSources.dsDorradorUser), 10);
+		string sPrspGroup = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectGroupName", "tdProspectGroups", "", "", wfEnumDataSources.wfDataSourceClient);
+		string sHosting = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingProspectGroup'", sPrspGroup, wfEnumDataSources.wfDataSourceSystem), 10);
 		if (sHosting.bIsNullOrEmpty())
 			oClientInfo.LogSysEvent("There is no HostingProspectGroup-entry in tsSettings!");
 		
-		string sProspSource = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectSourceName", "tdProspectSources", "", "", wfEnumDataSources.dsCustomerClient);
-		string sHostingProsSrc = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingProspectSource'", sProspSource, wfEnumDataSources.dsDorradorUser), 10);
+		string sProspSource = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectSourceName", "tdProspectSources", "", "", wfEnumDataSources.wfDataSourceClient);
+		string sHostingProsSrc = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingProspectSource'", sProspSource, wfEnumDataSources.wfDataSourceSystem), 10);
 		if (sHostingProsSrc.bIsNullOrEmpty())
 			oClientInfo.LogSysEvent("There is no HostingProspectSource-entry in tsSettings!");
 		
@@ -1089,7 +1088,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		
 		//Kontakt erzeugen
 		// Kontaktezahl ++
-		int lCInt = DataMethods.glGetDBCount(oClientInfo, "tdContacts", "AddressID=" + DataTypeFunctions.gsCStr(lAddressID), "*", wfEnumDataSources.dsCustomerClient);
+		int lCInt = DataMethods.glGetDBCount(oClientInfo, "tdContacts", "AddressID=" + DataTypeFunctions.gsCStr(lAddressID), "*", wfEnumDataSources.wfDataSourceClient);
 		sContNumber = sAdrNumber + "." + (lCInt + 1);
 		int lNewContID;
 		string sForm;
@@ -1131,23 +1130,23 @@ namespace dorrador.FrontendApp.ASPRegistration
 		int lLeadState;
 		int lLeadResult;
 			
-		lLeadState = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSLeadTransferStateID"), 0, wfEnumDataSources.dsDorradorUser);
+		lLeadState = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSLeadTransferStateID"), 0, wfEnumDataSources.wfDataSourceSystem);
 		if (lLeadState == 0) {
 			oClientInfo.LogSysEvent("Entry 'SaaSLeadTransferStateID' in tsSettings does not exists!");
 			return 0;
 		}
 		
-		lLeadSource = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserLeadSourceID"), 0, wfEnumDataSources.dsDorradorUser);
+		lLeadSource = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserLeadSourceID"), 0, wfEnumDataSources.wfDataSourceSystem);
 		if (lLeadSource == 0) {
 			oClientInfo.LogSysEvent("Entry 'SaaSDemoUserLeadSourceID' in tsSettings does not exists!");
 			return 0;
 		}
 		
 		
-		lLeadResult = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserLeadResultID"), 0, wfEnumDataSources.dsDorradorUser);
+		lLeadResult = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserLeadResultID"), 0, wfEnumDataSources.wfDataSourceSystem);
 		
 		int lSaaSLeadDistPartnerID;
-		lSaaSLeadDistPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"), 0, wfEnumDataSources.dsDorradorUser);
+		lSaaSLeadDistPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"), 0, wfEnumDataSources.wfDataSourceSystem);
 		if (lSaaSLeadDistPartnerID == 0) {
 			oClientInfo.LogSysEvent("Entry 'SaaSPartnerID' in tsSettings does not exists!");
 			return 0;
@@ -1186,30 +1185,30 @@ namespace dorrador.FrontendApp.ASPRegistration
 		int lOppoID = 0;
 		
 		//Grundlagen-Einstellungen Abfrage
-		sAddrLinkType = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSAddressLinkTypes"), "", wfEnumDataSources.dsDorradorUser);
+		sAddrLinkType = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSAddressLinkTypes"), "", wfEnumDataSources.wfDataSourceSystem);
 		if (sAddrLinkType.bIsNullOrEmpty()) {
 			oClientInfo.LogSysEvent("Entry 'SaaSAddressLinkTypes' in tsSettings does not exists!");
 			return false;
 		}
 		
-		lTransferBLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserTransferBusinessLink"), 0, wfEnumDataSources.dsDorradorUser);
+		lTransferBLink = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSDemoUserTransferBusinessLink"), 0, wfEnumDataSources.wfDataSourceSystem);
 		if (lTransferBLink == 0) {
 			oClientInfo.LogSysEvent("Entry 'SaaSDemoUserTransferBusinessLink' in tsSettings does not allow sending business link!");
 			return false;
 		}
 		
 		//Ausgewählten Source-Partner auslesen
-		lPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"), 0, wfEnumDataSources.dsDorradorUser);
+		lPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"), 0, wfEnumDataSources.wfDataSourceSystem);
 		if (lPartnerID == 0) {
 			oClientInfo.LogSysEvent("Entry 'SaaSPartnerID' in tsSettings does not exists!");
 			return false;
 		}
 		
 		//AdressID des entsprechenden Lead's holen
-		lAddrID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdLeads", "LeadID=" + lLeadID, 0, wfEnumDataSources.dsCustomerClient);
+		lAddrID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdLeads", "LeadID=" + lLeadID, 0, wfEnumDataSources.wfDataSourceClient);
 		if (lPartnerID != 0) {
 			//Check den Lead
-			lCount = DataMethods.glGetDBCount(oClientInfo, "tdLeadTransfers", "LeadID=" + lLeadID + " AND PartnerID=" + lPartnerID , "*", wfEnumDataSources.dsCustomerClient);
+			lCount = DataMethods.glGetDBCount(oClientInfo, "tdLeadTransfers", "LeadID=" + lLeadID + " AND PartnerID=" + lPartnerID , "*", wfEnumDataSources.wfDataSourceClient);
 			if (lCount == 0) {
 				lTransferID = DataTypeFunctions.glCInt(RecordID.glGetNextRecordID(oClientInfo, "tdLeadTransfers"));
 				//Transfer erstellen
@@ -1225,7 +1224,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 				
 				//Adresse for Lead
 				if (sAddrLinkType.bIsNotNullOrEmpty()) {
-					int lHostingAddrID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdPartners", "PartnerID=" + DataTypeFunctions.gsCStr(lPartnerID), 0, wfEnumDataSources.dsCustomerClient);
+					int lHostingAddrID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdPartners", "PartnerID=" + DataTypeFunctions.gsCStr(lPartnerID), 0, wfEnumDataSources.wfDataSourceClient);
 					sTCommand = "INSERT INTO tdDeliveryAddresses(AddressID,DeliveryAddressID, LinkType) VALUES(" + lHostingAddrID + "," + lAddrID + ", Convert(int," + sAddrLinkType + "))";
 					DataMethods2.glDBExecute(oClientInfo, sTCommand);
 				}
@@ -1238,7 +1237,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		//Business Link verarbeiten
 		if (lTransferBLink != 0 && lSendLead != 0 && lPartnerID != 0) {
 			// insert business link
-			lCount = DataMethods.glGetDBCount(oClientInfo, "tdLeadBusinessLinks", "InternalAddressID=" + lAddrID + " AND InternalLeadID=" + lLeadID + " AND InternalPartnerID=" + lPartnerID, "*", wfEnumDataSources.dsCustomerClient);
+			lCount = DataMethods.glGetDBCount(oClientInfo, "tdLeadBusinessLinks", "InternalAddressID=" + lAddrID + " AND InternalLeadID=" + lLeadID + " AND InternalPartnerID=" + lPartnerID, "*", wfEnumDataSources.wfDataSourceClient);
 			if (lCount == 0) {
 				sTCommand = "";
 				// Use addr id from database
@@ -1271,7 +1270,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 	public static bool bCheckLogin(ClientInfo oClientInfo, string sUserName)
 	{
 		bool bRet;
-		bRet = !(DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserName), wfEnumDataSources.dsDorradorUser));
+		bRet = !(DataMethods.gbDBExists(oClientInfo, "UserName", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserName), wfEnumDataSources.wfDataSourceSystem));
 		return bRet;
 	}
 	
@@ -1621,7 +1620,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 
 		dPrice = dPrice * (1 - dDiscount);
 
-		return DataTypeFunctions.gcRound(dPrice, 2, DataTypeFunctions.wfEnumRoundMode.iwfRoundModeCommercialRounding);
+		return DataTypeFunctions.gcRound(dPrice, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 	}
 
 	private static void _mRunCreateDB(object args)
@@ -1763,7 +1762,7 @@ namespace dorrador.FrontendApp.ASPRegistration
                 //For multihosting the edition is stored in the DB:
                 if (i < 25)
                 {
-                    sRet = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsSaaSPackages", "PackageID=" + i, "", wfEnumDataSources.dsDorradorSystem);
+                    sRet = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsSaaSPackages", "PackageID=" + i, "", wfEnumDataSources.wfDataSourceSystem);
                 }
                 else if (i == 25)
                 {

@@ -19,7 +19,7 @@ namespace dorrador.FrontendApp.ASPRegistration
             bool bHosting = true; // if using as basis: false!
 
             lPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"),
-                                                  0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                  0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // 0 is the default returned when the setting row is missing, so it stands for "not
             // configured", not for a real partner.
             if (lPartnerID == 0)
@@ -73,7 +73,7 @@ namespace dorrador.FrontendApp.ASPRegistration
             string sResponse = "";
 
             lPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"),
-                                                  0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                  0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPartnerID == 0)
             {
                 oClientInfo.LogSysEvent("Entry 'SaaSPartnerID' in tsSettings does not exists!");
@@ -115,7 +115,7 @@ namespace dorrador.FrontendApp.ASPRegistration
             string sResponseBase = "";
 
             lPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"),
-                                                  0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                  0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPartnerID == 0)
             {
                 oClientInfo.LogSysEvent("Entry 'SaaSPartnerID' in tsSettings does not exists!");
@@ -152,14 +152,14 @@ namespace dorrador.FrontendApp.ASPRegistration
             // missing the value 0 is used in the tdHosting lookups below.
             lHostingID = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties",
                                                   "FiscalYear=0 AND DivisionNr=0 AND PropertyName='HostingID'", 0,
-                                                  PublicEnums.wfEnumDataSources.database);
+                                                  PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // If the user does not exist the initials come back empty, and the two queries that
             // follow then match on an empty user name.
             sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserName), "",
-                                                     PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                     PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sXML = "<DlgParams>" + StringFunctions.vbCrLf() + "<tsUsers>" + StringFunctions.vbCrLf();
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUserName), "", "",
-                                               PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                               PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sXML = sXML + DataTools.gsRecord2Xml(rs, true);
             rs.Close();
             sXML = sXML + "</tsUsers>" + StringFunctions.vbCrLf();
@@ -168,14 +168,14 @@ namespace dorrador.FrontendApp.ASPRegistration
             // the end, so the document the partner receives has this exact nesting.
             sXML = sXML + "<DlgParams>" + StringFunctions.vbCrLf() + "<tsUserDatabases>" + StringFunctions.vbCrLf();
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUserDatabases", "UserName=" + DataTools.gsStr2Sql(sUserInitials), "", "",
-                                               PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                               PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sXML = sXML + DataTools.gsRecord2Xml(rs, true);
             rs.Close();
             sXML = sXML + "</tsUserDatabases>" + StringFunctions.vbCrLf();
 
             sXML = sXML + "<DlgParams>" + StringFunctions.vbCrLf() + "<tsUserEditions>" + StringFunctions.vbCrLf();
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsUserEditions", "UserName=" + DataTools.gsStr2Sql(sUserInitials), "", "",
-                                               PublicEnums.wfEnumDataSources.admEnumCompanyPublicData); 
+                                               PublicEnums.wfEnumDataSources.wfDataSourceClient); 
             sXML = sXML + DataTools.gsRecord2Xml(rs, true);
             rs.Close();
             sXML = sXML + "</tsUserEditions>" + StringFunctions.vbCrLf();
@@ -186,11 +186,11 @@ namespace dorrador.FrontendApp.ASPRegistration
                 // oClientHosting; both must see the same tdHosting table for the section to be
                 // filled.
                 if (DataMethods.gbDBExists(oClientInfo, "HostingID", "tdHosting", "HostingID=" + lHostingID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<DlgParams>" + StringFunctions.vbCrLf() + "<tdHosting>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdHosting", "HostingID=" + lHostingID.ToString(), "",
-                                                       "", PublicEnums.wfEnumDataSources.database);
+                                                       "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdHosting>" + StringFunctions.vbCrLf();
@@ -219,7 +219,7 @@ namespace dorrador.FrontendApp.ASPRegistration
             string sResponseBase = "";
 
             lPartnerID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("SaaSPartnerID"),
-                                                  0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                  0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPartnerID == 0)
             {
                 oClientInfo.LogSysEvent("Entry 'SaaSPartnerID' in tsSettings does not exists!");
@@ -259,10 +259,10 @@ namespace dorrador.FrontendApp.ASPRegistration
 
             lHostingID = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties",
                                                   "FiscalYear=0 AND DivisionNr=0 AND PropertyName='HostingID'", 0,
-                                                  PublicEnums.wfEnumDataSources.database);
+                                                  PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sXML = "<tdGeneralProperties>" + StringFunctions.vbCrLf();
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "PropertyName,PropertyValue", "tdGeneralProperties",
-                                               "FiscalYear=0 AND DivisionNr=0", "", "", PublicEnums.wfEnumDataSources.database);
+                                               "FiscalYear=0 AND DivisionNr=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sXML = sXML + DataTools.gsRecordset2Xml(rs, true);
             rs.Close();
             sXML = sXML + "</tdGeneralProperties>" + StringFunctions.vbCrLf();
@@ -271,11 +271,11 @@ namespace dorrador.FrontendApp.ASPRegistration
             {
                 // Here the check and the read both use oClientHosting, unlike msGetXMLUserData.
                 if (DataMethods.gbDBExists(oClientHosting, "HostingID", "tdHosting", "HostingID=" + lHostingID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdHosting>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdHosting", "HostingID=" + lHostingID.ToString(), "", "",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdHosting>" + StringFunctions.vbCrLf();
@@ -284,15 +284,15 @@ namespace dorrador.FrontendApp.ASPRegistration
                 // Follows the chain HostingID → LeadID → AddressID. A missing link gives 0, and
                 // every section below is then searched with id 0.
                 int lLeadID = DataMethods.glGetDBValue(oClientHosting, "LeadID", "tdHosting", "HostingID=" + lHostingID.ToString(),
-                                                       0, PublicEnums.wfEnumDataSources.database);
+                                                       0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 int lAddressID = DataMethods.glGetDBValue(oClientHosting, "AddressID", "tdLeads", "LeadID=" + lLeadID.ToString(),
-                                                          0, PublicEnums.wfEnumDataSources.database);
+                                                          0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (DataMethods.gbDBExists(oClientHosting, "AddressID", "tdAddresses", "AddressID=" + lAddressID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdAddresses>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdAddresses", "AddressID=" + lAddressID.ToString(), "","",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdAddresses>" + StringFunctions.vbCrLf();
@@ -301,55 +301,55 @@ namespace dorrador.FrontendApp.ASPRegistration
                 // than one row per table can be written. Business links are found by the lead id
                 // instead.
                 if (DataMethods.gbDBExists(oClientHosting, "ContactID", "tdContacts", "AddressID=" + lAddressID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdContacts>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdContacts", "AddressID=" + lAddressID.ToString(), "", "",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdContacts>" + StringFunctions.vbCrLf();
                 }
 
                 if (DataMethods.gbDBExists(oClientHosting, "CustomerID", "tdCustomers", "AddressID=" + lAddressID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdCustomers>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdCustomers", "AddressID=" + lAddressID.ToString(), "", "",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdCustomers>" + StringFunctions.vbCrLf();
                 }
 
                 if (DataMethods.gbDBExists(oClientHosting, "LeadID", "tdLeads", "AddressID=" + lAddressID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdLeads>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdLeads", "AddressID=" + lAddressID.ToString(), "", "",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdLeads>" + StringFunctions.vbCrLf();
                 }
 
                 if (DataMethods.gbDBExists(oClientHosting, "InternalLeadID", "tdLeadBusinessLinks", "InternalLeadID=" + lLeadID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdLeadBusinessLinks>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdLeadBusinessLinks", "InternalLeadID=" + lLeadID.ToString(), "", "",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdLeadBusinessLinks>" + StringFunctions.vbCrLf();
                 }
 
                 if (DataMethods.gbDBExists(oClientHosting, "ProspectID", "tdProspects", "AddressID=" + lAddressID.ToString(),
-                                           PublicEnums.wfEnumDataSources.database))
+                                           PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sXML = sXML + "<tdProspects>" + StringFunctions.vbCrLf();
                     rs = DataMethods.grsGetDBRecordset(oClientHosting, "*", "tdProspects", "AddressID=" + lAddressID.ToString(), "", "",
-                                                       PublicEnums.wfEnumDataSources.database);
+                                                       PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sXML = sXML + DataTools.gsRecord2Xml(rs, true);
                     rs.Close();
                     sXML = sXML + "</tdProspects>" + StringFunctions.vbCrLf();
@@ -368,21 +368,21 @@ namespace dorrador.FrontendApp.ASPRegistration
             string sXML;
             int lHostingID = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties",
                                                       "FiscalYear=0 AND DivisionNr=0 AND PropertyName='HostingID'", 0,
-                                                      PublicEnums.wfEnumDataSources.database);
+                                                      PublicEnums.wfEnumDataSources.wfDataSourceClient);
             int lPackageID, lUserCount1, lUserCount3, lUserCount5, lUserCount10;
             // This value is not used below.
             string sUserName = oClientInfo.oClientProperties.sCurrentUser;
             string sDBName = oClientInfo.oClientProperties.get_sCurrentDatabase(false);
             lPackageID = DataMethods.glGetDBValue(oClientInfo, "PackageID", "tsDatabases", "DatabaseName=" + DataTools.gsStr2Sql(sDBName),
-                                                  0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                  0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             lUserCount1 = DataMethods.glGetDBValue(oClientInfo, "UserCount1", "tsDatabases", "DatabaseName=" + DataTools.gsStr2Sql(sDBName),
-                                                   0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                   0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             lUserCount3 = DataMethods.glGetDBValue(oClientInfo, "UserCount3", "tsDatabases", "DatabaseName=" + DataTools.gsStr2Sql(sDBName),
-                                                   0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                   0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             lUserCount5 = DataMethods.glGetDBValue(oClientInfo, "UserCount5", "tsDatabases", "DatabaseName=" + DataTools.gsStr2Sql(sDBName),
-                                                   0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                   0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             lUserCount10 = DataMethods.glGetDBValue(oClientInfo, "UserCount10", "tsDatabases", "DatabaseName=" + DataTools.gsStr2Sql(sDBName),
-                                                    0, PublicEnums.wfEnumDataSources.admEnumCompanyPublicData);
+                                                    0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The package name comes from the id, so an unknown id of 0 still produces a
             // PackageName element.
             sXML = "<PackageData><PackageID>" + lPackageID.ToString() + "</PackageID>" +

@@ -2,6 +2,7 @@ using System;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.ASPRegistration
 {
@@ -361,7 +362,7 @@ namespace dorrador.FrontendApp.ASPRegistration
     {
       // Returns true when the name is still free in tdHostingUsers.
       bool bResult;
-      bResult = DataMethods.gbDBExists(oClientInfo, "UserName", "tdHostingUsers", "UserName=" + DataTools.gsStr2Sql(this.sUserID), PublicEnums.wfEnumDataSources.wfCurWebData);
+      bResult = DataMethods.gbDBExists(oClientInfo, "UserName", "tdHostingUsers", "UserName=" + DataTools.gsStr2Sql(this.sUserID), PublicEnums.wfEnumDataSources.wfDataSourceClient);
       return !bResult;
     }
 
@@ -445,7 +446,7 @@ namespace dorrador.FrontendApp.ASPRegistration
       string sRetVal = sUserID;
 
       //Prüfung, ob UserID schon vorhanden
-      if (DataMethods.gbDBExists(oClientInfo, "UserName", "tdHostingUsers", "UserName=" + DataTools.gsStr2Sql(sUserID), PublicEnums.wfEnumDataSources.wfCurWebData))
+      if (DataMethods.gbDBExists(oClientInfo, "UserName", "tdHostingUsers", "UserName=" + DataTools.gsStr2Sql(sUserID), PublicEnums.wfEnumDataSources.wfDataSourceClient))
       {
         // Only a name ending in a digit gets changed. Any other name that is already taken is
         // returned as it is.
@@ -483,7 +484,7 @@ namespace dorrador.FrontendApp.ASPRegistration
       // Matches the two initials followed by exactly three characters. An underscore in the
       // initials is wrapped as [_] so LIKE reads it as a literal and not as a single-character
       // wildcard.
-      var oRS = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials", "tdHostingUsers", "UserInitials LIKE " + (sFilterIni + "___").gs2Sql(), "", "UserInitials", PublicEnums.wfEnumDataSources.wfCurWebData, "");
+      var oRS = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials", "tdHostingUsers", "UserInitials LIKE " + (sFilterIni + "___").gs2Sql(), "", "UserInitials", PublicEnums.wfEnumDataSources.wfDataSourceClient, "");
       int lMaxValue = 0;
       int lActValue = 0;
       // Rows come sorted by UserInitials, so the loop tracks the highest suffix in an unbroken

@@ -281,11 +281,11 @@ namespace dorrador.FrontendApp.ASPRegistration
 					{
 						if (!oRecordset.get_Fields(i).IsAutoIncrement)
 						{
-							if (oRecordset.get_Fields(i).Type == wfEnumDataTypes.wfText)
+							if (oRecordset.get_Fields(i).Type == wfEnumDataTypes.wfDataTypeString)
 							{
 								sValues = ((!DataTypeFunctions.IsDBNull(oRecordset.get_Fields(i))) ? (sValues + ((StringFunctions.Len(sValues) > 0) ? "," : "") + gsStr2Sql(oRecordset.get_Fields(i).sValue)) : (sValues + ((StringFunctions.Len(sValues) > 0) ? "," : "") + (chkNullToString ? "''" : "NULL")));
 							}
-							else if (oRecordset.get_Fields(i).Type == wfEnumDataTypes.wfDate)
+							else if (oRecordset.get_Fields(i).Type == wfEnumDataTypes.wfDataTypeDate)
 							{
 								sValues = ((!DataTypeFunctions.IsDBNull(oRecordset.get_Fields(i))) ? (sValues + ((StringFunctions.Len(sValues) > 0) ? "," : "") + gsDateTime2Sql(oRecordset.get_Fields(i).Value)) : (sValues + ((StringFunctions.Len(sValues) > 0) ? "," : "") + (chkNullToString ? "''" : "NULL")));
 							}
@@ -1391,7 +1391,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		}
 		private static string msGetProperty(ClientInfo oClientInfo, string sPropertyName)
 		{
-			string sValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "FiscalYear=0 AND DivisionNr=0 AND PropertyName=" + gsStr2Sql(sPropertyName), "", wfEnumDataSources.wfDataSourceUser);
+			string sValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "FiscalYear=0 AND DivisionNr=0 AND PropertyName=" + gsStr2Sql(sPropertyName), "", wfEnumDataSources.wfDataSourceClient);
 			return sValue;
 		}
 		public static bool gbSendNewPassword(ClientInfo oClientInfo, string sUserName, string sFrom)
@@ -1734,13 +1734,13 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sValues = gsCStr(lAddressID) + "," + gsStr2Sql(sAddressNumber) + "," + gsStr2Sql(StringFunctions.Left(sName1, 50)) + "," + gsStr2Sql(StringFunctions.Left(sName1 + ", " + sCity, 50)) + "," + gsStr2Sql(StringFunctions.Left(sStreet, 50)) + "," + gsStr2Sql(StringFunctions.Left(sPostalCode, 10)) + "," + gsStr2Sql(StringFunctions.Left(sCity, 50)) + "," + gsStr2Sql(StringFunctions.Left(sHomepage, 255)) + "," + gsDate2Sql(DateTime.Today) + "," + gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + "," + gsStr2Sql(sCountry) + "," + gsStr2Sql(sPortalID);
 			string sSql = "INSERT INTO tdAddresses (" + sColumns + ") VALUES (" + sValues + ")";
 			glDBExecute(oClientInfo, sSql);
-			string sDefaultGroup = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectGroupName", "tdProspectGroups", "", "", wfEnumDataSources.wfDataSourceUser);
+			string sDefaultGroup = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectGroupName", "tdProspectGroups", "", "", wfEnumDataSources.wfDataSourceClient);
 			string sProspectGroup = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingProspectGroup'", sDefaultGroup, wfEnumDataSources.wfDataSourceGlobal), 10);
 			if (sProspectGroup.bIsNullOrEmpty())
 			{
 				oClientInfo.LogSysEvent("There is no HostingProspectGroup-entry in tsSettings!");
 			}
-			string sDefaultSource = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectSourceName", "tdProspectSources", "", "", wfEnumDataSources.wfDataSourceUser);
+			string sDefaultSource = DataMethods.gsGetDBValue(oClientInfo, "TOP 1 ProspectSourceName", "tdProspectSources", "", "", wfEnumDataSources.wfDataSourceClient);
 			string sProspectSource = StringFunctions.Left(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='HostingProspectSource'", sDefaultSource, wfEnumDataSources.wfDataSourceGlobal), 10);
 			if (sProspectSource.bIsNullOrEmpty())
 			{
@@ -1752,7 +1752,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sProspectValues = gsCStr(lProspectID) + "," + gsCStr(lAddressID) + "," + gsStr2Sql(sProspectNumber) + "," + gsStr2Sql(sProspectGroup) + "," + gsStr2Sql(sProspectSource) + "," + gsStr2Sql(StringFunctions.Left(sName1 + ", " + sCity, 50)) + "," + gsDate2Sql(DateTime.Today) + "," + gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
 			sSql = "INSERT INTO tdProspects (" + sColumns + ") VALUES (" + sProspectValues + ")";
 			glDBExecute(oClientInfo, sSql);
-			int lContactCount = DataMethods.glGetDBCount(oClientInfo, "tdContacts", "AddressID=" + gsCStr(lAddressID), "*", wfEnumDataSources.wfDataSourceUser);
+			int lContactCount = DataMethods.glGetDBCount(oClientInfo, "tdContacts", "AddressID=" + gsCStr(lAddressID), "*", wfEnumDataSources.wfDataSourceClient);
 			string sContactNumber = sAddressNumber + "." + (lContactCount + 1);
 			string sFormOfAddress;
 			string sContactName;
@@ -1838,10 +1838,10 @@ namespace dorrador.FrontendApp.ASPRegistration
 				oClientInfo.LogSysEvent("Entry 'SaaSPartnerID' in tsSettings does not exists!");
 				return false;
 			}
-			int lAddressID = glGetDBValue(oClientInfo, "AddressID", "tdLeads", "LeadID=" + lLeadID, 0, wfEnumDataSources.wfDataSourceUser);
+			int lAddressID = glGetDBValue(oClientInfo, "AddressID", "tdLeads", "LeadID=" + lLeadID, 0, wfEnumDataSources.wfDataSourceClient);
 			if (lPartnerID != 0)
 			{
-				if (DataMethods.glGetDBCount(oClientInfo, "tdLeadTransfers", "LeadID=" + lLeadID + "AND PartnerID=" + lPartnerID, "*", wfEnumDataSources.wfDataSourceUser) == 0)
+				if (DataMethods.glGetDBCount(oClientInfo, "tdLeadTransfers", "LeadID=" + lLeadID + "AND PartnerID=" + lPartnerID, "*", wfEnumDataSources.wfDataSourceClient) == 0)
 				{
 					int lTransferID = glCInt(glGetNextRecordID(oClientInfo, "tdLeadTransfers"));
 					DateTime dateTime = DateTime.Now;
@@ -1852,7 +1852,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 					glDBUpdate(oClientInfo, "tdLeads", pstrChanges, "LeadID=" + lLeadID);
 					if (sLinkTypes.bIsNotNullOrEmpty())
 					{
-						int lPartnerAddressID = glGetDBValue(oClientInfo, "AddressID", "tdPartners", "PartnerID=" + lPartnerID, 0, wfEnumDataSources.wfDataSourceUser);
+						int lPartnerAddressID = glGetDBValue(oClientInfo, "AddressID", "tdPartners", "PartnerID=" + lPartnerID, 0, wfEnumDataSources.wfDataSourceClient);
 						sSql = "INSERT INTO tdDeliveryAddresses(AddressID,DeliveryAddressID, LinkType) VALUES(" + lPartnerAddressID + "," + lAddressID + ", Convert(int," + gsStr2Sql(sLinkTypes) + "))";
 						glDBExecute(oClientInfo, sSql);
 					}
@@ -1861,7 +1861,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sMessage;
 			if (lTransferBusinessLink != 0 && lPartnerID != 0)
 			{
-				if (DataMethods.glGetDBCount(oClientInfo, "tdLeadBusinessLinks", "InternalAddressID=" + lAddressID + " AND InternalLeadID=" + lLeadID + " AND InternalPartnerID=" + lPartnerID, "*", wfEnumDataSources.wfDataSourceUser) == 0)
+				if (DataMethods.glGetDBCount(oClientInfo, "tdLeadBusinessLinks", "InternalAddressID=" + lAddressID + " AND InternalLeadID=" + lLeadID + " AND InternalPartnerID=" + lPartnerID, "*", wfEnumDataSources.wfDataSourceClient) == 0)
 				{
 					string sSql = "";
 					sSql = "INSERT INTO tdLeadBusinessLinks(InternalAddressID,InternalLeadID, InternalOpportunityID, InternalPartnerID) Values(" + lAddressID + "," + lLeadID + "," + lOpportunityID + "," + lPartnerID + ")";
@@ -1874,10 +1874,10 @@ namespace dorrador.FrontendApp.ASPRegistration
 				}
 				catch (Exception ex)
 				{
-					BasicFunctions.LogSysEvent(ex.Message, "dorrador", wfEnumEventLogEntryTypes.wfEventWarning, 0);
+					BasicFunctions.LogSysEvent(ex.Message, "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning, 0);
 					throw ex;
 				}
-				oClientInfo.LogSysEvent("XML:" + sAddressXML, wfEnumEventLogEntryTypes.wfEventInformation);
+				oClientInfo.LogSysEvent("XML:" + sAddressXML, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
 				string sReturnValue = "";
 				if (bSendLead)
 				{
@@ -1921,7 +1921,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 		{
 			int lCancelID = 0;
 			int lCustomerID = 0;
-			int lLeadID = glGetDBValue(oClientInfo, "LeadID", "tdLeads", "AddressID=" + lAddressID, 0, wfEnumDataSources.wfDataSourceUser);
+			int lLeadID = glGetDBValue(oClientInfo, "LeadID", "tdLeads", "AddressID=" + lAddressID, 0, wfEnumDataSources.wfDataSourceClient);
 			string sSQL = " tdMarketingAttributes MA INNER JOIN  tdAddresses A ON MA.AttributeName = A.MarketingAttribute";
 			string sSQL2 = "tdAddressGroups AG INNER JOIN  tdAddresses A ON AG.AddressGroupName = A.AddressGroup ";
 			string sSQL3 = "tdAddressSources ASS INNER JOIN  tdAddresses A ON ASS.AddressSourceName = A.AdressSource ";
@@ -1949,59 +1949,59 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sFields4 = " SO.OpportunityID, SO.OpportunityDesc, SO.OpportunityDescText, SO.OrderSum,  SO.CurrUnit, SO.CreationDate, SO.OpportunityDate, SO.OrderID, SO.OpportunityRating, SO.DivisionNr,  SO.OrderSumInternal, SO.Completed, SO.AddressID, SO.RepresentativeID, SO.CustomerID,  SO.SalesPhaseID, SO.SalesContactID, SO.ReferenceAddressID, SOR.RatingDesc, SOR.RatingValue ";
 			string sFields5 = "BD.Bank, BD.BankNumber, BD.BankAccountNumber, BD.BankAccountOwner";
 			string sXML = "<DlgParams>" + StringFunctions.vbCrLf() + "<RecordAddress>" + StringFunctions.vbCrLf();
-			Recordset rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsRecord, true);
 			rsRecord.Close();
 			sXML = sXML + "</RecordAddress>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordMarketingAttributes>" + StringFunctions.vbCrLf();
-			Recordset rsMarketing = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sSQL, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsMarketing = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sSQL, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsMarketing, true);
 			rsMarketing.Close();
 			sXML = sXML + "</RecordMarketingAttributes>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordAddressGroup>" + StringFunctions.vbCrLf();
-			Recordset rsGroup = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sSQL2, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsGroup = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sSQL2, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsGroup, true);
 			rsGroup.Close();
 			sXML = sXML + "</RecordAddressGroup>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordAddressSource>" + StringFunctions.vbCrLf();
-			rsGroup = DataMethods.grsGetDBRecordset(oClientInfo, "ASS.AddressSourceName,ASS.AddressSourceDesc", sSQL3, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			rsGroup = DataMethods.grsGetDBRecordset(oClientInfo, "ASS.AddressSourceName,ASS.AddressSourceDesc", sSQL3, "A.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsGroup, true);
 			rsGroup.Close();
 			sXML = sXML + "</RecordAddressSource>" + StringFunctions.vbCrLf();
 			sXML += "<RecordContacts>";
-			Recordset rsContacts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsContacts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			while (!rsContacts.EOF)
 			{
 				int lContactID = rsContacts.get_Item("ContactID").lValue;
 				sXML = sXML + "<RECORD" + lContactID + ">";
 				sXML += gsRecord2Xml(rsContacts, true);
 				sXML = sXML + "<RecordContactGroups>" + StringFunctions.vbCrLf();
-				Recordset rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sSQL4, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				Recordset rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sSQL4, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsContactDetail, true);
 				rsContactDetail.Close();
 				sXML = sXML + "</RecordContactGroups>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactAddrTitles>" + StringFunctions.vbCrLf();
-				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "AT.TitleID", sSQL6, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "AT.TitleID", sSQL6, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsContactDetail, true);
 				rsContactDetail.Close();
 				sXML = sXML + "</RecordContactAddrTitles>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactTitles>" + StringFunctions.vbCrLf();
-				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sSQL5, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sSQL5, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsContactDetail, true);
 				rsContactDetail.Close();
 				sXML = sXML + "</RecordContactTitles>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactPositions>" + StringFunctions.vbCrLf();
-				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sSQL7, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sSQL7, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsContactDetail, true);
 				rsContactDetail.Close();
 				sXML = sXML + "</RecordContactPositions>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactDepartments>" + StringFunctions.vbCrLf();
-				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sSQL8, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sSQL8, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsContactDetail, true);
 				rsContactDetail.Close();
 				sXML = sXML + "</RecordContactDepartments>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactProfessions>" + StringFunctions.vbCrLf();
-				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sSQL9, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sSQL9, "AddressID=" + lAddressID + " AND ContactID=" + rsContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsContactDetail, true);
 				rsContactDetail.Close();
 				sXML = sXML + "</RecordContactProfessions>" + StringFunctions.vbCrLf();
@@ -2011,7 +2011,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			sXML = sXML + "</RecordContacts>" + StringFunctions.vbCrLf();
 			rsContacts.Close();
 			sXML = sXML + "<RecordSalesContracts>" + StringFunctions.vbCrLf();
-			Recordset rsContracts = DataMethods.grsGetDBRecordset(oClientInfo, sFields2, sSQL19, "C.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsContracts = DataMethods.grsGetDBRecordset(oClientInfo, sFields2, sSQL19, "C.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsContracts, true);
 			if (!rsContracts.EOF)
 			{
@@ -2020,12 +2020,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 			rsContracts.Close();
 			sXML = sXML + "</RecordSalesContracts>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordSalesContractsCancel>" + StringFunctions.vbCrLf();
-			rsContracts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrderContractCancel", "CancelID=" + lCancelID, "", "", wfEnumDataSources.wfDataSourceUser);
+			rsContracts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrderContractCancel", "CancelID=" + lCancelID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsContracts, true);
 			rsContracts.Close();
 			sXML = sXML + "</RecordSalesContractsCancel>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordCustomers>" + StringFunctions.vbCrLf();
-			Recordset rsCustomers = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sSQL21, "C.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsCustomers = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sSQL21, "C.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsCustomers, true);
 			if (!rsCustomers.EOF)
 			{
@@ -2035,74 +2035,74 @@ namespace dorrador.FrontendApp.ASPRegistration
 			sXML = sXML + "</RecordCustomers>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<Package>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RECORD>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<PackageID>" + glGetDBValue(oClientInfo, "PackageID", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceUser).ToString() + "</PackageID>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<UserCount>" + glGetDBValue(oClientInfo, "UserCount", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceUser).ToString() + "</UserCount>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<UserCount1>" + glGetDBValue(oClientInfo, "UserCount1", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceUser).ToString() + "</UserCount1>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<UserCount3>" + glGetDBValue(oClientInfo, "UserCount3", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceUser).ToString() + "</UserCount3>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<UserCount5>" + glGetDBValue(oClientInfo, "UserCount5", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceUser).ToString() + "</UserCount5>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<UserCount10>" + glGetDBValue(oClientInfo, "UserCount10", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceUser).ToString() + "</UserCount10>" + StringFunctions.vbCrLf();
-			sXML = sXML + "<ActionCode>" + XmlFunctions.gsXMLEncode(DataMethods.gsGetDBValue(oClientInfo, "TypeString", "tdHosting", "HostingID= " + lHostingID, "", wfEnumDataSources.wfDataSourceUser)) + "</ActionCode>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<PackageID>" + glGetDBValue(oClientInfo, "PackageID", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceClient).ToString() + "</PackageID>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<UserCount>" + glGetDBValue(oClientInfo, "UserCount", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceClient).ToString() + "</UserCount>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<UserCount1>" + glGetDBValue(oClientInfo, "UserCount1", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceClient).ToString() + "</UserCount1>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<UserCount3>" + glGetDBValue(oClientInfo, "UserCount3", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceClient).ToString() + "</UserCount3>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<UserCount5>" + glGetDBValue(oClientInfo, "UserCount5", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceClient).ToString() + "</UserCount5>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<UserCount10>" + glGetDBValue(oClientInfo, "UserCount10", "tdHosting", "HostingID= " + lHostingID, 0, wfEnumDataSources.wfDataSourceClient).ToString() + "</UserCount10>" + StringFunctions.vbCrLf();
+			sXML = sXML + "<ActionCode>" + XmlFunctions.gsXMLEncode(DataMethods.gsGetDBValue(oClientInfo, "TypeString", "tdHosting", "HostingID= " + lHostingID, "", wfEnumDataSources.wfDataSourceClient)) + "</ActionCode>" + StringFunctions.vbCrLf();
 			sXML = sXML + "</RECORD>" + StringFunctions.vbCrLf();
 			sXML = sXML + "</Package>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordBankData>" + StringFunctions.vbCrLf();
-			Recordset rsBankData = DataMethods.grsGetDBRecordset(oClientInfo, sFields5, sSQL20, "BD.CustomerID=" + lCustomerID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsBankData = DataMethods.grsGetDBRecordset(oClientInfo, sFields5, sSQL20, "BD.CustomerID=" + lCustomerID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsBankData, true);
 			rsBankData.Close();
 			sXML = sXML + "</RecordBankData>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordSalesOpportunity>" + StringFunctions.vbCrLf();
-			Recordset rsOpportunity = DataMethods.grsGetDBRecordset(oClientInfo, sFields4, sSQL12, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsOpportunity = DataMethods.grsGetDBRecordset(oClientInfo, sFields4, sSQL12, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsOpportunity, true);
 			rsOpportunity.Close();
 			sXML = sXML + "</RecordSalesOpportunity>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordSalesOpportunityAddress>" + StringFunctions.vbCrLf();
-			Recordset rsOppAddress = DataMethods.grsGetDBRecordset(oClientInfo, "A.*", sSQL13, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsOppAddress = DataMethods.grsGetDBRecordset(oClientInfo, "A.*", sSQL13, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsOppAddress, true);
 			rsOppAddress.Close();
 			sXML = sXML + "</RecordSalesOpportunityAddress>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordSalesOpportunityMarketingAttributes>" + StringFunctions.vbCrLf();
-			Recordset rsOppMarketing = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sSQL14, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsOppMarketing = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sSQL14, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsOppMarketing, true);
 			rsOppMarketing.Close();
 			sXML = sXML + "</RecordSalesOpportunityMarketingAttributes>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordSalesOpportunityAddressGroup>" + StringFunctions.vbCrLf();
-			Recordset rsOppGroup = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sSQL15, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsOppGroup = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sSQL15, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsOppGroup, true);
 			rsOppGroup.Close();
 			sXML = sXML + "</RecordSalesOpportunityAddressGroup>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordSalesOpportunitySalesPhase>" + StringFunctions.vbCrLf();
-			Recordset rsOppPhase = DataMethods.grsGetDBRecordset(oClientInfo, "SOSP.PhaseDesc,SOSP.PhaseValue,SOSP.PhaseRatingValue", sSQL16, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsOppPhase = DataMethods.grsGetDBRecordset(oClientInfo, "SOSP.PhaseDesc,SOSP.PhaseValue,SOSP.PhaseRatingValue", sSQL16, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsOppPhase, true);
 			rsOppPhase.Close();
 			sXML = sXML + "</RecordSalesOpportunitySalesPhase>" + StringFunctions.vbCrLf();
 			sXML += "<RecordContactsOpp>";
-			Recordset rsOppContacts = DataMethods.grsGetDBRecordset(oClientInfo, "C.*", sSQL17, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsOppContacts = DataMethods.grsGetDBRecordset(oClientInfo, "C.*", sSQL17, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			while (!rsOppContacts.EOF)
 			{
 				int lOppContactID = rsOppContacts.get_Item("ContactID").lValue;
 				sXML = sXML + "<RECORD" + lOppContactID + ">";
 				sXML += gsRecord2Xml(rsOppContacts, true);
 				sXML = sXML + "<RecordContactGroupsOpp>" + StringFunctions.vbCrLf();
-				Recordset rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sSQL4, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				Recordset rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sSQL4, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsOppContactDetail, true);
 				rsOppContactDetail.Close();
 				sXML = sXML + "</RecordContactGroupsOpp>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactTitlesOpp>" + StringFunctions.vbCrLf();
-				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sSQL5, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sSQL5, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsOppContactDetail, true);
 				rsOppContactDetail.Close();
 				sXML = sXML + "</RecordContactTitlesOpp>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactPositionsOpp>" + StringFunctions.vbCrLf();
-				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sSQL7, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sSQL7, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsOppContactDetail, true);
 				rsOppContactDetail.Close();
 				sXML = sXML + "</RecordContactPositionsOpp>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactDepartmentsOpp>" + StringFunctions.vbCrLf();
-				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sSQL8, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sSQL8, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsOppContactDetail, true);
 				rsOppContactDetail.Close();
 				sXML = sXML + "</RecordContactDepartmentsOpp>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordContactProfessionsOpp>" + StringFunctions.vbCrLf();
-				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sSQL9, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsOppContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sSQL9, "C.ContactID=" + rsOppContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsOppContactDetail, true);
 				rsOppContactDetail.Close();
 				sXML = sXML + "</RecordContactProfessionsOpp>" + StringFunctions.vbCrLf();
@@ -2112,29 +2112,29 @@ namespace dorrador.FrontendApp.ASPRegistration
 			sXML = sXML + "</RecordContactsOpp>" + StringFunctions.vbCrLf();
 			rsOppContacts.Close();
 			sXML = sXML + "<RecordLeadSource>" + StringFunctions.vbCrLf();
-			Recordset rsLeadSource = DataMethods.grsGetDBRecordset(oClientInfo, "LS.SourceID, LS.SourceDesc", sSQL10, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsLeadSource = DataMethods.grsGetDBRecordset(oClientInfo, "LS.SourceID, LS.SourceDesc", sSQL10, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsLeadSource, true);
 			rsLeadSource.Close();
 			sXML = sXML + "</RecordLeadSource>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordLeadState>" + StringFunctions.vbCrLf();
-			Recordset rsLeadState = DataMethods.grsGetDBRecordset(oClientInfo, "LS.StateID, LS.StateDesc", sSQL11, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsLeadState = DataMethods.grsGetDBRecordset(oClientInfo, "LS.StateID, LS.StateDesc", sSQL11, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsLeadState, true);
 			rsLeadState.Close();
 			sXML = sXML + "</RecordLeadState>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordLead>" + StringFunctions.vbCrLf();
-			rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			sXML += gsRecord2Xml(rsRecord, true);
 			rsRecord.Close();
 			sXML = sXML + "</RecordLead>" + StringFunctions.vbCrLf();
 			sXML = sXML + "<RecordLeadBusinessLinks>" + StringFunctions.vbCrLf();
-			rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeadBusinessLinks", "InternalAddressID=" + lAddressID + " AND InternalLeadID=" + lLeadID, "", "", wfEnumDataSources.wfDataSourceUser);
+			rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeadBusinessLinks", "InternalAddressID=" + lAddressID + " AND InternalLeadID=" + lLeadID, "", "", wfEnumDataSources.wfDataSourceClient);
 			if (!rsRecord.EOF)
 			{
 				int lPartnerID = rsRecord.get_Item("InternalPartnerID").lValue;
 				string sReference = "";
 				if (lPartnerID != 0)
 				{
-					sReference = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdPartners", "PartnerID=" + lPartnerID, "", wfEnumDataSources.wfDataSourceUser);
+					sReference = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdPartners", "PartnerID=" + lPartnerID, "", wfEnumDataSources.wfDataSourceClient);
 				}
 				if (sReference.bIsNotNullOrEmpty())
 				{
@@ -2145,44 +2145,44 @@ namespace dorrador.FrontendApp.ASPRegistration
 			rsRecord.Close();
 			sXML = sXML + "</RecordLeadBusinessLinks>" + StringFunctions.vbCrLf();
 			sXML += "<RecordLeadCompetitors>";
-			Recordset rsCompetitors = DataMethods.grsGetDBRecordset(oClientInfo, sFields3, sSQL18, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceUser);
+			Recordset rsCompetitors = DataMethods.grsGetDBRecordset(oClientInfo, sFields3, sSQL18, "L.AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
 			while (!rsCompetitors.EOF)
 			{
 				int lCompetitorID = rsCompetitors.get_Item("CompetitorID").lValue;
 				sXML = sXML + "<RECORD" + lCompetitorID + ">";
 				sXML += gsRecord2Xml(rsCompetitors, true);
 				sXML = sXML + "<RecordLeadCompetitorsAddress>" + StringFunctions.vbCrLf();
-				rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsRecord = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsRecord, true);
 				sXML += "<RecordContactsComp>";
-				Recordset rsCompContacts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				Recordset rsCompContacts = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				while (!rsCompContacts.EOF)
 				{
 					int lCompContactID = rsCompContacts.get_Item("ContactID").lValue;
 					sXML = sXML + "<RECORD" + lCompContactID + ">";
 					sXML += gsRecord2Xml(rsCompContacts, true);
 					sXML = sXML + "<RecordContactGroupsComp>" + StringFunctions.vbCrLf();
-					Recordset rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sSQL4, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+					Recordset rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CG.ContactGroupName, CG.ContactGroupDesc", sSQL4, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 					sXML += gsRecord2Xml(rsCompContactDetail, true);
 					rsCompContactDetail.Close();
 					sXML = sXML + "</RecordContactGroupsComp>" + StringFunctions.vbCrLf();
 					sXML = sXML + "<RecordContactTitlesComp>" + StringFunctions.vbCrLf();
-					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sSQL5, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CT.ContactTitleName, CT.ContactTitleDesc", sSQL5, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 					sXML += gsRecord2Xml(rsCompContactDetail, true);
 					rsCompContactDetail.Close();
 					sXML = sXML + "</RecordContactTitlesComp>" + StringFunctions.vbCrLf();
 					sXML = sXML + "<RecordContactPositionsComp>" + StringFunctions.vbCrLf();
-					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sSQL7, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CP.ContactPositionName, CP.ContactPositionDesc", sSQL7, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 					sXML += gsRecord2Xml(rsCompContactDetail, true);
 					rsCompContactDetail.Close();
 					sXML = sXML + "</RecordContactPositionsComp>" + StringFunctions.vbCrLf();
 					sXML = sXML + "<RecordContactDepartmentsComp>" + StringFunctions.vbCrLf();
-					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sSQL8, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, "CD.ContactDepartmentName, CD.ContactDepartmentDesc", sSQL8, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 					sXML += gsRecord2Xml(rsCompContactDetail, true);
 					rsCompContactDetail.Close();
 					sXML = sXML + "</RecordContactDepartmentsComp>" + StringFunctions.vbCrLf();
 					sXML = sXML + "<RecordContactProfessionsComp>" + StringFunctions.vbCrLf();
-					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sSQL9, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+					rsCompContactDetail = DataMethods.grsGetDBRecordset(oClientInfo, " CP.ContactProfessionName, CP.ContactProfessionDesc", sSQL9, "C.ContactID=" + rsCompContacts.get_Item("ContactID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 					sXML += gsRecord2Xml(rsCompContactDetail, true);
 					rsCompContactDetail.Close();
 					sXML = sXML + "</RecordContactProfessionsComp>" + StringFunctions.vbCrLf();
@@ -2194,12 +2194,12 @@ namespace dorrador.FrontendApp.ASPRegistration
 				rsRecord.Close();
 				rsCompContacts.Close();
 				sXML = sXML + "<RecordLeadCompetitorsAddressGroup>" + StringFunctions.vbCrLf();
-				rsGroup = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sSQL2, "A.AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsGroup = DataMethods.grsGetDBRecordset(oClientInfo, "AG.AddressGroupName,AG.AddressGroupDesc", sSQL2, "A.AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsGroup, true);
 				rsGroup.Close();
 				sXML = sXML + "</RecordLeadCompetitorsAddressGroup>" + StringFunctions.vbCrLf();
 				sXML = sXML + "<RecordLeadCompetitorsMA>" + StringFunctions.vbCrLf();
-				rsMarketing = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sSQL, "A.AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceUser);
+				rsMarketing = DataMethods.grsGetDBRecordset(oClientInfo, "MA.AttributeName,MA.AttributeDesc", sSQL, "A.AddressID=" + rsCompetitors.get_Item("AddressID").lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 				sXML += gsRecord2Xml(rsMarketing, true);
 				rsMarketing.Close();
 				sXML = sXML + "</RecordLeadCompetitorsMA>" + StringFunctions.vbCrLf();
@@ -2259,14 +2259,14 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sLinkText;
 			EmailClient emailClient = new EmailClient();
 			bool bHtml = true;
-			sTo = DataMethods.gsGetDBValue(oClientInfo, "ContactEmail", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceUser);
-			string sGuid = DataMethods.gsGetDBValue(oClientInfo, "Guid", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceUser);
-			int lPackageID = glGetDBValue(oClientInfo, "PackageID", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
-			int lUserCount = glGetDBValue(oClientInfo, "UserCount", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
-			int lCount1 = glGetDBValue(oClientInfo, "UserCount1", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
-			int lCount3 = glGetDBValue(oClientInfo, "UserCount3", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
-			int lCount5 = glGetDBValue(oClientInfo, "UserCount5", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
-			int lCount10 = glGetDBValue(oClientInfo, "UserCount10", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
+			sTo = DataMethods.gsGetDBValue(oClientInfo, "ContactEmail", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceClient);
+			string sGuid = DataMethods.gsGetDBValue(oClientInfo, "Guid", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceClient);
+			int lPackageID = glGetDBValue(oClientInfo, "PackageID", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
+			int lUserCount = glGetDBValue(oClientInfo, "UserCount", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
+			int lCount1 = glGetDBValue(oClientInfo, "UserCount1", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
+			int lCount3 = glGetDBValue(oClientInfo, "UserCount3", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
+			int lCount5 = glGetDBValue(oClientInfo, "UserCount5", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
+			int lCount10 = glGetDBValue(oClientInfo, "UserCount10", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
 			string sPackage = string.Concat(new string[]
 			{
 				gsGetPackageName(lPackageID),
@@ -2283,8 +2283,8 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sWebRoot = SysOptions.get_sWebRootName(false, oClientInfo.sAppName);
 			sLink = "<a href='" + sWebRoot + "/ie50/useraccounts/register/confirmAbo.aspx?HostingID=" + sGuid + "'>Registrierungslinks</a>";
 			sLinkText = sWebRoot + "/ie50/useraccounts/register/confirmAbo.aspx?HostingID=" + sGuid;
-			string sAddrTitle = DataMethods.gsGetDBValue(oClientInfo, "ContactAddrTitle", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceUser);
-			string sLastName = DataMethods.gsGetDBValue(oClientInfo, "ContactLastName", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceUser);
+			string sAddrTitle = DataMethods.gsGetDBValue(oClientInfo, "ContactAddrTitle", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceClient);
+			string sLastName = DataMethods.gsGetDBValue(oClientInfo, "ContactLastName", "tdHosting", "HostingID=" + lHostingID, "", wfEnumDataSources.wfDataSourceClient);
 			string sSalutation;
 			switch (StringFunctions.LCase(sAddrTitle))
 			{
@@ -2346,7 +2346,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			int lHostingID;
 			try
 			{
-				lHostingID = glGetDBValue(oClientInfo, "HostingID", "tdHosting", "Guid=" + gsStr2Sql(sGuid), -1, wfEnumDataSources.wfDataSourceUser);
+				lHostingID = glGetDBValue(oClientInfo, "HostingID", "tdHosting", "Guid=" + gsStr2Sql(sGuid), -1, wfEnumDataSources.wfDataSourceClient);
 			}
 			catch
 			{
@@ -2354,7 +2354,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			}
 			if (lHostingID > 0)
 			{
-				int lConfirmed = glGetDBValue(oClientInfo, "ConfirmedLink", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceUser);
+				int lConfirmed = glGetDBValue(oClientInfo, "ConfirmedLink", "tdHosting", "HostingID=" + gsCStr(lHostingID), 0, wfEnumDataSources.wfDataSourceClient);
 				if (lConfirmed == 0)
 				{
 					glDBUpdate(oClientInfo, "tdHosting", "ConfirmedLink=1", "HostingID=" + gsCStr(lHostingID));
@@ -2371,7 +2371,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			int result;
 			try
 			{
-				result = glGetDBValue(oClientInfo, "HostingID", "tdHosting", "Guid=" + gsStr2Sql(sGuid), -1, wfEnumDataSources.wfDataSourceUser);
+				result = glGetDBValue(oClientInfo, "HostingID", "tdHosting", "Guid=" + gsStr2Sql(sGuid), -1, wfEnumDataSources.wfDataSourceClient);
 			}
 			catch
 			{

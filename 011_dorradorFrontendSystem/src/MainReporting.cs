@@ -241,7 +241,7 @@ namespace dorrador.FrontendSystem
                         Extensions.gs2Sql(sReportName),
                     "",
                     "",
-                    DataSources.Reference);
+                    DataSources.wfDataSourceSystem);
 
                 string sWidths = string.Empty;
                 bool bCompanyInfo = false;
@@ -755,7 +755,7 @@ namespace dorrador.FrontendSystem
                         "tsReportingPage",
                         "UserColWidths=" + Extensions.gs2Sql(sCols),
                         "ReportingName=" + Extensions.gs2Sql(sReportName),
-                        DataSources.Reference);
+                        DataSources.wfDataSourceSystem);
                 }
 
                 sColumns = sColumns + "</COLGROUP>";
@@ -1239,7 +1239,7 @@ namespace dorrador.FrontendSystem
                         bIsNull = DataTypeFunctions.IsDBNull(rsData.get_Fields(lOuterCounter).Value);
                         if (!bIsNull)
                         {
-                            if (rsData.get_Fields(lOuterCounter).Type == DataTypeFunctions.wfEnumDataTypes.wfEnumDataTypeInteger)
+                            if (rsData.get_Fields(lOuterCounter).Type == DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger)
                             {
                                 if (rsData.get_Fields(lOuterCounter).lValue == 0)
                                     bIsNull = true;
@@ -1371,12 +1371,12 @@ namespace dorrador.FrontendSystem
                                     if (DataTypeFunctions.IsDBNull(
                                         rsData.get_Fields(lOuterCounter).Value))
                                     {
-                                        if (sType == DataTypeFunctions.wfEnumDataTypes.wfEnumDataTypeDouble && (oHeaderItemTemp.nStyles & 4) == 0)
+                                        if (sType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble && (oHeaderItemTemp.nStyles & 4) == 0)
                                             sDesc = DataTypeFunctions.gsFormatNumber(0, 2);
                                         else
                                             sDesc = "";
                                     }
-                                    else if (sType == DataTypeFunctions.wfEnumDataTypes.wfEnumDataTypeDouble)
+                                    else if (sType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble)
                                     {
                                         if ((oHeaderItemTemp.nStyles & 16) != 0 && rsData.get_Item(lOuterCounter).cValue == 0)
                                             sDesc = "";
@@ -1390,7 +1390,7 @@ namespace dorrador.FrontendSystem
                                         oHeaderItemTemp.cCarrier += rsData.get_Fields(lOuterCounter).cValue;
                                         oHeaderItemTemp.cRunning = rsData.get_Fields(lOuterCounter).cValue;
                                     }
-                                    else if (sType == DataTypeFunctions.wfEnumDataTypes.wfEnumDataTypeDate)
+                                    else if (sType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate)
                                     {
                                         if (DataTypeFunctions.gbDate(rsData.get_Fields(lOuterCounter).Value) == false)
                                             sDesc = "";
@@ -1459,7 +1459,7 @@ namespace dorrador.FrontendSystem
                                         sDesc = "<B>" + sDesc + "</B>";
 
                                     // No Break
-                                    if ((oHeaderItemTemp.nStyles & 2) != 0 || sType == DataTypeFunctions.wfEnumDataTypes.wfEnumDataTypeDouble)
+                                    if ((oHeaderItemTemp.nStyles & 2) != 0 || sType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble)
                                         sDesc = "<NOBR>" + sDesc + "</NOBR>";
 
                                     if (bFixedLineHeight)
@@ -1729,7 +1729,7 @@ namespace dorrador.FrontendSystem
                         "ClientValue",
                         sCachePageHtml,
                         sWhere,
-                        DataSources.Temp);
+                        DataSources.wfDataSourceCache);
                 }
 
                 if (lPage == -1)
@@ -1892,7 +1892,7 @@ namespace dorrador.FrontendSystem
 
                 Recordset rsReport =  DataMethods.grsGetDBRecordset(oClientInfo,
                 "BusinessComponent,BusinessTaskFullName,BusinessTask", "tsReportingPage",
-                "ReportingName=" + DataTools.gsStr2Sql(sReportName), "", "", DataSources.Reference);
+                "ReportingName=" + DataTools.gsStr2Sql(sReportName), "", "", DataSources.wfDataSourceSystem);
 
                 if (rsReport.EOF)
                     return false;
@@ -2066,7 +2066,7 @@ namespace dorrador.FrontendSystem
                                             "ReportingName=" +
                                             DataTools.gsStr2Sql(sReport),
                                             false,
-                                            DataSources.Reference);
+                                            DataSources.wfDataSourceSystem);
 
                 return gsGetPrintInfoHeader(
                     oClientInfo,
@@ -2142,7 +2142,7 @@ namespace dorrador.FrontendSystem
                         "tdDivisions",
                         "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr.ToString(),
                         "",
-                        DataSources.Main);
+                        DataSources.wfDataSourceClient);
 
                     if (Extensions.bIsNotNullOrEmpty(sDivisionDesc))
                         osHTML.bAppend(
@@ -2190,7 +2190,7 @@ namespace dorrador.FrontendSystem
                         dorrador.Sys.Data.DataTools.gsStr2Sql(
                             sReport),
                         "",
-                        DataSources.Reference);
+                        DataSources.wfDataSourceSystem);
 
                     if (oXmlDialog.bInit(oClientInfo, "/ie50/" + sFilter))
                     {
@@ -2447,7 +2447,7 @@ namespace dorrador.FrontendSystem
                     dorrador.Sys.Data.DataTools.gsStr2Sql(sSetting) + " AND UserName=" +
                     dorrador.Sys.Data.DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),
                     0,
-                    DataSources.Main);
+                    DataSources.wfDataSourceClient);
 
                 return (lSettingsID != 0);
 
@@ -2490,7 +2490,7 @@ namespace dorrador.FrontendSystem
                             "ReportingName=" + Extensions.gs2Sql(sReportName),
                             "",
                             "",
-                            DataSources.Reference);
+                            DataSources.wfDataSourceSystem);
 
                         if (!(sReportTable.EOF))
                         {
@@ -2543,7 +2543,7 @@ namespace dorrador.FrontendSystem
                     "tsReportingPage",
                     "ReportingName=" + DataTools.gsStr2Sql(sReportName),
                     false,
-                    DataSources.Reference);
+                    DataSources.wfDataSourceSystem);
 
                 if (oHeader != null)
                 {
@@ -2567,7 +2567,7 @@ namespace dorrador.FrontendSystem
                     "ReportingSettingName=" + DataTools.gsStr2Sql(sSetting) +
                     " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),
                     0,
-                    DataSources.Main);
+                    DataSources.wfDataSourceClient);
 
                 if (lSettingsID == 0)
                     return;
@@ -2579,7 +2579,7 @@ namespace dorrador.FrontendSystem
                     "SettingID=" + lSettingsID.ToString(),
                     "",
                     "",
-                    DataSources.Main);
+                    DataSources.wfDataSourceClient);
 
                 if (!rsUserSettings.EOF)
                 {
@@ -2608,7 +2608,7 @@ namespace dorrador.FrontendSystem
                         " AND ColDesc=" + DataTools.gsStr2Sql(oItem.sDesc),
                         "",
                         "",
-                        DataSources.Main);
+                        DataSources.wfDataSourceClient);
 
                     if (!rsUserSettings.EOF)
                     {

@@ -17,6 +17,7 @@ using dorrador.Sys.Main;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.UI.WebControls;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 
@@ -712,7 +713,7 @@ public class ASPTextEdit
 		
 		// There is no try/catch here, unlike the template-list builders, so a database failure
 		// propagates out to sGetHTML.
-		Recordset oRecSelectGroups = DataMethods.grsGetDBRecordset(oClientInfo, "PlaceholderDesc,PlaceholderName", "tsPlaceholdersSupport", "","", "", PublicEnums.wfEnumDataSources.DataSource_Online);
+		Recordset oRecSelectGroups = DataMethods.grsGetDBRecordset(oClientInfo, "PlaceholderDesc,PlaceholderName", "tsPlaceholdersSupport", "","", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		
 		string sDescDatalist = "";
 		string sDataDatalist = "";
@@ -782,7 +783,7 @@ public class ASPTextEdit
 
 		if (!bOnlyForNewsletter)
 		{
-			oRecSelectGroups = DataMethods.grsGetDBRecordset(oClientInfo, "PlaceholderDesc,PlaceholderType,PartnerID,ModuleID", "tsPlaceholders", "Displayed = -1", "", "PlaceholderDesc", PublicEnums.wfEnumDataSources.DataSource_Online);
+			oRecSelectGroups = DataMethods.grsGetDBRecordset(oClientInfo, "PlaceholderDesc,PlaceholderType,PartnerID,ModuleID", "tsPlaceholders", "Displayed = -1", "", "PlaceholderDesc", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			sDescDatalist = "";
 			while (!(oRecSelectGroups.EOF))
@@ -811,7 +812,7 @@ public class ASPTextEdit
 		// For the Newsletter TextEditor we only want placeholders which are marked with Newsletter = -1
 		else if (bOnlyForNewsletter)
 		{
-			oRecSelectGroups = DataMethods.grsGetDBRecordset(oClientInfo, "PlaceholderDesc,PlaceholderType,PartnerID,ModuleID", "tsPlaceholders", "Newsletter = -1", "", "PlaceholderDesc", PublicEnums.wfEnumDataSources.DataSource_Online);
+			oRecSelectGroups = DataMethods.grsGetDBRecordset(oClientInfo, "PlaceholderDesc,PlaceholderType,PartnerID,ModuleID", "tsPlaceholders", "Newsletter = -1", "", "PlaceholderDesc", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			sDescDatalist = "";
 			while (!(oRecSelectGroups.EOF))
@@ -889,7 +890,7 @@ public class ASPTextEdit
 			moTemplateXML = new XmlDocument();
 			// This overwrites msTemplateXML, so any value assigned through sTemplateXML before
 			// loading is replaced by the database value.
-			msTemplateXML = DataMethods.gsGetDBValue(oClientinfo, "TemplateXML", "tsTextEditorTemplates", "TemplateName=" + DataTools.gsStr2Sql(msTemplateName), "", PublicEnums.wfEnumDataSources.DataSource_Online);
+			msTemplateXML = DataMethods.gsGetDBValue(oClientinfo, "TemplateXML", "tsTextEditorTemplates", "TemplateName=" + DataTools.gsStr2Sql(msTemplateName), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			
 			if (StringType.StrCmp(StringFunctions.Left(msTemplateXML, 1), "<", false) == 0)

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendSystem.AspTools {
     public class AspCombo {
@@ -62,7 +63,7 @@ namespace dorrador.FrontendSystem.AspTools {
             bool bHideEditions = false;
             string sReturn = "";
             bool bMac = dorrador.Sys.Main.Tools.gbIsMac(oClientInfo);
-            string sQry = DataMethods.gsGetDBValue(oClientInfo, "SourceQuery", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+            string sQry = DataMethods.gsGetDBValue(oClientInfo, "SourceQuery", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if ((sQry == "")) {
                 oClientInfo.LogSysEvent((StringFunctions.vbCrLf() + "Illegal DataComboName: \"" + sDataCombo + "\" at sCtlName: " + sCtlName + StringFunctions.vbCrLf() + "May be you\'ve forgotten the <SRC>DataComboName</SRC> in the .XML that matches the SourceQuery-field in the DB for this DataCombo?"));
                 return sReturn;
@@ -71,11 +72,11 @@ namespace dorrador.FrontendSystem.AspTools {
             Recordset oRS;
             if ((StringFunctions.Left(sQry, 1) == "$")) {
                 oRS = DataCombo.grsDataComboList(oClientInfo, StringFunctions.Mid(sQry, 2));
-                sInActiveField = DataMethods.gsGetDBValue(oClientInfo, "InActiveField", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
-                lSortType = DataMethods.glGetDBValue(oClientInfo, "SortType", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), 0, PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                sInActiveField = DataMethods.gsGetDBValue(oClientInfo, "InActiveField", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                lSortType = DataMethods.glGetDBValue(oClientInfo, "SortType", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
             else {
-                oRS = DataMethods.grsGetDBRecordset(oClientInfo, "DataSource,SortType,TranslateDesc,PermissionEntity,InActiveField,UseSysEvent", "tsDataCombo", ("DataComboName=" + DataTools.gsStr2Sql(sDataCombo)), "", "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                oRS = DataMethods.grsGetDBRecordset(oClientInfo, "DataSource,SortType,TranslateDesc,PermissionEntity,InActiveField,UseSysEvent", "tsDataCombo", ("DataComboName=" + DataTools.gsStr2Sql(sDataCombo)), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (oRS.EOF) {
                     oClientInfo.LogSysEvent((StringFunctions.vbCrLf() + "Illegal DataComboName: \"" + sDataCombo + "\" at sCtlName: " + sCtlName + StringFunctions.vbCrLf() + "May be the SourceQuery doesn\'t return values?"));
                     return sReturn;
@@ -102,7 +103,7 @@ namespace dorrador.FrontendSystem.AspTools {
                 sQry = StringFunctions.Replace(sQry, "$User$", oClientInfo.oClientProperties.sCurrentUser, true);
                 sQry = StringFunctions.Replace(sQry, "$Division$", Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), true);
                 sQry = StringFunctions.Replace(sQry, "$Language$", oClientInfo.oClientProperties.sCurrentLanguage, true);
-                if ((lDataSource == PublicEnums.wfEnumDataSources.ConnectedSystemDB)) {
+                if ((lDataSource == PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
                     Field oField = null;
                     Field oField2 = null;
                     string sSelect = StringFunctions.Replace(sQry, " FROM ", ",* FROM ", false);
@@ -445,7 +446,7 @@ namespace dorrador.FrontendSystem.AspTools {
                     sQry = (sQry + (" AND MethodType=" + Conversions.ToString(lType)));
                 }
                 mGetBaseEditSettingsMethods(oClientInfo, sEntity, bBaseEdit, ref  sBaseEditSettingYes, ref  sBaseEditSettingNo);
-                oRS = DataMethods.grsGetDBRecordsetCache(oClientInfo, "MethodIndex,MethodDesc,Edition,NotEdition,MethodName,PartnerID,ModuleID,ShowInBaseDialog,ShowInContext", "tsEntityMethods", sQry, "", "MethodIndex", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                oRS = DataMethods.grsGetDBRecordsetCache(oClientInfo, "MethodIndex,MethodDesc,Edition,NotEdition,MethodName,PartnerID,ModuleID,ShowInBaseDialog,ShowInContext", "tsEntityMethods", sQry, "", "MethodIndex", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 while (!oRS.EOF) {
                     bool bShow = false;
                     if (Editions.gbCheckUserEditions(oClientInfo, oRS.get_Fields("Edition").sValue)) {
@@ -516,7 +517,7 @@ namespace dorrador.FrontendSystem.AspTools {
                     }
                     oRS.Close();
                     if (!((sRegisters == ""))) {
-                        oRS = DataMethods.grsGetDBRecordset(oClientInfo, "PageDesc,PageName,Edition,PartnerID,ModuleID", "tsBaseEditPages", ("BaseEditName=" + DataTools.gsStr2Sql(sBaseEditName) + " AND PageName IN (" + sRegisters + ")"), "", "PageIndex", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                        oRS = DataMethods.grsGetDBRecordset(oClientInfo, "PageDesc,PageName,Edition,PartnerID,ModuleID", "tsBaseEditPages", ("BaseEditName=" + DataTools.gsStr2Sql(sBaseEditName) + " AND PageName IN (" + sRegisters + ")"), "", "PageIndex", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         while (!oRS.EOF) {
                             bool bShow = Editions.gbCheckUserEditions(oClientInfo, oRS.get_Item("Edition").sValue);
                             if (bShow == true) {
@@ -545,7 +546,7 @@ namespace dorrador.FrontendSystem.AspTools {
                 }
             }
             if ((bEdit == true)) {
-                sQry = DataMethods.gsGetDBValueCache(oClientInfo, "EditEdition", "tsEntities", ("EntityName=" + DataTools.gsStr2Sql(sEntity)), "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                sQry = DataMethods.gsGetDBValueCache(oClientInfo, "EditEdition", "tsEntities", ("EntityName=" + DataTools.gsStr2Sql(sEntity)), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if ((sQry == "-1")) {
                     bEdit = false;
                 }
@@ -566,7 +567,7 @@ namespace dorrador.FrontendSystem.AspTools {
                 }
             }
             if (bNew) {
-                sQry = DataMethods.gsGetDBValueCache(oClientInfo, "EditEdition", "tsEntities", ("EntityName=" + dorrador.Sys.Data.Extensions.gs2Sql(sEntity)), "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                sQry = DataMethods.gsGetDBValueCache(oClientInfo, "EditEdition", "tsEntities", ("EntityName=" + dorrador.Sys.Data.Extensions.gs2Sql(sEntity)), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if ((sQry == "-1")) {
                     bNew = false;
                 }
@@ -578,7 +579,7 @@ namespace dorrador.FrontendSystem.AspTools {
                     bNew = false;
                 }
                 if (bNew) {
-                    bNew = DataMethods.gbDBExists(oClientInfo, "BaseEditName", "tsBaseEdit", ("AllowNewRecords=-1 AND EntityName=" + DataTools.gsStr2Sql(sEntity)), PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                    bNew = DataMethods.gbDBExists(oClientInfo, "BaseEditName", "tsBaseEdit", ("AllowNewRecords=-1 AND EntityName=" + DataTools.gsStr2Sql(sEntity)), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
                 if ((bNew == true)) {
                     if (bEdit == true) {
@@ -951,7 +952,7 @@ namespace dorrador.FrontendSystem.AspTools {
             sData = "";
             sSrc = "";
             sDisabled = "";
-            string sQuery = DataMethods.gsGetDBValue(oClientInfo, "SourceQuery", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+            string sQuery = DataMethods.gsGetDBValue(oClientInfo, "SourceQuery", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if ((sQuery == "")) {
                 oClientInfo.LogSysEvent((StringFunctions.vbCrLf() + ("Illegal DataComboName: " 
                     + (sDataCombo + StringFunctions.vbCrLf()))));
@@ -963,11 +964,11 @@ namespace dorrador.FrontendSystem.AspTools {
             string sGrayedString = string.Empty;
             if ((StringFunctions.Left(sQuery, 1) == "$")) {
                 oRS = DataCombo.grsDataComboList(oClientInfo, StringFunctions.Mid(sQuery, 2));
-                lSortType = DataMethods.glGetDBValue(oClientInfo, "SortType", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), 0, PublicEnums.wfEnumDataSources.ConnectedSystemDB);
-                sInActiveField = DataMethods.gsGetDBValue(oClientInfo, "InActiveField", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                lSortType = DataMethods.glGetDBValue(oClientInfo, "SortType", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                sInActiveField = DataMethods.gsGetDBValue(oClientInfo, "InActiveField", "tsDataCombo", ("DataComboName=" + dorrador.Sys.Data.Extensions.gs2Sql(sDataCombo)), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
             else {
-                oRS = DataMethods.grsGetDBRecordset(oClientInfo, "DataSource,SortType,TranslateDesc,PermissionEntity,InActiveField,UseSysEvent", "tsDataCombo", ("DataComboName=" + DataTools.gsStr2Sql(sDataCombo)), "", "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+                oRS = DataMethods.grsGetDBRecordset(oClientInfo, "DataSource,SortType,TranslateDesc,PermissionEntity,InActiveField,UseSysEvent", "tsDataCombo", ("DataComboName=" + DataTools.gsStr2Sql(sDataCombo)), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (oRS.EOF) {
                     oClientInfo.LogSysEvent((StringFunctions.vbCrLf() + ("Illegal DataComboName: " 
                         + (sDataCombo + StringFunctions.vbCrLf()))));
@@ -999,7 +1000,7 @@ namespace dorrador.FrontendSystem.AspTools {
                 sQuery = StringFunctions.Replace(sQuery, "$Division$", Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), true);
                 sQuery = StringFunctions.Replace(sQuery, "$Language$", oClientInfo.oClientProperties.sCurrentLanguage, true);
                 string sClause;
-                if ((lDataSource == PublicEnums.wfEnumDataSources.ConnectedSystemDB)) {
+                if ((lDataSource == PublicEnums.wfEnumDataSources.wfDataSourceSystem)) {
                     Field oField = null;
                     Field oField2 = null;
                     string sSelect = StringFunctions.Replace(sQuery, " FROM ", ",* FROM ", false);
@@ -1384,7 +1385,7 @@ namespace dorrador.FrontendSystem.AspTools {
                 string[] sTmp = StringFunctions.Split(sDataCombo, ".");
                 sInterface = sTmp[BasicFunctions.UBound(sTmp)];
             }
-            oRstFrm = DataMethods.grsGetDBRecordset(oClientInfo, "BusinessComponent,BusinessTaskFullName", "tsUserCombo", ("UserComboName=" + DataTools.gsStr2Sql(sInterface)), "", "", PublicEnums.wfEnumDataSources.ConnectedSystemDB);
+            oRstFrm = DataMethods.grsGetDBRecordset(oClientInfo, "BusinessComponent,BusinessTaskFullName", "tsUserCombo", ("UserComboName=" + DataTools.gsStr2Sql(sInterface)), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (oRstFrm.EOF) {
                 oClientInfo.LogSysEvent(("UserCombo missing in table tsUserCombo: " + sDataCombo));
                 return false;

@@ -105,13 +105,13 @@ namespace dorrador.FrontendSystem.AspTools
                     return mlSettingsRead;
 
                 var sAddClause = "ListViewName=" + DataTools.gsStr2Sql(sSettingName) + " AND UserName=" + DataTools.gsStr2Sql(moClientInfo.oClientProperties.sCurrentUser);
-                var id = DataMethods.glGetDBValue(moClientInfo, "DefaultSettingID", "tsListViewDefaultSettings", sAddClause, 0, PublicEnums.wfEnumDataSources.wfDSBase);
+                var id = DataMethods.glGetDBValue(moClientInfo, "DefaultSettingID", "tsListViewDefaultSettings", sAddClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (id != 0)
-                    id = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", "SettingID=" + Conversions.ToString(id), 0, PublicEnums.wfEnumDataSources.wfDSBase);
+                    id = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", "SettingID=" + Conversions.ToString(id), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (id == 0)
-                    id = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause.gsClauseAnd("IsCurrent=-1"), 0, PublicEnums.wfEnumDataSources.wfDSBase);
+                    id = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause.gsClauseAnd("IsCurrent=-1"), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (id == 0)
-                    id = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause, 0, PublicEnums.wfEnumDataSources.wfDSBase);
+                    id = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 mbSettingsRead = true;
                 mlSettingsRead = id;
@@ -154,19 +154,19 @@ namespace dorrador.FrontendSystem.AspTools
                 for (k = 0; k <= t; k++)
                 {
                     var sUserGroup = saUserGroups[k];
-                    var su = DataMethods.gsGetDBValue(moClientInfo, "ListViewSettingUser", "tsUserGroups", "UserGroupInitials=" + sUserGroup.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSBase);
+                    var su = DataMethods.gsGetDBValue(moClientInfo, "ListViewSettingUser", "tsUserGroups", "UserGroupInitials=" + sUserGroup.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (Operators.CompareString(su, "", false) != 0)
                     {
                         sAddClause = "ListViewName=" + DataTools.gsStr2Sql(sSettingName) + " AND UserName=" + su.gs2Sql();
 
-                        ReturnValue = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause.gsClauseAnd("IsCurrent=-1"), 0, PublicEnums.wfEnumDataSources.wfDSBase);
+                        ReturnValue = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause.gsClauseAnd("IsCurrent=-1"), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         if (ReturnValue != 0)
                         {
                             mbGroupSettingsRead = true;
                             mlGroupSettingsRead = ReturnValue;
                             return ReturnValue;
                         }
-                        ReturnValue = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause, 0, PublicEnums.wfEnumDataSources.wfDSBase);
+                        ReturnValue = DataMethods.glGetDBValue(moClientInfo, "SettingID", "tsListViewSettings", sAddClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         if (ReturnValue != 0)
                         {
                             mbGroupSettingsRead = true;
@@ -658,7 +658,7 @@ namespace dorrador.FrontendSystem.AspTools
                     oRet.bAppend("<TR><TD><B>" + sHeader + "</B></TD></TR>" + StringFunctions.vbCrLf());
                     oRet.bAppend("<TR><TD>" + Dictionary.gsTranslate(moClientInfo, "Gedruckt am") + " " + DateTime.Today.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + " " + Dictionary.gsTranslate(moClientInfo, "von") + " " + User.gsGetUserDesc(moClientInfo));
 
-                    sHeader = DataMethods.gsGetDBValue(moClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + Conversions.ToString(moClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDSBase);
+                    sHeader = DataMethods.gsGetDBValue(moClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + Conversions.ToString(moClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (!string.IsNullOrEmpty(sHeader))
                         oRet.bAppend(", " + Dictionary.gsTranslate(moClientInfo, "Betriebsstätte") + " " + sHeader);
 
@@ -815,7 +815,7 @@ namespace dorrador.FrontendSystem.AspTools
                             oRet.bAppend("<TR><TD>" + Dictionary.gsTranslate(moClientInfo, "Gedruckt am") + " " + DateTime.Today.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + " " + Dictionary.gsTranslate(moClientInfo, "von") + " " + User.gsGetUserDesc(moClientInfo));
 
                             // Texte
-                            sHeader = DataMethods.gsGetDBValue(moClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + Conversions.ToString(moClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDSBase);
+                            sHeader = DataMethods.gsGetDBValue(moClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + Conversions.ToString(moClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                             if (!string.IsNullOrEmpty(sHeader))
                                 oRet.bAppend(", " + Dictionary.gsTranslate(moClientInfo, "Betriebsstätte") + " " + sHeader);
 
@@ -940,7 +940,7 @@ namespace dorrador.FrontendSystem.AspTools
             mlMaxListViewExportRows = 0;
             msID = sID;
             moClientInfo = oClientInfo;
-            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPSListView);
+            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeBrowser);
             // Default
             lHeaderLineHeight = 19;
             sGuid = Guid.NewGuid().ToString();
@@ -1006,7 +1006,7 @@ namespace dorrador.FrontendSystem.AspTools
             {
                 if (mbFirstCall)
                 {
-                    string sXML = DataMethods.gsGetDBValue(moClientInfo, "FilterXml", "tsListViewSettings", "SettingID=" + lSettID, "", PublicEnums.wfEnumDataSources.wfDSBase);
+                    string sXML = DataMethods.gsGetDBValue(moClientInfo, "FilterXml", "tsListViewSettings", "SettingID=" + lSettID, "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (!string.IsNullOrEmpty(sXML))
                     {
                         if (oFilters.lCount == 0 || lOrgSettingID != 0)
@@ -1094,7 +1094,7 @@ namespace dorrador.FrontendSystem.AspTools
                         sAddClause = "SettingID=" + lSettingID + " AND (ColumnName=" + DataTools.gsStr2Sql(oACol.sID) + " OR ColumnName=" + DataTools.gsStr2Sql(oACol.sSettingID) + ")";
                     else
                         sAddClause = "SettingID=" + lSettingID + " AND ColumnName=" + DataTools.gsStr2Sql(oACol.sID);
-                    oSettList = DataMethods.gfrsGetFastRecordset(moClientInfo, "ShowCol,ColWidth,Tooltip,UserColumnDesc,ForceClip", "tsListViewSettingCols", sAddClause, "", "", PublicEnums.wfEnumDataSources.wfDSBase);
+                    oSettList = DataMethods.gfrsGetFastRecordset(moClientInfo, "ShowCol,ColWidth,Tooltip,UserColumnDesc,ForceClip", "tsListViewSettingCols", sAddClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (!oSettList.EOF)
                     {
                         if (oACol.bHidden && !oACol.bOptional)
@@ -1121,7 +1121,7 @@ namespace dorrador.FrontendSystem.AspTools
             FastString oSave = new FastString();
             sAddClause = "SettingID=" + lSettingID;
             {
-                var withBlock2 = DataMethods.gfrsGetFastRecordset(moClientInfo, "ColumnName", "tsListViewSettingCols", sAddClause, "", "ColPos", PublicEnums.wfEnumDataSources.wfDSBase);
+                var withBlock2 = DataMethods.gfrsGetFastRecordset(moClientInfo, "ColumnName", "tsListViewSettingCols", sAddClause, "", "ColPos", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 while (!withBlock2.EOF)
                 {
                     oSave.bAppend(";");
@@ -1248,7 +1248,7 @@ namespace dorrador.FrontendSystem.AspTools
             else
                 sAddClause = "SettingID=" + lSettingID + " AND ColumnName=" + DataTools.gsStr2Sql(oCol.sID);
 
-            bool bHidden = !DataMethods.gbGetDBValue(moClientInfo, "ShowCol", "tsListViewSettingCols", sAddClause, false, PublicEnums.wfEnumDataSources.wfDSBase);
+            bool bHidden = !DataMethods.gbGetDBValue(moClientInfo, "ShowCol", "tsListViewSettingCols", sAddClause, false, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return bHidden;
         }
 
@@ -1265,7 +1265,7 @@ namespace dorrador.FrontendSystem.AspTools
                 sAddClause = "SettingID=" + lSettingID + " AND (ColumnName=" + DataTools.gsStr2Sql(oCol.sID) + " OR ColumnName=" + DataTools.gsStr2Sql(oCol.sSettingID) + ")";
             else
                 sAddClause = "SettingID=" + lSettingID + " AND ColumnName=" + DataTools.gsStr2Sql(oCol.sID);
-            sWidth = DataMethods.gsGetDBValue(moClientInfo, "ColWidth", "tsListViewSettingCols", sAddClause, "", PublicEnums.wfEnumDataSources.wfDSBase);
+            sWidth = DataMethods.gsGetDBValue(moClientInfo, "ColWidth", "tsListViewSettingCols", sAddClause, "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return sWidth;
         }
 
@@ -1291,7 +1291,7 @@ namespace dorrador.FrontendSystem.AspTools
                 bNewSetting = true;
 
                 //Spalten laden aus GruppenEinstellungen
-                if (lSettingIDFrom != 0 && DataMethods.gbDBExists(moClientInfo, "SettingID", "tsListViewSettingCols", "SettingID=" + lSettingIDFrom, PublicEnums.wfEnumDataSources.wfDSBase))
+                if (lSettingIDFrom != 0 && DataMethods.gbDBExists(moClientInfo, "SettingID", "tsListViewSettingCols", "SettingID=" + lSettingIDFrom, PublicEnums.wfEnumDataSources.wfDataSourceSystem))
                 {
                     sSQL = "INSERT INTO tsListViewSettingCols " + "(SettingID, ColumnName, ShowCol, ColWidth, ColPos, ColumnDesc, UserColumnDesc, Tooltip, ForceClip) SELECT";
                     sSQL += " " + lSetID + ", ColumnName, ShowCol, ColWidth, ColPos, ColumnDesc, UserColumnDesc, Tooltip, ForceClip";
@@ -1301,7 +1301,7 @@ namespace dorrador.FrontendSystem.AspTools
                 }
             }
 
-            lColPos = DataMethods.glGetDBValue(moClientInfo, "MAX(ColPos)", "tsListViewSettingCols", "SettingID=" + lSetID, 0, PublicEnums.wfEnumDataSources.wfDSBase);
+            lColPos = DataMethods.glGetDBValue(moClientInfo, "MAX(ColPos)", "tsListViewSettingCols", "SettingID=" + lSetID, 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             {
                 var withBlock = oCols;
@@ -1315,7 +1315,7 @@ namespace dorrador.FrontendSystem.AspTools
                     if (!string.IsNullOrEmpty(sColID) && !oCol.bHidden)
                     {
                         sSQL = "SettingID=" + lSetID + " AND ColumnName=" + DataTools.gsStr2Sql(sColID);
-                        if (!DataMethods.gbDBExists(moClientInfo, "SettingID", "tsListViewSettingCols", sSQL, PublicEnums.wfEnumDataSources.wfDSBase))
+                        if (!DataMethods.gbDBExists(moClientInfo, "SettingID", "tsListViewSettingCols", sSQL, PublicEnums.wfEnumDataSources.wfDataSourceSystem))
                         {
                             int lShow;
                             if (oCol.bOptional)
@@ -3253,7 +3253,7 @@ namespace dorrador.FrontendSystem.AspTools
             if (!(lSetting > 0))
                 return moSettings;
 
-            Recordset oRS = DataMethods.grsGetDBRecordset(moClientInfo, "*", "tsListViewSettings", "SettingID=" + lSetting, "", "", PublicEnums.wfEnumDataSources.wfDSBase);
+            Recordset oRS = DataMethods.grsGetDBRecordset(moClientInfo, "*", "tsListViewSettings", "SettingID=" + lSetting, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (oRS.EOF)
                 return moSettings;
 
@@ -3269,13 +3269,13 @@ namespace dorrador.FrontendSystem.AspTools
             var sAddClause = "ListViewName=" + sListViewName.gs2Sql() + " AND UserName=" + sUserName.gs2Sql();
 
             DataMethods2.glDBUpdate(oClientInfo, "tsListViewSettings", "IsCurrent=0", sAddClause);
-            var sUser = DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsListViewSettings", "SettingID=" + lSettingID, "", PublicEnums.wfEnumDataSources.wfDSBase);
+            var sUser = DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsListViewSettings", "SettingID=" + lSettingID, "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (Operators.CompareString(sUser, sUserName, false) == 0)
             {
                 DataMethods2.glDBUpdate(oClientInfo, "tsListViewSettings", "IsCurrent=-1", "SettingID=" + lSettingID);
             }
 
-            if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsListViewDefaultSettings", sAddClause, PublicEnums.wfEnumDataSources.wfDSBase))
+            if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsListViewDefaultSettings", sAddClause, PublicEnums.wfEnumDataSources.wfDataSourceSystem))
                 DataMethods2.glDBUpdate(oClientInfo, "tsListViewDefaultSettings", "DefaultSettingID=" + lSettingID, sAddClause);
             else
             {
@@ -3289,7 +3289,7 @@ namespace dorrador.FrontendSystem.AspTools
         {
             var sClause = "SettingID=" + lOldSettingID;
 
-            var sListViewName = DataMethods.gsGetDBValue(oClientInfo, "ListViewName", "tsListViewSettings", sClause, "", PublicEnums.wfEnumDataSources.wfDSBase);
+            var sListViewName = DataMethods.gsGetDBValue(oClientInfo, "ListViewName", "tsListViewSettings", sClause, "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (string.IsNullOrEmpty(sListViewName))
             {
@@ -3325,7 +3325,7 @@ namespace dorrador.FrontendSystem.AspTools
             sAddClause = "ListViewName=" + sListViewName.gs2Sql() + " AND UserName=" + sUserName.gs2Sql();
 
 
-            oList = DataMethods.gfrsGetFastRecordset(moClientInfo, "SettingID,SettingDesc", "tsListViewSettings", sAddClause, "", "", PublicEnums.wfEnumDataSources.wfDSBase);
+            oList = DataMethods.gfrsGetFastRecordset(moClientInfo, "SettingID,SettingDesc", "tsListViewSettings", sAddClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (oList.EOF == true)
             {
@@ -3340,11 +3340,11 @@ namespace dorrador.FrontendSystem.AspTools
                 for (i = 0; i <= ub; i++)
                 {
                     sGroup = saGroup[i];
-                    s = DataMethods.gsGetDBValue(moClientInfo, "ListViewSettingUser", "tsUserGroups", "UserGroupInitials=" + sGroup.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSBase);
+                    s = DataMethods.gsGetDBValue(moClientInfo, "ListViewSettingUser", "tsUserGroups", "UserGroupInitials=" + sGroup.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (Operators.CompareString(s, "", false) != 0)
                     {
                         sAddClause = "ListViewName=" + sListViewName.gs2Sql() + " AND UserName=" + s.gs2Sql();
-                        oList = DataMethods.gfrsGetFastRecordset(moClientInfo, "SettingID,SettingDesc", "tsListViewSettings", sAddClause, "", "", PublicEnums.wfEnumDataSources.wfDSBase);
+                        oList = DataMethods.gfrsGetFastRecordset(moClientInfo, "SettingID,SettingDesc", "tsListViewSettings", sAddClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         if (oList.EOF == false)
                             break;
                     }

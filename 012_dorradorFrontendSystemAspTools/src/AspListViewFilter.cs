@@ -216,7 +216,7 @@ namespace dorrador.FrontendSystem.AspTools
                     sVal = StringFunctions.Replace(sVal, "$1", DataTools.gsDate2Sql(sCmpVal));
                     sVal = StringFunctions.Replace(sVal, "$2", DataTools.gsDate2Sql(sCmpValTo));
                     break;
-                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInt32:
+                case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                     sVal = StringFunctions.Replace(sVal, "$1", DataTypeFunctions.glCInt(sCmpVal));
                     sVal = StringFunctions.Replace(sVal, "$2", DataTypeFunctions.glCInt(sCmpValTo));
                     break;
@@ -255,7 +255,7 @@ namespace dorrador.FrontendSystem.AspTools
                     case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
                         sVal = StringFunctions.Replace(sVal, "$1", DataTools.gsDate2Sql(sCmpVal));
                         break;
-                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInt32:
+                    case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                         sVal = StringFunctions.Replace(sVal, "$1", DataTypeFunctions.glCInt(sCmpVal));
                         break;
                     case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
@@ -302,7 +302,7 @@ namespace dorrador.FrontendSystem.AspTools
                         case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
                             sCmpVal = DataTools.gsDate2Sql(sCmpVal);
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInt32:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                             sCmpVal = DataTypeFunctions.glCInt(sCmpVal).ToString();
                             break;
                         case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:

@@ -142,13 +142,13 @@ namespace dorrador.FrontendSystem.AspTools
 
 			switch (moListView.oCols[lCol].lDataType)
 			{
-				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfTypeString:
+				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
 					{
 						text = Conversions.ToString(Value);
 						break;
 					}
 
-				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfTypeLong:
+				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
 					{
 						// For numbers, null is shown blank when bNoNullBut0 is set, while a value
 						// that converts to 0 is shown blank only when bNoNull is set.
@@ -167,7 +167,7 @@ namespace dorrador.FrontendSystem.AspTools
 						break;
 					}
 
-				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfTypeCurrency:
+				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
 					{
 						if (Value == null && moListView.oCols[lCol].bNoNullBut0)
 						{
@@ -198,7 +198,7 @@ namespace dorrador.FrontendSystem.AspTools
 						break;
 					}
 
-				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfTypeDate:
+				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
 					{
 						if (Sys.Tools.DataTypeFunctions.gbDate(RuntimeHelpers.GetObjectValue(Value)))
 						{
@@ -222,7 +222,7 @@ namespace dorrador.FrontendSystem.AspTools
 						break;
 					}
 
-				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfTypeDateTime:
+				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
 					{
 						if (Sys.Tools.DataTypeFunctions.gbDate(RuntimeHelpers.GetObjectValue(Value)))
 						{
@@ -251,7 +251,7 @@ namespace dorrador.FrontendSystem.AspTools
 						break;
 					}
 
-				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfTypeTime:
+				case Sys.Tools.DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
 					{
 						// The time check runs on the string form of the value, so a value must
 						// convert to text that gbTime accepts.

@@ -9,6 +9,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.License;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendSystem.AspTools
 {
@@ -129,11 +130,11 @@ namespace dorrador.FrontendSystem.AspTools
                 if (!License.gbIsRegistered(oClientInfo.sAppName) & !Editions.gbCheckUserEditions(oClientInfo, "KFM"))
                     oFastString.bAppend("gCallModalWindow('" + sWebPageRoot + "/ie50/help/registration/registration.aspx" + "?ClientID=" + oClientInfo.sClientID + "','Registration','status=no', false, function(){});");
                 sEdition = "Setting='VersionInfo'";
-                lParm = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", sEdition, 0, PublicEnums.wfEnumDataSources.wfAdminUserDB);
+                lParm = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", sEdition, 0, PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                 if (!License.gbCheckVersionInfo(lParm))
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "Setting", "tsSettings", sEdition, PublicEnums.wfEnumDataSources.wfAdminUserDB))
-                        DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsSettings(Setting) VALUES('VersionInfo')", PublicEnums.wfEnumDataSources.wfAdminUserDB);
+                    if (!DataMethods.gbDBExists(oClientInfo, "Setting", "tsSettings", sEdition, PublicEnums.wfEnumDataSources.wfDataSourceGlobal))
+                        DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsSettings(Setting) VALUES('VersionInfo')", PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                     var oXMLVersionInfo = new FastString();
                     var sReg = Sys.Main.Settings.gsGetSetting(oClientInfo, "EMail_Reg");
                     oXMLVersionInfo.bAppend("<params>");
@@ -142,14 +143,14 @@ namespace dorrador.FrontendSystem.AspTools
                     oXMLVersionInfo.bAppend("<WebRootName>" + XmlFunctions.gsXMLEncode(SysOptions.get_sWebRootName(false, oClientInfo.sAppName)) + "</WebRootName>");
                     License.gbProcessVersionInfo(oClientInfo.sAppName, oXMLVersionInfo.sString, oClientInfo.sAppPath);
                     lParm = License.glGetVersionInfo();
-                    DataMethods2.glDBUpdate(oClientInfo, "tsSettings", "SettingValue=" + DataTools.gsStr2Sql(Conversions.ToString(lParm)), sEdition, PublicEnums.wfEnumDataSources.wfAdminUserDB);
+                    DataMethods2.glDBUpdate(oClientInfo, "tsSettings", "SettingValue=" + DataTools.gsStr2Sql(Conversions.ToString(lParm)), sEdition, PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                 }
 
                 if (StringFunctions.IsEQ(ClientValues.gsGetClientValue(oClientInfo, "LoginProcedures"), ""))
                 {
-                    if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='ShowDemoWelcome'", false, PublicEnums.wfEnumDataSources.wfAdminUserDB))
+                    if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='ShowDemoWelcome'", false, PublicEnums.wfEnumDataSources.wfDataSourceGlobal))
                     {
-                        if (StringFunctions.IsEQ(oClientInfo.oClientProperties.get_sCurrentDatabase(false), DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='DemoDB_UserAccounts'", "wfData", PublicEnums.wfEnumDataSources.wfAdminUserDB)))
+                        if (StringFunctions.IsEQ(oClientInfo.oClientProperties.get_sCurrentDatabase(false), DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='DemoDB_UserAccounts'", "wfData", PublicEnums.wfEnumDataSources.wfDataSourceGlobal)))
                         {
                             if (Sys.Main.Tools.gbIsIEAny(oClientInfo))
                                 oFastString.bAppend("window.showModelessDialog('" + sWebPageRoot + "/ie50/system/usermanagement/SaaS/dlgDemoWelcome.aspx" + "?ClientID=" + oClientInfo.sClientID + "','Edition','status=no');");
@@ -170,13 +171,13 @@ namespace dorrador.FrontendSystem.AspTools
                         var lMode = 2;
                         oFastString.bAppend(msOpenPageString(oClientInfo, sCommand, "", lMode, "", bIE50));
                     }
-                    if (DataMethods.gbDBExists(oClientInfo, "FavoriteIndex", "tsFavorites", "FavoriteAutostart<>0 AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), PublicEnums.wfEnumDataSources.wfAdminUserDB))
+                    if (DataMethods.gbDBExists(oClientInfo, "FavoriteIndex", "tsFavorites", "FavoriteAutostart<>0 AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), PublicEnums.wfEnumDataSources.wfDataSourceGlobal))
                     {
-                        rsLoginProcedures = DataMethods.grsGetDBRecordset(oClientInfo, "FavoriteCmdID", "tsFavorites", "FavoriteAutostart<>0 AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "", "", PublicEnums.wfEnumDataSources.wfAdminUserDB);
+                        rsLoginProcedures = DataMethods.grsGetDBRecordset(oClientInfo, "FavoriteCmdID", "tsFavorites", "FavoriteAutostart<>0 AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "", "", PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                         while (!rsLoginProcedures.EOF)
                         {
                             string sCommand = rsLoginProcedures.get_Fields("FavoriteCmdID").sValue;
-                            var rsMenuTree = DataMethods.grsGetDBRecordset(oClientInfo, "ItemCommand,ItemDescription,WindowMode,Edition,PartnerID,ModuleID", "tsMenuTree", "ItemID=" + sCommand.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfSystemDB);
+                            var rsMenuTree = DataMethods.grsGetDBRecordset(oClientInfo, "ItemCommand,ItemDescription,WindowMode,Edition,PartnerID,ModuleID", "tsMenuTree", "ItemID=" + sCommand.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                             string sCommand1 = "";
                             string sDescription = "";
                             sEdition = "";
@@ -258,7 +259,7 @@ namespace dorrador.FrontendSystem.AspTools
 
             // Mandantenfarbe
             var sMenuColor = "";
-            try { sMenuColor = DataMethods.gsGetDBValue(oClientInfo, "MenuColor", "tdDivisions", "DivisionID=" + Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfWFEDB); }
+            try { sMenuColor = DataMethods.gsGetDBValue(oClientInfo, "MenuColor", "tdDivisions", "DivisionID=" + Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient); }
             catch (Exception ex) { }
             var sMenuColorNoPreset = sMenuColor;
             if (bIE50 && StringFunctions.IsEQ(sMenuColor, ""))
@@ -300,10 +301,10 @@ namespace dorrador.FrontendSystem.AspTools
 
             // Mandant/Bereich
             var sDivisionText = "";
-            try { sDivisionText = DataMethods.gsGetDBValue(oClientInfo, "MenuText", "tdDivisions", "DivisionID=" + Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfWFEDB); }
+            try { sDivisionText = DataMethods.gsGetDBValue(oClientInfo, "MenuText", "tdDivisions", "DivisionID=" + Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient); }
             catch (Exception ex) { }
             if (DataTypeFunctions.gbCBool(Sys.Main.Settings.gsGetSetting(oClientInfo, "ShowDatabaseNameInMenu")))
-                sDivisionText = DataMethods.gsGetDBValue(oClientInfo, "DatabaseDesc", "tsDatabases", "DatabaseName=" + oClientInfo.oClientProperties.get_sCurrentDatabase(false).gs2Sql(), "", PublicEnums.wfEnumDataSources.wfAdminUserDB) + " " + sDivisionText;
+                sDivisionText = DataMethods.gsGetDBValue(oClientInfo, "DatabaseDesc", "tsDatabases", "DatabaseName=" + oClientInfo.oClientProperties.get_sCurrentDatabase(false).gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceGlobal) + " " + sDivisionText;
 
             // Berechtigungssimulation
             var sActiveUser = ClientValues.gsGetClientValue(oClientInfo, "PermissionSimUser");
@@ -315,7 +316,7 @@ namespace dorrador.FrontendSystem.AspTools
 
             // UI60: Mandantentext wenn nicht konfiguriert und Mandant qualifiziert
             if (bUI60 && StringFunctions.IsNotEQ(sMenuColorNoPreset, "") && StringFunctions.IsEQ(sDivisionText, ""))
-                sDivisionText = DataMethods.gsGetDBValue(oClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfWFEDB);
+                sDivisionText = DataMethods.gsGetDBValue(oClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + Conversions.ToString(oClientInfo.oClientProperties.lDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (StringFunctions.IsNotEQ(sDivisionText, ""))
             {
@@ -350,7 +351,7 @@ namespace dorrador.FrontendSystem.AspTools
                 var sMFWorkplaceCmdName = oRequest != null ? oRequest.QueryString["MFWorkplaceCmdName"] : null;
                 if (sMFWorkplaceCmdName.bIsNotNullOrEmpty())
                 {
-                    var bFavoriteExists = DataMethods.gbDBExists(oClientInfo, "FavoriteCmdID", "tsFavorites", "FavoriteCmdID=" + sMFWorkplaceCmdName.gs2Sql() + " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), PublicEnums.wfEnumDataSources.wfAdminUserDB);
+                    var bFavoriteExists = DataMethods.gbDBExists(oClientInfo, "FavoriteCmdID", "tsFavorites", "FavoriteCmdID=" + sMFWorkplaceCmdName.gs2Sql() + " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                     var sMFWorkplaceCmdNameAttr = HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(sMFWorkplaceCmdName));
                     sIconStyle = " onclick=\"mMenuAddFavoritesButton('" + sMFWorkplaceCmdNameAttr + "');event.cancelBubble=true;return true;\" ";
                     sIconStyle += " class=\"MainMenuButton\" title=\"" + Dictionary.gsTranslate(oClientInfo, "Mein Favorit") + "\" ";

@@ -9,7 +9,6 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Main.Functions;
 using dorrador.Sys.Main.License;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.File;
 using dorrador.Sys.Main.SysProperties;
 using dorrador.FrontendSystem.Document;
 

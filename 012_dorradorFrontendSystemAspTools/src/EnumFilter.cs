@@ -1,6 +1,5 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.File;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
 namespace dorrador.FrontendSystem.AspTools

@@ -36,9 +36,9 @@ namespace dorrador.FrontendSystem.AspTools
       }
 
       if (oClientInfo.oGlobalMemoryCache.bUseCache())
-        rs = Sys.Data.DataMethods.grsGetDBRecordsetGlobalCache(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=0 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.eDataSourceGlobalCacheFirst);
+        rs = Sys.Data.DataMethods.grsGetDBRecordsetGlobalCache(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=0 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
       else
-        rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=0 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.eDataSourceGlobalCacheFirst);
+        rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=0 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
       // Rows arrive ordered by EventIndex, so snippets are appended in that order; rows whose
       // module is not licensed are dropped.
@@ -78,9 +78,9 @@ namespace dorrador.FrontendSystem.AspTools
       }
       //[ENd] client callback
       if (oClientInfo.oGlobalMemoryCache.bUseCache())
-        rs = Sys.Data.DataMethods.grsGetDBRecordsetGlobalCache(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=-1 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.eDataSourceGlobalCacheFirst);
+        rs = Sys.Data.DataMethods.grsGetDBRecordsetGlobalCache(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=-1 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
       else
-        rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=-1 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.eDataSourceGlobalCacheFirst);
+        rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsFrontendEvents", "EventPublisher=" + Sys.Data.DataTools.gsStr2Sql(sEventPublisher) + " AND EventName=" + Sys.Data.DataTools.gsStr2Sql(sEventName) + " AND EventType=" + Conversions.ToString(lEventType) + " AND ISNULL(CallbackEvent,0)=-1 ", "", "EventIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
       int nfe = 0;
       string cbsFunc = "";
       // The output is a single switch case labelled with the event name, ending in break.

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Web;
 using static dorrador.Sys.Data.PublicEnums;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendSystem.AspTools
 {
@@ -22,10 +23,10 @@ namespace dorrador.FrontendSystem.AspTools
         public static bool gbStartSecurityCookie(ClientInfo oClientInfo, HttpResponse oResponse)
         {
             var sSQLWhere = "ClientID=" + oClientInfo.sClientID.gs2Sql();
-            DataMethods2.glDBUpdate(oClientInfo, "tsClients", "ClientCookie='-1'", sSQLWhere, PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            DataMethods2.glDBUpdate(oClientInfo, "tsClients", "ClientCookie='-1'", sSQLWhere, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             var sClientIDValue = StringFunctions.Left(oClientInfo.sClientID, 12);
             var sCookie = "wfClientID_" + oClientInfo.oClientProperties.sCurrentUser;
-            var lCMSUsed = DataMethods.glGetDBValue(oClientInfo, "CMSUsed", "tsClients", sSQLWhere, 0, PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            var lCMSUsed = DataMethods.glGetDBValue(oClientInfo, "CMSUsed", "tsClients", sSQLWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (lCMSUsed == 11)
                 sCookie += "_M";
             oResponse.Cookies[sCookie].Value = sClientIDValue;
@@ -64,7 +65,7 @@ namespace dorrador.FrontendSystem.AspTools
             if (Operators.CompareString(SysOptions.get_sOption("DisableSecurityCookie", oClientInfo.sAppName), "True", false) == 0)
                 return true;
             var sSQLWhere = "ClientID=" + oClientInfo.sClientID.gs2Sql();
-            var sCookieDB = DataMethods.gsGetDBValue(oClientInfo, "ClientCookie", "tsClients", sSQLWhere, "", PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            var sCookieDB = DataMethods.gsGetDBValue(oClientInfo, "ClientCookie", "tsClients", sSQLWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (Operators.CompareString(sCookieDB, "", false) == 0)
                 return true;
             var sCookie = "wfClientID_" + oClientInfo.oClientProperties.sCurrentUser;
@@ -83,7 +84,7 @@ namespace dorrador.FrontendSystem.AspTools
             }
             if (Operators.CompareString(sCookieDB, "-1", false) == 0)
             {
-                DataMethods2.glDBUpdate(oClientInfo, "tsClients", "ClientCookie=" + DataTools.gsStr2Sql(sClientIDCookie), sSQLWhere, PublicEnums.wfEnumDataSources.wfTechDBFirst);
+                DataMethods2.glDBUpdate(oClientInfo, "tsClients", "ClientCookie=" + DataTools.gsStr2Sql(sClientIDCookie), sSQLWhere, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 return true;
             }
             else
@@ -96,13 +97,13 @@ namespace dorrador.FrontendSystem.AspTools
 
         public static bool gbSetCMSUsed(ClientInfo oClientInfo, int lCMSUsed)
         {
-            DataMethods2.glDBUpdate(oClientInfo, "tsClients", "CMSUsed=" + Conversions.ToString(lCMSUsed), "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID), PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            DataMethods2.glDBUpdate(oClientInfo, "tsClients", "CMSUsed=" + Conversions.ToString(lCMSUsed), "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return true;
         }
 
         public static int glGetCMSUsed(ClientInfo oClientInfo)
         {
-            return DataMethods.glGetDBValue(oClientInfo, "CMSUsed", "tsClients", "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID), 0, PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            return DataMethods.glGetDBValue(oClientInfo, "CMSUsed", "tsClients", "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
         }
 
         public static string gsEncodeStringURL(string sValue)
@@ -150,7 +151,7 @@ namespace dorrador.FrontendSystem.AspTools
             sWhere = StringFunctions.Replace(sWhere, "tdAttributes.", "a.", false);
             var rsAttr = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName, a.AttributeDesc, a.AttributeType, a.FieldEntity, a.FieldEntityDescType, FieldLength",
                                                        "tdAttributes a " + " INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName And at.AttributeEntity=" + Conversions.ToString(lEntityID) + " LEFT JOIN tdAttributeGroups ag ON a.AttributeGroup=ag.AttributeGroupName ",
-                                                       sWhere, "", sGroupFields, PublicEnums.wfEnumDataSources.wfDataDB);
+                                                       sWhere, "", sGroupFields, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var sSQLAttrib = "";
             while (!rsAttr.EOF)
             {
@@ -168,7 +169,7 @@ namespace dorrador.FrontendSystem.AspTools
                 if (bReplaceBoolWithX && lAttributeType == 4)
                     sFieldName = "(CASE " + sOrderFieldName + " WHEN -1 THEN 'x' ELSE '' END) AS " + sFieldAlias;
                 AspListViewCol anon;
-                aspListViewCol = anon = oListView.oCols.oAddCol(sOrderFieldName, rsAttr.get_Item("AttributeDesc").sValue, "120", DataTypeFunctions.wfEnumDataTypes.wfTypeText, wfEnumAligns.wfAlignLeft, bOrder, bFilter);
+                aspListViewCol = anon = oListView.oCols.oAddCol(sOrderFieldName, rsAttr.get_Item("AttributeDesc").sValue, "120", DataTypeFunctions.wfEnumDataTypes.wfDataTypeString, wfEnumAligns.wfAlignLeft, bOrder, bFilter);
                 anon.bOptional = true;
                 anon.sUserData = lAttributeType.ToString();
                 anon.sSettingText = "Kennzeichen " + anon.sText;
@@ -183,19 +184,19 @@ namespace dorrador.FrontendSystem.AspTools
                         break;
 
                     case 1:
-                        anon.lDataType = DataTypeFunctions.wfEnumDataTypes.wfTypeNumerical;
+                        anon.lDataType = DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger;
                         if (bEditMode)
                             anon.lType = wfEnumAspListViewColTypes.wfColTypeInputNumber;
                         break;
 
                     case 2:
-                        anon.lDataType = DataTypeFunctions.wfEnumDataTypes.wfTypeDecimal;
+                        anon.lDataType = DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble;
                         if (bEditMode)
                             anon.lType = wfEnumAspListViewColTypes.wfColTypeInputNumber;
                         break;
 
                     case 3:
-                        anon.lDataType = DataTypeFunctions.wfEnumDataTypes.wfTypeDate;
+                        anon.lDataType = DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate;
                         if (bEditMode)
                             anon.lType = wfEnumAspListViewColTypes.wfColTypeInput;
                         break;
@@ -304,7 +305,7 @@ namespace dorrador.FrontendSystem.AspTools
                 if (bEditMode)
                     if (lAttributeType == 3 | lAttributeType == 9 | lAttributeType == 10)
                     {
-                        aspListViewCol = (anon = oListView.oCols.oAddCol("cmd" + sOrderFieldName, "", "20", DataTypeFunctions.wfEnumDataTypes.wfTypeText, wfEnumAligns.wfAlignLeft, false, false));
+                        aspListViewCol = (anon = oListView.oCols.oAddCol("cmd" + sOrderFieldName, "", "20", DataTypeFunctions.wfEnumDataTypes.wfDataTypeString, wfEnumAligns.wfAlignLeft, false, false));
                         anon.bOptional = true;
                         switch (lAttributeType)
                         {
@@ -341,7 +342,7 @@ namespace dorrador.FrontendSystem.AspTools
 
         public static string msGetAttributeComboValues(ClientInfo oClientInfo, string sAttribute)
         {
-            var rsAttrL = DataMethods.grsGetDBRecordset(oClientInfo, "ListValue", "tdAttributesLists", "AttributeName=" + DataTools.gsStr2Sql(sAttribute), "", "", PublicEnums.wfEnumDataSources.wfDataDB);
+            var rsAttrL = DataMethods.grsGetDBRecordset(oClientInfo, "ListValue", "tdAttributesLists", "AttributeName=" + DataTools.gsStr2Sql(sAttribute), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var sReturn = "";
             while (!rsAttrL.EOF)
             {
@@ -506,11 +507,11 @@ namespace dorrador.FrontendSystem.AspTools
                 return true;
             sStr = "URLFilter: " + sStr;
             var sCallstack = oRequest.Path;
-            var lErrorLog = RecordID.glGetNextRecordID(oClientInfo, "tsErrorLog", PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            var lErrorLog = RecordID.glGetNextRecordID(oClientInfo, "tsErrorLog", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             var sLogSQL = " INSERT INTO tsErrorLog(LogID,LogDate,DatabaseName,UserName) VALUES(" + Conversions.ToString(lErrorLog) + ", " + DataTools.gsDateTime2Sql(DateTime.Now) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + ")";
-            DataMethods2.glDBExecuteNoTrans(oClientInfo, sLogSQL, PublicEnums.wfEnumDataSources.wfTechDBFirst);
-            DataMethods2.gbUpdateMemo(oClientInfo, "tsErrorLog", "MessageText", sStr, "LogID=" + Conversions.ToString(lErrorLog), PublicEnums.wfEnumDataSources.wfTechDBFirst);
-            DataMethods2.gbUpdateMemo(oClientInfo, "tsErrorLog", "CallStack", sCallstack, "LogID=" + Conversions.ToString(lErrorLog), PublicEnums.wfEnumDataSources.wfTechDBFirst);
+            DataMethods2.glDBExecuteNoTrans(oClientInfo, sLogSQL, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+            DataMethods2.gbUpdateMemo(oClientInfo, "tsErrorLog", "MessageText", sStr, "LogID=" + Conversions.ToString(lErrorLog), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+            DataMethods2.gbUpdateMemo(oClientInfo, "tsErrorLog", "CallStack", sCallstack, "LogID=" + Conversions.ToString(lErrorLog), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (URLFilterMode == 1)
                 return true;
             return false;
@@ -520,7 +521,7 @@ namespace dorrador.FrontendSystem.AspTools
         {
             var qp = new QueryParams();
             qp.AddParamString("PageName", oRequest.Path);
-            var rsURLFilterWhiteList = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tsURLFilterWhiteList", "PageName=@PageName", qp, "", "", PublicEnums.wfEnumDataSources.wfTechDB);
+            var rsURLFilterWhiteList = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tsURLFilterWhiteList", "PageName=@PageName", qp, "", "", PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             if (rsURLFilterWhiteList.EOF)
                 return false;
             var lstWhiteList = rsURLFilterWhiteList.goDynObjectList();

@@ -6,7 +6,6 @@ using dorrador.FrontendApp.WebPortal.Base;
 using System.Web;
 using dorrador.TalsaLor.CRM.Marketing;
 using System.Net;
-using dorrador.Sys.Interfaces;
 
 namespace dorrador.FrontendApp.WebPortal.Main
 {

@@ -6,7 +6,7 @@ using System.Web;
 
 
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
@@ -195,7 +195,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                 }
 
                 // map portal to database
-                FastRecordset oPortalMapping = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfoNew, "DatabaseName,DivisionNr,LanguageID,PortalID", "tdWebPortals", "PortalName=" + sPortalName.gsStr2Sql(), "", "", wfEnumDataSources.enGlobalDB);
+                FastRecordset oPortalMapping = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfoNew, "DatabaseName,DivisionNr,LanguageID,PortalID", "tdWebPortals", "PortalName=" + sPortalName.gsStr2Sql(), "", "", wfEnumDataSources.wfDataSourceGlobal);
                 if (oPortalMapping.EOF)
                 {
                     sErrText = "Das Portal '" + sPortalName + "' konnte nicht geöffnet werden";
@@ -221,7 +221,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                     // check inherit logcients                  
                     try
                     {
-                        System.DateTime dLCDate = dorrador.Sys.Data.DataMethods.gdtGetDBValue(oClientInfo, "ClickDate", "tdWPLogPos lp INNER JOIN tdWPLog l ON l.LogID=lp.LogID AND lp.LogPosID=l.LastLogPosID", "l.ClientID=" + sClientID.gs2Sql(), System.DateTime.MinValue, wfEnumDataSources.enGlobalDB);
+                        System.DateTime dLCDate = dorrador.Sys.Data.DataMethods.gdtGetDBValue(oClientInfo, "ClickDate", "tdWPLogPos lp INNER JOIN tdWPLog l ON l.LogID=lp.LogID AND lp.LogPosID=l.LastLogPosID", "l.ClientID=" + sClientID.gs2Sql(), System.DateTime.MinValue, wfEnumDataSources.wfDataSourceGlobal);
                         if (DataTypeFunctions.gbDate(dLCDate))
                         {
                             // 30 mins
@@ -264,7 +264,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
             if (oClientInfo != null)
             {
                 string sHost = Request.ServerVariables["HTTP_HOST"];                           
-                string sDBName = dorrador.Sys.Data.DataMethods.gsGetDBValuePQ(oClientInfo, "DBName", "tdWebPortalURLFilter", "HostURL=@HostURL", new QueryParams("HostURL", sHost), "", wfEnumDataSources.enGlobalDB);
+                string sDBName = dorrador.Sys.Data.DataMethods.gsGetDBValuePQ(oClientInfo, "DBName", "tdWebPortalURLFilter", "HostURL=@HostURL", new QueryParams("HostURL", sHost), "", wfEnumDataSources.wfDataSourceGlobal);
                 if (sDBName.bIsNotNullOrEmpty())
                 {
                     if (sDBName.ToLower() != oClientInfo.oClientProperties.get_sCurrentDatabase(false).ToLower())
@@ -346,7 +346,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
             oPortalInfo.lPortalID = DataTypeFunctions.glCInt(ClientValues.gsGetClientValue(oClientInfo, "WP_PortalID", ""));
             if (oPortalInfo.lPortalID == 0)
             {
-                oPortalInfo.lPortalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWebPortals", "PortalName=" + oPortalInfo.sPortalName.gsStr2Sql(), 0, wfEnumDataSources.enGlobalDB);
+                oPortalInfo.lPortalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWebPortals", "PortalName=" + oPortalInfo.sPortalName.gsStr2Sql(), 0, wfEnumDataSources.wfDataSourceGlobal);
                 ClientValues.gbSetClientValue(oClientInfo, "WP_PortalID", oPortalInfo.lPortalID);
             }
 
@@ -443,7 +443,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                         string sUsername = sInfoParam.Split(new char[] { ';' })[0];
                         string sPassword = sInfoParam.Split(new char[] { ';' })[1];
                         if (!LogInFunctions.gbLogin(oPortalInfo, sUsername, sPassword, oParams))
-                            BasicFunctions.LogSysEvent("wfAspWebPortal: MainFunctions: goGetPortalInfo: Login Error for Username: " + sUsername, "dorrador", wfEnumEventLogEntryTypes.nbevent_error_type_error);
+                            BasicFunctions.LogSysEvent("wfAspWebPortal: MainFunctions: goGetPortalInfo: Login Error for Username: " + sUsername, "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     }
                 }
             }
@@ -835,7 +835,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                     lCATyp = 1050;
                     lCAID = oPortalInfo.oLogInInfo.lContactID;
                 }
-                if (!DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "IsPasswordSetByUser", "tdCMSUsersPassword", "CMSAccount=" + lCAID + " AND CMSAccountType=" + lCATyp, false, wfEnumDataSources.enGlobalDB))
+                if (!DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "IsPasswordSetByUser", "tdCMSUsersPassword", "CMSAccount=" + lCAID + " AND CMSAccountType=" + lCATyp, false, wfEnumDataSources.wfDataSourceGlobal))
                 {
                     nRetVal = oPortalInfo.lPasswordChangePageID;
                 }
@@ -948,11 +948,11 @@ namespace dorrador.FrontendApp.WebPortal.Main
                     Toolfunctions.gbSetWebPortalParam(oPortalInfo, "IgnoreProductSearchGetParam", "0");
                 else
                 {
-                    int lSearchGetParamUsage = dorrador.Sys.Data.DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SearchGetParamUsage", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.enGlobalDB);
+                    int lSearchGetParamUsage = dorrador.Sys.Data.DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SearchGetParamUsage", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.wfDataSourceGlobal);
                     if (lSearchGetParamUsage > -1)
                     {
                         Toolfunctions.gbSetWebPortalParam(oPortalInfo, "CurrentProductSearchString", sSearchValue);
-                        Toolfunctions.gbSetWebPortalParam(oPortalInfo, "CurrentProductSearchMethodeType", dorrador.Sys.Data.DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SearchValueCombination", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.enGlobalDB));
+                        Toolfunctions.gbSetWebPortalParam(oPortalInfo, "CurrentProductSearchMethodeType", dorrador.Sys.Data.DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "SearchValueCombination", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.wfDataSourceGlobal));
                         Toolfunctions.gbSetWebPortalParam(oPortalInfo, "CurrentProductSearchCatalogType", lSearchGetParamUsage);
                         int lCurrentCatalogID = Toolfunctions.glGetWebPortalParam(oPortalInfo, "CurrentCatalogID");
                         if (lCurrentCatalogID == 0)
@@ -963,12 +963,12 @@ namespace dorrador.FrontendApp.WebPortal.Main
             }
 
             if (nRetVal == 0 && string.IsNullOrEmpty(sKey))
-                nRetVal = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartPage", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.enGlobalDB);
+                nRetVal = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartPage", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.wfDataSourceGlobal);
             
 
             if (nRetVal == 0)
             {
-                nRetVal = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ErrorPageNotFound", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.enGlobalDB);
+                nRetVal = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ErrorPageNotFound", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.wfDataSourceGlobal);
                 if (nRetVal > 0)
                 {
                     if (oPortalInfo.oResponse != null)
@@ -981,7 +981,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
             }
 
             if (nRetVal == 0)
-                nRetVal = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartPage", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.enGlobalDB);
+                nRetVal = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartPage", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, 0, wfEnumDataSources.wfDataSourceGlobal);
 
 
             DynamicObject oDOBefore = new DynamicObject();
@@ -1086,7 +1086,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                 // Restrictions
                 if (lElementId == 0) return false;
 
-                FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "e.ElementName,et.BusinessComponent,et.BusinessTaskFullName,e.ElementType, e.PageID, et.AllowRobotCommands", "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "e.ElementID=" + lElementId, "", "", wfEnumDataSources.enGlobalDB);
+                FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "e.ElementName,et.BusinessComponent,et.BusinessTaskFullName,e.ElementType, e.PageID, et.AllowRobotCommands", "tdWPElements e INNER JOIN tdWPElementTypes et ON e.ElementType=et.TypeID", "e.ElementID=" + lElementId, "", "", wfEnumDataSources.wfDataSourceGlobal);
                 if (oRS.EOF) return false;
                 
                 // robot command?
@@ -1148,7 +1148,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
 
         private static bool mbPortalsDiff(ClientInfo oClientInfo, string sOldPortal, string sNewPortal)
         {
-            FastRecordset oRS = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "DatabaseName,DivisionNr,PortalID", "tdWebPortals", "PortalName=" + sOldPortal.gsStr2Sql(), "", "", wfEnumDataSources.enGlobalDB);
+            FastRecordset oRS = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "DatabaseName,DivisionNr,PortalID", "tdWebPortals", "PortalName=" + sOldPortal.gsStr2Sql(), "", "", wfEnumDataSources.wfDataSourceGlobal);
             if (oRS.EOF) 
                 return true;
 
@@ -1158,7 +1158,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
             oRS.Close();
 
 
-            oRS = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "DatabaseName,DivisionNr,PortalID", "tdWebPortals", "PortalName=" + sNewPortal.gsStr2Sql(), "", "", wfEnumDataSources.enGlobalDB);
+            oRS = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "DatabaseName,DivisionNr,PortalID", "tdWebPortals", "PortalName=" + sNewPortal.gsStr2Sql(), "", "", wfEnumDataSources.wfDataSourceGlobal);
             if (oRS.EOF)
                 return true;
 

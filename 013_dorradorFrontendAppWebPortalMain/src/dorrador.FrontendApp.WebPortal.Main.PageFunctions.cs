@@ -2,7 +2,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
 {
     using dorrador.FrontendApp.WebPortal.Base;
     using dorrador.Sys.Data;
-    using dorrador.Sys.Data.PublicEnums;
+    using static dorrador.Sys.Data.PublicEnums;
     using dorrador.Sys.Main;
     using dorrador.Sys.Tools;
     using dorrador.Sys.Xml;
@@ -528,7 +528,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                     {
                         if (string.IsNullOrEmpty(keys[i])) continue;
 
-                        frs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "TextGroupName,Language", "tdWPTextGroupDirectNames", "DirectCallName=" + keys[i].gs2Sql(), "", "", wfEnumDataSources.DataSource);
+                        frs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "TextGroupName,Language", "tdWPTextGroupDirectNames", "DirectCallName=" + keys[i].gs2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
                         if (!frs.EOF)
                         {
                             if (string.IsNullOrEmpty(sTextGroup))

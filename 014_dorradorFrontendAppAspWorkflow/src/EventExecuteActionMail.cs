@@ -193,7 +193,7 @@ namespace dorrador.FrontendApp.AspWorkflow
             if (sMailTemplateFrom.bIsNullOrEmpty())
                 sMailTemplateFrom = DataMethods.gsGetDBValue(oClientInfo, "UserEmail", "tsUsers",
                     "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(),
-                    "", PublicEnums.wfEnumDataSources.Main);
+                    "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Without any sender, nothing is saved. No processing row is written either, so the
             // rule may fire again for the same record.
@@ -797,7 +797,7 @@ namespace dorrador.FrontendApp.AspWorkflow
             // Only global placeholders are loaded, those whose PartnerID is NULL. The field name
             // is the key, so duplicate fields keep their first description.
             string sWhere = "PlaceholderTable = 'tdProjects' AND PartnerID IS NULL";
-            Recordset rsPlaceholders = DataMethods.grsGetDBRecordset(oClientInfo, sColumns, "tsPlaceholders", sWhere, "", "", PublicEnums.wfEnumDataSources.Static);
+            Recordset rsPlaceholders = DataMethods.grsGetDBRecordset(oClientInfo, sColumns, "tsPlaceholders", sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             while (!rsPlaceholders.EOF)
             {
                 if (!mapPlaceholders.ContainsKey(rsPlaceholders[1].sValue))

@@ -1,6 +1,7 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -34,7 +35,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                                     Where,      // Where-Statement
                                     "",          // Group-By
                                     "l.LogID DESC",        // Order by
-                                    PublicEnums.wfEnumDataSources.EnumDataSource_Database
+                                    PublicEnums.wfEnumDataSources.wfDataSourceClient
                                     );
 
       // Generate string with all IDs

@@ -3,6 +3,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using System;
 using System.Linq;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -29,7 +30,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 			{
 				// The order type decides whether this is an offer; when it is not, the text stays
 				// unchanged and no flag is written.
-				if (DataMethods.gbGetDBValue(oClientInfo, "IsOffer", "tdSalesOrders O INNER JOIN tdSalesOrderTypes T ON O.OrderType=T.OrderType WHERE O.OrderID=" + iOrderID.ToString(), "", false, PublicEnums.wfEnumDataSources.Unknown))
+				if (DataMethods.gbGetDBValue(oClientInfo, "IsOffer", "tdSalesOrders O INNER JOIN tdSalesOrderTypes T ON O.OrderType=T.OrderType WHERE O.OrderID=" + iOrderID.ToString(), "", false, PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 				{
 					sText = dorrador.FrontendApp.WebPortal.Base.Links.gsReplaceOrderLinks(oClientInfo, sText, iOrderID);
 					oChild.set_Prop("Text", sText);

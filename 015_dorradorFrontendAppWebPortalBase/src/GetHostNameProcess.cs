@@ -44,7 +44,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // Grouped by LogID because the join yields one row per position, so a log with several
             // clicks would otherwise be listed more than once. At most 5000 entries are taken,
             // newest LogID first.
-            rs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 5000 l.LogID", "tdWPLog l INNER JOIN tdWPLogPos lp ON l.LogID=lp.LogID", sCriteria, "l.LogID", "l.LogID DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEDataMain);
+            rs = dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 5000 l.LogID", "tdWPLog l INNER JOIN tdWPLogPos lp ON l.LogID=lp.LogID", sCriteria, "l.LogID", "l.LogID DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -73,7 +73,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             
             
             iLogID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(sItemID);            
-            sRemoteIP = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "RemoteIP", "tdWPLog", "LogID=" + iLogID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfEDataMain);
+            sRemoteIP = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "RemoteIP", "tdWPLog", "LogID=" + iLogID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             // The return value and sReturnParams are not checked, so this item is reported as done
             // even if the update fails.

@@ -133,7 +133,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             sSQL = "";
             Sys.Data.Recordset oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPPortals", "PortalID=" + lNewPortalID,
-                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // PortalID and PortalName are excluded, so the new portal keeps the ID and name it was
             // created with.
@@ -205,28 +205,28 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             // Einstiegsseite korrigieren
-            int lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "StartPage", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "StartPage", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPageID != 0)
             {
                 lPageID = mlGetNewID(oClientInfo, lNewPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lPageID);
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPPortals", "StartPage=" + lPageID, "PortalID=" + lNewPortalID);
             }
             // Notfallseite korrigieren
-            lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ErrorPageNotFound", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ErrorPageNotFound", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPageID != 0)
             {
                 lPageID = mlGetNewID(oClientInfo, lNewPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lPageID);
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPPortals", "ErrorPageNotFound=" + lPageID, "PortalID=" + lNewPortalID);
             }
             // Notfallseite  bei Rechteproblemen korrigieren
-            lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ErrorPagePermission", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ErrorPagePermission", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPageID != 0)
             {
                 lPageID = mlGetNewID(oClientInfo, lNewPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lPageID);
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPPortals", "ErrorPagePermission=" + lPageID, "PortalID=" + lNewPortalID);
             }
             // Passwortwechsel
-            lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PasswordChangePageID", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PasswordChangePageID", "tdWPPortals", "PortalID=" + lNewPortalID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPageID != 0)
             {
                 lPageID = mlGetNewID(oClientInfo, lNewPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lPageID);
@@ -237,7 +237,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             // This second pass over all pages of the new portal does the adjusting skipped during
             // the page loop. Every page and element mapping of this import exists by now.
-            oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "PageID", "tdWPPages", "PortalID=" + lNewPortalID, "", "PageID", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "PageID", "tdWPPages", "PortalID=" + lNewPortalID, "", "PageID", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oFRs.EOF)
             {
                 gbAdjustPageIDs(oClientInfo, lNewPortalID, oFRs[0].lValue);
@@ -282,7 +282,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                 // Devices are shared by name across portals. A device row is created only when the
                 // name is new, while the link to this portal is always inserted.
-                if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "DeviceName", "tdWPDevices", "DeviceName=" + sName.gs2Sql(), Sys.Data.PublicEnums.wfEnumDataSources.wfData) == false)
+                if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "DeviceName", "tdWPDevices", "DeviceName=" + sName.gs2Sql(), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
                 {
                     // Device anlegen
                     sSQL = "INSERT INTO tdWPDevices(DeviceName,DeviceDescription,MinWidth,MaxWidth,CustomMediaTag) VALUES (" + sName.gs2Sql() + "," + sDevicesDesc.gs2Sql() + "," + sMinWidth.gs2Sql() + "," + sMaxWidth.gs2Sql() + "," + sCustomMediaTag.gs2Sql() + ")";
@@ -463,7 +463,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             Sys.Data.Recordset oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPPages", "PageID=" + lPageID,
-                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sSQL = "";
             // PageID and StyleText are excluded from the generic update. The new ID must stay, and
             // StyleText was already written through the memo update.
@@ -596,7 +596,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // reaches a free name.
             string newElementName = sElementName;
 
-            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "E.ElementName", "tdWPElements E INNER JOIN tdWPPages P ON E.PageID=P.PageID", "P.PortalID=" + lPortalID +" AND E.ElementName=" + newElementName.gs2Sql(), Sys.Data.PublicEnums.wfEnumDataSources.wfData))
+            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "E.ElementName", "tdWPElements E INNER JOIN tdWPPages P ON E.PageID=P.PageID", "P.PortalID=" + lPortalID +" AND E.ElementName=" + newElementName.gs2Sql(), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {                
                 if (newElementName.Contains("_"))
                 {
@@ -676,7 +676,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             Sys.Data.Recordset oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPElements", "ElementID=" + lElementID,
-                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sSQL = "";
             // PageID is excluded from the update. The element must stay on the newly created page,
             // not the page ID stored in the XML.
@@ -807,25 +807,25 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         public static bool gbAdjustPageIDs(Sys.Data.ClientInfo oClientInfo, int lPortalID, int lPageID)
         {
             // die StationPage und andere Seiten anpassen
-            int lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ParentPage", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ParentPage", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lOrigPageID != 0)
             {
                 int lPageIDP = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lOrigPageID);
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPPages", "ParentPage=" + lPageIDP, "PageID=" + lPageID);
             }
-            lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "RedirectPage", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "RedirectPage", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lOrigPageID != 0)
             {
                 int lPageIDP = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lOrigPageID);
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPPages", "RedirectPage=" + lPageIDP, "PageID=" + lPageID);
             }
-            lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "FallbackPage", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "FallbackPage", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lOrigPageID != 0)
             {
                 int lPageIDP = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lOrigPageID);
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPPages", "FallbackPage=" + lPageIDP, "PageID=" + lPageID);
             }
-            lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "DetailNotAllowedPageID", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lOrigPageID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "DetailNotAllowedPageID", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lOrigPageID != 0)
             {
                 int lPageIDP = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDPage, lOrigPageID);
@@ -833,7 +833,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             int lPageIDE;
-            lPageIDE = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "InheritContainer", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            lPageIDE = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "InheritContainer", "tdWPPages", "PageID=" + lPageID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPageIDE != 0)
             {
                 // InheritContainer holds an element ID, not a page ID, so it is looked up as an
@@ -843,7 +843,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             // die Weiterleitungen anpassen
-            Sys.Data.FastRecordset oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "ConditionID,TargetPageID", "tdWPPageRedirects", "PageID=" + lPageID, "", "ConditionID", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            Sys.Data.FastRecordset oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "ConditionID,TargetPageID", "tdWPPageRedirects", "PageID=" + lPageID, "", "ConditionID", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Redirect targets were stored with source page IDs when the page was imported. They
             // are rewritten here, one row at a time, keyed by ConditionID.
             while (!oFRs.EOF)
@@ -859,7 +859,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             // Zum Schluss noch alle Elemente durchgehen udn deren Properties entsprechend anpassen
 
-            oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "ElementID", "tdWPElements", "PageID=" + lPageID, "", "ElementID", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "ElementID", "tdWPElements", "PageID=" + lPageID, "", "ElementID", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (Sys.Main.GeneralProperties.gbGetGeneralProperty(oClientInfo, "UseWPImportLogging", false))
                 oClientInfo.LogSysEvent("Adjust PageIDs for Portal: " + lPortalID + " And Page: " + lPageID + " ElementCount: " + (oFRs != null && !oFRs.EOF ? oFRs.RecordCount : 0));
 
@@ -885,7 +885,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // get the old pageIDs and put the new ones back in...
 
             // StationPage casue it is not stored in Properties!
-            int lOrigElementIDP = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ParentElement", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lOrigElementIDP = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ParentElement", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lOrigElementIDP != 0)
             {
                 lOrigElementIDP = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDElement, lOrigElementIDP);
@@ -894,7 +894,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
 
             // to enable copy of pages overwritten copys are not adjusted but are set back!
-            int lOrigOverwriteElementID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OverwriteElementID", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lOrigOverwriteElementID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OverwriteElementID", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lOrigOverwriteElementID != 0)
             {
                 int lOrigOverwriteElementIDP = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDElement, lOrigOverwriteElementID);
@@ -908,11 +908,11 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     int ImportSesideID = Sys.Data.ClientValues.glGetClientValue(oClientInfo, "WebportalImportSessionID", 0);
                     if (ImportSesideID > 0)
                     {
-                        string ImportSessionDesc = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SessionDesc", "tdWPImportSessions", "SessionID=" + ImportSesideID, "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                        string ImportSessionDesc = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SessionDesc", "tdWPImportSessions", "SessionID=" + ImportSesideID, "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (ImportSessionDesc.ToLower().Contains("past"))
                         {
                             // set overwrite id if the old element id belongs to the current portal
-                            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "1", "tdWPPages P INNER JOIN tdWPElements E ON E.PageID=P.PageID", "E.ElementID = " + lOrigOverwriteElementID + " AND P.PortalID = " + lPortalID,Sys.Data.PublicEnums.wfEnumDataSources.wfData))
+                            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "1", "tdWPPages P INNER JOIN tdWPElements E ON E.PageID=P.PageID", "E.ElementID = " + lOrigOverwriteElementID + " AND P.PortalID = " + lPortalID,Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             {
                                 lOrigOverwriteElementIDP = lOrigOverwriteElementID;
                             }
@@ -929,7 +929,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // first the formats...
             Sys.Data.Recordset oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "PropertyName,PropertyValue",
                      "tdWPElementProperties", "ElementID=" + lElementID + " AND PropertyName like 'WPFormat%' AND PropertyName not like '%Ext' AND PropertyName NOT Like '%_TextDesc'",
-                     "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                     "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oRsTab.EOF)
             {
                 if (Sys.Tools.StringFunctions.LCase(Sys.Tools.StringFunctions.Right(oRsTab[0].sValue, 3))== "ext")
@@ -945,7 +945,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     var lNewFormatID = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDFormat, oRsTab[1].lValue);
                     Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPElementProperties", "PropertyValue=" + Sys.Data.DataTools.gsStr2Sql(lNewFormatID.ToString()), "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[0].sValue));
 
-                    var NewFormatName = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + lNewFormatID, "",Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                    var NewFormatName = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + lNewFormatID, "",Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPElementProperties", "PropertyValue=" + Sys.Data.DataTools.gsStr2Sql(NewFormatName), "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[0].sValue + "Ext"));
                 }
 
@@ -953,19 +953,19 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             int t, n;
-            int lElementType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lElementType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // tdWPImportAdjust lists, per element type, which properties hold IDs that need
             // remapping.
             oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "AdjustType,PropertyName",
-                "tdWPImportAdjust", "ElementType=" + lElementType, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                "tdWPImportAdjust", "ElementType=" + lElementType, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!oRsTab.EOF)
             {
                 n = 0;
                 // A property value that is 0 or not numeric gives t = 0, and the property is
                 // skipped.
-                t = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[1].sValue), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                t = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[1].sValue), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (t != 0)
                 {
                     // AdjustType chooses the kind of mapping: 0 maps pages, 1 maps elements, 3
@@ -987,9 +987,9 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                                 string sContent;
 
                                 sTextDesc = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties",
-                                    "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[1].sValue + "_TextDesc"), "",Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                                    "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[1].sValue + "_TextDesc"), "",Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 sContent = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "TextDesc", "tdWPTexts", "TextID=" + n,
-                                    "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                                    "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 // A text reference is remapped only while the element's stored
                                 // "_TextDesc" still equals the mapped text's TextDesc, compared
                                 // case-insensitively. A different value means the reference was
@@ -1009,7 +1009,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "RecordID,TargetPage",
-                "tdWPPictureLists", "ElementID=" + lElementID, "", "OrderIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                "tdWPPictureLists", "ElementID=" + lElementID, "", "OrderIndex", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oRsTab.EOF)
             {
                 // If a picture's target page has no mapping, t is 0 and the stored target is kept.
@@ -1101,7 +1101,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                 // Soll der Text überschrieben weerden, dann prüfen ob der Text schon vorhanden ist, ansonsten einen neuen Text anlegen
                 if (bOverwrite == true && sTextDesc.bIsNotNullOrEmpty())
-                    lAct = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "TextID", "tdWPTexts", "TextDesc=" + Sys.Data.DataTools.gsStr2Sql(sTextDesc), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                    lAct = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "TextID", "tdWPTexts", "TextDesc=" + Sys.Data.DataTools.gsStr2Sql(sTextDesc), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // wenn noch nicht vorhanden dann ein neuen Text anlegen
                 if (lAct == 0)
@@ -1125,7 +1125,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 String sStrWhere = "PortalID=" + lPortalID + " AND TypeID=3 AND OrigID=" + lTextID;
                 // Only the first mapping for a portal and original text ID is stored. A later
                 // import of the same text keeps pointing to the first target.
-                if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "RecordID", "tdWPImportIDs", sStrWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfData) == false)
+                if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "RecordID", "tdWPImportIDs", sStrWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
                     gbInsertImportID(oClientInfo, lPortalID, 3, lTextID, lAct);
 
                 // jetzt noch die Generellen Informationen auswerten und in den Text einfügen
@@ -1138,7 +1138,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                 sSQL = "";
                 oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPTexts", "TextID=" + lAct,
-                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // TextID, TextGroup and TextDesc are never overwritten. Only dates and users are
                 // updated, and the update can be empty.
                 if (Sys.Data.DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oText, oRsTab, "TextID,TextGroup,TextDesc", ref sSQL))
@@ -1160,7 +1160,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                     // A language row is created when missing, then every field is overwritten, so
                     // a re-import replaces content in every language it contains.
-                    if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "TextID", "tdWPTextContents", sStrWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfData) == false)
+                    if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "TextID", "tdWPTextContents", sStrWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
                     {
                         sSQL = "INSERT INTO tdWPTextContents(TextID,LanguageID)VALUES(" + lAct + ", " + Sys.Data.DataTools.gsStr2Sql(sLanguage) + ")";
                         Sys.Data.DataMethods2.glDBExecute(oClientInfo, sSQL);
@@ -1187,7 +1187,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     sStrWhere = "TextID=" + lAct + " AND CatalogName=" + Sys.Data.DataTools.gsStr2Sql(sTextGroup);
 
                     // The text is linked to each catalog at most once.
-                    if (!Sys.Data.DataMethods.gbDBExists(oClientInfo, "TextID", "tdWPTextCatalogTexts", sStrWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfData))
+                    if (!Sys.Data.DataMethods.gbDBExists(oClientInfo, "TextID", "tdWPTextCatalogTexts", sStrWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         sSQL = "INSERT INTO tdWPTextCatalogTexts(TextID,CatalogName)VALUES(" + lAct + ", " + Sys.Data.DataTools.gsStr2Sql(sTextGroup) + ")";
                         Sys.Data.DataMethods2.glDBExecute(oClientInfo, sSQL);
@@ -1219,18 +1219,18 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         private static bool mbAdjustTextIDs( Sys.Data.ClientInfo oClientInfo, int lPortalID)
         {
             // Zum Schluss noch alle Elemente durchgehen udn deren Properties entsprechend anpassen
-            Sys.Data.FastRecordset oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "PageID", "tdWPPages", "PortalID=" + lPortalID, "", "PageID", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            Sys.Data.FastRecordset oFRs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "PageID", "tdWPPages", "PortalID=" + lPortalID, "", "PageID", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oFRs.EOF)
             {
-                Sys.Data.FastRecordset oFRe = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "ElementID", "tdWPElements", "PageID=" + oFRs[0].lValue, "", "ElementID", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                Sys.Data.FastRecordset oFRe = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "ElementID", "tdWPElements", "PageID=" + oFRs[0].lValue, "", "ElementID", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!oFRe.EOF)
                 {
                     // jetzt alle Properties durchgehen
                     int lElementID = oFRe[0].lValue;
-                    int lElementType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                    int lElementType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lElementID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     Sys.Data.Recordset oRsTab = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "PropertyName",
-                        "tdWPImportAdjust", "AdjustType=3 AND ElementType=" + lElementType, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                        "tdWPImportAdjust", "AdjustType=3 AND ElementType=" + lElementType, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // all Texts of this element type (check if a text has a import id included (which was used/imported by the last portal import) and adjust it...
 
@@ -1243,7 +1243,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                         if (!bAdjusted) // do the following only if this is the fist adjust...
                         {
                             int lTextID = 0;
-                            int lPropElementID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[0].sValue), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                            int lPropElementID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[0].sValue), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (lPropElementID != 0)
                             {
                                 lTextID = mlGetNewID(oClientInfo, lPortalID, wfEnumWPImportIDTypes.wfImportIDText, lPropElementID);
@@ -1255,9 +1255,9 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                                     string TextDesc;
 
                                     PropertyValue = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", 
-                                        "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[0].sValue+"_TextDesc"), "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                                        "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(oRsTab[0].sValue+"_TextDesc"), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     TextDesc = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "TextDesc", "tdWPTexts", "TextID=" + lTextID,
-                                        "",Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                                        "",Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                     // Unlike gbAdjustElementIDs, an empty "_TextDesc" also counts
                                     // as a match here. Only a non-empty value that differs blocks
@@ -1312,7 +1312,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             // The folder is deleted only when a framework is recorded. The column is cleared in
             // either case, unless the delete throws.
-            string sFrameworkName = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "Framework", "tdWPPortals", "PortalID=" + lPortalID, "", Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            string sFrameworkName = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "Framework", "tdWPPortals", "PortalID=" + lPortalID, "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!String.IsNullOrEmpty(sFrameworkName))
             {
                 string sImagePath = UpdateTools.gsGetImgFilePath(oClientInfo, lPortalID);
@@ -1368,7 +1368,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             // an existing framework must be deleted first
             Sys.Data.FastRecordset ofrs = Sys.Data.DataMethods.gfrsGetFastRecordset(oClientInfo, "PortalName,Framework", "tdWPPortals",
-                "PortalID=" + lPortalID, "", "",Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                "PortalID=" + lPortalID, "", "",Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Import is refused while a framework is recorded. gbDeleteFramework has to run first.
             string sDelFWName = ofrs[1].sValue;
@@ -1529,7 +1529,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             if (sessionID > 0)
                 sStr = sStr + " AND ImportSessionID = " + sessionID;
 
-            int lid = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "NewID", "tdWPImportIDs", sStr, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lid = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "NewID", "tdWPImportIDs", sStr, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lid != 0)
                 return lid;
@@ -1538,7 +1538,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // if current portal already has a text called "Inhaltstitel", then this will be mapped when trying to import same name in another portal
             // altough in portal A it is a different text
             if (lType == wfEnumWPImportIDTypes.wfImportIDText)
-                lid = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "NewID", "tdWPImportIDs", " TypeID=" + (int)lType + " AND OrigID=" + lOrigID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+                lid = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "NewID", "tdWPImportIDs", " TypeID=" + (int)lType + " AND OrigID=" + lOrigID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // 0 means no mapping was found. Callers treat 0 as "leave as is" or skip the update.
             return lid;
@@ -1565,7 +1565,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         private static void mCheckTextGroup(Sys.Data.ClientInfo oClientInfo, string sTextGroup)
         {
             // Text groups are created on demand, using the group name as the description too.
-            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "GroupName", "tdWPTextGroups", "GroupName=" + Sys.Data.DataTools.gsStr2Sql(sTextGroup), Sys.Data.PublicEnums.wfEnumDataSources.wfData) == false)
+            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "GroupName", "tdWPTextGroups", "GroupName=" + Sys.Data.DataTools.gsStr2Sql(sTextGroup), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
             {
                 String sSQL = "INSERT INTO tdWPTextGroups(GroupName,GroupDesc) VALUES(" +
                     Sys.Data.DataTools.gsStr2Sql(sTextGroup) + ", " + Sys.Data.DataTools.gsStr2Sql(sTextGroup) + ")";
@@ -1582,7 +1582,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         private static void mCheckTextCatalog(Sys.Data.ClientInfo oClientInfo, string sCatalogName, string sCatalogDesc)
         {
             // An existing catalog keeps its description. Only new catalogs take sCatalogDesc.
-            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "CatalogName", "tdWPTextCatalogs", "CatalogName=" + Sys.Data.DataTools.gsStr2Sql(sCatalogName), Sys.Data.PublicEnums.wfEnumDataSources.wfData) == false)
+            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "CatalogName", "tdWPTextCatalogs", "CatalogName=" + Sys.Data.DataTools.gsStr2Sql(sCatalogName), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
             {
                 String sSQL = "INSERT INTO tdWPTextCatalogs(CatalogName,CatalogDesc) VALUES(" +
                     Sys.Data.DataTools.gsStr2Sql(sCatalogName) + ", " + Sys.Data.DataTools.gsStr2Sql(sCatalogDesc) + ")";
@@ -1604,7 +1604,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // It is updated when present and inserted otherwise, so there is only ever one flag
             // row per property.
             string sWhere = "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(sProperty + "_ImportIDAdjusted");
-            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdWPElementProperties", sWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfData))
+            if (Sys.Data.DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdWPElementProperties", sWhere, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdWPElementProperties", "PropertyValue=-1", sWhere);
             else
             {
@@ -1625,7 +1625,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             string sWhere = "ElementID=" + lElementID + " AND PropertyName=" + Sys.Data.DataTools.gsStr2Sql(sProperty + "_ImportIDAdjusted");
             // A missing flag row reads as false, meaning not yet adjusted.
-            return Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", sWhere, false, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            return Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdWPElementProperties", sWhere, false, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
 
@@ -1668,7 +1668,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             // User catalogs are matched by name. Unknown names create a new catalog, whose
             // description is the name.
-            int lCatalog = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CatalogID", "tdCMSUserCatalogs", "CatalogName=" + Sys.Data.DataTools.gsStr2Sql(sCatalogName), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfData);
+            int lCatalog = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CatalogID", "tdCMSUserCatalogs", "CatalogName=" + Sys.Data.DataTools.gsStr2Sql(sCatalogName), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Catalog nicht vorhanden, neu anlegen
             if (lCatalog != 0)

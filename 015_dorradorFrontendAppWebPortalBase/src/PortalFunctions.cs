@@ -6,6 +6,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.FileObjects;
 using dorrador.Sys;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -86,7 +87,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // The name must be unique across all databases in the master table; only this very
             // portal in this database may already hold it.
             sWhere = "PortalName=" + DataTools.gsStr2Sql(sPortalName) + " AND (PortalID<>" + lPortalID.ToString() + "OR DatabaseName<>" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)) + ")";
-            if (DataMethods.gbDBExists(oClientInfo, "EntryID", "tdWebPortals", sWhere, PublicEnums.wfEnumDataSources.MasterDB))
+            if (DataMethods.gbDBExists(oClientInfo, "EntryID", "tdWebPortals", sWhere, PublicEnums.wfEnumDataSources.wfDataSourceMaster))
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Dieser Direktname ist leider bereits vergeben, bitte wählen Sie einen anderen Namen aus."));
                 return false;
@@ -121,20 +122,20 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             sWhere = "PortalID=" + lPortalID.ToString() + "AND DatabaseName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false));
             int lEntryID;
-            lEntryID = DataMethods.glGetDBValue(oClientInfo, "EntryID", "tdWebPortals", sWhere, 0, PublicEnums.wfEnumDataSources.MasterDB);
+            lEntryID = DataMethods.glGetDBValue(oClientInfo, "EntryID", "tdWebPortals", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             // A portal without a master entry gets one now, so later name checks see it.
             if (lEntryID == 0)
             {
                 // Portaleintrag in tdWebPortals fehlt => anlegen
-                lEntryID = RecordID.glGetNextRecordID(oClientInfo, "tdWebPortals", PublicEnums.wfEnumDataSources.MasterDB);
+                lEntryID = RecordID.glGetNextRecordID(oClientInfo, "tdWebPortals", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 sSQL = "INSERT INTO tdWebPortals(EntryID,PortalName,PortalDesc,DatabaseName,DivisionNr,LanguageID,PortalID) VALUES(" + lEntryID.ToString() + ", " + DataTools.gsStr2Sql(sPortalName) + ", " + DataTools.gsStr2Sql(sPortalDesc) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)) + ", " + oClientInfo.oClientProperties.lDivisionNr + ", " + DataTools.gsStr2Sql(sLanguage) + ", " + lPortalID + ")";
-                DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.MasterDB);
+                DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             }
             else
             {
                 sSQL = "PortalName=" + DataTools.gsStr2Sql(sPortalName) + ",PortalDesc=" + DataTools.gsStr2Sql(sPortalDesc) + ",LanguageID=" + DataTools.gsStr2Sql(sLanguage);
-                DataMethods2.glDBUpdate(oClientInfo, "tdWebPortals", sSQL, "EntryID=" + lEntryID.ToString(), PublicEnums.wfEnumDataSources.MasterDB);
+                DataMethods2.glDBUpdate(oClientInfo, "tdWebPortals", sSQL, "EntryID=" + lEntryID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             }
 
             // The stylesheet files depend on the portal name, so they are written again after a
@@ -209,7 +210,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "UseWPImportLogging", false))
             {
-                oClientInfo.LogSysEvent("::: Start WP Import Logging for TemplateName: " + sTemplateName + " :::", wfEnumEventLogEntryTypes.Information);
+                oClientInfo.LogSysEvent("::: Start WP Import Logging for TemplateName: " + sTemplateName + " :::", wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
             }
 
             string sTemplateFullPath = oClientInfo.sAppPath + @"\template\webportal\portals\" + sTemplateName;
@@ -235,7 +236,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "UseWPImportLogging", false))
             {
-                oClientInfo.LogSysEvent("::: Start WP Import Logging for TemplateID: " + lTemplateID.ToString() + " :::", wfEnumEventLogEntryTypes.Information);
+                oClientInfo.LogSysEvent("::: Start WP Import Logging for TemplateID: " + lTemplateID.ToString() + " :::", wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
             }
             if (lTemplateID == 0) return glCreateNewPortal(oClientInfo);
 
@@ -311,10 +312,10 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // PortalConfig Eintragen
             int lPackID = 0;
 
-            lPackID = RecordID.glGetNextRecordID(oClientInfo, "tdWebPortals", PublicEnums.wfEnumDataSources.MasterDB);
+            lPackID = RecordID.glGetNextRecordID(oClientInfo, "tdWebPortals", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             sSQL = "INSERT INTO tdWebPortals(EntryID,PortalName,PortalDesc,DatabaseName,DivisionNr,LanguageID,PortalID) VALUES(" + lPackID + ", " + DataTools.gsStr2Sql(sPortalName) + ", " + DataTools.gsStr2Sql(sPortalDesc) + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)) + ", " + oClientInfo.oClientProperties.lDivisionNr + ", " + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentLanguage) + ", " + lPortalID + ")";
-            DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.MasterDB); // tdWebPortals
+            DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceMaster); // tdWebPortals
 
             return lPortalID;
         }
@@ -352,7 +353,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
 
             // Portaleintrag aus tdWebPortals löschen
-            DataMethods2.glDBDelete(oClientInfo, "tdWebPortals", "PortalID=" + lPortalID.ToString() + " AND DatabaseName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)), PublicEnums.wfEnumDataSources.MasterDB);
+            DataMethods2.glDBDelete(oClientInfo, "tdWebPortals", "PortalID=" + lPortalID.ToString() + " AND DatabaseName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)), PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             // tdWPImportIDs löschen
             DataMethods2.glDBDelete(oClientInfo, "tdWPImportIDs", "PortalID=" + lPortalID.ToString());
@@ -363,7 +364,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             DataMethods2.glDBDelete(oClientInfo, "tdWPPortalDevices", "PortalID=" + lPortalID.ToString());
 
             // Portalnamen aus Clientvalues löschen
-            DataMethods2.glDBDelete(oClientInfo, "tsClientValues", "ValueName='WP_PortalName' AND ClientValue like " + DataTools.gsStr2Sql(sPortalName), PublicEnums.wfEnumDataSources.MasterDB);
+            DataMethods2.glDBDelete(oClientInfo, "tsClientValues", "ValueName='WP_PortalName' AND ClientValue like " + DataTools.gsStr2Sql(sPortalName), PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             return true;
         }
@@ -448,7 +449,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // taken, so "Portal-shop-3-1" is tried next.
             while (true)
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdWebPortals", "PortalName=" + DataTools.gsStr2Sql(sUnique), PublicEnums.wfEnumDataSources.MasterDB))
+                if (!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdWebPortals", "PortalName=" + DataTools.gsStr2Sql(sUnique), PublicEnums.wfEnumDataSources.wfDataSourceMaster))
                 {
                     // Nicht gefunden
                     break;

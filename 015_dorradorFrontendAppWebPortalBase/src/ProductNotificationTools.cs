@@ -7,6 +7,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using System.Collections.Generic;
 using System.Linq;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -88,7 +89,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 string sClause = "DT.DocumentType='image' AND ISNULL(D.PrivateDocID,0)<=0 ";
                 sClause = sClause.gsClauseAnd("WSPD.Detail=-1 AND WSPD.ProductID=" + lProductID);
 
-                FastRecordset oRecLogo = DataMethods.gfrsGetFastRecordset(oClientInfo, sSelectFields, sTables, sClause, "", "WSPD.PosID", PublicEnums.wfEnumDataSources.DataSourceAuto);
+                FastRecordset oRecLogo = DataMethods.gfrsGetFastRecordset(oClientInfo, sSelectFields, sTables, sClause, "", "WSPD.PosID", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
                 if (!oRecLogo.EOF)
                 {
@@ -118,11 +119,11 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 decimal lProductPrice = ProductFunctions.gcGetProductPrice(oPortalInfo, lProductID, lVariantID);
                 // Rounding happens before and after applying the discount, e.g. 19.999 rounds to
                 // 19.99, and 10 % off gives 17.991, which rounds to 17.99.
-                lProductPrice = DataTypeFunctions.gcRound(lProductPrice, 2, DataTypeFunctions.wfEnumRoundMode.RoundCommercialDown);
+                lProductPrice = DataTypeFunctions.gcRound(lProductPrice, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundDown);
 
                 decimal lDiscount = ProductFunctions.gcGetProductDiscount(oPortalInfo, lProductID, lVariantID);
                 lProductPrice = lProductPrice * (100 - lDiscount) / 100;
-                lProductPrice = DataTypeFunctions.gcRound(lProductPrice, 2, DataTypeFunctions.wfEnumRoundMode.RoundCommercialDown);
+                lProductPrice = DataTypeFunctions.gcRound(lProductPrice, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundDown);
 
                 string sProductPrice = DataTypeFunctions.gsFormatNumber(lProductPrice, 2);
                 string sProductDiscount = DataTypeFunctions.gsFormatNumber(lDiscount, 0);

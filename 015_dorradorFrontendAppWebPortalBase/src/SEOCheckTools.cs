@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -42,7 +43,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 // leaf tasks are collected.
                 FastRecordset frsTasks = DataMethods.gfrsGetFastRecordset(oClientInfo, "T.TaskID", "tdSEOCheckProfileTasks PT INNER JOIN tdSEOCheckTasks T ON T.TaskID=PT.TaskID",
                                                                           "PT.ProfileID=" + lProfileID + " AND PT.IsEnabled=-1 AND T.ParentTaskID <> 0", "",
-                                                                          "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                                          "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!frsTasks.EOF)
                 {
                     alTasks.Add(frsTasks[0].lValue);
@@ -57,7 +58,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             {
                 // A task missing from tdSEOCheckTasks gets group 0 here, and its group settings
                 // are then loaded for TaskID 0.
-                int lGroupTaskID = DataMethods.glGetDBValue(oClientInfo, "ParentTaskID", "tdSEOCheckTasks", "TaskID=" + lTaskID, 0, PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                int lGroupTaskID = DataMethods.glGetDBValue(oClientInfo, "ParentTaskID", "tdSEOCheckTasks", "TaskID=" + lTaskID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // Group settings are loaded once per group and reused by sibling tasks in the same
                 // run.
                 if (!dicTaskGroupSettings.ContainsKey(lGroupTaskID))
@@ -80,7 +81,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             QueryParams oParams = new QueryParams("TaskID", lTaskID);
             oParams.AddParam("ProfileID", lProfileID);
             FastRecordset frsSettings = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "PropertyName, PropertyValue", "tdSEOCheckTaskSettings", "TaskID=@TaskID AND ProfileID=@ProfileID",
-                                                                           oParams, "", "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                                           oParams, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!frsSettings.EOF)
             {
                 oSettings.set_Prop(frsSettings[0].sValue, frsSettings[1].sValue);
@@ -130,7 +131,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             }
 
             FastRecordset frsSubTasks = DataMethods.gfrsGetFastRecordset(oClientInfo, "TaskID", "tdSEOCheckTasks", "ParentTaskID=" + lTaskID,
-                                                                         "", "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                                         "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!frsSubTasks.EOF)
             {
                 gbToggleTaskEnabled(oClientInfo, frsSubTasks[0].lValue, lProfileID, bEnabeld);
@@ -146,7 +147,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         public static bool gbCreateProfileTaskRecord(ClientInfo oClientInfo, int lTaskID, int lProfileID)
         {
             if (!DataMethods.gbDBExists(oClientInfo, "*", "tdSEOCheckProfileTasks", "TaskID=" + lTaskID + " AND ProfileID=" + lProfileID,
-                                        PublicEnums.wfEnumDataSources.wfDSMrfDB))
+                                        PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdSEOCheckProfileTasks (TaskID, ProfileID) VALUES (" + lTaskID + "," + lProfileID + ")");
             return true;
         }
@@ -170,11 +171,11 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             // The insert has to run before the update, because the update must hit exactly one
             // row. Duplicate rows for one name make it fail with an error.
-            if (!DataMethods.gbDBExists(oClientInfo, sFields, sTable, sWhere, PublicEnums.wfEnumDataSources.wfDSMrfDB))
+            if (!DataMethods.gbDBExists(oClientInfo, sFields, sTable, sWhere, PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 string sSQL = "INSERT INTO tdSEOCheckTaskSettings(ProfileID,TaskID,PropertyName) "
                               + " VALUES (" + lProfielID + "," + lTaskID + "," + sPropertyName.gs2Sql() + ")";
-                if (DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDSMrfDB, false) != 1)
+                if (DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceClient, false) != 1)
                 {
                     oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Anlegen einer neuen Einstellung."));
                     return false;

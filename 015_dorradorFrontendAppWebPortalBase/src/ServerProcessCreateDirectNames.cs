@@ -2,6 +2,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -51,7 +52,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 else
                 {
                     sProductGroupTree = DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups", "ProductGroupName=" + sProductGroup.gs2Sql(),
-                                                                 "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                                 "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sProductGroupTree.bIsNotNullOrEmpty())
                         sClause = "ProductGroup IN (SELECT ProductGroupName FROM tdProductGroups WHERE ProductGroupTree LIKE " + (sProductGroupTree + "%").gs2Sql() + ")";
                     else
@@ -67,7 +68,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             frsItems = DataMethods.gfrsGetFastRecordset(oClientInfo, "p.ProductID", 
                 "tdProducts p " +
                 " INNER JOIN tdWebshopProducts wp ON p.ProductID=wp.ProductID", 
-                sWhere, "", "p.ProductID", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                sWhere, "", "p.ProductID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!frsItems.EOF)
             {
                 if (bFirst) sIDs.bAppend(";");
@@ -128,14 +129,14 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 sTable = "tdWebShopProductDirectNames";
                 sWhere = "ProductID=" + lProductID + " AND LanguageID=" + sLanguageID.gs2Sql();
                 // Creates the language row first, so the update at the end has a row to write.
-                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", sTable, sWhere, PublicEnums.wfEnumDataSources.wfDSMrfDB))
+                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", sTable, sWhere, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sSQL = "INSERT INTO " + sTable + "(ProductID,LanguageID) VALUES(" + lProductID + "," + sLanguageID.gs2Sql() + ")";
                     DataMethods2.glDBExecute(oClientInfo, sSQL);
                 }
             }
 
-            string sCurDirectName = DataMethods.gsGetDBValue(oClientInfo, "DirectCallName", sTable, sWhere, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+            string sCurDirectName = DataMethods.gsGetDBValue(oClientInfo, "DirectCallName", sTable, sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sCurDirectName.bIsNotNullOrEmpty())
             {
                 if (!oParams.get_bProp("ReplaceExisting", false))
@@ -154,31 +155,31 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 case 0://Name1
                     if (bInternalLanguage)
                         sNewName = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts",
-                                                            "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                            "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     else
                         sNewName = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc",
-                                                            "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                            "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
                 case 1://productnumber
                     sNewName = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID, "",
-                                                        PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
                 case 2://matchcode
-                    sNewName = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                    sNewName = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
                 case 3://Name 1-Name2
                     string sName1, sName2;
                     if (bInternalLanguage)
                     {
-                        sName1 = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
-                        sName2 = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                        sName1 = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                        sName2 = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                     else
                     {
                         sName1 = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc",
-                                                          "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                          "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         sName2 = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdProductDesc",
-                                                          "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                          "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     }
                     // The dash is only used when both parts exist, so there is never a leading or
@@ -192,12 +193,12 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 case 4://Name 1-productnumber
                     string sValue;
                     if (bInternalLanguage)
-                        sValue = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                        sValue = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     else
                         sValue = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + sLanguageID.gs2Sql(), "",
-                                                          PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                          PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     string sValue2 = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID, "",
-                                                              PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                              PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sValue.bIsNotNullOrEmpty() && sValue2.bIsNotNullOrEmpty())
                         sNewName = sValue + "-" + sValue2;
                     else
@@ -217,7 +218,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             sNewName = oSysEventParams.get_sProp("NewName", "");
 
             if (sNewName.bIsNullOrEmpty())
-                sNewName = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                sNewName = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             string sChar, sTranslatedValue;
             sTranslatedValue = "";
@@ -317,10 +318,10 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             {
                 bIsExisting = false;
                 if (lCounter != 0) sNewName = sTranslatedValue + lCounter.ToString();
-                bIsExisting = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdWebShopProducts", "DirectCallName=" + sNewName.gs2Sql(), PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                bIsExisting = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdWebShopProducts", "DirectCallName=" + sNewName.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!bIsExisting)
                     bIsExisting = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdWebShopProductDirectNames", "DirectCallName=" + sNewName.gs2Sql(),
-                                                         PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                         PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Only the first collision of a shortened name trims 2 characters to make room for
                 // the counter. Later attempts still append to the untrimmed text, so counters from

@@ -1,6 +1,7 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -22,7 +23,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             frsItems = DataMethods.gfrsGetFastRecordset(oClientInfo,"e.ElementID",
                                                         "tdWPElements e"+
                                                         " INNER JOIN tdWPPages p ON e.PageID=p.PageID", 
-                "p.PortalID=" + lPortalID, "", "e.ElementID", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                "p.PortalID=" + lPortalID, "", "e.ElementID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!frsItems.EOF)
             {
                 if (bFirst) sIDs.bAppend(";");
@@ -53,7 +54,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // Picks WPFormat* properties but leaves out their own "…Ext" companions, so a name is
             // never read back as a format ID.
             frsProperties = DataMethods.gfrsGetFastRecordset(oClientInfo, "PropertyName,PropertyValue", "tdWPElementProperties",
-                                                             "ElementID=" + lElementID + " AND PropertyName like 'WPFormat%' AND PropertyName Not like 'WPFormat%Ext'", "", "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                                                             "ElementID=" + lElementID + " AND PropertyName like 'WPFormat%' AND PropertyName Not like 'WPFormat%Ext'", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sTable = "tdWPElementProperties";
 
             while (!frsProperties.EOF)
@@ -62,7 +63,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 // A value of 0 or a non-numeric value means no format and is skipped.
                 if (lFormatID != 0)
                 {
-                    sFormatName = DataMethods.gsGetDBValueCache(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + lFormatID, "", PublicEnums.wfEnumDataSources.wfDSMrfDB);
+                    sFormatName = DataMethods.gsGetDBValueCache(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + lFormatID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sFormatName.bIsNotNullOrEmpty())
                     {
                         sWhere = "ElementID=" + lElementID + " AND PropertyName=" + DataTools.gsStr2Sql(frsProperties[0].sValue + "Ext");

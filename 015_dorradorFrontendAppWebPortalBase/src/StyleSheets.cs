@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using dorrador.Sys.Xml;
 using System.IO;
 using DictionaryMain = dorrador.Sys.Main.Dictionary;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -28,14 +29,14 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             bool lbStyleExists = false;
             // Without an element name no "#Name" selector can be formed, so the element is
             // skipped.
-            string lsName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lElementID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+            string lsName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lElementID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lsName.bIsNullOrEmpty())
                 return "";
 
             loFS.bAppend("#" + lsName + "{" + StringFunctions.vbCrLf());
             // Only rows with SubName='*' are read; rows with any other SubName never reach this
             // selector.
-            ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "StyleTag, StyleContent", "tdWPElementStyles", "ElementID=" + lElementID.ToString() + " AND SubName='*'", "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+            ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "StyleTag, StyleContent", "tdWPElementStyles", "ElementID=" + lElementID.ToString() + " AND SubName='*'", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!ofrs.EOF)
             {
                 lbStyleExists = true;
@@ -45,8 +46,8 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 if (ofrs[0].sValue == "WFBackgroundImage")
                 {
                     string lsPath;
-                    int lelementPageID = DataMethods.glGetDBValue(oClientInfo, "PageID", "tdWPElements", "ElementID=" + lElementID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataMain);
-                    int lelementPortalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPPages", "PageID=" + lelementPageID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataMain);
+                    int lelementPageID = DataMethods.glGetDBValue(oClientInfo, "PageID", "tdWPElements", "ElementID=" + lElementID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    int lelementPortalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPPages", "PageID=" + lelementPageID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     lsPath = UpdateTools.gsGetImageHTMLPath(oClientInfo, lelementPortalID) + "/";
                     loFS.bAppend("background-image:url('" + lsPath + ofrs[1].sValue + "');" + StringFunctions.vbCrLf());
                 }
@@ -55,7 +56,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 ofrs.MoveNext();
             }
             string lsStyleText;
-            lsStyleText = DataMethods.gsGetDBValue(oClientInfo, "StyleText", "tdWPElements", "ElementID=" + lElementID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+            lsStyleText = DataMethods.gsGetDBValue(oClientInfo, "StyleText", "tdWPElements", "ElementID=" + lElementID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Free StyleText is appended after the single properties, so within the block it comes
             // later in the cascade than the StyleTag rows.
             if (lsStyleText.bIsNotNullOrEmpty())
@@ -78,7 +79,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             // Collects the blocks of all elements on all pages of the portal; elements without
             // styles contribute empty strings.
-            var ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "e.ElementID ", "tdWPElements e " + " INNER JOIN tdWPPages p ON p.PageID=e.PageID ", "p.PortalID=" + lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+            var ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "e.ElementID ", "tdWPElements e " + " INNER JOIN tdWPPages p ON p.PageID=e.PageID ", "p.PortalID=" + lPortalID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var loFS = new FastString();
             while (!ofrs.EOF)
             {
@@ -159,14 +160,14 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             // A format with a DeviceName is a screen-specific variant of the format with the same
             // FormatName.
-            lsDeviceName = DataMethods.gsGetDBValue(oClientInfo, "DeviceName", "tdWPFormats", "FormatID=" + lFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+            lsDeviceName = DataMethods.gsGetDBValue(oClientInfo, "DeviceName", "tdWPFormats", "FormatID=" + lFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!String.IsNullOrEmpty(lsDeviceName))
             {
-                int portalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPFormats", "FormatID=" + lFormatID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataMain);
+                int portalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPFormats", "FormatID=" + lFormatID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // Variants whose device is not assigned to this portal in tdWPPortalDevices
                 // produce no CSS at all.
-                if (!DataMethods.gbDBExists(oClientInfo, "*", "tdWPPortalDevices", "PortalID=" + portalID.ToString() + " AND DeviceName=" + lsDeviceName.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataMain))
+                if (!DataMethods.gbDBExists(oClientInfo, "*", "tdWPPortalDevices", "PortalID=" + portalID.ToString() + " AND DeviceName=" + lsDeviceName.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     return String.Empty;
             }
 
@@ -175,7 +176,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             if (bName)
             {
                 string lsName;
-                lsName = DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + lFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+                lsName = DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + lFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lsName.bIsNullOrEmpty())
                     return "";
 
@@ -201,7 +202,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // ".Title {".
             loFS.bAppend(" {" + StringFunctions.vbCrLf());
 
-            ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "StyleTag, StyleContent", "tdWPFormatStyles", "FormatID=" + lFormatID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+            ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "StyleTag, StyleContent", "tdWPFormatStyles", "FormatID=" + lFormatID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!ofrs.EOF)
             {
                 lbStyleExists = true;
@@ -209,7 +210,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 if (ofrs[0].sValue == "WFBackgroundImage")
                 {
                     string lsPath;
-                    int lportalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPFormats", "FormatID=" + lFormatID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataMain);
+                    int lportalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPFormats", "FormatID=" + lFormatID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     lsPath = UpdateTools.gsGetImageHTMLPath(oClientInfo, lportalID) + "/";
                     loFS.bAppend("background-image:url('" + lsPath + ofrs[1].sValue + "');" + StringFunctions.vbCrLf());
                 }
@@ -219,7 +220,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 ofrs.MoveNext();
             }
 
-            lsStyleText = DataMethods.gsGetDBValue(oClientInfo, "StyleText", "tdWPFormats", "FormatID=" + lFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+            lsStyleText = DataMethods.gsGetDBValue(oClientInfo, "StyleText", "tdWPFormats", "FormatID=" + lFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lsStyleText.bIsNotNullOrEmpty())
             {
                 lbStyleExists = true;
@@ -253,7 +254,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             // First pass: default tag formats with OrigFormatID=0. Their selector is only the HTML
             // tag plus pseudo class, e.g. "h1:hover {...}".
-            var ofrsAll = DataMethods.gfrsGetFastRecordset(oClientInfo, "HTMLTag,PseudoClass,FormatID", "tdWPDefaultFormats", "PortalID=" + lPortalID.ToString() + " AND OrigFormatID=0", "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+            var ofrsAll = DataMethods.gfrsGetFastRecordset(oClientInfo, "HTMLTag,PseudoClass,FormatID", "tdWPDefaultFormats", "PortalID=" + lPortalID.ToString() + " AND OrigFormatID=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var loFS = new FastString();
 
             string lsFStyle;
@@ -280,11 +281,11 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     FastRecordset ofrs;
 
                     // Formatnamen ermitteln
-                    string lsFormatName = DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + ofrsAll[2].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+                    string lsFormatName = DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + ofrsAll[2].lValue.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // Finds the device variants of the format, i.e. formats with the same
                     // FormatName in this portal that have a DeviceName.
-                    ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "FormatID, FormatName, DeviceName", "tdWPFormats", "FormatName=" + lsFormatName.gs2Sql() + " AND PortalID= " + lPortalID.ToString() + " AND DeviceName IS NOT NULL", "", "FormatName, DeviceName", PublicEnums.wfEnumDataSources.wfDataMain);
+                    ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "FormatID, FormatName, DeviceName", "tdWPFormats", "FormatName=" + lsFormatName.gs2Sql() + " AND PortalID= " + lPortalID.ToString() + " AND DeviceName IS NOT NULL", "", "FormatName, DeviceName", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     string lsDeviceName;
                     while(!ofrs.EOF)
                     {
@@ -316,7 +317,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             // Second pass: default formats that replace another format (OrigFormatID<>0). The
             // selector is built from the name of the replaced format joined through OrigFormatID.
-            ofrsAll = DataMethods.gfrsGetFastRecordset(oClientInfo, "f.HTMLTag,f.PseudoClass,f.FormatID,fo.FormatName", "tdWPDefaultFormats f INNER JOIN tdWPFormats fo ON f.OrigFormatID=fo.FormatID ", "f.PortalID=" + lPortalID.ToString() + " AND f.OrigFormatID<>0", "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+            ofrsAll = DataMethods.gfrsGetFastRecordset(oClientInfo, "f.HTMLTag,f.PseudoClass,f.FormatID,fo.FormatName", "tdWPDefaultFormats f INNER JOIN tdWPFormats fo ON f.OrigFormatID=fo.FormatID ", "f.PortalID=" + lPortalID.ToString() + " AND f.OrigFormatID<>0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string osHTMLTag;
             string osPseudo;
             int olFormatID;
@@ -335,12 +336,12 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                 // The variants are looked up by the name of the default format itself, not by
                 // sOrigName.
-                string lsFormatName = DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + olFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataMain);
+                string lsFormatName = DataMethods.gsGetDBValue(oClientInfo, "FormatName", "tdWPFormats", "FormatID=" + olFormatID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 StyleSheets.mAppendReplacementFormat(oClientInfo, osHTMLTag, osPseudo, olFormatID, sOrigName, dictionaryDevices, ref loFS);
 
                 // Wiederhole den Schritt mit den Formaten zu dieser Format-Gruppe, aber für andere Umgebungen.
                 // Die Umgebung des StyleSheets wird anhand des neuen @media-Tags ermittelt.
-                oFormats = DataMethods.gfrsGetFastRecordset(oClientInfo, "FormatID, FormatName, DeviceName", "tdWPFormats", "FormatName=" + lsFormatName.gs2Sql() + " AND PortalID= " + lPortalID.ToString() + " AND DeviceName IS NOT NULL", "", "FormatName, DeviceName", PublicEnums.wfEnumDataSources.wfDataMain);
+                oFormats = DataMethods.gfrsGetFastRecordset(oClientInfo, "FormatID, FormatName, DeviceName", "tdWPFormats", "FormatName=" + lsFormatName.gs2Sql() + " AND PortalID= " + lPortalID.ToString() + " AND DeviceName IS NOT NULL", "", "FormatName, DeviceName", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 string lsDeviceName;
                 while (!oFormats.EOF)
                 {
@@ -398,7 +399,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
             // Sorting by FormatName, DeviceName keeps a format and its device variants next to
             // each other in the file.
-            var ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "FormatID", "tdWPFormats", "PortalID=" + lPortalID.ToString(), "", "FormatName, DeviceName", PublicEnums.wfEnumDataSources.wfDataMain);
+            var ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "FormatID", "tdWPFormats", "PortalID=" + lPortalID.ToString(), "", "FormatName, DeviceName", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var loFS = new FastString();
 
             var dictionaryDevices = StyleSheets.goGetDeviceDictionary(oClientInfo, lPortalID);
@@ -424,7 +425,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             // passes.
             Dictionary<string, string> dictionaryDevices = null;
             // Only devices assigned to this portal are read, excluding those marked Inactive = -1.
-            FastRecordset ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "D.CustomMediaTag, D.MinWidth, D.MaxWidth, D.DeviceName", "tdWPDevices D INNER JOIN  tdWPPortalDevices PD ON PD.DeviceName = D.DeviceName", "PD.PortalID=" + lPortalID.ToString() + " AND PD.Inactive <> -1", "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+            FastRecordset ofrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "D.CustomMediaTag, D.MinWidth, D.MaxWidth, D.DeviceName", "tdWPDevices D INNER JOIN  tdWPPortalDevices PD ON PD.DeviceName = D.DeviceName", "PD.PortalID=" + lPortalID.ToString() + " AND PD.Inactive <> -1", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!ofrs.EOF)
             {
                 dictionaryDevices = new Dictionary<string, string>();
@@ -561,7 +562,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                 // Include files are named in portal texts whose TextName starts with
                 // "StyleInclude_"; a missing file is skipped silently.
-                FastRecordset oPortalTexts = DataMethods.gfrsGetFastRecordset(oClientInfo, "TextContentLong", "tdWPPortalTexts", "PortalID=" + lPortalID.ToString() + " AND TextName like 'StyleInclude_%'", "", "", PublicEnums.wfEnumDataSources.wfDataMain);
+                FastRecordset oPortalTexts = DataMethods.gfrsGetFastRecordset(oClientInfo, "TextContentLong", "tdWPPortalTexts", "PortalID=" + lPortalID.ToString() + " AND TextName like 'StyleInclude_%'", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Include files are read from the image folder, derived by replacing every "\css"
                 // in the path with "\img".
@@ -589,7 +590,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
                 // Replacements run in EntryID order, each on the result of the one before.
                 // Original is a regular expression and is matched case-insensitively.
-                FastRecordset oReplacements = DataMethods.gfrsGetFastRecordset(oClientInfo, "Original,Replacement", "tdWPCompressReplacements", "PortalID=" + lPortalID.ToString(), string.Empty, "EntryID", PublicEnums.wfEnumDataSources.wfDataMain);
+                FastRecordset oReplacements = DataMethods.gfrsGetFastRecordset(oClientInfo, "Original,Replacement", "tdWPCompressReplacements", "PortalID=" + lPortalID.ToString(), string.Empty, "EntryID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!oReplacements.EOF)
                 {

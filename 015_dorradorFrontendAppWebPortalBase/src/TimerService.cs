@@ -11,6 +11,7 @@ using dorrador.FrontendApp.AspGeneral.Tools;
 using static dorrador.FrontendApp.AspGeneral.DocMainTools;
 using XmlDocument = dorrador.Sys.Xml.XmlDocument;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 {
@@ -43,7 +44,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             string sClause2 = string.Empty;
             //aktuelle TimerService funktionalität nutzen beim auflisten der Produkte -> Hinzufügen der Aktualisierungszeit und BackEndSuchfelder.
             FastRecordset Cache = DataMethods.gfrsGetFastRecordset(oClientInfo, "PortalID, ProductSearchCacheStartCatalog, ProductSearchCacheFields",
-                "tdWPPortals", "UseProductSearchCache=-1", "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                "tdWPPortals", "UseProductSearchCache=-1", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (Cache.EOF)
                 return;
@@ -66,7 +67,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     break;
 
                 FastRecordset Fields = DataMethods.gfrsGetFastRecordsetCache(oClientInfo, "FieldSQL", "tdWPSearchProductFields", "FieldID IN (" + Cache.Fields[2].sValue.Replace(";", ",") + ")",
-                                                      "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                                                      "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // Field IDs come as a semicolon list, which is turned into a SQL IN list. Negative
                 // IDs are not in tdWPSearchProductFields but map to the direct-name columns added
                 // below, so a list holding only negative IDs still has work to do.
@@ -94,7 +95,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                    // sCatalogTree is not cleared when a portal has no start catalog, so such a
                    // portal can inherit the catalog filter of the portal before it.
                    if (lExportCatalogID > 0)
-                      sCatalogTree = DataMethods.gsGetDBValue(oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lExportCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                      sCatalogTree = DataMethods.gsGetDBValue(oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lExportCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (!string.IsNullOrEmpty(sCatalogTree))
                     {
@@ -108,7 +109,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     // Each portal asks for up to lProductCount rows, so the last portal processed
                     // can push lProductsCompleted past the limit; the check at the top of the loop
                     // only stops further portals.
-                    Recordset Products = DataMethods.grsGetDBRecordsetPage(oClientInfo, 1, lProductCount, sSelect, sFromSql, sClause2, string.Empty, "tdWebShopProducts.ProductID", PublicEnums.wfEnumDataSources.dsDataAccess);
+                    Recordset Products = DataMethods.grsGetDBRecordsetPage(oClientInfo, 1, lProductCount, sSelect, sFromSql, sClause2, string.Empty, "tdWebShopProducts.ProductID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     lProductsCompleted += Products.RecordCount;
                     while (!Products.EOF)
                     {
@@ -196,7 +197,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     sNoEnlargeSizes = oXmlNode2.text;
 
 
-                FastRecordset documents = DataMethods.gfrsGetFastRecordset(oClientInfo, "distinct TOP 300 tdDocuments.DocumentID", sClauseTables, sClauseWhere, "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                FastRecordset documents = DataMethods.gfrsGetFastRecordset(oClientInfo, "distinct TOP 300 tdDocuments.DocumentID", sClauseTables, sClauseWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 var sizeList = sSizeNames.Split(';').ToList();
                 var documentIdx = new List<int>();
@@ -218,7 +219,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 }
                 // The count is taken after this batch is marked, so 0 means every document in the
                 // plan has been handled.
-                int lDocCount = DataMethods.glGetDBCount(oClientInfo, sClauseTables, sClauseWhere, "distinct tdDocuments.DocumentID", PublicEnums.wfEnumDataSources.dsDataAccess);
+                int lDocCount = DataMethods.glGetDBCount(oClientInfo, sClauseTables, sClauseWhere, "distinct tdDocuments.DocumentID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (lDocCount == 0)
                 {
@@ -249,7 +250,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         {
 
             string sPref = DataMethods.gsGetDBValue(oClientInfo, "Preference", "tsUserPreferences", "UserName= '*' AND Preference like 'ProductDocumentImportPlan_%'",
-                                        "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                                        "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!string.IsNullOrWhiteSpace(sPref))
             {
                 // The plan's start time is stored as ticks inside the preference name after the
@@ -277,7 +278,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                         GeneralProperties.gbSetGeneralProperty(oClientInfo, "ProductDocumentImportRunning", DateTime.Now.Ticks);
                         string sProvessKey = DataMethods.gsGetDBValue(oClientInfo, "PrefValue", "tsUserPreferences",
                             "UserName= '*' AND Preference like 'ProductDocumentImportPlan_%'",
-                                            "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                                            "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         FileImportSettings settings = FileImportTools.GetFileImportSettings(sProvessKey);
                         // Import-Log
@@ -291,7 +292,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                         }
 
                         FastRecordset Files = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 200 FileFullName,EntryID",
-                            "tdProductDocumentImportPlan", "", "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                            "tdProductDocumentImportPlan", "", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (Files.EOF)
                         {
                             // The lock is left set on this path; it only stops blocking once it is
@@ -331,7 +332,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                         DataMethods2.glDBDelete(oClientInfo, "tdProductDocumentImportPlan", "EntryID IN (" + oPlanIds.sString.TrimEnd(',') + ")");
 
                         if (!DataMethods.gbDBExists(oClientInfo, "1", "tdProductDocumentImportPlan",
-                            "", PublicEnums.wfEnumDataSources.dsDataAccess))
+                            "", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             DataMethods2.glDBDelete(oClientInfo, "tsUserPreferences", "UserName= '*' AND Preference like 'ProductDocumentImportPlan_%'");
                             FileImportTools.mCreateProcessReadyTask(oClientInfo, settings);
@@ -347,7 +348,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         private void mAutomaticSiteMap(ClientInfo oClientInfo)
         {
             Recordset sitemaps = DataMethods.grsGetDBRecordset(oClientInfo, "SM.PortalID, SM.LastMod, SM.ChangeFreq, SM.MainID", "tdWPPortals P INNER JOIN tdWPPortalSiteMaps SM ON SM.PortalID=P.PortalID",
-                "SM.UseTimerservice = -1", "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                "SM.UseTimerservice = -1", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sLastMod;
             DateTime dtLastModified = DateTime.MinValue;
             while (!sitemaps.EOF)
@@ -424,7 +425,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
         private void mCompressCSSFiles(ClientInfo oClientInfo)
         {
-            FastRecordset fastRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "PortalID", "tdWPPortals", "CompressCSS=-1", "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+            FastRecordset fastRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "PortalID", "tdWPPortals", "CompressCSS=-1", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while(!fastRecordset.EOF)
             {
                 // A portal is compressed only while its per-portal flag is 0, so a set flag keeps
@@ -461,7 +462,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 // Passwords that still start with "<wfxml" have not been hashed yet; at most 50
                 // are converted per run.
                 FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 50 CMSAccount, CMSAccountType",
-                    "tdCMSUsersPassword", "Password like '<wfxml%'", "", "CMSAccount", PublicEnums.wfEnumDataSources.dsDataAccess);
+                    "tdCMSUsersPassword", "Password like '<wfxml%'", "", "CMSAccount", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // When nothing is left to convert, the next check waits 2 days; otherwise it comes
                 // back after 10 minutes for the next batch.
                 if (frs.EOF)
@@ -487,7 +488,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 "INNER JOIN tdWPPortals p2 ON p2.PortalID=p.PortalID " +
                 "LEFT JOIN tdWPElementProperties ep ON ep.ElementID=e.ElementID AND ep.PropertyName='TestEMail'",
                 "pn.IsCompleted=0 AND (pn.EMail=ep.PropertyValue OR ISNULL(ep.PropertyValue,'')='')", "",
-                "pn.LastCheckDate", PublicEnums.wfEnumDataSources.dsDataAccess);
+                "pn.LastCheckDate", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (frs.EOF)
                 return;
 
@@ -503,7 +504,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 string sComplete = "LastCheckDate=GETDATE()";
 
                 if (!DataMethods.gbDBExists(oClientInfo, "p.ProductID", "tdProducts p INNER JOIN tdWebshopProducts wsp ON wsp.ProductID=p.ProductID",
-                    "p.ProductID=" + lProductID + " AND p.InActive=0", PublicEnums.wfEnumDataSources.dsDataAccess))
+                    "p.ProductID=" + lProductID + " AND p.InActive=0", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sComplete += ", IsCompleted=-1";
 
@@ -537,7 +538,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                 if (!channelProps.TryGetValue(lNotificationElementID, out oElementProps))
                 {
                     oElementProps = new DynamicObject();
-                    var elFrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PropertyName,PropertyValue", "tdWPElementProperties", "ElementID=" + lNotificationElementID, "", "", PublicEnums.wfEnumDataSources.dsDataAccess);
+                    var elFrs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PropertyName,PropertyValue", "tdWPElementProperties", "ElementID=" + lNotificationElementID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while(!elFrs.EOF)
                     {
                         oElementProps.set_Prop(elFrs.Fields[0].sValue, elFrs.Fields[1].sValue);

@@ -1,9 +1,10 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.TalsaLor.Base.Updates;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates
@@ -81,19 +82,19 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 			int lValue = 0;
 			switch(oElement) {
 				case OpenOfferPortalElements.FormOrderResponse:
-					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementType=247 AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementType=247 AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 				case OpenOfferPortalElements.ImpressumText:
-					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementName like 'txtImpressumLongText%' AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementName like 'txtImpressumLongText%' AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 				case OpenOfferPortalElements.OrderInfoText:
-					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementName like 'htmlOrderInfoText%' AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementName like 'htmlOrderInfoText%' AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 				case OpenOfferPortalElements.OrderPreview:
-					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementType=246 AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementType=246 AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 				case OpenOfferPortalElements.PortalDeactivatedText:
-					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementName like 'txtPortalDeactivated%' AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+					lValue = DataMethods.glGetDBValue(oClientInfo, "E.ElementID", "tdWPElements E INNER JOIN tdWPPages P ON P.PageID=E.PageID", "E.ElementName like 'txtPortalDeactivated%' AND P.PortalID="+lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 				default:
 					return 0;
@@ -146,7 +147,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 			// none exists, then update its content with the same clause, so the update always has
 			// a row to hit.
 			if (!DataMethods.gbDBExists(oClientInfo, "PageID", "tdWPPageTexts", sClause,
-										PublicEnums.wfEnumDataSources.wfUseSaveDatabase))
+										PublicEnums.wfEnumDataSources.wfDataSourceClient))
 			{
 				sStatement = "INSERT tdWPPageTexts" +
 							 "(" + "PageID"		 + ","
@@ -218,7 +219,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 				sField		= "TextContent";
 			// Returns an empty string when no text row exists for this page, name and language.
 			sValue			= DataMethods.gsGetDBValue(oClientInfo, sField, "tdWPPageTexts", sClause,
-													   "", PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+													   "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return sValue;
 		}
@@ -230,7 +231,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 		{
 			// Returns 0 when the page does not exist.
 			return DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPPages", "PageID=" + lPageID.ToString(),
-											0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+											0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 
 		//---------------------------------------------------------------------
@@ -241,10 +242,10 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 			// Two lookups, element to page and then page to portal; an unknown element gives page
 			// 0 and so usually portal 0.
 			int lPageID		= dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PageID", "tdWPElements",
-				"ElementID=" + lElementID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+				"ElementID=" + lElementID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			int lPortalID	= dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPPages",
-				"PageID=" + lPageID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+				"PageID=" + lPageID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return lPortalID;
     
@@ -257,7 +258,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 			// Returns an empty string for an unknown portal; page texts are then keyed by an empty
 			// LanguageID.
 			return DataMethods.gsGetDBValue(oClientInfo, "DefaultLanguage", "tdWPPortals", "PortalID=" + lPortalID.ToString(),
-											"", PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+											"", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 
 		//------------------------------------------------------------------------------
@@ -278,7 +279,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 		public static string gsGetCSSFilePath(ClientInfo oClientInfo, int lPortalID)
 		{
 			// An unknown portal gives an empty name, so the result is an empty path.
-			string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWPPortals", "PortalID=" + lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+			string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWPPortals", "PortalID=" + lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return gsGetCSSFilePath(oClientInfo, sPortalName);
 		}
@@ -297,7 +298,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
 		public static string gsGetImageHTMLPath(ClientInfo oClientInfo, int lPortalID)
 		{
-			string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWPPortals", "PortalID=" + lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+			string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWPPortals", "PortalID=" + lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return gsGetImageHTMLPath(oClientInfo, sPortalName);
 		}
@@ -320,7 +321,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
 		public static string gsGetImgFilePath(ClientInfo oClientInfo, int lPortalID)
 		{
-			string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWPPortals", "PortalID=" + lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseSaveDatabase);
+			string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWPPortals", "PortalID=" + lPortalID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return gsGetImgFilePath(oClientInfo, sPortalName);
 		}

@@ -29,7 +29,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
 
             sPlaceholderElementName = string.Empty;
             if (lElementID > 0)
-                sPlaceholderElementName = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lElementID.ToString(), "", PublicEnums.wfEnumDataSources.cuCache);
+                sPlaceholderElementName = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lElementID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
 
             osHTML.bAppend("<div ");

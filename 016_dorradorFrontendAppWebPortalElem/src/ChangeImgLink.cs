@@ -37,7 +37,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
 
 			cInterval = oProps.cProp("ChangeInterval",0);
 
-			Recordset prsPictures = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo,"*","tdWPPictureLists","ElementID=" + lElementID.ToString(),"","OrderIndex", PublicEnums.wfEnumDataSources.cuCache);
+			Recordset prsPictures = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo,"*","tdWPPictureLists","ElementID=" + lElementID.ToString(),"","OrderIndex", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 			while(!prsPictures.EOF)
 			{
 				sPath = prsPictures["PicturePath"].sValue;

@@ -45,7 +45,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
 						lAddressID = ShoppingCartFunctions.glGetDeliveryAddressID(moPortalInfo);
 					else if (lParameterOrigin == 3)
 						lAddressID = ShoppingCartFunctions.glGetPaymentAddressID(moPortalInfo);
-					sCountry = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo,"Country","tdAddresses","AddressID=" + lAddressID.ToString(),"",PublicEnums.wfEnumDataSources.cuCache);
+					sCountry = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo,"Country","tdAddresses","AddressID=" + lAddressID.ToString(),"",PublicEnums.wfEnumDataSources.wfDataSourceCache);
 					break;
 			}
 

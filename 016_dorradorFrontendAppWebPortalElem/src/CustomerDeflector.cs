@@ -24,7 +24,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
 
             int lUserCustomerID = ProductFunctions.glGetTemplateCustomer(this.moPortalInfo, false);
 
-            Recordset prsCustomer = DataMethods.grsGetDBRecordset(this.moPortalInfo.oClientInfo, "CustomerGroup, Division", "tdCustomers", "CustomerID=" + lUserCustomerID.ToString(), "", "", PublicEnums.wfEnumDataSources.cuCache);
+            Recordset prsCustomer = DataMethods.grsGetDBRecordset(this.moPortalInfo.oClientInfo, "CustomerGroup, Division", "tdCustomers", "CustomerID=" + lUserCustomerID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
             // When the customer row is missing, neither branch is drawn.
             if (prsCustomer.EOF)
                 return true;

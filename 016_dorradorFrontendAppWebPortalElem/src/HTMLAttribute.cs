@@ -41,7 +41,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                                     "tdWPElements", 
                                     "ElementID=@ElementID",
                                     new QueryParams("ElementID", lTargetElementID), "", 
-                                    PublicEnums.wfEnumDataSources.cuCache) + sTargetElementNameAdd;
+                                    PublicEnums.wfEnumDataSources.wfDataSourceCache) + sTargetElementNameAdd;
             if (!string.IsNullOrWhiteSpace(sAttribute1))
             {
                 // Dictionary.Add throws when two attribute names are the same, so the names must

@@ -5,6 +5,7 @@ using dorrador.Sys.Tools;
 using System;
 using System.Collections.Generic;
 using System.Web.Caching;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Base
 {
@@ -202,7 +203,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
 
                     // The element is looked up by name within this page only. The name is passed
                     // through gsStr2Sql before it goes into the SQL condition.
-                    int lElementID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementID", "tdWPElements", "PageID=" + this.lPageID + " AND ElementName=" + DataTools.gsStr2Sql(sElementName), 0, PublicEnums.wfEnumDataSources.RootOnly);
+                    int lElementID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementID", "tdWPElements", "PageID=" + this.lPageID + " AND ElementName=" + DataTools.gsStr2Sql(sElementName), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lElementID != 0)
                     {

@@ -1,10 +1,10 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.Imports;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
 using static dorrador.Sys.Data.DataMethods;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Base
 {
@@ -63,7 +63,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                         // Without a catalog name the text ID stays 0 and only the container is
                         // written.
                         if (sCatalog.bIsNotNullOrEmpty())
-                            lTextID = moPortalInfo.oClientInfo.glGetDBValue("t.TextID", "tdWPTexts t  INNER JOIN tdWPTextCatalogTexts ct ON t.TextID=ct.TextID ", $" t.InActive=0 AND ct.CatalogName={sCatalog.gsStr2Sql()} ORDER BY t.TextDate DESC", 0, PublicEnums.wfEnumDataSources.elDSCache);
+                            lTextID = moPortalInfo.oClientInfo.glGetDBValue("t.TextID", "tdWPTexts t  INNER JOIN tdWPTextCatalogTexts ct ON t.TextID=ct.TextID ", $" t.InActive=0 AND ct.CatalogName={sCatalog.gsStr2Sql()} ORDER BY t.TextDate DESC", 0, PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                         break;
                     }
@@ -123,7 +123,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                         osHTML.bAppend(Toolfunctions.gsGetEditorialEditorCmd(moPortalInfo, lTextID, "TextHeader"));
 
                     osHTML.bAppend(">");
-                    sText = moPortalInfo.oClientInfo.gsGetDBValue("TextHeader", "tdWPTextContents", sWhere, "", PublicEnums.wfEnumDataSources.elDSCache);
+                    sText = moPortalInfo.oClientInfo.gsGetDBValue("TextHeader", "tdWPTextContents", sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
                     // Empty placeholders appear only in editorial mode with the client value
                     // WebportalEditorialModeShowEmpty set to -1.
                     if (string.IsNullOrEmpty(sText) && bShowTitleEmpty)
@@ -136,7 +136,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                 if (base.oProps.get_bProp("ShowShortText", false))
                 {
                     // Output of the short text
-                    sText = moPortalInfo.oClientInfo.gsGetDBValue("TextShort", "tdWPTextContents", sWhere, "", PublicEnums.wfEnumDataSources.elDSCache);
+                    sText = moPortalInfo.oClientInfo.gsGetDBValue("TextShort", "tdWPTextContents", sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
                     // Page links are replaced before document links; the header is passed through
                     // neither replacement.
                     sText = Toolfunctions.gsReplacePageLinks(moPortalInfo, sText);
@@ -169,7 +169,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                 if (base.oProps.get_bProp("ShowLongText", false))
                 {
                     // Output of the long text
-                    sText = moPortalInfo.oClientInfo.gsGetDBValue("TextLong", "tdWPTextContents", sWhere, "", PublicEnums.wfEnumDataSources.elDSCache);
+                    sText = moPortalInfo.oClientInfo.gsGetDBValue("TextLong", "tdWPTextContents", sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
                     sText = Toolfunctions.gsReplacePageLinks(moPortalInfo, sText);
                     sText = Toolfunctions.gsReplaceDocLinks(moPortalInfo, sText);
                     if (string.IsNullOrEmpty(sText) && bShowTitleEmpty)

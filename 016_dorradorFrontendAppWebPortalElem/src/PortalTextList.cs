@@ -1,5 +1,4 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.Imports;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
@@ -7,6 +6,7 @@ using System;
 using static dorrador.Sys.Data.DataMethods;
 using static dorrador.FrontendApp.WebPortal.Base.Links;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Base
 {
@@ -156,7 +156,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                 // The count, page count and page size in use are published as portal parameters,
                 // keyed by element ID, for paging controls.
                 Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ListRecordsPerPageCurr_" + base.lElementID, lRecordsPerPage);
-                int lRecordCount = glGetDBCount(moPortalInfo.oClientInfo, sFrom, sWhere, "*", PublicEnums.wfEnumDataSources.elDSCache);
+                int lRecordCount = glGetDBCount(moPortalInfo.oClientInfo, sFrom, sWhere, "*", PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ListRecordCount_" + base.lElementID, lRecordCount);
                 // Rounds up; e.g. 450 records at 200 per page give 1 + 449 / 200 = 3 pages. Zero
                 // records still give 1 page.
@@ -176,7 +176,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                     sTextOrder = "t.TextDate DESC";
                 }
 
-                Recordset rsData = grsGetDBRecordsetPage(moPortalInfo.oClientInfo, lPage, lRecordsPerPage, sSelect, sFrom, sWhere, "", sTextOrder, PublicEnums.wfEnumDataSources.elDSCache);
+                Recordset rsData = grsGetDBRecordsetPage(moPortalInfo.oClientInfo, lPage, lRecordsPerPage, sSelect, sFrom, sWhere, "", sTextOrder, PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 while (!rsData.EOF)
                 {
                     // Positions count within the current page only, so ShowFrom and ShowTo apply

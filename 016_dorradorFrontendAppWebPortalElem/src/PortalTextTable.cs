@@ -3,6 +3,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
 using static dorrador.Sys.Data.DataMethods;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Base
 {
@@ -125,7 +126,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                     }
             }
 
-            rsData = grsGetDBRecordset(moPortalInfo.oClientInfo, "t.TextDate, tc.TextHeader, t.TextID", sFrom, sWhere, "", sOrderBy, PublicEnums.wfEnumDataSources.elDSCache);
+            rsData = grsGetDBRecordset(moPortalInfo.oClientInfo, "t.TextDate, tc.TextHeader, t.TextID", sFrom, sWhere, "", sOrderBy, PublicEnums.wfEnumDataSources.wfDataSourceCache);
             while (!rsData.EOF)
             {
                 lPosition++;

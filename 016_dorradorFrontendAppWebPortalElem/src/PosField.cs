@@ -1,5 +1,4 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.Imports;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;

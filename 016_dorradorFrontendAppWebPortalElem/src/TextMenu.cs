@@ -77,7 +77,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
             }
             rsTextIDs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo,
                 "TextID", "tdWPTexts", sWhere, "",
-                sOrderBy, PublicEnums.wfEnumDataSources.wfRepository);
+                sOrderBy, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsTextIDs.EOF)
             {
                 mbAddEntry(moPortalInfo.oClientInfo ,osHTML , rsTextIDs[0].lValue , lMenuLinkPageID , bShowActiveTextAsLink);
@@ -110,7 +110,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
             string sWhere = "TextID=" + lTextID.ToString() + " AND LanguageID=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage);
 
             sHeader = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextHeader", "tdWPTextContents", sWhere, "",
-                PublicEnums.wfEnumDataSources.wfRepository);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // With LinkPageID 0 no link is built, and the anchor is written without an href.
             if ((lPageID != 0))
@@ -173,7 +173,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                 "tdWPElementTexts",
                 "TextName='CatalogStyles' AND ElementID=" + lElementID.ToString(),
                 "",
-                PublicEnums.wfEnumDataSources.wfRepository);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             string[] styles = catalogStyles.Split(';');
             string id;

@@ -8,7 +8,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Email;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using static dorrador.Sys.Data.RecordsetTools2;
 using wfEnumDataSources = dorrador.Sys.Data.PublicEnums.wfEnumDataSources;
 
 
@@ -18,7 +17,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
     {
         public static void gReplaceAppointmentProposalPlaceholders(ClientInfo oClientInfo, ref string sText, int lAppointmentProposalID)
         {
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID.ToString(), "", "", wfEnumDataSources.wfDBSource);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF) return;
             Dictionary<string, string> colReplace = new Dictionary<string, string>();
             foreach (dorrador.Sys.Data.Field fld in rs.Fields)

@@ -3,14 +3,12 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using dorrador.TalsaLor.Resources;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Data.Fields;
-using dorrador.Sys.Data.Sql;
-using dorrador.Sys.Data.Mailing;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base.OrderExtension;
 using dorrador.Sys.Email;
 using dorrador.Sys.Email.Tools;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM
@@ -176,7 +174,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             int lOrderID;
             string sAddress = "";
             Recordset recAddress;
-            lOrderID = dorrador.Sys.Data.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdSalesOrderContracts", "ContractID=" + lContractID.ToString(), 0, PublicEnums.wfEnumDataSources.wfPrimary);
+            lOrderID = dorrador.Sys.Data.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdSalesOrderContracts", "ContractID=" + lContractID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The LEFT JOIN keeps the address even when its country is missing from tdCountries.
             recAddress = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo,
@@ -185,7 +183,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
        "OrderID="+ lOrderID.ToString(),
        "",
        "",
-       PublicEnums.wfEnumDataSources.wfPrimary);
+       PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             // Only the first address row of the order is used.

@@ -4,9 +4,6 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using dorrador.TalsaLor.Resources;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Data.Fields;
-using dorrador.Sys.Data.Sql;
-using dorrador.Sys.Data.Mailing;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base.OrderExtension;
 

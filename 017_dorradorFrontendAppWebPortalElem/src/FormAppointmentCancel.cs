@@ -2,8 +2,8 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.Sys.Data.Fields;
 using dorrador.TalsaLor.Resources;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 {
@@ -42,7 +42,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                             "tdPublicAppointmentBookings.BookingID=" + lBookingID.ToString(),
                             "",
                             "",
-                            PublicEnums.wfEnumDataSources.wfPrimary);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // For a missing, already cancelled (State 1) or deleted (State 2) booking, a
                     // message is added and the form is not drawn. The element still returns true
@@ -76,7 +76,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 {
                     // Proposals that have not been accepted count as not booked. A missing row
                     // also reads as false, so it gets the same message.
-                    if(!DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "ProposalAccepted", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID.ToString(), false, PublicEnums.wfEnumDataSources.wfPrimary))
+                    if(!DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "ProposalAccepted", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         string sErrorText = Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Es wurde kein gebuchter Termin gefunden.", moPortalInfo.sLanguage);
                         moPortalInfo.oClientInfo.oErrors.bAdd(sErrorText);
@@ -164,7 +164,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 sFilter = "AppointmentProposalID=" + Toolfunctions.glGetWebPortalParam(moPortalInfo, "AppointmentProposalID");
             }
 
-            var recProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "TaskID, BeforeTaskID, AfterTaskID", sEditTable, sFilter, "", "", PublicEnums.wfEnumDataSources.wfPrimary);
+            var recProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "TaskID, BeforeTaskID, AfterTaskID", sEditTable, sFilter, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!recProposal.EOF)
             {
                 // Only positive task IDs are deleted, since 0 means no task is linked.

@@ -9,6 +9,7 @@ using dorrador.Sys.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
     public class FromAppointmentChoose : WPElement {
@@ -75,7 +76,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             if (bUsedForPublicProposals) {
                 #region PublicAppointmentProposals
 
-                oRSPublicProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdPublicAppointmentProposals", "PublicProposalID=" + lPublicProposalID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                oRSPublicProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdPublicAppointmentProposals", "PublicProposalID=" + lPublicProposalID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (oRSPublicProposal.EOF || lPublicProposalID == 0) {
                     moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Es wurden keine Terminvorschläge bereitgestellt."));
                     return true;
@@ -83,7 +84,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                 if (oRSPublicProposal["ResourceID"].lValue > 0) {
                     olResourceIDs.Add(oRSPublicProposal["ResourceID"].lValue);
                 } else if (oRSPublicProposal["ResourceCatalogID"].lValue > 0) {
-                    FastRecordset frs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "ResourceID", "tdResourceCatalogResources", "ResourceCatalogID=" + oRSPublicProposal["ResourceCatalogID"].lValue, string.Empty, "NEWID()", PublicEnums.wfEnumDataSources.enConfigDB);
+                    FastRecordset frs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "ResourceID", "tdResourceCatalogResources", "ResourceCatalogID=" + oRSPublicProposal["ResourceCatalogID"].lValue, string.Empty, "NEWID()", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!frs.EOF) {
                         if (!olResourceIDs.Contains(frs[0].lValue)) olResourceIDs.Add(frs[0].lValue);
                         frs.MoveNext();
@@ -110,7 +111,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
 
                 Recordset oRSProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "tdAppointmentProposals.ProposalAccepted, tdAppointmentProposals.ConfirmedFromDate, tdAppointmentProposals.ConfirmedToDate, tdAppointmentProposals.ResourceID, tdAppointmentProposals.TimeModelID, tdAppointmentProposals.Duration,tdAppointmentProposals.DurationAfter,tdAppointmentProposals.DurationBefore,tdAppointmentProposalPos.FromDate,tdAppointmentProposalPos.ToDate,tdAppointmentProposals.PorposalOffset,tdAppointmentProposals.FirstProposalDelay",
                                    "tdAppointmentProposals INNER JOIN tdAppointmentProposalPos ON tdAppointmentProposalPos.AppointmentProposalID=tdAppointmentProposals.AppointmentProposalID", "tdAppointmentProposals.AppointmentProposalID=" + lAppointmentProposalID,
-                                   "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                                   "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lAppointmentProposalID == 0 || oRSProposal.EOF) {
                     moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Es wurden keine Terminvorschläge bereitgestellt."));
                     return true;
@@ -421,11 +422,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                 }
                 lAddressID = moPortalInfo.oLogInInfo.lAddressID;
                 lContactID = moPortalInfo.oLogInInfo.lContactID;
-                sEMail = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "EMail", "tdContacts", "ContactID=" + lContactID, "", PublicEnums.wfEnumDataSources.enConfigDB);
+                sEMail = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "EMail", "tdContacts", "ContactID=" + lContactID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (string.IsNullOrWhiteSpace(sEMail))
-                    sEMail = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.enConfigDB);
+                    sEMail = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-                Recordset oRsPAB = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdPublicAppointmentProposals", "PublicProposalID=" + lPublicProposalID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                Recordset oRsPAB = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdPublicAppointmentProposals", "PublicProposalID=" + lPublicProposalID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 lReminderMinutes = oRsPAB["ReminderMinutes"].lValue;
                 sDescription = oRsPAB["Description"].sValue;
@@ -445,7 +446,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             } else {
                 #region AppointmentProposals
 
-                Recordset oRSProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                Recordset oRSProposal = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 lResourceID = oRSProposal["ResourceID"].lValue;
                 lAddressID = oRSProposal["AddressID"].lValue;
                 lContactID = oRSProposal["ContactID"].lValue;
@@ -458,7 +459,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                 lDurationAfter = oRSProposal["DurationAfter"].lValue;
                 #endregion AppointmentProposals
             }
-            sUserName = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "UserInitials", "tdResources", "ResourceID=" + lResourceID, "", PublicEnums.wfEnumDataSources.enConfigDB);
+            sUserName = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "UserInitials", "tdResources", "ResourceID=" + lResourceID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!mbCheckSelectedTimeSlot(bUsedForPublicProposals, lAppointmentProposalID, lPublicProposalID, lResourceID, dtFrom, dtTo)) {
                 moPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Der von Ihnen gewählte Termin steht mittlerweile leider nicht mehr zur Verfügung. Bitte wählen Sie einen anderen Termin aus.", moPortalInfo.sLanguage));
@@ -565,7 +566,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             }
 
             Recordset rsAppoints;
-            rsAppoints = rsAppoints = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, sSelect, sTableName, sWhere, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+            rsAppoints = rsAppoints = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, sSelect, sTableName, sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!rsAppoints.EOF) {
                 foreach (Field oField in rsAppoints.Fields) {
@@ -580,7 +581,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                 if (lCancelPageID > 0) sCancelLink = Links.gsGetPageLink(moPortalInfo, lCancelPageID, 0, false, (bUsedForPublicProposals ? "PublicProposalBookingID=" + lPublicProposalBookingID : "AppointmentProposalID=" + lAppointmentProposalID));
                 dPlaceholders.Add("$CancelLink$", sCancelLink);
                 var lResourceID = rsAppoints["ResourceID"].lValue;
-                Recordset rs = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "tdAddresses.EMail, tdAddresses.Name1, tdAddresses.Name2, tdAddresses.AddrTitle, tdResources.ResourceDesc", "tdResources LEFT JOIN tdEmployees ON  tdResources.UserInitials = tdEmployees.UserAccount LEFT JOIN tdAddresses ON tdEmployees.AddressID = tdAddresses.AddressID", "tdResources.ResourceID = " + lResourceID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                Recordset rs = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "tdAddresses.EMail, tdAddresses.Name1, tdAddresses.Name2, tdAddresses.AddrTitle, tdResources.ResourceDesc", "tdResources LEFT JOIN tdEmployees ON  tdResources.UserInitials = tdEmployees.UserAccount LEFT JOIN tdAddresses ON tdEmployees.AddressID = tdAddresses.AddressID", "tdResources.ResourceID = " + lResourceID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 dPlaceholders.Add("$ResourceName1$", rs["Name1"].sValue);
                 dPlaceholders.Add("$ResourceName2$", rs["Name2"].sValue);
                 dPlaceholders.Add("$ResourceEMail$", rs["EMail"].sValue);
@@ -595,7 +596,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             if (bWithSupportCase && lCaseID > 0) {
                 string sNumber = string.Empty;
                 string sDescr = string.Empty;
-                Recordset oRs = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "CaseNumber, CaseDesc", "tdSupportCases", "CaseID=" + lCaseID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                Recordset oRs = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "CaseNumber, CaseDesc", "tdSupportCases", "CaseID=" + lCaseID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!oRs.EOF) {
                     sNumber = oRs["CaseNumber"].sValue;
                     sDescr = oRs["CaseDesc"].sValue;
@@ -616,18 +617,18 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             sText.bAppend("Teilnehmer 2 (Email): " + sEMailAddress);
             sText.bAppend(StringFunctions.vbCrLf());
             if (lAddressID > 0) {
-                sText.bAppend("Teilnehmer 2 (Adresse): " + DataMethods.gsGetDBValue(oClientInfo, "AddressNumber + ' ' + Matchcode", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.enConfigDB));
+                sText.bAppend("Teilnehmer 2 (Adresse): " + DataMethods.gsGetDBValue(oClientInfo, "AddressNumber + ' ' + Matchcode", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 sText.bAppend(StringFunctions.vbCrLf());
             }
             if (lContactID > 0) {
-                sText.bAppend("Teilnehmer 2 (Ansprechpartner): " + DataMethods.gsGetDBValue(oClientInfo, "ContactNumber + ' ' + Matchcode", "tdContacts", "ContactID=" + lContactID, "", PublicEnums.wfEnumDataSources.enConfigDB));
+                sText.bAppend("Teilnehmer 2 (Ansprechpartner): " + DataMethods.gsGetDBValue(oClientInfo, "ContactNumber + ' ' + Matchcode", "tdContacts", "ContactID=" + lContactID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 sText.bAppend(StringFunctions.vbCrLf());
             }
             sText.bAppend(StringFunctions.vbCrLf());
 
             if (bWithSupportCase) {
                 if (lCaseID > 0) {
-                    var sCaseNumber = DataMethods.gsGetDBValue(oClientInfo, "CaseNumber", "tdSupportCases", "CaseID=" + lCaseID, "", PublicEnums.wfEnumDataSources.enConfigDB);
+                    var sCaseNumber = DataMethods.gsGetDBValue(oClientInfo, "CaseNumber", "tdSupportCases", "CaseID=" + lCaseID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sText.bAppend("Termin Bezeichnung: " + sDescription + "  Supportfall " + sCaseNumber);
                     sText.bAppend(StringFunctions.vbCrLf());
                 }
@@ -661,7 +662,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             Recordset orsProp = null;
             if (dtFrom < DateTime.Now) return false;
             if (bUsedForPublicProposals && lPublicProposalID > 0) {
-                orsProp = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdPublicAppointmentProposals", "PublicProposalID=" + lPublicProposalID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                orsProp = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdPublicAppointmentProposals", "PublicProposalID=" + lPublicProposalID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 DateTime? oDateFirstProposal = string.IsNullOrEmpty(orsProp["DateFirstProposal"].sValue) ? (DateTime?)null : orsProp["DateFirstProposal"].dtValue;
                 DateTime? oDateLastProposal = string.IsNullOrEmpty(orsProp["DateLastProposal"].sValue) ? (DateTime?)null : orsProp["DateLastProposal"].dtValue;
                 int iProposalSpan = orsProp["ProposalSpan"].lValue;
@@ -672,10 +673,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                     if (dtTo > DateTime.Now.AddDays(iProposalSpan)) return false;
                 }
             } else if (!bUsedForPublicProposals && lAppointmentProposalID > 0) {
-                if (!DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdAppointmentProposalPos", "AppointmentProposalID = " + lAppointmentProposalID + " AND FromDate <= " + dtFrom.gs2Sql() + " AND ToDate >= " + dtTo.gs2Sql(), PublicEnums.wfEnumDataSources.enConfigDB)) {
+                if (!DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdAppointmentProposalPos", "AppointmentProposalID = " + lAppointmentProposalID + " AND FromDate <= " + dtFrom.gs2Sql() + " AND ToDate >= " + dtTo.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                     return false;
                 }
-                orsProp = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID, "", "", PublicEnums.wfEnumDataSources.enConfigDB);
+                orsProp = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdAppointmentProposals", "AppointmentProposalID=" + lAppointmentProposalID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 lResourceID = orsProp["ResourceID"].lValue;
             } else return false;
 
@@ -731,7 +732,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
             lTaskID = oAppointment.glSave(moPortalInfo.oClientInfo, false, false, true);
 
             //Set the owner of the planning
-            lResourcePlanningID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ResourcePlanningID", "tsTasks", "TaskId=" + lTaskID, 0, PublicEnums.wfEnumDataSources.enConfigDB);
+            lResourcePlanningID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ResourcePlanningID", "tsTasks", "TaskId=" + lTaskID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             DataMethods2.glDBUpdate(moPortalInfo.oClientInfo, "tdResourcePlannings", "Owner = " + sUserName.gs2Sql(), "PlanningID=" + lResourcePlanningID);
             return lTaskID;
         }
@@ -766,7 +767,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                         sMsg = gsGetShortText("CheckField_" + sFieldName);
                         if (sMsg.bIsNullOrEmpty()) {
                             sMsg = Dictionary.gsTranslateUserLanguage(oClientInfo, "Bitte geben Sie einen Wert für das Feld $1 an.", moPortalInfo.sLanguage);
-                            string sLabel = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields", "DataSourceName='Contacts' AND FieldName=" + sFieldName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.enConfigDB);
+                            string sLabel = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields", "DataSourceName='Contacts' AND FieldName=" + sFieldName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sLabel = Dictionary.gsTranslateUserLanguage(oClientInfo, sLabel, moPortalInfo.sLanguage);
                             sMsg = StringFunctions.Replace(sMsg, "$1", sLabel, true);
                         }
@@ -779,7 +780,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM {
                         sMsg = gsGetShortText("CheckFieldLen_" + sFieldName);
                         if (sMsg.bIsNullOrEmpty()) {
                             sMsg = Dictionary.gsTranslateUserLanguage(oClientInfo, "Bitte geben Sie im Feld $1 mindestens $2 Zeichen an.", moPortalInfo.sLanguage);
-                            string sLabel = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields", "DataSourceName='Contacts' AND FieldName=" + sFieldName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.enConfigDB);
+                            string sLabel = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields", "DataSourceName='Contacts' AND FieldName=" + sFieldName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sLabel = Dictionary.gsTranslateUserLanguage(oClientInfo, sLabel, moPortalInfo.sLanguage);
                             sMsg = StringFunctions.Replace(sMsg, "$1", sLabel, true);
                             sMsg = StringFunctions.Replace(sMsg, "$2", lMinLen, true);

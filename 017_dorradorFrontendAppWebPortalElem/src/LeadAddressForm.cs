@@ -80,7 +80,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 return false;
             }
 
-            lPartnerID = DataMethods.glGetDBValue(oClientInfo, "PartnerID", "tdPartners", "InActive=0 AND AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.Data);
+            lPartnerID = DataMethods.glGetDBValue(oClientInfo, "PartnerID", "tdPartners", "InActive=0 AND AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPartnerID == 0)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Ihre Partner-ID konnte nicht ermittelt werden."));
@@ -146,7 +146,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             if (oNewDynValues.get_sProp("MemoText", "").bIsNullOrEmpty()) oNewDynValues.set_Prop("MemoText", oNewDynValues.get_sProp("AddressMemo", ""));
 
             //Vertriebsgebietskennung
-            string sCompanyNumber = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdAddresses", "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+            string sCompanyNumber = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdAddresses", "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sPrefix = moProps.get_sProp("DescPrefix", "").Left(20);
             if (sPrefix.bIsNotNullOrEmpty()) sPrefix += " ";
             string sMarketingDesc = sPrefix + sCompanyNumber.Left(25) + "./" + oNewDynValues.get_sProp("Matchcode", "").Left(35) + ".";
@@ -176,7 +176,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             lNextAddressID = 0;
             sNextAddressNumber = "";
 
-            orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+            orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             blnInsert = Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewDynValues, orsAddresses, "AddressID", ref sAddressKeys, ref sAddressValues);
             if (blnInsert && sAddressKeys.bIsNotNullOrEmpty())
             {
@@ -228,7 +228,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 if (oNewDynValues.get_sProp("Language", "").bIsNullOrEmpty()) oNewDynValues.set_Prop("Language", oNewDynValues.get_sProp("AddressLanguage", ""));
                 if (oNewDynValues.get_sProp("Language", "").bIsNullOrEmpty()) oNewDynValues.set_Prop("Language", moPortalInfo.sLanguage);
 
-                orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+                orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 blnInsert = Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewDynValues, orsAddresses, "AddressID,ContactID,Street,Country,PostalCode,City", ref sAddressKeys, ref sAddressValues);
                 if (blnInsert && sAddressKeys.bIsNotNullOrEmpty())
                 {
@@ -282,7 +282,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             oDyn.set_Prop("DivisionNr", oClientInfo.oClientProperties.lDivisionNr);
 
             sAddressKeys = ""; sAddressValues = "";
-            orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+            orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             blnInsert = Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsAddresses, "", ref sAddressKeys, ref sAddressValues);
             if (blnInsert && sAddressKeys.bIsNotNullOrEmpty())
             {
@@ -360,7 +360,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                         lIndustrySectorID = DataTypeFunctions.glCInt(sPropName.Replace("wfAddressIndustrySector_", string.Empty));
                         if (lIndustrySectorID > 0)
                         {
-                            if (!Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", "tdAddressSectors", "AddressID=" + lAddressID + " AND IndustrySectorID=" + lIndustrySectorID, Sys.Data.PublicEnums.wfEnumDataSources.Data))
+                            if (!Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", "tdAddressSectors", "AddressID=" + lAddressID + " AND IndustrySectorID=" + lIndustrySectorID, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                                 Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddressSectors (AddressID,IndustrySectorID) VALUES (" + lAddressID + "," + lIndustrySectorID + ")");
                         }
                     }
@@ -384,7 +384,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 if (sPropName.StartsWith("Attr_"))
                 {
                     sPropName = sPropName.Replace("Attr_", "");
-                    lAttributeType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + sPropName.gs2Sql(), 0, Sys.Data.PublicEnums.wfEnumDataSources.Data);
+                    lAttributeType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + sPropName.gs2Sql(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lAttributeType == 4)
                         TalsaLor.Base.Attributes.AttributeFields.gbSetAttributeValue(oClientInfo, 1000, lAddressID, sPropName, DataTypeFunctions.gbCBool(oProperty.vntValue));
@@ -507,7 +507,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 sBCC += oEmail.sAddress;
             }
 
-            sSignature = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + oProps.get_lProp("MailTemplateInfo", 0).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+            sSignature = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + oProps.get_lProp("MailTemplateInfo", 0).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sSignature.bIsNullOrEmpty()) sSignature = "info@portal.example";
             int lWorkflowID = 0;
             int lArtmailID = 0;
@@ -518,8 +518,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
         private object msGetContactField(ClientInfo oClientInfo, string sField, DynamicObject oDyn)
         {
             string sValue = "";
-            if (sField == "FormOfAddress") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdFormOfAddress", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
-            else if (sField == "ContactName") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdContactName", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+            if (sField == "FormOfAddress") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdFormOfAddress", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            else if (sField == "ContactName") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdContactName", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sValue.bIsNullOrEmpty()) return "";
             else
             {
@@ -527,7 +527,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactFirstName$", oDyn.get_sProp("FirstName", ""), true);
                 sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactAddrTitle$", oDyn.get_sProp("AddrTitle", ""), true);
                 string sContactTitle = oDyn.get_sProp("ContactTitle", "");
-                if (sContactTitle.bIsNotNullOrEmpty()) sContactTitle = DataMethods.gsGetDBValue(oClientInfo, "ContactTitleDesc", "tdContactTitles", "ContactTitleName=" + DataTools.gsStr2Sql(sContactTitle), "", Sys.Data.PublicEnums.wfEnumDataSources.Data);
+                if (sContactTitle.bIsNotNullOrEmpty()) sContactTitle = DataMethods.gsGetDBValue(oClientInfo, "ContactTitleDesc", "tdContactTitles", "ContactTitleName=" + DataTools.gsStr2Sql(sContactTitle), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactTitle$", sContactTitle, true);
                 sValue = Sys.Tools.StringFunctions.Replace(sValue, "   ", " ", true); //Remove double-spaces
                 sValue = Sys.Tools.StringFunctions.Replace(sValue, "  ", " ", true); //Remove double-spaces

@@ -4,7 +4,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Email;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using static dorrador.Sys.Data.RecordsetTools2;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.TalsaLor.Base.General;
 using dorrador.TalsaLor.Base.MailTools;
@@ -91,7 +90,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             string sUpdate = string.Empty;
 
-            DynamicObjectTools.gbBuildUpdateExpression(moPortalInfo.oClientInfo, oDyn, DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdSalesContacts", "ContactID=" + lContactID.ToString(), "", "", wfEnumDataSources.wfDBSource), "ContactID", ref sUpdate);
+            DynamicObjectTools.gbBuildUpdateExpression(moPortalInfo.oClientInfo, oDyn, DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdSalesContacts", "ContactID=" + lContactID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient), "ContactID", ref sUpdate);
 
             if (!string.IsNullOrEmpty(sUpdate)) DataMethods2.glDBUpdate(moPortalInfo.oClientInfo, "tdSalesContacts", sUpdate, "ContactID=" + lContactID.ToString());
 
@@ -186,7 +185,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 sMailBCC += mail.sAddress;
             }
 
-            sMailFrom = DataMethods.gsGetDBValue(oClientInfo,"MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + base.oProps.get_lProp("MailTemplateInfo").ToString(), "", wfEnumDataSources.wfDBSource);
+            sMailFrom = DataMethods.gsGetDBValue(oClientInfo,"MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + base.oProps.get_lProp("MailTemplateInfo").ToString(), "", wfEnumDataSources.wfDataSourceClient);
             if (Extensions.bIsNullOrEmpty(sMailFrom)) sMailFrom = "info@webportal.example";
 
             int lInvoiceProcessID;

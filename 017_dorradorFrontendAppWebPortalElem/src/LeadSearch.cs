@@ -3,7 +3,6 @@ using dorrador.Basic.Attributes;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using static dorrador.Sys.Data.RecordsetTools2;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 

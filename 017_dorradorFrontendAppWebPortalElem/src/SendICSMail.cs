@@ -8,6 +8,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using System;
 using System.Web;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 {
@@ -70,7 +71,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 "CRMEventID=" + lCRMEventID.ToString(),
                 "",
                 "",
-                PublicEnums.wfEnumDataSources.enDBRead);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             if (ors.EOF)
                 return true;
@@ -87,14 +88,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                     "EMail",
                     "tdContacts",
                     "ContactID=" + this.moPortalInfo.oLogInInfo.lContactID.ToString(),
-                    "", PublicEnums.wfEnumDataSources.enDBRead);
+                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (string.IsNullOrWhiteSpace(sEMail))
                 sEMail = DataMethods.gsGetDBValue(
                     this.moPortalInfo.oClientInfo,
                     "EMail",
                     "tdAddresses",
                     "AddressID=" + this.moPortalInfo.oLogInInfo.lAddressID.ToString(),
-                    "", PublicEnums.wfEnumDataSources.enDBRead);
+                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (string.IsNullOrWhiteSpace(sEMail))
                 return true;
 
@@ -122,7 +123,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                     "tdMailTemplates",
                     "MailTemplateID=" + lMailTemplateID.ToString(),
                     "",
-                    PublicEnums.wfEnumDataSources.enDBRead);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Platzhalter ersetzen
                 string sValue = string.Empty;

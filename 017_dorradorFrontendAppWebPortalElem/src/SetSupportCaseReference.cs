@@ -52,7 +52,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                     break;
             }
 
-            bool bIsActive = DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "1", "tdSupportCases", sRecFilter, PublicEnums.wfEnumDataSources.enDBRead);
+            bool bIsActive = DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "1", "tdSupportCases", sRecFilter, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Link
             string sCmdValue = Links.gsGetPageLink(
@@ -124,7 +124,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             // setzen auf 0 falls bereits vorhanden
             if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "1", "tdSupportCases",
-                "CaseID=" + lRefCaseID + " AND " + sOrderByField + lRefRecordID, PublicEnums.wfEnumDataSources.enDBRead))                  
+                "CaseID=" + lRefCaseID + " AND " + sOrderByField + lRefRecordID, PublicEnums.wfEnumDataSources.wfDataSourceClient))                  
                 lRefRecordID = 0;
 
             DataMethods2.glDBUpdate(this.moPortalInfo.oClientInfo, "tdSupportCases", sOrderByField + lRefRecordID, "CaseID=" + lRefCaseID);

@@ -3,6 +3,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 {
@@ -185,9 +186,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
                 if (string.IsNullOrWhiteSpace(sActionDesc)) sActionDesc = this.gsGetShortText("ActionDefaultDesc");
                 if (string.IsNullOrWhiteSpace(sActionDesc)) sActionDesc = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo,
-                    "CaseDesc", "tdSupportCases", "CaseID=" + lSupportCaseID, "", PublicEnums.wfEnumDataSources.enDBRead);
+                    "CaseDesc", "tdSupportCases", "CaseID=" + lSupportCaseID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 oDynValues.set_Prop("CaseDesc", DataMethods.gsGetDBValue(moPortalInfo.oClientInfo,
-                    "CaseDesc", "tdSupportCases", "CaseID=" + lSupportCaseID, "", PublicEnums.wfEnumDataSources.enDBRead));
+                    "CaseDesc", "tdSupportCases", "CaseID=" + lSupportCaseID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 
                 // Upload Dateien für Folgeaktion (0 = keine Angabe in der Aktion), für eine Aktion aufgerufen
                 string sUploadList = Toolfunctions.gsUploadFormularDocuments(this.moPortalInfo, 10, lSupportCaseID);
@@ -200,7 +201,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                         moPortalInfo.oClientInfo, "Dokument(e) angefügt:");
 
                     FastRecordset ors = DataMethods.gfrsGetFastRecordset(
-                        moPortalInfo.oClientInfo, "DocumentDesc","tdDocuments", "DocumentID IN ("+sUploadList+")", "", "", PublicEnums.wfEnumDataSources.enDBRead);
+                        moPortalInfo.oClientInfo, "DocumentDesc","tdDocuments", "DocumentID IN ("+sUploadList+")", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     while (!ors.EOF)
                     {

@@ -30,7 +30,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 oDynValues = new DynamicObject();
                 string sSQLFields = DataSourceFunctions.gsGetDataSourceSQLFields(moPortalInfo, "SupportCases");
                 DynamicObjectTools.gbInit(oDynValues, Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, sSQLFields, "tdSupportCases", $"CaseID={lCaseID}",
-                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.ModelDB));
+                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
             }
             moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentDynValues", oDynValues);
             moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentRecord", null);
@@ -98,7 +98,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             string sUpdate = string.Empty;
             DynamicObjectTools.gbBuildUpdateExpression(moPortalInfo.oClientInfo, oDynForm,
                 Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdSupportCases", $"CaseID={lCaseID}",
-                "", "", PublicEnums.wfEnumDataSources.ModelDB), "CaseID, EMailCheck", ref sUpdate);
+                "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient), "CaseID, EMailCheck", ref sUpdate);
 
             if (bCompledCase)
             {

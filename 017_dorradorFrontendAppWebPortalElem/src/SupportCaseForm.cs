@@ -10,6 +10,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using System;
 using System.Collections.Generic;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 {
@@ -110,7 +111,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                             sError = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo,
                                 "Bitte geben Sie einen Wert für das Feld $1 an.", moPortalInfo.sLanguage);
                             string sFieldDesc = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields",
-                                $"DataSourceName='SupportCases' AND FieldName={DataTools.gsStr2Sql(sName)}", "", PublicEnums.wfEnumDataSources.ModelDB);
+                                $"DataSourceName='SupportCases' AND FieldName={DataTools.gsStr2Sql(sName)}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sFieldDesc = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sFieldDesc, moPortalInfo.sLanguage);
                             sError = StringFunctions.Replace(sError, "$1", sFieldDesc);
                         }
@@ -128,7 +129,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                                 sError = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo,
                                     "Bitte geben Sie im Feld $1 mindestens $2 Zeichen an.", moPortalInfo.sLanguage);
                                 string sFieldDesc = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields",
-                                    $"DataSourceName='SupportCases' AND FieldName={DataTools.gsStr2Sql(sName)}", "", PublicEnums.wfEnumDataSources.ModelDB);
+                                    $"DataSourceName='SupportCases' AND FieldName={DataTools.gsStr2Sql(sName)}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 sFieldDesc = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sFieldDesc, moPortalInfo.sLanguage);
                                 sError = StringFunctions.Replace(sError, "$1", sFieldDesc);
                                 sError = StringFunctions.Replace(sError, "$2", lLen);
@@ -239,7 +240,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 {
                     sName = sName.Replace("Attr_", "");
                     int lType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes",
-                        $"AttributeName={sName.gs2Sql()}", 0, PublicEnums.wfEnumDataSources.ModelDB);
+                        $"AttributeName={sName.gs2Sql()}", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lType == 4)
                         AttributeFields.gbSetAttributeValue(oClientInfo, 7600, lCaseID, sName, DataTypeFunctions.gbCBool(oProp.vntValue));
                     else
@@ -344,7 +345,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             }
 
             sFromName = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", 
-                $"MailTemplateID={lMailTemplate}", "", PublicEnums.wfEnumDataSources.ModelDB);
+                $"MailTemplateID={lMailTemplate}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sFromName.bIsNullOrEmpty())
                 sFromName = "info@supportdesk.example";
 

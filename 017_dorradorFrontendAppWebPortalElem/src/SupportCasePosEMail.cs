@@ -43,16 +43,16 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             switch (lShowType)
             {
                 case 0:
-                    lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "MailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfSqlMainDB);
-                    if (lMailID == 0) lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "SendMailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfSqlMainDB);
+                    lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "MailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (lMailID == 0) lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "SendMailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
 
                 case 1:
-                    lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "MailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfSqlMainDB);
+                    lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "MailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
 
                 case 2:
-                    lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "SendMailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfSqlMainDB);
+                    lMailID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "SendMailID", "tdSupportCasePos", "PosID =" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
             }
 

@@ -99,7 +99,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
       // The numeric indexes used below follow this field order: 0 start, 1 end, 2 name, 3 short
       // text, 4 city, 5 ID.
-      rsEvents = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "CRMEventDate, CRMEventDateTo, CRMEventName, CRMEventDescShort,CRMEventCity,CRMEventID", tdEvents, sClause, "", "CRMEventDate", PublicEnums.wfEnumDataSources.enumStandard);
+      rsEvents = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "CRMEventDate, CRMEventDateTo, CRMEventName, CRMEventDescShort,CRMEventCity,CRMEventID", tdEvents, sClause, "", "CRMEventDate", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
       // The empty text is only written when there are no rows. If EmptyText is empty, nothing at
       // all is output.
       if (rsEvents.EOF)

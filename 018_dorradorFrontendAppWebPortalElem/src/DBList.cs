@@ -3,6 +3,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 {
@@ -54,7 +55,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
       if (sDBListName.bIsNullOrEmpty())
         return true;
 
-      rsDef = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdWPDBLists", "DBListName=" + DataTools.gsStr2Sql(sDBListName), "", "", PublicEnums.wfEnumDataSources.enumStandard);
+      rsDef = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdWPDBLists", "DBListName=" + DataTools.gsStr2Sql(sDBListName), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
       if (rsDef.EOF)
         return false;
@@ -121,7 +122,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
       Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ListRecordsPerPageCurr_" + lElementID, lRecordsPerPage);
 
-      int lRecordCount = DataMethods.glGetDBCount(moPortalInfo.oClientInfo, rsDef.get_Item("TableNames").sValue, sClause, "*", PublicEnums.wfEnumDataSources.enumStandard);
+      int lRecordCount = DataMethods.glGetDBCount(moPortalInfo.oClientInfo, rsDef.get_Item("TableNames").sValue, sClause, "*", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
       Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ListRecordCount_" + lElementID, lRecordCount);
 
       // Integer division rounds up. Example: 450 records at 200 per page give 1 + 449/200 = 3.
@@ -233,7 +234,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
       // for i < 100 stays in range. Format "2" means a number with two decimals.
       sDefArr =StringFunctions.Split(rsDef.get_Item("ColFormats").sValue + new string(',', 99), ",");
 
-      Recordset rsData = DataMethods.grsGetDBRecordsetPage(moPortalInfo.oClientInfo, lPage, lRecordsPerPage, sFieldList, rsDef.get_Item("TableNames").sValue, sClause, "", rsDef.get_Item("OrderField").sValue, PublicEnums.wfEnumDataSources.enumStandard);
+      Recordset rsData = DataMethods.grsGetDBRecordsetPage(moPortalInfo.oClientInfo, lPage, lRecordsPerPage, sFieldList, rsDef.get_Item("TableNames").sValue, sClause, "", rsDef.get_Item("OrderField").sValue, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
       if ((object)rsData == null) return false;
 
       // With no link column configured, the link goes into an extra column after the headers,

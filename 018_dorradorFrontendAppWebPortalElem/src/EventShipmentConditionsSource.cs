@@ -4,6 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Shop;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
 	/// <summary>
@@ -42,7 +43,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
             int laShoppingCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(oPortalInfo, 1);
             if (laShoppingCartID > 0) {
                 decimal lcCartWeight = DataMethods.gcGetDBValue(oClientInfo, "WeightS", "tdWPShoppingCarts", "ShoppingCartID=" + laShoppingCartID.ToString(), (decimal) 0,
-                    PublicEnums.wfEnumDataSources.wfSQLData);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // A zero or missing cart weight skips the maximum check, so an empty cart still
                 // sees every option.
                 if (lcCartWeight > (decimal) 0)
@@ -57,7 +58,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
             if (liShopID > 0) {
                 // The shop restriction applies only if the shop has any assignments. A shop with
                 // none keeps every option.
-                if (DataMethods.gbDBExists(oClientInfo, "*", "tdWPShopShipmentConditions", "ShopID=" + liShopID.ToString(), PublicEnums.wfEnumDataSources.wfSQLData)) {
+                if (DataMethods.gbDBExists(oClientInfo, "*", "tdWPShopShipmentConditions", "ShopID=" + liShopID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                     lsClause = lsClause.gsClauseAnd("tdShipmentConditions.ShipmentCondName IN " +
                                                     "(SELECT ShipmentCondName from tdWPShopShipmentConditions WHERE ShopID=" +
                                                     liShopID.ToString() + " )");
@@ -70,7 +71,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
                 // Customer-level assignments take precedence. The customer group is consulted only
                 // when the customer has none.
                 if (DataMethods.gbDBExists(oClientInfo, "ShipmentCondName", "tdCustomerShipmentConditions", "CustomerID=" + liCustomerID.ToString(),
-                    PublicEnums.wfEnumDataSources.wfSQLData)) {
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                     lsClause = lsClause.gsClauseAnd("tdShipmentConditions.ShipmentCondName IN " +
                                                     "(SELECT ShipmentCondName FROM tdCustomerShipmentConditions " +
                                                     "WHERE CustomerID=" + liCustomerID.ToString() + ")");
@@ -78,11 +79,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
 
                     string lsCustomerGroup =
                         DataMethods.gsGetDBValueCache(oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + liCustomerID.ToString(), "",
-                            PublicEnums.wfEnumDataSources.wfSQLData);
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(lsCustomerGroup)) {
                         if (DataMethods.gbDBExists(oClientInfo, "ShipmentCondName", "tdCustomerGroupShipmentConditions",
                             "CustomerGroupName=" + lsCustomerGroup.gs2Sql(),
-                            PublicEnums.wfEnumDataSources.wfSQLData)) {
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                             lsClause = lsClause.gsClauseAnd("tdShipmentConditions.ShipmentCondName IN " +
                                                             "(SELECT ShipmentCondName FROM tdCustomerGroupShipmentConditions " +
                                                             "WHERE CustomerGroupName=" + lsCustomerGroup.gs2Sql() + ")");

@@ -6,6 +6,7 @@ using dorrador.Sys.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 {
@@ -109,7 +110,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
             bNoSearch = oProps.get_bProp("NoSearch", false);
             bResetPageOnSearch = oProps.get_bProp("ResetPageOnSearch", false);
 
-            lNoOfCountElementID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PropertyValue", "tdWPElementProperties", "PropertyName='OnlyCountElementID' AND ElementID=" + lElementID, 0, wfEnumDataSources.enDBLocal);
+            lNoOfCountElementID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PropertyValue", "tdWPElementProperties", "PropertyName='OnlyCountElementID' AND ElementID=" + lElementID, 0, wfEnumDataSources.wfDataSourceClient);
 
             // Container - bzw. Zeilenformatierung auslesen
             if (bTableList)
@@ -145,7 +146,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                                                        "DatasourceName=" + DataTools.gsStr2Sql(sDataSourceName),
                                                        "",
                                                        "",
-                                                       wfEnumDataSources.enDBLocal);
+                                                       wfEnumDataSources.wfDataSourceClient);
             if (oRS.EOF) return false;
 
             // Paging festlegen (falls vorhanden)
@@ -213,7 +214,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                                                                 "tdWPDataSourceClauses",
                                                                 "ClauseName=" + DataTools.gsStr2Sql(sDataSourceClause),
                                                                 "",
-                                                                wfEnumDataSources.enDBLocal);
+                                                                wfEnumDataSources.wfDataSourceClient);
                 if (sDSClause.bIsNotNullOrEmpty())
                 {
                     sDSClause = Toolfunctions.gsReplaceWPParams(moPortalInfo, sDSClause);
@@ -264,7 +265,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                                                                 "tdWPDataSourceClauses",
                                                                 "ClauseName=" + DataTools.gsStr2Sql(sUserClause),
                                                                 "",
-                                                                wfEnumDataSources.enDBLocal);
+                                                                wfEnumDataSources.wfDataSourceClient);
                 if (sUSClause.bIsNotNullOrEmpty())
                 {
                     sUSClause = Toolfunctions.gsReplaceWPParams(moPortalInfo, sUSClause);
@@ -293,7 +294,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                 //Se filter element wpSearch.cs
 
                 var frsFilterField = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "ValueName, ClientValue", "tsClientValues WITH (NOLOCK)", "ClientID=" + moPortalInfo.oClientInfo.sClientID.gs2Sql()
-                    + " AND ValueName like 'WebPortalParams_FilterField_" + lElementID.ToString() + "%' ", "", "", wfEnumDataSources.enDBCache);
+                    + " AND ValueName like 'WebPortalParams_FilterField_" + lElementID.ToString() + "%' ", "", "", wfEnumDataSources.wfDataSourceCache);
                 while (!frsFilterField.EOF)
                 {
                     if (frsFilterField[0].sValue.EndsWith("_Clause"))
@@ -307,7 +308,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                             sFilterFieldname = sFilterFieldname.Replace("_Clause", "");
 
                             if (dorrador.Sys.Data.DataMethods.gbDBExists(moPortalInfo.oClientInfo, "FieldName", "tdWPDataSourceFields", "DataSourceName=" + sDataSourceName.gs2Sql()
-                                                                            + " AND FieldName= " + sFilterFieldname.gs2Sql(), wfEnumDataSources.enDBLocal))
+                                                                            + " AND FieldName= " + sFilterFieldname.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                             {
                                 sDataSourceBaseClause = sDataSourceBaseClause.gsClauseAnd(frsFilterField[1].sValue);
                             }
@@ -318,7 +319,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
                 //ev läsa in datumfiltren som kan ligga separat i listan:
                 var frsClientDates = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "ValueName, ClientValue", "tsClientValues WITH (NOLOCK)", "ClientID=" + moPortalInfo.oClientInfo.sClientID.gs2Sql()
-                    + " AND ValueName like 'WebPortalParams_FormListDateClause_" + lElementID.ToString() + "_%' ", "", "", wfEnumDataSources.enDBCache);
+                    + " AND ValueName like 'WebPortalParams_FormListDateClause_" + lElementID.ToString() + "_%' ", "", "", wfEnumDataSources.wfDataSourceCache);
                 while (!frsClientDates.EOF)
                 {
                     sDataSourceBaseClause = sDataSourceBaseClause.gsClauseAnd(frsClientDates[1].sValue);
@@ -330,9 +331,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
             }
             if (lNoOfCountElementID > 0)
             {
-                if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdWPElements E INNER JOIN tdWPElements P ON E.ParentElement=P.ElementID ", "P.ElementID=" + lNoOfCountElementID, wfEnumDataSources.enDBLocal))
+                if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdWPElements E INNER JOIN tdWPElements P ON E.ParentElement=P.ElementID ", "P.ElementID=" + lNoOfCountElementID, wfEnumDataSources.wfDataSourceClient))
                 {
-                    int lRecordCountOnlyCount = DataMethods.glGetDBCount(moPortalInfo.oClientInfo, sDataSourceBaseTables, sDataSourceBaseClause, "*", wfEnumDataSources.enDBLocal);
+                    int lRecordCountOnlyCount = DataMethods.glGetDBCount(moPortalInfo.oClientInfo, sDataSourceBaseTables, sDataSourceBaseClause, "*", wfEnumDataSources.wfDataSourceClient);
                     Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ListRecordCount_" + lElementID.ToString(), lRecordCountOnlyCount);
 
                     return true;
@@ -346,7 +347,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                                                                     "tdWPElementTexts",
                                                                     "TextName='SelectedFields' AND ElementID="+ lElementID,
                                                                     "",
-                                                                    wfEnumDataSources.enDBLocal);
+                                                                    wfEnumDataSources.wfDataSourceClient);
 
 
 
@@ -415,14 +416,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
             // Übergeordnetes Formular herausfinden
             lFormElementID = 0;
-            int lFormElementIDTemp = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementID", "tdWPElements", "ParentElement=" + lElementID.ToString(), 0, wfEnumDataSources.enDBLocal);
+            int lFormElementIDTemp = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementID", "tdWPElements", "ParentElement=" + lElementID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             if (lFormElementIDTemp != 0)
             {
                 lFormElementID = lFormElementIDTemp;
-                int lPDFElementID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lFormElementID.ToString(), 0, wfEnumDataSources.enDBLocal);
+                int lPDFElementID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lFormElementID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                 if (lPDFElementID == 191)
-                    lFormElementIDTemp = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementID", "tdWPElements", "ParentElement=" + lFormElementID.ToString(), 0, wfEnumDataSources.enDBLocal);
+                    lFormElementIDTemp = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ElementID", "tdWPElements", "ParentElement=" + lFormElementID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             }
 
             if (lFormElementIDTemp == 0)
@@ -444,7 +445,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                 string sDataSourceFromOrderField = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DataSourceName", "tdWPDataSourceOrderFields",
                     "OrderFieldID=" + lOrderFieldID.ToString(),
                     "",
-                    wfEnumDataSources.enDBLocal);
+                    wfEnumDataSources.wfDataSourceClient);
 
                 if (StringFunctions.LCase(sDataSourceFromOrderField) != StringFunctions.LCase(sDataSourceName)) lOrderFieldID = 0;
             }
@@ -458,14 +459,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                     "tdWPDataSourceOrderFields",
                     "OrderFieldID=" + lOrderFieldID.ToString(),
                     "",
-                    wfEnumDataSources.enDBLocal);
+                    wfEnumDataSources.wfDataSourceClient);
 
                 if (sDataSourceOrderField.bIsNotNullOrEmpty())
                 {
                     bool bOrderDirectionDesc = DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "OrderFieldDirection", "tdWPDataSourceOrderFields",
                         "OrderFieldID=" + lOrderFieldID.ToString(),
                         false,
-                        wfEnumDataSources.enDBLocal);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     if (bOrderDirectionDesc)
                     {
@@ -519,9 +520,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
             if (oDataRS == null)
             {
                 if (!string.IsNullOrEmpty(sDataSourceGroupField))
-                    lRecordCount = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "count(*)", sDataSourceBaseTables, sDataSourceBaseClause, sDataSourceGroupField, sDataSourceOrderField, wfEnumDataSources.enDBLocal).RecordCount;
+                    lRecordCount = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "count(*)", sDataSourceBaseTables, sDataSourceBaseClause, sDataSourceGroupField, sDataSourceOrderField, wfEnumDataSources.wfDataSourceClient).RecordCount;
                 else
-                    lRecordCount = DataMethods.glGetDBCount(moPortalInfo.oClientInfo, sDataSourceBaseTables, sDataSourceBaseClause, "*", wfEnumDataSources.enDBLocal);
+                    lRecordCount = DataMethods.glGetDBCount(moPortalInfo.oClientInfo, sDataSourceBaseTables, sDataSourceBaseClause, "*", wfEnumDataSources.wfDataSourceClient);
             }
 
             Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ListRecordCount_" + sListID, lRecordCount);
@@ -544,7 +545,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                                                      sDataSourceBaseClause,
                                                      sDataSourceGroupField,
                                                      sDataSourceOrderField,
-                                                     wfEnumDataSources.enDBLocal);
+                                                     wfEnumDataSources.wfDataSourceClient);
 
             if (oDataRS == null) return false;
 

@@ -5,28 +5,10 @@ using System.Web;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using DataRowLock = dorrador.Sys.Data.DataMethods.DataRowLock;
-using DateTimeExtensions = dorrador.Sys.Tools.DateTimeExtensions;
-using wfEnumSearchDir = dorrador.Sys.Data.DataMethods.wfEnumSearchDir;
-using wfEnumTables = dorrador.Sys.Data.DataMethods.wfEnumTables;
 using BasicFunctions = dorrador.Sys.Tools.BasicFunctions;
 using DataTypeFunctions = dorrador.Sys.Tools.DataTypeFunctions;
 using wfEnumRoundMode = dorrador.Sys.Tools.DataTypeFunctions.wfEnumRoundMode;
-using ConversionFunctions = dorrador.Sys.Tools.ConversionFunctions;
-using wfEnumOopsLevel = dorrador.Sys.Tools.ConversionFunctions.wfEnumOopsLevel;
-using DateFunctions = dorrador.Sys.Tools.DateFunctions;
-using FastArray = dorrador.Sys.Tools.FastArray;
-using wfEnumArrayTags = dorrador.Sys.Tools.FastArray.wfEnumArrayTags;
 using FastString = dorrador.Sys.Tools.FastString;
-using FastStringArray = dorrador.Sys.Tools.FastStringArray;
-using FileFunctions = dorrador.Sys.Tools.FileFunctions;
-using DateTimeInterval = dorrador.Sys.Tools.FileFunctions.DateTimeInterval;
-using MultiTreeNavigator = dorrador.Sys.Tools.MultiTree.MultiTreeNavigator;
-using wfEnumMultiTreeDirection = dorrador.Sys.Tools.MultiTree.wfEnumMultiTreeDirection;
-using wfEnumMultiTreeFolderTypes = dorrador.Sys.Tools.MultiTree.wfEnumMultiTreeFolderTypes;
-using MultiTreeXML = dorrador.Sys.Tools.MultiTreeXML;
-using NetFunctions = dorrador.Sys.Tools.NetFunctions;
-using ListFuncitons = dorrador.Sys.Tools.ShopTools.ListFuncitons;
 using StringFunctions = dorrador.Sys.Tools.StringFunctions;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists
@@ -327,7 +309,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
             // lBefore is how many numbers sit left of the current page when it is centred. It is
             // (ShowNumbers - 1) / 2 rounded commercially: 5 gives 2, and 4 gives 1.5, which rounds
             // to 2.
-            int lBefore = DataTypeFunctions.glCInt(DataTypeFunctions.gcRound(DataTypeFunctions.gcCCur((mlShowNumbers - 1) / 2.0), 0, wfEnumRoundMode.wfCommercial));
+            int lBefore = DataTypeFunctions.glCInt(DataTypeFunctions.gcRound(DataTypeFunctions.gcCCur((mlShowNumbers - 1) / 2.0), 0, wfEnumRoundMode.wfRoundCommercial));
 
             // Every page fits. lStart = 1 - page, so the pages drawn are 1 to page count, with no
             // markers.

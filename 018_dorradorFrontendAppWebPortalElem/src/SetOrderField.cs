@@ -6,29 +6,12 @@ using System.Web;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using DataRowLock = dorrador.Sys.Data.DataMethods.DataRowLock;
-using DateTimeExtensions = dorrador.Sys.Tools.DateTimeExtensions;
-using wfEnumSearchDir = dorrador.Sys.Data.DataMethods.wfEnumSearchDir;
-using wfEnumTables = dorrador.Sys.Data.DataMethods.wfEnumTables;
 using BasicFunctions = dorrador.Sys.Tools.BasicFunctions;
 using DataTypeFunctions = dorrador.Sys.Tools.DataTypeFunctions;
 using wfEnumRoundMode = dorrador.Sys.Tools.DataTypeFunctions.wfEnumRoundMode;
-using ConversionFunctions = dorrador.Sys.Tools.ConversionFunctions;
-using wfEnumOopsLevel = dorrador.Sys.Tools.ConversionFunctions.wfEnumOopsLevel;
-using DateFunctions = dorrador.Sys.Tools.DateFunctions;
-using FastArray = dorrador.Sys.Tools.FastArray;
-using wfEnumArrayTags = dorrador.Sys.Tools.FastArray.wfEnumArrayTags;
 using FastString = dorrador.Sys.Tools.FastString;
-using FastStringArray = dorrador.Sys.Tools.FastStringArray;
-using FileFunctions = dorrador.Sys.Tools.FileFunctions;
-using DateTimeInterval = dorrador.Sys.Tools.FileFunctions.DateTimeInterval;
-using MultiTreeNavigator = dorrador.Sys.Tools.MultiTree.MultiTreeNavigator;
-using wfEnumMultiTreeDirection = dorrador.Sys.Tools.MultiTree.wfEnumMultiTreeDirection;
-using wfEnumMultiTreeFolderTypes = dorrador.Sys.Tools.MultiTree.wfEnumMultiTreeFolderTypes;
-using MultiTreeXML = dorrador.Sys.Tools.MultiTreeXML;
-using NetFunctions = dorrador.Sys.Tools.NetFunctions;
-using ListFuncitons = dorrador.Sys.Tools.ShopTools.ListFuncitons;
 using StringFunctions = dorrador.Sys.Tools.StringFunctions;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 {
@@ -116,7 +99,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
                 // The label comes from the order field's description in tdWPDataSourceOrderFields
                 // and is translated into the portal language.
-                sValue = DataMethods.gsGetDBValue(oClientInfo, "OrderFieldDesc", "tdWPDataSourceOrderFields", "OrderFieldID=" + DataTypeFunctions.glCInt(sField).ToString(), "", PublicEnums.wfEnumDataSources.SQL);
+                sValue = DataMethods.gsGetDBValue(oClientInfo, "OrderFieldDesc", "tdWPDataSourceOrderFields", "OrderFieldID=" + DataTypeFunctions.glCInt(sField).ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sValue = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sValue, moPortalInfo.sLanguage);
 
                 osHTML.bAppend("   <option value=\"" + sField + "\"");

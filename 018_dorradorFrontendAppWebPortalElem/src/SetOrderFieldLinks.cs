@@ -58,7 +58,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
           // The label is looked up per field and then translated into the portal language, so each
           // link shows a localized name.
-          sOrderField = DataMethods.gsGetDBValue(oClientInfo, "OrderFieldDesc", "tdWPDataSourceOrderFields", "OrderFieldID=" + DataTypeFunctions.glCInt(sFieldPK), "", PublicEnums.wfEnumDataSources.enumStandard);
+          sOrderField = DataMethods.gsGetDBValue(oClientInfo, "OrderFieldDesc", "tdWPDataSourceOrderFields", "OrderFieldID=" + DataTypeFunctions.glCInt(sFieldPK), "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
           sOrderField = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sOrderField, moPortalInfo.sLanguage);;
 
           // The parameter is keyed by ListID, so several lists on one page keep separate sort

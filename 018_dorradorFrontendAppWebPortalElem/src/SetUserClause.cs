@@ -5,6 +5,7 @@ using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Elements;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 {
@@ -93,7 +94,7 @@ public class SetUserClause : WPElement
 		for(int i1 = 0; i1 <= lUBound; i1++)
 		{
 			sClause = asClauses[i1];
-			sClauseDesc = DataMethods.gsGetDBValue(oClientInfo,"ClauseDesc", "tdWPDataSourceClauses", "ClauseName="+DataTools.gsStr2Sql(sClause), "", PublicEnums.wfEnumDataSources.eBufferedObjects);
+			sClauseDesc = DataMethods.gsGetDBValue(oClientInfo,"ClauseDesc", "tdWPDataSourceClauses", "ClauseName="+DataTools.gsStr2Sql(sClause), "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
 			sClauseDesc = Dictionary.gsTranslateUserLanguage(oClientInfo, sClauseDesc, moPortalInfo.sLanguage);
 			
 			

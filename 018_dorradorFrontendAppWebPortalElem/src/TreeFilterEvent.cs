@@ -6,6 +6,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 {
@@ -71,7 +72,7 @@ public class TreeFilterEvent : ISysEvents2
 		// picks only this entity's saved selections.
 		FastRecordset oSelectedFilters = DataMethods.gfrsGetFastRecordset(oClientInfo, "ValueName, ClientValue", "tsClientValues", 
 			"ClientID=" + oClientInfo.sClientID.gs2Sql() + " AND ValueName LIKE 'WebPortalParams_FilterTreeValue_" + lFilterEntity + "_%'", "", "",
-			PublicEnums.wfEnumDataSources.eBufferedObjects);
+			PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
 		// The previous clause is read before it is overwritten so a change can reset paging
 		// afterwards.

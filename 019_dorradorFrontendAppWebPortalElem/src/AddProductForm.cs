@@ -7,6 +7,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	using dorrador.Sys.Tools;
 	using dorrador.Sys.Data;
 	using Extensions = dorrador.Sys.Data.Extensions;
+	using PublicEnums = dorrador.Sys.Data.PublicEnums;
 	
 	/// <summary>
 	/// Page element with a single input row that resolves a typed number to one web shop article
@@ -107,15 +108,15 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // Lookups run in a fixed order (article, manufacturer, EAN) and stop at the first hit,
             // so a value that matches in two columns resolves to the article-number match.
             if (base.oProps.get_bProp("UseProductNumber", false))
-                lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfSQLServer);
+                lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lProductID == 0 && base.oProps.get_bProp("UseManufacturerNumber", false))
-                lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ManufacturerNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfSQLServer);
+                lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ManufacturerNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lProductID == 0 && base.oProps.get_bProp("UseEANNumber", false))
-                lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "EANNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfSQLServer);
+                lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "EANNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // A product found in tdProducts still counts as unknown unless it is also listed in
             // tdWebShopProducts.
-            if (lProductID != 0 && !DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "ProductID", "tdWebShopProducts", "ProductID=" + lProductID.ToString(), PublicEnums.wfEnumDataSources.wfSQLServer))
+            if (lProductID != 0 && !DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "ProductID", "tdWebShopProducts", "ProductID=" + lProductID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 lProductID = 0;
             }

@@ -8,6 +8,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	using dorrador.Sys.Tools;
 	using dorrador.Sys.Data;
 	using Extensions = dorrador.Sys.Data.Extensions;
+	using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
     /// <summary>
     /// Page element with several input rows. Nothing is added to the cart unless every filled row
@@ -213,14 +214,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			lVariantID = 0;
 			
 			if (oProps.get_bProp("UseProductNumber", false))
-				lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfSQLServer);
+				lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lProductID == 0 && oProps.get_bProp("UseManufacturerNumber", false))
-				lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ManufacturerNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfSQLServer);
+				lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "ManufacturerNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lProductID == 0 && oProps.get_bProp("UseEANNumber", false))
-				lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "EANNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfSQLServer);
+				lProductID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "ProductID", "tdProducts", "EANNumber=" + Extensions.gs2Sql(sProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lProductID == 0 && oProps.get_bProp("UseVariantEANNumber", false))
 			{
-				FastRecordset oFrs = DataMethods.gfrsGetFastRecordset(this.moPortalInfo.oClientInfo, "ProductID, VariantID", "tdProductVariants", "EANNumber=" + Extensions.gs2Sql(sProductNumber), "", "", PublicEnums.wfEnumDataSources.wfSQLServer);
+				FastRecordset oFrs = DataMethods.gfrsGetFastRecordset(this.moPortalInfo.oClientInfo, "ProductID, VariantID", "tdProductVariants", "EANNumber=" + Extensions.gs2Sql(sProductNumber), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (!oFrs.EOF)
 				{
 					lProductID = oFrs[0].lValue;
@@ -230,7 +231,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
 			// Both IDs are reset when the product is not a web shop product, so the caller treats
 			// the row as unknown.
-			if (lProductID != 0 && !DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "ProductID", "tdWebShopProducts", "ProductID=" + lProductID.ToString(), PublicEnums.wfEnumDataSources.wfSQLServer))
+			if (lProductID != 0 && !DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "ProductID", "tdWebShopProducts", "ProductID=" + lProductID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
 			{
 				lProductID = 0;
 				lVariantID = 0;

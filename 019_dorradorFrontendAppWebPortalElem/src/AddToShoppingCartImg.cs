@@ -54,8 +54,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 				if (lShoppingCartPosID != 0)
 				{
 					// ShoppingCartItem aus Datenbank holen, um auf Ursprüngliche Position im Warenkorb
-					lProductID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ProductID", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
-					lVariantID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "VariantID", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+					lProductID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ProductID", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+					lVariantID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "VariantID", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 
 				sReturnUrlParam = "ShoppingCartPosID=" + lShoppingCartPosID + "&ProductID=" + lProductID + "&VariantID=" + lVariantID;
@@ -151,7 +151,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			{
 				// Update Position when existing
 				bIsUpdate = true;
-				cQuantity = wfSysData.DataMethods.gcGetDBValue(moPortalInfo.oClientInfo, "Quantity", "tdWPShoppingCartPos", "PosID=" + lPosID, 0M, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+				cQuantity = wfSysData.DataMethods.gcGetDBValue(moPortalInfo.oClientInfo, "Quantity", "tdWPShoppingCartPos", "PosID=" + lPosID, 0M, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				// if this is not set (or not existing, set quantity to 1
 				if (cQuantity == 0M) cQuantity = 1M;
@@ -171,7 +171,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			// prüfen, ob die Variante tatsächlich zum Produkt gehört
 			if (lVariantID > 0)
 			{
-				if (!wfSysData.DataMethods.gbDBExists(moPortalInfo.oClientInfo, "VariantID", "tdProductVariants", "VariantID=" + lVariantID + " AND ProductID=" + lProductID, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB))
+				if (!wfSysData.DataMethods.gbDBExists(moPortalInfo.oClientInfo, "VariantID", "tdProductVariants", "VariantID=" + lVariantID + " AND ProductID=" + lProductID, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient))
 					lVariantID = 0;
 			}
 
@@ -215,7 +215,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			if (lCartTypeRemove != 0 && lProductID != 0)
 			{
 				int lCartID = WebPortal.Shop.ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, lCartTypeRemove);
-				if (lCartID != 0 && lPosID == 0) lPosID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", "ShoppingCartID=" + lCartID + " AND ProductID=" + lProductID + " AND VariantID=" + lVariantID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+				if (lCartID != 0 && lPosID == 0) lPosID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", "ShoppingCartID=" + lCartID + " AND ProductID=" + lProductID + " AND VariantID=" + lVariantID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lPosID != 0)
 				{
 					if (bIsUpdate)

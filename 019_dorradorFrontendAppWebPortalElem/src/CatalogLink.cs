@@ -47,7 +47,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			{
 				// Shop-StartCatalog holen
 				lWebshopID = WebPortal.Shop.ShopFunctions.glGetCurrentShopID(moPortalInfo);
-				lCatalogID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + lWebshopID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+				lCatalogID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + lWebshopID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 			else if (lCatalogType == 1)
 			{
@@ -57,7 +57,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			{
 				// übergeordnete Warengruppe
 				lCatalogID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
-				string sTree = wfSysData.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+				string sTree = wfSysData.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (sTree.Length < 6)
 				{
 					lCatalogID = 0;
@@ -66,7 +66,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 				{
 					string sCatalogTree = "LEN(CatalogTree)=" + (sTree.Length - 5);
 					sCatalogTree = wfSysData.DataTools.gsClauseAnd(sCatalogTree, "LEFT(CatalogTree," + (sTree.Length - 5) + ")=" + wfSysData.DataTools.gsStr2Sql(wfToolkit.StringFunctions.Left(sTree, sTree.Length - 5)));
-					lCatalogID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogs", sCatalogTree, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+					lCatalogID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogs", sCatalogTree, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 			}
 			else if (lCatalogType == 3)
@@ -92,13 +92,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 				case 1:
 					// Bild aus Verzeichnis (klein)
 					lDocumentID = 0;
-					if (lCatalogID > 0) lDocumentID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "DocumentIDSmall", "tdProductCatalogs", "CatalogID=" + lCatalogID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+					if (lCatalogID > 0) lDocumentID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "DocumentIDSmall", "tdProductCatalogs", "CatalogID=" + lCatalogID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 
 				case 2:
 					// Bild aus Verzeichnis (groß)
 					lDocumentID = 0;
-					if (lCatalogID > 0) lDocumentID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "DocumentIDLarge", "tdProductCatalogs", "CatalogID=" + lCatalogID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfRemoteDB);
+					if (lCatalogID > 0) lDocumentID = wfSysData.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "DocumentIDLarge", "tdProductCatalogs", "CatalogID=" + lCatalogID, 0, wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					break;
 			}
 

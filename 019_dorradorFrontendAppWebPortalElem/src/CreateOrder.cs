@@ -11,6 +11,7 @@ using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Base.General;
 using dorrador.TalsaLor.Base.MailTools;
 using dorrador.FrontendApp.Print;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -306,7 +307,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             string sMailBody = "";
             // Kopfdaten
 
-            rs = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,ContactID,OrderSumGross,TaxSum,CurrUnit,MemoText", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+            rs = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,ContactID,OrderSumGross,TaxSum,CurrUnit,MemoText", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rs.EOF)
             {
                 sOrderNumber = rs["OrderNumber"].sValue;
@@ -376,7 +377,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             // Adresse
             FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "Matchcode, Name1, Name2, PhoneNr, MobilePhone, EMail",
-                "tdAddresses", "AddressID=" + lAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                "tdAddresses", "AddressID=" + lAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // When no address row exists, the address placeholders are replaced with empty text,
             // so no literal $Address...$ tokens remain in the mail.
             if (frs.EOF)
@@ -400,7 +401,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             // Kontakt
             frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "matchcode, firstname, lastname, phonenr, mobilephone, email",
-                "tdcontacts", "contactid=" + lContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                "tdcontacts", "contactid=" + lContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The same applies to the contact placeholders when the order has no matching contact.
             if (frs.EOF)
             {
@@ -426,7 +427,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                     "tdWPShoppingCarts SC" +
                     " LEFT JOIN tdShipmentConditions S ON S.ShipmentCondName = SC.ShipmentCondition" +
                     " LEFT JOIN tdPaymentConditions P ON P.ConditionID = SC.PaymentCondition",
-                    "SC.ShoppingCartID=" + lCartID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                    "SC.ShoppingCartID=" + lCartID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The left joins return a row even when the cart has no shipment or payment condition;
             // the descriptions are then empty.
             if (!frsCon.EOF)
@@ -458,7 +459,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // Alle AdressFelder für die Lieferanschrift holen
             var oAddress = new DynamicObject();
             var vMemberList = new string[] { "SAName1", "SAName2", "SAStreet", "SAStreet2", "SACity", "SACountry", "SAPostalCode" };
-            rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrderAddresses", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+            rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrderAddresses", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // When the order has no address row, oAddress stays uninitialised, and the
             // shipping-address placeholders are filled from its properties in that state.
             if (!rs.EOF) DynamicObjectTools.gbInit(oAddress, rs);
@@ -659,7 +660,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 // Kopfdaten
                 rs = DataMethods.grsGetDBRecordset(oClientInfo,
                     "OrderNumber,Matchcode,CustomerID,AddressID,OrderSumGross,TaxSum,CurrUnit,ReferenceText", "tdSalesOrders",
-                    "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                    "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rs.EOF)
                 {
                     sMailDesc = sMailDesc.Replace("$OrderNumber$", rs["OrderNumber"].sValue, true);
@@ -682,7 +683,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                     "tdWPShoppingCarts SC" +
                     " LEFT JOIN tdShipmentConditions S ON S.ShipmentCondName = SC.ShipmentCondition" +
                     " LEFT JOIN tdPaymentConditions P ON P.ConditionID = SC.PaymentCondition",
-                    "SC.ShoppingCartID=" + lCartID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                    "SC.ShoppingCartID=" + lCartID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!frs.EOF)
                 {
                     sMailDesc = sMailDesc.Replace("$ShipmentConditionDesc$", frs[0].sValue);
@@ -696,7 +697,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
                 // Adresse
                 frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "Matchcode, Name1, Name2, PhoneNr, MobilePhone, EMail",
-                           "tdAddresses", "AddressID=" + lAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                           "tdAddresses", "AddressID=" + lAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (frs.EOF)
                 {
                     sMailDesc = sMailDesc.Replace("$AddressMatchcode$", string.Empty);
@@ -718,7 +719,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
                 // Kontakt
                 frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "matchcode, firstname, lastname, phonenr, mobilephone, email",
-                            "tdcontacts", "contactID=" + lContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                            "tdcontacts", "contactID=" + lContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (frs.EOF)
                 {
                     sMailDesc = sMailDesc.Replace("$ContactMatchcode$", string.Empty);
@@ -761,7 +762,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
                     rs = DataMethods.grsGetDBRecordset(oClientInfo,
                         "PosNumber,ProductNumber,Name1,Quantity,Unit,Price,PriceS,DiscountS", "tdSalesOrderPos",
-                        "OrderID=" + lOrderID.ToString(), "", "PosIndex", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                        "OrderID=" + lOrderID.ToString(), "", "PosIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     while (!rs.EOF)
                     {
@@ -854,7 +855,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 // matches the portal language or is empty.
                 rs1 = DataMethods.grsGetDBRecordset(oClientInfo,
                     "tdDocumentReferences.DocumentID,ShowLanguage", "tdDocumentReferences inner join tdDocuments on tdDocumentReferences.DocumentID =" +
-                    " tdDocuments.DocumentID", "TypeID=24 and ReferenceID=" + lMailTemplateID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfCompanyDependentData);
+                    " tdDocuments.DocumentID", "TypeID=24 and ReferenceID=" + lMailTemplateID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs1.EOF)
                 {

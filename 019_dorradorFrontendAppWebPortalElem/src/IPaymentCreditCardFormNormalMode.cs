@@ -11,6 +11,7 @@ using dorrador.TalsaLor.Sales.Orders;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -50,7 +51,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
 			foreach (SalesOrderPayment salesOrderPayment in oSalesOrder.Payments)
 			{
-				if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "IsCreditCardPayment", "tdCollectionTypes", "IsCreditCardPayment<>0 AND CollectionTypeID=" + DataTools.gsStr2Sql(salesOrderPayment.oMember.get_sProp("CollectionType", "")), PublicEnums.wfEnumDataSources.enDSStandardExtended))
+				if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "IsCreditCardPayment", "tdCollectionTypes", "IsCreditCardPayment<>0 AND CollectionTypeID=" + DataTools.gsStr2Sql(salesOrderPayment.oMember.get_sProp("CollectionType", "")), PublicEnums.wfEnumDataSources.wfDataSourceClient))
 				{
 					paymentCollectionIsCreditCardPayment = true;
 				}
@@ -226,7 +227,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // check if order is already payed!
             //    there can be situations where the notify hit occures and the client hits the url in the same time and vice versa!
             //    we want to wait that other proccess has send all sales confirmations and is ending!
-            int iCurrentCartType = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "CartType", "tdWPShoppingCarts", "ShoppingCartID=" + lCartID, 0, PublicEnums.wfEnumDataSources.enDSStandardExtended);
+            int iCurrentCartType = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "CartType", "tdWPShoppingCarts", "ShoppingCartID=" + lCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // statue type 4 means payed and order is ready for sale confirmation mail
 		    if (iCurrentCartType == 4)
 		    {
@@ -430,7 +431,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                             "Es wurde ein Warenkorb via iPayment erfolgreich bezahlt, aber es konnte kein Verkaufsbeleg angelegt werden! Manuelle Prüfung nötig!",
                             "Kundennummer: " + DataMethods.gsGetDBValue(this.moPortalInfo.oClientInfo, "CustomerNumber", "tdCustomers",
                                 "CustomerID=" + this.moPortalInfo.oLogInInfo.lCustomerID.ToString(), "",
-                                PublicEnums.wfEnumDataSources.enDSStandardExtended) + " iPayment Transaktion (Vorgangsnummer): " + sIPayment_ret_trx_number + " Warenkorb-ID:" + lCartID.ToString() + " " +
+                                PublicEnums.wfEnumDataSources.wfDataSourceClient) + " iPayment Transaktion (Vorgangsnummer): " + sIPayment_ret_trx_number + " Warenkorb-ID:" + lCartID.ToString() + " " +
                             this.moPortalInfo.oClientInfo.oErrors.sErrText());
                     }
                     PageID_Success = base.oProps.get_lProp("SuccessPageID", 0);
@@ -449,7 +450,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 mCreateTask(this.moPortalInfo, false, base.oProps, 0,
                     "Zahlung fehlgeschlagen", "Kundennummer: " + DataMethods.gsGetDBValue(this.moPortalInfo.oClientInfo, "CustomerNumber", "tdCustomers",
                         "CustomerID=" + this.moPortalInfo.oLogInInfo.lCustomerID.ToString(), "",
-                        PublicEnums.wfEnumDataSources.enDSStandardExtended) + " iPayment Transaktion (Vorgangsnummer): " + sIPayment_ret_trx_number +" Warenkorb-ID:"+lCartID + " " + sRetvalMessage + " - code:" + sIPayment_ret_errorcode
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient) + " iPayment Transaktion (Vorgangsnummer): " + sIPayment_ret_trx_number +" Warenkorb-ID:"+lCartID + " " + sRetvalMessage + " - code:" + sIPayment_ret_errorcode
 					+ " - " + sIPayment_ret_fatalerror);
                 if (sIPayment_ret_errorcode.bIsNotNullOrEmpty())
                 {
@@ -500,7 +501,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			}
 			if (!string.IsNullOrEmpty(sTaskUser))
                 sLang = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "UserLanguage", "tsUsers",
-                    "UserInitials=" + DataTools.gsStr2Sql(sTaskUser), "D", PublicEnums.wfEnumDataSources.enDSRestricted);
+                    "UserInitials=" + DataTools.gsStr2Sql(sTaskUser), "D", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 			
 			if (!string.IsNullOrEmpty(sTaskUser)
 				|| iTaskTeam > 0){
@@ -534,7 +535,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			var dOrderSumGross              = decimal.Zero;
 			var dOrderSumNet                = decimal.Zero;
             var rs                          = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,ContactID,OrderSumGross,TaxSum,CurrUnit,MemoText"
-            , "tdSalesOrders", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);        
+            , "tdSalesOrders", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);        
             if (!rs.EOF)
 			{
 				sOrderNr        = rs["OrderNumber"].sValue;
@@ -574,7 +575,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 					+ "</td>" + StringFunctions.vbCrLf());
 				oPositionMailbody.bAppend("</tr>" + StringFunctions.vbCrLf());
 				rs = DataMethods.grsGetDBRecordset(oClientInfo, "PosNumber,ProductNumber,Name1,Quantity,Unit,Price,PriceS,DiscountS", "tdSalesOrderPos",
-                    "OrderID=" + lOrderID, "", "PosIndex", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                    "OrderID=" + lOrderID, "", "PosIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				while (!rs.EOF)
 				{
 					oPositionMailbody.bAppend("<tr>" + StringFunctions.vbCrLf());
@@ -607,7 +608,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
 			//replace address tags
 			rsGetValue = DataMethods.gfrsGetFastRecordset(oClientInfo, "Matchcode, Name1, Name2, PhoneNr, MobilePhone, EMail"
-            , "tdAddresses", "AddressID=" + lAddressID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+            , "tdAddresses", "AddressID=" + lAddressID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (rsGetValue.EOF)
 			{
 				mRetVal = mRetVal.Replace("$AddressMatchcode$", string.Empty);
@@ -630,7 +631,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			rsGetValue = DataMethods.gfrsGetFastRecordset(oClientInfo,
 				 "matchcode, firstname, lastname, phonenr, mobilephone, email",
 				 "tdcontacts",
-				 "contactid=" + lContactID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+				 "contactid=" + lContactID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (rsGetValue.EOF)
 			{
 				mRetVal = mRetVal.Replace("$ContactMatchcode$", string.Empty);
@@ -653,7 +654,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			rsGetValue = DataMethods.gfrsGetFastRecordset(oClientInfo,
 				"S.ShipmentCondDesc,P.ConditionDesc", 
 				"tdWPShoppingCarts SC LEFT JOIN tdShipmentConditions S ON S.ShipmentCondName = SC.ShipmentCondition LEFT JOIN tdPaymentConditions P ON P.ConditionID = SC.PaymentCondition",
-				 "SC.ShoppingCartID=" + lCartID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+				 "SC.ShoppingCartID=" + lCartID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (!rsGetValue.EOF)
 			{
 				mRetVal = mRetVal.Replace("$ShipmentConditionDesc$", rsGetValue[0].sValue);
@@ -666,11 +667,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			}
 			mRetVal = mRetVal.Replace("$CustomerNumber$", DataMethods.gsGetDBValue(
 				oClientInfo, "CustomerNumber", "tdCustomers",
-				"CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.enDSStandardExtended));
+				"CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
 			sMailSubject = sMailSubject.Replace("$CustomerNumber$", DataMethods.gsGetDBValue(
 				oClientInfo, "CustomerNumber", "tdCustomers",
-				"CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.enDSStandardExtended));
+				"CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
 			sMailSubject = StringFunctions.Replace(sMailSubject, "$OrderNumber$", sOrderNr, true);
 			sMailSubject = StringFunctions.Replace(sMailSubject, "$Matchcode$", sOrderMatchcode, true);
 			sMailSubject = StringFunctions.Replace(sMailSubject, "$CurrUnit$", sCurrUnit, true);
@@ -681,14 +682,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			if (StringFunctions.InStr(-1, mRetVal, "$AdditionalText$", false) != 0)
 			{
 					string sDescText = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "DescText", "tdWPShoppingCarts",
-                        "ShoppingCartID=" + lCartID, "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                        "ShoppingCartID=" + lCartID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					mRetVal = StringFunctions.Replace(mRetVal, "$AdditionalText$", sDescText, false);
 			}
 
 			//replace order address
 			var oSalesOrderAddress = new DynamicObject();
 			var asFieldArr = new[]{"SAName1", "SAName2", "SAStreet", "SAStreet2", "SACity", "SACountry", "SAPostalCode"};
-			rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrderAddresses", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+			rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrderAddresses", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if(!rs.EOF)
                 DynamicObjectTools.gbInit(oSalesOrderAddress, rs);
 
@@ -747,10 +748,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			}
 			// sending mail
 			sFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates",
-                "MailTemplateID=" + base.oProps.get_lProp("MailTemplateInfo", 0), "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                "MailTemplateID=" + base.oProps.get_lProp("MailTemplateInfo", 0), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (sFrom.bIsNullOrEmpty())
 				sFrom = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses",
-                    "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                    "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (sFrom.bIsNullOrEmpty())
 				sFrom = EMailAddress.GetDefaultFromEMail(oClientInfo);
 
@@ -829,9 +830,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             Recordset rs;
 
             oExt.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOrders", 
-                "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             oExt.lContactID = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSalesOrders", 
-                "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var sTo = "";
             var sCC = "";
             var sBCC = "";
@@ -858,7 +859,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 		    {// do the merging via template
                 var mRetVal = TalsaLor.Base.MailTools.MailTools.gsGetTemplateText(oClientInfo, oMailTemplateID, oExt, ref sMailSubject, ref sAttachments);
                 rs = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,OrderSumGross,TaxSum,CurrUnit,CustomerNumber", "tdSalesOrders",
-                    "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                    "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rs.EOF)
                 {
                     mRetVal = StringFunctions.Replace(mRetVal, "$OrderNumber$", rs["OrderNumber"].sValue, true);
@@ -896,7 +897,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                         + "</td>" + StringFunctions.vbCrLf());
                     oPositionMailbody.bAppend("</tr>" + StringFunctions.vbCrLf());
                     rs = DataMethods.grsGetDBRecordset(oClientInfo, "PosNumber,ProductNumber,Name1,Quantity,Unit,Price,PriceS,DiscountS", "tdSalesOrderPos",
-                        "OrderID=" + lOrderID, "", "PosIndex", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                        "OrderID=" + lOrderID, "", "PosIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!rs.EOF)
                     {
                         oPositionMailbody.bAppend("<tr>" + StringFunctions.vbCrLf());
@@ -919,7 +920,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 if (StringFunctions.InStr(-1, mRetVal, "$AdditionalText$", false) != 0)
                 {
                     string sDescText = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "DescText", "tdWPShoppingCarts",
-                        "ShoppingCartID=" + lCartID, "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                        "ShoppingCartID=" + lCartID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     mRetVal = StringFunctions.Replace(mRetVal, "$AdditionalText$", sDescText, false);
                 }
 
@@ -975,7 +976,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 }
 
                 sFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates",
-                    "MailTemplateID=" + oMailTemplateID, "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                    "MailTemplateID=" + oMailTemplateID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             // fall back for sender
             if (sFrom.bIsNullOrEmpty())
@@ -986,7 +987,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             var sTaskLetter = "";
             var sTaskType = "";
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "CreateContact,ContactDesc,ContactResult,ContactTopic,ContactType",
-                "tdMailTemplates", "MailTemplateID=" + oMailTemplateID, "", "", PublicEnums.wfEnumDataSources.enDSStandardExtended);
+                "tdMailTemplates", "MailTemplateID=" + oMailTemplateID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rs.EOF)
             {
                 if (rs["CreateContact"].bValue)

@@ -5,6 +5,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.Data;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -48,13 +49,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 // writes to, so the box may not reflect a just-saved change until that source
                 // catches up.
                 if (DataMethods.gbGetDBValue(oCInf, "NoMailReminders", "tdContacts",
-                        "ContactID=" + moPortalInfo.oLogInInfo.lContactID.ToString(), false, PublicEnums.wfEnumDataSources.Backup))
+                        "ContactID=" + moPortalInfo.oLogInInfo.lContactID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     sChecked = " checked=\"checked\"";
             }
             else if (moPortalInfo.oLogInInfo.lAddressID > 0)
             {
                 if (DataMethods.gbGetDBValue(oCInf, "NoMailReminders", "tdAddresses",
-                        "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), false, PublicEnums.wfEnumDataSources.Backup))
+                        "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     sChecked = " checked=\"checked\"";
             }
 

@@ -14,6 +14,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
     using dorrador.Sys.Main;
     using dorrador.Sys.Tools;
     using dorrador.Sys.Xml;
+    using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
     public class PayPalForm : WPElement
 	{
@@ -63,7 +64,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 lShoppingCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, 1);
                 if (lShoppingCartID != 0)
                 {
-                    lOrderID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+                    lOrderID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
             else if (lTyp == 0)
@@ -75,11 +76,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 lShoppingCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, 4);
                 if (lShoppingCartID != 0)
                 {
-                    lOrderID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+                    lOrderID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
 
-            if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "OrderID", "tdSalesOrderPayments", "OrderID=" + lOrderID + " AND PaymentCondition=" + lPCond, PublicEnums.wfEnumDataSources.COMPANY))
+            if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "OrderID", "tdSalesOrderPayments", "OrderID=" + lOrderID + " AND PaymentCondition=" + lPCond, PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 if (!mbCreatePayPalForm(lOrderID, osHTML, bCartListing, 0))
                 {
@@ -128,7 +129,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             if (lOrderID == 0 && lShoppingCartID == 0)
             {
-                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg oder Warenkorb nicht konfiguriert"), string.Empty, Sys.Data.PublicEnums.wfEnumErrorTypes.WEXCEPTION);
+                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg oder Warenkorb nicht konfiguriert"), string.Empty, Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
 
@@ -142,7 +143,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
             if (!oOrder.gbLoad(moPortalInfo.oClientInfo, lOrderID, false, !bCartListing))
             {
-                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg konnte nicht geladen werden"), "", Sys.Data.PublicEnums.wfEnumErrorTypes.WEXCEPTION);
+                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg konnte nicht geladen werden"), "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
 
@@ -569,7 +570,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	        {
 	        	ShopFunctions.gbSetCurrentShopID(moPortalInfo, lShopID);
 	        }
-  		    lSalesOrderTyp = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "SalesOrderType", "tdWPShops", "ShopID=" + lShopID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+  		    lSalesOrderTyp = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "SalesOrderType", "tdWPShops", "ShopID=" + lShopID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (gbLogActive)
             {
@@ -605,7 +606,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             if (sOrderState == "S" || sOrderState == "F")
             {
-                if (!DataMethods.gbDBExists(moPortalInfo.oClientInfo, "OrderID", "tdSalesOrders", "OrderID=" + lOrderID + " AND OrderNumber=" + DataTools.gsStr2Sql(sOrderNr) + " AND OrderType=" + lSalesOrderTyp, PublicEnums.wfEnumDataSources.COMPANY))
+                if (!DataMethods.gbDBExists(moPortalInfo.oClientInfo, "OrderID", "tdSalesOrders", "OrderID=" + lOrderID + " AND OrderNumber=" + DataTools.gsStr2Sql(sOrderNr) + " AND OrderType=" + lSalesOrderTyp, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     Toolfunctions.gbSetWebPortalParam(moPortalInfo, sExeWorking, 0);
                     return true;
@@ -615,7 +616,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 {
                     // Bezahl-Success
                     decimal cPayed = Sys.Tools.DataTypeFunctions.gcCCur(Sys.Tools.StringFunctions.Replace(Sys.Tools.StringFunctions.Replace(moPortalInfo.oRequest.Form["mc_gross"], ",", "", true), ".", ",", true));
-                    decimal cOrdSum = DataMethods.gcGetDBValue(moPortalInfo.oClientInfo, "OrderSumGross", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.COMPANY);
+                    decimal cOrdSum = DataMethods.gcGetDBValue(moPortalInfo.oClientInfo, "OrderSumGross", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (bResultIsValid && (cPayed != cOrdSum))
                     {
@@ -695,18 +696,18 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                         if (!moPortalInfo.oLogInInfo.bLoggedIn || moPortalInfo.oLogInInfo.lCustomerID == 0)
                         {
         	                // Kunde loggen, falls für portal erfordrlich
-                            int lAddressID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "AddressID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.COMPANY);
-                            int lContactID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ContactID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.COMPANY);
-        					int lCustomerID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CustomerID", "tdCustomers", "InActive=0 AND AddressID=" + lAddressID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+                            int lAddressID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "AddressID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                            int lContactID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ContactID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+        					int lCustomerID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CustomerID", "tdCustomers", "InActive=0 AND AddressID=" + lAddressID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         					LogInFunctions.gbDirectLogin(moPortalInfo, lAddressID, lContactID, lCustomerID);
         	            }
         					
         				// Check whether the SalesOrder is already saved - If so - We dont need to save this one again. We need ot skip this part since the SalesOrder would be overwritten by the shoppingcrad again
-                        lOrderID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+                        lOrderID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (lOrderID != 0)
                         {
                             // Check whether the SalesOrder is already saved with Approval-State >0  - If so - Quit, to avoid double bookings!
-                            int lApprovalState = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderState", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+                            int lApprovalState = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OrderState", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (lApprovalState > 0)
                             {
                                 Toolfunctions.gbSetWebPortalParam(moPortalInfo, sExeWorking, 0);
@@ -720,7 +721,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                             lOrderID = SalesOrders.glCreateSalesOrder(moPortalInfo, false);
 
                             // dont forget to delete ID from shoppingcart when creation of order was successfull and will stay!
-                            DataMethods2.glDBDelete(moPortalInfo.oClientInfo, "tsClientValues", "ValueName='WebPortalParams_Shop_CurrentShoppingCart_1' AND ClientValue like '" + lShoppingCartID + "'", PublicEnums.wfEnumDataSources.SYSTEM);
+                            DataMethods2.glDBDelete(moPortalInfo.oClientInfo, "tsClientValues", "ValueName='WebPortalParams_Shop_CurrentShoppingCart_1' AND ClientValue like '" + lShoppingCartID + "'", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         }
 
                         if (gbLogActive)
@@ -819,7 +820,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	            var sLang = string.Empty;
     	        if (!string.IsNullOrEmpty(sMail))
     	        {
-        		    sLang = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "UserLanguage", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(sMail), "D", PublicEnums.wfEnumDataSources.SYSTEM);
+        		    sLang = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "UserLanguage", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(sMail), "D", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 	            }
 	            else
 	            {
@@ -828,7 +829,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 		        
 				sComment = Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, sComment, sLang);
 
-            	sComment = StringFunctions.Replace(sComment, "$1$", DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID, "", PublicEnums.wfEnumDataSources.COMPANY), true);
+            	sComment = StringFunctions.Replace(sComment, "$1$", DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient), true);
                 if (gbLogActive)
                 {
                     moPortalInfo.oClientInfo.LogSysEvent("Paypal: create task for user: " + sMail + " or teamid: " + lTeamID + " with desc: " + sComment);
@@ -876,7 +877,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                     if (lDocumentID != 0) sDocumentID = lDocumentID.ToString();
                 }
 
-                int lShoppingCartID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCarts", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+                int lShoppingCartID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCarts", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lShoppingCartID > 0) ShopFunctions.gAddSaleCouponDocuments(moPortalInfo, lShoppingCartID, ref sDocumentID);
 
                 //Informationsmail versenden
@@ -954,7 +955,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             Recordset rsOrder;
 
             // EMails zusammenstellen und versenden
-            rsOrder = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,OrderSumGross,TaxSum,CurrUnit", "tdSalesOrders", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.COMPANY);
+            rsOrder = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,OrderSumGross,TaxSum,CurrUnit", "tdSalesOrders", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rsOrder.EOF)
             {
                 sOrderNumber = rsOrder["OrderNumber"].sValue;
@@ -1012,9 +1013,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
 
             // MailFrom finden
-            sMailFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + oProps.get_lProp("MailTemplateInfo", 0), "", PublicEnums.wfEnumDataSources.COMPANY);
+            sMailFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + oProps.get_lProp("MailTemplateInfo", 0), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sMailFrom.bIsNullOrEmpty())
-                sMailFrom = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.COMPANY);
+                sMailFrom = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sMailFrom.bIsNullOrEmpty())
                 sMailFrom = EMailAddress.GetDefaultFromEMail(oClientInfo);
 
@@ -1029,12 +1030,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         {
             Recordset rsDBRecordset2;
             FastRecordset frsDBRecordset;
-            int lAddressId = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
-            int lContactId = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
-            int lCustomerId = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+            int lAddressId = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            int lContactId = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            int lCustomerId = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // General Order Values
-            rsDBRecordset2 = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,OrderSumGross,TaxSum,CurrUnit", "tdSalesOrders", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.COMPANY);
+            rsDBRecordset2 = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,Matchcode,CustomerID,AddressID,OrderSumGross,TaxSum,CurrUnit", "tdSalesOrders", "OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rsDBRecordset2.EOF)
             {
                 sText = StringFunctions.Replace(sText, "$OrderNumber$", rsDBRecordset2["OrderNumber"].sValue, true);
@@ -1051,7 +1052,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
 
             // Address Data
-            frsDBRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "Matchcode, Name1, Name2, PhoneNr, MobilePhone, EMail", "tdAddresses", "AddressID=" + lAddressId, "", "", PublicEnums.wfEnumDataSources.COMPANY);
+            frsDBRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "Matchcode, Name1, Name2, PhoneNr, MobilePhone, EMail", "tdAddresses", "AddressID=" + lAddressId, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (frsDBRecordset.EOF)
             {
                 sText = sText.Replace("$AddressMatchcode$", string.Empty);
@@ -1072,7 +1073,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
 
             // Contact Data
-            frsDBRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "matchcode, firstname, lastname, phonenr, mobilephone, email", "tdcontacts", "contactID=" + lContactId, "", "", PublicEnums.wfEnumDataSources.COMPANY);
+            frsDBRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "matchcode, firstname, lastname, phonenr, mobilephone, email", "tdcontacts", "contactID=" + lContactId, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (frsDBRecordset.EOF)
             {
                 sText = sText.Replace("$ContactMatchcode$", string.Empty);
@@ -1092,12 +1093,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
 
             // Customer Data
-            sText = sText.Replace("$CustomerNumber$", DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lCustomerId, "", PublicEnums.wfEnumDataSources.COMPANY));
+            sText = sText.Replace("$CustomerNumber$", DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lCustomerId, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
             // Payment and Shipment Techniques
             if (sText.Contains("$ShipmentConditionDesc$") || sText.Contains("$PaymentConditionDesc$"))
             {
-                frsDBRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "S.ShipmentCondDesc,P.ConditionDesc", "tdWPShoppingCarts SC LEFT JOIN tdShipmentConditions S ON S.ShipmentCondName = SC.ShipmentCondition LEFT JOIN tdPaymentConditions P ON P.ConditionID = SC.PaymentCondition", "SC.OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.COMPANY);
+                frsDBRecordset = DataMethods.gfrsGetFastRecordset(oClientInfo, "S.ShipmentCondDesc,P.ConditionDesc", "tdWPShoppingCarts SC LEFT JOIN tdShipmentConditions S ON S.ShipmentCondName = SC.ShipmentCondition LEFT JOIN tdPaymentConditions P ON P.ConditionID = SC.PaymentCondition", "SC.OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!frsDBRecordset.EOF)
                 {
                     sText = sText.Replace("$ShipmentConditionDesc$", frsDBRecordset[0].sValue);
@@ -1126,7 +1127,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 pPositions.bAppend("<td>" + XmlFunctions.gsXMLEncode(Dictionary.gsTranslate(oClientInfo, "G-Preis")) + "</td>" + StringFunctions.vbCrLf());
                 pPositions.bAppend("</tr>" + StringFunctions.vbCrLf());
 
-                rsDBRecordset2 = DataMethods.grsGetDBRecordset(oClientInfo, "PosNumber,ProductNumber,Name1,Quantity,Unit,Price,PriceS,DiscountS", "tdSalesOrderPos", "OrderID=" + lOrderID, "", "PosIndex", PublicEnums.wfEnumDataSources.COMPANY);
+                rsDBRecordset2 = DataMethods.grsGetDBRecordset(oClientInfo, "PosNumber,ProductNumber,Name1,Quantity,Unit,Price,PriceS,DiscountS", "tdSalesOrderPos", "OrderID=" + lOrderID, "", "PosIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rsDBRecordset2.EOF)
                 {
                     pPositions.bAppend("<tr>" + StringFunctions.vbCrLf());
@@ -1157,9 +1158,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             int lTemplateID;
             ClientInfo oClientInfo = oPortalInfo.oClientInfo;
             Recordset rsBLO;
-            int lAddressId = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
-            int lContactId = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
-            int lCustomerId = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.COMPANY);
+            int lAddressId = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            int lContactId = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            int lCustomerId = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + lOrderID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             string sTo = string.Empty;
             string sCC = string.Empty;
@@ -1248,7 +1249,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
 
                 // MailFrom finden
-                sMailFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + lTemplateID, "", PublicEnums.wfEnumDataSources.COMPANY);
+                sMailFrom = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + lTemplateID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             if (sMailFrom.bIsNullOrEmpty())
@@ -1261,7 +1262,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             string sToDoSource = string.Empty;
             int lMailID = 0;
 
-            rsBLO = DataMethods.grsGetDBRecordset(oClientInfo, "CreateContact,ContactDesc,ContactResult,ContactTopic,ContactType", "tdMailTemplates", "MailTemplateID=" + lTemplateID, "", "", PublicEnums.wfEnumDataSources.COMPANY);
+            rsBLO = DataMethods.grsGetDBRecordset(oClientInfo, "CreateContact,ContactDesc,ContactResult,ContactTopic,ContactType", "tdMailTemplates", "MailTemplateID=" + lTemplateID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rsBLO.EOF)
             {
                 if (rsBLO["CreateContact"].bValue)

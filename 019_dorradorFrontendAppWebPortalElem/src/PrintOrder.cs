@@ -30,7 +30,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop;
                         int lReferencedShoppingCartID = WebPortal.Shop.ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, WebPortal.Shop.ShoppingCartFunctions.Enum.ShoppingCartState.OrderCompleted);
                         if (lReferencedShoppingCartID != 0) {
                             lOrderID = DAT.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lReferencedShoppingCartID.ToString(),
-                                0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         }
 
                         break;
@@ -59,7 +59,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop;
             }
             sUrl = sWebPageRoot + "/ie50/system/batchprint/order_download_direct.aspx?ClientID=" + moPortalInfo.oClientInfo.sClientID + "&OrderID=" + lOrderID.ToString() 
                 + "&OrderNumber=" + DAT.gsGetDBValue(moPortalInfo.oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "",
-                                                     dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary) + "&OrderType=Sales";
+                                                     dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + "&OrderType=Sales";
             if (lSmartReportID > 0) {
                 sUrl += "&FormID=SR" + lSmartReportID.ToString();
             } else if (lFormID != 0) {

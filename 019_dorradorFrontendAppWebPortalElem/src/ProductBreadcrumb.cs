@@ -44,7 +44,7 @@ public class ProductBreadcrumb : Base.WPElement {
         }
 
         msStartCatalogTree = DAT.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + mlStartCatalogID.ToString(),
-                                             "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                             "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         oFRS = null;
         sWhere = "pcp.ProductID = " + lProductID.ToString();
         if (mlStartCatalogID > 0) {
@@ -56,14 +56,14 @@ public class ProductBreadcrumb : Base.WPElement {
                                             "tdProductCatalogProducts pcp " +
                                             " INNER JOIN tdProductCatalogs pc ON pcp.CatalogID=pc.CatalogID ",
                                             sWhere + " AND pcp.CatalogID = " + UT.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID").ToString(),
-                                            "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                            "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         if (oFRS == null||oFRS.EOF) {
             oFRS = DAT.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "pcp.CatalogID",
                                             "tdProductCatalogProducts pcp " +
                                             " INNER JOIN tdProductCatalogs pc ON pcp.CatalogID=pc.CatalogID ",
-                                            sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                            sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
 
@@ -128,7 +128,7 @@ public class ProductBreadcrumb : Base.WPElement {
                                      "tdProductCatalogs pc" +
                                      " LEFT JOIN tdProductCatalogDesc pcd ON pc.CatalogID=pcd.CatalogID AND pcd.Language=" +
                                      DATTOOL.gsStr2Sql(moPortalInfo.sLanguage),
-                                     "pc.CatalogID=" + lCatalogID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                     "pc.CatalogID=" + lCatalogID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (oFRS.EOF) {
             return "";
         }
@@ -149,7 +149,7 @@ public class ProductBreadcrumb : Base.WPElement {
             }
 
             lParentCatalogID = DAT.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogs", sWhere, 0,
-                                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         } else {
             lParentCatalogID = 0;
         }

@@ -24,18 +24,18 @@ public class ProductBundleCalculator : Base.WPElement {
         string sInputId = string.Empty;
         int lProductID = 0;
         if (lFormInputElementID > 0) {
-            sInputId = DAT.gsGetDBValue(moPortalInfo.oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lFormInputElementID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
-            lProductID = DAT.glGetDBValue(moPortalInfo.oClientInfo, "ProductID", "tdWPShoppingCartPos", "PosID=" + UT.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID").ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+            sInputId = DAT.gsGetDBValue(moPortalInfo.oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lFormInputElementID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            lProductID = DAT.glGetDBValue(moPortalInfo.oClientInfo, "ProductID", "tdWPShoppingCartPos", "PosID=" + UT.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID").ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         } else {
             lProductID = UT.glGetWebPortalParam(moPortalInfo, "ProductID");
-            sInputId = DAT.gsGetDBValue(moPortalInfo.oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lAddToCartElementID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary) + "_Input";
+            sInputId = DAT.gsGetDBValue(moPortalInfo.oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lAddToCartElementID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + "_Input";
         }
 
         if (lProductID == 0 || string.IsNullOrEmpty(sInputId)) {
             return true;
         }
 
-        decimal bundleQuantity = DAT.gcGetDBValue(moPortalInfo.oClientInfo, "SalesBundleQuantity", "tdProducts", "ProductID=" + lProductID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+        decimal bundleQuantity = DAT.gcGetDBValue(moPortalInfo.oClientInfo, "SalesBundleQuantity", "tdProducts", "ProductID=" + lProductID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (bundleQuantity == decimal.Zero)
             return true;
 

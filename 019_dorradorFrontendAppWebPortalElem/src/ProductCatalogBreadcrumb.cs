@@ -34,7 +34,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop {
             mbUL = oProps.get_bProp("DrawAsUL");
 
             msStartCatalogTree = DAT.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs",
-                                                  "CatalogID=" + mlStartCatalogID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                                  "CatalogID=" + mlStartCatalogID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (mbUL) {
                 osHTML.bAppend("<ul");
             } else {
@@ -96,7 +96,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop {
                                          "tdProductCatalogs pc" +
                                          " LEFT JOIN tdProductCatalogDesc pcd ON pc.CatalogID=pcd.CatalogID AND pcd.Language=" +
                                          DATTOOL.gsStr2Sql(moPortalInfo.sLanguage),
-                                         "pc.CatalogID=" + lCatalogID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                         "pc.CatalogID=" + lCatalogID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (oFRS.EOF) {
                 return "";
             }
@@ -114,7 +114,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop {
                                             DATTOOL.gsStr2Sql(StringFunctions.Left(sCatalogTree, sCatalogTree.Length - 5)));
 
                 lParentCatalogID = DAT.glGetDBValue(moPortalInfo.oClientInfo, "CatalogID", "tdProductCatalogs", sWhere, 0,
-                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Primary);
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             } else {
                 lParentCatalogID = 0;
             }

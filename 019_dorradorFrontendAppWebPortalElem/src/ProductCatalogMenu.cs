@@ -5,6 +5,7 @@ using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Xml;
 using dorrador.FrontendApp.WebPortal.Shop;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 
@@ -36,7 +37,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if (!bReadProps()) return false;
 
             // Aktuell gültige Freigaberegel holen
-            bool bUseProductApprovals = DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "UseApprovals", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), false, PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+            bool bUseProductApprovals = DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "UseApprovals", "tdWPPortals", "PortalID=" + moPortalInfo.lPortalID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             // Each ...Ext property overrides the older property of the same role, and an empty
@@ -86,7 +87,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             string sCatalogTree = string.Empty;
             if (lCatalogID != 0)
-                sCatalogTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+                sCatalogTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sCatalogApprovalClause = string.Empty;
             string sApprovalClause2 = string.Empty;
             if (bUseProductApprovals)
@@ -184,12 +185,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             // Titel am Katalog suchen
             sClause = "CatalogID=" + lCatalogID.ToString() + " AND Language=" + DataTools.gsStr2Sql(moPortalInfo.sLanguage);
-            sCatalogDesc = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogDesc", "tdProductCatalogDesc", sClause, "", PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+            sCatalogDesc = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogDesc", "tdProductCatalogDesc", sClause, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Falls back to the language-neutral description when no text exists for the portal
             // language.
-            if (sCatalogDesc.bIsNullOrEmpty()) sCatalogDesc = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+            if (sCatalogDesc.bIsNullOrEmpty()) sCatalogDesc = DataMethods.gsGetDBValue(oClientInfo, "CatalogDesc", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Zugeordnete Portalseite, falls vorhanden
-            lPortPageIDForCatalog = DataMethods.glGetDBValue(oClientInfo, "PageID", "tdProductCatalogWPPages", "PortalID=" + lPortalID.ToString() + " AND CatalogID=" + lCatalogID.ToString(), 0, PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+            lPortPageIDForCatalog = DataMethods.glGetDBValue(oClientInfo, "PageID", "tdProductCatalogWPPages", "PortalID=" + lPortalID.ToString() + " AND CatalogID=" + lCatalogID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // A page assigned to this catalogue for this portal wins over the element's
             // LinkPageID. With neither set, the anchor gets no href.
@@ -204,9 +205,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             else if (lShowTitle == 2)
             {
                 if (lPortPageIDForCatalog != 0)
-                    sTitle = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + lPortPageIDForCatalog.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), string.Empty, PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+                    sTitle = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + lPortPageIDForCatalog.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else
-                    sTitle = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + lPageID.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), string.Empty, PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+                    sTitle = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextContentLong", "tdWPPageTexts", "PageID=" + lPageID.ToString() + " AND LanguageID=" + moPortalInfo.sLanguage.gs2Sql(), string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             }
 
@@ -245,8 +246,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             string sPageCatalogTree = "";
             string sCurrentCatalogTree = "";
-            sPageCatalogTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseEntireEntity);
-            if (lCurrentCatalogID != 0) sCurrentCatalogTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCurrentCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+            sPageCatalogTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            if (lCurrentCatalogID != 0) sCurrentCatalogTree = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCurrentCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (bActive) bShowSub = true;
             else if (sPageCatalogTree.bIsNotNullOrEmpty() && sPageCatalogTree == StringFunctions.Left(sCurrentCatalogTree, StringFunctions.Len(sPageCatalogTree))) bShowSub = true;
@@ -333,7 +334,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // Permissions refer to the template customer. A product is visible if it requires no
             // permission, or if it has an approval for that customer or for that customer's group.
             int lTemplateCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
-            string CustomerGroup = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lTemplateCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+            string CustomerGroup = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lTemplateCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sWhere = "((tdWebshopProducts.RequiresPermission = 0) OR (tdWebshopProducts.RequiresPermission = -1 AND ";
             sWhere += "((tdWebshopProducts.ProductID IN (SELECT CA.ProductID from tdWebShopProductApprovals CA WHERE CA.ProductID = tdWebshopProducts.ProductID AND (CA.CustomerID = " + lTemplateCustomerID.ToString() + " OR CA.CustomerGroupName = " + CustomerGroup.gs2Sql() + "))))))"; //>6.10 Kundengruppenzuordnung hinzugefügt
 
@@ -350,7 +351,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             {
                 // Berechtigung am Artikel auf Template.Kunde beziehen
                 int lTemplateCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
-                string sCustomerGroup = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lTemplateCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfUseEntireEntity);
+                string sCustomerGroup = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lTemplateCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sProductApprovalClause = "((tdWebshopProducts.RequiresPermission = 0) OR (tdWebshopProducts.RequiresPermission = -1 AND ";
                 sProductApprovalClause += "((tdWebshopProducts.ProductID IN (SELECT CA.ProductID from tdWebShopProductApprovals CA WITH (NOLOCK)  WHERE CA.ProductID = tdWebshopProducts.ProductID AND (CA.CustomerID = " + lTemplateCustomerID.ToString() + " OR CA.CustomerGroupName = " + sCustomerGroup.gs2Sql() + " ))))))";
             }

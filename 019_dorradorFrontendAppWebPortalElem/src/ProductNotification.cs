@@ -5,6 +5,7 @@ using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
@@ -42,7 +43,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if (oProps.get_bProp("WithVariants", false)) intVarID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID");
             // A variant that does not belong to the product falls back to 0, so the form never
             // posts a mismatched pair.
-            if (intVarID > 0 && !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "ProductID=" + intProID.ToString() + " AND VariantID=" + intVarID.ToString(), PublicEnums.wfEnumDataSources.DataSourceWFDB)) intVarID = 0;
+            if (intVarID > 0 && !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "ProductID=" + intProID.ToString() + " AND VariantID=" + intVarID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) intVarID = 0;
             string wpFormatContainer = oProps.get_sProp("WPFormatContainer", "");
             // Each format value prefers the WP-prefixed property and falls back to the older Class
             // property only when it is empty.
@@ -110,9 +111,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if (oProps.get_bProp("PrefillEMailFromLoggedInUser", false) && moPortalInfo.oLogInInfo.bLoggedIn)
             {
                 if (moPortalInfo.oLogInInfo.lContactID > 0)
-                    sEMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts", "ContactID=" + moPortalInfo.oLogInInfo.lContactID.ToString(), "", PublicEnums.wfEnumDataSources.DataSourceWFDB);
+                    sEMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts", "ContactID=" + moPortalInfo.oLogInInfo.lContactID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else
-                    sEMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.DataSourceWFDB);
+                    sEMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             osHTML.bAppend("<input type=\"email\" name=\"EMailAddress\" autocomplete=\"off\"");
@@ -220,7 +221,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // The address is cut to 80 characters before checking and storing.
             strMail = StringFunctions.Left(moPortalInfo.oRequest.Params.Get("EMailAddress"), 80);
             // Only active products that are listed in a web shop can be subscribed to.
-            if (intProID == 0 || !DataMethods.gbDBExists(oClientInfo, "p.ProductID", "tdProducts p INNER JOIN tdWebshopProducts wsp ON wsp.ProductID=p.ProductID", "p.ProductID=" + intProID.ToString() + " AND p.InActive=0", PublicEnums.wfEnumDataSources.DataSourceWFDB))
+            if (intProID == 0 || !DataMethods.gbDBExists(oClientInfo, "p.ProductID", "tdProducts p INNER JOIN tdWebshopProducts wsp ON wsp.ProductID=p.ProductID", "p.ProductID=" + intProID.ToString() + " AND p.InActive=0", PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oClientInfo.oErrors.bAdd(gsGetShortText("ProductError"));
                 return false;
@@ -237,7 +238,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 intVarID = DataTypeFunctions.glCInt(moPortalInfo.oRequest.Params.Get("VariantID"));
             // The posted variant is checked again against the product, as the request can carry
             // any value.
-            if (intVarID > 0 && !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "ProductID=" + intProID.ToString() + " AND VariantID=" + intVarID.ToString(), PublicEnums.wfEnumDataSources.DataSourceWFDB)) intVarID = 0;
+            if (intVarID > 0 && !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "ProductID=" + intProID.ToString() + " AND VariantID=" + intVarID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) intVarID = 0;
 
             var queryParams = new QueryParams();
             queryParams.AddParam("ProductID", intProID);
@@ -260,7 +261,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 _sTable: "tdWPProductNotifications",
                 _sWhere: where,
                 _oParams: queryParams,
-                _eDataSource: PublicEnums.wfEnumDataSources.DataSourceWFDB))
+                _eDataSource: PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 string fields = "LanguageID=@LanguageID";
                 // Account fields are overwritten only for logged-in visitors, so an anonymous

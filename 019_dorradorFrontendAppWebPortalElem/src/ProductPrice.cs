@@ -5,6 +5,7 @@ using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using dorrador.FrontendApp.WebPortal.Shop;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -55,19 +56,19 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if (labelTag.bIsNullOrEmpty()) labelTag = moPortalInfo.sLabelTag;
 
             int intShopID = ShopFunctions.glGetCurrentShopID(moPortalInfo);
-            int intPriceListID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OldPriceListID", "tdWPShops", "ShopID=" + intShopID.ToString(), 0, PublicEnums.wfEnumDataSources.DataSourceWFDB);
+            int intPriceListID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "OldPriceListID", "tdWPShops", "ShopID=" + intShopID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             int intProID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
             int intVarID = 0;
             if (withVariants)
                 intVarID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID");
-            if (intVarID > 0 && !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "ProductID=" + intProID.ToString() + " AND VariantID=" + intVarID.ToString(), PublicEnums.wfEnumDataSources.DataSourceWFDB)) intVarID = 0;
+            if (intVarID > 0 && !DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductVariants", "ProductID=" + intProID.ToString() + " AND VariantID=" + intVarID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) intVarID = 0;
 
             int intDecimals = 2;
             if (oProps.get_bProp("UseCurrencyDecimals", false))
             {
                 var currUnit = ShoppingCartFunctions.gsGetCurrUnit(moPortalInfo);
                 if (!string.IsNullOrEmpty(currUnit))
-                    intDecimals = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CurrDecimals", "tdCurrencies", $"CurrUnit={currUnit.gs2Sql()}", 0, PublicEnums.wfEnumDataSources.DataSourceWFDB);
+                    intDecimals = DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "CurrDecimals", "tdCurrencies", $"CurrUnit={currUnit.gs2Sql()}", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             decimal dPrice, dOldPrice;

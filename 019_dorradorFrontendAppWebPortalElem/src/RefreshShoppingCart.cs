@@ -7,6 +7,7 @@ using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using dorrador.TalsaLor.Base.Attributes;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -405,7 +406,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 					sKey = sKey.Substring("attr_".Length);
 				
 					// check for shopping cart attributes
-					if (DataMethods.gbDBExists(oClientInfo,"AttributeName", "tdAttributeTargets", "AttributeName=" + sKey.gs2Sql() + " AND AttributeEntity=" + lShoppingCartEntity, PublicEnums.wfEnumDataSources.onlyBO))
+					if (DataMethods.gbDBExists(oClientInfo,"AttributeName", "tdAttributeTargets", "AttributeName=" + sKey.gs2Sql() + " AND AttributeEntity=" + lShoppingCartEntity, PublicEnums.wfEnumDataSources.wfDataSourceClient))
 					{
 						int iAttrType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + sKey.gs2Sql());
 						// checkbox
@@ -433,7 +434,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 								if (!string.IsNullOrWhiteSpace(sAttrKey))
 								{
 									// Check if Attribute exists
-									if (DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", "AttributeName=" + sAttrKey.gs2Sql() + $" AND AttributeEntity={lShoppingCartPosEntity}", PublicEnums.wfEnumDataSources.onlyBO))
+									if (DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", "AttributeName=" + sAttrKey.gs2Sql() + $" AND AttributeEntity={lShoppingCartPosEntity}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
 									{
 
 										AttributeFields.gbSetAttributeValue(moPortalInfo.oClientInfo, lShoppingCartPosEntity, iPos, sAttrKey, sFormVal.gsConvertHTML2Plain());

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using dorrador.Sys;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal;
 using dorrador.FrontendApp.WebPortal.Base;
@@ -113,13 +113,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 string sOrder = "P.ConditionDesc";
 
                 // find out if there are shop-specific payment-conditions. These would be saved in the table tdWPShopPaymentConditions
-                if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfWPCnnForm))
+                if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfDataSourceClient))
                 {
                     sTableList += " INNER JOIN tdWPShopPaymentConditions ShopC ON ShopC.ConditionID=P.ConditionID AND ShopID=" + lShopID; 
                     sOrder = "ShopC.SortIndex";
                 }
 
-                FastRecordset rs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, sFieldList, sTableList, "", "", sOrder, wfEnumDataSources.wfWPCnnForm);
+                FastRecordset rs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, sFieldList, sTableList, "", "", sOrder, wfEnumDataSources.wfDataSourceClient);
 
                 string sLink = Links.gsGetPageLink(this.moPortalInfo, this.moPage.lCurrentPageID);
 
@@ -137,10 +137,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 int lCartIDCheck = ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, 1); // find a shopping cart waiting for input
 
                 // workaround - activate the first payment condition without bank account if the cart holds one that is not allowed
-                if (lCartIDCheck > 0 && DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdWPShoppingCarts", "ShoppingCartID=" + lCartIDCheck.ToString() + " AND CartType =1", wfEnumDataSources.wfWPCnnForm))
+                if (lCartIDCheck > 0 && DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdWPShoppingCarts", "ShoppingCartID=" + lCartIDCheck.ToString() + " AND CartType =1", wfEnumDataSources.wfDataSourceClient))
                 {
                     lActivePaymentConditionID = DataMethods.glGetDBValue(moPortalInfo.oClientInfo,
-                        "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo).ToString(), 0, wfEnumDataSources.wfWPCnnForm);
+                        "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo).ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                     // When the stored condition is not in the allowed list, the first allowed
                     // condition without a bank account is saved and the page reloads so it shows
                     // as selected.
@@ -192,7 +192,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                             // A bank condition counts as selected only if payment data is stored
                             // for the cart or a continue button handles completion; otherwise the
                             // stored condition is cleared.
-                            if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdWPShoppingCartPayment", "ShoppingCartID=" + lShoppingCartID.ToString(), wfEnumDataSources.wfWPCnnForm) || bPressButton)
+                            if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdWPShoppingCartPayment", "ShoppingCartID=" + lShoppingCartID.ToString(), wfEnumDataSources.wfDataSourceClient) || bPressButton)
                                 osHTML.bAppend(" checked=\"checked\" ");
                             else
                                 DataMethods2.glDBUpdate(moPortalInfo.oClientInfo, "tdWPShoppingCarts", "PaymentCondition=NULL", "ShoppingCartID=" + lShoppingCartID.ToString());
@@ -243,7 +243,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                         oDyn = (DynamicObject)moPortalInfo.oClientInfo.oSessionCache.gvntGetValue("WebPortal", "Form", "CurrentDynValues_" + lElementID.ToString());
                         if (oDyn == null)
                         {
-                            FastRecordset rsPaymentData = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "Bank,BankIBAN,BankBIC,BankAccountOwner", "tdWPShoppingCartPayment", "tdWPShoppingCartPayment.ShoppingCartID=" + lShoppingCartID.ToString(), "", "", wfEnumDataSources.wfWPCnnForm);
+                            FastRecordset rsPaymentData = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "Bank,BankIBAN,BankBIC,BankAccountOwner", "tdWPShoppingCartPayment", "tdWPShoppingCartPayment.ShoppingCartID=" + lShoppingCartID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
                             if (!rsPaymentData.EOF)
                             {
                                 oDyn = new DynamicObject();
@@ -263,7 +263,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                         // come first.
                         if (oProps.get_bProp("InitCustomerBankData", false) && moPortalInfo.oLogInInfo.bLoggedIn && moPortalInfo.oLogInInfo.lCustomerID > 0)
                         {
-                            rsBankData = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "top 1 BankIban,BankBic,Bank,BankAccountOwner", "tdBankData", "CustomerID = " + moPortalInfo.oLogInInfo.lCustomerID.ToString(), string.Empty, "defaultBAnk, BankDataID desc", wfEnumDataSources.wfWPCnnForm);
+                            rsBankData = DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "top 1 BankIban,BankBic,Bank,BankAccountOwner", "tdBankData", "CustomerID = " + moPortalInfo.oLogInInfo.lCustomerID.ToString(), string.Empty, "defaultBAnk, BankDataID desc", wfEnumDataSources.wfDataSourceClient);
                         }
 
                         if (bShowIBAN)
@@ -451,7 +451,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                     return true;
 
                 // The -1 stands for true in HasBankAccount.
-                bool bHasBankAccount = DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdPaymentConditions C INNER JOIN tdCollectionTypes CT ON CT.CollectionTypeID=C.CollectionType", "C.ConditionID=" + lPaymentCondition.ToString() + " AND CT.HasBankAccount = -1", wfEnumDataSources.wfWPCnnForm);
+                bool bHasBankAccount = DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdPaymentConditions C INNER JOIN tdCollectionTypes CT ON CT.CollectionTypeID=C.CollectionType", "C.ConditionID=" + lPaymentCondition.ToString() + " AND CT.HasBankAccount = -1", wfEnumDataSources.wfDataSourceClient);
 
                 // Abspeichern falls angegeben:
                 moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentDynValues_" + lElementID.ToString(), oBankData);

@@ -7,17 +7,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using dorrador.Sys.Data.Schema;
-using static dorrador.Sys.Tools.APICalls;
-using static dorrador.Sys.Tools.ArrayFunctions;
 using static dorrador.Sys.Tools.BasicFunctions;
 using static dorrador.Sys.Tools.DataTypeFunctions;
-using static dorrador.Sys.Tools.EmailFunctions;
-using static dorrador.Sys.Tools.FileFunctions;
-using static dorrador.Sys.Tools.ImageFunctions;
-using static dorrador.Sys.Tools.JsonFunctions;
 using static dorrador.Sys.Tools.StringFunctions;
-using static dorrador.Sys.Tools.SystemFunctions;
 using static dorrador.Sys.Main.Dictionary;
 using static dorrador.Sys.Main.VBCompatibility;
 using static dorrador.Sys.Data.DataMethods;
@@ -101,7 +93,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if ((sCountryCode.bIsNullOrEmpty() == true))
 
                 //Kein Lieferland, dann Standardland des Webshops
-                sCountryCode = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "WebshopDefault=-1", "", wfEnumDataSources.edsVariant);
+                sCountryCode = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "WebshopDefault=-1", "", wfEnumDataSources.wfDataSourceClient);
 
             //Verfügbare Länder ermitteln
             var sClause = "";
@@ -126,7 +118,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
             sClause = sClause.gsClauseAnd("Webshop=-1");
 
-            var oRs = DataMethods.grsGetDBRecordset(oClientInfo, "CountryID,CountryDesc", "tdCountries", sClause, "", "CountryDesc", wfEnumDataSources.edsVariant);
+            var oRs = DataMethods.grsGetDBRecordset(oClientInfo, "CountryID,CountryDesc", "tdCountries", sClause, "", "CountryDesc", wfEnumDataSources.wfDataSourceClient);
 
             // Descriptions are translated for every language except "D", so the list is re-sorted
             // by the translated text and rewound before output.
@@ -201,7 +193,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShopPriceCountry", sCountryCode);
 
             //Neu berechnen - auf Basis der Loginbedingungen
-            var oRs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TypeID", "tdWPShoppingCartTypes", "TypeID<>4", "", "TypeID", wfEnumDataSources.edsVariant);
+            var oRs = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "TypeID", "tdWPShoppingCartTypes", "TypeID<>4", "", "TypeID", wfEnumDataSources.wfDataSourceClient);
             // Every cart type except TypeID 4 is re-priced, because prices depend on the delivery
             // country.
             while (!oRs.EOF)

@@ -6,17 +6,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using dorrador.Sys.Data.Schema;
-using static dorrador.Sys.Tools.APICalls;
-using static dorrador.Sys.Tools.ArrayFunctions;
 using static dorrador.Sys.Tools.BasicFunctions;
 using static dorrador.Sys.Tools.DataTypeFunctions;
-using static dorrador.Sys.Tools.EmailFunctions;
-using static dorrador.Sys.Tools.FileFunctions;
-using static dorrador.Sys.Tools.ImageFunctions;
-using static dorrador.Sys.Tools.JsonFunctions;
 using static dorrador.Sys.Tools.StringFunctions;
-using static dorrador.Sys.Tools.SystemFunctions;
 using static dorrador.Sys.Main.Dictionary;
 using static dorrador.Sys.Main.VBCompatibility;
 using static dorrador.Sys.Data.DataMethods;
@@ -93,7 +85,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 // With no group chosen yet, the active group is taken from the template customer's
                 // address country.
                 if (sCurrCountryGroup.bIsNullOrEmpty())
-                    sCurrCountryGroup = DataMethods.gsGetDBValue(oClientInfo, "c2.CountryGroup", "tdCustomers c " + "INNER JOIN tdAddresses a ON a.AddressID=c.AddressID " + "INNER JOIN tdCountries c2 ON c2.CountryID=a.Country", "c.CustomerID=" + glCStr(ProductFunctions.glGetTemplateCustomer(moPortalInfo)), "", wfEnumDataSources.edsVariant);
+                    sCurrCountryGroup = DataMethods.gsGetDBValue(oClientInfo, "c2.CountryGroup", "tdCustomers c " + "INNER JOIN tdAddresses a ON a.AddressID=c.AddressID " + "INNER JOIN tdCountries c2 ON c2.CountryID=a.Country", "c.CustomerID=" + glCStr(ProductFunctions.glGetTemplateCustomer(moPortalInfo)), "", wfEnumDataSources.wfDataSourceClient);
                 
                 if (sCountryGroup == sCurrCountryGroup)
                 {                    
@@ -156,7 +148,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             // Only an existing group name is stored; an unknown name makes the command return
             // false without changing anything.
-            if (!DataMethods.gbDBExists(moPortalInfo.oClientInfo, "CountryGroupName", "tdCountryGroups", "CountryGroupName=" + sCountryGroup.gs2Sql(), wfEnumDataSources.edsVariant))
+            if (!DataMethods.gbDBExists(moPortalInfo.oClientInfo, "CountryGroupName", "tdCountryGroups", "CountryGroupName=" + sCountryGroup.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                 return false;
 
             Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShopPriceCountryGroup", sCountryGroup);

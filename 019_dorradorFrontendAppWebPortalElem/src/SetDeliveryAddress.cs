@@ -6,26 +6,15 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using dorrador.Sys.Data.Schema;
-using static dorrador.Sys.Tools.APICalls;
-using static dorrador.Sys.Tools.ArrayFunctions;
 using static dorrador.Sys.Tools.BasicFunctions;
 using static dorrador.Sys.Tools.DataTypeFunctions;
-using static dorrador.Sys.Tools.EmailFunctions;
-using static dorrador.Sys.Tools.FileFunctions;
-using static dorrador.Sys.Tools.ImageFunctions;
-using static dorrador.Sys.Tools.JsonFunctions;
 using static dorrador.Sys.Tools.StringFunctions;
-using static dorrador.Sys.Tools.SystemFunctions;
 using static dorrador.Sys.Main.Dictionary;
 using static dorrador.Sys.Main.VBCompatibility;
 using static dorrador.Sys.Data.DataMethods;
-using XmlNode = dorrador.Sys.Xml.Dom.XmlNode;
-using XmlNodeList = dorrador.Sys.Xml.Dom.XmlNodeList;
-using XmlDocument = dorrador.Sys.Xml.Dom.XmlDocument;
 using XMLFunctions = dorrador.Sys.Main.XMLFunctions;
-using XmlAttribute = dorrador.Sys.Xml.Dom.XmlAttribute;
 using dorrador.FrontendApp.WebPortal.Shop;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -104,7 +93,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                  && DataMethods.gbDBExists(moPortalInfo.oClientInfo, "1", "tdDeliveryAddresses",
                      "AddressID=" + glCStr(moPortalInfo.oLogInInfo.lAddressID) +
                      " AND DeliveryAddressID=" + glCStr(lAddressID),
-                     PublicEnums.wfEnumDataSources.edsVariant) == false
+                     PublicEnums.wfEnumDataSources.wfDataSourceClient) == false
                  && lAddressID != moPortalInfo.oLogInInfo.lAddressID))
             {
                 moPortalInfo.oClientInfo.oErrors.bAdd(

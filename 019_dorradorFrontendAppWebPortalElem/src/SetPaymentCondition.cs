@@ -12,6 +12,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.FrontendApp.WebPortal.Elements.Forms;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -34,9 +35,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             int num = oProps.get_lProp("PaymentCondition", 0);
             string text = oProps.get_sProp("DataSource", "");
             int num2 = ShopFunctions.glGetCurrentShopID(this.moPortalInfo);
-            if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + num2.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE))
+            if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + num2.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
-                if (!DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + num2.ToString() + " AND ConditionID=" + num.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE))
+                if (!DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + num2.ToString() + " AND ConditionID=" + num.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     return true;
                 }
@@ -49,9 +50,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             List<DynamicObject> list = recordset.goDynObjectList();
             int lActivePaymentConditionID = 0;
             int num3 = ShoppingCartFunctions.glGetCurrentShoppingCart(this.moPortalInfo, ShoppingCartFunctions.CartTypeID.ShoppingCart);
-            if (num3 > 0 && DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "1", "tdWPShoppingCarts", "ShoppingCartID=" + num3.ToString() + " AND CartType =" + 1.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE))
+            if (num3 > 0 && DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "1", "tdWPShoppingCarts", "ShoppingCartID=" + num3.ToString() + " AND CartType =" + 1.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
-                lActivePaymentConditionID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + ShoppingCartFunctions.glGetCurrentShoppingCart(this.moPortalInfo).ToString(), 0, PublicEnums.wfEnumDataSources.DB_TABLE);
+                lActivePaymentConditionID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + ShoppingCartFunctions.glGetCurrentShoppingCart(this.moPortalInfo).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (list.Count > 0 && !list.Exists((DynamicObject x) => x.get_lProp("ConditionID", 0) == lActivePaymentConditionID) && list.Exists((DynamicObject x) => !x.get_bProp("HasBankAccount", false)))
                 {
                     lActivePaymentConditionID = list.Find((DynamicObject x) => !x.get_bProp("HasBankAccount", false)).get_lProp("ConditionID", 0);
@@ -115,9 +116,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if (num != 0)
             {
                 int lShopID = ShopFunctions.glGetCurrentShopID(this.moPortalInfo);
-                if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE))
+                if (DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
-                    if (!DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString() + " AND ConditionID=" + num.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE))
+                    if (!DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString() + " AND ConditionID=" + num.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         return true;
                     }
@@ -252,16 +253,16 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             int num = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
             if (num > 0)
             {
-                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerPaymentConditions", "CustomerID=" + num.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE))
+                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerPaymentConditions", "CustomerID=" + num.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
-                    flag = DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerPaymentConditions", "ConditionID=" + lPaymentCondition.ToString() + " AND CustomerID=" + num.ToString(), PublicEnums.wfEnumDataSources.DB_TABLE);
+                    flag = DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerPaymentConditions", "ConditionID=" + lPaymentCondition.ToString() + " AND CustomerID=" + num.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                 {
-                    string text = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + num.ToString(), "", PublicEnums.wfEnumDataSources.DB_TABLE);
-                    if (!string.IsNullOrEmpty(text) && DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerGroupPaymentConditions", "CustomerGroupName =" + text.gs2Sql(), PublicEnums.wfEnumDataSources.DB_TABLE))
+                    string text = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + num.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (!string.IsNullOrEmpty(text) && DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerGroupPaymentConditions", "CustomerGroupName =" + text.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
-                        flag = DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerGroupPaymentConditions", "ConditionID=" + lPaymentCondition.ToString() + " AND CustomerGroupName =" + text.gs2Sql(), PublicEnums.wfEnumDataSources.DB_TABLE);
+                        flag = DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerGroupPaymentConditions", "ConditionID=" + lPaymentCondition.ToString() + " AND CustomerGroupName =" + text.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                 }
             }

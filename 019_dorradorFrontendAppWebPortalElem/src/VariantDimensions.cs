@@ -4,6 +4,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Shop;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 {
@@ -40,12 +41,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             int lPreisElementID = base.oProps.get_lProp("PreisElementID", 0);
             string sPreisElementName = "";
             if (lPreisElementID > 0)
-                sPreisElementName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lPreisElementID, "", PublicEnums.wfEnumDataSources.wfExtended);
+                sPreisElementName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lPreisElementID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             int lProductImageID = base.oProps.get_lProp("ProductImageID", 0);
             string sProductImageName = "";
             if (lProductImageID > 0)
-                sProductImageName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lProductImageID, "", PublicEnums.wfEnumDataSources.wfExtended);
+                sProductImageName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lProductImageID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             string sandelTexteRootElementName = base.oProps.get_sProp("UpdatePanelElements", "");
 
@@ -60,7 +61,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                                                       "pd.ProductID=" + lProductID + " AND d.Mandetory=-1  AND d.IsExpired=0 ",
                                                       "",
                                                       "pd.OrderIndex",
-                                                      PublicEnums.wfEnumDataSources.wfExtended);
+                                                      PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // A product with no mandatory dimensions produces no markup and no script.
             if (rsTemp.EOF) return true;
@@ -97,7 +98,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                                                              "ProductID=" + lProductID,
                                                              "",
                                                              "",
-                                                             PublicEnums.wfEnumDataSources.wfExtended);
+                                                             PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rsTemp.EOF)
             {
@@ -109,7 +110,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                                                                           "DimensionID=" + lDimensionID + " AND IsExpired=0 ",
                                                                           "",
                                                                           "OrderIndex",
-                                                                          PublicEnums.wfEnumDataSources.wfExtended);
+                                                                          PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // A dimension without any non-expired value is skipped entirely. The counter i
                 // only counts dimensions that get rendered, so the select IDs stay consecutive
@@ -237,7 +238,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             sRetCols =  DataTools.gsClauseAnd(sRetCols, "dc.DimensionID=" + lDimensionID + " AND dc.DimensionValueID=" + lValueID);
 
             Boolean bRet = DataMethods.gbDBExists(oClientInfo, "pv.VariantID", sTableName, sRetCols,
-                                                    PublicEnums.wfEnumDataSources.wfExtended);
+                                                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return bRet;
         }
     }

@@ -5,6 +5,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Shop;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop
@@ -42,22 +43,22 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             int lProductImageID = base.oProps.get_lProp("ProductImageID", 0);
             string sProductImageName = "";
             if (lProductImageID > 0)
-                sProductImageName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lProductImageID, "", PublicEnums.wfEnumDataSources.wfExtended);
+                sProductImageName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lProductImageID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             int lPreisElementID = base.oProps.get_lProp("PreisElementID", 0);
             string sPreisElementName = "";
             if (lPreisElementID > 0)
-                sPreisElementName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lPreisElementID, "", PublicEnums.wfEnumDataSources.wfExtended);
+                sPreisElementName = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lPreisElementID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             int lDivPriceNotZero = base.oProps.get_lProp("DivPriceNotZero", 0);
             string sDivPriceNotZero = "";
             if (lDivPriceNotZero > 0)
-                sDivPriceNotZero = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lDivPriceNotZero, "", PublicEnums.wfEnumDataSources.wfExtended); ;
+                sDivPriceNotZero = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lDivPriceNotZero, "", PublicEnums.wfEnumDataSources.wfDataSourceClient); ;
 
             int lDivPriceIsZero = base.oProps.get_lProp("DivPriceIsZero", 0);
             string sDivPriceIsZero = "";
             if (lDivPriceIsZero > 0)
-                sDivPriceIsZero = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lDivPriceIsZero, "", PublicEnums.wfEnumDataSources.wfExtended); ;
+                sDivPriceIsZero = DataMethods.gsGetDBValue(oClientInfo, "ElementName", "tdWPElements", "ElementID=" + lDivPriceIsZero, "", PublicEnums.wfEnumDataSources.wfDataSourceClient); ;
 
             string sandelTexteRootElementName = base.oProps.get_sProp("UpdatePanelElements", "");
 
@@ -81,7 +82,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                                                       "pd.ProductID=" + lProductID + " AND d.Mandetory=-1  AND d.IsExpired=0 ",
                                                       "",
                                                       "pd.OrderIndex",
-                                                      PublicEnums.wfEnumDataSources.wfExtended);
+                                                      PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // keine Dimensionsauswahl vorhanden
             if (rsTemp.EOF) 
@@ -156,7 +157,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                                                                  "ProductID=" + lProductID,
                                                                  "",
                                                                  "",
-                                                                 PublicEnums.wfEnumDataSources.wfExtended);
+                                                                 PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rsTemp.EOF)
                 {
                     lDimensionID = rsTemp[0].lValue;
@@ -167,7 +168,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                                                                "DimensionID=" + lDimensionID + " AND IsExpired=0 ",
                                                                "",
                                                                "OrderIndex",
-                                                               PublicEnums.wfEnumDataSources.wfExtended);
+                                                               PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (!rsValues.EOF)
                     {
@@ -291,7 +292,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             sRetCols =  DataTools.gsClauseAnd(sRetCols, "dc.DimensionID=" + lDimensionID + " AND dc.DimensionValueID=" + lValueID);
 
             Boolean bRet = DataMethods.gbDBExists(oClientInfo, "pv.VariantID", sTableName, sRetCols,
-                                                        PublicEnums.wfEnumDataSources.wfExtended);
+                                                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return bRet;
         }
     }

@@ -129,7 +129,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             DateTime dtMin = DateTime.Now.AddMinutes(-lCacheTime);
 
             //Cache löschen, wenn nicht mehr gültig 
-            DateTime dtLastCall = DataMethods.gdtGetDBValuePQ(oClientInfo, "EntryDate", "tsTempWPCache", sSQLCustomer, oQueryParams, new DateTime(0), PublicEnums.wfEnumDataSources.AllowAll);
+            DateTime dtLastCall = DataMethods.gdtGetDBValuePQ(oClientInfo, "EntryDate", "tsTempWPCache", sSQLCustomer, oQueryParams, new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (DataTypeFunctions.gbDate(dtLastCall))
             {
 
@@ -142,7 +142,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 else
                 {
                     //ist noch gültig
-                    FastRecordset frsCache = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "CacheHTML,HeaderScripts,BodyEndScripts", "tsTempWPCache", sSQLCustomer, oQueryParams, "", "", PublicEnums.wfEnumDataSources.AllowAll);
+                    FastRecordset frsCache = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "CacheHTML,HeaderScripts,BodyEndScripts", "tsTempWPCache", sSQLCustomer, oQueryParams, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     // If the row exists but cannot be read, nothing is written and true is still
                     // returned; the children are not redrawn.
                     if (frsCache.EOF == false)
@@ -342,7 +342,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             }
             catch (Exception oException)
             {
-                moPortalInfo.oClientInfo.LogSysEvent("Fehler bei Ermittlung des Kundenfelds bei Cache-Container (" + lCustomerCacheField.ToString() + "): " + oException.Message, wfEnumEventLogEntryTypes.Error);
+                moPortalInfo.oClientInfo.LogSysEvent("Fehler bei Ermittlung des Kundenfelds bei Cache-Container (" + lCustomerCacheField.ToString() + "): " + oException.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return sReturn;

@@ -9,6 +9,7 @@ using dorrador.Sys.Main.CacheManagement;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.Communication;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
 {
@@ -342,7 +343,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
         private void mGetCMSAccount(ClientInfo oClientInfo, string sPasswordToken, ref int lCMSAccount, ref int lAccountType)
         {
             string sFilter = "PasswordResetToken = " + sPasswordToken.gs2Sql() + " AND (PasswordResetTokenValidTo IS NULL OR PasswordResetTokenValidTo >= " + DataTools.gsDateTime2Sql(DateTime.Now) + ")";
-            Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "CMSAccount,CMSAccountType", "tdCMSUsersPassword", sFilter, "", "", PublicEnums.wfEnumDataSources.EnumDBCache);
+            Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "CMSAccount,CMSAccountType", "tdCMSUsersPassword", sFilter, "", "", PublicEnums.wfEnumDataSources.wfDataSourceCache);
             if (rsData.EOF == false)
             {
                 lCMSAccount = rsData["CMSAccount"].lValue;

@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
@@ -27,12 +28,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             if (string.IsNullOrEmpty(sEMail)) return true; // nix zu tun
 
             // tdcontact holen
-            FastRecordset rds = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "AddressID, ContactID", "tdContacts", "EMail=" + sEMail.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.Online);
+            FastRecordset rds = DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo, "AddressID, ContactID", "tdContacts", "EMail=" + sEMail.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             int lMailSequenceID = 5; // Newsletter-Sequenz
             if (!rds.EOF) 
             {
                 // prüfen ob schon vorhanden
-                if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdMailSequenceAddressAssignments", "AddressID=" + rds[0].lValue.ToString() + " AND ContactID=" + rds[1].lValue.ToString() + " AND MailSequenceID=" + lMailSequenceID.ToString(), PublicEnums.wfEnumDataSources.Online)) return true; // schon vorhanden
+                if (DataMethods.gbDBExists(moPortalInfo.oClientInfo, "*", "tdMailSequenceAddressAssignments", "AddressID=" + rds[0].lValue.ToString() + " AND ContactID=" + rds[1].lValue.ToString() + " AND MailSequenceID=" + lMailSequenceID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) return true; // schon vorhanden
 
                 // wenn nicht, neuen Eintrag erstellen
                 string sSQL;

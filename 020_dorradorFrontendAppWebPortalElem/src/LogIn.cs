@@ -7,6 +7,7 @@ using dorrador.FrontendApp.WebPortal;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using dorrador.FrontendApp.WebPortal.Elements.Forms;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
 {
@@ -488,7 +489,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             String sInactiveCustomerGroups = oProps.get_sProp("InactiveCustomerGroups", "");
             if (bLoginWasSuccessful && sInactiveCustomerGroups.Length > 0 && moPortalInfo.oLogInInfo.lCustomerID !=0)
             {
-                String sCustomerGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + moPortalInfo.oLogInInfo.lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.SourceLive);
+                String sCustomerGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + moPortalInfo.oLogInInfo.lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (StringFunctions.InStr(-1, ";" + sInactiveCustomerGroups + ";", ";" + sCustomerGroup + ";", true) > 0)
                 {
                     //Fehler
@@ -501,7 +502,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             String sAllowedCustomerGroups = oProps.get_sProp("AllowedCustomerGroups", "");
             if (bLoginWasSuccessful && sAllowedCustomerGroups.Length > 0 && moPortalInfo.oLogInInfo.lCustomerID != 0)
             {
-                String sCustomerGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + moPortalInfo.oLogInInfo.lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.SourceLive);
+                String sCustomerGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + moPortalInfo.oLogInInfo.lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (StringFunctions.InStr(-1, ";" + sAllowedCustomerGroups + ";", ";" + sCustomerGroup + ";", true) < 1)
                 {
                     //Fehler
@@ -515,7 +516,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             String sInactiveRepresentativeGroups = oProps.get_sProp("InactiveRepresentativeGroups", "");
             if (bLoginWasSuccessful && sInactiveRepresentativeGroups.Length > 0 && moPortalInfo.oLogInInfo.lRepresentativeID != 0)
             {
-                String sRepresentativeGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + moPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", PublicEnums.wfEnumDataSources.SourceLive);
+                String sRepresentativeGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + moPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (StringFunctions.InStr(-1, ";" + sInactiveRepresentativeGroups + ";", ";" + sRepresentativeGroup + ";", true) > 0)
                 {
                     //Fehler
@@ -528,7 +529,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             String sAllowedRepresentativeGroups = oProps.get_sProp("AllowedRepresentativeGroups", "");
             if (bLoginWasSuccessful && sAllowedRepresentativeGroups.Length > 0 && moPortalInfo.oLogInInfo.lRepresentativeID != 0)
             {
-                String sRepresentativeGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + moPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", PublicEnums.wfEnumDataSources.SourceLive);
+                String sRepresentativeGroup = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + moPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (StringFunctions.InStr(-1, ";" + sAllowedRepresentativeGroups + ";", ";" + sRepresentativeGroup + ";", true) < 1)
                 {
                     //Fehler
@@ -616,9 +617,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
         sContactLang = "";
 
         if (lContactID != 0)
-            sContactLang = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Language", "tdContacts", "ContactID=" + lContactID.ToString(), "", PublicEnums.wfEnumDataSources.SourceLive);
+            sContactLang = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Language", "tdContacts", "ContactID=" + lContactID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (sContactLang.bIsNullOrEmpty())
-            sContactLang = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Language", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.SourceLive);
+            sContactLang = DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Language", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (sContactLang.bIsNullOrEmpty())
             return;

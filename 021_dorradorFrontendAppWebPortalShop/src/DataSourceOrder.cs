@@ -2,6 +2,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -61,7 +62,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     // 109 sorts by price ascending and 110 descending, both from the shop's order
                     // price list; with no price list the sort is cleared.
                     int lShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
-                    int lPriceListID = DataMethods.glGetDBValue(oClientInfo, "OrderPriceList", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                    int lPriceListID = DataMethods.glGetDBValue(oClientInfo, "OrderPriceList", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lPriceListID == 0)
                         oParams.set_Prop("OrderField", "");
                     else

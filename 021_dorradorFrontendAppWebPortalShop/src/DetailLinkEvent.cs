@@ -2,6 +2,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -33,7 +34,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                         // If the position no longer exists the lookup falls back to 0, so the link
                         // then points to ProductID 0.
                         lPosID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdWPShoppingCartPos", 
-                            "PosID=" + DataTypeFunctions.glCInt(sID).ToString(), 0, PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                            "PosID=" + DataTypeFunctions.glCInt(sID).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         oParams.set_Prop("Name", "ProductID");
                         oParams.set_Prop("ID", lPosID);
                     }

@@ -4,6 +4,7 @@ using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
 using System.Web;
 using dorrador.FrontendApp.WebPortal.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -30,7 +31,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (lProductID == 0)
             {
                 if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPPages P INNER JOIN tdWPLogValues LV ON P.LogValueID = LV.LogValueID",
-                    "LV.EntityName='Products' AND P.PageID=" + lPageID.ToString(), PublicEnums.wfEnumDataSources.ecDataSourceWorkflow))
+                    "LV.EntityName='Products' AND P.PageID=" + lPageID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     lProductID = Toolfunctions.glGetWebPortalParam(oPortalInfo, "ProductID");
 
@@ -51,7 +52,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (lCustomerID > 0)
             {
                 string sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup",
-                    "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                    "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The approval filter matches on the template customer, the customer's group, the
                 // logged-in representative, or the representative's group, all joined with OR.
                 sCondSQLCustomers = "CA.CustomerID=" + lCustomerID.ToString() + " OR CA.CustomerGroupName=" + sCustomerGroup.gs2Sql();
@@ -59,7 +60,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (oPortalInfo.oLogInInfo.lRepresentativeID > 0)
             {
                 string sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup",
-                    "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                    "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sCondSQLCustomers = sCondSQLCustomers.gsClauseOr("CA.RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString() +
                     " OR CA.RepresentativeGroupName=" + sRepresentativeGroup.gs2Sql());
             }
@@ -90,12 +91,12 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     "inner join tdWebShopProducts on tdWebShopProducts .ProductID= tdproducts.ProductID"; 
 
             bool bExists = DataMethods.gbDBExists(oPortalInfo.oClientInfo, "tdProducts.ProductID",
-                sTables, sCondition, PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                sTables, sCondition, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!bExists)
             {
                 int lHttpCode = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ErrorPageNotFound",
-                    "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                    "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Wenn Seite auf nicht gefunden ist andere Seite angezeigt werden soll
                 if (lHttpCode != 0 && !bDirectCallOnNoDatasource)
@@ -105,7 +106,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 else
                 {
                     lHttpCode = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartPage",
-                        "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.ecDataSourceWorkflow);
+                        "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lHttpCode == 0)
                         return;
                 }

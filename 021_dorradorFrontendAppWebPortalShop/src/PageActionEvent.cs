@@ -2,6 +2,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -29,7 +30,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                         var iShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
                         // Falls back to 0 when the shop has no row in tdWPShops, which acts like
                         // ClearCatalog.
-                        var iCatalogID = DataMethods.glGetDBValue(oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.Lokal);
+                        var iCatalogID = DataMethods.glGetDBValue(oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         Toolfunctions.gbSetWebPortalParam(oPortalInfo, "CurrentCatalogID", iCatalogID);
                         mResetSearch(oPortalInfo);
                     }

@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop {
     public class ProductFunctions {
@@ -83,7 +84,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                         // For a custom data source the stored SQL is read and, when it does not
                         // mention tdProducts, its first space-separated word is taken as the
                         // products table. An empty first word keeps tdProducts.
-                        String sSQL = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "DBTables", "tdWPDataSources", "DataSourceName=" + DataTools.gsStr2Sql(sDataSource), "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                        String sSQL = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "DBTables", "tdWPDataSources", "DataSourceName=" + DataTools.gsStr2Sql(sDataSource), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         Int32 PosIndividualFilter = StringFunctions.InStr(-1, sSQL, "tdProducts", false);
                         if (PosIndividualFilter == 0)
                         {
@@ -156,7 +157,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                     // "3;7;12".
                     if (Extensions.bIsNullOrEmpty(sCheckFieldIDList))
                     {
-                        FastRecordset rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "FieldID", "tdWPSearchProductFields", "", "", "FieldID", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                        FastRecordset rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "FieldID", "tdWPSearchProductFields", "", "", "FieldID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (! (rs.EOF))
                         {
                             if (Extensions.bIsNotNullOrEmpty(sCheckFieldIDList))
@@ -185,7 +186,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                             Int32 x = (arrCheckFieldIDs.Length - 1);
                             for (Int32 i = 0; i <= x; i++)
                             {
-                                sWPClause = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "FieldSQL", "tdWPSearchProductFields", "FieldID=" + DataTypeFunctions.glCInt(arrCheckFieldIDs[i]), "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                                sWPClause = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "FieldSQL", "tdWPSearchProductFields", "FieldID=" + DataTypeFunctions.glCInt(arrCheckFieldIDs[i]), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (Extensions.bIsNotNullOrEmpty(sWPClause))
                                 {
                                     sWPClause = Toolfunctions.gsReplaceWPParams(oPortalInfo, sWPClause);
@@ -282,20 +283,20 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 Boolean bShowNoSubCatalogs;
                 //Berechtigungssuche - Kategoriesuche inkl Unterkategorien
 
-                bShowNoSubCatalogs = !DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "ShowNoSubCatalogsStart", "tdWPShops", "ShopID=" + iShopID, false, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                bShowNoSubCatalogs = !DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "ShowNoSubCatalogsStart", "tdWPShops", "ShopID=" + iShopID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // A search always uses the start catalog tree with subcatalogs, whatever the shop
                 // setting says.
                 if (Extensions.bIsNotNullOrEmpty(sSearch))
                     bShowNoSubCatalogs = true;
 
-                Int32 lStartCatalog = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                Int32 lStartCatalog = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (bShowNoSubCatalogs)
                 {
                     // With no start catalog the tree pattern is just "%", which matches products
                     // in any catalog.
                     if (lStartCatalog != 0)
-                        sShopCatalogTree = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lStartCatalog, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                        sShopCatalogTree = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lStartCatalog, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     sShopCatalogTree += "%";
                     // With WebShopSearchWithoutCatalog set, the start-catalog tree branch adds no
                     // catalog filter at all.
@@ -315,18 +316,18 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 // The variable holds ShowSubCatalogs despite its name: true means the catalog's
                 // whole subtree is included. Type 4 always takes the subtree.
                 if (lCurrentProductSearchCatalogType != 4) // nicht nur diese kategorie
-                    bShowNoSubCatalogs = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "ShowSubCatalogs", "tdWPShops", "ShopID=" + iShopID, false, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    bShowNoSubCatalogs = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "ShowSubCatalogs", "tdWPShops", "ShopID=" + iShopID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else
                     bShowNoSubCatalogs = true;
 
                 // Catalog 0 falls back to the shop's start catalog unless searching without a
                 // catalog is allowed.
                 if (lCatalogID == 0 && GeneralProperties.gbGetGeneralProperty(oPortalInfo.oClientInfo, "WebShopSearchWithoutCatalog") == false)
-                    lCatalogID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    lCatalogID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (bShowNoSubCatalogs)
                 {
-                    String sShopCatalogTree = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    String sShopCatalogTree = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // CatalogTree is a path prefix, so "tree%" matches the catalog and all
                     // subcatalogs below it. If the catalog has no tree, only direct assignments
                     // count.
@@ -366,7 +367,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             if (StringFunctions.LCase(StringFunctions.Right(sClauseName, 9)) == "hottopics")
                 sClause = DataTools.gsClauseAnd(sClause, "HotTopic=-1");
 
-            if (DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "UseApprovals", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, false, PublicEnums.wfEnumDataSources.DB_RecordSet))
+            if (DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "UseApprovals", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 Int32 lCustomer = glGetTemplateCustomer(oPortalInfo);
                 // With approvals on and neither customer nor representative, the method returns
@@ -379,7 +380,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 String sCustomerGroup = string.Empty;
                 if (lCustomer > 0)
                 {
-                    sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", string.Format("CustomerID={0}", lCustomer), "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", string.Format("CustomerID={0}", lCustomer), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Approvals match the customer or the customer's group; a representative adds
                     // its own ID and group as further OR terms.
                     lCustomersQuery = string.Format("CA.CustomerID={0} OR CA.CustomerGroupName={1}", lCustomer, Extensions.gs2Sql(sCustomerGroup));
@@ -388,7 +389,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 String sRepresentativeGroup = string.Empty;
                 if (oPortalInfo.oLogInInfo.lRepresentativeID > 0)
                 {
-                    sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     lCustomersQuery = Extensions.gsClauseOr(lCustomersQuery, "CA.RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID + " OR CA.RepresentativeGroupName=" + Extensions.gs2Sql(sRepresentativeGroup));
                 }
 
@@ -471,7 +472,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             Decimal cPrice;
 
             // Wenn nur 'Produkt ohne Varianten' gewählt ist
-            if ((lVariantID > 0) && (DataMethods.glGetDBValue(oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.DB_RecordSet) == 0))
+            if ((lVariantID > 0) && (DataMethods.glGetDBValue(oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient) == 0))
                 lVariantID = 0;
 
             
@@ -490,7 +491,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 // cache uses the same key.
                 String sWhere = "ProductID=" + lProductID + " AND CustomerID=" + lCustomerID + " AND VariantID=" + lVariantID + " AND Unit " + DataTools.gsStr2SqlClause(sUnit) + " AND Quantity=" + Extensions.gs2Sql(cQuantity);
                 dOldDate = DateTime.Now.AddMinutes(-lPriceCacheTime);
-                frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "EntryDate,Price", "tsTempWPCachePrice", sWhere, "", "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "EntryDate,Price", "tsTempWPCachePrice", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (! frs.EOF)
                     dEntryDate = frs[0].dtValue;
                 if (DataTypeFunctions.gbDate(dEntryDate))
@@ -506,7 +507,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
 
             cPrice = dorrador.TalsaLor.Sales.Prices.SalesPrices.gcGetProductPrice(oPortalInfo.oClientInfo, lCustomerID, lProductID, cQuantity, lVariantID, sUnit);
 
-            Decimal cProductPriceUnit = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "PriceUnit", "tdProducts", "ProductID=" + lProductID, 0m, PublicEnums.wfEnumDataSources.DB_RecordSet);
+            Decimal cProductPriceUnit = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "PriceUnit", "tdProducts", "ProductID=" + lProductID, 0m, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Price units 0 and 1 leave the price as is; a price unit of 100 turns a price of 250
             // into 2.5 per unit.
             if (cProductPriceUnit != 0m & cProductPriceUnit != 1m)
@@ -580,7 +581,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             // is the inverse of gbNetPrices.
             cPrice = dorrador.TalsaLor.Sales.Prices.SalesPrices.gcGetPriceListProductPrice(oPortalInfo.oClientInfo, lProductID, 1, sCurrUnit, !bPriceWithTax, DateTime.Now, lTaxKey, ref lTaxItemType, string.Empty, lPriceList, 0, lVariantID);
 
-            Decimal cProductPriceUnit = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "PriceUnit", "tdProducts", "ProductID=" + lProductID, 0m, PublicEnums.wfEnumDataSources.DB_RecordSet);
+            Decimal cProductPriceUnit = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "PriceUnit", "tdProducts", "ProductID=" + lProductID, 0m, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (cProductPriceUnit != 0m & cProductPriceUnit != 1m)
                 cPrice = cPrice / cProductPriceUnit;
 
@@ -633,7 +634,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
 
                 String sWhere = "ProductID=" + lProductID + " AND CustomerID=" + lCustomerID + " AND VariantID=" + lVariantID + " AND Unit " + DataTools.gsStr2SqlClause(sUnit) + " AND Quantity=" + Extensions.gs2Sql(cQuantity);
                 dOldDate = DateTime.Now.AddMinutes(-lPriceCacheTime);
-                frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "EntryDate,Discount", "tsTempWPCacheDiscount", sWhere, "", "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "EntryDate,Discount", "tsTempWPCacheDiscount", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (! frs.EOF)
                     dEntryDate = frs[0].dtValue;
                 if (DataTypeFunctions.gbDate(dEntryDate))
@@ -647,7 +648,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
 
             // Products without GetsDiscount get 0, which handlers can still change and which is
             // then cached.
-            bGetsDiscount = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "GetsDiscount", "tdProducts", "ProductID=" + lProductID, false, PublicEnums.wfEnumDataSources.DB_RecordSet);
+            bGetsDiscount = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "GetsDiscount", "tdProducts", "ProductID=" + lProductID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (bGetsDiscount)
                 cDiscount = dorrador.TalsaLor.Sales.Prices.SalesPrices.gcGetProductDiscount(oPortalInfo.oClientInfo, lCustomerID, lProductID, cQuantity, DateTime.Today, ref dummy, sUnit, lVariantID);
 
@@ -685,16 +686,16 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             // Fallback order: web description in the language, web description, Name1 in the
             // language, Name1. The first non-empty one wins.
             if (Extensions.bIsNullOrEmpty(sDesc))
-                sDesc = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguage), "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                sDesc = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguage), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (Extensions.bIsNullOrEmpty(sDesc))
-                sDesc = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                sDesc = DataMethods.gsGetDBValue(oClientInfo, "WebDescription", "tdWebShopProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (Extensions.bIsNullOrEmpty(sDesc))
-                sDesc = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguage), "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                sDesc = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdProductDesc", "ProductID=" + lProductID + " AND Language=" + DataTools.gsStr2Sql(sLanguage), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (Extensions.bIsNullOrEmpty(sDesc))
-                sDesc = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                sDesc = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Name1", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return sDesc;
         }
@@ -703,7 +704,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
         public static String gsGetProductUnit(PortalInfo oPortalInfo, Int32 lProductID)
         {
             // The sales unit, or the base unit when the sales unit is NULL.
-            String sDATA = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "ISNULL(SalesUnit,BaseUnit)", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+            String sDATA = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "ISNULL(SalesUnit,BaseUnit)", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return sDATA;
         }
         
@@ -714,7 +715,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             Int32 lVariantID = 0;
             // Builds a filter such as "4-17_5-22" from each dimension's default value, in
             // recordset order, to find the matching variant.
-            FastRecordset rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "DimensionID, DefaultValueID", "tdProductDimensions", "DefaultValueID IS NOT NULL AND ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+            FastRecordset rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "DimensionID, DefaultValueID", "tdProductDimensions", "DefaultValueID IS NOT NULL AND ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             String sFilter = string.Empty;
             while (!(rs.EOF))
@@ -772,28 +773,28 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
 
                 if (string.IsNullOrEmpty(sPriceCountry) && lAddressID > 0)
                 {
-                    sPriceCountry = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    sPriceCountry = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 if (Extensions.bIsNotNullOrEmpty(sPriceCountry))
-                    lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + DataTools.gsStr2Sql(sPriceCountry), "", PublicEnums.wfEnumDataSources.DB_RecordSet));
+                    lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + DataTools.gsStr2Sql(sPriceCountry), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
             }
 
             if (lCustomerID == 0)
             {
                 String sPriceCountryGroup = Toolfunctions.gsGetWebPortalParam(oPortalInfo, "ShopPriceCountryGroup");
                 if (Extensions.bIsNotNullOrEmpty(sPriceCountryGroup))
-                    lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DefaultCustomer", "tdCountryGroups", "CountryGroupName=" + DataTools.gsStr2Sql(sPriceCountryGroup), "", PublicEnums.wfEnumDataSources.DB_RecordSet));
+                    lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DefaultCustomer", "tdCountryGroups", "CountryGroupName=" + DataTools.gsStr2Sql(sPriceCountryGroup), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
             }
 
             if (lCustomerID == 0)
             {
                 Int32 lShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
                 if (lShopID != 0)
-                    lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "TemplateCustomer", "tdWPShops", "ShopID=" + lShopID, "", PublicEnums.wfEnumDataSources.DB_RecordSet));
+                    lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "TemplateCustomer", "tdWPShops", "ShopID=" + lShopID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
             }
 
             if (lCustomerID == 0)
-                lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oPortalInfo.oClientInfo.oClientProperties.lDivisionNr, "", PublicEnums.wfEnumDataSources.DB_RecordSet));
+                lCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oPortalInfo.oClientInfo.oClientProperties.lDivisionNr, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
             if (lCustomerID == 0)
                 lCustomerID = GeneralProperties.glGetGeneralPropertyCache(oPortalInfo.oClientInfo, "WebportalShop_TemplateCustomer");
             if (lCustomerID == 0)
@@ -822,9 +823,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 Int32 lShoppingCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(oPortalInfo);
                 if (lShoppingCartID != 0)
                 {
-                    lDeliveryAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "DeliveryAddressID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    lDeliveryAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "DeliveryAddressID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lDeliveryAddressID != 0)
-                        sDeliveryCountry = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lDeliveryAddressID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                        sDeliveryCountry = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lDeliveryAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 // "EMPTY" is stored in the session so the cart lookup is not repeated. It makes
                 // taxation come from the customer record instead of the delivery country, for the
@@ -837,8 +838,8 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             sTaxEUCountry = "";
             if (sDeliveryCountry == "EMPTY")
             {
-                lTaxStatus = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "Taxation", "tdCustomers", "CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.DB_RecordSet));
-                sTaxEUCountry = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "TaxEUCountry", "tdCustomers", "CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                lTaxStatus = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "Taxation", "tdCustomers", "CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
+                sTaxEUCountry = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "TaxEUCountry", "tdCustomers", "CustomerID=" + lCustomerID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else
             {
@@ -894,9 +895,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             Int32 lDivisionNr = 0;
             Boolean bStockProductionDivision = GeneralProperties.gbGetGeneralProperty(oClientInfo, "WebportalShop_ProductStockDivision");
             Int32 iShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
-            Int32 lWarehouseID = DataMethods.glGetDBValueCache(oClientInfo, "WarehouseID", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.DB_RecordSet);
+            Int32 lWarehouseID = DataMethods.glGetDBValueCache(oClientInfo, "WarehouseID", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-            frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "p.StockNotification, p.ProcurementTime, pt.IsStock, pt.IsCombination", "tdProducts p INNER JOIN tdProductTypes pt ON p.ProductType=pt.ProductTypeID", "p.ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+            frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "p.StockNotification, p.ProcurementTime, pt.IsStock, pt.IsCombination", "tdProducts p INNER JOIN tdProductTypes pt ON p.ProductType=pt.ProductTypeID", "p.ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (frs.EOF)
                 return false;
@@ -906,7 +907,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             if (bStockProductionDivision)
             {
                 if (iShopID != 0)
-                    lDivisionNr = DataMethods.glGetDBValueCache(oClientInfo, "DivisionNr", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    lDivisionNr = DataMethods.glGetDBValueCache(oClientInfo, "DivisionNr", "tdWPShops", "ShopID=" + iShopID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             cStockNotification = frs[0].cValue;
@@ -966,7 +967,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 cStock -= DataMethods.gcGetDBValue(oClientInfo, "SUM(PP.Quantity)",
                     "tdProductPlanning PP INNER JOIN tdSalesOrderPos OP ON OP.OrderPosID = PP.OrderPosID AND PP.PlanningType = 0",
                     "PP.ProductID=" + lProductID + " AND PP.VariantID=" + lVariantID + " AND OP.WarehouseID=" + lWarehouseID + " AND PP.Quantity > 0",
-                    decimal.Zero, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                    decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if (cStock < 0) cStock = 0;
             return cStock;
@@ -993,7 +994,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
 
             rsCombination = DataMethods.gfrsGetFastRecordset(oClientInfo, "pc.SubProductID, pc.VariantID, pc.BaseQuantity, pt.IsStock, pt.IsCombination, p.BaseDecimals", "tdProductCombinations pc "
                 + " INNER JOIN tdProducts p ON pc.SubProductID=p.ProductID "
-                + " INNER JOIN tdProductTypes pt ON p.ProductType=pt.ProductTypeID ", "pc.MainProductID=" + lProductID, "", "pc.PosIndex", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                + " INNER JOIN tdProductTypes pt ON p.ProductType=pt.ProductTypeID ", "pc.MainProductID=" + lProductID, "", "pc.PosIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Kombinationen werden auch verschachtelt ermittelt
             DynamicObject _with7 = new DynamicObject();
@@ -1035,7 +1036,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                     cCombinationStock = cCombinationStock / rsCombination[2].cValue;
                     // Rounding down to the part's base decimals prevents promising a partial
                     // bundle.
-                    cCombinationStock = DataTypeFunctions.gcRound(cCombinationStock, rsCombination[5].lValue, DataTypeFunctions.wfEnumRoundMode.ROUND_DOWNWARDS);
+                    cCombinationStock = DataTypeFunctions.gcRound(cCombinationStock, rsCombination[5].lValue, DataTypeFunctions.wfEnumRoundMode.wfRoundDown);
 
                     if (bFirstRun)
                     {
@@ -1077,11 +1078,11 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
             cWeight = default(Decimal);
             Decimal cCombinationWeight = default(Decimal);
 
-            frsCombination = DataMethods.gfrsGetFastRecordset(oClientInfo, "SubProductID,BaseQuantity,VariantID", "tdProductCombinations", "MainProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+            frsCombination = DataMethods.gfrsGetFastRecordset(oClientInfo, "SubProductID,BaseQuantity,VariantID", "tdProductCombinations", "MainProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (! (frsCombination.EOF))
             {
                 cCombinationWeight = 0;
-                frsProduct = DataMethods.gfrsGetFastRecordset(oClientInfo, "ProductWeight,WeightUnit,ProductType,ProductNetWeight", "tdProducts", "ProductID=" + frsCombination[0].lValue, "", "", PublicEnums.wfEnumDataSources.DB_RecordSet);
+                frsProduct = DataMethods.gfrsGetFastRecordset(oClientInfo, "ProductWeight,WeightUnit,ProductType,ProductNetWeight", "tdProducts", "ProductID=" + frsCombination[0].lValue, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 cBaseQuantity = frsCombination[1].cValue;
 
                 // Weight fallback: variant gross, variant net, product gross, product net; the
@@ -1090,9 +1091,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 {
                     if (frsCombination[2].lValue > 0)
                     {
-                        cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                        cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (cCombinationWeight == 0)
-                            cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                            cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     }
                     if (cCombinationWeight == 0)
@@ -1109,9 +1110,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 {
                     if (frsCombination[2].lValue > 0)
                     {
-                        cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                        cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (cCombinationWeight == 0)
-                            cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                            cCombinationWeight = DataMethods.gcGetDBValuePQ(oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", frsCombination[2].lValue), decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     }
                     if (cCombinationWeight == 0)
@@ -1148,7 +1149,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop {
                 QueryParams qp = new QueryParams();
                 qp.AddParam("ProductID", lProductID);
                 qp.AddParam("VariantID", lVariantID);
-                bStatus = !DataMethods.gbGetDBValuePQ(oPortalInfo.oClientInfo, "HideInWebshop", "tdProductVariants","ProductID=@ProductID AND VariantID=@VariantID",qp, false, PublicEnums.wfEnumDataSources.DB_RecordSet);
+                bStatus = !DataMethods.gbGetDBValuePQ(oPortalInfo.oClientInfo, "HideInWebshop", "tdProductVariants","ProductID=@ProductID AND VariantID=@VariantID",qp, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             return bStatus;
         }

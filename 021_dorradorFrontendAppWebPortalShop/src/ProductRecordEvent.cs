@@ -7,6 +7,7 @@ using dorrador.TalsaLor.Base.SalesOrders;
 using dorrador.TalsaLor.Base.Prices;
 using dorrador.TalsaLor.Base.ProductUnits;
 using dorrador.FrontendApp.WebPortal.Base;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -50,7 +51,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
           // A data source outside the fixed list and not prefixed "webshop" is treated as a
           // product list only when its tdWPDataSources row sets UseWebshopProductFields; otherwise
           // the record is left untouched.
-          if (DataMethods.gbGetDBValue(oClientInfo, "UseWebshopProductFields", "tdWPDataSources", "DataSourceName=" + DataTools.gsStr2Sql(sDataSource), false, (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.lkDatabase))
+          if (DataMethods.gbGetDBValue(oClientInfo, "UseWebshopProductFields", "tdWPDataSources", "DataSourceName=" + DataTools.gsStr2Sql(sDataSource), false, (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.wfDataSourceClient))
             sDataSource = "webshopproducts";
           else
             return;
@@ -111,7 +112,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       decimal cPriceWithDiscount = 0;
       decimal cPriceSWithDiscountS = 0;
 
-      FastRecordset rsOrderPos = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "Discount, DiscountS", "tdSalesOrderPos", "OrderPosID=" + lOrderPosID.ToString(), "", "", (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.lkDatabase);
+      FastRecordset rsOrderPos = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "Discount, DiscountS", "tdSalesOrderPos", "OrderPosID=" + lOrderPosID.ToString(), "", "", (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (!rsOrderPos.EOF)
       {
         decimal cDiscount = rsOrderPos[0].cValue;
@@ -327,7 +328,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       decimal cPrice, cDiscount;
 
       // get decimals for shop
-      int iPriceDecimals = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CartDecimals", "tdWPShops", "ShopID=" + ShopFunctions.glGetCurrentShopID(oPortalInfo).ToString(), 2, (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.lkDatabase);
+      int iPriceDecimals = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CartDecimals", "tdWPShops", "ShopID=" + ShopFunctions.glGetCurrentShopID(oPortalInfo).ToString(), 2, (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.wfDataSourceClient);
       cPrice = rs["Price"].cValue;
       cDiscount = rs["Discount"].cValue;
 
@@ -399,7 +400,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       string sCurrentCond;
       int lRetailCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(oPortalInfo);
 
-      sCurrentCond = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "ShipmentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + lRetailCartID.ToString(), "", (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.lkDatabase);
+      sCurrentCond = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "ShipmentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + lRetailCartID.ToString(), "", (PublicEnums.wfEnumDataSources)PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
       // The condition is compared case-insensitively with the one stored on the current cart to
       // choose the selected or the not-selected description field.

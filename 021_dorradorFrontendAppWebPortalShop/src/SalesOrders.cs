@@ -1226,7 +1226,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
                         // Each split position is rounded to two places on its own, so the split
                         // positions can differ by a cent from the original cost.
-                        dec5 = Sys.Tools.DataTypeFunctions.gcRound(dec5, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.ROUND_HALF_UP);
+                        dec5 = Sys.Tools.DataTypeFunctions.gcRound(dec5, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                         oPosition.oMember.set_Prop("Price", dec5);
                     }
                     else
@@ -1235,16 +1235,16 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
                         if (bPriceType) dec5 += Sys.Main.Tax.gcGetTaxValue2(oPortalInfo.oClientInfo, rsCartGrouped.get_Item(1).lValue, dec5, true);
 
-                        dec5 = Sys.Tools.DataTypeFunctions.gcRound(dec5, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.ROUND_HALF_UP);
+                        dec5 = Sys.Tools.DataTypeFunctions.gcRound(dec5, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                         oPosition.oMember.set_Prop("Price", dec5);
                     }
                     oPosition.oMember.set_Prop("Discount", 0);
 
 
                     if (bShipment)
-                        oPosition.oMember.set_Prop("ValuationPrice", Sys.Tools.DataTypeFunctions.gcRound(cAbVersand / 100 * cFactor, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.ROUND_HALF_UP));
+                        oPosition.oMember.set_Prop("ValuationPrice", Sys.Tools.DataTypeFunctions.gcRound(cAbVersand / 100 * cFactor, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial));
                     else if (oCart.oMember.get_cProp("PaymentValue", 0) != 0)
-                        oPosition.oMember.set_Prop("ValuationPrice", Sys.Tools.DataTypeFunctions.gcRound(cAbZahlung / 100 * cFactor, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.ROUND_HALF_UP));
+                        oPosition.oMember.set_Prop("ValuationPrice", Sys.Tools.DataTypeFunctions.gcRound(cAbZahlung / 100 * cFactor, 2, Sys.Tools.DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial));
 
                     oPosition.oMember.set_Prop("TaxKey", rsCartGrouped.get_Item(1).lValue);
 

@@ -11,7 +11,7 @@ using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.TalsaLor.Sales.Orders;
 using dorrador.TalsaLor.Sales.Coupons;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.TalsaLor.Base.ProductUnits;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
@@ -89,8 +89,8 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
         public static int glAddProductToCart(PortalInfo oPortalInfo, int lProductID, int lVariantID, decimal cQuantity, int lShoppingCartID, string sUnit, bool bForceNewPos, bool bDontCheckDependentProducts, bool bSkipRecalc, int lPageID)
         {
-            if (DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CartType", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID.ToString(), 0, wfEnumDataSources.wfWebPortalData) == 1 && lShoppingCartID > 0 &&
-                 DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID.ToString(), 0, wfEnumDataSources.wfWebPortalData) > 0)
+            if (DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CartType", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID.ToString(), 0, wfEnumDataSources.wfDataSourceClient) == 1 && lShoppingCartID > 0 &&
+                 DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lShoppingCartID.ToString(), 0, wfEnumDataSources.wfDataSourceClient) > 0)
             {
                 DataMethods2.glDBUpdate(oPortalInfo.oClientInfo, "tdWPShoppingCarts", "CartType=4", "ShoppingCartID=" + lShoppingCartID.ToString());
                 lShoppingCartID = ShoppingCartFunctions.glCreateShoppingCart(oPortalInfo, 1);
@@ -121,9 +121,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             bForceNewPos = oEvtParam.get_bProp("ForceNewPos", false);
             if (GeneralProperties.gbGetGeneralProperty(oPortalInfo.oClientInfo, "WebShop_AllowAllProductsInCart", false, 0, 0) == false)
             {
-                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdProducts P INNER JOIN tdWebShopProducts WP ON WP.ProductID = P.ProductID", "P.ProductID=" + lProductID.ToString() + " AND WP.HideProduct <> -1 AND P.InActive <> -1", wfEnumDataSources.wfWebPortalData) == false)
+                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdProducts P INNER JOIN tdWebShopProducts WP ON WP.ProductID = P.ProductID", "P.ProductID=" + lProductID.ToString() + " AND WP.HideProduct <> -1 AND P.InActive <> -1", wfEnumDataSources.wfDataSourceClient) == false)
                 {
-                    if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdCoupons C", "C.ProductID=" + lProductID.ToString(), wfEnumDataSources.wfWebPortalData) == false)
+                    if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdCoupons C", "C.ProductID=" + lProductID.ToString(), wfEnumDataSources.wfDataSourceClient) == false)
                     {
                         oPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, "Fehler beim Erstellen der Warenkorbposition"));
                         return 0;
@@ -131,7 +131,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 }
                 else
                 {
-                    if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdProductStates S INNER JOIN tdProducts P ON P.ProductState=S.StateID", "P.ProductID=" + lProductID.ToString() + " AND S.WebPortalLock =-1", wfEnumDataSources.wfWebPortalData))
+                    if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdProductStates S INNER JOIN tdProducts P ON P.ProductState=S.StateID", "P.ProductID=" + lProductID.ToString() + " AND S.WebPortalLock =-1", wfEnumDataSources.wfDataSourceClient))
                     {
                         oPortalInfo.oClientInfo.oErrors.bAdd(Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, "Dieser Artikel ist leider nicht verfügbar."));
                         return 0;
@@ -145,7 +145,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (sUnit.bIsNullOrEmpty() == false)
                 sClause = sClause.gsClauseAnd("Unit=" + sUnit.gs2Sql());
             if (bForceNewPos == false)
-                lPosID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", sClause, 0, wfEnumDataSources.wfWebPortalData);
+                lPosID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", sClause, 0, wfEnumDataSources.wfDataSourceClient);
             if (lPosID != 0)
             {
                 if (oCartPos.bLoad(oPortalInfo, lPosID) == false)
@@ -228,10 +228,10 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
         public static bool gbRemovePos(PortalInfo oPortalInfo, int lPosID)
         {
-            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString() + " AND MainPosID > 0 ", wfEnumDataSources.wfWebPortalData))
+            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString() + " AND MainPosID > 0 ", wfEnumDataSources.wfDataSourceClient))
                 return false;
             int lShoppingCartID;
-            lShoppingCartID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+            lShoppingCartID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             if (lShoppingCartID == 0)
                 return false;
 
@@ -242,7 +242,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             SysEvents.gbRaiseBeforeEventObject(oPortalInfo.oClientInfo, "WebPortal", "RemovePos", "", oEvtParams);
 
             int lCouponNumberID;
-            lCouponNumberID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CouponNumberID", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+            lCouponNumberID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CouponNumberID", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             if (lCouponNumberID != 0)
                 CouponMethods.gbResetCouponUsed(oPortalInfo.oClientInfo, lCouponNumberID);
 
@@ -260,15 +260,15 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
         private static void mResolvCombinationProductDependetProducts(ClientInfo oClientInfo, int lMainProduct, ref Recordset rsSubProducts)
         {
-            if (DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lMainProduct.ToString(), 0, wfEnumDataSources.wfWebPortalData) != mlProductTypeCombination)
+            if (DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lMainProduct.ToString(), 0, wfEnumDataSources.wfDataSourceClient) != mlProductTypeCombination)
                 return;
 
             FastRecordset rsSubs;
-            rsSubs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PC.SubProductID,PC.Quantity,PC.Unit,P.ProductType", "tdProductCombinations PC INNER JOIN tdPRoducts P ON P.ProductID=PC.SubProductID", "MainProductID=" + lMainProduct.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+            rsSubs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PC.SubProductID,PC.Quantity,PC.Unit,P.ProductType", "tdProductCombinations PC INNER JOIN tdPRoducts P ON P.ProductID=PC.SubProductID", "MainProductID=" + lMainProduct.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             while (rsSubs.EOF == false)
             {
                 FastRecordset rsSubDependents;
-                rsSubDependents = DataMethods.gfrsGetFastRecordset(oClientInfo, "SubProductID, Quantity, Unit", "tdProductProducts", "RelationType = 5 AND MainProductID=" + rsSubs[0].lValue.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+                rsSubDependents = DataMethods.gfrsGetFastRecordset(oClientInfo, "SubProductID, Quantity, Unit", "tdProductProducts", "RelationType = 5 AND MainProductID=" + rsSubs[0].lValue.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
                 while (rsSubDependents.EOF == false)
                 {
                     rsSubProducts.AddNew();
@@ -290,13 +290,13 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         public static void gRefreshDependentProducts(PortalInfo oPortalInfo, int lShoppingCartPosID, int lShoppingCartID)
         {
             int lShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
-            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPShops", "ShopID=" + lShopID.ToString() + " AND AddObligatoryProducts= -1", wfEnumDataSources.wfWebPortalData) == false)
+            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPShops", "ShopID=" + lShopID.ToString() + " AND AddObligatoryProducts= -1", wfEnumDataSources.wfDataSourceClient) == false)
                 return;
 
             Recordset rs;
             List<DynamicObject> rows;
 
-            rs = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "ShoppingCartID,PosID,MainPosID, ProductID, Quantity, Unit", "tdWPShoppingCartPos", "ShoppingCartID=" + lShoppingCartID.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+            rs = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "ShoppingCartID,PosID,MainPosID, ProductID, Quantity, Unit", "tdWPShoppingCartPos", "ShoppingCartID=" + lShoppingCartID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF)
                 return;
 
@@ -307,7 +307,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             int lProductID = pos.get_lProp("ProductID", 0);
             decimal cQuantity = pos.get_cProp("Quantity", 0m);
             Recordset rsSubProducts;
-            rsSubProducts = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "SubProductID, Quantity, Unit, IsQuantityFixed", "tdProductProducts", "RelationType = 5 AND MainProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+            rsSubProducts = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "SubProductID, Quantity, Unit, IsQuantityFixed", "tdProductProducts", "RelationType = 5 AND MainProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             mResolvCombinationProductDependetProducts(oPortalInfo.oClientInfo, lProductID, ref rsSubProducts);
             if (rsSubProducts.RecordCount == 0)
                 return;
@@ -347,14 +347,14 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
         public static bool gbRefreshPos(PortalInfo oPortalInfo, int lPosID, decimal cNewQuantity, bool bDontCheckDependentProducts)
         {
-            if (!bDontCheckDependentProducts && DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString() + " AND MainPosID > 0", wfEnumDataSources.wfWebPortalData))
+            if (!bDontCheckDependentProducts && DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString() + " AND MainPosID > 0", wfEnumDataSources.wfDataSourceClient))
                 // Kind-Posis werden über den Mutterartikel angepasst
                 return false;
 
             int lShoppingCartID;
             ShoppingCartPos oPos;
 
-            lShoppingCartID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+            lShoppingCartID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPos", "PosID=" + lPosID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             if (lShoppingCartID == 0)
                 return false;
             oPos = new ShoppingCartPos();
@@ -389,9 +389,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             lShopID = Toolfunctions.glGetWebPortalParam(oPortalInfo, "Shop_CurrentShopID");
             if (lShopID == 0)
             {
-                lShopID = DataMethods.glGetDBValuePQ(oPortalInfo.oClientInfo, "FallbackShopID", "tdWPPortals", "PortalID=@PortalID", new QueryParams("PortalID", oPortalInfo.lPortalID), 0, wfEnumDataSources.wfWebPortalData);
+                lShopID = DataMethods.glGetDBValuePQ(oPortalInfo.oClientInfo, "FallbackShopID", "tdWPPortals", "PortalID=@PortalID", new QueryParams("PortalID", oPortalInfo.lPortalID), 0, wfEnumDataSources.wfDataSourceClient);
                 if (lShopID == 0)
-                    lShopID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShopID", "tdWPShops ORDER BY ShopID", "", 0, wfEnumDataSources.wfWebPortalData);
+                    lShopID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShopID", "tdWPShops ORDER BY ShopID", "", 0, wfEnumDataSources.wfDataSourceClient);
                 if (lShopID > 0)
                     gbSetCurrentShopID(oPortalInfo, lShopID);
             }
@@ -457,7 +457,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (lShopID <= 0)
                 return sClause;
 
-            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdWebShopCatalogAssigns", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfWebPortalData) == false)
+            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdWebShopCatalogAssigns", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfDataSourceClient) == false)
                 return "";
 
             sClause += "( tdProductCatalogs.CatalogID IN (SELECT tdWebShopCatalogAssigns.CatalogID FROM tdWebShopCatalogAssigns WHERE ShopID=" + lShopID.ToString() + " AND tdWebShopCatalogAssigns.SubCatalogs=0)";
@@ -495,7 +495,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             int lShopID = glGetCurrentShopID(oPortalInfo);
             if (lShopID > 0)
             {
-                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdWPShopShipmentConditions", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfWebPortalData))
+                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdWPShopShipmentConditions", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfDataSourceClient))
                     sClause = sClause.gsClauseAnd("tdShipmentConditions.ShipmentCondName IN (SELECT ShipmentCondName from tdWPShopShipmentConditions WHERE ShopID=" + lShopID.ToString() + " )");
             }
 
@@ -509,19 +509,19 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             int lCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
             if (lCustomerID > 0)
             {
-                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShipmentCondName", "tdCustomerShipmentConditions", "CustomerID=" + lCustomerID.ToString(), wfEnumDataSources.wfWebPortalData))
+                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShipmentCondName", "tdCustomerShipmentConditions", "CustomerID=" + lCustomerID.ToString(), wfEnumDataSources.wfDataSourceClient))
                     sTables += " INNER JOIN tdCustomerShipmentConditions ON tdCustomerShipmentConditions.ShipmentCondName=tdShipmentConditions.ShipmentCondName AND CustomerID=" + lCustomerID.ToString();
                 else
                 {
-                    string sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                    string sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(sCustomerGroup))
                     {
-                        if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShipmentCondName", "tdCustomerGroupShipmentConditions", "CustomerGroupName=" + sCustomerGroup.gs2Sql(), wfEnumDataSources.wfWebPortalData))
+                        if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShipmentCondName", "tdCustomerGroupShipmentConditions", "CustomerGroupName=" + sCustomerGroup.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                             sTables += " INNER JOIN tdCustomerGroupShipmentConditions ON tdCustomerGroupShipmentConditions.ShipmentCondName=tdShipmentConditions.ShipmentCondName AND CustomerGroupName=" + sCustomerGroup.gs2Sql();
                     }
                 }
             }
-            return DataMethods.grsGetDBRecordsetCache(oPortalInfo.oClientInfo, "tdShipmentConditions.ShipmentCondName", sTables, sClause, "", "", wfEnumDataSources.wfWebPortalData);
+            return DataMethods.grsGetDBRecordsetCache(oPortalInfo.oClientInfo, "tdShipmentConditions.ShipmentCondName", sTables, sClause, "", "", wfEnumDataSources.wfDataSourceClient);
         }
 
         public static int glGetTemplateCustomerID(PortalInfo oPortalInfo, int lFixTemplateCustomerID, string sCountryID, bool bVAT)
@@ -541,22 +541,22 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (bVAT)
             {
                 if (lTemplateCustomerID == 0)
-                    lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "DefaultCustomerVATID", "tdCountries", "CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfWebPortalData));
+                    lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "DefaultCustomerVATID", "tdCountries", "CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfDataSourceClient));
                 if (lTemplateCustomerID == 0)
-                    lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "cg.DefaultCustomerVATID", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfWebPortalData));
+                    lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "cg.DefaultCustomerVATID", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfDataSourceClient));
             }
             if (lTemplateCustomerID == 0)
-                lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfWebPortalData));
+                lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfDataSourceClient));
             if (lTemplateCustomerID == 0)
-                lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "cg.DefaultCustomer", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfWebPortalData));
+                lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "cg.DefaultCustomer", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + sCountryID.gsStr2Sql(), "0", wfEnumDataSources.wfDataSourceClient));
             if ((lTemplateCustomerID == 0) && (oPortalInfo != null))
             {
                 lShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
                 if (lShopID != 0)
-                    lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "TemplateCustomer", "tdWPShops", "ShopID=" + lShopID.ToString(), "", wfEnumDataSources.wfWebPortalData));
+                    lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "TemplateCustomer", "tdWPShops", "ShopID=" + lShopID.ToString(), "", wfEnumDataSources.wfDataSourceClient));
             }
             if (lTemplateCustomerID == 0)
-                lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), "", wfEnumDataSources.wfWebPortalData));
+                lTemplateCustomerID = DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), "", wfEnumDataSources.wfDataSourceClient));
             if (lTemplateCustomerID == 0)
                 lTemplateCustomerID = GeneralProperties.glGetGeneralPropertyCache(oClientInfo, "Template_WebShopCustomer", 0);
             return lTemplateCustomerID;
@@ -568,25 +568,25 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
             string sTables = "tdPaymentConditions LEFT JOIN tdCollectionTypes CT ON CT.CollectionTypeID=tdPaymentConditions.CollectionType ";
             int lShopID = glGetCurrentShopID(oPortalInfo);
-            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfWebPortalData))
+            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "*", "tdWPShopPaymentConditions", "ShopID=" + lShopID.ToString(), wfEnumDataSources.wfDataSourceClient))
                 sTables += " INNER JOIN tdWPShopPaymentConditions ShopC ON ShopC.ConditionID=tdPaymentConditions.ConditionID AND ShopC.ShopID=" + lShopID.ToString();
             if (lCustomerID > 0)
             {
-                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerPaymentConditions", "CustomerID=" + lCustomerID.ToString(), wfEnumDataSources.wfWebPortalData))
+                if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerPaymentConditions", "CustomerID=" + lCustomerID.ToString(), wfEnumDataSources.wfDataSourceClient))
                     sTables += " INNER JOIN tdCustomerPaymentConditions ON tdCustomerPaymentConditions.ConditionID=tdPaymentConditions.ConditionID AND CustomerID= " + lCustomerID.ToString();
                 else
                 {
-                    string sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                    string sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                     if (string.IsNullOrEmpty(sCustomerGroup) == false)
                     {
-                        if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerGroupPaymentConditions", "CustomerGroupName =" + sCustomerGroup.gs2Sql(), wfEnumDataSources.wfWebPortalData))
+                        if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ConditionID", "tdCustomerGroupPaymentConditions", "CustomerGroupName =" + sCustomerGroup.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                         {
                             sTables += " INNER JOIN tdCustomerGroupPaymentConditions ON tdCustomerGroupPaymentConditions.ConditionID=tdPaymentConditions.ConditionID AND CustomerGroupName =" + sCustomerGroup.gs2Sql();
                         }
                     }
                 }
             }
-            return DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "tdPaymentConditions.ConditionID, CT.HasBankAccount", sTables, "", "", "", wfEnumDataSources.wfWebPortalData);
+            return DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "tdPaymentConditions.ConditionID, CT.HasBankAccount", sTables, "", "", "", wfEnumDataSources.wfDataSourceClient);
         }
 
         public static string gsGetCatalogApprovalClause(PortalInfo oPortalInfo)
@@ -599,14 +599,14 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             string sCustomerGroup = string.Empty;
             if (lCustomerID > 0)
             {
-                sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                 sClause = "CA.CustomerID=" + lCustomerID.ToString() + " OR CA.CustomerGroupName=" + sCustomerGroup.gs2Sql();
             }
 
             string sRepresentativeGroup = string.Empty;
             if (oPortalInfo.oLogInInfo.lRepresentativeID > 0)
             {
-                sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                 sClause = sClause.gsClauseOr("CA.RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString() + " OR CA.RepresentativeGroupName=" + sRepresentativeGroup.gs2Sql());
             }
 
@@ -668,7 +668,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             lCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(oPortalInfo);
             if (lCartID == 0)
                 return false;
-            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPayment", "ShoppingCartID=" + lCartID.ToString(), wfEnumDataSources.wfWebPortalData) == false)
+            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPayment", "ShoppingCartID=" + lCartID.ToString(), wfEnumDataSources.wfDataSourceClient) == false)
             {
                 string sSql;
                 sSql = "INSERT INTO tdWPShoppingCartPayment(ShoppingCartID) VALUES (" + lCartID.ToString() + ") ";
@@ -695,7 +695,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             lCartID = ShoppingCartFunctions.glGetCurrentShoppingCart(oPortalInfo);
             if (lCartID == 0)
                 return false;
-            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPayment", "ShoppingCartID=" + lCartID.ToString(), wfEnumDataSources.wfWebPortalData) == false)
+            if (DataMethods.gbDBExists(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCartPayment", "ShoppingCartID=" + lCartID.ToString(), wfEnumDataSources.wfDataSourceClient) == false)
             {
                 string sSql;
                 sSql = "INSERT INTO tdWPShoppingCartPayment(ShoppingCartID) VALUES (" + lCartID.ToString() + ") ";
@@ -727,7 +727,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             sPostalCode = string.Empty;
 
             int lShopID = glGetCurrentShopID(oPortalInfo);
-            if (DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "NoShipmentCondAdr", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfWebPortalData))
+            if (DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "NoShipmentCondAdr", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfDataSourceClient))
             {
                 int lAddrSource = 0;
                 ShoppingCart oCart;
@@ -743,11 +743,11 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 {
                     int lCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
                     if (lCustomerID != 0)
-                        lAddrSource = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                        lAddrSource = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                 }
                 if (lAddrSource != 0)
                 {
-                    var rs = DataMethods.gfrsGetFastRecordsetCachePQ(oPortalInfo.oClientInfo, "Country,PostalCode", "tdAddresses", "AddressID=@AddressID", new QueryParams("AddressID", lAddrSource), "", "", wfEnumDataSources.wfWebPortalData);
+                    var rs = DataMethods.gfrsGetFastRecordsetCachePQ(oPortalInfo.oClientInfo, "Country,PostalCode", "tdAddresses", "AddressID=@AddressID", new QueryParams("AddressID", lAddrSource), "", "", wfEnumDataSources.wfDataSourceClient);
                     if (!rs.EOF)
                     {
                         sCountry = rs[0].sValue;
@@ -801,7 +801,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             }
 
             if (Base.Toolfunctions.glGetWebPortalParam(oPortalInfo, "ShopOrderCustomer") > 0)
-                lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + Base.Toolfunctions.glGetWebPortalParam(oPortalInfo, "ShopOrderCustomer").ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + Base.Toolfunctions.glGetWebPortalParam(oPortalInfo, "ShopOrderCustomer").ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             if (lAddressID == 0)
                 lAddressID = oCart.oMember.get_lProp("DeliveryAddressID", 0);
             if (lAddressID == 0)
@@ -811,12 +811,12 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             {
                 int lCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
                 if (lCustomerID != 0)
-                    lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                    lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             }
 
-            if (DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CalculationBase", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondName.gsStr2Sql(), 0, wfEnumDataSources.wfWebPortalData) == 1)
+            if (DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "CalculationBase", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondName.gsStr2Sql(), 0, wfEnumDataSources.wfDataSourceClient) == 1)
                 bCalculationBase = true;
-            sCountryID = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+            sCountryID = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
 
             bool bCalcWithVAT;
             bool bIncludesVAT;
@@ -848,7 +848,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 bool bNoShippingCost = false;
                 try
                 {
-                    bNoShippingCost = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "NoShipmentCosts", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfWebPortalData);
+                    bNoShippingCost = DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "NoShipmentCosts", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfDataSourceClient);
                 }
                 catch { }
 
@@ -882,7 +882,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     cExemptAmountTo = gcConvertPriceToCartCurrUnit(oPortalInfo, cExemptAmountTo, sCurrUnit);
                 decimal cCouponSumNet = 0m;
                 decimal cCouponSumTax = 0m;
-                if (!DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "IgnoreCouponForShippingCost", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfWebPortalData))
+                if (!DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "IgnoreCouponForShippingCost", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfDataSourceClient))
                 {
                     cCouponSumNet = -DataTypeFunctions.gcCCur(Base.Toolfunctions.gsGetWebPortalParam(oPortalInfo, "tmpCouponSumNet"));
                     cCouponSumTax = cCouponSumNet + -DataTypeFunctions.gcCCur(Base.Toolfunctions.gsGetWebPortalParam(oPortalInfo, "tmpCouponTax"));
@@ -959,9 +959,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
             int lTaxationType;
             if (bShipment)
-                lTaxationType = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShipmentTaxitionType", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                lTaxationType = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShipmentTaxitionType", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             else
-                lTaxationType = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "PaymentTaxitionType", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                lTaxationType = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "PaymentTaxitionType", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             switch (lTaxationType)
             {
@@ -1001,8 +1001,8 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
             decimal cPrice2;
             string sGroup = "TaxKey";
-            Recordset rc = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, sSql + ",TaxKey", "tdWPShoppingCartPos", "ShoppingCartID=" + oCart.oMember.get_lProp("ShoppingCartID", 0).ToString() + " AND NoOrderPos=0", sGroup, sGroup, wfEnumDataSources.wfWebPortalData);
-            decimal cSum = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, sSql, "tdWPShoppingCartPos", "ShoppingCartID=" + oCart.oMember.get_lProp("ShoppingCartID", 0).ToString() + " AND NoOrderPos=0", 0m, wfEnumDataSources.wfWebPortalData);
+            Recordset rc = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, sSql + ",TaxKey", "tdWPShoppingCartPos", "ShoppingCartID=" + oCart.oMember.get_lProp("ShoppingCartID", 0).ToString() + " AND NoOrderPos=0", sGroup, sGroup, wfEnumDataSources.wfDataSourceClient);
+            decimal cSum = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, sSql, "tdWPShoppingCartPos", "ShoppingCartID=" + oCart.oMember.get_lProp("ShoppingCartID", 0).ToString() + " AND NoOrderPos=0", 0m, wfEnumDataSources.wfDataSourceClient);
             if (cSum == 0m)
                 return 0m;
 
@@ -1052,11 +1052,11 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             {
                 int lCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
                 if (lCustomerID != 0)
-                    lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                    lAddressID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             }
 
-            sCountry = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", wfEnumDataSources.wfWebPortalData);
-            rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "PriceType,Price,CurrUnit,AddPercent", "tdPaymentConditionCountries", "ConditionID=" + lConditionID.ToString() + " AND CountryID=" + sCountry.gsStr2Sql(), "", "", wfEnumDataSources.wfWebPortalData);
+            sCountry = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
+            rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "PriceType,Price,CurrUnit,AddPercent", "tdPaymentConditionCountries", "ConditionID=" + lConditionID.ToString() + " AND CountryID=" + sCountry.gsStr2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF)
                 return false;
             cAddPercent = rs[3].cValue;
@@ -1129,12 +1129,12 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             lShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
             sClause = string.Empty;
             sCatalogTree = string.Empty;
-            bShowSubCatalogStart = !DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "ShowNoSubCatalogsStart", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfWebPortalData);
-            lStartCatalog = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+            bShowSubCatalogStart = !DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "ShowNoSubCatalogsStart", "tdWPShops", "ShopID=" + lShopID.ToString(), false, wfEnumDataSources.wfDataSourceClient);
+            lStartCatalog = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "StartCatalog", "tdWPShops", "ShopID=" + lShopID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             if (bShowSubCatalogStart)
             {
                 if (lStartCatalog != 0)
-                    sCatalogTree = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lStartCatalog.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                    sCatalogTree = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lStartCatalog.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                 sCatalogTree += "%";
 
                 if (GeneralProperties.gbGetGeneralProperty(oPortalInfo.oClientInfo, "WebShopSearchWithoutCatalog", false) == false)
@@ -1160,7 +1160,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             string sClause;
             oClientInfo = oPortalInfo.oClientInfo;
             sClause = string.Empty;
-            if (DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "UseApprovals", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID.ToString(), false, wfEnumDataSources.wfWebPortalData))
+            if (DataMethods.gbGetDBValue(oPortalInfo.oClientInfo, "UseApprovals", "tdWPPortals", "PortalID=" + oPortalInfo.lPortalID.ToString(), false, wfEnumDataSources.wfDataSourceClient))
             {
                 int lCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
                 if (lCustomerID == 0 && oPortalInfo.oLogInInfo.lRepresentativeID == 0)
@@ -1171,14 +1171,14 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 string sCustomerGroup;
                 if (lCustomerID > 0)
                 {
-                    sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                    sCustomerGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CustomerGroup", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                     sClausePOP = "CA.CustomerID=" + lCustomerID.ToString() + " OR CA.CustomerGroupName=" + sCustomerGroup.gs2Sql();
                 }
 
                 if (oPortalInfo.oLogInInfo.lRepresentativeID > 0)
                 {
                     string sRepresentativeGroup;
-                    sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", wfEnumDataSources.wfWebPortalData);
+                    sRepresentativeGroup = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                     sClausePOP = sClausePOP.gsClauseOr("CA.RepresentativeID=" + oPortalInfo.oLogInInfo.lRepresentativeID.ToString() + " OR CA.RepresentativeGroupName=" + sRepresentativeGroup.gs2Sql());
                 }
 
@@ -1207,7 +1207,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             decimal cSalesMinQuantity = 0m;
             decimal cSalesBundleQuantity = 0m;
 
-            var rsProduct = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "SalesUnit,BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+            var rsProduct = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "SalesUnit,BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             string sProductBaseUnit = string.IsNullOrEmpty(rsProduct[0].sValue) ? rsProduct[1].sValue : rsProduct[0].sValue;
 
             if (sQuantityUnit == null)
@@ -1226,7 +1226,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 {
                     if (cQuantity < cSalesMinQuantity)
                     {
-                        sUnitDesc = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + sQuantityUnit.gs2Sql(), "", wfEnumDataSources.wfWebPortalData);
+                        sUnitDesc = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + sQuantityUnit.gs2Sql(), "", wfEnumDataSources.wfDataSourceClient);
 
                         sErrMsg = Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, "Die Mindestbestellmenge des Artikels $2$ beträgt $1$.", oPortalInfo.sLanguage);
                         if (sProductBaseUnit.ToLower() != sQuantityUnit.ToLower())
@@ -1250,7 +1250,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                 {
                     if ((cQuantity % cSalesBundleQuantity) != 0)
                     {
-                        sUnitDesc = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + sQuantityUnit.gs2Sql(), "", wfEnumDataSources.wfWebPortalData);
+                        sUnitDesc = DataMethods.gsGetDBValue(oPortalInfo.oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + sQuantityUnit.gs2Sql(), "", wfEnumDataSources.wfDataSourceClient);
 
                         sErrMsg = Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, "Die Bestellmenge des Artikels $2$ muss ein vielfaches von $1$ sein.", oPortalInfo.sLanguage);
                         if (sProductBaseUnit.ToLower() != sQuantityUnit.ToLower())
@@ -1271,7 +1271,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         public static string gsGetProductDesc(PortalInfo oPortalInfo, int lProductID)
         {
             string sDesc = string.Empty;
-            var rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "D.WebDescription,P.Name1,P.ProductNumber", "tdProducts P LEFT JOIN tdWebShopProductDesc D ON D.ProductID=P.ProductID AND D.Language=" + oPortalInfo.sLanguage.gs2Sql(), "P.ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+            var rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "D.WebDescription,P.Name1,P.ProductNumber", "tdProducts P LEFT JOIN tdWebShopProductDesc D ON D.ProductID=P.ProductID AND D.Language=" + oPortalInfo.sLanguage.gs2Sql(), "P.ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             if (!rs.EOF)
             {
                 sDesc = rs[0].sValue;
@@ -1286,7 +1286,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         public static decimal gcGetProductBundleQuantity(PortalInfo oPortalInfo, int lProductID)
         {
             decimal cSalesBundleQuantity;
-            cSalesBundleQuantity = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "SalesBundleQuantity", "tdProducts", "ProductID=" + lProductID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+            cSalesBundleQuantity = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "SalesBundleQuantity", "tdProducts", "ProductID=" + lProductID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             return cSalesBundleQuantity;
         }
@@ -1300,11 +1300,11 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
             //  Mindestbestellmenge Kunde-Artikel
             if (lCustomerID > 0)
-                cSalesMinQuantity = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "CustSalesMinQuantity", "tdProductCustomers", "ProductID=" + lProductID.ToString() + " AND CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                cSalesMinQuantity = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "CustSalesMinQuantity", "tdProductCustomers", "ProductID=" + lProductID.ToString() + " AND CustomerID=" + lCustomerID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             //  Mindestbestellmenge Artikel     
             if (cSalesMinQuantity == 0m)
-                cSalesMinQuantity = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "SalesMinQuantity", "tdProducts", "ProductID=" + lProductID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                cSalesMinQuantity = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo, "SalesMinQuantity", "tdProducts", "ProductID=" + lProductID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             return cSalesMinQuantity;
         }
 
@@ -1315,10 +1315,10 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             decimal cWeight;
             cWeight = 0m;
             var combinationCalcType = DataTypeFunctions.glCInt(GeneralProperties.gsGetGeneralPropertyCache(oPortalInfo.oClientInfo, "WebportalShop_CalcCombinationsWeight", 0));
-            rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "ProductID,Quantity,Unit,VariantID", "tdWPShoppingCartPos", "ShoppingCartID=" + oCart.oMember.get_lProp("ShoppingCartID", 0).ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+            rs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "ProductID,Quantity,Unit,VariantID", "tdWPShoppingCartPos", "ShoppingCartID=" + oCart.oMember.get_lProp("ShoppingCartID", 0).ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
-                rsProduct = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "ProductWeight,WeightUnit,ProductType, ProductNetWeight", "tdProducts", "ProductID=" + rs[0].lValue.ToString(), "", "", wfEnumDataSources.wfWebPortalData);
+                rsProduct = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "ProductWeight,WeightUnit,ProductType, ProductNetWeight", "tdProducts", "ProductID=" + rs[0].lValue.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
                 decimal cQuantity = rs[1].cValue;
                 decimal cProductWeight;
                 ProductUnit.gbConvertToBaseUnit(oPortalInfo.oClientInfo, cQuantity, rs[2].sValue, rs[0].lValue, ref cQuantity);
@@ -1331,9 +1331,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     {
                         if (rs[3].lValue > 0)
                         {
-                            cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfWebPortalData);
+                            cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfDataSourceClient);
                             if (cProductWeight == 0m)
-                                cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfWebPortalData);
+                                cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfDataSourceClient);
                         }
 
                         if (cProductWeight == 0)
@@ -1349,9 +1349,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     {
                         if (rs[3].lValue > 0)
                         {
-                            cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfWebPortalData);
+                            cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfDataSourceClient);
                             if (cProductWeight == 0m)
-                                cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfWebPortalData);
+                                cProductWeight = DataMethods.gcGetDBValuePQ(oPortalInfo.oClientInfo, "VariantNetWeight", "tdProductVariants", "VariantID=@VariantID", new QueryParams("VariantID", rs[3].lValue), 0m, wfEnumDataSources.wfDataSourceClient);
                         }
 
                         if (cProductWeight == 0)
@@ -1380,7 +1380,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (sShipmentCondName.bIsNullOrEmpty())
                 return 0;
             // Versandkostenposition gem. Versandart
-            lProductID = DataMethods.glGetDBValue(oClientInfo, "ShipmentCondProductID", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondName.gsStr2Sql(), 0, wfEnumDataSources.wfWebPortalData);
+            lProductID = DataMethods.glGetDBValue(oClientInfo, "ShipmentCondProductID", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondName.gsStr2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
             if (lProductID != 0)
                 return lProductID;
 
@@ -1407,7 +1407,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             if (lConditionID == 0)
                 return 0;
             // Zahlungskostenposition gem. Zahlungsbedingung
-            lProductID = DataMethods.glGetDBValue(oClientInfo, "PaymentCondProductID", "tdPaymentConditions", "ConditionID=" + lConditionID.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+            lProductID = DataMethods.glGetDBValue(oClientInfo, "PaymentCondProductID", "tdPaymentConditions", "ConditionID=" + lConditionID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             if (lProductID != 0)
                 return lProductID;
 
@@ -1429,10 +1429,10 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         public static void gAddSaleCouponDocuments(PortalInfo oPortalInfo, int lCartID, ref string sDocumentID)
         {
             var recCartPos = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "*", "tdWPShoppingCartPos",
-                                        "ShoppingCartID=" + lCartID.ToString() + " AND SaleCouponNumberID > 0 and SaleCouponLayoutID > 0", "", "", wfEnumDataSources.wfWebPortalData);
+                                        "ShoppingCartID=" + lCartID.ToString() + " AND SaleCouponNumberID > 0 and SaleCouponLayoutID > 0", "", "", wfEnumDataSources.wfDataSourceClient);
             while (!recCartPos.EOF)
             {
-                var lDocID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "DocumentID", "tdDocumentReferences", "TypeID=50 AND ReferenceID =" + recCartPos.get_Item("PosID").lValue.ToString(), 0, wfEnumDataSources.wfWebPortalData);
+                var lDocID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "DocumentID", "tdDocumentReferences", "TypeID=50 AND ReferenceID =" + recCartPos.get_Item("PosID").lValue.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                 if (string.IsNullOrEmpty(sDocumentID) == false)
                     sDocumentID += ",";
                 sDocumentID += lDocID.ToString();

@@ -7,6 +7,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.TalsaLor.Base.ProductUnits;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -46,7 +47,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       if (lShopID > 0)
       {
         //Wenn im Shop ein eigens Shop-Besteller angegeben wurde, dieser auch als Repräsentant-Kunde im Warenkorb speichern
-        bool bSeperateRepresentativeCustomerCarts = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "SeperateRepresentativeCustomerCarts", "tdWPShops", "ShopID=" + lShopID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource));
+        bool bSeperateRepresentativeCustomerCarts = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "SeperateRepresentativeCustomerCarts", "tdWPShops", "ShopID=" + lShopID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
         // With separate representative carts, the shop order customer is stored on the cart.
         // glGetCurrentShoppingCart finds carts in this mode by that customer.
         if (bSeperateRepresentativeCustomerCarts == true)
@@ -80,7 +81,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         {
           // Columns are read by position: [0] is DefaultShipmentAddress and [1] is
           // DefaultPaymentAddress, so the order of the column list must stay as it is.
-          FastRecordset frsCustomer = DataMethods.gfrsGetFastRecordsetCache(oPortalInfo.oClientInfo, "DefaultShipmentAddress, DefaultPaymentAddress", "tdCustomers", "CustomerID=" + lCustomerID, "", "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+          FastRecordset frsCustomer = DataMethods.gfrsGetFastRecordsetCache(oPortalInfo.oClientInfo, "DefaultShipmentAddress, DefaultPaymentAddress", "tdCustomers", "CustomerID=" + lCustomerID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (!frsCustomer.EOF)
           {
             // A cart address is replaced from the customer defaults only when it is still empty or
@@ -126,7 +127,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
       if (lShopID > 0)
       {
-        bool bSeperateRepresentativeCustomerCarts = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "SeperateRepresentativeCustomerCarts", "tdWPShops", "ShopID=" + lShopID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource));
+        bool bSeperateRepresentativeCustomerCarts = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "SeperateRepresentativeCustomerCarts", "tdWPShops", "ShopID=" + lShopID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
         if (bSeperateRepresentativeCustomerCarts == true)
         {
           //Shop-Warenkorb muss dem aktuellen Shopbesteller zugewiesen sein (manuell ausgelöst)
@@ -136,7 +137,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
           // general lookup.
           if (lRepresentativeCustomerID > 0)
           {
-            lID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCarts", "CartType=" + lTypeID + " AND AddressID=" + oPortalInfo.oLogInInfo.lAddressID + " AND ContactID=" + oPortalInfo.oLogInInfo.lContactID + " AND (ShopID=0 OR ShopID=" + lShopID + ")" + "AND RepresentativeCustomerID = " + lRepresentativeCustomerID, 0, PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+            lID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCarts", "CartType=" + lTypeID + " AND AddressID=" + oPortalInfo.oLogInInfo.lAddressID + " AND ContactID=" + oPortalInfo.oLogInInfo.lContactID + " AND (ShopID=0 OR ShopID=" + lShopID + ")" + "AND RepresentativeCustomerID = " + lRepresentativeCustomerID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             gbSetCurrentShoppingCart(oPortalInfo, lID, lTypeID);
             return lID;
           }
@@ -149,7 +150,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       if (lID != 0 && GeneralProperties.gbGetGeneralProperty(oPortalInfo.oClientInfo, "WebportalShop_CheckShopIDOnCart", false) == true)
       {
         //Warenkorb-ShopID holen
-        int lCartShopID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShopID", "tdWPShoppingCarts", "ShoppingCartID=" + lID, 0, PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+        int lCartShopID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShopID", "tdWPShoppingCarts", "ShoppingCartID=" + lID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         //kann 0 sein (Globaler Warenkorb)
         //kein Shop gesetzt (Shop #0) aber Warenkorb hat einen Shop: alaso ungültig
         if ((lCartShopID != 0) && (lShopID != 0) && (lShopID != lCartShopID))
@@ -163,7 +164,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       {
         // The configured clause from msShoppingCartClause is added after the shop filter and
         // starts with " AND ", or it is an empty string when no clause is set.
-        lID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCarts", "CartType=" + lTypeID + " AND AddressID=" + oPortalInfo.oLogInInfo.lAddressID + " AND ContactID=" + oPortalInfo.oLogInInfo.lContactID + " AND (ShopID=0 OR ShopID=" + ShopFunctions.glGetCurrentShopID(oPortalInfo) + ")" + msShoppingCartClause(oPortalInfo), 0, PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+        lID = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "ShoppingCartID", "tdWPShoppingCarts", "CartType=" + lTypeID + " AND AddressID=" + oPortalInfo.oLogInInfo.lAddressID + " AND ContactID=" + oPortalInfo.oLogInInfo.lContactID + " AND (ShopID=0 OR ShopID=" + ShopFunctions.glGetCurrentShopID(oPortalInfo) + ")" + msShoppingCartClause(oPortalInfo), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lID != 0)
           gbSetCurrentShoppingCart(oPortalInfo, lID, lTypeID);
       }
@@ -185,7 +186,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
     public static string gsGetCurrUnit(PortalInfo oPortalInfo)
     {
       int lCustID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
-      string sSymbol = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+      string sSymbol = DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (string.IsNullOrEmpty(sSymbol))
         sSymbol = "EUR";
 
@@ -249,7 +250,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         if (lCustomerID == 0)
           lCustomerID = ProductFunctions.glGetTemplateCustomer(oPortalInfo);
 
-        int lType = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "PriceType", "tdCustomers", "CustomerID=" + lCustomerID, 0, PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+        int lType = DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "PriceType", "tdCustomers", "CustomerID=" + lCustomerID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         //In Session cachen
         oCache.gbSetValue("WebPortal", "Shop", "PriceType", lType);
@@ -282,7 +283,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
     public static bool gbClearShoppingCart(PortalInfo oPortalInfo, int lShoppingCartID)
     {
       //Alle Positionen löschen
-      FastRecordset frs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", "ShoppingCartID=" + lShoppingCartID, "", "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+      FastRecordset frs = DataMethods.gfrsGetFastRecordset(oPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", "ShoppingCartID=" + lShoppingCartID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       while (!frs.EOF)
       {
         ShopFunctions.gbRemovePos(oPortalInfo, frs[0].lValue);
@@ -385,7 +386,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         return false;
       }
 
-      int lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + lCartID, 0, PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+      int lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + lCartID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (lPaymentCondition == 0)
       {
         sErrMsg = Dictionary.gsTranslateUserLanguage(oClientInfo, "Keine Zahlungsbedingung angegeben.", oPortalInfo.sLanguage);
@@ -394,7 +395,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
       if (bCheckShipmentCondition)
       {
-        string sShipmentCondition = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + lCartID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+        string sShipmentCondition = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + lCartID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (string.IsNullOrEmpty(sShipmentCondition))
         {
           sErrMsg = Dictionary.gsTranslateUserLanguage(oClientInfo, "Keine Versandart angegeben.", oPortalInfo.sLanguage);
@@ -402,9 +403,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         }
       }
 
-      string sCollectionType = DataMethods.gsGetDBValue(oClientInfo, "CollectionType", "tdPaymentConditions", "ConditionID=" + lPaymentCondition, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+      string sCollectionType = DataMethods.gsGetDBValue(oClientInfo, "CollectionType", "tdPaymentConditions", "ConditionID=" + lPaymentCondition, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       // Columns are read by position: [0] is IsCreditCard and [1] is HasBankAccount.
-      FastRecordset frsCollectionType = DataMethods.gfrsGetFastRecordset(oClientInfo, "IsCreditCard,HasBankAccount", "tdCollectionTypes", "CollectionTypeID=" + DataTools.gsStr2Sql(sCollectionType), "", "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+      FastRecordset frsCollectionType = DataMethods.gfrsGetFastRecordset(oClientInfo, "IsCreditCard,HasBankAccount", "tdCollectionTypes", "CollectionTypeID=" + DataTools.gsStr2Sql(sCollectionType), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
       if (frsCollectionType.EOF)
       {
@@ -416,7 +417,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       // checks may apply to the same type.
       if (frsCollectionType[0].bValue || frsCollectionType[1].bValue)
       {
-        Recordset rsPaymentData = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPShoppingCartPayment", "ShoppingCartID=" + lCartID, "", "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+        Recordset rsPaymentData = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPShoppingCartPayment", "ShoppingCartID=" + lCartID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (frsCollectionType[0].bValue) //Credit Card
         {
@@ -519,7 +520,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
       SysEvents.gbRaiseBeforeEventObject(oClientInfo, "WebPortal", "MoveAllCartPos", "", oDyn);
 
       //Positionen des Quellwarenkorbs holen
-      Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPShoppingCartPos", "ShoppingCartID=" + lSourceCartID, "", "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+      Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWPShoppingCartPos", "ShoppingCartID=" + lSourceCartID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
       //Neue Warenkorbposition im Zielwarenkorb anlegen
       while (!rs.EOF)
@@ -595,10 +596,10 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
       // Locks are defined per shop, so carts without a shop, or shops without locks, are never
       // checked and the method returns true.
-      if ((lCartID > 0 && lShopID > 0) && DataMethods.glGetDBCount(oClientInfo, "tdWPShopProductOrderLocks", "ShopID=" + lShopID, "*", PublicEnums.wfEnumDataSources.wfDataRecordsetSource) > 0)
+      if ((lCartID > 0 && lShopID > 0) && DataMethods.glGetDBCount(oClientInfo, "tdWPShopProductOrderLocks", "ShopID=" + lShopID, "*", PublicEnums.wfEnumDataSources.wfDataSourceClient) > 0)
       {
         // Fixed positions and coupon positions are skipped.
-        Recordset rsCartPos = DataMethods.grsGetDBRecordset(oClientInfo, "PosID, ProductID, VariantID", "tdWPShoppingCartPos", "FixedPos=0 AND CouponNumberID IS NULL AND ShoppingCartID=" + lCartID, "", "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+        Recordset rsCartPos = DataMethods.grsGetDBRecordset(oClientInfo, "PosID, ProductID, VariantID", "tdWPShoppingCartPos", "FixedPos=0 AND CouponNumberID IS NULL AND ShoppingCartID=" + lCartID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         while (!rsCartPos.EOF)
         {
@@ -606,7 +607,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
           string sInfoText = string.Empty;
 
           //Bestellsperren für den Shop ermitteln
-          Recordset rsLocks = DataMethods.grsGetDBRecordset(oClientInfo, "pol.ShowConditionID, pol.ReverseCondition, polt.InfoText, polt.GeneralErrorText", "tdWPShopProductOrderLocks pol LEFT JOIN tdWPShopProductOrderLockTexts polt ON polt.ShopProductOrderLockID=pol.ShopProductOrderLockID AND polt.LanguageID=" + oPortalInfo.sLanguage.gs2Sql(), "ShopID=" + lShopID, "", "SortIndex", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+          Recordset rsLocks = DataMethods.grsGetDBRecordset(oClientInfo, "pol.ShowConditionID, pol.ReverseCondition, polt.InfoText, polt.GeneralErrorText", "tdWPShopProductOrderLocks pol LEFT JOIN tdWPShopProductOrderLockTexts polt ON polt.ShopProductOrderLockID=pol.ShopProductOrderLockID AND polt.LanguageID=" + oPortalInfo.sLanguage.gs2Sql(), "ShopID=" + lShopID, "", "SortIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
           int lPosID, lProductID, lVariantID;
           bool bReverseCondition;
@@ -712,22 +713,22 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         }
 
         if (sProductOrderLockText.Contains("$BaseUnit$"))
-          sProductOrderLockText = sProductOrderLockText.Replace("$BaseUnit$", DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource));
+          sProductOrderLockText = sProductOrderLockText.Replace("$BaseUnit$", DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
         if (sProductOrderLockText.Contains("$CartPosQuantity$"))
         {
-          decimal cPosQuantity = DataMethods.gcGetDBValue(oClientInfo, "Quantity", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
-          string sPosUnit = DataMethods.gsGetDBValue(oClientInfo, "Unit", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+          decimal cPosQuantity = DataMethods.gcGetDBValue(oClientInfo, "Quantity", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+          string sPosUnit = DataMethods.gsGetDBValue(oClientInfo, "Unit", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
           sProductOrderLockText = sProductOrderLockText.Replace("$CartPosQuantity$", ProductUnit.gsFormatUnit(oClientInfo, lProductID, sPosUnit, cPosQuantity));
         }
         
         if (sProductOrderLockText.Contains("$CartPosUnit$"))
-          sProductOrderLockText = sProductOrderLockText.Replace("$CartPosUnit$", DataMethods.gsGetDBValue(oClientInfo, "Unit", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource));
+          sProductOrderLockText = sProductOrderLockText.Replace("$CartPosUnit$", DataMethods.gsGetDBValue(oClientInfo, "Unit", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
         if (sProductOrderLockText.Contains("$StockInCartPosUnit$"))
         {
           decimal cStock = oDyn.get_cProp("Stock", decimal.Zero);
-          string sUnit = DataMethods.gsGetDBValue(oClientInfo, "Unit", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, "", PublicEnums.wfEnumDataSources.wfDataRecordsetSource);
+          string sUnit = DataMethods.gsGetDBValue(oClientInfo, "Unit", "tdWPShoppingCartPos", "PosID=" + lShoppingCartPosID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
           //Umrechnung auf Einheit der Warenkorbposition                  
           string sErrMsg = string.Empty;

@@ -9,6 +9,7 @@ using dorrador.TalsaLor.Sales.Prices;
 using dorrador.TalsaLor.Base.ProductUnits;
 using System;
 using System.Threading;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Shop
 {
@@ -53,7 +54,7 @@ public class ShowConditionEvent : ISysEvents2
 			// query.
 			if (lShoppingCartID != 0)
 				bExists = DataMethods.gbDBExists(oClientInfo, "PosID", "tdWPShoppingCartPos", 
-				"ShoppingCartID=" + lShoppingCartID.ToString(), PublicEnums.wfEnumDataSources.Both);
+				"ShoppingCartID=" + lShoppingCartID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (lConditionID == 1)
 				po.Prop("Show", (bExists == false));
@@ -71,7 +72,7 @@ public class ShowConditionEvent : ISysEvents2
 			// Only positions with a CouponNumberID above zero count for this check.
 			if (lShoppingCartID != 0)
 				bExists = DataMethods.gbDBExists(oClientInfo, "PosID", "tdWPShoppingCartPos",
-				"CouponNumberID>0 AND ShoppingCartID=" + lShoppingCartID.ToString(), PublicEnums.wfEnumDataSources.Both);
+				"CouponNumberID>0 AND ShoppingCartID=" + lShoppingCartID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (lConditionID == 54)
 				po.Prop("Show", (bExists == false));
@@ -87,7 +88,7 @@ public class ShowConditionEvent : ISysEvents2
 			bool bExists = false;
 			if (lShoppingCartID != 0)
 				bExists = DataMethods.gbDBExists(oClientInfo, "PosID", "tdWPShoppingCartPos", 
-				"ShoppingCartID=" + lShoppingCartID.ToString(), PublicEnums.wfEnumDataSources.Both);
+				"ShoppingCartID=" + lShoppingCartID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (lConditionID == 5)
 				po.Prop("Show", (bExists == false));
@@ -123,7 +124,7 @@ public class ShowConditionEvent : ISysEvents2
 			if(lShoppingCartID != 0)
 				bExists = DataMethods.gbDBExists(oClientInfo, "PosID", "tdWPShoppingCartPos", 
 				"ShoppingCartID=" + lShoppingCartID.ToString() + 
-				" AND ProductID=" + lProductID.ToString() , PublicEnums.wfEnumDataSources.Both);
+				" AND ProductID=" + lProductID.ToString() , PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if(lConditionID == 7 || 
 			   lConditionID == 9 ||
@@ -143,14 +144,14 @@ public class ShowConditionEvent : ISysEvents2
 			if (lCatalogID != 0)
 				{
 				string sCatalogTree = DataMethods.gsGetDBValue(oClientInfo, "CatalogTree", "tdProductCatalogs",
-					"CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.Both);
+					"CatalogID=" + lCatalogID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				// The LIKE pattern appends four single-character wildcards and a dot to the
 				// current catalog's tree path, so it matches only direct children one level down.
 				// For example, tree "0001." matches "0001.0007." but not "0001.0007.0003.". A
 				// match means the catalog has subcatalogs.
 				QueryParams qp = new QueryParams("Tree", sCatalogTree + "____.");
 				bExists = DataMethods.gbDBExistsPQ(oClientInfo, "CatalogID", "tdProductCatalogs",
-					"CatalogTree like @Tree", qp, PublicEnums.wfEnumDataSources.Both);
+					"CatalogTree like @Tree", qp, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 
 			if(lConditionID == 11)
@@ -167,13 +168,13 @@ public class ShowConditionEvent : ISysEvents2
 			if (sProductGroupName.bIsNotNullOrEmpty())
 				{
 				string sProductGroupTree = DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups", 
-					"ProductGroupName=" + DataTools.gsStr2Sql(sProductGroupName), "", PublicEnums.wfEnumDataSources.Both);
+					"ProductGroupName=" + DataTools.gsStr2Sql(sProductGroupName), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				// The same one-level child match as for catalogs, applied to the product group
 				// tree. The tree value is quoted through gsStr2Sql before the wildcards are added,
 				// so the whole pattern stays one SQL string literal.
 				string sClause = "ProductGroupTree like " + DataTools.gsStr2Sql(sProductGroupTree + "____.");
 				bExists = DataMethods.gbDBExists(oClientInfo, "ProductGroupName", "tdProductGroups", sClause, 
-					PublicEnums.wfEnumDataSources.Both);
+					PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 
 			if(lConditionID == 23)
@@ -220,7 +221,7 @@ public class ShowConditionEvent : ISysEvents2
 			// A missing MinOrderSum yields 0, so any non-negative cart sum counts as reaching it.
 			decimal cMinOrderSum = DataMethods.gcGetDBValue(oPortalInfo.oClientInfo,"MinOrderSum",
 				"tdWPShops", "ShopID=" + lShopID.ToString(), 0,
-				PublicEnums.wfEnumDataSources.Both);
+				PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if(
 				lConditionID == 88 ||	//Bruttowarenwert für Mindestbestellwert erreicht
@@ -383,7 +384,7 @@ public class ShowConditionEvent : ISysEvents2
 			int lPriceListID = 
 			DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oPortalInfo.oClientInfo,
 			"OldPriceListID","tdWPShops", "ShopID=" + lShopID.ToString(), "", 
-			PublicEnums.wfEnumDataSources.Both));
+			PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
 			bool bExists;
 
@@ -392,7 +393,7 @@ public class ShowConditionEvent : ISysEvents2
 			"tdPRiceListProducts", 
 			" tdPRiceListProducts.PriceListID = " + lPriceListID.ToString() + 
 			" AND tdPRiceListProducts.ProductID= " + lProductID.ToString(),
-			PublicEnums.wfEnumDataSources.Both);
+			PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// 115 shows exactly when the product is absent from that price list.
 			if(lConditionID == 115)
@@ -474,7 +475,7 @@ public class ShowConditionEvent : ISysEvents2
 						Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
 						"ProductID, VariantID, Quantity", "tdWPShoppingCartPos", 
 						"PosID=" + lShoppingCartPosID.ToString(), "", "", 
-						PublicEnums.wfEnumDataSources.Both);
+						PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 						// An unknown cart position returns without setting "Show".
 						if (rs.EOF)
@@ -558,7 +559,7 @@ public class ShowConditionEvent : ISysEvents2
 							lProductID.ToString() +
 							" AND VariantID=" + lVariantID.ToString(), 
 							"Unit", "", 
-							PublicEnums.wfEnumDataSources.Both);
+							PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						
 						// Cart positions for the same product and variant are grouped by unit.
 						// Each group's sum is converted to the product's base unit before adding,
@@ -625,7 +626,7 @@ public class ShowConditionEvent : ISysEvents2
 								DataMethods.glGetDBValue(oPortalInfo.oClientInfo, 
 								"ProductID", "tdSalesOrderPos", 
 								"OrderPosID=" + lOrderPosID.ToString(), 0, 
-								PublicEnums.wfEnumDataSources.Both);
+								PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 							// A position whose product is a shipment or payment condition product
 							// counts as a surcharge position.
@@ -634,7 +635,7 @@ public class ShowConditionEvent : ISysEvents2
 								"(ProductID in(SELECT  ShipmentCondProductID from tdShipmentConditions) " +
 								" OR ProductID in (SELECT PaymentCondProductID from tdPaymentConditions )) " + 
 								" and OrderPosID = " + lOrderPosID.gs2Sql(), 
-								PublicEnums.wfEnumDataSources.Both))
+								PublicEnums.wfEnumDataSources.wfDataSourceClient))
 								bExists = true;
 
 
@@ -837,7 +838,7 @@ public class ShowConditionEvent : ISysEvents2
 								Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
 								"ProductID, Quantity", "tdWPShoppingCartPos", 
 								"PosID=" + lShoppingCartPosID.ToString(), "", "", 
-								PublicEnums.wfEnumDataSources.Both);
+								PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 								// An unknown cart position returns without setting "Show".
 								if (rs.EOF)
@@ -950,7 +951,7 @@ public class ShowConditionEvent : ISysEvents2
 										"tdProducts.ProductID",
 										"tdProducts INNER JOIN tdWebShopProducts ON tdProducts.ProductID = tdWebShopProducts.ProductID",
 										sClause, 
-										PublicEnums.wfEnumDataSources.Both);
+										PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 									if(lConditionID == 319 || 
 										lConditionID == 320 || 
@@ -993,7 +994,7 @@ public class ShowConditionEvent : ISysEvents2
 										bool bExists = DataMethods.gbDBExists(oClientInfo,
 											"lp.LogValue", "tdWPLogPos lp WITH (NOLOCK)", 
 											sClause,
-											PublicEnums.wfEnumDataSources.Both);
+											PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 										if(lConditionID == 349 || lConditionID == 351)
 											po.Prop("Show", bExists);
@@ -1012,7 +1013,7 @@ public class ShowConditionEvent : ISysEvents2
 										if(!DataMethods.gbDBExists(oPortalInfo.oClientInfo, "1",
 											"tdPRoductVariants", "VariantID=" + lVariantID.ToString() +
 											" AND ProductID=" + lProductID.ToString(), 
-											PublicEnums.wfEnumDataSources.Both))
+											PublicEnums.wfEnumDataSources.wfDataSourceClient))
 											lVariantID = 0;
 
 										int lShopID = ShopFunctions.glGetCurrentShopID(oPortalInfo);
@@ -1021,7 +1022,7 @@ public class ShowConditionEvent : ISysEvents2
 											DataMethods.glGetDBValue(oClientInfo,
 											"OldPriceListID","tdWPShops", 
 											"ShopID=" + lShopID.ToString(), 0, 
-											PublicEnums.wfEnumDataSources.Both);
+											PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
 										decimal cBasePrice = ProductFunctions.gcGetProductPrice(oPortalInfo, 

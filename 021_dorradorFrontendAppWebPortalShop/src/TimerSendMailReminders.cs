@@ -13,6 +13,7 @@ using dorrador.Sys.Tools;
 using dorrador.TalsaLor;
 using dorrador.TalsaLor.Base;
 using dorrador.TalsaLor.Base.MailTools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 #endregion
 
@@ -83,13 +84,13 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     sClause = DataTools.gsClauseAnd(sClause, "DateFrom IS NOT NULL");
 
                     Recordset rsMailReminders = DataMethods.grsGetDBRecordset(oClientInfo, "MailReminderID, MailTemplateID, ShoppingCartTypeID, DateFrom, DelayValue, DelayType, AutomaticMailingTestAddressID, PortalID",
-                        "tdWPMailReminders", sClause, "", "", PublicEnums.wfEnumDataSources.cSYS_DATABASEVIEW);
+                        "tdWPMailReminders", sClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     while (!rsMailReminders.EOF)
                     {
                         // Rules whose template row no longer exists are skipped silently, and the
                         // loop moves on to the next rule.
-                        if (DataMethods.gbDBExists(oClientInfo, "MailTemplateID", "tdMailTemplates", "MailTemplateID=" + rsMailReminders["MailTemplateID"].lValue.ToString(), PublicEnums.wfEnumDataSources.cSYS_DATABASEVIEW))
+                        if (DataMethods.gbDBExists(oClientInfo, "MailTemplateID", "tdMailTemplates", "MailTemplateID=" + rsMailReminders["MailTemplateID"].lValue.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             int lMailReminderID = rsMailReminders["MailReminderID"].lValue;
                             string sClauseSalesmen = string.Empty;
@@ -165,7 +166,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                                 // Carts are read oldest first, so when TOP cuts the list, the
                                 // oldest waiting carts are served first.
                                 Recordset rsShoppingCarts = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables,
-                                        sClauseSalesmen, "", "sc.CreationDate", PublicEnums.wfEnumDataSources.cSYS_DATABASEVIEW
+                                        sClauseSalesmen, "", "sc.CreationDate", PublicEnums.wfEnumDataSources.wfDataSourceClient
                                         );
 
                                 while (!rsShoppingCarts.EOF)

@@ -39,7 +39,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
 					"tsTasks",
 					"TaskID=" + lTaskID,
 					0,
-					Sys::Data.PublicEnums.wfEnumDataSources.wfRemoteDB);
+					Sys::Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				// Zero means the task is not part of a series.
 				if (lTaskSeriesID > 0)
@@ -51,12 +51,12 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
 						"tsTaskSeries",
 						"TaskSeriesID=" + lTaskSeriesID,
 						0,
-						Sys::Data.PublicEnums.wfEnumDataSources.wfRemoteDB) != lTaskID)
+						Sys::Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) != lTaskID)
 					{
 						// Excludes the deleted task, which was already marked above, so it is not
 						// marked twice.
 						sSql = "TaskSeriesID=" + lTaskSeriesID + " AND TaskID<>" + lTaskID;
-						rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "TaskID", "tsTasks", sSql, "", "", Sys::Data.PublicEnums.wfEnumDataSources.wfRemoteDB);
+						rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "TaskID", "tsTasks", sSql, "", "", Sys::Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						//Alle Serienevents außer dem löschen, der gerade gelöscht wird
 						while (!rs.EOF)
 						{

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Exchange.WebServices.Data;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using ExchangeRecurrence = Microsoft.Exchange.WebServices.Data.Recurrence;
 using Appointment = Microsoft.Exchange.WebServices.Data.Appointment;
@@ -43,7 +43,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
             try
             {
                 string tSql = "CalendarID=0 AND t.ResourcePlanningID>0 AND ra.ResourceID=" + mlResourceID;
-                int lLastDays = DataMethods.glGetDBValue(moClientInfo, "ISNULL(LastDays,30)", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), 0, wfEnumDataSources.wfSourceAny);
+                int lLastDays = DataMethods.glGetDBValue(moClientInfo, "ISNULL(LastDays,30)", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), 0, wfEnumDataSources.wfDataSourceDefault);
                 DateTime dtBase = moClientInfo.oClientProperties.dtBookingDate;
                 dtBase = dtBase.Date;
                 DateTime dtCutDate = dtBase.AddDays(-lLastDays);
@@ -199,7 +199,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     oAppointment.Location = rsTasks["TaskLocation"].sValue;
                     oAppointment.Subject = rsTasks["TaskDesc"].sValue;
                     oAppointment.Body = new MessageBody();
-                    oAppointment.Body.Text = DataMethods.gsGetDBValue(oClientInfo, "TaskText", "tsTasks", "TaskID=" + rsTasks["TaskID"].lValue.ToString(), "", wfEnumDataSources.wfSourceAny);
+                    oAppointment.Body.Text = DataMethods.gsGetDBValue(oClientInfo, "TaskText", "tsTasks", "TaskID=" + rsTasks["TaskID"].lValue.ToString(), "", wfEnumDataSources.wfDataSourceDefault);
                     oAppointment.Body.BodyType = BodyType.Text;
                     switch (rsTasks["Importance"].lValue)
                     {
@@ -417,10 +417,10 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 if (oFolder != null)
                 {
                     int lSynced = 0;
-                    string sSyncState = DataMethods.gsGetDBValue(moClientInfo, "SyncState", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), "", wfEnumDataSources.wfSourceAny);
+                    string sSyncState = DataMethods.gsGetDBValue(moClientInfo, "SyncState", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), "", wfEnumDataSources.wfDataSourceDefault);
                     if (sSyncState.bIsNullOrEmpty())
                     {
-                        bool bTransferPrevious = DataMethods.gbGetDBValue(moClientInfo, "TransferPreviousItems", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), false, wfEnumDataSources.wfSourceAny);
+                        bool bTransferPrevious = DataMethods.gbGetDBValue(moClientInfo, "TransferPreviousItems", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), false, wfEnumDataSources.wfDataSourceDefault);
                         if (!bTransferPrevious)
                         {
                             // With no stored state and TransferPreviousItems off, every existing
@@ -435,7 +435,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             DataMethods2.glDBUpdate(moClientInfo, "tdExchangeConnections", "SyncState=" + sSyncState.gs2Sql(), "ExchangeConnectionID=" + mlConnectionID.ToString());
                         }
                     }
-                    int lLastDays = DataMethods.glGetDBValue(moClientInfo, "ISNULL(LastDays,30)", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), 0, wfEnumDataSources.wfSourceAny);
+                    int lLastDays = DataMethods.glGetDBValue(moClientInfo, "ISNULL(LastDays,30)", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), 0, wfEnumDataSources.wfDataSourceDefault);
                     // sync changes from the specified starting point
                     moreChangesAvailable = false;
                     do
@@ -443,7 +443,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                         // The state is reread on every batch because it is only written back at
                         // 462 after a batch without errors. After a failed batch the loop breaks,
                         // and the next run repeats that batch.
-                        sSyncState = DataMethods.gsGetDBValue(moClientInfo, "SyncState", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), "", wfEnumDataSources.wfSourceAny);
+                        sSyncState = DataMethods.gsGetDBValue(moClientInfo, "SyncState", "tdExchangeConnections", "ExchangeConnectionID=" + mlConnectionID.ToString(), "", wfEnumDataSources.wfDataSourceDefault);
                         PropertySet ps = new PropertySet(BasePropertySet.IdOnly, AppointmentSchema.End);
                         ChangeCollection<ItemChange> icc = moExchangeService.SyncFolderItems(oFolder, ps, null, 10, SyncFolderItemsScope.NormalItems, sSyncState);
                         if (icc.Count == 0)
@@ -462,7 +462,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                                     // program itself, so it must not delete the local task a
                                     // second time. The compare is case-sensitive because item IDs
                                     // differ only by letter case.
-                                    if (DataMethods.gbDBExists(moClientInfo, "PendingDeleteItemID", "tdExchangePendingDeletes", "DeletedExchangeItemID=" + DataTools.gsStr2Sql(ic.ItemId.UniqueId) + " COLLATE Latin1_General_CS_AS  AND Entity='Appointment' AND ExchangeConnectionID=" + mlConnectionID.ToString(), wfEnumDataSources.wfSourceAny))
+                                    if (DataMethods.gbDBExists(moClientInfo, "PendingDeleteItemID", "tdExchangePendingDeletes", "DeletedExchangeItemID=" + DataTools.gsStr2Sql(ic.ItemId.UniqueId) + " COLLATE Latin1_General_CS_AS  AND Entity='Appointment' AND ExchangeConnectionID=" + mlConnectionID.ToString(), wfEnumDataSources.wfDataSourceDefault))
                                         lstPendingDeletedItems.Add(ic.ItemId.UniqueId);
 
                                     continue;
@@ -622,7 +622,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 }
                 else if (frs.RecordCount > 1)
                 {
-                    int lResourceID = DataMethods.glGetDBValue(oClientInfo, "ResourceID", "tdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, 0, wfEnumDataSources.wfSourceAny);
+                    int lResourceID = DataMethods.glGetDBValue(oClientInfo, "ResourceID", "tdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, 0, wfEnumDataSources.wfDataSourceDefault);
                     if (lResourceID > 0)
                     {
                         int lAllocID = 0;
@@ -1034,7 +1034,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
             {
                 // Skips IDs already queued, so each item appears at most once per connection in
                 // the pending list.
-                if (!DataMethods.gbDBExists(oClientInfo, "PendingDeleteItemID", "tdExchangePendingDeletes", "DeletedExchangeItemID=" + DataTools.gsStr2Sql(rsExchangeRecords["ExchangeItemID"].sValue) + "  COLLATE Latin1_General_CS_AS  AND Entity='Appointment'  AND ExchangeConnectionID=" + rsExchangeRecords["ExchangeConnectionID"].lValue.ToString(), wfEnumDataSources.wfSourceAny))
+                if (!DataMethods.gbDBExists(oClientInfo, "PendingDeleteItemID", "tdExchangePendingDeletes", "DeletedExchangeItemID=" + DataTools.gsStr2Sql(rsExchangeRecords["ExchangeItemID"].sValue) + "  COLLATE Latin1_General_CS_AS  AND Entity='Appointment'  AND ExchangeConnectionID=" + rsExchangeRecords["ExchangeConnectionID"].lValue.ToString(), wfEnumDataSources.wfDataSourceDefault))
                 {
                     int lNextID = RecordID.glGetNextRecordID(oClientInfo, "tdExchangePendingDeletes");
                     DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdExchangePendingDeletes (PendingDeleteItemID,DeletedExchangeItemID,Entity,ExchangeConnectionID)  VALUES (" + lNextID.ToString() + "," + DataTools.gsStr2Sql(rsExchangeRecords["ExchangeItemID"].sValue) + ",'Appointment'," + rsExchangeRecords["ExchangeConnectionID"].lValue.ToString() + ")");

@@ -9,6 +9,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.ExchangeConnector
 {
@@ -60,7 +61,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
             string sDomainName = msGetDomainName(sMailAddress);
             if (!string.IsNullOrEmpty(sDomainName))
             {
-                return DataMethods.gsGetDBValuePQ(oClientInfo, "ExchangeURL", "tdExchangeURLs", "Domain=@DomainName", new QueryParams("DomainName", sDomainName), "", PublicEnums.wfEnumDataSources.wfExtern);                
+                return DataMethods.gsGetDBValuePQ(oClientInfo, "ExchangeURL", "tdExchangeURLs", "Domain=@DomainName", new QueryParams("DomainName", sDomainName), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);                
             }
             else return string.Empty;
         }
@@ -82,7 +83,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
 
         internal static bool mbLogInfo(ClientInfo oClientInfo, int lConnectionID)
         {
-            return (DataMethods.gbGetDBValue(oClientInfo, "LogInfo", "tdExchangeConnections", "ExchangeConnectionID=" + lConnectionID.ToString(),false, PublicEnums.wfEnumDataSources.wfExtern));
+            return (DataMethods.gbGetDBValue(oClientInfo, "LogInfo", "tdExchangeConnections", "ExchangeConnectionID=" + lConnectionID.ToString(),false, PublicEnums.wfEnumDataSources.wfDataSourceClient));
         }
         internal static void mEmptyErrorCount(ClientInfo oClientInfo, int lConnectionID)
         {
@@ -102,13 +103,13 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
             string sQuery = "Domain=@Domain";
             QueryParams oParams = new QueryParams("Domain", sDomainName);
             
-            string sCurrentExchangeurl=DataMethods.gsGetDBValuePQ(oClientInfo,"ExchangeURL",sTableName,sQuery,oParams ,"", PublicEnums.wfEnumDataSources.wfExtern);
+            string sCurrentExchangeurl=DataMethods.gsGetDBValuePQ(oClientInfo,"ExchangeURL",sTableName,sQuery,oParams ,"", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!string.Equals(sExchangeURL , sCurrentExchangeurl))
             {
                 // The same parameter set serves both the existence check and the write, so the
                 // update and insert see @Domain together with @ExchangeURL.
                 oParams.AddParamString("ExchangeURL", sExchangeURL);
-                if (DataMethods.gbDBExistsPQ(oClientInfo, "1", sTableName, sQuery, oParams, PublicEnums.wfEnumDataSources.wfExtern))
+                if (DataMethods.gbDBExistsPQ(oClientInfo, "1", sTableName, sQuery, oParams, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     DataMethods2.glDBUpdatePQ(oClientInfo, sTableName, "ExchangeURL=@ExchangeURL", sQuery, oParams);
                 }
@@ -133,17 +134,17 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
 
         public static bool gbHasAddressConnections(ClientInfo oClientInfo)
         {
-            return (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "SyncDataType='Addresses' and InActive=0", PublicEnums.wfEnumDataSources.wfExtern));
+            return (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "SyncDataType='Addresses' and InActive=0", PublicEnums.wfEnumDataSources.wfDataSourceClient));
         }
 
         public static bool gbHasCalendarConnections(ClientInfo oClientInfo)
         {
-            return (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "SyncDataType='Calendar' and InActive=0", PublicEnums.wfEnumDataSources.wfExtern));
+            return (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "SyncDataType='Calendar' and InActive=0", PublicEnums.wfEnumDataSources.wfDataSourceClient));
         }
 
         public static bool gbHasTaskConnections(ClientInfo oClientInfo)
         {
-            return (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "SyncDataType='Task' and InActive=0", PublicEnums.wfEnumDataSources.wfExtern));
+            return (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "SyncDataType='Task' and InActive=0", PublicEnums.wfEnumDataSources.wfDataSourceClient));
         }
 
         /// <summary>
@@ -153,7 +154,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
         /// </summary>
         public static void gUpdateExchangeItem(ClientInfo oClientInfo, int lConnectionID, wfEnumEntities oEntity, int lRecordID, string sExchangeItemID, DateTime dtLastSyncDate)
         {
-            int lExchangeRecordItemID = DataMethods.glGetDBValue(oClientInfo, "ExchangeRecordItemID", "TdExchangeRecordItems", "ExchangeConnectionID=" + lConnectionID.ToString() + " AND EntityID=" + ((int)oEntity).ToString() + " AND RecordID=" + lRecordID.ToString(), 0, PublicEnums.wfEnumDataSources.wfExtern);
+            int lExchangeRecordItemID = DataMethods.glGetDBValue(oClientInfo, "ExchangeRecordItemID", "TdExchangeRecordItems", "ExchangeConnectionID=" + lConnectionID.ToString() + " AND EntityID=" + ((int)oEntity).ToString() + " AND RecordID=" + lRecordID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lExchangeRecordItemID > 0) DataMethods2.glDBUpdate(oClientInfo, "TdExchangeRecordItems", "ExchangeItemID=" + DataTools.gsStr2Sql(sExchangeItemID) + ",LastSyncDate=" + DataTools.gsDateTime2Sql(dtLastSyncDate), "ExchangeRecordItemID=" + lExchangeRecordItemID.ToString());
             else
             {
@@ -499,7 +500,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 if (sSync == "All" || sSync == "Favorites")
                 {
                     //check for existing "all" and "favourites" synchronizations
-                    if (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "InActive=0 AND AddressSyncFromDorrador IN ('All','Favorites') and SyncDataType='Addresses'", PublicEnums.wfEnumDataSources.wfExtern))
+                    if (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "InActive=0 AND AddressSyncFromDorrador IN ('All','Favorites') and SyncDataType='Addresses'", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         //there is just one location allowed to define! (it´s not possible to decide where to put the data!)
                         oClientInfo.oErrors.bAdd("Es darf nur eine Verbindung für Adressen mit \"Alle\" oder \"Favoriten\" aktiv sein.");

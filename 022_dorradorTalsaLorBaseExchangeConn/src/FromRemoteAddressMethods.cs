@@ -8,6 +8,7 @@ using dorrador.TalsaLor.Base.Updates.General;
 using System.Collections.Generic;
 using ExchangeMethods = dorrador.TalsaLor.Base.ExchangeConnector.ExchangeMethods;
 using ExchangeService = Microsoft.Exchange.WebServices.Data.ExchangeService;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.ExchangeConnector
 {
@@ -32,12 +33,12 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 //#21049
                 int iChanges = 0;
 
-                sSyncState = DataMethods.gsGetDBValue(oClientInfo, "SyncState", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, "", PublicEnums.wfEnumDataSources.Database);
+                sSyncState = DataMethods.gsGetDBValue(oClientInfo, "SyncState", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (Extensions.bIsNullOrEmpty(sSyncState))
                 {
                     //#20741 wenn es noch kein SyncState gibt
                     //wurde der erste Sync durchgeführt
-                    bool bTransferPreviousItems = DataMethods.gbGetDBValue(oClientInfo, "TransferPreviousItems", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, false, PublicEnums.wfEnumDataSources.Database);
+                    bool bTransferPreviousItems = DataMethods.gbGetDBValue(oClientInfo, "TransferPreviousItems", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (bTransferPreviousItems == false)
                     {
                         do
@@ -56,7 +57,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 loopMore = false;
                 do
                 {
-                    sSyncState = DataMethods.gsGetDBValue(oClientInfo, "SyncState", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, "", PublicEnums.wfEnumDataSources.Database);
+                    sSyncState = DataMethods.gsGetDBValue(oClientInfo, "SyncState", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Call SyncFolderItems method to track changes.
                     ChangeCollection<ItemChange> oItemChanges = oExchangeService.SyncFolderItems(Microsoft.Exchange.WebServices.Data.WellKnownFolderName.Contacts, PropertySet.IdOnly, null, 10, Microsoft.Exchange.WebServices.Data.SyncFolderItemsScope.NormalItems, sSyncState);
                     if (oItemChanges.Count > 0)
@@ -73,7 +74,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             {
                                 // The ID match is case-sensitive (Latin1_General_CS_AS) because
                                 // Exchange item IDs can differ only in case.
-                                if (DataMethods.gbDBExists(oClientInfo, "PendingDeleteItemID", "TdExchangePendingDeletes", "DeletedExchangeItemID=" + DataTools.gsStr2Sql(oItemChange.ItemId.UniqueId) + "  COLLATE Latin1_General_CS_AS  AND Entity='Address' AND ExchangeConnectionID=" + lConnectionID, PublicEnums.wfEnumDataSources.Database) == true)
+                                if (DataMethods.gbDBExists(oClientInfo, "PendingDeleteItemID", "TdExchangePendingDeletes", "DeletedExchangeItemID=" + DataTools.gsStr2Sql(oItemChange.ItemId.UniqueId) + "  COLLATE Latin1_General_CS_AS  AND Entity='Address' AND ExchangeConnectionID=" + lConnectionID, PublicEnums.wfEnumDataSources.wfDataSourceClient) == true)
                                 {
                                     // Only deletes that are already pending are added to
                                     // changedItems, so the second pass skips them and does not
@@ -181,7 +182,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             // A connection-level SetInaktivOption of 0 means not set and falls
                             // back to the general property, whose default is -1. The connection is
                             // deactivated only when the result is -1.
-                            int iSetInactivOption = DataMethods.glGetDBValue(oClientInfo, "SetInaktivOption", "tdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, 0, PublicEnums.wfEnumDataSources.Database);
+                            int iSetInactivOption = DataMethods.glGetDBValue(oClientInfo, "SetInaktivOption", "tdExchangeConnections", "ExchangeConnectionID=" + lConnectionID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (iSetInactivOption == 0)
                             {
                                 iSetInactivOption = GeneralProperties.glGetGeneralProperty(oClientInfo, "SetInaktivOption", -1);
@@ -222,7 +223,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
 
                                 "(eriAddress.ExchangeItemID=" + DataTools.gsStr2Sql(oExchangeContact.Id.UniqueId) + "  COLLATE Latin1_General_CS_AS  AND ContactID=0)" +
                                 " OR eriContact.ExchangeItemID=" + DataTools.gsStr2Sql(oExchangeContact.Id.UniqueId) + "  COLLATE Latin1_General_CS_AS "
-                                , "", "ContactID DESC,AddressID DESC", PublicEnums.wfEnumDataSources.Database
+                                , "", "ContactID DESC,AddressID DESC", PublicEnums.wfEnumDataSources.wfDataSourceClient
                                );
             if (oRS.EOF == false)
             {
@@ -296,7 +297,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     // returned.
                     if (lAddressID == 0 && oExchangeContact.CompanyName.Length > 0)
                         lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "inactive=0 AND Name1=" + (DataTools.gsStr2Sql(oExchangeContact.CompanyName)),
-                                                         0, PublicEnums.wfEnumDataSources.Database);
+                                                         0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lAddressID > 0)
                     {
                         //bereits vorhandene Firmenadresse gefunden
@@ -326,7 +327,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     {
                         // Exchange does not overwrite a record whose local change or creation time
                         // is the same as or newer than LastModifiedTime. That local change wins.
-                        DateTime dContactTime = DataMethods.gdtGetDBValue(oClientInfo, "isNull(ChangeDate,CreationDate)", "tdContacts", "ContactID=" + lContactID, new DateTime(), PublicEnums.wfEnumDataSources.Database);
+                        DateTime dContactTime = DataMethods.gdtGetDBValue(oClientInfo, "isNull(ChangeDate,CreationDate)", "tdContacts", "ContactID=" + lContactID, new DateTime(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (dContactTime >= oExchangeContact.LastModifiedTime)
                         {
                             return (lAddressID) + ";" + (lContactID);
@@ -335,7 +336,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     if (lAddressID > 0)
                     {
 
-                        DateTime dAddressTime = DataMethods.gdtGetDBValue(oClientInfo, "isNull(ChangeDate,CreationDate)", "tdAddresses", "AddressID=" + lAddressID, new DateTime(), PublicEnums.wfEnumDataSources.Database);
+                        DateTime dAddressTime = DataMethods.gdtGetDBValue(oClientInfo, "isNull(ChangeDate,CreationDate)", "tdAddresses", "AddressID=" + lAddressID, new DateTime(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (dAddressTime >= oExchangeContact.LastModifiedTime)
                         {
                             return (lAddressID) + ";" + (lContactID);
@@ -395,7 +396,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                         // relabelled with the connection owner, so the change is credited to the
                         // owner.
                         int iChangeLog = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tsChangeLog", "EntityID=" + ((int)wfEnumEntities.Addresses).ToString() + " AND RecordID=" + lAddressID + " AND ChangeDate>=DATEADD(s,-30,getdate()) AND UserName='Shop'",
-                                                      0, PublicEnums.wfEnumDataSources.Database);
+                                                      0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (iChangeLog > 0)
                             DataMethods2.glDBUpdate(oClientInfo, "tsChangeLog", "UserName=" + DataTools.gsStr2Sql(sConnectionOwner), "LogID=" + iChangeLog);
                     }
@@ -443,7 +444,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             ChangeLogMethods.gbWriteChangeLogChange(oClientInfo, "Contacts", lContactID.ToString(), "", oRScont, oRScontact);
 
                             int iChangeLog = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tsChangeLog", "EntityID=" + ((int)wfEnumEntities.Contacts).ToString() + " AND RecordID=" + lContactID + " AND ChangeDate>=DATEADD(s,-30,getdate()) AND UserName='Shop'",
-                                                      0, PublicEnums.wfEnumDataSources.Database);
+                                                      0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (iChangeLog > 0)
                                 DataMethods2.glDBUpdate(oClientInfo, "tsChangeLog", "UserName=" + DataTools.gsStr2Sql(sConnectionOwner), "LogID=" + iChangeLog);
                         }
@@ -453,11 +454,11 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                         // Insert
                         oDynCont.set_Prop("AddressID", lAddressID);
                         string sAddrNumber = DataMethods.gsGetDBValue(oClientInfo, "AddressNumber", "tdAddresses", "AddressID=" + lAddressID,
-                                                       "", PublicEnums.wfEnumDataSources.Database);
+                                                       "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // Example: address "A1000" with 2 existing contacts gives "A1000.3".
                         // Deleted or inactive rows are counted too, so numbers that already exist
                         // can repeat.
-                        int iContNumber = DataMethods.glGetDBCount(oClientInfo, "tdContacts", "AddressID=" + lAddressID, "ContactID", PublicEnums.wfEnumDataSources.Database);
+                        int iContNumber = DataMethods.glGetDBCount(oClientInfo, "tdContacts", "AddressID=" + lAddressID, "ContactID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         iContNumber = iContNumber + 1;
                         oDynCont.set_Prop("ContactNumber", sAddrNumber + "." + iContNumber);
                         oDynCont.set_Prop("CreationDate", oExchangeContact.DateTimeCreated);
@@ -727,7 +728,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
         {
             string sAddressSyncFromDorrador = DataMethods.gsGetDBValue(oClientInfo, "AddressSyncFromDorrador", "TdExchangeConnections", "ExchangeConnectionID=" + lConnectionID,
                 ""
-                , PublicEnums.wfEnumDataSources.Database);
+                , PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The address is marked as favourite only when the connection's
             // AddressSyncFromDorrador setting is "Favorites". Any other value leaves the flag
             // unchanged.
@@ -759,7 +760,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                         sDepartmentDesc = sDepartmentDesc.Substring(0, 50);
                     sResult = DataMethods.gsGetDBValue(oClientInfo, "ContactDepartmentName", "tdContactDepartments",
                         "ContactDepartmentDesc=" + DataTools.gsStr2Sql(sDepartmentDesc), ""
-                        , PublicEnums.wfEnumDataSources.Database);
+                        , PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (Extensions.bIsNullOrEmpty(sResult))
                     {
                         if (sDepartmentDesc.Length > 8)
@@ -767,7 +768,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             sResult = sDepartmentDesc.Substring(0, 8);
                             sResult = DataMethods.gsGetDBValue(oClientInfo, "MAX(ContactDepartmentName)", "tdContactDepartments",
                                 "ContactDepartmentName LIKE " + DataTools.gsStr2Sql(sResult + "[0-9][0-9]"), ""
-                                , PublicEnums.wfEnumDataSources.Database);
+                                , PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (Extensions.bIsNullOrEmpty(sResult))
                                 sResult = sDepartmentDesc.Substring(0, 8) + "01";
                             else if (sResult.Length == 10)
@@ -808,7 +809,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                         sPositionDesc = sPositionDesc.Substring(0, 50);
                     sResult = DataMethods.gsGetDBValue(oClientInfo, "ContactPositionName", "tdContactPositions",
                         "ContactPositionDesc=" + DataTools.gsStr2Sql(sPositionDesc), ""
-                        , PublicEnums.wfEnumDataSources.Database);
+                        , PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (Extensions.bIsNullOrEmpty(sResult))
                     {
                         if (sPositionDesc.Length > 8)
@@ -816,7 +817,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             sResult = sPositionDesc.Substring(0, 8);
                             sResult = DataMethods.gsGetDBValue(oClientInfo, "MAX(ContactPositionName)", "tdContactPositions",
                                 "ContactPositionName LIKE " + DataTools.gsStr2Sql(sResult + "[0-9][0-9]"), ""
-                                , PublicEnums.wfEnumDataSources.Database);
+                                , PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (Extensions.bIsNullOrEmpty(sResult))
                                 sResult = sPositionDesc.Substring(0, 8) + "01";
                             else if (sResult.Length == 10)
@@ -879,7 +880,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
         {
             string sCountryID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryDesc=" + DataTools.gsStr2Sql(sCountryOrRegion)
                                                         , ""
-                                                        , PublicEnums.wfEnumDataSources.Database);
+                                                        , PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (Extensions.bIsNullOrEmpty(sCountryID))
                 sCountryID = "CH";
             return sCountryID;
@@ -916,7 +917,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                                 "vwExchangeAddresses ea " + StringFunctions.vbCrLf() +
                                 "LEFT JOIN tdExchangeRecordItems eriContact ON ea.ContactID=eriContact.RecordID AND eriContact.EntityID=1050  AND eriContact.ExchangeConnectionID IN (" + lConnectionID + ")" + StringFunctions.vbCrLf()
                                 ,
-                                "ContactID>0 AND eriContact.ExchangeItemID=" + DataTools.gsStr2Sql(sItemID) + "  COLLATE Latin1_General_CS_AS ", 0, PublicEnums.wfEnumDataSources.Database
+                                "ContactID>0 AND eriContact.ExchangeItemID=" + DataTools.gsStr2Sql(sItemID) + "  COLLATE Latin1_General_CS_AS ", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient
                                );
 
             if (iIdColT == 0)
@@ -927,7 +928,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                                 "LEFT JOIN TdExchangeRecordItems eriAddress ON ea.AddressID=eriAddress.RecordID AND eriAddress.EntityID=1000  AND eriAddress.ExchangeConnectionID IN (" +
                                     lConnectionID + ") " + StringFunctions.vbCrLf()
                                 ,
-                                "ContactID=0 AND eriAddress.ExchangeItemID=" + DataTools.gsStr2Sql(sItemID) + "  COLLATE Latin1_General_CS_AS ", 0, PublicEnums.wfEnumDataSources.Database
+                                "ContactID=0 AND eriAddress.ExchangeItemID=" + DataTools.gsStr2Sql(sItemID) + "  COLLATE Latin1_General_CS_AS ", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient
                                );
             }
             if (iIdColT > 0)

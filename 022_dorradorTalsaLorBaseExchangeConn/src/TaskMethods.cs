@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using Microsoft.Exchange.WebServices.Data;
 using dorrador.TalsaLor.Base.General;
 using dorrador.TalsaLor.Base.Resources;
@@ -59,7 +59,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 Recordset rsTask = DataMethods.grsGetDBRecordset(moClientInfo,
                     "TaskID", " tsTasks t LEFT JOIN TdExchangeRecordItems eri ON t.TaskID=eri.RecordID"
                     + " AND eri.ExchangeConnectionID=" + mlConnectionID.ToString()
-                    + " AND eri.EntityID=" + ((int)wfEnumEntities.Tasks).ToString(), sWhere, "", "", wfEnumDataSources.wfDBData);
+                    + " AND eri.EntityID=" + ((int)wfEnumEntities.Tasks).ToString(), sWhere, "", "", wfEnumDataSources.wfDataSourceSystem);
                 // The connection's LastSyncDate is set after this block whether or not the tasks
                 // succeeded. Tasks that failed are only picked up again if their dates fall on or
                 // after the new value.
@@ -126,7 +126,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     " tsTasks t  LEFT JOIN TdExchangeRecordItems eri ON"
                         + "     t.TaskID=eri.RecordID AND eri.ExchangeConnectionID=" + lConnectionID.ToString()
                         + "    AND eri.EntityID=" + ((int)wfEnumEntities.Tasks).ToString(),
-                        " TaskID=" + lTaskID.ToString(), "", "", wfEnumDataSources.wfDBData);
+                        " TaskID=" + lTaskID.ToString(), "", "", wfEnumDataSources.wfDataSourceSystem);
 
                 while (!rsTask.EOF)
                 {
@@ -837,7 +837,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 Recordset rsExchangeItems = DataMethods.grsGetDBRecordset(oClientInfo,
                     "ExchangeItemID,ExchangeConnectionID", "TdExchangeRecordItems",
                     "isNull(ExchangeItemID,'')<>'' AND EntityID=" + ((int)wfEnumEntities.Tasks).ToString() + " AND RecordID=" + lTaskID.ToString(), "", "",
-                    wfEnumDataSources.wfDBData);
+                    wfEnumDataSources.wfDataSourceSystem);
                 while (!rsExchangeItems.EOF)
                 {
                     // No second pending-delete row is written for an item and connection that
@@ -867,7 +867,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
             try
             {
                 Recordset rsPendingDeletes = DataMethods.grsGetDBRecordset(moClientInfo, "PendingDeleteItemID,DeletedExchangeItemID",
-                    "TdExchangePendingDeletes", "Entity='Task' AND ExchangeConnectionID=" + mlConnectionID, "", "", wfEnumDataSources.wfDBData);
+                    "TdExchangePendingDeletes", "Entity='Task' AND ExchangeConnectionID=" + mlConnectionID, "", "", wfEnumDataSources.wfDataSourceSystem);
 
                 while (!rsPendingDeletes.EOF)
                 {

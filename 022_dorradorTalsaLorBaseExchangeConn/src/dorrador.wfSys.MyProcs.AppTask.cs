@@ -6,6 +6,7 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Base.General.Exchangeconnector;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 #nullable disable
 
 namespace dorrador.TalsaLor.Base.ExchangeConnector
@@ -63,7 +64,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     bool bLogInfo = rsExchange.get_Item(ExchangeColumns._STR_Column_LogInfo).bValue;
                     try
                     {
-                        bool bIsRunning = DataMethods.gbGetDBValue(oClientInfo, ExchangeColumns._STR_Column_TransferIsRunning, ExchangeColumns._STR_TableExchangeConnections, "ExchangeConnectionID=" + lConnectionID.ToString(), false, PublicEnums.wfEnumDataSources.alInternal);
+                        bool bIsRunning = DataMethods.gbGetDBValue(oClientInfo, ExchangeColumns._STR_Column_TransferIsRunning, ExchangeColumns._STR_TableExchangeConnections, "ExchangeConnectionID=" + lConnectionID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         int lErrorCount = rsExchange.get_Item(ExchangeColumns._STR_Column_ErrorCount).lValue;
                         DateTime dtLastError = rsExchange.get_Item(ExchangeColumns._STR_Column_LastErrorDate).dtValue;
                         if (!bIsRunning && (lErrorCount < 2 || dtLastError.AddMinutes(10 + 2 * lErrorCount * Math.Sqrt(lErrorCount)) < DateTime.Now))
@@ -75,9 +76,9 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                             }
                             lRecords = DataMethods2.glDBUpdate(oClientInfo, ExchangeColumns._STR_TableExchangeConnections, "TransferIsRunning=-1,LastTransferStart=getdate()", "ExchangeConnectionID=" + lConnectionID.ToString());
                             string sUserInitial = rsExchange.get_Item(ExchangeColumns._STR_Column_OwnerUserInitial).sValue;
-                            bool bERPVerbindungInactiv = DataMethods.gbGetDBValue(oClientInfo, "InActive", "tsUsers", "UserName=" + sUserInitial.gs2Sql(), false, PublicEnums.wfEnumDataSources.alExtern);
+                            bool bERPVerbindungInactiv = DataMethods.gbGetDBValue(oClientInfo, "InActive", "tsUsers", "UserName=" + sUserInitial.gs2Sql(), false, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                             if (!bERPVerbindungInactiv)
-                                bERPVerbindungInactiv = !DataMethods.gbDBExists(oClientInfo, "DatabaseName", "tsUserDatabases", "UserID=" + sUserInitial.gs2Sql() + " AND DatabaseName=" + sDBName.gs2Sql(), PublicEnums.wfEnumDataSources.alExtern);
+                                bERPVerbindungInactiv = !DataMethods.gbDBExists(oClientInfo, "DatabaseName", "tsUserDatabases", "UserID=" + sUserInitial.gs2Sql() + " AND DatabaseName=" + sDBName.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                             if (!bERPVerbindungInactiv)
                             {

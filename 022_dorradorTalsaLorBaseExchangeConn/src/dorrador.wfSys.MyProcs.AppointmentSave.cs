@@ -5,6 +5,7 @@ using dorrador.IBase.Inofmation;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 #nullable disable
 
 namespace dorrador.TalsaLor.Base.ExchangeConnector
@@ -27,11 +28,11 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                     int lTaskSeriesID = oAppointment.oMember.get_lProp("TaskSeriesID");
                     if (lTaskSeriesID > 0)
                     {
-                        int ActTaskID = DataMethods.glGetDBValue(oClientInfo, "TaskID", "tsTaskSeries", "TaskSeriesID=" + lTaskSeriesID.ToString(), 0, PublicEnums.wfEnumDataSources.alInternal);
+                        int ActTaskID = DataMethods.glGetDBValue(oClientInfo, "TaskID", "tsTaskSeries", "TaskSeriesID=" + lTaskSeriesID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (ActTaskID == iTaskID)
                         {
                             string sFilter = "TaskSeriesID=" + lTaskSeriesID.ToString() + " AND TaskID<>" + iTaskID.ToString();
-                            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "TaskID", "tsTasks", sFilter, "", "", PublicEnums.wfEnumDataSources.alInternal);
+                            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "TaskID", "tsTasks", sFilter, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             while (!rs.EOF)
                             {
                                 AppointmentMethods.gbMarkForDeleting(oClientInfo, rs.get_Item("TaskID").lValue);

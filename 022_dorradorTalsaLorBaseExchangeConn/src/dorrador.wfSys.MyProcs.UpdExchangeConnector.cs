@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Base.General.Exchangeconnector;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.ExchangeConnector
 {
@@ -37,7 +38,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
                 {
                     if (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections",
                         "InActive=0 AND SyncDataType='Addresses'  AND OwnerUserInitial=" + sOwnerUserInitial.gs2Sql() + " AND ExchangeConnectionID<>" + lConnectionID.ToString(),
-                        PublicEnums.wfEnumDataSources.alInternal))
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient))
 
                     {
                         oClientInfo.oErrors.bAdd("Es darf nur eine aktive Verbindung für Adressen existieren.");
@@ -58,7 +59,7 @@ namespace dorrador.TalsaLor.Base.ExchangeConnector
             {
                 if (lInActive == 0)
                 {
-                    if (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "InActive=0 AND SyncDataType='Task' AND OwnerUserInitial=" + sOwnerUserInitial.gs2Sql() + " AND ExchangeConnectionID<>" + lConnectionID.ToString(), PublicEnums.wfEnumDataSources.alInternal))
+                    if (DataMethods.gbDBExists(oClientInfo, "ExchangeConnectionID", "TdExchangeConnections", "InActive=0 AND SyncDataType='Task' AND OwnerUserInitial=" + sOwnerUserInitial.gs2Sql() + " AND ExchangeConnectionID<>" + lConnectionID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         oClientInfo.oErrors.bAdd("Es darf nur eine aktive Verbindung für Aufgaben existieren.");
                         return false;

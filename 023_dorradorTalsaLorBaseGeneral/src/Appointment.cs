@@ -5,6 +5,7 @@ using dorrador.Sys.Xml;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -73,7 +74,7 @@ namespace dorrador.TalsaLor.Base.General
         {
             get
             {
-                return DataMethods.glGetDBValue(moClientInfo, "TaskID", "tsTaskSeries", "TaskSeriesID=" + oMember.get_lProp("TaskSeriesID").ToString(),0, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                return DataMethods.glGetDBValue(moClientInfo, "TaskID", "tsTaskSeries", "TaskSeriesID=" + oMember.get_lProp("TaskSeriesID").ToString(),0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
         }
         public AppointmentResources AppointmentResources
@@ -191,19 +192,19 @@ namespace dorrador.TalsaLor.Base.General
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Appointment", "Load", lAppointmentID.ToString(), this, ref sErrMsg))
                 {
                     oClientInfo.oErrors.bAdd(
-                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                     return false;
                 }
 
                 //Recordset in DynamicObject umwandeln
-                var rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks LEFT JOIN tsTaskSeries ON tsTasks.TaskID=tsTaskSeries.TaskID","tsTasks.TaskID=" + lAppointmentID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                var rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks LEFT JOIN tsTaskSeries ON tsTasks.TaskID=tsTaskSeries.TaskID","tsTasks.TaskID=" + lAppointmentID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       
                 if (rs.EOF) return false;
                 if (!DynamicObjectTools.gbInit(oMember, rs)) return false;
 
                 lPlanID = rs.get_Item("ResourcePlanningID").lValue;
 
-                rs= DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdResourcePlanningAllocation", "PlanningID=" + lPlanID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                rs= DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdResourcePlanningAllocation", "PlanningID=" + lPlanID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rs.EOF)
                 {
                     AppointmentResource oAppointmentResource = new AppointmentResource();
@@ -211,8 +212,8 @@ namespace dorrador.TalsaLor.Base.General
                     oAppointmentResource.lPlanningAllocationID = rs.get_Item("PlanningAllocationID").lValue;
                     oAppointmentResource.lPlanID = rs.get_Item("PlanningID").lValue;
                     oAppointmentResource.sAllocationDesc = rs.get_Item("PlanningAllocationDesc").sValue;
-                    oAppointmentResource.sResourceDesc = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID= " + oAppointmentResource.lResourceID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
-                    oAppointmentResource.sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tdResources", "ResourceID= " + oAppointmentResource.lResourceID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                    oAppointmentResource.sResourceDesc = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID= " + oAppointmentResource.lResourceID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    oAppointmentResource.sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tdResources", "ResourceID= " + oAppointmentResource.lResourceID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     oAppointmentResource.lState = (Resources.Planning.wfEnumPlanningState)rs.get_Item("State").lValue;
 
                     AppointmentResources.bAdd(oAppointmentResource);
@@ -221,7 +222,7 @@ namespace dorrador.TalsaLor.Base.General
                 if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Appointment", "Load", lAppointmentID.ToString(), this, ref sErrMsg))
                 {
                     oClientInfo.oErrors.bAdd(
-                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                     return false;
                 }
                 return true;
@@ -265,7 +266,7 @@ namespace dorrador.TalsaLor.Base.General
             if (!SysEvents.gbRaiseBeforeEventObject(moClientInfo, "Appointment", "Delete", DataTypeFunctions.gsCStr(lAppointmentID), this, ref sErrMsg))
             {
                 moClientInfo.oErrors.bAdd(
-                    0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                    0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                 return false;
             }
             if(bIsSeriesTopElement) AppointmentTools.gbDeleteSerialElements(moClientInfo, lAppointmentID);
@@ -286,7 +287,7 @@ namespace dorrador.TalsaLor.Base.General
             if (!SysEvents.gbRaiseAfterEventObject(moClientInfo, "Appointment", "Delete", DataTypeFunctions.gsCStr(lAppointmentID), this, ref sErrMsg))
             {
                 moClientInfo.oErrors.bAdd(
-                    0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                    0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                 return false;
             }
             return true;
@@ -372,7 +373,7 @@ namespace dorrador.TalsaLor.Base.General
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Appointment", "Save", DataTypeFunctions.gsCStr(lAppointmentID), this,ref sErrMsg))
                 {
                     oClientInfo.oErrors.bAdd(
-                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                     return 0;
                 }
                 if (!oClientInfo.oDataConn.gbBeginTrans(oClientInfo)) return 0;
@@ -485,8 +486,8 @@ namespace dorrador.TalsaLor.Base.General
                         {
                             foreach (AppointmentResource oAppointmentResource in AppointmentResources)
                             {
-                                Int32 lResourceTypeID = DataMethods.glGetDBValue(oClientInfo,"ResourceTypeID","tdResources","ResourceID=" + oAppointmentResource.lResourceID.ToString(),0, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
-                                Boolean bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                                Int32 lResourceTypeID = DataMethods.glGetDBValue(oClientInfo,"ResourceTypeID","tdResources","ResourceID=" + oAppointmentResource.lResourceID.ToString(),0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                Boolean bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (((oAppointmentResource.sUserInitials != oMember.get_sProp("CreatorName")) && (oAppointmentResource.lResourceID != TalsaLor.Resources.ToolFunctions.glCreateUserResource(oClientInfo, oMember.get_sProp("CreatorName"), 99))) && !bAutoAgree)
                                 {
                                     if (!bNeverSendAgreementTasks) gbSendAppointmentUserAgreements(oAppointmentResource.lPlanningAllocationID, oMember.get_sProp("CreatorName"));
@@ -533,7 +534,7 @@ namespace dorrador.TalsaLor.Base.General
                     }
                             else dtFrom = DateTime.Now;
                     oMember.set_Prop("TaskDate" ,dtFrom);
-                            if (dtFrom != DataMethods.gdtGetDBValue(oClientInfo, "TaskDate", "tsTasks", "TaskID=" + lAppointmentID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceDBOnly)) bDatesChanged = true;
+                            if (dtFrom != DataMethods.gdtGetDBValue(oClientInfo, "TaskDate", "tsTasks", "TaskID=" + lAppointmentID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient)) bDatesChanged = true;
                     DateTime dtTo;
                     String sToDate =oMember.get_sProp("TaskDueDate");
                     if (sToDate.bIsNotNullOrEmpty())
@@ -554,7 +555,7 @@ namespace dorrador.TalsaLor.Base.General
                     }
                             else dtTo = dtFrom.AddHours(1);
                     oMember.set_Prop("TaskDueDate", dtTo);
-                            if (dtTo != DataMethods.gdtGetDBValue(oClientInfo, "TaskDueDate", "tsTasks", "TaskID=" + lAppointmentID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceDBOnly)) bDatesChanged = true;
+                            if (dtTo != DataMethods.gdtGetDBValue(oClientInfo, "TaskDueDate", "tsTasks", "TaskID=" + lAppointmentID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient)) bDatesChanged = true;
 
                     DateTime dtReminderDate = DateTime.MinValue;
                     String sReminderDate = oMember.get_sProp("ReminderDate");
@@ -568,9 +569,9 @@ namespace dorrador.TalsaLor.Base.General
                     if (oMember.get_lProp("TaskCycle") > 0)
                     {
                         //Serie
-                        if (DataMethods.gbDBExists(oClientInfo, "TaskID", "tsTaskSeries", "TaskID=" + lAppointmentID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceDBOnly))
+                        if (DataMethods.gbDBExists(oClientInfo, "TaskID", "tsTaskSeries", "TaskID=" + lAppointmentID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
-                            rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTaskSeries", "TaskID=" + lAppointmentID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                            rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTaskSeries", "TaskID=" + lAppointmentID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sDynamicObject = "";
                             DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oMember, rs, "TaskID", ref sDynamicObject);
                             rs.Close();
@@ -608,7 +609,7 @@ namespace dorrador.TalsaLor.Base.General
                     oMember.set_Prop("TaskDesc", StringFunctions.Left(oMember.get_sProp("TaskDesc"), 200));
                    
                     //Update TaskMannager
-                    rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks", "TaskID=" + lAppointmentID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                    rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks", "TaskID=" + lAppointmentID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     sDynamicObject = "";
                     DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oMember, rs, "TaskID", ref sDynamicObject);
@@ -635,7 +636,7 @@ namespace dorrador.TalsaLor.Base.General
                         {
                             oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
                             oClientInfo.oErrors.bAdd(
-                                0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                                0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                             return 0;
                         }
 
@@ -643,14 +644,14 @@ namespace dorrador.TalsaLor.Base.General
                         {
                             oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
                             oClientInfo.oErrors.bAdd(
-                                0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                                0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                             return 0;
                         }
                         //Kalendereinträge entfernen
                             // alle Eintragungen prüfen, die nicht mehr vorhanden sind
                         oPlanning.bRemoveFromAlloc(moClientInfo,0,-1,0);
 
-                            rs = DataMethods.grsGetDBRecordset(oClientInfo, "ResourceID, PlanningAllocationID", "tdResourcePlanningAllocation", "PlanningID=" + lPlanID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                            rs = DataMethods.grsGetDBRecordset(oClientInfo, "ResourceID, PlanningAllocationID", "tdResourcePlanningAllocation", "PlanningID=" + lPlanID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             Boolean bAllocFound = false;
                             while (!rs.EOF)
                             {
@@ -681,8 +682,8 @@ namespace dorrador.TalsaLor.Base.General
 
                                 Int32 lResourceTypeID = 0;
                                 Boolean bAutoAgree = false;
-                                lResourceTypeID = DataMethods.glGetDBValue(oClientInfo, "ResourceTypeID", "tdResources", "ResourceID=" + oAppointmentResource.lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
-                                bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                                lResourceTypeID = DataMethods.glGetDBValue(oClientInfo, "ResourceTypeID", "tdResources", "ResourceID=" + oAppointmentResource.lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 if (!bSendAgreementTasks | bAutoAgree)
                                 {
@@ -700,8 +701,8 @@ namespace dorrador.TalsaLor.Base.General
                                 }
                                 if(!bDatesChanged)
                                 {
-                                    Int32 lResourceTypeID = DataMethods.glGetDBValue(oClientInfo, "ResourceTypeID", "tdResources", "ResourceID=" + oAppointmentResource.lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
-                                    Boolean bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                                    Int32 lResourceTypeID = DataMethods.glGetDBValue(oClientInfo, "ResourceTypeID", "tdResources", "ResourceID=" + oAppointmentResource.lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                    Boolean bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                     if (oAppointmentResource.lState == Resources.Planning.wfEnumPlanningState.wfAgreed | bAutoAgree)
                                     {
@@ -716,8 +717,8 @@ namespace dorrador.TalsaLor.Base.General
                                     Boolean bAutoAgree = false;
                                     Boolean bPermissionForSend = false;
                                     Boolean bPermissionForEntry = true;
-                                    lResourceTypeID = DataMethods.glGetDBValue(oClientInfo, "ResourceTypeID", "tdResources", "ResourceID=" + oAppointmentResource.lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
-                                    bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+                                    lResourceTypeID = DataMethods.glGetDBValue(oClientInfo, "ResourceTypeID", "tdResources", "ResourceID=" + oAppointmentResource.lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                    bAutoAgree = DataMethods.gbGetDBValue(oClientInfo, "AutoAgree", "tdResourceTypes", "ResourceTypeID=" + lResourceTypeID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     
                                     if (Sys.Permissions.ItemApprovals.gbCheckItemPermission(oClientInfo, lAppointmentEntityID, oAppointmentResource.lResourceID, Sys.Permissions.Permissions.wfEnumPermissions.wfPermissionSpecial1))
                                     {
@@ -759,7 +760,7 @@ namespace dorrador.TalsaLor.Base.General
                 {
                     oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
                     oClientInfo.oErrors.bAdd(
-                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfInfo);
+                        0, sErrMsg, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation);
                     return 0;
                 }
                 if (oClientInfo.oDataConn.gbCommitTrans(oClientInfo))
@@ -867,7 +868,7 @@ namespace dorrador.TalsaLor.Base.General
 
         private Boolean bResourceExists(ClientInfo oClientInfo, Int32 lResourceID)
         {
-            Boolean bReturn = DataMethods.gbDBExists(oClientInfo, "ResourceID", "tdResourcePlanningAllocation", "ResourceID=" + lResourceID.ToString() + " AND PlanningID=" + lPlanID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceDBOnly);
+            Boolean bReturn = DataMethods.gbDBExists(oClientInfo, "ResourceID", "tdResourcePlanningAllocation", "ResourceID=" + lResourceID.ToString() + " AND PlanningID=" + lPlanID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return bReturn;
         }
 

@@ -67,7 +67,7 @@ namespace dorrador.TalsaLor.Base.General
                         mcolPositions.Remove(lPos);
                         // The task is found through the plan ID of the matched entry and then
                         // addressed by a command text built from that task ID.
-                        lTaskID = DataMethods.glGetDBValue(oClientinfo, "TaskID", "tsTasks", "ResourcePlanningID=" + x.lPlanID, 0, PublicEnums.wfEnumDataSources.wfDB);
+                        lTaskID = DataMethods.glGetDBValue(oClientinfo, "TaskID", "tsTasks", "ResourcePlanningID=" + x.lPlanID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // If the transaction cannot start, the method returns false after the
                         // planning resource and list entry are already gone.
                         if (!oClientinfo.oDataConn.gbBeginTrans(oClientinfo)) return false;
@@ -109,7 +109,7 @@ namespace dorrador.TalsaLor.Base.General
                         oPlanning.bInit(oClientinfo, x.lPlanID);
                         oPlanning.bDelResource(oClientinfo, x.lPlanningAllocationID);
                         mcolPositions.Remove(lPos);
-                        lPlanID = DataMethods.glGetDBValue(oClientinfo, "TaskID", "tsTasks", "ResourcePlanningID=" + x.lPlanID, 0, PublicEnums.wfEnumDataSources.wfDB);
+                        lPlanID = DataMethods.glGetDBValue(oClientinfo, "TaskID", "tsTasks", "ResourcePlanningID=" + x.lPlanID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!oClientinfo.oDataConn.gbBeginTrans(oClientinfo)) return false;
                         // Here the task command is built from the plan prefix and the task ID read
                         // just above, and the user is taken from the matched entry.

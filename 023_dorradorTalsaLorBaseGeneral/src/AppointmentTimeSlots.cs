@@ -186,7 +186,7 @@ namespace dorrador.TalsaLor.Base.General
             // The resource's time model ID is read once and cached; 0 is used when the database
             // gives no value.
             if (!dictResourceTimemodels.ContainsKey(lResourceID))
-                dictResourceTimemodels.Add(lResourceID, glGetDBValue(oClientInfo, "TimeModelID", "tdResources", $"ResourceID={lResourceID}", 0, wfEnumDataSources.AdoSql));
+                dictResourceTimemodels.Add(lResourceID, glGetDBValue(oClientInfo, "TimeModelID", "tdResources", $"ResourceID={lResourceID}", 0, wfEnumDataSources.wfDataSourceClient));
             return dictResourceTimemodels[lResourceID];
         }
 
@@ -201,7 +201,7 @@ namespace dorrador.TalsaLor.Base.General
             // Entries are cached per time model ID, so resources sharing a model cause a single
             // query. Entries come back ordered by FromTime.
             if (!dictTimemodelentries.ContainsKey(lTimemodelID))
-                dictTimemodelentries.Add(lTimemodelID, grsGetDBRecordset(oClientInfo, "Available,IsDay,FromTime,ToTime,IsDate", "tdTimeModelEntries", $"TimeModelID={lTimemodelID}", string.Empty, "FromTime", wfEnumDataSources.AdoSql).goDynObjectList());
+                dictTimemodelentries.Add(lTimemodelID, grsGetDBRecordset(oClientInfo, "Available,IsDay,FromTime,ToTime,IsDate", "tdTimeModelEntries", $"TimeModelID={lTimemodelID}", string.Empty, "FromTime", wfEnumDataSources.wfDataSourceClient).goDynObjectList());
             return dictTimemodelentries[lTimemodelID];
         }
 
@@ -214,7 +214,7 @@ namespace dorrador.TalsaLor.Base.General
                 // Bookings are cached per resource only, using the range of the first call. Later
                 // calls for the same resource reuse that list even with a different range, which
                 // is why gSetPossibleSlots resets this cache.
-                dictResourcePlanningEntries.Add(lResourceID, grsGetDBRecordset(oClientInfo, "FromTime AS 'StartTime' , ToTime AS 'EndTime'", "tdResourcePlanningAllocation", $"ResourceID={lResourceID} AND FromTime >= {dtFrom.gs2Sql(true)} AND ToTime <= {dtTo.gs2Sql(true)}", "", "", wfEnumDataSources.AdoSql).goDynObjectList());
+                dictResourcePlanningEntries.Add(lResourceID, grsGetDBRecordset(oClientInfo, "FromTime AS 'StartTime' , ToTime AS 'EndTime'", "tdResourcePlanningAllocation", $"ResourceID={lResourceID} AND FromTime >= {dtFrom.gs2Sql(true)} AND ToTime <= {dtTo.gs2Sql(true)}", "", "", wfEnumDataSources.wfDataSourceClient).goDynObjectList());
             }
             return dictResourcePlanningEntries[lResourceID];
         }

@@ -110,7 +110,7 @@ namespace dorrador.TalsaLor.Base.General
                     " AND CreatorName = " + oApp.oMember.get_sProp("CreatorName", "").gs2Sql() +
                     " AND TaskSeriesID=" + oApp.oMember.get_lProp("TaskSeriesID", 0);
                 return DataMethods.gbDBExists(oClientInfo, "TaskID", "tdResourceAllocation right JOIN tsTasks ON tdResourceAllocation.AllocationPlanID=tsTasks.ResourcePlanningID",
-                    sWhere, PublicEnums.wfEnumDataSources.Internal);
+                    sWhere, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
             catch (Exception ex)
             {
@@ -147,7 +147,7 @@ namespace dorrador.TalsaLor.Base.General
                 // with its planning, task log and series rows. The given appointment is kept.
                 sWhere = "TaskSeriesID=" + oApp.oMember.get_lProp("TaskSeriesID", 0) +
                     " AND TaskID<>" + lAppointmentID;
-                Recordset rsApp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks", sWhere, view_DataSource: PublicEnums.wfEnumDataSources.Internal);
+                Recordset rsApp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks", sWhere, view_DataSource: PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 while (!rsApp.EOF)
                 {
                     Resources.ToolFunctions.gbDelTask(oClientInfo, DataTypeFunctions.gsCStr(rsApp["TaskID"].lValue), true, false);

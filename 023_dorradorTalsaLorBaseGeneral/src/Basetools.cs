@@ -8,11 +8,10 @@ using System.Collections.Generic;
 using static dorrador.Sys.Data.DataMethods;
 using static dorrador.Sys.Main.SysEvents;
 using static dorrador.Sys.Tools.StringFunctions;
-using static dorrador.Sys.Tools.DynamicObjectFunctions;
-using static dorrador.Sys.Tools.ArrayFunctions;
 using static dorrador.Sys.Tools.DataTypeFunctions;
 using static dorrador.Sys.Main.ProcessFunctions;
 using static dorrador.Sys.Tools.BasicFunctions;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -217,7 +216,7 @@ namespace dorrador.TalsaLor.Base.General
 					// The node name carries the view index after "View", so "View3" gives index 3.
 					lIndex = DataTypeFunctions.glCInt(StringFunctions.Mid(oChildNode.nodeName, 5));
 					sViewDesc = gsGetDBValue(oClientInfo, "EntityViewDesc", "tsEntityViews", "EntityName="
-						+DataTools.gsStr2Sql(sEntity) + " AND EntityViewIndex=" + lIndex.ToString(), "", PublicEnums.wfEnumDataSources.dsSystem);
+						+DataTools.gsStr2Sql(sEntity) + " AND EntityViewIndex=" + lIndex.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					if (!sResult.bIsNullOrEmpty()) sResult += " " + sAnd + " ";
 					sResult += Dictionary.gsTranslate(oClientInfo, sViewDesc)+ "=" + oChildNode.text.gs2Sql();
 				}
@@ -258,7 +257,7 @@ namespace dorrador.TalsaLor.Base.General
 
 			if (!sSearch.bIsNullOrEmpty())
 			{
-				rs = grsGetDBRecordset(oClientInfo, "SearchFieldType,SearchField", "tsEntityViews", "EntityName=" + sEntity.gs2Sql() + " AND EntityViewIndex=" + lEntityView.ToString(), "", "", PublicEnums.wfEnumDataSources.dsSystem);
+				rs = grsGetDBRecordset(oClientInfo, "SearchFieldType,SearchField", "tsEntityViews", "EntityName=" + sEntity.gs2Sql() + " AND EntityViewIndex=" + lEntityView.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				if (!rs.EOF)
 				{
 					if (!sDelimiter.bIsNullOrEmpty()) asWords = StringFunctions.Split(sSearch, sDelimiter);
@@ -282,7 +281,7 @@ namespace dorrador.TalsaLor.Base.General
 						{
 							case 0:
 								sExternalIndex = gsGetDBValue(oClientInfo, "ExternalIndexField", "tsEntities",
-								"EntityName=" + sEntity.gs2Sql(), "", PublicEnums.wfEnumDataSources.dsSystem);
+								"EntityName=" + sEntity.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 								if (sExternalIndex == rs.get_Fields("SearchField").sValue) sSearch = BaseNumberFormat.gsFormatBaseNumberSearch(oClientInfo, sSearch, sEntity);
 
@@ -323,7 +322,7 @@ namespace dorrador.TalsaLor.Base.General
 
 							case 4:
 								sExternalIndex = gsGetDBValue(oClientInfo, "ExternalIndexField", "tsEntities",
-								"EntityName=" + sEntity.gs2Sql(), "", PublicEnums.wfEnumDataSources.dsSystem);
+								"EntityName=" + sEntity.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 								if (sExternalIndex == rs.get_Fields("SearchField").sValue) sSearch = BaseNumberFormat.gsFormatBaseNumberSearch(oClientInfo, sSearch, sEntity);
 
@@ -372,7 +371,7 @@ namespace dorrador.TalsaLor.Base.General
 			string sOpen = "";
 			bool bMultiSearch = false;
 
-			rs = grsGetDBRecordset(oClientInfo, "DBTableName,DBIndexField,DataSource", "tsEntities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", "", PublicEnums.wfEnumDataSources.dsSystem);
+			rs = grsGetDBRecordset(oClientInfo, "DBTableName,DBIndexField,DataSource", "tsEntities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 			if (rs.EOF) return Dictionary.gsTranslate(oClientInfo, "Fehler beim Auswerten der Suchparameter") + "(3)";
 			// Trimming happens before the history entry is written, so the stored Auto text is the
 			// trimmed one.
@@ -418,7 +417,7 @@ namespace dorrador.TalsaLor.Base.General
 				return oVar.get_sProp("Result");
 			}
 
-			rs = grsGetDBRecordset(oClientInfo, "EntityViewIndex,DBTables,DBClause,PartnerID,ModuleID,Edition", "tsEntityViews", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", "EntityViewIndex", PublicEnums.wfEnumDataSources.dsSystem);
+			rs = grsGetDBRecordset(oClientInfo, "EntityViewIndex,DBTables,DBClause,PartnerID,ModuleID,Edition", "tsEntityViews", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", "EntityViewIndex", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			while (!rs.EOF)
 			{

@@ -4,6 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Base.Updates.General;
 using dorrador.TalsaLor.Base.General;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -20,7 +21,7 @@ namespace dorrador.TalsaLor.Base.General
         {
             try
             {
-                int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, 0, PublicEnums.wfEnumDataSources.wfDB);
+                int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lCustomerID == 0)
                     lCustomerID = GeneralProperties.glGetGeneralProperty(oClientInfo, "Template_WebShopCustomer");
                 return glCopyCustomer(oClientInfo, lCustomerID, bComplete);
@@ -115,13 +116,13 @@ namespace dorrador.TalsaLor.Base.General
         {
             try
             {
-                int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, 0, PublicEnums.wfEnumDataSources.wfDB);
+                int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (lCustomerID != 0 && sCountry.bIsNotNullOrEmpty())
                 {
-                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDB);
+                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lCustomerID == 0)
-                        lCustomerID = DataMethods.glGetDBValue(oClientInfo, "cg.DefaultCustomer", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDB);
+                        lCustomerID = DataMethods.glGetDBValue(oClientInfo, "cg.DefaultCustomer", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 if (lCustomerID == 0)
@@ -151,33 +152,33 @@ namespace dorrador.TalsaLor.Base.General
 
             if (lProspectID != 0)
             {
-                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TemplateCustomer", "tdProspects", "ProspectID=" + lProspectID, 0, PublicEnums.wfEnumDataSources.wfDB);
+                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TemplateCustomer", "tdProspects", "ProspectID=" + lProspectID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
             if (lCustomerID == 0)
             {
                 // This also runs when no prospect is given, and then looks up prospect 0.
-                string sProspectGroup = DataMethods.gsGetDBValue(oClientInfo, "ProspectGroup", "tdProspects", "ProspectID=" + lProspectID, "", PublicEnums.wfEnumDataSources.wfDB);
+                string sProspectGroup = DataMethods.gsGetDBValue(oClientInfo, "ProspectGroup", "tdProspects", "ProspectID=" + lProspectID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sProspectGroup.bIsNotNullOrEmpty())
                 {
-                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TemplateCustomer", "tdProspectGroups", "ProspectGroupName=" + sProspectGroup.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDB);
+                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TemplateCustomer", "tdProspectGroups", "ProspectGroupName=" + sProspectGroup.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
 
             if (lCustomerID == 0)
             {
-                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, 0, PublicEnums.wfEnumDataSources.wfDB);
+                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DivisionTemplateCustomer", "tdDivisions", "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             if (lCustomerID == 0)
             {
-                string sCountry = DataMethods.gsGetDBValue(oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDB);
+                string sCountry = DataMethods.gsGetDBValue(oClientInfo, "Country", "tdAddresses", "AddressID=" + lAddressID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDB);
+                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lCustomerID == 0)
                 {
-                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "cg.DefaultCustomer", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDB);
+                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "cg.DefaultCustomer", "tdCountryGroups cg INNER JOIN tdCountries c ON c.CountryGroup=cg.CountryGroupName", "c.CountryID=" + DataTools.gsStr2Sql(sCountry), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
 

@@ -95,7 +95,7 @@ namespace dorrador.TalsaLor.Base.General
             }
             // Only the key column is read. The ID list is joined with semicolons and holds no
             // trailing separator.
-            FastRecordset frsDB = DataMethods.gfrsGetFastRecordset(oClientInfo, sKeyField, sFromClause, sClause, "", "", PublicEnums.wfEnumDataSources.RateStaff);
+            FastRecordset frsDB = DataMethods.gfrsGetFastRecordset(oClientInfo, sKeyField, sFromClause, sClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             while (!frsDB.EOF)
             {
@@ -139,7 +139,7 @@ namespace dorrador.TalsaLor.Base.General
             string sPostalCode = string.Empty;
             string sCity = string.Empty;
 
-            var rs = DataMethods.grsGetDBRecordset(oClientInfo, sFieldList, sTableName, sWhereClause, "", "", PublicEnums.wfEnumDataSources.RateStaff);
+            var rs = DataMethods.grsGetDBRecordset(oClientInfo, sFieldList, sTableName, sWhereClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF)
                 return true;
             // Skipped only for batch runs. A single-item run (three parameters) sets CheckDate, so
@@ -449,7 +449,7 @@ namespace dorrador.TalsaLor.Base.General
                                 // The group tree prefix selects the group and all its subgroups
                                 // through LIKE 'tree%'. If the group has no tree value, the filter
                                 // falls back to an exact match.
-                                string sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sGroup, "", PublicEnums.wfEnumDataSources.RateStaff);
+                                string sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sGroup, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (sGroupTree.bIsNotNullOrEmpty())
                                     sClause = DataTools.gsClauseAnd(sClause, "c.SupplierGroup IN (SELECT SupplierGroupName FROM tdSupplierGroups WHERE SupplierGroupTree LIKE " + (sGroupTree + "%").gs2Sql() + ")");
                                 else
@@ -461,7 +461,7 @@ namespace dorrador.TalsaLor.Base.General
                                 sClause = DataTools.gsClauseAnd(sClause, "c.CustomerGroup=" + sGroup);
                             else
                             {
-                                string sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sGroup, "", PublicEnums.wfEnumDataSources.RateStaff);
+                                string sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sGroup, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (sGroupTree.bIsNotNullOrEmpty())
                                     sClause = DataTools.gsClauseAnd(sClause, "c.CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " + (sGroupTree + "%").gs2Sql() + ")");
                                 else

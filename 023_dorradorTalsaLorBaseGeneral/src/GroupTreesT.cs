@@ -4,6 +4,7 @@ using System.Text;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -478,7 +479,7 @@ namespace dorrador.TalsaLor.Base.General
                     // yields an empty substring. For example, for target "0002." with children up
                     // to "0002.0004.", the result is 0004, and the source becomes "0002.0005."
                     // followed by its remaining levels.
-                    string sNewChildIndex = DataMethods.gsGetDBValue(this.moClientInfo, "MAX(SUBSTRING(" + this.sTreeField + "," + (lSourceSize + 1) + ",4))", this.sEntityTable, this.sTreeField + " LIKE " + (sPathTarget + "%").gs2Sql(), "", PublicEnums.wfEnumDataSources.dbo);
+                    string sNewChildIndex = DataMethods.gsGetDBValue(this.moClientInfo, "MAX(SUBSTRING(" + this.sTreeField + "," + (lSourceSize + 1) + ",4))", this.sEntityTable, this.sTreeField + " LIKE " + (sPathTarget + "%").gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     int lChildIndex;
                     Int32.TryParse(sNewChildIndex, out lChildIndex);
                     // The new child number would be the highest plus one, so 9999 existing
@@ -780,11 +781,11 @@ namespace dorrador.TalsaLor.Base.General
         ///<returns>Wird False falls die Gruppenverwaltung für diese Tabelle nicht Zulässig ist, bzw. die Felder nicht ermittelt werden konnten.</returns>
         public bool gbInitTableValues(ClientInfo oClientInfo, String sEntity)
         {
-            Recordset oTableInfo = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsEntities", "EntityName=" + sEntity.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.system);
+            Recordset oTableInfo = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsEntities", "EntityName=" + sEntity.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (oTableInfo.EOF) return false;
             int lDatasource = oTableInfo["Datasource"].lValue;
             // A data source value of none is treated as dbo.
-            if (lDatasource == (int)PublicEnums.wfEnumDataSources.none) mlDataSource = PublicEnums.wfEnumDataSources.dbo; //nothing means dbo
+            if (lDatasource == (int)PublicEnums.wfEnumDataSources.wfDataSourceDefault) mlDataSource = PublicEnums.wfEnumDataSources.wfDataSourceClient; //nothing means dbo
             else mlDataSource = (PublicEnums.wfEnumDataSources)lDatasource;
             this.msEntityTable = oTableInfo["DBTableName"].sValue;
             this.msNameField = oTableInfo["DBIndexField"].sValue;

@@ -1,6 +1,6 @@
 using System;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -150,7 +150,7 @@ namespace dorrador.TalsaLor.Base.General
                 sIBAN = IBANTools.gsCalcIBAN(oClientInfo, sCountry, sBankNumber, rsSQL["BankAccountNumber"].sValue);
                 if (bGetBIC)
                     s1 = DataMethods.gsGetDBValue(oClientInfo, "BankBIC", "tsBankNumbers",
-                        "CountryID=" + sCountry.gs2Sql() + " AND BankNumber=" + sBankNumber.gs2Sql(), "", wfEnumDataSources.wfsMasterDB);
+                        "CountryID=" + sCountry.gs2Sql() + " AND BankNumber=" + sBankNumber.gs2Sql(), "", wfEnumDataSources.wfDataSourceMaster);
                 if (sIBAN.bIsNullOrEmpty()) nCheckState = 3;
                 if (bUpdateData)
                 {

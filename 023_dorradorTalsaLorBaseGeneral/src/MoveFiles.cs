@@ -25,7 +25,7 @@ namespace dorrador.TalsaLor.Base.General
                 // the first event.
                 rst = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMoveFiles",
                     "MoveNextTime <= " + oClientInfo.oClientApplication.DataTools.gsDateTime2Sql(DateTime.Now) + " or MoveNextTime is null",
-                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!rst.EOF)
                 {

@@ -22,12 +22,12 @@ namespace dorrador.TalsaLor.Base.General
                 return;
 
             Recordset rst = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "EntityName", "tdBaseNumberFormats", "",
-                "", "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rst.EOF)
             {
                 string sDescription = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ItemDescription", "tsEntities",
-                    "EntityName=" + oClientInfo.oClientApplication.DataTools.gsStr2Sql(rst.GetItem(0).sValue), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                    "EntityName=" + oClientInfo.oClientApplication.DataTools.gsStr2Sql(rst.GetItem(0).sValue), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The description is translated before truncation, so the 50-character limit
                 // applies to the translated text.
                 sDescription = Sys.Main.Dictionary.gsTranslate(oClientInfo, sDescription);

@@ -257,7 +257,7 @@ namespace dorrador.TalsaLor.Base.General
                 // The default of 0 applies when no planning rows match.
                 cPlanning = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "sum(Quantity)", "tdProductPlanning", sFilter,
                     Sys.Tools.DataTypeFunctions.gcCCur("0"),
-                    Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                    Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             return cPlanning;
@@ -340,12 +340,12 @@ namespace dorrador.TalsaLor.Base.General
                         // and then SalesUnit.
                         string unit = "";
 
-                        if (Sys.Data.Extensions.bIsNullOrEmpty(unit)) unit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesPriceUnit", "tdProducts", "ProductID=" + productID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
-                        if (Sys.Data.Extensions.bIsNullOrEmpty(unit)) unit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesUnit", "tdProducts", "ProductID=" + productID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                        if (Sys.Data.Extensions.bIsNullOrEmpty(unit)) unit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesPriceUnit", "tdProducts", "ProductID=" + productID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                        if (Sys.Data.Extensions.bIsNullOrEmpty(unit)) unit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesUnit", "tdProducts", "ProductID=" + productID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         if (Sys.Data.Extensions.bIsNotNullOrEmpty(unit))
                         {
-                            string baseUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + productID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                            string baseUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + productID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (baseUnit != unit)
                             {
                                 // Scaling by 10000 around the conversion keeps four decimal places
@@ -369,12 +369,12 @@ namespace dorrador.TalsaLor.Base.General
             rstMain.Close();
 
             // For a nested call sUnit is the component's Unit from the parent row.
-            if (Sys.Data.Extensions.bIsNullOrEmpty(sUnit)) sUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesPriceUnit", "tdProducts", "ProductID=" + lMainProductID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
-            if (Sys.Data.Extensions.bIsNullOrEmpty(sUnit)) sUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesUnit", "tdProducts", "ProductID=" + lMainProductID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+            if (Sys.Data.Extensions.bIsNullOrEmpty(sUnit)) sUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesPriceUnit", "tdProducts", "ProductID=" + lMainProductID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            if (Sys.Data.Extensions.bIsNullOrEmpty(sUnit)) sUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SalesUnit", "tdProducts", "ProductID=" + lMainProductID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (Sys.Data.Extensions.bIsNotNullOrEmpty(sUnit))
             {
-                string baseUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lMainProductID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.OnlyDatabase);
+                string baseUnit = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lMainProductID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (baseUnit != sUnit)
                 {
                     cPrice = cPrice * 10000;

@@ -257,15 +257,15 @@ namespace dorrador.TalsaLor.Base.General
 
 			enmType = DataTypeFunctions.glGetDataType(vntValue);
 
-			if(enmType == DataTypeFunctions.wfEnumDataTypes.wfCDateDataType)
+			if(enmType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate)
 			{
 				if(DataTypeFunctions.gbDate(vntValue)) return DataTypeFunctions.gsCStr(DataTypeFunctions.gdtCDate(System.Convert.ToString(vntValue)));
 				return sValue;
 			}
 
-			if(enmType == DataTypeFunctions.wfEnumDataTypes.wfCStrDataType) return DataTypeFunctions.gsCStr(vntValue);
+			if(enmType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeString) return DataTypeFunctions.gsCStr(vntValue);
 
-			if(enmType == DataTypeFunctions.wfEnumDataTypes.wfCCurDataType)
+			if(enmType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency)
 			{
 				// Currency with no more than two decimals is formatted as "#,##0.00", e.g. 1234.5
 				// becomes "1,234.50"; more decimals are kept unrounded.

@@ -3,6 +3,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace   dorrador.TalsaLor.Base.General
 {
@@ -111,7 +112,7 @@ namespace   dorrador.TalsaLor.Base.General
                                 sFields = sFields + ",PurchaseUnit";
                                 // Without a purchase unit in the grid the product's BaseUnit is
                                 // used. Every inserted assignment therefore carries a unit.
-                                sValues = sValues + "," + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.TABLE));
+                                sValues = sValues + "," + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                             }
                             oElem = oValues.selectSingleNode("txtPriceDate_R" + i.ToString());
                             if (oElem != null)
@@ -290,7 +291,7 @@ namespace   dorrador.TalsaLor.Base.General
                         // As in the insert, a missing unit falls back to the product's BaseUnit.
                         // An edit therefore also overwrites a unit that was stored before.
                         if (oElem != null) sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(oElem.text);
-                        else sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.TABLE));
+                        else sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                         oDetails = oValues.selectSingleNode("txtXmlDetailValues_R" + i.ToString());
                         // Detail columns are reset only when a detail dialog was sent. Without one
                         // they keep their stored values and the tiers stay untouched.
@@ -517,7 +518,7 @@ namespace   dorrador.TalsaLor.Base.General
                                 sFields = sFields + ",PurchaseUnit";
                                 // The BaseUnit fallback is read for the product of this row, not
                                 // for a fixed product.
-                                sValues = sValues + "," + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.TABLE));
+                                sValues = sValues + "," + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                             }
                             oDetails = oValues.selectSingleNode("txtXmlDetailValues_R" + i.ToString());
                             if (oDetails != null) oDetails = oDetails.selectSingleNode("DlgParams");
@@ -656,7 +657,7 @@ namespace   dorrador.TalsaLor.Base.General
                         }
                         else sFields = sFields + ",Discount=0";
                         oElem = oValues.selectSingleNode("txtPurchaseUnit_R" + i.ToString());
-                        if (oElem != null) sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(oElem.text); else sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.TABLE));
+                        if (oElem != null) sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(oElem.text); else sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                         oDetails = oValues.selectSingleNode("txtXmlDetailValues_R" + i.ToString());
                         if (oDetails != null) oDetails = oDetails.selectSingleNode("DlgParams");
                         if (oDetails != null)
@@ -870,7 +871,7 @@ namespace   dorrador.TalsaLor.Base.General
                             else
                             {
                                 sFields = sFields + ",PurchaseUnit";
-                                sValues = sValues + "," + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.TABLE));
+                                sValues = sValues + "," + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                             }
                             oDetails = oValues.selectSingleNode("txtXmlDetailValues_R" + i.ToString());
                             if (oDetails != null) oDetails = oDetails.selectSingleNode("DlgParams");
@@ -986,7 +987,7 @@ namespace   dorrador.TalsaLor.Base.General
                         }
                         else sFields = sFields + ",Discount=0";
                         oElem = oValues.selectSingleNode("txtPurchaseUnit_R" + i.ToString());
-                        if (oElem != null) sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(oElem.text); else sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.TABLE));
+                        if (oElem != null) sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(oElem.text); else sFields = sFields + ",PurchaseUnit=" + DataTools.gsStr2Sql(DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient));
                         oDetails = oValues.selectSingleNode("txtXmlDetailValues_R" + i.ToString());
                         if (oDetails != null) oDetails = oDetails.selectSingleNode("DlgParams");
                         if (oDetails != null)
@@ -1117,7 +1118,7 @@ namespace   dorrador.TalsaLor.Base.General
                 // The original record is read before the transaction begins. The before/after
                 // comparison is therefore made against the state outside this save.
                 Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductSuppliers",
-                    sWhereClauseX, "", "", PublicEnums.wfEnumDataSources.TABLE);
+                    sWhereClauseX, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // With no stored row, an empty element stands in as the original record. The
                 // comparison is only built when a row exists, so this value matters only in that
                 // branch.
@@ -1129,7 +1130,7 @@ namespace   dorrador.TalsaLor.Base.General
                 sPath = oClientInfo.sAppPath + @"\ie50\purchase\purchaseorders\productsupplier\tableproductsuppliers.xml";
                 // The presence of a row decides between the column-wise update and the full
                 // insert.
-                if (DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductSuppliers", sWhereClauseX, PublicEnums.wfEnumDataSources.TABLE))
+                if (DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductSuppliers", sWhereClauseX, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     // The dialog XML is converted to record form so that it can be compared with
                     // the stored record.

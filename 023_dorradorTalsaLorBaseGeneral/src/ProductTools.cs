@@ -11,7 +11,7 @@ namespace dorrador.TalsaLor.Base.General
             // product row is found the result is 0.
             return DataMethods.glGetDBValuePQ(oClientInfo, "ProductState", "tdProducts WITH (NOLOCK)",
                                         "ProductID=@ProductID", new QueryParams("ProductID", lProductID), 0,
-                                        PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                        PublicEnums.wfEnumDataSources.wfDataSourceCache);
         }
     }
 }

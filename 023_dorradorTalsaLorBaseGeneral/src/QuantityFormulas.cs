@@ -24,7 +24,7 @@ namespace dorrador.TalsaLor.Base.General
 
             aasParams = new string[0];
             sFormula = DataMethods.gsGetDBValue(oClientInfo, "FormulaText", "tdQuantityFormulas", "FormulaID=" + lFormulaID.ToString(), "",
-                                      PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                      PublicEnums.wfEnumDataSources.wfDataSourceCache);
             // When no formula is stored, the result is an empty array.
             if (sFormula.bIsNullOrEmpty()) return aasParams;
 
@@ -85,7 +85,7 @@ namespace dorrador.TalsaLor.Base.General
             if (sFormula.bIsNullOrEmpty())
             {
                 sFormula = DataMethods.gsGetDBValue(oClientInfo, "FormulaText", "tdQuantityFormulas", "FormulaID=" + lFormulaID.ToString(), "",
-                                          PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                          PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 if (sFormula.bIsNullOrEmpty()) return 0M;
             }
 
@@ -108,7 +108,7 @@ namespace dorrador.TalsaLor.Base.General
             {
                 decimal dUnitConv = 0M;
                 string sEBEUnit = DataMethods.gsGetDBValue(oClientInfo, "ProductUnit", "tdQuantityFormulas", "FormulaID=" + lFormulaID.ToString(), "",
-                                                 PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                                 PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 if (sEBEUnit.bIsNullOrEmpty())
                 {
                     dUnitConv = ClientValues.gcGetClientValue(oClientInfo, "QuantityFormula_UnitConversion", 0M);
@@ -118,7 +118,7 @@ namespace dorrador.TalsaLor.Base.General
                     int lEBEproduct = ClientValues.glGetClientValue(oClientInfo, "QuantityFormula_ProductID", 0);
 
                     dUnitConv = DataMethods.gcGetDBValue(oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + lEBEproduct.ToString() + " AND Unit=" + sEBEUnit.gs2Sql(),
-                                                0M, PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                                0M, PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 }
 
                 sFormula = StringFunctions.Replace(sFormula, "$UnitConversion$", DataTypeFunctions.gsCStr(dUnitConv), false);
@@ -155,7 +155,7 @@ namespace dorrador.TalsaLor.Base.General
             if (sFormula.bIsNullOrEmpty())
             {
                 sFormula = DataMethods.gsGetDBValue(oClientInfo, "FormulaText", "tdQuantityFormulas", "FormulaID=" + lFormulaID.ToString(), "",
-                                          PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                          PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 if (sFormula.bIsNullOrEmpty()) return 0;
             }
 

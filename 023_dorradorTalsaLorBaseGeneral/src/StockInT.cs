@@ -84,7 +84,7 @@ namespace dorrador.TalsaLor.Base.General
             try
             {
                 orsTmp = DataMethods.grsGetDBRecordset(oClientInfo, "Stock,ValuationPrice", "tdProducts", "ProductID=" + lProductID.ToString(), "", "",
-                                             PublicEnums.wfEnumDataSources.wfNoChangedDatasourcesORcached);
+                                             PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 if (orsTmp.EOF) return false;
 

@@ -11,6 +11,7 @@ using dorrador.Sys.Notifications;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using Task = dorrador.TalsaLor.Base.General.Task;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -108,7 +109,7 @@ namespace dorrador.TalsaLor.Base.General
                 var NotExists =
                     !DataMethods.gbDBExists(oClientInfo, "UserInitials", "tsTaskUsers",
                         "TaskID=" + taskID + " AND Userinitials=" + DataTools.gsStr2Sql(oTaskUser.oMember.get_sProp("UserInitials")),
-                        PublicEnums.wfEnumDataSources.Main);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 string sSQL;
                 string sFields;
                 string sValues;
@@ -195,13 +196,13 @@ namespace dorrador.TalsaLor.Base.General
                 if (taskDone)
                 {
                     var lTaskCycle = DataMethods.glGetDBValue(oClientInfo, "TaskCycle", "tsTasks", "TaskID=" + lTask, 0,
-                        PublicEnums.wfEnumDataSources.Main);
+                        PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lTaskCycle > 0)
                     {
                         // Only one follow-up task is created per base task. If a row already
                         // points to this task through BaseTaskID, the cycle counts as already made
                         // and nothing is inserted.
-                        if (DataMethods.gbDBExists(oClientInfo, "1", "tsTasks", "BaseTaskID=" + lTask, PublicEnums.wfEnumDataSources.Main))
+                        if (DataMethods.gbDBExists(oClientInfo, "1", "tsTasks", "BaseTaskID=" + lTask, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             return true;
 
                         string sInterval;
@@ -248,16 +249,16 @@ namespace dorrador.TalsaLor.Base.General
                         }
 
                         var dtTaskDate = DataTypeFunctions.gdtCDate(DataMethods.gvntGetDBValue(oClientInfo, "TaskDate", "tsTasks", "TaskID=" + lTask, DateTime.Today,
-                            PublicEnums.wfEnumDataSources.Main));
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient));
                         var dtTaskDueDate = DataTypeFunctions.gdtCDate(DataMethods.gvntGetDBValue(oClientInfo, "TaskDueDate", "tsTasks", "TaskID=" + lTask, DateTime.Today,
-                            PublicEnums.wfEnumDataSources.Main));
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient));
                         // Start and due date shift by the same interval, so the duration stays the
                         // same. For example, with code 2 a task running from the 3rd to the 5th
                         // becomes one running from the 10th to the 12th.
                         dtTaskDate = DataTypeFunctions.DateAdd(sInterval, sIntervalValue, dtTaskDate);
                         dtTaskDueDate = DataTypeFunctions.DateAdd(sInterval, sIntervalValue, dtTaskDueDate);
                         var dtReminderDate = DataTypeFunctions.gdtCDate(DataMethods.gvntGetDBValue(oClientInfo, "ReminderDate", "tsTasks", "TaskID=" + lTask, null,
-                            PublicEnums.wfEnumDataSources.Main));
+                            PublicEnums.wfEnumDataSources.wfDataSourceClient));
                         // A missing reminder date reads as DateTime.MinValue and is written back
                         // unchanged instead of being shifted.
                         if (dtReminderDate > DateTime.MinValue) dtReminderDate = DataTypeFunctions.DateAdd(sInterval, sIntervalValue, dtReminderDate);
@@ -376,7 +377,7 @@ namespace dorrador.TalsaLor.Base.General
                 // an error.
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Task", "Load", DataTypeFunctions.gsCStr(lTaskID), this, ref sReturn))
                 {
-                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 
@@ -402,7 +403,7 @@ namespace dorrador.TalsaLor.Base.General
 
                 if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Task", "Load", DataTypeFunctions.gsCStr(lTaskID), this, ref sReturn))
                 {
-                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 
@@ -509,7 +510,7 @@ namespace dorrador.TalsaLor.Base.General
 
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Task", "Save", "", this, ref sReturn))
                 {
-                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return 0;
                 }
 
@@ -591,7 +592,7 @@ namespace dorrador.TalsaLor.Base.General
                             if (!SysEvents.gbRaiseAfterEventObject(moClientInfo, "BaseTask", "DeleteTask", "", EventParams))
                             {
                                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                                oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                                oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                                 return 0;
                             }
                         }
@@ -621,7 +622,7 @@ namespace dorrador.TalsaLor.Base.General
                 if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Task", "Save", "", this, ref sReturn))
                 {
                     oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sReturn, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return 0;
                 }
 
@@ -823,40 +824,40 @@ namespace dorrador.TalsaLor.Base.General
                 lReferenceAddressID = lID;
             else if (sEntity == "Employees")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdEmployees", "EmployeeID = " + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "Customers")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "Prospects")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdProspects", "ProspectID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "Suppliers")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "CRMDesktopContact" || sEntity == "SalesContacts")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesContacts", "ContactID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "Contacts")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdContacts", "ContactID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "SalesOrders")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOrders", "OrderID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "SalesOpportunities")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSalesOpportunities", "OpportunityID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "PurchaseOrders")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdPurchaseOrders", "OrderID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "SupportCases")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSupportCases", "CaseID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "Appointments")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tsTasks", "TaskID=" + lID, 0,
-                    PublicEnums.wfEnumDataSources.Main);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else if (sEntity == "Projects")
                 lReferenceAddressID = DataMethods.glGetDBValue(oClientInfo, "c.AddressID", "tdProjects p INNER JOIN tdCustomers c ON p.CustomerID=c.CustomerID",
-                    "p.ProjectID=" + lID, 0, PublicEnums.wfEnumDataSources.Main);
+                    "p.ProjectID=" + lID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lReferenceAddressID;
         }
@@ -902,10 +903,10 @@ namespace dorrador.TalsaLor.Base.General
             qp.AddParam("UserName", oClientInfo.oClientProperties.sCurrentUser);
             // A task already marked read is left alone. An existing row with ReadState 0 is
             // reused, and otherwise a new row is inserted.
-            if (DataMethods.gbDBExistsPQ(oClientInfo, "ReadID", "tsTaskReads", sWhere.gsClauseAnd("ReadState<>0"), qp, PublicEnums.wfEnumDataSources.Main))
+            if (DataMethods.gbDBExistsPQ(oClientInfo, "ReadID", "tsTaskReads", sWhere.gsClauseAnd("ReadState<>0"), qp, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
 
-            lReadID = DataMethods.glGetDBValuePQ(oClientInfo, "ReadID", "tsTaskReads", sWhere, qp, 0, PublicEnums.wfEnumDataSources.Main);
+            lReadID = DataMethods.glGetDBValuePQ(oClientInfo, "ReadID", "tsTaskReads", sWhere, qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lReadID != 0)
             {
                 sValues = "ReadState=-1,ReadDate=" + DateTime.Now.gs2Sql(true);
@@ -947,7 +948,7 @@ namespace dorrador.TalsaLor.Base.General
             var qp = new QueryParams();
             qp.AddParam("TaskID", lTaskID);
             qp.AddParam("UserName", oClientInfo.oClientProperties.sCurrentUser);
-            if (DataMethods.gbDBExistsPQ(oClientInfo, "ReadID", "tsTaskReads", sWhere, qp, PublicEnums.wfEnumDataSources.Main))
+            if (DataMethods.gbDBExistsPQ(oClientInfo, "ReadID", "tsTaskReads", sWhere, qp, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
 
             return false;

@@ -1,6 +1,7 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -43,13 +44,13 @@ namespace dorrador.TalsaLor.Base.General
             string sClause = "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
 
             // Use history table if user is not in tsClients anymore
-            if (DataMethods.gbDBExists(oClientInfo, "LastAccess", "tsClients", sClause, PublicEnums.wfEnumDataSources.sqlReadOnlyOffice))
-                dtLogin = DataMethods.gdtGetDBValue(oClientInfo, "MAX(LastAccess)", "tsClients", sClause, new System.DateTime(0L), PublicEnums.wfEnumDataSources.sqlReadOnlyOffice);
+            if (DataMethods.gbDBExists(oClientInfo, "LastAccess", "tsClients", sClause, PublicEnums.wfEnumDataSources.wfDataSourceSystem))
+                dtLogin = DataMethods.gdtGetDBValue(oClientInfo, "MAX(LastAccess)", "tsClients", sClause, new System.DateTime(0L), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             else
             {             // Use history table if user is not in tsClients
                 sClause = "UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
                 sClause = DataTools.gsClauseAnd(sClause, "DatabaseName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentDatabase));
-                dtLogin = DataMethods.gdtGetDBValue(oClientInfo, "MAX(LastAccess)", "tsClientHistory", sClause, new System.DateTime(0L), PublicEnums.wfEnumDataSources.sqlReadOnlyOffice);
+                dtLogin = DataMethods.gdtGetDBValue(oClientInfo, "MAX(LastAccess)", "tsClientHistory", sClause, new System.DateTime(0L), PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
             return dtLogin;
         }
@@ -66,7 +67,7 @@ namespace dorrador.TalsaLor.Base.General
             // still counted.
             sClause = DataTools.gsClauseAnd(sClause, "CreationDate>=" + DataTools.gsDateTime2Sql(dtCreationDate));
 
-            lResult = DataMethods.glGetDBCount(oClientInfo, "tsTasks", sClause, "*", PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lResult = DataMethods.glGetDBCount(oClientInfo, "tsTasks", sClause, "*", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return lResult;
 
         }
@@ -90,7 +91,7 @@ namespace dorrador.TalsaLor.Base.General
             string sUser;
             string sClause = "TaskID=" + lTaskID.ToString();
 
-            sUser = DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsTasks", sClause, "", PublicEnums.wfEnumDataSources.sqlReadOnly);
+            sUser = DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsTasks", sClause, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sUser != "*")
             {
                 string sErrMessage;

@@ -1,5 +1,6 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -26,20 +27,20 @@ namespace dorrador.TalsaLor.Base.General
             int lLocation;
             string sClause;
 
-            lEmployeeID = DataMethods.glGetDBValue(oClientInfo, "EmployeeID", "tdEmployees", "UserAccount=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lEmployeeID = DataMethods.glGetDBValue(oClientInfo, "EmployeeID", "tdEmployees", "UserAccount=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Users with no linked employee record are skipped, and no attendance row is touched.
             if (lEmployeeID == 0)
                 return;
             sClause = "EmployeeID=" + lEmployeeID.ToString();
             // Update login state
-            lState = DataMethods.glGetDBValue(oClientInfo, "LoginState", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lState = DataMethods.glGetDBValue(oClientInfo, "LoginState", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // A value of 0 means nothing is configured, and then the current attendance state is
             // left as it is.
             if (lState != 0)
                 DataMethods2.glDBUpdate(oClientInfo, "tdAttends", "AttendState=" + lState.ToString(), sClause);
 
             // Update login location
-            lLocation = DataMethods.glGetDBValue(oClientInfo, "LoginLocation", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lLocation = DataMethods.glGetDBValue(oClientInfo, "LoginLocation", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lLocation != 0)
                 DataMethods2.glDBUpdate(oClientInfo, "tdAttends", "AttendLocation=" + lLocation.ToString(), sClause);
 

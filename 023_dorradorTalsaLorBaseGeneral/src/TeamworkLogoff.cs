@@ -1,6 +1,7 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -28,7 +29,7 @@ namespace dorrador.TalsaLor.Base.General
             // get the user of the affected session
             QueryParams oParams = new QueryParams("ClientID", sClientID);
 
-            rsClient = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "ClientInfo,CMSUsed", "tsClients WITH(NOLOCK)", "ClientID=@ClientID", oParams, "", "", PublicEnums.wfEnumDataSources.sqlReadOnlyOffice);
+            rsClient = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "ClientInfo,CMSUsed", "tsClients WITH(NOLOCK)", "ClientID=@ClientID", oParams, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (rsClient.EOF)
                 return;
 
@@ -40,21 +41,21 @@ namespace dorrador.TalsaLor.Base.General
             if (sUserName.bIsNullOrEmpty())
                 return;
 
-            lEmployeeID = DataMethods.glGetDBValue(oClientInfo, "EmployeeID", "tdEmployees", "UserAccount=" + DataTools.gsStr2Sql(sUserName), 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lEmployeeID = DataMethods.glGetDBValue(oClientInfo, "EmployeeID", "tdEmployees", "UserAccount=" + DataTools.gsStr2Sql(sUserName), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lEmployeeID == 0)
                 return;
 
             sClause = "EmployeeID=" + lEmployeeID.ToString();
 
             // Update logoff state
-            lState = DataMethods.glGetDBValue(oClientInfo, "LogoffState", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lState = DataMethods.glGetDBValue(oClientInfo, "LogoffState", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Mirrors the login handler but uses LogoffState and LogoffLocation; 0 leaves the
             // current value in place.
             if (lState != 0)
                 DataMethods2.glDBUpdate(oClientInfo, "tdAttends", "AttendState=" + lState.ToString(), sClause);
 
             // Update logoff location
-            lLocation = DataMethods.glGetDBValue(oClientInfo, "LogoffLocation", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+            lLocation = DataMethods.glGetDBValue(oClientInfo, "LogoffLocation", "tdAttends", sClause, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lLocation != 0)
                 DataMethods2.glDBUpdate(oClientInfo, "tdAttends", "AttendLocation=" + lLocation.ToString(), sClause);
 

@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using System;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.General
 {
@@ -51,11 +52,11 @@ namespace dorrador.TalsaLor.Base.General
             }
 
             // copy dataview templates to database
-            rsList = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsDataviewTemplates", "", "", "", PublicEnums.wfEnumDataSources.sqlSystem);
+            rsList = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsDataviewTemplates", "", "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             while (!rsList.EOF)
             {
                 rsData = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDataViewTemplates",
-                    "DataviewTemplateName=" + DataTools.gsStr2Sql(rsList["DataviewTemplateName"].sValue), "", "", PublicEnums.wfEnumDataSources.sqlReadOnly);
+                    "DataviewTemplateName=" + DataTools.gsStr2Sql(rsList["DataviewTemplateName"].sValue), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (rsData.EOF)
                     gbInsertDataview(oClientInfo, rsList, rsData, ref sErr);
@@ -70,10 +71,10 @@ namespace dorrador.TalsaLor.Base.General
             }
 
             // copy form templates to database
-            rsList = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsFormTemplates", "", "", "", PublicEnums.wfEnumDataSources.sqlSystem);
+            rsList = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsFormTemplates", "", "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             while (!rsList.EOF)
             {
-                rsData = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(rsList["FormTemplateName"].sValue), "", "", PublicEnums.wfEnumDataSources.sqlReadOnly);
+                rsData = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(rsList["FormTemplateName"].sValue), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (rsData.EOF)
                     gbInsertForm(oClientInfo, rsList, rsData, ref sErr);
                 else
@@ -109,7 +110,7 @@ namespace dorrador.TalsaLor.Base.General
             }
 
             // insert new numbers for tables with type wfTableNumberFree
-            if(!DataMethods.gbDBExists(oClientInfo, "Number", "tsSysNumbers", "", PublicEnums.wfEnumDataSources.sqlReadOnly))
+            if(!DataMethods.gbDBExists(oClientInfo, "Number", "tsSysNumbers", "", PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 // insert 1.000.000 numbers
                 string sInsert = @"INSERT INTO tsSysNumbers(Number)  SELECT TOP (1000000) Number = CONVERT(INT, ROW_NUMBER() OVER (ORDER BY s1.[object_id]))  FROM sys.all_objects AS s1 CROSS JOIN sys.all_objects AS s2 OPTION (MAXDOP 1)";
@@ -290,7 +291,7 @@ namespace dorrador.TalsaLor.Base.General
             Recordset rsFormTemplate;
             string sDataSource;
 
-            rsFormTemplate = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), "", "", PublicEnums.wfEnumDataSources.sqlReadOnly);
+            rsFormTemplate = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rsFormTemplate.EOF)
             {
                 lFormID = rsFormTemplate["FormID"].lValue;
@@ -306,12 +307,12 @@ namespace dorrador.TalsaLor.Base.General
                 return false;
             }
 
-            lDataSourceType = DataMethods.glGetDBValue(oClientInfo, "DataSourceType", "tsFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), 0, PublicEnums.wfEnumDataSources.sqlSystem);
+            lDataSourceType = DataMethods.glGetDBValue(oClientInfo, "DataSourceType", "tsFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), 0, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             // DataSourceType: 0=DataSource Direkt, 1=DataSource=DataView, 2=UserDataView
             if (lDataSourceType == 0)
             {
 
-                lDataviewID = DataMethods.glGetDBValue(oClientInfo, "DataviewID", "tdDataviewTemplates", "DataviewTemplateName=" + DataTools.gsStr2Sql(sTemplateName), 0, PublicEnums.wfEnumDataSources.sqlReadOnly);
+                lDataviewID = DataMethods.glGetDBValue(oClientInfo, "DataviewID", "tdDataviewTemplates", "DataviewTemplateName=" + DataTools.gsStr2Sql(sTemplateName), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lDataviewID == 0)
                 {
                     sErr = sTemplateName + ": " + Dictionary.gsTranslate(oClientInfo, "Fehler beim Anlegen des Berichtes: Kein Dataview hinterlegt.");
@@ -328,8 +329,8 @@ namespace dorrador.TalsaLor.Base.General
             // create custom report?
             if (lCustomReportID == 0)
             {
-                sReportDesc = DataMethods.gsGetDBValue(oClientInfo, "ISNULL(FormTemplateDesc,Datasource)", "tsFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), "", PublicEnums.wfEnumDataSources.sqlSystem);
-                sDataSource = DataMethods.gsGetDBValue(oClientInfo, "DataSource", "tsFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), "", PublicEnums.wfEnumDataSources.sqlSystem);
+                sReportDesc = DataMethods.gsGetDBValue(oClientInfo, "ISNULL(FormTemplateDesc,Datasource)", "tsFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                sDataSource = DataMethods.gsGetDBValue(oClientInfo, "DataSource", "tsFormTemplates", "FormTemplateName=" + DataTools.gsStr2Sql(sTemplateName), "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 lCustomReportID = RecordID.glGetNextRecordID(oClientInfo, "tdCustomReports");
                 sSql = "INSERT tdCustomReports(ReportID, ReportDesc, DataSourceType, FormID,UserDataviewID,Owner,ReportingPage ) VALUES($1$,$2$,$3$,$4$,$5$,$6$,$7$)";
@@ -368,7 +369,7 @@ namespace dorrador.TalsaLor.Base.General
 
             // Skips the import when more than one form with DesignType 0 already exists; exactly
             // one still lets it run.
-            int lCountForms = DataMethods.glGetDBCount(oClientInfo, "tdPrintForms", "DesignType=0", "*", PublicEnums.wfEnumDataSources.sqlReadOnly);
+            int lCountForms = DataMethods.glGetDBCount(oClientInfo, "tdPrintForms", "DesignType=0", "*", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lCountForms > 1)
             {
                 // forms available, so nothing to do

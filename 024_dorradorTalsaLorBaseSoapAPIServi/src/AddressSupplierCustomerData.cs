@@ -419,7 +419,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrMsg = "Fehler bei der Neukundenanlage";
                 // Rolls back whatever had been written before the exception.
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goCreateCustomer: " + ex.Message, wfEnumEventLogEntryTypes.MtSoapAPI);
+                oClientInfo.LogSysEvent("SoapAPI - goCreateCustomer: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -517,7 +517,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrCode = "6";
                 oRes.ErrMsg = "Fehler beim Speichern der Kundendaten";
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goUpdateCustomer: " + ex.Message, wfEnumEventLogEntryTypes.MtSoapAPI);
+                oClientInfo.LogSysEvent("SoapAPI - goUpdateCustomer: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -586,7 +586,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrCode = "4";                
                 oRes.ErrMsg = "Fehler beim Speichern der Adressdaten";
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goUpdateAddress: " + ex.Message, wfEnumEventLogEntryTypes.MtSoapAPI);
+                oClientInfo.LogSysEvent("SoapAPI - goUpdateAddress: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -669,7 +669,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrCode = "6";
                 oRes.ErrMsg = "Fehler bei der Adressanlage";
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goCreateAddress: " + ex.Message, wfEnumEventLogEntryTypes.MtSoapAPI);
+                oClientInfo.LogSysEvent("SoapAPI - goCreateAddress: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }

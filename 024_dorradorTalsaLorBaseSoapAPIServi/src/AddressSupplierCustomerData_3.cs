@@ -182,7 +182,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrCode = "7";
                 oRes.ErrMsg = "Fehler bei der Neulieferantenanlage";
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goCreateSupplier: " + ex.Message, wfEnumEventLogEntryTypes.MtSoapAPI);
+                oClientInfo.LogSysEvent("SoapAPI - goCreateSupplier: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -274,7 +274,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrCode = "6";
                 oRes.ErrMsg = "Fehler beim Speichern der Lieferantendaten";
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goUpdateSupplier: " + ex.Message, wfEnumEventLogEntryTypes.MtSoapAPI);
+                oClientInfo.LogSysEvent("SoapAPI - goUpdateSupplier: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }

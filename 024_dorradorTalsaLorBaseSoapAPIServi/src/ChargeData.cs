@@ -58,7 +58,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             // Sorted by ChargeID so the response order is stable across calls; the batch table is
             // read from the DB_wfSys source.
-            rsCharges = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, string.Empty, "c.ChargeID", PublicEnums.wfEnumDataSources.DB_wfSys);
+            rsCharges = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, string.Empty, "c.ChargeID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsCharges.EOF)
             {
                 Charge oCharge = new Charge();

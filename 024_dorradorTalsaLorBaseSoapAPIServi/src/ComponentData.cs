@@ -4,8 +4,6 @@ using dorrador.Sys.Data;
 using dorrador.TalsaLor.Base.SoapAPI.DataTypes;
 using dorrador.TalsaLor.Manufacturing.Components;
 using static dorrador.Sys.Data.PublicEnums;
-using dorrador.Sys.Data.Reports;
-using dorrador.Sys.Data.OutputDevice;
 using Component = dorrador.TalsaLor.Base.SoapAPI.DataTypes.Component;
 using ComponentPos = dorrador.TalsaLor.Base.SoapAPI.DataTypes.ComponentPos;
 
@@ -36,14 +34,14 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 // Stückliste laden.
-                int lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentProductNumber.gs2Sql(), 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentProductNumber.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
 
                 if (lProductID == 0)
                 {
                     throw new ProcessException("Artikelnummer für Stückliste unbekannt", "228");
                 }
 
-                int lComponentProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentPosProductNumber.gs2Sql(), 0, wfEnumDataSources.DataSourceMainStock);
+                int lComponentProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentPosProductNumber.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
 
                 if (lComponentProductID == 0)
                 {
@@ -51,7 +49,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 // Es muss zugewiesen werden.
-                int lProductType = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductType = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lProductID, 0, wfEnumDataSources.wfDataSourceClient);
                 // The fast path marks the target product as type 8 (bill of materials) itself.
                 // This way goPutComponent's product type check, which runs later, can pass for
                 // products that were not yet of that type.
@@ -66,7 +64,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 ComponentPos oNewPos = new ComponentPos();
                 oNewPos.ReferenceKeyID = lComponentProductID;
 
-                int lProductTypePos = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lComponentProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductTypePos = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lComponentProductID, 0, wfEnumDataSources.wfDataSourceClient);
                 // A position product that is itself of type 8 is added as a nested bill of
                 // materials (ComponentList). Every other product is added as a plain product
                 // position.
@@ -135,14 +133,14 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 // Stückliste laden.
-                int lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentProductNumber.gs2Sql(), 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentProductNumber.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
 
                 if (lProductID == 0)
                 {
                     throw new ProcessException("Artikelnummer für Stückliste unbekannt", "228");
                 }
 
-                int lComponentProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentPosProductNumber.gs2Sql(), 0, wfEnumDataSources.DataSourceMainStock);
+                int lComponentProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + oFastComponentPos.ComponentPosProductNumber.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
 
                 if (lComponentProductID == 0)
                 {
@@ -151,7 +149,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // Gets the first ComponentID found for the product, without choosing a version. If
                 // there is no bill, 0 is returned and the position query below matches nothing.
-                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // Stücklistenposition mindestens am gefunden Stammartikel vorhanden?
                 string sClause = "ComponentID=" + lComponentID +
@@ -159,7 +157,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     " AND ComponentPosTypeID IN (1,2)" +
                     " AND ParentID=0";
 
-                Recordset rsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "ComponentPosID", "tdComponentPos", sClause, "", "", wfEnumDataSources.DataSourceMainStock);
+                Recordset rsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "ComponentPosID", "tdComponentPos", sClause, "", "", wfEnumDataSources.wfDataSourceClient);
                 while (!rsRecordset.EOF)
                 {
                     Functions.gbDeleteComponentPos(oClientInfo, lComponentID, rsRecordset["ComponentPosID"].lValue, Manufacturing.Components.PublicEnums.wfEnumComponentDeleteTypes.ComponentSelf);
@@ -221,12 +219,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // created further down.
                 if (oComponent.ComponentID == 0 & oComponent.ProductID > 0)
                 {
-                    oComponent.ComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + oComponent.ProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                    oComponent.ComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + oComponent.ProductID, 0, wfEnumDataSources.wfDataSourceClient);
                 }
 
                 if (oComponent.ComponentID > 0 & oComponent.ProductID == 0)
                 {
-                    oComponent.ProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdComponents", "ComponentID=" + oComponent.ComponentID, 0, wfEnumDataSources.DataSourceMainStock);
+                    oComponent.ProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdComponents", "ComponentID=" + oComponent.ComponentID, 0, wfEnumDataSources.wfDataSourceClient);
                     if (oComponent.ProductID == 0)
                     {
                         throw new ProcessException("zu gewählter ComponentID konnte keine Stückliste gefunden werden", "224");
@@ -234,10 +232,10 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 // Prüfung, ob der Artikel, der zugewiesen werden soll, ein Stücklistenartikel ist
-                int lProductType = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + oComponent.ProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductType = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + oComponent.ProductID, 0, wfEnumDataSources.wfDataSourceClient);
                 // The product type must be one marked IsResourceList=-1 in tdProductTypes. -1 is
                 // the stored value for true.
-                if (!DataMethods.gbDBExists(oClientInfo, "ProductTypeID", "tdProductTypes", "ProductTypeID=" + lProductType + " AND IsResourceList=-1", wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ProductTypeID", "tdProductTypes", "ProductTypeID=" + lProductType + " AND IsResourceList=-1", wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Basisartikel ist nicht vom Typ Stückliste", "202");
                 }
@@ -245,7 +243,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // An existing bill is loaded and updated only if a row with this ComponentID and
                 // this exact VersionID exists. With another version, a new bill is created for the
                 // product instead.
-                if (oComponent.ComponentID > 0 && DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + oComponent.ComponentID + " AND VersionID=" + oComponent.VersionID, wfEnumDataSources.DataSourceMainStock))
+                if (oComponent.ComponentID > 0 && DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + oComponent.ComponentID + " AND VersionID=" + oComponent.VersionID, wfEnumDataSources.wfDataSourceClient))
                 {
                     bFoundComponent = true;
                 }
@@ -288,7 +286,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // to the BaseUnit value stored just before it.
                 if (oComponent.BaseUnit == "")
                 {
-                    oComponent.BaseUnit = DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + oComponent.ProductID, "", wfEnumDataSources.DataSourceMainStock);
+                    oComponent.BaseUnit = DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + oComponent.ProductID, "", wfEnumDataSources.wfDataSourceClient);
                 }
 
                 oNewComponent.oMember["BaseUnit"] = oComponent.BaseUnit;
@@ -302,14 +300,14 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (oComponent.DescriptionText.Length == 0)
                 {
-                    oComponent.DescriptionText = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + oComponent.ProductID, "", wfEnumDataSources.DataSourceMainStock);
+                    oComponent.DescriptionText = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + oComponent.ProductID, "", wfEnumDataSources.wfDataSourceClient);
                 }
 
                 oNewComponent.oMember["DescriptionText"] = oComponent.DescriptionText;
 
                 if (oComponent.ComponentNumber.Length == 0)
                 {
-                    oComponent.ComponentNumber = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + oComponent.ProductID, "", wfEnumDataSources.DataSourceMainStock);
+                    oComponent.ComponentNumber = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + oComponent.ProductID, "", wfEnumDataSources.wfDataSourceClient);
                 }
 
                 oNewComponent.oMember["ComponentNumber"] = oComponent.ComponentNumber;
@@ -333,7 +331,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         if (SoapAPITools.gbGetSettingValue(oClientInfo, SoapAPITools.SoapAPISettings.CompDeleteOnlyInterfacePos))
                             lookup = DataTools.gsClauseAnd(lookup, "ISNULL(SoapAPILogID,0)<>0");
                         //Alle PositionenIDs holen
-                        Recordset rsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "ComponentPosID", "tdComponentPos", lookup, "", "", wfEnumDataSources.DataSourceMainStock);
+                        Recordset rsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "ComponentPosID", "tdComponentPos", lookup, "", "", wfEnumDataSources.wfDataSourceClient);
                         while (!rsRecordset.EOF)
                         {
                             //Alle Direktuntergeordnete, unter dieser ComponentID, eine Komponentposoition ebenfalls löschen...
@@ -439,7 +437,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rsPositionData = null;
             if (lPosType == ComponentPos.wfEnumComponentPosType.Product)
             {
-                rsPositionData = DataMethods.grsGetDBRecordset(oClientInfo, "Matchcode,BaseUnit", "tdProducts", "ProductID=" + oCompPos.ReferenceKeyID, "", "", wfEnumDataSources.DataSourceMainStock);
+                rsPositionData = DataMethods.grsGetDBRecordset(oClientInfo, "Matchcode,BaseUnit", "tdProducts", "ProductID=" + oCompPos.ReferenceKeyID, "", "", wfEnumDataSources.wfDataSourceClient);
 
                 if (rsPositionData.EOF)
                 {
@@ -452,12 +450,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             }
             else if (lPosType == ComponentPos.wfEnumComponentPosType.ComponentList)
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + oCompPos.ReferenceKeyID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + oCompPos.ReferenceKeyID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Stückliste mit ArtikelID " + oCompPos.ReferenceKeyID + " konnte nicht gefunden werden", "205");
                 }
 
-                rsPositionData = DataMethods.grsGetDBRecordset(oClientInfo, "Matchcode,BaseUnit", "tdProducts", "ProductID=" + oCompPos.ReferenceKeyID, "", "", wfEnumDataSources.DataSourceMainStock);
+                rsPositionData = DataMethods.grsGetDBRecordset(oClientInfo, "Matchcode,BaseUnit", "tdProducts", "ProductID=" + oCompPos.ReferenceKeyID, "", "", wfEnumDataSources.wfDataSourceClient);
 
                 if (rsPositionData.EOF)
                 {
@@ -480,12 +478,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // stays 0.
                 if (oCompPos.ReferenceKeyVersionID == 0)
                 {
-                    oCompPos.ReferenceKeyVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ProductID=" + oCompPos.ReferenceKeyID + " AND Status=1", 0, wfEnumDataSources.DataSourceMainStock);
+                    oCompPos.ReferenceKeyVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ProductID=" + oCompPos.ReferenceKeyID + " AND Status=1", 0, wfEnumDataSources.wfDataSourceClient);
                 }
 
                 if (oCompPos.ReferenceKeyVersionID == 0)
                 {
-                    oCompPos.ReferenceKeyVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ProductID=" + oCompPos.ReferenceKeyID + " AND Status=0", 0, wfEnumDataSources.DataSourceMainStock);
+                    oCompPos.ReferenceKeyVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ProductID=" + oCompPos.ReferenceKeyID + " AND Status=0", 0, wfEnumDataSources.wfDataSourceClient);
                 }
 
                 oNewPos.oMember["ReferenceKeyVersionID"] = oCompPos.ReferenceKeyVersionID;
@@ -548,12 +546,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             ResponseComponentState oResponse = new ResponseComponentState();
             try
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + lProductID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + lProductID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Artikel nicht vorhanden", "207");
                 }
 
-                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // Version 0 makes the called method use the highest version. A product without a
                 // bill passes ComponentID 0, which then fails there with 205.
@@ -577,7 +575,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             ResponseComponentState oResponse = new ResponseComponentState();
             try
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Stückliste nicht vorhanden", "205");
                 }
@@ -585,17 +583,17 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // A version of 0 stands for the highest existing version of this bill.
                 if (lVersionID == 0)
                 {
-                    lVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ComponentID=" + lComponentID, 0, wfEnumDataSources.DataSourceMainStock);
+                    lVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ComponentID=" + lComponentID, 0, wfEnumDataSources.wfDataSourceClient);
                 }
 
-                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID + " AND VersionID=" + lVersionID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID + " AND VersionID=" + lVersionID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Stückliste mit dieser Version existiert nicht", "206");
                 }
 
                 // The status is read by ComponentID only. The version only has to exist; it does
                 // not pick the row that is read.
-                oResponse.ComponentState = (Component.wfEnumComponentState)DataMethods.glGetDBValue(oClientInfo, "Status", "tdComponents", "ComponentID=" + lComponentID, 0, wfEnumDataSources.DataSourceMainStock);
+                oResponse.ComponentState = (Component.wfEnumComponentState)DataMethods.glGetDBValue(oClientInfo, "Status", "tdComponents", "ComponentID=" + lComponentID, 0, wfEnumDataSources.wfDataSourceClient);
             }
             catch (ProcessException oException)
             {
@@ -615,12 +613,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             ResponseComponentState oResponse = new ResponseComponentState();
             try
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + lProductID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + lProductID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Artikel nicht vorhanden", "207");
                 }
 
-                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // Version 0 means the highest version. A product without a bill ends in 205 from
                 // the called method.
@@ -644,17 +642,17 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             ResponseComponentState oResponse = new ResponseComponentState();
             try
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Stückliste nicht vorhanden", "205");
                 }
 
                 if (lVersionID == 0)
                 {
-                    lVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ComponentID=" + lComponentID, 0, wfEnumDataSources.DataSourceMainStock);
+                    lVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ComponentID=" + lComponentID, 0, wfEnumDataSources.wfDataSourceClient);
                 }
 
-                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID + " AND VersionID=" + lVersionID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID + " AND VersionID=" + lVersionID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Stückliste mit dieser Version existiert nicht", "206");
                 }
@@ -708,7 +706,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 else if (oProduct.ProductNumber.Length > 0)
                     sClause = "ProductNumber=" + DataTools.gsStr2Sql(oProduct.ProductNumber);
 
-                int lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", sClause, 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", sClause, 0, wfEnumDataSources.wfDataSourceClient);
 
                 if (lProductID == 0)
                 {
@@ -716,7 +714,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 // Prüfung, ob der Artikel, der zugewiesen werden soll, ein Stücklistenartikel ist
-                int lProductType = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lProductType = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lProductID, 0, wfEnumDataSources.wfDataSourceClient);
                 // Unlike goPutComponent, this checks the fixed product type 8 and not the
                 // IsResourceList flag of the product type.
                 if (lProductType != 8)
@@ -727,13 +725,13 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // Version finden
                 if (lVersionID <= 0)
                 {
-                    lVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.DataSourceMainStock);
+                    lVersionID = DataMethods.glGetDBValue(oClientInfo, "MAX(VersionID)", "tdComponents", "ProductID=" + lProductID, 0, wfEnumDataSources.wfDataSourceClient);
                 }
 
-                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID + " AND VersionID=" + lVersionID, 0, wfEnumDataSources.DataSourceMainStock);
+                int lComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID + " AND VersionID=" + lVersionID, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // StücklisteID mindestens am gefunden Stammartikel vorhanden?
-                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID, wfEnumDataSources.DataSourceMainStock))
+                if (!DataMethods.gbDBExists(oClientInfo, "ComponentID", "tdComponents", "ComponentID=" + lComponentID, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Die Stückliste mit der Version " + lVersionID + " existiert nicht", "233");
                 }
@@ -748,7 +746,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (lRemoveType == 2)
                     lookup = DataTools.gsClauseAnd(lookup, "ISNULL(SoapAPILogID,0)<>0");
                 //Alle PositionenIDs dieses Artikels holen
-                Recordset rsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "ComponentPosID", "tdComponentPos", lookup, "", "", wfEnumDataSources.DataSourceMainStock);
+                Recordset rsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "ComponentPosID", "tdComponentPos", lookup, "", "", wfEnumDataSources.wfDataSourceClient);
                 while (!rsRecordset.EOF)
                 {
                     Functions.gbDeleteComponentPos(oClientInfo, lComponentID, rsRecordset["ComponentPosID"].lValue, Manufacturing.Components.PublicEnums.wfEnumComponentDeleteTypes.ComponentSelf);

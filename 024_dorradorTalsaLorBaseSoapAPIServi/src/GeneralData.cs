@@ -1,6 +1,6 @@
 using dorrador.TalsaLor.Base.SoapAPI.DataTypes;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using System;
 using System.Collections.Generic;
 

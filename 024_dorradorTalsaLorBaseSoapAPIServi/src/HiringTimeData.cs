@@ -108,7 +108,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     // The entity description comes from the master data source, one lookup per
                     // linked entity; EntityDesc stays whatever gsGetDBValue returns when no row
                     // matches.
-                    oHiringTimeTypeEntity.EntityDesc = DataMethods.gsGetDBValue(oClientInfo, "ItemDescription", "tsEntities", "EntityID=" + oHiringTimeTypeEntity.EntityID.ToString(),"", PublicEnums.wfEnumDataSources.DB_wfSysMaster);
+                    oHiringTimeTypeEntity.EntityDesc = DataMethods.gsGetDBValue(oClientInfo, "ItemDescription", "tsEntities", "EntityID=" + oHiringTimeTypeEntity.EntityID.ToString(),"", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                     oHiringTimeType.HiringTimeTypeEntities.Add(oHiringTimeTypeEntity);
                     rsHiringTimeTypeEntities.MoveNext();
                 }
@@ -236,19 +236,19 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 //Zeittyp vorhanden?
-                if(!DataMethods.gbDBExists(oClientInfo, "TimeTypeID", "tdHiringTimeTypes", "TimeTypeID=" + oHiringTime.TimeTypeID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSys))
+                if(!DataMethods.gbDBExists(oClientInfo, "TimeTypeID", "tdHiringTimeTypes", "TimeTypeID=" + oHiringTime.TimeTypeID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Zeittyp existiert nicht","8");
                 }
 
                 //Aktivität vorhanden?
-                if(!DataMethods.gbDBExists(oClientInfo, "ProjectActivityID", "tdProjectActivities", "ProjectActivityID=" + oHiringTime.ActivityID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSys))
+                if(!DataMethods.gbDBExists(oClientInfo, "ProjectActivityID", "tdProjectActivities", "ProjectActivityID=" + oHiringTime.ActivityID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Projekt-Aktivität existiert nicht","9");
                 }
 
                 //Ressource angegeben und vorhanden?
-                if(oHiringTime.ResourceID > 0 && !DataMethods.gbDBExists(oClientInfo, "ResourceID", "tdResources", "ResourceID=" + oHiringTime.ResourceID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSys))
+                if(oHiringTime.ResourceID > 0 && !DataMethods.gbDBExists(oClientInfo, "ResourceID", "tdResources", "ResourceID=" + oHiringTime.ResourceID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Ressource existiert nicht","10");
                 }
@@ -257,7 +257,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if(oHiringTime.EntityID > 0)
                 {
                     //Entität vorhanden?
-                    if(!DataMethods.gbDBExists(oClientInfo, "EntityName", "tsEntities", "EntityID=" + oHiringTime.EntityID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSysMaster))
+                    if(!DataMethods.gbDBExists(oClientInfo, "EntityName", "tsEntities", "EntityID=" + oHiringTime.EntityID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceMaster))
                     {
                         throw new ProcessException("Entität existiert nicht","11");
                     }
@@ -265,7 +265,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     {
                         // An entity is only accepted if it is linked to the chosen time type in
                         // tdHiringTimeTypeEntities.
-                        if(!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimeTypeEntities","TimeTypeID=" + oHiringTime.TimeTypeID.ToString() + " AND EntityID=" + oHiringTime.EntityID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSys))
+                        if(!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimeTypeEntities","TimeTypeID=" + oHiringTime.TimeTypeID.ToString() + " AND EntityID=" + oHiringTime.EntityID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             throw new ProcessException("Entität ist dem Zeittyp nicht hinterlegt","12");
                         }
@@ -275,12 +275,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 //Datensatz angegeben?
                 if(oHiringTime.RecordID > 0)
                 {
-                    Recordset rsEntities = DataMethods.grsGetDBRecordset(oClientInfo, "DBIndexField, DBTableName", "tsEntities", "EntityID=" + oHiringTime.EntityID.ToString(), "", "", PublicEnums.wfEnumDataSources.DB_wfSysMaster);
+                    Recordset rsEntities = DataMethods.grsGetDBRecordset(oClientInfo, "DBIndexField, DBTableName", "tsEntities", "EntityID=" + oHiringTime.EntityID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                     if(rsEntities.EOF)
                     {
                         throw new ProcessException("Entität konnte nicht ermittelt werden","13");
                     }
-                    if(!DataMethods.gbDBExists(oClientInfo, rsEntities["DBIndexField"].sValue, rsEntities["DBTableName"].sValue, rsEntities["DBIndexField"].sValue + "=" + oHiringTime.RecordID.ToString(),  PublicEnums.wfEnumDataSources.DB_wfSys))
+                    if(!DataMethods.gbDBExists(oClientInfo, rsEntities["DBIndexField"].sValue, rsEntities["DBTableName"].sValue, rsEntities["DBIndexField"].sValue + "=" + oHiringTime.RecordID.ToString(),  PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException("Datensatz existiert nicht","14");
                     }
@@ -289,13 +289,13 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 //Eintrag vorhanden -> Update
                 if(oHiringTime.EntryID > 0)
                 {
-                    if(!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimes", "EntryID=" + oHiringTime.EntryID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSys))
+                    if(!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimes", "EntryID=" + oHiringTime.EntryID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException("Zeitmeldung " + oHiringTime.EntryID.ToString() + " existiert nicht", "2");
                     }
                     else
                     {
-                        if(DataMethods.gbGetDBValue(oClientInfo, "IsCalculated","tdHiringTimes", "EntryID=" + oHiringTime.EntryID.ToString(), false, PublicEnums.wfEnumDataSources.DB_wfSys))
+                        if(DataMethods.gbGetDBValue(oClientInfo, "IsCalculated","tdHiringTimes", "EntryID=" + oHiringTime.EntryID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             throw new ProcessException("Zeitmeldung " + oHiringTime.EntryID.ToString() + " ist bereits abgerechnet","15");
                         }
@@ -341,7 +341,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     { //Neuer Zeiteintrag
                         // The 1=2 clause returns no rows; the recordset is only used for its
                         // column layout when building the insert.
-                        Recordset rsHiringTimes = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHiringTimes", "1=2", "", "", PublicEnums.wfEnumDataSources.DB_wfSys);
+                        Recordset rsHiringTimes = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHiringTimes", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         //Standardfelder hinzufügen
 
                         DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oHiringTime.oDyn, rsHiringTimes, sCaption, ref InsertFields, ref InsertValues);
@@ -362,7 +362,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         sClauseHiringTime = "EntryID=" + oHiringTime.EntryID.ToString();
 
                         //Updatestring bauen
-                        Recordset rsHiringTime = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHiringTimes", sClauseHiringTime, "", "", PublicEnums.wfEnumDataSources.DB_wfSys);
+                        Recordset rsHiringTime = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdHiringTimes", sClauseHiringTime, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         //Standardfelder hinzufügen
                         DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oHiringTime.oDyn, rsHiringTime, sCaption, ref InsertFields);
                         rsHiringTime.Close();
@@ -402,7 +402,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                        if(nAddOnID == 0)
                         {
                             //wenn AddOnID nicht angegeben, dann die erstbeste nehmen
-                            nAddOnID = DataMethods.glGetDBValue(oClientInfo, "min(AddonID)", "tdHiringAddons", "Inactive=0", 0, PublicEnums.wfEnumDataSources.DB_wfSys); 
+                            nAddOnID = DataMethods.glGetDBValue(oClientInfo, "min(AddonID)", "tdHiringAddons", "Inactive=0", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient); 
                             sAddOnDesc = DataMethods.gsGetDBValue(oClientInfo, "AddOnDesc", "tdHiringAddons", "AddonID=" + nAddOnID.ToString(),"");
                         }
 
@@ -436,7 +436,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         {
                             oQueryParams.AddParamInt("EntryID", nHiringTimeAddOnEntryID);
 
-                            if (!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimeAddOns", "EntryID=" + nHiringTimeAddOnEntryID.ToString(),PublicEnums.wfEnumDataSources.DB_wfSys))
+                            if (!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimeAddOns", "EntryID=" + nHiringTimeAddOnEntryID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             {
                                 throw new ProcessException("Eingetragene Zulage " + nHiringTimeAddOnEntryID.ToString() + " existiert nicht", "16");
                             }
@@ -514,13 +514,13 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 } 
                 else
                 { 
-                    if(!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimes", "EntryID=" + lEntryID.ToString(), PublicEnums.wfEnumDataSources.DB_wfSys) )
+                    if(!DataMethods.gbDBExists(oClientInfo, "EntryID", "tdHiringTimes", "EntryID=" + lEntryID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient) )
                     {
                         throw new ProcessException("Zeitmeldung existiert nicht","3");
                     }
                     else
                     {
-                        if(DataMethods.gbGetDBValue(oClientInfo, "IsCalculated", "tdHiringTimes", "EntryID=" + lEntryID.ToString(), false, PublicEnums.wfEnumDataSources.DB_wfSys))
+                        if(DataMethods.gbGetDBValue(oClientInfo, "IsCalculated", "tdHiringTimes", "EntryID=" + lEntryID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             throw new ProcessException("Zeitmeldung ist bereits abgerechnet","4");
                         }

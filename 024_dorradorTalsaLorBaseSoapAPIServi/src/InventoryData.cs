@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Stock.StockInventory;
 using dorrador.TalsaLor.Stock.StockVariants;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Base.SoapAPI.Service
 {
@@ -31,21 +32,21 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     // An open inventory with this description is tried first. A closed one is only
                     // picked up so the caller gets code 3 ("already closed") instead of code 2
                     // ("does not exist").
-                    oInventory.InventoryID = DataMethods.glGetDBValue(oClientInfo, "InventoryID", "tdInventory", "IsClosed=0 AND InventoryDesc=" + oInventory.InventoryDesc.gs2Sql(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                    oInventory.InventoryID = DataMethods.glGetDBValue(oClientInfo, "InventoryID", "tdInventory", "IsClosed=0 AND InventoryDesc=" + oInventory.InventoryDesc.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 if (oInventory.InventoryID == 0)
                 {
-                    oInventory.InventoryID = DataMethods.glGetDBValue(oClientInfo, "InventoryID", "tdInventory", "IsClosed=-1 AND InventoryDesc=" + oInventory.InventoryDesc.gs2Sql(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                    oInventory.InventoryID = DataMethods.glGetDBValue(oClientInfo, "InventoryID", "tdInventory", "IsClosed=-1 AND InventoryDesc=" + oInventory.InventoryDesc.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 // A caller-supplied InventoryID is not looked up by description, so it has to be
                 // checked here.
-                if (oInventory.InventoryID == 0 || !DataMethods.gbDBExists(oClientInfo, "InventoryID", "tdInventory", "InventoryID=" + oInventory.InventoryID.ToString(), PublicEnums.wfEnumDataSources.ceAccountingData))
+                if (oInventory.InventoryID == 0 || !DataMethods.gbDBExists(oClientInfo, "InventoryID", "tdInventory", "InventoryID=" + oInventory.InventoryID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Inventur existiert nicht", "2");
                 }
                 // Bereits abgeschlossen?
-                if (DataMethods.gbDBExists(oClientInfo, "InventoryID", "tdInventory", "IsClosed=-1 AND InventoryID=" + oInventory.InventoryID.ToString(), PublicEnums.wfEnumDataSources.ceAccountingData))
+                if (DataMethods.gbDBExists(oClientInfo, "InventoryID", "tdInventory", "IsClosed=-1 AND InventoryID=" + oInventory.InventoryID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Inventur wurde bereits abgeschlossen", "3");
                 }
@@ -71,9 +72,9 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     // Berechnete Felder aktualisieren
                     if (oInventoryPos.ProductID == 0 && oInventoryPos.ProductNumber.Length > 0)
                     {
-                        oInventoryPos.ProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + DataTools.gsStr2Sql(oInventoryPos.ProductNumber), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                        oInventoryPos.ProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + DataTools.gsStr2Sql(oInventoryPos.ProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
-                    if (oInventoryPos.ProductID == 0 || !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + oInventoryPos.ProductID.ToString(), PublicEnums.wfEnumDataSources.ceAccountingData))
+                    if (oInventoryPos.ProductID == 0 || !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + oInventoryPos.ProductID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         mAddError(oClientInfo, oInventoryPos, "5", Dictionary.gsTranslate(oClientInfo, "Artikel existiert nicht"));
                         bHasError = true;
@@ -81,10 +82,10 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                     if (oInventoryPos.WarehouseID == 0 && oInventoryPos.WarehouseDesc.Length > 0)
                     {
-                        oInventoryPos.WarehouseID = DataMethods.glGetDBValue(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseDesc=" + oInventoryPos.WarehouseDesc.gs2Sql(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                        oInventoryPos.WarehouseID = DataMethods.glGetDBValue(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseDesc=" + oInventoryPos.WarehouseDesc.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
 
-                    if (oInventoryPos.WarehouseID == 0 || !DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oInventoryPos.WarehouseID.ToString(), PublicEnums.wfEnumDataSources.ceAccountingData))
+                    if (oInventoryPos.WarehouseID == 0 || !DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oInventoryPos.WarehouseID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         mAddError(oClientInfo, oInventoryPos, "6", Dictionary.gsTranslate(oClientInfo, "Lagerort existiert nicht"));
                         bHasError = true;
@@ -95,13 +96,13 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     {
                         // The variant is looked up under the already resolved ProductID. If the
                         // product was not found, the ID is 0 and no variant matches.
-                        oInventoryPos.VariantID = DataMethods.glGetDBValue(oClientInfo, "VariantID", "tdProductVariants", "ProductID=" + oInventoryPos.ProductID.ToString() + " AND VariantDesc=" + DataTools.gsStr2Sql(oInventoryPos.VariantDesc), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                        oInventoryPos.VariantID = DataMethods.glGetDBValue(oClientInfo, "VariantID", "tdProductVariants", "ProductID=" + oInventoryPos.ProductID.ToString() + " AND VariantDesc=" + DataTools.gsStr2Sql(oInventoryPos.VariantDesc), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
 
                     // A variant description that found no variant leaves VariantID at 0. Its
                     // existence check then fails and the line gets error 7. A line with neither an
                     // ID nor a description is booked without a variant.
-                    if (((oInventoryPos.VariantID > 0) || (oInventoryPos.VariantDesc.Length > 0)) && !DataMethods.gbDBExists(oClientInfo, "VariantID", "tdProductVariants", "ProductID=" + oInventoryPos.ProductID.ToString() + " AND VariantID=" + oInventoryPos.VariantID.ToString(), PublicEnums.wfEnumDataSources.ceAccountingData))
+                    if (((oInventoryPos.VariantID > 0) || (oInventoryPos.VariantDesc.Length > 0)) && !DataMethods.gbDBExists(oClientInfo, "VariantID", "tdProductVariants", "ProductID=" + oInventoryPos.ProductID.ToString() + " AND VariantID=" + oInventoryPos.VariantID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         mAddError(oClientInfo, oInventoryPos, "7", Dictionary.gsTranslate(oClientInfo, "Variante existiert nicht"));
                         bHasError = true;
@@ -123,7 +124,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         if (lVariantID != 0)
                         {
 
-                            bVariantPrices = DataMethods.gbGetDBValue(oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + lProductID.ToString(), false, PublicEnums.wfEnumDataSources.ceAccountingData);
+                            bVariantPrices = DataMethods.gbGetDBValue(oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + lProductID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             lMainVariantID = StockVariant.glGetMainVariantID(oClientInfo, lProductID, lVariantID);
                         }
 
@@ -133,7 +134,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         // product and warehouse.
                         if ((bVariantPrices && lVariantID != 0)) sWhere += " AND FixVariantID=" + lMainVariantID.ToString();
 
-                        int lPosID = DataMethods.glGetDBValue(oClientInfo, "PosID", "tdInventoryPos", sWhere, 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                        int lPosID = DataMethods.glGetDBValue(oClientInfo, "PosID", "tdInventoryPos", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // The product is added to the inventory only when this warehouse and
                         // product (and main variant, for variant prices) have no position yet. The
                         // PosID is then read again with the same filter, because the return value
@@ -159,7 +160,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                             else
                             {
                                 mlInsertProduct(oClientInfo, lInventoryID, lProductID, lWarehouseID);
-                                lPosID = DataMethods.glGetDBValue(oClientInfo, "PosID", "tdInventoryPos", sWhere, 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                                lPosID = DataMethods.glGetDBValue(oClientInfo, "PosID", "tdInventoryPos", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             }
 
                         }
@@ -181,7 +182,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                             if (lVariantID != 0)
                             {
-                                bInsertVariant = !DataMethods.gbDBExists(oClientInfo, "PosVariantID ", "tdInventoryPosVariant", "PosID=" + lPosID.ToString() + " AND VariantID=" + lVariantID.ToString(), PublicEnums.wfEnumDataSources.ceAccountingData);
+                                bInsertVariant = !DataMethods.gbDBExists(oClientInfo, "PosVariantID ", "tdInventoryPosVariant", "PosID=" + lPosID.ToString() + " AND VariantID=" + lVariantID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             }
 
                             // The first line that reaches a position in this call replaces
@@ -211,12 +212,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                             int lPosVariantID = 0;
                             if (lVariantID != 0)
                             {
-                                lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "PosVariantID", "tdInventoryPosVariant", "PosID=" + lPosID.ToString() + " AND VariantID=" + lVariantID.ToString(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                                lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "PosVariantID", "tdInventoryPosVariant", "PosID=" + lPosID.ToString() + " AND VariantID=" + lVariantID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (lPosVariantID == 0)
                                 {
                                     // New variant rows are numbered per position as MAX + 1. With
                                     // no rows yet, the default of 0 gives 1.
-                                    lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "MAX(PosVariantID)", "tdInventoryPosVariant", "PosID=" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                                    lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "MAX(PosVariantID)", "tdInventoryPosVariant", "PosID=" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     lPosVariantID++;
                                     DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdInventoryPosVariant(PosID,PosVariantID,VariantID,BalanceSystem) VALUES(" + lPosID.ToString() + ", " + lPosVariantID.ToString() + ", " + lVariantID.ToString() + ",0)");
                                 }
@@ -238,12 +239,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                     // tdInventoryPosVariant muss immer gefüllt werden, weil die Anzeige bei Seriennummern auf diesem Record und nicht auf der tdPosSerialNumbers aufbaut
                                     if (lPosVariantID == 0)
                                     {
-                                        lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "PosVariantID", "tdInventoryPosVariant", "PosID=" + lPosID.ToString() + " AND VariantID=" + lVariantID.ToString(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                                        lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "PosVariantID", "tdInventoryPosVariant", "PosID=" + lPosID.ToString() + " AND VariantID=" + lVariantID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     }
 
                                     if (lPosVariantID == 0)
                                     {
-                                        lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "MAX(PosVariantID)", "tdInventoryPosVariant", "PosID=" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                                        lPosVariantID = DataMethods.glGetDBValue(oClientInfo, "MAX(PosVariantID)", "tdInventoryPosVariant", "PosID=" + lPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         lPosVariantID++;
                                         DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdInventoryPosVariant(PosID,PosVariantID,VariantID,BalanceSystem,BalanceCount) VALUES(" + lPosID.ToString() + ", " + lPosVariantID.ToString() + ", " + lVariantID.ToString() + ",0," + DataTypeFunctions.Str(dQuantity) + ")");
                                     }
@@ -319,7 +320,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         {
             return DataMethods.gbGetDBValue(oClientinfo, "isStock", "tdProducts " +
                                                                                         "inner join tdProductTypes on  tdProducts.ProductType = tdProductTypes.ProductTypeID",
-                                                                                        "Productid=" + lProductID.ToString(), false, PublicEnums.wfEnumDataSources.ceAccountingData);
+                                                                                        "Productid=" + lProductID.ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
         /// <summary>
         /// Only the last error per line is kept, because each call overwrites both properties.
@@ -338,7 +339,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             InventoryOpen oInventory = new InventoryOpen();
 
             string sProductNumber;
-            sProductNumber = DataMethods.gsGetDBValue(oclientinfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.ceAccountingData);
+            sProductNumber = DataMethods.gsGetDBValue(oclientinfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             string Sql = oInventory.lAddInventoryPosition(oclientinfo, lInventoryID, lWarehouseID, sProductNumber);
@@ -354,7 +355,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             lInventoryID_Lock = DataMethods.glGetDBValue(oClientinfo, "tdInventory.InventoryID",
                 "tdInventory " +
                 " inner join tdInventoryPos on tdInventory.InventoryID = tdInventoryPos.InventoryID",
-                "ProductID=" + lProductID.ToString() + " AND tdInventoryPos.WarehouseID=" + lWarehouseID.ToString() + " AND IsClosed=0  AND Locked=0", 0, PublicEnums.wfEnumDataSources.ceAccountingData);
+                "ProductID=" + lProductID.ToString() + " AND tdInventoryPos.WarehouseID=" + lWarehouseID.ToString() + " AND IsClosed=0  AND Locked=0", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // A match on the target inventory itself does not block, so counting again into the
             // same inventory is allowed.
@@ -365,7 +366,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             else
             {
                 sErr = Dictionary.gsTranslate(oClientinfo, "Der Artikel wird zur Zeit in der Inventur '$1$' gezählt und kann daher nicht eingefügt werden.");
-                sErr = StringFunctions.Replace(sErr, "$1$", DataMethods.gsGetDBValue(oClientinfo, "InventoryDesc", "tdInventory", "InventoryID=" + lInventoryID_Lock.ToString(), "", PublicEnums.wfEnumDataSources.ceAccountingData), true);
+                sErr = StringFunctions.Replace(sErr, "$1$", DataMethods.gsGetDBValue(oClientinfo, "InventoryDesc", "tdInventory", "InventoryID=" + lInventoryID_Lock.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient), true);
                 return false;
             }
         }

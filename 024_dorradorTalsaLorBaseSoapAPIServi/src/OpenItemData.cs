@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Base.SoapAPI.DataTypes;
@@ -92,7 +92,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 const string sFields = "oidm.OpenItemID, oidm.OpenItemNr, oidm.CustomerID, oidm.DueDate, oidm.PaymentCondition, oidm.CurrUnit, oidm.SumInvoiced, oidm.SumPayed, oidm.Completed";
                 const string sTables = "tdOpenItemsDebtMain oidm";
 
-                var oRsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "oidm.OpenItemNr", wfEnumDataSources.Main);
+                var oRsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "oidm.OpenItemNr", wfEnumDataSources.wfDataSourceClient);
 
                 while (!oRsRecordset.EOF)
                 {

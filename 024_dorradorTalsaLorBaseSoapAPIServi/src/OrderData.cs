@@ -132,7 +132,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "17";
                 oRes.ErrMsg = "Fehler beim Speichern der Bestellung";
-                oClientInfo.LogSysEvent("SoapAPI - goCreateSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - goCreateSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -195,7 +195,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "23";
                 oRes.ErrMsg = "Fehler beim Ändern der Bestellung";
-                oClientInfo.LogSysEvent("SoapAPI - goUpdateSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - goUpdateSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -243,7 +243,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "26";
                 oRes.ErrMsg = "Fehler beim Weiterverarbeiten des Belegs";
-                oClientInfo.LogSysEvent("SoapAPI - goProcessSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - goProcessSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -1302,7 +1302,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ErrMsg = "Fehler beim Speichern der Bestellung";
                 // A rollback also runs when the exception happened before the transaction began.
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - moSaveSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - moSaveSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -1964,7 +1964,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "5";
                 oRes.ErrMsg = "Fehler beim Löschen des Belegs";
-                oClientInfo.LogSysEvent("SoapAPI - goDeleteSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - goDeleteSalesOrder: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }
@@ -2264,7 +2264,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             {
                 p_Response.ErrMsg = ex.Message;
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - gabGetOrderPDF: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - gabGetOrderPDF: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             p_SalesOrderPDF.PDF = bytPDF;
@@ -2422,7 +2422,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "6";
                 oRes.ErrMsg = "Fehler beim Setzen der Belegsperre";
-                oClientInfo.LogSysEvent("SoapAPI - goAddSalesOrderLock: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfErrorEntry);
+                oClientInfo.LogSysEvent("SoapAPI - goAddSalesOrderLock: " + ex.Message, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oRes;
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using dorrador.TalsaLor.Base.SoapAPI.DataTypes;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 
@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oResponsePriceList.ErrCode = "7";
                 oResponsePriceList.ErrMsg = Dictionary.gsTranslate(oClientInfo, "Unerwarteter Fehler bei der Preislistenanlage");
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goCreatePriceList: " + ex.Message, wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent("SoapAPI - goCreatePriceList: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oResponsePriceList;
         }
@@ -109,7 +109,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oResponsePriceList.ErrCode = "7";
                 oResponsePriceList.ErrMsg = Dictionary.gsTranslate(oClientInfo, "Unerwarteter Fehler bei der Preislisten Änderung");
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goUpdatePriceList: " + ex.Message, wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent("SoapAPI - goUpdatePriceList: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return oResponsePriceList;
@@ -131,7 +131,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (lPriceListID > 0)
                 {
                     // prüfen ob das Element in DB existiert
-                    if (!DataMethods.gbDBExists(oClientInfo, "PriceListID", "tdPricelists", "PriceListID=" + lPriceListID.ToString(), wfEnumDataSources.ProcessDB))
+                    if (!DataMethods.gbDBExists(oClientInfo, "PriceListID", "tdPricelists", "PriceListID=" + lPriceListID.ToString(), wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(Dictionary.gsTranslate(oClientInfo, "Preisliste existiert nicht", "3"));
                     }
@@ -241,7 +241,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oResponsePriceListProduct.ErrCode = "7";
                 oResponsePriceListProduct.ErrMsg = Dictionary.gsTranslate(oClientInfo, "Unerwarteter Fehler beim Hinzufügen eines Produkts zur Preisliste");
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goCreatePriceListProduct: " + ex.Message, wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent("SoapAPI - goCreatePriceListProduct: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
 
@@ -288,7 +288,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oResponsePriceListProduct.ErrCode = "7";
                 oResponsePriceListProduct.ErrMsg = Dictionary.gsTranslate(oClientInfo, "Unerwarteter Fehler beim Update des Preislisten Produkts");
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent("SoapAPI - goUpdatePriceListProduct: " + ex.Message, wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent("SoapAPI - goUpdatePriceListProduct: " + ex.Message, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return oResponsePriceListProduct;
@@ -308,7 +308,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (lPriceID > 0)
                 {
                     // prüfen ob das Element in DB existiert
-                    if (!DataMethods.gbDBExists(oClientInfo, "PriceID", "tdPricelistProducts", "PriceID=" + lPriceID.ToString(), wfEnumDataSources.ProcessDB))
+                    if (!DataMethods.gbDBExists(oClientInfo, "PriceID", "tdPricelistProducts", "PriceID=" + lPriceID.ToString(), wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(Dictionary.gsTranslate(oClientInfo, "Die angegebene PriceID existiert nicht in den Preislisten Produkten", "3"));
                     }
@@ -450,7 +450,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // already demands CurrUnit, so normally only the first branch runs.
                 if (oPriceList.CurrUnitSpecified)
                 {
-                    if(!DataMethods.gbDBExists(oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oPriceList.CurrUnit.gs2Sql(), wfEnumDataSources.ProcessDB))
+                    if(!DataMethods.gbDBExists(oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oPriceList.CurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new Exception(Dictionary.gsTranslate(oClientInfo, "Die hinterlegte Währung ist in der dorrador nicht verfügbar"));
                     }
@@ -522,7 +522,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // The condition 1=2 never matches, so this call returns no rows, only the column
                 // layout of tdPriceLists. The insert expression is built against that layout.
-                Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceLists", "1=2", "", "", wfEnumDataSources.ProcessDB);
+                Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceLists", "1=2", "", "", wfEnumDataSources.wfDataSourceClient);
                 DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDynamicObject, oRecordset, "", ref sFieldNames, ref sValues);
                 oRecordset.Close();
 
@@ -577,7 +577,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 else if (oPriceList.PriceListDescSpecified)
                 {
                     sWhereClause = "PriceListDesc = " + DataTools.gsStr2Sql(oPriceList.PriceListDesc);
-                    lPriceListID = DataMethods.glGetDBValue(oClientInfo, "PriceListID", "tdPriceLists", sWhereClause, 0, wfEnumDataSources.ProcessDB);
+                    lPriceListID = DataMethods.glGetDBValue(oClientInfo, "PriceListID", "tdPriceLists", sWhereClause, 0, wfEnumDataSources.wfDataSourceClient);
                     oPriceList.PriceListID = lPriceListID;
                 }
 
@@ -590,7 +590,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                     if (oPriceList.CurrUnitSpecified)
                     {
-                        if (!DataMethods.gbDBExists(oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oPriceList.CurrUnit.gs2Sql(), wfEnumDataSources.ProcessDB))
+                        if (!DataMethods.gbDBExists(oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oPriceList.CurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                         {
                             throw new Exception(Dictionary.gsTranslate(oClientInfo, "Die hinterlegte Währung ist in der dorrador nicht verfügbar"));
                         }
@@ -740,13 +740,13 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // price row. If a row with the same four values already exists, the new price goes
                 // into that row instead of a second row being inserted. The PriceID of that
                 // existing row is returned, so the ID reserved above for the new row is not used.
-                if (DataMethods.gbDBExistsPQ(oClientInfo, "PriceID", "tdPriceListProducts", "PriceListID=@PriceListID AND ProductID=@ProductID AND VariantID=@VariantID AND Quantity=@Quantity", oQueryParams, wfEnumDataSources.ProcessDB))
+                if (DataMethods.gbDBExistsPQ(oClientInfo, "PriceID", "tdPriceListProducts", "PriceListID=@PriceListID AND ProductID=@ProductID AND VariantID=@VariantID AND Quantity=@Quantity", oQueryParams, wfEnumDataSources.wfDataSourceClient))
                 {
                     // PriceListe mit diesen Artikel Parametern existiert bereits -> Update mit neuem Preis
                     mbUpdatePriceListProduct(oClientInfo, oPriceListProduct);
 
                     // PriceID der bestehenden Preisliste auslesen
-                    lPriceID = DataMethods.glGetDBValuePQ(oClientInfo, "PriceID", "tdPriceListProducts", "PriceListID=@PriceListID AND ProductID=@ProductID AND VariantID=@VariantID AND Quantity=@Quantity", oQueryParams, 0, wfEnumDataSources.ProcessDB);
+                    lPriceID = DataMethods.glGetDBValuePQ(oClientInfo, "PriceID", "tdPriceListProducts", "PriceListID=@PriceListID AND ProductID=@ProductID AND VariantID=@VariantID AND Quantity=@Quantity", oQueryParams, 0, wfEnumDataSources.wfDataSourceClient);
 
                     return lPriceID;
                 }
@@ -757,7 +757,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // As for price lists, the query returns no rows and is used only for the column
                 // layout of tdPriceListProducts.
-                Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceListProducts", "1=2", "", "", wfEnumDataSources.ProcessDB);
+                Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceListProducts", "1=2", "", "", wfEnumDataSources.wfDataSourceClient);
                 DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDynamicObject, oRecordset, "", ref sFieldNames, ref sValues);
                 oRecordset.Close();
 
@@ -814,7 +814,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                  + " AND VariantID=" + oPriceListProduct.VariantID.ToString()
                                  + " AND Quantity=" + oPriceListProduct.Quantity.ToString();
 
-                    lPriceID = DataMethods.glGetDBValue(oClientInfo, "PriceID", "tdPriceListProducts", sWhereClause, 0, wfEnumDataSources.ProcessDB);
+                    lPriceID = DataMethods.glGetDBValue(oClientInfo, "PriceID", "tdPriceListProducts", sWhereClause, 0, wfEnumDataSources.wfDataSourceClient);
                     oPriceListProduct.PriceID = lPriceID;
                 }
 
@@ -894,7 +894,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             }
 
             
-            Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceListProducts", "PriceListID=" + lPriceListID.ToString(), "", "PriceID", wfEnumDataSources.ProcessDB);
+            Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceListProducts", "PriceListID=" + lPriceListID.ToString(), "", "PriceID", wfEnumDataSources.wfDataSourceClient);
 
             // An existing list without products is reported as error 2 and not as an empty list.
             // PriceListProducts is still an empty list in that response.

@@ -93,7 +93,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // First pass: collects the matching product IDs only. The list itself is not used
             // further; the detail queries below re-apply the same clause.
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "p.ProductID", sTable, sClause, "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -132,7 +132,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 rs = DataMethods.grsGetDBRecordset(oClientInfo,
                     "ProductID,Language,Name1,Name2,DescriptionText,AdditionalText",
                     "tdProductDesc pd", "ProductID IN (" + sClause2 + ") AND Language<>" + DataTools.gsStr2Sql(sLanguage), "",
-                    "", wfEnumDataSources.enDSClient);
+                    "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -150,7 +150,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                             "tdWebShopProductDesc",
                             "ProductID=" + rs["ProductID"].lValue + " AND Language=" +
                             DataTools.gsStr2Sql(rs["Language"].sValue), "",
-                            wfEnumDataSources.enDSClient)
+                            wfEnumDataSources.wfDataSourceClient)
                     });
 
                     rs.MoveNext();
@@ -160,7 +160,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 var dicProductCatalogs = new Dictionary<int, List<ProductCatalog>>();
                 rs = DataMethods.grsGetDBRecordset(oClientInfo, "ProductID, CatalogID, ProductSortOrder",
                     "tdProductCatalogProducts", "ProductID IN (" + sClause2 + ")", "CatalogID, ProductID, ProductSortOrder", "",
-                    wfEnumDataSources.enDSClient);
+                    wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -185,7 +185,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 rs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName",
                     "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName",
                     "AttributeEntity=2000", "",
-                    "a.AttributeName", wfEnumDataSources.enDSClient);
+                    "a.AttributeName", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -263,7 +263,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 sTable += "LEFT JOIN tdWebShopProductDesc wspd On wspd.ProductID=p.ProductID And wspd.Language=" + DataTools.gsStr2Sql(sLanguage);
 
                 rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTable, sClause, "", "",
-                    wfEnumDataSources.enDSClient);
+                    wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -414,7 +414,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             var sClause = msGetProductClause(oClientInfo, lstProducts, withVariants: true);
 
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTable, sClause, "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             // The joins give one row per product and variant (the variant ID is 0 or null when the
             // product has none). Stock is computed per row, so products with variants appear once
@@ -513,7 +513,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // keeps the stock unchanged.
             decimal dPlanningQty = DataMethods.gcGetDBValue(oClientInfo, "SUM(tdProductPlanning.Quantity)", sPlanningtable,
                 sPlanningClause,
-                decimal.Zero, wfEnumDataSources.enDSClient);
+                decimal.Zero, wfEnumDataSources.wfDataSourceClient);
 
             // This can be negative when more is planned than is in stock.
             return cQuantity - dPlanningQty;
@@ -539,7 +539,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 " INNER JOIN tdProducts p ON pc.SubProductID=p.ProductID " +
                 " INNER JOIN tdProductTypes pt ON p.ProductType=pt.ProductTypeID ",
                 "pc.MainProductID=" + lProductID,
-                "", "pc.PosIndex", PublicEnums.wfEnumDataSources.enDSClient);
+                "", "pc.PosIndex", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!frsComb.EOF)
             {
@@ -567,7 +567,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                     // Rounding down to the sub-product's base decimals prevents counting a partial
                     // unit as available, for example 3.7 becoming 3 at 0 decimals.
-                    cStock2 = DataTypeFunctions.gcRound(cStock2, frsComb[5].lValue, DataTypeFunctions.wfEnumRoundMode.enRoundDown);
+                    cStock2 = DataTypeFunctions.gcRound(cStock2, frsComb[5].lValue, DataTypeFunctions.wfEnumRoundMode.wfRoundDown);
 
                     if (bFirst)
                     {
@@ -591,7 +591,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "p.ProductID, p.ProductNumber, pp.RelationType, pp.Quantity, pp.Unit, pp.AdditionalInformation",
                 "tdProductProducts pp INNER JOIN tdProducts p On p.ProductID=pp.SubProductID", "pp.MainProductID=" + lMainProductID, 
-                "", "", wfEnumDataSources.enDSClient);
+                "", "", wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 int lProductID = rs["ProductID"].lValue;
@@ -638,7 +638,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName",
                 "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName",
                 "AttributeEntity=6000", "",
-                "a.AttributeName", wfEnumDataSources.enDSClient);
+                "a.AttributeName", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -661,7 +661,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // webshop position.
             rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables,
                 "d.PrivateDocID<=0" + " AND wspd.ProductID=" + lProductID, "",
-                "wspd.PosID", wfEnumDataSources.enDSClient);
+                "wspd.PosID", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -780,7 +780,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName",
                 "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName",
                 "AttributeEntity=1000", "",
-                "a.AttributeName", wfEnumDataSources.enDSClient);
+                "a.AttributeName", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -809,7 +809,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             var lstSuppliers = new List<Supplier>();
 
-            rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTable, sClause, "", "s.SupplierNumber", wfEnumDataSources.enDSClient);
+            rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTable, sClause, "", "s.SupplierNumber", wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 var oSupplier = new Supplier
@@ -1051,7 +1051,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             var recVar = DataMethods.grsGetDBRecordset(oClientInfo, "VariantID, EANNumber", "tdProductVariants",
                 "IsExpired=0 AND ProductID=" + lProductID, "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
             while (!recVar.EOF)
             {
                 int lVariantID = recVar["VariantID"].lValue;
@@ -1061,7 +1061,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 var recDimComb = DataMethods.grsGetDBRecordset(oClientInfo, "dc.DimensionID, dc.DimensionValueID",
                     "tdDimensionCombinations dc INNER JOIN tdDimensions d ON d.DimensionID=dc.DimensionID",
                     "d.DimensionType=1 AND d.IsExpired=0 AND dc.VariantID=" + lVariantID, "", "",
-                    wfEnumDataSources.enDSClient);
+                    wfEnumDataSources.wfDataSourceClient);
                 while (!recDimComb.EOF)
                 {
                     int lDimensionID = recDimComb["DimensionID"].lValue;
@@ -1089,7 +1089,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // DimensionType = 1 -> Variantsdimension
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
                 "DimensionID, COALESCE(DimensionDesc, DimensionName) AS DimensionDesc", "tdDimensions",
-                "IsExpired=0 AND DimensionType=1", "", "DimensionID", wfEnumDataSources.enDSClient);
+                "IsExpired=0 AND DimensionType=1", "", "DimensionID", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -1127,7 +1127,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
                     "dv.DimensionID, dv.ValueID, dv.ValueDesc", "tdDimensions d " +
                     "INNER JOIN tdDimensionValues dv ON dv.DimensionID=d.DimensionID",
-                    "d.DimensionType=1 AND d.IsExpired=0 AND dv.IsExpired=0", "", "", wfEnumDataSources.enDSClient);
+                    "d.DimensionType=1 AND d.IsExpired=0 AND dv.IsExpired=0", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -1151,7 +1151,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     "INNER JOIN idcTdDimensionTranslation dt ON dt.DimensionID=dv.DimensionID AND dt.ValueID=dv.ValueID",
                     "d.DimensionType=1 AND d.IsExpired=0 AND dv.IsExpired=0 AND dt.ValueID IS NOT NULL AND " +
                     "(dt.TranslationDesc IS NOT NULL OR dt.ShortTranslationDesc IS NOT NULL) AND Language<>" +
-                    DataTools.gsStr2Sql(sLanguage), "", "", wfEnumDataSources.enDSClient);
+                    DataTools.gsStr2Sql(sLanguage), "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -1169,7 +1169,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 rs = DataMethods.grsGetDBRecordset(oClientInfo,
                     "dv.DimensionID, dv.ValueID", "tdDimensions d " +
                     "INNER JOIN tdDimensionValues dv ON dv.DimensionID=d.DimensionID",
-                    "d.DimensionType=1 AND d.IsExpired=0 AND dv.IsExpired=0", "", "", wfEnumDataSources.enDSClient);
+                    "d.DimensionType=1 AND d.IsExpired=0 AND dv.IsExpired=0", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -1191,7 +1191,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         "INNER JOIN tdDimensionValues dv ON dv.DimensionID=d.DimensionID " +
                         " LEFT JOIN idcTdDimensionTranslation dt ON dt.DimensionID=dv.DimensionID AND dt.ValueID=dv.ValueID AND dt.Language=" +
                         DataTools.gsStr2Sql(sLanguage),
-                        sClause, "", "", wfEnumDataSources.enDSClient);
+                        sClause, "", "", wfEnumDataSources.wfDataSourceClient);
 
                     oDimensionValue.DimensionValueDescs.Add(new DimensionValueDesc(sLanguage,
                         rsDesc["TranslationDesc"].sValue, rsDesc["ShortTranslationDesc"].sValue));
@@ -1273,7 +1273,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     oReservation.ReservationNumber = DataMethods.gsGetDBValue(oClientInfo,
                         "ReservationNumber", "tdStockReservations", "ReservationID=" + oReservation.ReservationID, "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
                 }
 
                 // If mlInsertReservation fails it returns 0, and the position step is skipped for
@@ -1411,12 +1411,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             string sReservationNumber = DataMethods.gsGetDBValue(oClientInfo, "ReservationNumber", "tdStockReservations",
                 "ReservationID=" + oReservation.ReservationID, "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
             sReservationNumber = sReservationNumber + "." + lReservationPosIndex;
 
             string sBaseUnit = DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts",
                 "ProductID=" + oReservation.ProductID, "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             string sQuery;
             int lRow = 0;
@@ -1645,7 +1645,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             var lstPriceLists = new List<PriceList>();
 
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPriceLists", "", "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 int lPriceListID = rs["PriceListID"].lValue;
@@ -1687,7 +1687,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             var lstDiscountLists = new List<DiscountList>();
 
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDiscountLists", "", "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 int lDiscountListID = rs["DiscountListID"].lValue;
@@ -1721,7 +1721,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // One price entry is produced per price list and quantity break that the product has.
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "DISTINCT PriceListID", "tdPriceListProducts",
                 "ProductID=" + lProductID, "", "PriceListID",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 int lPriceListID = rs["PriceListID"].lValue;
@@ -1754,7 +1754,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     sClause = sClause.gsClauseAnd("VariantID=0");
 
                     rs2 = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTable, sClause, "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     while (!rs2.EOF)
                     {
@@ -1780,7 +1780,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 rs2 = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTable, sClause, "", "",
-                    wfEnumDataSources.enDSClient);
+                    wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs2.EOF)
                 {
@@ -1832,7 +1832,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // quantity break, in ascending order.
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "DISTINCT DiscountListID", "tdDiscountListProducts",
                 "ProductID=" + lProductID,
-                "", "DiscountListID", wfEnumDataSources.enDSClient);
+                "", "DiscountListID", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -1853,7 +1853,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 sClause = sClause.gsClauseAnd("DiscountListID=" + lDiscountListID);
 
                 rs2 = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTable, sClause, "", "",
-                    wfEnumDataSources.enDSClient);
+                    wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs2.EOF)
                 {
@@ -1894,14 +1894,14 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         {
             string sCurrency = DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers",
                 "CustomerID=" + lCustomerID,
-                "", wfEnumDataSources.enDSClient);
+                "", wfEnumDataSources.wfDataSourceClient);
 
             int lTaxKey = Tax.glGetTaxKey(oClientInfo, Tax.glGetTaxGroup(oClientInfo, true, lProductID, 1, "", -1),
                 "", DateTime.Now);
 
             string sSalesUnit = DataMethods.gsGetDBValue(oClientInfo, "SalesUnit", "tdProducts",
                 "ProductID=" + lProductID,
-                "", wfEnumDataSources.enDSClient);
+                "", wfEnumDataSources.wfDataSourceClient);
 
 
             double cCurrRate = Currencies.gdCurrRate(oClientInfo, DateTime.Now, sCurrency, true);
@@ -1949,7 +1949,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // Catalogs without a tree path, and descriptions without text, are skipped.
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "pc.CatalogID, pcd.CatalogDesc, pcd.Language",
                 "tdProductCatalogs pc LEFT JOIN tdProductCatalogDesc pcd ON pcd.CatalogID=pc.CatalogID", "LEN(pc.CatalogTree)>0 AND LEN(pcd.CatalogDesc)>0", "",
-                "pc.CatalogTree", wfEnumDataSources.enDSClient);
+                "pc.CatalogTree", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -1966,7 +1966,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             rs = DataMethods.grsGetDBRecordset(oClientInfo, "CatalogID, CatalogName, CatalogDesc, CatalogTree",
                 "tdProductCatalogs", "LEN(CatalogTree)>0", "", "CatalogTree",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -2016,7 +2016,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
                 "ProductGroupName,ProductGroupDesc,ProductGroupTree", "tdProductGroups", "InActive=0", "",
                 "ProductGroupName",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -2096,7 +2096,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "CustomerID, ProductGroup AS ProductGroupName, Discount",
                 "tdProductGroupCustomers", sClause, "",
                 "ProductGroup",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -2147,7 +2147,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     if (
                         !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts",
-                            "ProductID=" + oProduct.ProductID, wfEnumDataSources.enDSClient))
+                            "ProductID=" + oProduct.ProductID, wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Artikel mit ArtikelID=" + oProduct.ProductID + " existiert nicht", "204");
@@ -2171,7 +2171,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         oProduct.ProductID =
                             DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts",
                                 "ProductNumber=" + oProduct.ProductNumber.gs2Sql(), 0,
-                                wfEnumDataSources.enDSClient);
+                                wfEnumDataSources.wfDataSourceClient);
 
                         if (oProduct.ProductID == 0)
                         {
@@ -2261,7 +2261,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // already rejected above.
                 if (oProduct.ProductType != 0 &&
                     !DataMethods.gbDBExists(oClientInfo, "ProductTypeID", "tdProductTypes",
-                        "ProductTypeID=" + oProduct.ProductType, wfEnumDataSources.enDSClient))
+                        "ProductTypeID=" + oProduct.ProductType, wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Artikeltyp " + oProduct.ProductType + " ist in dorrador nicht erfasst",
                         "208");
@@ -2274,7 +2274,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (oProduct.BaseUnit.Length > 0 &&
                     !DataMethods.gbDBExists(oClientInfo, "UnitName", "tdUnits",
-                        "UnitName=" + oProduct.BaseUnit.gs2Sql(), wfEnumDataSources.enDSClient))
+                        "UnitName=" + oProduct.BaseUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException(
                         "Basismengeneinheit " + oProduct.BaseUnit +
@@ -2284,7 +2284,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (oProduct.PriceBaseUnit.Length > 0 &&
                     !DataMethods.gbDBExists(oClientInfo, "UnitName", "tdUnits",
-                        "UnitName=" + oProduct.PriceBaseUnit.gs2Sql(), wfEnumDataSources.enDSClient))
+                        "UnitName=" + oProduct.PriceBaseUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException(
                         "ME für Preisangaben " + oProduct.PriceBaseUnit +
@@ -2297,7 +2297,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (oProduct.SalesUnit.Length > 0)
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "UnitName", "tdUnits",
-                            "UnitName=" + oProduct.SalesUnit.gs2Sql(), wfEnumDataSources.enDSClient))
+                            "UnitName=" + oProduct.SalesUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Verkaufsmengeneinheit " + oProduct.SalesUnit +
@@ -2313,7 +2313,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (oProduct.ProductGroup.Length > 0 &&
                     !DataMethods.gbDBExists(oClientInfo, "ProductGroupName", "tdProductGroups",
-                        "ProductGroupName=" + oProduct.ProductGroup.gs2Sql(), wfEnumDataSources.enDSClient))
+                        "ProductGroupName=" + oProduct.ProductGroup.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException(
                         "Artikelgruppe " + oProduct.ProductGroup + " ist in dorrador nicht erfasst",
@@ -2322,19 +2322,19 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (oProduct.ProductState > 0)
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "StateID", "tdProductStates", "StateID=" + oProduct.ProductState, wfEnumDataSources.enDSClient))
+                    if (!DataMethods.gbDBExists(oClientInfo, "StateID", "tdProductStates", "StateID=" + oProduct.ProductState, wfEnumDataSources.wfDataSourceClient))
                         throw new ProcessException("Artikelstatuswert " + oProduct.ProductState + " ist in dorrador nicht erfasst", "224");
                 }
 
                 if (oProduct.OriginCountry.Length > 0)
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "CountryID", "tdCountries", "CountryID=" + oProduct.OriginCountry.gs2Sql(), wfEnumDataSources.enDSClient))
+                    if (!DataMethods.gbDBExists(oClientInfo, "CountryID", "tdCountries", "CountryID=" + oProduct.OriginCountry.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                         throw new ProcessException("Ursprungsland " + oProduct.OriginCountry + " ist in dorrador nicht erfasst", "225");
                 }
 
                 if (oProduct.PriceGroup.Length > 0)
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "PriceGroupName", "tdPriceGroupsProducts", "PriceGroupName=" + oProduct.PriceGroup.gs2Sql(), wfEnumDataSources.enDSClient))
+                    if (!DataMethods.gbDBExists(oClientInfo, "PriceGroupName", "tdPriceGroupsProducts", "PriceGroupName=" + oProduct.PriceGroup.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                         throw new ProcessException("Preis-/Rabattgruppe " + oProduct.PriceGroup + " ist in dorrador nicht erfasst", "228");
                 }
 
@@ -2352,30 +2352,30 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     string sClause = "ProductID=" + oProduct.ProductID;
                     string sOldBaseUnit = DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", sClause, "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     // The base unit may change only while no stock, sales, purchase, component or
                     // production data references the product. Checks stop at the first hit.
                     if (sOldBaseUnit != oProduct.BaseUnit)
                     {
                         bool bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdStockMain", sClause,
-                            wfEnumDataSources.enDSClient);
+                            wfEnumDataSources.wfDataSourceClient);
 
                         if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdStockSessionPos", sClause,
-                            wfEnumDataSources.enDSClient);
+                            wfEnumDataSources.wfDataSourceClient);
 
                         if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdSalesOrderPos", sClause,
-                            wfEnumDataSources.enDSClient);
+                            wfEnumDataSources.wfDataSourceClient);
 
                         if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdPurchaseOrderPos", sClause,
-                            wfEnumDataSources.enDSClient);
+                            wfEnumDataSources.wfDataSourceClient);
 
-                        if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ReferenceKeyID", "tdComponentPos", "ReferenceKeyID=" + oProduct.ProductID + " and ComponentPosTypeID=2", wfEnumDataSources.enDSClient);
+                        if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ReferenceKeyID", "tdComponentPos", "ReferenceKeyID=" + oProduct.ProductID + " and ComponentPosTypeID=2", wfEnumDataSources.wfDataSourceClient);
 
-                        if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductionOrders inner join tdComponents on tdProductionOrders.ComponentID = tdComponents.ComponentID", sClause, wfEnumDataSources.enDSClient);
+                        if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductionOrders inner join tdComponents on tdProductionOrders.ComponentID = tdComponents.ComponentID", sClause, wfEnumDataSources.wfDataSourceClient);
 
                         if (!bUsed) bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdPPSOrders", sClause,
-                                wfEnumDataSources.enDSClient);
+                                wfEnumDataSources.wfDataSourceClient);
 
                         if (bUsed)
                         {
@@ -2390,7 +2390,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     int lOldProductType =
                         DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts",
-                            "ProductID=" + oProduct.ProductID, 0, wfEnumDataSources.enDSClient);
+                            "ProductID=" + oProduct.ProductID, 0, wfEnumDataSources.wfDataSourceClient);
 
                     // Changing to a non-stock type is refused while stock rows exist. Changing to
                     // a stock type is always allowed.
@@ -2398,13 +2398,13 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     {
                         bool bIsStock =
                             DataMethods.gbGetDBValue(oClientInfo, "IsStock", "tdProductTypes",
-                                "ProductTypeID=" + oProduct.ProductType, false, wfEnumDataSources.enDSClient);
+                                "ProductTypeID=" + oProduct.ProductType, false, wfEnumDataSources.wfDataSourceClient);
 
                         if (!bIsStock)
                         {
                             string sClause = "ProductID=" + oProduct.ProductID;
                             bool bUsed = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdStockMain", sClause,
-                                wfEnumDataSources.enDSClient);
+                                wfEnumDataSources.wfDataSourceClient);
 
                             if (bUsed)
                             {
@@ -2447,7 +2447,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (bNewProduct)
                 {
                     rsTable = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProducts", "1=2", "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oProduct.oDyn, rsTable, "", ref sFields, ref sExpression);
                     rsTable.Close();
@@ -2464,7 +2464,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     rsTable = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProducts",
                         "ProductID=" + oProduct.ProductID, "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     // For create-or-replace calls, all properties are written. The update method
                     // writes only non-empty values plus the fields listed as allowed to be empty
@@ -2501,7 +2501,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                     if (DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductUnits",
                             "ProductID=" + oProduct.ProductID + " AND Unit=" + oProduct.SalesUnit.gs2Sql(),
-                            wfEnumDataSources.enDSClient))
+                            wfEnumDataSources.wfDataSourceClient))
                     {
                         string sClause = "ProductID=" + oProduct.ProductID + " AND Unit=" + oProduct.SalesUnit.gs2Sql();
                         if (!DynamicObjectTools.gbUpdateTable(oClientInfo, oDyn, "tdProductUnits", sClause, ""))
@@ -2554,7 +2554,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     foreach (var oProdDesc in oProduct.ProductDescs)
                     {
                         if (!DataMethods.gbDBExists(oClientInfo, "LanguageID", "tdUserLanguages",
-                                "LanguageID=" + oProdDesc.Language.gs2Sql(), wfEnumDataSources.enDSClient))
+                                "LanguageID=" + oProdDesc.Language.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                         {
                             throw new ProcessException(
                                 "Sprache '" + oProdDesc.Language + "' in dorrador nicht vorhanden", "216");
@@ -2577,7 +2577,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                         if (DataMethods.gbDBExists(oClientInfo, "Language", "tdProductDesc",
                                 "ProductID=" + oProduct.ProductID + " AND Language=" + oProdDesc.Language.gs2Sql(),
-                                wfEnumDataSources.enDSClient))
+                                wfEnumDataSources.wfDataSourceClient))
                         {
                             string sClause2 = "ProductID=" + oProduct.ProductID + " AND Language=" +
                                               oProdDesc.Language.gs2Sql();
@@ -2603,7 +2603,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                         if (DataMethods.gbDBExists(oClientInfo, "Language", "tdWebShopProductDesc",
                                 "ProductID=" + oProduct.ProductID + " AND Language=" + oProdDesc.Language.gs2Sql(),
-                                wfEnumDataSources.enDSClient))
+                                wfEnumDataSources.wfDataSourceClient))
                         {
                             string sClause3 = "ProductID=" + oProduct.ProductID + " AND Language=" +
                                               oProdDesc.Language.gs2Sql();
@@ -2640,7 +2640,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         // Prices for unknown or non-positive price lists are silently ignored.
                         if (oProdPrice.PriceListID > 0 &&
                             DataMethods.gbDBExists(oClientInfo, "PriceListID", "tdPriceLists",
-                                "PriceListID=" + oProdPrice.PriceListID, wfEnumDataSources.enDSClient))
+                                "PriceListID=" + oProdPrice.PriceListID, wfEnumDataSources.wfDataSourceClient))
                         {
                             oProdPrice.oDyn.set_Prop("ProductID", oProduct.ProductID);
                             oProdPrice.oDyn.set_Prop("VariantID", 0);
@@ -2649,7 +2649,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                             if (DataMethods.gbDBExists(oClientInfo, "PriceID", "tdPriceListProducts",
                                 sClausePriceList,
-                                wfEnumDataSources.enDSClient))
+                                wfEnumDataSources.wfDataSourceClient))
                             {
                                 // An existing break with a positive quantity but a price of 0 or
                                 // less is deleted. New rows are inserted only with a positive
@@ -2679,7 +2679,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 bool bIsWebshopProduct = DataMethods.gbDBExists(oClientInfo, "ProductID", "tdWebShopProducts",
-                    "ProductID=" + oProduct.ProductID, wfEnumDataSources.enDSClient);
+                    "ProductID=" + oProduct.ProductID, wfEnumDataSources.wfDataSourceClient);
 
                 // Webshop membership changes only when the caller marks IsWebshopProduct as
                 // specified. New entries go to webshop 1.
@@ -2716,7 +2716,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                     rsTable = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdWebShopProducts",
                         "ProductID=" + oProduct.ProductID, "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     SoapAPITools.gbBuildUpdateExpression(oClientInfo, oDyn, rsTable, sField2, ref sExpression);
                     rsTable.Close();
@@ -2772,7 +2772,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ProductTypeID,ProductTypeDesc", "tdProductTypes",
                 "", "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -2811,7 +2811,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             string sOrder = "pp.DeliveryDate, po.OrderID";
 
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTable,
-                sClause, sGroup, sOrder, wfEnumDataSources.enDSClient);
+                sClause, sGroup, sOrder, wfEnumDataSources.wfDataSourceClient);
 
             if (!rs.EOF)
             {
@@ -2836,7 +2836,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 "c.CustomerID, c.CustomerNumber, wspa.CustomerGroupName",
                 "tdWebShopProductApprovals wspa LEFT JOIN tdCustomers c ON c.CustomerID=wspa.CustomerID", "ProductID=" + lProductID,
                 "", "",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -2879,7 +2879,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 "MainMatrixID, MainMatrixDesc, DiscountMatrixType, StartMatrix, InActive, ValidFrom, ValidTo",
                 "tdDiscountMatrixMain", "", "",
                 "MainMatrixDesc",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -2896,7 +2896,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 Recordset rs2 = DataMethods.grsGetDBRecordset(oClientInfo, "PriceGroupProduct, PriceGroupCustomer, Quantity, Discount",
                     "tdDiscountMatrix", "MainMatrixID=" + rs["MainMatrixID"].lValue, "",
-                    "PriceGroupProduct, PriceGroupCustomer, Quantity", wfEnumDataSources.enDSClient);
+                    "PriceGroupProduct, PriceGroupCustomer, Quantity", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs2.EOF)
                 {
@@ -2944,7 +2944,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 " pc.PriceDate, pc.PriceText, pc.DescriptionText, pc.CustomerUnit",
                 "tdProducts p INNER JOIN tdProductCustomers pc ON pc.ProductID=p.ProductID",
                 sClause, "", "pc.ProductID, pc.CustomerID",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 var oProductCustomerInformation = new ProductCustomerInformation
@@ -2965,7 +2965,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 Recordset rsQuantity = DataMethods.grsGetDBRecordset(oClientInfo, "Quantity, Price",
                     "tdProductCustomerPrices",
                     "CustomerID=" + rs["CustomerID"].lValue + " AND ProductID=" + rs["ProductID"].lValue + " AND VariantID=0", "",
-                    "Quantity", wfEnumDataSources.enDSClient);
+                    "Quantity", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rsQuantity.EOF)
                 {
@@ -2981,7 +2981,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 var rs2 = DataMethods.grsGetDBRecordset(oClientInfo, "Quantity, Discount", "tdProductCustomerDiscounts",
                     "CustomerID=" + rs["CustomerID"].lValue + " AND ProductID=" + rs["ProductID"].lValue + " AND VariantID=0", "",
-                    "Quantity", wfEnumDataSources.enDSClient);
+                    "Quantity", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs2.EOF)
                 {
@@ -3016,7 +3016,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
                 "StateID, StateDesc, SalesOrderLock, SalesOrderLockDesc, SalesDeliveryLock, SalesDeliveryLockDesc, PurchaseOrderLock, PurchaseOrderLock, PurchaseOrderLockDesc, WebPortalLock, PPSLock, PPSLockDesc",
                 "tdProductStates", "", "",
-                "StateID", wfEnumDataSources.enDSClient);
+                "StateID", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -3055,7 +3055,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 "tdProducts p INNER JOIN tdProductSuppliers ps ON ps.ProductID=p.ProductID",
                 
                 sClause, "", "ps.ProductID, ps.SupplierID",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -3098,7 +3098,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 else
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts",
-                        "ProductID=" + oProductSupplierInformation.ProductID, wfEnumDataSources.enDSClient))
+                        "ProductID=" + oProductSupplierInformation.ProductID, wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Artikel mit ArtikelID=" + oProductSupplierInformation.ProductID + " existiert nicht",
@@ -3106,7 +3106,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     }
 
                     if (!DataMethods.gbDBExists(oClientInfo, "SupplierID", "tdSuppliers",
-                        "SupplierID=" + oProductSupplierInformation.SupplierID, wfEnumDataSources.enDSClient))
+                        "SupplierID=" + oProductSupplierInformation.SupplierID, wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Lieferant mit SupplierID=" + oProductSupplierInformation.SupplierID + " existiert nicht",
@@ -3131,7 +3131,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // tdCurrencies.CurrUnit muss vorhanden sein
                 if (!DataMethods.gbDBExists(oClientInfo, "CurrUnit", "tdCurrencies",
-                        "CurrUnit=" + oProductSupplierInformation.CurrUnit.gs2Sql(), wfEnumDataSources.enDSClient))
+                        "CurrUnit=" + oProductSupplierInformation.CurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException(
                         "Währung " + oProductSupplierInformation.CurrUnit + " ist in dorrador nicht erfasst", "2");
@@ -3142,7 +3142,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "UnitName", "tdUnits",
                             "UnitName=" + oProductSupplierInformation.PurchaseUnit.gs2Sql(),
-                            wfEnumDataSources.enDSClient))
+                            wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Mengeneinheit " + oProductSupplierInformation.PurchaseUnit +
@@ -3154,7 +3154,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "UnitName", "tdUnits",
                             "UnitName=" + oProductSupplierInformation.OrderUnit.gs2Sql(),
-                            wfEnumDataSources.enDSClient))
+                            wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Vorschlagseinheit " + oProductSupplierInformation.OrderUnit +
@@ -3166,7 +3166,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "PriceGroupName", "tdPriceGroupsProducts",
                             "PriceGroupName=" + oProductSupplierInformation.PriceGroup.gs2Sql(),
-                            wfEnumDataSources.enDSClient))
+                            wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(
                             "Rabattgruppe " + oProductSupplierInformation.PriceGroup + " ist in dorrador nicht erfasst",
@@ -3183,10 +3183,10 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // otherwise an update of the given fields.
                 if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductSuppliers",
                         "ProductID=" + oProductSupplierInformation.ProductID + " AND SupplierID=" +
-                        oProductSupplierInformation.SupplierID, wfEnumDataSources.enDSClient))
+                        oProductSupplierInformation.SupplierID, wfEnumDataSources.wfDataSourceClient))
                 {
                     rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductSuppliers", "1=2", "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     // The ref arguments are passed in the opposite order from goPutProduct, and
                     // the INSERT below swaps them back, so the column list still precedes the
@@ -3207,7 +3207,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductSuppliers",
                         "ProductID=" + oProductSupplierInformation.ProductID + " AND SupplierID=" +
                         oProductSupplierInformation.SupplierID, "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oProductSupplierInformation.oDyn, rs, "ProductID,SupplierID",
                         ref sExpression);
@@ -3263,7 +3263,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
                 "ProductID, DivisionNr, VariantID, Stock, CalcPurchasePrice, CalcPurchasePrice2", "tdProductStockInfo",
                 sClause, "", "DivisionNr, VariantID",
-                wfEnumDataSources.enDSClient);
+                wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -3307,7 +3307,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 else
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts",
-                        "ProductID=" + oProductStockValue.ProductID, wfEnumDataSources.enDSClient))
+                        "ProductID=" + oProductStockValue.ProductID, wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException("Artikel existiert nicht", "3");
                     }
@@ -3316,7 +3316,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (oProductStockValue.DivisionNr != 0)
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "DivisionID", "tdDivisions",
-                        "DivisionID=" + oProductStockValue.DivisionNr, wfEnumDataSources.enDSClient))
+                        "DivisionID=" + oProductStockValue.DivisionNr, wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException("Betriebsstätte existiert nicht", "4");
                     }
@@ -3326,7 +3326,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     if (!DataMethods.gbDBExists(oClientInfo, "VariantID", "tdProductVariants",
                         "ProductID=" + oProductStockValue.ProductID + " AND VariantID=" + oProductStockValue.VariantID,
-                        wfEnumDataSources.enDSClient))
+                        wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException("Variante existiert nicht", "5");
                     }
@@ -3338,7 +3338,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                  " AND DivisionNr=" + oProductStockValue.DivisionNr +
                                  " AND VariantID=" + oProductStockValue.VariantID;
 
-                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductStockInfo", sClause, wfEnumDataSources.enDSClient))
+                if (!DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductStockInfo", sClause, wfEnumDataSources.wfDataSourceClient))
                 {
                     bNewRec = true;
                 }
@@ -3354,7 +3354,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 if (bNewRec)
                 {
                     Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
-                        "*", "tdProductStockInfo", "1=2", "", "", wfEnumDataSources.enDSClient);
+                        "*", "tdProductStockInfo", "1=2", "", "", wfEnumDataSources.wfDataSourceClient);
 
                     DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oProductStockValue.oDyn, rs, sFieldList, ref sField,
                         ref sExpression);
@@ -3372,7 +3372,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo,
                         "*", "tdProductStockInfo", sClause, "", "",
-                        wfEnumDataSources.enDSClient);
+                        wfEnumDataSources.wfDataSourceClient);
 
                     DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oProductStockValue.oDyn, rs, sFieldList, ref sExpression);
                     rs.Close();
@@ -3416,7 +3416,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             string sClause = gsGetProductConditionClause(oClientInfo, oProductCondition);
 
-            var rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ProductID", "tdProducts p", sClause, "", "p.ProductNumber", PublicEnums.wfEnumDataSources.enDSClient);
+            var rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ProductID", "tdProducts p", sClause, "", "p.ProductNumber", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {

@@ -86,7 +86,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
                 else //Prüfen, ob die übergebene Belegart existiert
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "OrderType", "tdPurchaseOrderTypes", "OrderType=" + nOrderType, PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                    if (!DataMethods.gbDBExists(oClientInfo, "OrderType", "tdPurchaseOrderTypes", "OrderType=" + nOrderType, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         oRes.ResponseCode = "ERROR";
                         oRes.ErrCode = "18";
@@ -162,11 +162,11 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // existence. Either way 0 means not found.
                 if (oOrder.OrderID == 0)
                 {
-                    lOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderNumber=" + oOrder.OrderNumber.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                    lOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderNumber=" + oOrder.OrderNumber.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                 {
-                    lOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + oOrder.OrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                    lOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + oOrder.OrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 if (lOrderID == 0)
                 {
@@ -225,7 +225,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         {
             try
             {
-                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lSourceOrderID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lSourceOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "21";
@@ -234,7 +234,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 // Prüfen, ob eine existierende Belegart übergeben wurde
-                if (!(oOrder != null && oOrder.OrderTypeID > 0) || !DataMethods.gbDBExists(oClientInfo, "OrderType", "tdPurchaseOrderTypes", "OrderType=" + oOrder.OrderTypeID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (!(oOrder != null && oOrder.OrderTypeID > 0) || !DataMethods.gbDBExists(oClientInfo, "OrderType", "tdPurchaseOrderTypes", "OrderType=" + oOrder.OrderTypeID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "27";
@@ -334,7 +334,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     // matches, the address is left unchanged without an error.
                     if (oOrder.DeliveryAddress.AddressID == 0)
                     {
-                        oOrder.DeliveryAddress.AddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "AddressNumber=" + DataTools.gsStr2Sql(oOrder.DeliveryAddress.AddressNumber), 0, PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                        oOrder.DeliveryAddress.AddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "AddressNumber=" + DataTools.gsStr2Sql(oOrder.DeliveryAddress.AddressNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                     if (oOrder.DeliveryAddress.AddressID > 0)
                     {
@@ -354,7 +354,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     //StateID via StateDesc ermitteln
                     if (oOrder.ManualOrderStateID == 0)
                     {
-                        oOrder.ManualOrderStateID = DataMethods.glGetDBValue(oClientInfo, "StateID", "tdPurchaseOrderStates", "StateDesc=" + DataTools.gsStr2Sql(oOrder.ManualOrderStateDesc), 0, PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                        oOrder.ManualOrderStateID = DataMethods.glGetDBValue(oClientInfo, "StateID", "tdPurchaseOrderStates", "StateDesc=" + DataTools.gsStr2Sql(oOrder.ManualOrderStateDesc), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                     if (oOrder.ManualOrderStateID > 0)
                     {
@@ -386,7 +386,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 {
                     // Warehouses and user initials that do not exist are ignored silently rather
                     // than reported.
-                    if (DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oOrder.DefaultWarehouse.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                    if (DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oOrder.DefaultWarehouse.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         oPurchaseOrder.oMember.set_Prop("DefaultWarehouse", oOrder.DefaultWarehouse);
                     }
@@ -395,7 +395,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 //Vertriebsmitarbeiter
                 if (oOrder.UserInitials.Length > 0)
                 {
-                    if (DataMethods.gbDBExists(oClientInfo, "UserInitials", "tsDatabaseUsers", "UserInitials=" + oOrder.UserInitials.gs2Sql(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                    if (DataMethods.gbDBExists(oClientInfo, "UserInitials", "tsDatabaseUsers", "UserInitials=" + oOrder.UserInitials.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         oPurchaseOrder.oMember.set_Prop("UserName", oOrder.UserInitials);
                     }
@@ -499,7 +499,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                             int lProductID = oPosition.ProductID;
                             if (lProductID == 0)
                             {
-                                lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + DataTools.gsStr2Sql(oPosition.ProductNumber), 0, PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                                lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + DataTools.gsStr2Sql(oPosition.ProductNumber), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             }
                             if (lProductID == 0)
                             {
@@ -627,7 +627,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         //Lager
                         if (oPosition.WarehouseID > 0)
                         {
-                            if (DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oPosition.WarehouseID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                            if (DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oPosition.WarehouseID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             {
                                 oPurchaseOrderPos.oMember.set_Prop("WarehouseID", oPosition.WarehouseID);
                             }
@@ -791,7 +791,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             }
 
             //Prüfen, ob der übergebene Beleg existiert
-            if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+            if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "2";
@@ -908,7 +908,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             }
 
             //Prüfen, ob der übergebene Beleg existiert
-            if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+            if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oRes.ResponseCode = "ERROR";
                 oRes.ErrCode = "2";
@@ -935,7 +935,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             List<string> aAttributeNames = new List<string>();
             // Entity 4000 selects the attributes of purchase orders; each becomes a column
             // Attr_<name> in the order query below.
-            Recordset rstAttribs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName", "AttributeEntity=4000", "", "a.AttributeName", PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+            Recordset rstAttribs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName", "AttributeEntity=4000", "", "a.AttributeName", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rstAttribs.EOF)
             {
                 sAttribFields = sAttribFields + ", Attr_" + rstAttribs.get_Item("AttributeName").sValue;
@@ -990,7 +990,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             sTables = sTables + "LEFT JOIN tdPurchaseOrderPayments popay ON po.OrderID=popay.OrderID and popay.IsDefault=-1 ";
             #endregion
 
-            Recordset rstPurchaseOrders = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "po.OrderDate, po.OrderNumber", PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+            Recordset rstPurchaseOrders = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "po.OrderDate, po.OrderNumber", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rstPurchaseOrders.EOF)
             {
@@ -1131,7 +1131,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 sTablesPos = "tdPurchaseOrderPos pop LEFT JOIN tdProducts p ON p.ProductID=pop.ProductID LEFT JOIN tdPurchaseOrderPosVariants popv ON popv.OrderPosID=pop.OrderPosID";
                 #endregion
                 string sClausePos = "pop.OrderID=" + rstPurchaseOrders.get_Item("OrderID").lValue;
-                Recordset rstPurchaseOrderPositions = DataMethods.grsGetDBRecordset(oClientInfo, sFieldsPos, sTablesPos, sClausePos, "", "", PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                Recordset rstPurchaseOrderPositions = DataMethods.grsGetDBRecordset(oClientInfo, sFieldsPos, sTablesPos, sClausePos, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!(rstPurchaseOrderPositions.EOF))
                 {
@@ -1225,7 +1225,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 //Prüfen, ob der übergebene Beleg existiert
-                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "2";
@@ -1234,7 +1234,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 //Wenn es Nachfolgebelege gibt, dann kann der Beleg nicht gelöscht werden
-                if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "ReferenceOrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "ReferenceOrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "3";
@@ -1290,7 +1290,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             }
             else
             {
-                Recordset rstAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfStructureDBReadWrite);
+                Recordset rstAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rstAddress.EOF)
                 {
                     bRet =
@@ -1339,7 +1339,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 //Prüfen, ob der übergebene Beleg existiert
-                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "3";
@@ -1348,7 +1348,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 //Prüfen, ob die Belegsperre existiert
-                if (!DataMethods.gbDBExists(oClientInfo, "LockTypeID", "tdPurchaseOrderLockTypes", "LockTypeID=" + lLockTypeID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (!DataMethods.gbDBExists(oClientInfo, "LockTypeID", "tdPurchaseOrderLockTypes", "LockTypeID=" + lLockTypeID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "4";
@@ -1357,7 +1357,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 }
 
                 //Prüfen, ob die Belegsperre bereits existiert, und doppelt vergeben werden soll, oder ob die Belegsperre erst noch zum Beleg hinzugefügt werden muss.
-                if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrderLocks", "OrderID=" + lOrderID.ToString() + " AND LockType=" + lLockTypeID.ToString(), PublicEnums.wfEnumDataSources.wfStructureDBReadWrite))
+                if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrderLocks", "OrderID=" + lOrderID.ToString() + " AND LockType=" + lLockTypeID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oRes.ResponseCode = "ERROR";
                     oRes.ErrCode = "5";

@@ -44,7 +44,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 // from or written to another entity's rows.
                 string sSQLTabels = "tdSalesContacts sc INNER JOIN tdAddresses a ON a.AddressID=sc.AddressID LEFT JOIN tdAttributeValues av ON av.EntityID=7400 AND av.RecordID=sc.ContactID";
 
-                Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sSQLFields, sSQLTabels, sCondition, "", "sc.ContactDate DESC", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+                Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sSQLFields, sSQLTabels, sCondition, "", "sc.ContactDate DESC", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -174,7 +174,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         private static void mlstGetSalesContactAttributes(ClientInfo oClientInfo, ref List<string> lstAttributes, ref string sAttributes)
         {
             // Attribute holen
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName", "AttributeEntity=7400", "", "a.AttributeName", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName = at.AttributeName", "AttributeEntity=7400", "", "a.AttributeName", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 sAttributes += $", av.Attr_{rs["AttributeName"].sValue}";
@@ -203,7 +203,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (oSalesContact.ContactID > 0)
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "ContactID", "tdSalesContacts", $"ContactID={oSalesContact.ContactID}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                    if (!DataMethods.gbDBExists(oClientInfo, "ContactID", "tdSalesContacts", $"ContactID={oSalesContact.ContactID}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         throw new ProcessException("Kontakt existiert nicht", "2");
 
                     // Adresse abrufen
@@ -219,7 +219,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     if (oSalesContact.AddressID == 0)
                         throw new ProcessException("Adresse ist ein Pflichtfeld", "3");
 
-                    if (!DataMethods.gbDBExists(oClientInfo, "AddressID", "tdAddresses", $"AddressID={oSalesContact.AddressID}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                    if (!DataMethods.gbDBExists(oClientInfo, "AddressID", "tdAddresses", $"AddressID={oSalesContact.AddressID}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         throw new ProcessException("Adresse existiert nicht", "4");
 
                     // A new contact without a given date gets the current server time.
@@ -243,16 +243,16 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // Fields that are set must point to existing rows. The partner must also belong to
                 // the contact's address.
-                if (oSalesContact.ContactPartner > 0 && !DataMethods.gbDBExists(oClientInfo, "ContactID", "tdContacts", $"AddressID={oSalesContact.AddressID} AND ContactID={oSalesContact.ContactPartner}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                if (oSalesContact.ContactPartner > 0 && !DataMethods.gbDBExists(oClientInfo, "ContactID", "tdContacts", $"AddressID={oSalesContact.AddressID} AND ContactID={oSalesContact.ContactPartner}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     throw new ProcessException("Ansprechpartner existiert nicht", "9");
 
-                if (oSalesContact.ContactType > 0 && !DataMethods.gbDBExists(oClientInfo, "TypeID", "tdSalesContactTypes", $"TypeID={oSalesContact.ContactType}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                if (oSalesContact.ContactType > 0 && !DataMethods.gbDBExists(oClientInfo, "TypeID", "tdSalesContactTypes", $"TypeID={oSalesContact.ContactType}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     throw new ProcessException("Kontaktart existiert nicht", "10");
 
-                if (oSalesContact.ContactTopic > 0 && !DataMethods.gbDBExists(oClientInfo, "TopicID", "tdSalesContactTopics", $"TopicID={oSalesContact.ContactTopic}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                if (oSalesContact.ContactTopic > 0 && !DataMethods.gbDBExists(oClientInfo, "TopicID", "tdSalesContactTopics", $"TopicID={oSalesContact.ContactTopic}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     throw new ProcessException("Kontaktthema existiert nicht", "11");
 
-                if (oSalesContact.ContactResult > 0 && !DataMethods.gbDBExists(oClientInfo, "ResultID", "tdSalesContactResults", $"ResultID={oSalesContact.ContactResult}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                if (oSalesContact.ContactResult > 0 && !DataMethods.gbDBExists(oClientInfo, "ResultID", "tdSalesContactResults", $"ResultID={oSalesContact.ContactResult}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     throw new ProcessException("Kontaktergebnis existiert nicht", "12");
 
                 // Only the subject is cut, to at most 100 characters.
@@ -377,7 +377,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static List<DataTypes.SalesContactType> glstGetSalesContactTypes(ClientInfo oClientInfo)
         {
             List<DataTypes.SalesContactType> tempList = new List<DataTypes.SalesContactType>();
-            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "TypeID, TypeDesc, Inactive", "tdSalesContactTypes", "", "", "TypeID", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "TypeID, TypeDesc, Inactive", "tdSalesContactTypes", "", "", "TypeID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsTemp.EOF)
             {
                 // Properties mit Standardwerte der Tabelle hinzufuegen
@@ -398,7 +398,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static List<DataTypes.SalesContactTopic> glstGetSalesContactTopics(ClientInfo oClientInfo)
         {
             List<DataTypes.SalesContactTopic> tempList = new List<DataTypes.SalesContactTopic>();
-            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "TopicID, TopicDesc, Inactive", "tdSalesContactTopics", "", "", "TopicID", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "TopicID, TopicDesc, Inactive", "tdSalesContactTopics", "", "", "TopicID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsTemp.EOF)
             {
                 // Properties mit Standardwerte der Tabelle hinzufuegen
@@ -419,7 +419,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static List<DataTypes.SalesContactResult> glstGetSalesContactResults(ClientInfo oClientInfo)
         {
             List<DataTypes.SalesContactResult> tempList = new List<DataTypes.SalesContactResult>();
-            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "ResultID, ResultDesc, Inactive", "tdSalesContactResults", "", "", "ResultID", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "ResultID, ResultDesc, Inactive", "tdSalesContactResults", "", "", "ResultID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsTemp.EOF)
             {
                 // Properties mit Standardwerte der Tabelle hinzufuegen
@@ -440,7 +440,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static List<DataTypes.SalesOpportunity> glstGetSalesOpportunities(ClientInfo oClientInfo)
         {
             List<DataTypes.SalesOpportunity> tempList = new List<DataTypes.SalesOpportunity>();
-            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "[OpportunityID], [OpportunityDesc], [OpportunityDescText], [OrderSum], [CurrUnit], [OpportunityRating], [CreationDate], [OpportunityDate], [OrderID], [DivisionNr], [OrderSumInternal], [Completed], [AddressID], [RepresentativeID], [CustomerID], [SalesPhaseID], [SalesContactID], [ReferenceAddressID], [AccessFlag], [CreationUser], [ChangeDate], [ChangeUser], [LossReason], [CRMProjectID], [ProjectID], [EntryDate], [LossReasonText]", "tdSalesOpportunities", "", "", "OpportunityID", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "[OpportunityID], [OpportunityDesc], [OpportunityDescText], [OrderSum], [CurrUnit], [OpportunityRating], [CreationDate], [OpportunityDate], [OrderID], [DivisionNr], [OrderSumInternal], [Completed], [AddressID], [RepresentativeID], [CustomerID], [SalesPhaseID], [SalesContactID], [ReferenceAddressID], [AccessFlag], [CreationUser], [ChangeDate], [ChangeUser], [LossReason], [CRMProjectID], [ProjectID], [EntryDate], [LossReasonText]", "tdSalesOpportunities", "", "", "OpportunityID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsTemp.EOF)
             {
                 // Properties mit Standardwerte der Tabelle hinzufuegen
@@ -458,7 +458,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static DataTypes.SalesOpportunity goGetSalesOpportunity(ClientInfo oClientInfo, int lOpportunityID)
         {
             string sCondition = $"OpportunityID={lOpportunityID}";
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "[OpportunityID], [OpportunityDesc], [OpportunityDescText], [OrderSum], [CurrUnit], [OpportunityRating], [CreationDate], [OpportunityDate], [OrderID], [DivisionNr], [OrderSumInternal], [Completed], [AddressID], [RepresentativeID], [CustomerID], [SalesPhaseID], [SalesContactID], [ReferenceAddressID], [AccessFlag], [CreationUser], [ChangeDate], [ChangeUser], [LossReason], [CRMProjectID], [ProjectID], [EntryDate], [LossReasonText]", "tdSalesOpportunities", sCondition, "", "OpportunityID", PublicEnums.wfEnumDataSources.wfDorradorOnly);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "[OpportunityID], [OpportunityDesc], [OpportunityDescText], [OrderSum], [CurrUnit], [OpportunityRating], [CreationDate], [OpportunityDate], [OrderID], [DivisionNr], [OrderSumInternal], [Completed], [AddressID], [RepresentativeID], [CustomerID], [SalesPhaseID], [SalesContactID], [ReferenceAddressID], [AccessFlag], [CreationUser], [ChangeDate], [ChangeUser], [LossReason], [CRMProjectID], [ProjectID], [EntryDate], [LossReasonText]", "tdSalesOpportunities", sCondition, "", "OpportunityID", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             DataTypes.SalesOpportunity oSalesOpportunity = new DataTypes.SalesOpportunity();
             oSalesOpportunity.oDyn.gbInit(rs);
             return oSalesOpportunity;
@@ -478,7 +478,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 if (lSalesOpportunityID > 0)
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "OpportunityID", "tdSalesOpportunities", $"OpportunityID={lSalesOpportunityID}", PublicEnums.wfEnumDataSources.wfDorradorOnly))
+                    if (!DataMethods.gbDBExists(oClientInfo, "OpportunityID", "tdSalesOpportunities", $"OpportunityID={lSalesOpportunityID}", PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         throw new ProcessException(Main.Dictionary.gsTranslate(oClientInfo, "Auftragschance existiert nicht", "3"));
                     }
@@ -563,7 +563,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oResponse.ErrCode = "7";
                 oResponse.ErrMsg = Main.Dictionary.gsTranslate(oClientInfo, "Unerwarteter Fehler bei der Preislistenanlage");
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.LogSysEvent($"SoapAPI - goCreatePriceList: {ex.Message}", wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent($"SoapAPI - goCreatePriceList: {ex.Message}", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return oResponse;
             }
         }

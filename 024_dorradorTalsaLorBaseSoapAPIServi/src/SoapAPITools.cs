@@ -201,7 +201,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 oClientInfo = dorrador.Sys.Data.ClientLogin.goGetClientInfo(sClientID, DataTypeFunctions.gsCStr(oApplication["AppName"]));
                 if (oClientInfo == null)
                 {
-                    BasicFunctions.LogSysEvent(sError, "dorrador", dorrador.Sys.Tools.wfEnumEventLogEntryTypes.Error, 0);
+                    BasicFunctions.LogSysEvent(sError, "dorrador", dorrador.Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
                     return null;
                 }
 
@@ -245,7 +245,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             oParams.AddParam("UserName", sUserName);
 
             // check if username is allowed to call webservice
-            return DataMethods.gbDBExistsPQ(oClientInfo, "*", "tsSecSoapAPIPermissionUsers", sCondition, oParams, PublicEnums.wfEnumDataSources.ALDatabase);
+            return DataMethods.gbDBExistsPQ(oClientInfo, "*", "tsSecSoapAPIPermissionUsers", sCondition, oParams, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static bool gbCheckPermissions(ClientInfo oClientInfo, SoapAPIMethods lMethod, dorrador.Sys.Main.Tools.wfEnumServiceTypes lServiceType )
@@ -321,7 +321,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static int glStartLogEntry(ClientInfo oClientInfo)
         {
             // Protokolierung starten
-            int lLogID = RecordID.glGetNextRecordID(oClientInfo, "tsSoapAPILog", PublicEnums.wfEnumDataSources.ALDataBase);
+            int lLogID = RecordID.glGetNextRecordID(oClientInfo, "tsSoapAPILog", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             string sSQL = "INSERT INTO tsSoapAPILog(LogID, DatabaseName, MethodID, UserName, CallStart) VALUES(@LogID, @DatabaseName, @MethodID, @UserName, @CallStart)";
             QueryParams oParams = new QueryParams();
             oParams.AddParamInt("LogID", lLogID);
@@ -329,7 +329,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             oParams.AddParamInt("MethodID", 0);
             oParams.AddParamString("UserName", oClientInfo.oClientProperties.sCurrentUser);
             oParams.AddParamDateTime("CallStart", DateTime.Now);
-            DataMethods2.glDBExecutePQ(oClientInfo, sSQL, oParams, PublicEnums.wfEnumDataSources.ALDataBase);
+            DataMethods2.glDBExecutePQ(oClientInfo, sSQL, oParams, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             gSetCurrentLogEntry(oClientInfo, lLogID);
             return lLogID;
@@ -364,7 +364,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
             // The remote address is embedded as an SQL literal through gs2Sql rather than passed
             // as a parameter.
-            DataMethods2.glDBUpdatePQ(oClientInfo, "tsSoapAPILog", "CallIP=" + svalue.gs2Sql(), sCondition, oParams, PublicEnums.wfEnumDataSources.ALDataBase);
+            DataMethods2.glDBUpdatePQ(oClientInfo, "tsSoapAPILog", "CallIP=" + svalue.gs2Sql(), sCondition, oParams, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return true;
         }
 
@@ -377,7 +377,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             string sCondition = "LogID=@LogID";
             QueryParams oParams = new QueryParams("LogID", lLogID);
 
-            return DataMethods2.gbUpdateMemoPQ(oClientInfo, "tsSoapAPILog", "ErrMsg", sErrMsg, sCondition, oParams, PublicEnums.wfEnumDataSources.ALDataBase);
+            return DataMethods2.gbUpdateMemoPQ(oClientInfo, "tsSoapAPILog", "ErrMsg", sErrMsg, sCondition, oParams, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
         }
 
         public static bool gbSetLogEntryMethod(ClientInfo oClientInfo, int lMethodID)
@@ -390,7 +390,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             QueryParams oParams = new QueryParams("LogID", lLogID);
 
             // save method
-            DataMethods2.glDBUpdatePQ(oClientInfo, "tsSoapAPILog", "MethodID=" + lMethodID.ToString(), sCondition, oParams, PublicEnums.wfEnumDataSources.ALDataBase);
+            DataMethods2.glDBUpdatePQ(oClientInfo, "tsSoapAPILog", "MethodID=" + lMethodID.ToString(), sCondition, oParams, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return true;
         }
 
@@ -407,7 +407,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             DateTime dCallEnd = DateTime.Now;
             // If CallStart cannot be read, dCallEnd is the default, so TimeElapsed becomes 0. The
             // cast to int holds durations up to about 24 days in milliseconds.
-            DateTime dCallStart = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallStart", "tsSoapAPILog", sCondition, oParams, dCallEnd, PublicEnums.wfEnumDataSources.ALDataBase);
+            DateTime dCallStart = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallStart", "tsSoapAPILog", sCondition, oParams, dCallEnd, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             int lTime = (int)(dCallEnd - dCallStart).TotalMilliseconds;
 
             // save end time
@@ -417,7 +417,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             oParams.AddParamDateTime("CallEnd", dCallEnd);
             oParams.AddParamInt("TimeElapsed", lTime);
 
-            DataMethods2.glDBUpdatePQ(oClientInfo, "tsSoapAPILog", sUpdate, sCondition, oParams, PublicEnums.wfEnumDataSources.ALDataBase);
+            DataMethods2.glDBUpdatePQ(oClientInfo, "tsSoapAPILog", sUpdate, sCondition, oParams, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return true;
         }
 
@@ -457,28 +457,28 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static int glGetAddressIDFromCustomerNumber(ClientInfo oClientInfo, string sCustomerNumber)
         {
             // Returns 0 when no customer has this number.
-            int lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerNumber=" + sCustomerNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.ALDatabase);
+            int lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerNumber=" + sCustomerNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lAddressID;
         }
 
         public static int glGetCustomerIDFromCustomerNumber(ClientInfo oClientInfo, string sCustomerNumber)
         {
-            int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdCustomers", "CustomerNumber=" + sCustomerNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.ALDatabase);
+            int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdCustomers", "CustomerNumber=" + sCustomerNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lCustomerID;
         }
 
         public static int glGetSupplierIDFromSupplierNumber(ClientInfo oClientInfo, string sSupplierNumber)
         {
-            int lSupplierID = DataMethods.glGetDBValue(oClientInfo, "SupplierID", "tdSuppliers", "SupplierNumber=" + sSupplierNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.ALDatabase);
+            int lSupplierID = DataMethods.glGetDBValue(oClientInfo, "SupplierID", "tdSuppliers", "SupplierNumber=" + sSupplierNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lSupplierID;
         }
 
         public static bool gbAttributeExists(ClientInfo oClientInfo, string sAttributeName)
         {
-            return DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributes", "AttributeName=" + sAttributeName.gsStr2Sql(), PublicEnums.wfEnumDataSources.ALDatabase);
+            return DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributes", "AttributeName=" + sAttributeName.gsStr2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static string gsCheckAttributeValue2(ClientInfo oClientInfo, string sAttributeName, string sAttributeValue)
@@ -490,7 +490,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 sAttributeName = sAttributeName.Replace("Attr_", "");
             }
             // get attribute info
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeType,FieldLength", "tdAttributes", "AttributeName=" + sAttributeName.gsStr2Sql(), "", "", PublicEnums.wfEnumDataSources.ALDatabase);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeType,FieldLength", "tdAttributes", "AttributeName=" + sAttributeName.gsStr2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rs.EOF)
             {
                 // cut value if necessary
@@ -600,7 +600,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         switch (oFld.Type)
                         {
                             // double
-                            case DataTypeFunctions.wfEnumDataTypes.DOUBLE:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                 if (bEditRecord)
                                 {
                                     if (IsDBNull(oFld.Value))
@@ -627,7 +627,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                 break;
 
                             // integer
-                            case DataTypeFunctions.wfEnumDataTypes.INT:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                                 if (bEditRecord)
                                 {
                                     if (IsDBNull(oFld.Value))
@@ -660,7 +660,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                 break;
 
                             // timestamp
-                            case DataTypeFunctions.wfEnumDataTypes.TIMESTAMP:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
                                 if (bEditRecord)
                                 {
                                     if (IsDBNull(oFld.Value))
@@ -684,7 +684,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                 sExpression = oFld.Name + " = " + oDynObj.get_dtProp(oFld.Name, DateTime.Parse("0001-01-01")).gsDateTime2Sql();
                                 break;
 
-                            case DataTypeFunctions.wfEnumDataTypes.VARBINARY:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeBinary:
                                 sExpression = "";
                                 break;
 
@@ -781,7 +781,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     "DimensionID IN (SELECT DimensionID FROM tdDimensions WHERE DimensionType=2) AND ProductID=" + lProductID.ToString(),
                     "",
                     "OrderIndex",
-                    PublicEnums.wfEnumDataSources.ALDatabase);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!rsDims.EOF)
                 {
@@ -830,7 +830,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         public static int glGetAddressIDFromSupplierNumber(ClientInfo oClientInfo, string sSupplierNumber)
         {
             // Returns 0 when no supplier has this number.
-            int lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierNumber=" + sSupplierNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.ALDatabase);
+            int lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierNumber=" + sSupplierNumber.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lAddressID;
         }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Stock.StockMain;
@@ -38,7 +38,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // Only movement types with a MenuPosition other than 0 are allowed, which is the
                 // same set that glstGetStockMovementTypes returns.
-                if (oStockSessionPos.MovementType == 0 || (!DataMethods.gbDBExists(oClientInfo, "MovementID", "tdStockMovementTypes", "MenuPosition<>0 AND " + "MovementID=" + oStockSessionPos.MovementType.ToString(), wfEnumDataSources.Main)))
+                if (oStockSessionPos.MovementType == 0 || (!DataMethods.gbDBExists(oClientInfo, "MovementID", "tdStockMovementTypes", "MenuPosition<>0 AND " + "MovementID=" + oStockSessionPos.MovementType.ToString(), wfEnumDataSources.wfDataSourceClient)))
                 {
                     throw new ProcessException("Bewegungsart existiert nicht", "2");
                 }
@@ -51,7 +51,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // The product check runs after the lookup by number, so a product number that is
                 // not found leaves ProductID at 0 and fails here with code 3.
-                if (oStockSessionPos.ProductID == 0 || !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + oStockSessionPos.ProductID.ToString(), wfEnumDataSources.Main))
+                if (oStockSessionPos.ProductID == 0 || !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProducts", "ProductID=" + oStockSessionPos.ProductID.ToString(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Artikel existiert nicht", "3");
                 }
@@ -64,7 +64,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // A warehouse ID of 0 means no source warehouse and is not checked. A description
                 // that matches nothing also leaves 0, so an unknown description is not an error.
-                if (oStockSessionPos.SourceWarehouseID > 0 && !DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oStockSessionPos.SourceWarehouseID.ToString(), wfEnumDataSources.Main))
+                if (oStockSessionPos.SourceWarehouseID > 0 && !DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oStockSessionPos.SourceWarehouseID.ToString(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Quelllager existiert nicht", "4");
                 }
@@ -77,14 +77,14 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 // Same rule as for the source warehouse: 0 skips the check, so an unknown target
                 // description passes as no target warehouse.
-                if (oStockSessionPos.TargetWarehouseID > 0 && !DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oStockSessionPos.TargetWarehouseID.ToString(), wfEnumDataSources.Main))
+                if (oStockSessionPos.TargetWarehouseID > 0 && !DataMethods.gbDBExists(oClientInfo, "WarehouseID", "tdWarehouses", "WarehouseID=" + oStockSessionPos.TargetWarehouseID.ToString(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Ziellager existiert nicht", "5");
                 }
 
                 // The unit check comes after the product check so that ProductID is known to
                 // exist. It only applies when a unit is given.
-                if (oStockSessionPos.Unit.Length > 0 && !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductUnits", "ProductID=" + oStockSessionPos.ProductID.ToString() + " AND Unit=" + oStockSessionPos.Unit.gs2Sql(), wfEnumDataSources.Main))
+                if (oStockSessionPos.Unit.Length > 0 && !DataMethods.gbDBExists(oClientInfo, "ProductID", "tdProductUnits", "ProductID=" + oStockSessionPos.ProductID.ToString() + " AND Unit=" + oStockSessionPos.Unit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
                 {
                     throw new ProcessException("Einheit wurde beim Artikel nicht hinterlegt", "6");
                 }
@@ -240,7 +240,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                 const string sTables = "tdStockMovementTypes smt";
                 const string sClause = "smt.MenuPosition<>0";
 
-                var oRsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "smt.MenuPosition", wfEnumDataSources.Main);
+                var oRsRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "smt.MenuPosition", wfEnumDataSources.wfDataSourceClient);
 
                 while (!oRsRecordset.EOF)
                 {

@@ -10,7 +10,6 @@ using dorrador.TalsaLor.Base.Updates.General;
 using dorrador.Sys.Workflow;
 using dorrador.TalsaLor.CRM.Sales;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.Display;
 using dorrador.Sys.Document;
 using dorrador.Sys.Main.Forms.ApplicationForms;
 

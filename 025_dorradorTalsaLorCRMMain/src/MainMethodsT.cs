@@ -10,6 +10,7 @@ using dorrador.TalsaLor.Base.Updates.General;
 using dorrador.TalsaLor.CRM.Sales;
 
 using dorrador.Sys.Workflow;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.CRM.Main
 {
@@ -138,7 +139,7 @@ namespace dorrador.TalsaLor.CRM.Main
                 if (sType == "All" || sType == "Lead") // Wenn Leadscout, dann nur Adressdaten
                 {
                     // alte Daten holen
-                    Recordset recOldAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lngAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.DataBase);
+                    Recordset recOldAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lngAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // neue Daten setzen und speichern
                     sMatchcode = ""; try { sMatchcode = oRoot.selectSingleNode("txtMatchcode").text; } catch { }
                     // Matchcode is the only required address field. The check runs inside the
@@ -217,7 +218,7 @@ namespace dorrador.TalsaLor.CRM.Main
                     DataMethods2.glDBUpdate(oClientInfo, "tdAddresses", sSQL, "AddressID=" + lngAddressID.ToString());
 
                     // neue Daten holen und Unterschiede im Änderungsjournal protokollieren...
-                    Recordset recNewAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lngAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.DataBase);
+                    Recordset recNewAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lngAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Logs changes only when both the old and the new row exist; a missing address
                     // produces no log entry and no error.
                     if (!recNewAddress.EOF && !recOldAddress.EOF)
@@ -261,7 +262,7 @@ namespace dorrador.TalsaLor.CRM.Main
                     else
                     {
                         // alte Daten holen
-                        Recordset recOldContact = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "ContactID=" + lngContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.DataBase);
+                        Recordset recOldContact = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "ContactID=" + lngContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // neue Daten setzen und speichern
                         sPosition = ""; try { sPosition = oRoot.selectSingleNode("cboPosition").text; } catch { }
                         // Starts a fresh SET clause; sSQL still holds the address clause at this
@@ -294,7 +295,7 @@ namespace dorrador.TalsaLor.CRM.Main
                         DataMethods2.glDBUpdate(oClientInfo, "tdContacts", sSQL, "ContactID=" + lngContactID.ToString());
 
                         // neue Daten holen und Unterschiede im Änderungsjournal protokollieren...
-                        Recordset recNewContact = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "ContactID=" + lngContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.DataBase);
+                        Recordset recNewContact = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "ContactID=" + lngContactID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // The change log needs both snapshots; without an old row nothing is
                         // logged.
                         if (!recNewContact.EOF && !recOldContact.EOF)
@@ -449,7 +450,7 @@ namespace dorrador.TalsaLor.CRM.Main
                             // The memo text is kept out of the SET list. It is compared with the
                             // stored value and written separately by gbUpdateMemo.
                             string sContactDescTextNewOld = sContactDescText;
-                            string sContactDescTextOld = DataMethods.gsGetDBValue(oClientInfo, "ContactDescText", "tdSalesContacts", "ContactID=" + lngSalesContactID.ToString(), "", PublicEnums.wfEnumDataSources.DataBase);
+                            string sContactDescTextOld = DataMethods.gsGetDBValue(oClientInfo, "ContactDescText", "tdSalesContacts", "ContactID=" + lngSalesContactID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             sRepresentativeID = XmlFunctions.gsGetXMLSubNodeText(oRoot, "txtRepresentativeID", "");
                             sSQL += ",RepresentativeID=" + DataTools.gsStr2Sql(sRepresentativeID);
                             // SalesProject and ProjectID are written only when their nodes exist
@@ -478,7 +479,7 @@ namespace dorrador.TalsaLor.CRM.Main
                             sSQL += ",ContactResult=" + DataTools.gsStr2Sql(sContactResult);
                             // The old result is read before the update so that a change can be
                             // detected afterwards. A missing row yields 0.
-                            int tlngTempContactResult = DataMethods.glGetDBValue(oClientInfo, "ContactResult", "tdSalesContacts", "ContactID=" + lngSalesContactID.ToString(), 0, PublicEnums.wfEnumDataSources.DataBase);
+                            int tlngTempContactResult = DataMethods.glGetDBValue(oClientInfo, "ContactResult", "tdSalesContacts", "ContactID=" + lngSalesContactID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             // Turns the SET list into a WHERE clause, for example
                             // "ContactType='A',ContactTopic='B'" becomes "ContactType='A' AND
@@ -491,7 +492,7 @@ namespace dorrador.TalsaLor.CRM.Main
                             // The change stamp is added only when the memo differs or no row
                             // matches all the new values. Saving unchanged data therefore leaves
                             // ChangeDate and ChangeUser alone.
-                            if (sContactDescTextNewOld != sContactDescTextOld || !DataMethods.gbDBExists(oClientInfo, "ContactID", "tdSalesContacts", sWhere, PublicEnums.wfEnumDataSources.DataBase))
+                            if (sContactDescTextNewOld != sContactDescTextOld || !DataMethods.gbDBExists(oClientInfo, "ContactID", "tdSalesContacts", sWhere, PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             {
                                 sSQL += ",ChangeDate=" + System.DateTime.Now.gs2Sql(true);
                                 sSQL += ",ChangeUser=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql();

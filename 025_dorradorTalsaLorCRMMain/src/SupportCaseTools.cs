@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.CRM.Main
                         {
                             sValue = DataMethods.gsGetDBValue(oClientInfo, oRecordset.get_Item(2).sValue,
                                                                oRecordset.get_Item(3).sValue,
-                                                               sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceCrm);
+                                                               sWhere, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             // The database value is HTML-encoded for the body only; the subject
                             // replacement below uses the raw value.
                             sValue = StringFunctions.gsEncodeStringHTML(sValue);
@@ -114,7 +114,7 @@ namespace dorrador.TalsaLor.CRM.Main
                             {
                                 sValue = DataMethods.gsGetDBValue(oClientInfo, oRecordset.get_Item(2).sValue,
                                                                    oRecordset.get_Item(3).sValue,
-                                                                   sWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceCrm);
+                                                                   sWhere, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 sSubject = StringFunctions.Replace(sSubject, sPlaceholder, sValue, true);
                             }
                         }
@@ -130,13 +130,13 @@ namespace dorrador.TalsaLor.CRM.Main
                             {
                                 case "SysUserFirstName":
                                     {
-                                        sValue = DataMethods.gsGetDBValue(oClientInfo, "UserName1", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                                        sValue = DataMethods.gsGetDBValue(oClientInfo, "UserName1", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), string.Empty, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                                         sText = StringFunctions.Replace(sText, sPlaceholder, sValue, true);
                                         break;
                                     }
                                 case "SysUserLastName":
                                     {
-                                        sValue = DataMethods.gsGetDBValue(oClientInfo, "UserName2", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                                        sValue = DataMethods.gsGetDBValue(oClientInfo, "UserName2", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), string.Empty, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                                         sText = StringFunctions.Replace(sText, sPlaceholder, sValue, true);
                                         break;
                                     }
@@ -241,7 +241,7 @@ namespace dorrador.TalsaLor.CRM.Main
             sAddParams += "&CaseRatingValue=" + lCaseRatingValue;
 
             string sPortalName = DataMethods.gsGetDBValue(oClientInfo, "PortalName", "tdWebPortals", "DatabaseName=" + oClientInfo.oClientProperties.sCurrentDatabase.gs2Sql()
-                + " AND  PortalID=" + lPortalID, string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                + " AND  PortalID=" + lPortalID, string.Empty, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // The link uses https when the current request is SSL or the UseSSL setting is on.
             bool bUseSSL = oClientInfo.bSSLRequest || DataTypeFunctions.gbCBool(Settings.gsGetSetting(oClientInfo, "UseSSL"));
@@ -298,20 +298,20 @@ namespace dorrador.TalsaLor.CRM.Main
             else
             {
                 if (lContactID != 0)
-                    sTo = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts", "ContactID=" + lContactID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceCrm);
+                    sTo = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts", "ContactID=" + lContactID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (string.IsNullOrEmpty(sTo))
-                    sTo = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceCrm);
+                    sTo = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (string.IsNullOrEmpty(sTo))
                 {
-                    BasicFunctions.LogSysEvent("E-Mail Adresse konnte nicht ermittelt werden!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfLogError, 0);
+                    BasicFunctions.LogSysEvent("E-Mail Adresse konnte nicht ermittelt werden!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
                     return false;
                 }
                 oEMailAddress = new Sys.Email.EMailAddress(sTo, string.Empty, lAddressID, lContactID);
             }
 
-            sSender = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + lTemplateID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceCrm);
+            sSender = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + lTemplateID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // When the template has no sender, the EMail_Support setting is used.
             if (sSender.bIsNullOrEmpty())
                 sSender = Settings.gsGetSetting(oClientInfo, "EMail_Support", "");
@@ -320,7 +320,7 @@ namespace dorrador.TalsaLor.CRM.Main
 
             if (!gbReplacePlaceholders(oClientInfo, ref sText, ref sSubject, lCaseID))
             {
-                BasicFunctions.LogSysEvent("Fehler beim Ersetzen der Platzhalter!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfLogError, 0);
+                BasicFunctions.LogSysEvent("Fehler beim Ersetzen der Platzhalter!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
                 return false;
             }
 
@@ -359,7 +359,7 @@ namespace dorrador.TalsaLor.CRM.Main
 
             if (!MailTools.gbSaveMail(oClientInfo, ref lMailID, ref lDBLogID, sSender, sTestMail, oMail.sCC, oMail.sBCC, sSubject, sText, 0, true, string.Empty, string.Empty, string.Empty, string.Empty, sEMailReplyTo))
             {
-                BasicFunctions.LogSysEvent("Fehler beim Versenden der E-Mail!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfLogError, 0);
+                BasicFunctions.LogSysEvent("Fehler beim Versenden der E-Mail!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
                 return false;
             }
             else
@@ -371,7 +371,7 @@ namespace dorrador.TalsaLor.CRM.Main
                     SupportCase oSupportCase = new SupportCase();
                     if (!oSupportCase.gbLoad(oClientInfo, lCaseID, true))
                     {
-                        BasicFunctions.LogSysEvent("Fehler beim Ermitteln des Supportfalls!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfLogError, 0);
+                        BasicFunctions.LogSysEvent("Fehler beim Ermitteln des Supportfalls!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
                         return false;
                     }
                     SupportCasePos oPos = new SupportCasePos();
@@ -384,7 +384,7 @@ namespace dorrador.TalsaLor.CRM.Main
 
                     if (!SupportCasePosFunctions.gbCreatePosition(oClientInfo, oPos))
                     {
-                        BasicFunctions.LogSysEvent("Fehler beim Speichern der Position!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfLogError, 0);
+                        BasicFunctions.LogSysEvent("Fehler beim Speichern der Position!", "dorrador", Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeError, 0);
                         return false;
                     }
                 }

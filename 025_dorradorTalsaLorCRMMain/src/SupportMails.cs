@@ -3,6 +3,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Email;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using dorrador.TalsaLor.Base.MailTools;using dorrador.Sys.Document;
 
 namespace dorrador.TalsaLor.CRM.Main
@@ -22,7 +23,7 @@ namespace dorrador.TalsaLor.CRM.Main
             EMail oMail = (EMail)oParam;
 
             // Supporterstellung für diesen Ordner aktiviert?
-            if (DataMethods.glGetDBValue(oClientInfo, "SupportFolder", "tdMailFolders", "MailFolderID=" + oMail.lFolderID.ToString(), 0, PublicEnums.wfEnumDataSources.ouDBMaster) == 0)
+            if (DataMethods.glGetDBValue(oClientInfo, "SupportFolder", "tdMailFolders", "MailFolderID=" + oMail.lFolderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster) == 0)
             {
                 // A folder whose SupportFolder value is 0, or which has no row (the default is 0),
                 // never produces support records.
@@ -31,7 +32,7 @@ namespace dorrador.TalsaLor.CRM.Main
 
             // Skips mails already stored as a case position via MailID, so a repeated event for
             // the same mail adds no second entry. Only MailID is checked here, not SendMailID.
-            if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdSupportCasePos", "MailID=" + oMail.lMailID.ToString(), PublicEnums.wfEnumDataSources.ouDBMaster) == false)
+            if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdSupportCasePos", "MailID=" + oMail.lMailID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceMaster) == false)
             {
                 mbCheckSupportMail(oClientInfo, oMail);
             }
@@ -64,7 +65,7 @@ namespace dorrador.TalsaLor.CRM.Main
                 "tdSupportCases",
                 "CaseID is not null", "",
                 "CaseID DESC",
-                PublicEnums.wfEnumDataSources.ouDBMaster);
+                PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             // Falsche Zeichen entfernen
             String sCheckSubject = StringFunctions.gsRemoveXSS(StringFunctions.gsCleanupControlsChars(oEMail.sSubject));
@@ -131,7 +132,7 @@ namespace dorrador.TalsaLor.CRM.Main
                 "tdSupportCases",
                 "CaseNumber=" + DataTools.gsStr2Sql(sCaseNumber),
                 0,
-                PublicEnums.wfEnumDataSources.ouDBMaster);
+                PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             // lCaseID is 0 when the number no longer exists; the load is expected to fail then and
             // the method returns false so the caller can fall back.
             SupportCase oSupportCase = new SupportCase();
@@ -190,23 +191,23 @@ namespace dorrador.TalsaLor.CRM.Main
             // Vorlagenmail senden falls die Mail mit der Adresse des Kunden übereinstimmt
             int lTemplateID = oProperties.get_lProp("AnswerAssignedTemplateID", 0);
             // The template must both be configured and still exist in tdMailTemplates.
-            if (lTemplateID != 0 && DataMethods.gbDBExists(oClientInfo, "1", "tdMailTemplates", "MailTemplateID=" + lTemplateID.ToString(), PublicEnums.wfEnumDataSources.ouDBMaster))
+            if (lTemplateID != 0 && DataMethods.gbDBExists(oClientInfo, "1", "tdMailTemplates", "MailTemplateID=" + lTemplateID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceMaster))
             {
                 // Suppresses the automatic reply if any outgoing mail was attached to this case in
                 // the last 5 minutes, e.g. 10:00 send means no template reply until 10:05.
                 String sWhere = "CaseID=" + lCaseID.ToString() + " AND SendMailID IS NOT NULL AND PosDate>=" + DataTools.gsDateTime2Sql((DateTime.Now.AddMinutes(-5)));
-                bool bSent = DataMethods.gbDBExists(oClientInfo, "PosID", "tdSupportCasePos", sWhere, PublicEnums.wfEnumDataSources.ouDBMaster);
+                bool bSent = DataMethods.gbDBExists(oClientInfo, "PosID", "tdSupportCasePos", sWhere, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if (!bSent)
                 {
                     string sMail = null;
-                    int lContactID = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSupportCases", "CaseID=" + lCaseID.ToString(), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
-                    if (lContactID != 0) sMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts", "ContactID=" + lContactID.ToString(), "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                    int lContactID = DataMethods.glGetDBValue(oClientInfo, "ContactID", "tdSupportCases", "CaseID=" + lCaseID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
+                    if (lContactID != 0) sMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdContacts", "ContactID=" + lContactID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                     // The case contact's address is preferred; the case address's e-mail is only
                     // used when there is no contact or it has no address.
                     if (string.IsNullOrEmpty(sMail))
                     {
-                        int lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSupportCases", "CaseID=" + lCaseID.ToString(), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
-                        sMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                        int lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSupportCases", "CaseID=" + lCaseID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
+                        sMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdAddresses", "AddressID=" + lAddressID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                     }
 
                     // Template reply only goes back to the case's own customer address, compared
@@ -287,11 +288,11 @@ namespace dorrador.TalsaLor.CRM.Main
             if (lAddressID == 0 && !string.IsNullOrEmpty(oEMail.sFrom))
             {
                 // First pass only accepts active contacts of active addresses.
-                lContactID = DataMethods.glGetDBValue(oClientInfo, "c.ContactID", "tdContacts c INNER JOIN tdAddresses a ON c.AddressID=a.AddressID", "c.InActive=0 AND a.InActive=0 AND c.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+                lContactID = DataMethods.glGetDBValue(oClientInfo, "c.ContactID", "tdContacts c INNER JOIN tdAddresses a ON c.AddressID=a.AddressID", "c.InActive=0 AND a.InActive=0 AND c.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if (lContactID == 0)
                 {
                     // In privaten Kontakten suchen
-                    FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ap.ContactID,ap.AddressID", "tdMailAddressesPrivate ap INNER JOIN tdAddresses a ON a.AddressID=ap.AddressID INNER JOIN tdContacts c ON c.ContactID=ap.ContactID", "a.InActive=0 AND c.InActive=0 AND ap.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), "", "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                    FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ap.ContactID,ap.AddressID", "tdMailAddressesPrivate ap INNER JOIN tdAddresses a ON a.AddressID=ap.AddressID INNER JOIN tdContacts c ON c.ContactID=ap.ContactID", "a.InActive=0 AND c.InActive=0 AND ap.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), "", "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                     // Only the first private-address row is used when several match.
                     if (!frs.EOF)
                     {
@@ -302,18 +303,18 @@ namespace dorrador.TalsaLor.CRM.Main
                     frs.Close();
                 }
                 if (lContactID != 0 && lAddressID == 0)
-                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdContacts", "InActive=0 AND ContactID=" + lContactID.ToString(), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdContacts", "InActive=0 AND ContactID=" + lContactID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if (lAddressID == 0)
-                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "InActive=0 AND EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "InActive=0 AND EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                
                 // Second pass repeats the lookup without the InActive filters and overwrites
                 // lContactID unconditionally, so its result replaces the first pass; AddressID
                 // from the first pass is kept because the fills below only run on 0.
-                lContactID = DataMethods.glGetDBValue(oClientInfo, "c.ContactID", "tdContacts c INNER JOIN tdAddresses a ON c.AddressID=a.AddressID", "c.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+                lContactID = DataMethods.glGetDBValue(oClientInfo, "c.ContactID", "tdContacts c INNER JOIN tdAddresses a ON c.AddressID=a.AddressID", "c.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if (lContactID == 0)
                 {
                     // In privaten Kontakten suchen
-                    FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ap.ContactID,ap.AddressID", "tdMailAddressesPrivate ap INNER JOIN tdAddresses a ON a.AddressID=ap.AddressID INNER JOIN tdContacts c ON c.ContactID=ap.ContactID", "ap.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), "", "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                    FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ap.ContactID,ap.AddressID", "tdMailAddressesPrivate ap INNER JOIN tdAddresses a ON a.AddressID=ap.AddressID INNER JOIN tdContacts c ON c.ContactID=ap.ContactID", "ap.EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), "", "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                     if (!frs.EOF)
                     {
                         // Wenn es passende private Kontakt- und Adressdaten gibt, dann diese bevorzugen
@@ -323,9 +324,9 @@ namespace dorrador.TalsaLor.CRM.Main
                     frs.Close();
                 }
                 if (lContactID != 0 && lAddressID == 0)
-                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdContacts", "ContactID=" + lContactID.ToString(), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdContacts", "ContactID=" + lContactID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if (lAddressID == 0)
-                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+                    lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdAddresses", "EMail=" + DataTools.gsStr2Sql(oEMail.sFrom), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             }
 
             // Marks a case filed under the configured default customer; it later chooses the
@@ -376,7 +377,7 @@ namespace dorrador.TalsaLor.CRM.Main
             oSupportCase.oMembers.set_Prop("HandlingUser", null);
             // CaseState is set directly from the general, not per-folder, AutoSupportCaseState row
             // after gbChangeStatus, so this value is the one saved.
-            oSupportCase.oMembers.set_Prop("CaseState", DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdSupportCaseGeneralProperties", "PropertyName=" + DataTools.gsStr2Sql("AutoSupportCaseState"), 0, PublicEnums.wfEnumDataSources.ouDBMaster));
+            oSupportCase.oMembers.set_Prop("CaseState", DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdSupportCaseGeneralProperties", "PropertyName=" + DataTools.gsStr2Sql("AutoSupportCaseState"), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster));
 
             // Eine Anlageposition anhaengen
             SupportCasePos oSupportCasePos = new SupportCasePos();
@@ -463,7 +464,7 @@ namespace dorrador.TalsaLor.CRM.Main
                 {
                     lMailTemplateID = oProperties.get_lProp("AnswerNewTemplateID", 0);
                 }
-                if (lMailTemplateID != 0 && DataMethods.gbDBExists(oClientInfo, "1", "tdMailTemplates", "MailTemplateID=" + lMailTemplateID.ToString(), PublicEnums.wfEnumDataSources.ouDBMaster))
+                if (lMailTemplateID != 0 && DataMethods.gbDBExists(oClientInfo, "1", "tdMailTemplates", "MailTemplateID=" + lMailTemplateID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceMaster))
                 {
                     SupportCaseTools.gbSendTemplateEMail(oClientInfo, lMailTemplateID, oSupportCase.oMembers.get_lProp("CaseID", 0), sEmail);
                 }
@@ -484,7 +485,7 @@ namespace dorrador.TalsaLor.CRM.Main
             {
                 string sMailSubject = StringFunctions.gsRemoveXSS(StringFunctions.gsCleanupControlsChars(oEMail.sSubject));
                 string sTaskDesc = Dictionary.gsTranslate(oClientInfo, "Neue SupportMail:") + " " + sMailSubject;
-                string sCreatorName = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tsSecBaseData", "PropertyName='AdminUser'", "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                string sCreatorName = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tsSecBaseData", "PropertyName='AdminUser'", "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 string sTime = "00:00:00", sTimeEnd = "00:00:00";
                 int lTaskID = RecordID.glGetNextRecordID(oClientInfo, "tsTasks");
                 // Falls back to a fixed creator name when no AdminUser is configured.
@@ -552,11 +553,11 @@ namespace dorrador.TalsaLor.CRM.Main
             string sRetVal = string.Empty;
             if (lFolderID != 0)
             {
-                sRetVal = DataMethods.gsGetDBValuePQ(oClientInfo, "PropertyValue", "tdSupportCaseGeneralProperties", "PropertyName=@PropertyName", new QueryParams("PropertyName", "ResponseMailText_FOLDER_" + lFolderID.ToString()), "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                sRetVal = DataMethods.gsGetDBValuePQ(oClientInfo, "PropertyValue", "tdSupportCaseGeneralProperties", "PropertyName=@PropertyName", new QueryParams("PropertyName", "ResponseMailText_FOLDER_" + lFolderID.ToString()), "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             }
             if (string.IsNullOrEmpty(sRetVal))
             {
-                sRetVal = DataMethods.gsGetDBValuePQ(oClientInfo, "PropertyValue", "tdSupportCaseGeneralProperties", "PropertyName=@PropertyName", new QueryParams("PropertyName", "ResponseMailText"), "", PublicEnums.wfEnumDataSources.ouDBMaster);
+                sRetVal = DataMethods.gsGetDBValuePQ(oClientInfo, "PropertyValue", "tdSupportCaseGeneralProperties", "PropertyName=@PropertyName", new QueryParams("PropertyName", "ResponseMailText"), "", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             }
             return sRetVal;
         }

@@ -2,6 +2,7 @@ using System;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.CRM.Main
 {
@@ -19,12 +20,12 @@ namespace dorrador.TalsaLor.CRM.Main
 
             if (lTypeID == 0 || sBalanceDesc == "") return false;
 
-            chargeable = DataMethods.glGetDBValue(oClientInfo, "Chargeable", "tdSupportTimeBalanceTypes", "TypeID=" + lTypeID.ToString(), 0, PublicEnums.wfEnumDataSources.ouDBMaster);
+            chargeable = DataMethods.glGetDBValue(oClientInfo, "Chargeable", "tdSupportTimeBalanceTypes", "TypeID=" + lTypeID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             // Chargeable -1 types allow one balance per customer and type; any existing one makes
             // this return false.
             if (chargeable == -1)
             {
-                int lRet = DataMethods.glGetDBCount(oClientInfo, "tdSupportTimeBalances", "CustomerID=" + lCustomerID.ToString() + " AND TypeID=" + lTypeID.ToString(), "*", PublicEnums.wfEnumDataSources.ouDBMaster);
+                int lRet = DataMethods.glGetDBCount(oClientInfo, "tdSupportTimeBalances", "CustomerID=" + lCustomerID.ToString() + " AND TypeID=" + lTypeID.ToString(), "*", PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if(lRet!=0)
                 {
                     return false;

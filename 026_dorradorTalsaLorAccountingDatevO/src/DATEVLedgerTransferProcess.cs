@@ -4,6 +4,7 @@ using System.Text;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Accounting.DatevOnline
 {
@@ -67,7 +68,7 @@ namespace dorrador.TalsaLor.Accounting.DatevOnline
 
             Recordset rsFile = DataMethods.grsGetDBRecordset(oClientInfo, "[FileName],FileContent,DATEVGuid", "tdTransferAccountingFiles",
                 $"FileID={lId}",
-                string.Empty, string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                string.Empty, string.Empty, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!rsFile.EOF)
             {

@@ -44,7 +44,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders {
                 return false;
             }
             // Einstellungen lesen
-            oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsBaseEditPages", "BaseEditName=" + DataTools.gsStr2Sql("BasePPSOrderConfigTemplates"), "", "", PublicEnums.wfEnumDataSources.wfSourceLocalDBDefaultDataSet);
+            oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsBaseEditPages", "BaseEditName=" + DataTools.gsStr2Sql("BasePPSOrderConfigTemplates"), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             // No page definitions means there is nothing to map, so this still counts as success.
             if (oRS.EOF)
                 return true;

@@ -40,7 +40,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders {
                     bHidePPS = !DataMethods.gbDBExists(oClientInfo, "ProductionOrderID", "tdProductionOrders");
 
                 // AOPs anzeigen
-                bShowAops = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdPPSGeneralProperties", "PropertyName='ShowAOP'", false, PublicEnums.wfEnumDataSources.wfSourceLocalDBLive);
+                bShowAops = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdPPSGeneralProperties", "PropertyName='ShowAOP'", false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // AOPs are shown if ShowAOP is set in the live data source or UsePPSOrders is set
                 // in the default source.
                 if (!bShowAops)

@@ -30,7 +30,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders {
 
             // The links are read from the live data source, so rows deleted in the loop come from
             // the same set that was read.
-            oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposalOrders", "OrderID=" + oOrder.lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceLocalDBLive);
+            oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposalOrders", "OrderID=" + oOrder.lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oRS.EOF)                           
             {
                 // Subtracts the link's BaseQuantity from the proposal's ordered quantity. For

@@ -31,9 +31,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 int lPPSOrderID;
                 Recordset rstPPSOrders;
 
-                int lPPSCreateOrderFromSalesOrder = DataMethods.glGetDBValue(oClientInfo, "StateOutput", "tdSalesOrderTypes", "OrderType=" + oSalesOrder.oMember.get_lProp("OrderType", 0), 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                int lPPSCreateOrderFromSalesOrder = DataMethods.glGetDBValue(oClientInfo, "StateOutput", "tdSalesOrderTypes", "OrderType=" + oSalesOrder.oMember.get_lProp("OrderType", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-                bool bIsOffer = DataMethods.gbGetDBValue(oClientInfo, "IsOffer", "tdSalesOrderTypes", "OrderType=" + oSalesOrder.oMember.get_lProp("OrderType", 0), false, PublicEnums.wfEnumDataSources.eDbDataSet);
+                bool bIsOffer = DataMethods.gbGetDBValue(oClientInfo, "IsOffer", "tdSalesOrderTypes", "OrderType=" + oSalesOrder.oMember.get_lProp("OrderType", 0), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!bIsOffer && lPPSCreateOrderFromSalesOrder != 1) return;
 
@@ -59,12 +59,12 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         {
                             if (oSalesOrderPos.oMember.get_lProp("PPSOrderCreated", 0) == -1)
                             {
-                                if (DataMethods.gbDBExists(oClientInfo, "*", "tdProductTypes", "IsResourceList<>0 AND ProductTypeID=" + oSalesOrderPos.oMember.get_lProp("ProductType", 0), PublicEnums.wfEnumDataSources.eDbDataSet))
+                                if (DataMethods.gbDBExists(oClientInfo, "*", "tdProductTypes", "IsResourceList<>0 AND ProductTypeID=" + oSalesOrderPos.oMember.get_lProp("ProductType", 0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                                 {
                                     // The referenced position is the source position this one was
                                     // copied from. Its production order is duplicated for the new
                                     // position.
-                                    rstPPSOrders = DataMethods.grsGetDBRecordset(oClientInfo, "PPSOrderID", "tdPPSOrders", "SalesOrderPosID=" + oSalesOrderPos.oMember.get_lProp("ReferencePosID", 0), "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                                    rstPPSOrders = DataMethods.grsGetDBRecordset(oClientInfo, "PPSOrderID", "tdPPSOrders", "SalesOrderPosID=" + oSalesOrderPos.oMember.get_lProp("ReferencePosID", 0), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     if (!rstPPSOrders.EOF)
                                     {
                                         DynamicObject oAdditionalQueryParams;
@@ -120,7 +120,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                             oSalesOrderPos.oMember.get_bProp("IsResourceList", false) &&
                             !oSalesOrderPos.oMember.get_bProp("PPSOrderCreated", false))
                         {
-                            lPPSOrderID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderID", "tdPPSOrders", "SalesOrderPosID=" + oSalesOrderPos.oMember.get_lProp("OrderPosID", 0), 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                            lPPSOrderID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderID", "tdPPSOrders", "SalesOrderPosID=" + oSalesOrderPos.oMember.get_lProp("OrderPosID", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             if (lPPSOrderID != 0)
                             {
@@ -132,7 +132,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                     // Lösche/erzeuge PPSOrders, PPSProposals anhand der Verkaufsbelegdaten
 
-                    bool bManualOrderStateLock = DataMethods.gbGetDBValue(oClientInfo, "ProductPlanningLock", "tdSalesOrderStates", "StateID =" + oSalesOrder.oMember.get_lProp("ManualOrderState", 0), false, PublicEnums.wfEnumDataSources.eDbDataSet);
+                    bool bManualOrderStateLock = DataMethods.gbGetDBValue(oClientInfo, "ProductPlanningLock", "tdSalesOrderStates", "StateID =" + oSalesOrder.oMember.get_lProp("ManualOrderState", 0), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // A manual state with a planning lock leaves all production data of the
                     // document unchanged.
                     if (!bManualOrderStateLock)
@@ -143,7 +143,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                 continue;
 
                             Recordset rs = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "State1,State2,Completed1", "tdSalesOrderMainPos",
-                                "MainPositionID=@MainPosID", new QueryParams("MainPosID", oPos.oMember.get_lProp("MainPosID", 0)), "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                                "MainPositionID=@MainPosID", new QueryParams("MainPosID", oPos.oMember.get_lProp("MainPosID", 0)), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             // Positions without a main position row, already completed ones, or
                             // ones whose State1 is not above State2 are skipped.
                             if (rs.EOF || rs.get_Item("Completed1").bValue ||
@@ -231,7 +231,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 if (oComb.oMember.get_lProp("CombinationsMark", 0) == 1)
                     mSetCombinations(oClientInfo, oOrder, oOrderPos, oComb.Combinations, ref bError, ref sMsg, bIsOffer);
-                else if (DataMethods.gbDBExistsPQ(oClientInfo, "*", "tdProductTypes", "IsResourceList<>0 AND ProductTypeID=@ProductType", qp, PublicEnums.wfEnumDataSources.eDbDataSet))
+                else if (DataMethods.gbDBExistsPQ(oClientInfo, "*", "tdProductTypes", "IsResourceList<>0 AND ProductTypeID=@ProductType", qp, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     if (oComb.Variants.Count() == 0)
                     {
@@ -281,7 +281,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             {
                 if (DataMethods.gbDBExistsPQ(oClientInfo, "1", "tdProductTypes", 
                     "IsResourceList<>0 AND ProductTypeID=@ProductType", 
-                    new QueryParams("ProductType", lProductType), PublicEnums.wfEnumDataSources.eDbDataSet))
+                    new QueryParams("ProductType", lProductType), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     sWhere = "SalesOrderPosID=@OrderPosID";
 
@@ -306,7 +306,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     {
                         rst = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "PPSOrderID", "tdPPSOrders", sWhere,
                             new QueryParams("OrderPosID", oOrderPos.oMember.get_lProp("OrderPosID", 0))
-                            , "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                            , "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rst.EOF)
                         {
                             int lPPSOrderID = rst.get_Fields("PPSOrderID").lValue;
@@ -339,7 +339,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     {
                         rst = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "PPSProposalID", "tdPPSProposals", sWhere,
                             new QueryParams("OrderPosID", oOrderPos.oMember.get_lProp("OrderPosID", 0))
-                            , "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                            , "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rst.EOF)
                         {
                             int lPPSProposalID = rst.get_Fields("PPSProposalID").lValue;
@@ -447,7 +447,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         if (!oPos.oMember.get_bProp("PosDeleted", false) && oPos.oMember.get_lProp("ProductID", 0) > 0)
                         {
                             lPosQuantity = DataMethods.gcGetDBValue(oClientInfo, "Quantity",
-                                "tdSalesOrderPos", "OrderPosID=" + oPos.oMember.get_lProp("OrderPosID", 0), 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                                "tdSalesOrderPos", "OrderPosID=" + oPos.oMember.get_lProp("OrderPosID", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             oClientInfo.oSessionCache.gbSetValue("PPS", "SalesEvent_PosQuantity", oPos.oMember.get_sProp("OrderPosID", ""), lPosQuantity);
                         }
                     }
@@ -493,7 +493,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
         {
             PPSOrder oPPSOrder;
             Recordset rstPPSOrders = DataMethods.grsGetDBRecordset(oClientInfo, "PPSOrderID", "tdPPSOrders", "SalesOrderPosID=" + oSalesOrderPos.oMember.get_lProp("OrderPosID", 0),
-                                   "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                                   "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rstPPSOrders.EOF)
             {
                 while (!rstPPSOrders.EOF)
@@ -527,7 +527,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
         {
             PPSProposal oPPSProposal;
             Recordset rstPPSProposals = DataMethods.grsGetDBRecordset(oClientInfo, "PPSProposalID", "tdPPSProposals", "SalesOrderPosID=" + oSalesOrderPos.oMember.get_lProp("OrderPosID", 0),
-                                    "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                                    "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rstPPSProposals.EOF)
             {
                 while (!rstPPSProposals.EOF)
@@ -612,7 +612,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
             oQueryParams.AddParam("ProductID", lProductID);
             bool bPurchaseProduct = DataMethods.gbGetDBValuePQ(oClientInfo, "ProposeAsProduct",
-                "tdProducts", "ProductID=@ProductID", oQueryParams, false, PublicEnums.wfEnumDataSources.eDbDataSet);
+                "tdProducts", "ProductID=@ProductID", oQueryParams, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oQueryParams.AddParam("VariantID", lVariantID);
             oQueryParams.AddParam("DivisionNr", oClientInfo.oClientProperties.lDivisionNr);
@@ -636,11 +636,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
             oQueryParams.AddParam("ComponentID", lComponentID);
             lOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSConfigTemplateID", "tdComponents",
-                            "ComponentID=@ComponentID", oQueryParams, 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                            "ComponentID=@ComponentID", oQueryParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The config template of the component comes first. The division default is used only
             // when the component has none (0).
             if (lOrderConfigID == 0)
-                lOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderConfigTemplateID", "tdDivisions", "DivisionID=@DivisionNr", oQueryParams, 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                lOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderConfigTemplateID", "tdDivisions", "DivisionID=@DivisionNr", oQueryParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             lPPSCreateOrders = PPSOrderFunctions.glGetPPSProperty(oClientInfo, "PPSOrderSalesCreateDirect", 0, lOrderConfigID);
             // Products flagged to be proposed as products are never produced directly. Forcing 0
@@ -655,11 +655,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
             // Positions that already point to a production order, or whose product type is not a
             // resource list, are left alone.
-            if (oOrderPos.oMember.get_lProp("ProductionOrderID", 0) == 0 && DataMethods.gbDBExistsPQ(oClientInfo, "*", "tdProductTypes", "IsResourceList<>0 AND ProductTypeID=@ProductType", oQueryParams, PublicEnums.wfEnumDataSources.eDbDataSet))
+            if (oOrderPos.oMember.get_lProp("ProductionOrderID", 0) == 0 && DataMethods.gbDBExistsPQ(oClientInfo, "*", "tdProductTypes", "IsResourceList<>0 AND ProductTypeID=@ProductType", oQueryParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 #region PPSOrder
                 rstPPSOrders = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "PPSOrderID", "tdPPSOrders",
-                    "SalesOrderPosID=@SalesOrderPosID AND SalesOrderPosCombID=@SalesOrderPosCombID AND VariantID=@VariantID", oQueryParams, "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                    "SalesOrderPosID=@SalesOrderPosID AND SalesOrderPosCombID=@SalesOrderPosCombID AND VariantID=@VariantID", oQueryParams, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rstPPSOrders.EOF)
                 {
                     oPPSOrder = new PPSOrder();
@@ -673,7 +673,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 #region PPSProposal
                 rstPPSOrders = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "PPSProposalID", "tdPPSProposals",
-                  "SalesOrderPosID=@SalesOrderPosID AND SalesOrderPosCombID=@SalesOrderPosCombID AND VariantID=@VariantID", oQueryParams, "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                  "SalesOrderPosID=@SalesOrderPosID AND SalesOrderPosCombID=@SalesOrderPosCombID AND VariantID=@VariantID", oQueryParams, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rstPPSOrders.EOF)
                 {
                     oPPSProposal = new PPSProposal();
@@ -853,9 +853,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         if (lComponentID > 0)
                         {
                             lOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSConfigTemplateID", "tdComponents",
-                                                           "ComponentID=@ComponentID", oQueryParams, 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                                                           "ComponentID=@ComponentID", oQueryParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (lOrderConfigID == 0)
-                                lOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderConfigTemplateID", "tdDivisions", "DivisionID=@DivisionNr", oQueryParams, 0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                                lOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderConfigTemplateID", "tdDivisions", "DivisionID=@DivisionNr", oQueryParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         }
                     }
                     #endregion
@@ -982,7 +982,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         string sMsg = Dictionary.gsTranslate(oClientInfo,
                                         "Für die Stückliste $1$: $2$ gibt es keine freigegebene Version.");
                         rstPPSOrders = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "ProductNumber, Matchcode", "tdProducts",
-                            "ProductID=@ProductID", oQueryParams, "", "", PublicEnums.wfEnumDataSources.eDbDataSet);
+                            "ProductID=@ProductID", oQueryParams, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!rstPPSOrders.EOF)
                         {
                             sMsg = StringFunctions.Replace(sMsg, "$1$", rstPPSOrders.get_Item("ProductNumber").sValue, true);
@@ -1117,7 +1117,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                 // Zusätzlich noch vorgeschlagene berücksichtigen
                                 decimal lProposalQuantity = DataMethods.gcGetDBValue(oClientInfo, "SUM(Quantity)", "tdProductPlanning",
                                     "MainPosID=" + oPPSOrder.lPPSOrderID + " AND OrderPosID=0 AND PlanningType=6",
-                                          0, PublicEnums.wfEnumDataSources.eDbDataSet);
+                                          0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 // Planning rows of type 6 that belong to this order and have no
                                 // order position are added to the covered quantity, so quantities

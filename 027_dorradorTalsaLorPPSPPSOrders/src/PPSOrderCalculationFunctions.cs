@@ -159,7 +159,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // Vorlagewerte aus Kostenfunktionsart holen
                 Recordset rsCostTypes = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdCostTypes",
                         "tdCostTypes.CostTypeID=" + oPPSOrderPosCost.oMember.get_lProp("CostTypeID", 0).ToString(), "", "",
-                        PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // RecordTypeID abhängig von Resource festlegen
                 int lRecordTypeID;
@@ -223,7 +223,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             try
             {
                 // Vorlagewerte aus Kostenfunktionsart holen
-                Recordset rsTimeTypes = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdComponentTimeTypes", "ComponentTimeTypeID=" + oPPSOrderPosTime.oMember.get_lProp("TimeTypeID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                Recordset rsTimeTypes = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdComponentTimeTypes", "ComponentTimeTypeID=" + oPPSOrderPosTime.oMember.get_lProp("TimeTypeID", 0).ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // Auftragsvorgang-RecordTypeId abhängig von Resource festlegen
                 String sWhere = "";
@@ -316,7 +316,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 // Kalkulationsvorlagewerte zum Artikel-> Artikelkalkulationsarten holen
                 int lProductID = oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0);
-                rs = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdProductCostTypes inner join tdCostTypes on tdProductCostTypes.CostTypeID = tdCostTypes.CostTypeID", "ProductID=" + lProductID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                rs = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdProductCostTypes inner join tdCostTypes on tdProductCostTypes.CostTypeID = tdCostTypes.CostTypeID", "ProductID=" + lProductID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // Alle vom Artikel geforderten Kalkulationen eintragen
                 decimal costFactor = new decimal();
@@ -351,7 +351,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 }
 
                 // Default laden, falls keine Kalkulationsdaten zum Artikel vorhanden
-                rs = DataMethods.grsGetDBRecordset(oclientinfo, "ValuationID,tdCostTypes.*,UseProductionPos", "tdCalculationCostTypeDefaults  LEFT JOIN tdProductCostTypes  ON tdProductCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID  and ProductID=" + lProductID.ToString() + " INNER JOIN tdCostTypes ON tdCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID ", "ProductID is null", "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                rs = DataMethods.grsGetDBRecordset(oclientinfo, "ValuationID,tdCostTypes.*,UseProductionPos", "tdCalculationCostTypeDefaults  LEFT JOIN tdProductCostTypes  ON tdProductCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID  and ProductID=" + lProductID.ToString() + " INNER JOIN tdCostTypes ON tdCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID ", "ProductID is null", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 while (!rs.EOF)
                 {
                     // Wert aus Akta bzw. Default holen
@@ -421,7 +421,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     // from them.
                     if (!DataMethods.gbDBExistsPQ(oclientinfo, "PPSJournalStockPosID", "tdPPSJournalStocks", "PPSOrderPosID=@PPSOrderPosID",
                         new QueryParams("PPSOrderPosID", oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0)),
-                        PublicEnums.wfEnumDataSources.wfSourceCacheOrDB))
+                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache))
                         if (!oPPSOrderPos.bShowConfirm(oclientinfo))
                         {
                             // MAX gives one journal ID to tie all copied rows to, and SUM(State4)
@@ -429,7 +429,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                             Recordset rs = DataMethods.grsGetDBRecordsetPQ(oclientinfo,
                                 "MAX(PPSJournalID) as PPSJournalID,SUM(State4) as State4", "tdPPSJournalOrderPosStates",
                                 "PPSOrderPosID=@PPSOrderPosID", new QueryParams("PPSOrderPosID", oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0)),
-                                "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                                "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                             // An aggregate query returns one row even when nothing matches, so
                             // this check alone does not prove that any journal state exists.
@@ -441,14 +441,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                 Recordset rsKalk = DataMethods.grsGetDBRecordsetPQ(oclientinfo, "*", "tdPPSOrderCalculation",
                                     "PPSOrderPosID=@PPSOrderPosID AND PPSJournalID=0",
                                     new QueryParams("PPSOrderPosID", oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0)),
-                                    "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                                    "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                                 while (!rsKalk.EOF)
                                 {
                                     // Per-unit cost types are multiplied by the booked quantity
                                     // State4; every other cost type counts once, with quantity 1.
                                     if (DataMethods.gbGetDBValuePQ(oclientinfo, "IsCostPerUnit", "tdCostTypes", "CostTypeID=@CostTypeID",
-                                        new QueryParams("CostTypeID", rsKalk.get_Item("CostTypeID").lValue), false, PublicEnums.wfEnumDataSources.wfSourceCacheOrDB))
+                                        new QueryParams("CostTypeID", rsKalk.get_Item("CostTypeID").lValue), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache))
                                     {
                                         mbInsertCostInformation(oclientinfo, 1,
                                             oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0),
@@ -514,7 +514,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             decimal cCostFactor;
 
             // Alle Kalkulationseinträge zur Auftragsposition holen
-            rsCalc = DataMethods.grsGetDBRecordset(oclientinfo, "tdPPSOrderPosCosts.WorkProcessResourceCostID, tdPPSJournalCosts.PPSOrderID,tdPPSJournalCosts.PPSOrderPosID,tdPPSJournalCosts.CostTypeID,tdPPSJournalCosts.CostValue,tdPPSJournalCosts.CostFactor,tdPPSJournalCosts.ResourceID,tdPPSJournalCosts.PPSOrderPosCostID,tdPPSJournalCosts.PPSJournalID,IsFixedAll,IsFixedPerProcess,IsCostPerUnit", "tdPPSJournalCosts inner join tdPPSOrderPosCosts on tdPPSJournalCosts.PPSOrderPosCostID = tdPPSOrderPosCosts.PPSOrderPosCostID inner join tdCostTypes on tdCostTypes.CostTypeID = tdPPSJournalCosts.CostTypeID", "tdPPSOrderPosCosts.PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+            rsCalc = DataMethods.grsGetDBRecordset(oclientinfo, "tdPPSOrderPosCosts.WorkProcessResourceCostID, tdPPSJournalCosts.PPSOrderID,tdPPSJournalCosts.PPSOrderPosID,tdPPSJournalCosts.CostTypeID,tdPPSJournalCosts.CostValue,tdPPSJournalCosts.CostFactor,tdPPSJournalCosts.ResourceID,tdPPSJournalCosts.PPSOrderPosCostID,tdPPSJournalCosts.PPSJournalID,IsFixedAll,IsFixedPerProcess,IsCostPerUnit", "tdPPSJournalCosts inner join tdPPSOrderPosCosts on tdPPSJournalCosts.PPSOrderPosCostID = tdPPSOrderPosCosts.PPSOrderPosCostID inner join tdCostTypes on tdCostTypes.CostTypeID = tdPPSJournalCosts.CostTypeID", "tdPPSOrderPosCosts.PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
             if (rsCalc.EOF)
                 return true;
 
@@ -566,7 +566,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             decimal cCostFactor;
 
             // Alle Kalkulationseinträge zur Auftragsposition holen
-            rsCalc = DataMethods.grsGetDBRecordset(oclientinfo, "tdPPSOrderPosTimes.WorkProcessResourceTimeID, tdPPSJournalTimes.PPSOrderID,tdPPSJournalTimes.PPSOrderPosID,tdPPSJournalTimes.CostTypeID,tdPPSJournalTimes.BaseTimeValue,tdPPSJournalTimes.WageTimeUnit,tdPPSJournalTimes.ResourceID,tdPPSJournalTimes.TimeFactor, tdPPSJournalTimes.PPSOrderPosTimeID, tdPPSJournalTimes.WagePerTime,tdPPSJournalTimes.PPSJournalID,IsFixedAll,IsFixedPerProcess,IsTimePerUnit", "tdPPSJournalTimes inner join tdPPSOrderPosTimes on tdPPSJournalTimes.PPSOrderPosTimeID = tdPPSOrderPosTimes.PPSOrderPosTimeID inner join tdComponentTimeTypes on tdComponentTimeTypes.ComponentTimeTypeID = tdPPSJournalTimes.TimeTypeID", "tdPPSJournalTimes.PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString() + " and tdPPSJournalTimes.CostTypeID > 0", "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+            rsCalc = DataMethods.grsGetDBRecordset(oclientinfo, "tdPPSOrderPosTimes.WorkProcessResourceTimeID, tdPPSJournalTimes.PPSOrderID,tdPPSJournalTimes.PPSOrderPosID,tdPPSJournalTimes.CostTypeID,tdPPSJournalTimes.BaseTimeValue,tdPPSJournalTimes.WageTimeUnit,tdPPSJournalTimes.ResourceID,tdPPSJournalTimes.TimeFactor, tdPPSJournalTimes.PPSOrderPosTimeID, tdPPSJournalTimes.WagePerTime,tdPPSJournalTimes.PPSJournalID,IsFixedAll,IsFixedPerProcess,IsTimePerUnit", "tdPPSJournalTimes inner join tdPPSOrderPosTimes on tdPPSJournalTimes.PPSOrderPosTimeID = tdPPSOrderPosTimes.PPSOrderPosTimeID inner join tdComponentTimeTypes on tdComponentTimeTypes.ComponentTimeTypeID = tdPPSJournalTimes.TimeTypeID", "tdPPSJournalTimes.PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString() + " and tdPPSJournalTimes.CostTypeID > 0", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
             if (rsCalc.EOF)
                 return true;
 
@@ -632,9 +632,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 lPosTypeID = 6;
 
             // Kalkulationsarten holen, die die Buchung liefert
-            rsCalcCosts = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdCalculationCostTypeDefaults", "UseProductionPos=-1", "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+            rsCalcCosts = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdCalculationCostTypeDefaults", "UseProductionPos=-1", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
-            rsJournal = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSJournalStocks", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+            rsJournal = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSJournalStocks", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
             decimal cCosts;
             while (!rsJournal.EOF)
@@ -663,7 +663,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // These are default cost types that neither come from the booking nor are defined
                 // on the booked product. Each is valued through its ValuationID using the booked
                 // quantity.
-                rs = DataMethods.grsGetDBRecordset(oclientinfo, "ValuationID,tdCostTypes.*,UseProductionPos", "tdCalculationCostTypeDefaults  LEFT JOIN tdProductCostTypes  ON tdProductCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID  and ProductID=" + lProductID.ToString() + " INNER JOIN tdCostTypes ON tdCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID ", "ProductID is null and (UseProductionPos=0 or UseProductionPos is null)", "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                rs = DataMethods.grsGetDBRecordset(oclientinfo, "ValuationID,tdCostTypes.*,UseProductionPos", "tdCalculationCostTypeDefaults  LEFT JOIN tdProductCostTypes  ON tdProductCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID  and ProductID=" + lProductID.ToString() + " INNER JOIN tdCostTypes ON tdCostTypes.CostTypeID = tdCalculationCostTypeDefaults.CostTypeID ", "ProductID is null and (UseProductionPos=0 or UseProductionPos is null)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 while (!rs.EOF)
                 {
                     // Wert aus Akta bzw. Default holen
@@ -686,7 +686,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 }
 
                 // Restliche enthaltene Kalkulationsarten eintragen, die weder aus Artikelkalkulationsart noch von Default stammen
-                rsCalc = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdProductCostTypes", "ProductID=" + lProductID.ToString() + " AND CostTypeID NOT IN (SELECT CostTypeID FROM tdCalculationCostTypeDefaults WHERE ValuationID=-1)", "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+                rsCalc = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdProductCostTypes", "ProductID=" + lProductID.ToString() + " AND CostTypeID NOT IN (SELECT CostTypeID FROM tdCalculationCostTypeDefaults WHERE ValuationID=-1)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 while (!rsCalc.EOF)
                 {
                     // Kosten
@@ -833,7 +833,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             Recordset rs;
 
             //get MainSupplier
-            rs = DataMethods.grsGetDBRecordset(oClientInfo, "MainSupplier", "tdProducts", "ProductID=" + lProductID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+            rs = DataMethods.grsGetDBRecordset(oClientInfo, "MainSupplier", "tdProducts", "ProductID=" + lProductID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
             if (!rs.EOF)
                 lSupplierID = rs.get_Item("MainSupplier").lValue;
 
@@ -843,7 +843,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
             //taxation and tax eu country of supplierGroup
             rs = null;
-            rs = DataMethods.grsGetDBRecordset(oClientInfo, "taxation,taxeucountry", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfSourceCacheOrDB);
+            rs = DataMethods.grsGetDBRecordset(oClientInfo, "taxation,taxeucountry", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
             if (!rs.EOF)
             {
                 lTaxation = rs.get_Item("taxation").lValue;

@@ -23,12 +23,12 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             {
                 //Request Structure(TableName)
                 //(Hilfsrecordset)
-                rs_PPSJournalTimes = Sys.Data.DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSJournalTimes", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.enPoolThenDBOrClient);
+                rs_PPSJournalTimes = Sys.Data.DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSJournalTimes", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 //Request Entries
                 rs_PPSOrderConfirmTimes = Sys.Data.DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSConfirmTimes",
                     "PPSOrderPosID=" + lPPSOrderPosID + " AND UserInitials=" + Sys.Data.DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser),
-                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.enPoolThenDBOrClient);
+                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 //Save it!
                 while (!rs_PPSOrderConfirmTimes.EOF)

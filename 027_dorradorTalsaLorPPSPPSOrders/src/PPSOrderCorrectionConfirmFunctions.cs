@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			sWhere = DataTools.gsClauseAnd(sWhere, "PPSOrderID=" + lPPSOrderID.ToString());
 			if (lPPSOrderPosID > 0)
 				sWhere = DataTools.gsClauseAnd(sWhere, "PPSOrderPosID=" + lPPSOrderPosID.ToString());
-			rsNew = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSConfirmStockCorrection", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+			rsNew = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSConfirmStockCorrection", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			try
 			{
@@ -83,7 +83,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				while (!rsNew.EOF)
 				{
 					//get a copy
-					rsOld = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSJournalStocks", "PPSJournalStockPosID=" + rsNew["PPSJournalStockPosID"].lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+					rsOld = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSJournalStocks", "PPSJournalStockPosID=" + rsNew["PPSJournalStockPosID"].lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 					oOrderPos = new PPSOrderPos();
 					oOrder = new PPSOrder();
@@ -253,13 +253,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			else
 				sWhere = "PPSOrderPosID=" + lPPSOrderPosID.ToString();
 
-			rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", sFrom, sWhere, "", "tdStockSessionPos.MovementDate", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+			rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", sFrom, sWhere, "", "tdStockSessionPos.MovementDate", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			DynamicObject oProperties;
 
 			// The condition 1=2 returns no rows; the recordset only supplies the column layout for
 			// building the insert expression.
-			Recordset rsNewCorrectionEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSConfirmStockCorrection", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+			Recordset rsNewCorrectionEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSConfirmStockCorrection", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			while (!rsTemp.EOF)
 			{
@@ -304,7 +304,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 				DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsTempPPSConfirmStockCorrection(" + sInsert + ")VALUES(" + sValues + ")");
 
-				Recordset rsVariants = DataMethods.grsGetDBRecordset(oClientInfo, "PPSJournalStockPosVariantID, PPSJournalStockPosID, PPSJournalID, VariantID, Quantity", "tdPPSJournalStockVariants", "PPSJournalStockPosID=" + lJournalStockPosID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+				Recordset rsVariants = DataMethods.grsGetDBRecordset(oClientInfo, "PPSJournalStockPosVariantID, PPSJournalStockPosID, PPSJournalID, VariantID, Quantity", "tdPPSJournalStockVariants", "PPSJournalStockPosID=" + lJournalStockPosID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				if (!rsVariants.EOF)
 				{
@@ -321,7 +321,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 						// Serial number groups are read per variant row and attached to that
 						// variant position in the stored XML.
-						Recordset rsSerialNs = DataMethods.grsGetDBRecordset(oClientInfo, "IdentGroup", "tdPPSJournalStockSerialNumbers", "PPSJournalStockPosVariantID=" + lJournalPosVariantID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+						Recordset rsSerialNs = DataMethods.grsGetDBRecordset(oClientInfo, "IdentGroup", "tdPPSJournalStockSerialNumbers", "PPSJournalStockPosVariantID=" + lJournalPosVariantID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 						while (!rsSerialNs.EOF)
 						{
@@ -363,7 +363,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				//get menge
 				if (rsTemp == null)
-					rsTemp = DataMethods.grsGetDBRecordset(oclientinfo, "VariantInfo,Quantity,ProductID,MainVariantID", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+					rsTemp = DataMethods.grsGetDBRecordset(oclientinfo, "VariantInfo,Quantity,ProductID,MainVariantID", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				decimal cQuantity;
 
@@ -444,7 +444,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			int lMainVariantID;
 			string sUnit;
 
-			Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+			Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			if (rsTemp.EOF)
 			{
@@ -477,7 +477,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				decimal cQuantity;
 				decimal cQuantityBase = default(decimal);
 
-				Recordset rsTemp = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+				Recordset rsTemp = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 				string sUnit = rsTemp["Unit"].sValue;
 				int lProductID = rsTemp["ProductID"].lValue;
 
@@ -521,7 +521,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 		/// <returns></returns>
 		public static bool gbResetPositionRemoving(ClientInfo oClientInfo, int lTempPPSConfirmStockCorrectionID)
 		{
-			Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "PPSOrderID,PPSOrderPosID,PPSJournalStockPosID,QuantityRemoved,UnitRemoved,ProductID", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+			Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "PPSOrderID,PPSOrderPosID,PPSJournalStockPosID,QuantityRemoved,UnitRemoved,ProductID", "tsTempPPSConfirmStockCorrection", "TempPPSConfirmStockCorrectionID=" + lTempPPSConfirmStockCorrectionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			if (rsData.EOF)
 				return true;
@@ -553,7 +553,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				oPositions.bAdd(oPos, -1);
 
 				//how many the same ppsorderpos with same ppsorder?
-				int positionCount = DataMethods.glGetDBCount(oClientInfo, "tsTempPPSConfirmStockCorrection", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND PPSOrderPosID=" + lPosID.ToString(), "1", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+				int positionCount = DataMethods.glGetDBCount(oClientInfo, "tsTempPPSConfirmStockCorrection", "UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND PPSOrderPosID=" + lPosID.ToString(), "1", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 				//only the position -> remove position to positive ststus
 				if (positionCount == 1)
@@ -569,7 +569,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				{
 
 					//set new remaining available amounts
-					Recordset rsTempProductData = DataMethods.grsGetDBRecordset(oClientInfo, "StockPosID,PPSJournalID,IsReplacement", "tdPPSJournalStocks", "PPSJournalStockPosID=" + lJournalStockPosID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+					Recordset rsTempProductData = DataMethods.grsGetDBRecordset(oClientInfo, "StockPosID,PPSJournalID,IsReplacement", "tdPPSJournalStocks", "PPSJournalStockPosID=" + lJournalStockPosID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 					if (!rsTempProductData.EOF)
 					{
 						int lStockPosID = rsTempProductData["StockPosID"].lValue;

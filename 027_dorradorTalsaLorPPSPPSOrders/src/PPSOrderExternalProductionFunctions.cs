@@ -127,7 +127,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         // 6) to the available stock, so both count against what is ordered.
                         // Example: available 4, planned 3, needed 10 gives an order of 3.
                         decimal cDummy = DataMethods.gcGetDBValue(oclientInfo, "SUM(Quantity)", "tdProductPlanning", "PlanningType=6"
-                            + " AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0), 0, wfEnumDataSources.wfDataSourceUseModified);
+                            + " AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0), 0, wfEnumDataSources.wfDataSourceClient);
 
                         cReduce += cDummy;
 
@@ -219,7 +219,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // Looks for an existing purchase order position linked to this manufacturing position.
             // If there is none, a new order position is always created.
             lPurchaseOrderID = DataMethods.glGetDBValuePQ(oclientInfo, "OrderPosID", "tdPurchaseOrderPos", "PPSOrderPosID=@PPSOrderPosID",
-                                                        oParams, 0, wfEnumDataSources.wfDataSourceUseModified);
+                                                        oParams, 0, wfEnumDataSources.wfDataSourceClient);
 
             //Auftag zum aktuellen Fertigungsauftrag vorhanden
             if (lPurchaseOrderID > 0)
@@ -229,17 +229,17 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 oParams.AddParam("OrderPosID", lPurchaseOrderID);
 
                 int lSupplierID = DataMethods.glGetDBValuePQ(oclientInfo, "SupplierID", "tdPurchaseOrders po INNER JOIN tdPurchaseOrderPos pop ON po.OrderID=pop.OrderID",
-                                                            "pop.OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceUseModified);
+                                                            "pop.OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceClient);
                 if (lSupplierID != lResourceID)
                     bOrderChanged = true;
 
                 int lPosProductID = DataMethods.glGetDBValuePQ(oclientInfo, "ProductID", "tdPurchaseOrderPos",
-                                                            "OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceUseModified);
+                                                            "OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceClient);
                 if (lPosProductID != lProductID)
                     bOrderChanged = true;
 
                 decimal cOrderPosQuantity = DataMethods.gcGetDBValuePQ(oclientInfo, "BaseQuantity", "tdPurchaseOrderPos",
-                                                        "OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceUseModified);
+                                                        "OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceClient);
 
                 // The ordered quantity is always the difference cQuantity - cCurrentQuantity. Any
                 // deviation in the stored base quantity forces a new order position.
@@ -355,7 +355,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         oParams.AddParam("SupplierID", lResourceID);
                         oParams.AddParam("OrderType", lOrderType);
                         int lCreatedOrderID = DataMethods.glGetDBValuePQ(oclientInfo, "OrderID", "tdPurchaseOrders",
-                            "OrderType=@OrderType AND SupplierID=@SupplierID AND OrderID IN (" + sOrderIDs + ")", oParams, 0, wfEnumDataSources.wfDataSourceUseModified);
+                            "OrderType=@OrderType AND SupplierID=@SupplierID AND OrderID IN (" + sOrderIDs + ")", oParams, 0, wfEnumDataSources.wfDataSourceClient);
 
                         //Wenn Bestellung gefunden, diese übernehmen
                         if (lCreatedOrderID > 0)
@@ -487,7 +487,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 oParams.AddParam("OrderPosID", lPurchaseOrderID);
 
 
-                int lOrderID = DataMethods.glGetDBValuePQ(oclientInfo, "OrderID", "tdPurchaseOrderPos", "OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceUseModified);
+                int lOrderID = DataMethods.glGetDBValuePQ(oclientInfo, "OrderID", "tdPurchaseOrderPos", "OrderPosID=@OrderPosID", oParams, 0, wfEnumDataSources.wfDataSourceClient);
                 oOrder.gbLoad(oclientInfo, lOrderID);
 
                 foreach (PurchaseOrderPos oPPosTmp in oOrder.Positions)
@@ -541,7 +541,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 clsParams.AddParam("PPSOrderPosID", oOrderPos.oMember.get_lProp("PPSOrderPosID", 0));
 
                 dtOperationDate = DataMethods.gdtGetDBValuePQ(oclientInfo, sMinMax, "tdPPSOrderWorkplanPositions",
-                    "PPSOrderPosID=@PPSOrderPosID", clsParams, new DateTime(0), wfEnumDataSources.wfDataSourceUseModified);
+                    "PPSOrderPosID=@PPSOrderPosID", clsParams, new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
                 clsParams.RemoveParam("PPSOrderPosID");
             }
@@ -550,7 +550,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 clsParams.AddParam("PPSOrderID", oOrderPos.oMember.get_lProp("PPSOrderID", 0));
 
                 dtOperationDate = DataMethods.gdtGetDBValuePQ(oclientInfo, sMinMax, "tdPPSOrderWorkplans",
-                                                      "PPSOrderID=@PPSOrderID", clsParams, new DateTime(0), wfEnumDataSources.wfDataSourceUseModified);
+                                                      "PPSOrderID=@PPSOrderID", clsParams, new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
                 clsParams.RemoveParam("PPSOrderID");
             }
@@ -610,14 +610,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // Per user, a ";"-separated list of processed manufacturing positions is kept in
             // tsUserPreferences, updated when present and inserted otherwise.
             string sPPSPosIDs = DataMethods.gsGetDBValuePQ(oclientInfo, "PrefValue", "tsUserPreferences",
-                                            "UserName=@UserName AND Preference='TempCreatedPPSPosForExternal'", clsParams, "", wfEnumDataSources.wfDataSourceUseModified);
+                                            "UserName=@UserName AND Preference='TempCreatedPPSPosForExternal'", clsParams, "", wfEnumDataSources.wfDataSourceClient);
             if (!string.IsNullOrEmpty(sPPSPosIDs))
                 sPPSPosIDs += ";";
 
             sPPSPosIDs += oPPSOrderPos.oMember.get_sProp("PPSOrderPosID", "");
 
             if (DataMethods.gbDBExistsPQ(oclientInfo, "PrefValue", "tsUserPreferences",
-                                            "UserName=@UserName AND Preference='TempCreatedPPSPosForExternal'", clsParams, wfEnumDataSources.wfDataSourceUseModified))
+                                            "UserName=@UserName AND Preference='TempCreatedPPSPosForExternal'", clsParams, wfEnumDataSources.wfDataSourceClient))
                 DataMethods2.glDBUpdatePQ(oclientInfo, "tsUserPreferences", "PrefValue=" + DataTools.gsStr2Sql(sPPSPosIDs),
                     "Preference='TempCreatedPPSPosForExternal' AND UserName=@UserName", clsParams);
             else

@@ -4,7 +4,7 @@ using System.Linq;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.TalsaLor.CRM.Devices;
 
 namespace dorrador.TalsaLor.PPS.PPSOrders
@@ -33,7 +33,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             {
                 String sSQL;
                 bool bProductVariant = DataMethods.gbDBExists(oClientInfo, "DimensionID", "tdProductDimensions",
-                                                                "ProductID=" + lPPSOrderAddPosProductID.ToString(), wfEnumDataSources.ConnectionDefault);
+                                                                "ProductID=" + lPPSOrderAddPosProductID.ToString(), wfEnumDataSources.wfDataSourceDefault);
 
                 // A product with dimensions must name a variant or a serial number. Without one,
                 // the row could not be told apart from the same product's other variants.
@@ -53,11 +53,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 sSQLWhere = StringFunctions.Replace(sSQLWhere, "$8$", lPPSOrderRemovePosVariantID, true);
                 sSQLWhere = StringFunctions.Replace(sSQLWhere, "$9$", lPPSOrderRemovePosIdentGroup, true);
 
-                if (DataMethods.gbDBExists(oClientInfo, "PPSOrderID", "tdPPSOrderFollowUpAssignments", sSQLWhere, wfEnumDataSources.ConnectionDefault))
+                if (DataMethods.gbDBExists(oClientInfo, "PPSOrderID", "tdPPSOrderFollowUpAssignments", sSQLWhere, wfEnumDataSources.wfDataSourceDefault))
                 {
                     DataMethods2.glDBUpdate(oClientInfo, "tdPPSOrderFollowUpAssignments", "QuantityRemove=" + DataTypeFunctions.Str(cQuantityRemove), sSQLWhere);
                     int DeviceAssignmentID = DataMethods.glGetDBValue(oClientInfo, "DevicePartAssignmentID", "tdPPSOrderFollowUpAssignments",
-                                                                        sSQLWhere, 0, wfEnumDataSources.ConnectionDefault);
+                                                                        sSQLWhere, 0, wfEnumDataSources.wfDataSourceDefault);
                     // The device part's quantity is only updated for positive quantities. A zero
                     // quantity instead deletes the part through the cleanup at the end.
                     if (DeviceAssignmentID > 0 & cQuantityRemove > 0)
@@ -85,11 +85,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     if (lPPSOrderAddPosIdentGroup > 0)
                     {
                         int lStructureDimensionID = DataMethods.glGetDBValue(oClientInfo, "d.DimensionID", "tdProductDimensions pd INNER JOIN tdDimensions d on pd.DimensionID=d.DimensionID", "Productid=" +
-                            lPPSOrderAddPosProductID.ToString() + " And IsDevice=-1", 0, wfEnumDataSources.ConnectionDefault);
+                            lPPSOrderAddPosProductID.ToString() + " And IsDevice=-1", 0, wfEnumDataSources.wfDataSourceDefault);
                         if (lStructureDimensionID > 0)
                         {
                             String sStructureSN = DataMethods.gsGetDBValue(oClientInfo, "SerialNumber", "tdSerialNumbers", "IdentGroup=" + lPPSOrderAddPosIdentGroup +
-                                    " AND ProductID=" + lPPSOrderAddPosProductID + " AND VariantID=" + lPPSOrderAddPosVariantID + " AND DimensionID=" + lStructureDimensionID, "", wfEnumDataSources.ConnectionDefault);
+                                    " AND ProductID=" + lPPSOrderAddPosProductID + " AND VariantID=" + lPPSOrderAddPosVariantID + " AND DimensionID=" + lStructureDimensionID, "", wfEnumDataSources.wfDataSourceDefault);
                             if (!String.IsNullOrEmpty(sStructureSN))
                             {
                                 //Create Device
@@ -231,7 +231,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     ", sn.SerialNumber,pv.VariantDesc";
                 //Dispositionsdaten lesen
                 Recordset rstHave = DataMethods.grsGetDBRecordset(oClientInfo, SQLSelect,
-                                        SQLFrom, SQLWhere, "", SQLOrderBy, wfEnumDataSources.ConnectionDefault);
+                                        SQLFrom, SQLWhere, "", SQLOrderBy, wfEnumDataSources.wfDataSourceDefault);
 
                 SQLSelect = "js.PPSJournalStockPosID,js.Quantity,js.ProductID,pop.BaseComponentQuantity";
                 SQLFrom = "tdPPSJournalStocks js INNER JOIN tdPPSOrderPositions pop on js.PPSOrderPosID=pop.PPSOrderPosID ";
@@ -239,7 +239,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 SQLOrderBy = "js.PPSJournalStockPosID";
 
                 Recordset rstShould = DataMethods.grsGetDBRecordset(oClientInfo, SQLSelect, SQLFrom,
-                        SQLWhere, "", SQLOrderBy, wfEnumDataSources.ConnectionDefault);
+                        SQLWhere, "", SQLOrderBy, wfEnumDataSources.wfDataSourceDefault);
 
                 while (!rstShould.EOF)
                 {
@@ -249,7 +249,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         "tdProductDimensions pd " + StringFunctions.vbCrLf() +
                         " INNER JOIN tdDimensions d on pd.DimensionID = d.DimensionID " + StringFunctions.vbCrLf() , 
                         "pd.ProductID = " + rstShould["ProductID"].lValue + " AND d.DimensionType = 3", "", "OrderIndex",
-                        wfEnumDataSources.ConnectionDefault);
+                        wfEnumDataSources.wfDataSourceDefault);
 
                     int lStructureDimID = 0;
 
@@ -279,7 +279,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     ", sn.SerialNumber,pv.VariantDesc";
 
                     Recordset rstShouldVariant = DataMethods.grsGetDBRecordset(oClientInfo, SQLSelect, SQLFrom,
-                        SQLWhere, "", SQLOrderBy, wfEnumDataSources.ConnectionDefault);
+                        SQLWhere, "", SQLOrderBy, wfEnumDataSources.wfDataSourceDefault);
 
                     if (!rstShouldVariant.EOF)
                     {
@@ -305,7 +305,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                 Decimal cHaveDurchlaufMenge = DataMethods.gcGetDBValue(oClientInfo, "SUM(QuantityRemove)", "tdPPSOrderFollowUpAssignments",
                                                     "PPSOrderID = " + lPPSOrderID + " AND PPSOrderAddPosProductID = " + rstStructureDimensions["ProductID"].lValue + " AND PPSOrderAddPosVariantID = " + rstStructureDimensions["VariantID"].lValue +
                                                     " AND PPSOrderAddPosIdentGroup = " + rstStructureDimensions["IdentGroup"].lValue + " AND PPSOrderRemovePosID = " + rstShould["PPSJournalStockPosID"].lValue +
-                                                    " AND FixDate IS NOT NULL ", 0, wfEnumDataSources.ConnectionDefault);
+                                                    " AND FixDate IS NOT NULL ", 0, wfEnumDataSources.wfDataSourceDefault);
                                 // Fixed assignments already use up part of both this position and
                                 // this item's demand. They are subtracted here, and only in the
                                 // in-memory recordset, so the automatic run does not assign that
@@ -324,7 +324,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                     "PPSOrderID = " + lPPSOrderID + " AND PPSOrderAddPosProductID = " + rstStructureDimensions["ProductID"].lValue + " AND PPSOrderAddPosVariantID = " + rstStructureDimensions["VariantID"].lValue +
                                                     " AND PPSOrderAddPosIdentGroup = " + rstStructureDimensions["IdentGroup"].lValue + " AND PPSOrderRemovePosID = " + rstShouldVariant["PPSJournalStockPosID"].lValue +
                                                     " AND PPSOrderRemovePosProductID = " + rstShouldVariant["ProductID"].lValue + " AND PPSOrderRemovePosVariantID = " + rstShouldVariant["VariantID"].lValue + " AND PPSOrderRemovePosIdentGroup = " + rstShouldVariant["IdentGroup"].lValue +
-                                                    " AND FixDate IS NOT NULL ", 0, wfEnumDataSources.ConnectionDefault);
+                                                    " AND FixDate IS NOT NULL ", 0, wfEnumDataSources.wfDataSourceDefault);
                                     // Fixed quantity already taken from this exact variant and
                                     // ident group is removed from what the variant can still give.
                                     if (cHaveDurchlaufMenge > 0)
@@ -416,7 +416,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             string SQLFrom = "";
 
             //Prüfung bei vorkommissionierung - hier können Differenzen zur Originalmenge auftreten - Lot/SN zur Prüfung gegen die BDE-Erfassung
-            int lSession = DataMethods.glGetDBValue(oClientInfo, "StockSessionID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID, 0, wfEnumDataSources.ConnectionDefault);
+            int lSession = DataMethods.glGetDBValue(oClientInfo, "StockSessionID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID, 0, wfEnumDataSources.wfDataSourceDefault);
             if (lSession > 0)
             {
                 Recordset rstJournalLotNoVariants = DataMethods.grsGetDBRecordset(oClientInfo,
@@ -426,7 +426,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                      " LEFT JOIN tdStockJournalWarehouse sjw on sjm.JournalMainID = sjw.JournalMainID " + StringFunctions.vbCrLf() +
                      " LEFT JOIN tdStockJournalSerialNumbers sjsn on sjsn.JournalWarehouseID = sjw.JournalWarehouseID " + StringFunctions.vbCrLf(),
                     " SessionID = " + lSession + " AND ReferenceEntity = 'PPSOrders' AND ReferenceInfo = " + lPPSOrderID, "", "",
-                    wfEnumDataSources.ConnectionDefault);
+                    wfEnumDataSources.wfDataSourceDefault);
                 //prüfe nur wenn BDE-Erfassung vorhanden
                 if (rstJournalLotNoVariants.RecordCount > 0)
                 {
@@ -434,7 +434,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 " tdPPSOrders po " + StringFunctions.vbCrLf() +
                 " LEFT join tdPPSOrderVariants pov on po.PPSOrderID = pov.PPSOrderID " + StringFunctions.vbCrLf() +
                 " LEFT join tdPPSOrderSerialNumbers posn on posn.PPSOrderVariantID = pov.PPSOrderVariantID ",
-                "po.PPSOrderID=" + lPPSOrderID, "", "", wfEnumDataSources.ConnectionDefault);
+                "po.PPSOrderID=" + lPPSOrderID, "", "", wfEnumDataSources.wfDataSourceDefault);
                     HashSet<String> hsVarIDs = new HashSet<String>();
                     while (!rstPPSOrderVariants.EOF)
                     {
@@ -470,7 +470,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                             SQLFrom,
                             "pjs.PPSOrderID = " + lPPSOrderID,
                             "pjs.PPSOrderID,pjs.ProductID,pjsv.VariantID HAVING SUM(isNull(fua.QuantityRemove, 0)) <> MAX(pjsv.Quantity)",
-                            "", wfEnumDataSources.ConnectionDefault);
+                            "", wfEnumDataSources.wfDataSourceDefault);
             //letzter Datensatz false, wenn Datensätze existieren nicht alles zugeordnet
             if (rst.EOF)
             {

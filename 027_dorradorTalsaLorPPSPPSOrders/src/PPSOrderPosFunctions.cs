@@ -298,7 +298,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // Document references are removed only when a reference type for
                 // 'PPSOrderPositions' exists. Otherwise the type ID is 0 and this step is skipped.
                 int typeId = DataMethods.glGetDBValue(oClientinfo, "TypeID", "tsDocumentReferenceTypes", "EntityName='PPSOrderPositions'"
-                    , 0, PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                    , 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if(typeId > 0)
                     DataMethods2.glDBDelete(oClientinfo, "tdDocumentReferences", "TypeID=" + typeId + " AND ReferenceID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString());
 
@@ -449,7 +449,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // inserting at 2 moves siblings 2 and 3 to 3 and 4.
                 if (lPosIndex == 0)
                     lPosIndex = DataMethods.glGetDBValue(oClientinfo, "max(PosIndex)", "tdPPSOrderPositions", 
-                        "ParentPosID=" + lParentPosID.ToString() + " AND PPSOrderID=" + lPPSOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDSfrstCachedAccess) + 1;
+                        "ParentPosID=" + lParentPosID.ToString() + " AND PPSOrderID=" + lPPSOrderID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache) + 1;
                 else
                     DataMethods2.glDBUpdate(oClientinfo, "tdPPSOrderPositions", "PosIndex=PosIndex+1", "ParentPosID=" + lParentPosID.ToString() + " AND PPSOrderID=" + lPPSOrderID.ToString() + " AND PosIndex >= " + lPosIndex.ToString());
 
@@ -459,7 +459,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 {
                     case 1: // Baugruppe
                         rsComponent = DataMethods.grsGetDBRecordset(oClientinfo, 
-                            "*", "tdComponents", "ProductID=" + lReferenceKeyID.ToString() + " AND Status=1", "", "", PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                            "*", "tdComponents", "ProductID=" + lReferenceKeyID.ToString() + " AND Status=1", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (rsComponent.EOF)
                         {
                             oClientinfo.oErrors.bAdd(Dictionary.gsTranslate(oClientinfo, "Es konnte keine freigegebene Stücklistenversion gefunden werden"));
@@ -489,7 +489,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         break;
                     case 2: // Artikel
                         rsComponent = DataMethods.grsGetDBRecordset(oClientinfo, 
-                            "*", "tdProducts", "ProductID=" + lReferenceKeyID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                            "*", "tdProducts", "ProductID=" + lReferenceKeyID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (rsComponent.EOF) 
                         {
                             oClientinfo.oErrors.bAdd(Dictionary.gsTranslate(oClientinfo, "Fehler beim Einfügen einer neuen Position - Artikel nicht vorhanden:") + lReferenceKeyID.ToString());
@@ -665,7 +665,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (lPosIndex == 0)
                     lPosIndex = DataMethods.glGetDBValue(oClientinfo, "max(PosIndex)", "tdPPSOrderPositions",
                         "ParentPosID=" + lParentPosID.ToString() + " AND PPSOrderID=" + lPPSOrderID.ToString(), 0,
-                        PublicEnums.wfEnumDataSources.wfDSfrstCachedAccess) + 1;
+                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache) + 1;
                 else
                     DataMethods2.glDBUpdate(oClientinfo, "tdPPSOrderPositions", "PosIndex=PosIndex+1", 
                         "ParentPosID=" + lParentPosID.ToString() + " AND PPSOrderID=" + lPPSOrderID.ToString() + " AND PosIndex >= " + lPosIndex.ToString());
@@ -683,7 +683,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 {
                     case 1: // Baugruppe
                         rsComponent = DataMethods.grsGetDBRecordset(oClientinfo,
-                            "*", "tdComponents", "ProductID=" + lReferenceKeyID.ToString() + " AND Status=1", "", "", PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                            "*", "tdComponents", "ProductID=" + lReferenceKeyID.ToString() + " AND Status=1", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (rsComponent.EOF)
                         {
                             oClientinfo.oErrors.bAdd(Dictionary.gsTranslate(oClientinfo, "Es konnte keine freigegebene Stücklistenversion gefunden werden"));
@@ -837,7 +837,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     case 2: // Artikel
                         int lProductId = lReferenceKeyID;
                         rsComponent = DataMethods.grsGetDBRecordset(oClientinfo, 
-                            "*", "tdProducts", "ProductID=" + lProductId.ToString() + "", "", "", PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                            "*", "tdProducts", "ProductID=" + lProductId.ToString() + "", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (rsComponent.EOF) 
                         {
                             oClientinfo.oErrors.bAdd(Dictionary.gsTranslate(oClientinfo, "Fehler beim Einfügen einer neuen Position - Artikel nicht vorhanden:") + lReferenceKeyID.ToString());
@@ -1138,10 +1138,10 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 rsSource = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdComponentPos",
                     "ComponentID=" + lComponentID.ToString() + " and ParentID=" + oParentMember.get_lProp("ComponentPosID", 0).ToString(), "", "PosIndex",
-                    PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The condition 1=2 returns no rows. The recordset is only used for the column
                 // list of tdPPSOrderPositions that drives the field copy at line 1047.
-                rsNewPositions = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSOrderPositions", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                rsNewPositions = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSOrderPositions", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 
                 // Cache füllen
                 if (!oclientinfo.oSessionCache.gbExistsValue("PPSOrders", "Integer", "PPSVariantMatching_" + lPPSOrderID.ToString()))
@@ -1149,7 +1149,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 bool bRefVariant = oclientinfo.oSessionCache.glGetValue("PPSOrders", "Integer", "PPSVariantMatching_" + lPPSOrderID.ToString()) != 0;
 
                 int lRefAttrEntity = DataMethods.glGetDBValue(oclientinfo, "TypeID", "tsDocumentReferenceTypes", "EntityName='PPSOrderPositions'"
-                    , 0, PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                    , 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 while (!rsSource.EOF)
                 {
@@ -1227,7 +1227,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         if (oclientinfo.oSessionCache.glGetValue("PPSOrderPosFunctions", "Boolean", "RoundParent", 0) != 0)
                             oNewOrderPos.oMember.set_Prop("BaseComponentQuantity",
                                 DataTypeFunctions.gcRound(cBaseComponentQuantity * rsSource.get_Fields("Quantity").cValue,
-                                4, DataTypeFunctions.wfEnumRoundMode.wfPROMathematical));
+                                4, DataTypeFunctions.wfEnumRoundMode.wfRoundMathematical));
                         else
                             oNewOrderPos.oMember.set_Prop("BaseComponentQuantity",
                                 cBaseComponentQuantity * rsSource.get_Fields("Quantity").cValue);
@@ -1677,7 +1677,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 else
                     oPosisions = oBasePPSOrderPos.oPositions;
 
-                rsNewPositions = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSOrderPositions", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDSfrstFastRecordset);
+                rsNewPositions = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSOrderPositions", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 foreach (PPSOrderPos oPos in oPosisions)
                 {
                     oNewOrderPos = new PPSOrderPos();

@@ -328,7 +328,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				// Keeps the unscaled change. cStateQuantityChange is recomputed per position from
 				// it, and children receive it unscaled.
 				cTempStateQuantityChange = cStateQuantityChange;
-				rsState = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateTypes", "PPSStateTypeID="+lStateTypeID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				rsState = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateTypes", "PPSStateTypeID="+lStateTypeID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (rsState.EOF)
 				{
 					oclientinfo.oErrors.bAdd(Main.Dictionary.gsTranslate(oclientinfo, "StatusTyp existiert nicht:")+lStateTypeID.ToString());
@@ -377,7 +377,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 						// Rounding uses the decimals of the position (BaseDecimals), so for
 						// example 2.345 with 2 decimals becomes 2.35.
-						if (PPSOrderFunctions.glGetPPSProperty(oclientinfo, "RoundPosStateQuantity", 0, oPPSOrder.oMember.get_lProp("PPSOrderConfigID",0)) != 0) cStateQuantityChange = DataTypeFunctions.gcRound(cStateQuantityChange, oPPSOrderPos.oMember.get_lProp("BaseDecimals",0), DataTypeFunctions.wfEnumRoundMode.wfRound);
+						if (PPSOrderFunctions.glGetPPSProperty(oclientinfo, "RoundPosStateQuantity", 0, oPPSOrder.oMember.get_lProp("PPSOrderConfigID",0)) != 0) cStateQuantityChange = DataTypeFunctions.gcRound(cStateQuantityChange, oPPSOrderPos.oMember.get_lProp("BaseDecimals",0), DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 						// The start value is the current value of the highest state this type
 						// sets. With bUntilMailPosState, states 4 and 5 are ignored.
 						if (rsState["SetState1"].lValue != 0) cNewQuantity = oPPSOrderPos.oStates.get_cProp("State1", 0M);
@@ -500,7 +500,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 										// Closed sub-orders are not changed when a quantity goes
 										// up. The reduce branches below pass the change on without
 										// this lookup.
-										bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+										bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 										if (lSubPPSOrderID != 0 && bIsClosed == false)
 										{
 											decimal cScrapFactor = PPSOrderFunctions.gcGetOrderScrapFactor(oclientinfo, lSubPPSOrderID);
@@ -566,7 +566,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                         sFilter = "PPSOrderID=@PPSOrderID";
 										QueryParams oSubOrderJournalPosStateParams = new QueryParams();
 										oSubOrderJournalPosStateParams.AddParam("PPSOrderID", lSubPPSOrderID);
-										bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+										bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 										if (lSubPPSOrderID != 0 && bIsClosed == false)
 										{
 											decimal cScrapFactor = PPSOrderFunctions.gcGetOrderScrapFactor(oclientinfo, lSubPPSOrderID);
@@ -631,7 +631,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 										QueryParams oSubOrderJournalPosStateParams = new QueryParams();
 										oSubOrderJournalPosStateParams.AddParam("PPSOrderID", lSubPPSOrderID);
-										bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+										bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 										if (lSubPPSOrderID != 0 && bIsClosed == false)
 										{
 											decimal cScrapFactor = PPSOrderFunctions.gcGetOrderScrapFactor(oclientinfo, lSubPPSOrderID);
@@ -695,7 +695,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 											sFilter = "PPSOrderID=@PPSOrderID";
 											QueryParams oSubOrderJournalPosStateParams = new QueryParams();
 											oSubOrderJournalPosStateParams.AddParam("PPSOrderID", lSubPPSOrderID);
-											bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+											bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 											if (lSubPPSOrderID != 0 && bIsClosed == false)
 											{
 												decimal cScrapFactor = PPSOrderFunctions.gcGetOrderScrapFactor(oclientinfo, lSubPPSOrderID);
@@ -754,7 +754,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 											QueryParams oSubOrderJournalPosStateParams = new QueryParams();
 											oSubOrderJournalPosStateParams.AddParam("PPSOrderID", lSubPPSOrderID);
-											bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+											bool bIsClosed = DataMethods.gbGetDBValuePQ(oclientinfo ,"IsClosed", "tdPPSOrders", sFilter, oSubOrderJournalPosStateParams , false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 											if (lSubPPSOrderID != 0 && bIsClosed == false)
 											{
@@ -806,10 +806,10 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						// A nonzero value on the component wins and is stored off by one, so 1
 						// means 0, and so on. A zero on the component falls back to the order
 						// config property.
-						int lOverQuantityComplete = DataMethods.glGetDBValue(oclientinfo, "OverQuantityComplete", "tdComponents", "ComponentID="+oPPSOrder.oMember.get_lProp("ComponentID", 0), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+						int lOverQuantityComplete = DataMethods.glGetDBValue(oclientinfo, "OverQuantityComplete", "tdComponents", "ComponentID="+oPPSOrder.oMember.get_lProp("ComponentID", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lOverQuantityComplete == 0) lOverQuantityComplete = PPSOrderFunctions.glGetPPSProperty(oclientinfo, "OverQuantityComplete", oPPSOrder.oMember.get_sProp("PPSOrderConfigID", "")); else lOverQuantityComplete -= 1;
 						//Fehler werfen, wenn Auftrag in Bearbeitung gesetzt wird, aber der Auftrag nicht zurückgemeldet wurde
-						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State5", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) == 0)
+						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State5", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) == 0)
 						{
 							sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $1$ kann nicht durchgeführt werden, da die Position nicht 'Rückgemeldet' ist.");
 							sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oMember.get_sProp("PosNumber", ""), true);
@@ -818,7 +818,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 							return false;
 						}
 						//Fehler werfen, wenn Auftrag rückgemeldet wird, aber der Auftrag nicht freigegeben wurde
-						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) == 0)
+						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) == 0)
 						{
 							sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $1$ kann nicht durchgeführt werden, da die Position nicht 'Freigegeben' ist.");
 							sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oMember.get_sProp("PosNumber", ""), true);
@@ -827,7 +827,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 							return false;
 						}
 						//Fehler werfen, wenn Auftrag freigegeben wird, aber der Auftrag noch nicht eingeplant wurde
-						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) == 0)
+						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) == 0)
 						{
 							sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $1$ kann nicht durchgeführt werden, da die Position nicht 'Eingeplant' ist.");
 							sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oMember.get_sProp("PosNumber", ""), true);
@@ -837,7 +837,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						}
 
 						//Fehler werfen, wenn Auftrag eingeplant wird, aber der Auftrag noch nicht erfasst wurde
-						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State1", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) == 0)
+						if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > 0 && DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State1", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) == 0)
 						{
 							sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $1$ kann nicht durchgeführt werden, da die Position nicht 'Erfasst' ist.");
 							sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oMember.get_sProp("PosNumber", ""), true);
@@ -849,7 +849,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						//Fehler werfen, wenn bei einer Rückgemeldeten Position die Fertigmeldungsmenge größer ist als die Bestätigte Menge
 						if (lOverQuantityComplete != 1)
 						{
-							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State5", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound))
+							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State5", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial))
 							{
 								sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $3$ kann nicht durchgeführt werden, da die Menge 'Fertiggemeldet' $1$ größer als die Menge 'Rückgemeldet' $2$ ist.");
 								sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oStates.get_sProp("State5", ""), true);
@@ -860,7 +860,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 								return false;
 							}
 							//Fehler werfen, wenn bei einer Feigegebenen Position die Rückmeldemenge größer ist als die Freigegebene Menge
-							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound))
+							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State4", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial))
 							{
 								sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $3$ kann nicht durchgeführt werden, da die Menge 'Rückgemeldet' $1$ größer als die Menge 'Freigegeben' $2$ ist.");
 								sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oStates.get_sProp("State4", ""), true);
@@ -871,7 +871,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 								return false;
 							}
 							//Fehler werfen, wenn bei einer Eingeplannten Position die Feigegebene Menge größer ist als die Eingeplannte Menge
-							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound))
+							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State3", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial))
 							{
 								sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $3$ kann nicht durchgeführt werden, da die Menge 'Freigegeben' $1$ größer als die Menge 'Eingeplant' $2$ ist.");
 								sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oStates.get_sProp("State3", ""), true);
@@ -882,7 +882,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 								return false;
 							}
 							//Fehler werfen, wenn bei einer Erfassten Position die Eingänografte Position größer ist als die Erfasste Menge
-							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State1", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRound))
+							if (DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State2", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) > DataTypeFunctions.gcRound(oPPSOrderPos.oStates.get_cProp("State1", 0M), 4, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial))
 							{
 								sDetails = Dictionary.gsTranslate(oclientinfo, "Die Statusänderung für Position $3$ kann nicht durchgeführt werden, da die Menge 'Eingeplant' $1$ größer als die Menge 'Erfasst' $2$ ist.");
 								sDetails = StringFunctions.Replace(sDetails, "$1$", oPPSOrderPos.oStates.get_sProp("State2", ""), true);
@@ -983,7 +983,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			try
 			{
 				oclientinfo.oDataConn.gbBeginTrans(oclientinfo);
-				Recordset rsState = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateTypes", "PPSStateTypeID="+lStateTypeID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				Recordset rsState = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateTypes", "PPSStateTypeID="+lStateTypeID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (rsState.EOF)
 				{
 					oclientinfo.oErrors.bAdd(Main.Dictionary.gsTranslate(oclientinfo, "StatusTyp existiert nicht:")+lStateTypeID.ToString());
@@ -1164,7 +1164,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (!PPSOrderProductPlannungFunctions.gbOrderPosChangeProductPlanning(oclientinfo, oPPSOrderPos, -1 * oPPSOrderPos.oStates.get_cProp("State2", 0M), true)) return false;
                 if (!PPSOrderProductPlannungFunctions.gbOrderPosChangeProductPlanning(oclientinfo, oPPSOrderPos, -1 * oPPSOrderPos.oStates.get_cProp("State1", 0M), false)) return false;
                 int lSetAllocationToEnd;
-                int lFormID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                int lFormID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 lSetAllocationToEnd = PPSOrderFunctions.glGetPPSProperty(oclientinfo, "SetAllocationToEnd", DataTypeFunctions.gsCStr(lFormID));
 				if (lSetAllocationToEnd == -1)
 				{
@@ -1242,7 +1242,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 }
                 QueryParams oParams = new QueryParams();
                 oParams.AddParam("@lPPSOrderPosID", lPPSOrderPosID);
-                bool bExists = DataMethods.gbDBExistsPQ(oclientinfo, "PPSOrderPosID", "tdPPSOrderPosStates", "PPSOrderPosID=@lPPSOrderPosID", oParams,PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                bool bExists = DataMethods.gbDBExistsPQ(oclientinfo, "PPSOrderPosID", "tdPPSOrderPosStates", "PPSOrderPosID=@lPPSOrderPosID", oParams,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (bExists)
 				{
                     string sSetValue = sStateField + " = @cQuantity";
@@ -1276,7 +1276,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (sStateField != "StatePrint")
                 {
                     int iJournalID;
-                    int lPPSOrderID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderID", "tdPPSOrderPositions", "PPSOrderPosID=" + lPPSOrderPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    int lPPSOrderID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderID", "tdPPSOrderPositions", "PPSOrderPosID=" + lPPSOrderPosID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // One journal ID is kept per order in the session cache under
                     // "CurrentJournal_" + order ID. All state changes to that order within the
                     // session land in the same journal until that cache entry is removed.
@@ -1290,7 +1290,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 					// A position that already has a row in the current journal gets that field
 					// overwritten with the latest difference, not added to it. Two changes 10→15
 					// and then 15→18 in one journal leave 3 in that field, not 8.
-					int iJournalPosID = DataMethods.glGetDBValue(oclientinfo, "PPSJournalPosID", "tdPPSJournalOrderPosStates", "PPSJournalID=" + iJournalID.ToString() + " and PPSOrderPosID=" + lPPSOrderPosID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+					int iJournalPosID = DataMethods.glGetDBValue(oclientinfo, "PPSJournalPosID", "tdPPSJournalOrderPosStates", "PPSJournalID=" + iJournalID.ToString() + " and PPSOrderPosID=" + lPPSOrderPosID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (iJournalPosID != 0)
 					{
                         string sSetValue = sStateField + " = @cQuantity";
@@ -1345,7 +1345,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				// An unchanged quantity triggers no action at all.
 				if (cQuantity == cCurrentQuantity) return true;
-				Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateActions", "StateID="+DataTypeFunctions.glCInt(sStateID).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateActions", "StateID="+DataTypeFunctions.glCInt(sStateID).ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (rsStateAction["ChangePlanningNotConfirmedPos"].lValue != 0)
 				{
 					//Planungsmenge nicht zugesagt reduzieren
@@ -1359,7 +1359,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 							// A missing delivery date is taken from the sales order position of
 							// the main order, or of this order when it has no main order. If none
 							// is found, the current time is used.
-							oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValuePQ(oclientinfo, "DeliveryDate", "tdSalesOrderPos sop INNER JOIN tdPPSOrders po ON sop.OrderPosID=po.SalesOrderPosID", "(CASE WHEN MainPPSOrderID=0 THEN PPSOrderID ELSE MainPPSOrderID END) = @PPSOrderID", oQueryParams, DateTime.MinValue, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+							oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValuePQ(oclientinfo, "DeliveryDate", "tdSalesOrderPos sop INNER JOIN tdPPSOrders po ON sop.OrderPosID=po.SalesOrderPosID", "(CASE WHEN MainPPSOrderID=0 THEN PPSOrderID ELSE MainPPSOrderID END) = @PPSOrderID", oQueryParams, DateTime.MinValue, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 							if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate" ,DateTime.Now);
 							bIsSetDeliveryDateToday = true;
 						}
@@ -1377,7 +1377,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				}
 				if (rsStateAction["ChangeProductPlanningPos"].lValue != 0)
 				{
-					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" And PPSOrderID="+oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString()+" and PPSOrderPosID="+oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" And PPSOrderID="+oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString()+" and PPSOrderPosID="+oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DateTime.Today);
 					//Produkte / Bauteile Planung gemäß der neuen Menge anpassen (Erhöhen)
 					if (oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeComponent || oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeProduct)
@@ -1442,7 +1442,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // both in memory and in the table.
                 if (DataTypeFunctions.glCInt(sStateID) == 4)
                 {
-					int lFormID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID="+oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+					int lFormID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID="+oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					int lSetAllocationToEnd_Confirm;
 					lSetAllocationToEnd_Confirm = PPSOrderFunctions.glGetPPSProperty(oclientinfo, "SetAllocationToEnd_Confirm", 0, lFormID);
 					if (lSetAllocationToEnd_Confirm == -1)
@@ -1467,7 +1467,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
         {
             try
             {
-                Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateActions", "StateID=" + lStateID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateActions", "StateID=" + lStateID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 string sFilter;
                 switch (lStateID)
                 {
@@ -1495,7 +1495,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 }
 
                 sFilter = DataTools.gsClauseAnd(sFilter, "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString());
-                Recordset rsStatePreAction = DataMethods.grsGetDBRecordset(oclientinfo, "SUM(State1) as State1,SUM(State2) as State2,SUM(State3) as State3,SUM(State4) as State4,SUM(State5) as State5", "tdPPSJournalOrderPosStates", sFilter, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                Recordset rsStatePreAction = DataMethods.grsGetDBRecordset(oclientinfo, "SUM(State1) as State1,SUM(State2) as State2,SUM(State3) as State3,SUM(State4) as State4,SUM(State5) as State5", "tdPPSJournalOrderPosStates", sFilter, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				decimal cNewQuantity;
 				decimal cCurrentQuantity;
@@ -1512,7 +1512,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         // states are looked at here.
                         if (sStateField != lStateID)
                         {
-                            cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(State" + sStateField.ToString() + ")", "tdPPSJournalOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                            cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(State" + sStateField.ToString() + ")", "tdPPSJournalOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							// Takes back only if the combined booking holds a positive amount of
 							// that state and the journal total for that state is above
 							// PosQuantity.
@@ -1548,15 +1548,15 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 //Natachfolgenden Status herrechnen
                 if (lStateID - 1 > 0)
                 {
-                    cAbsQuantityChange = DataMethods.gcGetDBValue(oclientinfo, "State" + DataTypeFunctions.gsCStr(lStateID - 1), "tdPPSOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
-                    if (cAbsQuantityChange <= 0) cAbsQuantityChange = DataMethods.gcGetDBValue(oclientinfo, "State" + DataTypeFunctions.gsCStr(lStateID - 2), "tdPPSOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    cAbsQuantityChange = DataMethods.gcGetDBValue(oclientinfo, "State" + DataTypeFunctions.gsCStr(lStateID - 1), "tdPPSOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (cAbsQuantityChange <= 0) cAbsQuantityChange = DataMethods.gcGetDBValue(oclientinfo, "State" + DataTypeFunctions.gsCStr(lStateID - 2), "tdPPSOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
-                else cAbsQuantityChange = DataMethods.gcGetDBValue(oclientinfo, "State1", "tdPPSOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                else cAbsQuantityChange = DataMethods.gcGetDBValue(oclientinfo, "State1", "tdPPSOrderPosStates", "PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 #region Reset Action
                 //ChangePlanningNotConfirmedPos
                 if (rsStateAction["ChangePlanningNotConfirmedPos"].lValue != 0)
                 {
-                    int lFormID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    int lFormID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (PPSOrderFunctions.glGetPPSProperty(oclientinfo, "UsePlanningNotConfirmed", 0, lFormID) == -1)
                     {
 						//Produkte / Bauteile Planung gemäß der neuen Menge anpassen (Erhöhen)
@@ -1569,13 +1569,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						}
 						else if (rsStateAction["ChangePlanningNotConfirmedPos"].lValue < 0)
 						{
-							if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate", DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser) + " And PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString() + " and PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+							if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate", DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser) + " And PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString() + " and PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 							if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate", DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DateTime.Today);
 							if (oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeComponent || oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeProduct)
 							{
 								// Only unconfirmed planning of type 6 for this order and position
 								// is subtracted, so confirmed planning is kept.
-								cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(Quantity)", "tdProductPlanning", "PlanningType=6 AND MainPosID=" + oPPSOrder.lPPSOrderID.ToString() + " AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString() + " AND IsConfirmed=0", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+								cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(Quantity)", "tdProductPlanning", "PlanningType=6 AND MainPosID=" + oPPSOrder.lPPSOrderID.ToString() + " AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString() + " AND IsConfirmed=0", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 								if (!PPSOrderProductPlannungFunctions.gbOrderPosChangeProductPlanning(oclientinfo, oPPSOrderPos, cAbsQuantityChange - cStateSum, false)) return false;
 							}
 						}
@@ -1593,14 +1593,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				else if (rsStateAction["ChangeProductPlanningPos"].lValue < 0)
 				{
 					//Liefer Termin
-					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate", DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser) + " And PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString() + " and PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate", DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser) + " And PPSOrderID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString() + " and PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
 					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate", DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DateTime.Today);
 					//Produkte / Bauteile Planung gemäß der neuen Menge anpassen (Erhöhen)
 					if (oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeComponent || oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeProduct)
 					{
 						decimal cBaseQuantity = 0;
-						cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(Quantity)", "tdProductPlanning", "PlanningType=6 AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+						cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(Quantity)", "tdProductPlanning", "PlanningType=6 AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						// The planned sum is converted into the position unit before it is
 						// subtracted from the base quantity.
 						ProductUnits.ProductUnit.gbConvertToTargetUnit(oclientinfo, cStateSum, oPPSOrderPos.oMember.get_sProp("PosUnit",""), oPPSOrderPos.oMember.get_lProp("ReferenceKeyID",0), ref cBaseQuantity);
@@ -1647,10 +1647,10 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				// Positive when the state goes down. Example: current 10, new 6 gives 4.
 				decimal cAbsQuantityChange = cCurrentQuantity - cQuantity;
-				Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateActions", "StateID="+lStateID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+				Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo, "*", "tdPPSStateActions", "StateID="+lStateID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (rsStateAction["ChangeProductPlanningPos"].lValue != 0)
 				{
-					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" And PPSOrderID="+oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString()+" and PPSOrderPosID="+oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "EndDate", "tsTempPPSScheduling", "UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" And PPSOrderID="+oPPSOrderPos.oMember.get_lProp("PPSOrderID", 0).ToString()+" and PPSOrderPosID="+oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), System.DateTime.Today, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 					if (oPPSOrderPos.oMember.get_dtProp("DeliveryDate",DataTypeFunctions.dtNull) == DataTypeFunctions.dtNull) oPPSOrderPos.oMember.set_Prop("DeliveryDate", DateTime.Today);
 					//Produkte / Bauteile Planung gemäß der neuen Menge anpassen (Erhöhen)
 					if (oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeComponent || oPPSOrderPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.wfPPSOrderPosTypeProduct)
@@ -1673,7 +1673,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						// Walks the position's planning journal entries (State2 > 0) from newest
 						// to oldest. Each entry that fits fully into the remaining reduction is
 						// removed from the work plan.
-						rsSearchJournalStates = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSJournalOrderPosStates", "PPSOrderPosID="+oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString()+" and State2 > 0", "", "PPSJournalPosID desc", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+						rsSearchJournalStates = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSJournalOrderPosStates", "PPSOrderPosID="+oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString()+" and State2 > 0", "", "PPSJournalPosID desc", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						while (!(rsSearchJournalStates.EOF))
 						{
 							lSelectedJournalPosID = rsSearchJournalStates["PPSJournalPosID"].lValue;

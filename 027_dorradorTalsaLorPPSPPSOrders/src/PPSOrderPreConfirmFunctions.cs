@@ -80,7 +80,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     // Only direct sub-orders that have this MainPPSOrderID are cleared. Deeper
                     // levels are not followed.
                     Recordset ors = DataMethods.grsGetDBRecordset(oclientinfo, "PPSOrderID", "tdPPSOrders",
-                                      "MainPPSOrderID=" + lPPSOrderID, "", "", PublicEnums.wfEnumDataSources.DataSource_Online);
+                                      "MainPPSOrderID=" + lPPSOrderID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!ors.EOF)
                     {
                         if (!mbDeleteTimeEntries(oclientinfo, ors.get_Item("PPSOrderID").lValue)) return false;
@@ -145,7 +145,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 // After the times are saved, State4 of the order is set to -1, but only when it is
                 // currently 0. A state already set to another value is left untouched.
-                if (DataMethods.gbDBExists(oclientinfo, "State4", "tdPPSOrderStates", "State4=0 AND PPSOrderID=" + lPPSOrderID, PublicEnums.wfEnumDataSources.DataSource_Online))
+                if (DataMethods.gbDBExists(oclientinfo, "State4", "tdPPSOrderStates", "State4=0 AND PPSOrderID=" + lPPSOrderID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     DataMethods2.glDBUpdate(oclientinfo, "tdPPSOrderStates", "State4=-1", "PPSOrderID=" + lPPSOrderID);
 
                 return true;
@@ -307,9 +307,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 cCondition = cCondition + " and UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser);
 
                 // das ist die Tabelle mit den endgültigen Zeitdaten (Metadaten)
-                Recordset ors1 = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSPreConfirmTimes", "1=2", "", "", PublicEnums.wfEnumDataSources.DataSource_Online);
+                Recordset ors1 = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tdPPSPreConfirmTimes", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // hier sind/waren die temporären Daten
-                ors = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSPreConfirmTimes", cCondition, "", "", PublicEnums.wfEnumDataSources.DataSource_Online);
+                ors = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSPreConfirmTimes", cCondition, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!ors.EOF)
                 {
                     // kein Insert bei leerer Arbeitszeit!!!
@@ -433,7 +433,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                     // The order's configuration decides the time unit. An empty setting keeps each
                     // time's own unit.
-                    int lPPSOrderConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID,0, PublicEnums.wfEnumDataSources.DataSource_Online);
+                    int lPPSOrderConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID,0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     string sDefaultTimeUnit = PPSOrderFunctions.gsGetPPSProperty(oClientInfo, "DefaultWorkprocessTimeConfirmUnit", "",lPPSOrderConfigID);
 
                     foreach (PPSOrderPosTime oTime in oPos.oTimes)
@@ -441,7 +441,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         // A time without a resource takes the one from its work plan position.
                         // This change is only in memory and is not saved to the time itself.
                         if (oTime.oMember.get_lProp("ResourceID") == 0)
-                            oTime.oMember.set_Prop("ResourceID", DataMethods.glGetDBValue(oClientInfo, "ResourceID", "tdPPSOrderWorkplanPositions", "PPSOrderPosTimeID=" + oTime.oMember.get_lProp("PPSOrderPosTimeID"), 0, PublicEnums.wfEnumDataSources.DataSource_Online));
+                            oTime.oMember.set_Prop("ResourceID", DataMethods.glGetDBValue(oClientInfo, "ResourceID", "tdPPSOrderWorkplanPositions", "PPSOrderPosTimeID=" + oTime.oMember.get_lProp("PPSOrderPosTimeID"), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
                         if (!string.IsNullOrEmpty(sDefaultTimeUnit) && sDefaultTimeUnit != oTime.oMember.get_sProp("TimeUnit"))
                         {

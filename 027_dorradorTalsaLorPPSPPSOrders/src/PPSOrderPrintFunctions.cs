@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.TalsaLor.PPS.PPSOrderHistories;
 using dorrador.TalsaLor.PPS.PPSEnums;
 using dorrador.TalsaLor.Stock.StockVariants;

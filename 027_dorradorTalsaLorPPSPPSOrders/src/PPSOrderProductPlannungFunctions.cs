@@ -29,11 +29,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			int lReferenceKeyVariantID = oPPSOrderPos.oMember.get_lProp("ReferenceKeyVariantID", 0);
 			DateTime dtDeliveryDate = oPPSOrderPos.oMember.get_dtProp("DeliveryDate", new DateTime(0L));
 			string sErrorMessage;
-			bool bIsStockReturn = DataMethods.gbGetDBValue(oclientinfo, "IsStockReturn", "tdComponentPosExternalProductionTypes", String.Concat("ExternalProductionTypeID=", oPPSOrderPos.oMember.get_lProp("ExternalProduction", 0)), false, PublicEnums.wfEnumDataSources.DS_Online);
+			bool bIsStockReturn = DataMethods.gbGetDBValue(oclientinfo, "IsStockReturn", "tdComponentPosExternalProductionTypes", String.Concat("ExternalProductionTypeID=", oPPSOrderPos.oMember.get_lProp("ExternalProduction", 0)), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-			int lPPSOrderConfigID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, PublicEnums.wfEnumDataSources.DS_Online);
+			int lPPSOrderConfigID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// Dispositionseintrag Projekt holen
-			lProjectID = DataMethods.glGetDBValue(oclientinfo, "ProjectID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, PublicEnums.wfEnumDataSources.DS_Online);
+			lProjectID = DataMethods.glGetDBValue(oclientinfo, "ProjectID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// The config and project lookups above run before this check, so an order ID of 0
 			// costs two queries before the error is reported.
@@ -97,7 +97,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				return true;
 
 			decimal fixed_cQuantity;
-			string sPosUnit = DataMethods.gsGetDBValue(oclientinfo, "PosUnit", "tdPPSOrderPositions", String.Concat("PPSOrderPosID=", lPPSOrderPosID), "", PublicEnums.wfEnumDataSources.DS_Online);
+			string sPosUnit = DataMethods.gsGetDBValue(oclientinfo, "PosUnit", "tdPPSOrderPositions", String.Concat("PPSOrderPosID=", lPPSOrderPosID), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// The quantity is converted to the product's base unit when conversion succeeds.
 			// Otherwise it is kept in the position unit, which means rows for the same product can
@@ -115,7 +115,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				// Dispositionseintrag bereits vorhanden
 				sSQL = "OrderPosID=" + lPPSOrderPosID.ToString() + " and MainPosID=" + lOrderID.ToString() + " and PlanningType=6 and IsConfirmed = " + DataTypeFunctions.glCInt(bIsConfirmed);
-				lPlanningID = DataMethods.glGetDBValue(oclientinfo, "PlanningID", "tdProductPlanning", sSQL, 0, PublicEnums.wfEnumDataSources.DS_Online);
+				lPlanningID = DataMethods.glGetDBValue(oclientinfo, "PlanningID", "tdProductPlanning", sSQL, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lPlanningID == 0)
 				{
 					// neuer Dispositionseintrag
@@ -216,7 +216,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			}
 			// Skips planning for an order that is the sub-order of an external-production
 			// position. If IsInformation is not 0, the position does not suppress the entry.
-			int ExternalSubPosID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderPosID", "tdPPSOrderPositions inner join tdComponentPosExternalProductionTypes on tdComponentPosExternalProductionTypes.ExternalProductionTypeID = tdPPSOrderPositions.ExternalProduction", String.Concat("PPSSubOrderID=", lOrderID, " and IsExternalProduction = -1 and IsInformation=0"), 0, PublicEnums.wfEnumDataSources.DS_Online);
+			int ExternalSubPosID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderPosID", "tdPPSOrderPositions inner join tdComponentPosExternalProductionTypes on tdComponentPosExternalProductionTypes.ExternalProductionTypeID = tdPPSOrderPositions.ExternalProduction", String.Concat("PPSSubOrderID=", lOrderID, " and IsExternalProduction = -1 and IsInformation=0"), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (ExternalSubPosID != 0)
 			{
 				// wenn es sich bei dem Auftrag um einen Teilauftrag mit Fremdbearbeitung handelt, wird kein Eintrag für Artikel erzeugt
@@ -226,7 +226,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				// Dispositionseintrag bereits vorhanden
 				sSQL = "OrderPosID=" + lPPSOrderPosID + " and MainPosID=" + lOrderID + " and ProductID=" + lProductID + " and VariantID=" + lVariantID + " and PlanningType=6 and IsConfirmed = " + DataTypeFunctions.glCInt(bIsConfirmed);
-				lPlanningID = DataMethods.glGetDBValue(oclientinfo, "PlanningID", "tdProductPlanning", sSQL, 0, PublicEnums.wfEnumDataSources.DS_Online);
+				lPlanningID = DataMethods.glGetDBValue(oclientinfo, "PlanningID", "tdProductPlanning", sSQL, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lPlanningID == 0)
 				{
 					// A zero quantity creates no new row, but when a row already exists the update
@@ -381,7 +381,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						oPPSOrder.oMember.set_Prop("DeliveryDate", DateTime.Today);
 					break;
 				case 1:
-					int lProcurementTime = DataMethods.glGetDBValue(oClientInfo, "ProcurementTime", "tdProducts", String.Concat("ProductID=", oPPSOrder.oMember.get_lProp("ProductID", 0)), 0, PublicEnums.wfEnumDataSources.DS_Online);
+					int lProcurementTime = DataMethods.glGetDBValue(oClientInfo, "ProcurementTime", "tdProducts", String.Concat("ProductID=", oPPSOrder.oMember.get_lProp("ProductID", 0)), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (oPPSOrder.oMember.get_dtProp("DeliveryDate", new DateTime(0L)) == DataTypeFunctions.dtNull)
 						oPPSOrder.oMember.set_Prop("DeliveryDate", DateTime.Today);
 					// A procurement time of 0 makes this compare today against a date that is
@@ -419,11 +419,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			int lReferenceKeyVariantID = oPPSOrderPos.oMember.get_lProp("ReferenceKeyVariantID", 0);
 			DateTime dtDeliveryDate = DateTime.Today;
 			string sErrorMessage;
-			bool bIsStockReturn = DataMethods.gbGetDBValue(oclientinfo, "IsStockReturn", "tdComponentPosExternalProductionTypes", String.Concat("ExternalProductionTypeID=", oPPSOrderPos.oMember.get_lProp("ExternalProduction", 0)), false, PublicEnums.wfEnumDataSources.DS_Online);
+			bool bIsStockReturn = DataMethods.gbGetDBValue(oclientinfo, "IsStockReturn", "tdComponentPosExternalProductionTypes", String.Concat("ExternalProductionTypeID=", oPPSOrderPos.oMember.get_lProp("ExternalProduction", 0)), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-			int lPPSOrderConfigID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, PublicEnums.wfEnumDataSources.DS_Online);
+			int lPPSOrderConfigID = DataMethods.glGetDBValue(oclientinfo, "PPSOrderConfigID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// Dispositionseintrag Projekt holen
-			lProjectID = DataMethods.glGetDBValue(oclientinfo, "ProjectID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, PublicEnums.wfEnumDataSources.DS_Online);
+			lProjectID = DataMethods.glGetDBValue(oclientinfo, "ProjectID", "tdPPSOrders", String.Concat("PPSOrderID=", lOrderID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (lOrderID == 0)
 			{
@@ -463,7 +463,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				return true;
 
 			decimal fixed_cQuantity;
-			string sPosUnit = DataMethods.gsGetDBValue(oclientinfo, "PosUnit", "tdPPSOrderPositions", String.Concat("PPSOrderPosID=", lPPSOrderPosID), "", PublicEnums.wfEnumDataSources.DS_Online);
+			string sPosUnit = DataMethods.gsGetDBValue(oclientinfo, "PosUnit", "tdPPSOrderPositions", String.Concat("PPSOrderPosID=", lPPSOrderPosID), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (ProductUnit.gbConvertToBaseUnit(oclientinfo, cQuantity, sPosUnit, lReferenceKeyID, out fixed_cQuantity))
 				cQuantity = fixed_cQuantity;
@@ -472,7 +472,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				// Dispositionseintrag bereits vorhanden
 				sSQL = "OrderPosID=" + lPPSOrderPosID + " and MainPosID=" + lOrderID + " and PlanningType=11";
-				lPlanningID = DataMethods.glGetDBValue(oclientinfo, "PlanningID", "tdProductPlanning", sSQL, 0, PublicEnums.wfEnumDataSources.DS_Online);
+				lPlanningID = DataMethods.glGetDBValue(oclientinfo, "PlanningID", "tdProductPlanning", sSQL, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lPlanningID == 0)
 				{
 					// neuer Dispositionseintrag

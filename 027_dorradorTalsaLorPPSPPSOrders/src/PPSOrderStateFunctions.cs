@@ -145,7 +145,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 rsStateType = DataMethods.grsGetDBRecordsetCache(oclientinfo,
                                                     "*",
                                                     "tdPPSStateTypes",
-                                                    "PPSStateTypeID=" + lStateTypeID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "PPSStateTypeID=" + lStateTypeID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // Later matches overwrite earlier ones, so when a type sets several states the
                 // current value comes from the highest one set. State4 also marks this as a
@@ -214,7 +214,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // and any other value is lowered by one. So a stored 2 yields 1 and a stored 1
                 // yields 0, which lets a component force either setting over the configuration.
                 iOverQuantityComplete = DataMethods.glGetDBValue(oclientinfo, "OverQuantityComplete", "tdComponents",
-                                  "ComponentID=" + oPPSOrder.oMember.get_lProp("ComponentID", 0).ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                  "ComponentID=" + oPPSOrder.oMember.get_lProp("ComponentID", 0).ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 if (iOverQuantityComplete == 0) iOverQuantityComplete = PPSOrderFunctions.glGetPPSProperty(oclientinfo, "OverQuantityComplete", oPPSOrder.oMember.get_sProp("PPSOrderConfigID", "")); else iOverQuantityComplete--;
                 // Mode 1 skips the clamp only for state types that set State2, State3 and State5
                 // together. Every other type is still capped at BaseQuantity.
@@ -463,7 +463,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientInfo,
                                                     "*",
                                                     "tdPPSStateActions",
-                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // Reruns the not-confirmed planning for an already set state without a quantity
                 // delta (the change passed is 0). The delivery date is restored after the calls
@@ -540,7 +540,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 rsStateType = DataMethods.grsGetDBRecordsetCache(oclientinfo,
                                                     "*",
                                                     "tdPPSStateTypes",
-                                                    "PPSStateTypeID=" + lStateTypeID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "PPSStateTypeID=" + lStateTypeID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // Positions are reset first. Order states are then cleared from 5 down to 1, so
                 // that each reset action sees the higher states already at zero.
@@ -649,7 +649,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 "PPSStateTypeID",
                 "tdPPSStateTypes",
                 "IsStartState=-1",
-                0, Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
         }
 
         /// <summary>
@@ -682,7 +682,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                 "PPSOrderID",
                                                 "tdPPSOrderStates",
                                                 "PPSOrderID=" + lPPSOrderID.ToString(),
-                                                Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 if (bExists)
                 {
@@ -729,7 +729,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                 "PPSJournalID",
                                                 "tdPPSJournalOrderStates",
                                                 "PPSJournalID=" + lJournalID.ToString(),
-                                                Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 // An existing journal row has the field overwritten with the latest delta, not
                 // added to it. So repeated changes of the same field in one session keep only the
@@ -803,7 +803,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 rsStateAction = DataMethods.grsGetDBRecordsetCache(oClientinfo,
                                                     "*",
                                                     "tdPPSStateActions",
-                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 if (rsStateAction.get_Item("ChangePlanningNotConfirmedOrder").lValue != 0)
                 {
@@ -831,7 +831,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     if (oPPSOrder.oMember.get_dtProp("DeliveryDate", new DateTime(0)) == Sys.Tools.DataTypeFunctions.dtNull)
                         oPPSOrder.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oClientinfo, "max(EndDate)",
                             "tsTempPPSScheduling", "UserInitials=" + DataTools.gsStr2Sql(oClientinfo.oClientProperties.sCurrentUser)
-                            + " And PPSOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID", 0).ToString(), DateTime.Today, Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache));
+                            + " And PPSOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID", 0).ToString(), DateTime.Today, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache));
 
                     if (oPPSOrder.oMember.get_dtProp("DeliveryDate", new DateTime(0)) == Sys.Tools.DataTypeFunctions.dtNull)
                         oPPSOrder.oMember.set_Prop("DeliveryDate", DateTime.Today);
@@ -925,7 +925,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo,
                                                     "*",
                                                     "tdPPSStateActions",
-                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 if (rsStateAction.get_Item("ChangeProductPlanningOrder").lValue != 0)
                 {
@@ -999,7 +999,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo,
                                                     "*",
                                                     "tdPPSStateActions",
-                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 // Selects journal rows in which this state changed together with at least one
                 // other state. Any other state ID matches nothing.
                 switch (lStateID)
@@ -1027,7 +1027,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 Recordset rsJournalLog = DataMethods.grsGetDBRecordset(oclientinfo,
                     "SUM(State1) as State1,SUM(State2) as State2,SUM(State3) as State3,SUM(State4) as State4,SUM(State5) as State5", 
                     "tdPPSJournalOrderStates", DataTools.gsClauseAnd(strWhere, "PPSOrderID=" + oPPSOrder.lPPSOrderID.ToString()), "", "",
-                    Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                    Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 decimal cJournalState;
                 decimal cState;
                 decimal cNewState;
@@ -1039,7 +1039,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         {
                             cJournalState = DataMethods.gcGetDBValue(oclientinfo, "SUM(State" + i.ToString() + ")",
                                 "tdPPSJournalOrderStates", "PPSOrderID=" + oPPSOrder.lPPSOrderID.ToString(), 0,
-                                Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                             if (rsJournalLog.get_Item("State" + i.ToString()).cValue > 0
                                 && cJournalState > oPPSOrder.oMember.get_cProp("OrderQuantity",0))
@@ -1064,24 +1064,24 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 {
                     cStateQuantityCurrent = DataMethods.gcGetDBValue(oclientinfo,
                         "State" + (lStateID - 1).ToString(), "tdPPSOrderStates", "PPSOrderID=" + oPPSOrder.lPPSOrderID.ToString(), 0,
-                        Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                        Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                     if (lStateID - 2 > 0 && cStateQuantityCurrent <= 0)
                         cStateQuantityCurrent = DataMethods.gcGetDBValue(oclientinfo,
                             "State" + (lStateID - 2).ToString(), "tdPPSOrderStates", "PPSOrderID=" + oPPSOrder.lPPSOrderID.ToString(), 0,
-                            Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                            Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 }
                 else
                 {
                     cStateQuantityCurrent = DataMethods.gcGetDBValue(oclientinfo,
                         "State1", "tdPPSOrderStates", "PPSOrderID=" + oPPSOrder.lPPSOrderID.ToString(), 0,
-                        Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                        Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                     // Status des Verkaufsauftrags zurücksetzen
 
                     Sales.Orders.SalesOrder oSalesOrder = new Sales.Orders.SalesOrder();
                     int lOrderID = DataMethods.glGetDBValue(oclientinfo, "OrderID", "tdSalesOrderPos",
                         "OrderPosID=" + oPPSOrder.oMember.get_lProp("SalesOrderPosID", 0).ToString(), 0,
-                        Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                        Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                     if (lOrderID > 0)
                     {
                         oSalesOrder.gbLoad(oclientinfo, lOrderID, false);
@@ -1107,7 +1107,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                             decimal cPlanningQuantity = DataMethods.gcGetDBValue(oclientinfo, "SUM(Quantity)", "tdProductPlanning",
                                 "PlanningType=6 AND MainPosID=" + oPPSOrder.lPPSOrderID.ToString() + " AND OrderPosID=0 AND IsConfirmed=0",
-                                0, Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                             if(!PPSOrderProductPlannungFunctions.gbOrderChangeProductPlanning(oclientinfo, oPPSOrder, 
                                 cStateQuantityCurrent + cPlanningQuantity, false))
                                 return false;
@@ -1141,13 +1141,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                 dtRecalculateBaseDate = DateTime.Now;
                                 DateTime dtEndDate = DataMethods.gdtGetDBValue(oclientinfo, 
                                     "MAX(EndDate)", "tdPPSOrderWorkplans", "PPSOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID",0).ToString(),
-                                    new DateTime(0), Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                    new DateTime(0), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                                 if (dtEndDate > DateTime.MinValue)
                                 {
                                     DateTime dtBeginDate = DataMethods.gdtGetDBValue(oclientinfo,
                                         "MIN(Startdate)", "tdPPSOrderWorkplans", "PPSOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID",0).ToString(),
-                                        new DateTime(0), Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                        new DateTime(0), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                                     dtRecalculateBaseDate = dtRecalculateBaseDate.Add(dtEndDate - dtBeginDate);
                                 }
                             }
@@ -1160,14 +1160,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         oPPSOrder.oMember.set_Prop("DeliveryDate", DataMethods.gdtGetDBValue(oclientinfo, "max(EndDate)",
                             "tsTempPPSScheduling", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)
                             + " And PPSOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID", 0).ToString(),
-                            DateTime.Today, Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache));
+                            DateTime.Today, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache));
 
                     if (oPPSOrder.oMember.get_dtProp("DeliveryDate", new DateTime(0)) == Sys.Tools.DataTypeFunctions.dtNull)
                         oPPSOrder.oMember.set_Prop("DeliveryDate", DateTime.Today);
 
                     decimal cPlanningQuantity = DataMethods.gcGetDBValue(oclientinfo, "Quantity", "tdProductPlanning",
                         "PlanningType=6 AND OrderPosID=0 AND MainPosID=" + oPPSOrder.lPPSOrderID.ToString(),
-                        0, Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                        0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                     cStateQuantityCurrent += cPlanningQuantity;
                     if (!PPSOrderProductPlannungFunctions.gbOrderChangeProductPlanning(oclientinfo, oPPSOrder, 
                         cStateQuantityCurrent, true))
@@ -1181,7 +1181,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     Recordset rsStockSessionPos = DataMethods.grsGetDBRecordset(oclientinfo, "PosID", "tdStockSessionPos",
                         "ReferenceEntity=" + DataTools.gsStr2Sql("PPSOrders")
                         + " AND ReferenceInfo=" + DataTools.gsStr2Sql(Sys.Tools.DataTypeFunctions.gsCStr(oPPSOrder.lPPSOrderID))
-                        , "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                        , "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                     while (!rsStockSessionPos.EOF)
                     {
@@ -1232,7 +1232,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 Recordset rsStateAction = DataMethods.grsGetDBRecordsetCache(oclientinfo,
                                                     "*",
                                                     "tdPPSStateActions",
-                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache);
+                                                    "StateID=" + lStateID.ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                 if (rsStateAction.get_Item("CreateExternal").lValue == (int)Sys.Tools.PublicEnums.TrueFalseValue.True)
                 {
@@ -1254,7 +1254,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                             "*",
                                             "tdPPSStateTypes",
                                             "SetState2=1 AND PPSStateTypeID=" + lStateTypeID.ToString(),
-                                            Sys.Data.PublicEnums.wfEnumDataSources.wfSessionCache))
+                                            Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache))
                 {
                     if (PPSOrderFunctions.glGetPPSProperty(oclientinfo, "UsePlanningNotConfirmed", 0, oPPSOrder.oMember.get_lProp("PPSOrderConfigID", 0)) == 0)
                         DataMethods2.glDBDelete(oclientinfo, "tdProductPlanning",

@@ -47,7 +47,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // target Stock
                 lWarehouseID = oPPSOrder.oMember.get_lProp("WarehouseIn", 0);
                 // Check subPPSorder
-                if (DataMethods.gbDBExists(oclientInfo, "*", "tdPPSOrderPositions", "PPSSubOrderID=" + lPPSOrderID, PublicEnums.wfEnumDataSources.dsTask))
+                if (DataMethods.gbDBExists(oclientInfo, "*", "tdPPSOrderPositions", "PPSSubOrderID=" + lPPSOrderID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     int lSubWarehouseID = PPSOrderFunctions.glGetPPSProperty(oclientInfo, "PPSSubOrderWarehouse");
                     if (lSubWarehouseID != 0) lWarehouseID = lSubWarehouseID;
@@ -170,7 +170,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 lPPSOrderID = oPPSOrder.oMember.get_lProp("PPSOrderID", 0);
                 lStockSessionID = PPSOrderConfirmStockFunctions.glGetSessionID(oClientInfo, lPPSOrderID);
                 if (lStockSessionID == 0) return false;
-                oRec = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSFinalStock", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + lPPSOrderID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+                oRec = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSFinalStock", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + lPPSOrderID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 DynamicObject dynamicObject = new DynamicObject();
                 dynamicObject.set_Prop("PPSOrder", oPPSOrder);
                 dynamicObject.set_Prop("PPSOrderID", lPPSOrderID);
@@ -214,7 +214,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                                                             + " AND ProductID=" + lInProductID, 
                                                                                         "Unit", 
                                                                                         "", 
-                                                                                        PublicEnums.wfEnumDataSources.dsTask);
+                                                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 while (!orecSumme.EOF)
                                 {
                                     decimal cPriceSumme = orecSumme.get_Item("PriceSumme").cValue;
@@ -270,7 +270,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         {
                             string sErr = "Fehler bei Fertigartikel $1";
                             sErr = Dictionary.gsTranslate(oClientInfo, sErr);
-                            sErr = StringFunctions.Replace(sErr, "$1", DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + oRec.get_Item("ProductID").lValue, "", PublicEnums.wfEnumDataSources.dsTask), true);
+                            sErr = StringFunctions.Replace(sErr, "$1", DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + oRec.get_Item("ProductID").lValue, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient), true);
                             oClientInfo.oErrors.bAdd(sErr);
                             return false;
                         }
@@ -282,8 +282,8 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                             // position that references this order as its sub-order.
                             if (PPSOrderFunctions.glGetPPSProperty(oClientInfo, "AutoAssignmentProducts", oPPSOrder.oMember.get_sProp("PPSOrderConfigID", "")) == -1 && oPPSOrder.oMember.get_lProp("ParentPPSOrderID", 0) != 0)
                             {
-                                int lOrderPosID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderPosID", "tdPPSOrderPositions", "PPSSubOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID", 0), 0, PublicEnums.wfEnumDataSources.dsTask);
-                                oRecReservation = DataMethods.grsGetDBRecordset(oClientInfo, "ReservationPosID", "tdStockReservationPositions", "RelReferenceEntityID=11100 and RelReferenceID=" + lOrderPosID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+                                int lOrderPosID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderPosID", "tdPPSOrderPositions", "PPSSubOrderID=" + oPPSOrder.oMember.get_lProp("PPSOrderID", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                oRecReservation = DataMethods.grsGetDBRecordset(oClientInfo, "ReservationPosID", "tdStockReservationPositions", "RelReferenceEntityID=11100 and RelReferenceID=" + lOrderPosID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 decimal cQuantityAvailable = oRec.get_Item("Quantity").cValue;
                                 int lReservationPosID;
                                 while (!oRecReservation.EOF)
@@ -295,14 +295,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                         // assignment. The difference shows how much this call
                                         // actually consumed, because the assignment call does not
                                         // return that amount.
-                                        decimal cReservedBefore = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, PublicEnums.wfEnumDataSources.dsTask);
+                                        decimal cReservedBefore = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         // assign
                                         if (!dorrador.TalsaLor.Stock.StockReservation.ReservationFunctions.gbAssignReservation(oClientInfo, lReservationPosID, oRec.get_Item("WarehouseID").lValue, oRec.get_Item("MainVariantID").lValue, oRec.get_Item("VariantInfo").sValue, cQuantityAvailable, false, true))
                                         {
                                             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beí der Zuordnung der Reservierungposition"));
                                             return false;
                                         }
-                                        decimal cReservedAfter = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, PublicEnums.wfEnumDataSources.dsTask);
+                                        decimal cReservedAfter = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         DataMethods2.glDBUpdate(oClientInfo, "tdProductPlanning", "ReservationPosID=" + lReservationPosID + ",AssignedQuantity=" + DataTypeFunctions.Str(cReservedAfter), "PlanningType=6 AND OrderPosID=" + lOrderPosID);
                                         // cQuantityAvailable goes down by the amount just
                                         // assigned. For example, 10 available, 4 before and 7
@@ -353,22 +353,22 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                 // Sales order reservations reference the main position of the
                                 // sales order line, not the line itself, so MainPosID is looked up
                                 // first.
-                                int lReservationRelRecordID = DataMethods.glGetDBValue(oClientInfo, "MainPosID", "tdSalesOrderPos", "OrderPosID=" + oPPSOrder.oMember.get_lProp("SalesOrderPosID", 0), 0, PublicEnums.wfEnumDataSources.dsTask);
-                                oRecReservation = DataMethods.grsGetDBRecordset(oClientInfo, "ReservationPosID", "tdStockReservationPositions", "RelReferenceEntityID=3150 and RelReferenceID=" + lReservationRelRecordID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+                                int lReservationRelRecordID = DataMethods.glGetDBValue(oClientInfo, "MainPosID", "tdSalesOrderPos", "OrderPosID=" + oPPSOrder.oMember.get_lProp("SalesOrderPosID", 0), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                oRecReservation = DataMethods.grsGetDBRecordset(oClientInfo, "ReservationPosID", "tdStockReservationPositions", "RelReferenceEntityID=3150 and RelReferenceID=" + lReservationRelRecordID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 decimal cQuantityAvailable = oRec.get_Item("Quantity").cValue;
                                 while (!oRecReservation.EOF)
                                 {
                                     int lReservationPosID = oRecReservation.get_Item("ReservationPosID").lValue;
                                     if (cQuantityAvailable > 0)
                                     {
-                                        decimal cReservedBefore = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, PublicEnums.wfEnumDataSources.dsTask);
+                                        decimal cReservedBefore = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         // assign
                                         if (!dorrador.TalsaLor.Stock.StockReservation.ReservationFunctions.gbAssignReservation(oClientInfo, lReservationPosID, oRec.get_Item("WarehouseID").lValue, oRec.get_Item("MainVariantID").lValue, oRec.get_Item("VariantInfo").sValue, cQuantityAvailable, false, true))
                                         {
                                             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beí der Zuordnung der Reservierungposition"));
                                             return false;
                                         }
-                                        decimal cReservedAfter = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, PublicEnums.wfEnumDataSources.dsTask);
+                                        decimal cReservedAfter = DataMethods.gcGetDBValue(oClientInfo, "sum(tdStockReservationAssignStocks.BaseQuantity-tdStockReservationAssignStocks.QuantityRemoved) as Assigned ", "tdStockReservationPosAssignments  LEFT JOIN tdStockReservationAssignStocks on tdStockReservationAssignStocks.ReservationPosAssignID = tdStockReservationPosAssignments.ReservationPosAssignID", "ReservationPosID=" + lReservationPosID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         cQuantityAvailable = cQuantityAvailable + cReservedBefore - cReservedAfter;
                                     }
                                     oRecReservation.MoveNext();
@@ -405,7 +405,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             oNewPosition.oProperties.set_Prop("Unit", sUnit);
             // If the product is the order's scrap product, the movement is booked with the scrap
             // movement type. Every other product gets the normal stock-in type.
-            if (DataMethods.glGetDBValuePQ(oclientinfo, "ScrapProductID", "tdPPSOrders", "PPSOrderID=@PPSOrderID", oQueryParams, 0, PublicEnums.wfEnumDataSources.dsTask) == lProductID)
+            if (DataMethods.glGetDBValuePQ(oclientinfo, "ScrapProductID", "tdPPSOrders", "PPSOrderID=@PPSOrderID", oQueryParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == lProductID)
             {
                 oNewPosition.oProperties.set_Prop("MovementType", PPSOrderFunctions.glGetStockMovementTypeAddScrap(oclientinfo));
             }
@@ -449,7 +449,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             int lVid = 0;
 
             // Who is Division
-            orec = DataMethods.grsGetDBRecordset(oClientInfo, "DivisionDependency,BaseUnit", "tdProducts", "ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+            orec = DataMethods.grsGetDBRecordset(oClientInfo, "DivisionDependency,BaseUnit", "tdProducts", "ProductID=" + lProductID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!orec.EOF)
             {
                 lDivisionNr = orec.get_Item("DivisionDependency").lValue;
@@ -466,7 +466,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 sWhere = sWhere + " and DivisionNr=0";
 
             // Which Price
-            int lStockInType = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID, 0, PublicEnums.wfEnumDataSources.dsTask);
+            int lStockInType = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             lStockInType = PPSOrderFunctions.glGetPPSProperty(oClientInfo, "GetStockInTypeAdd", 0, lStockInType);
             // A stock-in type with no case here leaves sField empty, and the query then selects "
             // as Price" with no column in front of it.
@@ -507,7 +507,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                     sWhere, 
                                                     "", 
                                                     "", 
-                                                    PublicEnums.wfEnumDataSources.dsTask);
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!orec.EOF)
                 lWarehouse = orec.get_Item("ManufacturingWarehouseIn").lValue;
 
@@ -553,7 +553,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             decimal cPrice = 0;
 
             // Order config
-            int lPPSOrderConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID, 0, PublicEnums.wfEnumDataSources.dsTask);
+            int lPPSOrderConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + lPPSOrderID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Which Price
             lStockInType = PPSOrderFunctions.glGetPPSProperty(oClientInfo, "GetStockInTypeAdd", 0, lPPSOrderConfigID);
@@ -562,7 +562,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             lUseVariantValuationAdd = PPSOrderFunctions.glGetPPSProperty(oClientInfo, "UseVariantValuationAdd", 0, lPPSOrderConfigID);
 
             // Who is Division
-            orec = DataMethods.grsGetDBRecordset(oClientInfo, "DivisionDependency,BaseUnit", "tdProducts", "ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+            orec = DataMethods.grsGetDBRecordset(oClientInfo, "DivisionDependency,BaseUnit", "tdProducts", "ProductID=" + lProductID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!orec.EOF)
             {
                 // sUnit is replaced with the product's base unit whenever the product row exists,
@@ -616,7 +616,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                     sWhere, 
                                                     "", 
                                                     "", 
-                                                    PublicEnums.wfEnumDataSources.dsTask);
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // If there is no stock info row, the price stays 0.
             if (!orec.EOF)
                 cPrice = orec.get_Item("Price").cValue;
@@ -675,7 +675,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 // Insert-Statement
                 if (sUnit.bIsNullOrEmpty())
-                    sUnit = DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID, "", PublicEnums.wfEnumDataSources.dsTask);
+                    sUnit = DataMethods.gsGetDBValue(oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The ID comes from the record counter, not from the insert. Rows are keyed by
                 // user initials plus this ID.
                 lTempPPSFinalStockID = RecordID.glGetNextRecordID(oClientInfo, "tsTempPPSFinalStock");
@@ -748,7 +748,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 {
                     // find lTempPPSFinalStockID
                     sWhere = "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + lPPSOrderID;
-                    lTempPPSFinalStockID = DataMethods.glGetDBValue(oClientInfo, "TempPPSFinalStockID", "tsTempPPSFinalStock", sWhere, 0, PublicEnums.wfEnumDataSources.dsTask);
+                    lTempPPSFinalStockID = DataMethods.glGetDBValue(oClientInfo, "TempPPSFinalStockID", "tsTempPPSFinalStock", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lTempPPSFinalStockID == 0)
                     {
                         oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Es wurde keine Position für die Variantenaufteilung gefunden."));
@@ -796,7 +796,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                         }
                         // The variant split must match the entry quantity exactly. Missing or
                         // unreadable XML gives 0, which fails unless the entry quantity is 0.
-                        if (cPrice != DataMethods.gcGetDBValue(oClientInfo, "Quantity", "tsTempPPSFinalStock", sWhere, 0, PublicEnums.wfEnumDataSources.dsTask))
+                        if (cPrice != DataMethods.gcGetDBValue(oClientInfo, "Quantity", "tsTempPPSFinalStock", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Die Variantendefinition ist nicht vollständig"));
                             return false;
@@ -879,7 +879,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (lTempPPSFinalStockID > 0)
                     sWhere = DataTools.gsClauseAnd(sWhere, "TempPPSFinalStockID=" + lTempPPSFinalStockID);
                 sWhere = DataTools.gsClauseAnd(sWhere, "PPSOrderID=" + lPPSOrderID);
-                oRec = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSFinalStock", sWhere, "", "", PublicEnums.wfEnumDataSources.dsTask);
+                oRec = DataMethods.grsGetDBRecordset(oclientinfo, "*", "tsTempPPSFinalStock", sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!oRec.EOF)
                 {
                     // check warehouse
@@ -940,10 +940,10 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                              " INNER JOIN tdStockJournalMain sjm WITH (NOLOCK) ON ssp.PosID=sjm.PosID" +
                                              " INNER JOIN tdStockJournalWarehouse sjw WITH (NOLOCK) ON sjm.JournalMainID=sjw.JournalMainID" +
                                              " INNER JOIN tdStockJournalSerialNumbers sjsn WITH (NOLOCK) ON sjw.JournalWarehouseID=sjsn.JournalWarehouseID",
-                                             "sjsn.IdentGroup=" + serialGroupID + " AND ssp.ProductID=" + oRec.get_Item("ProductID").lValue + " AND ssp.ReferenceEntity='PPSOrders'", PublicEnums.wfEnumDataSources.dsTask);
+                                             "sjsn.IdentGroup=" + serialGroupID + " AND ssp.ProductID=" + oRec.get_Item("ProductID").lValue + " AND ssp.ReferenceEntity='PPSOrders'", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                         if (serialGroupExists)
                                         {
-                                            string serialNumber = dorrador.Sys.Data.DataMethods.gsGetDBValue(oclientinfo, "SerialNumber", "tdSerialNumbers", "IdentGroup=" + serialGroupID + " AND ProductID=" + oRec.get_Item("ProductID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.dsTask);
+                                            string serialNumber = dorrador.Sys.Data.DataMethods.gsGetDBValue(oclientinfo, "SerialNumber", "tdSerialNumbers", "IdentGroup=" + serialGroupID + " AND ProductID=" + oRec.get_Item("ProductID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                             sError = "Die Seriennummer $1 wurde schon produziert";
                                             oclientinfo.oErrors.bAdd(StringFunctions.Replace(Dictionary.gsTranslate(oclientinfo, sError), "$1", serialNumber, true));
                                             return false;
@@ -1009,7 +1009,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             string sWhere;
 
             // Who is Division
-            orec = DataMethods.grsGetDBRecordset(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+            orec = DataMethods.grsGetDBRecordset(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + lProductID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (orec.EOF) return 0;
             // Get the Division
             lDivisionNr = orec.get_Item("DivisionDependency").lValue;
@@ -1023,7 +1023,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             else
                 sWhere = sWhere + " and DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr;
 
-            orec = DataMethods.grsGetDBRecordset(oClientInfo, "ManufacturingWarehouseIn,MainWarehouse", "tdProductStockInfo", sWhere, "", "", PublicEnums.wfEnumDataSources.dsTask);
+            orec = DataMethods.grsGetDBRecordset(oClientInfo, "ManufacturingWarehouseIn,MainWarehouse", "tdProductStockInfo", sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (orec.EOF) return 0;
             // ManufacturingWarehouseIn is preferred. MainWarehouse is used only when that is 0.
             if (lReturn == 0)
@@ -1043,9 +1043,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
         public static int glProductDimensions(ClientInfo oclientinfo, int lProductID, bool bOnlyOptional)
         {
             if (bOnlyOptional)
-                return DataMethods.glGetDBCount(oclientinfo, "tdProductDimensions  inner join tdDimensions on tdProductDimensions.DimensionID = tdDimensions.DimensionID", "Mandetory=0  and Productid=" + lProductID, "*", PublicEnums.wfEnumDataSources.dsTask);
+                return DataMethods.glGetDBCount(oclientinfo, "tdProductDimensions  inner join tdDimensions on tdProductDimensions.DimensionID = tdDimensions.DimensionID", "Mandetory=0  and Productid=" + lProductID, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else
-                return DataMethods.glGetDBCount(oclientinfo, "tdProductDimensions  inner join tdDimensions on tdProductDimensions.DimensionID = tdDimensions.DimensionID", "Productid=" + lProductID, "*", PublicEnums.wfEnumDataSources.dsTask);
+                return DataMethods.glGetDBCount(oclientinfo, "tdProductDimensions  inner join tdDimensions on tdProductDimensions.DimensionID = tdDimensions.DimensionID", "Productid=" + lProductID, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         #region public static string gsGetVariantInfoDialog(ClientInfo oclientinfo, string sXML)
@@ -1061,7 +1061,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             Recordset orec;
 
             // Get Recordset
-            orec = DataMethods.grsGetDBRecordset(oclientinfo, "ProductNumber,Matchcode,BaseUnit,BaseDecimals,VariantPrices", "tdProducts", "ProductID=" + lProductID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+            orec = DataMethods.grsGetDBRecordset(oclientinfo, "ProductNumber,Matchcode,BaseUnit,BaseDecimals,VariantPrices", "tdProducts", "ProductID=" + lProductID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             int lVariantPrices, lUnitDecimals = 0;
             string sProductNumber, sMatchcode, sUnitDesc;
             if (!orec.EOF)
@@ -1084,8 +1084,8 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
             // Get Decimals
             if (lUnitDecimals == -1)
-                lUnitDecimals = DataMethods.glGetDBValue(oclientinfo, "UnitDecimals", "tdProductUnits", "ProductID=" + lProductID + " AND Unit=" + DataTools.gsStr2Sql(sUnit), 0, PublicEnums.wfEnumDataSources.dsTask);
-            sUnitDesc = DataMethods.gsGetDBValue(oclientinfo, "UnitDesc", "tdUnits", " UnitName=" + DataTools.gsStr2Sql(sUnit), "", PublicEnums.wfEnumDataSources.dsTask);
+                lUnitDecimals = DataMethods.glGetDBValue(oclientinfo, "UnitDecimals", "tdProductUnits", "ProductID=" + lProductID + " AND Unit=" + DataTools.gsStr2Sql(sUnit), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            sUnitDesc = DataMethods.gsGetDBValue(oclientinfo, "UnitDesc", "tdUnits", " UnitName=" + DataTools.gsStr2Sql(sUnit), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return msGetVariantXML(oclientinfo, lProductID, sProductNumber, sMatchcode, sUnit, lUnitDecimals, sUnitDesc, lWarehouseID, lVariantID, lVariantPrices, cQuantity, bAddQuntity, sXML);
         }
         #endregion
@@ -1187,8 +1187,8 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 int productID = oPPSOrder.oMember.get_lProp("ProductID", 0);
                 int variantID = ((lUseVariantValuation == -1) ? oPPSOrder.oMember.get_lProp("VariantID", 0) : 0);
                 string fieldName = ((lStockInType == 0) ? "CalcPurchasePrice" : "CalcPurchasePrice2");
-                bool divDepend = DataMethods.gbGetDBValue(oclientinfo, "DivisionDependency", "tdProducts", "ProductID=" + productID, false, PublicEnums.wfEnumDataSources.dsTask);
-                cCalcPrice = DataMethods.gcGetDBValue(oclientinfo, fieldName, "tdProductStockInfo", "ProductID=" + productID + " AND VariantID=" + variantID + " AND DivisionNr=" + (divDepend ? oclientinfo.oClientProperties.lDivisionNr : 0), 0.0m, PublicEnums.wfEnumDataSources.dsTask);
+                bool divDepend = DataMethods.gbGetDBValue(oclientinfo, "DivisionDependency", "tdProducts", "ProductID=" + productID, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                cCalcPrice = DataMethods.gcGetDBValue(oclientinfo, fieldName, "tdProductStockInfo", "ProductID=" + productID + " AND VariantID=" + variantID + " AND DivisionNr=" + (divDepend ? oclientinfo.oClientProperties.lDivisionNr : 0), 0.0m, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 break;
             }
             // Type 2 runs the calculation scheme. Any other type returns 0.
@@ -1286,7 +1286,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 decimal cQuantity;
                 if (!bScrap)
                 {
-                    oSrcRec = DataMethods.grsGetDBRecordset(oclientinfo, "OpenState5", "tsTempPPSOrderEdit", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + lPPSOrderID, "", "", PublicEnums.wfEnumDataSources.dsTask);
+                    oSrcRec = DataMethods.grsGetDBRecordset(oclientinfo, "OpenState5", "tsTempPPSOrderEdit", "UserInitials=" + DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + lPPSOrderID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!oSrcRec.EOF)
                     {
                         // Both branches give cSetQuantity, because the stored open quantity is
@@ -1310,7 +1310,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                             "PPSOrderID=" + lPPSOrderID, 
                                                             "", 
                                                             "", 
-                                                            PublicEnums.wfEnumDataSources.dsTask);
+                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (oSrcRec.EOF)
                     {
                         oclientinfo.oErrors.bAdd(Dictionary.gsTranslate(oclientinfo, "Fehler bei dem Ermitteln der Variantendefinition: Auftrag ist nicht vorhanden"));
@@ -1358,7 +1358,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                                             "PPSOrderID = " + lPPSOrderID + " AND ov.Quantity > 0",
                                                                             "", 
                                                                             "", 
-                                                                            PublicEnums.wfEnumDataSources.dsTask);
+                                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             // ignore Variant for scrapArticle
                             if (bScrap)
                             {
@@ -1387,7 +1387,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                                                                                     " WHERE ReferenceEntity='PPSOrders' AND ReferenceInfo=" + lPPSOrderID + ")",
                                                                                     "", 
                                                                                     "", 
-                                                                                    PublicEnums.wfEnumDataSources.dsTask);
+                                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 while (!oRecIdent.EOF)
                                 {
                                     oPos.IdentGroups.Add(oRecIdent.get_Item("IdentGroup").lValue, "", -1, -1);
@@ -1452,12 +1452,12 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 oQueryParams.AddParamString("PPSOrderPosID", oPos.oMember.get_sProp("PPSOrderPosID", ""));
 
                 // Check: only stock checked stock products
-                if ((DataMethods.gbGetDBValuePQ(oClientInfo, "StockCheck", "tdComponentPosTypes", "ComponentPosTypeID=@ComponentPosTypeID", oQueryParams, false, PublicEnums.wfEnumDataSources.dsTask)) &&
-                    (DataMethods.gbGetDBValuePQ(oClientInfo, "pt.IsStock", "tdProductTypes pt INNER JOIN tdProducts p ON pt.ProductTypeID=p.ProductType", "p.ProductID=@ProductID", oQueryParams, false, PublicEnums.wfEnumDataSources.dsTask)))
+                if ((DataMethods.gbGetDBValuePQ(oClientInfo, "StockCheck", "tdComponentPosTypes", "ComponentPosTypeID=@ComponentPosTypeID", oQueryParams, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)) &&
+                    (DataMethods.gbGetDBValuePQ(oClientInfo, "pt.IsStock", "tdProductTypes pt INNER JOIN tdProducts p ON pt.ProductTypeID=p.ProductType", "p.ProductID=@ProductID", oQueryParams, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)))
                 {
                     // PrePosition
-                    cPosQuantity = DataMethods.gcGetDBValuePQ(oClientInfo, "SUM(Quantity)", "tdStockSessionPos", "ReferenceEntity='PPSOrderPositions' AND ReferenceInfo=@PPSOrderPosID", oQueryParams, 0, PublicEnums.wfEnumDataSources.dsTask);
-                    sPreviouslySet = DataMethods.gsGetDBValuePQ(oClientInfo, "Unit", "tdStockSessionPos", "ReferenceEntity='PPSOrderPositions' AND ReferenceInfo=@PPSOrderPosID", oQueryParams, "", PublicEnums.wfEnumDataSources.dsTask);
+                    cPosQuantity = DataMethods.gcGetDBValuePQ(oClientInfo, "SUM(Quantity)", "tdStockSessionPos", "ReferenceEntity='PPSOrderPositions' AND ReferenceInfo=@PPSOrderPosID", oQueryParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    sPreviouslySet = DataMethods.gsGetDBValuePQ(oClientInfo, "Unit", "tdStockSessionPos", "ReferenceEntity='PPSOrderPositions' AND ReferenceInfo=@PPSOrderPosID", oQueryParams, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (string.IsNullOrEmpty(sPreviouslySet))
                         sPreviouslySet = oPos.oMember.get_sProp("PosUnit", "");
 

@@ -2,14 +2,10 @@ using System;
 using dorrador;
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.SQLObjects;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Tools.Document.XLS;
-using dorrador.Sys.Workflows;
 using dorrador.Sys.Main.DataDisplay;
-using dorrador.Sys.Data.QuickAccess;
 using dorrador.TalsaLor;
 using dorrador.TalsaLor.Crm.CrmCore;
 using dorrador.TalsaLor.Manufacturing.Products;
@@ -18,8 +14,6 @@ using dorrador.TalsaLor.Resources;
 using dorrador.TalsaLor.Basics.Attributes;
 using dorrador.TalsaLor.Manufacturing.Components;
 using dorrador.Components;
-using dorrador.Sys.Tools.Forms;
-using dorrador.Sys.Tools.Forms.Elements;
 
 namespace dorrador.TalsaLor.PPS.PPSOrders
 {
@@ -45,7 +39,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 			// The 1=2 condition returns no rows. The recordset only supplies the table's columns
 			// so that the insert keeps just the fields the table actually has.
-			Recordset rsOut = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSPlanning","1=2","","",PublicEnums.wfEnumDataSources.Server);
+			Recordset rsOut = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSPlanning","1=2","","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			try
 			{
 				oClientInfo.oDataConn.gbBeginTrans(oClientInfo);
@@ -54,7 +48,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				// Allocations that only partly overlap the range are included too.
 				string sWhere="AllocFrom<="+DataTools.gsDate2Sql(dtDateTo);
 				sWhere=DataTools.gsClauseAnd(sWhere,"AllocTo>="+DataTools.gsDate2Sql(dtDateFrom));
-				rs = DataMethods.grsGetDBRecordset(oClientInfo,"*","tdResourceAllocation",sWhere,"","",PublicEnums.wfEnumDataSources.Server);
+				rs = DataMethods.grsGetDBRecordset(oClientInfo,"*","tdResourceAllocation",sWhere,"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				while(!rs.EOF)
 				{
 					DynamicObject doEntry=new DynamicObject();
@@ -65,7 +59,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 					doEntry.set_Prop("UserInitials",oClientInfo.oClientProperties.sCurrentUser);
 
 					doEntry.set_Prop("ResourceID",rs["ResourceID"].lValue);
-					doEntry.set_Prop("ResourceGroupID",DataMethods.glGetDBValue(oClientInfo,"ResourceGroupID","tdResources","ResourceID="+rs["ResourceID"].lValue.ToString(),0,PublicEnums.wfEnumDataSources.Server));
+					doEntry.set_Prop("ResourceGroupID",DataMethods.glGetDBValue(oClientInfo,"ResourceGroupID","tdResources","ResourceID="+rs["ResourceID"].lValue.ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 					// The time model is looked up for a zero date rather than the allocation date.
 					doEntry.set_Prop("TimeModelID",ToolFunctions.glGetResourceTimeModel(oClientInfo,rs["ResourceID"].lValue,new DateTime(0)));
 
@@ -80,19 +74,19 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 					doEntry.set_Prop("PlanningAllocationID",rs["PlanningAllocationID"].lValue);
 
 					doEntry.set_Prop("PPSOrderWorkplanPosID",DataMethods.glGetDBValue(oClientInfo,"PPSOrderWorkplanPosID","tdPPSOrderWorkplanPositions",
-						"PlanningID="+rs["AllocationPlanID"].lValue.ToString()+" AND PlanningPosID="+rs["PlanningAllocationID"].lValue.ToString(),0,PublicEnums.wfEnumDataSources.Server));
+						"PlanningID="+rs["AllocationPlanID"].lValue.ToString()+" AND PlanningPosID="+rs["PlanningAllocationID"].lValue.ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 					// An allocation with no matching work plan position keeps no PPS order link
 					// and stays read-only.
 					if (doEntry.get_lProp("PPSOrderWorkplanPosID",0)!=0)
 					{
 						doEntry.set_Prop("PPSOrderWorkplanID",DataMethods.glGetDBValue(oClientInfo,"PPSOrderWorkplanID","tdPPSOrderWorkplanPositions",
-							"PPSOrderWorkplanPosID="+doEntry.get_lProp("PPSOrderWorkplanPosID",0).ToString(),0,PublicEnums.wfEnumDataSources.Server));
+							"PPSOrderWorkplanPosID="+doEntry.get_lProp("PPSOrderWorkplanPosID",0).ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 						doEntry.set_Prop("PPSOrderPosTimeID",DataMethods.glGetDBValue(oClientInfo,"PPSOrderPosTimeID","tdPPSOrderWorkplanPositions",
-							"PPSOrderWorkplanPosID="+doEntry.get_lProp("PPSOrderWorkplanPosID",0).ToString(),0,PublicEnums.wfEnumDataSources.Server));
+							"PPSOrderWorkplanPosID="+doEntry.get_lProp("PPSOrderWorkplanPosID",0).ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 						doEntry.set_Prop("PPSOrderPosID",DataMethods.glGetDBValue(oClientInfo,"PPSOrderPosID","tdPPSOrderWorkplanPositions",
-							"PPSOrderWorkplanPosID="+doEntry.get_lProp("PPSOrderWorkplanPosID",0).ToString(),0,PublicEnums.wfEnumDataSources.Server));
+							"PPSOrderWorkplanPosID="+doEntry.get_lProp("PPSOrderWorkplanPosID",0).ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 						doEntry.set_Prop("PPSOrderID",DataMethods.glGetDBValue(oClientInfo,"PPSOrderID","tdPPSOrderPositions",
-							"PPSOrderPosID="+doEntry.get_lProp("PPSOrderPosID",0).ToString(),0,PublicEnums.wfEnumDataSources.Server));
+							"PPSOrderPosID="+doEntry.get_lProp("PPSOrderPosID",0).ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 						
 					}
 					// Entries start read-only and become editable only when the order's states

@@ -5,11 +5,9 @@ using System.Linq;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.Documents;
 using dorrador.Sys.Main;
-using dorrador.Sys.Attributes;
 using dorrador.TalsaLor.PPS.PPSOrders.PublicEnums;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.TalsaLor.Purchase.Orders.PublicEnums;
 using dorrador.TalsaLor.Purchase.Orders;
 using dorrador.TalsaLor.Base.ProductUnits;
@@ -56,13 +54,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // orders and purchase orders. Example: 100 planned, 30 in production, 20 ordered gives
             // 50. ISNULL keeps rows with unset consumed quantities from turning the whole sum
             // NULL.
-            cRetValue = DataMethods.gcGetDBValuePQ(oClientInfo, "sum(Quantity - ISNULL(QuantityPPSOrder,0) - ISNULL(QuantityPurchaseOrder,0))", "tdPPSProposals", sWhere, Params, 0, wfEnumDataSources.wfDataSourceHTA);
+            cRetValue = DataMethods.gcGetDBValuePQ(oClientInfo, "sum(Quantity - ISNULL(QuantityPPSOrder,0) - ISNULL(QuantityPurchaseOrder,0))", "tdPPSProposals", sWhere, Params, 0, wfEnumDataSources.wfDataSourceClient);
 
             //////////////////////////////////////////////////
             // Jetzt die Anzahl an bereits angelegten Aufträgen dazurechnen
             decimal cPPSOrders = DataMethods.gcGetDBValuePQ(oClientInfo, "SUM(State1-State2)", "tdPPSOrders po " +
                                                                     "INNER JOIN tdPPSOrderStates pos ON po.PPSOrderID=pos.PPSOrderID", "po.ProductID=@ProductID AND po.VariantID=@VariantID " +
-                                                                    "AND po.IsClosed=0 AND pos.State1>0 AND IsTemporary=0", Params, 0, wfEnumDataSources.wfDataSourceHTA);
+                                                                    "AND po.IsClosed=0 AND pos.State1>0 AND IsTemporary=0", Params, 0, wfEnumDataSources.wfDataSourceClient);
 
             // Planned orders are added only when their open sum is positive. A negative total from
             // the orders query is ignored, so the result is never lower than the open proposal
@@ -104,7 +102,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 oPPSProposal.oMember.set_Prop("ProductID", lProductID);
                 oPPSProposal.oMember.set_Prop("VariantID", lVariantID);
 
-                rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "BaseUnit,MainSupplier", "tdProducts", "ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceHTA);
+                rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "BaseUnit,MainSupplier", "tdProducts", "ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
 
                 // If the product row does not exist, Unit and SupplierID stay unset unless
                 // oAddParams supplies them.
@@ -143,9 +141,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     }
                     else
                     {
-                        lPPSOrderConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSConfigTemplateID", "tdComponents", "ComponentID=" + lComponentID.ToString(), 0, wfEnumDataSources.wfDataSourceHTA);
+                        lPPSOrderConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSConfigTemplateID", "tdComponents", "ComponentID=" + lComponentID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                         // Wenn keine Konfig am Component hinterlegt ist, dann die Divisions-Konfig holen
-                        if (lPPSOrderConfigID == 0) lPPSOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderConfigTemplateID", "tdDivisions", "DivisionID=@DivisionNr", new QueryParams("DivisionNr", oClientInfo.oClientProperties.lDivisionNr), 0, wfEnumDataSources.wfDataSourceHTA);
+                        if (lPPSOrderConfigID == 0) lPPSOrderConfigID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderConfigTemplateID", "tdDivisions", "DivisionID=@DivisionNr", new QueryParams("DivisionNr", oClientInfo.oClientProperties.lDivisionNr), 0, wfEnumDataSources.wfDataSourceClient);
                         // The resolved config is written back into oAddParams so it gets stored on
                         // the proposal. When neither the component nor the division has one, the
                         // stored value is 0.
@@ -168,7 +166,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (lRequestPurchaseOrder == (int)PublicEnums.wfEnumPPSProperty.E_OrderPurchaseProposalCreateDirect ||
                     lRequestPurchaseOrder == (int)PublicEnums.wfEnumPPSProperty.E_OrderPurchaseProposalCreateDirectPurchase)
                 {
-                    if (DataMethods.gbDBExists(oClientInfo, "*", "tdProductSuppliers", "ProductID="+ lProductID.ToString(), wfEnumDataSources.wfDataSourceHTA))
+                    if (DataMethods.gbDBExists(oClientInfo, "*", "tdProductSuppliers", "ProductID="+ lProductID.ToString(), wfEnumDataSources.wfDataSourceClient))
                         lRequestPurchaseOrder = 0;
                 }
 
@@ -215,7 +213,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // An empty list counts as success and nothing is written.
                 if (sPlanningIDs.bIsNullOrEmpty()) return true;
 
-                Recordset rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "PlanningType,OrderPosID", "tdProductPlanning", "PlanningID IN (" + gsGetIDList(sPlanningIDs) + ")", "", "", wfEnumDataSources.wfDataSourceHTA);
+                Recordset rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "PlanningType,OrderPosID", "tdProductPlanning", "PlanningID IN (" + gsGetIDList(sPlanningIDs) + ")", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rsRecordSet.EOF)
                 {
@@ -232,7 +230,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 // Wenn nur ein Eintrag und der ist auch Kundenauftrag, dann OrderPos direkt am PPSProposal ablegen
                 rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "OrderPosID,OrderPosID2", "tdProductPlanning", "PlanningType=" + "0" + 
-                                                            " " + " AND PlanningID IN (" + gsGetIDList(sPlanningIDs) + ")", "", "", wfEnumDataSources.wfDataSourceHTA);
+                                                            " " + " AND PlanningID IN (" + gsGetIDList(sPlanningIDs) + ")", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 // The proposal gets a sales order position only when exactly one of the given
                 // plannings is of type 0. With several such plannings, none is stored.
@@ -452,7 +450,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 if (sPurchaseOrderIDs.bIsNotNullOrEmpty())
                 {
-                    Recordset rsPosCount = DataMethods.grsGetDBRecordset(oClientInfo, "OrderID,SupplierID", "tdPurchaseOrders", "OrderID IN(" + gsGetIDList(sPurchaseOrderIDs) + ")", "", "", wfEnumDataSources.wfDataSourceHTA);
+                    Recordset rsPosCount = DataMethods.grsGetDBRecordset(oClientInfo, "OrderID,SupplierID", "tdPurchaseOrders", "OrderID IN(" + gsGetIDList(sPurchaseOrderIDs) + ")", "", "", wfEnumDataSources.wfDataSourceClient);
                     while (!rsPosCount.EOF)
                     {
                         if (rsPosCount[1].lValue == lSupplierID)
@@ -506,21 +504,21 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     // Only the first open blanket order is used.
                     int lBlanketOrderID = DataTypeFunctions.glCInt(StringFunctions.Split(sBlanketOrderIDs, ";")[0]);
 
-                    if (lBlanketOrderID != 0) lBlanketOrderProductID = DataMethods.glGetDBValue(oClientInfo, "BlanketOrderProductID", "tdBlanketPurchaseOrderProducts", "ProductID=" + lProductID.ToString() + " AND BlanketOrderID=" + lBlanketOrderID.ToString(), 0, wfEnumDataSources.wfDataSourceHTA);
+                    if (lBlanketOrderID != 0) lBlanketOrderProductID = DataMethods.glGetDBValue(oClientInfo, "BlanketOrderProductID", "tdBlanketPurchaseOrderProducts", "ProductID=" + lProductID.ToString() + " AND BlanketOrderID=" + lBlanketOrderID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
                     // Die letzten Preise aus einer Einkaufsrahmenbestellung übernehmen.
                     if (lBlanketOrderProductID != 0)
                     {
-                        bool bUseNewPrice = DataMethods.gbGetDBValue(oClientInfo, "UseNewPrice", "tdBlanketPurchaseOrderProducts", "BlanketOrderProductID=" + lBlanketOrderProductID.ToString(), false, wfEnumDataSources.wfDataSourceHTA);
+                        bool bUseNewPrice = DataMethods.gbGetDBValue(oClientInfo, "UseNewPrice", "tdBlanketPurchaseOrderProducts", "BlanketOrderProductID=" + lBlanketOrderProductID.ToString(), false, wfEnumDataSources.wfDataSourceClient);
 
                         // Unless the blanket product asks for a new price, the price and discount
                         // of its first order position are copied, but only when that price is
                         // positive.
                         if (!bUseNewPrice)
                         {
-                            int lPurchaseOrderPosID = DataMethods.glGetDBValue(oClientInfo, "InitialPurchaseOrderPosID", "tdBlanketPurchaseOrderProducts", "BlanketOrderProductID=" + lBlanketOrderProductID.ToString(), 0, wfEnumDataSources.wfDataSourceHTA);
-                            decimal cPrice = DataMethods.gcGetDBValue(oClientInfo, "Price", "tdPurchaseOrderPos", "OrderPosID=" + lPurchaseOrderPosID.ToString(), 0.0M, wfEnumDataSources.wfDataSourceHTA);
-                            decimal cDiscount = DataMethods.gcGetDBValue(oClientInfo, "Discount", "tdPurchaseOrderPos", "OrderPosID=" + lPurchaseOrderPosID.ToString(), 0.0M, wfEnumDataSources.wfDataSourceHTA);
+                            int lPurchaseOrderPosID = DataMethods.glGetDBValue(oClientInfo, "InitialPurchaseOrderPosID", "tdBlanketPurchaseOrderProducts", "BlanketOrderProductID=" + lBlanketOrderProductID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
+                            decimal cPrice = DataMethods.gcGetDBValue(oClientInfo, "Price", "tdPurchaseOrderPos", "OrderPosID=" + lPurchaseOrderPosID.ToString(), 0.0M, wfEnumDataSources.wfDataSourceClient);
+                            decimal cDiscount = DataMethods.gcGetDBValue(oClientInfo, "Discount", "tdPurchaseOrderPos", "OrderPosID=" + lPurchaseOrderPosID.ToString(), 0.0M, wfEnumDataSources.wfDataSourceClient);
 
                             if (cPrice > 0)
                             {
@@ -682,7 +680,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
         public static bool gbDeletePPSProposalOrder(ClientInfo oClienInfo, int lPPSOrderID)
         {
             Recordset rsPPSProposalsOrders = DataMethods.grsGetDBRecordset(oClienInfo, "PPSProposalOrderID, PPSProposalID, BaseQuantity", "tdPPSProposalOrders", "PPSOrderID=" + lPPSOrderID.ToString(), "",
-                                                                       "", wfEnumDataSources.wfDataSourceHTA);
+                                                                       "", wfEnumDataSources.wfDataSourceClient);
 
             while (!rsPPSProposalsOrders.EOF)
             {
@@ -714,11 +712,11 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             string sSql;
             string sReferenceList = "";
 
-            rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposals", "PPSProposalID IN (" + gsGetIDList(sPPSProposalIDs) + ")", "", "", wfEnumDataSources.wfDataSourceHTA);
+            rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposals", "PPSProposalID IN (" + gsGetIDList(sPPSProposalIDs) + ")", "", "", wfEnumDataSources.wfDataSourceClient);
 
             if (rsRecordSet.EOF)
             {
-                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Keine Fertigungsdispositionseinträge gefunden"), "", wfEnumErrorTypes.wfError, 0);
+                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Keine Fertigungsdispositionseinträge gefunden"), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return 0;
             }
 
@@ -770,7 +768,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
             if (!bIdentical)
             {
-                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fertigungsdispositionseinträge sind nicht identisch"), "", wfEnumErrorTypes.wfError, 0);
+                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fertigungsdispositionseinträge sind nicht identisch"), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return 0;
             }
 
@@ -803,20 +801,20 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 // 1=2 returns no rows. The query only supplies the column layout for the insert
                 // expression.
-                rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposals", "1=2", "", "", wfEnumDataSources.wfDataSourceHTA);
+                rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposals", "1=2", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oProp, rsRecordSet, "", ref sSql, ref sValues);
                 if (string.IsNullOrEmpty(sSql) || string.IsNullOrEmpty(sValues))
                 {
                     oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                    oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Speichern des neuen Fertigungsdispositionseintrags"), "", wfEnumErrorTypes.wfError, 0);
+                    oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Speichern des neuen Fertigungsdispositionseintrags"), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     return 0;
                 }
 
                 DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdPPSProposals(" + sSql + ")" + "VALUES(" + sValues + ")");
 
                 // Jetzt die Referenzen übertragen
-                rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposalReferences", "PPSProposalID IN (" + gsGetIDList(sPPSProposalIDs) + ")", "", "", wfEnumDataSources.wfDataSourceHTA);
+                rsRecordSet = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSProposalReferences", "PPSProposalID IN (" + gsGetIDList(sPPSProposalIDs) + ")", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rsRecordSet.EOF)
                 {
@@ -866,7 +864,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             catch
             {
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
-                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Zusammenführen der Fertigungsdispositionseinträge"), "", wfEnumErrorTypes.wfError, 0);
+                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Zusammenführen der Fertigungsdispositionseinträge"), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return 0;
             }
 

@@ -36,7 +36,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 					"ResourceGroupID=" + lResourceGroupID.ToString() + " and InActive=0",
 					"",
 					"",
-					PublicEnums.wfEnumDataSources.DS_Sql);
+					dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				Collection oResources = new Collection();
 
@@ -170,7 +170,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 					sCondition,
 					"",
 					"",
-					PublicEnums.wfEnumDataSources.DS_Sql);
+					dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				Collection oResources = new Collection();
 

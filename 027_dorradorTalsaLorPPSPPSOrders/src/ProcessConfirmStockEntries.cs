@@ -34,7 +34,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			QueryParams oParams = new QueryParams("User", oClientInfo.oClientProperties.sCurrentUser);
 			oParams.AddParamInt("PPSOrderID", lPPSOrderID);
 			FastRecordset rs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, sFields, sTables, sCondition,
-				oParams, "", "", PublicEnums.wfEnumDataSources.DS_Sql);
+				oParams, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// If no rows match, sItemList is left as passed in.
 			if (!rs.EOF)
@@ -78,7 +78,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 			QueryParams oParamsDel = new QueryParams("TempPPSConfirmStockID", iTmpID);
 			oParamsDel.AddParamString("User", oClientInfo.oClientProperties.sCurrentUser);
-			Recordset rs = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tsTempPPSConfirmStock", "UserInitials=@User AND TempPPSConfirmStockID=@TempPPSConfirmStockID", oParamsDel, "", "", PublicEnums.wfEnumDataSources.DS_Sql);
+			Recordset rs = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tsTempPPSConfirmStock", "UserInitials=@User AND TempPPSConfirmStockID=@TempPPSConfirmStockID", oParamsDel, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// A row already removed or belonging to another user is silently counted as processed.
 			if (!rs.EOF)
 			{
@@ -176,7 +176,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				// run.
 				ClientValues.gbClearClientValue(oClientInfo, mJournal);
 				// Inserts the order state row only once per journal, marking state 4 as set.
-				if (!DataMethods.gbDBExists(oClientInfo, "1", "tdPPSJournalOrderStates", "PPSJournalID=" + iJournalID.ToString(), PublicEnums.wfEnumDataSources.DS_Sql))
+				if (!DataMethods.gbDBExists(oClientInfo, "1", "tdPPSJournalOrderStates", "PPSJournalID=" + iJournalID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
 				{
 					DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdPPSJournalOrderStates(PPSJournalID,PPSOrderID,State4,ChangeUser,ChangeDate)" +
 						"VALUES(" + iJournalID.ToString() + "," + iPPSOrderID.ToString() + ",-1," +

@@ -80,7 +80,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
 			rsTmp = DataMethods.grsGetDBRecordset(oClientInfo, "po.PPSOrderID",
 				"tdPPSOrderStates pos INNER JOIN tdPPSOrders po ON pos.PPSOrderID=po.PPSOrderID", sWhereClause,
-				"", "po.PPSOrderNumber ASC", PublicEnums.wfEnumDataSources.wfArchive); 
+				"", "po.PPSOrderNumber ASC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient); 
 
 			// Builds a semicolon-separated list of order IDs ordered by order number, e.g.
 			// "12;15;20"; no matching orders gives an empty string.
@@ -287,8 +287,8 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			}
 
 			//Ware beziehen und Preis laden
-			bDivisionDependency = DataMethods.gbGetDBValue(oClientinfo, "DivisionDependency", "tdProducts", "ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString(), false, PublicEnums.wfEnumDataSources.wfArchive);
-			bVariantPrices = DataMethods.gbGetDBValue(oClientinfo, "VariantPrices", "tdProducts", "ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString(), false, PublicEnums.wfEnumDataSources.wfArchive);
+			bDivisionDependency = DataMethods.gbGetDBValue(oClientinfo, "DivisionDependency", "tdProducts", "ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			bVariantPrices = DataMethods.gbGetDBValue(oClientinfo, "VariantPrices", "tdProducts", "ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Price lookup falls back in four steps: division and variant, division without
 			// variant, no division with variant, then neither. Each step runs only while the value
@@ -296,19 +296,19 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			if (bDivisionDependency && bVariantPrices)
 				cPosSingleValue = DataMethods.gcGetDBValue(oClientinfo, sFieldName, "tdProductStockInfo",
 					"DivisionNr=" + oClientinfo.oClientProperties.lDivisionNr.ToString() + " AND ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString() + " AND VariantID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyVariantID", 0).ToString(),
-					0, PublicEnums.wfEnumDataSources.wfArchive);
+					0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (cPosSingleValue == 0 && bDivisionDependency)
 				cPosSingleValue = DataMethods.gcGetDBValue(oClientinfo, sFieldName, "tdProductStockInfo",
 					"DivisionNr=" + oClientinfo.oClientProperties.lDivisionNr.ToString() + " AND ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString() + " AND VariantID=0",
-					0, PublicEnums.wfEnumDataSources.wfArchive);
+					0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (cPosSingleValue == 0 && bVariantPrices)
 				cPosSingleValue = DataMethods.gcGetDBValue(oClientinfo, sFieldName, "tdProductStockInfo",
 					"DivisionNr=0 AND ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString() + " AND VariantID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyVariantID", 0).ToString(),
-					0, PublicEnums.wfEnumDataSources.wfArchive);
+					0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (cPosSingleValue == 0)
 				cPosSingleValue = DataMethods.gcGetDBValue(oClientinfo, sFieldName, "tdProductStockInfo",
 					"DivisionNr=0 AND ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID", 0).ToString() + " AND VariantID=0",
-					0, PublicEnums.wfEnumDataSources.wfArchive);
+					0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			//Einheit berechnen
 			if (oPPSOrderPos.oMember.get_sProp("PosUnit", "") != oPPSOrderPos.oMember.get_sProp("BaseUnit", ""))
@@ -366,7 +366,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				queryParams.AddParam("PPSOrderPosTimeID", oPosTime.oMember.get_lProp("PPSOrderPosTimeID", 0));
 				rsPosJournalTimes = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*",
 					   "tdPPSJournalTimes","PPSOrderPosTimeID=@PPSOrderPosTimeID", queryParams, "",
-					   "PPSJournalID DESC", PublicEnums.wfEnumDataSources.wfArchive);
+					   "PPSJournalID DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				//Journalzeiten loopen
 				while (!rsPosJournalTimes.EOF)
@@ -380,7 +380,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						// and removed after the insert, so the next row does not add it a second
 						// time.
 						queryParams.AddParam("CostTypeID", oPosTime.oMember.get_lProp("CostTypeID", 0));
-						String sDescriptionText = DataMethods.gsGetDBValuePQ(oClientInfo, "CostDesc", "tdCostTypes", "CostTypeID=@CostTypeID", queryParams, "", PublicEnums.wfEnumDataSources.wfArchive);
+						String sDescriptionText = DataMethods.gsGetDBValuePQ(oClientInfo, "CostDesc", "tdCostTypes", "CostTypeID=@CostTypeID", queryParams, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 						// Detail rows pass no position, so they get PPSOrderPosID 0 and no
 						// PosNumber, but they keep the parent's OrderPosIndex so reports group
@@ -411,7 +411,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				rsPosJournalCost = DataMethods.grsGetDBRecordset(oClientInfo, "*",
 					"tdPPSJournalCosts",
 					"PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0) + " AND PPSOrderPosCostID=" + oPosCost.oMember.get_lProp("PPSOrderPosCostID", 0),
-					"","PPSJournalID DESC", PublicEnums.wfEnumDataSources.wfArchive);
+					"","PPSJournalID DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				
 				// Cost entries are consumed against the open quantity of this position, starting
 				// from the full reported difference.
@@ -434,7 +434,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 					cRemainingCostQuantity -= rsPosJournalCost["CostFactor"].cValue; 
 					cPosSingleValue += cPCosts;
 					
-					var sDescriptionText = DataMethods.gsGetDBValue(oClientInfo, "CostDesc", "tdCostTypes","CostTypeID=" + oPosCost.oMember.get_lProp("CostTypeID", 0), "", PublicEnums.wfEnumDataSources.wfArchive);
+					var sDescriptionText = DataMethods.gsGetDBValue(oClientInfo, "CostDesc", "tdCostTypes","CostTypeID=" + oPosCost.oMember.get_lProp("CostTypeID", 0), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 					// With a zero CostFactor the unit value falls back to the whole cost, avoiding
 					// a division by zero.

@@ -16,6 +16,7 @@ using dorrador.Sys.Tools;
 using dorrador.TalsaLor.PrintServices;
 using dorrador.FrontendApp.Print;
 using dorrador.FrontendSystem.AspReports;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.PPS.PPSOrders
 {
@@ -71,7 +72,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
           // that do not match an order drop out, and the items are processed in order-number
           // sequence rather than in selection order.
           Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "PPSOrderID", "tdPPSOrders", oFilter.ToString(),
-            "", "PPSOrderNumber ASC", wfEnumDataSources.dstNativeOnly);
+            "", "PPSOrderNumber ASC", wfEnumDataSources.wfDataSourceClient);
           while (!oRS.EOF)
           {
             // The separator goes only between entries, so the list has no leading or trailing ";".
@@ -137,7 +138,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
       oParams = moGetParams(oClientInfo, sParams);
 
       //alles erst mal mit der neuen Menge...
-      Decimal cQty = DataMethods.gcGetDBValue(oClientInfo, "OpenStatePrint", "tsTempPPSOrderEdit", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + oPPSOrder.lPPSOrderID, Decimal.Zero, wfEnumDataSources.dstNativeOnly);
+      Decimal cQty = DataMethods.gcGetDBValue(oClientInfo, "OpenStatePrint", "tsTempPPSOrderEdit", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " and PPSOrderID=" + oPPSOrder.lPPSOrderID, Decimal.Zero, wfEnumDataSources.wfDataSourceClient);
       // If the user entered no quantity, the open quantity is State3 minus State5, as marked in
       // the original comment.
       if (cQty == Decimal.Zero) cQty = oPPSOrder.oStates.cProp("State3") - oPPSOrder.oStates.cProp("State5"); //Komissionierung-Assemblierung
@@ -170,7 +171,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
       // A print variant can have several report rows. Each row is handled on its own, with its own
       // print count and its own custom and/or smart report.
       Recordset oPrintVariants = DataMethods.grsGetDBRecordset(oClientInfo, "CustomReportID,DefaultBatchID,SmartReportID,PrintQuantityMethod", "tdPPSPrintVariantReports", 
-        "PrintVariantID=" + lPrintVariantID, "", "", wfEnumDataSources.dstNativeOnly);
+        "PrintVariantID=" + lPrintVariantID, "", "", wfEnumDataSources.wfDataSourceClient);
 
       Int32 lPrintQuantityMethod = 0;
       Int32 lPrintCount = 0;
@@ -193,7 +194,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // position with movement type 19 for this order.
             Recordset oRSStock = DataMethods.grsGetDBRecordset(oClientInfo, "Quantity", "tdStockSessionPos", 
               "ReferenceEntity = 'PPSOrders' AND ReferenceInfo = " + sItemID.gs2Sql() + " AND MovementType = 19", //kommt
-              "", "PosID DESC", wfEnumDataSources.dstNativeOnly);
+              "", "PosID DESC", wfEnumDataSources.wfDataSourceClient);
             if (!oRSStock.EOF)
             {
               lPrintCount = oRSStock.RowValue("Quantity").lValue;
@@ -204,7 +205,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // Methods 2 and 4 do the same for movement type 21.
             Recordset oRSStock = DataMethods.grsGetDBRecordset(oClientInfo, "Quantity", "tdStockSessionPos",
               "ReferenceEntity = 'PPSOrders' AND ReferenceInfo = " + sItemID.gs2Sql() + " AND MovementType = 21", //geht
-              "", "PosID DESC", wfEnumDataSources.dstNativeOnly);
+              "", "PosID DESC", wfEnumDataSources.wfDataSourceClient);
             if (!oRSStock.EOF) 
             {
               lPrintCount = oRSStock.RowValue("Quantity").lValue;
@@ -236,9 +237,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
           if (oPrintVariants.RowValue("CustomReportID").lValue > 0)
           {
             Int32 lFormID = DataMethods.glGetDBValue(oClientInfo, "FormID", "tdCustomReports", 
-              "ReportID=" + oPrintVariants.RowValue("CustomReportID").lValue, 0, wfEnumDataSources.dstNativeOnly);
+              "ReportID=" + oPrintVariants.RowValue("CustomReportID").lValue, 0, wfEnumDataSources.wfDataSourceClient);
             String sReportingPage = DataMethods.gsGetDBValue(oClientInfo, "ReportingPage", "tdCustomReports",
-              "ReportID=" + oPrintVariants.RowValue("CustomReportID").lValue, "", wfEnumDataSources.dstNativeOnly);
+              "ReportID=" + oPrintVariants.RowValue("CustomReportID").lValue, "", wfEnumDataSources.wfDataSourceClient);
 
             //Aufbau der Report-Parameter
             String sReportParams = "<DlgParams><REPORT>$0$</REPORT><PPSPrintJobID>$1$</PPSPrintJobID><txtPPSPrintJobID>$1$</txtPPSPrintJobID><txtPPSOrderID>$2$</txtPPSOrderID><PPSOrderID>$2$</PPSOrderID></DlgParams>";
@@ -305,7 +306,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
         {
           Recordset oDocumentPDFs = DataMethods.grsGetDBRecordset(oClientInfo, "DocumentID", "tdDocumentReferences",
             "TypeID=36 AND ReferenceID=" + lPPSOrderID.ToString(),
-            "","", wfEnumDataSources.dstNativeOnly);
+            "","", wfEnumDataSources.wfDataSourceClient);
           if (!oDocumentPDFs.EOF)
           {
             StringBuilder sbPDFDocumentIDs = new StringBuilder();
@@ -338,7 +339,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
           {
             Recordset oRSStock = DataMethods.grsGetDBRecordset(oClientInfo, "Quantity", "tdStockSessionPos",
               "ReferenceEntity = 'PPSOrders' AND ReferenceInfo = " + sItemID.gs2Sql() + " AND MovementType = 19", //kommt
-              "", "PosID DESC", wfEnumDataSources.dstNativeOnly);
+              "", "PosID DESC", wfEnumDataSources.wfDataSourceClient);
             if (!oRSStock.EOF)
             {
               lPrintCount = oRSStock.RowValue("Quantity").lValue;
@@ -348,7 +349,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
           {
             Recordset oRSStock = DataMethods.grsGetDBRecordset(oClientInfo, "Quantity", "tdStockSessionPos",
               "ReferenceEntity = 'PPSOrders' AND ReferenceInfo = " + sItemID.gs2Sql() + " AND MovementType = 21", //geht
-              "", "PosID DESC", wfEnumDataSources.dstNativeOnly);
+              "", "PosID DESC", wfEnumDataSources.wfDataSourceClient);
             if (!oRSStock.EOF)
             {
               lPrintCount = oRSStock.RowValue("Quantity").lValue;
@@ -394,7 +395,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
           if (oPrintVariants.RowValue("CustomReportID").lValue > 0)
           {
             lFormID = DataMethods.glGetDBValue(oClientInfo, "FormID", "tdCustomReports",
-              "ReportID=" + oPrintVariants.RowValue("CustomReportID").lValue, 0, wfEnumDataSources.dstNativeOnly);
+              "ReportID=" + oPrintVariants.RowValue("CustomReportID").lValue, 0, wfEnumDataSources.wfDataSourceClient);
             Int32 lReportID = oPrintVariants.RowValue("CustomReportID").lValue;
             //Aufbau des Params-Dokuents
             sParam = "<Call><Params>";
@@ -511,7 +512,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
       // PrintVariantID is never read from sParams, so this always falls back to the
       // PPSDefaultBatchPrintVariantID property.
       Recordset oVariant = DataMethods.grsGetDBRecordset(oClientInfo, "CreateTypeCheck", "tdPPSPrintVariants",
-        "PrintVariantID=" + oParams.lProp("PrintVariantID"), "", "", wfEnumDataSources.dstNativeOnly);
+        "PrintVariantID=" + oParams.lProp("PrintVariantID"), "", "", wfEnumDataSources.wfDataSourceClient);
       if (!oVariant.EOF) oParams.set_Prop("PrintCreateType", oVariant.RowValue("CreateTypeCheck").lValue);
       return oParams;
     }//func

@@ -10,7 +10,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
-using dorrador.Sys.UI;
+using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.PPS.PPSOrders
 {
@@ -105,7 +105,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
       // for state 5. Reading it through glGetDBValue truncates the value to a whole number.
       Decimal cQty        = (Decimal)DataMethods.glGetDBValue(oClientInfo, "OpenState" + lState.ToString(),
         "tsTempPPSOrderEdit", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) +
-        " and PPSOrderID=" + DataTypeFunctions.glCInt(sItemID), 0, wfEnumDataSources.dstNativeOnly);
+        " and PPSOrderID=" + DataTypeFunctions.glCInt(sItemID), 0, wfEnumDataSources.wfDataSourceClient);
       // These session-cache values are set for every item before the state change is made.
       oClientInfo.oSessionCache.gbSetValue("PPSGeneralProperties", "PropertyValue", "AutoScheduling", "-1");
       oClientInfo.oSessionCache.gbSetValue("PPSGeneralProperties", "PropertyValue", "AutoStockIn", "-1");
@@ -142,18 +142,18 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
       //bei Fertigmeldung keine manuellen Entnahmen zulassen
       Boolean bSetState5 = DataMethods.gbGetDBValue(oClientInfo, "SetState5", "tdPPSStateTypes",
-        "PPSStateTypeID=" + lState.ToString(), false, wfEnumDataSources.dstNativeOnly);
+        "PPSStateTypeID=" + lState.ToString(), false, wfEnumDataSources.wfDataSourceClient);
       // The SetState5 check uses the state after any redirection above.
       if (bSetState5)
       {
         Boolean bManualRemoving = DataMethods.gbGetDBValue(oClientInfo, "IsManualRemoving", "tdPPSOrders",
-          "PPSOrderID=" + lPPSOrderID.ToString(), false, wfEnumDataSources.dstNativeOnly);
+          "PPSOrderID=" + lPPSOrderID.ToString(), false, wfEnumDataSources.wfDataSourceClient);
         if (bManualRemoving)
         {
           String sMessage = "Für den Produktionsauftrag $1 wurden bereits manuelle Entnahmen durchgeführt. Er kann daher nicht über den automatischen Prozess fertig gemeldet werden.\n\nBitte verwenden Sie dazu die Fertigmelden-Funktion aus der Liste im Dialog 'Produktionsaufträge bearbeiten'.\n";
           sMessage = Dictionary.gsTranslate(oClientInfo, sMessage);
           sMessage = StringFunctions.Replace(sMessage, "$1", DataMethods.gsGetDBValue(oClientInfo, "PPSOrderNumber", "tdPPSOrders",
-            "PPSOrderID=" + lPPSOrderID.ToString(), "", wfEnumDataSources.dstNativeOnly), true);
+            "PPSOrderID=" + lPPSOrderID.ToString(), "", wfEnumDataSources.wfDataSourceClient), true);
           oClientInfo.oErrors.bAdd(sMessage);
           return false;
         }

@@ -51,13 +51,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             {
                 // The group of the chosen resource is looked up so the group list below can be
                 // narrowed to that one group as well.
-                lResourceGroupID = DataMethods.glGetDBValue(oClientInfo, "ResourceGroupID", "tdResources", "ResourceID=" + lResourceID.ToString(), 0, PublicEnums.wfEnumDataSources.wfClient);
+                lResourceGroupID = DataMethods.glGetDBValue(oClientInfo, "ResourceGroupID", "tdResources", "ResourceID=" + lResourceID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sOptionalFilter = "ResourceID=" + lResourceID.ToString();
             }
 
             // This query has no user filter, so resources are taken from the planning rows of
             // every user, not only the current one.
-            rsRessources = DataMethods.grsGetDBRecordset(oClientInfo, "DISTINCT ResourceID", TEMPTABLE, sOptionalFilter, "", "", PublicEnums.wfEnumDataSources.wfClient);
+            rsRessources = DataMethods.grsGetDBRecordset(oClientInfo, "DISTINCT ResourceID", TEMPTABLE, sOptionalFilter, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rsRessources.EOF)
             {
                 // bFirst is shared with the group loop below, so a group item gets a leading ";"
@@ -84,7 +84,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // The LEFT JOIN keeps groups with no resources, and DISTINCT removes the duplicates
             // the join creates when a group has several resources.
             rsRessources = DataMethods.grsGetDBRecordset(oClientInfo, "DISTINCT rg.ResourceGroupID,rg.ResourceGroupDesc", "tdResourceGroups rg " +
-                "LEFT JOIN tdResources r ON rg.ResourceGroupID=r.ResourceGroupID", sOptionalFilter, "", "rg.ResourceGroupDesc ASC", PublicEnums.wfEnumDataSources.wfClient);
+                "LEFT JOIN tdResources r ON rg.ResourceGroupID=r.ResourceGroupID", sOptionalFilter, "", "rg.ResourceGroupDesc ASC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rsRessources.EOF)
             {
@@ -149,7 +149,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                     // Update-or-insert keyed on user, resource and day, so each user has at most
                     // one row per resource per day.
-                    if (DataMethods.gbDBExists(oClientInfo, "*", TEMPTABLERESOURCE, sWhere, PublicEnums.wfEnumDataSources.wfClient))
+                    if (DataMethods.gbDBExists(oClientInfo, "*", TEMPTABLERESOURCE, sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         DataMethods2.glDBUpdate(oClientInfo, TEMPTABLERESOURCE, "MaxAvailableSeconds=" + lTime.ToString(), sWhere);
                     else
                     {
@@ -165,16 +165,16 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 {
                     // A group marked IsComprehensiveSurvey uses its own fixed capacity instead of
                     // the sum of its members' capacities.
-                    if (DataMethods.gbDBExists(oClientInfo, "*", "tdResourceGroups", "ResourceGroupID=" + DataTypeFunctions.glCInt(sAffectedID).ToString() + " AND IsComprehensiveSurvey<>0", PublicEnums.wfEnumDataSources.wfClient))
+                    if (DataMethods.gbDBExists(oClientInfo, "*", "tdResourceGroups", "ResourceGroupID=" + DataTypeFunctions.glCInt(sAffectedID).ToString() + " AND IsComprehensiveSurvey<>0", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
-                        Recordset rsInfo = DataMethods.grsGetDBRecordset(oClientInfo, "CompTimeValue,CompTimeUnit,CompTimeModelID", "tdResourceGroups", "ResourceGroupID=" + DataTypeFunctions.glCInt(sAffectedID).ToString(), "", "", PublicEnums.wfEnumDataSources.wfClient);
+                        Recordset rsInfo = DataMethods.grsGetDBRecordset(oClientInfo, "CompTimeValue,CompTimeUnit,CompTimeModelID", "tdResourceGroups", "ResourceGroupID=" + DataTypeFunctions.glCInt(sAffectedID).ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         // A date entry in the group's time model with Available=0 marks the day as
                         // unavailable, so it gets 0 seconds.
-                        if (DataMethods.gbDBExists(oClientInfo, "*", "tdTimeModelEntries", "TimeModelID=" + rsInfo.get_Item("CompTimeModelID").lValue.ToString() + " AND IsDate=" + DataTools.gsDate2Sql(dSingleDate) + " AND Available=0", PublicEnums.wfEnumDataSources.wfClient)) lTime = 0;
+                        if (DataMethods.gbDBExists(oClientInfo, "*", "tdTimeModelEntries", "TimeModelID=" + rsInfo.get_Item("CompTimeModelID").lValue.ToString() + " AND IsDate=" + DataTools.gsDate2Sql(dSingleDate) + " AND Available=0", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)) lTime = 0;
                         else
                         {
-                            decimal lFactor = DataMethods.gcGetDBValue(oClientInfo, "UnitFactor", "tdTimeUnits", "UnitName=" + DataTools.gsStr2Sql(rsInfo.get_Item("CompTimeUnit").sValue), 0M, PublicEnums.wfEnumDataSources.wfClient);
+                            decimal lFactor = DataMethods.gcGetDBValue(oClientInfo, "UnitFactor", "tdTimeUnits", "UnitName=" + DataTools.gsStr2Sql(rsInfo.get_Item("CompTimeUnit").sValue), 0M, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             // An unknown unit, or a factor of 0, is treated as factor 1, so
                             // CompTimeValue is stored as seconds unchanged. For example, a value
                             // of 8 with factor 3600 gives 28800.
@@ -188,7 +188,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                         lTime = 0;
                         // Only active resources count toward the group's daily capacity.
-                        lResources = DataMethods.grsGetDBRecordset(oClientInfo, "ResourceID", "tdResources", "ResourceGroupID=" + DataTypeFunctions.glCInt(sAffectedID).ToString() + " AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfClient);
+                        lResources = DataMethods.grsGetDBRecordset(oClientInfo, "ResourceID", "tdResources", "ResourceGroupID=" + DataTypeFunctions.glCInt(sAffectedID).ToString() + " AND InActive=0", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         while (!lResources.EOF)
                         {
@@ -206,7 +206,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                     sWhere = StringFunctions.Replace(sWhere, "$3", dSingleDate.gs2Sql(), true);
 
                     // Same update-or-insert as for resources, keyed on user, group and day.
-                    if (DataMethods.gbDBExists(oClientInfo, "*", TEMPTABLERESOURCEGROUP, sWhere, PublicEnums.wfEnumDataSources.wfClient))
+                    if (DataMethods.gbDBExists(oClientInfo, "*", TEMPTABLERESOURCEGROUP, sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         DataMethods2.glDBUpdate(oClientInfo, TEMPTABLERESOURCEGROUP, "MaxAvailableSeconds=" + lTime.ToString(), sWhere);
                     else
                     {

@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             bool bFirst = true;
 
             // Read-only entries are never submitted.
-            Recordset rsEntries = DataMethods.grsGetDBRecordset(oClientInfo, "EntryID", "tsTempPPSPlanning", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " AND IsReadOnly=0", "", "", PublicEnums.wfEnumDataSources.wfClient);
+            Recordset rsEntries = DataMethods.grsGetDBRecordset(oClientInfo, "EntryID", "tsTempPPSPlanning", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " AND IsReadOnly=0", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             while(!rsEntries.EOF)
             {
@@ -106,7 +106,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             string sSQL;
 
             // Retrieve data from tsTempPPSPlanning for the specified EntryID
-            Recordset rsTmpEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSPlanning", "EntryID=" + DataTypeFunctions.glCInt(sItemID).ToString(), "", "", PublicEnums.wfEnumDataSources.wfClient);
+            Recordset rsTmpEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTempPPSPlanning", "EntryID=" + DataTypeFunctions.glCInt(sItemID).ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The default is false, so a batch opened without bOpenBatch can change only the
             // user's own work plans.
@@ -122,14 +122,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (lWorkplanID > 0)
                 {
                     // Return if entry exists but owner is not current user
-                    if (!DataMethods.gbDBExists(oClientInfo, "1", "tdPPSOrderWorkplans", "PPSOrderWorkplanID=" + lWorkplanID.ToString() + " AND ISNULL(ChangeUser,CreateUser)=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), PublicEnums.wfEnumDataSources.wfClient)) return true;
+                    if (!DataMethods.gbDBExists(oClientInfo, "1", "tdPPSOrderWorkplans", "PPSOrderWorkplanID=" + lWorkplanID.ToString() + " AND ISNULL(ChangeUser,CreateUser)=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)) return true;
                 }
             }
 
             // allocation?
             if (rsTmpEntry.get_Item("AllocationID").lValue > 0)
             {
-                rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdResourceAllocation", "AllocationID=" + rsTmpEntry.get_Item("AllocationID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfClient);
+                rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdResourceAllocation", "AllocationID=" + rsTmpEntry.get_Item("AllocationID").lValue.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if(!rsEntry.EOF)
                 {
@@ -162,7 +162,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // planning allocation?
             if (rsTmpEntry.get_Item("AllocationPlanID").lValue > 0)
             {
-                rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdResourcePlanningAllocation", "PlanningID=" + rsTmpEntry.get_Item("AllocationPlanID").lValue.ToString() + " AND PlanningAllocationID=" + rsTmpEntry.get_Item("PlanningAllocationID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfClient);
+                rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdResourcePlanningAllocation", "PlanningID=" + rsTmpEntry.get_Item("AllocationPlanID").lValue.ToString() + " AND PlanningAllocationID=" + rsTmpEntry.get_Item("PlanningAllocationID").lValue.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!rsEntry.EOF)
                 {
@@ -193,7 +193,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
             // workplan?
             if (rsTmpEntry.get_Item("PPSOrderWorkplanPosID").lValue > 0)
             {
-                rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSOrderWorkplanPositions", "PPSOrderWorkplanPosID=" + rsTmpEntry.get_Item("PPSOrderWorkplanPosID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfClient);
+                rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPPSOrderWorkplanPositions", "PPSOrderWorkplanPosID=" + rsTmpEntry.get_Item("PPSOrderWorkplanPosID").lValue.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!rsEntry.EOF)
                 {
@@ -230,9 +230,9 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 // This runs only for plan-type positions without a stock check. Their
                 // stock-checked child positions get the entry's start as their delivery date, so
                 // the material is due when the step begins.
-                if (DataMethods.gbDBExists(oClientInfo, "*", "tdComponentPosTypes cpt inner join tdPPSOrderPositions pop on cpt.ComponentPosTypeID=pop.ComponentPosTypeID", "IsPlan<>0 AND StockCheck=0 AND pop.PPSOrderPosID=" + rsTmpEntry.get_Item("PPSOrderPosID").lValue.ToString(), PublicEnums.wfEnumDataSources.wfClient))
+                if (DataMethods.gbDBExists(oClientInfo, "*", "tdComponentPosTypes cpt inner join tdPPSOrderPositions pop on cpt.ComponentPosTypeID=pop.ComponentPosTypeID", "IsPlan<>0 AND StockCheck=0 AND pop.PPSOrderPosID=" + rsTmpEntry.get_Item("PPSOrderPosID").lValue.ToString(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
-                    rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "pop.*", "tdComponentPosTypes cpt inner join tdPPSOrderPositions pop on cpt.ComponentPosTypeID=pop.ComponentPosTypeID", "StockCheck<>0 AND pop.ParentPosID=" + rsTmpEntry.get_Item("PPSOrderPosID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfClient);
+                    rsEntry = DataMethods.grsGetDBRecordset(oClientInfo, "pop.*", "tdComponentPosTypes cpt inner join tdPPSOrderPositions pop on cpt.ComponentPosTypeID=pop.ComponentPosTypeID", "StockCheck<>0 AND pop.ParentPosID=" + rsTmpEntry.get_Item("PPSOrderPosID").lValue.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     DateTime dDelivery = rsTmpEntry.get_Item("AllocFrom").dtValue;
 

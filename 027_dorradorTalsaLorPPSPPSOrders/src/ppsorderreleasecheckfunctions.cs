@@ -1,7 +1,6 @@
 using System;
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.SQLObjects;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 
@@ -68,7 +67,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			try
 			{
 				Recordset rsTemp;
-				rsTemp=DataMethods.grsGetDBRecordset(oClientInfo,"QuantitySelected,QuantitySelectedMin","tsTempPPSReleaseCheckOrders","PPSOrderID="+lPPSOrderID.ToString()+" and UserInitials = "+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",PublicEnums.wfEnumDataSources.Server);
+				rsTemp=DataMethods.grsGetDBRecordset(oClientInfo,"QuantitySelected,QuantitySelectedMin","tsTempPPSReleaseCheckOrders","PPSOrderID="+lPPSOrderID.ToString()+" and UserInitials = "+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (!rsTemp.EOF)
 				{
 					string expression2;
@@ -94,14 +93,14 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				// sub-order and no fixed reference. Type 1 positions with a sub-order are handled
 				// by the recursion further down instead.
 				sWhereTemp=DataTools.gsClauseAnd(sWhereTemp,"(tdPPSOrderPositions.ComponentPosTypeID=2 OR (tdPPSOrderPositions.ComponentPosTypeID=1 AND ISNULL(tdPPSOrderPositions.PPSSubOrderID,0)=0 AND tdPPSOrderPositions.ReferenceIsFixed<>1))");
-				rsTemp=DataMethods.grsGetDBRecordset(oClientInfo,"*","tdPPSOrderPositions",sWhereTemp,"","",PublicEnums.wfEnumDataSources.Server);
+				rsTemp=DataMethods.grsGetDBRecordset(oClientInfo,"*","tdPPSOrderPositions",sWhereTemp,"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				while (!rsTemp.EOF)
 				{
 					decimal cUnitConversion=rsTemp["UnitConversion"].cValue;
 					sWhereTemp="PPSOrderID="+lPPSOrderID.ToString()+" and ProductID = "+rsTemp["ReferenceKeyID"].lValue.ToString()+" and VariantID = "+rsTemp["ReferenceKeyVariantID"].lValue.ToString()+" and UserInitials = "+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
 					// Need = selected quantity × base component quantity × unit conversion, e.g.
 					// 10 × 2.5 × 1000 = 25000. Any earlier value is replaced, not added to.
-					if (DataMethods.gbDBExists(oClientInfo,"PPSOrderID","tsTempPPSReleaseCheckOrderProducts",sWhereTemp,PublicEnums.wfEnumDataSources.Server)) DataMethods2.glDBUpdate(oClientInfo,"tsTempPPSReleaseCheckOrderProducts","Quantity="+DataTypeFunctions.Str(cChangeQuantity*rsTemp["BaseComponentQuantity"].cValue*cUnitConversion),sWhereTemp);
+					if (DataMethods.gbDBExists(oClientInfo,"PPSOrderID","tsTempPPSReleaseCheckOrderProducts",sWhereTemp,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)) DataMethods2.glDBUpdate(oClientInfo,"tsTempPPSReleaseCheckOrderProducts","Quantity="+DataTypeFunctions.Str(cChangeQuantity*rsTemp["BaseComponentQuantity"].cValue*cUnitConversion),sWhereTemp);
 					else
 					{
 						string sSQLTemp = "INSERT tsTempPPSReleaseCheckOrderProducts(PPSOrderID,ProductID,VariantID,Quantity,UserInitials) "+" VALUES($1$,$2$,$3$,$4$,$5$)";
@@ -124,7 +123,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				// join to tdPPSOrders drops positions whose sub-order no longer exists.
 				sWhereTemp=DataTools.gsClauseAnd(sWhereTemp,"(tdPPSOrderPositions.KeepTogether=-1 OR tdPPSOrderPositions.KeepTogetherState3=-1)");
 				sWhereTemp=DataTools.gsClauseAnd(sWhereTemp,"tdPPSOrderPositions.PPSSubOrderID<>0");
-				rsTemp=DataMethods.grsGetDBRecordset(oClientInfo,"tdPPSOrderPositions.PPSSubOrderID, tdPPSOrderPosStates.State3 as PosState3, tdPPSOrderStates.State3 as OrderState3 ,tdPPSOrderPositions.BaseComponentQuantity","tdPPSOrderPositions left join tdPPSOrderPosStates on tdPPSOrderPosStates.PPSOrderPosID = tdPPSOrderPositions.PPSOrderPosID inner join tdPPSOrders on tdPPSOrders.PPSOrderID = tdPPSOrderPositions.PPSSubOrderID left join tdPPSOrderStates on tdPPSOrderStates.PPSOrderID = tdPPSOrderPositions.PPSSubOrderID",sWhereTemp,"","",PublicEnums.wfEnumDataSources.Server);
+				rsTemp=DataMethods.grsGetDBRecordset(oClientInfo,"tdPPSOrderPositions.PPSSubOrderID, tdPPSOrderPosStates.State3 as PosState3, tdPPSOrderStates.State3 as OrderState3 ,tdPPSOrderPositions.BaseComponentQuantity","tdPPSOrderPositions left join tdPPSOrderPosStates on tdPPSOrderPosStates.PPSOrderPosID = tdPPSOrderPositions.PPSOrderPosID inner join tdPPSOrders on tdPPSOrders.PPSOrderID = tdPPSOrderPositions.PPSSubOrderID left join tdPPSOrderStates on tdPPSOrderStates.PPSOrderID = tdPPSOrderPositions.PPSSubOrderID",sWhereTemp,"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				while (!rsTemp.EOF)
 				{
 					decimal cQuantity=cChangeQuantity*rsTemp["BaseComponentQuantity"].cValue;
@@ -164,13 +163,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			// Rebuilds the result table from scratch. There is no try/catch, so database errors
 			// reach the caller uncaught.
 			DataMethods2.glDBDelete(oClientInfo,"tsTempPPSReleaseCheckResult","UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser));
-			Recordset rsOrders = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSReleaseCheckOrderProducts","UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",PublicEnums.wfEnumDataSources.Server);
+			Recordset rsOrders = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSReleaseCheckOrderProducts","UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while(!rsOrders.EOF)
 			{
 				string sWhere="ProductID ="+rsOrders["ProductID"].lValue.ToString()+" and VariantID ="+rsOrders["VariantID"].lValue.ToString()+" and UserInitials ="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
 				// The same product and variant needed by several orders is summed into one result
 				// row.
-				if (DataMethods.gbDBExists(oClientInfo,"ProductID","tsTempPPSReleaseCheckResult",sWhere,PublicEnums.wfEnumDataSources.Server)) DataMethods2.glDBUpdate(oClientInfo,"tsTempPPSReleaseCheckResult","Quantity=Quantity+"+DataTypeFunctions.Str(rsOrders["Quantity"].cValue),sWhere);
+				if (DataMethods.gbDBExists(oClientInfo,"ProductID","tsTempPPSReleaseCheckResult",sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)) DataMethods2.glDBUpdate(oClientInfo,"tsTempPPSReleaseCheckResult","Quantity=Quantity+"+DataTypeFunctions.Str(rsOrders["Quantity"].cValue),sWhere);
 				else
 				{
 					string sSQLTemp = "INSERT tsTempPPSReleaseCheckResult(ProductID,VariantID,Quantity,UserInitials) "+" VALUES($1$,$2$,$3$,$4$)";
@@ -182,7 +181,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				}
 				rsOrders.MoveNext();
 			}
-			rsOrders=DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSReleaseCheckResult","UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",PublicEnums.wfEnumDataSources.Server);
+			rsOrders=DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSReleaseCheckResult","UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while(!rsOrders.EOF)
 			{
 				// Stock is looked up once per distinct product and variant, at the given date and
@@ -207,7 +206,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			// Release is allowed only when no product has less stock than the need. An empty
 			// result table therefore passes the check.
 			sWhere=DataTools.gsClauseAnd(sWhere,"(QuantityChecked-Quantity)<0");
-			return !DataMethods.gbDBExists(oClientInfo, "*", "tsTempPPSReleaseCheckResult", sWhere, PublicEnums.wfEnumDataSources.Server);
+			return !DataMethods.gbDBExists(oClientInfo, "*", "tsTempPPSReleaseCheckResult", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 		/* EasyModelInterface - do not delete or modify this comment
 		<record task="161" function="gbReleaseSelectedOrders">
@@ -223,7 +222,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			bool bError = false;
 			// Orders with a selected quantity of zero or less are skipped, which also covers
 			// orders already released by an earlier run.
-			rsOrder = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSReleaseCheckOrders","QuantitySelected>0 AND UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",PublicEnums.wfEnumDataSources.Server);
+			rsOrder = DataMethods.grsGetDBRecordset(oClientInfo,"*","tsTempPPSReleaseCheckOrders","QuantitySelected>0 AND UserInitials="+DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser),"","",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while (!rsOrder.EOF)
 			{
 				// Each order is set to state 3 for its selected quantity on its own, with no
@@ -232,7 +231,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				{
 					bError = true;
 					// Only the order number is added as the error text for a failed order.
-					oClientInfo.oErrors.bAdd(DataMethods.gsGetDBValue(oClientInfo,"PPSOrderNumber","tdPPSOrders","PPSOrderID="+rsOrder["PPSOrderID"].lValue.ToString(),"",PublicEnums.wfEnumDataSources.Server));
+					oClientInfo.oErrors.bAdd(DataMethods.gsGetDBValue(oClientInfo,"PPSOrderNumber","tdPPSOrders","PPSOrderID="+rsOrder["PPSOrderID"].lValue.ToString(),"",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 				}
 				else DataMethods2.glDBUpdate(oClientInfo,"tsTempPPSReleaseCheckOrders","QuantitySelected=0","PPSOrderID="+rsOrder["PPSOrderID"].lValue.ToString()+" AND UserInitials="+dorrador.Sys.Data.Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser));
 				rsOrder.MoveNext();

@@ -1,7 +1,6 @@
 using System;
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.SQLObjects;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 
@@ -53,7 +52,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 			{
 				// Check-then-write keeps a single row per user and proposal. The quantity is
 				// replaced, never added to.
-				if (DataMethods.gbDBExists(oclientinfo,"PPSProposalID","tsTempPPSProposalEdit","UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" and PPSProposalID="+lPPSProposalID.ToString(),PublicEnums.wfEnumDataSources.Server))
+				if (DataMethods.gbDBExists(oclientinfo,"PPSProposalID","tsTempPPSProposalEdit","UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" and PPSProposalID="+lPPSProposalID.ToString(),dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
 				{
 					DataMethods2.glDBUpdate(oclientinfo,"tsTempPPSProposalEdit","Quantity="+DataTypeFunctions.Str(cQuantity),"UserInitials="+DataTools.gsStr2Sql(oclientinfo.oClientProperties.sCurrentUser)+" and PPSProposalID="+lPPSProposalID.ToString());
 				}

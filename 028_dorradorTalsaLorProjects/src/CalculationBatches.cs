@@ -23,7 +23,7 @@ namespace dorrador.TalsaLor.Projects
 
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptCaptionValue)
+            if (nInfoString == Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // The group value passed for the caption is the batch ID; an unknown ID gives an
                 // empty description and so an empty caption.
@@ -50,7 +50,7 @@ namespace dorrador.TalsaLor.Projects
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset oRS;
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeRpt);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sSelect = "abi.BatchID AS rptGroupValue, ";
             sSelect += " abi.OrderID AS EntitySalesOrders, ";
             // OrderID and OrderID2 are both aliased EntitySalesOrders and OrderNumber, and the
@@ -80,7 +80,7 @@ namespace dorrador.TalsaLor.Projects
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeRpt);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             int lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo), msGetClause(oClientInfo, sParams));
             // Ceiling division: with a page size of 50, 101 rows give (100 / 50) + 1 = 3 pages; no
             // rows give 0 pages.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.TalsaLor.Sales.Orders;
 using dorrador.Sys.Tools;
@@ -120,7 +120,7 @@ namespace dorrador.TalsaLor.Projects
                         continue;
 
                     Recordset rstBatchPositions = DataMethods.grsGetDBRecordset(oClientInfo, sbQueryFields.ToString(), sTables, sClause.gsClauseAnd("sc.CaseID=" + lCaseID), sQueryGroup,
-                        sQueryOrderBy, PublicEnums.wfEnumDataSources.wfFromDB);
+                        sQueryOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (!rstBatchPositions.EOF)
                     {
@@ -232,7 +232,7 @@ namespace dorrador.TalsaLor.Projects
                 String sOldGroup = string.Empty;
 
 
-                Recordset rstIndividual = DataMethods.grsGetDBRecordset(oClientInfo, sbQueryFields.ToString(), sTables, sClause, sQueryGroup, sQueryOrderBy, PublicEnums.wfEnumDataSources.wfFromDB);
+                Recordset rstIndividual = DataMethods.grsGetDBRecordset(oClientInfo, sbQueryFields.ToString(), sTables, sClause, sQueryGroup, sQueryOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
                 if (!rstIndividual.EOF)

@@ -181,10 +181,10 @@ namespace dorrador.TalsaLor.Projects
 											// break is inserted only when the text already has
 											// content, so the text never starts with an empty
 											// line.
-											oPos.oMember.set_Prop("PosText", oPos.oMember.get_sProp("PosText", "") + BasicFunctions.IIf(!string.IsNullOrEmpty(oPos.oMember.get_sProp("PosText", "")), "<br>", "") + "<b>" + DataMethods.gsGetDBValue(oClientInfo, "ProjectActivityDesc", "tdProjectActivities", "ProjectActivityID=" + RS5.get_Item("ActivityID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable) + "</b>");
+											oPos.oMember.set_Prop("PosText", oPos.oMember.get_sProp("PosText", "") + BasicFunctions.IIf(!string.IsNullOrEmpty(oPos.oMember.get_sProp("PosText", "")), "<br>", "") + "<b>" + DataMethods.gsGetDBValue(oClientInfo, "ProjectActivityDesc", "tdProjectActivities", "ProjectActivityID=" + RS5.get_Item("ActivityID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + "</b>");
 											
 											if (bSplitIntoResources) {
-												sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS5.get_Item("ResourceID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+												sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS5.get_Item("ResourceID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 												
 												DateTime sWorkingDate = DataTypeFunctions.dtNull;
 												
@@ -322,10 +322,10 @@ namespace dorrador.TalsaLor.Projects
 										RS3 = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSQL);
 										
 										while (!RS3.EOF) {
-											oPos.oMember.set_Prop("PosText", oPos.oMember.get_sProp("PosText", "") + BasicFunctions.IIf(!string.IsNullOrEmpty(oPos.oMember.get_sProp("PosText", "")), "<br>", "") + "<b>" + DataMethods.gsGetDBValue(oClientInfo, "ProjectActivityDesc", "tdProjectActivities", "ProjectActivityID=" + RS3.get_Item("ActivityID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable) + "</b>");
+											oPos.oMember.set_Prop("PosText", oPos.oMember.get_sProp("PosText", "") + BasicFunctions.IIf(!string.IsNullOrEmpty(oPos.oMember.get_sProp("PosText", "")), "<br>", "") + "<b>" + DataMethods.gsGetDBValue(oClientInfo, "ProjectActivityDesc", "tdProjectActivities", "ProjectActivityID=" + RS3.get_Item("ActivityID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + "</b>");
 											
 											if (bSplitIntoResources) {
-												sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS3.get_Item("ResourceID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+												sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS3.get_Item("ResourceID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 												
 												DateTime sWorkingDate = DataTypeFunctions.dtNull;
 												
@@ -412,7 +412,7 @@ namespace dorrador.TalsaLor.Projects
 										}
 										
 										if (bSplitIntoResources) {
-											sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS_AddOns.get_Item("ResourceID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+											sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS_AddOns.get_Item("ResourceID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 											if (sResources.Length > 0 && RS_AddOns.Fields.get_bItemExists("WorkingDate")) {
 												sResources = sResources + ", " + RS_AddOns.get_Item("WorkingDate").sValue;
 											}
@@ -457,7 +457,7 @@ namespace dorrador.TalsaLor.Projects
 							lMessageID = SalesOrderMethodsT.glSaveSalesOrder(oClientInfo, oOrder, true);
 							if (lMessageID == 0) {
 								lMessageID = SalesOrderMethodsT.glSaveSalesOrder(oClientInfo, oOrder);
-								oClientInfo.oErrors.bAdd(0, "konnte nicht verarbeitet werden", "", PublicEnums.wfEnumErrorTypes.Information, 0);
+								oClientInfo.oErrors.bAdd(0, "konnte nicht verarbeitet werden", "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation, 0);
 							}
 						}
 						RS.MoveNext();
@@ -574,13 +574,13 @@ namespace dorrador.TalsaLor.Projects
 				//System-Eigenschaft: reference text
 				if (string.IsNullOrEmpty(oOrder.oMember.get_sProp("ReferenceText", "")))
 				{
-					string sPropValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "PropertyName='HiringTimesCustomerSalesOrderReferenceText'", "", PublicEnums.wfEnumDataSources.DataTable);
+					string sPropValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "PropertyName='HiringTimesCustomerSalesOrderReferenceText'", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					oOrder.oMember.set_Prop("ReferenceText", sPropValue);
 				}
 				
 				
 				
-				string sTextTemplate = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "PropertyName='CustomerGroupTextTemplate'", "", PublicEnums.wfEnumDataSources.DataTable);
+				string sTextTemplate = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", "PropertyName='CustomerGroupTextTemplate'", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				// CR LF is replaced before the single CR and LF, so that a Windows line break
 				// becomes one <br> and not two.
 				sTextTemplate = sTextTemplate.Replace(StringFunctions.vbCrLf(), "<br>");
@@ -604,7 +604,7 @@ namespace dorrador.TalsaLor.Projects
 							SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, lProductID);
 							
 							//Mengeneinheit
-							sUnit = DataMethods.gsGetDBValue(oClientInfo, "CalcUnit", "tdHiringTimeTypes", "TimeTypeID=" + RS.get_Item("TimeTypeID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+							sUnit = DataMethods.gsGetDBValue(oClientInfo, "CalcUnit", "tdHiringTimeTypes", "TimeTypeID=" + RS.get_Item("TimeTypeID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							if (!string.IsNullOrEmpty(sUnit)) {
 								SalesOrderPosMethods.gbSetProductUnit(oClientInfo, oOrder, oPos, sUnit);
 							}
@@ -641,7 +641,7 @@ namespace dorrador.TalsaLor.Projects
 							}
 							
 							if (bSplitIntoResources && !string.IsNullOrEmpty(sTextTemplate)) {
-								sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS.get_Item("ResourceID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+								sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS.get_Item("ResourceID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 								sString = sTextTemplate;
 								
 								// In the template, $1 stands for the resource description and $2
@@ -659,7 +659,7 @@ namespace dorrador.TalsaLor.Projects
 
 							if (bSplitIntoResources && !string.IsNullOrEmpty(sTextTemplate))
 							{
-								sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS.get_Item("ResourceID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+								sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS.get_Item("ResourceID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 								sString = sTextTemplate;
 
 								sString = sString.Replace("$1", sResources);
@@ -676,7 +676,7 @@ namespace dorrador.TalsaLor.Projects
 						
 						//nach Aktivitaeten aufsplitten
 						if (bSplitIntoActivities) {
-							sString = DataMethods.gsGetDBValue(oClientInfo, "ProjectActivityDesc", "tdProjectActivities", "ProjectActivityID=" + RS.get_Item("ActivityID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+							sString = DataMethods.gsGetDBValue(oClientInfo, "ProjectActivityDesc", "tdProjectActivities", "ProjectActivityID=" + RS.get_Item("ActivityID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							
 							oPos.oMember.set_Prop("PosText", dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sString, oOrder.oMember.get_sProp("Language", "")));
 							
@@ -816,7 +816,7 @@ namespace dorrador.TalsaLor.Projects
 							oPos.oMember.set_Prop("PosText", RS_AddOns.get_Item("AddOnEntryDesc").sValue);
 							
 							if (bSplitIntoResources) {
-								sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS_AddOns.get_Item("ResourceID").lValue.ToString(), "", PublicEnums.wfEnumDataSources.DataTable);
+								sResources = DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + RS_AddOns.get_Item("ResourceID").lValue.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 								string sWorkingDate = RS_AddOns.get_Item("WorkingDate").sValue;
 								sString = sTextTemplate;
 								sString = sString.Replace("$1", sResources);
@@ -938,7 +938,7 @@ namespace dorrador.TalsaLor.Projects
 
 				if (!string.IsNullOrEmpty(oOrder.oMember.get_sProp("Message", "")))
 				{
-					oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", PublicEnums.wfEnumErrorTypes.Information, 0);
+					oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation, 0);
 				}
 
 				// Time-balance activities touched by the positions are pointed at the new order's
@@ -956,7 +956,7 @@ namespace dorrador.TalsaLor.Projects
 				// All errors are logged and reported as information. Any partial results are
 				// discarded. Database changes made before the error are not rolled back here.
 				oClientInfo.LogSysEvent("Error in mlCreateCustomerOrder:" + excep.Message);
-				oClientInfo.oErrors.bAdd(0, excep.Message, "", PublicEnums.wfEnumErrorTypes.Information, 0);
+				oClientInfo.oErrors.bAdd(0, excep.Message, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeInformation, 0);
 				mlCreateCustomerOrder.Clear();
 				mlCreateCustomerOrder.Add(new CustomerOrder(0, excep.Message));
 			}

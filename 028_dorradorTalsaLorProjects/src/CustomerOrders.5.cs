@@ -1,7 +1,7 @@
 using dorrador.Sys.Data;
 using System;
 using System.Linq;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using formData = dorrador.Sys.Data;
 using System.Collections.Generic;
 using dorrador.Sys.Main;

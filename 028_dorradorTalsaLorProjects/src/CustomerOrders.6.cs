@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using dorrador.TalsaLor.CRM.Main;
-using dorrador.Sys.Common2;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using DataMethods = dorrador.Sys.Data.DataMethods;
 using dorrador.TalsaLor.Sales.Orders;
-using dorrador.Sys.Windows;
-using dorrador.Sys.UI;
-using dorrador.Sys.Resources;
 using dorrador.TalsaLor.Sales.Prices;
 
 namespace dorrador.TalsaLor.Projects
@@ -27,7 +23,7 @@ namespace dorrador.TalsaLor.Projects
             // A zero amount returns an empty currency with a price of 0, without any lookup.
             if (cAmount != 0)
             {
-                int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdProjects", "ProjectID=" + lProjectID.ToString(), 0, PublicEnums.wfEnumDataSources.dsOnlyDB);
+                int lCustomerID = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdProjects", "ProjectID=" + lProjectID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 string sCustomerCurrency = "";
                 bool bPriceType = false;
                 int lTaxation = 0;
@@ -35,7 +31,7 @@ namespace dorrador.TalsaLor.Projects
                 // type, taxation 0) are passed on to the price lookup.
                 if (lCustomerID != 0)
                 {
-                    Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PriceType,Taxation,CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", "", PublicEnums.wfEnumDataSources.dsOnlyDB);
+                    Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PriceType,Taxation,CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!rs.EOF)
                     {
                         sCustomerCurrency = rs["CurrencyUnit"].sValue;
@@ -43,7 +39,7 @@ namespace dorrador.TalsaLor.Projects
                         lTaxation = rs["Taxation"].lValue;
                     }
                 }
-                Recordset rsTimeType = DataMethods.grsGetDBRecordset(oClientInfo, "ProductID, CalcUnit", "tdHiringTimeTypes", "TimeTypeID=" + lTimeTypeID.ToString(), "", "", PublicEnums.wfEnumDataSources.dsOnlyDB);
+                Recordset rsTimeType = DataMethods.grsGetDBRecordset(oClientInfo, "ProductID, CalcUnit", "tdHiringTimeTypes", "TimeTypeID=" + lTimeTypeID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rsTimeType.EOF)
                 {
                     int lProductID = rsTimeType["ProductID"].lValue;
@@ -57,7 +53,7 @@ namespace dorrador.TalsaLor.Projects
                             bPriceType, oClientInfo.oClientProperties.dtBookingDate, lTaxation, ref lPriceAttributes, lProjectID, 0, sCalcUnit);
                         // The currency is read only when a nonzero price was found, so a zero
                         // price always comes back with an empty currency.
-                        if (cPrice != 0) sCurrency = DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.dsOnlyDB);
+                        if (cPrice != 0) sCurrency = DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                 }
             }
@@ -69,13 +65,13 @@ namespace dorrador.TalsaLor.Projects
             // The balance activities are refreshed first so the delete and the sums below work on
             // current data.
             SupportTimeBalanceActivity.gbRefresh(oClientInfo);
-            bool bUseInCalc = DataMethods.gbGetDBValue(oClientInfo, "UseInCalc", "tdHiringTimeTypes", "TimeTypeID=" + lTimeTypeID.ToString(), false, PublicEnums.wfEnumDataSources.dsOnlyDB);
+            bool bUseInCalc = DataMethods.gbGetDBValue(oClientInfo, "UseInCalc", "tdHiringTimeTypes", "TimeTypeID=" + lTimeTypeID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             bool bCalcActivityType = true;
             // A negative activity ID means there is no activity, so the activity check is skipped
             // and only UseInCalc decides.
             if (lTimeTypeActivityID>=0)
             {
-                bCalcActivityType = DataMethods.gbGetDBValue(oClientInfo, "Calculation", "tdHiringTimeTypeActivities", "TimeTypeID=" + lTimeTypeID.ToString() + " AND ActivityID="+ lTimeTypeActivityID.ToString(), false, PublicEnums.wfEnumDataSources.dsOnlyDB);
+                bCalcActivityType = DataMethods.gbGetDBValue(oClientInfo, "Calculation", "tdHiringTimeTypeActivities", "TimeTypeID=" + lTimeTypeID.ToString() + " AND ActivityID="+ lTimeTypeActivityID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if (bUseInCalc)
             {
@@ -137,7 +133,7 @@ namespace dorrador.TalsaLor.Projects
                 "CustomerID=" + oSalesOrder.oMember.get_lProp("CustomerID") + " AND InActive=0"+ sSQL + " AND tb.StartDate <= " + dtStartDate.gs2Sql() + " AND (tb.EndDate >= " + dtEndDate.gs2Sql() + " OR tb.EndDate IS NULL)",
                 "tb.BalanceID, tb.CustomerID, tb.InActive, tbt.Expires, tbt.ConsumedBySupportHiringTimes, tb.StartDate, tb.EndDate",
                 "tbt.Expires, tb.EndDate DESC, Amount DESC",
-                PublicEnums.wfEnumDataSources.dsOnlyDB);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (rs.RecordCount > 0)
             {
                 Decimal cCurrentBalance = 0;

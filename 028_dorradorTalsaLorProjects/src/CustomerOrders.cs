@@ -40,13 +40,13 @@ namespace dorrador.TalsaLor.Projects
             foreach (XmlNode recordID in itemRecordIDs)
             {
                 int lBatchItemID = DataTypeFunctions.glCInt(recordID.text);
-                int lOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdHRMCalculationBatchItems", "BatchItemID=" + lBatchItemID, 0, Sys.Data.PublicEnums.wfEnumDataSources.cgDB);
+                int lOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdHRMCalculationBatchItems", "BatchItemID=" + lBatchItemID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (lOrderID > 0)
                 {
-                    int lItemID = DataMethods.glGetDBValue(oClientInfo, "ItemID", "tdHRMCalculationBatchItems", "BatchItemID=" + lBatchItemID, 0, Sys.Data.PublicEnums.wfEnumDataSources.cgDB);
+                    int lItemID = DataMethods.glGetDBValue(oClientInfo, "ItemID", "tdHRMCalculationBatchItems", "BatchItemID=" + lBatchItemID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-                    int lEntityID = DataMethods.glGetDBValue(oClientInfo, "EntityID", "tdHRMCalculationBatchItems", "BatchItemID=" + lBatchItemID, 0, Sys.Data.PublicEnums.wfEnumDataSources.cgDB);
+                    int lEntityID = DataMethods.glGetDBValue(oClientInfo, "EntityID", "tdHRMCalculationBatchItems", "BatchItemID=" + lBatchItemID, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lEntityID == 0)
                     {
                         // When the batch item has no EntityID, 6100 is used as the entity.
@@ -246,7 +246,7 @@ namespace dorrador.TalsaLor.Projects
                 // Inventarnummer der verknüpften Geräte
                 if (sPosText.Contains("$9"))
                 {
-                    FastRecordset rsTemp = DataMethods.gfrsGetFastRecordset(oClientInfo, "DeviceNumber", "tdDevices d inner join tdDeviceSupportCases ds on d.DeviceID=ds.DeviceID", "ds.SupportCaseID=" + lCaseID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.cgDB);
+                    FastRecordset rsTemp = DataMethods.gfrsGetFastRecordset(oClientInfo, "DeviceNumber", "tdDevices d inner join tdDeviceSupportCases ds on d.DeviceID=ds.DeviceID", "ds.SupportCaseID=" + lCaseID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!rsTemp.EOF)
                     {
                         StringBuilder sTemp = null;
@@ -438,7 +438,7 @@ namespace dorrador.TalsaLor.Projects
                 if (sPosText.Contains("$9"))
                 {
                     int lCaseID = rs.get_Item("CaseID").lValue;
-                    FastRecordset rsTemp = DataMethods.gfrsGetFastRecordset(oClientInfo, "DeviceNumber", "tdDevices d inner join tdDeviceSupportCases ds on d.DeviceID=ds.DeviceID", "ds.SupportCaseID=" + lCaseID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.cgDB);
+                    FastRecordset rsTemp = DataMethods.gfrsGetFastRecordset(oClientInfo, "DeviceNumber", "tdDevices d inner join tdDeviceSupportCases ds on d.DeviceID=ds.DeviceID", "ds.SupportCaseID=" + lCaseID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!rsTemp.EOF)
                     {
                         StringBuilder sTemp = null;
@@ -464,7 +464,7 @@ namespace dorrador.TalsaLor.Projects
 
             // Inanspruchnahme Zeitsaldo (Create to enable settling until a corrent posting period)
             if (dtDate == DataTypeFunctions.dtNull)
-                dtDate = DataMethods.gdtGetDBValue(oClientInfo, "WorkingDate", "tdHiringTimes", "EntryID=" + rs.get_Item("EntryID").lValue, new DateTime(), Sys.Data.PublicEnums.wfEnumDataSources.cgDB);
+                dtDate = DataMethods.gdtGetDBValue(oClientInfo, "WorkingDate", "tdHiringTimes", "EntryID=" + rs.get_Item("EntryID").lValue, new DateTime(), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             int lTimeTypeID = 0;
             if (rs.Fields.get_bItemExists("TimeTypeID"))
             {

@@ -41,7 +41,7 @@ namespace dorrador.TalsaLor.Projects
             // empty string.
             String tsGroupValue = "";
             String tsText = "";
-            if (nInfoString == TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.iwfRptInfoGroup)
+            if (nInfoString == TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // cboGroup selects the grouping: 0 none, 1 resource, 2 project, 3 customer. It
                 // must match the value read in grsGetRptBody and moGetRptFooters, because
@@ -62,7 +62,7 @@ namespace dorrador.TalsaLor.Projects
                         tsText = DataMethods.gsGetDBValue(oClientInfo,
                                                       "ResourceDesc",
                                                       "tdResources",
-                                                      "ResourceID=" + DataTypeFunctions.glCInt(tsGroupValue).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.iwfDsBusinessCIPC);
+                                                      "ResourceID=" + DataTypeFunctions.glCInt(tsGroupValue).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (tsText.bIsNullOrEmpty()) tsText = Dictionary.gsTranslate(oClientInfo, "Ohne Ressourcenangabe");
                         break;
                     case 2: // Nach Projekt
@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.Projects
                         tsText = DataMethods.gsGetDBValue(oClientInfo,
                                                          "ProjectNumber +' ' + Matchcode",
                                                          "tdProjects",
-                                                         "ProjectID=" + DataTypeFunctions.glCInt(tsGroupValue).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.iwfDsBusinessCIPC);
+                                                         "ProjectID=" + DataTypeFunctions.glCInt(tsGroupValue).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (tsText.bIsNullOrEmpty()) tsText = Dictionary.gsTranslate(oClientInfo, "Ohne Projektangabe");
                         break;
                     case 3: // Nach Kunde
@@ -100,29 +100,29 @@ namespace dorrador.TalsaLor.Projects
             // follow after the last visible column.
             TalsaLor.Reporting.wfIRptInterface.clsRptHeader rsRet = new TalsaLor.Reporting.wfIRptInterface.clsRptHeader();
 
-            rsRet.gAddItem("20", "Tag", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("60", "Datum", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("120", "Zeittyp", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("50", "Aktivität", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("40", "von", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("40", "bis", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("60", "Menge", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight, "");
-            rsRet.gAddItem("20", "ME", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
+            rsRet.gAddItem("20", "Tag", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("60", "Datum", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("120", "Zeittyp", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("50", "Aktivität", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("40", "von", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("40", "bis", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("60", "Menge", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            rsRet.gAddItem("20", "ME", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             // "*" lets the description column take the remaining width.
-            rsRet.gAddItem("*", "Beschreibung", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("110", "Ressource", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("80", "Bezug", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("120", "Auf", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("120", "Info", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("30", "Status", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("30", "Betriebsstätte", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
-            rsRet.gAddItem("80", "Zulagen", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "");
+            rsRet.gAddItem("*", "Beschreibung", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("110", "Ressource", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("80", "Bezug", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("120", "Auf", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("120", "Info", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("30", "Status", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("30", "Betriebsstätte", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            rsRet.gAddItem("80", "Zulagen", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             // Memo and the rounded amount carry an extra flag value of 512; its meaning is defined
             // by clsRptHeader.
-            rsRet.gAddItem("200", "Memo", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft, "", 512);
+            rsRet.gAddItem("200", "Memo", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             // The caption "Menge ger." also serves as the key that gbSettingShowCol checks, both
             // in grsGetRptBody and in moGetRptFooters. Renaming it changes that lookup.
-            rsRet.gAddItem("100", "Menge ger.", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight, "", 512);
+            rsRet.gAddItem("100", "Menge ger.", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
 
             // Captions are written in German and translated in one step here, after all columns
             // have been added.
@@ -149,7 +149,7 @@ namespace dorrador.TalsaLor.Projects
 
             // Page size comes from the same setting that glGetRptPageCount uses, so the page
             // numbers agree.
-            tlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.iwfPageSizeDocuments);
+            tlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             tlGroup = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboGroup", ""));
             tlOrder = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboOrder", ""));
 
@@ -301,7 +301,7 @@ namespace dorrador.TalsaLor.Projects
                                                        DataMethods.gsGetDBValue(oClientInfo,
                                                                                 "ItemDescription",
                                                                                 "tsEntities",
-                                                                                "EntityID=" + rsRet.get_Fields("MyEntityID").lValue.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.iwfDsSys));
+                                                                                "EntityID=" + rsRet.get_Fields("MyEntityID").lValue.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem));
                 string tsWhereClause = " tdHiringTimes.EntryID = " + rsRet.get_Fields("hiddenEntryID").lValue.ToString();
                 // Add-ons are summed per product and entry text. So the same product appears more
                 // than once if its entries have different texts.
@@ -421,25 +421,25 @@ namespace dorrador.TalsaLor.Projects
             TalsaLor.Reporting.wfIRptInterface.clsRptFooter rsRet = new TalsaLor.Reporting.wfIRptInterface.clsRptFooter();
             // There is one footer cell per header column, in the same order: "Summe" sits under
             // Aktivität, the hour total under Menge, and the rounded total under "Menge ger.".
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignLeft);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             // The format "#.00" writes a zero total as ".00", with no leading digit.
-            rsRet.gAddItem(tcFooters.ToString("#.00") + " h", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
-            rsRet.gAddItem(tcFootersCalculated.ToString("#.00") + " h", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.iwfAlignRight);
+            rsRet.gAddItem(tcFooters.ToString("#.00") + " h", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem("", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rsRet.gAddItem(tcFootersCalculated.ToString("#.00") + " h", TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return rsRet;
         }
@@ -455,7 +455,7 @@ namespace dorrador.TalsaLor.Projects
         {
 
             int tlRet;
-            int tlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.iwfPageSizeDocuments);
+            int tlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             // The count uses the same tables and clause as the body. The joins must stay
             // identical, or the page count and the body rows will drift apart.

@@ -28,23 +28,23 @@ namespace dorrador.TalsaLor.Projects
 
       if (lGroup == 0)
       {
-        if (nInfoString == TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfEnumSubheaderText1)
+        if (nInfoString == TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
         {
           sRptGrpVal = Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "");
           // RptGroupValue carries the TimeTypeID when grouping by time type (cboGroup 0) and the
           // ResourceID otherwise. The lookup table follows the same split. Any other info string
           // returns an empty string.
-          sDescription = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "TimeTypeDesc", "tdHiringTimeTypes", "TimeTypeID=" + Sys.Tools.DataTypeFunctions.glCInt(sRptGrpVal).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+          sDescription = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "TimeTypeDesc", "tdHiringTimeTypes", "TimeTypeID=" + Sys.Tools.DataTypeFunctions.glCInt(sRptGrpVal).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (Sys.Data.Extensions.bIsNullOrEmpty(sDescription)) sDescription = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Alle Zeittypen");
           return sDescription;
         }
       }
       else
       {
-        if (nInfoString == TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfEnumSubheaderText1)
+        if (nInfoString == TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
         {
           sRptGrpVal = Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "");
-          sDescription = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + Sys.Tools.DataTypeFunctions.glCInt(sRptGrpVal).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+          sDescription = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ResourceDesc", "tdResources", "ResourceID=" + Sys.Tools.DataTypeFunctions.glCInt(sRptGrpVal).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
           // The fallback text for an unknown resource is the same "all time types" phrase as in
           // the time type branch.
           if (Sys.Data.Extensions.bIsNullOrEmpty(sDescription)) sDescription = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Alle Zeittypen");
@@ -65,17 +65,17 @@ namespace dorrador.TalsaLor.Projects
       functionReturnValue = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader();
 
       //Kopfzeile formatieren
-      functionReturnValue.gAddItem("40", "Zeittyp", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-      functionReturnValue.gAddItem("80", "Beschreibung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-      functionReturnValue.gAddItem("*", "Aktivität", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-      functionReturnValue.gAddItem("40", "Berechnen", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-      functionReturnValue.gAddItem("60", "Menge (Std.)", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "", 0);
+      functionReturnValue.gAddItem("40", "Zeittyp", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+      functionReturnValue.gAddItem("80", "Beschreibung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+      functionReturnValue.gAddItem("*", "Aktivität", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+      functionReturnValue.gAddItem("40", "Berechnen", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+      functionReturnValue.gAddItem("60", "Menge (Std.)", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
 
       bool bShowValues = Sys.Tools.DataTypeFunctions.gbCBool(dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowValues", ""));
       if (bShowValues)
       {
-        functionReturnValue.goAddItem("100", "Einzelbetrag", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "", 0);
-        functionReturnValue.goAddItem("100", "Gesamtbetrag", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "", 0);
+        functionReturnValue.goAddItem("100", "Einzelbetrag", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+        functionReturnValue.goAddItem("100", "Gesamtbetrag", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
       }
 
       //Zur Übersetzung vorsehen
@@ -102,7 +102,7 @@ namespace dorrador.TalsaLor.Projects
       string sGroupFields2 = "";
 
       //Seitengrösse ermitteln
-      lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSizeTimeSummary);
+      lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
       //Bestimmen der Gruppierung
       lGroup = Sys.Tools.DataTypeFunctions.glCInt(dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "cboGroup", "")); //Gruppierung
@@ -180,7 +180,7 @@ namespace dorrador.TalsaLor.Projects
       }
 
       //Hole Daten für aktuelle Seite
-      functionReturnValue = Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroupFields2, sGroupFields, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+      functionReturnValue = Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroupFields2, sGroupFields, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
       //Rechne Preis kalkuliert
@@ -205,13 +205,13 @@ namespace dorrador.TalsaLor.Projects
             if (functionReturnValue.get_Item("EntityID").lValue == 1100)        //Kunde
             {
               lCustomerID = functionReturnValue.get_Item("RecordID").lValue;
-              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             if (functionReturnValue.get_Item("EntityID").lValue == 3100)        //Auftrag
             {
-              lCustomerID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + functionReturnValue.get_Item("RecordID").lValue.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
-              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              lCustomerID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + functionReturnValue.get_Item("RecordID").lValue.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             if (functionReturnValue.get_Item("EntityID").lValue == 6100)        //Projekt
@@ -219,7 +219,7 @@ namespace dorrador.TalsaLor.Projects
               lProjectID = functionReturnValue.get_Item("RecordID").lValue;
               // lCustomerID stays 0 for project bookings, so the price lookup receives the project
               // but no customer.
-              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdProjects LEFT JOIN tdCustomers ON tdProjects.CustomerID = tdCustomers.CustomerID", "ProjectID=" + lProjectID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdProjects LEFT JOIN tdCustomers ON tdProjects.CustomerID = tdCustomers.CustomerID", "ProjectID=" + lProjectID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
@@ -340,7 +340,7 @@ namespace dorrador.TalsaLor.Projects
 
       // The query is grouped per time type, activity and calculation flag, so a group yields
       // several rows. The footer sums over them in the loops below.
-      rsClient = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sField, sTables, sClause + " GROUP BY " + sGroupFields, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+      rsClient = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sField, sTables, sClause + " GROUP BY " + sGroupFields, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
       //Berechnen total der Zeit
@@ -368,11 +368,11 @@ namespace dorrador.TalsaLor.Projects
 
       // The footer cells line up with the header columns: two blanks, the label in the activity
       // column, then billable hours under "Berechnen" and total hours under "Menge".
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summen(abrechnungsfähig / ges.)"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
-      functionReturnValue.gAddItem(cSum.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
-      functionReturnValue.gAddItem(cTotalSum.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summen(abrechnungsfähig / ges.)"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+      functionReturnValue.gAddItem(cSum.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+      functionReturnValue.gAddItem(cTotalSum.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
       decimal cTotalSum1;
       cTotalSum1 = 0;
       // check chkShowValues
@@ -380,7 +380,7 @@ namespace dorrador.TalsaLor.Projects
       {
         // The empty cell keeps the summed value under the "Gesamtbetrag" column rather than under
         // "Einzelbetrag".
-        functionReturnValue.gAddItem("", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
+        functionReturnValue.gAddItem("", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
         // recordset an start
         rsClient.MoveFirst();
 
@@ -401,21 +401,21 @@ namespace dorrador.TalsaLor.Projects
               // iOrderID. iOrderID is passed to the price lookup in the customer argument
               // position.
               iOrderID = rsClient.get_Item("RecordID").lValue;
-              iSalesCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + iOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              iSalesCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + iOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
             if (rsClient.get_Item("EntityID").lValue == 3100)        //Auftrag
             {
-              iOrderID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + rsClient.get_Item("RecordID").lValue.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
-              iSalesCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + iOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              iOrderID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + rsClient.get_Item("RecordID").lValue.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+              iSalesCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + iOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
             if (rsClient.get_Item("EntityID").lValue == 6100)        //Projekt
             {
               iProjectID = rsClient.get_Item("RecordID").lValue;
-              iSalesCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdProjects LEFT JOIN tdCustomers ON tdProjects.CustomerID = tdCustomers.CustomerID", "ProjectID=" + iProjectID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              iSalesCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdProjects LEFT JOIN tdCustomers ON tdProjects.CustomerID = tdCustomers.CustomerID", "ProjectID=" + iProjectID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
 
@@ -442,7 +442,7 @@ namespace dorrador.TalsaLor.Projects
           rsClient.MoveNext();
 
         }
-        functionReturnValue.gAddItem(cTotalSum1.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
+        functionReturnValue.gAddItem(cTotalSum1.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
       }
 
@@ -480,7 +480,7 @@ namespace dorrador.TalsaLor.Projects
 
       // Here the group fields go in a separate argument instead of being appended as " GROUP BY "
       // to the clause, as the group footer does.
-      rsClient = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sField, msGetTables(oClientInfo, sParams), sClause, sGroupFields, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+      rsClient = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sField, msGetTables(oClientInfo, sParams), sClause, sGroupFields, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
       //Berechnen total der Zeit
       while (!rsClient.EOF)
@@ -492,13 +492,13 @@ namespace dorrador.TalsaLor.Projects
       //fertigstellen Hilfsobjekt
       functionReturnValue = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptFooter();
 
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
-      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignLeft, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, ""), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+      functionReturnValue.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
       // "#.00" drops the leading zero, so 0.5 hours shows as ".50" and zero hours as ".00", unlike
       // the "#0.00" used in the group footer.
-      functionReturnValue.gAddItem(cTotalSum.ToString("#.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
+      functionReturnValue.gAddItem(cTotalSum.ToString("#.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
       //check chkShowValues
       if (bShowValues)
@@ -520,19 +520,19 @@ namespace dorrador.TalsaLor.Projects
             if (rsClient.get_Item("EntityID").lValue == 1100)        //Kunde
             {
               lCustomerID = rsClient.get_Item("RecordID").lValue;
-              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             if (rsClient.get_Item("EntityID").lValue == 3100)        //Auftrag
             {
-              lCustomerID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + rsClient.get_Item("RecordID").lValue.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
-              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              lCustomerID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdSalesOrders", "OrderID=" + rsClient.get_Item("RecordID").lValue.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             if (rsClient.get_Item("EntityID").lValue == 6100)        //Projekt
             {
               lProjectID = rsClient.get_Item("RecordID").lValue;
-              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdProjects LEFT JOIN tdCustomers ON tdProjects.CustomerID = tdCustomers.CustomerID", "ProjectID=" + lProjectID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+              sCurrency = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CurrencyUnit", "tdProjects LEFT JOIN tdCustomers ON tdProjects.CustomerID = tdCustomers.CustomerID", "ProjectID=" + lProjectID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             //Get Product for calculation
@@ -554,8 +554,8 @@ namespace dorrador.TalsaLor.Projects
         }
 
         // The blank cell shifts the amount total under the "Gesamtbetrag" column.
-        functionReturnValue.gAddItem("", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
-        functionReturnValue.gAddItem(cTotalSum1.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignRight, "");
+        functionReturnValue.gAddItem("", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+        functionReturnValue.gAddItem(cTotalSum1.ToString("#0.00"), dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
       }
 
       return functionReturnValue;
@@ -616,7 +616,7 @@ namespace dorrador.TalsaLor.Projects
 
 
       //Rausfinden wieviele Datensätze dieses Filter ergiebt
-      lItemsPerPage = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSizeTimeSummary);
+      lItemsPerPage = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
       sTables = msGetTables(oClientInfo, sParams);
       sClause = msGetClause(oClientInfo, sParams);
      
@@ -638,7 +638,7 @@ namespace dorrador.TalsaLor.Projects
       // uses for its pages, because each grouped combination is one report row. If the price
       // columns widen the grouping here but not in the body, or the other way round, the page
       // count no longer matches the pages actually delivered.
-      rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sField, sTables, sClause, sGroupFields, sBreak, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ENTITY);
+      rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sField, sTables, sClause, sGroupFields, sBreak, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
       lRecords = rs.RecordCount;
       rs.Close();
 

@@ -9,7 +9,7 @@ using seExtensions = dorrador.Sys.Data.Extensions; // seExtensions.bIsNotNullOrE
 using dorrador.Sys.Permissions;                    // Editions
 using dorrador.Sys.Main;                           // Dictionary, Errors, Currencies, SysEvents
 using SysMain = dorrador.Sys.Main;                 // SystemProperties
-using dorrador.Sys.Data.PublicEnums;               // wfEnumDataSources
+using static dorrador.Sys.Data.PublicEnums;               // wfEnumDataSources
 
 namespace dorrador.TalsaLor.Purchase.Orders
 {
@@ -87,12 +87,12 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             if (Editions.gbCheckDBEditions(oClientInfo, "FMS,KFM2"))
             {
-                int lTransferAccountingSystem = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='Application' AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0), 0, wfEnumDataSources.ecdsSystem);
+                int lTransferAccountingSystem = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='Application' AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0), 0, wfEnumDataSources.wfDataSourceSystem);
                 // With transfer system 7 configured for the division, open items are not created
                 // here.
                 if (lTransferAccountingSystem == 7) return true;
 
-                bool bCreditSettingsOverride = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='CreateOpenItemsWithoutFMSTransfer' AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0), false, wfEnumDataSources.ecdsSystem);
+                bool bCreditSettingsOverride = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='CreateOpenItemsWithoutFMSTransfer' AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0), false, wfEnumDataSources.wfDataSourceSystem);
                 // For these editions open items are created only when
                 // CreateOpenItemsWithoutFMSTransfer is set for the division. Otherwise the method
                 // ends after the transfer.
@@ -136,7 +136,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     if (oPurchaseOrder.oMember.get_lProp("InvoiceFrom", 0) != 0)
                     {
                         oOpenItem.lAccountID = oPurchaseOrder.oMember.get_lProp("InvoiceFrom", 0);
-                        oOpenItem.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierID=" + oOpenItem.lAccountID, 0, wfEnumDataSources.ecdsSystem);
+                        oOpenItem.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierID=" + oOpenItem.lAccountID, 0, wfEnumDataSources.wfDataSourceSystem);
                     }
 
                     // The supplier is used when InvoiceFrom is unset, or when it is set but the
@@ -144,7 +144,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     if (oOpenItem.lAccountID == 0)
                     {
                         oOpenItem.lAccountID = oPurchaseOrder.oMember.get_lProp("SupplierID", 0);
-                        oOpenItem.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierID=" + oOpenItem.lAccountID, 0, wfEnumDataSources.ecdsSystem);
+                        oOpenItem.lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdSuppliers", "SupplierID=" + oOpenItem.lAccountID, 0, wfEnumDataSources.wfDataSourceSystem);
                     }
 
                     oOpenItem.sDocumentNr = oPurchaseOrder.oMember.get_sProp("OrderNumber", "");
@@ -196,7 +196,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                         lReferenceBookingID = oPurchaseOrder.oMember.get_lProp("ReferenceOrderID", 0);
                         if (lReferenceBookingID > 0)
                         {
-                            oOpenItem.sOpenItemNr = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdPurchaseOrders", "OrderID=" + lReferenceBookingID, "", wfEnumDataSources.ecdsSystem);
+                            oOpenItem.sOpenItemNr = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdPurchaseOrders", "OrderID=" + lReferenceBookingID, "", wfEnumDataSources.wfDataSourceSystem);
                             // If the referenced order has no number, the item falls back to its
                             // own order number. The reference is cleared so the item is added as
                             // new instead of being attached to a missing booking.

@@ -1,6 +1,6 @@
 using System;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 
 namespace dorrador.TalsaLor.Purchase.Orders
@@ -287,7 +287,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 string sErrorText = "";
                 if (!Sys.Main.SysEvents.gbRaiseBeforeEventObject(oClientInfo, "PurchaseOrder", "Load", Convert.ToString(lOrderID), this, ref sErrorText))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErrorText, "", wfEnumErrorTypes.BusinessError);
+                    oClientInfo.oErrors.bAdd(0, sErrorText, "", wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 
@@ -479,7 +479,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
                 if (!Sys.Main.SysEvents.gbRaiseAfterEventObject(oClientInfo, "PurchaseOrder", "Load", Convert.ToString(lOrderID), this, ref sErrorText))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErrorText, "", wfEnumErrorTypes.BusinessError);
+                    oClientInfo.oErrors.bAdd(0, sErrorText, "", wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 

@@ -94,14 +94,14 @@ namespace dorrador.TalsaLor.Purchase.Orders
             if (lLevelID == 0)
                 cMinOrderSum = -1;
             else
-                cMinOrderSum = gcGetDBValue(oClientInfo, "OrderValue", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), 0.0m, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                cMinOrderSum = gcGetDBValue(oClientInfo, "OrderValue", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), 0.0m, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Levels are read in ascending OrderValue, so the first row is the lowest threshold
             // above the current level. With no current level the bound is -1, which also lets a
             // level with OrderValue 0 qualify. Example: levels at 0, 5000 and 20000 with the
             // current level at 5000 give the 20000 level as the next candidate.
             Recordset rsR = grsGetDBRecordset(oClientInfo, "LevelID,OrderValue", "tdOrderApprovalLevels", "ApprovalID=" + oOrder.oMember.get_lProp("ApprovalID", 0).ToString() + 
-                " AND InActive=0 AND OrderValue>" + dorrador.Sys.Tools.DataTypeFunctions.Str(cMinOrderSum), "", "OrderValue", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                " AND InActive=0 AND OrderValue>" + dorrador.Sys.Tools.DataTypeFunctions.Str(cMinOrderSum), "", "OrderValue", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (rsR.EOF)
                 return 0;
@@ -143,7 +143,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // approve the next level. With no level approved yet, that user is the order's
             // recorder. Otherwise it is the user who logged the last approval (ActionType 2) of
             // the current level.
-            if (gbGetDBValue(oClientInfo, "ForbidOwnUser", "tdOrderApprovals", "ApprovalID=" + lApprovalID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+            if (gbGetDBValue(oClientInfo, "ForbidOwnUser", "tdOrderApprovals", "ApprovalID=" + lApprovalID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 int lUserApprovalLevelID = oOrder.oMember.get_lProp("ApprovalLevelID", 0);
                 if (lUserApprovalLevelID == 0)
@@ -159,14 +159,14 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     // 0. The name lookup then returns an empty string, which matches only an empty
                     // user.
                     int lLogID = glGetDBValue(oClientInfo, "MAX(LogID)", "tdOrderStateLog",
-                        "OrderID=" + oOrder.lOrderID.ToString() + " AND AreaID=1 AND ActionType=2 AND ApprovalLevelID=" + lUserApprovalLevelID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
-                    if (sUser == gsGetDBValue(oClientInfo, "UserName", "tdOrderStateLog", "LogID=" + lLogID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+                        "OrderID=" + oOrder.lOrderID.ToString() + " AND AreaID=1 AND ActionType=2 AND ApprovalLevelID=" + lUserApprovalLevelID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    if (sUser == gsGetDBValue(oClientInfo, "UserName", "tdOrderStateLog", "LogID=" + lLogID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         return false;
                 }
             }
             // A user may approve through any one of three routes: being the level's main approver,
             // being in one of its user groups, or being in its user list. The first match wins.
-            if (sUser == gsGetDBValue(oClientInfo, "UserName", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+            if (sUser == gsGetDBValue(oClientInfo, "UserName", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
 
             // sGroups is placed unquoted inside an SQL IN clause, so it must already come as a
@@ -176,11 +176,11 @@ namespace dorrador.TalsaLor.Purchase.Orders
             if (!string.IsNullOrEmpty(sGroups))
             {
                 if (gbDBExists(oClientInfo, "LevelID", "tdOrderApprovalLevelUserGroups", "LevelID=" + lLevelID.ToString() + " AND UserGroup IN (" + sGroups + ")",
-                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     return true;
             }
 
-            return gbDBExists(oClientInfo, "LevelID", "tdOrderApprovalLevelUsers", "LevelID=" + lLevelID.ToString() + " AND UserName=" + DataTools.gsStr2Sql(sUser), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            return gbDBExists(oClientInfo, "LevelID", "tdOrderApprovalLevelUsers", "LevelID=" + lLevelID.ToString() + " AND UserName=" + DataTools.gsStr2Sql(sUser), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -200,11 +200,11 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             // The result starts with the level's main approver, which may be empty, so the list
             // can begin with a ";".
-            string sRes = gsGetDBValue(oClientInfo, "UserName", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            string sRes = gsGetDBValue(oClientInfo, "UserName", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sUser;
             string sGroup;
             Recordset rsUsers;
-            Recordset rsR = grsGetDBRecordset(oClientInfo, "UserName", "tdOrderApprovalLevelUsers", "LevelID=" + lLevelID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            Recordset rsR = grsGetDBRecordset(oClientInfo, "UserName", "tdOrderApprovalLevelUsers", "LevelID=" + lLevelID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rsR.EOF)
             {
@@ -218,7 +218,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 rsR.MoveNext();
             }
 
-            rsR = grsGetDBRecordset(oClientInfo, "UserGroup", "tdOrderApprovalLevelUserGroups", "LevelID=" + lLevelID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            rsR = grsGetDBRecordset(oClientInfo, "UserGroup", "tdOrderApprovalLevelUserGroups", "LevelID=" + lLevelID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rsR.EOF)
             {
@@ -258,7 +258,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             if (oParam.get_sProp("NeedsApproval", "").bIsNotNullOrEmpty())
                 return DataTypeFunctions.gbCBool(oParam.get_sProp("NeedsApproval", ""));
 
-            return gbGetDBValue(oClientInfo, "NeedsApproval", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            return gbGetDBValue(oClientInfo, "NeedsApproval", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static bool gbSendOrder(ClientInfo oClientInfo, PurchaseOrder oOrder, string sComment, string sUserName)
@@ -278,7 +278,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // happens on behalf of sUserName.
             if (!gbGetApprovalPermission(oClientInfo, oOrder, sUserName))
             {
-                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Dieser Benutzer ist zur Freigabe nicht berechtigt."), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfApplicationError, 0);
+                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Dieser Benutzer ist zur Freigabe nicht berechtigt."), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -290,7 +290,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             if (PurchaseOrderMethodsT.glSavePurchaseOrder(oClientInfo, oOrder, false) == 0)
             {
                 // Fehlernachricht aus dem Objekt holen und anzeigen
-                oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfApplicationError, 0);
+                oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -324,7 +324,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // Aufgabe erstellen
             Tasks.glCreateEntityTask(oClientInfo, sContext, sUserName, "PurchaseOrders", oOrder.oMember.get_lProp("OrderID", 0), sLongContext);            
             
-            if (gbGetDBValue(oClientInfo, "SendMail", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+            if (gbGetDBValue(oClientInfo, "SendMail", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 string sSendMail;
                 string sFrom = GeneralProperties.gsGetGeneralProperty(oClientInfo, "OrderApproval_EMailFrom", null, 0, 0);
@@ -371,7 +371,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             if (!gbGetApprovalPermission(oClientInfo, oOrder))
             {
-                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Sie sind zur Freigabe nicht berechtigt."), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfApplicationError, 0);
+                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Sie sind zur Freigabe nicht berechtigt."), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -402,7 +402,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             if (PurchaseOrderMethodsT.glSavePurchaseOrder(oClientInfo, oOrder, false) == 0)
             {
                 // Fehlernachricht aus dem Objekt holen und anzeigen
-                oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfApplicationError, 0);
+                oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -441,7 +441,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             // zustellen? 
             
-            if (gbGetDBValue(oClientInfo, "SendMail", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+            if (gbGetDBValue(oClientInfo, "SendMail", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 string sSendMail;
                 string sFrom = GeneralProperties.gsGetGeneralProperty(oClientInfo, "OrderApproval_EMailFrom", null, 0, 0);
@@ -478,7 +478,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             if (!gbGetApprovalPermission(oClientInfo, oOrder))
             {
-                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Sie sind zur Freigabe nicht berechtigt."), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfApplicationError, 0);
+                oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Sie sind zur Freigabe nicht berechtigt."), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -497,7 +497,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             if (PurchaseOrderMethodsT.glSavePurchaseOrder(oClientInfo, oOrder, false) == 0)
             {
                 // Fehlernachricht aus dem Objekt holen und anzeigen
-                oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfApplicationError, 0);
+                oClientInfo.oErrors.bAdd(0, oOrder.oMember.get_sProp("Message", ""), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -530,7 +530,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             Tasks.glCreateEntityTask(oClientInfo, sContext, oOrder.oMember.get_sProp("UserName", ""), "PurchaseOrders", oOrder.oMember.get_lProp("OrderID", 0), sLongContext);
 
             // The rejected level's SendMail flag decides the mail to the order's recorder.
-            if (gbGetDBValue(oClientInfo, "SendMail", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+            if (gbGetDBValue(oClientInfo, "SendMail", "tdOrderApprovalLevels", "LevelID=" + lLevelID.ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 string sSendMail;
                 string sFrom = GeneralProperties.gsGetGeneralProperty(oClientInfo, "OrderApproval_EMailFrom", null, 0, 0);
@@ -574,10 +574,10 @@ namespace dorrador.TalsaLor.Purchase.Orders
             sFilter = "AreaID=1 AND InActive=0 AND OrderTypeID=" + lOrderType.ToString();
 
             // falls keinerlei Freigabebedingungen vorhanden sind sind wir fertig
-            if (!gbDBExists(oClientInfo, "TypeID", sTable, sFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB))
+            if (!gbDBExists(oClientInfo, "TypeID", sTable, sFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return 0;
 
-            Recordset rsR = grsGetDBRecordset(oClientInfo, "tdOrderApprovalTypes.*", sTable, sFilter, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            Recordset rsR = grsGetDBRecordset(oClientInfo, "tdOrderApprovalTypes.*", sTable, sFilter, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!rsR.EOF)
             {

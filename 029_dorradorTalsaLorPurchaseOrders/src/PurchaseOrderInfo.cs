@@ -48,7 +48,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // Daten lesen
             Sys.Data.Recordset oRecordset = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo,
             "OrderNumber,BookingPeriod,OrderType,OrderState,DivisionNr,InvoiceJournal", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(),
-            "", "", Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // An unknown ID is reported as editable, with an empty message.
             if (oRecordset.EOF)
                 return false;
@@ -210,7 +210,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             // Prüfen, ob der Beleg von einem anderen Dialog bearbeitet wird
 
-            Int32 lLockType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "LockType", "tdPurchaseOrderLocks", "OrderID=" + lOrderID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            Int32 lLockType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "LockType", "tdPurchaseOrderLocks", "OrderID=" + lOrderID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Any non-zero lock type blocks the document. Its description is translated and shown
             // as the reason.
@@ -218,7 +218,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
                 var sLockTypeDesc = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, 
                  "LockTypeDesc", "tdPurchaseOrderLockTypes", "LockTypeID=" + lLockType.ToString(), 
-                 "", Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+                 "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
   
                 sMsg =  
                     Sys.Main.Dictionary.gsTranslate(oClientInfo, "Der Beleg kann nicht geändert werden!") + 
@@ -269,7 +269,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                         "p2.OrderPosID", 
                         "tdPurchaseOrderPos p  INNER JOIN tdPurchaseOrderPos p2 ON p.OrderPosID=p2.ReferencePosID", 
                         $"p.OrderID={lOrderID.ToString()}", 
-                        Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+                        Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (bExists)
                     {
@@ -299,7 +299,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 return false;
             
             // Belegart BE_VariantPosting? dann Menge des Vorgangs prüfen
-            Boolean bPostOrderOnly = Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "WarehouseStock", "tdPurchaseOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType").ToString(), false, Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            Boolean bPostOrderOnly = Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "WarehouseStock", "tdPurchaseOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType").ToString(), false, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             // Menge der Variante mit Position vergleichen...sofern es Varianten in der Position gibt
             foreach (PurchaseOrderPos oPos in oOrder.Positions)
@@ -365,7 +365,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // The result is 0 when there is none.
             int iOrderID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, 
                 "MIN(OrderID)", "tdPurchaseOrders WITH (NOLOCK) ", "OrderState IN (0,2) AND ReferenceOrderID=" + lOrderID.ToString(), 
-                0, Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+                0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return iOrderID;
         }
 
@@ -375,7 +375,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
         public static String gsGetNewFollowOrderMsg(ClientInfo oClientInfo, Int32 lOrderID)
         {
             String sMsg;
-            Int32 iOrderState = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OrderState", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            Int32 iOrderState = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OrderState", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // State 0 (new) shows the creator and date. Other states show the number instead. Each
             // template uses only some of the placeholders, and Replace leaves the other text
@@ -390,20 +390,20 @@ namespace dorrador.TalsaLor.Purchase.Orders
             sMsg = Sys.Main.Dictionary.gsTranslate(oClientInfo, sMsg);
 
             sMsg = sMsg.Replace("$1", 
-                Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "OrderTypeDesc", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData));
+                Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "OrderTypeDesc", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
-            String sUser = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CreationUser", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            String sUser = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CreationUser", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // CreationUser takes precedence. UserName is used when it is empty.
             if (sUser.bIsNullOrEmpty())
-                sUser = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "UserName", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+                sUser = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "UserName", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             sMsg = sMsg.Replace("$2", Sys.Main.User.gsGetUserDesc(oClientInfo, sUser));
             
             // A missing date defaults to DateTime.MinValue, which then shows as 01.01.0001.
-            DateTime dtCreationDate = Sys.Data.DataMethods.gdtGetDBValue(oClientInfo, "CreationDate", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), new DateTime(), Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            DateTime dtCreationDate = Sys.Data.DataMethods.gdtGetDBValue(oClientInfo, "CreationDate", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), new DateTime(), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sMsg = sMsg.Replace("$3", dtCreationDate.ToShortDateString());
 
-            String sNumber = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.ftProductionData);
+            String sNumber = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdPurchaseOrders", "OrderID=" + lOrderID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             sMsg = sMsg.Replace("$4", sNumber);
 
             return sMsg;

@@ -37,7 +37,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 if (lSupplierID == -1)
                     lSupplierID = oPurchaseOrder.oMember.get_lProp("SupplierID");
 
-                oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, StringFunctions.Join(asFields, ","), "tdSuppliers,tdAddresses", "tdSuppliers.AddressID=tdAddresses.AddressID AND SupplierID=" + lSupplierID, "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, StringFunctions.Join(asFields, ","), "tdSuppliers,tdAddresses", "tdSuppliers.AddressID=tdAddresses.AddressID AND SupplierID=" + lSupplierID, "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 if (oRecordset.EOF)
                 {
                     oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei der Ermittlung des Lieferanten."), "", SysEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
@@ -84,7 +84,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                         if (!DataTypeFunctions.IsDBNull(oRecordset.get_Fields("Representative").Value))
                         {
                             oPurchaseOrder.oMember.set_Prop("RepresentativeID", oRecordset.get_Fields("Representative").lValue);
-                            oPurchaseOrder.oMember.set_Prop("RepresentativeGroup", DataMethods.gsGetDBValue(oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oRecordset.get_Fields("Representative").lValue, "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto));
+                            oPurchaseOrder.oMember.set_Prop("RepresentativeGroup", DataMethods.gsGetDBValue(oClientInfo, "RepresentativeGroup", "tdRepresentatives", "RepresentativeID=" + oRecordset.get_Fields("Representative").lValue, "", SysEnums.wfEnumDataSources.wfDataSourceDefault));
                         }
                     }
                     else if (sCurrUnit == "tdSuppliers.AddressID")
@@ -161,14 +161,14 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     bPayment = true;
 
                 if (oPurchaseOrder.oMember.get_lProp("CostCenter") == 0)
-                    oPurchaseOrder.oMember.set_Prop("CostCenter", DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdDivisions", "DivisionID=" + uDivisionNr, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto));
+                    oPurchaseOrder.oMember.set_Prop("CostCenter", DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdDivisions", "DivisionID=" + uDivisionNr, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault));
 
-                lShipmentAddress = DataMethods.glGetDBValue(oClientInfo, "DefaultShipmentAddress", "tdSuppliers", "SupplierID=" + lSupplierID, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                lShipmentAddress = DataMethods.glGetDBValue(oClientInfo, "DefaultShipmentAddress", "tdSuppliers", "SupplierID=" + lSupplierID, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 if (lShipmentAddress != 0)
                 {
 
                     // Get shipment address
-                    oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "Name1,Name2,Street,Street2,Country,PostalCode,City,POBox,POPostalCode,POCity", "tdAddresses", "AddressID=" + lShipmentAddress, "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "Name1,Name2,Street,Street2,Country,PostalCode,City,POBox,POPostalCode,POCity", "tdAddresses", "AddressID=" + lShipmentAddress, "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                     if (!oRecordset.EOF)
                     {
                         foreach (Field wffield in oRecordset.Fields)
@@ -189,11 +189,11 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     }
                 }
 
-                int lPaymentAddress = DataMethods.glGetDBValue(oClientInfo, "DefaultPaymentAddress", "tdSuppliers", "SupplierID=" + lSupplierID, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                int lPaymentAddress = DataMethods.glGetDBValue(oClientInfo, "DefaultPaymentAddress", "tdSuppliers", "SupplierID=" + lSupplierID, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 if (lPaymentAddress != 0)
                 {
                     // Get payment address
-                    oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "Name1,Name2,Street,Street2,Country,PostalCode,City,POBox,POPostalCode,POCity", "tdAddresses", "AddressID=" + lPaymentAddress, "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "Name1,Name2,Street,Street2,Country,PostalCode,City,POBox,POPostalCode,POCity", "tdAddresses", "AddressID=" + lPaymentAddress, "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                     if (!oRecordset.EOF)
                     {
                         foreach (Field wffield1 in oRecordset.Fields)
@@ -217,7 +217,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 // from that supplier.
                 if (oPurchaseOrder.oMember.get_lProp("InvoiceFrom", 0) != 0)
                 {
-                    oPurchaseOrder.oMember.set_Prop("VATNumber", DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdSuppliers", "SupplierID=" + oPurchaseOrder.oMember.get_lProp("InvoiceFrom", 0), "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto));
+                    oPurchaseOrder.oMember.set_Prop("VATNumber", DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdSuppliers", "SupplierID=" + oPurchaseOrder.oMember.get_lProp("InvoiceFrom", 0), "", SysEnums.wfEnumDataSources.wfDataSourceDefault));
                 }
 
                 if (oPurchaseOrder.oMember.get_sProp("OrderState", "").bIsNullOrEmpty())
@@ -225,20 +225,20 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
                 // ManualOrderState first takes the global default state and is then overridden by
                 // the default of the order type, if one is set.
-                oPurchaseOrder.oMember.set_Prop("ManualOrderState", DataMethods.glGetDBValue(oClientInfo, "StateID", "tdPurchaseOrderStates", "DefaultState<>0", 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto));
+                oPurchaseOrder.oMember.set_Prop("ManualOrderState", DataMethods.glGetDBValue(oClientInfo, "StateID", "tdPurchaseOrderStates", "DefaultState<>0", 0, SysEnums.wfEnumDataSources.wfDataSourceDefault));
 
-                int lDefaultState = DataMethods.glGetDBValue(oClientInfo, "DefaultState", "tdPurchaseOrderTypes", "OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                int lDefaultState = DataMethods.glGetDBValue(oClientInfo, "DefaultState", "tdPurchaseOrderTypes", "OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 if (lDefaultState != 0)
                     oPurchaseOrder.oMember.set_Prop("ManualOrderState", lDefaultState);  // Default-Status auf Belegtyp-Default setzen
 
                 // Warehouse lookup order: order type, then division, then the general
                 // Purchase_DefaultWarehouse setting.
-                int lDefaultWarehouse = DataMethods.glGetDBValue(oClientInfo, "DefaultWarehouse", "tdPurchaseOrderTypes", "OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                int lDefaultWarehouse = DataMethods.glGetDBValue(oClientInfo, "DefaultWarehouse", "tdPurchaseOrderTypes", "OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
 
                 // No DefaultWarehouse maintained for PurchaseOrderType -> Get DefaultWarehouse from Division - if maintained
                 if (lDefaultWarehouse == 0)
                 {
-                    lDefaultWarehouse = DataMethods.glGetDBValue(oClientInfo, "DefaultWarehouse", "tdDivisions", "DivisionID=" + uDivisionNr, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    lDefaultWarehouse = DataMethods.glGetDBValue(oClientInfo, "DefaultWarehouse", "tdDivisions", "DivisionID=" + uDivisionNr, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                     if (lDefaultWarehouse == 0)
                         lDefaultWarehouse = GeneralProperties.glGetGeneralProperty(oClientInfo, "Purchase_DefaultWarehouse", null, 0, 0);
                 }
@@ -280,18 +280,18 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             while (sSupplierGroup.bIsNotNullOrEmpty())
             {
-                lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSupplierGroups", "SupplierGroupName=" + sSupplierGroup.gs2Sql(), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSupplierGroups", "SupplierGroupName=" + sSupplierGroup.gs2Sql(), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 if (lPaymentCondition != 0)
                 {
                     break;
                 }
-                string sSupplierGroupTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sSupplierGroup.gs2Sql(), "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                string sSupplierGroupTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sSupplierGroup.gs2Sql(), "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 if (StringFunctions.Len(sSupplierGroupTree) < 10)
                 {
                     break;
                 }
                 sSupplierGroupTree = StringFunctions.Left(sSupplierGroupTree, StringFunctions.Len(sSupplierGroupTree) - 5);
-                sSupplierGroup = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupName", "tdSupplierGroups", "SupplierGroupTree=" + sSupplierGroupTree.gs2Sql(), "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                sSupplierGroup = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupName", "tdSupplierGroups", "SupplierGroupTree=" + sSupplierGroupTree.gs2Sql(), "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
             }
 
             return lPaymentCondition;
@@ -321,7 +321,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
         public static bool gbSetAttributes(ClientInfo oClientInfo, PurchaseOrder oPurchaseOrder, int lEntityID, int lRecordID)
         {
             Recordset oRecordset;
-            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "EntityID=" + lEntityID + " AND RecordID=" + lRecordID, "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "EntityID=" + lEntityID + " AND RecordID=" + lRecordID, "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
             if (!oRecordset.EOF)
             {
                 string sField;
@@ -335,7 +335,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                         sField = StringFunctions.Mid(sField, 6);
                         sEntity = "AttributeName=" + DataTools.gsStr2Sql(sField) + " AND AttributeEntity=4000";
                         sEntity2 = "AttributeName=" + DataTools.gsStr2Sql(sField) + " AND AttributeEntity=" + lEntityID;
-                        if (DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sEntity, SysEnums.wfEnumDataSources.wfDBDataSourceAuto) && DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sEntity2, SysEnums.wfEnumDataSources.wfDBDataSourceAuto))
+                        if (DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sEntity, SysEnums.wfEnumDataSources.wfDataSourceDefault) && DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sEntity2, SysEnums.wfEnumDataSources.wfDataSourceDefault))
                             oPurchaseOrder.oMember.set_Prop("Attribute_" + sField, gfield.Value);
                     }
                 }
@@ -364,14 +364,14 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 string sFilter = "AddressID=" + oPurchaseOrder.oMember.get_lProp("AddressID") + " AND TypeID=1 AND OrderTypeID=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0);
                 string sOrderTypeContactsFilter = "otc.AddressID=" + oPurchaseOrder.oMember.get_lProp("AddressID") + " AND otc.TypeID=1 AND c.InActive=0 AND otc.OrderTypeID=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0);
 
-                lContactID = DataMethods.glGetDBValue(oClientInfo, "c.ContactID", "tdOrderTypeContacts otc INNER JOIN tdContacts c ON otc.ContactID=c.ContactID", sOrderTypeContactsFilter, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                lContactID = DataMethods.glGetDBValue(oClientInfo, "c.ContactID", "tdOrderTypeContacts otc INNER JOIN tdContacts c ON otc.ContactID=c.ContactID", sOrderTypeContactsFilter, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 // Inactive contacts are excluded when looking up the configured contact, but the
                 // DeleteContact/TransferContact flags are read without that filter.
                 if (bTransfer)
                 {
                     if (lContactID == 0)
                     {
-                        bDelete = DataMethods.gbGetDBValue(oClientInfo, "DeleteContact", "tdOrderTypeContacts", sFilter, false, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                        bDelete = DataMethods.gbGetDBValue(oClientInfo, "DeleteContact", "tdOrderTypeContacts", sFilter, false, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         if (!bDelete)
                         {
                             gbReplacePlaceHolders(oClientInfo, oPurchaseOrder);
@@ -380,7 +380,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     }
                     else
                     {
-                        bRelation = DataMethods.gbGetDBValue(oClientInfo, "TransferContact", "tdOrderTypeContacts", sFilter, false, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                        bRelation = DataMethods.gbGetDBValue(oClientInfo, "TransferContact", "tdOrderTypeContacts", sFilter, false, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         if (bRelation)
                         {
                             gbReplacePlaceHolders(oClientInfo, oPurchaseOrder);
@@ -391,9 +391,9 @@ namespace dorrador.TalsaLor.Purchase.Orders
             }
 
             if (lContactID == 0)
-                sContactName = DataMethods.gsGetDBValue(oClientInfo, "ContactName", "tdAddresses", "AddressID=" + oPurchaseOrder.oMember.get_lProp("AddressID", 0), "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                sContactName = DataMethods.gsGetDBValue(oClientInfo, "ContactName", "tdAddresses", "AddressID=" + oPurchaseOrder.oMember.get_lProp("AddressID", 0), "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
             else
-                sContactName = DataMethods.gsGetDBValue(oClientInfo, "ContactName", "tdContacts", "ContactID=" + lContactID, "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                sContactName = DataMethods.gsGetDBValue(oClientInfo, "ContactName", "tdContacts", "ContactID=" + lContactID, "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
 
             oPurchaseOrder.oMember.set_Prop("ContactID", lContactID);
             oPurchaseOrder.oMember.set_Prop("ContactName", sContactName);
@@ -418,7 +418,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     string addressCity = "";
 
                     // Adresse des Kontakts abfragen
-                    rsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "CompanyStreet,CompanyCountry,CompanyPostalCode,CompanyCity", "tdContacts", "ContactID=" + lContactID, "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    rsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "CompanyStreet,CompanyCountry,CompanyPostalCode,CompanyCity", "tdContacts", "ContactID=" + lContactID, "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
 
                     if (!rsAddress.EOF)
                     {
@@ -431,7 +431,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     // Wenn Kontakt keine Straße und keinen Ort hat, Adresse des Auftrags nehmen
                     if (addressStreet.bIsNullOrEmpty() && addressCity.bIsNullOrEmpty())
                     {
-                        rsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "Street,Country,PostalCode,City,Street2", "tdAddresses", "AddressID=" + oPurchaseOrder.oMember.get_lProp("AddressID", 0), "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                        rsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "Street,Country,PostalCode,City,Street2", "tdAddresses", "AddressID=" + oPurchaseOrder.oMember.get_lProp("AddressID", 0), "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         if (!rsAddress.EOF)
                         {
                             addressStreet = rsAddress.get_Item(0).sValue;
@@ -542,7 +542,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 //#########################################################################
                 //Calculating Position-Sum
 
-                bool bShowPrices = !(DataMethods.gbGetDBValue(oClientInfo, "IsOffer", "tdPurchaseOrderTypes", "ShowPrices=0 AND OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0), false, SysEnums.wfEnumDataSources.wfDBDataSourceAuto));
+                bool bShowPrices = !(DataMethods.gbGetDBValue(oClientInfo, "IsOffer", "tdPurchaseOrderTypes", "ShowPrices=0 AND OrderType=" + oPurchaseOrder.oMember.get_lProp("OrderType", 0), false, SysEnums.wfEnumDataSources.wfDataSourceDefault));
 
                 foreach (PurchaseOrderPos oPoS1 in oPurchaseOrder.Positions)
                 {
@@ -568,7 +568,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                             // Quantity is rounded to the position's QuantityDecimals and written
                             // back before any amount is computed. Every total therefore uses the
                             // quantity as it is stored.
-                            cValue = DataTypeFunctions.gcRound(oPoS1.oMember.get_cProp("Quantity", decimal.Zero), oPoS1.oMember.get_lProp("QuantityDecimals", 0), DataTypeFunctions.wfEnumRoundMode.wfRoundModeKfm);
+                            cValue = DataTypeFunctions.gcRound(oPoS1.oMember.get_cProp("Quantity", decimal.Zero), oPoS1.oMember.get_lProp("QuantityDecimals", 0), DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                             oPoS1.oMember.set_Prop("Quantity", cValue);
 
                             // MULTIPLICATION WITH UNIT-CONVERSION-FACTOR -> ALL QUANTITIES ARE BASEQUANTITY
@@ -648,9 +648,9 @@ namespace dorrador.TalsaLor.Purchase.Orders
                                 if (oPoS1.oMember.get_sProp("Unit", "") != oPoS1.oMember.get_sProp("PriceBaseUnit", "") || (cPriceUnit != decimal.Zero && cPriceUnit != decimal.One))
                                 {
                                     if (cPriceUnit != decimal.Zero)
-                                        oPoS1.oMember.set_Prop("PriceBasePrice", DataTypeFunctions.gcRound(oPoS1.oMember.get_cProp("Price", decimal.Zero) * oPoS1.oMember.get_cProp("PriceBaseUnitConversion", decimal.Zero) / cPriceUnit, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundModeSfm));
+                                        oPoS1.oMember.set_Prop("PriceBasePrice", DataTypeFunctions.gcRound(oPoS1.oMember.get_cProp("Price", decimal.Zero) * oPoS1.oMember.get_cProp("PriceBaseUnitConversion", decimal.Zero) / cPriceUnit, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial));
                                     else
-                                        oPoS1.oMember.set_Prop("PriceBasePrice", DataTypeFunctions.gcRound(oPoS1.oMember.get_cProp("Price", decimal.Zero) * oPoS1.oMember.get_cProp("PriceBaseUnitConversion", decimal.Zero), 2, DataTypeFunctions.wfEnumRoundMode.wfRoundModeSfm));
+                                        oPoS1.oMember.set_Prop("PriceBasePrice", DataTypeFunctions.gcRound(oPoS1.oMember.get_cProp("Price", decimal.Zero) * oPoS1.oMember.get_cProp("PriceBaseUnitConversion", decimal.Zero), 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial));
 
                                 }
                                 else
@@ -1102,7 +1102,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                                 cValue = cValue * (100 - oPurchaseOrder.oMember.get_cProp("Discount", decimal.Zero)) / 100;
 
                             decimal cValueNoRound = cValue;
-                            cValue = DataTypeFunctions.gcRound(cValue, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundModeSfm);
+                            cValue = DataTypeFunctions.gcRound(cValue, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
                             lTaxKey = oPos.oMember.get_lProp("TaxKey", 0);
                             try
@@ -1133,9 +1133,9 @@ namespace dorrador.TalsaLor.Purchase.Orders
                             // tax. The tax is taken off so that Turnover and tmpTaxValue are net
                             // amounts.
                             if (bPriceType)
-                                cValue -= DataTypeFunctions.gcRound(Tax.gcGetTaxValue2(oClientInfo, lTaxKey, cValue, false), 2, DataTypeFunctions.wfEnumRoundMode.wfRoundModeSfm);
+                                cValue -= DataTypeFunctions.gcRound(Tax.gcGetTaxValue2(oClientInfo, lTaxKey, cValue, false), 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
-                            oPos.oMember.set_Prop("tmpTaxValue", DataTypeFunctions.gcRound(Tax.gcGetTaxValue2(oClientInfo, lTaxKey, cValue, true), 2, DataTypeFunctions.wfEnumRoundMode.wfRoundModeKfm));
+                            oPos.oMember.set_Prop("tmpTaxValue", DataTypeFunctions.gcRound(Tax.gcGetTaxValue2(oClientInfo, lTaxKey, cValue, true), 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial));
 
                             oPos.oMember.set_Prop("Turnover", cValue);
 
@@ -1171,7 +1171,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                         // exactly to OrderSum. The difference goes to the largest base. Example:
                         // bases 595.00 and 404.99 against an OrderSum of 1000.00 give +0.01 on the
                         // 595.00 base.
-                        oTaxItem.cTaxBase = DataTypeFunctions.gcRound(oTaxItem.cTaxBase, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundModeSfm);
+                        oTaxItem.cTaxBase = DataTypeFunctions.gcRound(oTaxItem.cTaxBase, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
                         if (oTaxItem.cTaxBase > cTMax)
                         {
@@ -1440,7 +1440,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     if (lDecimals < 0)
                         cPrice = Currencies.gcCurrRound(oClientInfo, cPrice, sCurrUnit);
                     else
-                        cPrice = DataTypeFunctions.gcRound(cPrice, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundModeSfm);
+                        cPrice = DataTypeFunctions.gcRound(cPrice, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                     oPos.oMember.set_Prop("Price", cPrice);
                 }
 
@@ -1881,7 +1881,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 foreach (PurchaseOrderPos oPos in PurchaseOrder.Positions)
                 {
                     if (oPos.oMember.get_lProp("PosType", 0) < 4)
-                        oPos.oMember.set_Prop("PurchaseNumber", DataMethods.gsGetDBValue(oClientInfo, "ProductPurchaseNumber", "tdProductSuppliers", "ProductID=" + oPos.oMember.get_lProp("ProductID") + " AND SupplierID=" + lSupplierID, "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto));
+                        oPos.oMember.set_Prop("PurchaseNumber", DataMethods.gsGetDBValue(oClientInfo, "ProductPurchaseNumber", "tdProductSuppliers", "ProductID=" + oPos.oMember.get_lProp("ProductID") + " AND SupplierID=" + lSupplierID, "", SysEnums.wfEnumDataSources.wfDataSourceDefault));
                 }
             }
 
@@ -1937,10 +1937,10 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 // happens after the save, because the new OrderID is needed.
                 if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "PurchaseOrderCopy_Documents", false, 0, 0))
                 {
-                    FastRecordset frsDoc = DataMethods.gfrsGetFastRecordset(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lOrderID + " AND TypeID=12", "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    FastRecordset frsDoc = DataMethods.gfrsGetFastRecordset(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lOrderID + " AND TypeID=12", "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                     while (!frsDoc.EOF)
                     {
-                        if (!DataMethods.gbDBExists(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lOrderReturn + " AND TypeID=12 AND DocumentID=" + frsDoc[0].lValue, SysEnums.wfEnumDataSources.wfDBDataSourceAuto))
+                        if (!DataMethods.gbDBExists(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lOrderReturn + " AND TypeID=12 AND DocumentID=" + frsDoc[0].lValue, SysEnums.wfEnumDataSources.wfDataSourceDefault))
                             DataMethods2.glDBExecute(oClientInfo, " INSERT INTO tdDocumentReferences(DocumentID,ReferenceID,TypeID) VALUES(" + frsDoc[0].lValue + "," + lOrderReturn + ",12)");
 
                         frsDoc.MoveNext();
@@ -2204,7 +2204,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 oClientInfo.oErrors.bAdd(0, sErrorDetail, "", SysEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return 0;
             }
-            else if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdExternalProductionOrders", "PurchaseOrderID=" + lOrderID, SysEnums.wfEnumDataSources.wfDBDataSourceAuto))
+            else if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdExternalProductionOrders", "PurchaseOrderID=" + lOrderID, SysEnums.wfEnumDataSources.wfDataSourceDefault))
             {
                 oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Für diese Bestellung existiert bereits ein Fremdfertigungsauftrag. Bitte löschen Sie diesen, bevor der Lieferant geändert werden kann."), "", SysEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return 0;
@@ -2212,7 +2212,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             int lReturn;
             string sOldOrderNumber;
-            Recordset oR = DataMethods.grsGetDBRecordset(oClientInfo, "OrderType,OrderNumber,OrderState,CreationDate,CreationUser", "tdPurchaseOrders", "OrderID=" + lOrderID, "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+            Recordset oR = DataMethods.grsGetDBRecordset(oClientInfo, "OrderType,OrderNumber,OrderState,CreationDate,CreationUser", "tdPurchaseOrders", "OrderID=" + lOrderID, "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
             if (oR.EOF)
             {
                 oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Laden des Belegs"), "", SysEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
@@ -2278,10 +2278,10 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             if (bKeepDocuments)
             {
-                FastRecordset frsDoc = DataMethods.gfrsGetFastRecordset(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lOrderID + " AND TypeID=12", "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                FastRecordset frsDoc = DataMethods.gfrsGetFastRecordset(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lOrderID + " AND TypeID=12", "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                 while (!frsDoc.EOF)
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lReturn + " AND TypeID=12 AND DocumentID=" + frsDoc[0].lValue, SysEnums.wfEnumDataSources.wfDBDataSourceAuto))
+                    if (!DataMethods.gbDBExists(oClientInfo, "DocumentID", "tdDocumentReferences", "ReferenceID=" + lReturn + " AND TypeID=12 AND DocumentID=" + frsDoc[0].lValue, SysEnums.wfEnumDataSources.wfDataSourceDefault))
                         DataMethods2.glDBExecute(oClientInfo, " INSERT INTO tdDocumentReferences(DocumentID,ReferenceID,TypeID) VALUES(" + frsDoc[0].lValue + "," + lReturn + ",12)");
 
                     frsDoc.MoveNext();
@@ -2412,9 +2412,9 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     if (lSetCostCenter == 1 || lSetCostCenter == 3)
                     {
                         int lSupplierCostCenter;
-                        lSupplierCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdSuppliers", "SupplierID=" + oOrder.oMember.get_lProp("SupplierID", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                        lSupplierCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdSuppliers", "SupplierID=" + oOrder.oMember.get_lProp("SupplierID", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         if (lSupplierCostCenter == 0)
-                            lSupplierCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdDivisions", "DivisionID=" + oOrder.oMember.get_lProp("DivisionNr", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                            lSupplierCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdDivisions", "DivisionID=" + oOrder.oMember.get_lProp("DivisionNr", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         oOrder.oMember.set_Prop("CostCenter", lSupplierCostCenter);
                     }
                     if (lSetCostCenter == 2 || lSetCostCenter == 3)
@@ -2424,7 +2424,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                             if (oPos.oMember.get_lProp("ProductID", 0) != 0)
                             {
                                 int lProductCostCenter;
-                                lProductCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdProducts", "ProductID=" + oPos.oMember.get_lProp("ProductID", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                                lProductCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdProducts", "ProductID=" + oPos.oMember.get_lProp("ProductID", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                                 oPos.oMember.set_Prop("CostCenter", lProductCostCenter);
                             }
                         }
@@ -2433,7 +2433,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 else
                 {
                     int lProjectCostCenter;
-                    lProjectCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdProjects", "ProjectID=" + lProjectID, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    lProjectCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostCenter", "tdProjects", "ProjectID=" + lProjectID, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                     if (lProjectCostCenter != 0)
                     {
                         if (lSetCostCenter == 1 || lSetCostCenter == 3)
@@ -2462,7 +2462,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     if (lSetCostCenter == 1 || lSetCostCenter == 3)
                     {
                         int lSupplierCostCenter;
-                        lSupplierCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostObjective", "tdSuppliers", "SupplierID=" + oOrder.oMember.get_lProp("SupplierID", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                        lSupplierCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostObjective", "tdSuppliers", "SupplierID=" + oOrder.oMember.get_lProp("SupplierID", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         oOrder.oMember.set_Prop("CostObjective", lSupplierCostCenter);
                     }
                     if (lSetCostCenter == 2 || lSetCostCenter == 3)
@@ -2472,7 +2472,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                             if (oPos.oMember.get_lProp("ProductID", 0) != 0)
                             {
                                 int lProductCostCenter;
-                                lProductCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostObjective", "tdProducts", "ProductID=" + oPos.oMember.get_lProp("ProductID", 0), 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                                lProductCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostObjective", "tdProducts", "ProductID=" + oPos.oMember.get_lProp("ProductID", 0), 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                                 oPos.oMember.set_Prop("CostObjective", lProductCostCenter);
                             }
                         }
@@ -2481,7 +2481,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 else
                 {
                     int lProjectCostCenter;
-                    lProjectCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostObjective", "tdProjects", "ProjectID=" + lProjectID, 0, SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                    lProjectCostCenter = DataMethods.glGetDBValue(oClientInfo, "CostObjective", "tdProjects", "ProjectID=" + lProjectID, 0, SysEnums.wfEnumDataSources.wfDataSourceDefault);
                     if (lProjectCostCenter != 0)
                     {
                         if (lSetCostCenter == 1 || lSetCostCenter == 3)
@@ -2549,7 +2549,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 {
                     if (!oPos.oMember.get_bProp("NoMandatoryProducts", false))
                     {
-                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "pp.SubProductID, pp.Quantity, pp.Unit, pp.IsQuantityFixed, pp.IsInternal", "tdProductProducts pp INNER JOIN tdProducts p ON p.ProductID = pp.SubProductID", "pp.MainProductID=" + oPos.oMember.get_lProp("ProductID", 0) + " AND pp.RelationType=5", "", "p.ProductNumber DESC", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+                        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "pp.SubProductID, pp.Quantity, pp.Unit, pp.IsQuantityFixed, pp.IsInternal", "tdProductProducts pp INNER JOIN tdProducts p ON p.ProductID = pp.SubProductID", "pp.MainProductID=" + oPos.oMember.get_lProp("ProductID", 0) + " AND pp.RelationType=5", "", "p.ProductNumber DESC", SysEnums.wfEnumDataSources.wfDataSourceDefault);
                         if (rs.EOF)
                             oPos.oMember.set_Prop("NoMandatoryProducts", true);
                         else
@@ -2613,7 +2613,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             //Loop through complete list one time to look how many existing positions are before this position
             var lstMandatoryProduct = new System.Collections.Generic.List<int>();
-            var rs = DataMethods.grsGetDBRecordset(oClientInfo, "SubProductID, Quantity, Unit", "tdProductProducts", "MainProductID=" + oMainPos.oMember.get_lProp("ProductID", 0) + " AND RelationType=5", "", "", SysEnums.wfEnumDataSources.wfDBDataSourceAuto);
+            var rs = DataMethods.grsGetDBRecordset(oClientInfo, "SubProductID, Quantity, Unit", "tdProductProducts", "MainProductID=" + oMainPos.oMember.get_lProp("ProductID", 0) + " AND RelationType=5", "", "", SysEnums.wfEnumDataSources.wfDataSourceDefault);
             while(!rs.EOF)
             {
                 lstMandatoryProduct.Add(rs.get_Item("SubProductID").lValue);

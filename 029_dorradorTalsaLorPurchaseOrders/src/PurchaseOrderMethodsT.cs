@@ -1,6 +1,6 @@
 using System;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
@@ -61,7 +61,7 @@ public class PurchaseOrderMethodsT
                 {
                     String sErr = Dictionary.gsTranslate(oClientInfo, "Der Beleg kann nicht verarbeitet werden!");
                     sErr = sErr + StringFunctions.vbCrLf() + Dictionary.gsTranslate(oClientInfo, "Diese Belegart ist in dieser Betriebsstätte nicht zugelassen.");
-                    oClientInfo.oErrors.bAdd(0, sErr, "", wfEnumErrorTypes.wfErrorError, 0);
+                    oClientInfo.oErrors.bAdd(0, sErr, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     oPurchaseOrder.oMember.set_Prop("Message", sErr);
                     return 0;
                 }
@@ -115,7 +115,7 @@ public class PurchaseOrderMethodsT
             {
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
                 mRestoreOrderValues(oClientInfo, oPurchaseOrder);
-                oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorError, 0);
+                oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 if (oPurchaseOrder.oMember.get_sProp("Message", "").bIsNotNullOrEmpty())
                     oPurchaseOrder.oMember.set_Prop("Message", (oPurchaseOrder.oMember.get_sProp("Message", "") + " "));
                 oPurchaseOrder.oMember.set_Prop("Message", (oPurchaseOrder.oMember.get_sProp("Message", "") + sMsg));
@@ -146,7 +146,7 @@ public class PurchaseOrderMethodsT
                     oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
                     sMsg = Dictionary.gsTranslate(oClientInfo, "Der Beleg kann nicht verarbeitet werden!");
                     sMsg = sMsg + StringFunctions.vbCrLf() + Dictionary.gsTranslate(oClientInfo, "Sie haben nicht die Berechtigung, diesen Datensatz zu schreiben.");
-                    oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorError, 0);
+                    oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     oPurchaseOrder.oMember.set_Prop("Message", sMsg);
                     return 0;
                 }
@@ -299,7 +299,7 @@ public class PurchaseOrderMethodsT
                 // "1=2" returns no rows, only the column layout used to cut field lengths and
                 // build the insert.
                 Recordset rsOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrders", "1=2",
-                    "", "", wfEnumDataSources.wfERPSQLServerData);
+                    "", "", wfEnumDataSources.wfDataSourceClient);
 
                 DynamicObjectTools.gbFixFieldLengths(oClientInfo, oPurchaseOrder.oMember, rsOrders);
 
@@ -404,7 +404,7 @@ public class PurchaseOrderMethodsT
                 }
 
                 Recordset rsOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrders", 
-                    "OrderID=" + lOrderID.ToString(), "", "", wfEnumDataSources.wfERPSQLServerData);
+                    "OrderID=" + lOrderID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
 
                 // OrderID, DivisionNr, OrderNumber and the XML snapshot are left out of the
                 // generic update, because sValues above already controls them.
@@ -586,7 +586,7 @@ public class PurchaseOrderMethodsT
                     // state's TransferAccounting flag decides.
                     if ((lManualState == 0)) bTransferState = true; else 
                     bTransferState = DataMethods.glGetDBValue(oClientInfo, "TransferAccounting", "tdPurchaseOrderStates",
-                        "StateID=" + lManualState.ToString(), 0, wfEnumDataSources.wfERPSQLServerData) != 0;
+                        "StateID=" + lManualState.ToString(), 0, wfEnumDataSources.wfDataSourceClient) != 0;
                     if ((bTransferState))
                     {
                         if (!(PurchaseOrderFinancials.gbAddPurchaseOrderFinancials(oClientInfo, oPurchaseOrder, (lOldOrderState > 0), 
@@ -633,7 +633,7 @@ public class PurchaseOrderMethodsT
                 mRestoreOrderValues(oClientInfo, oPurchaseOrder);
                 if (sMsg.bIsNotNullOrEmpty()) 
                 {
-                    oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorError, 0);
+                    oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     if (oPurchaseOrder.oMember.get_sProp("Message", "").bIsNotNullOrEmpty())
                         oPurchaseOrder.oMember.set_Prop("Message", (oPurchaseOrder.oMember.get_sProp("Message", "") + " "));
                     oPurchaseOrder.oMember.set_Prop("Message", (oPurchaseOrder.oMember.get_sProp("Message", "") + sMsg));
@@ -702,7 +702,7 @@ public class PurchaseOrderMethodsT
                 if (lFinalState != 0)
                     oInfo.set_Prop("ManualOrderState", DataMethods.gsGetDBValue(oClientInfo, "StateDesc", 
                        "tdPurchaseOrderStates", "StateID=" + lFinalState.ToString(), "", 
-                        wfEnumDataSources.wfERPSQLServerData));
+                        wfEnumDataSources.wfDataSourceClient));
 
                 dorrador.Sys.Workflow.WorkflowEvents.gbRaiseWorkflowEvent( oClientInfo,
                                 200, oInfo);
@@ -758,19 +758,19 @@ public class PurchaseOrderMethodsT
                 // Number ranges with delete method 2 forbid deleting processed documents.
                 Int32 lMode = DataMethods.glGetDBValue(oClientInfo, "DeleteOrderMethod", "tdOrderNumberRanges", 
                     "NumberRange=" + DataTools.gsStr2Sql(oType.sNumberRange),
-                    0, wfEnumDataSources.wfERPSQLServerData);
+                    0, wfEnumDataSources.wfDataSourceClient);
 
                 if ((lMode == 2))
                 {
                     oClientInfo.oErrors.bAdd(0,
-                        Dictionary.gsTranslate(oClientInfo, "Belege aus diesem Nummernkreis können nicht gelöscht werden."), "", wfEnumErrorTypes.wfErrorError, 0);
+                        Dictionary.gsTranslate(oClientInfo, "Belege aus diesem Nummernkreis können nicht gelöscht werden."), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     return false;
                 }
 
                 if (!(dorrador.Sys.Permissions.Permissions.gbCheckDataPermissionDelete(oClientInfo, "BaseEdit_PurchaseOrders", ""))) 
                 {
                     oClientInfo.oErrors.bAdd(0,
-                        Dictionary.gsTranslate(oClientInfo, "Sie haben nicht das Recht, Einkaufsbelege zu löschen."), "", wfEnumErrorTypes.wfErrorError, 0);
+                        Dictionary.gsTranslate(oClientInfo, "Sie haben nicht das Recht, Einkaufsbelege zu löschen."), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     return false;
                 }
 
@@ -778,7 +778,7 @@ public class PurchaseOrderMethodsT
 
             if (!(SysEvents.gbRaiseBeforeEventObject(oClientInfo, "PurchaseOrder", "Delete", "", oPurchaseOrder, ref sMsg))) 
             {
-                oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorError, 0);
+                oClientInfo.oErrors.bAdd(0, sMsg, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -815,7 +815,7 @@ public class PurchaseOrderMethodsT
                                                 oPurchaseOrder.oMember.get_lProp("SupplierID", 0) +
                                                 " AND sot.RevenueStat>0 AND so.OrderID<>" +
                                                 oPurchaseOrder.oMember.get_lProp("OrderID", 0),
-                                                DataTypeFunctions.dtNull, wfEnumDataSources.wfERPSQLServerData);
+                                                DataTypeFunctions.dtNull, wfEnumDataSources.wfDataSourceClient);
 
                     DataMethods2.glDBUpdate(oClientInfo, "tdSuppliers",
                         "LastActivity=" + dtLastActivity.gs2Sql(),
@@ -840,7 +840,7 @@ public class PurchaseOrderMethodsT
                     // collected errors.
                     oClientInfo.oErrors.bClear();
                     oClientInfo.oErrors.bAdd(0,
-                        oPurchaseOrder.oMember.get_sProp("Message", ""), "", wfEnumErrorTypes.wfErrorError, 0);
+                        oPurchaseOrder.oMember.get_sProp("Message", ""), "", wfEnumErrorTypes.wfErrorTypeError, 0);
                     return false;
                 }
             }
@@ -874,7 +874,7 @@ public class PurchaseOrderMethodsT
             // wfTasks
             Recordset rsDel = DataMethods.grsGetDBRecordset(oClientInfo, "TaskID", "tsTasks", 
                 "TaskCommand = 'PurchaseOrders;" + lOrderID.ToString() + "'" , "", "",
-                                                wfEnumDataSources.wfERPSQLServerData);
+                                                wfEnumDataSources.wfDataSourceClient);
             while (!(rsDel.EOF))
             {
                 TalsaLor.Base.General.Appointment oDel = new TalsaLor.Base.General.Appointment();
@@ -890,7 +890,7 @@ public class PurchaseOrderMethodsT
             {
                 oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
                 oClientInfo.oErrors.bAdd(0,
-                    sMsg, "", wfEnumErrorTypes.wfErrorError, 0);
+                    sMsg, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -943,7 +943,7 @@ public class PurchaseOrderMethodsT
         String sCond = "OrderID=" + lOrderID.ToString();
 
         lOrderState = DataMethods.glGetDBValue(oClientInfo, "OrderState",
-                                            "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfERPSQLServerData);
+                                            "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfDataSourceClient);
         if (lOrderState == 0)
         {
             sMsg = Dictionary.gsTranslate(oClientInfo, "Dieser Beleg wurde noch nicht verarbeitet und kann daher nicht zurückgesetzt werden.");
@@ -957,21 +957,21 @@ public class PurchaseOrderMethodsT
 
         Boolean bTransferState;
         PurchaseOrderType oType = new PurchaseOrderType();
-        Int32 lType = DataMethods.glGetDBValue(oClientInfo, "OrderType", "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfERPSQLServerData);
+        Int32 lType = DataMethods.glGetDBValue(oClientInfo, "OrderType", "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfDataSourceClient);
         oType.gbInit(oClientInfo, lType);
 
         if ((oType.lFincancials == 0))
             return true;
 
-        Int32 lManualState = DataMethods.glGetDBValue(oClientInfo, "ManualOrderState", "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfERPSQLServerData);
+        Int32 lManualState = DataMethods.glGetDBValue(oClientInfo, "ManualOrderState", "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfDataSourceClient);
         if ((lManualState == 0)) bTransferState = true; else
             bTransferState = DataMethods.glGetDBValue(oClientInfo, "TransferAccounting", "tdPurchaseOrderStates",
-            "StateID=" + lManualState.ToString(), 0, wfEnumDataSources.wfERPSQLServerData) != 0;
+            "StateID=" + lManualState.ToString(), 0, wfEnumDataSources.wfDataSourceClient) != 0;
         if ((bTransferState))
         {
             System.DateTime dtBookingDate;
-            Int32 lDivisionNr = DataMethods.glGetDBValue(oClientInfo, "DivisionNr", "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfERPSQLServerData);
-            dtBookingDate = DataMethods.gdtGetDBValue(oClientInfo, "BookingDate", "tdPurchaseOrders", sCond, System.DateTime.MinValue, wfEnumDataSources.wfERPSQLServerData);
+            Int32 lDivisionNr = DataMethods.glGetDBValue(oClientInfo, "DivisionNr", "tdPurchaseOrders", sCond, 0, wfEnumDataSources.wfDataSourceClient);
+            dtBookingDate = DataMethods.gdtGetDBValue(oClientInfo, "BookingDate", "tdPurchaseOrders", sCond, System.DateTime.MinValue, wfEnumDataSources.wfDataSourceClient);
             if (!OpenItems.TransferAccounting.AccTransfer.gbAddTransferItem(oClientInfo,
                                 2, lOrderID, dtBookingDate, 
                                 lDivisionNr))
@@ -1229,23 +1229,23 @@ public class PurchaseOrderMethodsT
                     if (lState != 0)
                     {
                         Boolean bLocked = DataMethods.gbGetDBValue(oClientInfo, "PurchaseOrderLock", "tdProductStates",
-                                                "StateID=" + lState.ToString(), false, wfEnumDataSources.wfERPSQLServerData);
+                                                "StateID=" + lState.ToString(), false, wfEnumDataSources.wfDataSourceClient);
 
                         if (bLocked)
                         {
                             String sMsgTmp = DataMethods.gsGetDBValue(oClientInfo, "ProductStateText",
                                                                     "tdProducts",
                                                                     "ProductID=" + lProductID.ToString(), "",
-                                                                    wfEnumDataSources.wfERPSQLServerData);
+                                                                    wfEnumDataSources.wfDataSourceClient);
                             if (sMsgTmp.bIsNullOrEmpty())
                                 sMsgTmp = DataMethods.gsGetDBValue(oClientInfo, "PurchaseOrderLockDesc",
                                                                     "tdProductStates",
                                                                     "StateID=" + lState.ToString(), "",
-                                                                    wfEnumDataSources.wfERPSQLServerData);
+                                                                    wfEnumDataSources.wfDataSourceClient);
                             if (sMsgTmp.bIsNullOrEmpty())
                             {
                                 sMsgTmp = DataMethods.gsGetDBValue(oClientInfo, "StateDesc", "tdProductStates",
-                                    "StateID=" + lState.ToString(), "", wfEnumDataSources.wfERPSQLServerData);
+                                    "StateID=" + lState.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                                 sMsgTmp = "Der Artikel hat den Status " + sMsgTmp + " und ist für diese Belegart gesperrt.";
                             }
 
@@ -1308,7 +1308,7 @@ public class PurchaseOrderMethodsT
         FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientInfo,
             "IsForbidden,TargetDivision",
             "tdPurchaseOrderTypeDivisions", sCond, "", 
-            "", wfEnumDataSources.wfERPSQLServerData);
+            "", wfEnumDataSources.wfDataSourceClient);
 
         if ((rs.EOF))
             return true;
@@ -1350,7 +1350,7 @@ public class PurchaseOrderMethodsT
             // IDs were already assigned in glSavePurchaseOrder before the first insert.
             Boolean bNew = !(DataMethods.gbDBExists(oClientInfo, "OrderPosID",
                                     "tdPurchaseOrderPos", "OrderPosID=" + lOrderPosID.ToString(),
-                                    wfEnumDataSources.wfERPSQLServerData));
+                                    wfEnumDataSources.wfDataSourceClient));
 
             if (bFinal)
             {
@@ -1424,7 +1424,7 @@ public class PurchaseOrderMethodsT
                 sValues = oPurchaseOrder.oMember.get_lProp("DivisionNr", 0).ToString() + "," + lOrderID.ToString();
 
                 Recordset rsPosition = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrderPos", "1=2",
-                    "", "", wfEnumDataSources.wfERPSQLServerData);
+                    "", "", wfEnumDataSources.wfDataSourceClient);
                 // The position number is cut to the column width before saving.
                 oPurchasePos.oMember.set_Prop("PosNumber", StringFunctions.Left(oPurchasePos.oMember.get_sProp("PosNumber", ""), rsPosition.get_Item("PosNumber").Size));
                 DynamicObjectTools.gbFixFieldLengths(oClientInfo, oPurchasePos.oMember, rsPosition);
@@ -1441,7 +1441,7 @@ public class PurchaseOrderMethodsT
                 // tdPurchaseOrderPos
                 sValues = "";
                 Recordset rsPosition = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrderPos", "OrderPosID=" + lOrderPosID.ToString(),
-                    "", "", wfEnumDataSources.wfERPSQLServerData);
+                    "", "", wfEnumDataSources.wfDataSourceClient);
                 oPurchasePos.oMember.set_Prop("PosNumber", StringFunctions.Left(oPurchasePos.oMember.get_sProp("PosNumber", ""), rsPosition.get_Item("PosNumber").Size));
                 DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oPurchasePos.oMember, rsPosition,
                                             "DivisionNr,OrderID", ref sValues);
@@ -1696,11 +1696,11 @@ public class PurchaseOrderMethodsT
             oPurchasePos.oMember.set_Prop("ProductType",
                     DataMethods.glGetDBValue(oClientInfo, "ProductType", 
                     "tdProducts", "ProductID=" + oPurchasePos.oMember.get_lProp("ProductID", 0).ToString(),
-                    0, wfEnumDataSources.wfERPSQLServerData));
+                    0, wfEnumDataSources.wfDataSourceClient));
 
             if (DataMethods.glGetDBValue(oClientInfo, "IsStock", "tdProductTypes",
                     "ProductTypeID=" + oPurchasePos.oMember.get_lProp("ProductType", 0).ToString(), 0, 
-                    wfEnumDataSources.wfERPSQLServerData) == 0)
+                    wfEnumDataSources.wfDataSourceClient) == 0)
             {
                 // nur Lagerartikel werden verarbeitet
                 return true;
@@ -1723,7 +1723,7 @@ public class PurchaseOrderMethodsT
                     // so a new movement is created instead of updating a missing row.
                     if (!(DataMethods.gbDBExists(oClientInfo, "PosID", "tdStockSessionPos", 
                                 "PosID=" + oPurchasePos.oMember.get_lProp("StockPosID", 0).ToString(),
-                                wfEnumDataSources.wfERPSQLServerData)))
+                                wfEnumDataSources.wfDataSourceClient)))
                         oPurchasePos.oMember.set_Prop("StockPosID", 0);
                 }
 
@@ -1828,7 +1828,7 @@ public class PurchaseOrderMethodsT
                     if (oSessionProp.get_lProp("TargetWarehouseID", 0) == 0 && oSessionProp.get_lProp("PosID", 0) != 0)
                         oSessionProp.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "TargetWarehouseID", 
                                             "tdStockSessionPos", "PosID=" + oSessionProp.get_lProp("PosID", 0).ToString(),
-                                            0, wfEnumDataSources.wfERPSQLServerData));
+                                            0, wfEnumDataSources.wfDataSourceClient));
                 }
 
                 if ((oPurchasePos.oMember.get_lProp("HasVariants", 0) != 0) ||
@@ -1916,7 +1916,7 @@ public class PurchaseOrderMethodsT
                 rsProducts = DataMethods.grsGetDBRecordset(oClientInfo, "Stock,ValuationPrice", 
                     "tdProducts",
                     "ProductID=" + oPurchasePos.oMember.get_lProp("ProductID", 0).ToString(), "",
-                    "", wfEnumDataSources.wfERPSQLServerData);
+                    "", wfEnumDataSources.wfDataSourceClient);
                 if (rsProducts.EOF)
                     return bNeedNewSession;
                 // Goods leaving stock are valued at the current valuation price, so the running
@@ -2037,7 +2037,7 @@ public class PurchaseOrderMethodsT
             // bestellmengen des gesamten vorgangs ermitteln
             dblPlanningQuantity = dblPlanningQuantity + DataMethods.gcGetDBValue(oClientInfo,
                             "SUM(" + "MainPosQuantity" + " * ot.PlanningOperation)", sTables, 
-                            sCond, (Decimal)0.0, wfEnumDataSources.wfERPSQLServerData);
+                            sCond, (Decimal)0.0, wfEnumDataSources.wfDataSourceClient);
 
             // The position of the order that created the main position owns the planning row, and
             // its delivery date is used as the planning date.
@@ -2046,7 +2046,7 @@ public class PurchaseOrderMethodsT
                     " sp.OrderID=mp.InitialOrderID AND sp.MainPosID=mp.MainPositionID", 
                     " mp.MainPositionID=" + lMainPosID.ToString() +
                     " AND sp.MainPosID=" + lMainPosID.ToString(),
-                     0, wfEnumDataSources.wfERPSQLServerData);
+                     0, wfEnumDataSources.wfDataSourceClient);
             if (lOrderPosID == 0 || lOrderPosID == oPurchasePos.oMember.get_lProp("OrderPosID", 0))
             {
                 // initialauftrag
@@ -2057,7 +2057,7 @@ public class PurchaseOrderMethodsT
             else
                 dtPlanningDate = (System.DateTime)DataMethods.gdtGetDBValue(oClientInfo, "DeliveryDate",
                     "tdPurchaseOrderPos", "OrderPosID" + "=" + lOrderPosID.ToString(),
-                    System.DateTime.MinValue, wfEnumDataSources.wfERPSQLServerData);            
+                    System.DateTime.MinValue, wfEnumDataSources.wfDataSourceClient);            
 
             // Varianten prüfen
             if (PurchaseOrderPosVarTools.gbCheckPlanningVariants(oClientInfo, oPurchaseOrder, oPurchasePos))
@@ -2111,7 +2111,7 @@ public class PurchaseOrderMethodsT
                 sCond = "MainPosID=" + lMainPosID.ToString() + " AND PlanningType=1";
 
                 if (DataMethods.gbDBExists(oClientInfo, "PlanningID", "tdProductPlanning", sCond, 
-                        wfEnumDataSources.wfERPSQLServerData))
+                        wfEnumDataSources.wfDataSourceClient))
                 {
                     // An existing row is updated while demand remains open. Otherwise it is
                     // deleted.
@@ -2127,7 +2127,7 @@ public class PurchaseOrderMethodsT
                             // position of the same process, the first by StateInput. This keeps
                             // the row attached to a live position.
                             if (oPurchasePos.oMember.get_lProp("OrderPosID", 0) == DataMethods.glGetDBValue(oClientInfo,
-                                "OrderPosID", "tdProductPlanning WITH (NOLOCK)", sCond, 0, wfEnumDataSources.wfERPSQLServerData))
+                                "OrderPosID", "tdProductPlanning WITH (NOLOCK)", sCond, 0, wfEnumDataSources.wfDataSourceClient))
                             {
                                 Int32 lNewOrderPosID = DataMethods.glGetDBValue(oClientInfo,
                                         "pop.OrderPosID", "tdPurchaseOrderPos pop WITH (NOLOCK) " +
@@ -2136,7 +2136,7 @@ public class PurchaseOrderMethodsT
                                             "pop.MainPosID=" + lMainPosID.ToString()
                                             + " AND pop.OrderPosID<>" + oPurchasePos.oMember.get_lProp("OrderPosID", 0).ToString()
                                             + " AND pot.PlanningOperation=-1"
-                                            + " ORDER BY pot.StateInput", 0, wfEnumDataSources.wfERPSQLServerData);
+                                            + " ORDER BY pot.StateInput", 0, wfEnumDataSources.wfDataSourceClient);
                                 if (lNewOrderPosID > 0)
                                     sSql = sSql + ", OrderPosID=" + lNewOrderPosID.ToString();
                             }
@@ -2221,18 +2221,18 @@ public class PurchaseOrderMethodsT
 
         // Each user has at most one history row per order, and reopening an order only refreshes
         // the date.
-        if (DataMethods.gbDBExists(oClientInfo, "HistoryID", "tdOrderHistory", sCond, wfEnumDataSources.wfERPSQLServerData))
+        if (DataMethods.gbDBExists(oClientInfo, "HistoryID", "tdOrderHistory", sCond, wfEnumDataSources.wfDataSourceClient))
             DataMethods2.glDBUpdate(oClientInfo, "tdOrderHistory", "HistoryDate=" + DataTools.gsDateTime2Sql(System.DateTime.Now), sCond);
         else
         {
             // ggf. bisherige einträge löschen
             sCond = "HistoryType=1 AND UserName=" + sUser.gs2Sql();
-            if (DataMethods.glGetDBCount(oClientInfo, "tdOrderHistory WITH (NOLOCK) ", sCond, "*", wfEnumDataSources.wfERPSQLServerData) > lCount)
+            if (DataMethods.glGetDBCount(oClientInfo, "tdOrderHistory WITH (NOLOCK) ", sCond, "*", wfEnumDataSources.wfDataSourceClient) > lCount)
             {
                 // Only one entry, the oldest by HistoryDate, is removed per new entry.
                 sCond = sCond + " ORDER BY HistoryDate";
                 lID = DataMethods.glGetDBValue(oClientInfo, "HistoryID", "tdOrderHistory WITH (NOLOCK) ",
-                                    sCond, 0, wfEnumDataSources.wfERPSQLServerData);
+                                    sCond, 0, wfEnumDataSources.wfDataSourceClient);
                 DataMethods2.glDBDelete(oClientInfo, "tdOrderHistory", "HistoryID=" + lID.ToString());
             }
 
@@ -2270,7 +2270,7 @@ public class PurchaseOrderMethodsT
         String sValues = lPayment.ToString()  + "," + oPurchaseOrder.lOrderID.ToString();
 
         Recordset rsPayment = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrderPayments", "1=2",
-            "", "", wfEnumDataSources.wfERPSQLServerData);
+            "", "", wfEnumDataSources.wfDataSourceClient);
         DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oPurchasePayment.oMember,
             rsPayment, "PaymentID,OrderID", ref sFields, ref sValues);
         rsPayment.Close();
@@ -2320,7 +2320,7 @@ public class PurchaseOrderMethodsT
                     sPAPostalCode.bIsNullOrEmpty() && sPACity.bIsNullOrEmpty()))
             {
                 if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdPurchaseOrderAddresses", sCond, 
-                                        wfEnumDataSources.wfERPSQLServerData))
+                                        wfEnumDataSources.wfDataSourceClient))
                 {
                     sSql = "SAName1=" + DataTools.gsStr2Sql(sSAName1) +
                         ",SAName2=" + DataTools.gsStr2Sql(sSAName2) +
@@ -2522,7 +2522,7 @@ public class PurchaseOrderMethodsT
             return;
 
         if (DataMethods.gbDBExists(oClientInfo, "PosID", "tdStockSessionPos", 
-                                    "SessionID=" + lSessionID.ToString(), wfEnumDataSources.wfERPSQLServerData))
+                                    "SessionID=" + lSessionID.ToString(), wfEnumDataSources.wfDataSourceClient))
             return;
 
         // session leeren
@@ -2591,11 +2591,11 @@ public class PurchaseOrderMethodsT
         Int32 lPurchaseValue;
 
         lPurchaseValue = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdStockProperties",
-                            "PropertyName='StockValuationPurchasePriceType'", 0, wfEnumDataSources.wfERPSQLServerData);
+                            "PropertyName='StockValuationPurchasePriceType'", 0, wfEnumDataSources.wfDataSourceClient);
 
         Boolean bRecalcInvoice;
         bRecalcInvoice = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdStockProperties",
-                            "PropertyName='StockValuationPurchaseRecalcInvoiceMEK'", false, wfEnumDataSources.wfERPSQLServerData);
+                            "PropertyName='StockValuationPurchaseRecalcInvoiceMEK'", false, wfEnumDataSources.wfDataSourceClient);
 
         foreach (PurchaseOrderPos oPos in oPosCol)
         {
@@ -2617,7 +2617,7 @@ public class PurchaseOrderMethodsT
                 Boolean bStock = DataMethods.gbGetDBValue(oClientInfo, "IsStock",
                                         "tdProducts p INNER JOIN " +
                                         "tdProductTypes pt ON p.ProductType = pt.ProductTypeID",
-                                        "p.ProductID=" + lProductID.ToString(), false, wfEnumDataSources.wfERPSQLServerData);
+                                        "p.ProductID=" + lProductID.ToString(), false, wfEnumDataSources.wfDataSourceClient);
                 bValuation = !bStock;
             }
 
@@ -2653,7 +2653,7 @@ public class PurchaseOrderMethodsT
                 Int32 lCSPurchase = DataMethods.glGetDBValue(oClientInfo,
                     "StockPosID", "tdPurchaseOrderPos", "OrderPosID=" + 
                     oPos.oMember.get_lProp("ReferencePosID", 0).ToString(), 
-                    0, wfEnumDataSources.wfERPSQLServerData);
+                    0, wfEnumDataSources.wfDataSourceClient);
 
                 if (lCSPurchase == 0)
                 {
@@ -2662,7 +2662,7 @@ public class PurchaseOrderMethodsT
                 }
                 
                 Recordset rsCSPurchase = DataMethods.grsGetDBRecordset(oClientInfo, "QuantityAdded, Price, JournalMainID, StockMainID, ProductID",
-                    "tdStockJournalMain", "PosID=" + lCSPurchase.ToString(), "", "", wfEnumDataSources.wfERPSQLServerData);
+                    "tdStockJournalMain", "PosID=" + lCSPurchase.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
 
                 if (rsCSPurchase.EOF)
                 {
@@ -2699,7 +2699,7 @@ public class PurchaseOrderMethodsT
 
                 Int32 lJournalMainID = rsCSPurchase.get_Item("JournalMainID").lValue;
                 Int32 lJournalWarehouseID = DataMethods.glGetDBValue(oClientInfo, "MIN(JournalWarehouseID)", "tdStockJournalWarehouse",
-                                    "JournalMainID=" + lJournalMainID.ToString(), 0, wfEnumDataSources.wfERPSQLServerData);
+                                    "JournalMainID=" + lJournalMainID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                 Int32 lDivisionNr = oOrder.oMember.get_lProp("DivisionNr", 0);
 
                 // recalc product mean price
@@ -2737,7 +2737,7 @@ public class PurchaseOrderMethodsT
                 Boolean bVariantPrice;
                 bVariantPrice = DataMethods.gbGetDBValue(oClientInfo, "VariantPrices",
                                 "tdProducts", "ProductID=" + 
-                                lProductID.ToString(), false, wfEnumDataSources.wfERPSQLServerData);
+                                lProductID.ToString(), false, wfEnumDataSources.wfDataSourceClient);
                 Int32 lMainVariant = 0;
                 // Variant mean prices are corrected only for products priced by variant. Variants
                 // without a main variant are skipped.
@@ -2755,7 +2755,7 @@ public class PurchaseOrderMethodsT
                                 "JournalWarehouseID", "tdStockJournalWarehouse",
                                 "JournalMainID=" + lJournalMainID.ToString() +
                                 " AND VariantID=" + lVariantID.ToString(), 0, 
-                                wfEnumDataSources.wfERPSQLServerData);
+                                wfEnumDataSources.wfDataSourceClient);
 
                         dblQuantity = oVar.oMember.get_cProp("BaseQuantity", 0);
 
@@ -2802,7 +2802,7 @@ public class PurchaseOrderMethodsT
                             DataMethods.glGetDBValue(oClientInfo, "RevenueBase", 
                             "tdProducts", 
                             "ProductID=" + lProductID.ToString(), 
-                            0, wfEnumDataSources.wfERPSQLServerData);
+                            0, wfEnumDataSources.wfDataSourceClient);
 
                 switch (bRevBase)
                 {
@@ -2869,7 +2869,7 @@ public class PurchaseOrderMethodsT
         if (oType.lStateOutput == 2)
         {
             bRevise = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdStockProperties", 
-                    "PropertyName='StockValuationPurchaseRecalcInvoiceMEK'", false, wfEnumDataSources.wfERPSQLServerData);
+                    "PropertyName='StockValuationPurchaseRecalcInvoiceMEK'", false, wfEnumDataSources.wfDataSourceClient);
         }
 
         if (bRevise)
@@ -2889,11 +2889,11 @@ public class PurchaseOrderMethodsT
             oQParams.AddParam("MainPosID", oPos.oMember.get_lProp("MainPosID", 0));
 
             Int32 lSaleOrderPos = DataMethods.glGetDBValuePQ(oClientInfo, "OrderPosID", sTables,
-                                        sCond, oQParams, 0, wfEnumDataSources.wfERPSQLServerData);
+                                        sCond, oQParams, 0, wfEnumDataSources.wfDataSourceClient);
             if (lSaleOrderPos != 0)
             {
                 Recordset rsSalePos = DataMethods.grsGetDBRecordset(oClientInfo, "InternalTurnover, BaseQuantity, Quantity, Unit",
-                    "tdPurchaseOrderPos", "OrderPosID = " + lSaleOrderPos.ToString(), "", "", wfEnumDataSources.wfERPSQLServerData);
+                    "tdPurchaseOrderPos", "OrderPosID = " + lSaleOrderPos.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
 
                 if (!rsSalePos.EOF)
                 {

@@ -363,7 +363,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 				// returned. Changes already written to the position and the document links stay in
 				// place.
 				if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "PurchaseOrderPos", "SetProduct", Convert.ToString(lProductID), oParams, ref sTmpXmlPos)) {
-					oClientInfo.oErrors.bAdd(0, sTmpXmlPos, "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfError);
+					oClientInfo.oErrors.bAdd(0, sTmpXmlPos, "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return false;
 				}
 
@@ -427,7 +427,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			if (lDecimals == -1)
 				cPrice = Currencies.gcCurrRound(oClientInfo, cPrice, oPurchaseOrder.oMember.get_sProp("CurrUnit", ""));
 			else
-				cPrice = DataTypeFunctions.gcRound(cPrice, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundNormal);
+				cPrice = DataTypeFunctions.gcRound(cPrice, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
 			oPos.oMember.set_Prop("Price", cPrice);
 
@@ -495,7 +495,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 					decimals = basePriceDecimals;
 					if (decimals == -1) decimals = 2;
 					oPos.oMember.set_Prop("PriceDecimals", decimals);
-					cPrice = DataTypeFunctions.gcRound(cPrice, decimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercialDisplay);
+					cPrice = DataTypeFunctions.gcRound(cPrice, decimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 				}
 				else {
 					//...bei historischem preis werden dessen nachkommastellen uebernommen
@@ -517,7 +517,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 					if (decimals == -1)
 						cPrice = Currencies.gcCurrRound(oClientInfo, cPrice, oPurchaseOrder.oMember.get_sProp("CurrUnit", ""));
 					else
-						cPrice = DataTypeFunctions.gcRound(cPrice, decimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercialDisplay);
+						cPrice = DataTypeFunctions.gcRound(cPrice, decimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 					cDiscount = 0;
 				}
 				oPos.oMember.set_Prop("Price", cPrice);
@@ -529,7 +529,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 				oParams.Add(oPos, "PurchaseOrderPos");
 
 				if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "PurchaseOrderPos", "GetPrice", "", oParams, ref sXmlPos)) {
-					oClientInfo.oErrors.bAdd(0, sXmlPos, "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfError);
+					oClientInfo.oErrors.bAdd(0, sXmlPos, "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					return false;
 				}
 
@@ -781,7 +781,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			// conversion 4 and 0 decimals gives quantity 3 (2.5 rounded), and the base quantity is
 			// then rewritten as 12, so rounding can change the stored base quantity.
 			decimal cNewQuantity = cBaseQuantity / cConversion;
-			cNewQuantity = DataTypeFunctions.gcRound(cNewQuantity, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercialInternal);
+			cNewQuantity = DataTypeFunctions.gcRound(cNewQuantity, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 			oPurchasePos.oMember.set_Prop("Quantity", cNewQuantity);
 			oPurchasePos.oMember.set_Prop("BaseQuantity", cNewQuantity * cConversion);
 
@@ -810,7 +810,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 					if (lDecimals == -1)
 						cOldPrice = Currencies.gcCurrRound(oClientInfo, cOldPrice, oPurchaseOrder.oMember.get_sProp("CurrUnit", ""));
 					else
-						cOldPrice = DataTypeFunctions.gcRound(cOldPrice, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercialInternal);
+						cOldPrice = DataTypeFunctions.gcRound(cOldPrice, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 					oPurchasePos.oMember.set_Prop("Price", cOldPrice);
 
 				}

@@ -1,6 +1,6 @@
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -224,7 +224,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // A veto from the before handler is added to oErrors and stops the delete before
             // anything is changed.
             if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "PurchaseOrderPos", "Delete", "", oEventProp, ref sErrorMessage)) {
-                oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorNoInformation, 0);
+                oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -232,7 +232,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // there also cancels the delete.
             if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "PurchaseOrderPos", "Delete", "", oEventProp, ref sErrorMessage))
             {
-                oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorNoInformation, 0);
+                oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
 
@@ -260,12 +260,12 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     oEventProp.set_Prop("PurchaseOrderPos", oPosPurchasePos);
                     if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "PurchaseOrderPos", "Delete", "", oEventProp, ref sErrorMessage))
                     {
-                        oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorNoInformation, 0);
+                        oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                         return false;
                     }
 
                     if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "PurchaseOrderPos", "Delete", "", oEventProp, ref sErrorMessage)) {
-                        oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorNoInformation, 0);
+                        oClientInfo.oErrors.bAdd(0, sErrorMessage, "", wfEnumErrorTypes.wfErrorTypeError, 0);
                         return false;
                     }
 

@@ -22,7 +22,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             {
                 return "";
             }
-            else if (fld.Type == DataTypeFunctions.wfEnumDataTypes.wfCurrency)
+            else if (fld.Type == DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency)
             {
                 decimal val = Convert.ToDecimal(fld.Value);
 
@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     return DataTypeFunctions.gsCStr(val);
                 }
             }
-            else if (fld.Type == DataTypeFunctions.wfEnumDataTypes.wfDateTime)
+            else if (fld.Type == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime)
             {
                 //Datum
                 if (DataTypeFunctions.gbDate(fld.Value))
@@ -59,18 +59,18 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
             DataTypeFunctions.wfEnumDataTypes elType = DataTypeFunctions.glGetDataType(vntValue);
 
-            if (elType == DataTypeFunctions.wfEnumDataTypes.wfDateTime)
+            if (elType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime)
             {
                 if (DataTypeFunctions.gbDate(vntValue))
                 {
                     return DataTypeFunctions.gsCStr(DataTypeFunctions.gdtCDate(DataTypeFunctions.gsCStr(vntValue)));
                 }
             }
-            else if (elType == DataTypeFunctions.wfEnumDataTypes.wfLongValue)
+            else if (elType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger)
             {
                 return Convert.ToString(vntValue);
             }
-            else if (elType == DataTypeFunctions.wfEnumDataTypes.wfCurrency)
+            else if (elType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency)
             {
                 if (DataTypeFunctions.gcRound(Convert.ToDecimal(vntValue), 2) == Convert.ToDecimal(vntValue))
                 {

@@ -66,7 +66,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
 			oConfigInfo.oMember.set_Prop( "ShowSingle", (object) 0 );
 			// ShowSingle is -1 only for existing lines of a product priced per variant.
-			if (!bNewPos && (int) DataMethods.glGetDBValue( oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData ) != 0)
+			if (!bNewPos && (int) DataMethods.glGetDBValue( oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) != 0)
 				oConfigInfo.oMember.set_Prop( "ShowSingle", (object) (-1) );
 
 			bNew = false;
@@ -74,7 +74,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 				oConfigPos = new VariantInfoPos();
 				oConfigPos.cQuantity = oConfig.oMember.get_cProp( "Quantity", Decimal.Zero );
 				oConfigPos.lVariantID = oConfig.oMember.get_lProp( "VariantID", 0 );
-				oConfigPos.sVariantDesc = DataMethods.gsGetDBValue( oClientInfo, "VariantDesc", "tdProductVariants", "VariantID=" + oConfigPos.lVariantID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+				oConfigPos.sVariantDesc = DataMethods.gsGetDBValue( oClientInfo, "VariantDesc", "tdProductVariants", "VariantID=" + oConfigPos.lVariantID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 				foreach (object sn in oConfig.SerialNumbers) {
 					oConfigPos.IdentGroups.Add( sn );
 					bNew = true;
@@ -106,7 +106,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			if ((int) oPos.get_lProp( "HasVariants", 0 ) == 0 && (int) oPos.get_lProp( "HasSerialNumbers", 0 ) == 0 )
 				return false;
 
-			bPriceVariants = DataMethods.glGetDBValue( oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData ) != 0;
+			bPriceVariants = DataMethods.glGetDBValue( oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) != 0;
 
 			oConfigInfo = new VariantInfo();
 			if (!oConfigInfo.bSetXml( sXmlVar ))
@@ -138,7 +138,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
 				} else {
-					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString() + " AND Unit=" + DataTools.gsStr2Sql( (object) sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString() + " AND Unit=" + DataTools.gsStr2Sql( (object) sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 					if (cConversionVariant <= Decimal.Zero)
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
@@ -194,7 +194,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			// DimensionType 2 marks a serial-number dimension; any other type is a variant, and
 			// its Mandetory flag makes it a main variant. With no rows all three flags stay false,
 			// and the method always returns true.
-			rs = DataMethods.grsGetDBRecordset( oClientInfo, "DimensionType,Mandetory", "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID", "ProductID=" + lProductID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+			rs = DataMethods.grsGetDBRecordset( oClientInfo, "DimensionType,Mandetory", "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID", "ProductID=" + lProductID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 			while (!rs.EOF) {
 				if (rs.get_Fields( "DimensionType" ).lValue == 2)
 					bHasSerialNumbers = true;
@@ -225,8 +225,8 @@ namespace dorrador.TalsaLor.Purchase.Orders
 				return false;
 
 			int ProductID = (int) oPos.get_lProp( "ProductID", 0 );
-			bPriceVariants = DataMethods.glGetDBValue( oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + ProductID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData ) != 0;
-			bResourceList = DataMethods.gbGetDBValue( oClientInfo, "pt.IsResourceList", "tdProductTypes pt INNER JOIN tdProducts p ON pt.ProductTypeID=p.ProductType", "p.ProductID=" + ProductID, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+			bPriceVariants = DataMethods.glGetDBValue( oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + ProductID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) != 0;
+			bResourceList = DataMethods.gbGetDBValue( oClientInfo, "pt.IsResourceList", "tdProductTypes pt INNER JOIN tdProducts p ON pt.ProductTypeID=p.ProductType", "p.ProductID=" + ProductID, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 			if (bResourceList)
 				bResourceList = GeneralProperties.gbGetGeneralProperty( oClientInfo, "OrderSplitComponentVariantPos", false );
 
@@ -314,7 +314,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
 				} else {
-					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + ProductID + " AND Unit=" + DataTools.gsStr2Sql( (object) sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + ProductID + " AND Unit=" + DataTools.gsStr2Sql( (object) sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 					if (cConversionVariant <= Decimal.Zero)
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
@@ -472,7 +472,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			sWhere = "sp.MainPosID=" + lMainPosID.ToString() +
 			                         " AND mp.MainPositionID=" + lMainPosID.ToString() + " AND ot.PlanningOperation<>0 " +
 			                         " AND sp.PosDeleted=0 AND sp.OrderPosID<>" + oPos.oMember.get_lProp( "OrderPosID", 0 ).ToString();
-			rsTmp = DataMethods.grsGetDBRecordset( oClientInfo, "spv.VariantID,spv.BaseQuantity,ot.PlanningOperation", sTable, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+			rsTmp = DataMethods.grsGetDBRecordset( oClientInfo, "spv.VariantID,spv.BaseQuantity,ot.PlanningOperation", sTable, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 			while (!rsTmp.EOF) {
 				cQty = rsTmp.get_Fields( "BaseQuantity" ).cValue * (decimal) rsTmp.get_Fields( "PlanningOperation" ).lValue;
 				lVar = glGetMainVariantID( oClientInfo, lProductID, rsTmp.get_Fields( "VariantID" ).lValue );
@@ -585,7 +585,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			sWhere = "sp.MainPosID=" + lMainPosID.ToString() +
 			                         " AND mp.MainPositionID=" + lMainPosID.ToString() + " AND ot.StateOutput<>0 " +
 			                         " AND sp.PosDeleted=0 AND sp.OrderPosID<>" + oPos.oMember.get_lProp( "OrderPosID", 0 ).ToString();
-			rsTmp = DataMethods.grsGetDBRecordset( oClientInfo, "spv.VariantID,spv.BaseQuantity,ot.StateOutput", sTable, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+			rsTmp = DataMethods.grsGetDBRecordset( oClientInfo, "spv.VariantID,spv.BaseQuantity,ot.StateOutput", sTable, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 			while (!rsTmp.EOF) {
 
 				// Inbound quantity counts only when the linked order's StateOutput equals this
@@ -656,7 +656,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 			else if (lVariantID == -1)
 				return 0;
 			else
-				return DataMethods.glGetDBValue( oClientInfo, "MainVariantID", "tdProductVariants", "ProductID=" + lProductID.ToString() + " AND VariantID=" + lVariantID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSqlData );
+				return DataMethods.glGetDBValue( oClientInfo, "MainVariantID", "tdProductVariants", "ProductID=" + lProductID.ToString() + " AND VariantID=" + lVariantID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 		}
 	}
 

@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
             }
 
             // Order numbers must be unique; a duplicate is rejected before an ID is used up.
-            if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdBasicProductionOrders", "BPOrderNumber=" + sBPOrderNumber.gs2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DSStock))
+            if (DataMethods.gbDBExists(oClientInfo, "OrderID", "tdBasicProductionOrders", "BPOrderNumber=" + sBPOrderNumber.gs2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Es existiert bereits ein Fertigungsauftrag mit dieser Nummer. Bitte wählen Sie eine andere Nummer."));
                 return 0;
@@ -688,7 +688,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
                                 // base quantity 2.5 with UnitConversion 0.5 gives 5, rounded
                                 // commercially to the unit's decimals.
                                 cFactor = rsResultPos["BaseQuantity"].cValue / cFactorConv;
-                                oPosProperties.set_Prop("Quantity", DataTypeFunctions.gcRound(cFactor, lUnitDecimals, DataTypeFunctions.wfEnumRoundMode.RMCommercial));
+                                oPosProperties.set_Prop("Quantity", DataTypeFunctions.gcRound(cFactor, lUnitDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial));
                                 oPosProperties.set_Prop("Unit", sConsUnit);
                             }
                         }
@@ -1267,7 +1267,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
             bool bHasDimIDNr;
             try
             {
-                bHasDimIDNr = DataMethods.gbDBExists(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=" + lAddPosProductID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DSStock);
+                bHasDimIDNr = DataMethods.gbDBExists(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=" + lAddPosProductID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (bHasDimIDNr && lAddPosVariantID == 0 && lAddPosIdentGroup == 0)
                 {
                     oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Bitte wählen Sie eine Variante des produzierten Artikels. Die Zuordnung kann nicht erstellt werden."));
@@ -1290,7 +1290,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
                 sqlFilter = StringFunctions.Replace(sqlFilter, "$9$", lRemovePosIdentGroup);
 
 
-                if (DataMethods.gbDBExists(oClientInfo, "BasicProductionResultID", "tdBasicProductionFollowUpAssignments", sqlFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DSStock))
+                if (DataMethods.gbDBExists(oClientInfo, "BasicProductionResultID", "tdBasicProductionFollowUpAssignments", sqlFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     if (bAddQuantity)
                         DataMethods2.glDBUpdate(oClientInfo, "tdBasicProductionFollowUpAssignments", "QuantityRemove= QuantityRemove + "

@@ -18,6 +18,7 @@ using dorrador.TalsaLor.PPS.BatchOrders;
 using dorrador.TalsaLor.Manufacturing.ProductionOrders;
 using ComponentEnums = dorrador.TalsaLor.Manufacturing.Components.PublicEnums;
 using ProductionOrderFunctions = dorrador.TalsaLor.Manufacturing.ProductionOrders.Functions;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Purchase.OrderTools {
     public class ExternalProduction : ISysEvents2 {
@@ -44,7 +45,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
 
             oOrder = (PurchaseOrder)oParam;
 
-            int lWantedOrderState = DataMethods.glGetDBValue(oClientInfo, "StateOutput", "tdPurchaseOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType"), 0, PublicEnums.wfEnumDataSources.wfServer);
+            int lWantedOrderState = DataMethods.glGetDBValue(oClientInfo, "StateOutput", "tdPurchaseOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Setting the state runs before creation. bError from it does not stop the creation
             // loop.
             if (lWantedOrderState > 0 && (lWantedOrderState & (int)PurchaseEnums.wfEnumPurchaseOrderOutput.bitExternalProduction) != 0) {
@@ -72,8 +73,8 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                 // checked further. Even then, they qualify only if their product type is a
                 // resource list.
                 if (bCreateExternalProductionOrder && oPos.oMember.get_lProp("ProductionOrderPosStateID") == 0 && oPos.oMember.get_lProp("PPSOrderPosID") == 0) {
-                    int lProductTypeID = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfServer);
-                    bCreateExternalProductionOrder = DataMethods.gbGetDBValue(oClientInfo, "IsResourceList", "tdProductTypes", "ProductTypeID=" + lProductTypeID, false, PublicEnums.wfEnumDataSources.wfServer);
+                    int lProductTypeID = DataMethods.glGetDBValue(oClientInfo, "ProductType", "tdProducts", "ProductID=" + lProductID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    bCreateExternalProductionOrder = DataMethods.gbGetDBValue(oClientInfo, "IsResourceList", "tdProductTypes", "ProductTypeID=" + lProductTypeID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 if (bCreateExternalProductionOrder) {
@@ -126,7 +127,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
 
             PurchaseOrder oOrder = (PurchaseOrder)oParam;
 
-            int lWantedOrderState = DataMethods.glGetDBValue(oClientInfo, "StateOutput", "tdPurchaseOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType"), 0, PublicEnums.wfEnumDataSources.wfServer);
+            int lWantedOrderState = DataMethods.glGetDBValue(oClientInfo, "StateOutput", "tdPurchaseOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //check only if StockIn Flag is set
             if ((lWantedOrderState & (int)PurchaseEnums.wfEnumPurchaseOrderOutput.bitExternalProduction) != 0) {
@@ -143,8 +144,8 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
 
                         // stock in quantity of the position
                         cStockInQuantity = (lCurrentOrderState == 0 ? oPurchasePos.oMember.get_cProp("BaseQuantity") : oPurchasePos.oMember.get_cProp("Backup_MainPosQuantity"));
-                        if (DataMethods.gbDBExists(oClientInfo, "o.PurchaseOrderID", "tdExternalProductionOrders o", "o.PurchaseOrderMainPosID=" + lMainPositionID, PublicEnums.wfEnumDataSources.wfServer)) {
-                            bool bManualStockFlag = DataMethods.gbGetDBValue(oClientInfo, "ManualStockFlag", "tdExternalProductionOrders", "PurchaseOrderMainPosID=" + lMainPositionID, false, PublicEnums.wfEnumDataSources.wfServer);
+                        if (DataMethods.gbDBExists(oClientInfo, "o.PurchaseOrderID", "tdExternalProductionOrders o", "o.PurchaseOrderMainPosID=" + lMainPositionID, PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
+                            bool bManualStockFlag = DataMethods.gbGetDBValue(oClientInfo, "ManualStockFlag", "tdExternalProductionOrders", "PurchaseOrderMainPosID=" + lMainPositionID, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             // keine positionen mit Entnahme durch fremdfertigung
                             if (!bManualStockFlag) {
@@ -217,7 +218,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                                     sWhere = "tdExternalProductionOrders.PurchaseOrderMainPosID=" + oPurchasePos.oMember.get_lProp("MainPosID");
                                 }
 
-                                if (DataMethods.gbDBExists(oClientInfo, "*", sTable, sWhere, PublicEnums.wfEnumDataSources.wfServer)) {
+                                if (DataMethods.gbDBExists(oClientInfo, "*", sTable, sWhere, PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                                     // stock in quantity of the position
                                     oQueryParams = new QueryParams();
                                     oQueryParams.AddParamLong("MainPositionID", lMainPositionID);
@@ -247,7 +248,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                                                 cStockResult = 0;
                                                 if (rsPurchaseVarParts.get_Item("MovementTypeID").lValue == (int)StockJournalEnums.wfEnumStockJournalTypes.tbStockInExternalProduction) {
                                                     //get stock positions from stock session posi
-                                                    cStockResult = DataMethods.gcGetDBValue(oClientInfo, "SUM(Quantity)", "tdStockSessionPos", "ReferenceEntity='ExternalProductionOrderPos' AND ReferenceInfo='" + rsPurchaseVarParts.get_Item("OrderPosID").sValue + "'", 0, PublicEnums.wfEnumDataSources.wfServer);
+                                                    cStockResult = DataMethods.gcGetDBValue(oClientInfo, "SUM(Quantity)", "tdStockSessionPos", "ReferenceEntity='ExternalProductionOrderPos' AND ReferenceInfo='" + rsPurchaseVarParts.get_Item("OrderPosID").sValue + "'", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                                 } else {
                                                     cStockResult = StockProductInfo.gcGetWarehouseStock(oClientInfo, rsPurchaseVarParts.get_Item("ProductID").lValue, rsPurchaseVarParts.get_Item("VariantID").lValue, rsPurchaseVarParts.get_Item("TargetWarehouseID").lValue);
                                                 }
@@ -284,15 +285,15 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                                             cStockResult = 0;
                                             if (rsPurchaseParts.get_Item("MovementTypeID").lValue == (int)StockJournalEnums.wfEnumStockJournalTypes.tbStockInExternalProduction) {
                                                 //get stock positions from stock session posi
-                                                cStockResult = DataMethods.gcGetDBValue(oClientInfo, "SUM(QuantityRemoved)", "tdStockSessionPos ssp INNER JOIN tdStockJournalMain sjm ON ssp.PosID=sjm.PosID", "ReferenceEntity='ExternalProductionOrderPos' AND ReferenceInfo='" + rsPurchaseParts.get_Item("OrderPosID").sValue + "'", 0, PublicEnums.wfEnumDataSources.wfServer);
+                                                cStockResult = DataMethods.gcGetDBValue(oClientInfo, "SUM(QuantityRemoved)", "tdStockSessionPos ssp INNER JOIN tdStockJournalMain sjm ON ssp.PosID=sjm.PosID", "ReferenceEntity='ExternalProductionOrderPos' AND ReferenceInfo='" + rsPurchaseParts.get_Item("OrderPosID").sValue + "'", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                             } else {
                                                 cStockResult = StockProductInfo.gcGetWarehouseStock(oClientInfo, rsPurchaseParts.get_Item("ProductID").lValue, rsPurchaseParts.get_Item("VariantID").lValue, rsPurchaseParts.get_Item("TargetWarehouseID").lValue);
                                             }
 
                                             //remove stock from the passed stock quantity
                                             decimal cQuantity = (oPurchasePos.oMember.get_cProp("BaseQuantity") * rsPurchaseParts.get_Item("ComponentQuantity").cValue) - (cStockInQuantity * rsPurchaseParts.get_Item("ComponentQuantity").cValue);
-                                            int lDecimals = DataMethods.glGetDBValuePQ(oClientInfo, "BaseDecimals", "tdProducts", "ProductID=@ProductID", new QueryParams("ProductID", rsPurchaseParts.get_Item("ProductID").lValue), 0, PublicEnums.wfEnumDataSources.wfServer);
-                                            decimal cQuantityRounded = DataTypeFunctions.gcRound(cQuantity, lDecimals, DataTypeFunctions.wfEnumRoundMode.tbStandard);
+                                            int lDecimals = DataMethods.glGetDBValuePQ(oClientInfo, "BaseDecimals", "tdProducts", "ProductID=@ProductID", new QueryParams("ProductID", rsPurchaseParts.get_Item("ProductID").lValue), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                                            decimal cQuantityRounded = DataTypeFunctions.gcRound(cQuantity, lDecimals, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
                                             cStockResult -= cQuantityRounded;
                                             if (cStockResult < 0) {
@@ -317,7 +318,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                 foreach (PurchaseOrderPos oPurchasePos in oOrder.Positions) {
                     // gelöschte Positionen
                     if (oPurchasePos.oMember.get_lProp("PosDeleted") == -1) {
-                        if (DataMethods.gbDBExists(oClientInfo, "PurchaseOrderID", "tdExternalProductionOrders", "PurchaseOrderPosID=" + oPurchasePos.oMember.get_lProp("OrderPosID"), PublicEnums.wfEnumDataSources.wfServer)) {
+                        if (DataMethods.gbDBExists(oClientInfo, "PurchaseOrderID", "tdExternalProductionOrders", "PurchaseOrderPosID=" + oPurchasePos.oMember.get_lProp("OrderPosID"), PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                             bCancel = true;
                             sMsg = Dictionary.gsTranslate(oClientInfo, "Für eine zu löschende Position($1) existieren bereits Fremdfertigungsaufträge.");
                             sMsg = StringFunctions.Replace(sMsg, "$1", oPurchasePos.oMember.get_lProp("PosNumber"), true);
@@ -325,7 +326,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                         }
                     } else if (oPurchasePos.oMember.get_lProp("ExternalProduction") == 0) // oder als "nicht ExternalProduction" geändert worden bzw. das Produkt geändert wurde, bei dem ExternalProduction nicht zutreffend ist
                       {
-                        if (DataMethods.gbDBExists(oClientInfo, "PurchaseOrderID", "tdExternalProductionOrders", "PurchaseOrderPosID=" + oPurchasePos.oMember.get_lProp("OrderPosID"), PublicEnums.wfEnumDataSources.wfServer)) {
+                        if (DataMethods.gbDBExists(oClientInfo, "PurchaseOrderID", "tdExternalProductionOrders", "PurchaseOrderPosID=" + oPurchasePos.oMember.get_lProp("OrderPosID"), PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
                             bCancel = true;
                             sMsg = Dictionary.gsTranslate(oClientInfo, "Für eine geänderte Position($1) existieren bereits Fremdfertigungsaufträge.");
                             sMsg = StringFunctions.Replace(sMsg, "$1", oPurchasePos.oMember.get_lProp("PosNumber"), true);
@@ -458,7 +459,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
 
             // Returns 0 when there is no subcontracting order for this main position and variant,
             // and nothing is changed then.
-            lOrderID = DataMethods.glGetDBValuePQ(oClientInfo, "OrderID", "tdExternalProductionOrders", "PurchaseOrderMainPosID=@MainPosID AND VariantID=@VariantID", oQuery, 0, PublicEnums.wfEnumDataSources.wfServer);
+            lOrderID = DataMethods.glGetDBValuePQ(oClientInfo, "OrderID", "tdExternalProductionOrders", "PurchaseOrderMainPosID=@MainPosID AND VariantID=@VariantID", oQuery, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //External purchase-production exists
             if (lOrderID != 0) {
@@ -526,7 +527,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                                 oPPSPos.bLoad(oClientInfo, oPos.oMember.get_lProp("PPSOrderPosID"), false);
                                 if (oPPSPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.tlPospostypeexternal || oPPSPos.lComponentPosTypeID == PPSEnums.wfEnumPPSOrderPosTypes.tlPospostypeinternal) {
 
-                                    int lConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + oPos.oMember.get_lProp("PPSOrderID"), 0, PublicEnums.wfEnumDataSources.wfServer);
+                                    int lConfigID = DataMethods.glGetDBValue(oClientInfo, "PPSOrderConfigID", "tdPPSOrders", "PPSOrderID=" + oPos.oMember.get_lProp("PPSOrderID"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                     // stockIn -> T-BA-Menge => Rüstzeitkosten kalkulieren und Rückmeldungen anlegen
                                     PPSOrderConfirmFunctions.gbCreatePPSOrderConfirmEntries(oClientInfo, oPPSPos.oMember.get_lProp("PPSOrderID"), oPPSPos.oMember.get_lProp("PPSOrderPosID"), rsPositions.get_Item("State2").cValue, 0, false, true);
@@ -550,7 +551,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
 
                                     decimal cQuantity = rsPositions.get_Item("State2").cValue;
 
-                                    string sExternalUnitConverionFormula = DataMethods.gsGetDBValue(oClientInfo, "ExternalUnitConverionFormula", "tdPPSOrderPositions", "PPSOrderPosID=" + oPos.oMember.get_lProp("PPSOrderPosID"), "", PublicEnums.wfEnumDataSources.wfServer);
+                                    string sExternalUnitConverionFormula = DataMethods.gsGetDBValue(oClientInfo, "ExternalUnitConverionFormula", "tdPPSOrderPositions", "PPSOrderPosID=" + oPos.oMember.get_lProp("PPSOrderPosID"), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                     if (!String.IsNullOrEmpty(sExternalUnitConverionFormula)) {
                                         DynamicObject dynClient = new DynamicObject();
@@ -575,8 +576,8 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                     } else {
                         //New Hauptproduktionsvorgang in erstem Verarbeitungsprozess.
                         if (oPos.oMember.get_lProp("ProductionOrderPosStateID") != 0) {
-                            int lProductionPosIDParent = DataMethods.glGetDBValue(oClientInfo, "ProductionOrderPosID", "tdProductionOrderPositionStates", "ProductionOrderPositionStateID=" + oPos.oMember.get_lProp("ProductionOrderPosStateID"), 0, PublicEnums.wfEnumDataSources.wfServer);
-                            Recordset rsProductionParent = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductionOrderPositions", "ProductionOrderPosID=" + lProductionPosIDParent, "", "", PublicEnums.wfEnumDataSources.wfServer);
+                            int lProductionPosIDParent = DataMethods.glGetDBValue(oClientInfo, "ProductionOrderPosID", "tdProductionOrderPositionStates", "ProductionOrderPositionStateID=" + oPos.oMember.get_lProp("ProductionOrderPosStateID"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                            Recordset rsProductionParent = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductionOrderPositions", "ProductionOrderPosID=" + lProductionPosIDParent, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             if (!rsProductionParent.EOF) {
                                 if (rsProductionParent.get_Fields("ComponentPosTypeID").lValue == (int)ComponentEnums.wfEnumComponentPosTypes.wfCompExternalProductionStore) {

@@ -1,7 +1,7 @@
 using System;
 
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 
@@ -41,7 +41,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
                 "tdExternalProductionOrders inner join tdExternalProductionOrderSessions on "
                 + "tdExternalProductionOrders.OrderID = tdExternalProductionOrderSessions.OrderID",
                 "PurchaseOrderID=" + oPO.lOrderID.ToString() + " AND StockSessionID<>0",
-                wfEnumDataSources.dsReadOnly))
+                wfEnumDataSources.wfDataSourceClient))
             {
                 // Only sessions with a nonzero StockSessionID count, so linked orders without
                 // stock postings never block the deletion.

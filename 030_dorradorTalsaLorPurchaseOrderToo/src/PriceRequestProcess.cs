@@ -82,7 +82,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
             }
             // Any other mode leaves the where clause empty, so every supplier is selected.
             frs = DataMethods.gfrsGetFastRecordset(oClientInfo, sFields, sTables, sWhereClause, "",
-                                          "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataServer);
+                                          "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while(!frs.EOF)
             {

@@ -7,6 +7,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.Eval;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.TalsaLor.Purchase.OrderTools
@@ -52,7 +53,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			// Unless stock is being reset, deletion is refused once any supply booking exists.
 			if (!bResetStock)
 			{
-				if (DataMethods.gbDBExists(oClientInfo, "StockSessionID", "tdExternalProductionOrderSessions", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDSDefault))
+				if (DataMethods.gbDBExists(oClientInfo, "StockSessionID", "tdExternalProductionOrderSessions", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 				{
 					sErrMsg = Dictionary.gsTranslate(oClientInfo, "Der Fremdfertigungsauftrag kann nicht gelöscht werden, da bereits Beistellungen gebucht wurden.");
 					return false;
@@ -62,9 +63,9 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			// A positive session ID reverses only that stock session and keeps the order. Zero
 			// reverses all sessions and then deletes the order itself.
 			if (lSessionID > 0)
-				rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderSessions", "OrderID=" + lOrderID.ToString() + " AND StockSessionID=" + lSessionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderSessions", "OrderID=" + lOrderID.ToString() + " AND StockSessionID=" + lSessionID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			else
-				rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderSessions", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderSessions", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			while (!rsExternalOrders.EOF)
 			{
 				oSession = new TalsaLor.Stock.StockMain.StockSession();
@@ -99,15 +100,15 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						{
 							int lPlanningID;
 
-							lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + lPosID.ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+							lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + lPosID.ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 							String sSql;
 							if (lPlanningID == 0)
 							{
 								Recordset rs, rs1;
-								rs1 = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos inner join tdExternalProductionOrders on tdExternalProductionOrders.OrderID = tdExternalProductionOrderPos.OrderID", "OrderPosID=" + lPosID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+								rs1 = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos inner join tdExternalProductionOrders on tdExternalProductionOrders.OrderID = tdExternalProductionOrderPos.OrderID", "OrderPosID=" + lPosID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 								if (!rs1.EOF)
 								{
-									rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrders  inner join tdPurchaseOrderPos on tdPurchaseOrders.OrderID = tdPurchaseOrderPos.OrderID", "OrderPosID=" + rs1.get_Item("PurchaseOrderPosID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+									rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdPurchaseOrders  inner join tdPurchaseOrderPos on tdPurchaseOrders.OrderID = tdPurchaseOrderPos.OrderID", "OrderPosID=" + rs1.get_Item("PurchaseOrderPosID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 									if (!rs.EOF)
 									{
 
@@ -166,12 +167,12 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 				sWhere = "OrderID=" + lOrderID.ToString();
 
-				rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				while (!rsExternalOrders.EOF)
 				{
 					int lPlanningID;
 
-					lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + rsExternalOrders.get_Item("OrderPosID").lValue.ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+					lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + rsExternalOrders.get_Item("OrderPosID").lValue.ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 					if (lPlanningID != 0)
 						DataMethods2.glDBDelete(oClientInfo, "tdProductPlanning", "PlanningID=" + lPlanningID.ToString());
@@ -215,7 +216,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				sWhere += " AND PurchaseOrderPosID NOT IN (" + string.Join(",", lstPosIDs) + ") ";
 			}
 
-			rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "OrderID", "tdExternalProductionOrders", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rsExternalOrders = DataMethods.grsGetDBRecordset(oClientInfo, "OrderID", "tdExternalProductionOrders", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			while (!rsExternalOrders.EOF)
 			{
 
@@ -255,20 +256,20 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			QueryParams qp = new QueryParams();
 			qp.AddParam("OrderID", lOrderID);
 
-			rsExternal = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrders", "OrderID=@OrderID", qp, "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rsExternal = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrders", "OrderID=@OrderID", qp, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			if (rsExternal.EOF)
 			{
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Ermitteln der Auftragswerte"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Ermitteln der Auftragswerte"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 
 				return 0;
 			}
 
 			sWhere = "OrderID=" + lOrderID.ToString() + " AND EditQuantity>0";
 
-			rsPos = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderID=@OrderID AND EditQuantity>0", qp, "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rsPos = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderID=@OrderID AND EditQuantity>0", qp, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			if (rsPos.EOF)
 			{
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Keine zu buchenden Beistellartikel vorhanden"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Keine zu buchenden Beistellartikel vorhanden"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 
 				return 0;
 			}
@@ -277,7 +278,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			// no rollback.
 			if (!oClientInfo.oDataConn.gbBeginTrans(oClientInfo))
 			{
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Öffnen der Transaktion"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Öffnen der Transaktion"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 
 				return 0;
 			}
@@ -329,7 +330,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				}
 				else
 				{
-					oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Erstellen der Lagersitzung"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+					oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Erstellen der Lagersitzung"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 					oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
 					return 0;
 				}
@@ -372,7 +373,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 
 				qp.AddParam("ProductID", rsPos.get_Item("ProductID").lValue);
-				bVariant = DataMethods.gbDBExistsPQ(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=@ProductID", qp, PublicEnums.wfEnumDataSources.wfDSDefault);
+				bVariant = DataMethods.gbDBExistsPQ(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=@ProductID", qp, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				if (bVariant)
 					oPos.oProperties.set_Prop("ProductInfo", msGetStockVariantXml(oClientInfo, rsPos, true));
 
@@ -399,7 +400,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						{
 							qp.AddParam("PPSOrderPosID", rsPos.get_Item("PPSOrderPosID").lValue);
 							int lPPSJournalID, lPPSOrderID;
-							lPPSOrderID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderID", "tdPPSOrderPositions", "PPSOrderPosID=@PPSOrderPosID", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+							lPPSOrderID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderID", "tdPPSOrderPositions", "PPSOrderPosID=@PPSOrderPosID", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 							// One cost journal per PPS order is kept in the session cache, so all
 							// bookings in a session share it.
 							lPPSJournalID = oClientInfo.oSessionCache.glGetValue("PPS", "CurrentJournal_" + lPPSOrderID.ToString(), "JournalID", 0);
@@ -414,15 +415,15 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 																			  "GETDATE())");
 								oClientInfo.oSessionCache.gbSetValue("PPS", "CurrentJournal_" + lPPSOrderID.ToString(), "JournalID", lPPSJournalID);
 							}
-							decimal cPrice = DataMethods.gcGetDBValuePQ(oClientInfo, "Price", "tdStockSessionPos", "PosID=@SessionPosID", qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+							decimal cPrice = DataMethods.gcGetDBValuePQ(oClientInfo, "Price", "tdStockSessionPos", "PosID=@SessionPosID", qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 							decimal cRemovedQuantity = DataMethods.gcGetDBValuePQ(
 								oClientInfo, "SUM(QuantityRemoved)", "tdStockJournalMain", "PosID=@SessionPosID",
-								qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+								qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 							int lMainVariantID = TalsaLor.Stock.StockVariants.StockVariant.glGetMainVariantID(oClientInfo, rsPos.get_Item("ProductID").lValue, rsPos.get_Item("VariantID").lValue);
 
 							mbInsertPPSCostInformation(oClientInfo, 1, lPPSOrderID, rsPos.get_Item("PPSOrderPosID").lValue, lPPSJournalID,
-								DataMethods.glGetDBValuePQ(oClientInfo, "CostTypeID", "tdPPSOrderCalculation", "PPSOrderPosID=@PPSOrderPosID AND PPSJournalID=0", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault),
+								DataMethods.glGetDBValuePQ(oClientInfo, "CostTypeID", "tdPPSOrderCalculation", "PPSOrderPosID=@PPSOrderPosID AND PPSJournalID=0", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault),
 								cPrice, oPos.oProperties.get_cProp("Quantity", decimal.Zero), 0, 0);
 
 							mbInsertPPSJournalStock(oClientInfo, lPPSJournalID, oPos.oProperties.get_lProp("PosID", 0), lPPSOrderID, rsPos.get_Item("PPSOrderPosID").lValue,
@@ -453,7 +454,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 					if (lMovementType == 16)
 					{
 						int lPlanningID;
-						lPlanningID = DataMethods.glGetDBValuePQ(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=@OrderPosID and PlanningType=5", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+						lPlanningID = DataMethods.glGetDBValuePQ(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=@OrderPosID and PlanningType=5", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 						qp.AddParam("EditBaseQuantity", rsPos.get_Item("EditBaseQuantity").cValue);
 						if (lPlanningID != 0)
 						{
@@ -470,7 +471,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 							qp.AddParam("PPSOrderPosID", rsPos.get_Item("PPSOrderPosID").lValue);
 							// A removal also reduces the PPS planning (type 6) of the linked PPS
 							// position.
-							lPlanningID = DataMethods.glGetDBValuePQ(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=@PPSOrderPosID AND PlanningType=6", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+							lPlanningID = DataMethods.glGetDBValuePQ(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=@PPSOrderPosID AND PlanningType=6", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 							qp.AddParam("PlanningID", lPlanningID);
 							if (lPlanningID != 0)
 							{
@@ -488,7 +489,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				// Recomputes the weighted average price over all bookings of this position.
 				// Example: 2 at 10 and 3 at 20 give 80/5 = 16. With a total quantity of zero, the
 				// price is left unchanged.
-				rsPrice = DataMethods.grsGetDBRecordset(oClientInfo, "sum(Quantity *  Price ) as Price, sum(Quantity) as Quantity", "tdStockSessionPos", "ReferenceEntity = 'ExternalProductionOrderPos' and ReferenceInfo=" + DataTools.gsStr2Sql(rsPos.get_Item("OrderPosID").sValue), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rsPrice = DataMethods.grsGetDBRecordset(oClientInfo, "sum(Quantity *  Price ) as Price, sum(Quantity) as Quantity", "tdStockSessionPos", "ReferenceEntity = 'ExternalProductionOrderPos' and ReferenceInfo=" + DataTools.gsStr2Sql(rsPos.get_Item("OrderPosID").sValue), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 				if (rsPrice.get_Item("Quantity").cValue != 0)
 				{
@@ -502,7 +503,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				if (!bSaveSession)
 				{
 					if (oClientInfo.oErrors.lCount() == 0)
-						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei Lagerbuchung"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei Lagerbuchung"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 					oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
 					return 0;
 				}
@@ -557,23 +558,23 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			bError = true;
 			try
 			{
-				rs = DataMethods.grsGetDBRecordset(oclientinfo, "SupplierID,tdPurchaseOrders.OrderNumber", "tdExternalProductionOrders  inner join tdPurchaseOrders on tdExternalProductionOrders.PurchaseOrderID = tdPurchaseOrders.OrderID", "tdExternalProductionOrders.OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rs = DataMethods.grsGetDBRecordset(oclientinfo, "SupplierID,tdPurchaseOrders.OrderNumber", "tdExternalProductionOrders  inner join tdPurchaseOrders on tdExternalProductionOrders.PurchaseOrderID = tdPurchaseOrders.OrderID", "tdExternalProductionOrders.OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				// No EOF check. A missing order or purchase order throws and lands in the catch
 				// below.
 				lSupplierID = rs.get_Item("SupplierID").lValue;
 				if (!oGoodsIssueSlip.gbNew(oclientinfo))
 				{
-					oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initilisierung des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+					oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initilisierung des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 					return 0;
 				}
 				if (!oGoodsIssueSlip.gbInitOrderType(oclientinfo, ciOrderTypeGoodsIssueSlipIssueSlip))
 				{
-					oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initilisierung des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+					oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initilisierung des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 					return 0;
 				};
 				if (!TalsaLor.Purchase.Orders.PurchaseOrderMethods.gbSetSupplier(oclientinfo, oGoodsIssueSlip, lSupplierID))
 				{
-					oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler beim setzen des Kunden des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+					oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler beim setzen des Kunden des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 					return 0;
 				}
 
@@ -585,13 +586,13 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						oPos = new TalsaLor.Purchase.Orders.PurchaseOrderPos();
 						if (!oPos.gbNew(oclientinfo, TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfProduct))
 						{
-							oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initialisierung der Position des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+							oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initialisierung der Position des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 							return 0;
 						};
 
 						if (!TalsaLor.Purchase.Orders.PurchaseOrderPosMethods.gbSetProduct(oclientinfo, oGoodsIssueSlip, oPos, rsProducts.get_Item("ProductID").lValue, true))
 						{
-							oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler beim setzen des Produktes des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+							oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler beim setzen des Produktes des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 							return 0;
 						}
 						if (rsProducts.Fields.get_bItemExists("WarehouseID"))
@@ -626,7 +627,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				// A failed save still reports bError false, so the calling booking commits without
 				// a slip.
 				if (lOrderID == 0)
-					oclientinfo.oErrors.bAdd(0, oGoodsIssueSlip.oMember.get_sProp("Message", ""), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+					oclientinfo.oErrors.bAdd(0, oGoodsIssueSlip.oMember.get_sProp("Message", ""), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 
 				bError = false;
 				return lOrderID;
@@ -634,7 +635,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			}
 			catch (Exception ex)
 			{
-				oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "unbekannter Fehler bei der Erzeugung des Warenbegleitscheines:") + ex.Message, "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+				oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "unbekannter Fehler bei der Erzeugung des Warenbegleitscheines:") + ex.Message, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 				return 0;
 			}
 		}
@@ -642,7 +643,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 		{
 			FastRecordset rs;
 
-			rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos", "OrderID=" + lOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 			while (!rs.EOF)
 			{
@@ -666,7 +667,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 		public static String gsGetStockVariantXml(ClientInfo oClientInfo, int lOrderPosID, Boolean bTarget)
 		{
 			Recordset rsPos;
-			rsPos = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + lOrderPosID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rsPos = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + lOrderPosID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			if (!rsPos.EOF)
 				return msGetStockVariantXml(oClientInfo, rsPos, false, ref bTarget);
 			return "";
@@ -694,7 +695,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				lProductID = oPurchasePos.oMember.get_lProp("ProductID", 0);
 				// A supplier-specific bill of materials with Status 4 takes priority over the
 				// general released one.
-				lExternalComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID.ToString() + " AND VariantID=" + lVariantID.ToString() + " AND Status=4" + " AND SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+				lExternalComponentID = DataMethods.glGetDBValue(oClientInfo, "ComponentID", "tdComponents", "ProductID=" + lProductID.ToString() + " AND VariantID=" + lVariantID.ToString() + " AND Status=4" + " AND SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				if (lExternalComponentID == 0)
 				{
 					lNewComponentID = TalsaLor.Manufacturing.Components.Functions.glGetReleasedComponent(oClientInfo, lProductID, lVariantID);
@@ -714,7 +715,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						+ " AND VariantID=" + lVariantID.ToString();
 			// One outsourcing order per purchase order, position and variant. A repeated call
 			// updates the existing order.
-			lExternalOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdExternalProductionOrders", sWhere, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+			lExternalOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdExternalProductionOrders", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 			if (lExternalOrderID == 0)
 			{
@@ -747,7 +748,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 					oEO.set_Prop("ManualStockFlag", PublicConstants.ciTrue);
 				oEO.set_Prop("OrderDesc", StringFunctions.Left(oPurchaseOrder.oMember.get_sProp("OrderNumber", "") + " " + oPurchasePos.oMember.get_sProp("Name1", ""), 50));
 
-				rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrders", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrders", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oEO, rs, "", ref sFields, ref sValues);
 
 				sSql = "INSERT INTO tdExternalProductionOrders(" + sFields + ") VALUES(" + sValues + ")";
@@ -755,7 +756,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			}
 			else
 			{
-				rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrders", "OrderID=" + lExternalOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrders", "OrderID=" + lExternalOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 				DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oEO, rs, "", ref sFields);
 				// For an existing order the stored component is kept, overriding both the event
@@ -802,11 +803,11 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			lExternalProductionMode = Sys.Main.GeneralProperties.glGetGeneralProperty(oClientInfo, "External_SetProvidingQuantity", null, 0, 0);
 			bool bIsLvAdditional;
 			bIsLvAdditional = Sys.Main.GeneralProperties.gbGetGeneralProperty(oClientInfo, "External_UseProcurementForDispoDelivery", false, 0, 0);
-			bool bUseVariants=DataMethods.gbGetDBValue(oClientInfo, "PPSVariantMatching", "tdProducts", "ProductID=" + oPurchasePos.oMember.get_lProp("ProductID", 0).ToString(), false, PublicEnums.wfEnumDataSources.wfDSDefault);
+			bool bUseVariants=DataMethods.gbGetDBValue(oClientInfo, "PPSVariantMatching", "tdProducts", "ProductID=" + oPurchasePos.oMember.get_lProp("ProductID", 0).ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			int cProcurementTimeSupplier=0;
 			if (bIsLvAdditional)
 				cProcurementTimeSupplier = DataMethods.glGetDBValue(oClientInfo, "ProcurementTime", "tdProductSuppliers", "ProductID=" + oPurchasePos.oMember.get_lProp("ProductID", 0).ToString()
-				+" AND SupplierID="+oPurchaseOrder.oMember.get_lProp("SupplierID",0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+				+" AND SupplierID="+oPurchaseOrder.oMember.get_lProp("SupplierID",0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 
 			foreach (DynamicObject oComponentMember in colComponents)
@@ -818,7 +819,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				// again updates the position instead of duplicating it.
 				oNewPos.set_Prop("OrderPosID", DataMethods.glGetDBValue(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos",
 						"OrderID=" + lOrderID.ToString() + " AND ComponentPosID=" + oComponentMember.get_lProp("ComponentPosID", 0).ToString(),
-						0, PublicEnums.wfEnumDataSources.wfDSDefault));
+						0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 				if (oNewPos.get_lProp("OrderPosID", 0) == 0)
 				{
 					bNew = true;
@@ -834,9 +835,9 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				// aborts the whole position build.
 				if (bUseVariants)
 				{
-					if(DataMethods.gbDBExists(oClientInfo,"*","tdComponentPosTypes","HasVariants<>0 AND ComponentPosTypeID=" + oComponentMember.get_lProp("ComponentPosTypeID", 0).ToString(), PublicEnums.wfEnumDataSources.wfDSDefault))
+					if(DataMethods.gbDBExists(oClientInfo,"*","tdComponentPosTypes","HasVariants<>0 AND ComponentPosTypeID=" + oComponentMember.get_lProp("ComponentPosTypeID", 0).ToString(), PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 					{
-					if(DataMethods.gbDBExists(oClientInfo,"*","tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID", "d.Mandetory=-1 AND pd.ProductID=" + oComponentMember.get_lProp("ReferenceKeyID", 0).ToString(), PublicEnums.wfEnumDataSources.wfDSDefault))
+					if(DataMethods.gbDBExists(oClientInfo,"*","tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID", "d.Mandetory=-1 AND pd.ProductID=" + oComponentMember.get_lProp("ReferenceKeyID", 0).ToString(), PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 						{
 						int lStartVariantID=lVariantID;
 						int lEndVariantID=mlGetVariantID(oClientInfo,lStartVariantID,oComponentMember.get_lProp("ReferenceKeyID", 0),oComponentMember.get_lProp("ReferenceVariantID", 0));
@@ -880,16 +881,16 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				// Existing positions keep their stored target warehouse. Source warehouse and
 				// movement type are set only when the position is new.
 				if (!bNew)
-					oNewPos.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "TargetWarehouseID", "tdExternalProductionOrderPos", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+					oNewPos.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "TargetWarehouseID", "tdExternalProductionOrderPos", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 				else
 				{
 					sWhere = "ProductID=" + oComponentMember.get_lProp("ReferenceKeyID", 0).ToString();
-					if (DataMethods.glGetDBValue(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + oComponentMember.get_lProp("ReferenceKeyID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault) != 0)
+					if (DataMethods.glGetDBValue(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + oComponentMember.get_lProp("ReferenceKeyID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault) != 0)
 						sWhere += " AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0).ToString();
 					else
 						sWhere = sWhere + " AND DivisionNr=0";
-					oNewPos.set_Prop("WarehouseID", DataMethods.glGetDBValue(oClientInfo, "MainWarehouse", "tdProductStockInfo", sWhere, 0, PublicEnums.wfEnumDataSources.wfDSDefault));
-					oNewPos.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "tdSuppliers.DefaultWarehouse", "tdSuppliers", "tdSuppliers.SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+					oNewPos.set_Prop("WarehouseID", DataMethods.glGetDBValue(oClientInfo, "MainWarehouse", "tdProductStockInfo", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
+					oNewPos.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "tdSuppliers.DefaultWarehouse", "tdSuppliers", "tdSuppliers.SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 
 					// bei NEW bekommen alle positionen die Bewegungsart zugewiesen
 					lMovementTypeID = Sys.Main.GeneralProperties.glGetGeneralProperty(oClientInfo, "External_MovementTypeIDDefault", 16, 0, 0);
@@ -942,7 +943,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						cOrderNotStoredQuantity = DataMethods.gcGetDBValue(oClientInfo, "sum(tdExternalProductionOrderPos.BaseQuantity - isnull(tdExternalProductionOrderPos.StockOutBaseQuantity,0))",
 						"tdExternalProductionOrderPos inner join tdExternalProductionOrders on tdExternalProductionOrderPos.OrderID = tdExternalProductionOrders.OrderID inner join tdPurchaseOrders on tdPurchaseOrders.OrderID = tdExternalProductionOrders.PurchaseOrderID",
 						"SupplierID = "+oPurchaseOrder.oMember.get_lProp("SupplierID",0).ToString()+" and tdExternalProductionOrderPos.ProductID=" + oNewPos.get_lProp("ProductID", 0).ToString() +
-						" and tdExternalProductionOrderPos.OrderPosID<>"+oNewPos.get_lProp("OrderPosID",0).ToString()+" and tdExternalProductionOrders.Completed=0", decimal.Zero,PublicEnums.wfEnumDataSources.wfDSDefault);
+						" and tdExternalProductionOrderPos.OrderPosID<>"+oNewPos.get_lProp("OrderPosID",0).ToString()+" and tdExternalProductionOrders.Completed=0", decimal.Zero,PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 						cQuantityStored = TalsaLor.Stock.StockMain.StockProductInfo.gcGetWarehouseStock(oClientInfo, oNewPos.get_lProp("ProductID", 0), 0, oNewPos.get_lProp("TargetWarehouseID", 0));
 
@@ -966,7 +967,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				sValues = "";
 				if (bNew)
 				{
-					rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+					rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 					DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewPos, rs, "", ref sFields, ref sValues);
 
 					sSql = "INSERT INTO tdExternalProductionOrderPos(" + sFields + ") VALUES(" + sValues + ")";
@@ -974,7 +975,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				}
 				else
 				{
-					rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+					rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 					// Captures the position's previous Quantity before the update, so the planning
 					// delta below can be computed.
 					cOldBaseQuantity = rs.get_Item("Quantity").cValue;
@@ -984,12 +985,12 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				}
 
 				// Component types flagged IsInformation get no material planning entry.
-				if (!DataMethods.gbGetDBValue(oClientInfo, "IsInformation", "tdComponentPosExternalProductionTypes", "ExternalProductionTypeID=" + oComponentMember.get_lProp("ExternalProduction", 0).ToString(), false, PublicEnums.wfEnumDataSources.wfDSDefault))
+				if (!DataMethods.gbGetDBValue(oClientInfo, "IsInformation", "tdComponentPosExternalProductionTypes", "ExternalProductionTypeID=" + oComponentMember.get_lProp("ExternalProduction", 0).ToString(), false, PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 				{
 					int lPlanningID;
 
-					lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDSDefault);
-					decimal cDeliveryQuantity = DataMethods.gcGetDBValue(oClientInfo, "DeliveryBaseQuantity", "tdExternalProductionOrderPos", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString(), decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+					lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
+					decimal cDeliveryQuantity = DataMethods.gcGetDBValue(oClientInfo, "DeliveryBaseQuantity", "tdExternalProductionOrderPos", "OrderPosID=" + oNewPos.get_lProp("OrderPosID", 0).ToString(), decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 					System.DateTime dtDateOfProcurement;
 					// With procurement for dispatch delivery switched on, the planning date is
 					// moved earlier by the supplier's procurement time in days. Example: delivery
@@ -1003,7 +1004,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						// A new planning entry is only made for a positive open base quantity on
 						// an uncompleted order. Example: BaseQuantity 10 with 4 delivered plans 6.
 						if ((oNewPos.get_cProp("BaseQuantity", decimal.Zero) - cDeliveryQuantity) > decimal.Zero
-							&& DataMethods.gbDBExists(oClientInfo, "*", "tdExternalProductionOrders", "Completed=0 AND OrderID="+lOrderID.ToString(),PublicEnums.wfEnumDataSources.wfDSDefault))
+							&& DataMethods.gbDBExists(oClientInfo, "*", "tdExternalProductionOrders", "Completed=0 AND OrderID="+lOrderID.ToString(),PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 						{
 							lPlanningID = RecordID.glGetNextRecordID(oClientInfo, "tdProductPlanning");
 							sSql = "INSERT INTO tdProductPlanning(PlanningID,OrderPosID,PlanningType,"
@@ -1073,11 +1074,11 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 				lProductionOrderPosID = DataMethods.glGetDBValue(oClientInfo, "ProductionOrderPosID", "tdProductionOrderPositionStates",
 						"ProductionOrderPositionStateID=" + oPurchasePos.oMember.get_lProp("ProductionOrderPosStateID", 0).ToString(),
-						0, PublicEnums.wfEnumDataSources.wfDSDefault);
+						0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 				lProductionOrderID = DataMethods.glGetDBValue(oClientInfo, "ProductionOrderID", "tdProductionOrderPositions",
 						"ProductionOrderPosID=" + lProductionOrderPosID.ToString(),
-						0, PublicEnums.wfEnumDataSources.wfDSDefault);
+						0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 				col = TalsaLor.Manufacturing.ProductionOrders.Functions.gcolGetPlainProductionOrderMembers(oClientInfo, lProductionOrderID, lProductionOrderPosID, cQuantity, TalsaLor.Manufacturing.Components.PublicEnums.wfEnumComponentPosTypes.wfComponent);
 				if (col == null)
@@ -1094,7 +1095,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						string sValues;
 
 						bNew = false;
-						oPosMem.set_Prop("OrderPosID", DataMethods.glGetDBValue(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos", "OrderID=" + lExternalProductionOrderID.ToString() + " AND ProductionOrderPosID=" + oMember.get_lProp("ProductionOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+						oPosMem.set_Prop("OrderPosID", DataMethods.glGetDBValue(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos", "OrderID=" + lExternalProductionOrderID.ToString() + " AND ProductionOrderPosID=" + oMember.get_lProp("ProductionOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 						if (oPosMem.get_lProp("OrderPosID", 0) == 0)
 						{
 							bNew = true;
@@ -1119,7 +1120,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 								+ " AND VariantID=" + oMember.get_lProp("ReferenceKeyVariantID").ToString();
 
 							if (DataMethods.glGetDBValue(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + oMember.get_lProp("ReferenceKeyID").ToString(),
-								0, PublicEnums.wfEnumDataSources.wfDSDefault) != 0)
+								0, PublicEnums.wfEnumDataSources.wfDataSourceDefault) != 0)
 								sPosWhere += " AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0).ToString();
 							else
 								sPosWhere += " AND DivisionNr=0";
@@ -1127,8 +1128,8 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 							int lMovementTypeID = Sys.Main.GeneralProperties.glGetGeneralProperty(oClientInfo, "External_MovementTypeIDDefault", 16, 0, 0);
 							oPosMem.set_Prop("MovementTypeID", lMovementTypeID);
 
-							oPosMem.set_Prop("WarehouseID", DataMethods.glGetDBValue(oClientInfo, "MainWarehouse", "tdProductStockInfo", sPosWhere, 0, PublicEnums.wfEnumDataSources.wfDSDefault));
-							oPosMem.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "tdSuppliers.DefaultWarehouse", "tdSuppliers", "tdSuppliers.SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+							oPosMem.set_Prop("WarehouseID", DataMethods.glGetDBValue(oClientInfo, "MainWarehouse", "tdProductStockInfo", sPosWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
+							oPosMem.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "tdSuppliers.DefaultWarehouse", "tdSuppliers", "tdSuppliers.SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 						}
 
 						sSql = "";
@@ -1136,7 +1137,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						sValues = "";
 						if (bNew)
 						{
-							Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+							Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 							DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oPosMem, rs, "", ref sFields, ref sValues);
 
 							sSql = "INSERT INTO tdExternalProductionOrderPos(" + sFields + ") VALUES(" + sValues + ")";
@@ -1144,7 +1145,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 						}
 						else
 						{
-							Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+							Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 							DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oPosMem, rs, "", ref sFields);
 							if (sFields.bIsNotNullOrEmpty())
 								DataMethods2.glDBUpdate(oClientInfo, "tdExternalProductionOrderPos", sFields, "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString());
@@ -1180,7 +1181,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			string sSql, sFields, sValues;
 
 			bNew = false;
-			oPosMem.set_Prop("OrderPosID", DataMethods.glGetDBValue(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos", "OrderID=" + lExternalProductionOrderID.ToString() + " AND PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+			oPosMem.set_Prop("OrderPosID", DataMethods.glGetDBValue(oClientInfo, "OrderPosID", "tdExternalProductionOrderPos", "OrderID=" + lExternalProductionOrderID.ToString() + " AND PPSOrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 			if (oPosMem.get_lProp("OrderPosID", 0) == 0)
 			{
 				bNew = true;
@@ -1207,7 +1208,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				sFormula = DataMethods.gsGetDBValue(oClientInfo, "ExternalUnitConverionFormula", "tdExternalProductionOrders epo" +
 					" INNER JOIN tdPurchaseOrderPos pop ON epo.PurchaseOrderPosID=pop.OrderPosID" +
 					" INNER JOIN tdPPSOrderPositions ppop ON pop.PPSOrderPosID=ppop.PPSOrderPosID",
-					"epo.OrderID=" + lExternalProductionOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDSDefault);
+					"epo.OrderID=" + lExternalProductionOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				oClientInfo.oSessionCache.gbSetValue("ExternalProductionMethods", "String", "QuantityFormula_" + lExternalProductionOrderID.ToString(), sFormula);
 			}
 			if (!string.IsNullOrEmpty(sFormula))
@@ -1247,19 +1248,19 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 			oPosMem.set_Prop("IsExternalProviding", DataTypeFunctions.glCInt(bShowProviding));
 			if (!bNew)
-				oPosMem.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "TargetWarehouseID", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+				oPosMem.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "TargetWarehouseID", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 			else
 			{
 				string sPosWhere = "ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID").ToString()
 					+ " AND VariantID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyVariantID").ToString();
 
 				if (DataMethods.glGetDBValue(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + oPPSOrderPos.oMember.get_lProp("ReferenceKeyID").ToString(),
-					0, PublicEnums.wfEnumDataSources.wfDSDefault) != 0)
+					0, PublicEnums.wfEnumDataSources.wfDataSourceDefault) != 0)
 					sPosWhere += " AND DivisionNr=" + oPurchaseOrder.oMember.get_lProp("DivisionNr", 0).ToString();
 				else
 					sPosWhere += " AND DivisionNr=0";
 
-				oPosMem.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "tdSuppliers.DefaultWarehouse", "tdSuppliers", "tdSuppliers.SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+				oPosMem.set_Prop("TargetWarehouseID", DataMethods.glGetDBValue(oClientInfo, "tdSuppliers.DefaultWarehouse", "tdSuppliers", "tdSuppliers.SupplierID=" + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 
 				int lMovementTypeID = Sys.Main.GeneralProperties.glGetGeneralProperty(oClientInfo, "External_MovementTypeIDDefault", 16, 0, 0);
 				//Lohnbearbeitung
@@ -1270,7 +1271,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				}
 
 				oPosMem.set_Prop("MovementTypeID", lMovementTypeID);
-				oPosMem.set_Prop("WarehouseID", DataMethods.glGetDBValue(oClientInfo, "MainWarehouse", "tdProductStockInfo", sPosWhere, 0, PublicEnums.wfEnumDataSources.wfDSDefault));
+				oPosMem.set_Prop("WarehouseID", DataMethods.glGetDBValue(oClientInfo, "MainWarehouse", "tdProductStockInfo", sPosWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault));
 			}
 
 			decimal cQuantityStored, cQuantityMaxStored;
@@ -1302,7 +1303,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 					decimal cOrderNotStoredQuantity = DataMethods.gcGetDBValue(oClientInfo, "sum(tdExternalProductionOrderPos.BaseQuantity - isnull(tdExternalProductionOrderPos.StockOutBaseQuantity,0))",
 					"tdExternalProductionOrderPos inner join tdExternalProductionOrders on tdExternalProductionOrderPos.OrderID = tdExternalProductionOrders.OrderID inner join tdPurchaseOrders on tdPurchaseOrders.OrderID = tdExternalProductionOrders.PurchaseOrderID",
 					"SupplierID = " + oPurchaseOrder.oMember.get_lProp("SupplierID", 0).ToString() + " and tdExternalProductionOrderPos.ProductID=" + oPosMem.get_lProp("ProductID", 0).ToString() +
-					" and tdExternalProductionOrderPos.OrderPosID<>" + oPosMem.get_lProp("OrderPosID", 0).ToString() + " and tdExternalProductionOrders.Completed=0", decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+					" and tdExternalProductionOrderPos.OrderPosID<>" + oPosMem.get_lProp("OrderPosID", 0).ToString() + " and tdExternalProductionOrders.Completed=0", decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 					cQuantityStored = TalsaLor.Stock.StockMain.StockProductInfo.gcGetWarehouseStock(oClientInfo, oPosMem.get_lProp("ProductID", 0), 0, oPosMem.get_lProp("TargetWarehouseID", 0));
 
@@ -1326,7 +1327,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			decimal cOldBaseQuantity = 0;
 			if (bNew)
 			{
-				Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "1=2", "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oPosMem, rs, "", ref sFields, ref sValues);
 
 				sSql = "INSERT INTO tdExternalProductionOrderPos(" + sFields + ") VALUES(" + sValues + ")";
@@ -1334,7 +1335,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			}
 			else
 			{
-				Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+				Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				if (!rs.EOF)
 					cOldBaseQuantity = rs.get_Item("Quantity").cValue;
 				DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oPosMem, rs, "", ref sFields);
@@ -1346,7 +1347,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 
 			Boolean bPPSNoPlanningExternalOrders;
-			bPPSNoPlanningExternalOrders = DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdPPSGeneralProperties", "PropertyName='PPSNoPlanningExternalOrders'", "", PublicEnums.wfEnumDataSources.wfDSDefault).gbCBool();
+			bPPSNoPlanningExternalOrders = DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdPPSGeneralProperties", "PropertyName='PPSNoPlanningExternalOrders'", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault).gbCBool();
 			// Planning entries are written only when the PPS setting PPSNoPlanningExternalOrders
 			// is true; otherwise the method returns here.
 			if (!bPPSNoPlanningExternalOrders)
@@ -1354,14 +1355,14 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 			int lPlanningID;
 
-			lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+			lPlanningID = DataMethods.glGetDBValue(oClientInfo, "PlanningID", "tdProductPlanning", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString() + " and PlanningType=5", 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			if (lPlanningID == 0)
 			{
 				// No new planning entry is created when the open base quantity (BaseQuantity minus
 				// DeliveryBaseQuantity) is zero or less, or when the order is completed.
-				if (DataMethods.gcGetDBValue(oClientInfo, "BaseQuantity-DeliveryBaseQuantity", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault) <= decimal.Zero)
+				if (DataMethods.gcGetDBValue(oClientInfo, "BaseQuantity-DeliveryBaseQuantity", "tdExternalProductionOrderPos", "OrderPosID=" + oPosMem.get_lProp("OrderPosID", 0).ToString(), decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault) <= decimal.Zero)
 					return true;
-				else if (DataMethods.gsGetDBValueCache(oClientInfo, "Completed", "tdExternalProductionOrders", "OrderID=" + lExternalProductionOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDSDefault).gbCBool())
+				else if (DataMethods.gsGetDBValueCache(oClientInfo, "Completed", "tdExternalProductionOrders", "OrderID=" + lExternalProductionOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceDefault).gbCBool())
 					return true;
 
 				lPlanningID = RecordID.glGetNextRecordID(oClientInfo, "tdProductPlanning");
@@ -1411,7 +1412,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			
 			// The removal is added to the session of the given stock position, which must already
 			// exist.
-			lSessionID = DataMethods.glGetDBValuePQ(oClientInfo, "SessionID", "tdStockSessionPos", "PosID=@PosID", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+			lSessionID = DataMethods.glGetDBValuePQ(oClientInfo, "SessionID", "tdStockSessionPos", "PosID=@PosID", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 			if (lSessionID == 0)
 			{
@@ -1435,7 +1436,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			oPos.oProperties.set_Prop("MovementType", 16);
 
 			bVariant = DataMethods.gbDBExistsPQ(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=@ProductID", qp, 
-				PublicEnums.wfEnumDataSources.wfDSDefault);
+				PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			if (bVariant)
 				oPos.oProperties.set_Prop("ProductInfo", sVariantInfo);
 
@@ -1450,7 +1451,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 					qp.AddParam("SessionPosID", oPos.oProperties.get_lProp("PosID", 0));
 					// Removed quantities add up per order position and stock position.
 					if (DataMethods.gbDBExistsPQ(oClientInfo, "OrderPosID", "tdExternalProductionMovePos",
-									"OrderPosID=@OrderPosID AND PosID=@PosID", qp, PublicEnums.wfEnumDataSources.wfDSDefault))
+									"OrderPosID=@OrderPosID AND PosID=@PosID", qp, PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 					{
 						DataMethods2.glDBUpdatePQ(oClientInfo, "tdExternalProductionMovePos", 
 												"RemovedQuantity=RemovedQuantity+@Quantity",
@@ -1464,13 +1465,13 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 					Recordset rsOrderPos;
 
-					rsOrderPos = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=@OrderPosID", qp, "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+					rsOrderPos = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderPosID=@OrderPosID", qp, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 					if (!rsOrderPos.EOF && rsOrderPos.get_Item("PPSOrderPosID").lValue > 0)
 					{
 						qp.AddParam("PPSOrderPosID", rsOrderPos.get_Item("PPSOrderPosID").lValue);
 
 						int lPPSJournalID, lPPSOrderID;
-						lPPSOrderID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderID", "tdPPSOrderPositions", "PPSOrderPosID=@PPSOrderPosID", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+						lPPSOrderID = DataMethods.glGetDBValuePQ(oClientInfo, "PPSOrderID", "tdPPSOrderPositions", "PPSOrderPosID=@PPSOrderPosID", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 						lPPSJournalID = oClientInfo.oSessionCache.glGetValue("PPS", "CurrentJournal_" + lPPSOrderID.ToString(), "JournalID", 0);
 						if (lPPSJournalID == 0)
 						{
@@ -1484,15 +1485,15 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 							oClientInfo.oSessionCache.gbSetValue("PPS", "CurrentJournal_" + lPPSOrderID.ToString(), "JournalID", lPPSJournalID);
 						}
 
-						decimal cPrice = DataMethods.gcGetDBValuePQ(oClientInfo, "Price", "tdStockSessionPos", "PosID=@SessionPosID", qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+						decimal cPrice = DataMethods.gcGetDBValuePQ(oClientInfo, "Price", "tdStockSessionPos", "PosID=@SessionPosID", qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 						decimal cRemovedQuantity = DataMethods.gcGetDBValuePQ(
 							oClientInfo, "SUM(QuantityRemoved)", "tdStockJournalMain", "PosID=@SessionPosID",
-							qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+							qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
 						int lMainVariantID = TalsaLor.Stock.StockVariants.StockVariant.glGetMainVariantID(oClientInfo, rsOrderPos.get_Item("ProductID").lValue, rsOrderPos.get_Item("VariantID").lValue);
 
 						mbInsertPPSCostInformation(oClientInfo, 1, lPPSOrderID, rsOrderPos.get_Item("PPSOrderPosID").lValue, lPPSJournalID,
-							DataMethods.glGetDBValuePQ(oClientInfo, "CostTypeID", "tdPPSOrderCalculation", "PPSOrderPosID=@PPSOrderPosID AND PPSJournalID=0", qp, 0, PublicEnums.wfEnumDataSources.wfDSDefault),
+							DataMethods.glGetDBValuePQ(oClientInfo, "CostTypeID", "tdPPSOrderCalculation", "PPSOrderPosID=@PPSOrderPosID AND PPSJournalID=0", qp, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault),
 							cPrice, oPos.oProperties.get_cProp("Quantity", decimal.Zero), 0, 0);
 
 						mbInsertPPSJournalStock(oClientInfo, lPPSJournalID, oPos.oProperties.get_lProp("PosID", 0), lPPSOrderID, rsOrderPos.get_Item("PPSOrderPosID").lValue,
@@ -1507,7 +1508,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 			if (!bSavePosResult)
 			{
 				if (oClientInfo.oErrors.lCount() == 0)
-					oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei Lagerbuchung"), "", PublicEnums.wfEnumErrorTypes.wfError, 0);
+					oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei Lagerbuchung"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 			
 				return 0;
 			}
@@ -1547,7 +1548,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 				}
 			}
 
-			rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProducts", "ProductID=" + rsPos.get_Item("ProductID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProducts", "ProductID=" + rsPos.get_Item("ProductID").lValue.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			if (rs.EOF)
 				return "";
 
@@ -1606,7 +1607,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 				FastRecordset rs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "sjw.VariantID,sjw.QuantityRemoved,sjw.JournalWarehouseID",
 																				"tdStockJournalMain sjm INNER JOIN tdStockJournalWarehouse sjw ON sjm.JournalMainID=sjw.JournalMainID",
-																				"sjm.PosID=@PosID", new QueryParams("PosID", lStockPosID), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+																				"sjm.PosID=@PosID", new QueryParams("PosID", lStockPosID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 				// Copies each warehouse journal line of the stock position into variant rows, and
 				// their serial number groups into the PPS journal.
 				while (!rs.EOF)
@@ -1623,7 +1624,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 					DataMethods2.glDBExecute(oClientInfo, sSQL);
 
 					FastRecordset rsSNos = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "IdentGroup","tdStockJournalSerialNumbers", "JournalWarehouseID=@JournalWarehouseID", 
-						new QueryParams("JournalWarehouseID", rs[2].lValue), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+						new QueryParams("JournalWarehouseID", rs[2].lValue), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 					while (!rsSNos.EOF)
 					{
 						sSQL = "INSERT INTO tdPPSJournalStockSerialNumbers(PPSJournalStockPosVariantID,IdentGroup)VALUES(" + lPPSJournalStockPosVariantID.ToString() + "," + rsSNos[0].lValue.ToString() + ")";
@@ -1678,9 +1679,9 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 
 			Recordset rsComponent, rsProdukt, rsStandard;
 			String sVariantID = "";
-			rsComponent = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDimensionCombinations", "VariantID=" + lComponentVariantID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
-			rsProdukt = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID", "d.Mandetory=-1 AND pd.ProductID=" + lProductID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
-			rsStandard = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDimensionCombinations", "VariantID=" + lStandardVariantID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+			rsComponent = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDimensionCombinations", "VariantID=" + lComponentVariantID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
+			rsProdukt = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID", "d.Mandetory=-1 AND pd.ProductID=" + lProductID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
+			rsStandard = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDimensionCombinations", "VariantID=" + lStandardVariantID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 			// Builds the variant key from each mandatory dimension of the product, in recordset
 			// order. Values come from the component variant, or from the standard variant when the
 			// component variant lacks that dimension. Example: "3-12_5-40".
@@ -1734,7 +1735,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 	String sSql=null;
 	String sWhere=null;
 	Boolean bHasProductDimensions = false;
-	bHasProductDimensions = DataMethods.gbDBExists(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=" + lAddPosProductID.ToString(), PublicEnums.wfEnumDataSources.wfDSDefault);
+	bHasProductDimensions = DataMethods.gbDBExists(oClientInfo, "DimensionID", "tdProductDimensions", "ProductID=" + lAddPosProductID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 	// A product with dimensions needs either a variant or an identity group before it can be
 	// assigned.
 	if(bHasProductDimensions & lAddPosVariantID==0 & lAddPosIdentGroup==0)
@@ -1751,12 +1752,12 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 	sWhere=StringFunctions.Replace(sWhere, "$6$",lRemovePosVariantID, true);
 	sWhere=StringFunctions.Replace(sWhere, "$7$",lRemovePosIdentGroup, true);
 
-	if(DataMethods.gbDBExists(oClientInfo,"PurchaseOrderMainPosID","tdExternalProductionFollowUpAssignments",sWhere,PublicEnums.wfEnumDataSources.wfDSDefault))
+	if(DataMethods.gbDBExists(oClientInfo,"PurchaseOrderMainPosID","tdExternalProductionFollowUpAssignments",sWhere,PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 	{ 
 	// Existing assignments only get their quantity updated. A linked device part is updated only
 	// for a positive quantity.
 	DataMethods2.glDBUpdate(oClientInfo,"tdExternalProductionFollowUpAssignments","QuantityRemove="+DataTypeFunctions.gcCCur(cQuantityRemove).ToString(),sWhere);
-		int lAssignmentID = DataMethods.glGetDBValue(oClientInfo, "DevicePartAssignmentID", "tdExternalProductionFollowUpAssignments", sWhere, 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+		int lAssignmentID = DataMethods.glGetDBValue(oClientInfo, "DevicePartAssignmentID", "tdExternalProductionFollowUpAssignments", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 		if (lAssignmentID > 0 & cQuantityRemove > 0)
 			DataMethods2.glDBUpdate(oClientInfo, "tdDevicePartAssignments", "Quantity=" + DataTypeFunctions.gcCCur(cQuantityRemove).ToString(), "AssignmentID=" + lAssignmentID.ToString());
 	}
@@ -1777,10 +1778,10 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 	// product has a device dimension and a serial number.
 	if(lAddPosIdentGroup>0)
 	{
-	int lDeviceDimensionID = DataMethods.glGetDBValue(oClientInfo, "d.DimensionID", "tdProductDimensions pd INNER JOIN tdDimensions d on pd.DimensionID=d.DimensionID", "Productid=" + lAddPosProductID.ToString() + " And IsDevice=-1", 0, PublicEnums.wfEnumDataSources.wfDSDefault);
+	int lDeviceDimensionID = DataMethods.glGetDBValue(oClientInfo, "d.DimensionID", "tdProductDimensions pd INNER JOIN tdDimensions d on pd.DimensionID=d.DimensionID", "Productid=" + lAddPosProductID.ToString() + " And IsDevice=-1", 0, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 		if (lDeviceDimensionID > 0)
 		{
-		String sSerialNumber = DataMethods.gsGetDBValue(oClientInfo, "SerialNumber", "tdSerialNumbers", "IdentGroup=" + lAddPosIdentGroup.ToString() + " AND ProductID=" + lAddPosProductID.ToString() + " AND VariantID=" + lAddPosVariantID.ToString() + " AND DimensionID=" + lDeviceDimensionID.ToString(), "", PublicEnums.wfEnumDataSources.wfDSDefault);
+		String sSerialNumber = DataMethods.gsGetDBValue(oClientInfo, "SerialNumber", "tdSerialNumbers", "IdentGroup=" + lAddPosIdentGroup.ToString() + " AND ProductID=" + lAddPosProductID.ToString() + " AND VariantID=" + lAddPosVariantID.ToString() + " AND DimensionID=" + lDeviceDimensionID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 		if (!String.IsNullOrEmpty(sSerialNumber))
 		{
 			int lDeviceID = TalsaLor.CRM.Devices.DeviceTools.glCreateDevice(oClientInfo, lAddPosIdentGroup, lAddPosProductID, lAddPosVariantID, lDeviceDimensionID, sSerialNumber);
@@ -1842,7 +1843,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
       decimal cMainPosQuantity;
 
       cMainPosQuantity = DataMethods.gcGetDBValuePQ(oClientInfo, "State1", "tdPurchaseOrderMainPos", "MainPositionID=@MainPosID",
-          qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+          qp, decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
       decimal cMainPosBaseQuantity;
 
@@ -1851,7 +1852,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
       Recordset rsExternalOrderPos;
 
       rsExternalOrderPos = DataMethods.grsGetDBRecordsetPQ(oClientInfo, "*", "tdExternalProductionOrderPos", "OrderID=@ExtOrderID",
-          qp, "", "", PublicEnums.wfEnumDataSources.wfDSDefault);
+          qp, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
       decimal cPositionPriceOverall;
       cPositionPriceOverall = 0;
@@ -1873,13 +1874,13 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
               qp.AddParamLong("ProductID", rsExternalOrderPos.get_Item("ProductID").lValue);
 
               bool bIsProductDivisionDependent = DataMethods.gbGetDBValuePQ(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=@ProductID", qp,
-                  false, PublicEnums.wfEnumDataSources.wfDSDefault);
+                  false, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
               qp.AddParamLong("DivisionNr", BasicFunctions.IIf(bIsProductDivisionDependent, oClientInfo.oClientProperties.lDivisionNr, 0));
 
               rsExternalOrderPos.get_Item("ValuationPrice").Value = DataMethods.gcGetDBValuePQ(oClientInfo, "ValuationPrice",
                                                   "tdProductStockInfo", "ProductID=@ProductID AND VariantID=0 AND DivisionNr=@DivisionNr", qp,
-                                                  decimal.Zero, PublicEnums.wfEnumDataSources.wfDSDefault);
+                                                  decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             }
           }
 

@@ -83,48 +83,48 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             bool bWithTax = Extensions.bIsNotNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkTax"));
 
             clsRptHeader rtValue = new clsRptHeader();
-            rtValue.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft);
-            rtValue.gAddItem("50", "Bu.Nr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            rtValue.gAddItem("100", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-            rtValue.gAddItem("100", "Belegnr.2", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            rtValue.gAddItem("70", "Belegdatum", PublicEnums.wfEnumAligns.wfAlignLeft);
-            rtValue.gAddItem("70", "Verarbeitet", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            rtValue.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfAlignLeft);
-            rtValue.gAddItem("80", "Gegenkonto", PublicEnums.wfEnumAligns.wfAlignLeft);
-            rtValue.gAddItem("150", "Bezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft);
-            rtValue.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            rtValue.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            rtValue.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            rtValue.gAddItem("60", "Saldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 196);
+            rtValue.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rtValue.gAddItem("50", "Bu.Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            rtValue.gAddItem("100", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rtValue.gAddItem("100", "Belegnr.2", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            rtValue.gAddItem("70", "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rtValue.gAddItem("70", "Verarbeitet", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            rtValue.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rtValue.gAddItem("80", "Gegenkonto", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rtValue.gAddItem("150", "Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            rtValue.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            rtValue.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            rtValue.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            rtValue.gAddItem("60", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 196);
             if (bWithCurrency)
             {
-                rtValue.gAddItem("5", ".", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                rtValue.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                rtValue.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                rtValue.gAddItem("60", "Saldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                rtValue.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfAlignRight);
+                rtValue.gAddItem("5", ".", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                rtValue.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                rtValue.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                rtValue.gAddItem("60", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                rtValue.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 sKey += "WithCurr";
             }
             if (bWithTax)
             {
-                rtValue.gAddItem("45", "St.Schl.", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("60", "St.Betrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+                rtValue.gAddItem("45", "St.Schl.", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("60", "St.Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
                 sKey += "WithTax";
             }
             if (Extensions.bIsNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions")))
             {
                 // DiviNr immer notwendig für Gruppieren; um Spalten bei Kolumnensettings ausblenden zu können wird der Option-Wert getauscht
-                rtValue.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.wfAlignRight, "DivisionNr", 8);
+                rtValue.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "DivisionNr", 8);
             }
             else
             {
                 // DiviNr immer notwendig für Gruppieren; um Spalten bei Kolumnensettings ausblenden zu können wird der Option-Wert getauscht
-                rtValue.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.wfAlignRight, "DivisionNr", 512);
+                rtValue.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "DivisionNr", 512);
             }
-            rtValue.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            rtValue.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            rtValue.gAddItem("30", "Dok.", PublicEnums.wfEnumAligns.wfAlignCenter, "DocFlag", 512);
+            rtValue.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            rtValue.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            rtValue.gAddItem("30", "Dok.", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "DocFlag", 512);
 
             mlAttributeColumns = rtValue.gcolGetItems().Count();
 
@@ -447,91 +447,91 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod);
             if (Extensions.bIsNullOrEmpty(sRepeatParam))
             {
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight); // Primanota
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight); // Primanota
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summen"), PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarryInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebitInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumCreditInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight); // Primanota
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight); // Primanota
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summen"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarryInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebitInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumCreditInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 if (bWithCurr)
                 {
-                    rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                    rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     if (bUniqueCurrency)
                     {
-                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarry, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebit, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumCredit, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem(sCurrUnit, PublicEnums.wfEnumAligns.wfAlignRight);
+                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarry, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebit, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumCredit, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem(sCurrUnit, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     }
                     else
                     {
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     }
                 }
                 sRepeatParam = "1";
             }
             else
             {
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight); // Primanota
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight); // Primanota
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem(Dictionary.gsTranslate(oClientInfo, "Differenz"), PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebitInternal - cSumCreditInternal + cSumBalanceCarryInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight); // Primanota
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight); // Primanota
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem(Dictionary.gsTranslate(oClientInfo, "Differenz"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebitInternal - cSumCreditInternal + cSumBalanceCarryInternal, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 if (bWithCurr)
                 {
-                    rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                    rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     if (bUniqueCurrency)
                     {
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebit - cSumCredit + cSumBalanceCarry, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem(sCurrUnit, PublicEnums.wfEnumAligns.wfAlignRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem(Currencies.gsCurrFormat(oClientInfo, cSumDebit - cSumCredit + cSumBalanceCarry, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem(sCurrUnit, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     }
                     else
                     {
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                        rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     }
                 }
                 sRepeatParam = "";
             }
             if (bWithTax)
             {
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             if (Extensions.bIsNotNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions")))
-                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-            rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-            rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-            rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            rtValue.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             for (int i = 1; i <= mlAttributeColumns; i++)
-                rtValue.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight);
+                rtValue.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return rtValue;
         }
@@ -552,7 +552,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (lRows > 0)
             {
-                mlPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeListForm) ;
+                mlPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting) ;
 
                 if (Extensions.bIsNotNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkOnePage")))
                 {
@@ -675,7 +675,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         private string msCessionText(ClientInfo oClientInfo)
         {
-            return Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OpenItemsGeneralCessionText' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfSelect);
+            return Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OpenItemsGeneralCessionText' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
     }
 }

@@ -63,20 +63,20 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			
 			// The "*" width lets Buchungstext take the remaining width. The column order must
 			// match the field order of the body query and the footer cells.
-			oRptHeader.gAddItem("70", "Datum",       wfIRptInterface.PublicEnums.wfEnumAligns.Left,   "",         512);
-			oRptHeader.gAddItem("70", "Belegdatum",  wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 512);
-			oRptHeader.gAddItem("40", "Nr.",         wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 0);
-			oRptHeader.gAddItem("50", "Bu.Nr.",         wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 0);
-			oRptHeader.gAddItem("100", "Belegnr.",          wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 512);
-			oRptHeader.gAddItem("100", "Belegnr.2",          wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 512);
-			oRptHeader.gAddItem("*",   "Buchungstext", wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 0);
-			oRptHeader.gAddItem("80",  "Gegenkonto",   wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 0);
-			oRptHeader.gAddItem("300", "Bezeichnung",  wfIRptInterface.PublicEnums.wfEnumAligns.Left, "", 0);
-			oRptHeader.gAddItem("60", "Einnahme",  wfIRptInterface.PublicEnums.wfEnumAligns.Right, "", 4);
-			oRptHeader.gAddItem("60", "Ausgabe",  wfIRptInterface.PublicEnums.wfEnumAligns.Right, "", 4);
-			oRptHeader.gAddItem("60", "Saldo",  wfIRptInterface.PublicEnums.wfEnumAligns.Right, "", 516);
-			oRptHeader.gAddItem("60", "Lfd. Saldo",  wfIRptInterface.PublicEnums.wfEnumAligns.Right, "", 4);
-			oRptHeader.gAddItem("30", "Dok.",wfIRptInterface.PublicEnums.wfEnumAligns.Center, "DocFlag", 512);
+			oRptHeader.gAddItem("70", "Datum",       wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft,   "",         512);
+			oRptHeader.gAddItem("70", "Belegdatum",  wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("40", "Nr.",         wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("50", "Bu.Nr.",         wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("100", "Belegnr.",          wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Belegnr.2",          wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("*",   "Buchungstext", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("80",  "Gegenkonto",   wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("300", "Bezeichnung",  wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("60", "Einnahme",  wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("60", "Ausgabe",  wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("60", "Saldo",  wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 516);
+			oRptHeader.gAddItem("60", "Lfd. Saldo",  wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("30", "Dok.",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "DocFlag", 512);
 			oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			
 			return oRptHeader;
@@ -165,10 +165,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				sbBuilder.Append(sOrder);
 			}
 
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.ReportPage);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             QueryParams oQueryParams = new QueryParams("BookingText", Dictionary.gsTranslate(oClientInfo, "Saldo des Kontos aus der Vorperiode"));
 			oQueryParams.AddParamCurr("Saldo", mcSaldo);
-            Recordset rsBody = DataMethods.grsGetDBRecordsetDirectPQ(oClientInfo, sbBuilder.ToString(), oQueryParams, Sys.Data.PublicEnums.wfEnumDataSources.DirectOLEDB);
+            Recordset rsBody = DataMethods.grsGetDBRecordsetDirectPQ(oClientInfo, sbBuilder.ToString(), oQueryParams, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// Running total over the rows in their returned order, starting with the opening row.
 			// Example: opening 100, then a booking with debit 50 and credit 20 gives a row balance
 			// of 30 and a running balance of 130.
@@ -190,39 +190,39 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 		{
             clsRptFooter oRptFooter = new clsRptFooter();
 			
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			
 			string sSQLFields = "SUM(DebitAmountInternal),SUM(CreditAmountInternal),SUM(BalanceCarryInternal)";
-            Recordset rsTotals = DataMethods.grsGetDBRecordset(oClientInfo, sSQLFields, "tdBookingJournalPos j", msGetClause(oClientInfo, sParams), "", "", Sys.Data.PublicEnums.wfEnumDataSources.DirectOLEDB);
+            Recordset rsTotals = DataMethods.grsGetDBRecordset(oClientInfo, sSQLFields, "tdBookingJournalPos j", msGetClause(oClientInfo, sParams), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// The cell count stays the same when no totals row comes back, so the footer keeps its
 			// shape.
 			if (rsTotals.EOF)
 			{
-				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
+				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 			else
 			{
 				string sCurr = Currencies.gsCurrUnitInternal(oClientInfo, -1);
-				oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rsTotals[0].cValue, sCurr, -1), wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-				oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rsTotals[1].cValue, sCurr, -1), wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
+				oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rsTotals[0].cValue, sCurr, -1), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rsTotals[1].cValue, sCurr, -1), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 				// End balance = carry + receipts - expenses + opening balance. For example, 0 +
 				// 500 - 200 + 100 gives 400, shown under both balance columns.
 				string sTotalCarryOver = Currencies.gsCurrFormat(oClientInfo, rsTotals[2].cValue + rsTotals[0].cValue - rsTotals[1].cValue + mcSaldo, sCurr, -1);
-				oRptFooter.gAddItem(sTotalCarryOver, wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
-				oRptFooter.gAddItem(sTotalCarryOver, wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
+				oRptFooter.gAddItem(sTotalCarryOver, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem(sTotalCarryOver, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.Right, "");
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			
 			return oRptFooter;
 		}
@@ -251,10 +251,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				mbDivision = string.IsNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", ""));
 				// The +1 accounts for the opening-balance row. For example, 45 bookings give 46
 				// rows, which fills 3 pages at a size of 20.
-				int lCount = DataMethods.glGetDBCount(oClientInfo, "tdBookingJournalPos j", msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.DirectOLEDB) + 1;
+				int lCount = DataMethods.glGetDBCount(oClientInfo, "tdBookingJournalPos j", msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + 1;
 				if (lCount > 0)
 				{
-                    mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.ReportPage);
+                    mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 					return ((lCount - 1) / mlPageSize) + 1;
 				}
 				else

@@ -60,7 +60,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             if (!mbOneYear(oClientInfo, sParams))
                 return Main.Dictionary.gsTranslate(oClientInfo, "Bitte geben Sie Daten an, die sich innerhalb eines Geschäftsjahres befinden.");
 
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.GroupHeaderString)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 lAccountID = wfFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""));
 
@@ -97,44 +97,44 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             bool bShowInternal = XmlFunctions.gsGetXMLText(sParams, "chkTax", "").bIsNotNullOrEmpty();
 
             clsRptHeader goHeader = new clsRptHeader();
-            goHeader.gAddItem("70"   , "Datum"      , PublicEnums.wfEnumAligns.Left, "");
-            goHeader.gAddItem("50"   , "Bu.Nr."     , PublicEnums.wfEnumAligns.Left, "",    512); //B32
-            goHeader.gAddItem("100"  , "Belegnr."   , PublicEnums.wfEnumAligns.Left, "");
-            goHeader.gAddItem("100"  , "Belegnr.2"  , PublicEnums.wfEnumAligns.Left, "", 512);
+            goHeader.gAddItem("70"   , "Datum"      , PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            goHeader.gAddItem("50"   , "Bu.Nr."     , PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "",    512); //B32
+            goHeader.gAddItem("100"  , "Belegnr."   , PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            goHeader.gAddItem("100"  , "Belegnr.2"  , PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
-            goHeader.gAddItem("70"   , "Belegdatum" , PublicEnums.wfEnumAligns.Left, "");
-            goHeader.gAddItem("*"    , "Buchungstext"    , PublicEnums.wfEnumAligns.Left, "");
-            goHeader.gAddItem("80"   , "Gegenkonto"     , PublicEnums.wfEnumAligns.Left,    "");
+            goHeader.gAddItem("70"   , "Belegdatum" , PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            goHeader.gAddItem("*"    , "Buchungstext"    , PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            goHeader.gAddItem("80"   , "Gegenkonto"     , PublicEnums.wfEnumAligns.wfEnumAlignsLeft,    "");
 
-            goHeader.gAddItem("150"   , "Bezeichnung"   , PublicEnums.wfEnumAligns.Left,   ""); //B32
+            goHeader.gAddItem("150"   , "Bezeichnung"   , PublicEnums.wfEnumAligns.wfEnumAlignsLeft,   ""); //B32
 
-            goHeader.gAddItem("60"   , "Vortrag"     , PublicEnums.wfEnumAligns.Right,   "", 4); //B32
-            goHeader.gAddItem("60"   , "Soll"       , PublicEnums.wfEnumAligns.Right,   "", 4); //B32
-            goHeader.gAddItem("60"   , "Haben"     , PublicEnums.wfEnumAligns.Right,   "", 4); //B32
-            goHeader.gAddItem("60"   , "Saldo"     , PublicEnums.wfEnumAligns.Right, "", 196 ); //B32
+            goHeader.gAddItem("60"   , "Vortrag"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B32
+            goHeader.gAddItem("60"   , "Soll"       , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B32
+            goHeader.gAddItem("60"   , "Haben"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B32
+            goHeader.gAddItem("60"   , "Saldo"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 196 ); //B32
 
             if (bShowCurrency)
             {
-                goHeader.gAddItem("5"   , "."     , PublicEnums.wfEnumAligns.Right,   ""); //B32
-                goHeader.gAddItem("60"   , "Vortrag"     , PublicEnums.wfEnumAligns.Right,   "", 4); //B32
-                goHeader.gAddItem("60"   , "Soll"       , PublicEnums.wfEnumAligns.Right,   "", 4); //B32
-                goHeader.gAddItem("60"   , "Haben"     , PublicEnums.wfEnumAligns.Right,   "", 4); //B32
-                goHeader.gAddItem("60"   , "Saldo"     , PublicEnums.wfEnumAligns.Right, "", 4); //B32
-                goHeader.gAddItem("30"   , "Wkz"     , PublicEnums.wfEnumAligns.Right, ""); //B32
+                goHeader.gAddItem("5"   , "."     , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   ""); //B32
+                goHeader.gAddItem("60"   , "Vortrag"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B32
+                goHeader.gAddItem("60"   , "Soll"       , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B32
+                goHeader.gAddItem("60"   , "Haben"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B32
+                goHeader.gAddItem("60"   , "Saldo"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4); //B32
+                goHeader.gAddItem("30"   , "Wkz"     , PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //B32
                 sCaption += "WithCurr";
             }
 
             if (bShowInternal)
             {
-                goHeader.gAddItem("45", "St.Schl."   , PublicEnums.wfEnumAligns.Right, ""); //B7
-                goHeader.gAddItem("60", "St.Betrag"   , PublicEnums.wfEnumAligns.Right,   "", 4); //B7
+                goHeader.gAddItem("45", "St.Schl."   , PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //B7
+                goHeader.gAddItem("60", "St.Betrag"   , PublicEnums.wfEnumAligns.wfEnumAlignsRight,   "", 4); //B7
                 sCaption += "WithTax";
             }
 
-            goHeader.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.Right, "DivisionNr", 512);
-            goHeader.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.Left, "", 512);     // Kostenstellen
-            goHeader.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.Left, "", 512);     // Kostenträger
-            goHeader.gAddItem("30", "Dok.", PublicEnums.wfEnumAligns.Center, "DocFlag", 512);     // Dokumentenflag
+            goHeader.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "DivisionNr", 512);
+            goHeader.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);     // Kostenstellen
+            goHeader.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);     // Kostenträger
+            goHeader.gAddItem("30", "Dok.", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "DocFlag", 512);     // Dokumentenflag
 
             mlAttributeColumns = goHeader.gcolGetItems().Count();
             ReportingTools.gAddAttributeColumns(oClientInfo, 8500, goHeader, true, "j.SessionPosID", ref sAttrFields, ref sAttrTable);
@@ -204,7 +204,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             if (!(lPage == -1))
             {
                 sFields = "j.AccountID," + sDescriptionField;
-                Recordset grsTemp = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, 1, sFields, sTables, sClause, sFields, sDescriptionField, DataEnums.wfEnumDataSources.ReportData);
+                Recordset grsTemp = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, 1, sFields, sTables, sClause, sFields, sDescriptionField, DataEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!grsTemp.EOF)
                     lAccountID = grsTemp["AccountID"].lValue;
             }
@@ -304,7 +304,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sTables += sAttrTable;
 
 
-            grsGetRptBody = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, string.Empty, sOrder, DataEnums.wfEnumDataSources.ReportData);
+            grsGetRptBody = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, string.Empty, sOrder, DataEnums.wfEnumDataSources.wfDataSourceClient);
 
             
             nBookingAccountType = dcm.wfEnumAccountTypes.bookEntity ;
@@ -427,11 +427,11 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sTables = msGetTables(oClientInfo, sParams);
             string sClause = msGetClause(oClientInfo, sParams);
 
-            var grsTemp = DataMethods.gfrsGetFastRecordset(oClientInfo, "count(j.PosID)", sTables, sClause, "j.AccountID", "", DataEnums.wfEnumDataSources.ReportData);
+            var grsTemp = DataMethods.gfrsGetFastRecordset(oClientInfo, "count(j.PosID)", sTables, sClause, "j.AccountID", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!grsTemp.EOF)
             {
-                lPageLines = Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.Full);
+                lPageLines = Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
                 lCount = grsTemp.RecordCount; //die AccountID
                 while (!grsTemp.EOF)
@@ -479,7 +479,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sClause = DataTools.gsClauseAnd(sClause, "j.AccountID=" + wfFunctions.glCInt(vntGroupValue));
 
             
-            Recordset grsTemp = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", DataEnums.wfEnumDataSources.ReportData);
+            Recordset grsTemp = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
 
             if( !grsTemp.EOF )
             {
@@ -492,7 +492,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                     cSumDebit = grsTemp["SumDebit"].cValue;
                     cSumCredit = grsTemp["SumCredit"].cValue;
                     cSumBalanceCarry = grsTemp["SumBalanceCarry"].cValue;
-                    grsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "j.CurrUnit", sTables, sClause, "j.CurrUnit", "", DataEnums.wfEnumDataSources.ReportData);
+                    grsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "j.CurrUnit", sTables, sClause, "j.CurrUnit", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
                     if (grsTemp.RecordCount == 1)
                     {
                         sGroupInCurName = grsTemp[0].sValue;
@@ -504,57 +504,57 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sCurrInternalName;
             sCurrInternalName = Main.Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod);
 
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //1
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //2
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //3
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //4
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //5
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //6
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //7
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //1
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //2
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //3
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //4
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //5
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //6
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //7
 
-            goFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summen") + "<br>" + Dictionary.gsTranslate(oClientInfo, "Differenz"), PublicEnums.wfEnumAligns.Right, ""); //9
-            goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarryINTERNAL, sCurrInternalName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.Right, ""); //14 Vortrag
-            goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumDebitINTERNAL, sCurrInternalName) + "<br>" + Main.Currencies.gsCurrFormat(oClientInfo, cSumDebitINTERNAL - cSumCreditINTERNAL + cSumBalanceCarryINTERNAL, sCurrInternalName), PublicEnums.wfEnumAligns.Right, ""); //15 //B237
-            goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumCreditINTERNAL, sCurrInternalName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.Right, ""); //16
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //44 Saldo
+            goFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summen") + "<br>" + Dictionary.gsTranslate(oClientInfo, "Differenz"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //9
+            goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarryINTERNAL, sCurrInternalName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //14 Vortrag
+            goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumDebitINTERNAL, sCurrInternalName) + "<br>" + Main.Currencies.gsCurrFormat(oClientInfo, cSumDebitINTERNAL - cSumCreditINTERNAL + cSumBalanceCarryINTERNAL, sCurrInternalName), PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //15 //B237
+            goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumCreditINTERNAL, sCurrInternalName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //16
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //44 Saldo
 
 
             if (bShowCurrency)
             {
-                goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
+                goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
                 if (bGroupInCurName)
                 {
-                    goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarry, sGroupInCurName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.Right, ""); //19 Vortrag
-                    goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumDebit, sGroupInCurName) + "<br>" + Main.Currencies.gsCurrFormat(oClientInfo, cSumDebit - cSumCredit + cSumBalanceCarry, sGroupInCurName), PublicEnums.wfEnumAligns.Right, ""); //20 //B237
-                    goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumCredit, sGroupInCurName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.Right, ""); //21
-                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //45 Saldo
-                    goFooter.gAddItem(sGroupInCurName, PublicEnums.wfEnumAligns.Right, ""); //Währung
+                    goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumBalanceCarry, sGroupInCurName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //19 Vortrag
+                    goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumDebit, sGroupInCurName) + "<br>" + Main.Currencies.gsCurrFormat(oClientInfo, cSumDebit - cSumCredit + cSumBalanceCarry, sGroupInCurName), PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //20 //B237
+                    goFooter.gAddItem(Main.Currencies.gsCurrFormat(oClientInfo, cSumCredit, sGroupInCurName) + "<br>&nbsp;", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //21
+                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //45 Saldo
+                    goFooter.gAddItem(sGroupInCurName, PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //Währung
                 }
                 else
                 {
-                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //19 Vortrag
-                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //20
-                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //21
-                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //45 Saldo
-                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //Währung
+                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //19 Vortrag
+                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //20
+                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //21
+                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //45 Saldo
+                    goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //Währung
                 }
             }
 
             if (bShowInternal)
             {
-                goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //St.Schl.
-                goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //St.Betrag
+                goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //St.Schl.
+                goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //St.Betrag
             }
 
             //Kostenstelle+Kostenträger+Betriebsstätte 
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //Betriebsstätte
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //Kostenstelle
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //Kostenträger
-            goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, ""); //Dokument-Flag
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //Betriebsstätte
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //Kostenstelle
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //Kostenträger
+            goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, ""); //Dokument-Flag
             for (int i = 1; i <= mlAttributeColumns ; i++)
             {
-                goFooter.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
+                goFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
 
             return goFooter;
@@ -682,7 +682,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sFields = "SettingValue";
             sClause = "Setting='OpenItemsGeneralCessionText' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr;
 
-            return DataMethods.gsGetDBValue(oClientInfo, sFields, sTables, sClause, "", DataEnums.wfEnumDataSources.ReportData);
+            return DataMethods.gsGetDBValue(oClientInfo, sFields, sTables, sClause, "", DataEnums.wfEnumDataSources.wfDataSourceClient);
         }
     }
 }

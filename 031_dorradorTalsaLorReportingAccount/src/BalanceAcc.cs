@@ -29,10 +29,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             oHeader.gAddItem("70", "Kontonr.");
             oHeader.gAddItem("*", "Bezeichnung");
-            oHeader.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("60", "Saldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+            oHeader.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("60", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
             oHeader.gAddItem("40", "Wkz");
 
             // The optional column groups are added in the same order as the body columns and
@@ -40,10 +40,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             bool bShowPreviousYear = XmlFunctions.gsGetXMLText(sParams, "chkShowPreviousYearValues").bIsNotNullOrEmpty();
             if (bShowPreviousYear)
             {
-                oHeader.gAddItem("70", "VJ Vortrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                oHeader.gAddItem("65", "VJ Soll", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                oHeader.gAddItem("70", "VJ Haben", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                oHeader.gAddItem("70", "VJ Saldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+                oHeader.gAddItem("70", "VJ Vortrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oHeader.gAddItem("65", "VJ Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oHeader.gAddItem("70", "VJ Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oHeader.gAddItem("70", "VJ Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
             }
 
             bool bCurrency = XmlFunctions.gsGetXMLText(sParams, "chkCurr").bIsNotNullOrEmpty();
@@ -51,18 +51,18 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             {
                 // The foreign group starts with a different style value (516) than the other
                 // numeric columns.
-                oHeader.gAddItem("60", "FVortrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 516);
-                oHeader.gAddItem("60", "FSoll", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                oHeader.gAddItem("60", "FHaben", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                oHeader.gAddItem("60", "FSaldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+                oHeader.gAddItem("60", "FVortrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 516);
+                oHeader.gAddItem("60", "FSoll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oHeader.gAddItem("60", "FHaben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oHeader.gAddItem("60", "FSaldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
                 oHeader.gAddItem("40", "FWkz");
 
                 if (bShowPreviousYear)
                 {
-                    oHeader.gAddItem("70", "VJ FVortrag", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                    oHeader.gAddItem("65", "VJ FSoll", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                    oHeader.gAddItem("70", "VJ FHaben", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-                    oHeader.gAddItem("70", "VJ FSaldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+                    oHeader.gAddItem("70", "VJ FVortrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                    oHeader.gAddItem("65", "VJ FSoll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                    oHeader.gAddItem("70", "VJ FHaben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                    oHeader.gAddItem("70", "VJ FSaldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
                 }
             }
 
@@ -78,7 +78,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             bool bCurrency = XmlFunctions.gsGetXMLText(sParams, "chkCurr").bIsNotNullOrEmpty();
             bool bShowPreviousYear = XmlFunctions.gsGetXMLText(sParams, "chkShowPreviousYearValues").bIsNotNullOrEmpty();
 
-            int lPageLen = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageReports);
+            int lPageLen = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             Recordset rs;
 
             if (bShowPreviousYear)
@@ -193,8 +193,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             clsRptFooter oFooter = new clsRptFooter();
 
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlignRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             string select = "SUM(BalanceCarryInternal),SUM(DebitAmountInternal),SUM(CreditAmountInternal),ISNULL(SUM(BalanceCarryInternal),0)+ISNULL(SUM(DebitAmountInternal),0)-ISNULL(SUM(CreditAmountInternal),0)";
             string from = "tdBookingJournalPos j LEFT JOIN tdImpersonalAccounts a on j.AccountType=1 AND j.AccountID=a.AccountID";
@@ -214,17 +214,17 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // aligned.
             if (rs.EOF)
             {
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[0].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[1].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[2].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[3].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[0].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[1].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[2].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[3].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
             // The footer cells follow header order: two leading cells, four sums, then the
@@ -240,17 +240,17 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
                 if (rs.EOF)
                 {
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
                 else
                 {
-                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[0].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[1].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[2].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[3].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfAlignRight);
+                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[0].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[1].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[2].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[3].cValue, sCurrInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
             }
 
@@ -259,17 +259,17 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // meaningless; empty cells only keep later columns aligned.
             if (bCurrency)
             {
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 if (bShowPreviousYear)
                 {
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
             }
 
@@ -278,7 +278,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageLen = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageReports);
+            int lPageLen = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             bool bShowPreviousYear = XmlFunctions.gsGetXMLText(sParams, "chkShowPreviousYearValues").bIsNotNullOrEmpty();
 

@@ -39,13 +39,13 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             tds.clsRptHeader returnValue = new tds.clsRptHeader();
 
             // Columnlist
-            returnValue.gAddItem("70", "Kundennr.", tds.PublicEnums.wfEnumAligns.wfAlignLeft);
-            returnValue.gAddItem("*", "Kurzbezeichnung", tds.PublicEnums.wfEnumAligns.wfAlignLeft);
-            returnValue.gAddItem("60", "Vortrag", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("60", "Soll", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("60", "Haben", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("60", "Saldo", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("40", "Wkz", tds.PublicEnums.wfEnumAligns.wfAlignLeft);
+            returnValue.gAddItem("70", "Kundennr.", tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            returnValue.gAddItem("*", "Kurzbezeichnung", tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            returnValue.gAddItem("60", "Vortrag", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("60", "Soll", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("60", "Haben", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("60", "Saldo", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("40", "Wkz", tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
             returnValue.gbTranslateDescriptions(oClientInfo);
 
@@ -80,7 +80,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sGroupBy = "c.CustomerNumber,a.Matchcode,j.AccountID";
             sGroupBy += msGetHavingClause(sParams);
 
-            lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSettingsReport);
+            lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             returnValue = wfSys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSQLAmountFields, sSQLTables, sSQLClause, sGroupBy, sOrderBy);
 
@@ -106,8 +106,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             sCurrUnit = wfSys.Main.Currencies.gsCurrUnitInternal(oClientInfo);
 
-            returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-            returnValue.gAddItem(wfSys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), tds.PublicEnums.wfEnumAligns.wfAlignRight);
+            returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            returnValue.gAddItem(wfSys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             sSQLAmountFields = "SUM(BalanceCarryInternal), SUM(DebitAmountInternal), SUM(CreditAmountInternal), ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)";
             sSQLTables = "tdBookingJournalPos j LEFT JOIN tdCustomers c on j.AccountType=2 AND j.AccountID=c.CustomerID LEFT JOIN tdAddresses a ON c.AddressID=a.AddressID";
@@ -117,20 +117,20 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (oRecordset.EOF)
             {
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[0].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[1].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[2].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[3].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[0].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[1].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[2].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[3].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
-            returnValue.gAddItem(sCurrUnit, tds.PublicEnums.wfEnumAligns.wfAlignLeft);
+            returnValue.gAddItem(sCurrUnit, tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
             return returnValue;
         }
@@ -147,7 +147,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (lRowCount > 0)
             {
-                int lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSettingsReport);
+                int lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lRowCount - 1) / lPageSize) + 1;
 
             }
@@ -281,13 +281,13 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             tds.clsRptHeader returnValue = new tds.clsRptHeader();
 
             // Columnlist
-            returnValue.gAddItem("70", "Lieferantennr.", tds.PublicEnums.wfEnumAligns.wfAlignLeft);
-            returnValue.gAddItem("*", "Kurzbezeichnung", tds.PublicEnums.wfEnumAligns.wfAlignLeft);
-            returnValue.gAddItem("60", "Vortrag", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("60", "Soll", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("60", "Haben", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("60", "Saldo", tds.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            returnValue.gAddItem("40", "Wkz", tds.PublicEnums.wfEnumAligns.wfAlignLeft);
+            returnValue.gAddItem("70", "Lieferantennr.", tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            returnValue.gAddItem("*", "Kurzbezeichnung", tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            returnValue.gAddItem("60", "Vortrag", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("60", "Soll", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("60", "Haben", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("60", "Saldo", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            returnValue.gAddItem("40", "Wkz", tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
             returnValue.gbTranslateDescriptions(oClientInfo);
 
@@ -322,7 +322,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sGroupBy = "c.SupplierNumber,a.Matchcode,j.AccountID";
             sGroupBy += BalanceCust.msGetHavingClause(sParams);
 
-            lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSettingsReport);
+            lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             returnValue = wfSys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSQLAmountFields, sSQLTables, sSQLClause, sGroupBy, sOrderBy);
 
@@ -348,8 +348,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             sCurrUnit = wfSys.Main.Currencies.gsCurrUnitInternal(oClientInfo);
 
-            returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-            returnValue.gAddItem(wfSys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), tds.PublicEnums.wfEnumAligns.wfAlignRight);
+            returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            returnValue.gAddItem(wfSys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             sSQLAmountFields = "SUM(BalanceCarryInternal), SUM(DebitAmountInternal), SUM(CreditAmountInternal), ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)";
             sSQLTables = "tdBookingJournalPos j LEFT JOIN tdSuppliers c on j.AccountType=3 AND j.AccountID=c.SupplierID LEFT JOIN tdAddresses a ON c.AddressID=a.AddressID";
@@ -359,20 +359,20 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (oRecordset.EOF)
             {
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfAlignRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem("", tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[0].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[1].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[2].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
-                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[3].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfAlignRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[0].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[1].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[2].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                returnValue.gAddItem(wfSys.Main.Currencies.gsCurrFormat(oClientInfo, oRecordset[3].cValue, sCurrUnit), tds.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
-            returnValue.gAddItem(sCurrUnit, tds.PublicEnums.wfEnumAligns.wfAlignLeft);
+            returnValue.gAddItem(sCurrUnit, tds.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
             return returnValue;
         }
@@ -389,7 +389,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (lRowCount > 0)
             {
-                int lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSettingsReport);
+                int lPageSize = wfSys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lRowCount - 1) / lPageSize) + 1;
 
             }

@@ -47,23 +47,23 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oRptHeader = new clsRptHeader();
-            oRptHeader.gAddItem("50", "Buch.Nr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
-            oRptHeader.gAddItem("70", "Buch.Datum", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("60", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("70", "Belegdatum", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("80", "Konto", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("150", "Konto Bezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
-            oRptHeader.gAddItem("80", "Gegenkonto", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("150", "Gegenkonto Bezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
-            oRptHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("60", "Schlüssel", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfAlignCenter, "", 0);
-            oRptHeader.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfAlignCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
-            oRptHeader.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfAlignCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
-            oRptHeader.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfAlignCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
-            oRptHeader.gAddItem("120", "Gebucht von", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
-            oRptHeader.gAddItem("120", "Verarbeitungsdatum", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512 + (int)PublicEnums.wfEnumHeaderOptions.wfHeaderSortByContext);
+            oRptHeader.gAddItem("50", "Buch.Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
+            oRptHeader.gAddItem("70", "Buch.Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("60", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("70", "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("80", "Konto", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("150", "Konto Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
+            oRptHeader.gAddItem("80", "Gegenkonto", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("150", "Gegenkonto Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
+            oRptHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("60", "Schlüssel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 0);
+            oRptHeader.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
+            oRptHeader.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
+            oRptHeader.gAddItem("60", "Vortrag", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
+            oRptHeader.gAddItem("120", "Gebucht von", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderIsEntityID);
+            oRptHeader.gAddItem("120", "Verarbeitungsdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512 + (int)PublicEnums.wfEnumHeaderOptions.wfHeaderSortByContext);
 
             mlAttributeColumns = oRptHeader.gcolGetItems().Count();
             ReportingTools.gAddAttributeColumns(oClientInfo, 8500, oRptHeader, true, "j.SessionPosID", ref sAttrFields, ref sAttrTable);
@@ -121,7 +121,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             sClause = msGetClause(oClientInfo, sParams);
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeOfReporting);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             rsBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, string.Empty, sOrderClause);
 
             int nActPosition = 0;
@@ -177,7 +177,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeOfReporting);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sTables = msTables(oClientInfo, sParams);
             string sClause = msGetClause(oClientInfo, sParams);
             int lCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause);

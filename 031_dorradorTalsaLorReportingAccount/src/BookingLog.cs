@@ -31,17 +31,17 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sUserName = XmlFunctions.gsGetXMLText(sParams, "txtUserName", "");
 
             oRptHeader = new clsRptHeader();
-            oRptHeader.gAddItem("130", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderSortByContext);
+            oRptHeader.gAddItem("130", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderSortByContext);
             if (sUserName.bIsNullOrEmpty())
-                oRptHeader.gAddItem("130", "Bearbeiter", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("210", "Sitzung", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfAlignCenter, "", 0);
-            oRptHeader.gAddItem("60", "Betrag", PublicEnums.wfEnumAligns.wfAlignCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
-            oRptHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfAlignCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
+                oRptHeader.gAddItem("130", "Bearbeiter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("210", "Sitzung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 0);
+            oRptHeader.gAddItem("60", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
+            oRptHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", (int)PublicEnums.wfEnumHeaderOptions.wfHeaderRightAlignContent);
             oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
             return oRptHeader;
         }
@@ -102,7 +102,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             sClause = msGetClause(oClientInfo, sParams);
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeOfReporting);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             rsBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, string.Empty, sOrderClause);
 
             int nActPosition = 0;
@@ -158,7 +158,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeOfReporting);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sTables = "tdBookingSessionPos p " +
                                " LEFT JOIN tdBookingSessionPosSplit ps ON p.PosID=ps.SessionPosID";
             string sClause = msGetClause(oClientInfo, sParams);

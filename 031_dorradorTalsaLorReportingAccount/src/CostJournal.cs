@@ -82,28 +82,28 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             oResultHeaders.gAddItem("60", "Belegnr.");
             // The value 512 is used on the booking number and on the cost entity columns, which
             // the body fills with linked entity IDs.
-            oResultHeaders.gAddItem("90", "Buchungsnr.", PublicEnums.wfEnumAligns.Left, "", 512);
+            oResultHeaders.gAddItem("90", "Buchungsnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             oResultHeaders.gAddItem("70", "Belegdatum");
             oResultHeaders.gAddItem("*", "Buchungstext");
             oResultHeaders.gAddItem("80", "Konto");
             oResultHeaders.gAddItem("200", "Bezeichnung");
-            oResultHeaders.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.Right, "", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
-            oResultHeaders.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.Right, "", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
-            oResultHeaders.gAddItem("60", "Differenz", PublicEnums.wfEnumAligns.Right, "", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);         
+            oResultHeaders.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
+            oResultHeaders.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
+            oResultHeaders.gAddItem("60", "Differenz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);         
             if (bShowCurr)
             {
-                oResultHeaders.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.Right);
-                oResultHeaders.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.Right, "Soll2", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
-                oResultHeaders.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.Right, "Haben2", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
-                oResultHeaders.gAddItem("60", "Differenz", PublicEnums.wfEnumAligns.Right, "Differenz2", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
+                oResultHeaders.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oResultHeaders.gAddItem("60", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "Soll2", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
+                oResultHeaders.gAddItem("60", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "Haben2", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
+                oResultHeaders.gAddItem("60", "Differenz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "Differenz2", (int)PublicEnums.wfEnumItemHeaderProperies.Numeric2);
 
                 // The session name gets a "Curr" suffix so the currency variant of the report
                 // stores its settings apart from the plain one.
                 sRptName = sRptName + "Curr";
             }
-            oResultHeaders.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.Left, "", 512);
-            oResultHeaders.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.Left, "", 512);
-            oResultHeaders.gAddItem("100", "Projekt", PublicEnums.wfEnumAligns.Left, "", 512);
+            oResultHeaders.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oResultHeaders.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oResultHeaders.gAddItem("100", "Projekt", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             oResultHeaders.gbTranslateDescriptions(oClientInfo);
             
             oClientInfo.oSessionCache.gbSetValue("Reporting", "Settings", "Name", sRptName);
@@ -139,9 +139,9 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // across pages.
             string sOrderBy = "jc.BookingDate, jc.PosID";
             string sClause = msGetClause(oClientInfo, sParams);
-            int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+            int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
-            return dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sFrom, sClause, string.Empty, sOrderBy, Sys.Data.PublicEnums.wfEnumDataSources.ActDatabase);
+            return dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sFrom, sClause, string.Empty, sOrderBy, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public clsRptFooter goGetRptFooter(ClientInfo oClientInfo, string sParams, ref string sRepeatParam)
@@ -162,7 +162,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // the clause must therefore reference only jc columns or these queries will fail.
             string sFrom = "tdBookingJournalCostAcc jc ";
             string sClause =  msGetClause(oClientInfo, sParams);
-            Recordset oSumRecordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sCols, sFrom, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.ActDatabase);
+            Recordset oSumRecordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sCols, sFrom, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The SUM query always returns one row, but the sums can be DB null when nothing
             // matches, so the values read here depend on how cValue handles null.
@@ -180,7 +180,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                     // currency, so the currency units are grouped; exactly one group means a
                     // single currency and its totals are shown, otherwise the currency columns
                     // stay blank.
-                    oSumRecordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "jc.CurrUnit", sFrom, sClause, "jc.CurrUnit", "", Sys.Data.PublicEnums.wfEnumDataSources.ActDatabase);
+                    oSumRecordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "jc.CurrUnit", sFrom, sClause, "jc.CurrUnit", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (oSumRecordset.RecordCount == 1) { sCurrUnit = oSumRecordset[0].sValue; bShowCurr = true; }
                     else sCurrUnit = "";
                 }
@@ -199,43 +199,43 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                 // goGetRptHeader: six blanks, the "Summe" label under Bezeichnung, then debit,
                 // credit and difference, the four optional currency cells, and the three cost
                 // entity columns.
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cDebitAmountInternal, sCurrencyCode, -1), PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cCreditAmountInternal, sCurrencyCode, -1), PublicEnums.wfEnumAligns.Right, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cDebitAmountInternal, sCurrencyCode, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cCreditAmountInternal, sCurrencyCode, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
                 // The difference is debit minus credit, so debit 150.00 and credit 40.00 show
                 // 110.00.
-                oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,(cDebitAmountInternal - cCreditAmountInternal), sCurrencyCode, -1), PublicEnums.wfEnumAligns.Right, "");
+                oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,(cDebitAmountInternal - cCreditAmountInternal), sCurrencyCode, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
                
                 if (lDummy)
                 {
                     if (bShowCurr)
                     {
-                        oResultFooters.gAddItem(sCurrUnit, PublicEnums.wfEnumAligns.Right, "");
-                        oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cDebitAmount, sCurrUnit, -1), PublicEnums.wfEnumAligns.Right, "");
-                        oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cCreditAmount, sCurrUnit, -1), PublicEnums.wfEnumAligns.Right, "");
-                        oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,(cDebitAmount - cCreditAmount), sCurrUnit, -1), PublicEnums.wfEnumAligns.Right, "");
+                        oResultFooters.gAddItem(sCurrUnit, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                        oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cDebitAmount, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                        oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,cCreditAmount, sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                        oResultFooters.gAddItem(dorrador.Sys.Main.Currencies.gsCurrFormat(oClientInfo,(cDebitAmount - cCreditAmount), sCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
                     }
                     else
                     {
                         // Blank cells keep the column count equal to the header, which always adds
                         // the four currency columns when chkCurr is set, even if no single
                         // currency could be found.
-                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
+                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                        oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
                     }
                 }
 
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
-                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oResultFooters.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
                 sRepeatParam = "1";
                 return oResultFooters;
@@ -248,10 +248,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+            int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sFrom = "tdBookingJournalCostAcc jc ";
             string sClause = msGetClause(oClientInfo, sParams);
-            int lCount = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, sFrom, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.ActDatabase);
+            int lCount = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, sFrom, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Ceiling division without floating point: with 101 rows and a page size of 50, (101 -
             // 1) / 50 + 1 gives 3 pages; with 100 rows it gives 2.
             if (lCount > 0) return (lCount - 1) / lPageSize + 1;

@@ -27,11 +27,11 @@ namespace dorrador.TalsaLor.Reporting.Accounting
     public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
     {
       clsRptHeader oHeader = new clsRptHeader();
-      oHeader.gAddItem("120", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft, "", 32);
-      oHeader.gAddItem("120", "Bearbeiter", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-      oHeader.gAddItem("90", "Typ", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeader.gAddItem("90", "Code", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeader.gAddItem("*", "Meldung", PublicEnums.wfEnumAligns.wfAlignLeft);
+      oHeader.gAddItem("120", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 32);
+      oHeader.gAddItem("120", "Bearbeiter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+      oHeader.gAddItem("90", "Typ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeader.gAddItem("90", "Code", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeader.gAddItem("*", "Meldung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
       oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
       return oHeader;
     }
@@ -43,7 +43,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
     public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
     {
       StringBuilder sbSelect = new StringBuilder("t.Date,u.UserName,Description,StatusCode,Message,Type");
-      int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.ShowListReport);
+      int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
       Recordset oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sbSelect.ToString(), msGetTables(), msGetClause(oClientInfo, sParams), null, "t.Date DESC");
       if (!oRs.EOF)
       {
@@ -104,7 +104,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
       int lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(oClientInfo, sParams));
       if (lCount > 0)
       {
-        int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.ShowListReport);
+        int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
         // Ceiling division of the row count by the page size. Example: 101 rows with page size 50
         // gives (100 / 50) + 1 = 3 pages; 100 rows gives 2.
         return ((lCount - 1) / lPageSize) + 1;

@@ -29,15 +29,15 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             var oHeader = new clsRptHeader();
 
-            oHeader.gAddItem("120", "Bearbeiter", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Financial);
-            oHeader.gAddItem("100", "Typ", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("80", "Belegnummer", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("120", "Belegart", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Financial);
-            oHeader.gAddItem("90", "Belegdatum", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("80", "Status", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("90", "Transfer", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("100", "Dateigröße", wfEnumAligns.RightAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("*", "Meldung", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("120", "Bearbeiter", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Financial);
+            oHeader.gAddItem("100", "Typ", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("80", "Belegnummer", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("120", "Belegart", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Financial);
+            oHeader.gAddItem("90", "Belegdatum", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("80", "Status", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("90", "Transfer", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("100", "Dateigröße", wfEnumAligns.wfEnumAlignsRight, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("*", "Meldung", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
             return oHeader;
@@ -75,9 +75,9 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sbSelect.Append(",CASE t.OrderType WHEN 0 THEN 'SalesOrders' WHEN 1 THEN 'PurchaseOrders' ELSE 'BookingSessionPos' ");
             sbSelect.Append("END AS hiddenEntity");
 
-            int glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+            int glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             var rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, glPageSize, sbSelect.ToString(), msGetTables(), msGetClause(sParams),
-                null, "t.TransferDate DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataBaseLocalHost);
+                null, "t.TransferDate DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!rs.EOF)
             {
@@ -114,11 +114,11 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             int lPageCount;
             int glTotalCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(sParams),
-                                 "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataBaseLocalHost);
+                                 "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (glTotalCount > 0)
             {
-                int glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+                int glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 lPageCount = (glTotalCount - 1) / glPageSize + 1;
             }
             else

@@ -32,12 +32,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             int BatchID;
             string sInfo = "";
-            if (nInfoString == wfEnumRptInfoStrings.GroupValue)
+            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // The group value is parsed as an integer before being put into the SQL text, so a
                 // non-numeric value looks up batch 0.
                 BatchID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""));
-                var rsBatch = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDatevTransferBatches", "BatchID=" + BatchID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataBaseLocalHost);
+                var rsBatch = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDatevTransferBatches", "BatchID=" + BatchID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (rsBatch.EOF) return "";
                 sInfo = rsBatch["CreationDate"].dtValue.ToShortDateString() + " - " + User.gsGetUsersDesc(oClientInfo, rsBatch["UserName"].sValue);
             }
@@ -48,15 +48,15 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             var oHeader = new clsRptHeader();
 
-            oHeader.gAddItem("70", "Datum", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("60", "Belegnr.", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("70", "Belegdatum", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("*", "Buchungstext", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("60", "Soll", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("60", "Haben", wfEnumAligns.LeftAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("30", "Wkz", wfEnumAligns.RightAlign, "", wfEnumRptItemAttributes.Default);
-            oHeader.gAddItem("60", "Betrag", wfEnumAligns.RightAlign, "", wfEnumRptItemAttributes.AllPages);
-            oHeader.gAddItem("80", "Int. Betrag", wfEnumAligns.RightAlign, "", wfEnumRptItemAttributes.AllPages + wfEnumRptItemAttributes.Financial);
+            oHeader.gAddItem("70", "Datum", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("60", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("70", "Belegdatum", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("*", "Buchungstext", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("60", "Soll", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("60", "Haben", wfEnumAligns.wfEnumAlignsLeft, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("30", "Wkz", wfEnumAligns.wfEnumAlignsRight, "", wfEnumRptItemAttributes.Default);
+            oHeader.gAddItem("60", "Betrag", wfEnumAligns.wfEnumAlignsRight, "", wfEnumRptItemAttributes.AllPages);
+            oHeader.gAddItem("80", "Int. Betrag", wfEnumAligns.wfEnumAlignsRight, "", wfEnumRptItemAttributes.AllPages + wfEnumRptItemAttributes.Financial);
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
             return oHeader;
@@ -103,8 +103,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sOrdrBy = "dt.BatchID, p.BookingDate, p.PosID";
 
             sWhere = msGetClause(oClientInfo, sParams);
-            glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
-            rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, glPageSize, sFields, sTABs, sWhere, string.Empty, sOrdrBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataBaseLocalHost);
+            glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+            rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, glPageSize, sFields, sTABs, sWhere, string.Empty, sOrdrBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return rs;
         }
@@ -120,12 +120,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             int glPageSize, glTotalCount;
             string sTABs, sWhere;
 
-            glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+            glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             // Only the inner join is counted here. The LEFT joins in the body add no rows, because
             // each one matches on a key, so the counts agree if those keys are unique.
             sTABs = "tdBookingSessionPos p INNER JOIN tdDatevTransferBatches dt ON dt.BatchID=p.DatevBatchID ";
             sWhere = msGetClause(oClientInfo, sParams);
-            glTotalCount = DataMethods.glGetDBCount(oClientInfo, sTABs, sWhere, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataBaseLocalHost);
+            glTotalCount = DataMethods.glGetDBCount(oClientInfo, sTABs, sWhere, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (glTotalCount > 0)
                 lPageCount = (glTotalCount - 1) / glPageSize + 1;
             else

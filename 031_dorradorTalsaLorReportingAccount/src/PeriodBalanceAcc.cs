@@ -29,31 +29,31 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             bool bCurr;
             wfIRptInterface.clsRptHeader oRptHeader = new wfIRptInterface.clsRptHeader();
-            oRptHeader.gAddItem("70", "Kontonr.", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignLeft);
-            oRptHeader.gAddItem("*", "Bezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignLeft);
-            oRptHeader.gAddItem("80", "Vortrag", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-            oRptHeader.gAddItem("80", "Soll Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-            oRptHeader.gAddItem("90", "Haben Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-            oRptHeader.gAddItem("110", "Bewegung Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 528);
-            oRptHeader.gAddItem("90", "Saldo Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 528);
-            oRptHeader.gAddItem("80", "Soll Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-            oRptHeader.gAddItem("80", "Haben Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-            oRptHeader.gAddItem("90", "Bewegung Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 528);
-            oRptHeader.gAddItem("80", "Saldo", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-            oRptHeader.gAddItem("40", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignLeft);
+            oRptHeader.gAddItem("70", "Kontonr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("*", "Bezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("80", "Vortrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("80", "Soll Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("90", "Haben Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("110", "Bewegung Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 528);
+            oRptHeader.gAddItem("90", "Saldo Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 528);
+            oRptHeader.gAddItem("80", "Soll Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("80", "Haben Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("90", "Bewegung Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 528);
+            oRptHeader.gAddItem("80", "Saldo", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("40", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             bCurr = Sys.Data.Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkCurr", ""));
             if (bCurr)
             {
-                oRptHeader.gAddItem("80", "F.Vortrag", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 516);
-                oRptHeader.gAddItem("80", "F.Soll Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-                oRptHeader.gAddItem("90", "F.Haben Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-                oRptHeader.gAddItem("90", "F.Bewegung Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 528);
-                oRptHeader.gAddItem("90", "F.Saldo Periode", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 528);
-                oRptHeader.gAddItem("80", "F.Soll Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-                oRptHeader.gAddItem("80", "F.Haben Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-                oRptHeader.gAddItem("90", "F.Bewegung Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 528);
-                oRptHeader.gAddItem("80", "F.Saldo", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight, "", 4);
-                oRptHeader.gAddItem("40", "F.Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignLeft);
+                oRptHeader.gAddItem("80", "F.Vortrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 516);
+                oRptHeader.gAddItem("80", "F.Soll Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oRptHeader.gAddItem("90", "F.Haben Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oRptHeader.gAddItem("90", "F.Bewegung Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 528);
+                oRptHeader.gAddItem("90", "F.Saldo Periode", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 528);
+                oRptHeader.gAddItem("80", "F.Soll Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oRptHeader.gAddItem("80", "F.Haben Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oRptHeader.gAddItem("90", "F.Bewegung Jahr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 528);
+                oRptHeader.gAddItem("80", "F.Saldo", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+                oRptHeader.gAddItem("40", "F.Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             }
             //Attribute-Spalten
             mlAttributeColumns = oRptHeader.gcolGetItems().Count();
@@ -119,7 +119,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             gstrTable += sAttrTable;
             gstrOrderBy = "a.AccountNumber";
             gstrClause = msGetClause(oClientInfo, sParams, false);
-            lPgSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfLongReportPageSize);
+            lPgSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             oRecRptBody = Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPgSize, sbFields.ToString(), gstrTable, gstrClause, gstrFields, gstrOrderBy);
             return oRecRptBody;
         }
@@ -137,8 +137,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sCurr = Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo);
             bCurr = Sys.Data.Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkCurr", ""));
             gstrClauseSum = msGetClause(oClientInfo, sParams, true);
-            oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-            oRptFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+            oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             gstrFields = "SUM(BalanceCarryInternal),0,0,0,0, SUM(DebitAmountInternal), SUM(CreditAmountInternal), ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0),ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)";
             gstrTable = "tdBookingJournalPos j LEFT JOIN tdImpersonalAccounts a on j.AccountType=1 AND j.AccountID=a.AccountID";
             gstrTable += " LEFT JOIN tdImpersonalAccountTypes t ON a.AccountType=t.TypeID";
@@ -147,15 +147,15 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             oRec = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, gstrFields, gstrTable, gstrClause);
             if (oRec.EOF)
             {
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
@@ -163,32 +163,32 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                 oRec[2].Value = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "SUM(CreditAmountInternal)", gstrTable, gstrClauseSum, 0);
                 oRec[3].Value = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)", gstrTable, gstrClauseSum, 0);
                 oRec[4].Value = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)", gstrTable, gstrClauseSum, 0);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[0].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[1].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[2].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[3].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[4].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[5].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[6].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[7].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[8].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[0].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[1].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[2].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[3].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[4].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[5].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[6].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[7].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[8].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
-            oRptFooter.gAddItem(sCurr, wfIRptInterface.PublicEnums.wfEnumAligns.enAlignLeft);
+            oRptFooter.gAddItem(sCurr, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             if (bCurr)
             {
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             for (int i = 1; i <= mlAttributeColumns; i++)
-                oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 
             return oRptFooter;
@@ -201,7 +201,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string gstrFields;
             string gstrTable;
 
-            lPgSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfLongReportPageSize);
+            lPgSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             gstrClause = msGetClause(oClientInfo, sParams, false);
             bCurr = Sys.Data.Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkCurr", ""));
             if (bCurr)
@@ -233,8 +233,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             sCurr = Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo);
             gstrClauseSum = msGetClause(oClientInfo, sParams, true);
-            oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-            oRptFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe Klasse") + " " + Sys.Tools.DataTypeFunctions.gsCStr(vntGroupValue), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+            oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe Klasse") + " " + Sys.Tools.DataTypeFunctions.gsCStr(vntGroupValue), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             gstrFields = "SUM(BalanceCarryInternal),0,0,0,0, SUM(DebitAmountInternal), SUM(CreditAmountInternal), ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0),ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)";
             gstrTable = "tdBookingJournalPos j LEFT JOIN tdImpersonalAccounts a on j.AccountType=1 AND j.AccountID=a.AccountID";
             gstrTable += " LEFT JOIN tdImpersonalAccountTypes t ON a.AccountType=t.TypeID";
@@ -246,15 +246,15 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             oRec = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, gstrFields, gstrTable, gstrClause);
             if (oRec.EOF)
             {
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
@@ -262,33 +262,33 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                 oRec[2].Value = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "SUM(CreditAmountInternal)", gstrTable, gstrClauseSum, 0);
                 oRec[3].Value = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)", gstrTable, gstrClauseSum, 0);
                 oRec[4].Value = Sys.Data.DataMethods.gcGetDBValue(oClientInfo, "ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)", gstrTable, gstrClauseSum, 0);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[0].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[1].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[2].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[3].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[4].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[5].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[6].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[7].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[8].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[0].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[1].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[2].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[3].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[4].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[5].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[6].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[7].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oRec[8].cValue, sCurr), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
-            oRptFooter.gAddItem(sCurr, wfIRptInterface.PublicEnums.wfEnumAligns.enAlignLeft);
+            oRptFooter.gAddItem(sCurr, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             bool bCurr = Sys.Data.Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkCurr", ""));
             if (bCurr)
             {
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
-                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             for (int i = 1; i <= mlAttributeColumns; i++)
-                oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.enAlignRight);
+                oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return oRptFooter;
         }

@@ -33,15 +33,15 @@ namespace dorrador.TalsaLor.Reporting.Accounting
   {
    clsRptHeader goGetRptHeader=null;
    goGetRptHeader=new clsRptHeader();
-   goGetRptHeader.gAddItem("70","Kundennr.",PublicEnums.wfEnumAligns.wfAlignLeft);
-   goGetRptHeader.gAddItem("*","Matchcode",PublicEnums.wfEnumAligns.wfAlignLeft);
-   goGetRptHeader.gAddItem("80","Vortrag",PublicEnums.wfEnumAligns.wfAlignRight,"",4);
-   goGetRptHeader.gAddItem("80","Soll Periode",PublicEnums.wfEnumAligns.wfAlignRight,"",4);
-   goGetRptHeader.gAddItem("90","Haben Periode",PublicEnums.wfEnumAligns.wfAlignRight,"",4);
-   goGetRptHeader.gAddItem("80","Soll Jahr",PublicEnums.wfEnumAligns.wfAlignRight,"",4);
-   goGetRptHeader.gAddItem("80","Haben Jahr",PublicEnums.wfEnumAligns.wfAlignRight,"",4);
-   goGetRptHeader.gAddItem("80","Saldo",PublicEnums.wfEnumAligns.wfAlignRight,"",4);
-   goGetRptHeader.gAddItem("40","Wkz",PublicEnums.wfEnumAligns.wfAlignLeft);
+   goGetRptHeader.gAddItem("70","Kundennr.",PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+   goGetRptHeader.gAddItem("*","Matchcode",PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+   goGetRptHeader.gAddItem("80","Vortrag",PublicEnums.wfEnumAligns.wfEnumAlignsRight,"",4);
+   goGetRptHeader.gAddItem("80","Soll Periode",PublicEnums.wfEnumAligns.wfEnumAlignsRight,"",4);
+   goGetRptHeader.gAddItem("90","Haben Periode",PublicEnums.wfEnumAligns.wfEnumAlignsRight,"",4);
+   goGetRptHeader.gAddItem("80","Soll Jahr",PublicEnums.wfEnumAligns.wfEnumAlignsRight,"",4);
+   goGetRptHeader.gAddItem("80","Haben Jahr",PublicEnums.wfEnumAligns.wfEnumAlignsRight,"",4);
+   goGetRptHeader.gAddItem("80","Saldo",PublicEnums.wfEnumAligns.wfEnumAlignsRight,"",4);
+   goGetRptHeader.gAddItem("40","Wkz",PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
    goGetRptHeader.gbTranslateDescriptions(oClientInfo,"","*");
    return goGetRptHeader;
   }	
@@ -94,7 +94,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
    sGroup += BalanceCust.msGetHavingClause(sParams);
 
    lPageSize=Settings.glGetPageSize(oClientInfo,Sys.Main.PublicEnums.wfEnumPageSize.
-					 wfPageSizeReport);
+					 wfPageSizeReporting);
    grsGetRptBody=DataMethods.grsGetDBRecordsetPage(oClientInfo,lPage,lPageSize,
      					  sColumns,sTables, sClause,sGroup,sOrder);
 
@@ -122,8 +122,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
    sClause2= msGetClause(oClientInfo,sParams,true);
 
    // These two items sit under the customer number and matchcode columns.
-   goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
-   goGetRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo,"Summe"),PublicEnums.wfEnumAligns.wfAlignRight);
+   goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+   goGetRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo,"Summe"),PublicEnums.wfEnumAligns.wfEnumAlignsRight);
    // The two zeros reserve columns 1 and 2 for the period totals, which are filled in below so the
    // indices line up with the body columns.
    sColumns="SUM(BalanceCarryInternal),0,0, SUM(DebitAmountInternal), SUM(CreditAmountInternal), "+
@@ -141,12 +141,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
    // With no row, six blanks still keep the footer aligned with the amount columns before the
    // currency item.
    if (rs.EOF){
-	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
-	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
-	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
-	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
-	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
-	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfAlignRight);
+	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+	goGetRptFooter.gAddItem("",PublicEnums.wfEnumAligns.wfEnumAlignsRight);
   }else {
      rs[1].Value=DataMethods.gcGetDBValue(oClientInfo,
 					      "SUM(DebitAmountInternal)",sTables,
@@ -159,30 +159,30 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
 	 goGetRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo,
 					rs[0].cValue,sCurrInternal,-1),
-					PublicEnums.wfEnumAligns.wfAlignRight);
+					PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 	 
 	 goGetRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo,
 					rs[1].cValue,sCurrInternal,-1),
-					PublicEnums.wfEnumAligns.wfAlignRight);
+					PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 	 goGetRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo,
 					rs[2].cValue,sCurrInternal,-1),
-					PublicEnums.wfEnumAligns.wfAlignRight);
+					PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 	 goGetRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo,
 					rs[3].cValue,sCurrInternal,-1),
-					PublicEnums.wfEnumAligns.wfAlignRight);
+					PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 	 goGetRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo,
 					rs[4].cValue,sCurrInternal,-1),
-					PublicEnums.wfEnumAligns.wfAlignRight);
+					PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 	 goGetRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo,
 					rs[5].cValue,sCurrInternal,-1),
-					PublicEnums.wfEnumAligns.wfAlignRight);
+					PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 				  
   }
-  goGetRptFooter.gAddItem(sCurrInternal,PublicEnums.wfEnumAligns.wfAlignLeft);
+  goGetRptFooter.gAddItem(sCurrInternal,PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
   
    return goGetRptFooter;
   }	
@@ -215,7 +215,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
      lRecordCount=DataMethods.glGetDBCount(oClientInfo,sTables,"","AccountID");
      if (lRecordCount>0){
 	 lPageSize=Settings.glGetPageSize(oClientInfo,Sys.Main.PublicEnums.
-					   wfEnumPageSize.wfPageSizeReport);
+					   wfEnumPageSize.wfPageSizeReporting);
 
 	// Ceiling division, e.g. 45 rows at 20 per page gives 44 / 20 + 1 = 3. With no rows the page
 	// size is never read and the count stays 0.

@@ -1,10 +1,10 @@
 using System;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
-using dorrador.Sys.Main.PublicEnums;
+using static dorrador.Sys.Main.PublicEnums;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
@@ -34,15 +34,15 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 		{
 			clsRptHeader oHeader = new clsRptHeader();
 
-			oHeader.gAddItem("70", "Lieferantennr.", wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("*", "Matchcode", wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("80", "Vortrag", wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("80", "Soll Periode", wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("90", "Haben Periode", wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("80", "Soll Jahr", wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("80", "Haben Jahr", wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("80", "Saldo", wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("40", "Wkz", wfEnumAligns.wfAlignLeft);
+			oHeader.gAddItem("70", "Lieferantennr.", wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("*", "Matchcode", wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("80", "Vortrag", wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("80", "Soll Periode", wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("90", "Haben Periode", wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("80", "Soll Jahr", wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("80", "Haben Jahr", wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("80", "Saldo", wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("40", "Wkz", wfEnumAligns.wfEnumAlignsLeft);
 
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -73,7 +73,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sHaving = "c.SupplierNumber,a.Matchcode,j.AccountID";
             sHaving += BalanceCust.msGetHavingClause(sParams);
 
-            nPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSize_List);
+            nPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
             cRecordset = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, nPageSize, sFields, sTables, sClause, sHaving, sOrder);
 
             return cRecordset;
@@ -88,8 +88,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sInternalCurrency = Currencies.gsCurrUnitInternal(oClientInfo);
 			string sClause3 = msGetClause(oClientInfo, sParams, true);
 
-			oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfEnumAlignsRight);
 
             sFields = "SUM(BalanceCarryInternal),0,0, SUM(DebitAmountInternal), SUM(CreditAmountInternal), ISNULL(SUM(BalanceCarryInternal),0) + ISNULL(SUM(DebitAmountInternal),0) - ISNULL(SUM(CreditAmountInternal),0)";
             sTables = "tdBookingJournalPos j LEFT JOIN tdSuppliers c on j.AccountType=3 AND j.AccountID=c.SupplierID " +
@@ -99,25 +99,25 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             cRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause);
             if (cRecordset.EOF)
             {
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
                 cRecordset[1].Value = DataMethods.gcGetDBValue(oClientInfo, "SUM(DebitAmountInternal)", sTables, sClause3);
                 cRecordset[2].Value = DataMethods.gcGetDBValue(oClientInfo, "SUM(CreditAmountInternal)", sTables, sClause3);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[0].cValue, sInternalCurrency), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[1].cValue, sInternalCurrency), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[2].cValue, sInternalCurrency), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[3].cValue, sInternalCurrency), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[4].cValue, sInternalCurrency), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[5].cValue, sInternalCurrency), wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[0].cValue, sInternalCurrency), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[1].cValue, sInternalCurrency), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[2].cValue, sInternalCurrency), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[3].cValue, sInternalCurrency), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[4].cValue, sInternalCurrency), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, cRecordset[5].cValue, sInternalCurrency), wfEnumAligns.wfEnumAlignsRight);
             }
-            oFooter.gAddItem(sInternalCurrency, wfEnumAligns.wfAlignLeft);
+            oFooter.gAddItem(sInternalCurrency, wfEnumAligns.wfEnumAlignsLeft);
             
 			return oFooter;            
 		}
@@ -134,7 +134,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             lCounter = DataMethods.glGetDBCount(oClientInfo, sTables, string.Empty, "AccountID");
             if (lCounter > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSize_List);
+                lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
                 return (lCounter - 1) / lPageSize + 1;
             }
             else
@@ -168,7 +168,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                     sClauseSupReportGroup = "SupplierGroup=" + DataTools.gsStr2Sql(sWhere);
                 else
                 {
-                    string sSp = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + DataTools.gsStr2Sql(sWhere), "", wfEnumDataSources.wfDataSourceOLTP);
+                    string sSp = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + DataTools.gsStr2Sql(sWhere), "", wfEnumDataSources.wfDataSourceClient);
                     if (Sys.Data.Extensions.bIsNotNullOrEmpty(sSp))
                         sClauseSupReportGroup = "SupplierGroup IN (SELECT SupplierGroupName FROM tdSupplierGroups WHERE SupplierGroupTree LIKE " + Sys.Data.Extensions.gs2Sql(sSp + "%") + ")";
                     else

@@ -7,6 +7,7 @@ using dorrador.Sys.Xml;
 
 using System;
 using System.Text;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.Accounting
 {
@@ -30,12 +31,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 		public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
 		{
 			clsRptHeader oRptHeader = new clsRptHeader();
-			oRptHeader.gAddItem("70", "Lieferantennr.", PublicEnums.wfEnumAligns.wfLeft, "", 0);
-			oRptHeader.gAddItem("*", "Matchcode", PublicEnums.wfEnumAligns.wfLeft, "", 0);
-			oRptHeader.gAddItem("140", "Haben-Saldo", PublicEnums.wfEnumAligns.wfRight, "", 4);
-			oRptHeader.gAddItem("80", "Rest OP", PublicEnums.wfEnumAligns.wfRight, "", 4);
-			oRptHeader.gAddItem("80", "Abweichung", PublicEnums.wfEnumAligns.wfRight, "", 4);
-			oRptHeader.gAddItem("40", "Wkz", PublicEnums.wfEnumAligns.wfLeft, "", 0);
+			oRptHeader.gAddItem("70", "Lieferantennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("*", "Matchcode", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oRptHeader.gAddItem("140", "Haben-Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("80", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("80", "Abweichung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("40", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			
 			oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 		
@@ -58,8 +59,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			int lDisplay= DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboDisplay", ""));
 			string sGroup = msGetGroup() + msGetHavingClause(oClientInfo, lDisplay);
 						
-			int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.Portrait);
-			Recordset rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sbFields.ToString(), sTables, sClauseSql, sGroup, sOrderby, PublicEnums.wfEnumDataSources.Standard);	
+			int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			Recordset rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sbFields.ToString(), sTables, sClauseSql, sGroup, sOrderby, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);	
 
 			while(!rs.EOF)
 			{
@@ -76,8 +77,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			clsRptFooter oRptFooter = new clsRptFooter();
 			string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, -1);
 
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight, "");
-			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			int lDisplay = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboDisplay", ""));
 			
 			StringBuilder sbSql = new StringBuilder();
@@ -103,10 +104,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			FastRecordset frs = DataMethods.gfrsGetFastRecordsetDirect(oClientInfo, sbSql.ToString());
 			decimal decSum1 = frs[0].cValue;
 			decimal decSum2 = frs[1].cValue;
-			oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSum2, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfRight, "");
-			oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSum1, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfRight, "");
-			oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSum2 - decSum1, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfRight, "");
-			oRptFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfLeft, "");
+			oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSum2, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSum1, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSum2 - decSum1, sCurrUnitInternal, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
 			return oRptFooter;
 		}
 			
@@ -131,7 +132,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			int lRetValue = DataMethods.glGetDBValue(oClientInfo, "count(1)", sbSql.ToString());
 			if (lRetValue > 0)
 			{
-				int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.Portrait);
+				int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return ((lRetValue - 1) / lPageSize) + 1;
 			}
 			else

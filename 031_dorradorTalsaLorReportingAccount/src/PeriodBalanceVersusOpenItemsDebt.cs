@@ -44,9 +44,9 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			clsRptHeader oHeader = new clsRptHeader();
 			oHeader.gAddItem("70", "Kundennr.");
 			oHeader.gAddItem("*", "Matchcode");
-			oHeader.gAddItem("80", "Saldo", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)wfEnumDataTypes.wfNumber);
-			oHeader.gAddItem("80", "Rest OP", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)wfEnumDataTypes.wfNumber);
-			oHeader.gAddItem("80", "Abweichung", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Abweichung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
 			oHeader.gAddItem("40", "Wkz");
 
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			int lDisplay = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboDisplay",""));
 			string sGroup = msGetGroup() + msGetHavingClause(oClientInfo, lDisplay);
 
-			int lPageSize = Settings.glGetPageSize(oClientInfo,MainEnums.wfEnumPageSize.wfEnumPageStandard);
+			int lPageSize = Settings.glGetPageSize(oClientInfo,MainEnums.wfEnumPageSize.wfPageSizeReporting);
 			Recordset rsReport = DataMethods.grsGetDBRecordsetPage(
 				oClientInfo,
 				lPage, 
@@ -81,7 +81,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				sClause, 
 				sGroup,
 				sOrder,
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Rück-Rundung wegen Word-Serien-Brief
 			while (!rsReport.EOF)
@@ -102,8 +102,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo, -1);
 
 			// Footer1
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			// Footer2
 			int lDisplay = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboDisplay","")); // Anzeige: Differenzen,Übereinstimmungen
@@ -134,9 +134,9 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			decimal decRestOP   = rsSummary[0].cValue;
 			decimal decSaldo    = rsSummary[1].cValue;
 
-			oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSaldo, sCurrUnitInternal, -1),PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decRestOP, sCurrUnitInternal, -1),PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSaldo - decRestOP, sCurrUnitInternal, -1),PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSaldo, sCurrUnitInternal, -1),PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decRestOP, sCurrUnitInternal, -1),PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, decSaldo - decRestOP, sCurrUnitInternal, -1),PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			oFooter.gAddItem(sCurrUnitInternal);
 			return oFooter;
 		}
@@ -165,11 +165,11 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				sbRecordset.ToString(),
 				"",
 				0,
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (lRecordCount > 0)
 			{
-				int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfEnumPageStandard);
+				int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
 				return ((lRecordCount - 1) / lPageSize) + 1;
 			}
 			else
@@ -203,7 +203,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 					sClauseGroup = "c.CustomerGroup=" + DataTools.gsStr2Sql(sCustomerGroup);
 				else
 				{
-					string sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + DataTools.gsStr2Sql(sCustomerGroup), "", DataEnums.wfEnumDataSources.wfAccounting);
+					string sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + DataTools.gsStr2Sql(sCustomerGroup), "", DataEnums.wfEnumDataSources.wfDataSourceClient);
 					if( sGroupTree.bIsNotNullOrEmpty() )
 						sClauseGroup = "c.CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " + (sGroupTree+"%").gs2Sql() + ")";
 					else

@@ -54,7 +54,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
 			string sClause = msGetClause(oClientInfo, sParams);
 			
-			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfEnumPageStandard);
+			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			Recordset rsReport;
 			rsReport = DataMethods.grsGetDBRecordsetPage(
@@ -66,7 +66,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				sClause, 
 				String.Empty,
 				sOrder,
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Übersetzungen
 			string[] sText = {"abgeschlossen","geöffnet"};
@@ -94,13 +94,13 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
 		public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
 		{
-			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfEnumPageStandard);
+			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
 			int lRecordCount;
 			string sTables="tdPeriodLog p" + " " + "LEFT JOIN tsDatabaseUsers du on " +
 				"p.UserName=du.UserInitials";
 			string sClause=msGetClause(oClientInfo, sParams);
 			lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*",
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if (lRecordCount> 0)
 				return ((lRecordCount-1) / lPageSize)+1 ;

@@ -1,9 +1,9 @@
 using System.Linq;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.Main.PublicEnums;
+using static dorrador.Sys.Main.PublicEnums;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
 
@@ -41,18 +41,18 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             clsRptHeader oHeader = new clsRptHeader();
 
             // Generelle Spalten
-            oHeader.gAddItem("70", "Datum", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("60", "Belegnr.", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("70", "Belegdatum", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("*", "Buchungstext", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("60", "Soll", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("60", "Haben", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("60", "Steuer", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("60", "Schlüssel", wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("30", "Wkz", wfEnumAligns.wfAlignRight);
-            oHeader.gAddItem("60", "Betrag", wfEnumAligns.wfAlignRight,"",4);
-            oHeader.gAddItem("60", "Steuer", wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("60", "Status", wfEnumAligns.wfAlignLeft);
+            oHeader.gAddItem("70", "Datum", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("70", "Belegdatum", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("*", "Buchungstext", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Soll", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Haben", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Steuer", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Schlüssel", wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("30", "Wkz", wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("60", "Betrag", wfEnumAligns.wfEnumAlignsRight,"",4);
+            oHeader.gAddItem("60", "Steuer", wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("60", "Status", wfEnumAligns.wfEnumAlignsLeft);
 
             // Attributspalten
             mlAttributeColumns = oHeader.gcolGetItems().Count();
@@ -111,7 +111,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sTables += sAttrTable;
             sOrder = "p.BookingDate, p.PosID";
 
-            nPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSize_List);
+            nPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
             cRecordset = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, nPageSize, sFields, sTables, msGetClause(oClientInfo, sParams), string.Empty, sOrder);
 
            //Texte übersetzen + Hiddenwerte verwenden
@@ -194,24 +194,24 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             if (oFastRs.RecordCount == 1)
             {
                 oFooter = new clsRptFooter();
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summen"), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summen"), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
                 string sCurr = oFastRs[0].sValue;
-                oFooter.gAddItem(sCurr, wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, oFastRs[1].cValue, sCurr), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, oFastRs[2].cValue, sCurr), wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem(sCurr, wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, oFastRs[1].cValue, sCurr), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, oFastRs[2].cValue, sCurr), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
                 //Attributspalten formatieren
                 for (int n = 1; n <= mlAttributeColumns; n++)
-                    oFooter.gAddItem(string.Empty, wfEnumAligns.wfAlignRight);
+                    oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
 
                 return oFooter;
             }
@@ -224,7 +224,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             int lPageSize;
             int lCounter;
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSize_List);
+            lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
             string sTables = "tdBookingSessionPos p LEFT JOIN tdBookingSessionPosSplit ps ON p.PosID=ps.SessionPosID";
 
             lCounter = DataMethods.glGetDBCount(oClientInfo, sTables, msGetClause(oClientInfo, sParams), "*");

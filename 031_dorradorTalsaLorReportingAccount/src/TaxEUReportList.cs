@@ -25,7 +25,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             string sCaption;
             var rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdTaxEUReportList", "ListID=" + lListId, "", "",
-                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var lYear = 0;
             var lQuarter = 0;
             var lDivisionNr = 0;
@@ -71,9 +71,9 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             oHeader.gAddItem("60", "EU Land");
             oHeader.gAddItem("*", "Steuertyp");
-            oHeader.gAddItem("80", "Steuersatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("80", "Nettobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            oHeader.gAddItem("80", "Umsatzsteuerbetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+            oHeader.gAddItem("80", "Steuersatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("80", "Nettobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("80", "Umsatzsteuerbetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
 
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
             return oHeader;
@@ -82,7 +82,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset rs;
-            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPreview);
+            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             // The translated labels are passed through gs2Sql before being spliced into the SQL
             // text as literals.
@@ -107,7 +107,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
 
             rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause,
-                sSortField, sGroup, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                sSortField, sGroup, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return rs;
         }
 
@@ -118,7 +118,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPreview);
+            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             int lCount;
 
@@ -126,7 +126,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             var sClause = msGetClause(oClientInfo, sParams);
 
             lCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*",
-                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             // Ceiling division without floating point: 45 rows at a page size of 20 give (44/20)+1

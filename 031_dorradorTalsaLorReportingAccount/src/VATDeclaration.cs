@@ -29,7 +29,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				"ListID=" + lListID.ToString(),
 				"",
 				"",
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 
 			int lListYear=0;
 			int lListQuarter=0;
@@ -72,8 +72,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			clsRptHeader oHeader = new clsRptHeader();
 			oHeader.gAddItem("60", "Pos.");
 			oHeader.gAddItem("*", "Bezeichnung");
-			oHeader.gAddItem("80", "Betrag", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)wfEnumDataTypes.wfNumber);
-			oHeader.gAddItem("80", "Steuer", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
 			
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -88,7 +88,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			string sTables = this.msGetTables(oClientInfo);
 			string sOrder = "PosIndex, IsTaxPos DESC";
 			string sClause = this.msGetClause(oClientInfo, sParams);
-			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfEnumPageStandard);
+			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			Recordset rsReport = DataMethods.grsGetDBRecordsetPage(
 				oClientInfo,
@@ -99,7 +99,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				sClause, 
 				"",
 				sOrder,
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 
 			while (!rsReport.EOF)
 			{
@@ -121,12 +121,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
 		public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
 		{
-			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfEnumPageStandard);
+			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
 			int lRecordCount;
 			string sTables = this.msGetTables(oClientInfo);
 			string sClause = this.msGetClause(oClientInfo, sParams);
 			lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*",
-				DataEnums.wfEnumDataSources.wfAccounting);
+				DataEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if (lRecordCount> 0)
 				return ((lRecordCount-1) / lPageSize)+1 ;

@@ -5,6 +5,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.Accounting {
 	/// <summary>
@@ -28,19 +29,19 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 		public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams) {
 			clsRptHeader oHeader = new clsRptHeader();
 
-			oHeader.gAddItem("70", "Kundennr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("*", "Matchcode", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("60", "EU Land", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("90", "EU USt.ID", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("80", "Umsatz", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("40", "Wkz", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("120", "Typ", PublicEnums.wfEnumAligns.wfAlignLeft);
+			oHeader.gAddItem("70", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("*", "Matchcode", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("60", "EU Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("90", "EU USt.ID", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("80", "Umsatz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("40", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("120", "Typ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
 			bool blnShowDetails = Sys.Tools.DataTypeFunctions.gbCBool(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowDetails", ""));
 
 			if (blnShowDetails) {
-				oHeader.gAddItem("90", "Buchungsnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-				oHeader.gAddItem("100", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
+				oHeader.gAddItem("90", "Buchungsnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+				oHeader.gAddItem("100", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 			}
 
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -75,8 +76,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 				sGroupString += ",j.SessionPosID,j.DocumentNumber";
 			}
 
-			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPrinter);
-			Recordset oBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelectString, sTables, sClause, sGroupString, sSortString, Sys.Data.PublicEnums.wfEnumDataSources.Db);
+			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			Recordset oBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelectString, sTables, sClause, sGroupString, sSortString, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			while (!oBody.EOF) {
 				// Tax types outside 1 to 4 leave the text empty, though the clause only admits 1
@@ -107,10 +108,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 
 			// The footer cells line up with the header columns: number, matchcode, country and VAT
 			// ID come before the total.
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			// ISNULL yields 0 rather than NULL when no row matches, so the footer shows a
 			// formatted zero.
@@ -123,25 +124,25 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 
 			// The total uses the same tables and clause as the body but no grouping, so it sums
 			// over all pages at once.
-			Recordset oSum = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.Db);
-			if (oSum.EOF) oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			else oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oSum[0].cValue, sUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
+			Recordset oSum = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			if (oSum.EOF) oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			else oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oSum[0].cValue, sUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-			oFooter.gAddItem(sUnit, PublicEnums.wfEnumAligns.wfAlignLeft);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem(sUnit, PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			// Two extra empty cells keep the footer as wide as the header when the detail columns
 			// are shown.
 			if (blnShowDetails) {
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 
 			return oFooter;
 		}
 
 		public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText) {
-			int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPrinter);
+			int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			bool blnShowDetails = Sys.Tools.DataTypeFunctions.gbCBool(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowDetails", ""));
 			string sTables = msGetTables(oClientInfo);
 			string sClause = msGetClause(oClientInfo, sParams);
@@ -149,7 +150,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 			// country, VAT ID and tax type, so the page count can differ from the real number of
 			// body rows.
 			string sField = (blnShowDetails ? "DISTINCT j.SessionPosID" : "DISTINCT j.AccountID");
-			int lCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, sTables, sClause, sField, Sys.Data.PublicEnums.wfEnumDataSources.Db);
+			int lCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, sTables, sClause, sField, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// Ceiling division: 0 rows give 0 pages, and 51 rows at a page size of 50 give 2
 			// pages.
 			if (lCount > 0) return ((lCount - 1) / lPageSize) + 1;
@@ -201,7 +202,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 			if (sCustomerGroupName.bIsNotNullOrEmpty()) {
 				if (Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkSubGroups", "").bIsNullOrEmpty()) sCustomerGroup = "COALESCE(c1.CustomerGroup,c2.CustomerGroup,c3.CustomerGroup)=" + DataTools.gsStr2Sql(sCustomerGroupName);
 				else {
-					string sCustomerGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + DataTools.gsStr2Sql(sCustomerGroupName), "", Sys.Data.PublicEnums.wfEnumDataSources.Db);
+					string sCustomerGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + DataTools.gsStr2Sql(sCustomerGroupName), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					// With sub-groups, every group whose tree path starts with the chosen group's
 					// path matches. An unknown group name falls back to an exact match.
 					if (sCustomerGroupTree.bIsNotNullOrEmpty()) sCustomerGroup = "COALESCE(c1.CustomerGroup,c2.CustomerGroup,c3.CustomerGroup) IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " + (sCustomerGroupTree + "%").gs2Sql() + ")";

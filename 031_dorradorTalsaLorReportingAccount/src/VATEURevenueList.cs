@@ -24,7 +24,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             string sCaption;
             var rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdVATEURevenueList", "ListID=" + lListId, "", "",
-                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             var lYear = 0;
             var lQuarter = 0;
             var lDivisionNr = 0;
@@ -67,7 +67,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             oHeader.gAddItem("60", "EU Land");
             oHeader.gAddItem("*", "EU USt.ID");
-            oHeader.gAddItem("80", "Umsatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+            oHeader.gAddItem("80", "Umsatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
             oHeader.gAddItem("80", "Art");
 
 
@@ -78,7 +78,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset rs;
-            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPreview);
+            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             string sFields;
             // RevenueType starts empty and is filled per row after loading; hiddenType carries the
@@ -93,7 +93,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             var sClause = msGetClause(oClientInfo, sParams);
 
             rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sSortField,
-                sGroup, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                sGroup, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Rows are relabelled in place: code 1 becomes "2 - triangular", code 100 becomes "1 -
             // service", and any other code leaves the type text empty.
             while (!rs.EOF)
@@ -123,13 +123,13 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // differ.
             int lCount = DataMethods.glGetDBValue(oClientInfo, "COUNT(1)",
                 "(select DISTINCT TaxEUCountry, EUVATNumber, Revenue, EUTriangularTrade from tdVATEURevenueListPos where " +
-                sClause + ") m", "", 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                sClause + ") m", "", 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The page size is only read when there is something to page; zero rows give zero
             // pages.
             if (lCount > 0)
             {
-                var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPreview);
+                var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division: 21 rows at page size 20 give 2 pages.
                 return ((lCount - 1)/lPageSize) + 1;
             }

@@ -59,7 +59,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             oHeader.gAddItem("60", "EU Land");
             oHeader.gAddItem("*", "EU USt.ID");
-            oHeader.gAddItem("80", "Umsatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+            oHeader.gAddItem("80", "Umsatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
             oHeader.gAddItem("40", "Wkz");
             oHeader.gAddItem("100", "Art");
 
@@ -71,7 +71,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset rs;
-            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPreview);
+            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             var sCurrUnit = Currencies.gsCurrUnitInternal(oClientInfo);
 
@@ -121,7 +121,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
 
             rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sSortId,
-                sGroup, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                sGroup, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rs.EOF)
             {
                 // Tax types 3 and 4 are labelled as services before the triangular flag is
@@ -142,7 +142,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPreview);
+            var lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             int lCount;
 
@@ -154,7 +154,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // source used in the body, so the page count can differ from the grouped body rows.
             lCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause,
                 "DISTINCT COALESCE(c1.EUVATNumber,c2.EUVATNumber,c3.EUVATNumber)",
-                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLocal);
+                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lCount > 0)
                 return ((lCount - 1)/lPageSize) + 1;

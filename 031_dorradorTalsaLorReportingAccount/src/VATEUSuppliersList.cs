@@ -48,7 +48,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             oReturn.gAddItem("*", "Matchcode");
             oReturn.gAddItem("60", "EU Land");
             oReturn.gAddItem("90", "EU USt.ID");
-            oReturn.gAddItem("80", "Umsatz", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+            oReturn.gAddItem("80", "Umsatz", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
             oReturn.gAddItem("40", "Wkz");
             oReturn.gAddItem("120", "Typ");
             // The detail columns must stay in step with the extra fields selected in
@@ -99,8 +99,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             
             // Paging uses the print page size, the same size glGetRptPageCount uses.
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPgPrint);
-            Recordset orsReturn = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSql, sTables, sClause, sGroupBy, sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfUseARDBAlways);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+            Recordset orsReturn = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSql, sTables, sClause, sGroupBy, sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // übersetzen
             while (!orsReturn.EOF)
@@ -148,12 +148,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             string sClause = msGetClause(oClientInfo, sParams);
             // Same tables and clause as the body but without paging or grouping, so the total
             // covers all pages.
-            Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo, sSql, sTables, sClause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfUseARDBAlways);
+            Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo, sSql, sTables, sClause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (ors.EOF)
                 oReturn.gAddItem("");
             else
                 oReturn.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[0].cValue, sCurrUnit));
-            oReturn.gAddItem(sCurrUnit, dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "");
+            oReturn.gAddItem(sCurrUnit, dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             oReturn.gAddItem("");
 
             // Two extra cells match the booking and document columns that the header adds in
@@ -172,7 +172,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
             bool bShowDetails = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkShowDetails"));
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPgPrint);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             string sTables = msGetTables(oClientInfo, bShowDetails);
             string sClause = msGetClause(oClientInfo, sParams);
@@ -180,7 +180,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // and page count disagree.
             string sSelect = bShowDetails ? "DISTINCT j.SessionPosID" : "DISTINCT j.AccountID";
 
-            int lNumRecords = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, sSelect, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfUseARDBAlways);
+            int lNumRecords = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, sSelect, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // calculate the page count
             if (lNumRecords > 0)
@@ -242,7 +242,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                     sSupplierGroupClause = "COALESCE(c1.SupplierGroup,c2.SupplierGroup,c3.SupplierGroup)=" + DataTools.gsStr2Sql(sSupplierGroup); 
                 else
                 {
-                    string sTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + DataTools.gsStr2Sql(sSupplierGroup), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfUseARDBAlways);
+                    string sTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + DataTools.gsStr2Sql(sSupplierGroup), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Takes every group whose tree value starts with the selected group's tree
                     // value, including the group itself.
                     if (sTree.bIsNotNullOrEmpty())

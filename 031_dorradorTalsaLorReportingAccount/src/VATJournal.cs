@@ -66,7 +66,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public string gsGetRptInfoString(Sys.Data.ClientInfo oClientInfo, string sParams, wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
             
-            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfo_Header)
+            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // The group value is the tax key that was selected as rptGroupValue in the body
                 // query.
@@ -88,18 +88,18 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public wfIRptInterface.clsRptHeader goGetRptHeader(Sys.Data.ClientInfo oClientInfo, string sParams)
         {
             wfIRptInterface.clsRptHeader oReturn = new wfIRptInterface.clsRptHeader();
-            oReturn.gAddItem("70", "Datum", wfEnumAligns.AlignLeft);
-            oReturn.gAddItem("60", "Belegnr.", wfEnumAligns.AlignLeft);
-            oReturn.gAddItem("*", "Buchungstext", wfEnumAligns.AlignLeft);
-            oReturn.gAddItem("80", "Konto", wfEnumAligns.AlignLeft);
-            oReturn.gAddItem("80", "Gegenkonto", wfEnumAligns.AlignLeft);
+            oReturn.gAddItem("70", "Datum", wfEnumAligns.wfEnumAlignsLeft);
+            oReturn.gAddItem("60", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft);
+            oReturn.gAddItem("*", "Buchungstext", wfEnumAligns.wfEnumAlignsLeft);
+            oReturn.gAddItem("80", "Konto", wfEnumAligns.wfEnumAlignsLeft);
+            oReturn.gAddItem("80", "Gegenkonto", wfEnumAligns.wfEnumAlignsLeft);
             // The last argument, 4, is used for the three amount columns and 0 for the currency
             // column. The column order must match the field order of the body query, leaving out
             // the Hidden and split columns.
-            oReturn.gAddItem("60", "Netto", wfEnumAligns.AlignRight, "", 4);
-            oReturn.gAddItem("60", "Steuer", wfEnumAligns.AlignRight, "", 4);
-            oReturn.gAddItem("60", "Brutto", wfEnumAligns.AlignRight, "", 4);
-            oReturn.gAddItem("30", "Wkz", wfEnumAligns.AlignRight, "", 0);
+            oReturn.gAddItem("60", "Netto", wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oReturn.gAddItem("60", "Steuer", wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oReturn.gAddItem("60", "Brutto", wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oReturn.gAddItem("30", "Wkz", wfEnumAligns.wfEnumAlignsRight, "", 0);
             oReturn.gbTranslateDescriptions(oClientInfo);
             return oReturn;
         }
@@ -170,7 +170,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // relies on adjacent rows.
             string msSortierung = "jt.TaxKey, j.BookingDate, j.PosID";
 
-            lMaxNrRows = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Printing);
+            lMaxNrRows = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             rs = Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lMaxNrRows, msFields, msTables, msClause, "", msSortierung);
 
@@ -264,22 +264,22 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             msClause = msGetClause(oClientInfo, sParams);
             // The five leading cells line up with date, document number, booking text, account and
             // contra account; the label falls under the booking text column.
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
-            oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.AlignRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfEnumAlignsRight);
 
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
             rsTotal = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, msFields, msTables, msClause);
             // The amount and currency cells are added only when the aggregate returns a row; the
             // three sums map by position to net, tax and gross.
             if (!rsTotal.EOF)
             {
-                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[0].cValue, msCurrUnit), wfEnumAligns.AlignRight);
-                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[1].cValue, msCurrUnit), wfEnumAligns.AlignRight);
-                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[2].cValue, msCurrUnit), wfEnumAligns.AlignRight);
-                oReturn.gAddItem(msCurrUnit, wfEnumAligns.AlignRight);
+                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[0].cValue, msCurrUnit), wfEnumAligns.wfEnumAlignsRight);
+                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[1].cValue, msCurrUnit), wfEnumAligns.wfEnumAlignsRight);
+                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[2].cValue, msCurrUnit), wfEnumAligns.wfEnumAlignsRight);
+                oReturn.gAddItem(msCurrUnit, wfEnumAligns.wfEnumAlignsRight);
             }
 
             return oReturn;
@@ -297,7 +297,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             int lMaxNrRows;
             int lNbrOfAllRows;
             // Anzahl der Datensätze lesen
-            lMaxNrRows = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Printing);
+            lMaxNrRows = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string msTables, msClause;
                 // Only the tables the filter needs (j, jt and k for TaxRate) are joined. The count
                 // must use the same rows as the body query, or the page count and the paging will
@@ -355,20 +355,20 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // shown in that group.
             msClause = Sys.Data.DataTools.gsClauseAnd(msClause,"jt.TaxKey=" + Sys.Tools.DataTypeFunctions.glCInt(vntGroupValue).ToString());
 
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
-            oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.AlignRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfEnumAlignsRight);
 
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
-            oReturn.gAddItem("", wfEnumAligns.AlignRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            oReturn.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
             rsTotal = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, msFields, msTables, msClause);
             if (!rsTotal.EOF)
             {
-                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[0].cValue, msCurrUnit), wfEnumAligns.AlignRight);
-                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[1].cValue, msCurrUnit), wfEnumAligns.AlignRight);
-                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[2].cValue, msCurrUnit), wfEnumAligns.AlignRight);
-                oReturn.gAddItem(msCurrUnit, wfEnumAligns.AlignRight);
+                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[0].cValue, msCurrUnit), wfEnumAligns.wfEnumAlignsRight);
+                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[1].cValue, msCurrUnit), wfEnumAligns.wfEnumAlignsRight);
+                oReturn.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, rsTotal[2].cValue, msCurrUnit), wfEnumAligns.wfEnumAlignsRight);
+                oReturn.gAddItem(msCurrUnit, wfEnumAligns.wfEnumAlignsRight);
             }
 
             return oReturn;

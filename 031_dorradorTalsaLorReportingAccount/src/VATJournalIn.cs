@@ -42,7 +42,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         {
             // RptGroupValue carries the tax key taken from the rptGroupValue column of the body
             // query.
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfGroupCaption)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
                 return Dictionary.gsTranslate(oClientInfo, "Steuerschlüssel") + " " + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")).ToString();
             else
                 return "";
@@ -61,10 +61,10 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             oRptHeader.gAddItem("80", "Gegenkonto");
             // The three amount columns use the final argument 4, which the footers leave
             // untouched.
-            oRptHeader.gAddItem("60", "Netto", PublicEnums.wfEnumAligns.wfRightAligned, "", 4);
-            oRptHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfRightAligned, "", 4);
-            oRptHeader.gAddItem("60", "Brutto", PublicEnums.wfEnumAligns.wfRightAligned, "", 4);
-            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfRightAligned);
+            oRptHeader.gAddItem("60", "Netto", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("60", "Brutto", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             oRptHeader.gbTranslateDescriptions(oClientInfo);
 
@@ -129,7 +129,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // rows of one session position within a group being adjacent.
             sOrderBy = "jt.TaxKey, j.BookingDate, j.PosID";
             sClause = msGetClause(oClientInfo, sParams);
-            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeHuge);
+            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             ors = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, string.Empty, sOrderBy);
             // The start values 0 and -2 make sure the first row is never treated as a repeat
             // unless its position and tax key equal them.
@@ -208,27 +208,27 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sClause = msGetClause(oClientInfo, sParams);
             // Five leading cells put the label in the third column and the totals under the Net,
             // Tax and Gross columns.
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             ors = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause);
             // An aggregate query normally returns one row even with no matches. In that case the
             // sums are NULL, and the value cells are formatted from that.
             if (!ors.EOF)
             {
-                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[0].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfRightAligned);
-                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[1].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfRightAligned);
-                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[2].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfRightAligned);
-                oRptFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfRightAligned);
+                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[0].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[1].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[2].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             return oRptFooter;
         }
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeHuge);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             int lCount;
             // Only the joins needed by msGetClause are used here. The k join must stay because the
             // clause can reference k.TaxRate.
@@ -267,18 +267,18 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             sClause = msGetClause(oClientInfo, sParams);
             // The group footer is limited to one tax key on top of the common filter.
             sClause = sClause.gsClauseAnd("jt.TaxKey=" + DataTypeFunctions.glCInt(vntGroupValue).ToString());
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRightAligned);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             ors = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause);
             if (!ors.EOF)
             {
-                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[0].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfRightAligned);
-                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[1].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfRightAligned);
-                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[2].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfRightAligned);
-                oRptFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfRightAligned);
+                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[0].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[1].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, ors[2].cValue, sCurrUnitInternal), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             return oRptFooter;
         }

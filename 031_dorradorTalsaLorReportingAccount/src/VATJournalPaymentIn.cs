@@ -7,6 +7,7 @@ using dorrador.Sys.Tools;
 
 using dorrador.TalsaLor.Accounting;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 
 namespace dorrador.TalsaLor.Reporting.Accounting
@@ -46,7 +47,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
             //Gruppeninfo
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.RptGroupInfo)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // The group value arrives as text in sParams and is shown as an integer tax key.
                 return Dictionary.gsTranslate(oClientInfo, "Steuerschlüssel") + " " +
@@ -64,16 +65,16 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             clsRptHeader oHeader = new clsRptHeader();
             // Ten columns. The footers put their sums in columns seven to nine, so adding or
             // removing a column here means shifting the footer padding too.
-            oHeader.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfAlgLeft);
-            oHeader.gAddItem("60", "Belegnr.", PublicEnums.wfEnumAligns.wfAlgLeft);
-            oHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfAlgLeft);
-            oHeader.gAddItem("80", "Kundennr.", PublicEnums.wfEnumAligns.wfAlgLeft);
-            oHeader.gAddItem("200", "Kurzbez.", PublicEnums.wfEnumAligns.wfAlgLeft);
-            oHeader.gAddItem("80", "OP-Nummer", PublicEnums.wfEnumAligns.wfAlgLeft);
-            oHeader.gAddItem("60", "Netto", PublicEnums.wfEnumAligns.wfAlgRight, "", 4);
-            oHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfAlgRight, "", 4);
-            oHeader.gAddItem("60", "Brutto", PublicEnums.wfEnumAligns.wfAlgRight, "", 4);
-            oHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfAlgRight);
+            oHeader.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("80", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("200", "Kurzbez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("80", "OP-Nummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Netto", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("60", "Brutto", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            oHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             oHeader.gbTranslateDescriptions(oClientInfo);
             return oHeader;
@@ -160,28 +161,28 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             // Four empty cells plus the label and one more empty cell fill header columns one to
             // six, so the sums land under Netto, Steuer and Brutto.
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             rs = DataMethods.grsGetDBRecordset(oClientInfo, sSelect, sFrom, sClause);
             // Without a result row, the footer keeps only the six leading cells.
             if (!rs.EOF)
             {
                 oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[0].cValue, sInternalCurrency,
-                        -1), PublicEnums.wfEnumAligns.wfAlgRight);
+                        -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
                 oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[1].cValue, sInternalCurrency,
-                        -1), PublicEnums.wfEnumAligns.wfAlgRight);
+                        -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
                 oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[2].cValue, sInternalCurrency,
-                        -1), PublicEnums.wfEnumAligns.wfAlgRight);
+                        -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-                oFooter.gAddItem(sInternalCurrency, PublicEnums.wfEnumAligns.wfAlgRight);
+                oFooter.gAddItem(sInternalCurrency, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
             return oFooter;
@@ -219,27 +220,27 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // Same filter as the body, narrowed to the one tax key of this group.
             sClause = sClause.gsClauseAnd("j.OpenItemTaxKey=" + DataTypeFunctions.glCInt(vntGroupValue).ToString());
 
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlgRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlgRight);
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             rs = DataMethods.grsGetDBRecordset(oClientInfo, sSelect, sFrom, sClause);
             if (!rs.EOF)
             {
                 oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[0].cValue, sInternalCurrency,
-                        -1), PublicEnums.wfEnumAligns.wfAlgRight);
+                        -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
                 oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[1].cValue, sInternalCurrency,
-                        -1), PublicEnums.wfEnumAligns.wfAlgRight);
+                        -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
                 oFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, rs[2].cValue, sInternalCurrency,
-                        -1), PublicEnums.wfEnumAligns.wfAlgRight);
+                        -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-                oFooter.gAddItem(sInternalCurrency, PublicEnums.wfEnumAligns.wfAlgRight);
+                oFooter.gAddItem(sInternalCurrency, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
             return oFooter;

@@ -6,6 +6,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.Accounting {
 	/// <summary>
@@ -56,12 +57,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 		public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams) {
 			clsRptHeader oHeader = new clsRptHeader();
 
-			oHeader.gAddItem("70", "Steuerschlüssel", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("60", "Bezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oHeader.gAddItem("60", "Nettoumsatz", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("60", "Bruttoumsatz", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-			oHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfAlignRight);
+			oHeader.gAddItem("70", "Steuerschlüssel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("60", "Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("60", "Nettoumsatz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("60", "Bruttoumsatz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("60", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -82,8 +83,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 			string sSortString = "k.TaxKeyDesc";
 			string sClause = msGetClause(oClientInfo, sParams);
 
-			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPrinter);
-			Recordset oBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, oSB.ToString(), sTables, sClause, "jt.TaxKey,k.TaxKeyDesc", sSortString, Sys.Data.PublicEnums.wfEnumDataSources.Db);
+			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			Recordset oBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, oSB.ToString(), sTables, sClause, "jt.TaxKey,k.TaxKeyDesc", sSortString, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return oBody;
 		}
@@ -99,28 +100,28 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 			string sClause = msGetClause(oClientInfo, sParams);
 
 			clsRptFooter oFooter = new clsRptFooter();
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-			Recordset oTaxTotals = DataMethods.grsGetDBRecordset(oClientInfo, sTaxFieldTotals, sTaxTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.Db);
+			Recordset oTaxTotals = DataMethods.grsGetDBRecordset(oClientInfo, sTaxFieldTotals, sTaxTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// With no result row the footer has only the label cells.
 			if (!oTaxTotals.EOF) {
 				string sBaseCurrUnit = Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo, -1);
-				oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oTaxTotals[0].cValue, sBaseCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oTaxTotals[2].cValue, sBaseCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oTaxTotals[1].cValue, sBaseCurrUnit, -1), PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem(sBaseCurrUnit, PublicEnums.wfEnumAligns.wfAlignRight);
+				oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oTaxTotals[0].cValue, sBaseCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oTaxTotals[2].cValue, sBaseCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem(Sys.Main.Currencies.gsCurrFormat(oClientInfo, oTaxTotals[1].cValue, sBaseCurrUnit, -1), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem(sBaseCurrUnit, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 
 			return oFooter;
 		}
 
 		public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText) {
-			int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPrinter);
+			int lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			string sTables = "tdBookingJournalPos j INNER JOIN tdBookingJournalPosTax jt ON j.PosID=jt.JournalPosID";
 			string sClause = msGetClause(oClientInfo, sParams);
 			// Pages are counted by distinct tax key, which matches the body's grouping by TaxKey.
-			int lRecordCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "DISTINCT jt.TaxKey", Sys.Data.PublicEnums.wfEnumDataSources.Db);
+			int lRecordCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "DISTINCT jt.TaxKey", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lRecordCount > 0) return ((lRecordCount - 1) / lPageSize) + 1;
 			else return 0;
 		}

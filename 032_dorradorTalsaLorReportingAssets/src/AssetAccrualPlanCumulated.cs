@@ -36,7 +36,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
             int lRecordCount = mrsBody.RecordCount;
             if (lRecordCount == 0) return 0; else
             {
-                mlPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfRptPageSizeDesigner);
+                mlPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Integer division plus one. Example: 50 rows with a page size of 25 give 3, so an
                 // exactly full last page still adds one more page.
                 return (lRecordCount / mlPageSize) + (int)1;
@@ -57,36 +57,36 @@ namespace dorrador.TalsaLor.Reporting.Assets
                 // Five empty cells followed by the label line up the sums under the columns of the
                 // report. This footer is built with the same number of cells as the header has
                 // when grouping is on, which leaves out the year column.
-                for (int i = 0; i <= 4; i++) oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.EnumRightAlign, "");
+                for (int i = 0; i <= 4; i++) oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
                 // The group value is the year. If a year has no entry in a sum dictionary, its
                 // cell is left empty.
                 int lYear = glCInt(vntGroupValue);
                 decimal cSum = new decimal();
 
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                if (mcSumValue.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                if (mcSumValue.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                if (mcSumLin.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                if (mcSumLin.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                if (mcSumDegr.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                if (mcSumDegr.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                if (mcSumDegrLin.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                if (mcSumDegrLin.TryGetValue(lYear, out cSum)) oFooter.gAddItem(gsFormatNumber(cSum, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                else oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
-                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.EnumRightAlign, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
                 return oFooter;
             }
@@ -96,31 +96,31 @@ namespace dorrador.TalsaLor.Reporting.Assets
         private Recordset mrsCreateFormatRecordset()
 		{
 			Recordset rsFormat = new Recordset();
-            if (mbGroup) rsFormat.AddField(new Field(rsFormat, 0, "RptGroupYear", 50, DataTypeFunctions.wfEnumDataTypes.EnumLong));
-            else rsFormat.AddField(new Field(rsFormat, 0, "Year", 50, DataTypeFunctions.wfEnumDataTypes.EnumLong));
-            rsFormat.AddField(new Field(rsFormat, 1, "AssetGroupName", 50, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-			rsFormat.AddField(new Field(rsFormat, 2, "AccountNumber", 50, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
+            if (mbGroup) rsFormat.AddField(new Field(rsFormat, 0, "RptGroupYear", 50, DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger));
+            else rsFormat.AddField(new Field(rsFormat, 0, "Year", 50, DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger));
+            rsFormat.AddField(new Field(rsFormat, 1, "AssetGroupName", 50, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+			rsFormat.AddField(new Field(rsFormat, 2, "AccountNumber", 50, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
 
-			rsFormat.AddField(new Field(rsFormat, 3, "EntityAssets", 10, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-			rsFormat.AddField(new Field(rsFormat, 4, "AssetNumber", 100, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-			rsFormat.AddField(new Field(rsFormat, 5, "AssetDesc", 300, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
+			rsFormat.AddField(new Field(rsFormat, 3, "EntityAssets", 10, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+			rsFormat.AddField(new Field(rsFormat, 4, "AssetNumber", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+			rsFormat.AddField(new Field(rsFormat, 5, "AssetDesc", 300, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
 
-			rsFormat.AddField(new Field(rsFormat, 6, "AssetAccrualVariantName", 50, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-            rsFormat.AddField(new Field(rsFormat, 7, "Currency", 30, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-			rsFormat.AddField(new Field(rsFormat, 8, "PurchasePrice", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
+			rsFormat.AddField(new Field(rsFormat, 6, "AssetAccrualVariantName", 50, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+            rsFormat.AddField(new Field(rsFormat, 7, "Currency", 30, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+			rsFormat.AddField(new Field(rsFormat, 8, "PurchasePrice", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
 
-            rsFormat.AddField(new Field(rsFormat, 9, "Value", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 10, "ValueR", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 11, "Linear", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 12, "LinearR", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 13, "Degr", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 14, "DegrR", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 15, "DegrLin", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 16, "DegrLinR", 100, DataTypeFunctions.wfEnumDataTypes.EnumDecimal));
-            rsFormat.AddField(new Field(rsFormat, 17, "DivisionNr", 300, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-            rsFormat.AddField(new Field(rsFormat, 18, "Hinweis", 100, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-            rsFormat.AddField(new Field(rsFormat, 19, "CostCenterNumber", 100, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
-            rsFormat.AddField(new Field(rsFormat, 20, "CostObjectiveNumber", 100, DataTypeFunctions.wfEnumDataTypes.EnumLeftString));
+            rsFormat.AddField(new Field(rsFormat, 9, "Value", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 10, "ValueR", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 11, "Linear", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 12, "LinearR", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 13, "Degr", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 14, "DegrR", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 15, "DegrLin", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 16, "DegrLinR", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble));
+            rsFormat.AddField(new Field(rsFormat, 17, "DivisionNr", 300, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+            rsFormat.AddField(new Field(rsFormat, 18, "Hinweis", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+            rsFormat.AddField(new Field(rsFormat, 19, "CostCenterNumber", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
+            rsFormat.AddField(new Field(rsFormat, 20, "CostObjectiveNumber", 100, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
 
             return rsFormat;
 		}
@@ -128,56 +128,56 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
 		{
 			clsRptHeader RptHeader = new clsRptHeader();
-            if (!mbGroup) RptHeader.gAddItem("50", "Nutzungsjahr", PublicEnums.wfEnumAligns.EnumLeftAlign);
+            if (!mbGroup) RptHeader.gAddItem("50", "Nutzungsjahr", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-			RptHeader.gAddItem("100", "Anlagengruppe", PublicEnums.wfEnumAligns.EnumLeftAlign);
-            RptHeader.gAddItem("100", "Sachkonto Anlagegut", PublicEnums.wfEnumAligns.EnumLeftAlign, "AccountNumber", 512);
+			RptHeader.gAddItem("100", "Anlagengruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            RptHeader.gAddItem("100", "Sachkonto Anlagegut", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "AccountNumber", 512);
 
-            RptHeader.gAddItem("60", "Anlagennummer", PublicEnums.wfEnumAligns.EnumLeftAlign);
-            RptHeader.gAddItem("*", "Anlagenbeschreibung", PublicEnums.wfEnumAligns.EnumLeftAlign, "", 512);
+            RptHeader.gAddItem("60", "Anlagennummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            RptHeader.gAddItem("*", "Anlagenbeschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
-            RptHeader.gAddItem("100", "Variante", PublicEnums.wfEnumAligns.EnumLeftAlign, "AssetAccrualVariantName", 512);
-            RptHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.EnumLeftAlign);
+            RptHeader.gAddItem("100", "Variante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "AssetAccrualVariantName", 512);
+            RptHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-            RptHeader.gAddItem("100", "Anschaffungspreis", PublicEnums.wfEnumAligns.EnumRightAlign);
+            RptHeader.gAddItem("100", "Anschaffungspreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-            RptHeader.gAddItem("100", "tatsächliche AfA", PublicEnums.wfEnumAligns.EnumRightAlign);
-            RptHeader.gAddItem("100", "Restbuchwert", PublicEnums.wfEnumAligns.EnumRightAlign);
+            RptHeader.gAddItem("100", "tatsächliche AfA", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            RptHeader.gAddItem("100", "Restbuchwert", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             clsRptHeaderItem RptHeaderItem = new clsRptHeaderItem();
             RptHeaderItem.sSize = "100";
             RptHeaderItem.sDesc = "lineare AfA";
-            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.EnumRightAlign;
+            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.wfEnumAlignsRight;
             RptHeader.gAddItem(RptHeaderItem);
 
             RptHeaderItem = new clsRptHeaderItem();
             RptHeaderItem.sSize = "100";
             RptHeaderItem.sDesc = "Restbuchwert (lin)";
-            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.EnumRightAlign;
+            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.wfEnumAlignsRight;
             RptHeaderItem.nStyles = 512;
             RptHeader.gAddItem(RptHeaderItem);
 
-            RptHeader.gAddItem("100", "degressive AfA", PublicEnums.wfEnumAligns.EnumRightAlign);
-            RptHeader.gAddItem("100", "Restbuchwert (deg)", PublicEnums.wfEnumAligns.EnumRightAlign, "", 512);
+            RptHeader.gAddItem("100", "degressive AfA", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            RptHeader.gAddItem("100", "Restbuchwert (deg)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
 
             RptHeaderItem = new clsRptHeaderItem();
             RptHeaderItem.sSize = "100";
             RptHeaderItem.sDesc = "degressiv-lineare AfA";
-            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.EnumRightAlign;
+            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.wfEnumAlignsRight;
             RptHeader.gAddItem(RptHeaderItem);
 
             RptHeaderItem = new clsRptHeaderItem();
             RptHeaderItem.sSize = "100";
             RptHeaderItem.sDesc = "Restbuchwert (deg-lin)";
-            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.EnumRightAlign;
+            RptHeaderItem.nAlign = PublicEnums.wfEnumAligns.wfEnumAlignsRight;
             RptHeaderItem.nStyles = 512;
             RptHeader.gAddItem(RptHeaderItem);
 
-            RptHeader.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.EnumRightAlign, "DivisionNr", 512);
-            RptHeader.gAddItem("100", "Hinweis", PublicEnums.wfEnumAligns.EnumLeftAlign, "", 512);
+            RptHeader.gAddItem("110", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "DivisionNr", 512);
+            RptHeader.gAddItem("100", "Hinweis", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
-            RptHeader.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.EnumLeftAlign, "", 512);
-            RptHeader.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.EnumLeftAlign, "", 512);
+            RptHeader.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            RptHeader.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             RptHeader.gbTranslateDescriptions(oClientInfo);
 			return RptHeader;
@@ -190,12 +190,12 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.EnumRptInfoNoRecords)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent)
             {
                 if (this.msError != string.Empty) return msError;
                 else return Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
             }
-            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoDocIsGroup)
+            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 string sGroupValue = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue");
                 return Dictionary.gsTranslate(oClientInfo, "Nutzungsjahr") + ": " + sGroupValue;
@@ -227,13 +227,13 @@ namespace dorrador.TalsaLor.Reporting.Assets
         {
             // The accrual is rounded before the floor check, so the floor is compared with the
             // same value that is later booked and summed.
-            cAccrualValue = DataTypeFunctions.gcRound(cAccrualValue, 2, DataTypeFunctions.wfEnumRoundMode.EnumRoundCurrency);
+            cAccrualValue = DataTypeFunctions.gcRound(cAccrualValue, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
             // Prüfung auf Restbuchwert
             if (cBaseValue - cAccrualValue < cLastCarryingAmount) cAccrualValue = cBaseValue - cLastCarryingAmount;
 
             cBaseValue -= cAccrualValue;
-            cBaseValue = DataTypeFunctions.gcRound(cBaseValue, 2, DataTypeFunctions.wfEnumRoundMode.EnumRoundCurrency);
+            cBaseValue = DataTypeFunctions.gcRound(cBaseValue, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 
             return cBaseValue;
         }

@@ -4,6 +4,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.Assets
 {
@@ -17,8 +18,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageReports);
-            int lDBCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", PublicEnums.wfEnumDataSources.wfDefaultDataSource);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+            int lDBCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             // Integer ceiling of count over page size, e.g. 45 rows at 20 per page gives (44 / 20)
             // + 1 = 3 pages; zero rows give zero pages.
             if (lDBCount > 0)
@@ -37,38 +38,38 @@ namespace dorrador.TalsaLor.Reporting.Assets
             clsRptFooter oFooter = new clsRptFooter();
             // Three empty cells push "Summe" under the fourth column and the amount under the
             // sixth, matching the header; adding or removing header columns shifts this layout.
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfAlignLeft, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             // The sum uses the same tables and clause as the body, so it covers every page of the
             // selection, not just the visible one; with no rows it falls back to zero.
-            decimal cValue = DataMethods.gcGetDBValue(oClientInfo, "SUM(tdAssetBookings.BookingAmount)", msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), decimal.Zero, PublicEnums.wfEnumDataSources.wfDefaultDataSource);
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cValue, 2), PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");            
+            decimal cValue = DataMethods.gcGetDBValue(oClientInfo, "SUM(tdAssetBookings.BookingAmount)", msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");            
             return oFooter;
         }
         
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("100", "Buchungsdatum", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("100", "Anlagennummer", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("*", "Beschreibung", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("250", "Abschreibungsvariante", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("100", "Abschreibungsbetrag", PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold); 
-            oHeader.gAddItem("100", "Restbuchwert", PublicEnums.wfEnumAligns.wfAlignRight , "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold);
-            oHeader.gAddItem("30", "Zustand", PublicEnums.wfEnumAligns.wfAlignCenter, "", 0);
+            oHeader.gAddItem("100", "Buchungsdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "Anlagennummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("*", "Beschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("250", "Abschreibungsvariante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "Abschreibungsbetrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold); 
+            oHeader.gAddItem("100", "Restbuchwert", PublicEnums.wfEnumAligns.wfEnumAlignsRight , "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold);
+            oHeader.gAddItem("30", "Zustand", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 0);
             oHeader.gbTranslateDescriptions(oClientInfo);            
             return oHeader;
         }
 
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageReports);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             StringBuilder oFields = new StringBuilder();
             oFields.Append("tdAssetBookingBatches.BatchID AS RptGroupPosition, tdAssetBookings.BookingDate,tdAssets.AssetID AS EntityAssets,");
             oFields.Append("tdAssets.AssetNumber, tdAssetBookings.BookingText, tdAssetAccrualVariants.AssetAccrualVariantDesc,");
@@ -109,14 +110,14 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptGroupInfo)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 string sGroupValue = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue"); 
                  // The group value is forced through glCInt before it is put into the SQL text, so
                  // only a number reaches the query.
                  return DataMethods.gsGetDBValue(oClientInfo, "BatchDesc", "tdAssetBookingBatches", "BatchID=" + DataTypeFunctions.glCInt(sGroupValue), "");
             }
-            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptEmptyBody)
+            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent)
                return Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
             else
              return string.Empty;

@@ -4,6 +4,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 
 namespace dorrador.TalsaLor.Reporting.Assets
@@ -16,8 +17,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
     {
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageReports);
-            int lDBCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(oClientInfo, sParams), "*", PublicEnums.wfEnumDataSources.wfDefaultDataSource);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+            int lDBCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             if (lDBCount > 0)
                 return (lDBCount - 1) / lPageSize + 1;
             else
@@ -37,17 +38,17 @@ namespace dorrador.TalsaLor.Reporting.Assets
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
-            oHeader.gAddItem("150", "Buchungstyp", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
-            oHeader.gAddItem("150", "Buchungstext", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
-            oHeader.gAddItem("90", "Konto Soll", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
-            oHeader.gAddItem("50", "Soll", PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold);
-            oHeader.gAddItem("90", "Konto Haben", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
-            oHeader.gAddItem("50", "Haben", PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold);
-            oHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("100", "VK-Referenzbeleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("100", "EK-Referenzbeleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("20", "Zustand", PublicEnums.wfEnumAligns.wfAlignRight, "", 0);
+            oHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
+            oHeader.gAddItem("150", "Buchungstyp", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
+            oHeader.gAddItem("150", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
+            oHeader.gAddItem("90", "Konto Soll", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
+            oHeader.gAddItem("50", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold);
+            oHeader.gAddItem("90", "Konto Haben", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderDefault);
+            oHeader.gAddItem("50", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderAttributes.wfHeaderIsBold);
+            oHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "VK-Referenzbeleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "EK-Referenzbeleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("20", "Zustand", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
 
             oHeader.gbTranslateDescriptions(oClientInfo);
            
@@ -79,7 +80,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
             string sOrderBy = "a.AssetNumber,b.PosDate";
             string sGroupBy = string.Empty;
 
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageReports);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             Recordset rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, oFields.ToString(), sTables, sClause, sGroupBy, sOrderBy);
             while (!rs.EOF)
             {
@@ -146,11 +147,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
             string sInfoString = string.Empty;
             switch (nInfoString)
             {
-                case PublicEnums.wfEnumRptInfoStrings.wfRptGroupInfo:
+                case PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
                     int lAssetID = XmlFunctions.glGetXMLTextValue(sParams, "RptGroupValue");
                     sInfoString = Entities.gsGetEntityDesc(oClientInfo, "Assets", lAssetID, 3);
                     break;
-                case PublicEnums.wfEnumRptInfoStrings.wfRptEmptyBody:
+                case PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
                     sInfoString = Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
                     break;
             }

@@ -18,8 +18,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
 		{
 			// The page size is set only here, so this method must run before grsGetRptBody.
-			this.mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReports);
-			int num = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, this.msGetTables(oClientInfo), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSManager);
+			this.mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			int num = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, this.msGetTables(oClientInfo), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (num <= 0)
 			{
 				return 0;
@@ -41,16 +41,16 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			string sUserID = XmlFunctions.gsGetXMLText(sParams, "cboUserID", "");
 			clsRptHeader clsRptHeader = new clsRptHeader();
-			clsRptHeader.gAddItem("100", "Buchungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Buchungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			// The user column appears only when no single user is selected. This must match the
 			// optional p.UserName field in grsGetRptBody.
-			if (sUserID.bIsNullOrEmpty()) clsRptHeader.gAddItem("100", "Benutzer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Typ", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("200", "Buchungsbeschreibung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("80", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("*", "Fehlermeldung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Belegnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Anlagennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
+			if (sUserID.bIsNullOrEmpty()) clsRptHeader.gAddItem("100", "Benutzer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Typ", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("200", "Buchungsbeschreibung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("80", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("*", "Fehlermeldung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Belegnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Anlagennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			clsRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			return clsRptHeader;
 		}
@@ -84,7 +84,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
 			string sortClause = "b.BookingDate";
 
-			Recordset recordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, this.mlPageSize, sString.sString, this.msGetTables(oClientInfo), this.msGetClause(oClientInfo, sParams), "", sortClause, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSManager);
+			Recordset recordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, this.mlPageSize, sString.sString, this.msGetTables(oClientInfo), this.msGetClause(oClientInfo, sParams), "", sortClause, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// This pass runs only when UserName was selected. It replaces the stored user names on
 			// the current page with display descriptions.
@@ -112,10 +112,10 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			string result = string.Empty;
 			switch (nInfoString)
 			{
-			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfInfoStringNoData:
+			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
 				result = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
 				break;
-			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfInfoStringGroupDesc:
+			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 				break;
 			}
 			return result;

@@ -19,8 +19,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			// The page size is read only here, so the host must call this method before
 			// grsGetRptBody, or the body is paged with a size of zero.
-			this.mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReports);
-			int num = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, this.msGetTables(oClientInfo, sParams), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSManager);
+			this.mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			int num = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, this.msGetTables(oClientInfo, sParams), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (num <= 0)
 			{
 				return 0;
@@ -43,11 +43,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
 		{
 			clsRptHeader clsRptHeader = new clsRptHeader();
-			clsRptHeader.gAddItem("100", "Anlagennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Buchungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Dokumentnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Anlagenbeschreibung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-			clsRptHeader.gAddItem("100", "Buchungsbeschreibung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Anlagennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Buchungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Dokumentnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Anlagenbeschreibung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsRptHeader.gAddItem("100", "Buchungsbeschreibung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			// The captions are added in German and translated in one pass. Their order must match
 			// the field order in grsGetRptBody.
 			clsRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			Recordset recordset = dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, this.mlPageSize, fieldList,
 			this.msGetTables(oClientInfo, sParams),
 			 this.msGetClause(oClientInfo, sParams),
-			  "", sortClause, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSManager);
+			  "", sortClause, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return recordset;
 
@@ -81,20 +81,20 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			string result = string.Empty;
 			switch (nInfoString)
 			{
-			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfInfoStringNoData:
+			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
 				result = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
 				break;
-			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfInfoStringGroupDesc:
+			case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 			{
 				// RptGroupValue is read as an AssetID. A non-numeric value goes through glCInt
 				// before it reaches the clause.
 				string value = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", string.Empty);
-				result = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetDesc", "tdAssets", "AssetID=" + DataTypeFunctions.glCInt(value), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSManager);
+				result = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetDesc", "tdAssets", "AssetID=" + DataTypeFunctions.glCInt(value), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				// The text is built as the description followed by the asset number in brackets,
 				// and each part needs its own lookup.
 				result = result + " (" + dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetNumber", "tdAssets", "AssetID=" + DataTypeFunctions.glCInt(value), "",
-				dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDSManager) + ")";
+				dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + ")";
 
 
 				break;

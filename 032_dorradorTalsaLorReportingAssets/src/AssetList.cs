@@ -47,10 +47,10 @@ namespace dorrador.TalsaLor.Reporting.Assets
         {
             int lCount;
             if (msCheckDates(oClientInfo, sParams) != string.Empty) return 0;
-            lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Original);
+            lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lCount > 0)
             {
-                this.mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Detail);
+                this.mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lCount - 1) / this.mlPageSize) + 1;
             }
             return 0;
@@ -101,21 +101,21 @@ namespace dorrador.TalsaLor.Reporting.Assets
             decimal dAccountExtraValueChange;
             decimal dOtherChanges;
             DateTime dtRetirementDate;
-            for (int i = 0; i <= 4; i++) oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
+            for (int i = 0; i <= 4; i++) oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             sClause = msGetClause(oClientInfo, sParams);
             if (string.IsNullOrEmpty(sAddClause))
             {
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.Right, "");
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
             else
             {
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.Right, "");
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
                 sClause = sClause.gsClauseAnd(sAddClause);
             }
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo, -1), PublicEnums.wfEnumAligns.Left, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo, -1), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             sFieldList = "tdAssets.AssetID,tdAssets.PurchasePrice,tdAssets.NotExist,tdAssets.RetirementDate";
-            rstData = DataMethods.grsGetDBRecordset(oClientInfo, sFieldList, msGetTables(), sClause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Original);
+            rstData = DataMethods.grsGetDBRecordset(oClientInfo, sFieldList, msGetTables(), sClause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             dStartPurchasePrice = 0.0M;
             dPurchasePrice = 0.0M;
             dStartNettoAssetValue = 0.0M;
@@ -157,27 +157,27 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
                 rstData.MoveNext();
             }
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dStartPurchasePrice, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dPurchasePrice, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dStartNettoAssetValue, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dIncreaseValue, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dDecreaseValue, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dAfAValue, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dExtraAfAValue, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dNettoAssetValue, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dAccountValueChange, 2), PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dAccountExtraValueChange, 2), PublicEnums.wfEnumAligns.Right, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dStartPurchasePrice, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dPurchasePrice, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dStartNettoAssetValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dIncreaseValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dDecreaseValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dAfAValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dExtraAfAValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dNettoAssetValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dAccountValueChange, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dAccountExtraValueChange, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dOtherChanges, 2), PublicEnums.wfEnumAligns.Right, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dOtherChanges, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-            for (int i = 1; i <= mlAttributeColumns; i++) oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.Right, "");
+            for (int i = 1; i <= mlAttributeColumns; i++) oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             return oFooter;
         }
 
@@ -230,32 +230,32 @@ namespace dorrador.TalsaLor.Reporting.Assets
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("60", "Anlagennummer", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("*", "Anlagenbezeichnung", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("100", "Anlagenkategorie", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("100", "Anlagengruppe", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("100", "Anlagenstatus", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("100", "Anschaffungsdatum", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("100", "Abgangsdatum", PublicEnums.wfEnumAligns.Left, "RetirementDate", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.Left);
-            oHeader.gAddItem("100", "Anschaffungspreis Start", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Anschaffungspreis Ende", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Buchwert Start", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Zugang", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Abgang", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "AfA", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Sonder-AfA", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Buchwert Ende", PublicEnums.wfEnumAligns.Right);
-            oHeader.gAddItem("100", "Umbuchung von", PublicEnums.wfEnumAligns.Right, "TransferTo", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Umbuchung nach", PublicEnums.wfEnumAligns.Right, "TransferFrom", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Nutzungsdauer", PublicEnums.wfEnumAligns.Right, "Lifetime", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Sachkonto Anlagegut", PublicEnums.wfEnumAligns.Left, "AssetAccountnummer", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Sachkonto Abschreibung", PublicEnums.wfEnumAligns.Left, "AccrualAccountnummer", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("120", "Kostenträger", PublicEnums.wfEnumAligns.Left, "", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("120", "Kostenstelle", PublicEnums.wfEnumAligns.Left, "", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Abschreibungsvariante", PublicEnums.wfEnumAligns.Left, "AssetAccrualVariantDesc", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Inventarnr.", PublicEnums.wfEnumAligns.Left, "AssetInventoryNumber", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
-            oHeader.gAddItem("100", "Weitere Abschreibungsänderungen", PublicEnums.wfEnumAligns.Right, "OtherChanges", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("60", "Anlagennummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("*", "Anlagenbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Anlagenkategorie", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Anlagengruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Anlagenstatus", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Anschaffungsdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Abgangsdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "RetirementDate", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Anschaffungspreis Start", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Anschaffungspreis Ende", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Buchwert Start", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Zugang", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Abgang", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "AfA", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Sonder-AfA", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Buchwert Ende", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("100", "Umbuchung von", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "TransferTo", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Umbuchung nach", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "TransferFrom", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Nutzungsdauer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "Lifetime", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Sachkonto Anlagegut", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "AssetAccountnummer", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Sachkonto Abschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "AccrualAccountnummer", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("120", "Kostenträger", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("120", "Kostenstelle", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Abschreibungsvariante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "AssetAccrualVariantDesc", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Inventarnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "AssetInventoryNumber", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
+            oHeader.gAddItem("100", "Weitere Abschreibungsänderungen", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "OtherChanges", PublicEnums.rptEnumRptDBFieldOptions.SkipLine);
             this.mlAttributeColumns = oHeader.gcolGetItems().Count();
             ReportingTools.gAddAttributeColumns(oClientInfo, 15000, oHeader, true, "tdAssets.AssetID", ref sAttrFields, ref sAttrTable);
             this.mlAttributeColumns = oHeader.gcolGetItems().Count() - mlAttributeColumns;
@@ -307,7 +307,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
             string sFieldList = sbFields.ToString();
             sFieldList += this.sAttrFields;
             sTables += this.sAttrTable;
-            Recordset rstData = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, this.mlPageSize, sFieldList, sTables, sClause, "", sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Original);
+            Recordset rstData = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, this.mlPageSize, sFieldList, sTables, sClause, "", sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rstData.EOF)
             {
                 string sUnit = Currencies.gsCurrUnitInternal(oClientInfo, -1);
@@ -380,11 +380,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
             int lGroup;
             switch (nInfoString)
             {
-                case PublicEnums.wfEnumRptInfoStrings.NoDatasets: // No data exist
+                case PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent: // No data exist
                     sValue = Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
                     break;
 
-                case PublicEnums.wfEnumRptInfoStrings.GroupBy: // Information about group
+                case PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader: // Information about group
                     sDesc = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "keine");
                     lGroup = XmlFunctions.glGetXMLTextValue(sParams, "cboGroup", 0);
                     switch (lGroup)

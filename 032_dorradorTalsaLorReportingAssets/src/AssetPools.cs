@@ -21,7 +21,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
     public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
     //===============================================================
     {
-      mlPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeRecord);
+      mlPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
       int lCount = 0;
       lCount = DataMethods.glGetDBCount(oClientInfo, "tdAssets", msGetClause(oClientInfo, sParams));
@@ -61,16 +61,16 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
       if (!rsAssets.EOF)
       {
-        oRptFooter.gAddItem(rsAssets["AssetNumber"].sValue, PublicEnums.wfEnumAligns.wfAlignLeft, "");
-        oRptFooter.gAddItem(rsAssets["AssetDesc"].sValue, PublicEnums.wfEnumAligns.wfAlignLeft, "");
-        oRptFooter.gAddItem(rsAssets["PurchaseDate"].sValue, PublicEnums.wfEnumAligns.wfAlignLeft, "");
-        oRptFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfAlignLeft, "");
-        oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(rsAssets["PurchasePrice"].sValue, 2), PublicEnums.wfEnumAligns.wfAlignRight, "");
+        oRptFooter.gAddItem(rsAssets["AssetNumber"].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+        oRptFooter.gAddItem(rsAssets["AssetDesc"].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+        oRptFooter.gAddItem(rsAssets["PurchaseDate"].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+        oRptFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+        oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(rsAssets["PurchasePrice"].sValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
         // The footer's depreciation comes from the bookings, and the purchase price is taken
         // unchanged from tdAssets, unlike the body rows.
         rsAssets["AfASum"].Value = mcGetAfASum(oClientInfo, DataTypeFunctions.glCInt(vntGroupValue));
-        oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(rsAssets["AfASum"].cValue, 2), PublicEnums.wfEnumAligns.wfAlignRight, "");
-        oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(rsAssets["CurrentValue"].sValue, 2), PublicEnums.wfEnumAligns.wfAlignRight, "");
+        oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(rsAssets["AfASum"].cValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+        oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(rsAssets["CurrentValue"].sValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
       }
 
       return oRptFooter;
@@ -82,13 +82,13 @@ namespace dorrador.TalsaLor.Reporting.Assets
     //===============================================================
     {
       var oHeaders = new clsRptHeader();
-      oHeaders.gAddItem("100", "Anlagennummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("*", "Anlagenbeschreibung", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("100", "Anschaffungsdatum", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("100", "Anschaffungspreis", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-      oHeaders.gAddItem("100", "AfA", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-      oHeaders.gAddItem("100", "Buchwert", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
+      oHeaders.gAddItem("100", "Anlagennummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("*", "Anlagenbeschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("100", "Anschaffungsdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("100", "Anschaffungspreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+      oHeaders.gAddItem("100", "AfA", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+      oHeaders.gAddItem("100", "Buchwert", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
 
       oHeaders.gbTranslateDescriptions(oClientInfo, "");
 
@@ -106,7 +106,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
       // Ordering by pool first keeps each pool's members together for grouping. The page size must
       // already have been set by glGetRptPageCount, because this method reads mlPageSize and does
       // not set it.
-      var rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, mlPageSize, sClause, "tdAssets", sWhere, "", "AssetIDVirtualPool,PurchaseDate", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfUseSqlConnection);
+      var rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, mlPageSize, sClause, "tdAssets", sWhere, "", "AssetIDVirtualPool,PurchaseDate", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (!rs.EOF)
       {
         string unit = Currencies.gsCurrUnitInternal(oClientInfo);
@@ -143,13 +143,13 @@ namespace dorrador.TalsaLor.Reporting.Assets
     {
       switch (nInfoString)
       {
-        case PublicEnums.wfEnumRptInfoStrings.wfInfoDetailGroup:
+        case PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
           string sValue1 = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue");
           // A group value that does not convert to a number becomes the ID passed by glCInt, so
           // the lookup then returns whatever AssetDesc matches that ID.
           return DataMethods.gsGetDBValue(oClientInfo, "AssetDesc", "tdAssets", "AssetID=" + DataTypeFunctions.glCInt(sValue1));
 
-        case PublicEnums.wfEnumRptInfoStrings.wfInfoNoDataFound:
+        case PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
           return dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
 
         default:

@@ -30,16 +30,16 @@ namespace dorrador.TalsaLor.Reporting.Assets
     {
       var oRptFooter = new clsRptFooter();
 
-      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight);
-      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight);
-      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfAlignRight);
-      oRptFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfAlignLeft);
+      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
       string sWhere = msGetClause(oClientInfo, sParams);
       // The grand total uses the same tables and filter as the body, so it equals the sum of all
       // listed rows across every page.
       decimal cAmount = DataMethods.gcGetDBValue(oClientInfo, "SUM(Amount)", msGetTables(), sWhere);
-      oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), PublicEnums.wfEnumAligns.wfAlignRight);
+      oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
       return oRptFooter;
     }
@@ -51,10 +51,10 @@ namespace dorrador.TalsaLor.Reporting.Assets
     {
       var oRptFooter = new clsRptFooter();
 
-      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight);
-      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight);
-      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlignRight);
-      oRptFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfAlignLeft);
+      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
       string sWhere = msGetClause(oClientInfo, sParams);
       // When the filter already fixes the account, it matches the group and is left as is.
@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
         sWhere = sWhere.gsClauseAnd("Account=") + DataTypeFunctions.glCInt(vntGroupValue);
 
       decimal cAmount = DataMethods.gcGetDBValue(oClientInfo, "SUM(Amount)", msGetTables(), sWhere);
-      oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), PublicEnums.wfEnumAligns.wfAlignRight);
+      oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
       return oRptFooter;
     }
@@ -77,11 +77,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
     {
       var oHeaders = new clsRptHeader();
 
-      oHeaders.gAddItem("150", "Buchungstyp", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("50", "Bewegungsdatum",  PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("100", "Anlagennummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("100", "Anlagenbeschreibung", PublicEnums.wfEnumAligns.wfAlignLeft);
-      oHeaders.gAddItem("80","Betrag (Netto)", PublicEnums.wfEnumAligns.wfAlignRight);
+      oHeaders.gAddItem("150", "Buchungstyp", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("50", "Bewegungsdatum",  PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("100", "Anlagennummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("100", "Anlagenbeschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oHeaders.gAddItem("80","Betrag (Netto)", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
       oHeaders.gbTranslateDescriptions(oClientInfo, "");
 
@@ -121,11 +121,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
     {
       switch (nInfoString)
       {
-        case PublicEnums.wfEnumRptInfoStrings.wfInfoDetailGroup:
+        case PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
           int iImpersonalAccount = XmlFunctions.glGetXMLTextValue(sParams, "RptGroupValue", 0);
           return Entities.gsGetEntityDesc(oClientInfo, "ImpersonalAccounts", iImpersonalAccount, 3);
           
-        case PublicEnums.wfEnumRptInfoStrings.wfInfoNoDataFound:
+        case PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
           return Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
 
         default:

@@ -21,10 +21,10 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
 		public Int32 glGetRptPageCount(ClientInfo oClientInfo, String sParams, ref String sInfoText)
 		{
-			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			// Counts on the same source and clause as the body; with no booking type chosen the
 			// clause is "1=0", so the count is 0 and no pages come back.
-			Int32 lDBCount = DataMethods.glGetDBCount(oClientInfo, this.msGetTables(), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
+			Int32 lDBCount = DataMethods.glGetDBCount(oClientInfo, this.msGetTables(), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Ceiling division: 101 rows at a page size of 50 gives 3 pages.
 			if (lDBCount > 0)
@@ -38,19 +38,19 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			clsRptFooter oRptFooter = new clsRptFooter();
 			
 			//Trenner
-			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			//Anlagen gesamt
-			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, string.Format("Gesamtsumme")), wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, string.Format("Gesamtsumme")), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			//Währung
-			oRptFooter.gAddItem(CurrenimFunctions.gsCurrUnitInternal(oClientInfo), wfIRptInterface.PublicEnums.wfEnumAligns.Left); 
+			oRptFooter.gAddItem(CurrenimFunctions.gsCurrUnitInternal(oClientInfo), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft); 
 			//Betrag gesamt
 			string sClause = msGetClause(oClientInfo, sParams);
 			// The grand total uses the full clause, so it covers every page and not just the
 			// current one.
 			decimal cAmount = DataMethods.gcGetDBValue(oClientInfo, "SUM(Amount)",
-								msGetTables(), sClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
-			oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+								msGetTables(), sClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			return oRptFooter;
 		}
@@ -60,12 +60,12 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			clsRptFooter oRptFooter = new clsRptFooter();
 			
 			//Trenner
-			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			//Anlagen gesamt
-			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, string.Format("Summe")), wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, string.Format("Summe")), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			//Währung
-			oRptFooter.gAddItem(CurrenimFunctions.gsCurrUnitInternal(oClientInfo), wfIRptInterface.PublicEnums.wfEnumAligns.Left); 
+			oRptFooter.gAddItem(CurrenimFunctions.gsCurrUnitInternal(oClientInfo), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft); 
 			//Betrag gesamt
 			string sClause = msGetClause(oClientInfo, sParams);
 			// An account filter already in the clause stands; otherwise the footer sums only the
@@ -73,8 +73,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			if (!sClause.Contains("Account="))
 				sClause = sClause.gsClauseAnd("Account=") + DataTypeFunctions.glCInt(vntGroupValue);
 			decimal cAmount = DataMethods.gcGetDBValue(oClientInfo, "SUM(Amount)",
-								msGetTables(), sClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
-			oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+								msGetTables(), sClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cAmount, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			return oRptFooter;
 		}
@@ -83,10 +83,10 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			clsRptHeader oRptHeader = new clsRptHeader();
 
-			oRptHeader.gAddItem("100", "Anlagennr.", wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-			oRptHeader.gAddItem("100", "Inventarnr.", wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-			oRptHeader.gAddItem("60", "Bewegungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-			oRptHeader.gAddItem("80", "Nettowert", wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptHeader.gAddItem("100", "Anlagennr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("100", "Inventarnr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("60", "Bewegungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("80", "Nettowert", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			return oRptHeader;
 		}
@@ -99,9 +99,9 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			string sClause = msGetClause(oClientInfo, sParams);
 			string sOrder = "Account,a.AssetNumber,PosDate";
 			string sGroup = string.Empty;
-			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
-			Recordset oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
+			Recordset oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return oRst;
 		}
@@ -115,7 +115,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			// tdAssetBookingTypes.
 			Int32 llBokTypeID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboAssetBookingTypeID"));
 			if (llBokTypeID != 0)
-				return Dictionary.gsTranslate(oClientInfo, "Buchungstyp") + ": " + DataMethods.gsGetDBValue(oClientInfo, "TypeDesc", "tdAssetBookingTypes", "TypeID=" + llBokTypeID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
+				return Dictionary.gsTranslate(oClientInfo, "Buchungstyp") + ": " + DataMethods.gsGetDBValue(oClientInfo, "TypeDesc", "tdAssetBookingTypes", "TypeID=" + llBokTypeID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			else
 				return Dictionary.gsTranslate(oClientInfo, "AnBu nach Buchungstyp");
 		}
@@ -130,11 +130,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			switch (nInfoString)
 			{
-				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.Grouping:
+				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 					Int32 lIsTermEntry = XmlFunctions.glGetXMLTextValue(sParams, "RptGroupValue", 0);
 					return Entities.gsGetEntityDesc(oClientInfo, "ImpersonalAccounts", lIsTermEntry, 3);
 
-				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.NoDataFoundText:
+				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
 				// When nothing is found and no booking type is selected, the message asks for a
 				// type, because the clause matches nothing until one is chosen.
 				int llBokTypeID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboAssetBookingTypeID"));

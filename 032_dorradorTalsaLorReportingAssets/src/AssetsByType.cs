@@ -21,10 +21,10 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
 		public Int32 glGetRptPageCount(ClientInfo oClientInfo, String sParams, ref String sInfoText)
 		{
-			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			// The count runs on the same tables and clause as the body, so the page count matches
 			// the rows paged in grsGetRptBody.
-			Int32 lDBCount = DataMethods.glGetDBCount(oClientInfo, this.msGetTables(), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
+			Int32 lDBCount = DataMethods.glGetDBCount(oClientInfo, this.msGetTables(), this.msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Ceiling division: 101 rows at a page size of 50 gives (100/50)+1 = 3 pages; zero
 			// rows gives 0 pages.
@@ -44,7 +44,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			clsRptFooter oRptFooter = new clsRptFooter();
 			
-			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Differenz") + ", " + CurrenimFunctions.gsCurrUnitInternal(oClientInfo), wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Differenz") + ", " + CurrenimFunctions.gsCurrUnitInternal(oClientInfo), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			string sClause = msGetClause(oClientInfo, sParams);
 			// When the user already filtered on one account, the clause restricts to it; otherwise
@@ -57,16 +57,16 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			// with no rows is expected to give 0, so the total is the net difference across both
 			// directions.
 			decimal cDiff = DataMethods.gcGetDBValue(oClientInfo, "SUM(Amount)",
-								sTables, sClause.gsClauseAnd("abt.BookingDirection <> -1"), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
+								sTables, sClause.gsClauseAnd("abt.BookingDirection <> -1"), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			cDiff += DataMethods.gcGetDBValue(oClientInfo, "SUM(Amount)",
-								sTables, sClause.gsClauseAnd("abt.BookingDirection = -1"), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
-			oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cDiff, 2), wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+								sTables, sClause.gsClauseAnd("abt.BookingDirection = -1"), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cDiff, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			//Zeilentrenner
-			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			// The empty items keep this footer's cell count aligned with the five header columns.
-			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right);
-			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem(string.Empty, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 
 			return oRptFooter;
@@ -76,11 +76,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			clsRptHeader oRptHeader = new clsRptHeader();
 
-			oRptHeader.gAddItem("100", "Anlagennr.", wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-			oRptHeader.gAddItem("100", "Inventarnr.", wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-			oRptHeader.gAddItem("60", "Bewegungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-			oRptHeader.gAddItem("80", "Zugang", wfIRptInterface.PublicEnums.wfEnumAligns.Right);
-			oRptHeader.gAddItem("80", "Abgang", wfIRptInterface.PublicEnums.wfEnumAligns.Right);
+			oRptHeader.gAddItem("100", "Anlagennr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("100", "Inventarnr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("60", "Bewegungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("80", "Zugang", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptHeader.gAddItem("80", "Abgang", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			return oRptHeader;
 		}
@@ -94,9 +94,9 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			string sClause = msGetClause(oClientInfo, sParams);
 			string sOrder = "Account,a.AssetNumber,PosDate";
 			string sGroup = string.Empty;
-			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Report);
+			Int32 lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
-			Recordset oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.Archive);
+			Recordset oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			while (oRst.EOF == false)
 			{
@@ -143,13 +143,13 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		{
 			switch (nInfoString)
 			{
-				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.Grouping:
+				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 					// RptGroupValue holds the account number, so the group caption is that ledger
 					// account's description.
 					Int32 lIsTermEntry = XmlFunctions.glGetXMLTextValue(sParams, "RptGroupValue", 0);
 					return Entities.gsGetEntityDesc(oClientInfo, "ImpersonalAccounts", lIsTermEntry, 3);
 
-				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.NoDataFoundText:
+				case wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
 					return Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
 			}
 			return String.Empty;

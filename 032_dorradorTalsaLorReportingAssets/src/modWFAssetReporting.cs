@@ -2,6 +2,7 @@ using System;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using static dorrador.Sys.Data.Extensions;
 using static dorrador.Sys.Data.DataTools;
+using dorrador.Sys.Tools;
 using static dorrador.Sys.Tools.DataTypeFunctions;
 using static dorrador.Sys.Xml.XmlFunctions;
 
@@ -23,8 +24,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			// The filter fields and the page size are only set here, so this method has to run
 			// before the body, caption and footer methods read them.
 			mGetUserInput(oClientInfo, sParams);
-			mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeMedium);
-			int lCount = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
+			mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			int lCount = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lCount > 0)
 			{
 				// Ceiling division gives the page count. Example: 45 rows at page size 20 gives
@@ -52,15 +53,15 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		public dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader goGetRptHeader(dorrador.Sys.Data.ClientInfo oClientInfo, string sParams)
 		{
 			dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader oRptHeader = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader();
-			oRptHeader.gAddItem("50", "Buchungsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("100", "Anlagenbezeichnung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("150", "Buchungstyp", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("150", "Buchungstext", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("70", "Belegnummer", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("50", "Soll", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
-			oRptHeader.gAddItem("50", "Haben", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
-			oRptHeader.gAddItem("30", "Wkz.", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("30", "Zustand", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignCenter, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("50", "Buchungsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("100", "Anlagenbezeichnung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("150", "Buchungstyp", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("150", "Buchungstext", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("70", "Belegnummer", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("50", "Soll", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oRptHeader.gAddItem("50", "Haben", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oRptHeader.gAddItem("30", "Wkz.", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("30", "Zustand", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
 			oRptHeader.gbTranslateDescriptions(oClientInfo);
 			return oRptHeader;
 		}
@@ -82,7 +83,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			string sClause = msGetClause();
 			string sOrder = msGetOrder(sParams);
 
-			dorrador.Sys.Data.Recordset rsRow = dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, mlPageSize, sbFields.ToString(), sTables, sClause, "", sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
+			dorrador.Sys.Data.Recordset rsRow = dorrador.Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, mlPageSize, sbFields.ToString(), sTables, sClause, "", sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while (!rsRow.EOF)
 			{
 				if (rsRow["hiddenBookingDirection"].lValue == -1)
@@ -254,8 +255,8 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			// The filter fields and the page size are only set here; the body and group footer
 			// depend on this call running first.
 			mGetUserInput(oClientInfo, sParams);
-			mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeMedium);
-			int lCount = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
+			mlPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
+			int lCount = dorrador.Sys.Data.DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lCount > 0)
 			{
 				return (((lCount - 1) / mlPageSize) + 1);
@@ -286,24 +287,24 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			decimal AmountInternalCredit = 0m;
 			dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptFooter rptFooter = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptFooter();
 			// The to-date is always set here, because input reading falls back to today's date.
-			rptFooter.gAddItem(mdtBookingDateTo.gsFormatDate(), PublicEnums.wfEnumAligns.wfAlignLeft, "");
-			rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-			rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
+			rptFooter.gAddItem(mdtBookingDateTo.gsFormatDate(), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+			rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			// The two extra cells stand in for the booking-currency columns the header adds under
 			// the same option.
 			if (sParams.gsGetXMLText("chkShowOICurr").bIsNotNullOrEmpty())
 			{
-				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
+				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
-			rptFooter.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfAlignRight, "");
-			rptFooter.gAddItem(dorrador.Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfAlignLeft, "");
+			rptFooter.gAddItem(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			rptFooter.gAddItem(dorrador.Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
 
 			// Net amounts, tax excluded, the same as the Soll and Haben columns of the body.
 			sSql = "SUM(b.BookingAmountInternal-b.TaxAmountInternal) ";
 			tables = msGetTables(oClientInfo);
 			Clause = msGetClause(oClientInfo, sParams, vntGroupValue.glCInt(), 1);
-			dorrador.Sys.Data.Recordset rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sSql, tables, Clause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
+			dorrador.Sys.Data.Recordset rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sSql, tables, Clause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (!rs.EOF)
 			{
 				AmountInternalDebit = rs[0].cValue;
@@ -312,32 +313,32 @@ namespace dorrador.TalsaLor.Reporting.Assets
 			// stays empty.
 			if (AmountInternalDebit != 0m)
 			{
-				rptFooter.gAddItem(AmountInternalDebit.gsFormatNumber(2), PublicEnums.wfEnumAligns.wfAlignRight, "");
+				rptFooter.gAddItem(AmountInternalDebit.gsFormatNumber(2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 			else
 			{
-				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
+				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 
 			Clause = msGetClause(oClientInfo, sParams, vntGroupValue.glCInt(), -1);
-			rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sSql, tables, Clause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
+			rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sSql, tables, Clause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (!rs.EOF)
 			{
 				AmountInternalCredit = rs[0].cValue;
 			}
 			if (AmountInternalCredit != 0m)
 			{
-				rptFooter.gAddItem(AmountInternalCredit.gsFormatNumber(2), PublicEnums.wfEnumAligns.wfAlignRight, "");
+				rptFooter.gAddItem(AmountInternalCredit.gsFormatNumber(2), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 			else
 			{
-				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
+				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 
 			// Two empty cells fill the Buchwert and Zustand columns.
 			for (int Count = 0; Count <= 1; Count++)
 			{
-				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
+				rptFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 
 			return rptFooter;
@@ -346,20 +347,20 @@ namespace dorrador.TalsaLor.Reporting.Assets
 		public dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader goGetRptHeader(dorrador.Sys.Data.ClientInfo oClientInfo, string sParams)
 		{
 			dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader oRptHeader = new dorrador.TalsaLor.Reporting.wfIRptInterface.clsRptHeader();
-			oRptHeader.gAddItem("50", "Buchungsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("150", "Buchungstyp", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("150", "Buchungstext", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("70", "Belegnummer", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("50", "Buchungsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("150", "Buchungstyp", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("150", "Buchungstext", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("70", "Belegnummer", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
 			if (sParams.gsGetXMLText("chkShowOICurr").bIsNotNullOrEmpty())
 			{
-				oRptHeader.gAddItem("30", "Wkz. Buchung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-				oRptHeader.gAddItem("50", "Buchungsbetrag", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+				oRptHeader.gAddItem("30", "Wkz. Buchung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+				oRptHeader.gAddItem("50", "Buchungsbetrag", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
 			}
-			oRptHeader.gAddItem("30", "Wkz.", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
-			oRptHeader.gAddItem("50", "Soll", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
-			oRptHeader.gAddItem("50", "Haben", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
-			oRptHeader.gAddItem("50", "Buchwert", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
-			oRptHeader.gAddItem("30", "Zustand", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignCenter, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("30", "Wkz.", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
+			oRptHeader.gAddItem("50", "Soll", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oRptHeader.gAddItem("50", "Haben", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oRptHeader.gAddItem("50", "Buchwert", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oRptHeader.gAddItem("30", "Zustand", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", PublicEnums.wfEnumHeaderDataType.wfHeaderTypeString);
 			oRptHeader.gbTranslateDescriptions(oClientInfo);
 			return oRptHeader;
 		}
@@ -389,7 +390,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
 			// All matching rows are loaded, not one page, because the running book value on a page
 			// depends on every earlier booking of the same asset.
-			dorrador.Sys.Data.Recordset rsRow = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sbFields.ToString(), sTables, sClause, "", sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
+			dorrador.Sys.Data.Recordset rsRow = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sbFields.ToString(), sTables, sClause, "", sOrder, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			string sLocalUnit = dorrador.Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo);
 			while (!rsRow.EOF)
@@ -483,14 +484,14 @@ namespace dorrador.TalsaLor.Reporting.Assets
 
 			switch (nInfoString)
 			{
-				case dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.RptInfoStringNumberGroups:
+				case dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 					// The group value is the asset ID carried in the RptGroupPosition column; the
 					// heading shows the asset description followed by its number in parentheses.
 					string sGroupValue = sParams.gsGetXMLText("RptGroupValue");
-					sInfoString = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetDesc", "tdAssets", "AssetID=" + sGroupValue.glCInt().ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal);
-					sInfoString += " (" + dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetNumber", "tdAssets", "AssetID=" + sGroupValue.glCInt().ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfInternal) + ")";
+					sInfoString = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetDesc", "tdAssets", "AssetID=" + sGroupValue.glCInt().ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+					sInfoString += " (" + dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "AssetNumber", "tdAssets", "AssetID=" + sGroupValue.glCInt().ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + ")";
 					break;
-				case dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.RptInfoStringNoRecordsFound:
+				case dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent:
 					sInfoString = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Es wurden keine Datensätze für diese Selektion gefunden.");
 					break;
 			}

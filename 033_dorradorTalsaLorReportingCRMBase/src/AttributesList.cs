@@ -53,14 +53,14 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
             clsRptHeader oRpt = new clsRptHeader();
 
-            oRpt.gAddItem("60", "Nummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("130", "Name", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("*", "Kennzeichen", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("130", "Straße", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("100", "PLZ, Ort", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("100", "Telefon", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("100", "Fax", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRpt.gAddItem("150", "E-Mail", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
+            oRpt.gAddItem("60", "Nummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("130", "Name", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("*", "Kennzeichen", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("130", "Straße", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("100", "PLZ, Ort", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("100", "Telefon", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("100", "Fax", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRpt.gAddItem("150", "E-Mail", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
             //Überschriften im ersten Feld müssen übersetzt werden ...
             oRpt.gbTranslateDescriptions(oClientInfo);
@@ -77,7 +77,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
             Recordset oRs;
             string sOrderField;
             string sWhere;
-            string sPageSize = System.Convert.ToString(Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizePrint));
+            string sPageSize = System.Convert.ToString(Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 
             // The address is the first table and the join is a LEFT JOIN, so addresses without
             // attribute values still appear, with null Attr_ columns.
@@ -121,12 +121,12 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
                     {
                         // Everything after "Attr_" is the attribute name, e.g. "Attr_Color" gives
                         // "Color".
-                        string sDesc = DataMethods.gsGetDBValue(oClientInfo, "AttributeDesc", "tdAttributes", "AttributeName=" + DataTools.gsStr2Sql(StringFunctions.Mid(oField.Name, 6)), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDefaultDatabase);
+                        string sDesc = DataMethods.gsGetDBValue(oClientInfo, "AttributeDesc", "tdAttributes", "AttributeName=" + DataTools.gsStr2Sql(StringFunctions.Mid(oField.Name, 6)), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                         sDesc = Dictionary.gsTranslate(oClientInfo, sDesc);
 
                         clsAttrItem oItem = new clsAttrItem();
                         oItem.sDesc = sDesc;
-                        oItem.lType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + DataTools.gsStr2Sql(StringFunctions.Mid(oField.Name, 6)), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDefaultDatabase);
+                        oItem.lType = DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + DataTools.gsStr2Sql(StringFunctions.Mid(oField.Name, 6)), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
                         oAttr.Add(oItem, oField.Name);
                     }
@@ -218,12 +218,12 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
             int lPageCount = 0;
 
             lRecs = DataMethods.glGetDBCount(oClientInfo, "tdAddresses a LEFT JOIN tdAttributeValues av ON a.AddressID = av.RecordID AND av.EntityID=1000",
-                    msGetClause(oClientInfo, sParams), "DISTINCT a.AddressID", Sys.Data.PublicEnums.wfEnumDataSources.wfDefaultDatabase);
+                    msGetClause(oClientInfo, sParams), "DISTINCT a.AddressID", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
             // With no records the result is 0 pages, not 1.
             if (lRecs > 0)
             {
-                int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizePrint);
+                int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 lPageCount = ((lRecs - 1) / lPageSize) + 1;
                 return lPageCount;
             }
@@ -269,7 +269,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
                     string sName = saAttr[I];
                     string sValue = oXml.selectSingleNode("//*/Attr" + saAttr[I]).text;
 
-                    int nType = (int)DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + DataTools.gsStr2Sql(sName), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDefaultDatabase);
+                    int nType = (int)DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + DataTools.gsStr2Sql(sName), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                     // Removes a leading comparison operator from the value. The default operator
                     // is "=".
                     mGetOperator(ref sOp, ref sValue);

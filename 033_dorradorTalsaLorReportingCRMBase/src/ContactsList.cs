@@ -1,11 +1,11 @@
 using System;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.Sys.Common;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 {
@@ -25,7 +25,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 		string IRptInterface.gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
-			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.EntityID) {
+			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader) {
 				Recordset rs;
 				string sSql = "SELECT Matchcode FROM tdAddresses WHERE AddressID=" + sParams.XReadValue("RptGroupValue").gs2Sql();
 				rs = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSql);
@@ -45,59 +45,59 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			if (sParams.XReadValue("chkShowMatches").bIsNotNullOrEmpty())
 				oRptHeader.gAddItem("140", "Anspr.Kurzbezeichnung");
 			oRptHeader.gAddItem("20", "Anrede");
-			oRptHeader.gAddItem("40", "Titel(k)", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("70", "Titel", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+			oRptHeader.gAddItem("40", "Titel(k)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("70", "Titel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			oRptHeader.gAddItem("100", "Vorname");
 			oRptHeader.gAddItem("*", "Nachname");
 			oRptHeader.gAddItem("60", "Gruppe");
 
 			oRptHeader.gAddItem("70", "Abteilung(k)");
-			oRptHeader.gAddItem("120", "Abteilung", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("70", "Beruf", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+			oRptHeader.gAddItem("120", "Abteilung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("70", "Beruf", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			oRptHeader.gAddItem("100", "Telefon");
-			oRptHeader.gAddItem("100", "Telefon 2", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Mobil", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+			oRptHeader.gAddItem("100", "Telefon 2", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Mobil", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			oRptHeader.gAddItem("100", "Fax");
 			oRptHeader.gAddItem("100", "E-Mail");
-			oRptHeader.gAddItem("100", "Homepage", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Telefon (privat)", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Mobil (privat)", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Fax (privat)", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+			oRptHeader.gAddItem("100", "Homepage", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Telefon (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Mobil (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Fax (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			if (Permissions.gbCheckTaskPermission(oClientInfo, "DSGVO_Birthday", ""))
 			{
-				oRptHeader.gAddItem("80", "Geb.-Datum", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+				oRptHeader.gAddItem("80", "Geb.-Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			}
-			oRptHeader.gAddItem("70", "Position(k)", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("70", "Position", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("70", "Positionstext", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("200", "Adr. Briefanrede", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("130", "Adr. Zu Händen", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("200", "Briefanrede", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("130", "Zu Händen", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("40", "Sprache", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Telefon", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Fax", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.E-Mail", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Homepage", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Mobil", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Telefon (privat)", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Telefon 2", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Autotelefon", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Abw. Straße", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("60", "Abw. PLZ", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Abw. Ort", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Abw. Land", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-			oRptHeader.gAddItem("100", "Adr.Adressnummer", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+			oRptHeader.gAddItem("70", "Position(k)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("70", "Position", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("70", "Positionstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("200", "Adr. Briefanrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("130", "Adr. Zu Händen", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("200", "Briefanrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("130", "Zu Händen", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("40", "Sprache", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Telefon", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Fax", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.E-Mail", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Homepage", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Mobil", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Telefon (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Telefon 2", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Autotelefon", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Abw. Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("60", "Abw. PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Abw. Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Abw. Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oRptHeader.gAddItem("100", "Adr.Adressnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			if (sParams.XReadValue("chkGroupAddresses").bIsNullOrEmpty()) {
-				oRptHeader.gAddItem("100", "Adr.Name", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-				oRptHeader.gAddItem("100", "Adr.Straße", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-				oRptHeader.gAddItem("100", "Adr.PLZ", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-				oRptHeader.gAddItem("100", "Adr.Ort", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-				oRptHeader.gAddItem("100", "Adr.Land", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+				oRptHeader.gAddItem("100", "Adr.Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+				oRptHeader.gAddItem("100", "Adr.Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+				oRptHeader.gAddItem("100", "Adr.PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+				oRptHeader.gAddItem("100", "Adr.Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+				oRptHeader.gAddItem("100", "Adr.Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			}
 
-			oRptHeader.gAddItem("50", "Adr.Portal", PublicEnums.wfEnumAligns.wfAlignCenter, "", 512);
-			oRptHeader.gAddItem("50", "Hauptansprechpartner", PublicEnums.wfEnumAligns.wfAlignCenter, "", 512);
+			oRptHeader.gAddItem("50", "Adr.Portal", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 512);
+			oRptHeader.gAddItem("50", "Hauptansprechpartner", PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 512);
 
 			ReportingTools.gAddAttributeColumns(oClientInfo, 1050, oRptHeader, true, "tdContacts.ContactID", ref msAttrFields, ref msAttrTable, ref msAttrGroupFields);
 
@@ -112,7 +112,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			string sFields, sTables, sClause, sRest, sPageSize;
 			string sOrderBy = "";
 
-			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeRptData));
+			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 
 			sRest = "";
 
@@ -236,7 +236,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			lAnz = rsData.Fields["Anzahl"].lValue;
 			if (lAnz > 0)
 			{
-				lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeRptData);
+				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (((lAnz - 1) / lPageSize) + 1);
 			}
 			else

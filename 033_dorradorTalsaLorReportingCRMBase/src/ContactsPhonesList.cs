@@ -6,6 +6,7 @@ using dorrador.Sys.Permissions;
 using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 {
@@ -31,7 +32,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 		string IRptInterface.gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
-			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.RptInfothirdString)
+			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				Recordset rs;
 				string sSQL = "SELECT Matchcode FROM tdAddresses " +
@@ -50,24 +51,24 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 		clsRptHeader IRptInterface.goGetRptHeader(ClientInfo oClientInfo, string sParams)
 		{
 			clsRptHeader oHeader = new clsRptHeader();
-			oHeader.gAddItem("60", "Nummer", PublicEnums.wfEnumAligns.AlignLeft);
-			if (XmlFunctions.gsGetXMLText(sParams, "chkGroupAddresses", "").bIsNullOrEmpty()) { oHeader.gAddItem("140", "Adr.Kurzbezeichnung", PublicEnums.wfEnumAligns.AlignLeft); }
-			if (XmlFunctions.gsGetXMLText(sParams, "chkShowMatches", "").bIsNotNullOrEmpty()) { oHeader.gAddItem("140", "Anspr.Kurzbezeichnung", PublicEnums.wfEnumAligns.AlignLeft); }
-			oHeader.gAddItem("*", "Name", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("100", "Telefon", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("90", "Telefon 2", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("90", "Mobil", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("100", "Fax", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("100", "E-Mail", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Homepage", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Telefon (privat)", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Mobil (privat)", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Fax (privat)", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("80", "Geb.-Datum", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Adr.Telefon", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Adr.Fax", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Adr.E-Mail", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-			oHeader.gAddItem("100", "Adr.Homepage", PublicEnums.wfEnumAligns.AlignLeft, "", 512);
+			oHeader.gAddItem("60", "Nummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			if (XmlFunctions.gsGetXMLText(sParams, "chkGroupAddresses", "").bIsNullOrEmpty()) { oHeader.gAddItem("140", "Adr.Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft); }
+			if (XmlFunctions.gsGetXMLText(sParams, "chkShowMatches", "").bIsNotNullOrEmpty()) { oHeader.gAddItem("140", "Anspr.Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft); }
+			oHeader.gAddItem("*", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("100", "Telefon", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("90", "Telefon 2", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("90", "Mobil", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("100", "Fax", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("100", "E-Mail", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Homepage", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Telefon (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Mobil (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Fax (privat)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("80", "Geb.-Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Adr.Telefon", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Adr.Fax", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Adr.E-Mail", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("100", "Adr.Homepage", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			return oHeader;
 		}
@@ -79,7 +80,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			string sPageSize;
 			string sOrderBy = "";
 
-			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.ReportPageSize));
+			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 
 			// Anfang der Abfrage abhängig von gruppierter oder nicht gruppierter Liste
 			if (XmlFunctions.gsGetXMLText(sParams, "chkGroupAddresses", "").bIsNullOrEmpty())
@@ -191,7 +192,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			lRecCount = rs.get_Fields("Anzahl").lValue;
 			if (lRecCount > 0)
 			{
-				sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.ReportPageSize));
+				sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 
 				lPageCount = ((lRecCount - 1) / Convert.ToInt32(sPageSize)) + 1;
 			}

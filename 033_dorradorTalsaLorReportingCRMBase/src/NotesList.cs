@@ -6,6 +6,7 @@ using dorrador.Sys.Permissions;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 {
@@ -32,11 +33,11 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 		{
 			clsRptHeader oHeader = new clsRptHeader();
 
-			oHeader.gAddItem("140", "Adr.Kurzbezeichnung", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("60", "Datum", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("60", "Benutzer", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("100", "Beschreibung", PublicEnums.wfEnumAligns.AlignLeft);
-			oHeader.gAddItem("*", "Text", PublicEnums.wfEnumAligns.AlignLeft);
+			oHeader.gAddItem("140", "Adr.Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("60", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("60", "Benutzer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("100", "Beschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("*", "Text", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -58,7 +59,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
             string sPageSize;
 			string sOrderBy = "";
 
-			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.ReportPageSize));
+			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 
 			sSQL = "SELECT tdAddressNotes.AddressID AS EntityAddresses, tdAddresses.Matchcode, tdAddressNotes.CreationDate, " +
 				"tdAddressNotes.NoteDesc as UserNameDummy, tdAddressNotes.CreationUser AS hiddenCreationUser, tdAddressNotes.NoteDesc, tdAddressNotes.NoteText " +
@@ -125,7 +126,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			lRecCount = rs.get_Fields("Anzahl").lValue;
 			if (lRecCount <= 0) return 0;
 
-			lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.ReportPageSize);
+			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			return ((lRecCount - 1) / lPageSize) + 1;
 		}
 

@@ -30,13 +30,13 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
         clsRptHeader IRptInterface.goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oRptHeader = new clsRptHeader();
-            oRptHeader.gAddItem("60", "Interessent", wfEnumAligns.wfRptAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Gruppe", wfEnumAligns.wfRptAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Herkunft", wfEnumAligns.wfRptAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Vertreter", wfEnumAligns.wfRptAlignLeft, "", 0);
-            oRptHeader.gAddItem("*", "Adresse", wfEnumAligns.wfRptAlignLeft, "", 0);
-            oRptHeader.gAddItem("*", "Kommunikation", wfEnumAligns.wfRptAlignLeft, "", 0);
-            oRptHeader.gAddItem("*", "Ansprechpartner", wfEnumAligns.wfRptAlignLeft, "", 0);
+            oRptHeader.gAddItem("60", "Interessent", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Gruppe", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Herkunft", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Vertreter", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("*", "Adresse", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("*", "Kommunikation", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("*", "Ansprechpartner", wfEnumAligns.wfEnumAlignsLeft, "", 0);
             oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
             return oRptHeader;
         }
@@ -48,7 +48,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
             string sSQL, sPageSize;
             string sOrderBy = "";
 
-            sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReport));
+            sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
             sSQL = "SELECT tdProspects.ProspectID AS EntityProspects, tdProspects.ProspectNumber, tdProspects.ProspectGroup," +
                 " tdProspects.ProspectSource, tdRepresentatives.RepresentativeNumber, tdProspects.AddressID AS EntityAddresses," +
                 " '' AS AddressData, tdAddresses.Matchcode AS hiddenMatchcode, tdAddresses.Name1 AS hiddenName1, tdAddresses.Name2 AS hiddenName2," +
@@ -184,7 +184,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
             lNumRecords = rs.get_Fields("Anzahl").lValue;
             if (lNumRecords > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReport);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return(((lNumRecords - 1) / lPageSize) + 1);
             }
             else

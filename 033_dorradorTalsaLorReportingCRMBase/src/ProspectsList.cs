@@ -34,21 +34,21 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
         {
             clsRptHeader oHeader = new clsRptHeader();
 
-            oHeader.gAddItem("60", "Nummer", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("120", "Adr.Kurzbezeichnung", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("120", "Zusatz", PublicEnums.wfEnumAligns.enAlignLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
-            oHeader.gAddItem("*", "Name", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("40", "PLZ", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("100", "Ort", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("100", "Straße", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("60", "Gruppe", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("60", "Herkunft", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("70", "Telefon", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("70", "Fax", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("60", "Vertreternr.", PublicEnums.wfEnumAligns.enAlignLeft, "");
-            oHeader.gAddItem("120", "Vertreter", PublicEnums.wfEnumAligns.enAlignLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
-            oHeader.gAddItem("60", "Vertriebsbetreuernr.", PublicEnums.wfEnumAligns.enAlignLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
-            oHeader.gAddItem("120", "Vertriebsbetreuer", PublicEnums.wfEnumAligns.enAlignLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
+            oHeader.gAddItem("60", "Nummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("120", "Adr.Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("120", "Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
+            oHeader.gAddItem("*", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("40", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("60", "Gruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("60", "Herkunft", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("70", "Telefon", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("70", "Fax", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("60", "Vertreternr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("120", "Vertreter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
+            oHeader.gAddItem("60", "Vertriebsbetreuernr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
+            oHeader.gAddItem("120", "Vertriebsbetreuer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderStyles.enStyleOptional);
             
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -62,7 +62,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
             string sPageSize;
             string sOrderBy = "";
 
-            sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.enPrintReport));
+            sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
             sSQL = "SELECT " +
                 "tdProspects.ProspectID" + " AS EntityProspects" +
                 ", tdProspects.ProspectNumber" +
@@ -170,7 +170,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
             if (lCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.enPrintReport);
+                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return (lCount - 1) / lPageSize + 1;
             }
             else

@@ -26,7 +26,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
         string IRptInterface.gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfEnumRptNewGroup)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 Recordset rs;
                 string sSql = "SELECT ActivityDesc,ActivityType,ActivityDate FROM tdMarketingActivities WHERE ActivityID="
@@ -44,21 +44,21 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             clsRptHeader oReportHeader = new clsRptHeader();
             if (XmlFunctions.gsGetXMLText(sParams, "chkSubAddress", "").bIsNotNullOrEmpty())
             {
-                oReportHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Name", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("70", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Strasse", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Tel1", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Ansprechpartner", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Tel Anspr.", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
+                oReportHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("70", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Strasse", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Tel1", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Ansprechpartner", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Tel Anspr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             }
             else
             {
-                oReportHeader.gAddItem("*", "Aktivität", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("100", "Typ", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-                oReportHeader.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
+                oReportHeader.gAddItem("*", "Aktivität", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("100", "Typ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                oReportHeader.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             }
             oReportHeader.gbTranslateDescriptions(oClientInfo, "", "*");
             return oReportHeader;
@@ -68,7 +68,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
         {
             Recordset oRecordset;
             string sSql;
-            string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSize30));
+            string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
             if (XmlFunctions.gsGetXMLText(sParams, "chkSubAddress", "").bIsNotNullOrEmpty())
                 sSql = "SELECT tdMarketingActivities.ActivityID AS RptGroupMarketingActivities, tdAddresses.AddressID AS EntityAddresses, tdAddresses.Matchcode, tdAddresses.Name1, tdAddresses.Country, tdAddresses.PostalCode, tdAddresses.City, tdAddresses.Street, tdAddresses.PhoneNr, tdContacts.Matchcode, tdContacts.PhoneNr AS ContactsPhoneNr FROM (tdMarketingActivities INNER JOIN tdMarketingActivityAddresses ON tdMarketingActivities.ActivityID = tdMarketingActivityAddresses.ActivityID) INNER JOIN tdAddresses ON tdMarketingActivityAddresses.AddressID = tdAddresses.AddressID LEFT JOIN tdContacts ON tdMarketingActivityAddresses.ContactID = tdContacts.ContactID ";
             else
@@ -158,7 +158,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             lCount = rs["Anzahl"].lValue;
             if (lCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSize30);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lCount - 1) / lPageSize) + 1;
             }
             else

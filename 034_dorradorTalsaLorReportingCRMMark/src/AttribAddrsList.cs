@@ -31,7 +31,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
         string IRptInterface.gsGetRptInfoString(ClientInfo oClientInfo, string sParams
             , PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfEnumRptNewGroup)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 string sAttribDesc = DataMethods.gsGetDBValue(oClientInfo, "AttributeDesc", "tdMarketingAttributes",
                                                           "AttributeName="
@@ -48,16 +48,16 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
         clsRptHeader IRptInterface.goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oReportHeader = new clsRptHeader();
-            oReportHeader.gAddItem("140", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-            oReportHeader.gAddItem("180", "Name", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "",
+            oReportHeader.gAddItem("140", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oReportHeader.gAddItem("180", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "",
                                     0);
-            oReportHeader.gAddItem("180", "Name Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "Name2",
+            oReportHeader.gAddItem("180", "Name Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "Name2",
                                     (int)PublicEnums.wfEnumHeaderOptions.wfShowOncePerPage);
-            oReportHeader.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-            oReportHeader.gAddItem("70", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-            oReportHeader.gAddItem("140", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-            oReportHeader.gAddItem("*", "Straße", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "", 0);
-            oReportHeader.gAddItem("280", "Straße Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignLeft, "Street2",
+            oReportHeader.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oReportHeader.gAddItem("70", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oReportHeader.gAddItem("140", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oReportHeader.gAddItem("*", "Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oReportHeader.gAddItem("280", "Straße Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "Street2",
                                     (int)PublicEnums.wfEnumHeaderOptions.wfShowOncePerPage);
 
             oReportHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -95,7 +95,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             sSql.Append(" ORDER BY tdAddresses.MarketingAttribute,");
             sSql.Append(sOrder);
 
-            int iPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSize30);
+            int iPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             return DataMethods.grsGetDBRecordsetPageDirect(oClientInfo, lPage, iPageSize, sSql.ToString());
 
 
@@ -127,7 +127,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             lCount = rs["Anzahl"].lValue;
             if (lCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSize30);
+                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lCount - 1) / lPageSize) + 1;
             }
             else

@@ -23,7 +23,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sInfoString = string.Empty;
 
 
-			if (nInfoString == RptEnums.wfEnumRptInfoStrings.wfRptInfoLine0)
+			if (nInfoString == RptEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				// Struktur Gruppenkopf: Veranstaltung
 				string sRs = "SELECT CRMEventName,CRMEventDate,CRMEventDateTo,CRMEventManager FROM tdCRMEvents WHERE tdCRMEvents.CRMEventID=" + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue"));
@@ -52,12 +52,12 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		clsRptHeader IRptInterface.goGetRptHeader(ClientInfo oClientInfo, string sParams)
 		{
 			clsRptHeader oHeader = new clsRptHeader();
-			oHeader.gAddItem("*", "Adresse", RptEnums.wfEnumAligns.wfALIGN_LEFT, "", 0);
+			oHeader.gAddItem("*", "Adresse", RptEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			// The 512 flag is set only on the postal code and city columns.
-			oHeader.gAddItem("80", "PLZ", RptEnums.wfEnumAligns.wfALIGN_LEFT, "", 512);
-			oHeader.gAddItem("120", "Ort", RptEnums.wfEnumAligns.wfALIGN_LEFT, "", 512);
-			oHeader.gAddItem("200", "Ansprechpartner", RptEnums.wfEnumAligns.wfALIGN_LEFT, "", 0);
-			oHeader.gAddItem("200", "Unterschrift", RptEnums.wfEnumAligns.wfALIGN_LEFT, "", 0);
+			oHeader.gAddItem("80", "PLZ", RptEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("120", "Ort", RptEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("200", "Ansprechpartner", RptEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			oHeader.gAddItem("200", "Unterschrift", RptEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			// Only the column descriptions are translated here, not the row values.
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			return oHeader;
@@ -68,7 +68,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			Recordset oRs;
 
 
-			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfListPage);
+			int lPageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			// The RptGroupCRMEventID alias supplies the group value that later reaches the group
 			// header and footer; the empty Sign column fills the signature column.
@@ -91,7 +91,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 			sClause = msGetClause(oClientInfo, sParams);
 
-			oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTable, sClause, "", sClauseOrderBy, DataEnums.wfEnumDataSources.wfCRM);
+			oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTable, sClause, "", sClauseOrderBy, DataEnums.wfEnumDataSources.wfDataSourceClient);
 		return oRs;
 		}
 
@@ -123,12 +123,12 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			clsRptFooter oFooter = new clsRptFooter();
 			// The count uses the same filter as the body plus this event's ID, so it counts only
 			// participants shown under this group.
-			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo,"Anzahl Teilnehmer") + ": " + DataMethods.glGetDBCount(oClientInfo,sTable, sClause, "*", DataEnums.wfEnumDataSources.wfCRM), RptEnums.wfEnumAligns.wfALIGN_LEFT, "");
+			oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo,"Anzahl Teilnehmer") + ": " + DataMethods.glGetDBCount(oClientInfo,sTable, sClause, "*", DataEnums.wfEnumDataSources.wfDataSourceClient), RptEnums.wfEnumAligns.wfEnumAlignsLeft, "");
 			// Four empty cells follow so the footer has the same five columns as the header.
-			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfALIGN_RIGHT, "");
-			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfALIGN_RIGHT, "");
-			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfALIGN_RIGHT, "");
-			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfALIGN_RIGHT, "");
+			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oFooter.gAddItem("", RptEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			return oFooter;
 		}
 
@@ -145,12 +145,12 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			    "   and tdCRMEventParticipants.CRMContactID = tdContacts.ContactID ";
 			string sClause = msGetClause(oClientInfo, sParams);
 
-			int lCount = DataMethods.glGetDBCount(oClientInfo,sTable, sClause,"*", DataEnums.wfEnumDataSources.wfCRM);
+			int lCount = DataMethods.glGetDBCount(oClientInfo,sTable, sClause,"*", DataEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Ceiling division without floating point, for example 45 rows at page size 20 gives
 			// (44 / 20) + 1 = 3 pages, and 40 rows gives exactly 2.
 			if(lCount > 0)
-				return (lCount - 1) / Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfListPage) + 1;
+				return (lCount - 1) / Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting) + 1;
 			else
 				return 0;
 			}

@@ -19,7 +19,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 		string IRptInterface.gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
-			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptGroupHeader)
+			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				Recordset rs;
 				string sStmt1 = "SELECT CRMEventName, CRMEventDate, CRMEventDateTo FROM tdCRMEvents "
@@ -57,7 +57,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		{
 			Recordset rs;
 			//get page size
-			string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSize_Print));
+			string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 			string sStmt1, sStmt2, sStmt3, sStmt4;
 			sStmt1 = " tdAddresses.AddressID AS EntityAddresses,tdAddresses.Matchcode,(SELECT TOP 1 ContactDate FROM tdSalesContacts INNER JOIN tdSalesContactTypes ON tdSalesContactTypes.TypeID = tdSalesContacts.ContactType WHERE CRMEventInvitation = -1 AND tdSalesContactTypes.TypeID = tdSalesContacts.ContactType AND CRMEvent = tdCRMEvents.CRMEventID AND AddressID=CRMAddressID AND (ContactPartner = CRMContactID or ContactPartner is null) ORDER BY ContactDate) AS DateInvitation,(SELECT TOP 1 ContactDate FROM tdSalesContacts INNER JOIN tdSalesContactTypes ON tdSalesContactTypes.TypeID = tdSalesContacts.ContactType WHERE CRMEventRegistration = -1 AND tdSalesContactTypes.TypeID = tdSalesContacts.ContactType AND CRMEvent = tdCRMEvents.CRMEventID AND AddressID=CRMAddressID AND (ContactPartner = CRMContactID or ContactPartner is null) ORDER BY ContactDate) AS DateRegister,(SELECT TOP 1 ContactDate FROM tdSalesContacts INNER JOIN tdSalesContactTypes ON tdSalesContactTypes.TypeID = tdSalesContacts.ContactType WHERE CRMEventConfirmation = -1 AND tdSalesContactTypes.TypeID = tdSalesContacts.ContactType AND CRMEvent = tdCRMEvents.CRMEventID AND AddressID=CRMAddressID AND (ContactPartner = CRMContactID or ContactPartner is null) ORDER BY ContactDate) AS DateConfirm,(SELECT TOP 1 ContactDate FROM tdSalesContacts INNER JOIN tdSalesContactTypes ON tdSalesContactTypes.TypeID = tdSalesContacts.ContactType WHERE CRMEventCancel = -1 AND tdSalesContactTypes.TypeID = tdSalesContacts.ContactType AND CRMEvent = tdCRMEvents.CRMEventID AND AddressID=CRMAddressID AND (ContactPartner = CRMContactID or ContactPartner is null) ORDER BY ContactDate) AS DateCancel,tdContacts.ContactID AS EntityContacts,tdContacts.Matchcode, ISNULL(tdContacts.MobilePhone, ISNULL(tdContacts.PhoneNr, tdAddresses.PhoneNr)),tdCRMEvents.CRMEventID AS RptGroupCRMEventID,CAST(Participated AS nVarChar(10)) AS Participated,ma.AttributeDesc";
 			sStmt2 = " tdCRMEventParticipants " +
@@ -70,7 +70,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			sStmt3 = msGetClause(oClientInfo, sParams);
 			//get recordset	
 			rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, Convert.ToInt32(sPageSize), sStmt1, sStmt2, sStmt3, "", sStmt4,
-				dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceAvaloq);
+				dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while(!rs.EOF)
 			{
 				if(rs.get_Item("Participated").lValue==-1)
@@ -102,16 +102,16 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sClause = msGetClause(oClientInfo, sParams);
 			sClause = DataTools.gsClauseAnd(sClause, "tdCRMEvents.CRMEventID = " + DataTypeFunctions.gsCStr(vntGroupValue));
 			string sCount = Convert.ToString(DataMethods.glGetDBCount(oClientInfo, sStmt1, sClause, "*", 
-				dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceAvaloq));
+				dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 			sCount = sCount + " " + Dictionary.gsTranslate(oClientInfo, "Teilnehmer");
-			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlign_Right, "");
-			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlign_Right, "");
-			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlign_Right, "");
-			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlign_Right, "");
-			clsFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Anzahl"), PublicEnums.wfEnumAligns.wfAlign_Right, "");
-			clsFooter.gAddItem(sCount, PublicEnums.wfEnumAligns.wfAlign_Left, "");
-			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlign_Right, "");
-			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlign_Right, "");
+			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			clsFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Anzahl"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			clsFooter.gAddItem(sCount, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			clsFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			return clsFooter;
 		}
 
@@ -127,10 +127,10 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 				" tdContacts.AddressID = tdContacts.AddressID  " +
 				" AND tdCRMEventParticipants.CRMContactID = tdContacts.ContactID ";
 			string sClause = msGetClause(oClientInfo, sParams);
-			nCount = DataMethods.glGetDBCount(oClientInfo, sStmt1, sClause, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceAvaloq);
+			nCount = DataMethods.glGetDBCount(oClientInfo, sStmt1, sClause, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if(nCount > 0)
 			{
-				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSize_Print);
+				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (nCount - 1) / lPageSize + 1;
 			}
 			else

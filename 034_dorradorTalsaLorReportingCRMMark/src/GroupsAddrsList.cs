@@ -20,11 +20,11 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		string IRptInterface.gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
 			//wfRptGroupHeader = 1
-			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptGroupHeader)
+			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				string strGroupName = DataMethods.gsGetDBValue(oClientInfo, "MarketingGroupDesc", "tdMarketingGroups",
 					"MarketingGroupName=" + DataTools.gsStr2Sql(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue")),
-					"", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceAvaloq);
+					"", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				return "$EntityMarketingGroups$" + strGroupName;
 			}
 			else
@@ -34,20 +34,20 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		clsRptHeader IRptInterface.goGetRptHeader(ClientInfo oClientInfo, string sParams)
 		{
 			var clsHeader = new clsRptHeader();
-			clsHeader.gAddItem("140", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfAlign_Left, "", 0);
-			clsHeader.gAddItem("180", "Name", PublicEnums.wfEnumAligns.wfAlign_Left, "", 0);
-			clsHeader.gAddItem("200", "Name (Zusatz)", PublicEnums.wfEnumAligns.wfAlign_Left, "", 512);
-			clsHeader.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfAlign_Left, "", 0);
-			clsHeader.gAddItem("70", "PLZ", PublicEnums.wfEnumAligns.wfAlign_Left, "", 0);
-			clsHeader.gAddItem("140", "Ort", PublicEnums.wfEnumAligns.wfAlign_Left, "", 0);
-			clsHeader.gAddItem("*", "Strasse", PublicEnums.wfEnumAligns.wfAlign_Left, "", 0);
+			clsHeader.gAddItem("140", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsHeader.gAddItem("180", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsHeader.gAddItem("200", "Name (Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			clsHeader.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsHeader.gAddItem("70", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsHeader.gAddItem("140", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+			clsHeader.gAddItem("*", "Strasse", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 			clsHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 			return clsHeader;
 		}
 
 		Recordset IRptInterface.grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
 		{
-			int ResultPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSize_Print);
+			int ResultPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			string stmt = "SELECT tdMarketingGroupMembers.MarketingGroup AS RptGroupMarketingGroup, tdAddresses.AddressID AS EntityAddresses, tdAddresses.Matchcode, " +
 				"tdAddresses.Name1, tdAddresses.Name2, tdAddresses.Country, tdAddresses.PostalCode, tdAddresses.City, tdAddresses.Street " +
 				"FROM (tdMarketingGroupMembers INNER JOIN tdAddresses ON tdMarketingGroupMembers.AddressID = tdAddresses.AddressID) " +
@@ -90,7 +90,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 				nCount = rs.get_Fields(0).lValue;
 			if(nCount > 0)
 			{
-				int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSize_Print);
+				int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (nCount - 1) / lPageSize + 1;
 			}
 			else
@@ -140,7 +140,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 				else
 				{
 					string sStmt1 = DataMethods.gsGetDBValue(oClientInfo, "MarketingGroupTree", "tdMarketingGroups",
-						"MarketingGroupName=" + strMarketingGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceAvaloq);
+						"MarketingGroupName=" + strMarketingGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if(sStmt1.bIsNotNullOrEmpty())
 						strClause = DataTools.gsClauseAnd(strClause, "tdMarketingGroupMembers.MarketingGroup IN (SELECT MarketingGroupName FROM tdMarketingGroups WHERE MarketingGroupTree LIKE " + (sStmt1 + "%").gs2Sql() + ")");
 					else

@@ -53,7 +53,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
             // The page size must match the one used in glGetRptPageCount, otherwise the page count
             // and the pages delivered drift apart.
-            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPointNine);
+            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             // Column order must match the header: address, contact, date, user, then an empty
             // trailing column for the "." header of width 16. The result ID rides along as an
@@ -68,13 +68,13 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             sClause = msGetClause(oClientInfo, sParams);
             sOrder = "tdQuestionnaireResults.AddressID , tdQuestionnaireResults.ContactID";
 
-            oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause,"", sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfETSQLP);
+            oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause,"", sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Replaces the stored user initials with the user description from tsUsers, one lookup
             // per row on the current page only.
             while (oRs.EOF == false)
             {
-                oRs.Fields["QuestionnaireUser"].Value = DataMethods.gsGetDBValue(oClientInfo, "UserDesc", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oRs.Fields["QuestionnaireUser"].sValue),"", Sys.Data.PublicEnums.wfEnumDataSources.wfEDAsSearch);
+                oRs.Fields["QuestionnaireUser"].Value = DataMethods.gsGetDBValue(oClientInfo, "UserDesc", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oRs.Fields["QuestionnaireUser"].sValue),"", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 oRs.MoveNext();
             }
 
@@ -105,11 +105,11 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             sTables = "tdQuestionnaireResults";
             sClause = msGetClause(oClientInfo, sParams);
 
-            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfETSQLP);
+            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPointNine);
+                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division, e.g. 25 rows at page size 10 gives (24 / 10) + 1 = 3 pages.
                 return ((lRecordCount - 1) / lPageSize + 1);
             }
@@ -173,7 +173,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
                         // The question type decides how the entered answer is compared with the
                         // stored ResultValue.
-                        lQuestionType = DataMethods.glGetDBValue(oClientInfo, "QuestionType", "tdQuestionAnswers", "QuestionAnswerID=" + DataTypeFunctions.glCInt(sQuestion), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfETSQLP);
+                        lQuestionType = DataMethods.glGetDBValue(oClientInfo, "QuestionType", "tdQuestionAnswers", "QuestionAnswerID=" + DataTypeFunctions.glCInt(sQuestion), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         sResultValue = oNode.selectSingleNode("Answer").text;
 
                         // string Value in Datenbank Notation wandeln

@@ -27,7 +27,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		{
             // Group header text built from RptGroupValue, which the body query emits as
             // "AddressID;ContactID;QuestionnaireResultID".
-            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfERISGroupInfo)
+            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
                 string sInfo;
                 string[] vntGroupValues;
@@ -43,7 +43,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                 // A contact ID of "0" means the result has no contact, so only the address
                 // description is shown.
                 if (vntGroupValues[1] != "0")
-                    sInfo = sInfo + " : " + DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdContacts", "ContactID=" + DataTypeFunctions.glCInt(vntGroupValues[1]), "", Sys.Data.PublicEnums.wfEnumDataSources.wfETSQLP);
+                    sInfo = sInfo + " : " + DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdContacts", "ContactID=" + DataTypeFunctions.glCInt(vntGroupValues[1]), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // PageBreak setzen ?
                 bPageBreak = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkPageBreak", "0"));
@@ -81,7 +81,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             string sOrder;
             int lQuestionHiddenCheck = 0;
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPointNine);
+            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             // RptGroupValue concatenates address, contact and result ID with ";" in the order
             // gsGetRptInfoString splits them. Hidden columns feed the post-processing loop below.
@@ -108,7 +108,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             // of one question adjacent, which the question-text blanking relies on.
             sOrder = "tdQuestionnaireResults.AddressID , tdQuestionnaireResults.ContactID, tdQuestionAnswers.QuestionAnswerID";
 
-            oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, "", sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfETSQLP);
+            oRs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, "", sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Blanks the question text on every row after the first of the same question. The
             // check carries over from the previous row, also across a group boundary within the
@@ -177,11 +177,11 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
             sClause = msGetClause(oClientInfo, sParams);
 
-            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfETSQLP);
+            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPointNine);
+                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division, e.g. 25 rows at page size 10 gives 3 pages.
                 return ((lRecordCount - 1) / lPageSize + 1);
             }

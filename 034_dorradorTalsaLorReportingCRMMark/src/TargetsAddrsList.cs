@@ -48,8 +48,8 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
             // TdAddresses
             oHeader.gAddItem("80", "Adresse");
-            oHeader.gAddItem("40", "Anrede", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
-            oHeader.gAddItem("40", "Titel", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
+            oHeader.gAddItem("40", "Anrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("40", "Titel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             oHeader.gAddItem("140", "Kurzbezeichnung");
             oHeader.gAddItem("180", "Name");
             oHeader.gAddItem("40", "Land");
@@ -60,8 +60,8 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             oHeader.gAddItem("100", "Tel2");
 
             //TdRepresentatives
-            oHeader.gAddItem("100", "Vertriebsbetreuernr", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
-            oHeader.gAddItem("150", "Vertriebsbetreuerkurzbez", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
+            oHeader.gAddItem("100", "Vertriebsbetreuernr", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("150", "Vertriebsbetreuerkurzbez", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             //TdCustomers
             if (XmlFunctions.gsGetXMLText(sParams, "chkCustomerData") == "-1")
@@ -69,8 +69,8 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                 oHeader.gAddItem("60", "Kundennr");
                 oHeader.gAddItem("100", "Kundengruppe");
                 //TdRepresentatives
-                oHeader.gAddItem("80", "Vertreternr", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
-                oHeader.gAddItem("130", "Vertreterkurzbez", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
+                oHeader.gAddItem("80", "Vertreternr", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oHeader.gAddItem("130", "Vertreterkurzbez", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             }
 
             //optionale Felder
@@ -102,8 +102,8 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                 mGetAddressAttributeColumns(ref oClientInfo, ref oHeader);
 
             // TdCountries
-            oHeader.gAddItem("150", "Landbezeichnung", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
-            oHeader.gAddItem("150", "Landpostbezeichnung", PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 512);
+            oHeader.gAddItem("150", "Landbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("150", "Landpostbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             oHeader.gbTranslateDescriptions(oClientInfo);
 
@@ -197,7 +197,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             sbClause.Append(" ORDER BY ");
             sbClause.Append(sOrder);
 
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSize_None);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             Recordset oRstDB = DataMethods.grsGetDBRecordsetPageDirect(oClientInfo, lPage, lPageSize, sbClause.ToString());
 
@@ -257,7 +257,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
             if (lCount > 0)
             {
-                int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfEnumPageSize_None);
+                int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return (lCount - 1) / lPageSize + 1;
             }
 
@@ -374,9 +374,9 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                     msAttributesFieldsPart += ", tdAttributeValues.Attr_" + oRstAttributes[0].sValue;
 
                 if (oRstAttributes["AttributeType"].lValue == 1)
-                    oHeader.gAddItem("100", oRstAttributes[1].sValue, PublicEnums.wfEnumAligns.wfEnumAligns_Right, "", 0);
+                    oHeader.gAddItem("100", oRstAttributes[1].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
                 else
-                    oHeader.gAddItem("100", oRstAttributes[1].sValue, PublicEnums.wfEnumAligns.wfEnumAligns_Left, "", 0);
+                    oHeader.gAddItem("100", oRstAttributes[1].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 
                 oRstAttributes.MoveNext();
             }

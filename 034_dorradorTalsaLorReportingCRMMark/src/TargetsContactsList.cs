@@ -20,7 +20,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
         {
             string caption;
             string targetGroupID = XmlFunctions.gsGetXMLText(sParams, "cboMarketingTargetGroup", "");
-            string groupDesc = DataMethods.gsGetDBValue(oClientInfo, "TargetGroupDesc", "tdMarketingTargetGroups", "TargetGroupID=" + DataTypeFunctions.glCInt(targetGroupID).ToString(), "", DataEnums.wfEnumDataSources.Server);
+            string groupDesc = DataMethods.gsGetDBValue(oClientInfo, "TargetGroupDesc", "tdMarketingTargetGroups", "TargetGroupID=" + DataTypeFunctions.glCInt(targetGroupID).ToString(), "", DataEnums.wfEnumDataSources.wfDataSourceClient);
             caption = Dictionary.gsTranslate(oClientInfo, "Ansprechpartnerliste nach Zielgruppe:") + " " + groupDesc;
             return caption;
         }
@@ -36,76 +36,76 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             if (Extensions.bIsNotNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkMoreData", "")))
             {
                 oClientInfo.oSessionCache.gbSetValue("Reporting", "Settings", "Name", "TargetsContactsListMoreData");
-                header.gAddItem("80", "Adresse", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anrede", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("40", "Titel", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("80", "Name", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Name(Zusatz)", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Straße", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Straße(Zusatz)", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("40", "Land", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "PLZ", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Ort", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Tel", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Fax", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "EMail", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Homepage", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Sprache", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("80", "Anspr. Nr", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anspr. Anrede", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anspr. Titel", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Vorname", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Nachname", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("140", "Anspr. Briefanrede", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Tel", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Fax", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Mobil", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. EMail", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Gruppe", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Position", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Positionstext", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Abteilung", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("140", "Anspr. z.Händen", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Straße", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anspr. Land", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anspr. PLZ", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Ort", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Priv. Straße", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anspr. Priv. Land", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anspr. Priv. PLZ", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Priv. Ort", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Sprache", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Anspr. Sprache lang", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Vertriebsbetr.", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Vertriebsbetr.Bez.", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("20", "HAP", PublicEnums.wfEnumAligns.alLeft, "", 0);
+                header.gAddItem("80", "Adresse", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("40", "Titel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("80", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Name(Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Straße(Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("40", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Tel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Fax", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "EMail", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Homepage", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Sprache", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("80", "Anspr. Nr", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anspr. Anrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anspr. Titel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Vorname", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Nachname", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("140", "Anspr. Briefanrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Tel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Fax", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Mobil", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. EMail", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Gruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Position", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Positionstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Abteilung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("140", "Anspr. z.Händen", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anspr. Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anspr. PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Priv. Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anspr. Priv. Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anspr. Priv. PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Priv. Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Sprache", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Anspr. Sprache lang", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Vertriebsbetr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Vertriebsbetr.Bez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("20", "HAP", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             }
             else
             {
-                header.gAddItem("80", "Adresse", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Anrede", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("40", "Titel", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("140", "Kurzbezeichnung", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("140", "Name", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Name (Zusatz)", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("40", "PLZ", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("80", "Ort", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("120", "Straße", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("120", "Straße(Zusatz)", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("100", "Tel Firma", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("40", "Sprache", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("*", "Ansprechpartner", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("90", "Anspr. Anrede", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("110", "Anspr. Vorname", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("110", "Anspr. Nachname", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("100", "Anspr. Tel", PublicEnums.wfEnumAligns.alLeft, "", 0);
-                header.gAddItem("120", "Anspr. Mobil", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("120", "Anspr. E-Mail", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("80", "Anspr. Sprache", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-                header.gAddItem("80", "Anspr. Sprache lang", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
+                header.gAddItem("80", "Adresse", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Anrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("40", "Titel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("140", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("140", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Name (Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("40", "PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("80", "Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("120", "Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("120", "Straße(Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("100", "Tel Firma", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("40", "Sprache", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("*", "Ansprechpartner", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("90", "Anspr. Anrede", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("110", "Anspr. Vorname", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("110", "Anspr. Nachname", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("100", "Anspr. Tel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                header.gAddItem("120", "Anspr. Mobil", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("120", "Anspr. E-Mail", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("80", "Anspr. Sprache", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+                header.gAddItem("80", "Anspr. Sprache lang", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
             }
-            header.gAddItem("150", "Landbezeichnung", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
-            header.gAddItem("150", "Landpostbezeichnung", PublicEnums.wfEnumAligns.alLeft, "", mlColSelected);
+            header.gAddItem("150", "Landbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
+            header.gAddItem("150", "Landpostbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", mlColSelected);
             int attributeEntity = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboShowAttributes", ""));
             if (attributeEntity != 0)
             {
@@ -115,7 +115,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                 {
                     orderByClause = "ag.AttributeGroupTree, ag.AttributeGroupDesc, a.SortKey, a.AttributeDesc";
                 }
-                Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeDesc,ag.AttributeGroupDesc", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName AND at.AttributeEntity=" + attributeEntity.ToString() + " LEFT JOIN tdAttributeGroups ag ON a.AttributeGroup=ag.AttributeGroupName", "", "", orderByClause, DataEnums.wfEnumDataSources.Server);
+                Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeDesc,ag.AttributeGroupDesc", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName AND at.AttributeEntity=" + attributeEntity.ToString() + " LEFT JOIN tdAttributeGroups ag ON a.AttributeGroup=ag.AttributeGroupName", "", "", orderByClause, DataEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rsAttributes.EOF)
                 {
                     if (showGroups)
@@ -125,11 +125,11 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                         {
                             groupDesc = groupDesc + "<br>";
                         }
-                        header.gAddItem("80", groupDesc + rsAttributes[0].sValue, PublicEnums.wfEnumAligns.alLeft, "", 0);
+                        header.gAddItem("80", groupDesc + rsAttributes[0].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
                     }
                     else
                     {
-                        header.gAddItem("80", rsAttributes[0].sValue, PublicEnums.wfEnumAligns.alLeft, "", 0);
+                        header.gAddItem("80", rsAttributes[0].sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
                     }
                     rsAttributes.MoveNext();
                 }
@@ -156,7 +156,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                 {
                     orderByClause = "ag.AttributeGroupTree, ag.AttributeGroupDesc, a.SortKey, a.AttributeDesc";
                 }
-                Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName AND at.AttributeEntity=" + attributeEntity.ToString() + " LEFT JOIN tdAttributeGroups ag ON a.AttributeGroup=ag.AttributeGroupName", "", "", orderByClause, DataEnums.wfEnumDataSources.Server);
+                Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName AND at.AttributeEntity=" + attributeEntity.ToString() + " LEFT JOIN tdAttributeGroups ag ON a.AttributeGroup=ag.AttributeGroupName", "", "", orderByClause, DataEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rsAttributes.EOF)
                 {
                     selectListAttributes = selectListAttributes + " '' AS Attr_" + rsAttributes[0].sValue + ", ";
@@ -271,7 +271,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             }
             builder.Append(" ORDER BY ");
             builder.Append(orderBy);
-            int pageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.Report);
+            int pageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
             Recordset rsBody = DataMethods.grsGetDBRecordsetPageDirect(oClientInfo, lPage, pageSize, builder.ToString());
             builder = new StringBuilder();
             builder.Append("c.AddrTitle,ct.ContactTitleDesc,c.FirstName,c.LastName");
@@ -299,7 +299,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                     rsBody["FaxNr"].Value = "&nbsp;" + rsBody["FaxNr"].sValue;
                     if (rsBody["ContactID"].lValue != 0)
                     {
-                        Recordset rsContact = DataMethods.grsGetDBRecordset(oClientInfo, tableColumnList, joinSection, "c.ContactID=" + rsBody["ContactID"].lValue.ToString(), "", "", DataEnums.wfEnumDataSources.Server);
+                        Recordset rsContact = DataMethods.grsGetDBRecordset(oClientInfo, tableColumnList, joinSection, "c.ContactID=" + rsBody["ContactID"].lValue.ToString(), "", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!rsContact.EOF)
                         {
                             rsBody["ContactsNumber"].Value = rsContact["ContactNumber"].sValue;
@@ -353,7 +353,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                     }
                     if (rsBody["ContactID"].lValue != 0)
                     {
-                        Recordset rsContact = DataMethods.grsGetDBRecordset(oClientInfo, "c.Matchcode, c.PhoneNr, c.MobilePhone, c.EMail, c.Language, ul.LanguageDesc, c.FirstName, c.LastName, c.AddrTitle ", "tdContacts c LEFT JOIN tdUserLanguages ul ON c.Language = ul.LanguageID", "c.ContactID=" + rsBody["ContactID"].lValue.ToString(), "", "", DataEnums.wfEnumDataSources.Server);
+                        Recordset rsContact = DataMethods.grsGetDBRecordset(oClientInfo, "c.Matchcode, c.PhoneNr, c.MobilePhone, c.EMail, c.Language, ul.LanguageDesc, c.FirstName, c.LastName, c.AddrTitle ", "tdContacts c LEFT JOIN tdUserLanguages ul ON c.Language = ul.LanguageID", "c.ContactID=" + rsBody["ContactID"].lValue.ToString(), "", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!rsContact.EOF)
                         {
                             rsBody["ContactsMatchcode"].Value = rsContact["Matchcode"].sValue;
@@ -376,17 +376,17 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
                     switch (attributeEntity)
                     {
                         case 1000:
-                            attributeValuesRec = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + rsBody["EntityAddresses"].lValue.ToString() + " AND EntityID=1000", "", "", DataEnums.wfEnumDataSources.Server);
+                            attributeValuesRec = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + rsBody["EntityAddresses"].lValue.ToString() + " AND EntityID=1000", "", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
                             break;
 
                         case 1050:
                             if (rsBody["ContactID"].lValue != 0)
                             {
-                                attributeValuesRec = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + rsBody["ContactID"].lValue.ToString() + " AND EntityID=1050", "", "", DataEnums.wfEnumDataSources.Server);
+                                attributeValuesRec = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAttributeValues", "RecordID=" + rsBody["ContactID"].lValue.ToString() + " AND EntityID=1050", "", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
                             }
                             break;
                     }
-                    Recordset rsAttributeTypes = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName, a.AttributeType", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName AND at.AttributeEntity=" + attributeEntity.ToString(), "", "", "", DataEnums.wfEnumDataSources.Server);
+                    Recordset rsAttributeTypes = DataMethods.grsGetDBRecordset(oClientInfo, "a.AttributeName, a.AttributeType", "tdAttributes a INNER JOIN tdAttributeTargets at ON a.AttributeName=at.AttributeName AND at.AttributeEntity=" + attributeEntity.ToString(), "", "", "", DataEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!rsAttributeTypes.EOF)
                     {
                         fieldName = "Attr_" + rsAttributeTypes[0].sValue;
@@ -456,7 +456,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
             {
                 return 0;
             }
-            int pageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.Report);
+            int pageSize = Settings.glGetPageSize(oClientInfo, MainEnums.wfEnumPageSize.wfPageSizeReporting);
             return ((((recordsetCount - 1) / pageSize) + 1));
         }
 

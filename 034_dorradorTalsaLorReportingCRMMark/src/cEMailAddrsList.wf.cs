@@ -5,17 +5,16 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 	using Microsoft.VisualBasic;
 	using wfIRptInterface = dorrador.TalsaLor.Reporting.wfIRptInterface;
 	using dorrador.TalsaLor.Reporting.wfIRptInterface;
-	using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+	using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 	using dorrador.TalsaLor.CRM.Marketing;
 	using dorrador.Sys.Data;
-	using dorrador.Sys.Data.PublicEnums;
+	using static dorrador.Sys.Data.PublicEnums;
 	using dorrador.Sys.Main;
-	using dorrador.Sys.Main.PublicEnums;
+	using static dorrador.Sys.Main.PublicEnums;
 	using dorrador.Sys.Permissions;
 	using dorrador.Sys.Permissions.PublicEnums;
 	using dorrador.Sys.Tools;
-	using dorrador.Sys.Tools.DataTypeFunctions;
-    using dorrador.Sys.Tools.ErrorFunctions;
+	using static dorrador.Sys.Tools.DataTypeFunctions;
     using dorrador.Sys.Xml;
 
 	public class EMailAddrsList : wfIRptInterface.IRptInterface
@@ -29,7 +28,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sTargetGroupDesc = null;
 
 			lMarketingTargetGroupID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "cboMarketingTargetGroup", ""));
-			sTargetGroupDesc = DataMethods.gsGetDBValue(oClientInfo, "TargetGroupDesc", "tdMarketingTargetGroups", "TargetGroupID=" + lMarketingTargetGroupID.ToString(), "", wfEnumDataSources.wfRemoteData);
+			sTargetGroupDesc = DataMethods.gsGetDBValue(oClientInfo, "TargetGroupDesc", "tdMarketingTargetGroups", "TargetGroupID=" + lMarketingTargetGroupID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
 			functionReturnValue = Dictionary.gsTranslate(oClientInfo, "E-Mail-Adressenliste für Zielgruppe:") + " " + sTargetGroupDesc;
 
 			return functionReturnValue;
@@ -44,10 +43,10 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		{
 			clsRptHeader functionReturnValue = new clsRptHeader();
 		
-			functionReturnValue.gAddItem("80", "Adresse", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("150", "Kurzbezeichnung", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("150", "Ansprechpartner", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("*", "EMail", wfEnumAligns.wfAlignLeft);
+			functionReturnValue.gAddItem("80", "Adresse", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("150", "Kurzbezeichnung", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("150", "Ansprechpartner", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("*", "EMail", wfEnumAligns.wfEnumAlignsLeft);
 			functionReturnValue.gbTranslateDescriptions(oClientInfo);
 					
 			return functionReturnValue;
@@ -65,7 +64,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sMarketingTargetGroupID = null;
 			string sAssignmentTable = "";
 
-			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfListPage));
+			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting));
 			
 			sMarketingTargetGroupID = XmlFunctions.gsGetXMLText(sParams, "cboMarketingTargetGroup", "");
 			if (sMarketingTargetGroupID.bIsNullOrEmpty()) return null;
@@ -105,7 +104,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 			while ((!functionReturnValue.EOF)) {
 				if ((functionReturnValue["ContactID"].lValue != 0)) {
-					Recordset rst = DataMethods.grsGetDBRecordset(oClientInfo, "Matchcode,EMail", "tdContacts", "ContactID=" + functionReturnValue["ContactID"].lValue, "", "", wfEnumDataSources.wfRemoteData);
+					Recordset rst = DataMethods.grsGetDBRecordset(oClientInfo, "Matchcode,EMail", "tdContacts", "ContactID=" + functionReturnValue["ContactID"].lValue, "", "", wfEnumDataSources.wfDataSourceClient);
 					if (!rst.EOF) {
 						functionReturnValue["ContactsMatchcode"].Value = rst["Matchcode"].sValue;
 						functionReturnValue["ContEmail"].Value = rst["EMail"].sValue;
@@ -165,7 +164,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 			lRecords = rst.RecordCount;
 			if ((lRecords > 0)) {
-				lRecPerPage = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfListPage);
+				lRecPerPage = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 				functionReturnValue = ((lRecords - 1) / lRecPerPage) + 1;
 			}
 			else {

@@ -5,16 +5,15 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 	using Microsoft.VisualBasic;
 	using wfIRptInterface = dorrador.TalsaLor.Reporting.wfIRptInterface;
 	using dorrador.TalsaLor.Reporting.wfIRptInterface;
-	using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+	using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 	using dorrador.Sys.Data;
-	using dorrador.Sys.Data.PublicEnums;
+	using static dorrador.Sys.Data.PublicEnums;
 	using dorrador.Sys.Main;
-	using dorrador.Sys.Main.PublicEnums;
+	using static dorrador.Sys.Main.PublicEnums;
 	using dorrador.Sys.Permissions;
 	using dorrador.Sys.Permissions.PublicEnums;
 	using dorrador.Sys.Tools;
-	using dorrador.Sys.Tools.DataTypeFunctions;
-    using dorrador.Sys.Tools.ErrorFunctions;
+	using static dorrador.Sys.Tools.DataTypeFunctions;
     using dorrador.Sys.Xml;
 
 	public class EMailList : wfIRptInterface.IRptInterface
@@ -36,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sEmailPrio = "";
 
 			switch (nInfoString) {
-				case wfEnumRptInfoStrings.wfRptInfoGroupStart:
+				case wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 					sSQL = "SELECT tdMarketingActivities.ActivityDesc, "; //0
 					sSQL = sSQL + "tdMarketingActivities.ActivityDate, "; //1
 					sSQL = sSQL + "tdMarketingTargetGroups.TargetGroupDesc, "; //2
@@ -92,7 +91,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		{
 			clsRptHeader functionReturnValue = new clsRptHeader();
 		
-			functionReturnValue.gAddItem("*", "E-Mail-Text", wfEnumAligns.wfAlignLeft);
+			functionReturnValue.gAddItem("*", "E-Mail-Text", wfEnumAligns.wfEnumAlignsLeft);
 			functionReturnValue.gbTranslateDescriptions(oClientInfo);
 					
 			return functionReturnValue;
@@ -106,7 +105,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sPageSize = null;
 			string sOrder = null;
 
-			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfListPage));
+			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting));
 			
 
 			sSQL = "SELECT tdMarketingActivities.ActivityID AS RptGroupMarketingActivities, " +
@@ -156,7 +155,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 			lRecords = rst["Anzahl"].lValue;
 			if ((lRecords > 0)) {
-				lRecPerPage = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfListPage);
+				lRecPerPage = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 				functionReturnValue = ((lRecords - 1) / lRecPerPage) + 1;
 			}
 			else {

@@ -5,16 +5,15 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
     using Microsoft.VisualBasic;
     using wfIRptInterface = dorrador.TalsaLor.Reporting.wfIRptInterface;
     using dorrador.TalsaLor.Reporting.wfIRptInterface;
-    using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+    using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
     using dorrador.Sys.Data;
-    using dorrador.Sys.Data.PublicEnums;
+    using static dorrador.Sys.Data.PublicEnums;
     using dorrador.Sys.Main;
-    using dorrador.Sys.Main.PublicEnums;
+    using static dorrador.Sys.Main.PublicEnums;
     using dorrador.Sys.Permissions;
     using dorrador.Sys.Permissions.PublicEnums;
     using dorrador.Sys.Tools;
-    using dorrador.Sys.Tools.DataTypeFunctions;
-    using dorrador.Sys.Tools.ErrorFunctions;
+    using static dorrador.Sys.Tools.DataTypeFunctions;
     using dorrador.Sys.Xml;
 
 	public class EMailSendList : wfIRptInterface.IRptInterface
@@ -34,7 +33,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sActivityID = null;
 			string sInfoString = null;
 			switch (nInfoString) {
-				case wfEnumRptInfoStrings.wfRptInfoGroupStart:
+				case wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 
 					sActivityID = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "");
 					sSQL = "SELECT ma.ActivityDesc, " +
@@ -60,11 +59,11 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 		{
 			clsRptHeader functionReturnValue = new clsRptHeader();
 		
-			functionReturnValue.gAddItem("80", "Adresse", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("150", "Kurzbezeichnung", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("150", "Ansprechpartner", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("150", "E-Mail", wfEnumAligns.wfAlignLeft);
-			functionReturnValue.gAddItem("*", "Status", wfEnumAligns.wfAlignLeft);
+			functionReturnValue.gAddItem("80", "Adresse", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("150", "Kurzbezeichnung", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("150", "Ansprechpartner", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("150", "E-Mail", wfEnumAligns.wfEnumAlignsLeft);
+			functionReturnValue.gAddItem("*", "Status", wfEnumAligns.wfEnumAlignsLeft);
 			functionReturnValue.gbTranslateDescriptions(oClientInfo);
 					
 			return functionReturnValue;
@@ -78,7 +77,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 			string sPageSize = null;
 			string sOrder = null;
 
-			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfListPage));
+			sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting));
 			
 			sSQL = "SELECT tdMarketingActivities.ActivityID AS RptGroupMarketingActivities, " +
 					"tdAddresses.AddressID AS EntityAddresses, " +
@@ -137,7 +136,7 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 			lRecords = rst["Anzahl"].lValue;
 			if ((lRecords > 0)) {
-				lRecPerPage = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfListPage);
+				lRecPerPage = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 				functionReturnValue = ((lRecords - 1) / lRecPerPage) + 1;
 			}
 			else {

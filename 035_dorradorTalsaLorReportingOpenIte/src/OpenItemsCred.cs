@@ -38,7 +38,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			// zusammenstellen
 			sRetVal = "";
 
-			if ( nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoHeaderText1 )
+			if ( nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader )
 			{
 
 				StringBuilder oSql = new StringBuilder("SELECT tdSuppliers.SupplierNumber, tdAddresses.Matchcode, tdSuppliers.MatchcodeAdd");
@@ -76,68 +76,68 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 				)
 			{
 				// Text angeben, der den Spalteninhalt bestimmt
-				oHeader.gAddItem("50", "Lieferantennr.", PublicEnums.wfEnumAligns.alLeft);
-				oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.alLeft);
-				oHeader.gAddItem("*", "Zusatz", PublicEnums.wfEnumAligns.alLeft);
+				oHeader.gAddItem("50", "Lieferantennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+				oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+				oHeader.gAddItem("*", "Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 				Suffix += "ShowNoDetails";
 			}
-			oHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.alLeft);
-			oHeader.gAddItem("50", "OP-Datum", PublicEnums.wfEnumAligns.alLeft);
-			oHeader.gAddItem("50", "Fälligkeit", PublicEnums.wfEnumAligns.alLeft);
-			oHeader.gAddItem("50", "Inkassoart", PublicEnums.wfEnumAligns.alLeft);
+			oHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "OP-Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Fälligkeit", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Inkassoart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 			if( Editions.gbCheckUserEditions(oClientInfo, "WWS") )
 			{
 				if( XmlFunctions.gsGetXMLText(sParams, "chkGroupRepresentatives", "").bIsNullOrEmpty() )
 				{
-					oHeader.gAddItem("50", "Vertreter", PublicEnums.wfEnumAligns.alLeft);
+					oHeader.gAddItem("50", "Vertreter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 					Suffix += "ShowRepresentative";
 				}
 			}
 			if(	bShowDetails )
 			{
-				oHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.alLeft);
-				oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.alLeft);
+				oHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+				oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 				Suffix += "ShowDetails";
 			}
-			oHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.alLeft);
-			oHeader.gAddItem("50", "Rechnung", PublicEnums.wfEnumAligns.alRight);
-			oHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.alRight);
-			oHeader.gAddItem("50", "Rest", PublicEnums.wfEnumAligns.alRight);
+			oHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Rechnung", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Rest", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			if(	XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr", "").bIsNotNullOrEmpty() )
 			{
-				oHeader.gAddItem("40", "Wkz. OP", PublicEnums.wfEnumAligns.alLeft);
-				oHeader.gAddItem("50", "Rechnung OP", PublicEnums.wfEnumAligns.alRight);
-				oHeader.gAddItem("50", "Zahlung OP", PublicEnums.wfEnumAligns.alRight);
-				oHeader.gAddItem("50", "Rest OP", PublicEnums.wfEnumAligns.alRight);
+				oHeader.gAddItem("40", "Wkz. OP", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+				oHeader.gAddItem("50", "Rechnung OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oHeader.gAddItem("50", "Zahlung OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oHeader.gAddItem("50", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 				Suffix += "ShowOICurr";
 			}
 			if(	XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty() )
 			{
-				oHeader.gAddItem("120", "Memo", PublicEnums.wfEnumAligns.alLeft);
+				oHeader.gAddItem("120", "Memo", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 				Suffix += "ShowMemo";
 			}
-			oHeader.gAddItem("10", "!", PublicEnums.wfEnumAligns.alRight);
-			oHeader.gAddItem("50", "Liefersperre", PublicEnums.wfEnumAligns.alLeft, "", 512);
-			oHeader.gAddItem("150", "Belegbetreff", PublicEnums.wfEnumAligns.alLeft, "ReferenceText", 512);
-			oHeader.gAddItem("100", "Belegnr", PublicEnums.wfEnumAligns.alLeft, "OrderNumber", 512);
-			oHeader.gAddItem("50", "Belegdatum", PublicEnums.wfEnumAligns.alLeft, "OrderDate", 512);
+			oHeader.gAddItem("10", "!", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Liefersperre", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("150", "Belegbetreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "ReferenceText", 512);
+			oHeader.gAddItem("100", "Belegnr", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "OrderNumber", 512);
+			oHeader.gAddItem("50", "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "OrderDate", 512);
 			if (bShowDetails)
 			{
-				oHeader.gAddItem("50", "Belegbuchungsdatum", PublicEnums.wfEnumAligns.alLeft, "OrderBookingDate", 512);
+				oHeader.gAddItem("50", "Belegbuchungsdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "OrderBookingDate", 512);
 			}
-			oHeader.gAddItem("50", "BS", PublicEnums.wfEnumAligns.alLeft, "", 512);
-			oHeader.gAddItem("120", "Betriebsstätte", PublicEnums.wfEnumAligns.alLeft, "", 512);
-			oHeader.gAddItem("120", "Zahlungssperre", PublicEnums.wfEnumAligns.alLeft, "", 512);
-			if ( !bShowDetails ) oHeader.gAddItem("150", "Letzte Bewegung", PublicEnums.wfEnumAligns.alLeft, "", 512);
-			oHeader.gAddItem("120", "Termin Skonto1", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("120", "Termin Skonto2", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("80", "Skonto1,%", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("80", "Skonto2,%", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("120", "Rechnung (Skonto1)", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("120", "Rechnung (Skonto2)", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("120", "Fällige Summe", PublicEnums.wfEnumAligns.alRight, "", 512);
-			oHeader.gAddItem("50", "Bu.Nr.", PublicEnums.wfEnumAligns.alLeft, "", 512);
+			oHeader.gAddItem("50", "BS", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("120", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("120", "Zahlungssperre", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			if ( !bShowDetails ) oHeader.gAddItem("150", "Letzte Bewegung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("120", "Termin Skonto1", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("120", "Termin Skonto2", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("80", "Skonto1,%", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("80", "Skonto2,%", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("120", "Rechnung (Skonto1)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("120", "Rechnung (Skonto2)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("120", "Fällige Summe", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+			oHeader.gAddItem("50", "Bu.Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -161,7 +161,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			string sCurrencyView;
 			bool bCurrUnitInternal;
 
-			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReport);
+			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			bRepresentativeAvail = Editions.gbCheckUserEditions(oClientInfo, "WWS");
 			bGroup = XmlFunctions.gsGetXMLText(sParams, "chkGroup", "").bIsNotNullOrEmpty();
 			bShowOICurr = XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr", "").bIsNotNullOrEmpty();
@@ -599,7 +599,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             bool bShowDetails = XmlFunctions.gsGetXMLText(sParams, "chkShowDetails", "").bIsNotNullOrEmpty();
             if (bShowDetails) oSql.Append(" INNER JOIN tdOpenItemsCredSub ON tdOpenItemsCredSub.OpenItemID=oi.OpenItemID");
 
-            int lRecordCount = DataMethods.glGetDBCount(oClientInfo, oSql.ToString(), msGetClause(oClientInfo, sParams), "1", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfClientDataCenter);
+            int lRecordCount = DataMethods.glGetDBCount(oClientInfo, oSql.ToString(), msGetClause(oClientInfo, sParams), "1", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// lRecordCount liefert die Gesamtzahl der Recordsets
 			// von denen man bestimmte Seiten anfordern kann.
@@ -612,7 +612,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			// wenn beispielsweise immer 10 Datensätze in einem Recordset angefordert werden,
 			if (lRecordCount > 0)
 			{
-				int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReport);
+				int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return ( ( lRecordCount - 1 ) / lPageSize ) + 1;
 			}
 			else
@@ -707,58 +707,58 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 				)
 			{
 				// Texte zur Bestimmung des Spalteninhalts angeben
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 			}
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 			if( bRepresentativeAvail )
 			{
-				if( XmlFunctions.gsGetXMLText(sParams, "chkGroupRepresentatives", "").bIsNullOrEmpty() ) oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
+				if( XmlFunctions.gsGetXMLText(sParams, "chkGroupRepresentatives", "").bIsNullOrEmpty() ) oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 			}
 			if(	bShowDetails )
 			{
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 			}
 
 			string sSumDesc;
 			if( lGroupValue > 0 ) sSumDesc = Dictionary.gsTranslate(oClientInfo, "Summe") + " " + sGroupNr;
 			else sSumDesc = Dictionary.gsTranslate(oClientInfo, "Gesamtsumme");
-			oFooter.gAddItem(sSumDesc, PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView", ""), PublicEnums.wfEnumAligns.alLeft,"");
-			oFooter.gAddItem(StringFunctions.Format(cInvoicedSum,"#,##0.00"), PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem(StringFunctions.Format(cPayedSum,"#,##0.00"), PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem(StringFunctions.Format(cInvoicedSum-cPayedSum,"#,##0.00"), PublicEnums.wfEnumAligns.alRight,"");
+			oFooter.gAddItem(sSumDesc, PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView", ""), PublicEnums.wfEnumAligns.wfEnumAlignsLeft,"");
+			oFooter.gAddItem(StringFunctions.Format(cInvoicedSum,"#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem(StringFunctions.Format(cPayedSum,"#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem(StringFunctions.Format(cInvoicedSum-cPayedSum,"#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 
 			if( XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr", "").bIsNotNullOrEmpty() )
 			{
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 			}
-			if(	XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty() ) oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem(StringFunctions.Format(cWarnSum,"#,##0.00"), PublicEnums.wfEnumAligns.alRight,"");
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight,"");
+			if(	XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty() ) oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem(StringFunctions.Format(cWarnSum,"#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight,"");
 
 			return oFooter;
 
@@ -792,7 +792,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 					sClause = DataTools.gsClauseAnd(sClause, "tdSuppliers.SupplierGroup=" + sSupplGrp.gs2Sql());
 				else
 				{
-					String sPath = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sSupplGrp.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfClientDataCenter);
+					String sPath = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sSupplGrp.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (sPath.bIsNotNullOrEmpty()) sClause = DataTools.gsClauseAnd(sClause, "tdSuppliers.SupplierGroup IN (SELECT SupplierGroupName FROM tdSupplierGroups WHERE SupplierGroupTree LIKE " + (sPath + "%").gs2Sql() + ")");
 					else sClause = DataTools.gsClauseAnd(sClause, "tdSuppliers.SupplierGroup=" + sSupplGrp.gs2Sql());
 				}

@@ -22,7 +22,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 		public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
 			string sInfoString = "";
-			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptGroupTitle)
+			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				StringBuilder sSQL = new StringBuilder("SELECT tdSuppliers.SupplierNumber, tdAddresses.Matchcode, tdSuppliers.MatchcodeAdd");
 				sSQL.Append(" FROM tdSuppliers INNER JOIN tdAddresses ON (tdSuppliers.AddressID=tdAddresses.AddressID)");
@@ -50,23 +50,23 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			}
 
 			oHeader.gAddItem("50", "OP-Nr.");
-			oHeader.gAddItem("50", "Belegdatum", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("50", "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
 			oHeader.gAddItem("50", "OP-Datum");
 			oHeader.gAddItem("50", "Fälligkeit");
 			oHeader.gAddItem("50", "Inkassoart");
 			oHeader.gAddItem("50", "Vertreter");
 			oHeader.gAddItem("30", "Wkz.");
-			oHeader.gAddItem("50", "Rechnung", PublicEnums.wfEnumAligns.wfAlignRight);
-			oHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfAlignRight);
-			oHeader.gAddItem("50", "Rest", PublicEnums.wfEnumAligns.wfAlignRight);
+			oHeader.gAddItem("50", "Rechnung", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Rest", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			if (XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr").bIsNotNullOrEmpty())
 			{
 				oHeader.gAddItem("30", "Wkz. OP");
-				oHeader.gAddItem("50", "Rechnung OP", PublicEnums.wfEnumAligns.wfAlignRight);
-				oHeader.gAddItem("50", "Zahlung OP", PublicEnums.wfEnumAligns.wfAlignRight);
-				oHeader.gAddItem("50", "Rest OP", PublicEnums.wfEnumAligns.wfAlignRight);
+				oHeader.gAddItem("50", "Rechnung OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oHeader.gAddItem("50", "Zahlung OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oHeader.gAddItem("50", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 				sSettingName += "ShowIOCurr";
 			}
@@ -78,16 +78,16 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 				sSettingName += "ShowMemo";
 			}
 
-			oHeader.gAddItem("10", "!", PublicEnums.wfEnumAligns.wfAlignRight);
-			oHeader.gAddItem("50", "Liefersperre", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("50", "BS", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("120", "Zahlungssperre", PublicEnums.wfEnumAligns.wfAlignLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("120", "Termin Skonto1", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("120", "Termin Skonto2", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("80", "Skonto1,%", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("80", "Skonto2,%", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("120", "Rechnung (Skonto1)", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
-			oHeader.gAddItem("120", "Rechnung (Skonto2)", PublicEnums.wfEnumAligns.wfAlignRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("10", "!", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Liefersperre", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("50", "BS", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("120", "Zahlungssperre", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("120", "Termin Skonto1", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("120", "Termin Skonto2", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("80", "Skonto1,%", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("80", "Skonto2,%", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("120", "Rechnung (Skonto1)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
+			oHeader.gAddItem("120", "Rechnung (Skonto2)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumRptHeaderColFlags.ColVisible);
 
 			oHeader.gbTranslateDescriptions(oClientInfo);
 
@@ -100,7 +100,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 		{
 
 			// read parameters
-			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.pagesize_reporting);
+			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			bool bShowOICurr = XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr").bIsNotNullOrEmpty();
 			bool bShowMemo = XmlFunctions.gsGetXMLText(sParams, "chkShowMemo").bIsNotNullOrEmpty();
 			string sCurrencyView = XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView");
@@ -303,7 +303,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			if (!rsTemp.EOF) lCount = rsTemp.RecordCount;
 			if (lCount > 0)
 			{
-				int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.pagesize_reporting);
+				int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (lCount - 1) / lPageSize + 1;
 			}
 			else
@@ -407,46 +407,46 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			clsRptFooter oFooter = new clsRptFooter();
 			if (!bGroupPerField)
 			{
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			if (sGroupValue.bIsNotNullOrEmpty()) Title = Dictionary.gsTranslate(oClientInfo, "Summe"); else Title = Dictionary.gsTranslate(oClientInfo, "Gesamtsumme");
 
-			oFooter.gAddItem(Title, PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem(Title, PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			oFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView"));
-			oFooter.gAddItem(StringFunctions.Format(decSumInvoiced, "#,##0.00"), PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(StringFunctions.Format(decSumPayed, "#,##0.00"), PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem(StringFunctions.Format(decSumInvoiced - decSumPayed, "#,##0.00"), PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem(StringFunctions.Format(decSumInvoiced, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(StringFunctions.Format(decSumPayed, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(StringFunctions.Format(decSumInvoiced - decSumPayed, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			if (XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr").bIsNotNullOrEmpty())
 			{
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			return oFooter;
 
@@ -495,7 +495,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 					sClause = sClause.gsClauseAnd("tdSuppliers.SupplierGroup=" + sSupplierGroup.gs2Sql());
 				else
 				{
-					string sTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sSupplierGroup.gs2Sql(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDBRSDirect);
+					string sTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", "SupplierGroupName=" + sSupplierGroup.gs2Sql(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (sTree.bIsNotNullOrEmpty())
 						sClause = sClause.gsClauseAnd("tdSuppliers.SupplierGroup IN (SELECT SupplierGroupName FROM tdSupplierGroups WHERE SupplierGroupTree LIKE " + (sTree + "%").gs2Sql() + ")");
 					else

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -25,7 +25,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
                     "tdOpenItemsCredMain o " + 
                     " INNER JOIN tdSuppliers s ON o.SupplierID=s.SupplierID " + 
                     " INNER JOIN tdAddresses a ON a.AddressID=s.AddressID ",
-                    "o.OpenItemID=" + lParamOpenItemID, "", "", wfEnumDataSources.NotDefined);
+                    "o.OpenItemID=" + lParamOpenItemID, "", "", wfEnumDataSources.wfDataSourceDefault);
 
             if(rs.EOF == false)
                 sCaption = Dictionary.gsTranslate(oClientInfo, "Offene Posten-Bewegungen") + " " + rs.get_Item("OpenItemNr").sValue + " - " + 
@@ -47,15 +47,15 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             // Widths are given as strings; "*" lets the document number column take the remaining
             // width.
-            oRptHeader.gAddItem("60", "Buchung",wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-            oRptHeader.gAddItem("60", "Beleg",wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-            oRptHeader.gAddItem("*", "Belegnummer",wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-            oRptHeader.gAddItem("30", "Wkz.",wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-            oRptHeader.gAddItem("60", "Rechnung",wfIRptInterface.PublicEnums.wfEnumAligns.Right);
-            oRptHeader.gAddItem("60", "Zahlung",wfIRptInterface.PublicEnums.wfEnumAligns.Right);
-            oRptHeader.gAddItem("60", "Skonto",wfIRptInterface.PublicEnums.wfEnumAligns.Right);
-            oRptHeader.gAddItem("80", "Konto",wfIRptInterface.PublicEnums.wfEnumAligns.Left);
-            oRptHeader.gAddItem("100", "Beschreibung",wfIRptInterface.PublicEnums.wfEnumAligns.Left);
+            oRptHeader.gAddItem("60", "Buchung",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("60", "Beleg",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("*", "Belegnummer",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("30", "Wkz.",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("60", "Rechnung",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("60", "Zahlung",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("60", "Skonto",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("80", "Konto",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("100", "Beschreibung",wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             
             // Benennung der Felder übersetzen
             oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -73,7 +73,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             // The same short page size must be used in glGetRptPageCount, or page numbers and page
             // contents drift apart.
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Short);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 
             // Selektion aufsetzen
@@ -141,7 +141,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             if (lRecordCount > 0)
             {
-                int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.Short);
+                int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division without floating point, e.g. 41 records at page size 20 give
                 // (40 / 20) + 1 = 3 pages; only reached when the count is above zero.
                 return (lRecordCount - 1) / lPageSize + 1;

@@ -21,7 +21,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
         {
             string sInfoString = string.Empty;
 
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoStringGroupKey)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 int lCustomerID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue"));
                 StringBuilder oSQL = new StringBuilder("SELECT c.CustomerNumber, a.Matchcode, c.MatchcodeAdd, c.CreditLimit, c.DatevAccount");
@@ -72,92 +72,92 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             bool bShowDetails = (bool)XmlFunctions.gsGetXMLText(sParams, "chkShowDetails").bIsNotNullOrEmpty();
             bool bGroup = (bool) XmlFunctions.gsGetXMLText(sParams, "chkGroup").bIsNotNullOrEmpty();
 
-            if (sCession.bIsNotNullOrEmpty()) oRptHeader.gAddItem("15", "Z", PublicEnums.wfEnumAligns.wfRptAlignCenter);
+            if (sCession.bIsNotNullOrEmpty()) oRptHeader.gAddItem("15", "Z", PublicEnums.wfEnumAligns.wfEnumAlignsCenter);
 
             if (!bGroup)
             {
-                oRptHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-                oRptHeader.gAddItem("100", "DATEV Kontonr.", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-                oRptHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfRptAlignLeft, "");
-                oRptHeader.gAddItem("100", "Zusatz", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-                oRptHeader.gAddItem("100", "Name", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-                oRptHeader.gAddItem("120", "Name (Zusatz)", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
+                oRptHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("100", "DATEV Kontonr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oRptHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+                oRptHeader.gAddItem("100", "Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("100", "Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oRptHeader.gAddItem("120", "Name (Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
                 sSettingName += "NoAddColumns";
             }
 
-            oRptHeader.gAddItem("150", "Sammelkonto", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-            oRptHeader.gAddItem("50", "OP-Datum", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-            oRptHeader.gAddItem("50", "Fälligkeit", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-            oRptHeader.gAddItem("30", "MS", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-            oRptHeader.gAddItem("50", "Inkassoart", PublicEnums.wfEnumAligns.wfRptAlignLeft);
+            oRptHeader.gAddItem("150", "Sammelkonto", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("50", "OP-Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("50", "Fälligkeit", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("30", "MS", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("50", "Inkassoart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
             if (Permissions.Editions.gbCheckUserEditions(oClientInfo, "WWS"))
             {
                 if (XmlFunctions.gsGetXMLText(sParams, "chkGroupRepresentatives").bIsNullOrEmpty())
                 {
-                    oRptHeader.gAddItem("50", "Vertreter", PublicEnums.wfEnumAligns.wfRptAlignLeft);
+                    oRptHeader.gAddItem("50", "Vertreter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
                     sSettingName += "Representative";
                 }
             }
 
             if (bShowDetails)
             {
-                oRptHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-                oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfRptAlignLeft);
+                oRptHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
                 if (Permissions.Editions.gbCheckDBEditions(oClientInfo, "FMS"))
-                    oRptHeader.gAddItem("200", "Buchungstext", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
+                    oRptHeader.gAddItem("200", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
                 sSettingName += "ShowDetails";
             }
             
-            oRptHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfRptAlignLeft);
-            oRptHeader.gAddItem("50", "Rechnung", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptHeader.gAddItem("50", "Rest", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+            oRptHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHeader.gAddItem("50", "Rechnung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptHeader.gAddItem("50", "Rest", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             if (bShowOICurr)
             {
-                oRptHeader.gAddItem("30", "Wkz. OP", PublicEnums.wfEnumAligns.wfRptAlignLeft, "");
-                oRptHeader.gAddItem("50", "Rechnung OP", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptHeader.gAddItem("50", "Zahlung OP", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptHeader.gAddItem("50", "Rest OP", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+                oRptHeader.gAddItem("30", "Wkz. OP", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+                oRptHeader.gAddItem("50", "Rechnung OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptHeader.gAddItem("50", "Zahlung OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptHeader.gAddItem("50", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
                 sSettingName += "ShowIOCurr";
             }
 
             if (XmlFunctions.gsGetXMLText(sParams, "chkShowMemo").bIsNotNullOrEmpty())
             {
-                oRptHeader.gAddItem("120", "Memo", PublicEnums.wfEnumAligns.wfRptAlignLeft, "");
+                oRptHeader.gAddItem("120", "Memo", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
                 sSettingName += "ShowMemo";
             }
 
-            oRptHeader.gAddItem("10", "!", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptHeader.gAddItem("50", "Liefersperre", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("100", "Mahnkondition", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("150", "Letzte Mahnung Kunde", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("150", "Letzte Mahnung OP", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("150", "Keine Mahnung bis", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("150", "Belegbetreff", PublicEnums.wfEnumAligns.wfRptAlignLeft,"ReferenceText", 512);
-            oRptHeader.gAddItem("150", "Ihr Beleg", PublicEnums.wfEnumAligns.wfRptAlignLeft, "ReferenceText", 512);
-            oRptHeader.gAddItem("50", "BS", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("120", "Betriebsstätte", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
+            oRptHeader.gAddItem("10", "!", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptHeader.gAddItem("50", "Liefersperre", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("100", "Mahnkondition", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("150", "Letzte Mahnung Kunde", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("150", "Letzte Mahnung OP", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("150", "Keine Mahnung bis", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("150", "Belegbetreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft,"ReferenceText", 512);
+            oRptHeader.gAddItem("150", "Ihr Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "ReferenceText", 512);
+            oRptHeader.gAddItem("50", "BS", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("120", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             
             if (!bShowDetails)
-                oRptHeader.gAddItem("150", "Letzte Bewegung", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
+                oRptHeader.gAddItem("150", "Letzte Bewegung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
-            oRptHeader.gAddItem("120", "Termin Skonto1", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("120", "Termin Skonto2", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("80",  "Skonto1,%", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("80",  "Skonto2,%", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("120", "Rechnung (Skonto1)", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("120", "Rechnung (Skonto2)", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("120", "Fällige Summe", PublicEnums.wfEnumAligns.wfRptAlignRight, "", 512);
-            oRptHeader.gAddItem("120", "VK-Belegart", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("80",  "Belegdatum", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("100", "Zahlungskondition", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
-            oRptHeader.gAddItem("100", "Sperrkennzeichen", PublicEnums.wfEnumAligns.wfRptAlignLeft, "", 512);
+            oRptHeader.gAddItem("120", "Termin Skonto1", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("120", "Termin Skonto2", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("80",  "Skonto1,%", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("80",  "Skonto2,%", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("120", "Rechnung (Skonto1)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("120", "Rechnung (Skonto2)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("120", "Fällige Summe", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oRptHeader.gAddItem("120", "VK-Belegart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("80",  "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("100", "Zahlungskondition", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("100", "Sperrkennzeichen", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             // create generic object for passing to events
             DynamicObject oObject = new DynamicObject();
@@ -180,7 +180,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             if (sCession.bIsNotNullOrEmpty())
                 Reporting.wfIRptInterface.ReportingTools.gbSetReportFooterText(oClientInfo, "Z = " + sCession);
 
-            int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeDetail);
+            int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             string s = "";
             bool bShowDetails, bGroup, bShowMemo, bWWS, bFMS, bShowOICurr;
@@ -636,26 +636,26 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			}
 			clsRptFooter oRptFooter = new clsRptFooter();
 
-            if (sCession.bIsNotNullOrEmpty()) oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+            if (sCession.bIsNotNullOrEmpty()) oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             if (!bGroup)
             {
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             if (bShowDetails)
             {
-			    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+			    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
               
             }else
             {
@@ -664,68 +664,68 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
                 else
                     s = Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme");
 
-			    oRptFooter.gAddItem(s, PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+			    oRptFooter.gAddItem(s, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
 
 			if ((bool) Permissions.Editions.gbCheckUserEditions(oClientInfo, "WWS"))
 				if (XmlFunctions.gsGetXMLText(sParams, "chkGroupRepresentatives").bIsNullOrEmpty())
-					oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+					oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
 			if (bShowDetails)
             {
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
                 if (lCustomerID > 0)
                     s = Main.Dictionary.gsTranslate(oClientInfo, "Summe") + " " + sCustomerNumber;
                 else
                     s = Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme");
 
-                oRptFooter.gAddItem(s, PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+                oRptFooter.gAddItem(s, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
                 if(Permissions.Editions.gbCheckDBEditions(oClientInfo, "FMS")) 
-					oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+					oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 		    }
 
 			// Currency Unit Filter
-			oRptFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView"), PublicEnums.wfEnumAligns.wfRptAlignLeft, "");
+			oRptFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView"), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
 
-			oRptFooter.gAddItem(dSumInvoiced.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem(dSumPayed.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem((dSumInvoiced - dSumPayed).Format("#,##0.00"), PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+			oRptFooter.gAddItem(dSumInvoiced.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(dSumPayed.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem((dSumInvoiced - dSumPayed).Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             if ((bool)XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr").bIsNotNullOrEmpty())
             {
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
 
 			if (XmlFunctions.gsGetXMLText(sParams, "chkShowMemo").bIsNotNullOrEmpty())
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            if (!bShowDetails) oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            if (!bShowDetails) oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-			oRptFooter.gAddItem(dSumToday.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRptAlignRight, "");
+			oRptFooter.gAddItem(dSumToday.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             // create generic object for passing to events
             DynamicObject oObject = new DynamicObject();
@@ -769,13 +769,13 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
                 }
             }
 			
-			int lCnt1 = DataMethods.glGetDBCount(oClientInfo, oSQL.ToString(), this.msGetClause(oClientInfo, sParams),"1", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceLinkedDB);
+			int lCnt1 = DataMethods.glGetDBCount(oClientInfo, oSQL.ToString(), this.msGetClause(oClientInfo, sParams),"1", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// Datensätze gefunden?
 			if (lCnt1 > 0) {
 				// Anzahl der Datensätze hängt von der Anzahl der im
 				// Dialog + angezeigte eingestellten Seiten pro Bericht ab:
-				int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeDetail);
+				int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return ((lCnt1 - 1) / lPageSize) + 1;
 			}
 			else 

@@ -30,7 +30,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
         {
             string sText = "";
 
-            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoEntity)
+            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 var sbSQL = new StringBuilder(@"SELECT tdCustomers.CustomerNumber, tdAddresses.Matchcode, tdCustomers.MatchcodeAdd");
                 sbSQL.Append(",tdAddresses.Name1, tdAddresses.Street, tdAddresses.Country, tdAddresses.PostalCode, tdAddresses.City");
@@ -55,60 +55,60 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             oHeader = new wfIRptInterface.clsRptHeader();
 
             if (sCessionText.bIsNotNullOrEmpty())
-                oHeader.gAddItem("15", "Z", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignCenter);
+                oHeader.gAddItem("15", "Z", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter);
 
             if (!bGroup)
             {
-                oHeader.gAddItem("50", "Kundennr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("100", "Zusatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("100", "Name", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-                oHeader.gAddItem("120", "Name (Zusatz)", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-                oHeader.gAddItem("100", "Sperrkennzeichen", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+                oHeader.gAddItem("50", "Kundennr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("100", "Zusatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("100", "Name", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oHeader.gAddItem("120", "Name (Zusatz)", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oHeader.gAddItem("100", "Sperrkennzeichen", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
                 sReport = sReport + "NoGroup";
             }
 
-            oHeader.gAddItem("50", "OP-Nr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("50", "Belegdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("50", "Belegnr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("50", "OP-Datum", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("50", "Fälligkeit", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("30", "MS", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("50", "Inkassoart", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("50", "Vertreter", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("30", "Wkz.", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("50", "Rechnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oHeader.gAddItem("50", "Zahlung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oHeader.gAddItem("50", "Rest", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oHeader.gAddItem("50", "OP-Nr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Belegdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("50", "Belegnr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("50", "OP-Datum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Fälligkeit", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("30", "MS", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Inkassoart", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Vertreter", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("30", "Wkz.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Rechnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Zahlung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Rest", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             if (XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr", "").bIsNotNullOrEmpty())
             {
-                oHeader.gAddItem("30", "Wkz. OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("50", "Rechnung OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oHeader.gAddItem("50", "Zahlung OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oHeader.gAddItem("50", "Rest OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oHeader.gAddItem("30", "Wkz. OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("50", "Rechnung OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oHeader.gAddItem("50", "Zahlung OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oHeader.gAddItem("50", "Rest OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 sReport = sReport + "ShowIOCurr";
             };
 
             if (XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty())
             {
-                oHeader.gAddItem("120", "Memo", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
+                oHeader.gAddItem("120", "Memo", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
                 sReport = sReport + "ShowMemo";
             };
 
-            oHeader.gAddItem("10", "!", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oHeader.gAddItem("50", "Liefersperre", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("150", "Letzte Mahnung Kunde", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("150", "Letzte Mahnung OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("150", "Keine Mahnung bis", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("50", "BS", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oHeader.gAddItem("120", "Termin Skonto1", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            oHeader.gAddItem("120", "Termin Skonto2", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            oHeader.gAddItem("80", "Skonto1,%", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            oHeader.gAddItem("80", "Skonto2,%", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            oHeader.gAddItem("120", "Rechnung (Skonto1)", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            oHeader.gAddItem("120", "Rechnung (Skonto2)", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            oHeader.gAddItem("100", "Überfällige Tage", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
+            oHeader.gAddItem("10", "!", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Liefersperre", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("150", "Letzte Mahnung Kunde", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("150", "Letzte Mahnung OP", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("150", "Keine Mahnung bis", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("50", "BS", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("120", "Termin Skonto1", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oHeader.gAddItem("120", "Termin Skonto2", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oHeader.gAddItem("80", "Skonto1,%", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oHeader.gAddItem("80", "Skonto2,%", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oHeader.gAddItem("120", "Rechnung (Skonto1)", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oHeader.gAddItem("120", "Rechnung (Skonto2)", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            oHeader.gAddItem("100", "Überfällige Tage", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
 
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -121,7 +121,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
         {
 
             bool bGroup = XmlFunctions.gsGetXMLText(sParams, "chkGroup", "").bIsNotNullOrEmpty();
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeMaxLines);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             bool bShowICurr = XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr", "").bIsNotNullOrEmpty();
             bool bShowMemo = XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty();
             var sCurrView = XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView", "");
@@ -321,7 +321,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             if (lRecordCount > 0)
             {
-                var lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeMaxLines);
+                var lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return (lRecordCount - 1) / lPageSize + 1;
             }
             else
@@ -416,56 +416,56 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             wfIRptInterface.clsRptFooter oFooter = new wfIRptInterface.clsRptFooter();
             if (sCessionText.bIsNotNullOrEmpty())
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             if (!bGroup)
             {
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             string sSum;
             if (sGroupValue.bIsNotNullOrEmpty()) sSum = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"); else sSum = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme");
-            oFooter.gAddItem(sSum, wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oFooter.gAddItem(sSum, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-            oFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView", ""), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oFooter.gAddItem(cTotalInv.Format("#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem(cTotalPay.Format("#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem((cTotalInv - cTotalPay).Format("#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oFooter.gAddItem(XmlFunctions.gsGetXMLText(sParams, "cboCurrencyView", ""), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oFooter.gAddItem(cTotalInv.Format("#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(cTotalPay.Format("#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem((cTotalInv - cTotalPay).Format("#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             if (XmlFunctions.gsGetXMLText(sParams, "chkShowOICurr", "").bIsNotNullOrEmpty())
             {
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return oFooter;
         }
@@ -507,7 +507,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
                     sClause = sClause.gsClauseAnd("tdCustomers.CustomerGroup=" + sCustomerGroup.gs2Sql());
                 else
                 {
-                    var sLike = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sCustomerGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                    var sLike = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sCustomerGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sLike.bIsNotNullOrEmpty())
                         sClause = sClause.gsClauseAnd("tdCustomers.CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " + (sLike + "%").gs2Sql() + ")");
                     else
@@ -564,7 +564,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
         private string msCessionText(ClientInfo oClientInfo, string sParams)
         {
-            var sTemp = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OpenItemsGeneralCessionText' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            var sTemp = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OpenItemsGeneralCessionText' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             DynamicObject oDyn = new DynamicObject();
             oDyn.set_Prop("Params", sParams);
             oDyn.set_Prop("Text", sTemp);

@@ -24,7 +24,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             int lOpenItemID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "txtOpenItemID", ""));
             Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "o.OpenItemNr, c.CustomerNumber, a.Matchcode", "tdOpenItemsDebtMain o " +
                 " INNER JOIN tdCustomers c ON o.CustomerID=c.CustomerID " +
-                " INNER JOIN tdAddresses a ON a.AddressID=c.AddressID ", "o.OpenItemID=" + lOpenItemID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDisk);
+                " INNER JOIN tdAddresses a ON a.AddressID=c.AddressID ", "o.OpenItemID=" + lOpenItemID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // An unknown or zero OpenItemID leaves the caption empty.
             if (!oRs.EOF)
                 sCaption = Dictionary.gsTranslate(oClientInfo, "Offene Posten-Bewegungen") + " " + oRs["OpenItemNr"].sValue + " - " + oRs["CustomerNumber"].sValue + ", " + oRs["Matchcode"].sValue;
@@ -55,15 +55,15 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
         {
             clsRptHeader oRptHeader = new clsRptHeader();
             // The column order here must match the column order of the body query.
-            oRptHeader.gAddItem("60", "Buchung", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Beleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("*", "Belegnummer", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("60", "Rechnung", PublicEnums.wfEnumAligns.wfAlignRight, "", 0);
-            oRptHeader.gAddItem("60", "Zahlung", PublicEnums.wfEnumAligns.wfAlignRight, "", 0);
-            oRptHeader.gAddItem("60", "Skonto", PublicEnums.wfEnumAligns.wfAlignRight, "", 0);
-            oRptHeader.gAddItem("80", "Konto", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oRptHeader.gAddItem("100", "Beschreibung", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
+            oRptHeader.gAddItem("60", "Buchung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("*", "Belegnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("30", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("60", "Rechnung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oRptHeader.gAddItem("60", "Zahlung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oRptHeader.gAddItem("60", "Skonto", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oRptHeader.gAddItem("80", "Konto", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oRptHeader.gAddItem("100", "Beschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
 
             #region Customizing
             DynamicObject oCustomProperties = new DynamicObject();
@@ -88,7 +88,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             Recordset oRs;
             int lPageSize;
             //hier liegt die Ausgabeseiten-Länge
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPSPowerPoint);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sQry = "";
             string sClause = "";
             // LEFT JOIN keeps movements that have no impersonal account; account number and
@@ -152,7 +152,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             if (lAllRecords > 0)
             {
                 int lPageSize;
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPSPowerPoint);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division without floating point: 45 records at page size 20 gives
                 // (45-1)/20+1 = 3 pages, 40 records gives exactly 2.
                 return (lAllRecords - 1) / lPageSize + 1;

@@ -59,9 +59,9 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 		{
 			clsRptHeader oRptHeader = new clsRptHeader();
 
-			oRptHeader.gAddItem("200", "Zeitraum Fälligkeit", PublicEnums.wfEnumAligns.LeftAligned);
-			oRptHeader.gAddItem("100", "Betrag", PublicEnums.wfEnumAligns.RightAligned);
-			oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.RightAligned);
+			oRptHeader.gAddItem("200", "Zeitraum Fälligkeit", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("100", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			oRptHeader.gbTranslateDescriptions(oClientInfo);
 
@@ -93,7 +93,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 		/// <param name="sInfoText">Report information text</param>
 		public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
 		{
-			mlPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.GROUP);
+			mlPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			int rowCount = 9; // 7 rows + 1 empty row + 1 sum row
 
 			return (rowCount - 1) / mlPageSize + 1;

@@ -27,7 +27,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
             string sInfo = string.Empty;
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.GroupText)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // Sachkonto
                 int lAccountPlanNr = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""));
@@ -42,12 +42,12 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
         {
             clsRptHeader oRptHeader = new clsRptHeader();
 
-            oRptHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.Left, "");
-            oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.Left, "");
-            oRptHeader.gAddItem("50", "Soll", PublicEnums.wfEnumAligns.Right, "");
-            oRptHeader.gAddItem("50", "Haben", PublicEnums.wfEnumAligns.Right, "");
-            oRptHeader.gAddItem("50", "Saldo", PublicEnums.wfEnumAligns.Right, "");
-            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.Left, "");
+            oRptHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oRptHeader.gAddItem("50", "Soll", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptHeader.gAddItem("50", "Haben", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptHeader.gAddItem("50", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptHeader.gAddItem("30", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             // Überschriften übersetzen
             oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
@@ -86,7 +86,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             // The page size must be the same setting as in glGetRptPageCount, or page numbers will
             // not line up.
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.RptBody);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             Recordset rs = DataMethods.grsGetDBRecordsetPageDirect(oClientInfo, lPage, lPageSize, sSql.ToString());
             return rs;
@@ -123,7 +123,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             if (lRecCount > 0)
             {
-                int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.RptBody);
+                int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Rounds up, so a partly filled last page still counts. Example: 101 items with
                 // page size 50 give ((100 / 50) + 1) = 3 pages.
                 return (((lRecCount - 1) / lPageSize) + 1);
@@ -178,13 +178,13 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             clsRptFooter oRptBalance = new clsRptFooter();
             // The leading blank cell and the caption cell sit under the OP-Nr. and Belegnr.
             // columns. The items must stay in step with the six header columns.
-            oRptBalance.gAddItem("", PublicEnums.wfEnumAligns.Right, "");
+            oRptBalance.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             oRptBalance.gAddItem((sGroupValue.bIsNotNullOrEmpty() ? Dictionary.gsTranslate(oClientInfo, "Summe")
-                : Dictionary.gsTranslate(oClientInfo, "Gesamtsumme")), PublicEnums.wfEnumAligns.Right, "");
-            oRptBalance.gAddItem(StringFunctions.Format(ccySumDebtInternal, "#,##0.00"), PublicEnums.wfEnumAligns.Right, "");
-            oRptBalance.gAddItem(StringFunctions.Format(ccySumCredInternal, "#,##0.00"), PublicEnums.wfEnumAligns.Right, "");
-            oRptBalance.gAddItem(StringFunctions.Format(ccySumBalanceInternal, "#,##0.00"), PublicEnums.wfEnumAligns.Right, "");
-            oRptBalance.gAddItem(sCurrSys, PublicEnums.wfEnumAligns.Left, "");
+                : Dictionary.gsTranslate(oClientInfo, "Gesamtsumme")), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptBalance.gAddItem(StringFunctions.Format(ccySumDebtInternal, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptBalance.gAddItem(StringFunctions.Format(ccySumCredInternal, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptBalance.gAddItem(StringFunctions.Format(ccySumBalanceInternal, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptBalance.gAddItem(sCurrSys, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
 
             return oRptBalance;
         }

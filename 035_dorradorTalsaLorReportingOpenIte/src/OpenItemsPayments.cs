@@ -1,7 +1,7 @@
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -32,40 +32,40 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             bool bShowCurr = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkShowCurr", ""));
 
             sRetVal = new wfIRptInterface.clsRptHeader();
-            sRetVal.gAddItem("50", "Datum", wfEnumAligns.wfAlignLeft);
-            sRetVal.gAddItem("50", "Kundennr.", wfEnumAligns.wfAlignLeft);
-            sRetVal.gAddItem("*", "Kurzbezeichnung", wfEnumAligns.wfAlignLeft);
-            sRetVal.gAddItem("50", "OP-Nr.", wfEnumAligns.wfAlignLeft);
-            sRetVal.gAddItem("90", "Fällig-Datum", wfEnumAligns.wfAlignLeft);
-            sRetVal.gAddItem("70", "Fällig-Tage", wfEnumAligns.wfAlignRight);
+            sRetVal.gAddItem("50", "Datum", wfEnumAligns.wfEnumAlignsLeft);
+            sRetVal.gAddItem("50", "Kundennr.", wfEnumAligns.wfEnumAlignsLeft);
+            sRetVal.gAddItem("*", "Kurzbezeichnung", wfEnumAligns.wfEnumAlignsLeft);
+            sRetVal.gAddItem("50", "OP-Nr.", wfEnumAligns.wfEnumAlignsLeft);
+            sRetVal.gAddItem("90", "Fällig-Datum", wfEnumAligns.wfEnumAlignsLeft);
+            sRetVal.gAddItem("70", "Fällig-Tage", wfEnumAligns.wfEnumAlignsRight);
             if (bShowCurr)
             {
-                sRetVal.gAddItem("80", "OP-Betrag (EW)", wfEnumAligns.wfAlignRight, "", 512);
-                sRetVal.gAddItem("50", "Wkz (EW)", wfEnumAligns.wfAlignRight, "", 512);
-                sRetVal.gAddItem("80", "OP-Betrag", wfEnumAligns.wfAlignRight, "", 512);
-                sRetVal.gAddItem("50", "Wkz", wfEnumAligns.wfAlignRight, "", 512);
-                sRetVal.gAddItem("80", "Zahlung (EW)", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("80", "Skonto (EW)", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("50", "Wkz(EW)", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("50", "Zahlung", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("50", "Skonto", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("50", "Wkz.", wfEnumAligns.wfAlignRight);
+                sRetVal.gAddItem("80", "OP-Betrag (EW)", wfEnumAligns.wfEnumAlignsRight, "", 512);
+                sRetVal.gAddItem("50", "Wkz (EW)", wfEnumAligns.wfEnumAlignsRight, "", 512);
+                sRetVal.gAddItem("80", "OP-Betrag", wfEnumAligns.wfEnumAlignsRight, "", 512);
+                sRetVal.gAddItem("50", "Wkz", wfEnumAligns.wfEnumAlignsRight, "", 512);
+                sRetVal.gAddItem("80", "Zahlung (EW)", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("80", "Skonto (EW)", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("50", "Wkz(EW)", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("50", "Zahlung", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("50", "Skonto", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("50", "Wkz.", wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
-                sRetVal.gAddItem("50", "OP-Betrag", wfEnumAligns.wfAlignRight, "", 512);
-                sRetVal.gAddItem("50", "Zahlung", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("50", "Skonto", wfEnumAligns.wfAlignRight);
+                sRetVal.gAddItem("50", "OP-Betrag", wfEnumAligns.wfEnumAlignsRight, "", 512);
+                sRetVal.gAddItem("50", "Zahlung", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("50", "Skonto", wfEnumAligns.wfEnumAlignsRight);
             }
             if (XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty())
-                sRetVal.gAddItem("120", "Memo", wfEnumAligns.wfAlignLeft);
+                sRetVal.gAddItem("120", "Memo", wfEnumAligns.wfEnumAlignsLeft);
 
-            sRetVal.gAddItem("45", "Gebiet", wfEnumAligns.wfAlignLeft, "", 512);
-            sRetVal.gAddItem("145", "Zahlungskonditionen OP", wfEnumAligns.wfAlignLeft, "", 512);
-            sRetVal.gAddItem("165", "Zahlungskonditionen Kunde", wfEnumAligns.wfAlignLeft, "", 512);
-            sRetVal.gAddItem("110", "Bank OP", wfEnumAligns.wfAlignLeft, "", 512);
-            sRetVal.gAddItem("110", "Zahlungskonto", wfEnumAligns.wfAlignLeft, "", 512);
-            sRetVal.gAddItem("130", "Belegnr. Zahlung", wfEnumAligns.wfAlignLeft, "", 512);
+            sRetVal.gAddItem("45", "Gebiet", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            sRetVal.gAddItem("145", "Zahlungskonditionen OP", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            sRetVal.gAddItem("165", "Zahlungskonditionen Kunde", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            sRetVal.gAddItem("110", "Bank OP", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            sRetVal.gAddItem("110", "Zahlungskonto", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            sRetVal.gAddItem("130", "Belegnr. Zahlung", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             DynamicObject oObj = new DynamicObject();
             oObj.set_Prop("Params", sParams);
@@ -86,7 +86,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             bool bShowCurr = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkShowCurr", ""));
             string sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo);
 
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeRptPage);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             bool bMemo = XmlFunctions.gsGetXMLText(sParams, "chkShowMemo", "").bIsNotNullOrEmpty();
 
             sFields = "tdOpenItemsDebtSub.DocumentDate," +
@@ -151,42 +151,42 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             sClause = msGetClause(oClientInfo, sParams);
 
             var tmpRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "");
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
             if (bShowCurr)
             {
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
             }
             else
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight); //OP-Betrag
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight); //OP-Betrag
 
             if (!tmpRecordset.EOF)
             {
-                sRetVal.gAddItem(StringFunctions.Format(tmpRecordset[0].cValue-tmpRecordset[1].cValue, "#,##0.00"), wfEnumAligns.wfAlignRight); //Zahlung
-                sRetVal.gAddItem(StringFunctions.Format(tmpRecordset[1].cValue, "#,##0.00"), wfEnumAligns.wfAlignRight);  //Skonto
+                sRetVal.gAddItem(StringFunctions.Format(tmpRecordset[0].cValue-tmpRecordset[1].cValue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight); //Zahlung
+                sRetVal.gAddItem(StringFunctions.Format(tmpRecordset[1].cValue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);  //Skonto
             }
             if (bShowCurr)
             {
-                sRetVal.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), wfEnumAligns.wfAlignRight); //Wkz
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);                                        //Zahlung
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);                                        //Skonto
-                sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);                                        //Wkz.
+                sRetVal.gAddItem(Currencies.gsCurrUnitInternal(oClientInfo), wfEnumAligns.wfEnumAlignsRight); //Wkz
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);                                        //Zahlung
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);                                        //Skonto
+                sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);                                        //Wkz.
             }
 
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight); //Gebiet
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
-            sRetVal.gAddItem("", wfEnumAligns.wfAlignRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight); //Gebiet
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+            sRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
             DynamicObject oObj = new DynamicObject();
             string report = XmlFunctions.gsGetXMLText(sParams, "Report", "");
@@ -220,7 +220,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             if (lRetVal > 0)
             {
-                int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeRptPage);
+                int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return (lRetVal - 1) / lPageSize + 1;
             }
             else

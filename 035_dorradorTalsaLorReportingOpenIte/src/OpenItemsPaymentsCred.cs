@@ -32,35 +32,35 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
 			var oRptHeader = new clsRptHeader();
 
-			oRptHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.LeftAligned);
-			oRptHeader.gAddItem("50", "Lieferantennr.", PublicEnums.wfEnumAligns.LeftAligned);
-			oRptHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.LeftAligned);
-			oRptHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.LeftAligned);
-			oRptHeader.gAddItem("70", "Fällig-Datum", PublicEnums.wfEnumAligns.LeftAligned);
-			oRptHeader.gAddItem("70", "Fällig-Tage", PublicEnums.wfEnumAligns.RightAligned);
+			oRptHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("50", "Lieferantennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("50", "OP-Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("70", "Fällig-Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("70", "Fällig-Tage", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			if (bShowCurrenceUnitExternal)
 			{
-				oRptHeader.gAddItem("80", "OP-Betrag (EW)", PublicEnums.wfEnumAligns.RightAligned, "", 512);
-				oRptHeader.gAddItem("50", "Wkz (EW)", PublicEnums.wfEnumAligns.RightAligned, "", 512);
-				oRptHeader.gAddItem("80", "OP-Betrag", PublicEnums.wfEnumAligns.RightAligned, "", 512);
-				oRptHeader.gAddItem("50", "Wkz", PublicEnums.wfEnumAligns.RightAligned, "", 512);
-				oRptHeader.gAddItem("80", "Zahlung (EW)", PublicEnums.wfEnumAligns.RightAligned);
-				oRptHeader.gAddItem("80", "Skonto (EW)", PublicEnums.wfEnumAligns.RightAligned);
-				oRptHeader.gAddItem("50", "Wkz(EW)", PublicEnums.wfEnumAligns.RightAligned);
-				oRptHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.RightAligned);
-				oRptHeader.gAddItem("50", "Skonto", PublicEnums.wfEnumAligns.RightAligned);
-				oRptHeader.gAddItem("50", "Wkz.", PublicEnums.wfEnumAligns.RightAligned);
+				oRptHeader.gAddItem("80", "OP-Betrag (EW)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+				oRptHeader.gAddItem("50", "Wkz (EW)", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+				oRptHeader.gAddItem("80", "OP-Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+				oRptHeader.gAddItem("50", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+				oRptHeader.gAddItem("80", "Zahlung (EW)", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oRptHeader.gAddItem("80", "Skonto (EW)", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oRptHeader.gAddItem("50", "Wkz(EW)", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oRptHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oRptHeader.gAddItem("50", "Skonto", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oRptHeader.gAddItem("50", "Wkz.", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 			else
 			{
-				oRptHeader.gAddItem("50", "OP-Betrag", PublicEnums.wfEnumAligns.RightAligned, "", 512);
-				oRptHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.RightAligned);
-				oRptHeader.gAddItem("50", "Skonto", PublicEnums.wfEnumAligns.RightAligned);
+				oRptHeader.gAddItem("50", "OP-Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+				oRptHeader.gAddItem("50", "Zahlung", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oRptHeader.gAddItem("50", "Skonto", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 
 
 			if (Sys.Data.Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowMemo")))
-				oRptHeader.gAddItem("120", "Memo", PublicEnums.wfEnumAligns.LeftAligned);
+				oRptHeader.gAddItem("120", "Memo", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
 			oRptHeader.gbTranslateDescriptions(oClientInfo);
 			return oRptHeader;
@@ -81,7 +81,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			sCurrUnit = Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo);
 
 			int lPageLines;
-			lPageLines = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.GROUP);
+			lPageLines = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			bShowMemo = Sys.Data.Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowMemo"));
 
@@ -132,33 +132,33 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			sSourceClause = msGetClause(oClientInfo, sParams);
 
 			rsSource = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, sSourceValues, sSourceTables, sSourceClause);
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-			oRptFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.RightAligned, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			if (bShowCurrenceUnitExternal)
 			{
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 			else
 			{
-				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.RightAligned, "");
+				oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 
 			
 
 			if (!rsSource.EOF)
 			{
-                oRptFooter.gAddItem(Sys.Tools.StringFunctions.Format(rsSource.get_Item(0).cValue - rsSource.get_Item(1).cValue, "#,##0.00"), PublicEnums.wfEnumAligns.RightAligned, "");
-                oRptFooter.gAddItem(Sys.Tools.StringFunctions.Format(rsSource.get_Item(1).cValue, "#,##0.00"), PublicEnums.wfEnumAligns.RightAligned, "");
+                oRptFooter.gAddItem(Sys.Tools.StringFunctions.Format(rsSource.get_Item(0).cValue - rsSource.get_Item(1).cValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+                oRptFooter.gAddItem(Sys.Tools.StringFunctions.Format(rsSource.get_Item(1).cValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 			if (bShowCurrenceUnitExternal)
-				oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.RightAligned, "");
+				oRptFooter.gAddItem(Sys.Main.Currencies.gsCurrUnitInternal(oClientInfo), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			
 			return oRptFooter;
 		}
@@ -194,7 +194,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			if (rowCount > 0)
 			{
 				int lPageLines;
-				lPageLines = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.GROUP);
+				lPageLines = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (rowCount - 1) / lPageLines + 1;
 			}
 			else

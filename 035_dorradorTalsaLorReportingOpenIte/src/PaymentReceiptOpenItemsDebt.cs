@@ -32,7 +32,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             // The caption reads the customer ID that the page count stored, so it is empty if that
             // call has not run yet.
             string sClause = "tdCustomers.CustomerID=" + DataTools.gsStr2Sql(msCustomerID);
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sTab1, sTab2, sClause, "", "", wfEnumDataSources.wfUseCentralDB);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sTab1, sTab2, sClause, "", "", wfEnumDataSources.wfDataSourceClient);
             sCaption = Dictionary.gsTranslate(oClientInfo, "Zahlungseingänge zu offenen Posten");
             // With no matching customer the caption has no customer suffix but keeps the trailing
             // line break.
@@ -50,17 +50,17 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             string gsGetRptInfoStringRet = default;
 
             string sInfo = string.Empty;
-            if (nInfoString == wfEnumRptInfoStrings.wfInfoReportGroup)
+            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 string sInfo2;
                 string sRptGroupValue = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", string.Empty);
                 sInfo2 = Dictionary.gsTranslate(oClientInfo, "Zahlungseingang vom");
                 // The group value is turned into an integer before it is built into the clause, so
                 // only a number reaches the position lookup.
-                sInfo2 = sInfo2 + " " + DataMethods.gsGetDBValue(oClientInfo, "BookingDate", "tdBookingSessionPos", "PosID=" + (DataTypeFunctions.glCInt(sRptGroupValue) + ""), "", wfEnumDataSources.wfUseCentralDB);
+                sInfo2 = sInfo2 + " " + DataMethods.gsGetDBValue(oClientInfo, "BookingDate", "tdBookingSessionPos", "PosID=" + (DataTypeFunctions.glCInt(sRptGroupValue) + ""), "", wfEnumDataSources.wfDataSourceClient);
                 sInfo = sInfo2;
             }
-            if (nInfoString == wfEnumRptInfoStrings.wfInfoReportFoot1)
+            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoNoContent)
             {
                 // An empty customer ID still produces a clause, but it matches no customer, so the
                 // empty result is explained as a missing customer rather than an empty selection.
@@ -81,14 +81,14 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
 
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("100", "OP-Nr.", wfEnumAligns.wfTextLeft, "");
-            oHeader.gAddItem("100", "OP-Datum", wfEnumAligns.wfTextLeft, "");
-            oHeader.gAddItem("100", "Fälligkeit", wfEnumAligns.wfTextLeft, "");
+            oHeader.gAddItem("100", "OP-Nr.", wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "OP-Datum", wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "Fälligkeit", wfEnumAligns.wfEnumAlignsLeft, "");
             // Only this column takes the extra 512 argument, and it is the account column whose
             // visibility the footers test by the name "Konto".
-            oHeader.gAddItem("100", "Konto", wfEnumAligns.wfTextLeft, "", 512);
-            oHeader.gAddItem("30", "Wkz.", wfEnumAligns.wfTextLeft, "");
-            oHeader.gAddItem("50", "Zahlung", wfEnumAligns.wfTextRight, "");
+            oHeader.gAddItem("100", "Konto", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("30", "Wkz.", wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("50", "Zahlung", wfEnumAligns.wfEnumAlignsRight, "");
             // The descriptions are translated after all columns are added, so the header texts
             // above are German keys.
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -108,7 +108,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             string sTables;
             string sClause;
             string sSort;
-            string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeCompact));
+            string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting));
 
             // The booking position ID is aliased RptGroupPosition and is the group value handed to
             // the group footer and to the report group info string.
@@ -118,7 +118,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             sClause = msGetClause(oClientInfo, sParams);
             // Rows are ordered by booking date only, newest first.
             sSort = "tdBookingSessionPos.BookingDate DESC";
-            oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, mlPageSize, sFields, sTables, sClause, "", sSort, wfEnumDataSources.wfUseCentralDB);
+            oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, mlPageSize, sFields, sTables, sClause, "", sSort, wfEnumDataSources.wfDataSourceClient);
 
             grsGetRptBodyRet = oRst;
             return grsGetRptBodyRet;
@@ -139,26 +139,26 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             sFields = "SUM( tdOpenItemsDebtSub.PayedInternal) ";
             sTables = msGetTables(oClientInfo, sParams);
             sClause = msGetClause(oClientInfo, sParams);
-            oRst = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", wfEnumDataSources.wfUseCentralDB);
-            oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
-            oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
+            oRst = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", wfEnumDataSources.wfDataSourceClient);
+            oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
             // The filler cell moves with the account column setting, so the label lands under a
             // visible column whether or not the account column is shown.
             if (ReportingTools.gbSettingShowCol(oClientInfo, "PaymentReceiptOpenItemsDebt", "Konto", true))
             {
-                oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfTextRight);
+                oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfTextRight);
-                oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
             }
-            oFooter.gAddItem(msCurrUnitInternal, wfEnumAligns.wfTextLeft);
+            oFooter.gAddItem(msCurrUnitInternal, wfEnumAligns.wfEnumAlignsLeft);
             // No total cell is added when the sum query returns no row, which leaves the footer
             // one cell short of the header.
             if (!oRst.EOF)
-                oFooter.gAddItem(StringFunctions.Format(oRst[0].cValue, "#,##0.00"), wfEnumAligns.wfTextRight);
+                oFooter.gAddItem(StringFunctions.Format(oRst[0].cValue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
             goGetRptFooterRet = oFooter;
             return goGetRptFooterRet;
         }
@@ -170,28 +170,28 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 
             clsRptFooter oFooter = new clsRptFooter();
 
-            oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
-            oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
+            oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
             if (ReportingTools.gbSettingShowCol(oClientInfo, "PaymentReceiptOpenItemsDebt", "Konto", true))
             {
-                oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfTextRight);
+                oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfEnumAlignsRight);
             }
             else
             {
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfTextRight);
-                oFooter.gAddItem(string.Empty, wfEnumAligns.wfTextRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(string.Empty, wfEnumAligns.wfEnumAlignsRight);
             }
             // This sets the currency that the grand total footer shows later, so the grand total
             // carries the currency of the last group footer built.
-            msCurrUnitInternal = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + (DataTypeFunctions.glCInt(DataTypeFunctions.gsCStr(vntGroupValue)) + ""), "", wfEnumDataSources.wfUseCentralDB);
-            oFooter.gAddItem(msCurrUnitInternal, wfEnumAligns.wfTextLeft);
+            msCurrUnitInternal = DataMethods.gsGetDBValue(oClientInfo, "CurrUnit", "tdBookingSessionPos", "PosID=" + (DataTypeFunctions.glCInt(DataTypeFunctions.gsCStr(vntGroupValue)) + ""), "", wfEnumDataSources.wfDataSourceClient);
+            oFooter.gAddItem(msCurrUnitInternal, wfEnumAligns.wfEnumAlignsLeft);
             string BookingAmountInternal;
             // The group amount is the booking's own internal amount, read from the position
             // itself, not a sum of the paid rows listed in the group.
-            BookingAmountInternal = DataMethods.gsGetDBValue(oClientInfo, "BookingAmountInternal", "tdBookingSessionPos", "PosID=" + (DataTypeFunctions.glCInt(DataTypeFunctions.gsCStr(vntGroupValue)) + ""), "", wfEnumDataSources.wfUseCentralDB);
+            BookingAmountInternal = DataMethods.gsGetDBValue(oClientInfo, "BookingAmountInternal", "tdBookingSessionPos", "PosID=" + (DataTypeFunctions.glCInt(DataTypeFunctions.gsCStr(vntGroupValue)) + ""), "", wfEnumDataSources.wfDataSourceClient);
             BookingAmountInternal = DataTypeFunctions.gsFormatNumber(BookingAmountInternal, 2);
-            oFooter.gAddItem(BookingAmountInternal, wfEnumAligns.wfTextRight);
+            oFooter.gAddItem(BookingAmountInternal, wfEnumAligns.wfEnumAlignsRight);
 
             goGetRptGroupFooterRet = oFooter;
             return goGetRptGroupFooterRet;
@@ -210,10 +210,10 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
             GetUserInput(oClientInfo, sParams);
             // The page size is cached here for the body query, so the page count and the rows per
             // page come from the same setting.
-            mlPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeCompact);
+            mlPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
             // The count uses the same tables and clause as the body and footer, so the pages, the
             // rows and the grand total always cover the same selection.
-            lRecordCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", wfEnumDataSources.wfUseCentralDB);
+            lRecordCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", wfEnumDataSources.wfDataSourceClient);
             if (lRecordCount > 0)
                 lResult = (lRecordCount - 1) / mlPageSize + 1;
             else

@@ -12,7 +12,7 @@ namespace dorrador.TalsaLor.Reporting.Amazon {
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText) {
             // Sets the page size that grsGetRptBody also uses, so this must run before pages are
             // fetched.
-            mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.PageSizeReporting);
+            mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             // Uses the same clause as grsGetRptBody so the page count matches the rows that are
             // paged.
             int lCount = DataMethods.glGetDBCount(oClientInfo, "tdAmazonOrdersUpload as aou", msGetClause(oClientInfo, sParams), "*");
@@ -29,11 +29,11 @@ namespace dorrador.TalsaLor.Reporting.Amazon {
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams) {
             clsRptHeader oReturnValue = new clsRptHeader();
 
-            oReturnValue.gAddItem("100", "Amazon-Bestellnummer", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
+            oReturnValue.gAddItem("100", "Amazon-Bestellnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             oReturnValue.gAddItem("40", "Marktplatz");
             oReturnValue.gAddItem("20", "Bestellnummer");
             oReturnValue.gAddItem("20", "Dokumenttyp");
-            oReturnValue.gAddItem("20", "Upload Datum", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", 32);
+            oReturnValue.gAddItem("20", "Upload Datum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 32);
             oReturnValue.gAddItem("20", "Upload Status");
             oReturnValue.gAddItem("*", "Fehlermeldung");
             oReturnValue.gAddItem("30", "Benutzer");

@@ -10,7 +10,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     {
       string sRet;
       int lID = Sys.Tools.DataTypeFunctions.glCInt(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "txtBatchID"));
-      Sys.Data.Recordset rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCentralTransactorBatches tb INNER JOIN tdCentralTransactors t ON tb.TransactorID = t.TransactorID", "BatchID=" + lID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfReportDB);
+      Sys.Data.Recordset rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCentralTransactorBatches tb INNER JOIN tdCentralTransactors t ON tb.TransactorID = t.TransactorID", "BatchID=" + lID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
       sRet = Sys.Main.Dictionary.gsTranslate(oClientInfo, "Zentralregulierer-Abrechnung");
       if (rs.EOF) { return sRet; }
       sRet = sRet + "<BR><BR>" + rs["BatchDesc"].sValue + "<BR>" + rs["TransactorDesc"].sValue + "<BR>" + rs["DateFrom"].dtValue.ToShortDateString() + "-" + rs["DateTo"].dtValue.ToShortDateString();
@@ -19,7 +19,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
     public string gsGetRptInfoString(Sys.Data.ClientInfo oClientInfo, string sParams, wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
     {
-      if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfGroupValueText)
+      if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
         {
         if (Sys.Tools.DataTypeFunctions.glCInt(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue")) == -1)
         { return Sys.Main.Dictionary.gsTranslate(oClientInfo, "Rechnungen"); }
@@ -31,21 +31,21 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     public wfIRptInterface.clsRptHeader goGetRptHeader(Sys.Data.ClientInfo oClientInfo, string sParams)
     {
       wfIRptInterface.clsRptHeader oReturn = new wfIRptInterface.clsRptHeader();
-      oReturn.gAddItem("60", "Kundennr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("70", "Referenz", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("80", "Belegdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("80", "Belegnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("80", "Belegart", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("80", "Nettobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("80", "Steuerbetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("80", "Bruttobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight, "", wfIRptInterface.PublicEnums.wfEnumRptCellAttributes.wfBold);
-      oReturn.gAddItem("40", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
+      oReturn.gAddItem("60", "Kundennr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("70", "Referenz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("80", "Belegdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("80", "Belegnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("80", "Belegart", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("80", "Nettobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("80", "Steuerbetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("80", "Bruttobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", wfIRptInterface.PublicEnums.wfEnumRptCellAttributes.wfBold);
+      oReturn.gAddItem("40", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
       if ((Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkOrderCurrUnit").bIsNotNullOrEmpty()))
       {
-        oReturn.gAddItem("80", "Beleg-Netto", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-        oReturn.gAddItem("80", "Beleg-Steuer", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-        oReturn.gAddItem("40", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
+        oReturn.gAddItem("80", "Beleg-Netto", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oReturn.gAddItem("80", "Beleg-Steuer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oReturn.gAddItem("40", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
       }
       oReturn.gbTranslateDescriptions(oClientInfo, "", "*");
       return oReturn;
@@ -54,7 +54,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     public Sys.Data.Recordset grsGetRptBody(Sys.Data.ClientInfo oClientInfo, string sParams, int lPage)
     {
       Sys.Data.Recordset rs;
-      int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageReport);
+      int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
       string sSQL;
       string sClause;
       string sOrder;
@@ -93,21 +93,21 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       decimal cSum = 0;
       decimal cTax = 0;
       mbGetSumValues(oClientInfo, sParams, 0, ref cSum, ref cTax);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem(cSum.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem(cTax.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem((cSum + cTax).gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem(cSum.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem(cTax.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem((cSum + cTax).gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       if ((Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkOrderCurrUnit").bIsNotNullOrEmpty()))
       {
-        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
+        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       }
       return oReturn;
     }
@@ -120,22 +120,22 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       decimal cTax = 0;
       int lType = Sys.Tools.DataTypeFunctions.glCInt(vntGroupValue);
       mbGetSumValues(oClientInfo, sParams, lType, ref cSum, ref cTax);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem(cSum.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem(cTax.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem((cSum + cTax).gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem(cSum.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem(cTax.gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem((cSum + cTax).gsFormatNumber(2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
       if ((Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkOrderCurrUnit").bIsNotNullOrEmpty()))
       {
-        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
-        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfRight);
+        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oReturn.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       }
       return oReturn;
     }
@@ -147,11 +147,11 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       //# Ermitteln Datensätze
       int lEntries;
       int lPageSize;
-      lEntries = Sys.Data.DataMethods.glGetDBCount(oClientInfo, " tdCentralTransactorBatchItems t  INNER JOIN tdSalesOrders so ON t.OrderID = so.OrderID", msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.wfReportDB);
+      lEntries = Sys.Data.DataMethods.glGetDBCount(oClientInfo, " tdCentralTransactorBatchItems t  INNER JOIN tdSalesOrders so ON t.OrderID = so.OrderID", msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (lEntries > 0)
       {
         //# Ermitteln Datensätze pro Seite und Seitenanzahl
-        lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageReport);
+        lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
         return (lEntries - 1) / lPageSize + 1;
 
       }

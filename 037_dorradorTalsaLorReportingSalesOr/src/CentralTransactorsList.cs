@@ -13,10 +13,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     public string gsGetRptInfoString(Sys.Data.ClientInfo oClientInfo, string sParams, wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
     {
       string sRet = "";
-      if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfGroupValueText)
+      if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
       {
         //wenn GROUP BY, dann Beschriftung setzen
-        Sys.Data.Recordset rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "TransactorName,TransactorDesc", "tdCentralTransactors", "TransactorID=" + Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue").gs2Sql(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfReportDB);
+        Sys.Data.Recordset rs = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "TransactorName,TransactorDesc", "tdCentralTransactors", "TransactorID=" + Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue").gs2Sql(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if ((rs.EOF == false))
         {
           string[] oColDesc = { "Zentralregulierer" };
@@ -36,12 +36,12 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     public wfIRptInterface.clsRptHeader goGetRptHeader(Sys.Data.ClientInfo oClientInfo, string sParams)
     {
       wfIRptInterface.clsRptHeader oReturn = new wfIRptInterface.clsRptHeader();
-      oReturn.gAddItem("100", "Kundennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("100", "Strasse", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("100", "PLZ", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("100", "Ort", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
-      oReturn.gAddItem("100", "Telefon", wfIRptInterface.PublicEnums.wfEnumAligns.wfLeft);
+      oReturn.gAddItem("100", "Kundennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("100", "Strasse", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("100", "PLZ", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("100", "Ort", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oReturn.gAddItem("100", "Telefon", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
       oReturn.gbTranslateDescriptions(oClientInfo, "", "*");
       return oReturn;
     }
@@ -49,7 +49,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     public Sys.Data.Recordset grsGetRptBody(Sys.Data.ClientInfo oClientInfo, string sParams, int lPage)
     {
       Sys.Data.Recordset rs;
-      int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageReport);
+      int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
       //Create Recordset
       string sSQL;
       string sClause;
@@ -87,11 +87,11 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       int lPageSize;
 
       lEntries = Sys.Data.DataMethods.glGetDBCount(oClientInfo, " tdCustomers c "
-        + " INNER JOIN tdAddresses ac ON ac.AddressID = c.AddressID INNER JOIN tdCentralTransactors ct ON c.CentralTransactor = ct.TransactorID", msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.wfReportDB);
+        + " INNER JOIN tdAddresses ac ON ac.AddressID = c.AddressID INNER JOIN tdCentralTransactors ct ON c.CentralTransactor = ct.TransactorID", msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (lEntries > 0)
       {
         //# Ermitteln Datensätze pro Seite und Seitenanzahl
-        lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageReport);
+        lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
         return ((lEntries - 1) / lPageSize + 1);
       }
       else
@@ -122,7 +122,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
           { msClause = msClause.gsClauseAnd("CustomerGroup="+sCustGroup.gs2Sql()); }
         else
         {
-          sClauseSub = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sCustGroup.gs2Sql(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfReportDB);
+          sClauseSub = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", "CustomerGroupName=" + sCustGroup.gs2Sql(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if ((sClauseSub.bIsNotNullOrEmpty()))
             { msClause = msClause.gsClauseAnd("CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " + (sClauseSub+"%").gs2Sql() + ")"); }
           else

@@ -32,7 +32,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             string sSql;
             string sInfoString = "";
 
-            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoCaption)
+            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 long lOrderID;
                 long.TryParse(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""), out lOrderID);
@@ -61,7 +61,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             switch (sPrintMode)
             {
                 case "1":
-                    oHeader.gAddItem("50", "Belegnr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 2);
+                    oHeader.gAddItem("50", "Belegnr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 2);
                     oHeader.gAddItem("50", "Projektnr.");
                     oHeader.gAddItem("50", "Belegart");
                     oHeader.gAddItem("50", "Datum");
@@ -70,8 +70,8 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     oHeader.gAddItem("30", "Land");
                     oHeader.gAddItem("50", "Vertreternr.");
                     oHeader.gAddItem("50", "Liefertermin");
-                    oHeader.gAddItem("50", "Belegsumme", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                    oHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                    oHeader.gAddItem("50", "Belegsumme", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     break;
 
                 case "2":
@@ -80,10 +80,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     oHeader.gAddItem("50", "Vertreternr.");
                     oHeader.gAddItem("50", "Liefertermin");
                     oHeader.gAddItem("30", "ME");
-                    oHeader.gAddItem("50", "Auftragsmenge", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                    oHeader.gAddItem("50", "Restmenge <nobr>zu berechnen</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                    oHeader.gAddItem("50", "Auftragswert", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                    oHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                    oHeader.gAddItem("50", "Auftragsmenge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oHeader.gAddItem("50", "Restmenge <nobr>zu berechnen</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oHeader.gAddItem("50", "Auftragswert", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                     break;
             }
 
@@ -149,7 +149,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 {
                     //Customer group subordination
                     sTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups",
-                            "CustomerGroupName=" + sCustomerGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDirect);
+                            "CustomerGroupName=" + sCustomerGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // If no record has been found - normal comparison
                     if (sTree.bIsNotNullOrEmpty()) sClause = DataTools.gsClauseAnd(sClause,
                             "tdSalesOrders.CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE " +
@@ -171,7 +171,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     {
                         //Product group subordination
                         sTree = DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups",
-                                "ProductGroupName=" + sProductGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDirect);
+                                "ProductGroupName=" + sProductGroup.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // If no record has been found - normal comparison
                         if (sTree.bIsNotNullOrEmpty()) sClause = DataTools.gsClauseAnd(sClause,
                                 "tdSalesOrderPos.ProductGroup IN (SELECT ProductGroupName FROM tdProductGroups WHERE ProductGroupTree LIKE " +

@@ -42,7 +42,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sInfo = "";
 			Recordset rs = default(Recordset);
 			
-			if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.rptInfoGroupCaption) {
+			if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader) {
 				string sID = Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue");
 				// The group value is the OrderID from rptGroupOrderID. It is forced to an integer
 				// before it goes into the SQL.
@@ -73,11 +73,11 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			oRptHeader.gAddItem("30", "BME");
 			// The trailing 4 is passed to the column definition for the quantity and value columns
 			// only.
-			oRptHeader.gAddItem("50", "Auftragsmenge", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight, "", 4);
-			oRptHeader.gAddItem("50", "Restmenge <nobr>zu liefern</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
+			oRptHeader.gAddItem("50", "Auftragsmenge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("50", "Restmenge <nobr>zu liefern</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			oRptHeader.gAddItem("30", "WKZ");
-			oRptHeader.gAddItem("50", "Auftragswert", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight, "", 4);
-			oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight, "", 4);
+			oRptHeader.gAddItem("50", "Auftragswert", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+			oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern</nobr>", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
 			oRptHeader.gbTranslateDescriptions(oClientInfo);
 			
 			functionReturnValue = oRptHeader;
@@ -278,22 +278,22 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			// Six blank cells, then caption, currency and the two totals, ten items in all. They
 			// line up with the ten header columns, so the totals sit under the currency and value
 			// columns.
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			// An empty group value is the report footer, anything else an order footer.
 			if (string.IsNullOrEmpty(DataTypeFunctions.gsCStr(vntGroupValue))) {
 				sCaption = "Gesamtsumme";
 			} else {
 				sCaption = "Belegsumme";
 			}
-			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, sCaption), wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem(Currency, wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignLeft);
-			oRptFooter.gAddItem(StringFunctions.Format(totTurnover, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
-			oRptFooter.gAddItem(StringFunctions.Format(totQuantity, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.rptAlignRight);
+			oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, sCaption), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem(Currency, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptFooter.gAddItem(StringFunctions.Format(totTurnover, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptFooter.gAddItem(StringFunctions.Format(totQuantity, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			functionReturnValue = oRptFooter;
 			

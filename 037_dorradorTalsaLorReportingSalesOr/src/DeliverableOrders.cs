@@ -23,14 +23,14 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         public string gsGetRptInfoString(dorrador.Sys.Data.ClientInfo oClientInfo, string sParams, dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
             string retVal = "";
-            if (nInfoString == dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoStringGroup)
+            if (nInfoString == dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 Recordset rs;
                 rs = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,c.CustomerNumber AS CN,a.Matchcode AS MC,DeliveryDate, sc.ShipmentCondDesc", "tdSalesOrders s " +
                                                    " INNER JOIN tdCustomers c ON s.CustomerID = c.CustomerID " +
                                                    " INNER JOIN tdAddresses a ON c.AddressID = a.AddressID" +
                                                    " LEFT JOIN tdShipmentConditions sc ON s.ShipmentCondition=sc.ShipmentCondName", "OrderID=" + DataTypeFunctions.glCInt(dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")).ToString()
-                                                   , "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDBDataSourceCache);
+                                                   , "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                 if (!rs.EOF)
                 {
                     string[] sTranslate = { "Belegnummer", "Kundennummer", "Matchcode", "Liefertermin", "Versandart" };
@@ -65,37 +65,37 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             
             if (blnNoGroup)
             {
-                retVal.gAddItem("100", "Belegnummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-                retVal.gAddItem("100", "Kundennummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-                retVal.gAddItem("150", "Matchcode", PublicEnums.wfEnumAligns.wfAlignLeft);
+                retVal.gAddItem("100", "Belegnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                retVal.gAddItem("100", "Kundennummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                retVal.gAddItem("150", "Matchcode", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             }
-            retVal.gAddItem("100", "Artikelnummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-            retVal.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft);
-            retVal.gAddItem("150", "Kurzbezeichnung Zusatz", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("190", "Pos.-Bezeichnung 2", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("80", "EAN", PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            retVal.gAddItem("115", "Kunden-BestellNr.", PublicEnums.wfEnumAligns.wfAlignRight, "", 512);
-            retVal.gAddItem("40", "ProjektNr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("100", "Wunschtermin", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("100", "Liefertermin", PublicEnums.wfEnumAligns.wfAlignLeft);
-            retVal.gAddItem("80", "Bestellt", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            retVal.gAddItem("80", "Geliefert", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            retVal.gAddItem("80", "Bestand", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            retVal.gAddItem("80", "Restmenge", PublicEnums.wfEnumAligns.wfAlignRight, "", 4);
-            retVal.gAddItem("80", "BME", PublicEnums.wfEnumAligns.wfAlignRight);
-            retVal.gAddItem("80", "Lieferbar", PublicEnums.wfEnumAligns.wfAlignLeft);
+            retVal.gAddItem("100", "Artikelnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            retVal.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            retVal.gAddItem("150", "Kurzbezeichnung Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("190", "Pos.-Bezeichnung 2", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("80", "EAN", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            retVal.gAddItem("115", "Kunden-BestellNr.", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+            retVal.gAddItem("40", "ProjektNr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("100", "Wunschtermin", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("100", "Liefertermin", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            retVal.gAddItem("80", "Bestellt", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            retVal.gAddItem("80", "Geliefert", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            retVal.gAddItem("80", "Bestand", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            retVal.gAddItem("80", "Restmenge", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 4);
+            retVal.gAddItem("80", "BME", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            retVal.gAddItem("80", "Lieferbar", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             // This column must be present exactly when the body selects DispoDate, both keyed on
             // chkShowDispoDate.
             if (dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowDispoDate", "") == "-1")
-                retVal.gAddItem("80", "Zugang", PublicEnums.wfEnumAligns.wfAlignLeft);
-            retVal.gAddItem("100", "Erlöscode Pos", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("100", "Erlöscode Beleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("80", "Lieferant", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("80", "Hersteller", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("100", "Bearbeiter", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            retVal.gAddItem("150", "Belegbetreff", PublicEnums.wfEnumAligns.wfAlignLeft, "ReferenceText", 512);
-            retVal.gAddItem("150", "Ihr Beleg", PublicEnums.wfEnumAligns.wfAlignLeft, "ReferenceOrderNumber", 512);
+                retVal.gAddItem("80", "Zugang", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            retVal.gAddItem("100", "Erlöscode Pos", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("100", "Erlöscode Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("80", "Lieferant", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("80", "Hersteller", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("100", "Bearbeiter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            retVal.gAddItem("150", "Belegbetreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "ReferenceText", 512);
+            retVal.gAddItem("150", "Ihr Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "ReferenceOrderNumber", 512);
 
             retVal.gbTranslateDescriptions(oClientInfo, "", "*");
             return retVal;
@@ -127,7 +127,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             sDelorders = new string[] { "Fertig", "Ja", "Nein" };
             dorrador.Sys.Main.Dictionary.gbTranslateArray(oClientInfo, ref sDelorders);
 
-            lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeList);
+            lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             sb.Append("SELECT ");
                                    
@@ -364,7 +364,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                             sClauseDisp += " AND VariantID=" + lVariantId.ToString();
 
                         dtDispoDate = Sys.Data.DataMethods.gdtGetDBValue(oClientInfo, "MIN(DeliveryDate)", "tdProductPlanning", sClauseDisp,
-                                                    new DateTime(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDBDataSourceCache);
+                                                    new DateTime(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
 
                         // The default new DateTime() is returned when no planning row exists;
                         // gbDate decides whether it counts as a date, so then the column stays
@@ -402,10 +402,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             string sClause = msGetClause(oClientInfo, sParams);
 
             // Counts joined rows, not positions, so it matches the paged body query.
-            lCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDBDataSourceCache);
+            lCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceCache);
                         if (lCount > 0)
             {
-                lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeList);
+                lPageSize = dorrador.Sys.Main.Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division: 45 rows with page size 20 give (44 / 20) + 1 = 3 pages; no
                 // rows give 0 pages.
                 return (lCount - 1) / lPageSize + 1;

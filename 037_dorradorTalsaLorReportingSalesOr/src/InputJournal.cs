@@ -22,11 +22,11 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         {
             string gsGetRptInfoStringRet = "";
 
-            if (nInfoString == wfEnumRptInfoStrings.wfeRptInfoStringHeader)
+            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // RptGroupValue is the OrderID from the detail row. A non-numeric value becomes an
                 // integer through glCInt, and if no order matches, an empty string is returned.
-                Recordset oRec =  DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,CustomerNumber,Matchcode,BookingDate", "tdSalesOrders", "OrderID=" + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")).ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfeDataSourceBase);
+                Recordset oRec =  DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,CustomerNumber,Matchcode,BookingDate", "tdSalesOrders", "OrderID=" + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")).ToString(), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (oRec.EOF == false)
                 {
@@ -51,23 +51,23 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
             if (bDetails)
             {
-                goGetRptHeaderRet.gAddItem("50", "Pos.", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("80", "Artikel", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("*", "Bezeichnung", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("50", "Menge", wfEnumAligns.wfeAlignRight, "", 0);
-                goGetRptHeaderRet.gAddItem("40", "ME", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("80", "Umsatz", wfEnumAligns.wfeAlignRight, "", 0);
-                goGetRptHeaderRet.gAddItem("80", "Wareneinsatz", wfEnumAligns.wfeAlignRight, "", 0);
+                goGetRptHeaderRet.gAddItem("50", "Pos.", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Artikel", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("*", "Bezeichnung", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("50", "Menge", wfEnumAligns.wfEnumAlignsRight, "", 0);
+                goGetRptHeaderRet.gAddItem("40", "ME", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Umsatz", wfEnumAligns.wfEnumAlignsRight, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Wareneinsatz", wfEnumAligns.wfEnumAlignsRight, "", 0);
             }
             else
             {
-                goGetRptHeaderRet.gAddItem("80", "Belegnr.", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("50", "Datum", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("80", "Kunde", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("*", "Kurzbezeichnung", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("30", "Land", wfEnumAligns.wfeAlignLeft, "", 0);
-                goGetRptHeaderRet.gAddItem("80", "Umsatz", wfEnumAligns.wfeAlignRight, "", 0);
-                goGetRptHeaderRet.gAddItem("80", "Wareneinsatz", wfEnumAligns.wfeAlignRight, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("50", "Datum", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Kunde", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("*", "Kurzbezeichnung", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("30", "Land", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Umsatz", wfEnumAligns.wfEnumAlignsRight, "", 0);
+                goGetRptHeaderRet.gAddItem("80", "Wareneinsatz", wfEnumAligns.wfEnumAlignsRight, "", 0);
             }
 
             goGetRptHeaderRet.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -77,7 +77,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset grsGetRptBodyRet = default;
-            int lPageSize =  Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfePageSizeReportPage);
+            int lPageSize =  Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sFields =  msGetFields(oClientInfo, sParams);
             string sTables =  msGetTables(oClientInfo, sParams);
             string sClause =  msGetClause(oClientInfo, sParams);
@@ -85,7 +85,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             string sOrder =  msGetOrder(oClientInfo, sParams);
             // Fields, group and order change together with chkDetails; the page size must equal
             // the one used in glGetRptPageCount, or the page count won't match.
-            grsGetRptBodyRet = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfeDataSourceBase);
+            grsGetRptBodyRet = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return grsGetRptBodyRet;
         }
 
@@ -97,22 +97,22 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
             if (bDetails)
             {
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
             }
             else
             {
                 // Five label cells in summary mode put "Gesamtsumme" under Kurzbezeichnung,
                 // skipping Belegnr., Datum and Kunde; the sums then fill the last two of the seven
                 // columns.
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
             }
 
             Recordset orsTotals = default;
@@ -121,14 +121,14 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             string sFields = "SUM(st.Turnover),SUM(" + msGetValField(oClientInfo, sParams) + ")";
             string sTables = msGetTables(oClientInfo, sParams);
             string sClause = msGetClause(oClientInfo, sParams);
-            orsTotals = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfeDataSourceBase);
+            orsTotals = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // With no matching rows, no sum cells are added and the footer holds only the label
             // cells.
             if (orsTotals.EOF == false)
             {
-                goGetRptFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[0].cValue, 2), wfEnumAligns.wfeAlignRight, "");
-                goGetRptFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[1].cValue, 2), wfEnumAligns.wfeAlignRight, "");
+                goGetRptFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[0].cValue, 2), wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[1].cValue, 2), wfEnumAligns.wfEnumAlignsRight, "");
             }
             return goGetRptFooterRet;
         }
@@ -146,11 +146,11 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             goGetRptGroupFooterRet = new wfIRptInterface.clsRptFooter();
             // Five label cells put "Summe" in the Description column, so the two sums line up
             // under Umsatz and Wareneinsatz in the seven-column detail header.
-            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-            goGetRptGroupFooterRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfeAlignRight, "");
-            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
-            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfeAlignRight, "");
+            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+            goGetRptGroupFooterRet.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfEnumAligns.wfEnumAlignsRight, "");
+            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+            goGetRptGroupFooterRet.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
             Recordset orsTotals = default;
             string sFields = "SUM(st.Turnover),SUM(" + msGetValField(oClientInfo, sParams) + ")";
             string sTables = msGetTables(oClientInfo, sParams);
@@ -158,12 +158,12 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             // The group total reuses the report clause and narrows it to the one order, so the sum
             // matches the detail lines printed above it.
             sClause = DataTools.gsClauseAnd(sClause, "so.OrderID=" + DataTypeFunctions.glCInt(vntGroupValue).ToString());
-            orsTotals = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfeDataSourceBase);
+            orsTotals = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (orsTotals.EOF == false)
             {
-                goGetRptGroupFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[0].cValue, 2), wfEnumAligns.wfeAlignRight, "");
-                goGetRptGroupFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[1].cValue, 2), wfEnumAligns.wfeAlignRight, "");
+                goGetRptGroupFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[0].cValue, 2), wfEnumAligns.wfEnumAlignsRight, "");
+                goGetRptGroupFooterRet.gAddItem(DataTypeFunctions.gsFormatNumber(orsTotals[1].cValue, 2), wfEnumAligns.wfEnumAlignsRight, "");
             }
             return goGetRptGroupFooterRet;
         }
@@ -190,11 +190,11 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             else
                 sCount = "DISTINCT so.OrderID";
 
-            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, sCount, Sys.Data.PublicEnums.wfEnumDataSources.wfeDataSourceBase);
+            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, sCount, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfePageSizeReportPage);
+                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Rounds up: 101 rows with page size 50 give (100 / 50) + 1 = 3 pages. A count of
                 // 0 skips this and returns 0 pages.
                 glGetRptPageCountRet = (lRecordCount - 1) / lPageSize + 1;

@@ -75,30 +75,30 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             wfIRptInterface.clsRptHeader oHeader = new wfIRptInterface.clsRptHeader();
 
             
-            oHeader.gAddItem("50", "BelegNr.", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
+            oHeader.gAddItem("50", "BelegNr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
 			// The Status column exists only in information mode, matching the State column in the
 			// body query and the extra footer cell.
 			if ( Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "cboPrintMode", "") == "1" )
-				oHeader.gAddItem("30", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
+				oHeader.gAddItem("30", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-			oHeader.gAddItem("20", "Art", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
-			oHeader.gAddItem("50", "Datum", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
-			oHeader.gAddItem("50", "KundenNr.", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
-			oHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
+			oHeader.gAddItem("20", "Art", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Datum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "KundenNr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 			// This column takes the tax key/rate text built in the body query.
-			oHeader.gAddItem("30", "Umsatzsteuer", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft, "", 2);
-			oHeader.gAddItem("30", "WKZ", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
-			oHeader.gAddItem("50", "Netto", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-			oHeader.gAddItem("50", "Steuer", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-			oHeader.gAddItem("50", "Brutto", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+			oHeader.gAddItem("30", "Umsatzsteuer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 2);
+			oHeader.gAddItem("30", "WKZ", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Netto", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Steuer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Brutto", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			if ( Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowOrderCurr", "")) )
 			{
-				oHeader.gAddItem("30", "Wkz. Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
-				oHeader.gAddItem("50", "Netto Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-				oHeader.gAddItem("50", "Steuer Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-				oHeader.gAddItem("50", "Brutto Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+				oHeader.gAddItem("30", "Wkz. Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+				oHeader.gAddItem("50", "Netto Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oHeader.gAddItem("50", "Steuer Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oHeader.gAddItem("50", "Brutto Beleg", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 
 			oHeader.gbTranslateDescriptions(oClientInfo);
@@ -117,7 +117,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			double lngCurrRate;
 			string sReportCurrUnit;
 
-			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.cPageSizeReporting);
+			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             bPrintMode = Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "cboPrintMode", "") == "1";
 
@@ -308,33 +308,33 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			// The empty cells keep the footer aligned with the header columns, so an extra one is
 			// added for the status column in information mode and four more for the document
 			// currency columns.
-			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			if ( Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "cboPrintMode", "") == "1" )
-				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			if ( Extensions.bIsNullOrEmpty(sTaxKey) )
-				oFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+				oFooter.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			else
-				oFooter.gAddItem("(" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+				oFooter.gAddItem("(" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
-			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+			oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
-			oFooter.gAddItem(sReportCurrUnit, wfIRptInterface.PublicEnums.wfEnumAligns.cAlgLeft);
-			oFooter.gAddItem(Sys.Tools.StringFunctions.Format(curSumNet, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-			oFooter.gAddItem(Sys.Tools.StringFunctions.Format(curTax, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-			oFooter.gAddItem(Sys.Tools.StringFunctions.Format(curSumNet + curTax, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+			oFooter.gAddItem(sReportCurrUnit, wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oFooter.gAddItem(Sys.Tools.StringFunctions.Format(curSumNet, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Sys.Tools.StringFunctions.Format(curTax, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(Sys.Tools.StringFunctions.Format(curSumNet + curTax, "#,##0.00"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
 			if ( Extensions.bIsNotNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowOrderCurr", "")) )
 			{
-				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
-				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.cAlgRight);
+				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+				oFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 
 			return oFooter;
@@ -360,7 +360,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			
 			if ( lCount>0 )
 			{
-				lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.cPageSizeReporting);
+				lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				// Rounds up: e.g. 101 rows with page size 50 give (100)/50+1 = 3 pages.
 				return (lCount-1) / lPageSize + 1;
 			}

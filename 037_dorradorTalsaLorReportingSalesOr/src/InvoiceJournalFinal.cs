@@ -30,7 +30,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			sNumberRange = XmlFunctions.gsGetXMLText(sParams, "cboNumberRange", "");
 			sRet = Dictionary.gsTranslate(oClientInfo, "Rechnungsausgangsbuch") + " " + Convert.ToInt32(lYear) + "<br>";
 			sRet = sRet + Dictionary.gsTranslate(oClientInfo, "Nummernkreis") + " " + sNumberRange + "<br>";
-			if (!DataMethods.gbGetDBValue(oClientInfo, "IncludeDivision", "tdOrderNumberRanges", "OrderType=0 AND NumberRange=" + DataTools.gsStr2Sql(sNumberRange), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.eCustomerDB))
+			if (!DataMethods.gbGetDBValue(oClientInfo, "IncludeDivision", "tdOrderNumberRanges", "OrderType=0 AND NumberRange=" + DataTools.gsStr2Sql(sNumberRange), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
 			{
 				// access to all divisions
 				lDivisionNr = 0;
@@ -39,7 +39,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			else
 			{
 				lDivisionNr = oClientInfo.oClientProperties.lDivisionNr;
-				sDivisionDesc = DataMethods.gsGetDBValue(oClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.eCustomerDB);
+				sDivisionDesc = DataMethods.gsGetDBValue(oClientInfo, "DivisionDesc", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				sRet = sRet + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + sDivisionDesc + "<br>";
 			}
 			lLastPart = Convert.ToInt32(GeneralProperties.gvntGetGeneralProperty(oClientInfo, "InvoiceJournal_LastPart", 0, lDivisionNr, lYear)) + 1;
@@ -57,23 +57,23 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			clsRptHeader oHeader;
 
 			oHeader = new clsRptHeader();
-			oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("20", "Art", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("50", "Kundengruppe", PublicEnums.wfEnumAligns.eLeft, "", 512);
-			oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("30", "Land", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("30", "Umsatzsteuer",  PublicEnums.wfEnumAligns.eLeft, "", 2);
-			oHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("50", "Netto",  PublicEnums.wfEnumAligns.eRight);
-			oHeader.gAddItem("50", "Steuer",  PublicEnums.wfEnumAligns.eRight);
-			oHeader.gAddItem("50", "Brutto",  PublicEnums.wfEnumAligns.eRight);
-			oHeader.gAddItem("30", "Wkz. Beleg", PublicEnums.wfEnumAligns.eLeft);
-			oHeader.gAddItem("50", "Netto Beleg", PublicEnums.wfEnumAligns.eRight);
-			oHeader.gAddItem("50", "Steuer Beleg",  PublicEnums.wfEnumAligns.eRight);
-			oHeader.gAddItem("50", "Brutto Beleg",  PublicEnums.wfEnumAligns.eRight);
-			oHeader.gAddItem("250", "Memotext", PublicEnums.wfEnumAligns.eLeft, "", 512);			
+			oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("20", "Art", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Kundengruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+			oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("30", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("30", "Umsatzsteuer",  PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 2);
+			oHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Netto",  PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Steuer",  PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Brutto",  PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("30", "Wkz. Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oHeader.gAddItem("50", "Netto Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Steuer Beleg",  PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("50", "Brutto Beleg",  PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oHeader.gAddItem("250", "Memotext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);			
 			ReportingTools.gAddAttributeColumns(oClientInfo, 3000, oHeader, true, "tdSalesOrders.OrderID", ref sAttrFields, ref sAttrTables, ref sAttrGroupFields);
 			oHeader.gbTranslateDescriptions(oClientInfo);
 			return oHeader;
@@ -94,7 +94,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo);
 
 			//Create Page Result
-			lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.ePDFDefault);
+			lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			sSql = "SELECT tdSalesOrders.OrderID AS EntitySalesOrders, tdSalesOrders.OrderNumber, " +
 				"tdSalesOrders.OrderTypeInitials, " +
 				"tdSalesOrders.BookingDate, '' AS CustomerNumber, cg.CustomerGroupDesc, '' AS Matchcode, '' AS Country, " +
@@ -229,26 +229,26 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
 			//Erzeugung des Footers
 			oFooter = new clsRptFooter();
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			if (sTaxKey.bIsNullOrEmpty())
-				oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt") + "", PublicEnums.wfEnumAligns.eRight);
+				oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt") + "", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			else
-				oFooter.gAddItem("(" + Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.eLeft); 
-			oFooter.gAddItem(StringFunctions.Format(cSumTaxBase, "#,##0.00"), PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem(StringFunctions.Format(cSumTaxValue, "#,##0.00"), PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem(StringFunctions.Format(cSumTaxBase + cSumTaxValue, "#,##0.00"), PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
-			oFooter.gAddItem("", PublicEnums.wfEnumAligns.eRight);
+				oFooter.gAddItem("(" + Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfEnumAlignsLeft); 
+			oFooter.gAddItem(StringFunctions.Format(cSumTaxBase, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(StringFunctions.Format(cSumTaxValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem(StringFunctions.Format(cSumTaxBase + cSumTaxValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 			return oFooter;
 		}
@@ -274,7 +274,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			if (lRecordCount > 0)
 			{
 				//count pages
-				lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.ePDFDefault);
+				lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (Convert.ToInt32(lRecordCount - 1) / lPageSize) + 1;
 			}
 			return 0;
@@ -300,7 +300,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sNumberRange;
 
 			sNumberRange = XmlFunctions.gsGetXMLText(sParams, "cboNumberRange", "");
-			bTemp = !(DataMethods.gbGetDBValue(oClientInfo, "IncludeDivision", "tdOrderNumberRanges", "OrderType=0 AND NumberRange=" + DataTools.gsStr2Sql(sNumberRange), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.eCustomerDB));
+			bTemp = !(DataMethods.gbGetDBValue(oClientInfo, "IncludeDivision", "tdOrderNumberRanges", "OrderType=0 AND NumberRange=" + DataTools.gsStr2Sql(sNumberRange), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 			if (!bTemp)
 			{
 				sRet = DataTools.gsClauseAnd(sRet, "tdSalesOrders.DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString());

@@ -68,26 +68,26 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         {
             wfIRptInterface.clsRptHeader oHeader = new wfIRptInterface.clsRptHeader();
 
-            oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("30", "Status", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("20", "Art", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("50", "Bu-Datum", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("50", "Belegdatum", PublicEnums.wfEnumAligns.wfLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
-            oHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
-            oHeader.gAddItem("50", "Kundengruppe", PublicEnums.wfEnumAligns.wfLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
-            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("30", "Land", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("30", "Umsatzsteuer", PublicEnums.wfEnumAligns.wfLeft, "", (int)PublicEnums.wfRptColTypes.ctXSumFoot);
-            oHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("50", "Netto", PublicEnums.wfEnumAligns.wfRight);
-            oHeader.gAddItem("50", "Steuer", PublicEnums.wfEnumAligns.wfRight);
-            oHeader.gAddItem("50", "Brutto", PublicEnums.wfEnumAligns.wfRight);
-            oHeader.gAddItem("30", "Wkz. Beleg", PublicEnums.wfEnumAligns.wfLeft);
-            oHeader.gAddItem("50", "Netto Beleg", PublicEnums.wfEnumAligns.wfRight);
-            oHeader.gAddItem("50", "Steuer Beleg", PublicEnums.wfEnumAligns.wfRight);
-            oHeader.gAddItem("50", "Brutto Beleg", PublicEnums.wfEnumAligns.wfRight);
-            oHeader.gAddItem("250", "Memotext", PublicEnums.wfEnumAligns.wfLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
+            oHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("30", "Status", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("20", "Art", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Bu-Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
+            oHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
+            oHeader.gAddItem("50", "Kundengruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
+            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("30", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("30", "Umsatzsteuer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfRptColTypes.ctXSumFoot);
+            oHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Netto", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Brutto", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("30", "Wkz. Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Netto Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Steuer Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("50", "Brutto Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("250", "Memotext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfRptColTypes.ctHiddenOnHTML);
 
             ReportingTools.gAddAttributeColumns(oClientInfo, (int)PublicEnums.wfAttributeNrs.wfSalesOrderAttributes, oHeader, true, "tdSalesOrders.OrderID", ref sAttrFields, ref sAttrTables, ref sAttrGroupFields);
 
@@ -115,7 +115,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             sCurrUnitInternal = Currencies.gsCurrUnitInternal(oClientInfo);
 
             //PageSize laden
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfRptPageSize);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 
             sSql = "SELECT tdSalesOrders.OrderID AS EntitySalesOrders, tdSalesOrders.OrderNumber, ";
@@ -272,29 +272,29 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 oRs.MoveNext();
             }
             oFooter = new wfIRptInterface.clsRptFooter();
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             if (sTaxKey.bIsNullOrEmpty())
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             else
-                oFooter.gAddItem("(" + Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfLeft);
-            oFooter.gAddItem(StringFunctions.Format(dCTaxBase, "#,##0.00"), PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem(StringFunctions.Format(dTaxValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem(StringFunctions.Format((dCTaxBase + dTaxValue), "#,##0.00"), PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfRight);
+                oFooter.gAddItem("(" + Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(sCurrUnitInternal, PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oFooter.gAddItem(StringFunctions.Format(dCTaxBase, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(StringFunctions.Format(dTaxValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(StringFunctions.Format((dCTaxBase + dTaxValue), "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return oFooter;
         }
@@ -324,7 +324,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             if (lRecordCount > 0)
             {
                 //PageSize laden
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfRptPageSize);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
                 lPageCount = ((lRecordCount - 1) / lPageSize) + 1;
                 return lPageCount;

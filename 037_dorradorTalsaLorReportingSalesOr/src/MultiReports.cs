@@ -60,7 +60,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sQry = "";
 			string sRptInfo = "";
 
-			if (nInfoString == wfEnumRptInfoStrings.wfRptInfoBeforeGroupHeader)
+			if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				sQry = "SELECT tdSalesOrders.BookingDate, tdSalesOrders.OrderTypeDesc, tdSalesOrders.OrderNumber, tdSalesOrders.CustomerNumber, tdSalesOrders.Matchcode, ";
 				sQry = sQry + "tdProjects.ProjectNumber,  tdProjects.Matchcode AS ProjectMatchcode  ";
@@ -131,53 +131,53 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 				case "1":
 					if (!bDeliverable & bChargeable)
 					{
-						oRptHeader.gAddItem("70", "Initialbeleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", 2);
+						oRptHeader.gAddItem("70", "Initialbeleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 2);
 					}
 					else
 					{
-						oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 2);
+						oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 2);
 					}
 					oRptHeader.gAddItem("50", "Projektnr.");
-					oRptHeader.gAddItem("50", "Projektbezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Projektbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					oRptHeader.gAddItem("50", "Belegart");
 					oRptHeader.gAddItem("50", "Datum");
 					oRptHeader.gAddItem("50", "Kundennr.");
 					oRptHeader.gAddItem("*", "Kurzbezeichnung");
-					oRptHeader.gAddItem("200", "Betreff", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("80", "Ihr Beleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("80", "Ihr Datum", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("200", "Betreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("80", "Ihr Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("80", "Ihr Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					oRptHeader.gAddItem("30", "Land");
 					oRptHeader.gAddItem("50", "Vertreternr.");
-					oRptHeader.gAddItem("120", "Vertreter-Kurzbez.", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Belegherkunft", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("100", "Versandart", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("100", "Lieferbedingungen", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("120", "Vertreter-Kurzbez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Belegherkunft", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Versandart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Lieferbedingungen", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					oRptHeader.gAddItem("50", "Liefertermin");
-					oRptHeader.gAddItem("120", "Liefertermin für AB", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Wunschtermin", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Belegsumme", PublicEnums.wfEnumAligns.wfAlignRight);
+					oRptHeader.gAddItem("120", "Liefertermin für AB", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Wunschtermin", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Belegsumme", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					if (bDeliverable)
 					{
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern</nobr>", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 					if (bChargeable)
 					{
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
-					oRptHeader.gAddItem("100", "Memotext", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("100", "Belegstatus", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("70", "Wkz", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("70", "Belegsumme Wkz", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Memotext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Belegstatus", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("70", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("70", "Belegsumme Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 					if (bDeliverable)
 					{
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern Wkz</nobr>", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern Wkz</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 					}
 					if (bChargeable)
 					{
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen Wkz</nobr>", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen Wkz</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 					}
-					oRptHeader.gAddItem("100", "Bearbeiter", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Bearbeiter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 
 					ReportingTools.gAddAttributeColumns(oClientInfo, 3000, oRptHeader,
 																						true, "tdSalesOrders.OrderID",
@@ -190,22 +190,22 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 					//Layout PosObject Report
 					oRptHeader.gAddItem("50", "Artikelnr.");
 					oRptHeader.gAddItem("*", "Pos-Bezeichnung");
-					oRptHeader.gAddItem("200", "Pos-Bezeichnung2", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("300", "Pos-Langtext", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("200", "Artikel-Kurzbez.", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("200", "Artikel-Bez.", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("200", "Artikel-Bez.(Zusatz)", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("250", "Hauptvarianten", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("200", "Pos-Bezeichnung2", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("300", "Pos-Langtext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("200", "Artikel-Kurzbez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("200", "Artikel-Bez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("200", "Artikel-Bez.(Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("250", "Hauptvarianten", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					oRptHeader.gAddItem("50", "Vertreternr.");
-					oRptHeader.gAddItem("120", "Vertreter-Kurzbez.", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Belegherkunft", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("50", "Belegbetreff", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("80", "Ihr Beleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("100", "Versandart", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
-					oRptHeader.gAddItem("100", "Lieferbedingungen", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("120", "Vertreter-Kurzbez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Belegherkunft", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Belegbetreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("80", "Ihr Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Versandart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("100", "Lieferbedingungen", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					oRptHeader.gAddItem("50", "Liefertermin");
-					oRptHeader.gAddItem("50", "Wunschtermin", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("50", "Wunschtermin", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					oRptHeader.gAddItem("30", "ME");
 					if (bDeliverable & bChargeable)
 					{
@@ -215,52 +215,52 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
 					if (bInitialOrder)
 					{
-						oRptHeader.gAddItem("50", "Belegmenge", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Belegmenge", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 					else
 					{
-						oRptHeader.gAddItem("50", "Auftragsmenge", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Auftragsmenge", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 
 					if (bDeliverable)
 					{
-						oRptHeader.gAddItem("50", "Restmenge <nobr>zu liefern</nobr>", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Restmenge <nobr>zu liefern</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 
 					if (bChargeable)
 					{
-						oRptHeader.gAddItem("50", "Restmenge <nobr>zu berechnen</nobr>", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Restmenge <nobr>zu berechnen</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 
 
 					if (bDeliverable & bChargeable & !bWithPos)
 					{
-						oRptHeader.gAddItem("50", "Belegwert", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Belegwert", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 					else
 					{
-						oRptHeader.gAddItem("50", "Auftragswert", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Auftragswert", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					}
 
 					if (bDeliverable)
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern</nobr>", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 					if (bChargeable)
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", PublicEnums.wfEnumAligns.wfAlignRight);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-					oRptHeader.gAddItem("70", "Wkz", PublicEnums.wfEnumAligns.wfAlignLeft, "", cnRptHiddenItem);
+					oRptHeader.gAddItem("70", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", cnRptHiddenItem);
 					if (bDeliverable & bChargeable & !bWithPos)
 					{
-						oRptHeader.gAddItem("70", "Belegwert Wkz", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+						oRptHeader.gAddItem("70", "Belegwert Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 					}
 					else
 					{
-						oRptHeader.gAddItem("70", "Auftragswert Wkz", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+						oRptHeader.gAddItem("70", "Auftragswert Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 					}
 
 					if (bDeliverable)
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern Wkz</nobr>", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu liefern Wkz</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 					if (bChargeable)
-						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen Wkz</nobr>", PublicEnums.wfEnumAligns.wfAlignRight, "", cnRptHiddenItem);
+						oRptHeader.gAddItem("50", "Restwert <nobr>zu berechnen Wkz</nobr>", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", cnRptHiddenItem);
 
 					ReportingTools.gAddAttributeColumns(oClientInfo, 3100, oRptHeader,
 																						true, "tdSalesOrderPos.OrderPosID",
@@ -315,7 +315,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			}
 
 			//Get Data
-			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageBig);
+			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 			sCurrUnit = XmlFunctions.gsGetXMLText(sParams, "cboCurrency", "");
 			sMul = this.msGetCurrencyMultiplier(oClientInfo, sParams);
 			bWithPositions = XmlFunctions.gsGetXMLText(sParams, "cboPrintMode", "") == "2";
@@ -845,7 +845,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			else
 				vStr = "Belegsumme";
 
-			functionReturnValue.gAddItem(Dictionary.gsTranslate(oClientInfo, vStr), wfEnumAligns.wfAlignRight);
+			functionReturnValue.gAddItem(Dictionary.gsTranslate(oClientInfo, vStr), wfEnumAligns.wfEnumAlignsRight);
 
 			if (!bWithPositions)
 			{
@@ -854,17 +854,17 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
 			if (bDeliverable & bChargeable & !bPos2 & DataTypeFunctions.gsCStr(vntGroupValue).bIsNullOrEmpty())
 			{
-				functionReturnValue.gAddItem("", wfEnumAligns.wfAlignRight);
+				functionReturnValue.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 			}
 			else
 			{
-				functionReturnValue.gAddItem(StringFunctions.Format(dOldCR, "#,##0.00"), wfEnumAligns.wfAlignRight);
+				functionReturnValue.gAddItem(StringFunctions.Format(dOldCR, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
 			}
 
 			if (bDeliverable)
-				functionReturnValue.gAddItem(StringFunctions.Format(dRem1, "#,##0.00"), wfEnumAligns.wfAlignRight);
+				functionReturnValue.gAddItem(StringFunctions.Format(dRem1, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
 			if (bChargeable)
-				functionReturnValue.gAddItem(StringFunctions.Format(dRem2, "#,##0.00"), wfEnumAligns.wfAlignRight);
+				functionReturnValue.gAddItem(StringFunctions.Format(dRem2, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
 
 			if (bWithPositions)
 			{
@@ -878,10 +878,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 				}
 				else
 				{
-						functionReturnValue.gAddItem(sCU, wfEnumAligns.wfAlignLeft);
-						functionReturnValue.gAddItem(StringFunctions.Format(dOS, "#,##0.00"), wfEnumAligns.wfAlignRight);
-					if (bDeliverable) functionReturnValue.gAddItem(StringFunctions.Format(dOS1, "#,##0.00"), wfEnumAligns.wfAlignRight);
-					if (bChargeable) functionReturnValue.gAddItem(StringFunctions.Format(dOS2, "#,##0.00"), wfEnumAligns.wfAlignRight);
+						functionReturnValue.gAddItem(sCU, wfEnumAligns.wfEnumAlignsLeft);
+						functionReturnValue.gAddItem(StringFunctions.Format(dOS, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
+					if (bDeliverable) functionReturnValue.gAddItem(StringFunctions.Format(dOS1, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
+					if (bChargeable) functionReturnValue.gAddItem(StringFunctions.Format(dOS2, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
 				}
 			}
 			else
@@ -932,7 +932,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			if (!oRs.EOF) lRecCount = oRs.get_Fields(0).lValue;
 			if (lRecCount > 0)
 			{
-				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageBig);
+				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (lRecCount - 1) / lPageSize + 1;
 			}
 

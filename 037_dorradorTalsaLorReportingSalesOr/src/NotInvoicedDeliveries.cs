@@ -37,7 +37,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sSql;
 			string sRetVal = "";
 
-			if (nInfoString == wfEnumRptInfoStrings.wfSortField)
+			if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
 			{
 				//Auftragszeugs holen
 				sSql = "SELECT tdSalesOrders.BookingDate, tdSalesOrders.OrderTypeDesc, tdSalesOrders.OrderNumber, tdSalesOrders.CustomerNumber, tdSalesOrders.Matchcode, " +
@@ -79,63 +79,63 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			switch (XmlFunctions.gsGetXMLText(sParams, "cboPrintMode", ""))
 			{
 				case "1":
-					oRptHeader.gAddItem("50", "Belegnr.", wfEnumAligns.wfAlignLeft, "", 2);
-					oRptHeader.gAddItem("80", "Ihr Beleg", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("50", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft, "", 2);
+					oRptHeader.gAddItem("80", "Ihr Beleg", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					oRptHeader.gAddItem("50", "Projektnr.");
-					oRptHeader.gAddItem("50", "Projektbezeichnung", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("50", "Projektbezeichnung", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					oRptHeader.gAddItem("50", "Belegart");
 					oRptHeader.gAddItem("50", "Datum");
 					oRptHeader.gAddItem("50", "Kundennr.");
 					oRptHeader.gAddItem("*", "Kurzbezeichnung");
-					oRptHeader.gAddItem("200", "Betreff", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("200", "Betreff", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					oRptHeader.gAddItem("30", "Land");
 					oRptHeader.gAddItem("50", "Vertreternr.");
-					oRptHeader.gAddItem("50", "Beleggruppe", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("50", "Beleggruppe", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					oRptHeader.gAddItem("50", "Liefertermin");
-					oRptHeader.gAddItem("240", "Zahlungskondition", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("120", "Sammelrechnungssperre", wfEnumAligns.wfAlignCenter, "", 512);
-					oRptHeader.gAddItem("50", "Belegsumme", wfEnumAligns.wfAlignRight);
-					oRptHeader.gAddItem("50", "Gesamterlös", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("50", "Int.Wert", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("50", "<nobr>Zu Berechnen</nobr>", wfEnumAligns.wfAlignRight);
-					oRptHeader.gAddItem("100", "Memotext", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("100", "Belegstatus", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("70", "Wkz", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("70", "<nobr>Belegsumme Wkz</nobr>", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("70", "<nobr>Zu Berechnen Wkz</nobr>", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("100", "Bearbeiter", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("240", "Zahlungskondition", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("120", "Sammelrechnungssperre", wfEnumAligns.wfEnumAlignsCenter, "", 512);
+					oRptHeader.gAddItem("50", "Belegsumme", wfEnumAligns.wfEnumAlignsRight);
+					oRptHeader.gAddItem("50", "Gesamterlös", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("50", "Int.Wert", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("50", "<nobr>Zu Berechnen</nobr>", wfEnumAligns.wfEnumAlignsRight);
+					oRptHeader.gAddItem("100", "Memotext", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("100", "Belegstatus", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("70", "Wkz", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("70", "<nobr>Belegsumme Wkz</nobr>", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("70", "<nobr>Zu Berechnen Wkz</nobr>", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("100", "Bearbeiter", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					break;
 
 				case "2":
 					if(bNoGroup == true)
 					{
-						oRptHeader.gAddItem("50", "Belegnr.", wfEnumAligns.wfAlignLeft);
+						oRptHeader.gAddItem("50", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft);
 						oRptHeader.gAddItem("50", "Lieferant");
 						oRptHeader.gAddItem("150", "Kurzbezeichnung");
-						oRptHeader.gAddItem("120", "Bearbeiter", wfEnumAligns.wfAlignLeft, "", 512);
+						oRptHeader.gAddItem("120", "Bearbeiter", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					}
 					oRptHeader.gAddItem("50", "Artikelnr.");
 					oRptHeader.gAddItem("*", "Pos-Bezeichnung");
-					oRptHeader.gAddItem("200", "Pos-Bezeichnung2", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("200", "Artikel-Kurzbez.", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("200", "Artikel-Kurzbez. Zusatz", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("200", "Artikel-Bez.", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("200", "Artikel-Bez.(Zusatz)", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("200", "Pos-Bezeichnung2", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("200", "Artikel-Kurzbez.", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("200", "Artikel-Kurzbez. Zusatz", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("200", "Artikel-Bez.", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("200", "Artikel-Bez.(Zusatz)", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					oRptHeader.gAddItem("50", "Vertreternr.");
-					oRptHeader.gAddItem("50", "Beleggruppe", wfEnumAligns.wfAlignLeft, "", 512);
+					oRptHeader.gAddItem("50", "Beleggruppe", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 					oRptHeader.gAddItem("50", "Liefertermin");
-					oRptHeader.gAddItem("240", "Zahlungskondition", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("120", "Sammelrechnungssperre", wfEnumAligns.wfAlignCenter, "", 512);
+					oRptHeader.gAddItem("240", "Zahlungskondition", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("120", "Sammelrechnungssperre", wfEnumAligns.wfEnumAlignsCenter, "", 512);
 					oRptHeader.gAddItem("30", "ME");
-					oRptHeader.gAddItem("50", "Menge", wfEnumAligns.wfAlignRight);
-					oRptHeader.gAddItem("50", "<nobr>Menge zu Berechnen</nobr>", wfEnumAligns.wfAlignRight);
-					oRptHeader.gAddItem("50", "Wert", wfEnumAligns.wfAlignRight);
-					oRptHeader.gAddItem("50", "Roherlös", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("50", "Int.Wert", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("50", "<nobr>Wert zu Berechnen</nobr>", wfEnumAligns.wfAlignRight);
-					oRptHeader.gAddItem("70", "Wkz", wfEnumAligns.wfAlignLeft, "", 512);
-					oRptHeader.gAddItem("70", "Wert Wkz", wfEnumAligns.wfAlignRight, "", 512);
-					oRptHeader.gAddItem("70", "<nobr>Zu Berechnen Wkz</nobr>", wfEnumAligns.wfAlignRight, "", 512);
+					oRptHeader.gAddItem("50", "Menge", wfEnumAligns.wfEnumAlignsRight);
+					oRptHeader.gAddItem("50", "<nobr>Menge zu Berechnen</nobr>", wfEnumAligns.wfEnumAlignsRight);
+					oRptHeader.gAddItem("50", "Wert", wfEnumAligns.wfEnumAlignsRight);
+					oRptHeader.gAddItem("50", "Roherlös", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("50", "Int.Wert", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("50", "<nobr>Wert zu Berechnen</nobr>", wfEnumAligns.wfEnumAlignsRight);
+					oRptHeader.gAddItem("70", "Wkz", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+					oRptHeader.gAddItem("70", "Wert Wkz", wfEnumAligns.wfEnumAlignsRight, "", 512);
+					oRptHeader.gAddItem("70", "<nobr>Zu Berechnen Wkz</nobr>", wfEnumAligns.wfEnumAlignsRight, "", 512);
 
 					break;
 			}
@@ -164,7 +164,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			bNoGroup = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkNoGrouping", ""));
 
 			// Um wieviele Datensätze geht es?
-			lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageDetails);
+			lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 
 			//Parameter auslesen
 			sCurrency = XmlFunctions.gsGetXMLText(sParams, "cboCurrency", "");
@@ -419,83 +419,83 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			{
 				if(bNoGroup == true)
 				{
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 				}
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 
 			}
 			else
 			{
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 			}
 
 			if (DataTypeFunctions.gsCStr(vntGroupValue).bIsNullOrEmpty()) sTitle = "Gesamtsumme"; else sTitle = "Belegsumme";
-			oRptF.gAddItem(Dictionary.gsTranslate(oClientInfo, sTitle), wfEnumAligns.wfAlignRight);
+			oRptF.gAddItem(Dictionary.gsTranslate(oClientInfo, sTitle), wfEnumAligns.wfEnumAlignsRight);
 			if (bPos)
 			{
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 			}
 			else
 			{
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 			}
-			oRptF.gAddItem(StringFunctions.Format(cOrderSumTotalBase, "#,##0.00"), wfEnumAligns.wfAlignRight);
-			oRptF.gAddItem(StringFunctions.Format(cRemainderSumRevenue, "#,##0.00"), wfEnumAligns.wfAlignRight);
-			oRptF.gAddItem(StringFunctions.Format(cRemainderSumValue, "#,##0.00"), wfEnumAligns.wfAlignRight);
-			oRptF.gAddItem(StringFunctions.Format(cRemainderSumTotal, "#,##0.00"), wfEnumAligns.wfAlignRight);
+			oRptF.gAddItem(StringFunctions.Format(cOrderSumTotalBase, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
+			oRptF.gAddItem(StringFunctions.Format(cRemainderSumRevenue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
+			oRptF.gAddItem(StringFunctions.Format(cRemainderSumValue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
+			oRptF.gAddItem(StringFunctions.Format(cRemainderSumTotal, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
 
 			if (bPos)
 			{
 				if (DataTypeFunctions.gsCStr(vntGroupValue).bIsNullOrEmpty())
 				{
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-					oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+					oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 				}
 				else
 				{
-					oRptF.gAddItem( sCurrencyUnit, wfEnumAligns.wfAlignLeft);
-					oRptF.gAddItem( StringFunctions.Format(cOrderSumTotal, "#,##0.00"), wfEnumAligns.wfAlignRight);
-					oRptF.gAddItem( StringFunctions.Format(cRemainderSumTotalBase, "#,##0.00"), wfEnumAligns.wfAlignRight);
+					oRptF.gAddItem( sCurrencyUnit, wfEnumAligns.wfEnumAlignsLeft);
+					oRptF.gAddItem( StringFunctions.Format(cOrderSumTotal, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
+					oRptF.gAddItem( StringFunctions.Format(cRemainderSumTotalBase, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight);
 				}
 			}
 			else
 			{
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
-				oRptF.gAddItem("", wfEnumAligns.wfAlignRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
+				oRptF.gAddItem("", wfEnumAligns.wfEnumAlignsRight);
 			}
 
 
@@ -530,7 +530,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			//Seitenzahl ermitteln
 			if (lCount > 0)
 			{
-				lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageDetails);
+				lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 				lPageCount = ((lCount - 1) / lPageSize) + 1;
 				return lPageCount;
 			}

@@ -27,7 +27,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfiHeaderText1)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 Recordset rsRec;
                 string sSQL, sText;
@@ -46,7 +46,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     sSQL += ", tdSalesOrders.PriceType FROM tdSalesOrders LEFT JOIN tdProjects ON (tdSalesOrders.ProjectID=tdProjects.ProjectID) WHERE OrderID=" + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""));
                     rsRec = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSQL);
                     sText = rsRec.get_Fields("BookingDate").sValue + "; " + rsRec.get_Fields("OrderNumber").sValue + "; ";
-                    if (rsRec.get_Fields("IsProspect").lValue != 0) sText += DataMethods.gsGetDBValue(oClientInfo, "ProspectNumber", "tdProspects", "ProspectID=" + rsRec.get_Fields("ProspectID").lValue, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSessionDB);
+                    if (rsRec.get_Fields("IsProspect").lValue != 0) sText += DataMethods.gsGetDBValue(oClientInfo, "ProspectNumber", "tdProspects", "ProspectID=" + rsRec.get_Fields("ProspectID").lValue, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     else sText += rsRec.get_Fields("CustomerNumber").sValue;
                     sText += " - " + rsRec.get_Fields("Matchcode").sValue;
                     if (!DataTypeFunctions.IsDBNull(rsRec.get_Fields("ProjectNumber").Value)) sText += " (" + Dictionary.gsTranslate(oClientInfo, "ProjektNr.") + " " + rsRec.get_Fields("ProjectNumber").sValue + ")";
@@ -104,59 +104,59 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             {
                 case "1":
                     oClientInfo.oSessionCache.gbSetValue("Reporting", "Settings", "Name", "SalesOrdersOpenOffersNoPos");
-                    oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiNoSuppress);
-                    if (bIsWWS) oRptHeader.gAddItem("50", "Projektnr.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    if (bIsWWS) oRptHeader.gAddItem("150", "Projektbez.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("250", "Kurzbez. Kunde", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    if (bIsWWS) oRptHeader.gAddItem("50", "Vertreternr.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Nettobetrag", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Bruttobetrag", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Roherlös", PublicEnums.wfEnumAligns.wfiRight, "", (int)nStyleRevenue);
-                    oRptHeader.gAddItem("80", "Roherlös %", PublicEnums.wfEnumAligns.wfiRight, "", (int)nStyleRevenuePercent);
+                    oRptHeader.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiNoSuppress);
+                    if (bIsWWS) oRptHeader.gAddItem("50", "Projektnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    if (bIsWWS) oRptHeader.gAddItem("150", "Projektbez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("250", "Kurzbez. Kunde", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    if (bIsWWS) oRptHeader.gAddItem("50", "Vertreternr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Nettobetrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Bruttobetrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Roherlös", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)nStyleRevenue);
+                    oRptHeader.gAddItem("80", "Roherlös %", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)nStyleRevenuePercent);
                     switch (XmlFunctions.gsGetXMLText(sParams, "Report", ""))
                     {
                         case "WebshopOpenOrder":
                             //nichts
                             break;
                         case "SalesOrdersOpenOffers":
-                            oRptHeader.gAddItem("*", "Kommentar", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                            oRptHeader.gAddItem("50", "Im Portal", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                            oRptHeader.gAddItem("80", "Gültig bis", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                            oRptHeader.gAddItem("80", "Ihr Beleg", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                            oRptHeader.gAddItem("80", "Ihr Datum", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                            oRptHeader.gAddItem("*", "Kommentar", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                            oRptHeader.gAddItem("50", "Im Portal", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                            oRptHeader.gAddItem("80", "Gültig bis", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                            oRptHeader.gAddItem("80", "Ihr Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                            oRptHeader.gAddItem("80", "Ihr Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
                             break;
                     }
-                    oRptHeader.gAddItem("150", "Betreff", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("150", "Memotext", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("150", "Ansprechpartner", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("150", "Telefon Asp.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("150", "Bearbeiter", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("50", "Land", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("100", "Belegherkunft", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("100", "Versandart", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("150", "Betreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("150", "Memotext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("150", "Ansprechpartner", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("150", "Telefon Asp.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("150", "Bearbeiter", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("50", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("100", "Belegherkunft", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("100", "Versandart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
                     break;
                 case "2":
                     oClientInfo.oSessionCache.gbSetValue("Reporting", "Settings", "Name", "SalesOrdersOpenOffersPos");
-                    oRptHeader.gAddItem("50", "Artikelnr.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("*", "Bezeichnung", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("200", "Langtext", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    if (bIsWWS) oRptHeader.gAddItem("50", "Vertreternr.", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("80", "Belegbetreff", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
-                    oRptHeader.gAddItem("30", "ME", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfiLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Einzelpreis", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("30", "PE", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Rabatt", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Gesamtpreis", PublicEnums.wfEnumAligns.wfiRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
-                    oRptHeader.gAddItem("50", "Roherlös", PublicEnums.wfEnumAligns.wfiRight, "", (int)nStyleRevenue);
-                    oRptHeader.gAddItem("80", "Roherlös %", PublicEnums.wfEnumAligns.wfiRight, "", (int)nStyleRevenuePercent);
+                    oRptHeader.gAddItem("50", "Artikelnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("*", "Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("200", "Langtext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    if (bIsWWS) oRptHeader.gAddItem("50", "Vertreternr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("80", "Belegbetreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiHidden);
+                    oRptHeader.gAddItem("30", "ME", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("30", "WKZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Einzelpreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("30", "PE", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Rabatt", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Gesamtpreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.wfiAbsolute);
+                    oRptHeader.gAddItem("50", "Roherlös", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)nStyleRevenue);
+                    oRptHeader.gAddItem("80", "Roherlös %", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)nStyleRevenuePercent);
                     break;
             }
             oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -167,7 +167,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         {
             Recordset rsRec;
             string sSQL, sSQLClause, sOrder;
-            int lClientPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfiReportPageSize);
+            int lClientPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             bool bIsPos = (XmlFunctions.gsGetXMLText(sParams, "cboPrintMode", "") == "2");
             if (bIsPos)
             {
@@ -369,28 +369,28 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             sSQL += " GROUP BY tdSalesOrders.CurrUnit";
             rsRec = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSQL);
             oRptFooter = new clsRptFooter();
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            if (bIsWWS) oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Belegsumme"), PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem(rsRec.get_Fields("CurrUnit").sValue, PublicEnums.wfEnumAligns.wfiLeft, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
-            oRptFooter.gAddItem(StringFunctions.Format(rsRec.get_Fields("OrderSum").cValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfiRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            if (bIsWWS) oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Belegsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem(rsRec.get_Fields("CurrUnit").sValue, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oRptFooter.gAddItem(StringFunctions.Format(rsRec.get_Fields("OrderSum").cValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             if (dorrador.Sys.Permissions.Permissions.gbCheckTaskPermission(oClientInfo, "SalesRevenue", ""))
             {
-                oRptFooter.gAddItem(StringFunctions.Format(rsRec.get_Fields("RevenueSum").cValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfiRight, "");
+                oRptFooter.gAddItem(StringFunctions.Format(rsRec.get_Fields("RevenueSum").cValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
             else
             {
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
-            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfiRight, "");
+            oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             return oRptFooter;
         }
 
@@ -437,7 +437,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             lCount = rsRec.get_Fields(0).lValue;
             if (lCount > 0)
             {
-                lClientPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfiReportPageSize);
+                lClientPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lCount - 1) / lClientPageSize) + 1;
             }
             else

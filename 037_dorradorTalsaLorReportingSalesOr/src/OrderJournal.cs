@@ -43,25 +43,25 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			clsRptHeader oRptHd = new clsRptHeader();
 
 
-			oRptHd.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("30", "Projektnr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("30", "Belegart", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("50", "Kundengruppe", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("30", "Land", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("30", "Vertreternr.", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("50", "Netto", PublicEnums.wfEnumAligns.wfAlignRight);
-			oRptHd.gAddItem("50", "Brutto", PublicEnums.wfEnumAligns.wfAlignRight);
-			oRptHd.gAddItem("70", "Wkz Beleg", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("70", "Netto Beleg", PublicEnums.wfEnumAligns.wfAlignRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("70", "Brutto Beleg", PublicEnums.wfEnumAligns.wfAlignRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("50", "Belegnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("30", "Projektnr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("30", "Belegart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("50", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("50", "Kundennr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("50", "Kundengruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("30", "Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("30", "Vertreternr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("50", "Beleggruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("50", "Netto", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptHd.gAddItem("50", "Brutto", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+			oRptHd.gAddItem("70", "Wkz Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("70", "Netto Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("70", "Brutto Beleg", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
 
 
-			oRptHd.gAddItem("250", "Memotext", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("120", "Belegstatus", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("250", "Memotext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("120", "Belegstatus", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
 
 			oRptHd.gbTranslateDescriptions(oClientInfo); //Spaltenbeschriftungen übersetzen
 
@@ -75,7 +75,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sSql;
 			string sCurrInt;
 			int lPageSize;
-			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSetPageSizeStdvars);
+			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			sCurrInt = XmlFunctions.gsGetXMLText(sParams, "cboCurrency", "");
 
@@ -193,29 +193,29 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
 			if (Editions.gbCheckUserEditions(oClientInfo, "WWS") == true)
 			{
-				oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-				oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-				oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
+				oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+				oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 			}
 
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-			oRptFt.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem(sCurr, PublicEnums.wfEnumAligns.wfAlignLeft, "");
+			oRptFt.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem(sCurr, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
 
-			oRptFt.gAddItem(StringFunctions.Format(curSum, "#,##0.00"), PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem(StringFunctions.Format(curSumGross, "#,##0.00"), PublicEnums.wfEnumAligns.wfAlignRight, "");
+			oRptFt.gAddItem(StringFunctions.Format(curSum, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem(StringFunctions.Format(curSumGross, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
 
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
-			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+			oRptFt.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
 			return oRptFt;
 		}
@@ -246,7 +246,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
 			if (lRecords > 0)
 			{
-				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSetPageSizeStdvars);
+				lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				retVal = (lRecords - 1) / lPageSize + 1;
 			}
 

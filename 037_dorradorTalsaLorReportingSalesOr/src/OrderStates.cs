@@ -28,27 +28,27 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 		{
 			clsRptHeader oRptHd = new clsRptHeader();
 
-			oRptHd.gAddItem("90", "Belegnummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("60", "Belegdatum", PublicEnums.wfEnumAligns.wfAlignLeft);
+			oRptHd.gAddItem("90", "Belegnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("60", "Belegdatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-			oRptHd.goAddItem("40", "BS", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.goAddItem("100", "Betriebsstätte", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.goAddItem("40", "BS", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.goAddItem("100", "Betriebsstätte", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
 
-			oRptHd.gAddItem("60", "Status", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintAlways);
-			oRptHd.gAddItem("60", "Zustand", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("60", "Übergabestatus", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("60", "Übergabedatum", PublicEnums.wfEnumAligns.wfAlignLeft);
-			oRptHd.gAddItem("*", "Meldung", PublicEnums.wfEnumAligns.wfAlignLeft);
+			oRptHd.gAddItem("60", "Status", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintAlways);
+			oRptHd.gAddItem("60", "Zustand", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("60", "Übergabestatus", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("60", "Übergabedatum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHd.gAddItem("*", "Meldung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-			oRptHd.gAddItem("250", "Übergabestapel", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("250", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("250", "Betreff", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("250", "Übergabestapel", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("250", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("250", "Betreff", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
 
-			oRptHd.gAddItem("60", "Bruttobetrag", PublicEnums.wfEnumAligns.wfAlignRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("60", "Nettobetrag", PublicEnums.wfEnumAligns.wfAlignRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("60", "Mwst.", PublicEnums.wfEnumAligns.wfAlignRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("60", "Belegsumme", PublicEnums.wfEnumAligns.wfAlignRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
-			oRptHd.gAddItem("60", "Wkz", PublicEnums.wfEnumAligns.wfAlignLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("60", "Bruttobetrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("60", "Nettobetrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("60", "Mwst.", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("60", "Belegsumme", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
+			oRptHd.gAddItem("60", "Wkz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (long)PublicEnums.wfEnumReportPrintOptions.wfRptPrintExportOnly);
 
 			oRptHd.gbTranslateDescriptions(oClientInfo); //Spaltenbeschriftungen übersetzen
 
@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sClause;
 			Recordset oRst;
 
-			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSetPageSizeStdvars);
+			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			sFields = " po.OrderID AS EntitySalesOrders, po.OrderNumber, po.BookingDate, d.DivisionID, d.DivisionDesc, ";
 			sFields = sFields + " pos.StateDesc, ";
@@ -86,7 +86,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			sClause = msGetClause(oClientInfo, sParams);
 
 
-			oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, "", "po.OrderNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfPublicData);
+			oRst = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, "", "po.OrderNumber", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
 
@@ -109,12 +109,12 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			int lRecords;
 
 
-			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfSetPageSizeStdvars);
+			lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 
 			sTables = msGetTables(oClientInfo, sParams);
 			sClause = msGetClause(oClientInfo, sParams);
-			lRecords = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfPublicData);
+			lRecords = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lRecords > 0)
 				retVal = (lRecords - 1) / lPageSize + 1;
 			else

@@ -26,10 +26,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     {
       string retval = string.Empty;
 
-      if ((int)nInfoString == (int)wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.RptInfoType_GroupHeader)
+      if ((int)nInfoString == (int)wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
       {
         int lProjectID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""));
-        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ProjectNumber,ProjectManager,IsCompleted,CustomerID", "tdProjects", "ProjectID=" + lProjectID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.RecordSource_MasterDB);
+        Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "ProjectNumber,ProjectManager,IsCompleted,CustomerID", "tdProjects", "ProjectID=" + lProjectID, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
         
         if (!rs.EOF)
         {
@@ -52,21 +52,21 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     {
       clsRptHeader oRptHeader = new clsRptHeader();
       
-      oRptHeader.gAddItem("60", "Belegdatum", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
-      oRptHeader.gAddItem("90", "Belegnummer", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
-      oRptHeader.gAddItem("75", "Kundennummer", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", 512);
-      oRptHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
-      oRptHeader.gAddItem("120", "Belegart", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
-      oRptHeader.gAddItem("60", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", 2);
-      oRptHeader.gAddItem("60", "Bearbeiter", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
-      oRptHeader.gAddItem("60", "Nettobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptHeader.gAddItem("60", "Steuerbetrag", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", 512);
-      oRptHeader.gAddItem("60", "Bruttobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", 512);
-      oRptHeader.gAddItem("60", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
-      oRptHeader.gAddItem("85", "Umsatz(" + Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod) + ")", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", 512);
-      oRptHeader.gAddItem("85", "Roherlös(" + Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod) + ")", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", 512);
-      oRptHeader.gAddItem("75", "Abschlag %", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", 512);
-      oRptHeader.gAddItem("75", "Aufschlag %", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", 512);
+      oRptHeader.gAddItem("60", "Belegdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oRptHeader.gAddItem("90", "Belegnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oRptHeader.gAddItem("75", "Kundennummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+      oRptHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oRptHeader.gAddItem("120", "Belegart", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oRptHeader.gAddItem("60", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 2);
+      oRptHeader.gAddItem("60", "Bearbeiter", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oRptHeader.gAddItem("60", "Nettobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptHeader.gAddItem("60", "Steuerbetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+      oRptHeader.gAddItem("60", "Bruttobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+      oRptHeader.gAddItem("60", "Wkz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+      oRptHeader.gAddItem("85", "Umsatz(" + Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod) + ")", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+      oRptHeader.gAddItem("85", "Roherlös(" + Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod) + ")", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+      oRptHeader.gAddItem("75", "Abschlag %", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
+      oRptHeader.gAddItem("75", "Aufschlag %", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 512);
       oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
       return (oRptHeader);
@@ -75,7 +75,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
     public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
     {
-      int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.PageSize_Report);
+      int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
       StringBuilder sSelect = new StringBuilder("po.ProjectID AS rptGroupValue, po.BookingDate,");
       sSelect.Append("po.OrderID AS EntitySalesOrders, po.OrderNumber, po.CustomerID AS EntityCustomers,po.CustomerNumber,");
@@ -96,7 +96,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       if (!Regex.IsMatch(sSortExpr ?? "", @"^[\w\.\s,\[\]]*$")) sSortExpr = "";
       string sOrder = "po.ProjectID," + sSortExpr;
       string sGroup = msGetGroup(oClientInfo, sParams);
-      Recordset rsBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelect.ToString(), sTables, msGetClause(oClientInfo, sParams), sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.RecordSource_MasterDB);
+      Recordset rsBody = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelect.ToString(), sTables, msGetClause(oClientInfo, sParams), sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
       while (!rsBody.EOF)
       {
@@ -122,26 +122,26 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       if (!mbShowFooter(oClientInfo)) return (null);
 
       string sSelect = " SUM(SIGN(Fincancials) * -1 * ISNULL(InternalTurnover,0)) AS SumInternalTurnover,  SUM(SIGN(Fincancials) * -1 * ISNULL(InternalRevenue,0)) as SumInternalRevenue ";
-      Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sSelect, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "", "", Sys.Data.PublicEnums.wfEnumDataSources.RecordSource_MasterDB);
+      Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, sSelect, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
       
       clsRptFooter oRptFooter = new clsRptFooter();
 
       //Die ersten Zellen sind alles leere Strings
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
       //Bezeichnung
-      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtrechnungswerte"), wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
+      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtrechnungswerte"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
       //7 leere Strings
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       
 
       //die Summenwerte
@@ -150,36 +150,36 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         decimal dSumInternalTurnover = rs.get_Item("SumInternalTurnover").cValue;
         decimal dSumInternalRevenue = rs.get_Item("SumInternalRevenue").cValue;
 
-        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalTurnover, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalRevenue, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalTurnover, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalRevenue, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
         decimal dMargin;
         if (dSumInternalTurnover != 0)
         {
           dMargin = 100 * (dSumInternalRevenue / dSumInternalTurnover);
-          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
         }
         else
-          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 
         if (dSumInternalTurnover != dSumInternalRevenue)
         {
           dMargin = 100 * dSumInternalTurnover / (dSumInternalTurnover - dSumInternalRevenue) - 100;
-          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
         }
         else
-          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
           
       }
       else
       {
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       }
 
       return (oRptFooter);
@@ -189,12 +189,12 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
     {
       Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "po.OrderID", msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams),
-                                           msGetGroup(oClientInfo, sParams), "", Sys.Data.PublicEnums.wfEnumDataSources.RecordSource_MasterDB);
+                                           msGetGroup(oClientInfo, sParams), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
       int lRecCount = rs.RecordCount;
 
       if (lRecCount > 0)
       {
-        int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.PageSize_Report);
+        int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
         return ((lRecCount - 1) / lPageSize + 1);
       }
       else
@@ -213,25 +213,25 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       string sClause = msGetClause(oClientInfo, sParams);
       sClause = DataTools.gsClauseAnd(sClause, "po.ProjectID=" + lProjectID);
 
-      Recordset rs= DataMethods.grsGetDBRecordset(oClientInfo, sSelect, msGetTables(oClientInfo, sParams), sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.RecordSource_MasterDB);
+      Recordset rs= DataMethods.grsGetDBRecordset(oClientInfo, sSelect, msGetTables(oClientInfo, sParams), sClause, "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
 
 
       clsRptFooter oRptFooter = new clsRptFooter();
 
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtrechnungswert"), wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
+      oRptFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtrechnungswert"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+      oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       
 
       if (!rs.EOF)
@@ -239,36 +239,36 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         decimal dSumInternalTurnover = rs.get_Item("SumInternalTurnover").cValue;
         decimal dSumInternalRevenue = rs.get_Item("SumInternalRevenue").cValue;
 
-        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalTurnover, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalRevenue, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalTurnover, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem(Currencies.gsCurrFormat(oClientInfo, dSumInternalRevenue, Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod), -1), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
         decimal dMargin;
         if (dSumInternalTurnover != 0)
         {
           dMargin = 100 * (dSumInternalRevenue / dSumInternalTurnover);
-          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
         }
         else
-          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
 
         if (dSumInternalTurnover != dSumInternalRevenue)
         {
           dMargin = 100 * dSumInternalTurnover / (dSumInternalTurnover - dSumInternalRevenue) - 100;
-          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem(DataTypeFunctions.gsFormatNumber(dMargin, 2), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
         }
         else
-          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+          oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
           
       }
       else
       {
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+        oRptFooter.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
       }
 
 

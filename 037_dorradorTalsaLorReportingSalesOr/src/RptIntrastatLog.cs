@@ -5,6 +5,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 
 namespace dorrador.TalsaLor.Reporting.SalesOrders
@@ -55,15 +56,15 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 if (bDetails)
                     oRptHeader.gAddItem("*", "Kurzbezeichnung");
                 oRptHeader.gAddItem("90", "Verfahren");
-                oRptHeader.gAddItem("90", "Gewicht", PublicEnums.wfEnumAligns.alRight);
-                oRptHeader.gAddItem("90", "Besondere Masseinheit", PublicEnums.wfEnumAligns.alRight);
-                oRptHeader.gAddItem("90", "Betrag", PublicEnums.wfEnumAligns.alRight);
-                oRptHeader.gAddItem("90", "Stat.Wert", PublicEnums.wfEnumAligns.alRight);
+                oRptHeader.gAddItem("90", "Gewicht", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptHeader.gAddItem("90", "Besondere Masseinheit", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptHeader.gAddItem("90", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptHeader.gAddItem("90", "Stat.Wert", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 if (bDetails)
                 {
-                    oRptHeader.gAddItem("100", "Ursprungsland", PublicEnums.wfEnumAligns.alLeft, "", PublicEnums.wfHeaderFlags.hfNoFormat);
-                    oRptHeader.gAddItem("100", "EU USt.ID", PublicEnums.wfEnumAligns.alLeft, "", PublicEnums.wfHeaderFlags.hfNoFormat);
-                    oRptHeader.gAddItem("120", "Fehler", PublicEnums.wfEnumAligns.alRight);
+                    oRptHeader.gAddItem("100", "Ursprungsland", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfHeaderFlags.hfNoFormat);
+                    oRptHeader.gAddItem("100", "EU USt.ID", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfHeaderFlags.hfNoFormat);
+                    oRptHeader.gAddItem("120", "Fehler", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
             }
             else
@@ -80,14 +81,14 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     oRptHeader.gAddItem("100", "Versendungsland");
                 oRptHeader.gAddItem("100", "Ursprungsland");
                 oRptHeader.gAddItem("60", "Art");
-                clsRptHeaderItem oHeaderItem = oRptHeader.goAddItem("90", "Eigenmasse", PublicEnums.wfEnumAligns.alRight);
+                clsRptHeaderItem oHeaderItem = oRptHeader.goAddItem("90", "Eigenmasse", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 // Weights in this layout are shown with three decimals. The footer uses the same
                 // format for them.
                 oHeaderItem.sNumberFormat = "#,##0.000";
-                oHeaderItem = oRptHeader.goAddItem("90", "Besondere Masseinheit", PublicEnums.wfEnumAligns.alRight);
+                oHeaderItem = oRptHeader.goAddItem("90", "Besondere Masseinheit", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 oHeaderItem.sNumberFormat = "#,##0.000";
-                oRptHeader.gAddItem("90", "Betrag", PublicEnums.wfEnumAligns.alRight);
-                oRptHeader.gAddItem("90", "Stat.Wert", PublicEnums.wfEnumAligns.alRight);
+                oRptHeader.gAddItem("90", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptHeader.gAddItem("90", "Stat.Wert", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 oRptHeader.gAddItem("120", "Empfänger-UID");
                 if (bDetails)
                 {
@@ -95,7 +96,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     oRptHeader.gAddItem("90", "Verfahren");
                     oRptHeader.gAddItem("90", "Transport");
                     oRptHeader.gAddItem("90", "Region");
-                    oRptHeader.gAddItem("120", "Fehler", PublicEnums.wfEnumAligns.alRight);
+                    oRptHeader.gAddItem("120", "Fehler", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
             }
 
@@ -172,7 +173,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 }
             }
 
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPS_RecordsetSearch); ;
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting); ;
             Recordset rst = DataMethods.grsGetDBRecordsetPageDirect(oClientInfo, lPage, lPageSize, sSelect);
 
             // The rows are only enriched in the per-document view. Grouped rows have no BelegNr,
@@ -180,7 +181,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             if(bDetails && !rst.EOF) { 
                 // This is the fallback file format for rows that carry none, taken from the
                 // transfer settings row whose ID equals the movement type.
-                string sDefaultFileFormat = DataMethods.gsGetDBValue(oClientInfo, "FileFormat", "tdIntraTransferValues", "ID=" + nType, "", PublicEnums.wfEnumDataSources.wfDS_SqlServer);
+                string sDefaultFileFormat = DataMethods.gsGetDBValue(oClientInfo, "FileFormat", "tdIntraTransferValues", "ID=" + nType, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rst.EOF)
                 {
                     int intraType = rst["Type"].lValue;
@@ -248,51 +249,51 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             Recordset rst = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSelect);
             clsRptFooter oRptFooter = new clsRptFooter();
 
-            oRptFooter.gAddItem("Summe:", PublicEnums.wfEnumAligns.alLeft);
+            oRptFooter.gAddItem("Summe:", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             if (bDE)
             {
                 if (bDetails)
                 {
-                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
+                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 // Each blank item fills one header column, so the sums land under Gewicht,
                 // Besondere Masseinheit, Betrag and Stat.Wert. Adding or removing a header column
                 // before these means changing the blanks here too.
-                oRptFooter.gAddItem(rst.get_Fields("SumGewicht").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem(rst.get_Fields("SumBesGewicht").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem(rst.get_Fields("SumPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem(rst.get_Fields("SumStatiPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.alRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumGewicht").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumBesGewicht").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumStatiPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 if (bDetails)
                 {
-                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
+                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                    oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 }
             }
             else
             {
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 // This layout prints both weights with three decimals, matching the header's
                 // number format; the amounts keep two.
-                oRptFooter.gAddItem(rst.get_Fields("SumGewicht").dValue.Format("#,##0.000"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem(rst.get_Fields("SumBesGewicht").dValue.Format("#,##0.000"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem(rst.get_Fields("SumPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem(rst.get_Fields("SumStatiPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
-                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.alRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumGewicht").dValue.Format("#,##0.000"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumBesGewicht").dValue.Format("#,##0.000"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem(rst.get_Fields("SumStatiPreis").dValue.Format("#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
 
             return oRptFooter;
@@ -320,7 +321,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             }
             if (lCount > 0)
             {
-                int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPS_RecordsetSearch);
+                int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // This is a ceiling division for the page count: with 101 rows and a page size of
                 // 50 it gives (100 / 50) + 1 = 3. With no rows it returns 0 rather than 1.
                 return ((lCount - 1) / lPageSize) + 1;

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
-using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicFunctions;
+using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 using dorrador.Sys.Data;
 
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
-using dorrador.Sys.Main.PublicEnums;
+using static dorrador.Sys.Main.PublicEnums;
 
 using dorrador.Sys.Permissions;
 
@@ -30,10 +29,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
             // Sets the page size that grsGetRptBody uses, so the page count must be fetched on
             // this instance before any page is read.
-            mlPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfEnPgSizeSmall);
+            mlPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 
             // Alle Datensätze zählen
-            int lAll = DataMethods.glGetDBCount(oClientInfo, "tdSalesOrders AS so ", msGetClause(oClientInfo, sParams), "*", wfEnumDataSources.wfDSPresentationBusiness);
+            int lAll = DataMethods.glGetDBCount(oClientInfo, "tdSalesOrders AS so ", msGetClause(oClientInfo, sParams), "*", wfEnumDataSources.wfDataSourceClient);
 
             // Wieviele Seiten werden gebraucht
             if (lAll > 0)
@@ -61,23 +60,23 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             clsRptHeader oRptHeader = new clsRptHeader();
 
             // Felddefinition hinzufügen
-            oRptHeader.gAddItem("60", "Belegdatum", wfEnumAligns.wfEnTopLeft);
+            oRptHeader.gAddItem("60", "Belegdatum", wfEnumAligns.wfEnumAlignsLeft);
             // Underlined columns here are Belegnummer and Status.
-            oRptHeader.gAddItem("90", "Belegnummer", wfEnumAligns.wfEnTopLeft, "", (int)wfEnumHeaderOptions.wfEnHdOptFontUnderLined);
+            oRptHeader.gAddItem("90", "Belegnummer", wfEnumAligns.wfEnumAlignsLeft, "", (int)wfEnumHeaderOptions.wfEnHdOptFontUnderLined);
             oRptHeader.gAddItem("100", "Belegart");
             oRptHeader.gAddItem("80", "Kundennummer");
             oRptHeader.gAddItem("*", "Kurzbezeichnung");
             oRptHeader.gAddItem("100", "Bearbeiter");
-            oRptHeader.gAddItem("60", "Status", wfEnumAligns.wfEnTopLeft, "", (int)wfEnumHeaderOptions.wfEnHdOptFontUnderLined);
+            oRptHeader.gAddItem("60", "Status", wfEnumAligns.wfEnumAlignsLeft, "", (int)wfEnumHeaderOptions.wfEnHdOptFontUnderLined);
             oRptHeader.gAddItem("60", "Zustand");
-            oRptHeader.gAddItem("100", "Wunschtermin", wfEnumAligns.wfEnTopLeft, "", 512);
-            oRptHeader.gAddItem("50", "Bruttobetrag", wfEnumAligns.wfEnTopRight, "", (int)wfEnumHeaderOptions.wfEnHdOptFontBold);
+            oRptHeader.gAddItem("100", "Wunschtermin", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("50", "Bruttobetrag", wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumHeaderOptions.wfEnHdOptFontBold);
             oRptHeader.gAddItem("30", "WKZ");
 
-            oRptHeader.gAddItem("50", "Belegherkunft", wfEnumAligns.wfEnTopLeft, "", 512);
-            oRptHeader.gAddItem("30", "Lieferung erfüllt", wfEnumAligns.wfEnTopCenter, "", 0);
-            oRptHeader.gAddItem("30", "Vollständig erfüllt", wfEnumAligns.wfEnTopCenter, "", 0);
-            oRptHeader.gAddItem("250", "Memotext", wfEnumAligns.wfEnTopLeft, "", 512);
+            oRptHeader.gAddItem("50", "Belegherkunft", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRptHeader.gAddItem("30", "Lieferung erfüllt", wfEnumAligns.wfEnumAlignsCenter, "", 0);
+            oRptHeader.gAddItem("30", "Vollständig erfüllt", wfEnumAligns.wfEnumAlignsCenter, "", 0);
+            oRptHeader.gAddItem("250", "Memotext", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             // Die Überschriften in der aktuellen Sprache benennen
             oRptHeader.gbTranslateDescriptions(oClientInfo, "", "*");
@@ -152,7 +151,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                                                         sClause,
                                                         "",
                                                         sOrderBy,
-                                                        wfEnumDataSources.wfDSPresentationBusiness);
+                                                        wfEnumDataSources.wfDataSourceClient);
 
             return rsRecords;
 

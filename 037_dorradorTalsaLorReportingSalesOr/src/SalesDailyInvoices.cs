@@ -6,16 +6,14 @@ using System.Windows.Forms;
 using dorrador;
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
-using dorrador.Sys.Data.SQL;
+using static dorrador.Sys.Data.PublicEnums;
 
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.Sys.Help;
 using dorrador.Sys.Xml;
 
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 using dorrador.TalsaLor.Stock;
 using dorrador.TalsaLor.Stock.Reservation;
@@ -59,26 +57,26 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       clsRptHeader oRetVal;
 
       oRetVal = new clsRptHeader();
-      oRetVal.gAddItem("50", "Datum", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("50", "Belegnr.", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("20", "Art", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("50", "Kundennr.", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("*", "Kurzbezeichnung", wfEnumAligns.AlignLeft, "");
+      oRetVal.gAddItem("50", "Datum", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("50", "Belegnr.", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("20", "Art", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("50", "Kundennr.", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("*", "Kurzbezeichnung", wfEnumAligns.wfEnumAlignsLeft, "");
       // The extra argument (512 here, 2 for Umsatzsteuer) is passed through to clsRptHeader
       // unchanged.
-      oRetVal.gAddItem("100", "Vertreter", wfEnumAligns.AlignLeft, "", 512);
-      oRetVal.gAddItem("30", "Land", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("50", "EU USt-ID", wfEnumAligns.AlignLeft, "EUVATNumber", 512);
-      oRetVal.gAddItem("30", "Umsatzsteuer", wfEnumAligns.AlignLeft, "", 2);
-      oRetVal.gAddItem("30", "WKZ", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("50", "Netto", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("50", "Steuer", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("50", "Brutto", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("30", "Wkz. Beleg", wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem("50", "Netto Beleg", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("50", "Steuer Beleg", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("50", "Brutto Beleg", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("50", "Belegherkunft", wfEnumAligns.AlignLeft, "", 512);
+      oRetVal.gAddItem("100", "Vertreter", wfEnumAligns.wfEnumAlignsLeft, "", 512);
+      oRetVal.gAddItem("30", "Land", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("50", "EU USt-ID", wfEnumAligns.wfEnumAlignsLeft, "EUVATNumber", 512);
+      oRetVal.gAddItem("30", "Umsatzsteuer", wfEnumAligns.wfEnumAlignsLeft, "", 2);
+      oRetVal.gAddItem("30", "WKZ", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("50", "Netto", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("50", "Steuer", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("50", "Brutto", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("30", "Wkz. Beleg", wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem("50", "Netto Beleg", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("50", "Steuer Beleg", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("50", "Brutto Beleg", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("50", "Belegherkunft", wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
       // Handlers of the after-event get the header object itself and may change it. Translation
       // runs after the event, so any columns they add are translated too.
@@ -151,7 +149,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       // The loop below edits this page's rows in place. The before-event may have replaced fields,
       // tables, clause and order, but the loop still reads these column names, so any replacement
       // must keep them.
-      oRetVal = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, "", sOrder, wfEnumDataSources.IsSqlServer);
+      oRetVal = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, "", sOrder, wfEnumDataSources.wfDataSourceClient);
 
       // Umrechnen
       while (!oRetVal.EOF)
@@ -309,32 +307,32 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
       oRetVal = new clsRptFooter();
       // The number and order of items must match the 18 header columns: the label sits under
       // Kurzbezeichnung and the totals under WKZ, Netto, Steuer and Brutto.
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
       
       if (sTaxKey.bIsNullOrEmpty())
-        oRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfEnumAligns.AlignRight, "");
+        oRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), wfEnumAligns.wfEnumAlignsRight, "");
       else
-        oRetVal.gAddItem("(" + Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", wfEnumAligns.AlignRight, "");
+        oRetVal.gAddItem("(" + Dictionary.gsTranslate(oClientInfo, "davon mit Steuerschlüssel") + " " + sTaxKey + "/" + sTaxRate + "%)", wfEnumAligns.wfEnumAlignsRight, "");
 
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
 
-      oRetVal.gAddItem(sInternCurrUnit, wfEnumAligns.AlignLeft, "");
-      oRetVal.gAddItem(StringFunctions.Format(dTotalBase, "#,##0.00"), wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem(StringFunctions.Format(dTotalValue, "#,##0.00"), wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem(StringFunctions.Format(dTotalBase + dTotalValue, "#,##0.00"), wfEnumAligns.AlignRight, "");
+      oRetVal.gAddItem(sInternCurrUnit, wfEnumAligns.wfEnumAlignsLeft, "");
+      oRetVal.gAddItem(StringFunctions.Format(dTotalBase, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem(StringFunctions.Format(dTotalValue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem(StringFunctions.Format(dTotalBase + dTotalValue, "#,##0.00"), wfEnumAligns.wfEnumAlignsRight, "");
       
 
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
-      oRetVal.gAddItem("", wfEnumAligns.AlignRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
+      oRetVal.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");
 
       DynamicObject oBinding =  new DynamicObject();
       oBinding.set_Prop("Params", sParams);
@@ -358,7 +356,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
     // GetRptPageCount; 
     public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
     {
-      int lRetVal = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", wfEnumDataSources.IsSqlServer);
+      int lRetVal = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "*", wfEnumDataSources.wfDataSourceClient);
       if (lRetVal > 0)
       {
         int lPageSize = Settings.glGetPageSize(oClientInfo);

@@ -8,6 +8,7 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
 
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.SalesOrders
 {
@@ -60,7 +61,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
             switch (nInfoString)
             {
-                case PublicEnums.wfEnumRptInfoStrings.AfterGroupText:
+                case PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader:
                     // RptGroupValue is the value the body query selected as RptGroupValue for the
                     // current group.
                     sRptGroupValue = XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "");
@@ -204,12 +205,12 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             ohdr.gAddItem("100", "Position");
             ohdr.gAddItem("60", "Artikel");
             ohdr.gAddItem("200", "Bezeichnung");
-            ohdr.gAddItem("100", "Menge", PublicEnums.wfEnumAligns.wfAlignRight);
+            ohdr.gAddItem("100", "Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             ohdr.gAddItem("60", "ME");
-            ohdr.gAddItem("60", "Preis", PublicEnums.wfEnumAligns.wfAlignRight);
-            ohdr.gAddItem("100", "Gesamtpreis", PublicEnums.wfEnumAligns.wfAlignRight);
-            ohdr.gAddItem("40", "Wkz",  PublicEnums.wfEnumAligns.wfAlignRight);
-            ohdr.gAddItem("100", "Umsatz", PublicEnums.wfEnumAligns.wfAlignRight);
+            ohdr.gAddItem("60", "Preis", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            ohdr.gAddItem("100", "Gesamtpreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            ohdr.gAddItem("40", "Wkz",  PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            ohdr.gAddItem("100", "Umsatz", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             
             if ( sSelectedType != "CostCenter")
                 ohdr.gAddItem("60", "Kstelle");
@@ -337,7 +338,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             if (sSelectedType == "Order")
             {
                 sClause = sClause + " AND so.OrderID = " + DataTypeFunctions.glCInt(vntGroupValue).ToString();
-                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else if (sSelectedType == "CostCenter")
             {
@@ -352,7 +353,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 {
                     sClause = sClause + " AND sop.CostCenter = " + lCostCenter.ToString();
                 }
-                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else if (sSelectedType == "CostObjective")
             {
@@ -365,7 +366,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 {
                     sClause = sClause + " AND sop.CostObjective = " + lCostObjective.ToString();
                 }
-                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else if (sSelectedType == "TaxKey")
             {
@@ -378,7 +379,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 {
                     sClause = sClause + " AND sop.TaxKey = " + lTaxKey.ToString();
                 }
-                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else if (sSelectedType == "Revenuecode")
             {
@@ -395,7 +396,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                     // converted to an integer.
                     sClause = sClause + " AND sop.Revenuecode = " + sRevenuecode.gs2Sql();
                 }
-                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else if (sSelectedType == "Account")
             {
@@ -408,7 +409,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 {
                     sClause = sClause + " AND AccountID = " + lAccount.ToString();
                 }
-                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDB);
+                dValue = DataMethods.gcGetDBValue(oClientInfo, sField, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             // The footer has 14 items, one per header column. The non-order view gets a leading
@@ -418,7 +419,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
                 ohdr.gAddItem("");
             ohdr.gAddItem("");
             ohdr.gAddItem("");
-            ohdr.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe") + ":", PublicEnums.wfEnumAligns.wfAlignLeft);
+            ohdr.gAddItem(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Summe") + ":", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             ohdr.gAddItem("");
             ohdr.gAddItem("");
             ohdr.gAddItem("");
@@ -426,7 +427,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
             ohdr.gAddItem("");
             // The value is formatted with thousands separators and two decimals, for example
             // 12345.5 becomes "12,345.50" under an English culture.
-            ohdr.gAddItem(StringFunctions.Format(dValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfAlignRight);
+            ohdr.gAddItem(StringFunctions.Format(dValue, "#,##0.00"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             ohdr.gAddItem("");
             ohdr.gAddItem("");
             ohdr.gAddItem("");

@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			argRptHeader.gAddItem("60", "Status", 0, "", 2);
 			argRptHeader.gAddItem("60", "Zustand");
 			argRptHeader.gAddItem("100", "Wunschtermin", 0, "", 512);
-			argRptHeader.gAddItem("60", "Bruttobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.alignRight);
+			argRptHeader.gAddItem("60", "Bruttobetrag", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			argRptHeader.gAddItem("30", "Wkz");
 			argRptHeader.gAddItem("50", "Belegherkunft", 0, "", 512);
 			argRptHeader.gbTranslateDescriptions(oClientInfo);
@@ -48,10 +48,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			Sys.Data.Recordset rsOrders;
 			Sys.Data.Recordset rsOrdersCopy;
 
-			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, (Sys.Main.PublicEnums.wfEnumPageSize.pageA4Hoch45Zeilen));
+			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, (Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 			string sSelection = " BookingDate, OrderID AS EntitySalesOrders, OrderNumber, TypeDesc, CustomerNumber, Matchcode, " + " CONVERT(NVARCHAR(50),UserName) AS UserName, " + " tdSalesOrderStates.StateDesc, " + " CASE OrderState WHEN 0 THEN " + Sys.Data.DataTools.gsStr2Sql(Sys.Main.Dictionary.gsTranslate(oClientInfo, "neu")) + "                 WHEN 2 THEN " + Sys.Data.DataTools.gsStr2Sql(Sys.Main.Dictionary.gsTranslate(oClientInfo, "geändert")) + " END, DeliveryRequestDate, OrderSumGross, CurrUnit, OrderSource ";
 			string sSource = " tdSalesOrders " + " INNER JOIN tdSalesOrderTypes ON tdSalesOrders.OrderType=tdSalesOrderTypes.OrderType" + " LEFT JOIN tdSalesOrderStates " + " ON tdSalesOrders.ManualOrderState=tdSalesOrderStates.StateID";
-			rsOrders = Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelection, sSource, msGetClause(oClientInfo, sParams), "", Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "cboOrder"), Sys.Data.PublicEnums.wfEnumDataSources.dsData);
+			rsOrders = Sys.Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelection, sSource, msGetClause(oClientInfo, sParams), "", Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "cboOrder"), Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if(lPage == -1)
 			{
 				rsOrdersCopy = Sys.Data.DataTools.grsCopyRecordset(rsOrders);
@@ -77,10 +77,10 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 
 		public int glGetRptPageCount(Sys.Data.ClientInfo oClientInfo, string sParams, ref string sInfoText)
 		{
-			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, (Sys.Main.PublicEnums.wfEnumPageSize.pageA4Hoch45Zeilen));
+			int lPageSize = Sys.Main.Settings.glGetPageSize(oClientInfo, (Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 			int lCount;
 			string sSource = " tdSalesOrders " + " INNER JOIN tdSalesOrderTypes ON tdSalesOrders.OrderType=tdSalesOrderTypes.OrderType" + " LEFT JOIN tdSalesOrderStates " + " ON tdSalesOrders.ManualOrderState=tdSalesOrderStates.StateID";
-			lCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, sSource, msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.dsData);
+			lCount = Sys.Data.DataMethods.glGetDBCount(oClientInfo, sSource, msGetClause(oClientInfo, sParams), "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if(lCount > 0)
 			{
 				return (lCount - 1) / lPageSize + 1;
@@ -108,7 +108,7 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
 			string sStateIDs = "";
 
 			Sys.Data.Recordset rsOrderStates = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "StateID",
-				"tdSalesOrderStates", "TransferAccounting=0", "", "", Sys.Data.PublicEnums.wfEnumDataSources.dsData);
+				"tdSalesOrderStates", "TransferAccounting=0", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			while(!rsOrderStates.EOF)
 			{
 				if(sStateIDs.bIsNotNullOrEmpty()) sStateIDs += ",";

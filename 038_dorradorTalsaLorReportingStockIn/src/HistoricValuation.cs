@@ -8,6 +8,7 @@ using dorrador.Sys.Xml;
 
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.TalsaLor.Base.ProductUnits;
+using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.StockInfo
 {
@@ -23,7 +24,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             string sRetVal = "";
 
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.enLeftHeadLine1)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 string sWarehouse = DataMethods.gsGetDBValue(oClientInfo, "WarehouseDesc", 
                     "tdWarehouses",
@@ -40,20 +41,20 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             bool bShowVariants = Editions.gbCheckUserEditions(oClientInfo, "WWS4") && XmlFunctions.gsGetXMLText(sParams, "chkShowVariants", "") == "-1";
 
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("70", "Artikelnummer", PublicEnums.wfEnumAligns.enLeft);
+            oHeader.gAddItem("70", "Artikelnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             if (this.mbManufacturerNumber(oClientInfo))
-                oHeader.gAddItem("80", "HSt-Nr.", PublicEnums.wfEnumAligns.enLeft);
+                oHeader.gAddItem("80", "HSt-Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             else
-                oHeader.gAddItem("80", "HSt-Nr.", PublicEnums.wfEnumAligns.enLeft, "", PublicEnums.wfEnumHeaderCellVisibility.enNTNoPDF);
-            oHeader.gAddItem("100", "Artikelgruppe", PublicEnums.wfEnumAligns.enLeft, "", PublicEnums.wfEnumHeaderCellVisibility.enNTNoPDF);
-            oHeader.gAddItem("100", "Artikeltyp", PublicEnums.wfEnumAligns.enLeft, "", PublicEnums.wfEnumHeaderCellVisibility.enNTNoPDF);
-            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.enLeft);
+                oHeader.gAddItem("80", "HSt-Nr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderCellVisibility.enNTNoPDF);
+            oHeader.gAddItem("100", "Artikelgruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderCellVisibility.enNTNoPDF);
+            oHeader.gAddItem("100", "Artikeltyp", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumHeaderCellVisibility.enNTNoPDF);
+            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             if (bShowVariants)
-                oHeader.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.enLeft);
-            oHeader.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.enRight);
-            oHeader.gAddItem("35", "ME", PublicEnums.wfEnumAligns.enLeft);
-            oHeader.gAddItem("60", "Wert", PublicEnums.wfEnumAligns.enRight);
-            oHeader.gAddItem("60", "Summe", PublicEnums.wfEnumAligns.enRight);
+                oHeader.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("35", "ME", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", "Wert", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("60", "Summe", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             var oRptFunctionParams = new DynamicObject();
             oRptFunctionParams.set_Prop("Params", sParams);
@@ -74,7 +75,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             bool bShowVariants;
             Recordset rsList;
 
-            psPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.enSearchForms);
+            psPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             bShowVariants = Editions.gbCheckUserEditions(oClientInfo, "WWS4") && XmlFunctions.gsGetXMLText(sParams, "chkShowVariants", "") == "-1";
 
@@ -166,7 +167,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                                         psClause,
                                         sGroup,
                                         sOrder,
-                                        PublicEnums.wfEnumDataSources.enDatabase);
+                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             rsList = DataTools.grsCopyRecordset(wfrsProductList);
 
@@ -240,20 +241,20 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                     sTables,
                     sClause
                     , 0
-                    , PublicEnums.wfEnumDataSources.enDatabase);
+                    , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oFooter = new clsRptFooter();
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             if (bShowVariants)
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cTotalPrice, 2), PublicEnums.wfEnumAligns.enRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cTotalPrice, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             var oRptFunctionParams = new DynamicObject();
             oRptFunctionParams.set_Prop("Params", sParams);
@@ -283,20 +284,20 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                     sTables,
                     sClause
                     , 0
-                    , PublicEnums.wfEnumDataSources.enDatabase);
+                    , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oFooter = new clsRptFooter();
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             if (bShowVariants)
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.enRight);
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cTotalPrice, 2), PublicEnums.wfEnumAligns.enRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cTotalPrice, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             var oRptFunctionParams = new DynamicObject();
             oRptFunctionParams.set_Prop("Params", sParams);
@@ -337,7 +338,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 sClause,
                 sGroup,
                 "",
-                PublicEnums.wfEnumDataSources.enDatabase);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (rsTmp.EOF)
                 lNumberOfEntries = 0;
             else
@@ -345,7 +346,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             if (lNumberOfEntries > 0)
             {
-                glPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.enSearchForms);
+                glPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lNumberOfEntries - 1) / glPageSize) + 1;
             }
             else

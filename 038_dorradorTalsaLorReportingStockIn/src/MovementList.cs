@@ -23,7 +23,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo{
 			Recordset rs;
 			long lSessionID;
 		
-			if(nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoString1){
+			if(nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader){
 				// The group value is the session ID. If it cannot be parsed, the lookup uses 0.
 				long.TryParse(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue"), out lSessionID);
 				rs = DataMethods.grsGetDBRecordset(oClientInfo, "SessionDesc," + 
@@ -54,21 +54,21 @@ namespace dorrador.TalsaLor.Reporting.StockInfo{
 
 			oRptHeader = new clsRptHeader();
 
-			oRptHeader.gAddItem("50", "Bew.Art.", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
-			oRptHeader.gAddItem("50", "Artikelnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
-			oRptHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
-			oRptHeader.gAddItem("60", "Variante", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
-			oRptHeader.gAddItem("70", "Quelllager", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
-			oRptHeader.gAddItem("70", "Ziellager", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
+			oRptHeader.gAddItem("50", "Bew.Art.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("50", "Artikelnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("60", "Variante", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("70", "Quelllager", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+			oRptHeader.gAddItem("70", "Ziellager", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 			
-			oRptHeader.gAddItem("50", "Menge", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextAlignRight);
+			oRptHeader.gAddItem("50", "Menge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			
-			oRptHeader.gAddItem("50", "ME", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextLeft);
+			oRptHeader.gAddItem("50", "ME", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 			
 			// The value column is only added when details are on, matching the Price column that
 			// grsGetRptBody selects only in that case.
 			if (XmlFunctions.gsGetXMLText(sParams, "chkShowDetails") == "-1"){
-				oRptHeader.gAddItem("50", "Wert", wfIRptInterface.PublicEnums.wfEnumAligns.wfTextAlignRight);
+				oRptHeader.gAddItem("50", "Wert", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 			}
 			
 			oRptHeader.gbTranslateDescriptions(oClientInfo, "");

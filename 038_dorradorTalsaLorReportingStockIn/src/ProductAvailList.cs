@@ -6,6 +6,7 @@ using dorrador.Sys.Main;
 
 using dorrador.TalsaLor.Reporting;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using RptHeaderEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 using dorrador.TalsaLor.Base.ProductUnits;
 using dorrador.TalsaLor.Stock.StockMain;
@@ -33,7 +34,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             if (lCount > 0)
             {
                 int lPageSize = 0;
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.PageSizeReport);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lCount - 1) / lPageSize) + 1;
             }
             else
@@ -55,20 +56,20 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, String sParams)
         {
             clsRptHeader oRptHeader = new clsRptHeader();
-            oRptHeader.gAddItem("70", "Artikelnummer", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
+            oRptHeader.gAddItem("70", "Artikelnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             oRptHeader.gAddItem("*", "Kurzbezeichnung");
-            oRptHeader.gAddItem("150", "Kurzbez. Zusatz", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("150", "Bezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("150", "Bez. Zusatz", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("90", "EAN-Nummer", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("80", "HSt-Nr.", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft ,"",(int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("90", "Artikelgruppe", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft ,"" ,(int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("140", "Lagerbestand", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-            oRptHeader.gAddItem("140", "Disponierte Abgänge", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-            oRptHeader.gAddItem("140", "Disponierte Zugänge", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-            oRptHeader.gAddItem("140", "Verfügbar", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight);
-            oRptHeader.gAddItem("140", "Reservierungsbestand", wfIRptInterface.PublicEnums.wfEnumAligns.AlignRight, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
-            oRptHeader.gAddItem("35", "ME", wfIRptInterface.PublicEnums.wfEnumAligns.AlignLeft);
+            oRptHeader.gAddItem("150", "Kurzbez. Zusatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("150", "Bezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("150", "Bez. Zusatz", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("90", "EAN-Nummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("80", "HSt-Nr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft ,"",(int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("90", "Artikelgruppe", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft ,"" ,(int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("140", "Lagerbestand", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("140", "Disponierte Abgänge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("140", "Disponierte Zugänge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("140", "Verfügbar", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHeader.gAddItem("140", "Reservierungsbestand", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)RptHeaderEnums.wfEnumRptHeaderItems.gFormatHiddenLandscape);
+            oRptHeader.gAddItem("35", "ME", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             DynamicObject oEventParams = new DynamicObject();
             oEventParams.set_Prop("Params", sParams);
             oEventParams.set_Prop("Header", oRptHeader);
@@ -100,7 +101,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             if (sDateClause.bIsNotNullOrEmpty())
                 sDateClause = " AND " + sDateClause;
 
-            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.PageSizeReport);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sClause = msGetClause(oClientInfo, sParams);
 
             // Select-Felder und Tabellen:

@@ -4,7 +4,6 @@ using Data = dorrador.Sys.Data;
 using Main = dorrador.Sys.Main;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.Permission;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 
@@ -27,10 +26,10 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             string sTable = msGetTables(oClientInfo, sParams);
             string sClause = msGetClause(oClientInfo, sParams);
 
-            int lCount = Data.DataMethods.glGetDBCount(oClientInfo, sTable, sClause, "*", Data.PublicEnums.wfEnumDataSources.edsServerOnly);
+            int lCount = Data.DataMethods.glGetDBCount(oClientInfo, sTable, sClause, "*", Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lCount > 0)
             {
-                int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.eptDialog);
+                int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // Rounds the page count up. For example, 101 rows with a page size of 50 gives
                 // (100)/50+1 = 3 pages, and exactly 100 rows gives 2. The count must use the same
                 // tables and clause as the body so the pages line up.
@@ -42,14 +41,14 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             wfIRptInterface.clsRptHeader oHeader = new wfIRptInterface.clsRptHeader();
             // Übersetzungstest: "Lagerort"
-            oHeader.gAddItem("100", "Lagerort", wfIRptInterface.PublicEnums.wfEnumAligns.eaLeft, "", 0);
-            oHeader.gAddItem("100", "Artikelnr", wfIRptInterface.PublicEnums.wfEnumAligns.eaLeft, "", 0);
-            oHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.eaLeft, "", 0);
+            oHeader.gAddItem("100", "Lagerort", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "Artikelnr", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             // This is the only column given 512 in the last argument instead of 0.
-            oHeader.gAddItem("100", "Artikeltyp", wfIRptInterface.PublicEnums.wfEnumAligns.eaLeft, "", 512);
-            oHeader.gAddItem("100", "Lagerbestand", wfIRptInterface.PublicEnums.wfEnumAligns.eaRight, "", 0);
-            oHeader.gAddItem("100", "Zielbestand", wfIRptInterface.PublicEnums.wfEnumAligns.eaRight, "", 0);
-            oHeader.gAddItem("40", "ME", wfIRptInterface.PublicEnums.wfEnumAligns.eaLeft, "", 0);
+            oHeader.gAddItem("100", "Artikeltyp", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oHeader.gAddItem("100", "Lagerbestand", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("100", "Zielbestand", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("40", "ME", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             DynamicObject oEventInfo = new DynamicObject();
             oEventInfo.set_Prop("Params", sParams);
             oEventInfo.set_Prop("Header", oHeader);
@@ -63,7 +62,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         }
         public Data.Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
-            int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.eptDialog);
+            int lPageSize = Main.Settings.glGetPageSize(oClientInfo, Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sTable = msGetTables(oClientInfo, sParams);
             string sClause = msGetClause(oClientInfo, sParams);
             // DisplayStock and DisplayTarget start as empty strings and are only filled in the
@@ -114,7 +113,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             sOrder = oEventInfo.get_sProp("Order", "");
 
             // The page is fetched with the same page size that glGetRptPageCount divides by.
-            Data.Recordset rs = Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTable, sClause, sGroup, sOrder, Data.PublicEnums.wfEnumDataSources.edsServerOnly);
+            Data.Recordset rs = Data.DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTable, sClause, sGroup, sOrder, Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Anzeige der Felder ggf. Formattieren
             while (!rs.EOF)
             {
@@ -181,7 +180,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 else
                 {
                     //产品组的关系树不是一个普通的父子层级，而是通过 ProductGroupTree 构建的一个层级结构。你可以使用 SQL LIKE 来查找所有与给定产品组相关的子产品组
-                    string sProductGroupTree = Data.DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups", "ProductGroupName=" + Data.Extensions.gs2Sql(sProductGroup), "", Data.PublicEnums.wfEnumDataSources.edsServerOnly);
+                    string sProductGroupTree = Data.DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups", "ProductGroupName=" + Data.Extensions.gs2Sql(sProductGroup), "", Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (Data.Extensions.bIsNotNullOrEmpty(sProductGroupTree))
                         sClause = Data.Extensions.gsClauseAnd(sClause, "p.ProductGroup IN (SELECT ProductGroupName FROM tdProductGroups WHERE ProductGroupTree LIKE " + Data.Extensions.gs2Sql(sProductGroupTree + "%") + ")");
                     else

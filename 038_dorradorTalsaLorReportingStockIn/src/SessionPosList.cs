@@ -53,7 +53,7 @@ public class SessionPosList : IRptInterface
 		switch( nInfoString )
 			{
 			
-			case wfEnumRptInfoStrings.wfRiSubTitle1:
+			case wfEnumRptInfoStrings.wfRptInfoGroupHeader:
 
 	// The RptGroupValue is cast to an integer before it is concatenated, so only a numeric session
 	// ID reaches the SQL.
@@ -99,42 +99,42 @@ public class SessionPosList : IRptInterface
 			
 			// The session column is only needed when session info is hidden; otherwise sessions
 			// become report groups with their own subtitle.
-			functionReturnValue.gAddItem("250","Sitzung",wfEnumAligns.wfEaLeft,"",(int)(wfEnumHeaderFlags.wfHfBreaking));
+			functionReturnValue.gAddItem("250","Sitzung",wfEnumAligns.wfEnumAlignsLeft,"",(int)(wfEnumHeaderFlags.wfHfBreaking));
 			}
 		
-		functionReturnValue.gAddItem("50","Bew.Art.",wfEnumAligns.wfEaLeft,"",(int)(0));
-		functionReturnValue.gAddItem("50","Bew.Dat.",wfEnumAligns.wfEaLeft,"",(int)(0));
-		functionReturnValue.gAddItem("120","Benutzer",wfEnumAligns.wfEaLeft,"",(int)(wfEnumHeaderFlags.wfHfBreaking));
-		functionReturnValue.gAddItem("50","Artikelnummer",wfEnumAligns.wfEaLeft,"",(int)(0));
-		functionReturnValue.gAddItem("50","HSt.-Nr",wfEnumAligns.wfEaLeft,"",(int)(wfEnumHeaderFlags.wfHfBreaking));
-		functionReturnValue.gAddItem("*","Kurzbezeichnung",wfEnumAligns.wfEaLeft,"",(int)(0));
+		functionReturnValue.gAddItem("50","Bew.Art.",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
+		functionReturnValue.gAddItem("50","Bew.Dat.",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
+		functionReturnValue.gAddItem("120","Benutzer",wfEnumAligns.wfEnumAlignsLeft,"",(int)(wfEnumHeaderFlags.wfHfBreaking));
+		functionReturnValue.gAddItem("50","Artikelnummer",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
+		functionReturnValue.gAddItem("50","HSt.-Nr",wfEnumAligns.wfEnumAlignsLeft,"",(int)(wfEnumHeaderFlags.wfHfBreaking));
+		functionReturnValue.gAddItem("*","Kurzbezeichnung",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
 		if( bEditionsFull )
 			{
 			
-			functionReturnValue.gAddItem("120","Variante",wfEnumAligns.wfEaLeft,"",(int)(0));
+			functionReturnValue.gAddItem("120","Variante",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
 			}
 		
 		if( lShowIdents == 2 )
 			{
 			
-			functionReturnValue.gAddItem("250","Seriennummern",wfEnumAligns.wfEaLeft,"",(int)(0));
+			functionReturnValue.gAddItem("250","Seriennummern",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
 			}
 		
-		functionReturnValue.gAddItem("70","Quelllager",wfEnumAligns.wfEaLeft,"",(int)(0));
-		functionReturnValue.gAddItem("70","Ziellager",wfEnumAligns.wfEaLeft,"",(int)(0));
-		functionReturnValue.gAddItem("50","Menge",wfEnumAligns.wfEaRight,"",(int)(0));
-		functionReturnValue.gAddItem("50","ME",wfEnumAligns.wfEaLeft,"",(int)(0));
-		functionReturnValue.gAddItem("50","Preis",wfEnumAligns.wfEaRight,"",(int)(0));
-		functionReturnValue.gAddItem("25","Stat.",wfEnumAligns.wfEaCenter,"",(int)(0));
+		functionReturnValue.gAddItem("70","Quelllager",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
+		functionReturnValue.gAddItem("70","Ziellager",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
+		functionReturnValue.gAddItem("50","Menge",wfEnumAligns.wfEnumAlignsRight,"",(int)(0));
+		functionReturnValue.gAddItem("50","ME",wfEnumAligns.wfEnumAlignsLeft,"",(int)(0));
+		functionReturnValue.gAddItem("50","Preis",wfEnumAligns.wfEnumAlignsRight,"",(int)(0));
+		functionReturnValue.gAddItem("25","Stat.",wfEnumAligns.wfEnumAlignsCenter,"",(int)(0));
 
-        functionReturnValue.gAddItem("150", "Referenz", wfEnumAligns.wfEaLeft, "Reference", (int)wfEnumHeaderFlags.wfHfBreaking);
+        functionReturnValue.gAddItem("150", "Referenz", wfEnumAligns.wfEnumAlignsLeft, "Reference", (int)wfEnumHeaderFlags.wfHfBreaking);
 
         // The header is invisible, and the body's InternalProductValue is the column placed at
         // this position.
-        wfIRptInterface.clsRptHeaderItem _With22 = functionReturnValue.goAddItem("90", "vorh. Int.Wert", wfEnumAligns.wfEaRight, "", (int)wfEnumHeaderFlags.wfHfBreaking + (int)wfEnumHeaderFlags.wfHfInvisible);
+        wfIRptInterface.clsRptHeaderItem _With22 = functionReturnValue.goAddItem("90", "vorh. Int.Wert", wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumHeaderFlags.wfHfBreaking + (int)wfEnumHeaderFlags.wfHfInvisible);
 
 		
-        functionReturnValue.goAddItem("90", "Kalkulatorischer EK 2", wfEnumAligns.wfEaRight, "CalcPurchasePrice2", (int)(wfEnumHeaderFlags.wfHfBreaking));
+        functionReturnValue.goAddItem("90", "Kalkulatorischer EK 2", wfEnumAligns.wfEnumAlignsRight, "CalcPurchasePrice2", (int)(wfEnumHeaderFlags.wfHfBreaking));
 		
 		DynamicObject oRptParams = new DynamicObject();
 		oRptParams["Params"] = sParams;
@@ -174,7 +174,7 @@ public class SessionPosList : IRptInterface
 		sLastPosDesc = "";
 		sLastProductDesc = "";
 		lLastPosNr = 0;
-		lPageSize = glGetPageSize(oClientInfo, wfEnumPageSize.wfPsWFPrint);
+		lPageSize = glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 
 
         bool bShowInventoryAddState = ReportingTools.gbSettingShowCol(oClientInfo, "SessionPosList", "Kalkulatorischer EK 2");
@@ -359,7 +359,7 @@ public class SessionPosList : IRptInterface
         // The SELECT list from the extension event is passed as the field argument and sFields as
         // the GROUP BY list, so any non-aggregated column an event adds must also appear in
         // sFields or the query fails.
-        oRS2 = grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFrom, sLastProductDesc, sClause, sFields, sLastOrderBy, wfEnumDataSources.wfDsSQL);
+        oRS2 = grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFrom, sLastProductDesc, sClause, sFields, sLastOrderBy, wfEnumDataSources.wfDataSourceClient);
 
         oRS= grsCopyRecordset(oRS2);
 		oRS2.Close();
@@ -803,7 +803,7 @@ public class SessionPosList : IRptInterface
 		
 		if ( lRecordCount > 0 )
 			{
-			lPageSize = glGetPageSize(oClientInfo, wfEnumPageSize.wfPsWFPrint);
+			lPageSize = glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
 			// Ceiling division, for example 101 rows with a page size of 50 gives (100 / 50) + 1 =
 			// 3 pages; zero rows skips the division and returns 0.
 			functionReturnValue = (lRecordCount - 1) / lPageSize + 1;

@@ -19,12 +19,12 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
             string functionReturnValue = "";
-            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfREPORTINFO_HEADER)
+            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
-                Recordset rsProduct = DataMethods.grsGetDBRecordset(oClientInfo, "ProductNumber,Matchcode", "tdProducts", "ProductID=" + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDATASOURCE_MASTERDATA);
+                Recordset rsProduct = DataMethods.grsGetDBRecordset(oClientInfo, "ProductNumber,Matchcode", "tdProducts", "ProductID=" + DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")), "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 functionReturnValue = "$EntityProducts$" + Dictionary.gsTranslate(oClientInfo, "Artikelnummer") + ": " + rsProduct.get_Fields("ProductNumber").sValue + "; " + Dictionary.gsTranslate(oClientInfo, "Matchcode") + ": " + rsProduct.get_Fields("Matchcode").sValue;
             }
-            else if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfREPORTINFO_ERROR)
+            else if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent)
             {
                 //check parameter
                 if (Extensions.bIsNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "txtProductNumber", "")))
@@ -43,16 +43,16 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             var oHeader = new clsRptHeader();
 
-            oHeader.gAddItem("100", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-            oHeader.gAddItem("*", "Charge", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-            oHeader.gAddItem("100", "Erzeugungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-            oHeader.gAddItem("100", "Produktionsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-            oHeader.gAddItem("100", "Verfallsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-            oHeader.gAddItem("130", "Lager", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-            oHeader.gAddItem("100", "Menge", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_RIGHT, "");
-            oHeader.gAddItem("80", "Mengeneinheit", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-            oHeader.gAddItem("100", "Liefersperre", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-            oHeader.gAddItem("250", "Sperrtext", wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+            oHeader.gAddItem("100", "Status", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("*", "Charge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "Erzeugungsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+            oHeader.gAddItem("100", "Produktionsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+            oHeader.gAddItem("100", "Verfallsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+            oHeader.gAddItem("130", "Lager", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "Menge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oHeader.gAddItem("80", "Mengeneinheit", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("100", "Liefersperre", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+            oHeader.gAddItem("250", "Sperrtext", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
 
             oHeader.gbTranslateDescriptions(oClientInfo);
             return oHeader;
@@ -76,7 +76,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             decimal iQuantity = 0;
 
             //page size
-            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPAGESIZE_LIST);
+            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             //create sql
             sFields = "p.ProductID AS RptGroupValue,";
@@ -120,7 +120,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             sOrder = XmlFunctions.gsGetXMLText(sParams, "cboOrder", "");
 
-            rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDATASOURCE_MASTERDATA);
+            rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
             rsTemp = DataTools.grsCopyRecordset(rs);
 
             arrChargeFields = new[] { "ChargeName", "ChargeDescription", "ChargeMemo", "CreationDate", "ProductionDate", "ExpirationDate" };
@@ -201,12 +201,12 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             sClause = msGetClause(oClientInfo, sParams);
 
             //count lines
-            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDATASOURCE_MASTERDATA);
+            lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             //check line count
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPAGESIZE_LIST);
+                lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return (lRecordCount - 1) / lPageSize + 1;
             }
             else
@@ -248,7 +248,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             var sFields = "COUNT(pd.ProductID) AS DimCount";
             var sTables = "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID = d.DimensionID INNER JOIN tdDimensionTypes dt ON d.DimensionType = dt.DimensionTypeID";
             var sClause = "(dt.IsCharge = - 1) AND (pd.ProductID = " + (lProductID) + ")";
-            return DataMethods.glGetDBValue(oClientInfo, sFields, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDATASOURCE_MASTERDATA);
+            return DataMethods.glGetDBValue(oClientInfo, sFields, sTables, sClause, 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
 		public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
-			if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfREPORTINFO_HEADER) {
+			if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader) {
 				var sArtikel = Entities.gsGetEntityDesc(oClientInfo, "Products", Convert.ToString(dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")), (int)Entities.PublicEnums.wfEnumEntityDisplay.wfENTITY_DISPLAY_IDENTNO);
                 sArtikel = "$EntityProducts$" + sArtikel;
                 return sArtikel;
@@ -36,17 +36,17 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             var oHeader = new wfIRptInterface.clsRptHeader();
 
             oHeader = new wfIRptInterface.clsRptHeader();
-			oHeader.gAddItem("*", "Charge", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-			oHeader.gAddItem("120", "Chargenname", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-			oHeader.gAddItem("120", "Chargenbeschreibung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-			oHeader.gAddItem("100", "Erzeugungsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-			oHeader.gAddItem("100", "Produktionsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-			oHeader.gAddItem("100", "Verfallsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-			oHeader.gAddItem("130", "Lager", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-			oHeader.gAddItem("100", "Menge", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_RIGHT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SUM);
-			oHeader.gAddItem("80", "ME", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "");
-			oHeader.gAddItem("100", "Liefersperre", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
-			oHeader.gAddItem("250", "Sperrtext", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfALIGN_LEFT, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("*", "Charge", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+			oHeader.gAddItem("120", "Chargenname", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("120", "Chargenbeschreibung", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("100", "Erzeugungsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("100", "Produktionsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("100", "Verfallsdatum", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("130", "Lager", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+			oHeader.gAddItem("100", "Menge", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SUM);
+			oHeader.gAddItem("80", "ME", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+			oHeader.gAddItem("100", "Liefersperre", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
+			oHeader.gAddItem("250", "Sperrtext", dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)wfIRptInterface.PublicEnums.wfEnumPrintingStyles.wfPRINTING_SMALL);
 
             Reporting.wfIRptInterface.ReportingTools.gAddAttributeColumns(oClientInfo, 2400, oHeader, true, "c.ChargeID", ref sAttrFields, ref sAttrTables, ref sAttrGroupFields);
 
@@ -72,7 +72,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 			decimal lQuantity = 0;
 
 			//page size
-			lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPAGESIZE_LIST);
+			lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
 			//create sql
 			sFields = "p.ProductID AS RptGroupValue,";
@@ -109,7 +109,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
 			sOrder = XmlFunctions.gsGetXMLText(sParams, "cboOrder", "");
 
-			rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDATASOURCE_MASTERDATA);
+			rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 			rsTemp = DataTools.grsCopyRecordset(rs);
 
 			arrChargeFields = new string[] {
@@ -170,10 +170,10 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 			sClause = msGetClause(oClientInfo, sParams);
 
 			//count lines
-			lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDATASOURCE_MASTERDATA);
+			lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
 			if (lRecordCount > 0) {
-				lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPAGESIZE_LIST);
+				lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 				return (lRecordCount - 1) / lPageSize + 1;
 			} else {
 				return 0;

@@ -22,13 +22,13 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oRptHdr = new clsRptHeader();
-            oRptHdr.gAddItem("220", "Bew.Art.", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHdr.gAddItem("*", "Lagersitzung", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHdr.gAddItem("100", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHdr.gAddItem("120", "Menge Zugang", PublicEnums.wfEnumAligns.wfAlignRight);
-            oRptHdr.gAddItem("120", "Menge Abgang", PublicEnums.wfEnumAligns.wfAlignRight);
-            oRptHdr.gAddItem("70", "Einheit", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRptHdr.gAddItem("120", "Lager", PublicEnums.wfEnumAligns.wfAlignLeft);
+            oRptHdr.gAddItem("220", "Bew.Art.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHdr.gAddItem("*", "Lagersitzung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHdr.gAddItem("100", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHdr.gAddItem("120", "Menge Zugang", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHdr.gAddItem("120", "Menge Abgang", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRptHdr.gAddItem("70", "Einheit", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRptHdr.gAddItem("120", "Lager", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             ReportingTools.gAddAttributeColumns(oClientInfo, 2400, oRptHdr, true, "c.ChargeID",
                     ref sAttrFields, ref sAttrTables, ref sAttrGroupFields);
 

@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             sTables = msTables(oClientInfo, sParams);
             sTables += sAttrTables;
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeRpts);
+            lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             ///Get Fields to select
             sSelectExpression = "CAST(tdProductVariants.ProductID AS VARCHAR(255)) + ';' + CAST(tdProductVariants.VariantID AS VARCHAR(255)) AS RptGroupValue, " + 
                                 " MovementDesc, " + 

@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             ///Calculate page count
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeRpts);
+                lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lRecordCount - 1) / lPageSize) + 1;
             }
             else

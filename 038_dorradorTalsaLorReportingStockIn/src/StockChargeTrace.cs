@@ -67,7 +67,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                           oRst.get_Fields("VariantDesc").sValue + "; " + Dictionary.gsTranslate(oClientInfo, "Verfallsdatum") + ": " +
                           oRst.get_Fields("ExpirationDate").sValue + stockStatus;
             }
-            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptEmptyText)
+            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent)
             {
                 sResult = Dictionary.gsTranslate(oClientInfo, "Es wurden keine passenden Daten gefunden.");
             }

@@ -27,7 +27,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             string sRetVal;
 
             sRetVal = "";
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptEntityValue)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 Recordset rsProduct = DataMethods.grsGetDBRecordset(oClientInfo, "ProductNumber,Matchcode", "tdProducts", "ProductID=" + 
                     DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")).ToString());
@@ -56,15 +56,15 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 && XmlFunctions.gsGetXMLText(sParams,"chkShowVariants","")=="-1";
             bool bShowPrice = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkShowStockPrice", ""));
 
-            oHeader.gAddItem("*", "Lagerbeschreibung", PublicEnums.wfEnumAligns.wfAlignLeft, "", 0);
-            oHeader.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+            oHeader.gAddItem("*", "Lagerbeschreibung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
             if (bShowVariants)
-                oHeader.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.wfAlignLeft, "");
+                oHeader.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             if (bShowPrice)
-                oHeader.gAddItem("100", "Einkaufspreis", PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oHeader.gAddItem("30", "Menge", PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oHeader.gAddItem("20", "LME", PublicEnums.wfEnumAligns.wfAlignLeft, "");
-            oHeader.gAddItem("60", "ME-Bez.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+                oHeader.gAddItem("100", "Einkaufspreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oHeader.gAddItem("30", "Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oHeader.gAddItem("20", "LME", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
+            oHeader.gAddItem("60", "ME-Bez.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 
             ReportingTools.gAddAttributeColumns(oClientInfo, 2000, oHeader, 
                 true, "p.ProductID", ref sAttrFields, ref sAttrTables, ref sAttrGroupFields);
@@ -95,7 +95,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             decimal nQty = default(decimal);
             int nFactor = -1;
 
-            nPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeDesktop);
+            nPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             /******************************
               Berichtsspalten definieren
             '******************************/
@@ -263,19 +263,19 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             sQty = ProductUnit.gsFormatUnit(oClientInfo, DataTypeFunctions.glCInt(vntGroupValue), sUnit1, qtyOut);
 
-            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfAlignRight, "");
+            oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             if (bShowVariants)
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             if (bShowPrice)
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
-            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(sQty, PublicEnums.wfEnumAligns.wfAlignRight, "");
-            oFooter.gAddItem(sUnit1, PublicEnums.wfEnumAligns.wfAlignLeft, "");
+            oFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(sQty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            oFooter.gAddItem(sUnit1, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             if (ReportingTools.gbSettingShowCol(oClientInfo, XmlFunctions.gsGetXMLText(sParams,"Report",""), "ME-Bez."))
-                oFooter.gAddItem(DataMethods.gsGetDBValue(oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + Extensions.gs2Sql(sUnit1)), PublicEnums.wfEnumAligns.wfAlignLeft, "");
+                oFooter.gAddItem(DataMethods.gsGetDBValue(oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + Extensions.gs2Sql(sUnit1)), PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "");
             else
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight, "");
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             return oFooter;
         }
@@ -323,7 +323,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             nItemCount = DataMethods.glGetDBCount(oClientInfo, sSQL);
             if (nItemCount > 0)
             {
-                nPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeDesktop);
+                nPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 
                 return (nItemCount - 1) / nPageSize + 1;
             }

@@ -5,7 +5,6 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.Forms;
 using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.StockInfo
@@ -25,7 +24,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             int page_size;
             int rec_count;
-            page_size = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Maximum);
+            page_size = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             // Counts distinct products, not journal rows, because the body groups by product; one
             // page row is one product.
             rec_count = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo, sParams), msGetClause(oClientInfo, sParams), "DISTINCT p.ProductID");
@@ -50,16 +49,16 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             {
                 // Footer cells must line up with the ten header columns: the label sits under the
                 // short description, and the three value sums sit under the three value columns.
-                oFoot.gAddItem("", PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem("", PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem("", PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem("", PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem("", PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem(DataTypeFunctions.gsFormatNumber(oRec[0].cValue, 2), PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem(DataTypeFunctions.gsFormatNumber(oRec[1].cValue, 2), PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem(DataTypeFunctions.gsFormatNumber(oRec[2].cValue, 2), PublicEnums.wfEnumAligns.Right);
-                oFoot.gAddItem("", PublicEnums.wfEnumAligns.Right);
+                oFoot.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem(DataTypeFunctions.gsFormatNumber(oRec[0].cValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem(DataTypeFunctions.gsFormatNumber(oRec[1].cValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem(DataTypeFunctions.gsFormatNumber(oRec[2].cValue, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFoot.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
             }
             return oFoot;
         }
@@ -72,16 +71,16 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("100", "Artikelnr", PublicEnums.wfEnumAligns.Left, "", 0);
-            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.Left, "", 0);
-            oHeader.gAddItem("100", "Menge Einkauf", PublicEnums.wfEnumAligns.Right, "", 0);
-            oHeader.gAddItem("100", "Menge Retour", PublicEnums.wfEnumAligns.Right, "", 0);
-            oHeader.gAddItem("100", "Saldo Menge", PublicEnums.wfEnumAligns.Right, "", 0);
-            oHeader.gAddItem("40", "ME", PublicEnums.wfEnumAligns.Left, "", 0);
-            oHeader.gAddItem("100", "Wert Einkauf", PublicEnums.wfEnumAligns.Right, "", 0);
-            oHeader.gAddItem("100", "Wert Retour", PublicEnums.wfEnumAligns.Right, "", 0);
-            oHeader.gAddItem("100", "Saldo Wert", PublicEnums.wfEnumAligns.Right, "", 0);
-            oHeader.gAddItem("120", "Wert Durchschnitt", PublicEnums.wfEnumAligns.Right, "", 0);
+            oHeader.gAddItem("100", "Artikelnr", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "Menge Einkauf", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("100", "Menge Retour", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("100", "Saldo Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("40", "ME", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "Wert Einkauf", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("100", "Wert Retour", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("100", "Saldo Wert", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
+            oHeader.gAddItem("120", "Wert Durchschnitt", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 0);
             oHeader.gbTranslateDescriptions(oClientInfo);
             return oHeader;
         }
@@ -91,7 +90,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             int page_size;
             Recordset oRec;
 
-            page_size = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Maximum);
+            page_size = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             string columns = "p.ProductID AS EntityProducts, p.ProductNumber, p.Matchcode";
             columns += ", SUM(sjm.QuantityAdded), SUM(sjm.QuantityRemoved), SUM(sjm.QuantityAdded-sjm.QuantityRemoved) AS Quant1";

@@ -1,7 +1,6 @@
 using System;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.Sys.Data;
-using dorrador.Sys.Forms;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -26,7 +25,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             string sInfoString = "";
 
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.Group)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 Recordset oRec;
                 // RptGroupValue carries sn.ProductID, which the body returns under that alias. It
@@ -35,7 +34,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 sInfoString = "$EntityProducts$" + Dictionary.gsTranslate(oClientInfo, "Artikelnummer") + ": " + oRec.get_Fields("ProductNumber").sValue
                     + "; " + Dictionary.gsTranslate(oClientInfo, "Matchcode") + ": " + oRec.get_Fields("Matchcode").sValue;
             }
-            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.Alert)
+            else if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent)
             {
 
                 if (XmlFunctions.gsGetXMLText(sParams, "txtProductNumber").bIsNullOrEmpty())
@@ -49,23 +48,23 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
         {
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("100", "Status", PublicEnums.wfEnumAligns.Left, "", 0);
+            oHeader.gAddItem("100", "Status", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             if (oDimList != null)
             {
                 foreach (DimensionItem elem in oDimList)
                 {
-                    oHeader.gAddItem("*", elem.sDimName, PublicEnums.wfEnumAligns.Left, "", 0);
+                    oHeader.gAddItem("*", elem.sDimName, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
                 }
             }
-            oHeader.gAddItem("100", "Lager", PublicEnums.wfEnumAligns.Left, "", 0);
-            oHeader.gAddItem("100", "Variante", PublicEnums.wfEnumAligns.Left, "", 0);
+            oHeader.gAddItem("100", "Lager", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("100", "Variante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 0);
             oHeader.gbTranslateDescriptions(oClientInfo);
             return oHeader;
         }
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset oRec;
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Maximum);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             
             string sColumns = "sn.IdentGroup AS HiddenIdentGroup,";
             sColumns += " sn.ProductID AS RptGroupValue,";
@@ -225,7 +224,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 nRecCount = DataMethods.glGetDBCount(oClientInfo, sTables, sWhereParts, "*");
                 if (nRecCount > 0)
                 {
-                    nPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.Maximum);
+                    nPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                     return (nRecCount - 1) / nPageSize + 1;
                 }
                 else

@@ -9,6 +9,7 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
 
 using wfRptInterface = dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.Sys.Main.PublicEnums;
 
 
 namespace dorrador.TalsaLor.Reporting.StockInfo
@@ -33,12 +34,12 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             wfRptInterface.clsRptHeader oHeader = new wfRptInterface.clsRptHeader();
 
-            oHeader.gAddItem("80", "Artikelnr.", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("*", "Kurzbezeichnung", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("120", "Seriennummer", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("100", "Status", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("80", "Lager", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("100", "Variante", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);            
+            oHeader.gAddItem("80", "Artikelnr.", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("*", "Kurzbezeichnung", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("120", "Seriennummer", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Status", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("80", "Lager", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("100", "Variante", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);            
             // Fills sAttrFields and sAttrTable as a side effect; grsGetRptBody appends both, so
             // the header must be built on this instance before the body is fetched, or the
             // attribute columns are missing from the select.
@@ -52,7 +53,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             Recordset oRS;
             string sTables, sClause;
-            string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.gcReport));
+            string sPageSize = Convert.ToString(Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeReporting));
 
             // The SerialState CASE is evaluated in order: the unused and preselected tests only
             // read the flags on tdSerialNumbers, so a used number falls through to the stock test,
@@ -99,7 +100,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {            
             string sTables, sClause;
             int lLines;
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.gcReport);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             sTables = msTables(oClientInfo, sParams);
             sClause = msGetClause(oClientInfo, sParams);
             lLines = DataMethods.glGetDBCount(oClientInfo, sTables, sClause);

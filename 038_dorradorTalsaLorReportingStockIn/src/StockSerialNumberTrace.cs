@@ -9,6 +9,7 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
 
 using wfRptInterface = dorrador.TalsaLor.Reporting.wfIRptInterface;
+using PublicEnums = dorrador.Sys.Main.PublicEnums;
 
 namespace dorrador.TalsaLor.Reporting.StockInfo
 {
@@ -29,7 +30,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             // The header text runs its own query for the single serial number given by
             // RptGroupValue and the product number; it reads the fields without an EOF check, so
             // it relies on that pair matching a row.
-            if (nInfoString == wfRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptHeaderInfoString)
+            if (nInfoString == wfRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 Recordset oRS;
                 string sSelect, sTables, sClause;
@@ -83,7 +84,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 oRS.get_Fields("DimensionName").sValue + ": " + oRS.get_Fields("SerialNumber").sValue + "; " +                
                 Dictionary.gsTranslate(oClientInfo, "Status") + ": " + Dictionary.gsTranslate(oClientInfo, oRS.get_Fields("SerialState").sValue);
             }
-            else if (nInfoString == wfRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptScreenErrorMessageString)
+            else if (nInfoString == wfRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoNoContent)
             {
                 // Returning a non-empty string reports an input error on the screen; an empty
                 // string means the input passes.
@@ -108,11 +109,11 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             wfRptInterface.clsRptHeader oHeader = new wfRptInterface.clsRptHeader();
 
-            oHeader.gAddItem("20", "Bew.Art.", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("20", "Pos.Nr.", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_CENTER);
-            oHeader.gAddItem("140", "Datum", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("90", "Lager", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);
-            oHeader.gAddItem("*", "Verweis", wfRptInterface.PublicEnums.wfEnumAligns.ALIGN_LEFT);            
+            oHeader.gAddItem("20", "Bew.Art.", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("20", "Pos.Nr.", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter);
+            oHeader.gAddItem("140", "Datum", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("90", "Lager", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("*", "Verweis", wfRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);            
             oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 
             return oHeader;
@@ -121,7 +122,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset oRSCopy, oRS;
-            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.gcReport);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             string sTables, sClause, sOrderBy;
             
             string sSelect = "sn.IdentGroup AS RptGroupValue,";
@@ -233,7 +234,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 lCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause);
                 if (lCount > 0)
                 {
-                    lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.gcReport);
+                    lPageSize = Settings.glGetPageSize(oClientInfo, PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                     return ((lCount - 1) / lPageSize) + 1;
                 }
                 else

@@ -29,7 +29,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             string sValue;
             string[] aVal;
             string sRV = "";
-            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoHeader1)
+            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 sValue = gsGetXMLText(sParams, "RptGroupValue");
                 aVal = StringFunctions.Split(sValue, "_");
@@ -69,7 +69,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset rsRV;
-            int lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReport);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
             string sFields;
             string sTables;
             string sClause;
@@ -159,7 +159,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause);
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReport);
+                lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
                 return ((lRecordCount - 1) / lPageSize) + 1;
             }
             else

@@ -44,13 +44,13 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             oRV.gAddItem("*", "Kurzbezeichnung");
             oRV.gAddItem("200", "Variante");
             oRV.gAddItem("50", "Erstbuchung");
-            oRV.gAddItem("50", "Anfangsbestand", wfEnumAligns.wfAlignRight, "", wfEnumNumberDecimals.wfNumberDecimals4);
-            oRV.gAddItem("100", "Ø Lagerbestand", wfEnumAligns.wfAlignRight, "", wfEnumNumberDecimals.wfNumberDecimals4);
+            oRV.gAddItem("50", "Anfangsbestand", wfEnumAligns.wfEnumAlignsRight, "", wfEnumNumberDecimals.wfNumberDecimals4);
+            oRV.gAddItem("100", "Ø Lagerbestand", wfEnumAligns.wfEnumAlignsRight, "", wfEnumNumberDecimals.wfNumberDecimals4);
             oRV.gAddItem("25", "ME");
-            oRV.gAddItem("75", "Entnahmen", wfEnumAligns.wfAlignRight);
-            oRV.gAddItem("115", "Umschl. / Zeitraum", wfEnumAligns.wfAlignRight);
-            oRV.gAddItem("90", "Umschl. / Jahr", wfEnumAligns.wfAlignRight);
-            oRV.gAddItem("90", "Ø Lagerdauer", wfEnumAligns.wfAlignRight);
+            oRV.gAddItem("75", "Entnahmen", wfEnumAligns.wfEnumAlignsRight);
+            oRV.gAddItem("115", "Umschl. / Zeitraum", wfEnumAligns.wfEnumAlignsRight);
+            oRV.gAddItem("90", "Umschl. / Jahr", wfEnumAligns.wfEnumAlignsRight);
+            oRV.gAddItem("90", "Ø Lagerdauer", wfEnumAligns.wfEnumAlignsRight);
             oRV.gbTranslateDescriptions(oClientInfo);
             return oRV;
         }
@@ -58,7 +58,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public Recordset grsGetRptBody(ClientInfo oClientInfo, string sParams, int lPage)
         {
             Recordset rsRV, rsTemp;
-            int lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReport);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
             string sFields, sTables, sValue;
             string sDelimiter = "$;$";
             string sErrHTML = "<div width=\"100%\" title=\"" + Dictionary.gsTranslate(oClientInfo, "Berechnung nicht möglich") + "\"><img SRC=\"../../images/Stock/Position_Error.gif\"></div>";
@@ -118,7 +118,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 lRecordCount = rsTempTable.RecordCount;
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReport);
+                lPageSize = Settings.glGetPageSize(oClientInfo, wfEnumPageSize.wfPageSizeReporting);
                 return ((lRecordCount - 1) / lPageSize) + 1;
             }
             else

@@ -1,6 +1,5 @@
 using dorrador.TalsaLor.Base.ProductUnits;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
-using dorrador.Sys.Common;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using System;
@@ -36,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, PublicEnums.wfEnumRptInfoStrings nInfoString)
         {
             string functionReturnValue = "";
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.RptInfoText)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // RptGroupValue holds the warehouse ID of the current group, as selected in the
                 // body query.
@@ -59,42 +58,42 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             bool bShowStockPrice = Tools.DataTypeFunctions.gbCBool(Xml.XmlFunctions.gsGetXMLText(sParams, "chkShowStockPrice"));
 
             oHeader = new clsRptHeader();
-            oHeader.gAddItem("70", "Artikelnummer", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft);
+            oHeader.gAddItem("70", "Artikelnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-            oHeader.gAddItem("100", "Zusatz", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("100", "Artikeltyp", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("100", "Artikelgruppe", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("200", "Bezeichnung", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("200", "Bezeichnung (Zusatz)", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("100", "Artikel-EAN", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("200", "Bezeichnung Eng.", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("200", "Bezeichnung (Zusatz) Eng.", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("100", "Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("100", "Artikeltyp", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("100", "Artikelgruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("200", "Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("200", "Bezeichnung (Zusatz)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("100", "Artikel-EAN", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("200", "Bezeichnung Eng.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("200", "Bezeichnung (Zusatz) Eng.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
 
             if (bShowVariants)
             {
-                oHeader.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("100", "Varianten-EAN", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+                oHeader.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("100", "Varianten-EAN", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
             }
 
             if (bShowSerialNumbers)
             {
-                oHeader.gAddItem("27%", "Seriennummern", PublicEnums.wfEnumAligns.wfAlignLeft);
+                oHeader.gAddItem("27%", "Seriennummern", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
             }
 
             if (bShowStockPrice)
             {
-                var vHeaderItem = oHeader.goAddItem("100", "Einkaufspreis", PublicEnums.wfEnumAligns.wfAlignRight, string.Empty);
+                var vHeaderItem = oHeader.goAddItem("100", "Einkaufspreis", PublicEnums.wfEnumAligns.wfEnumAlignsRight, string.Empty);
                 vHeaderItem.sNumberFormat = "#0.0000";
             }
 
-            oHeader.gAddItem("27%", "Memotext", PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.wfAlignRight);
-            oHeader.gAddItem("35", "ME", PublicEnums.wfEnumAligns.wfAlignLeft);
-            oHeader.gAddItem("60", msUnitDesc, PublicEnums.wfEnumAligns.wfAlignLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("90", msStockNotificationCaption, PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
-            oHeader.gAddItem("100", msStockNotificationMaxCaption, PublicEnums.wfEnumAligns.wfAlignRight, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("27%", "Memotext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oHeader.gAddItem("35", "ME", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oHeader.gAddItem("60", msUnitDesc, PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("90", msStockNotificationCaption, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
+            oHeader.gAddItem("100", msStockNotificationMaxCaption, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", PublicEnums.wfEnumRptColumns.RptColNoShow);
 
             // The attribute field, table and group fragments are stored on the instance and read
             // again by grsGetRptBody. The header must therefore be built on the same instance

@@ -24,16 +24,16 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             string sInfoString = "";
 
-            if (nInfoString == IntP.wfEnumRptInfoStrings.wfGroupHeaderInfoString)
+            if (nInfoString == IntP.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 // RptGroupValue carries w.WarehouseID from the product query, so the group header
                 // names the storage device and its type. An unparsable value becomes an ID that
                 // finds no warehouse, giving an empty description.
                 int iWarehouseID = DataTypeFunctions.glCInt(WXml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")); 
                 int iDeviceType;
-                string sWarehouseDesc = DataMethods.gsGetDBValue(oClientInfo, "WarehouseDesc", "tdWarehouses", "WarehouseID=" + iWarehouseID, "", Data.PublicEnums.wfEnumDataSources.wfErpSystem);
-                iDeviceType = DataMethods.glGetDBValue(oClientInfo, "WarehouseDeviceType", "tdWarehouses", "WarehouseID=" + iWarehouseID, 0, Data.PublicEnums.wfEnumDataSources.wfErpSystem);
-                string sDeviceTypeDesc = DataMethods.gsGetDBValue(oClientInfo, "DeviceTypeDesc", "tdWarehouseDeviceTypes", "DeviceType=" + iDeviceType, "", Data.PublicEnums.wfEnumDataSources.wfErpSystem);
+                string sWarehouseDesc = DataMethods.gsGetDBValue(oClientInfo, "WarehouseDesc", "tdWarehouses", "WarehouseID=" + iWarehouseID, "", Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                iDeviceType = DataMethods.glGetDBValue(oClientInfo, "WarehouseDeviceType", "tdWarehouses", "WarehouseID=" + iWarehouseID, 0, Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                string sDeviceTypeDesc = DataMethods.gsGetDBValue(oClientInfo, "DeviceTypeDesc", "tdWarehouseDeviceTypes", "DeviceType=" + iDeviceType, "", Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 sInfoString = sWarehouseDesc + "(" + sDeviceTypeDesc + ")";
             }
 
@@ -55,24 +55,24 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             if (bShowProducts)
             {
-                oHeader.gAddItem("70", "Artikelnummer", IntP.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("*", "Kurzbezeichnung", IntP.wfEnumAligns.wfAlignLeft);
+                oHeader.gAddItem("70", "Artikelnummer", IntP.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("*", "Kurzbezeichnung", IntP.wfEnumAligns.wfEnumAlignsLeft);
                 if (bWithVariants)
                 {
                     // This column is added only when the body also selects pv.VariantDesc, keeping
                     // header columns and body fields in the same order.
-                    oHeader.gAddItem("27%", "Variante", IntP.wfEnumAligns.wfAlignLeft);
+                    oHeader.gAddItem("27%", "Variante", IntP.wfEnumAligns.wfEnumAlignsLeft);
                 }
 
-                oHeader.gAddItem("50", "Menge", IntP.wfEnumAligns.wfAlignRight);
-                oHeader.gAddItem("35", "ME", IntP.wfEnumAligns.wfAlignLeft);
+                oHeader.gAddItem("50", "Menge", IntP.wfEnumAligns.wfEnumAlignsRight);
+                oHeader.gAddItem("35", "ME", IntP.wfEnumAligns.wfEnumAlignsLeft);
             }
             else
             {
-                oHeader.gAddItem("120", "Lagermittel", IntP.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("120", "Typ", IntP.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("120", "Lagerplatz", IntP.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("*", "Lagerort", IntP.wfEnumAligns.wfAlignLeft);
+                oHeader.gAddItem("120", "Lagermittel", IntP.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("120", "Typ", IntP.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("120", "Lagerplatz", IntP.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("*", "Lagerort", IntP.wfEnumAligns.wfEnumAlignsLeft);
             }
 
             oHeader.gbTranslateDescriptions(oClientInfo);
@@ -95,7 +95,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             bool bShowProducts;
             decimal decQuantity = 0;
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, PE.wfEnumPageSize.wfPageSizeNormal);
+            lPageSize = Settings.glGetPageSize(oClientInfo, PE.wfEnumPageSize.wfPageSizeReporting);
             bWithVariants = Editions.gbCheckUserEditions(oClientInfo, "WWS4") && (WXml.XmlFunctions.gsGetXMLText(sParams, "chkShowVariants", "") == "-1");
             bShowProducts = WXml.XmlFunctions.gsGetXMLText(sParams, "chkShowProducts", "") == "-1";
 
@@ -113,7 +113,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
                 sClause = msGetClause(oClientInfo, sParams);
                 sOrder = "w.WarehouseDesc";
-                return DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Data.PublicEnums.wfEnumDataSources.wfErpSystem);
+                return DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
 
             sFields = "w.WarehouseID AS RptGroupValue, " +
@@ -145,7 +145,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             (BasicFunctions.IIf(bWithVariants, "pv.VariantDesc, ", "")) +
             "sw.WarehouseUnit, p.BaseUnit, p.StockUnit";
             sOrder = " w.WarehouseDesc, RptGroupValue, ProductNumber";
-            oRecordset = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Data.PublicEnums.wfEnumDataSources.wfErpSystem);
+            oRecordset = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sFields, sTables, sClause, sGroup, sOrder, Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 
             // Walks the current page only, so a product repeated across a page boundary shows its
@@ -229,7 +229,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 sTables = "tdWarehouses w " +
                     " INNER JOIN tdWarehouses wmp ON w.MainParentID=wmp.WarehouseID ";
                 sClause = msGetClause(oClientInfo, sParams);
-                lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Data.PublicEnums.wfEnumDataSources.wfErpSystem);
+                lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
             else
             {
@@ -250,7 +250,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 // The count groups by product, warehouse and, with variants, VariantID, while the
                 // body groups by unit and VariantDesc as well. Page totals therefore follow this
                 // grouping, not the exact row count of the body.
-                lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause + " GROUP BY " + sFields, "*", Data.PublicEnums.wfEnumDataSources.wfErpSystem);
+                lRecordCount = DataMethods.glGetDBCount(oClientInfo, sTables, sClause + " GROUP BY " + sFields, "*", Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
 
 
@@ -258,7 +258,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             if (lRecordCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, PE.wfEnumPageSize.wfPageSizeNormal);
+                lPageSize = Settings.glGetPageSize(oClientInfo, PE.wfEnumPageSize.wfPageSizeReporting);
                 // Ceiling division; for example 101 records with a page size of 50 give
                 // ((101-1)/50)+1 = 3 pages. A count of 0 returns 0 pages rather than 1.
                 return (((lRecordCount - 1) / lPageSize) + 1);
@@ -309,7 +309,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
                 }
                 else
                 {
-                    sGroupClause = DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups", "ProductGroupName=" + sCondition.gs2Sql(), "", Data.PublicEnums.wfEnumDataSources.wfErpSystem);
+                    sGroupClause = DataMethods.gsGetDBValue(oClientInfo, "ProductGroupTree", "tdProductGroups", "ProductGroupName=" + sCondition.gs2Sql(), "", Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (sGroupClause.bIsNotNullOrEmpty())
                         sClause = DataTools.gsClauseAnd(sClause, "p.ProductGroup IN (SELECT ProductGroupName FROM tdProductGroups" +
                             " WHERE ProductGroupTree LIKE " + (sGroupClause + "%").gs2Sql() + ")");

@@ -1,10 +1,6 @@
-using dorrador.Sys.Const;
-using dorrador.Sys.Errors;
 using dorrador.Sys.Data;
-using dorrador.Sys.Internationalization;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Security;
 using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.TalsaLor.Base.ProductUnits;
@@ -26,7 +22,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
         {
             string sRetVal = "";
 
-            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupingLine) {
+            if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader) {
                 if (DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")) == 0)
                     return "";
                 else {
@@ -44,16 +40,16 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
         {
             clsRptHeader oRetVal = new clsRptHeader();
 
-            oRetVal.gAddItem("70", "Artikelnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRetVal.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRetVal.gAddItem("40", "Herstellernr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oRetVal.gAddItem("100", "Artikelgruppe", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-            oRetVal.gAddItem("250", "Charge", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRetVal.gAddItem("100", "Verfallsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRetVal.gAddItem("50", "Menge", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oRetVal.gAddItem("35", "LME", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-            oRetVal.gAddItem("80", "Wert", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oRetVal.gAddItem("100", "Lagerwert", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oRetVal.gAddItem("70", "Artikelnummer", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRetVal.gAddItem("*", "Kurzbezeichnung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRetVal.gAddItem("40", "Herstellernr.", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRetVal.gAddItem("100", "Artikelgruppe", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+            oRetVal.gAddItem("250", "Charge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRetVal.gAddItem("100", "Verfallsdatum", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRetVal.gAddItem("50", "Menge", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRetVal.gAddItem("35", "LME", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+            oRetVal.gAddItem("80", "Wert", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRetVal.gAddItem("100", "Lagerwert", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             oRetVal.gbTranslateDescriptions(oClientInfo);
 
@@ -76,7 +72,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
             bool bAllDivisions;
             bool bWarehouseSummary = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkSumWarehouses", ""));
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeMore);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             sValuationType = XmlFunctions.gsGetXMLText(sParams, "cboValuationType", "");
             bAllDivisions = XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "") == "-1";
@@ -227,7 +223,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
 
 
 
-            rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelect, sFrom, sClause, sGroupBy, sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRead);
+            rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, sSelect, sFrom, sClause, sGroupBy, sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             rsRetVal = DataTools.grsCopyRecordset(rs);
             while (!(rsRetVal.EOF)) {
@@ -274,10 +270,10 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
             oRetVal = new clsRptFooter();
 
             for (int i = 0; i <= 7; i++)
-                oRetVal.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oRetVal.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-            oRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oRetVal.gAddItem(DataTypeFunctions.gsFormatNumber(cValue, 4), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRetVal.gAddItem(DataTypeFunctions.gsFormatNumber(cValue, 4), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return oRetVal;
         }
@@ -295,10 +291,10 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
             oRetVal = new clsRptFooter();
 
             for (int i = 0; i <= 7; i++)
-                oRetVal.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oRetVal.gAddItem("", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
-            oRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-            oRetVal.gAddItem(DataTypeFunctions.gsFormatNumber(cValue, 4), wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+            oRetVal.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+            oRetVal.gAddItem(DataTypeFunctions.gsFormatNumber(cValue, 4), wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
             return oRetVal;
 
@@ -387,7 +383,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo {
 
             lRecordCount = DataMethods.glGetDBCount(oClientInfo, sSelect, "", "*");
             if (lRecordCount > 0) {
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeMore);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lRecordCount - 1) / lPageSize + 1);
             } else
                 return 0;

@@ -26,7 +26,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
         {
             string sRet = "";
 
-            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.RPT_GROUP_TEXT)
+            if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 if (DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")) == 0)
                 {
@@ -45,23 +45,23 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             clsRptHeader objHeaderArr = new clsRptHeader();
 
-            objHeaderArr.gAddItem("70", "Artikelnummer", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
-            objHeaderArr.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
-            objHeaderArr.gAddItem("*", "Kurzbez. Zusatz", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
-            objHeaderArr.gAddItem("120", "Bezeichnung", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
-            objHeaderArr.gAddItem("120", "Bez. Zusatz", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
-            objHeaderArr.gAddItem("150", "Hersteller", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
-            objHeaderArr.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
-            objHeaderArr.gAddItem("100", "Artikelgruppe", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
-            objHeaderArr.gAddItem("100", "Artikeltyp", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("70", "Artikelnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+            objHeaderArr.gAddItem("*", "Kurzbezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+            objHeaderArr.gAddItem("*", "Kurzbez. Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("120", "Bezeichnung", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("120", "Bez. Zusatz", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("150", "Hersteller", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("40", "Herstellernr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("100", "Artikelgruppe", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
+            objHeaderArr.gAddItem("100", "Artikeltyp", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NORESULTS);
             if (bShowVariants)
             {
-                objHeaderArr.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+                objHeaderArr.gAddItem("27%", "Variante", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
             }
-            objHeaderArr.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
-            objHeaderArr.gAddItem("35", "LME", PublicEnums.wfEnumAligns.ALIGN_LEFT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
-            objHeaderArr.gAddItem("80", "Wert", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
-            objHeaderArr.gAddItem("100", "Lagerwert", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+            objHeaderArr.gAddItem("50", "Menge", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+            objHeaderArr.gAddItem("35", "LME", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+            objHeaderArr.gAddItem("80", "Wert", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
+            objHeaderArr.gAddItem("100", "Lagerwert", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumStyles.STYLE_NONE);
 
             ReportingTools.gAddAttributeColumns(oClientInfo, 2000, objHeaderArr, true, "p.ProductID", ref sAttrFields, ref sAttrTables, ref sAttrGroupFields);
 
@@ -87,7 +87,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 
             bool bSumWarehouses = DataTypeFunctions.gbCBool(XmlFunctions.gsGetXMLText(sParams, "chkSumWarehouses", ""));
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.PAGE_REPORTLARGE);
+            lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             
             sPreLastWarehouse = XmlFunctions.gsGetXMLText(sParams, "cboValuationType", "");
 
@@ -311,27 +311,27 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             bool bShowVariants = Editions.gbCheckUserEditions(oClientInfo, "WWS4") && XmlFunctions.gsGetXMLText(sParams, "chkShowVariants", "") == "-1";
 
             objFooter = new clsRptFooter();
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamtsumme"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             if (bShowVariants)
             {
-                objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
+                objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
 
-            objFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSum, 4), PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
+            objFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSum, 4), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             return objFooter;
         }
@@ -349,27 +349,27 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             cSum = mcGetSum(oClientInfo, sParams, DataTypeFunctions.glCInt(vntGroupValue));
 
             objFooter = new clsRptFooter();
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Summe"), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem(string.Empty, PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             if (bShowVariants)
             {
-                objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
+                objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
             }
 
-            objFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSum, 4), PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
-            objFooter.gAddItem("", PublicEnums.wfEnumAligns.ALIGN_RIGHT, "");
+            objFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSum, 4), PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
+            objFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "");
 
             return objFooter;
         }
@@ -461,7 +461,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             lCount = DataMethods.glGetDBCount(oClientInfo, sCmd, "", "*");
             if (lCount > 0)
             {
-                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.PAGE_REPORTLARGE);
+                lPageSize = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 return ((lCount - 1) / lPageSize) + 1;
             }
             else

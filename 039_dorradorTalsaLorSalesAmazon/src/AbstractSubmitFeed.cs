@@ -75,7 +75,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // Only the "AmazonMarketplaceID" column of this row is used, as the single marketplace
             // in the request list.
-            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID.ToString(), "", "", PublicEnums.wfEnumDataSources.eDSDataAccess);
+            Recordset rsTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             moConfig = new MarketplaceWebServiceConfig();
 

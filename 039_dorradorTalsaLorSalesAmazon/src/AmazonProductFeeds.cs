@@ -672,7 +672,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             xTemp = oXml.createElement("ImageType");
             // ImageType is the enumeration value stored for the image's usage type and is read
             // from the system data source.
-            xTemp.text = DataMethods.gsGetDBValue(oClientInfo, "EnumerationValue", "tdAmazonImageUsageTypes", "ImageUsageTypeID=" + rsAmazonImageHelper["ImageUsageType"].lValue.ToString(),"",PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+            xTemp.text = DataMethods.gsGetDBValue(oClientInfo, "EnumerationValue", "tdAmazonImageUsageTypes", "ImageUsageTypeID=" + rsAmazonImageHelper["ImageUsageType"].lValue.ToString(),"",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             xHead.appendChild(xTemp);
 
             string sDocLink;

@@ -4,7 +4,7 @@ using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdates;
 using dorrador.TalsaLor.Sales.Amazon.wfSalesAmazon;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 
@@ -33,7 +33,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 return true;
 
             //Base-Updates auf Datenbank AmazonProducts durchführen
-            if (DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonProducts",  "ProductID=" + lProductID.ToString(), wfEnumDataSources.wfDataSourceDB))
+            if (DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonProducts",  "ProductID=" + lProductID.ToString(), wfEnumDataSources.wfDataSourceClient))
             {
                 string sDummy = "";
                 // Only fields that differ between the original and new XML end up in the update
@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             //List of active Variants (original Variant defined as main variant, all other active Variants as subvariants)
             string sVariantIDs = "";
-            Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "VariantID", "tdProductVariants", "IsExpired = 0 and ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceDB);
+            Recordset oRs = DataMethods.grsGetDBRecordset(oClientInfo, "VariantID", "tdProductVariants", "IsExpired = 0 and ProductID=" + lProductID.ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
             while (!oRs.EOF)
             {
                 // Each active variant is mapped to its main variant, so several subvariants may
@@ -88,8 +88,8 @@ namespace dorrador.TalsaLor.Sales.Amazon
             //Active product variants
             oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdProductVariants",
               "IsExpired = 0 and ProductID=" + lProductID.ToString() +
-              " AND VariantID IN (" + sVariantIDs + ")", "", "", wfEnumDataSources.wfDataSourceDB);
-            Recordset oRsMarketPlaces = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketPlaces", "", "", "", wfEnumDataSources.wfDataSourceDB);
+              " AND VariantID IN (" + sVariantIDs + ")", "", "", wfEnumDataSources.wfDataSourceClient);
+            Recordset oRsMarketPlaces = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketPlaces", "", "", "", wfEnumDataSources.wfDataSourceClient);
 
             //Ohne variante Sonderbehandlung
             if (oRs.EOF)
@@ -101,7 +101,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     // never create a second row for the same product, marketplace and VariantID 0.
                     if (!DataMethods.gbDBExists(oClientInfo, "MarketplaceProductID",
                         "tdAmazonMarketplaceProducts", "ProductID=" + lProductID.ToString() +
-                        " AND MarketplaceID=" + oRsMarketPlaces.get_Item("MarketplaceID").lValue.ToString() + " AND VariantID=0", wfEnumDataSources.wfDataSourceDB))
+                        " AND MarketplaceID=" + oRsMarketPlaces.get_Item("MarketplaceID").lValue.ToString() + " AND VariantID=0", wfEnumDataSources.wfDataSourceClient))
                     {
                         //Erstelle neues Produkt (ohne varianten)
 
@@ -126,7 +126,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     // marketplace product with a variant has a matching tdAmazonProductVariants
                     // entry.
                     if (!DataMethods.gbDBExists(oClientInfo, "VariantID",
-                        "tdAmazonProductVariants", "ProductID=" + lProductID.ToString() + " AND VariantID=" + oRs.get_Item("VariantID").lValue.ToString(), wfEnumDataSources.wfDataSourceDB))
+                        "tdAmazonProductVariants", "ProductID=" + lProductID.ToString() + " AND VariantID=" + oRs.get_Item("VariantID").lValue.ToString(), wfEnumDataSources.wfDataSourceClient))
                     {
                         //Erstelle fehlende Produktvariante
                         string sStmt = "INSERT INTO tdAmazonProductVariants(ProductID,VariantID,CreationDate,CreationUser)"+
@@ -147,7 +147,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                         if (!DataMethods.gbDBExists(oClientInfo, "MarketplaceProductID",
                             "tdAmazonMarketplaceProducts", "ProductID=" + lProductID.ToString() +
                             " AND MarketplaceID=" + oRsMarketPlaces.get_Item("MarketplaceID").lValue.ToString() +
-                            " AND VariantID=" + oRs.get_Item("VariantID").lValue.ToString(), wfEnumDataSources.wfDataSourceDB))
+                            " AND VariantID=" + oRs.get_Item("VariantID").lValue.ToString(), wfEnumDataSources.wfDataSourceClient))
                         {
                             //Erstelle neues Produkt
                             string sStmt = "INSERT INTO tdAmazonMarketplaceProducts(MarketplaceProductID,MarketplaceID,ProductID,VariantID,CreationDate,CreationUser)"+

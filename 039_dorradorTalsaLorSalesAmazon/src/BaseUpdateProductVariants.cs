@@ -2,7 +2,7 @@ using System;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdates;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 
@@ -25,7 +25,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             lRecordID = DataTypeFunctions.glCInt(oUpdate.sRecordID);
             
             //Aktualisiert das Datum, wenn Produktvariante bereits im Amazon-Produktkatalog vorhanden ist
-            if (!DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonMarketPlaceProducts", "VariantID=" + lRecordID.ToString(), wfEnumDataSources.wfDataSourceDB))
+            if (!DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonMarketPlaceProducts", "VariantID=" + lRecordID.ToString(), wfEnumDataSources.wfDataSourceClient))
                 return true;
 
             string sDummy = "";

@@ -160,7 +160,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             lTimerInterval = Tools.glGetAmazonProperty(oClientInfo, "AMWS_TimeUpdatePrice"); //z.B. 10Min
             // This covers only marketplaces with a NetConnAccountID. Section 2 selects the
             // opposite set, so each marketplace is handled by exactly one of the two paths.
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.NoCache);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.wfDataSourceClient);
 
             #region 1. Angebotsfeed erstellen und an  Amazon senden
 
@@ -169,7 +169,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             while (!rs.EOF)
             {
                 int lMarketPlace = rs.Item("MarketplaceID").lValue;
-                dtLastUpdate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='FeedsAPI' AND FeedType='POST_PRODUCT_PRICING_DATA' AND MarketplaceID=@MarketplaceID ORDER BY CallTime DESC", new QueryParams("MarketplaceID", lMarketPlace), new DateTime(0), wfEnumDataSources.NoCache);
+                dtLastUpdate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='FeedsAPI' AND FeedType='POST_PRODUCT_PRICING_DATA' AND MarketplaceID=@MarketplaceID ORDER BY CallTime DESC", new QueryParams("MarketplaceID", lMarketPlace), new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
                 // The 2-minute margin is added on top of the interval. For example, with an
                 // interval of 10 and a last FeedsAPI call at 12:00, the feed is due only once now
@@ -217,13 +217,13 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 return; //Abschnittsupdate muss beendet werden, da kein weiterer Anruf derzeit möglich ist. (Sperrzeit)
             }
 
-            dtLastSend = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='SubmitFeed' AND ISNULL(FeedType,'')=" + DataTools.gsStr2Sql(oCD.FEEDTYPE) + " ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.NoCache);
+            dtLastSend = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='SubmitFeed' AND ISNULL(FeedType,'')=" + DataTools.gsStr2Sql(oCD.FEEDTYPE) + " ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
             // Unlike section 1, there is no extra margin here. With an interval of 10 and a last
             // send at 12:00, sending resumes after 12:10.
             if (dtLastSend == DataTypeFunctions.dtNull || dtLastSend.AddMinutes(lTimerInterval) < DateTime.Now)
             {
-                rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID like '' OR NetConnAccountID is null", "", "", wfEnumDataSources.NoCache);
+                rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID like '' OR NetConnAccountID is null", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -255,7 +255,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // Keeps roughly the newest 10000 log IDs. For example, with a maximum ID of 25000, all
             // rows below 15000 are deleted. Gaps in the IDs leave fewer than 10000 rows. With an
             // empty log the default 0 gives LogID<-10000, which deletes nothing.
-            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.NoCache);
+            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.wfDataSourceClient);
             DataMethods2.glDBDelete(oClientInfo, "tdAmazonMessageLog", "LogID<" + (lMaxLogID - 10000).ToString());
 
             #endregion
@@ -287,14 +287,14 @@ namespace dorrador.TalsaLor.Sales.Amazon
             #region 1. Angebotsfeed erstellen und an  Amazon senden
 
             lTimerInterval = Tools.glGetAmazonProperty(oClientInfo, "AMWS_TimeUpdateStock");
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.NoCache);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.wfDataSourceClient);
 
             //Abschnittsfeed für jeden Amazon Marktplatz erstellen und an Amazon senden
             //Es ist ein Abschnittsfeed für jeden Marktplatz auf dem wir im Auftritt sind
             while (!rs.EOF)
             {
                 int lMarketPlace = rs.Item("MarketplaceID").lValue;
-                dtLastUpdate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='FeedsAPI' AND FeedType='POST_INVENTORY_AVAILABILITY_DATA' AND MarketplaceID=@MarketplaceID ORDER BY CallTime DESC", new QueryParams("MarketplaceID", lMarketPlace), new DateTime(0), wfEnumDataSources.NoCache);
+                dtLastUpdate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='FeedsAPI' AND FeedType='POST_INVENTORY_AVAILABILITY_DATA' AND MarketplaceID=@MarketplaceID ORDER BY CallTime DESC", new QueryParams("MarketplaceID", lMarketPlace), new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
                 // Same rule as for prices. With an interval of 15 and a last call at 08:00, the
                 // feed is due after 08:17.
@@ -340,13 +340,13 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // The time of the latest submit is read from SuccessTime of the most recently called
             // feed, while the price task reads CallTime.
-            dtLastSend = DataMethods.gdtGetDBValue(oClientInfo, "SuccessTime", "tdAmazonMWSProtocol", "WebServiceType='SubmitFeed' AND ISNULL(FeedType,'')=" + DataTools.gsStr2Sql(oCD.FEEDTYPE) + " ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.NoCache);
+            dtLastSend = DataMethods.gdtGetDBValue(oClientInfo, "SuccessTime", "tdAmazonMWSProtocol", "WebServiceType='SubmitFeed' AND ISNULL(FeedType,'')=" + DataTools.gsStr2Sql(oCD.FEEDTYPE) + " ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
             if (dtLastSend == DataTypeFunctions.dtNull || dtLastSend.AddMinutes(lTimerInterval) < DateTime.Now)
             {
                 // Selects only marketplaces without a NetConnAccountID, the complement of the set
                 // handled in section 1.
-                rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID like '' OR NetConnAccountID is null", "", "", wfEnumDataSources.NoCache);
+                rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID like '' OR NetConnAccountID is null", "", "", wfEnumDataSources.wfDataSourceClient);
 
                 while (!rs.EOF)
                 {
@@ -373,7 +373,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             #region del alte Logeinträge ab 10000 Einträgen
 
-            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.NoCache);
+            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.wfDataSourceClient);
             DataMethods2.glDBDelete(oClientInfo, "tdAmazonMessageLog", "LogID<" + (lMaxLogID - 10000).ToString());
 
             #endregion
@@ -402,14 +402,14 @@ namespace dorrador.TalsaLor.Sales.Amazon
             #region 1. Angebotsfeed erstellen und an  Amazon senden
 
             lTimerInterval = Tools.glGetAmazonProperty(oClientInfo, "AMWS_TimeUpdateFulfillment");
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.NoCache);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.wfDataSourceClient);
 
             //Abschnittsfeed für jeden Amazon Marktplatz erstellen und an Amazon senden
             //Es ist ein Abschnittsfeed für jeden Marktplatz auf dem wir im Auftritt sind
             while (!rs.EOF)
             {
                 int lMarketPlace = rs.Item("MarketplaceID").lValue;
-                dtLastUpdate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='FeedsAPI' AND FeedType='POST_ORDER_FULFILLMENT_DATA' AND MarketplaceID=@MarketplaceID ORDER BY CallTime DESC", new QueryParams("MarketplaceID", lMarketPlace), new DateTime(0), wfEnumDataSources.NoCache);
+                dtLastUpdate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='FeedsAPI' AND FeedType='POST_ORDER_FULFILLMENT_DATA' AND MarketplaceID=@MarketplaceID ORDER BY CallTime DESC", new QueryParams("MarketplaceID", lMarketPlace), new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
                 // A shipping confirmation for a marketplace is sent only when its last
                 // POST_ORDER_FULFILLMENT_DATA call is older than the interval plus 2 minutes.
@@ -448,7 +448,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // The same trimming runs at the end of every task, so the log stays bounded however
             // the tasks are switched on.
-            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.NoCache);
+            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.wfDataSourceClient);
             DataMethods2.glDBDelete(oClientInfo, "tdAmazonMessageLog", "LogID<" + (lMaxLogID - 10000).ToString());
 
             #endregion
@@ -482,7 +482,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 return;
             }
 
-            DateTime dtTestDate = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='ReportsAPI' ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.NoCache);
+            DateTime dtTestDate = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='ReportsAPI' ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.wfDataSourceClient);
 
             //Es gibt einen zeitlichen Mindestabstand von 10 Minuten zwischen 2 Anfragen
             if(dtTestDate != DataTypeFunctions.dtNull && dtTestDate.AddMinutes(lTimerInterval) >= DateTime.Now.AddMinutes(-14))
@@ -491,7 +491,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 return;
             }
 
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.NoCache);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.wfDataSourceClient);
 
             while (!rs.EOF)
             {
@@ -520,7 +520,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     // nur EU-FBA-Report ( Der getrennte Import für EU-FBA + normale Aufträge ist möglich da die Callzeiten erhalten bleiben)
                     if ((oHelper as SalesOrderImportCSVReport).bEUSelleraccount && (oHelper as SalesOrderImportCSVReport).bFBAReport && !(oHelper as SalesOrderImportCSVReport).bMFNReport)
                     {
-                        dtTestDate = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='ReportsAPI' AND FeedType = 'GET_AMAZON_FULFILLED_SHIPMENTS_DATA_INVOICING' ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.NoCache);
+                        dtTestDate = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", "tdAmazonMWSProtocol", "WebServiceType='ReportsAPI' AND FeedType = 'GET_AMAZON_FULFILLED_SHIPMENTS_DATA_INVOICING' ORDER BY CallTime DESC", new DateTime(0), wfEnumDataSources.wfDataSourceClient);
                         // The EU-FBA-only path is checked against the newest FBA invoicing report
                         // of any marketplace, with a 119-minute margin. For example, with an
                         // interval of 10 and a last call at 12:00, the next import is allowed
@@ -540,7 +540,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                         // The per-marketplace check uses the report type chosen above. Because the
                         // call times of the two report types are kept apart, separate EU-FBA and
                         // normal imports do not block each other.
-                        dtTestDate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", sCallTimeField, new QueryParams("MarketplaceID", lMarketPlaceID), new DateTime(0), wfEnumDataSources.NoCache);
+                        dtTestDate = DataMethods.gdtGetDBValuePQ(oClientInfo, "CallTime", "tdAmazonMWSProtocol", sCallTimeField, new QueryParams("MarketplaceID", lMarketPlaceID), new DateTime(0), wfEnumDataSources.wfDataSourceClient);
                         //Es gibt einen zeitlichen Mindestabstand von 10 Minuten zwischen 2 Anfragen
                         if (dtTestDate == DataTypeFunctions.dtNull || dtTestDate.AddMinutes(lTimerInterval) < DateTime.Now.AddMinutes(-14))
                         {
@@ -583,7 +583,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
 
             // This recordset is walked twice, once for preparation and once for the transfer.
-            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.NoCache);
+            Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "MarketplaceID", "tdAmazonMarketplaces", "NetConnAccountID<>'' AND NetConnAccountID is not null", "", "", wfEnumDataSources.wfDataSourceClient);
 
             // Belegübergabenvorbereitung einführen, sodass 2 Schritte vorhanden sind:
             // Zum einen das Übergeben, damit wir Vorbereitungssätze in der DB haben können die nicht angeeckt werden bis zur Übergabe. Darunter fallen
@@ -621,7 +621,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 paras.AddParamInt("MarketplaceID", lMarketPlaceID);
 
                 // nur die vorbereiteten Sätze (auch bei Fehlern neu vorbereiten) übergeben.
-                Recordset rs2 = DataMethods.grsGetDBRecordsetCachePQ(oClientInfo, "*", "tdAmazonOrdersUpload", "UploadState=0 and MarketplaceID=@MarketplaceID", paras,"","", wfEnumDataSources.NoCache);
+                Recordset rs2 = DataMethods.grsGetDBRecordsetCachePQ(oClientInfo, "*", "tdAmazonOrdersUpload", "UploadState=0 and MarketplaceID=@MarketplaceID", paras,"","", wfEnumDataSources.wfDataSourceClient);
                 while (!rs2.EOF)
                 {
                     // A new helper is created and initialised for every pending row. A failed row
@@ -648,7 +648,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // Trims the message log to the newest 10000 IDs after the upload, as the other tasks
             // do.
-            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.NoCache);
+            int lMaxLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog", "", 0, wfEnumDataSources.wfDataSourceClient);
             DataMethods2.glDBDelete(oClientInfo, "tdAmazonMessageLog", "LogID<" + (lMaxLogID - 10000).ToString());
 
             SysLocks.gReleaseSysLock(oClientInfo, "AMWS_UploadOrders", "0");

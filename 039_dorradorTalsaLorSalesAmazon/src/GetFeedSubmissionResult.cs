@@ -53,7 +53,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // Datenbasis
             Sys.Data.Recordset rsData;
             rsData = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID.ToString(), "", "",
-                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.odAudaFull);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             moConfig = new MarketplaceWebServiceConfig();
             moConfig.WithServiceURL("https://mws-eu.amazonservices.com");
@@ -146,7 +146,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             string sMessage = "";
 
             sFeedSubmissionID = Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "FeedSubmissionID", "tdAmazonMWSProtocol", "CallID=" + lCallID.ToString(), "",
-                Sys.Data.PublicEnums.wfEnumDataSources.odAudaFull);
+                Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Without a submission ID there is nothing to request, so no response file is created
             // in that case.

@@ -48,7 +48,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // Datenbasis
             Sys.Data.Recordset rsData;
             rsData = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID.ToString(), "", "",
-                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.odAudaFull);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             moConfig = new MarketplaceWebServiceConfig();
             moConfig.WithServiceURL("https://mws-eu.amazonservices.com");
@@ -144,7 +144,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 _sFilter
                 ,"",
                 "CallID Desc",
-                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.odAudaFull);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             oRequest.WithMerchant(msMerchantID);
@@ -251,7 +251,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 _sFilter
                 , "",
                 "",
-                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.odAudaFull);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!rsData.EOF) {
                 dorrador.Sys.Tools.DynamicObject oObject = new dorrador.Sys.Tools.DynamicObject();

@@ -75,7 +75,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                             "tdAmazonMarketplaces",
                                                             "MarketplaceID=" + lMarketplaceID.ToString(),
                                                             "", "",
-                                                            PublicEnums.wfEnumDataSources.dsTrans );
+                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 
             moConfig = new MarketplaceWebServiceOrdersConfig();
             // The service URL is fixed, so the check below always sees it as set.
@@ -353,7 +353,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                     "tdAmazonMarketplaces",
                                                     "MarketplaceID=" + mlMarketplaceID.ToString(),
                                                     "", "",
-                                                    PublicEnums.wfEnumDataSources.dsTrans );
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 
             // Einstellungen konnten nicht gelesen werden
             if ( rsMarketplace.EOF )
@@ -775,7 +775,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             oSalesOrder.oMember.set_Prop( "DivisionNr", rsMarketplace["DivisionNr"].lValue );
 
             // Währung setzen wenn Währung vorhanden
-            if ( DataMethods.gbDBExists( oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oAmazonOrder.OrderTotal.CurrencyCode.gs2Sql(), PublicEnums.wfEnumDataSources.dsTrans ) )
+            if ( DataMethods.gbDBExists( oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oAmazonOrder.OrderTotal.CurrencyCode.gs2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) )
             oSalesOrder.oMember.set_Prop( "CurrUnit", oAmazonOrder.OrderTotal.CurrencyCode );
 
             // The Prime order source is used only when it is configured and the order is Prime.
@@ -800,7 +800,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 // If the marketplace has no shipment condition, the customer's condition is used.
                 if ( lCustomerID > 0 )
                 {
-                    oSalesOrder.oMember.set_Prop( "ShipmentCondition", DataMethods.gsGetDBValue( oClientInfo, "ShipmentCondition", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.dsTrans ) );
+                    oSalesOrder.oMember.set_Prop( "ShipmentCondition", DataMethods.gsGetDBValue( oClientInfo, "ShipmentCondition", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) );
                 }
             }
 
@@ -860,7 +860,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                     "tdAmazonOrderPos",
                                                     "AmazonOrderItemCode=" + DataTools.gsStr2Sql(oItem.OrderItemId),
                                                     "", "",
-                                                    PublicEnums.wfEnumDataSources.dsTrans );
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                 if ( !rsAmazonPos.EOF )
                 {
                     lProductID = rsAmazonPos["ProductID"].lValue;
@@ -1071,7 +1071,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 // is used only when the marketplace one is empty.
                 string sNotifyUser = DataMethods.gsGetDBValue( oClientInfo, "NotificationUser", "tdAmazonMarketPlaces",
                                                                "MarketplaceID=" + mlMarketplaceID.ToString(),
-                                                               "", PublicEnums.wfEnumDataSources.dsTrans );
+                                                               "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                 // Wenn es am Marketplace keinen Notification-User gibt wird globale Einstellung geholt
                 if ( string.IsNullOrEmpty ( sNotifyUser ) )
                     sNotifyUser = Tools.gsGetAmazonProperty( oClientInfo, "NotificationUser", "" );
@@ -1085,7 +1085,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                                     "tsUsers",
                                                                     "UserInitials=" + DataTools.gsStr2Sql( oClientInfo.oClientProperties.sCurrentUser ),
                                                                     "D",
-                                                                    PublicEnums.wfEnumDataSources.dsAuthentication );
+                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem );
                     Tasks.glCreateEntityTask( oClientInfo,
                                               Main.Dictionary.gsTranslate( oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sUserLang ),
                                               sNotifyUser,
@@ -1189,7 +1189,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             oSalesOrder.oMember.set_Prop( "DivisionNr", rsMarketplace["DivisionNr"].lValue );
 
             // Währung setzen wenn Währung vorhanden
-            if ( DataMethods.gbDBExists( oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oAmazonOrder.OrderTotal.CurrencyCode.gs2Sql(), PublicEnums.wfEnumDataSources.dsTrans ) )
+            if ( DataMethods.gbDBExists( oClientInfo, "CurrUnit", "tdCurrencies", "CurrUnit=" + oAmazonOrder.OrderTotal.CurrencyCode.gs2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) )
                 oSalesOrder.oMember.set_Prop( "CurrUnit", oAmazonOrder.OrderTotal.CurrencyCode );
 
             // Warehouse setzen
@@ -1269,7 +1269,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                     "tdAmazonOrderPos",
                                                     "AmazonOrderItemCode=" + DataTools.gsStr2Sql(oItem.OrderItemId),
                                                     "", "",
-                                                    PublicEnums.wfEnumDataSources.dsTrans );
+                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                 if ( !rsAmazonPos.EOF )
                 {
                     lProductID = rsAmazonPos["ProductID"].lValue;
@@ -1377,11 +1377,11 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 Boolean bHasChargeDim = DataMethods.gbDBExists( oClientInfo, "d.DimensionID", "tdProductDimensions pd " +
                                                                                           "INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID " +
                                                                                           "INNER JOIN tdDimensionTypes dt ON d.DimensionType=dt.DimensionTypeID",
-                                                                                          "pd.ProductID=" + lProductID.ToString() + " AND dt.IsCharge<>0", PublicEnums.wfEnumDataSources.dsTrans );
+                                                                                          "pd.ProductID=" + lProductID.ToString() + " AND dt.IsCharge<>0", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                 Boolean bHasSerialdim = DataMethods.gbDBExists( oClientInfo, "d.DimensionID", "tdProductDimensions pd " +
                                                                                           "INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID " +
                                                                                           "INNER JOIN tdDimensionTypes dt ON d.DimensionType=dt.DimensionTypeID",
-                                                                                          "pd.ProductID=" + lProductID.ToString() + " AND dt.IsSerialNumber<>0", PublicEnums.wfEnumDataSources.dsTrans );
+                                                                                          "pd.ProductID=" + lProductID.ToString() + " AND dt.IsSerialNumber<>0", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 
                 // The serial-number check comes before the charge check. A product with both
                 // dimensions is therefore resolved by serial numbers only.
@@ -1411,7 +1411,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                         " LEFT JOIN tdProductVariants pv ON sm.ProductID=pv.ProductID AND sw.VariantID=pv.VariantID",
                                                         sWhere,
                                                         "" /* Order*/, "sw.VariantID ASC,ssn.IdentGroup ASC",
-                                                        PublicEnums.wfEnumDataSources.dsTrans );
+                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                     while ( !rsStockSerNo.EOF )
                     {
                         // Groups consecutive rows by VariantID. A new SalesOrderPosVar is started
@@ -1476,7 +1476,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                         " LEFT JOIN tdCharges c ON c.ProductID=sm.ProductID AND dc.DimensionValueID=c.ChargeID",
                                                         sWhere,
                                                         "" /* Order*/, "c.ExpirationDate ASC, c.CreationDate ASC, c.ChargeID ASC",
-                                                        PublicEnums.wfEnumDataSources.dsTrans );
+                                                        dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                     // Quantity is split across stock rows. For example, an order of 5 with rows
                     // holding 3 and 4 units gives variants with 3 and 2. If stock runs out, the
                     // rest stays unassigned and no error is raised.
@@ -1591,7 +1591,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             {
                 string sNotifyUser = DataMethods.gsGetDBValue( oClientInfo, "NotificationUser", "tdAmazonMarketPlaces",
                                                                "MarketplaceID=" + mlMarketplaceID.ToString(),
-                                                               "", PublicEnums.wfEnumDataSources.dsTrans );
+                                                               "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                 // Wenn es am Marketplace keinen Notification-User gibt wird globale Einstellung geholt
                 if ( string.IsNullOrEmpty ( sNotifyUser ) )
                     sNotifyUser = Tools.gsGetAmazonProperty( oClientInfo, "NotificationUser", "" );
@@ -1605,7 +1605,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                                     "tsUsers",
                                                                     "UserInitials=" + DataTools.gsStr2Sql( oClientInfo.oClientProperties.sCurrentUser ),
                                                                     "D",
-                                                                    PublicEnums.wfEnumDataSources.dsAuthentication );
+                                                                    dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem );
                     Tasks.glCreateEntityTask( oClientInfo,
                                               Main.Dictionary.gsTranslate( oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sUserLang ),
                                               sNotifyUser,
@@ -1648,7 +1648,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             if ( DataMethods.gbDBExists( oClientInfo,
                                             "*",
                                             "tdAmazonOrders",
-                                            "AmazonOrderID=" + DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ), PublicEnums.wfEnumDataSources.dsTrans ) )
+                                            "AmazonOrderID=" + DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) )
                 return true;
 
             DynamicObject oDynAmazonOrder = new DynamicObject();
@@ -1669,7 +1669,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                                 "tdAmazonOrders",
                                                                 "1=2",
                                                                 "", "",
-                                                                PublicEnums.wfEnumDataSources.dsTrans );
+                                                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 
             // Building Insert
             DynamicObjectTools.gbBuildInsertExpression( oClientInfo,
@@ -1711,7 +1711,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                             "tdAmazonOrderPos",
                                                             "1=2",
                                                             "", "",
-                                                            PublicEnums.wfEnumDataSources.dsTrans );
+                                                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 
             // Ablauf in einer Transaction
             bool bResult = true;
@@ -1726,7 +1726,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 foreach ( OrderItem oAmazonOrderItem in lsItems )
                 {
                     // Prüfen ob Null-Wert und ob Existent
-                    if ( DataMethods.gbDBExists( oClientInfo, "*", "tdAmazonOrderPos", "AmazonOrderItemCode=" + DataTools.gsStr2Sql( oAmazonOrderItem.OrderItemId ), PublicEnums.wfEnumDataSources.dsTrans ) )
+                    if ( DataMethods.gbDBExists( oClientInfo, "*", "tdAmazonOrderPos", "AmazonOrderItemCode=" + DataTools.gsStr2Sql( oAmazonOrderItem.OrderItemId ), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient ) )
                         continue;
 
                     // Insert Werte setzen

@@ -174,7 +174,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 // set.
                 poEntry = oXml.createElement("CancelReason");
                 if (orsOrder["CancelReasonID"].lValue > 0)
-                    poEntry.text = DataMethods.gsGetDBValue(oClientInfo, "EnumerationValue", "tdAmazonOrderCancelReasons", "CancelReasonID=" + orsOrder["CancelReasonID"].lValue, "", PublicEnums.wfEnumDataSources.wfDataSourceEnumerations);
+                    poEntry.text = DataMethods.gsGetDBValue(oClientInfo, "EnumerationValue", "tdAmazonOrderCancelReasons", "CancelReasonID=" + orsOrder["CancelReasonID"].lValue, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 poItem.appendChild(poEntry);
 
                 poAcknowledgement.appendChild(poItem);

@@ -47,7 +47,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // state.
             string sClause = "CreationDate>=" + DataTools.gsDate2Sql(DateTime.Now.AddDays(-60));
             sClause = DataTools.gsClauseAnd(sClause, "IsFBAOrder=0");
-            return DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", PublicEnums.wfEnumDataSources.wfdsDBWrite);
+            return DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             sClause = DataTools.gsClauseAnd(sClause, "ISNULL(SalesOrderID,0)<>0");
             sClause = DataTools.gsClauseAnd(sClause, "EXISTS(SELECT * FROM tdAmazonOrderPos WHERE AmazonOrderID=tdAmazonOrders.AmazonOrderID AND DeliveryDate IS NOT NULL)");
             sClause = DataTools.gsClauseAnd(sClause, "IsFBAOrder=0");
-            return DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", PublicEnums.wfEnumDataSources.wfdsDBWrite);
+            return DataMethods.glGetDBCount(oClientInfo, sTables, sClause, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             //Recordset holen - Begrenzt auf die Anzahl der möglichen Datensätze, die in einem Call versendet werden dürfen
             rs = DataMethods.grsGetDBRecordsetPage(oClientInfo, 1, lMaxRecordCount, "DISTINCT AmazonOrderID,CreationDate", sTables, sClause, "", "CreationDate DESC",
-                PublicEnums.wfEnumDataSources.wfdsDBWrite);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             //einen EOF zurückgegeben: ohne die Daten brauchen wir gar nicht anfangen
             if (rs.EOF)
             {
@@ -179,7 +179,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             Recordset rsDeliveryOrder = new Recordset();
 
             rsOrders = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonOrders ao LEFT JOIN tdAmazonOrderPos aop ON ao.AmazonOrderID=aop.AmazonOrderID",
-                "ao.AmazonOrderID=" + DataTools.gsStr2Sql(sAmazonOrderID), "", "", PublicEnums.wfEnumDataSources.wfdsDBWrite);
+                "ao.AmazonOrderID=" + DataTools.gsStr2Sql(sAmazonOrderID), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (mbWithParcelTrackingNumber)
             {
@@ -188,12 +188,12 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 // WarehouseStock=-1. Sorting by BookingDate DESC makes the first row, the only one
                 // used, the most recent delivery.
                 if (!mbOnlyParcelTrackingNumber)
-                    rsDeliveryOrder = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrders", "OrderType IN (SELECT OrderType FROM tdSalesOrderTypes WHERE WarehouseStock=-1) AND OrderID IN (" + sReferenceOrderIDs + ")", "", "BookingDate DESC", PublicEnums.wfEnumDataSources.wfdsDBWrite);
+                    rsDeliveryOrder = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrders", "OrderType IN (SELECT OrderType FROM tdSalesOrderTypes WHERE WarehouseStock=-1) AND OrderID IN (" + sReferenceOrderIDs + ")", "", "BookingDate DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else
                 {
                     // Same query as above, but limited to delivery orders that already have a
                     // tracking number.
-                    rsDeliveryOrder = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrders", "OrderType IN (SELECT OrderType FROM tdSalesOrderTypes WHERE WarehouseStock=-1) AND OrderID IN (" + sReferenceOrderIDs + ") AND tdSalesOrders.ParcelTrackingNumber is not null", "", "BookingDate DESC", PublicEnums.wfEnumDataSources.wfdsDBWrite);
+                    rsDeliveryOrder = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrders", "OrderType IN (SELECT OrderType FROM tdSalesOrderTypes WHERE WarehouseStock=-1) AND OrderID IN (" + sReferenceOrderIDs + ") AND tdSalesOrders.ParcelTrackingNumber is not null", "", "BookingDate DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 dorrador.Sys.Tools.DynamicObject sendParameter = new dorrador.Sys.Tools.DynamicObject();
@@ -238,8 +238,8 @@ namespace dorrador.TalsaLor.Sales.Amazon
             {
                 string sShipmentCondDesignation, sTrackingKey, sAmazonCarrierCode;
                 sTrackingKey = rsDeliveryOrder.get_Item("ParcelTrackingNumber").sValue;
-                sShipmentCondDesignation = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCondDesc", "tdShipmentConditions", "ShipmentCondName=" + Sys.Data.Extensions.gs2Sql(rsDeliveryOrder.get_Item("ShipmentCondition").sValue), "", PublicEnums.wfEnumDataSources.wfdsDBWrite);
-                sAmazonCarrierCode = DataMethods.gsGetDBValue(oClientInfo, "AmazonCarrierCode", "tdShipmentConditions", "ShipmentCondName=" + Sys.Data.Extensions.gs2Sql(rsDeliveryOrder.get_Item("ShipmentCondition").sValue), "", PublicEnums.wfEnumDataSources.wfdsDBWrite);
+                sShipmentCondDesignation = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCondDesc", "tdShipmentConditions", "ShipmentCondName=" + Sys.Data.Extensions.gs2Sql(rsDeliveryOrder.get_Item("ShipmentCondition").sValue), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                sAmazonCarrierCode = DataMethods.gsGetDBValue(oClientInfo, "AmazonCarrierCode", "tdShipmentConditions", "ShipmentCondName=" + Sys.Data.Extensions.gs2Sql(rsDeliveryOrder.get_Item("ShipmentCondition").sValue), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // Tracking data is only written if there is a tracking number and at least one of
                 // the carrier code or the shipment description. Otherwise the message goes out
                 // without FulfillmentData.
@@ -296,7 +296,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 oSubNode = oXml.createElement("Quantity");
                 // The quantity comes from the sales order position that DeliveryOrderPosID points
                 // to. A missing row yields the default 0.
-                oSubNode.text = DataTypeFunctions.gsCStr(DataTypeFunctions.glCInt(DataMethods.gcGetDBValue(oClientInfo, "Quantity", "tdSalesOrderPos", "OrderPosID=" + rsOrders.get_Item("DeliveryOrderPosID").lValue, 0, PublicEnums.wfEnumDataSources.wfdsDBWrite)));
+                oSubNode.text = DataTypeFunctions.gsCStr(DataTypeFunctions.glCInt(DataMethods.gcGetDBValue(oClientInfo, "Quantity", "tdSalesOrderPos", "OrderPosID=" + rsOrders.get_Item("DeliveryOrderPosID").lValue, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient)));
                 oItem.appendChild(oSubNode);
                 //das Item-Element im OrderFulfillment-Element hinzufügen
                 oFulfillmentNode.appendChild(oItem);

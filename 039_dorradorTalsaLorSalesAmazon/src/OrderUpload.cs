@@ -44,7 +44,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // The marketplace ID is stored before validation, so MarketplaceID reflects the
             // argument even when this returns false.
             if (!Tools.gbValidateMarketplace(oClientInfo, lMarketplaceID)) return false;
-            Recordset orsMarketplace = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            Recordset orsMarketplace = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             moConfig = new MarketplaceWebServiceConfig();
             moConfig.WithServiceURL("https://mws-eu.amazonservices.com");
@@ -188,13 +188,13 @@ namespace dorrador.TalsaLor.Sales.Amazon
             const int maxIntervalSeconds = 4;//Max 30 Anfragen pro Minute 
             // With no upload yet the fallback date lies far in the past, so the first call is
             // never throttled.
-            DateTime lastSubmit = DataMethods.gdtGetDBValue(oClientInfo, "TOP 1 ISNULL(max(UploadDateTime),'20200101')", "tdAmazonOrdersUpload", "MarketPlaceID=" + mlMarketplaceID.ToString(), new DateTime(), PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            DateTime lastSubmit = DataMethods.gdtGetDBValue(oClientInfo, "TOP 1 ISNULL(max(UploadDateTime),'20200101')", "tdAmazonOrdersUpload", "MarketPlaceID=" + mlMarketplaceID.ToString(), new DateTime(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if ((DateTime.Now - lastSubmit).TotalSeconds <= maxIntervalSeconds)
             {
                 return false;
             }
             // With no order in state 0 this yields 0, and the steps below then run for OrderID 0.
-            int lOrderID = DataMethods.glGetDBValue(oClientInfo, "TOP 1 OrderID", "tdAmazonOrdersUpload", "MarketPlaceID=" + mlMarketplaceID + " AND UploadState = 0", 0, PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            int lOrderID = DataMethods.glGetDBValue(oClientInfo, "TOP 1 OrderID", "tdAmazonOrdersUpload", "MarketPlaceID=" + mlMarketplaceID + " AND UploadState = 0", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //Rechnung aus Order ziehen
             PDFDocument PDF = ToolFunctions.goGetSalesOrderPDF(oClientInfo, lOrderID);
@@ -300,7 +300,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             lsFilter = lsFilter.gsClauseAnd("UploadState=0");
             string lsTables = "tdAmazonOrdersUpload";
 
-            Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo, lsFelder, lsTables, lsFilter, "", "", PublicEnums.wfEnumDataSources.wfDataSourceDB);
+            Recordset ors = DataMethods.grsGetDBRecordset(oClientInfo, lsFelder, lsTables, lsFilter, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //Pflichtfelder schreiben
 

@@ -30,7 +30,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         /// <returns></returns>
         internal static string gsGetSellerID(ClientInfo oClientInfo, Int32 MarketplaceID)
         {
-            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonMerchantID", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonMerchantID", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //Prüfen ob Verschlüsselung abgeschaltet wurde (neue Einstellung)
             if(glGetAmazonProperty(oClientInfo, "AuthEncryption").Equals(0))
@@ -52,7 +52,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         /// <returns></returns>
         internal static string gsGetAccessKey(ClientInfo oClientInfo, Int32 MarketplaceID)
         {
-            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonAccessKey", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonAccessKey", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //Prüfen ob Verschlüsselung abgeschaltet wurde (neue Einstellung)
             if (glGetAmazonProperty(oClientInfo, "AuthEncryption").Equals(0))
@@ -73,7 +73,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         /// <returns></returns>
         internal static string gsGetSecretKey(ClientInfo oClientInfo, Int32 MarketplaceID)
         {
-            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonSecretKey", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonSecretKey", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //Prüfen ob Verschlüsselung abgeschaltet wurde (neue Einstellung)
             if (glGetAmazonProperty(oClientInfo, "AuthEncryption").Equals(0))
@@ -94,7 +94,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         /// <returns></returns>
         internal static string gsGetMWSToken(ClientInfo oClientInfo, Int32 MarketplaceID)
         {
-            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonMWSToken", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            string sEnc = DataMethods.gsGetDBValue(oClientInfo, "AmazonMWSToken", "tdAmazonMarketplaces", "MarketplaceID=" + MarketplaceID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
             //Prüfen ob Verschlüsselung abgeschaltet wurde (neue Einstellung)
@@ -213,7 +213,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             {
                 // Writes only rows with DivisionNr=0. If no such row exists, one is inserted;
                 // otherwise its value is overwritten.
-                if (DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql(sPropertyName) + " AND DivisionNr=0", PublicEnums.wfEnumDataSources.enuDataSourceDB))
+                if (DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql(sPropertyName) + " AND DivisionNr=0", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     DataMethods2.glDBUpdate(oClientInfo, "tdAmazonProperties", "PropertyValue=" + DataTools.gsStr2Sql(sPropertyValue), "PropertyName=" + DataTools.gsStr2Sql(sPropertyName) + " AND DivisionNr=0");
                 else
                     DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAmazonProperties(PropertyName,DivisionNr,PropertyValue)VALUES(" + DataTools.gsStr2Sql(sPropertyName) + ",0," + DataTools.gsStr2Sql(sPropertyValue) + ")");
@@ -237,10 +237,10 @@ namespace dorrador.TalsaLor.Sales.Amazon
         {
             // The per-marketplace key LastCall_<service>_<id> takes precedence. The key without a
             // marketplace only applies when no per-marketplace value is stored.
-            DateTime dtResult = DataMethods.gdtGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql("LastCall_" + sWebService + "_" + lMarketplaceID.ToString()) + " AND DivisionNr=0", new DateTime(0), PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            DateTime dtResult = DataMethods.gdtGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql("LastCall_" + sWebService + "_" + lMarketplaceID.ToString()) + " AND DivisionNr=0", new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (dtResult == DataTypeFunctions.dtNull)
             {
-                dtResult = DataMethods.gdtGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql("LastCall_" + sWebService) + " AND DivisionNr=0", new DateTime(0), PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                dtResult = DataMethods.gdtGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql("LastCall_" + sWebService) + " AND DivisionNr=0", new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if (dtResult != DataTypeFunctions.dtNull)
             {
@@ -254,17 +254,17 @@ namespace dorrador.TalsaLor.Sales.Amazon
             {
                 if (string.IsNullOrEmpty(sFeedType))
                 {
-                    dtResult = DataMethods.gdtGetDBValue(oClientInfo, "MAX(CallTime)", "tdAmazonMWSProtocol", "WebServiceType=" + DataTools.gsStr2Sql(sWebService) + " AND MarketplaceID=" + lMarketplaceID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    dtResult = DataMethods.gdtGetDBValue(oClientInfo, "MAX(CallTime)", "tdAmazonMWSProtocol", "WebServiceType=" + DataTools.gsStr2Sql(sWebService) + " AND MarketplaceID=" + lMarketplaceID.ToString(), new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                 {
-                    dtResult = DataMethods.gdtGetDBValue(oClientInfo, "MAX(CallTime)", "tdAmazonMWSProtocol", "WebServiceType=" + DataTools.gsStr2Sql(sWebService) + " AND FeedType=" + DataTools.gsStr2Sql(sFeedType) + " AND MarketplaceID=" + lMarketplaceID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    dtResult = DataMethods.gdtGetDBValue(oClientInfo, "MAX(CallTime)", "tdAmazonMWSProtocol", "WebServiceType=" + DataTools.gsStr2Sql(sWebService) + " AND FeedType=" + DataTools.gsStr2Sql(sFeedType) + " AND MarketplaceID=" + lMarketplaceID.ToString(), new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 // Without a logged call, the marketplace's OrderCreatedAfterDate is the start.
                 // Only if that is empty too does the fixed look-back below apply.
                 if (dtResult == DataTypeFunctions.dtNull)
                 {
-                    dtResult = DataMethods.gdtGetDBValue(oClientInfo, "OrderCreatedAfterDate", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    dtResult = DataMethods.gdtGetDBValue(oClientInfo, "OrderCreatedAfterDate", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketplaceID.ToString(), new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 if (dtResult == DataTypeFunctions.dtNull)
                 {
@@ -329,7 +329,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 {
                     dbDatas += " AND FeedType=" + DataTools.gsStr2Sql(sFeedType);
                 }
-                return !DataMethods.gbDBExists(oClientInfo, "1", "tdAmazonMWSProtocol", dbDatas, PublicEnums.wfEnumDataSources.enuDataSourceDB); //Anzahl abgesendeter aber noch nicht beantworteter Aufrufe der Methode = Anzahl parallele Aufrufe
+                return !DataMethods.gbDBExists(oClientInfo, "1", "tdAmazonMWSProtocol", dbDatas, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient); //Anzahl abgesendeter aber noch nicht beantworteter Aufrufe der Methode = Anzahl parallele Aufrufe
             }
             else
                 return false;
@@ -373,10 +373,10 @@ namespace dorrador.TalsaLor.Sales.Amazon
             string sAmazonMWSUrl = "";
             string sAmazonMarketplaceKey = "";
 
-            sAmazonMarketplaceKey = DataMethods.gsGetDBValue(oClientInfo, "AmazonMarketplaceID", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketPlaceID.ToString(), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            sAmazonMarketplaceKey = DataMethods.gsGetDBValue(oClientInfo, "AmazonMarketplaceID", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketPlaceID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (!string.IsNullOrEmpty(sAmazonMarketplaceKey))
-                sAmazonMWSUrl = DataMethods.gsGetDBValue(oClientInfo, "MarketplaceMWSURL", "tdAmazonSystemMarketplaces", "MarketplaceKey=" + DataTools.gsStr2Sql(sAmazonMarketplaceKey), "", PublicEnums.wfEnumDataSources.enuDataSourceDefault);
+                sAmazonMWSUrl = DataMethods.gsGetDBValue(oClientInfo, "MarketplaceMWSURL", "tdAmazonSystemMarketplaces", "MarketplaceKey=" + DataTools.gsStr2Sql(sAmazonMarketplaceKey), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
             // The marketplace's MWS URL is refreshed from the system marketplace table before
             // validation, whenever a URL is found there.
@@ -505,12 +505,12 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
         public static string gsGetProductDetailTypeTag(ClientInfo oClientInfo, Int32 lProductDetailType)
         {
-            return DataMethods.gsGetDBValue(oClientInfo, "ProductDetailTypeTag", "tdAmazonProductDetailTypes", "ProductDetailTypeID=" + lProductDetailType.ToString(), "", PublicEnums.wfEnumDataSources.enuDataSourceDefault);
+            return DataMethods.gsGetDBValue(oClientInfo, "ProductDetailTypeTag", "tdAmazonProductDetailTypes", "ProductDetailTypeID=" + lProductDetailType.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
         }
 
         public static string gsGetProductDetailXSDName(ClientInfo oClientInfo, Int32 lProductDetailType)
         {
-            return DataMethods.gsGetDBValue(oClientInfo, "ProductDetailXSDName", "tdAmazonProductDetailTypes", "ProductDetailTypeID=" + lProductDetailType.ToString(),"",PublicEnums.wfEnumDataSources.enuDataSourceDefault);
+            return DataMethods.gsGetDBValue(oClientInfo, "ProductDetailXSDName", "tdAmazonProductDetailTypes", "ProductDetailTypeID=" + lProductDetailType.ToString(),"",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
         }
         /// <summary>
         /// Findet anhand der SellerSku (Artikelnummer oder Variantennummer) und des Asins die passende wms Artikel- und Varinaten-ID
@@ -528,13 +528,13 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // exists. An ASIN match never sets the FBA flag.
             if (!string.IsNullOrEmpty(sASIN))
             {
-                lProdID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdAmazonProducts", "IsActive<>0 AND AmazonStandardItemNumber=" + DataTools.gsStr2Sql(sASIN),0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                lProdID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdAmazonProducts", "IsActive<>0 AND AmazonStandardItemNumber=" + DataTools.gsStr2Sql(sASIN),0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lProdID == 0)
                 {
                     //Varianten Abfrage
-                    lProdID = DataMethods.glGetDBValue(oClientInfo, "apv.ProductID", "tdAmazonProductVariants apv INNER JOIN tdAmazonProducts ap ON apv.ProductID=ap.ProductID", "apv.InActive=0 AND apv.AmazonStandardItemNumber=" + DataTools.gsStr2Sql(sASIN), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    lProdID = DataMethods.glGetDBValue(oClientInfo, "apv.ProductID", "tdAmazonProductVariants apv INNER JOIN tdAmazonProducts ap ON apv.ProductID=ap.ProductID", "apv.InActive=0 AND apv.AmazonStandardItemNumber=" + DataTools.gsStr2Sql(sASIN), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lProdID != 0)
-                        lVariantID = DataMethods.glGetDBValue(oClientInfo, "apv.VariantID", "tdAmazonProductVariants apv INNER JOIN tdAmazonProducts ap ON apv.ProductID=ap.ProductID", "apv.InActive=0 AND apv.AmazonStandardItemNumber=" + DataTools.gsStr2Sql(sASIN), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                        lVariantID = DataMethods.glGetDBValue(oClientInfo, "apv.VariantID", "tdAmazonProductVariants apv INNER JOIN tdAmazonProducts ap ON apv.ProductID=ap.ProductID", "apv.InActive=0 AND apv.AmazonStandardItemNumber=" + DataTools.gsStr2Sql(sASIN), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
             if (lProdID == 0 && !string.IsNullOrEmpty(sSellerSKU))
@@ -548,7 +548,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     lIsFBAExtension = -1;
                     sSellerSKU = StringFunctions.Left(sSellerSKU, sSellerSKU.Length - sExten.Length);
                 }
-                lProdID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + DataTools.gsStr2Sql(sSellerSKU), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                lProdID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber=" + DataTools.gsStr2Sql(sSellerSKU), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lProdID == 0)
                 {
                     string sWhere;
@@ -564,14 +564,14 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     else
                         sWhere = "pv.AddNumber=" + DataTools.gsStr2Sql(sSellerSKU); // Varianten unter sSellerSKU gefunden ermitteln
 
-                    lProdID = DataMethods.glGetDBValue(oClientInfo, "p.ProductID", "tdProducts p INNER JOIN tdProductVariants pv ON p.ProductID=pv.ProductID", sWhere, 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    lProdID = DataMethods.glGetDBValue(oClientInfo, "p.ProductID", "tdProducts p INNER JOIN tdProductVariants pv ON p.ProductID=pv.ProductID", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lProdID != 0)
-                        lVariantID = DataMethods.glGetDBValue(oClientInfo, "pv.VariantID", "tdProducts p INNER JOIN tdProductVariants pv ON p.ProductID=pv.ProductID", sWhere, 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                        lVariantID = DataMethods.glGetDBValue(oClientInfo, "pv.VariantID", "tdProducts p INNER JOIN tdProductVariants pv ON p.ProductID=pv.ProductID", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
             // Once a variant is found, the product ID is always taken from the variant row, so
             // product and variant belong together whichever lookup found them.
-            if (lVariantID != 0) lProdID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProductVariants", "VariantID=" + lVariantID.ToString(),0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            if (lVariantID != 0) lProdID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProductVariants", "VariantID=" + lVariantID.ToString(),0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             
             // The result has the form "ProductID;VariantID;Flag", for example "17;0;-1" for a
             // product sold with the FBA suffix. A variant ID of 0 means a plain product. An empty
@@ -596,9 +596,9 @@ namespace dorrador.TalsaLor.Sales.Amazon
             {
                 // Keeps roughly the newest 10000 log IDs and deletes older rows, outside a
                 // transaction. Failures are ignored, so logging goes on.
-                lLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog with (nolock)", "", 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                lLogID = DataMethods.glGetDBValue(oClientInfo, "MAX(LogID)", "tdAmazonMessageLog with (nolock)", "", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 dbDatas = "DELETE FROM tdAmazonMessageLog WHERE LogID<" + (lLogID - 10000).ToString();
-                DataMethods2.glDBExecuteNoTrans(oClientInfo, dbDatas, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                DataMethods2.glDBExecuteNoTrans(oClientInfo, dbDatas, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             catch { }
 
@@ -619,7 +619,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             try
             {
                 // A failing insert is ignored, so writing the log never raises an error.
-                DataMethods2.glDBExecuteNoTransPQ(oClientInfo, dbDatas, oParams, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                DataMethods2.glDBExecuteNoTransPQ(oClientInfo, dbDatas, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             catch { }
         }   // gWriteLog
@@ -629,7 +629,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             string sPath;
             string sResult;
 
-            sPath = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("AmazonLogDirectory"), "", PublicEnums.wfEnumDataSources.enuDataSourceDefault);
+            sPath = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("AmazonLogDirectory"), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             // Without an AmazonLogDirectory setting, no path is returned, and the directory is not
             // created.
             if (string.IsNullOrEmpty(sPath)) return "";
@@ -666,7 +666,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         private static string msGetPropertyValue(ClientInfo oClientInfo, string sPropertyName)
         {
             // Reads through the cached lookup and does not filter on DivisionNr.
-            return DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql(sPropertyName), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            return DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdAmazonProperties", "PropertyName=" + DataTools.gsStr2Sql(sPropertyName), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }   // msGetPropertyValue
 
 
@@ -795,7 +795,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // unchanged and true is returned.
             if (string.IsNullOrEmpty(sShipmentCond)) return true;
 
-            lShipmentProdID = DataMethods.glGetDBValue(oClientInfo, "ShipmentCondProductID", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCond.gs2Sql(), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            lShipmentProdID = DataMethods.glGetDBValue(oClientInfo, "ShipmentCondProductID", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCond.gs2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lShipmentProdID == 0) return true;
 
             oOrderPos = new SalesOrderPos();
@@ -832,7 +832,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         {
             Int32 lShipDiscProdID = 0;
 
-            lShipDiscProdID = DataMethods.glGetDBValue(oClientInfo, "ShipmentDiscProductID", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketPlaceID.ToString(), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            lShipDiscProdID = DataMethods.glGetDBValue(oClientInfo, "ShipmentDiscProductID", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketPlaceID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Zero or a negative product ID means no discount product is configured. The order is
             // left unchanged and counted as success.
             if (lShipDiscProdID <= 0) return true;
@@ -873,7 +873,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         {
             Int32 lPromDiscprodID = 0;
 
-            lPromDiscprodID = DataMethods.glGetDBValue(oClientInfo, "PromotionDiscProductID", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketPlaceID.ToString(), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            lPromDiscprodID = DataMethods.glGetDBValue(oClientInfo, "PromotionDiscProductID", "tdAmazonMarketplaces", "MarketplaceID=" + lMarketPlaceID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Zero or a negative product ID means no promotion product is configured. The order is
             // left unchanged and counted as success.
             if (lPromDiscprodID <= 0) return true;
@@ -1070,18 +1070,18 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 }
                 catch {
                 }
-                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdCustomers", "AddressID=" + lAddressID2.ToString(),0,PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                lCustomerID = DataMethods.glGetDBValue(oClientInfo, "CustomerID", "tdCustomers", "AddressID=" + lAddressID2.ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             //Erzeuge neue Kunden
             if(lCustomerID == 0)
             {
                 //Prüfe auf standard Belegvorlagen
-                string sCountryID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryID=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(),"",PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                string sCountryID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryID=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(),"",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The country code is tried first as a CountryID, then as an ISO2 code, and
                 // finally the general default country is used.
                 if (sCountryID.bIsNullOrEmpty()) {
-                    sCountryID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryISO2=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);           
+                    sCountryID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryISO2=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);           
                 }
                 if (sCountryID.bIsNullOrEmpty()) {
                     sCountryID = GeneralProperties.gsGetGeneralProperty(oClientInfo, "Country", null);              
@@ -1090,11 +1090,11 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 //a) B2B von Amazon
                 if (oAmazonOrder.IsBusinessOrder || oAmazonOrder.ShippingAddress.AddressType == "Commercial")
                 {      
-                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomerAmazonB2B", "tdCountries", "CountryID=" + sCountryID.gs2Sql(), 0,PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomerAmazonB2B", "tdCountries", "CountryID=" + sCountryID.gs2Sql(), 0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                 {
-                   lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomerAmazon", "tdCountries", "CountryID = " + sCountryID.gs2Sql(), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);              
+                   lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomerAmazon", "tdCountries", "CountryID = " + sCountryID.gs2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);              
                 }
 
                 //b) Mktplatztemplatekunde
@@ -1106,7 +1106,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 //c) Vorlagekunde
                 if (lCustomerID == 0)
                 {
-                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID = " + sCountryID.gs2Sql(), 0, PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    lCustomerID = DataMethods.glGetDBValue(oClientInfo, "DefaultCustomer", "tdCountries", "CountryID = " + sCountryID.gs2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                
                 // Without any template customer, no customer can be created and 0 is returned.
@@ -1116,7 +1116,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 }
 
                 //Vorlagekunde aus DB laden
-                Int32 lSourceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(),0,PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                Int32 lSourceAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID.ToString(),0,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 oSourceAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lSourceAddressID.ToString());
                 oSourceCustomer = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCustomers", "CustomerID=" + lCustomerID.ToString());
                 // Both the template address and the template customer must exist, or nothing is
@@ -1260,7 +1260,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     oFSSelect.bAppend("FROM INFORMATION_SCHEMA.COLUMNS ");
                     oFSSelect.bAppend("WHERE TABLE_NAME = 'tdAttributeValues' AND COLUMN_NAME <> 'RecordID' AND COLUMN_NAME <> 'EntityID'");
                     oFSSelect.bAppend("FOR XML PATH('')),1,1,'');");
-                    sFSUpdate = DataMethods.gsGetDBValue(oClientInfo, oFSSelect.sString, "", "", "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    sFSUpdate = DataMethods.gsGetDBValue(oClientInfo, oFSSelect.sString, "", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Copies the template address's attribute values onto the new address. If the
                     // template has no attribute row, nothing is updated.
                     DataMethods2.glDBUpdate(oClientInfo, "tdAttributeValues", sFSUpdate, "(SELECT * FROM tdAttributeValues WHERE EntityID=1000 AND RecordID = " + lSourceAddressID.ToString() + ") as a2", "tdAttributeValues.EntityID=1000 AND tdAttributeValues.RecordID = " + lAddressID.ToString());
@@ -1321,11 +1321,11 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 // An empty parent name selects only properties without a parent.
                 if (string.IsNullOrEmpty(sParentName))
                 {
-                    sRes = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdamazonproductproperties", "ProductID =" + lProductID.ToString() + " AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent IS NULL", "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    sRes = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdamazonproductproperties", "ProductID =" + lProductID.ToString() + " AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent IS NULL", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                 {
-                    sRes = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdamazonproductproperties", "ProductID =" + lProductID.ToString() + "  AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent = " + DataTools.gsStr2Sql(sParentName), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    sRes = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdamazonproductproperties", "ProductID =" + lProductID.ToString() + "  AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent = " + DataTools.gsStr2Sql(sParentName), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
             else
@@ -1334,11 +1334,11 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 {
                     // For a variant, the product's own property value wins. Attribute 1 is used
                     // next, then attribute 2, where empty strings count as missing.
-                    sRes = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(NULLIF(PropertyValue,''),NULLIF(Attribute1,''),Attribute2)", sFrom, "ProductID=" + lProductID.ToString() + " AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent IS NULL", "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    sRes = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(NULLIF(PropertyValue,''),NULLIF(Attribute1,''),Attribute2)", sFrom, "ProductID=" + lProductID.ToString() + " AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent IS NULL", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                 {
-                    sRes = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(NULLIF(PropertyValue,''),NULLIF(Attribute1,''),Attribute2)", sFrom, "ProductID=" + lProductID.ToString() + " AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent=" + DataTools.gsStr2Sql(sParentName), "", PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                    sRes = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(NULLIF(PropertyValue,''),NULLIF(Attribute1,''),Attribute2)", sFrom, "ProductID=" + lProductID.ToString() + " AND PropertyName=" + DataTools.gsStr2Sql(sName) + " AND PropertyParent=" + DataTools.gsStr2Sql(sParentName), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
 
@@ -1636,9 +1636,9 @@ namespace dorrador.TalsaLor.Sales.Amazon
             
             // The country code is tried first as a CountryID, then as an ISO2 code. Unlike
             // customer creation, there is no default country here, so Country may stay empty.
-            newCountyID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryID=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(),"",PublicEnums.wfEnumDataSources.enuDataSourceDB);
+            newCountyID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryID=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(),"",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (newCountyID.bIsNullOrEmpty()) {
-                newCountyID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryISO2=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(),"",PublicEnums.wfEnumDataSources.enuDataSourceDB);
+                newCountyID = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdCountries", "CountryISO2=" + oAmazonOrder.ShippingAddress.CountryCode.gs2Sql(),"",dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             oAddress.set_Prop("Country", newCountyID);
 

@@ -169,7 +169,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     else
                         sCondition = sCondition.gsClauseAnd("PropertyParent=" + sParentElement.gsStr2Sql());
 
-                    if (DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonProductProperties", sCondition, PublicEnums.wfEnumDataSources.wfDSCurrent) == false)
+                    if (DataMethods.gbDBExists(oClientInfo, "*", "tdAmazonProductProperties", sCondition, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
                     {
                         sData = "INSERT INTO tdAmazonProductProperties(RecordID,ProductID,PropertyName,PropertyParent)VALUES($1$,$2$,$3$,$4$)";
                         // The record ID is taken just before the insert, so an ID is used only for
@@ -744,7 +744,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
                     // The count is filtered on PropertyParent in the same way as the insert, with
                     // IS NULL at top level.
-                    if (DataMethods.glGetDBCount(oClientInfo, "tdAmazonProductProperties", sCondition, "*", PublicEnums.wfEnumDataSources.wfDSCurrent) >= lMax)
+                    if (DataMethods.glGetDBCount(oClientInfo, "tdAmazonProductProperties", sCondition, "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) >= lMax)
                         bIgnore = false;
                 }
 
@@ -864,7 +864,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 if ((StringFunctions.InStr(-1, msRefListNames, ";" + oElement.Name + ";") > 0))
                 {
                     // Prüfen ob dieses Product schon existiert
-                    if (DataMethods.gbDBExists(oClientInfo, "RecordID", "tdAmazonProductProperties", "ProductID=" + lAmazonProductID.ToString() + " AND PropertyValue=" + oElement.Name.gsStr2Sql(), PublicEnums.wfEnumDataSources.wfDSCurrent) == false)
+                    if (DataMethods.gbDBExists(oClientInfo, "RecordID", "tdAmazonProductProperties", "ProductID=" + lAmazonProductID.ToString() + " AND PropertyValue=" + oElement.Name.gsStr2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
                         return true;
                 }
 
@@ -1313,9 +1313,9 @@ namespace dorrador.TalsaLor.Sales.Amazon
                             // The stored value of a choice is the name of the selected option.
                             // Top-level lookups need IS NULL, because "=" never matches NULL.
                             if (string.IsNullOrEmpty(sParentName))
-                                sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent IS NULL", "", PublicEnums.wfEnumDataSources.wfDSCurrent);
+                                sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent IS NULL", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             else
-                                sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent=" + sParentName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.wfDSCurrent);
+                                sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent=" + sParentName.gsStr2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             foreach (object item in oChoice.Items)
                             {
@@ -1370,9 +1370,9 @@ namespace dorrador.TalsaLor.Sales.Amazon
                         string sFacetValue = "";
 
                         if (string.IsNullOrEmpty(sParentName))
-                            sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent IS NULL", "", PublicEnums.wfEnumDataSources.wfDSCurrent);
+                            sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent IS NULL", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         else
-                            sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent=" + sParentName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.wfDSCurrent);
+                            sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + oSchemaElement.Name.gsStr2Sql() + " AND PropertyParent=" + sParentName.gsStr2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         if (!string.IsNullOrEmpty(sFacetValue))
                         {
@@ -1394,9 +1394,9 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     string sFacetValue = "";
 
                     if (string.IsNullOrEmpty(sParentName))
-                        sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + sChoice.gsStr2Sql() + " AND PropertyParent IS NULL", "", PublicEnums.wfEnumDataSources.wfDSCurrent);
+                        sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + sChoice.gsStr2Sql() + " AND PropertyParent IS NULL", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     else
-                        sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + sChoice.gsStr2Sql() + " AND PropertyParent=" + sParentName.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.wfDSCurrent);
+                        sFacetValue = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdAmazonProductProperties", "ProductID=" + lProductID.ToString() + " AND PropertyName=" + sChoice.gsStr2Sql() + " AND PropertyParent=" + sParentName.gsStr2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // ProductType is written as an empty child element named after the stored
                     // value, even when that value is empty.

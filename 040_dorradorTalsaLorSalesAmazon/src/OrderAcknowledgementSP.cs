@@ -6,6 +6,7 @@ using static dorrador.Sys.Data.DataMethods;
 using static dorrador.Sys.Data.DataMethods2;
 using static dorrador.Sys.Data.PublicEnums;
 using static dorrador.Sys.Data.Extensions;
+using dorrador.Sys.Tools;
 using static dorrador.Sys.Tools.DataTypeFunctions;
 using static dorrador.Sys.Main.Dictionary;
 using dorrador.Sys.Main;
@@ -40,7 +41,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // Only the first page is read, so at most MaxProductRecordsPerFeed orders go into one
             // feed. The rest stay unsubmitted and are picked up by a later run.
-            Recordset rs = grsGetDBRecordsetPage(oClientInfo, 1, lMaxOrderRecordsPerFeed, "DISTINCT AmazonOrderID", table, filter, "", "", wfEnumDataSources.wfSQLServerSource);
+            Recordset rs = grsGetDBRecordsetPage(oClientInfo, 1, lMaxOrderRecordsPerFeed, "DISTINCT AmazonOrderID", table, filter, "", "", wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF)
             {
                 // With nothing to acknowledge, no feed is built and the caller receives null.
@@ -74,7 +75,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         {
             // The LEFT JOIN yields one row per order position, or a single row with empty position
             // fields when there are none. The header fields are read from the first row.
-            Recordset rsOrder = grsGetDBRecordset(oClientInfo, "*", "tdAmazonOrders ao LEFT JOIN tdAmazonOrderPos aop ON ao.AmazonOrderID=aop.AmazonOrderID", "ao.AmazonOrderID=" + sAmazonOrderID.gs2Sql(), "", "", wfEnumDataSources.wfSQLServerSource);
+            Recordset rsOrder = grsGetDBRecordset(oClientInfo, "*", "tdAmazonOrders ao LEFT JOIN tdAmazonOrderPos aop ON ao.AmazonOrderID=aop.AmazonOrderID", "ao.AmazonOrderID=" + sAmazonOrderID.gs2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
 
             XmlNode messageNode = oXml.createElement("Message");
             XmlNode node = oXml.createElement("MessageID");
@@ -119,7 +120,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 // Otherwise the item is acknowledged without one.
                 if (rsOrder["CancelReasonID"].lValue > 0)
                 {
-                    string sCancelReason = DataMethods.gsGetDBValue(oClientInfo, "EnumerationValue", "tdAmazonOrderCancelReasons", "CancelReasonID=" + rsOrder["CancelReasonID"].lValue.ToString(), "", wfEnumDataSources.wfDBCacheEnumServerSource);
+                    string sCancelReason = DataMethods.gsGetDBValue(oClientInfo, "EnumerationValue", "tdAmazonOrderCancelReasons", "CancelReasonID=" + rsOrder["CancelReasonID"].lValue.ToString(), "", wfEnumDataSources.wfDataSourceCache);
 
                     if (!string.IsNullOrEmpty(sCancelReason))
                     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using dorrador.Sys.Data;
+using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using static dorrador.Sys.Data.DataMethods;
 using static dorrador.Sys.Data.DataMethods2;
@@ -61,7 +62,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // Newest orders come first, so when the page limit truncates the list, the oldest
             // eligible orders are the ones left for later runs.
-            Recordset rs = grsGetDBRecordsetPage(oClientInfo, 1, lMaxOrderRecordsPerFeed, "DISTINCT AmazonOrderID,CreationDate", table, filter, "", "CreationDate DESC", wfEnumDataSources.wfSQLServerSource);
+            Recordset rs = grsGetDBRecordsetPage(oClientInfo, 1, lMaxOrderRecordsPerFeed, "DISTINCT AmazonOrderID,CreationDate", table, filter, "", "CreationDate DESC", wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF)
             {
                 oClientInfo.oErrors.bAdd(gsTranslate(oClientInfo, "Es konnten keine Belege für die Versandbestätigung ermittelt werden"));
@@ -114,7 +115,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // below hold without a query.
             Recordset rsDelivery = new Recordset();
 
-            rsOrder = grsGetDBRecordset(oClientInfo, "*", "tdAmazonOrders ao LEFT JOIN tdAmazonOrderPos aop ON ao.AmazonOrderID=aop.AmazonOrderID", "ao.AmazonOrderID=" + sAmazonOrderID.gs2Sql(), "", "", wfEnumDataSources.wfSQLServerSource);
+            rsOrder = grsGetDBRecordset(oClientInfo, "*", "tdAmazonOrders ao LEFT JOIN tdAmazonOrderPos aop ON ao.AmazonOrderID=aop.AmazonOrderID", "ao.AmazonOrderID=" + sAmazonOrderID.gs2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
 
             // Wenn Einstellung, dann soll die Tracking Nummer aus dem ersten Auftragsbeleg übernommen werden.
             // Wenn dort noch keine Nummer ist, dann sollen Belege aus der Belegreferenz herangezogen werden.

@@ -315,7 +315,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         {
             // No AmazonLogDirectory setting returns an empty path, and the caller then skips
             // writing the log file.
-            string sDirectory = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("AmazonLogDirectory"), "", Sys.Data.PublicEnums.wfEnumDataSources.wfeSrcTenant);
+            string sDirectory = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting=" + DataTools.gsStr2Sql("AmazonLogDirectory"), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (string.IsNullOrEmpty(sDirectory))
                 return "";
 

@@ -12,7 +12,7 @@ using dorrador.TalsaLor.Sales.Orders;
 using dorrador.TalsaLor.Sales.Orders.PublicEnums;
 using dorrador.TalsaLor.Sales.OrderTools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 
@@ -113,7 +113,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 oClientInfo.oErrors.bAdd(ex.Message);
                 return false;
             }
@@ -154,7 +154,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 oClientInfo.oErrors.bAdd(ex.Message);
             }
         }
@@ -176,7 +176,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 if (sFeedType == SHIPMENTS_INVOICES && bEUSelleraccount)
                 {
                     DateTime dtLastCallTime = DataMethods.gdtGetDBValue(oClientInfo, "CallTime", mcsEntity.AmazonMWSProtocol,
-                        "WebServiceType='" + WEBSERVICE + "' AND FeedType = '" + SHIPMENTS_INVOICES + "' ORDER BY CallTime DESC", DateTime.MinValue, wfEnumDataSources.ADOCommand);
+                        "WebServiceType='" + WEBSERVICE + "' AND FeedType = '" + SHIPMENTS_INVOICES + "' ORDER BY CallTime DESC", DateTime.MinValue, wfEnumDataSources.wfDataSourceClient);
                     // The window is 119 minutes, so a run started a little under two hours after
                     // the last one is still accepted. A missing protocol row gives MinValue, which
                     // never blocks.
@@ -508,7 +508,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
 
                 string sMsg = ToolFunctionsSP.msGetErrorMessage(ex);
 
@@ -618,11 +618,11 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
                     rsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", mcsEntity.Addresses
                         , mcsEntity.Addresses.AddressID + "=" + lAddressID.ToString(),
-                        "", "", wfEnumDataSources.ADOCommand);
+                        "", "", wfEnumDataSources.wfDataSourceClient);
 
                     rsCustomer = DataMethods.grsGetDBRecordset(oClientInfo, "*", mcsEntity.Customers
                         , mcsEntity.Customers.CustomerID + "=" + lCustomerID.ToString(),
-                        "", "", wfEnumDataSources.ADOCommand);
+                        "", "", wfEnumDataSources.wfDataSourceClient);
 
                     // Both the template address and the template customer must exist; a customer
                     // pointing to a missing address stops creation.
@@ -680,7 +680,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
                     // "1=2" returns no rows; only the column layout is needed to build the insert.
                     rsAddress = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "1=2",
-                        "", "", wfEnumDataSources.ADOCommand);
+                        "", "", wfEnumDataSources.wfDataSourceClient);
 
                     DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDynCust, rsAddress, "", ref sFields, ref sValues);
 
@@ -739,7 +739,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     sValues = "";
 
                     rsCustomer = DataMethods.grsGetDBRecordset(oClientInfo, "*", mcsEntity.Customers, "1=2",
-                        "", "", wfEnumDataSources.ADOCommand);
+                        "", "", wfEnumDataSources.wfDataSourceClient);
 
                     DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDynCust, rsCustomer,
                         "", ref sFields, ref sValues);
@@ -1522,7 +1522,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     // next to each other.
                     Recordset rsSerial = DataMethods.grsGetDBRecordsetPage(oClientInfo, 1, oPos.oMember.get_lProp(mcsEntity.SalesOrderPos.Quantity, 0), $"sw.{mcsEntity.StockWarehouses.VariantID},ssn.{mcsEntity.StockSerialNumbers.IdentGroup}"
                                 , $"{mcsEntity.StockMain} sm INNER JOIN {mcsEntity.StockWarehouses} sw ON sm.{mcsEntity.StockMain.StockMainID}=sw.{mcsEntity.StockWarehouses.StockMainID} INNER JOIN {mcsEntity.StockSerialNumbers} ssn ON ssn.{mcsEntity.StockSerialNumbers.StockWarehouseID}=sw.{mcsEntity.StockWarehouses.StockWarehouseID} LEFT JOIN {mcsEntity.ProductVariants} pv ON sm.{mcsEntity.StockMain.ProductID}=pv.{mcsEntity.ProductVariants.ProductID} AND sw.{mcsEntity.StockWarehouses.VariantID}=pv.{mcsEntity.ProductVariants.VariantID}", sWhere
-                                , "", "sw." + mcsEntity.StockWarehouses.VariantID + " ASC,ssn." + mcsEntity.StockSerialNumbers.IdentGroup + " ASC", wfEnumDataSources.ADOCommand);
+                                , "", "sw." + mcsEntity.StockWarehouses.VariantID + " ASC,ssn." + mcsEntity.StockSerialNumbers.IdentGroup + " ASC", wfEnumDataSources.wfDataSourceClient);
 
                     while (!rsSerial.EOF)
                     {
@@ -1584,7 +1584,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                         // older stock leaves first.
                         Recordset rsCharges = DataMethods.grsGetDBRecordset(oClientInfo, $"sw.{mcsEntity.StockWarehouses.VariantID},sw.{mcsEntity.StockWarehouses.WarehouseQuantity}"
                             , $"{mcsEntity.StockMain} sm INNER JOIN {mcsEntity.StockWarehouses} sw ON sm.{mcsEntity.StockMain.StockMainID}=sw.{mcsEntity.StockWarehouses.StockMainID} LEFT JOIN {mcsEntity.ProductVariants} pv ON sm.{mcsEntity.StockMain.ProductID}=pv.{mcsEntity.ProductVariants.ProductID} AND sw.{mcsEntity.StockWarehouses.VariantID}=pv.{mcsEntity.ProductVariants.VariantID} LEFT JOIN {mcsEntity.DimensionCombinations} dc ON sw.{mcsEntity.StockWarehouses.VariantID}=dc.{mcsEntity.DimensionCombinations.VariantID} LEFT JOIN {mcsEntity.Charges} c ON c.{mcsEntity.Charges.ProductID}=sm.{mcsEntity.StockMain.ProductID} AND dc.{mcsEntity.DimensionCombinations.DimensionValueID}=c.{mcsEntity.Charges.ChargeID}", sWhere
-                            , "", "c." + mcsEntity.Charges.ExpirationDate + " ASC, c." + mcsEntity.Charges.CreationDate + " ASC, c." + mcsEntity.Charges.ChargeID + " ASC", wfEnumDataSources.ADOCommand);
+                            , "", "c." + mcsEntity.Charges.ExpirationDate + " ASC, c." + mcsEntity.Charges.CreationDate + " ASC, c." + mcsEntity.Charges.ChargeID + " ASC", wfEnumDataSources.wfDataSourceClient);
 
                         // Fills the quantity across batches. Example: quantity 5 against stocks of
                         // 3 and 4 gives 3 from the first and 2 from the second. If total stock is
@@ -1900,7 +1900,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 }
                 catch (Exception ex)
                 {
-                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     //cannot create delivery, lets create the order only, we don't stop the import
                 }
 
@@ -1934,7 +1934,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                         if (!string.IsNullOrEmpty(sUser))
                         {
                             // The task language follows the current user and falls back to "D".
-                            string sTaskLang = DataMethods.gsGetDBValue(oClientInfo, mcsEntity.Users.UserLanguage, mcsEntity.Users, mcsEntity.Users.UserInitials + "=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "D", wfEnumDataSources.ADOSystem);
+                            string sTaskLang = DataMethods.gsGetDBValue(oClientInfo, mcsEntity.Users.UserLanguage, mcsEntity.Users, mcsEntity.Users.UserInitials + "=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "D", wfEnumDataSources.wfDataSourceSystem);
                             Tasks.glCreateEntityTask(oClientInfo, Dictionary.gsTranslate(oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sTaskLang), sUser, "SalesOrders", lOrderID, "");
                         }
                     }
@@ -1998,7 +1998,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 ToolFunctionsSP.mWriteOrderLog(oClientInfo, ex.Message, oAmazonOrder.sOrderID);
             }
             return lOrderID;
@@ -2031,7 +2031,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 }
                 catch (Exception ex)
                 {
-                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     string sMsg1 = Dictionary.gsTranslate(oClientInfo, "Beim Importieren von Amazon Beleg ist ein Fehler aufgetreten") + ": " + ex.Message;
                     ToolFunctionsSP.mWriteOrderLog(oClientInfo, sMsg1, oAmazonOrder.sOrderID);
                 }
@@ -2061,7 +2061,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                 }
                 catch (Exception ex)
                 {
-                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     string sMsg1 = Dictionary.gsTranslate(oClientInfo, "Beim Importieren von Amazon Beleg ist ein Fehler aufgetreten") + ": " + ex.Message;
                     ToolFunctionsSP.mWriteOrderLog(oClientInfo, sMsg1, oAmazonOrder.sOrderID);
                 }

@@ -1,6 +1,5 @@
 using dorrador.Sys;
 using dorrador.Sys.Data;
-using dorrador.Sys.Messaging;
 
 namespace dorrador.TalsaLor.Sales.OrderTools
 {
@@ -86,7 +85,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             if (bUpdateBaseData) DataMethods2.glDBUpdate(oClientInfo, sBaseDataTable, "ABCCategory=NULL", ""); 
 
             //Summe holen
-            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTable, sClause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRecordsetStatic);
+            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sField, sTable, sClause, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The first query has no GROUP BY, so it returns one row with the overall totals;
             // column 0 is total turnover and column 1 is total revenue.
             cMaxCriterium = oRecordset[0].cValue;
@@ -118,7 +117,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             // C reports 100 because its share runs up to the full total.
             oResult.oResultC.cPercent = 100;
 
-            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sGroupBy + "," + sField, sTable, sClause, sGroupBy, sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRecordsetStatic);
+            oRecordset = DataMethods.grsGetDBRecordset(oClientInfo, sGroupBy + "," + sField, sTable, sClause, sGroupBy, sOrderBy, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oRecordset.EOF)
             {
                 // The running sum is checked before the current row is added, so the row that
@@ -155,7 +154,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 
             // C takes every master record not placed in A or B, including records with no
             // statistics rows in the period, so its count can exceed the number of grouped rows.
-            oResult.oResultC.lCount = DataMethods.glGetDBCount(oClientInfo, sBaseDataTable, "", "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfRecordsetStatic) - oResult.oResultA.lCount - oResult.oResultB.lCount;
+            oResult.oResultC.lCount = DataMethods.glGetDBCount(oClientInfo, sBaseDataTable, "", "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) - oResult.oResultA.lCount - oResult.oResultB.lCount;
             // C's sums are whatever remains of the overall totals once A and B are taken out.
             oResult.oResultC.cSumTurnover = cMaxCriterium - oResult.oResultA.cSumTurnover - oResult.oResultB.cSumTurnover; 
             oResult.oResultC.cSumRevenue = cSumRevenue - oResult.oResultA.cSumRevenue - oResult.oResultB.cSumRevenue; 

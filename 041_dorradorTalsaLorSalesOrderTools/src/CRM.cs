@@ -20,16 +20,16 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 			string sOpportunityDesc;
 			int lRatingID;
 
-			var rsSalesOrder = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfOnlyDB);
+			var rsSalesOrder = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if ( rsSalesOrder.EOF ) {
-				oClientInfo.oErrors.bAdd(0, dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo,"Beleg konnte nicht geöffnet werden"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrAccessDenied);
+				oClientInfo.oErrors.bAdd(0, dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo,"Beleg konnte nicht geöffnet werden"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return 0;
 			}
 
 			// Takes the rating with the highest RatingID as the default for the new opportunity.
-			lRatingID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "RatingID", "tdSalesOpportunityRatings", "1=1 ORDER BY RatingID DESC", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfOnlyDB);
+			lRatingID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "RatingID", "tdSalesOpportunityRatings", "1=1 ORDER BY RatingID DESC", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if ( lRatingID == 0 ) {
-				oClientInfo.oErrors.bAdd(0, dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo,"Bitte legen Sie zunächst eine Chancenbewertung an!"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrAccessDenied);
+				oClientInfo.oErrors.bAdd(0, dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo,"Bitte legen Sie zunächst eine Chancenbewertung an!"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return 0;
 			}
 

@@ -63,7 +63,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 											else {
 												sError = sError + ": " + sMsgEMptyOnly;
 											}
-											oClientInfo.LogSysEvent(sError, Sys.Tools.wfEnumEventLogEntryTypes.wfWarning);
+											oClientInfo.LogSysEvent(sError, Sys.Tools.wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
 											oClientInfo.oErrors.bClear();
 										}
 									}

@@ -164,7 +164,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             origin.oMember.set_Prop("SupportCaseID", order.oMember.get_lProp("SupportCaseID", 0));
             // Only attributes that target both the sales header entity and the purchase header
             // entity are copied. Empty values are skipped, so the purchase defaults stay.
-            Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeName", "tdAttributes a", "EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=3000)  AND EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=4000)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+            Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeName", "tdAttributes a", "EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=3000)  AND EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=4000)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             while (!rsAttributes.EOF)
             {
                 string sAttributeValue;
@@ -292,7 +292,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                                 pos.oMember.set_Prop("Name2", current.oMember.get_sProp("Name2", ""));
                             }
                         }
-                        else if (DataMethods.gbGetDBValue(oClientInfo, "IsManual", "tdProducts", "ProductID=" + current.oMember.get_lProp("ProductID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource))
+                        else if (DataMethods.gbGetDBValue(oClientInfo, "IsManual", "tdProducts", "ProductID=" + current.oMember.get_lProp("ProductID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault))
                         {
                             pos.oMember.set_Prop("PosText", current.oMember.get_sProp("PosText", ""));
                             pos.oMember.set_Prop("Name1", current.oMember.get_sProp("Name1", ""));
@@ -320,12 +320,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                             int lSalesShipmentTime = 0;
                             if (order.oMember.get_sProp("ShipmentCondition", "").bIsNotNullOrEmpty())
                             {
-                                lSalesShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimeSales", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(order.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                                lSalesShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimeSales", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(order.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                             }
                             int lPurchaseShipmentTime = 0;
                             if (origin.oMember.get_sProp("ShipmentCondition", "").bIsNotNullOrEmpty())
                             {
-                                lPurchaseShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimePurchase", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(origin.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                                lPurchaseShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimePurchase", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(origin.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                             }
                             if (lCalcDeliveryDates == -1)
                             {
@@ -369,7 +369,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                         // Position attributes are first copied by name prefix regardless of
                         // target. This pass then re-copies those that target both position
                         // entities, where they are not empty.
-                        rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeName", "tdAttributes a", "EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=3100)  AND EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=4100)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                        rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeName", "tdAttributes a", "EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=3100)  AND EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=4100)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                         while (!rsAttributes.EOF)
                         {
                             string sPosAttributeValue = current.oMember.get_sProp("Attribute_" + rsAttributes.get_Item(0).sValue, "");
@@ -536,7 +536,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                 int lProductID = pos.oMember.get_lProp("ProductID", 0);
                 if ((lProductID != 0) && (sPositions.IndexOf(";" + sOrderPosID + ";") > -1))
                 {
-                    int lMainSupplier = DataMethods.glGetDBValuePQ(oClientInfo, "MainSupplier", "tdProducts", "ProductID=@ProductID", new QueryParams("ProductID", lProductID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                    int lMainSupplier = DataMethods.glGetDBValuePQ(oClientInfo, "MainSupplier", "tdProducts", "ProductID=@ProductID", new QueryParams("ProductID", lProductID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                     if (lMainSupplier != 0)
                     {
                         // Positions are grouped under the key "Supp_" plus the supplier ID. The
@@ -638,7 +638,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                     // entity 4000. The names are lower-cased after the prefix is stripped.
                     string sSalesFilter = "AttributeName=" + DataTools.gsStr2Sql(sAttributeName) + " AND AttributeEntity=3000";
                     string sPurchaseFilter = "AttributeName=" + DataTools.gsStr2Sql(sAttributeName) + " AND AttributeEntity=4000";
-                    if (DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sSalesFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource) && DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sPurchaseFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource))
+                    if (DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sSalesFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault) && DataMethods.gbDBExists(oClientInfo, "AttributeName", "tdAttributeTargets", sPurchaseFilter, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault))
                     {
                         salesOrder.oMember.set_Prop("Attribute_" + sAttributeName, property.vntValue);
                     }
@@ -667,7 +667,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                 int lProductID = purchasePos.oMember.get_lProp("ProductID", 0);
                 if (!SalesOrderPosMethods.gbSetProduct(oClientInfo, salesOrder, salesPos, lProductID, true))
                 {
-                    oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Setzen des Artikels") + " " + DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource));
+                    oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Setzen des Artikels") + " " + DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault));
                     return null;
                 }
                 // The base quantity is set first. Setting the product's own unit afterwards
@@ -675,12 +675,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                 salesPos.oMember.set_Prop("BaseQuantity", purchasePos.oMember.get_cProp("BaseQuantity", 0.0M));
                 if (!SalesOrderPosMethods.gbSetProductUnit(oClientInfo, salesOrder, salesPos, salesPos.oMember.get_sProp("Unit", "")))
                 {
-                    oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Setzen der Mengeneinheit") + " " + DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource));
+                    oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Setzen der Mengeneinheit") + " " + DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault));
                     return null;
                 }
                 // Purchase texts are kept when the setting asks for it or the product is manual.
                 // Otherwise the texts from gbSetProduct stay.
-                if (bKeepPosTexts || DataMethods.gbGetDBValue(oClientInfo, "IsManual", "tdProducts", "ProductID=" + purchasePos.oMember.get_lProp("ProductID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource))
+                if (bKeepPosTexts || DataMethods.gbGetDBValue(oClientInfo, "IsManual", "tdProducts", "ProductID=" + purchasePos.oMember.get_lProp("ProductID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault))
                 {
                     salesPos.oMember.set_Prop("PosText", purchasePos.oMember.get_sProp("PosText", ""));
                     salesPos.oMember.set_Prop("Name1", purchasePos.oMember.get_sProp("Name1", ""));
@@ -821,7 +821,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                             purchasePos.oMember.set_Prop("Name2", salesPos.oMember.get_sProp("Name2", ""));
                         }
                     }
-                    else if (DataMethods.gbGetDBValue(oClientInfo, "IsManual", "tdProducts", "ProductID=" + salesPos.oMember.get_lProp("ProductID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource))
+                    else if (DataMethods.gbGetDBValue(oClientInfo, "IsManual", "tdProducts", "ProductID=" + salesPos.oMember.get_lProp("ProductID", 0).ToString(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault))
                     {
                         purchasePos.oMember.set_Prop("PosText", salesPos.oMember.get_sProp("PosText", ""));
                         purchasePos.oMember.set_Prop("Name1", salesPos.oMember.get_sProp("Name1", ""));
@@ -840,12 +840,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                         int lSalesShipmentTime = 0;
                         if (salesOrder.oMember.get_sProp("ShipmentCondition", "").bIsNotNullOrEmpty())
                         {
-                            lSalesShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimeSales", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(salesOrder.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                            lSalesShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimeSales", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(salesOrder.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                         }
                         int lPurchaseShipmentTime = 0;
                         if (purchaseOrder.oMember.get_sProp("ShipmentCondition", "").bIsNotNullOrEmpty())
                         {
-                            lPurchaseShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimePurchase", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(purchaseOrder.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                            lPurchaseShipmentTime = DataMethods.glGetDBValue(oClientInfo, "ShipmentTimePurchase", "tdShipmentConditions", "ShipmentCondName=" + DataTools.gsStr2Sql(purchaseOrder.oMember.get_sProp("ShipmentCondition", "")), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                         }
                         if (lCalcDeliveryDates == -1)
                         {
@@ -885,7 +885,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                         }
                     }
                     PurchaseOrderPosMethods.gbRefreshProductPrice(oClientInfo, purchaseOrder, purchasePos);
-                    Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeName", "tdAttributes a", "EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=3100)  AND EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=4100)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.dtsDefaultSource);
+                    Recordset rsAttributes = DataMethods.grsGetDBRecordset(oClientInfo, "AttributeName", "tdAttributes a", "EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=3100)  AND EXISTS(SELECT * from tdAttributeTargets t1 WHERE a.AttributeName=t1.AttributeName AND t1.AttributeEntity=4100)", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                     while (!rsAttributes.EOF)
                     {
                         string sAttributeValue = salesPos.oMember.get_sProp("Attribute_" + rsAttributes.get_Item(0).sValue, "");

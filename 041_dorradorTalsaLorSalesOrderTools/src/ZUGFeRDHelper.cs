@@ -1773,9 +1773,9 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                             }
                             else
                             {
-                                cProp = DataTypeFunctions.gcRound(cProp, lProp2, DataTypeFunctions.wfEnumRoundMode.RoundAlways);
-                                cProp2 = DataTypeFunctions.gcRound(cProp2, lProp2, DataTypeFunctions.wfEnumRoundMode.RoundAlways);
-                                num8 = DataTypeFunctions.gcRound(num8, lProp2, DataTypeFunctions.wfEnumRoundMode.RoundAlways);
+                                cProp = DataTypeFunctions.gcRound(cProp, lProp2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
+                                cProp2 = DataTypeFunctions.gcRound(cProp2, lProp2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
+                                num8 = DataTypeFunctions.gcRound(num8, lProp2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
                             }
 
                             position.oMember.set_Prop("Price", cProp);

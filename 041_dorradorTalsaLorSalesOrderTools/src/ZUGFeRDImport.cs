@@ -237,7 +237,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 
             if (lDocumentID > 0)
             {
-                int lDocumentType = DataMethods.glGetDBValue(oClientInfo, "DocumentType", "tdDocuments", "DocumentID=" + lDocumentID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.CurrentDB);
+                int lDocumentType = DataMethods.glGetDBValue(oClientInfo, "DocumentType", "tdDocuments", "DocumentID=" + lDocumentID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 byte[] oData = DocumentTools.galGetDocumentBinaryData(oClientInfo, lDocumentID);
                 if (lDocumentType == 29)
                 {
@@ -294,7 +294,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 
             if (!string.IsNullOrEmpty(sWhere))
             {
-                lSupplierID = DataMethods.glGetDBValue(oClientInfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.CurrentDB);
+                lSupplierID = DataMethods.glGetDBValue(oClientInfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 return lSupplierID != 0;
             }
             else
@@ -505,7 +505,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                         if (!DataMethods.gbDBExistsPQ(oClientInfo,
                             "1",
                             "tdDocumentGroups", "DocumentGroupName=@Group",
-                            oQueryParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.CurrentDB))
+                            oQueryParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             //Die interne Group existiert nicht
                             sDocDocumentGroup = null;
@@ -928,7 +928,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                         string sTableOrView = "tdPurchaseOrderPos";
                         string sWhere = "OrderID=" + lReferenceOrderID.ToString() + " AND ProductID=" + lProductId.ToString();
                         FastRecordset oParentRS =
-                            DataMethods.gfrsGetFastRecordset(oClientInfo, sGetFields, sTableOrView, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.CurrentDB);
+                            DataMethods.gfrsGetFastRecordset(oClientInfo, sGetFields, sTableOrView, sWhere, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         // Parent references are copied only when exactly one position of the
                         // reference order has the product. With none or several matches, the
                         // member is left unchanged.
@@ -975,7 +975,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             {
                 foreach (dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1.TextType oTradeTerm in oTradePaymentTerm.Description)
                 {
-                    int lConditionID = DataMethods.glGetDBValue(oClientInfo, "ConditionID", "tdPaymentConditions", "ConditionDesc=" + oTradeTerm.Value.gs2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.CurrentDB);
+                    int lConditionID = DataMethods.glGetDBValue(oClientInfo, "ConditionID", "tdPaymentConditions", "ConditionDesc=" + oTradeTerm.Value.gs2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lConditionID > 0)
                         oPaymentConditions[lConditionID] = oTradePaymentTerm;
                 }

@@ -4,6 +4,7 @@ using dorrador.Sys.Main;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.Shipment
 {
@@ -38,7 +39,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
             // The edit page definitions come from the local data source; with no pages defined
             // there is nothing to save and the call counts as success.
-            rsPages = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsBaseEditPages", "BaseEditName=" + DataTools.gsStr2Sql("BaseShipmentCarrierTemplates"), "", "", PublicEnums.wfEnumDataSources.wecLocal);
+            rsPages = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsBaseEditPages", "BaseEditName=" + DataTools.gsStr2Sql("BaseShipmentCarrierTemplates"), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if ((rsPages.EOF)) return true;
 
             while (!rsPages.EOF)
@@ -65,7 +66,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                     var oDlgDynObj = new DynamicObject();
                     DynamicObjectTools.gbInit(oDlgDynObj, XmlFunctions.gsXmlConvertFromDialog(oDlgParams.xml));
 
-                    var rsVersand = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate=" + oUpdate.sRecordID.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wecServer);
+                    var rsVersand = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate=" + oUpdate.sRecordID.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // The update expression is built against the existing template row, so sUpdate
                     // stays empty when no field changed or no row exists.
                     DynamicObjectTools.gbBuildUpdateExpression(oClientInfo, oDlgDynObj, rsVersand, "", ref sUpdate);
@@ -80,7 +81,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                         // The insert path is taken only when the template row does not exist yet,
                         // so an existing row with no changes is left untouched.
                         if (!DataMethods.gbDBExists(oClientInfo, "*", "tdShipmentCarrierTemplates",
-                                "ShipmentCarrierTemplate=" + oUpdate.sRecordID.gs2Sql(), PublicEnums.wfEnumDataSources.wecServer))
+                                "ShipmentCarrierTemplate=" + oUpdate.sRecordID.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
 
                             DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDlgDynObj, rsVersand, "", ref sCols, ref sValues);
@@ -91,7 +92,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                 // For a copied template, the additional services of the copy
                                 // source are duplicated under the new template key taken from the
                                 // form.
-                                rsVersand = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdShipmentCarrierTemplatesAddServices", "ShipmentCarrierTemplate=" + oUpdate.sCopySourceID.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wecServer);
+                                rsVersand = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdShipmentCarrierTemplatesAddServices", "ShipmentCarrierTemplate=" + oUpdate.sCopySourceID.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 if (rsVersand.RecordCount > 0)
                                 {

@@ -28,7 +28,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                         "ShipmentCarrierLive",
                                         "tdShipmentCarriers",
                                         "ShipmentCarrier='DPD'",
-                                        0, PublicEnums.wfEnumDataSources.enSysSQL);
+                                        0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 LoginServicePublic_2_0 oLoginService = new LoginServicePublic_2_0();
 

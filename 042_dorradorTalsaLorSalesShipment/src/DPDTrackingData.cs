@@ -8,6 +8,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.TalsaLor.Sales.Shipment.DPDParcelLifeCycleService;
 using Newtonsoft.Json;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.Shipment
 {
@@ -26,7 +27,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                     "ShipmentCarrierLive",
                                                     "tdShipmentCarriers",
                                                     "ShipmentCarrier='DPD'",
-                                                    0, PublicEnums.wfEnumDataSources.enSysSQL);
+                                                    0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
                 ParcelLifeCycleServicePublic_2_0 oPLService = new ParcelLifeCycleServicePublic_2_0();
@@ -117,7 +118,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                     "DELETE FROM tdShipmentCarrierTracking where (ShipmentCarrier="
                                                     + sShipmentCarrier.gsStr2Sql() + "  AND TrackingNumber="
                                                     + sTrackingNumber.gsStr2Sql() + ") ",
-                                                    PublicEnums.wfEnumDataSources.enSysSQL);
+                                                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     foreach (StatusInfo oStatusInfo in oTrackingResult.statusInfo)
                     {

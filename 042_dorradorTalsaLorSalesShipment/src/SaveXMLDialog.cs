@@ -4,6 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.Shipment
 {
@@ -35,7 +36,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             this.sEntity = sEntityName;
             // Looks up the table, index field and data source of the entity in the entity
             // registry.
-            this.rs = DataMethods.grsGetDBRecordset(oClientInfo, "DBTableName,DBIndexField,DataSource", "tsEntities", "EntityName=" + sEntityName.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wecServer);
+            this.rs = DataMethods.grsGetDBRecordset(oClientInfo, "DBTableName,DBIndexField,DataSource", "tsEntities", "EntityName=" + sEntityName.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (this.rs.EOF)
             {
                 this.sErrorMsg = Dictionary.gsTranslate(oClientInfo, "Das angegebene Entity" + sEntityName + " wurde nicht gefunden.");
@@ -66,7 +67,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 }
                 // This result only supplies the columns for the update expression; the UPDATE
                 // itself is not limited to the entity row by sID or lID.
-                this.rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", sTable, sClause, "", "", PublicEnums.wfEnumDataSources.wecServer);
+                this.rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", sTable, sClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (this.rs.EOF)
                 {
                     this.sErrorMsg = Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen des Entitys: " + sEntityName);

@@ -16,6 +16,7 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Document;
 using dorrador.Asp.Print;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.Shipment
 {
@@ -43,7 +44,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             // can supply its own encrypted token.
             if (sAPIKey.bIsNullOrEmpty())
             {
-                sAPIKey = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierAuthToken", "tdShipmentCarriers", "ShipmentCarrier='" + "shipcloud" + "'", "", PublicEnums.wfEnumDataSources.wfeDATABASE);
+                sAPIKey = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierAuthToken", "tdShipmentCarriers", "ShipmentCarrier='" + "shipcloud" + "'", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if (sURL.bIsNullOrEmpty())
             {

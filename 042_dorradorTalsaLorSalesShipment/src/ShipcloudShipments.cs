@@ -36,8 +36,8 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
                 // The carrier reference and the external-sender flag are read again on every pass,
                 // though they do not depend on the entry.
-                string sCarrierReference = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierReference", "tdShipmentCarriers", "ShipmentCarrier='Shipcloud'", "", PublicEnums.wfEnumDataSources.DataSource);
-                bool bUseExternalSender = DataMethods.gbGetDBValue(oClientInfo, "UseExternalSender", "tdShipmentCarriers", "ShipmentCarrier='Shipcloud'", false, PublicEnums.wfEnumDataSources.DataSource);
+                string sCarrierReference = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierReference", "tdShipmentCarriers", "ShipmentCarrier='Shipcloud'", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                bool bUseExternalSender = DataMethods.gbGetDBValue(oClientInfo, "UseExternalSender", "tdShipmentCarriers", "ShipmentCarrier='Shipcloud'", false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 //get Ids
                 if (split.Length > 1)
                 {
@@ -70,7 +70,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 sShipmentService = rstPackageDetails.Fields["ShipmentService"].sValue;
                 sShipmentCarrier = rstPackageDetails.Fields["ShipmentCarrier"].sValue;
 
-                Recordset rstShipmentDetails = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "ShipmentCustomSender,ShipmentEmployee,ShipmentTemplatePrinter", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate = " + sTemplateID.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                Recordset rstShipmentDetails = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "ShipmentCustomSender,ShipmentEmployee,ShipmentTemplatePrinter", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate = " + sTemplateID.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // When no template row exists, lEmployee stays 0 and the printer stays empty.
                 // Later reads of ShipmentCustomSender still go to this recordset.
@@ -143,7 +143,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 // The additional services are limited to the template and to the carrier name the
                 // package resolved to. Rows stored for another carrier on the same template are
                 // ignored.
-                Recordset rstShipcloudAddService = DataMethods.grsGetDBRecordset(oClientInfo, "ShipcloudAddServiceName,ShipcloudCarrierName,Message,ContactInfo,HandlingOption,MinAge,Language", "tdShipmentCarrierTemplatesAddServices", "ShipmentCarrierTemplate=" + sTemplateID.gs2Sql() + " AND ShipcloudCarrierName = " + sShipmentCarrier.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                Recordset rstShipcloudAddService = DataMethods.grsGetDBRecordset(oClientInfo, "ShipcloudAddServiceName,ShipcloudCarrierName,Message,ContactInfo,HandlingOption,MinAge,Language", "tdShipmentCarrierTemplatesAddServices", "ShipmentCarrierTemplate=" + sTemplateID.gs2Sql() + " AND ShipcloudCarrierName = " + sShipmentCarrier.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (rstShipcloudAddService.RecordCount > 0)
                 {
@@ -162,7 +162,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                         if (rstShipcloudAddService.Fields["Message"].sValue.bIsNotNullOrEmpty())
                         {
                             string sAttrName = rstShipcloudAddService.Fields["Message"].sValue;
-                            string sMessage = DataMethods.gsGetDBValue(oClientInfo, "Attr_" + sAttrName, "tdAttributeValues", "EntityID = 3000 AND RecordID=" + lOrderID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                            string sMessage = DataMethods.gsGetDBValue(oClientInfo, "Attr_" + sAttrName, "tdAttributeValues", "EntityID = 3000 AND RecordID=" + lOrderID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             oAdditionalProps.sMessage = sMessage;
                         }
 
@@ -191,13 +191,13 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                     // The inner join drops orders whose language code has no
                                     // matching language row. The result is then empty, not the raw
                                     // so.[Language] that the COALESCE would otherwise return.
-                                    sLanguage = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(ul.LanguageISO2,so.[Language],'') as [Language]", "tdSalesOrders AS so INNER JOIN tdUserLanguages AS ul ON so.[Language] = ul.LanguageID ", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                                    sLanguage = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(ul.LanguageISO2,so.[Language],'') as [Language]", "tdSalesOrders AS so INNER JOIN tdUserLanguages AS ul ON so.[Language] = ul.LanguageID ", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     break;
                                 case "0":
-                                    sLanguage = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(ul.LanguageISO2,c.[Language],'') as [Language]", "tdSalesOrders AS so INNER JOIN tdContacts AS c on so.ContactID = c.ContactID LEFT JOIN tdUserLanguages AS ul ON c.[Language] = ul.LanguageID ", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                                    sLanguage = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(ul.LanguageISO2,c.[Language],'') as [Language]", "tdSalesOrders AS so INNER JOIN tdContacts AS c on so.ContactID = c.ContactID LEFT JOIN tdUserLanguages AS ul ON c.[Language] = ul.LanguageID ", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     if (sLanguage.bIsNullOrEmpty())
                                     {
-                                        sLanguage = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(ul.LanguageISO2,so.[Language],'') as [Language]", "tdSalesOrders AS so INNER JOIN tdUserLanguages AS ul ON so.[Language] = ul.LanguageID ", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                                        sLanguage = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(ul.LanguageISO2,so.[Language],'') as [Language]", "tdSalesOrders AS so INNER JOIN tdUserLanguages AS ul ON so.[Language] = ul.LanguageID ", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     }
                                     break;
                             }
@@ -234,7 +234,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                 // Both fall back to the recipient address when all three are
                                 // empty.
                                 case "Email":
-                                    sEmailAddress = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(c.Email,dad.Email,ad.Email,'') ", "tdSalesOrders AS so LEFT JOIN tdContacts AS c on so.ContactID = c.ContactID LEFT JOIN tdAddresses AS dad ON dad.AddressID = so.DeliveryAddressID LEFT JOIN tdAddresses AS ad ON ad.AddressID = so.AddressID", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                                    sEmailAddress = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(c.Email,dad.Email,ad.Email,'') ", "tdSalesOrders AS so LEFT JOIN tdContacts AS c on so.ContactID = c.ContactID LEFT JOIN tdAddresses AS dad ON dad.AddressID = so.DeliveryAddressID LEFT JOIN tdAddresses AS ad ON ad.AddressID = so.AddressID", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     if (sEmailAddress.bIsNullOrEmpty())
                                     {
                                         sEmailAddress = oShipcloudCreateShipmentType.oShipmentAddressTo.sEmail;
@@ -247,7 +247,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
                                     break;
                                 case "Email2":
-                                    sEmailAddress = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(dad.Email,c.Email,ad.Email,'') ", "tdSalesOrders AS so LEFT JOIN tdContacts AS c on so.ContactID = c.ContactID LEFT JOIN tdAddresses AS dad ON dad.AddressID = so.DeliveryAddressID LEFT JOIN tdAddresses AS ad ON ad.AddressID = so.AddressID", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                                    sEmailAddress = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(dad.Email,c.Email,ad.Email,'') ", "tdSalesOrders AS so LEFT JOIN tdContacts AS c on so.ContactID = c.ContactID LEFT JOIN tdAddresses AS dad ON dad.AddressID = so.DeliveryAddressID LEFT JOIN tdAddresses AS ad ON ad.AddressID = so.AddressID", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     if (sEmailAddress.bIsNullOrEmpty())
                                     {
                                         sEmailAddress = oShipcloudCreateShipmentType.oShipmentAddressTo.sEmail;
@@ -258,7 +258,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                 case "SMS":
                                     // Unlike the email cases, this has no fallback. An empty
                                     // mobile number and phone number sends an empty SMS target.
-                                    sMobilePhone = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(c.MobilePhone,c.PhoneNr,'')", "tdSalesOrders AS so INNER JOIN tdContacts AS c on so.ContactID = c.ContactID", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+                                    sMobilePhone = DataMethods.gsGetDBValue(oClientInfo, "COALESCE(c.MobilePhone,c.PhoneNr,'')", "tdSalesOrders AS so INNER JOIN tdContacts AS c on so.ContactID = c.ContactID", "OrderID = " + lOrderID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     oAdditionalProps.sSMS = sMobilePhone;
                                     break;
                             }
@@ -303,7 +303,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
                 // tdDeliveries holds one row per order. The first label inserts the row, and later
                 // labels overwrite its tracking ID and transfer date.
-                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdDeliveries", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.DataSource))
+                if (!DataMethods.gbDBExists(oClientInfo, "OrderID", "tdDeliveries", "OrderID=" + lOrderID.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdDeliveries (OrderID,TransferType,TransferDate,ChangeUser, TrackingID,TransferFormat) VALUES (" + lOrderID.ToString() + ",0,Getdate(),'SY001'," + oShipcloudCreateShipmentResponseType.sTrackingnumber.gs2Sql() + ",'shipcloud') ");
                 }
@@ -328,7 +328,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             string sShipmentService = "";
             string sTemplateID = "";
             int lEmployee = 0;
-            bool bUseExternalSender = DataMethods.gbGetDBValue(oClientInfo, "UseExternalSender", "tdShipmentCarriers", "ShipmentCarrier='Shipcloud'", false, PublicEnums.wfEnumDataSources.DataSource);
+            bool bUseExternalSender = DataMethods.gbGetDBValue(oClientInfo, "UseExternalSender", "tdShipmentCarriers", "ShipmentCarrier='Shipcloud'", false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             ShipcloudPackageType oShipcloudPackageType = new ShipcloudPackageType();
             ShipmentAddress oShipmentAddress = new ShipmentAddress();
@@ -337,7 +337,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             Recordset rstPackageDetails = mGetPackageRecordset(oClientInfo, lPackageID);
             sTemplateID = rstPackageDetails.Fields["ShipmentTemplate"].sValue;
 
-            Recordset rstShipmentDetails = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "ShipmentCustomSender,ShipmentEmployee", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate = " + sTemplateID.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.DataSource);
+            Recordset rstShipmentDetails = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "ShipmentCustomSender,ShipmentEmployee", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate = " + sTemplateID.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (rstShipmentDetails.RecordCount > 0)
             {
@@ -395,7 +395,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
         private static Recordset mGetPackageRecordset(ClientInfo oClientInfo, int lPackageID)
         {
             //package
-            Recordset rstPackageDetails = DataMethods.grsGetDBRecordset(oClientInfo, "sct.ShipmentCarrierName as ShipmentCarrier, sct.ShipmentService, sct.ShipmentPackageType,pt.PackageTypeDesc,ShipmentTemplate,PackageLength,PackageWidth, PackageHeight,TotalWeight, PackageDesc", "tdSalesOrderPackages AS sop INNER JOIN tdPackagesTypes AS pt ON sop.PackageType = pt.PackageTypeID INNER JOIN tdShipmentCarrierTemplates AS sct ON sct.ShipmentCarrierTemplate = sop.ShipmentTemplate", "PackageID=" + lPackageID.ToString(), "", "", PublicEnums.wfEnumDataSources.DataSource);
+            Recordset rstPackageDetails = DataMethods.grsGetDBRecordset(oClientInfo, "sct.ShipmentCarrierName as ShipmentCarrier, sct.ShipmentService, sct.ShipmentPackageType,pt.PackageTypeDesc,ShipmentTemplate,PackageLength,PackageWidth, PackageHeight,TotalWeight, PackageDesc", "tdSalesOrderPackages AS sop INNER JOIN tdPackagesTypes AS pt ON sop.PackageType = pt.PackageTypeID INNER JOIN tdShipmentCarrierTemplates AS sct ON sct.ShipmentCarrierTemplate = sop.ShipmentTemplate", "PackageID=" + lPackageID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return rstPackageDetails;
         }

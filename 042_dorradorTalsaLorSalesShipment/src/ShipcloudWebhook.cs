@@ -8,6 +8,7 @@ using Newtonsoft;
 using Newtonsoft.Json;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.Shipment
 {
@@ -58,7 +59,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
                 // Event IDs already in the webhook log are rejected, so the same event delivered
                 // twice is processed only once.
-                string sShipcloudID = DataMethods.gsGetDBValue(oClientInfo, "ShipcloudID", "tdShipmentCarrierShipcloudWebhookLog", "ShipcloudID=" + oRequestType.sID.gs2Sql(), "", PublicEnums.wfEnumDataSources.DataSource);
+                string sShipcloudID = DataMethods.gsGetDBValue(oClientInfo, "ShipcloudID", "tdShipmentCarrierShipcloudWebhookLog", "ShipcloudID=" + oRequestType.sID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sShipcloudID.bIsNotNullOrEmpty())
                 {
                     oClientInfo.LogSysEvent(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Shipcloud Event bereits protokolliert! Ist mehr als ein Webhook aktiv?"));
@@ -93,7 +94,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 sTrackingNumber = oShipcloudReadShipmentResponseType.sShipmentTrackingnumber;
 
                 //Clear Cache for current TrackingNumber
-                DataMethods2.glDBExecuteNoTrans(oClientInfo, "DELETE FROM tdShipmentCarrierTracking where (ShipmentCarrier= 'shipcloud' AND TrackingNumber=" + DataTools.gsStr2Sql(sTrackingNumber) + ") ", PublicEnums.wfEnumDataSources.DataSource);
+                DataMethods2.glDBExecuteNoTrans(oClientInfo, "DELETE FROM tdShipmentCarrierTracking where (ShipmentCarrier= 'shipcloud' AND TrackingNumber=" + DataTools.gsStr2Sql(sTrackingNumber) + ") ", PublicEnums.wfEnumDataSources.wfDataSourceClient);
              
 
                 foreach (ShipcloudPackageReadTracking oShipcloudPackageReadTracking in oShipcloudReadShipmentResponseType.oShipcloudPackages)

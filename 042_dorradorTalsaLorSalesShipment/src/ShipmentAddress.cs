@@ -70,7 +70,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                     Fields,
                                                                     Tables,
                                                                     Clause,
-                                                                    "", "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                                                                    "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 sOrderNumber = oRS.Fields["OrderNumber"].ToString();
                 // AddressID is the customer's address record; it is later used as RecordID when
@@ -162,7 +162,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
         /// </summary>
         private void mMapAddressAttributes(ClientInfo oClientInfo)
         {
-            Recordset oRSMapping = DataMethods.grsGetDBRecordset(oClientInfo, "ShipcloudFieldName,ShipcloudAttributeName", "tdShipmentCarrierShipcloudAttrMapping", "ShipcloudAttributeName <> ''", "", "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+            Recordset oRSMapping = DataMethods.grsGetDBRecordset(oClientInfo, "ShipcloudFieldName,ShipcloudAttributeName", "tdShipmentCarrierShipcloudAttrMapping", "ShipcloudAttributeName <> ''", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!oRSMapping.EOF)
             {
@@ -175,7 +175,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                       "Attr_" + sAttributName,
                                                       "tdAttributeValues",
                                                       "EntityID = 1000 AND RecordID=" + lAddressID.ToString(),
-                                                      "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                                                      "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 oRSMapping.MoveNext();
@@ -193,7 +193,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
         {
             if (lSenderAddressID > 0)
             {
-                Recordset rs = DataMethods.grsGetDBRecordsetCache(oClientInfo, "*", "tdAddresses", "AddressID=" + lSenderAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                Recordset rs = DataMethods.grsGetDBRecordsetCache(oClientInfo, "*", "tdAddresses", "AddressID=" + lSenderAddressID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 sStreet1 = rs["Street"].sValue;
                 // Unlike the delivery address, here the first 35 characters go to the contact line
@@ -311,8 +311,8 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
             if (lEmployeeID != 0)
             {
-                string sEmployeeName1 = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdEmployees LEFT JOIN tdAddresses ON tdEmployees.AddressID=tdAddresses.AddressID", "EmployeeID=" + lEmployeeID.ToString(), "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
-                string sEmployeeName2 = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdEmployees LEFT JOIN tdAddresses ON tdEmployees.AddressID=tdAddresses.AddressID", "EmployeeID=" + lEmployeeID.ToString(), "", PublicEnums.wfEnumDataSources.DataSourceDatabase);
+                string sEmployeeName1 = DataMethods.gsGetDBValue(oClientInfo, "Name1", "tdEmployees LEFT JOIN tdAddresses ON tdEmployees.AddressID=tdAddresses.AddressID", "EmployeeID=" + lEmployeeID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                string sEmployeeName2 = DataMethods.gsGetDBValue(oClientInfo, "Name2", "tdEmployees LEFT JOIN tdAddresses ON tdEmployees.AddressID=tdAddresses.AddressID", "EmployeeID=" + lEmployeeID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 sName1 = sEmployeeName2;
                 sName2 = sEmployeeName1;
             }

@@ -1,9 +1,7 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.Collections;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
-using dorrador.Sys.Tools.Zip;
 using dorrador.TalsaLor.Sales.Orders;
 using dorrador.TalsaLor.Articles.Products;
 using dorrador.TalsaLor.Articles.ProductUnits;
@@ -17,7 +15,7 @@ using dorrador.TalsaLor.Sales.Shipment.DPDShipmentService;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using dorrador.Sys.Xml.SAX;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.TalsaLor.Sales.Shipment
@@ -58,7 +56,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             Recordset oDepot = DataMethods.grsGetDBRecordsetCache(oClientInfo,
                             "*", "tdShipmentCarriers",
                              "ShipmentCarrier='DPD'",
-                             "", "", PublicEnums.wfEnumDataSources.enSysSQL);
+                             "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             sDepot = oDepot["ShipmentCarrierDepot"].sValue;
             sReferenceCol1 = oDepot["ShipmentCarrierReference"].sValue;
@@ -70,7 +68,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                             "ShipmentCarrierLive",
                                             "tdShipmentCarriers",
                                             "ShipmentCarrier='DPD'",
-                                            0, PublicEnums.wfEnumDataSources.enSysSQL);
+                                            0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             bLimitedQuantity = oDepot["LimitedQuantity"].bValue;
 
@@ -131,7 +129,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                         Recordset rsSalesOrder = DataMethods.grsGetDBRecordsetCache(oClientInfo,
                             "ShipmentCondition,OrderNumber,CustomerNumber,ReferenceText, WeightSum,LimitedQuantity", "tdSalesOrders",
                             "OrderID=" + _iOrderID,
-                            "", "", PublicEnums.wfEnumDataSources.enSysSQL);
+                            "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         // Volume is built as three zero-padded three-digit parts in the order
                         // length, width, height. For example, 40 x 30 x 20 gives "040030020",
@@ -140,7 +138,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                             "PackageID,PackageTypeDesc,CONCAT(FORMAT(PackageLength,'000'),FORMAT(PackageWidth,'000'),FORMAT(PackageHeight,'000')) as Volume," +
                             "TotalWeight,SaturdayDelivery,ShipmentProduct,ShipmentCarrier,TrackingID", "tdSalesOrderPackages AS sop INNER JOIN tdPackagesTypes AS p ON p.PackageTypeID = sop.PackageType ",
                             sKeys,
-                            "", "", PublicEnums.wfEnumDataSources.enSysSQL);
+                            "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         sOrderNumber = rsSalesOrder["OrderNumber"].sValue;
                         sCustomerNumber = rsSalesOrder["CustomerNumber"].sValue;
@@ -169,13 +167,13 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                     "CarrierProductName",
                                                                     "tdShipmentCarrierProducts",
                                                                     "ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql(),
-                                                                    "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 sProductDesc = DataMethods.gsGetDBValue(oClientInfo,
                                                                     "CarrierProductDesc",
                                                                     "tdShipmentCarrierProducts",
                                                                     "ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql(),
-                                                                    "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 // Without a mapped DPD product the item is skipped with an error
                                 // log, and no request is sent.
@@ -194,7 +192,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                             "NoPredict",
                                                                             "tdShipmentCarrierProducts",
                                                                             ("ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql()),
-                                                                            false, PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                            false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 break;
                             case 1:
                                 //SinglePackage mit Volumen
@@ -204,7 +202,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                     "CarrierProductDesc",
                                                                     "tdShipmentCarrierProducts",
                                                                     "ShipmentCarrier='DPD' AND CarrierProductName=" + _sProduct.gs2Sql(),
-                                                                    "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 decWeight = rsSalesOrderPackage["TotalWeight"].cValue;
 
@@ -212,7 +210,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                             "NoPredict",
                                                                             "tdShipmentCarrierProducts",
                                                                             ("ShipmentCarrier='DPD' AND CarrierProductName=" + _sProduct.gs2Sql()),
-                                                                            false, PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                            false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 //Velumen werden bereitgestellt
                                 bSinglePackage = true;
@@ -228,13 +226,13 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                         "CarrierProductName",
                                                                         "tdShipmentCarrierProducts",
                                                                          "ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql(),
-                                                                        "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                        "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                     sProductDesc = DataMethods.gsGetDBValue(oClientInfo,
                                                                         "CarrierProductDesc",
                                                                         "tdShipmentCarrierProducts",
                                                                         "ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql(),
-                                                                        "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                        "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                     if (_sProduct.bIsNullOrEmpty())
                                     {
@@ -263,13 +261,13 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                     "CarrierProductName",
                                                                     "tdShipmentCarrierProducts",
                                                                     "ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql(),
-                                                                    "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 sProductDesc = DataMethods.gsGetDBValue(oClientInfo,
                                                                     "CarrierProductDesc",
                                                                     "tdShipmentCarrierProducts",
                                                                     "ShipmentCarrier='DPD' AND ShipmentCondition=" + sShipmentCondition.gs2Sql(),
-                                                                    "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                    "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 if (_sProduct.bIsNullOrEmpty())
                                 {
                                     Tools.bWriteCarrierLog(oClientInfo,
@@ -286,7 +284,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                                                             "NoPredict",
                                                                             "tdShipmentCarrierProducts",
                                                                             ("ShipmentCondition=" + sShipmentCondition.gs2Sql()),
-                                                                            false, PublicEnums.wfEnumDataSources.enSysSQL);
+                                                                            false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                                 //Volumen sind da
                                 bSinglePackage = true;
@@ -551,7 +549,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 Recordset rsSalesOrder = DataMethods.grsGetDBRecordsetCache(oClientInfo,
                                                         "*", "tdSalesOrders",
                                                         "OrderID=" + DataTypeFunctions.glCInt(sOrderID),
-                                                        "", "", PublicEnums.wfEnumDataSources.enSysSQL);
+                                                        "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Every "$" is removed, not only the leading one.
                 string _sReferenceCol = sFieldName.Replace("$", "");

@@ -38,11 +38,11 @@ namespace dorrador.TalsaLor.Sales.Shipment
 
             // A value of 0 or below disables the timer; the lock is still released at the end.
             int lMaxTimerMinutes = DataMethods.glGetDBValue(oClientInfo, "TrackingStatusTimerUpdate", "tdShipmentCarriers",
-                                    "ShipmentCarrier =" + shipmentCarrier.gs2Sql(),0, wfSysPublicEnums.wfEnumDataSources.productData);
+                                    "ShipmentCarrier =" + shipmentCarrier.gs2Sql(),0, wfSysPublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lMaxTimerMinutes > 0)
             {
                 //Wenn der Timer aktiv ist, dann pruefung ob Interval zwischen gestartet und letzer Fahrt ausreicht
-                DateTime dLastTimeRun = DataMethods.gdtGetDBValue(oClientInfo,"ISNULL(max(EntryDate),'20200101')","tdShipmentCarrierLog","ShipmentCarrier="+shipmentCarrier.gs2Sql(), new DateTime(), wfSysPublicEnums.wfEnumDataSources.productData);
+                DateTime dLastTimeRun = DataMethods.gdtGetDBValue(oClientInfo,"ISNULL(max(EntryDate),'20200101')","tdShipmentCarrierLog","ShipmentCarrier="+shipmentCarrier.gs2Sql(), new DateTime(), wfSysPublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // Example: with a 60-minute setting and the last log entry 45 minutes ago, nothing
                 // runs this tick.
                 if ((DateTime.Now - dLastTimeRun).TotalMinutes > lMaxTimerMinutes)
@@ -90,7 +90,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                 "*",
                                 "tdShipmentCarriers",
                                 "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(),
-                                "", "", wfSysPublicEnums.wfEnumDataSources.productData);
+                                "", "", wfSysPublicEnums.wfEnumDataSources.wfDataSourceClient);
             // This offset is added to today, so a negative value reaches back, e.g. -14 gives
             // orders from the last 14 days.
             int iAdd = recShipmentCarrierParam["TrackingStatusDeliveryOffset"].lValue;
@@ -127,7 +127,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                                     sTables,
                                     sFilter,
                                     sOrderBy,
-                                    "", wfSysPublicEnums.wfEnumDataSources.productData);
+                                    "", wfSysPublicEnums.wfEnumDataSources.wfDataSourceClient);
             return recTracking;
         }
         #endregion

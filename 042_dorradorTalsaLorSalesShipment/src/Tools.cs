@@ -104,7 +104,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             {
                 sIdentifcationID = sBatchRange[0];
             }
-            string sOrderNumber = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + sIdentifcationID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            string sOrderNumber = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + sIdentifcationID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (isError == false)
             {
                 sOrderLegacy = "";
@@ -175,11 +175,11 @@ namespace dorrador.TalsaLor.Sales.Shipment
             {
                 // A new token is only fetched when the check finds no non-empty token with a
                 // validity date still in the future.
-                if (DataMethods.gbDBExists(oClientInfo, "ShipmentCarrierAuthToken", "tdShipmentCarriers", "ShipmentCarrierAuthToken not like '' and ShipmentCarrierAuthTokenValidDate >" + DateTime.Now.ToString().gs2Sql(), PublicEnums.wfEnumDataSources.wfDSWeb) == false)
+                if (DataMethods.gbDBExists(oClientInfo, "ShipmentCarrierAuthToken", "tdShipmentCarriers", "ShipmentCarrierAuthToken not like '' and ShipmentCarrierAuthTokenValidDate >" + DateTime.Now.ToString().gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient) == false)
                 {
-                    string sDPDUser = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierUser", "tdShipmentCarriers", "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSWeb);
-                    string sDPDPassword = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierPassword", "tdShipmentCarriers", "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSWeb);
-                    string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierLanguage", "tdShipmentCarriers", "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSWeb);
+                    string sDPDUser = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierUser", "tdShipmentCarriers", "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    string sDPDPassword = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierPassword", "tdShipmentCarriers", "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierLanguage", "tdShipmentCarriers", "ShipmentCarrier=" + sShipmentCarrier.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     string sAuthToken = DPDLogin.moGetToken(oClientInfo, sDPDUser, sDPDPassword, sLanguage);
                     // The stored validity ends at 03:00 on the following day, regardless of the
                     // time of the request. For example, a token fetched at 14:00 is marked valid
@@ -205,21 +205,21 @@ namespace dorrador.TalsaLor.Sales.Shipment
         public static string gsGetAuthTokenFromDB(ClientInfo oClientinfo)
         {
             string sAuthToken = "";
-            sAuthToken = DataMethods.gsGetDBValue(oClientinfo, "ShipmentCarrierAuthToken", "tdShipmentCarriers", "ShipmentCarrier='DPD'", "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            sAuthToken = DataMethods.gsGetDBValue(oClientinfo, "ShipmentCarrierAuthToken", "tdShipmentCarriers", "ShipmentCarrier='DPD'", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return sAuthToken;
         }
 
         public static string gsGetUserFromDB(ClientInfo oClientinfo)
         {
             string sDPDUser = "";
-            sDPDUser = DataMethods.gsGetDBValue(oClientinfo, "ShipmentCarrierUser", "tdShipmentCarriers", "ShipmentCarrier='DPD'", "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            sDPDUser = DataMethods.gsGetDBValue(oClientinfo, "ShipmentCarrierUser", "tdShipmentCarriers", "ShipmentCarrier='DPD'", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return sDPDUser;
         }
 
         public static string gsGetMessageLanguage(ClientInfo oClientinfo)
         {
             string sLang = "";
-            sLang = DataMethods.gsGetDBValue(oClientinfo, "ShipmentCarrierLanguage", "tdShipmentCarriers", "ShipmentCarrier='DPD'", "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            sLang = DataMethods.gsGetDBValue(oClientinfo, "ShipmentCarrierLanguage", "tdShipmentCarriers", "ShipmentCarrier='DPD'", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return sLang;
         }
 
@@ -364,7 +364,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 int lDocumentID = DocumentTools.glBin2PrivateDocument(oClientInfo, sPDFName, oPDF, sPDFDesc, "application/pdf", 0, 0, true);
                 ItemApprovals.gbSetItemApproval(oClientInfo, 6000, lDocumentID, Permissions.wfEnumPermissions.wfpUpdateDelete, "AL001", -1);
                 int lDocRefTypID = 0;
-                lDocRefTypID = DataMethods.glGetDBValue(oClientInfo, "TypeID", "tsDocumentReferenceTypes", "EntityName='SalesOrders'", -1, PublicEnums.wfEnumDataSources.wfDSWeb);
+                lDocRefTypID = DataMethods.glGetDBValue(oClientInfo, "TypeID", "tsDocumentReferenceTypes", "EntityName='SalesOrders'", -1, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 //Verknüpfe Beleg mit PDF
                 if (lOrderID > 0 && lDocumentID > 0 && lDocRefTypID > 0)
                 {
@@ -384,7 +384,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
         }
         public static string gsCreateShipment(ClientInfo oClientInfo, int lOrderID)
         {
-            Recordset rsOrder = DataMethods.grsGetDBRecordset(oClientInfo, "OrderState,sc.ShipmentCarrier,ShipmentCondName, ISNULL(CarrierProductName,sc.ShipmentCarrierTemplate) as CarrierProductTemplateName, ShipmentCarrierUser, ShipmentCarrierPassword, ShipmentCarrierAuthToken", "tdsalesorders AS so left join tdShipmentConditions AS sc ON so.ShipmentCondition = sc.ShipmentCondName LEFT JOIN tdShipmentCarrierProducts AS scp ON scp.ShipmentCarrier = sc.ShipmentCarrier AND scp.ShipmentCondition = so.ShipmentCondition LEFT JOIN tdSalesOrderPackages AS sop ON sop.SalesOrderID = so.OrderID LEFT JOIN tdShipmentCarrierTemplates AS sct ON sct.ShipmentCarrierTemplate = sop.ShipmentTemplate LEFT JOIN tdShipmentCarriers AS sca on sca.ShipmentCarrier = sc.ShipmentCarrier ", "so.OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            Recordset rsOrder = DataMethods.grsGetDBRecordset(oClientInfo, "OrderState,sc.ShipmentCarrier,ShipmentCondName, ISNULL(CarrierProductName,sc.ShipmentCarrierTemplate) as CarrierProductTemplateName, ShipmentCarrierUser, ShipmentCarrierPassword, ShipmentCarrierAuthToken", "tdsalesorders AS so left join tdShipmentConditions AS sc ON so.ShipmentCondition = sc.ShipmentCondName LEFT JOIN tdShipmentCarrierProducts AS scp ON scp.ShipmentCarrier = sc.ShipmentCarrier AND scp.ShipmentCondition = so.ShipmentCondition LEFT JOIN tdSalesOrderPackages AS sop ON sop.SalesOrderID = so.OrderID LEFT JOIN tdShipmentCarrierTemplates AS sct ON sct.ShipmentCarrierTemplate = sop.ShipmentTemplate LEFT JOIN tdShipmentCarriers AS sca on sca.ShipmentCarrier = sc.ShipmentCarrier ", "so.OrderID=" + lOrderID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sOrderState = rsOrder.oItem("OrderState").sValue;
 
             // Only orders in state 1 or 3 may create shipments. Any other state returns a message
@@ -549,7 +549,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 cSumNet += cPrice * oRs.oItem("Quantity").cValue;
                 // A tax rate of 0, or a missing tax key, counts the net value as gross. For
                 // example, price 10, quantity 3 and 19 % give net 30 and gross 35.70.
-                decimal cTaxRate = DataMethods.gcGetDBValue(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDSWeb);
+                decimal cTaxRate = DataMethods.gcGetDBValue(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (cTaxRate == decimal.Zero)
                 {
                     cSumGross += cPrice * oRs.oItem("Quantity").cValue;
@@ -812,7 +812,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 QueryParams oParams = new QueryParams();
                 oParams.AddParam("OrderID", oOrder.oMember.get_lProp("ReferenceOrderID", 0));
                 oParams.AddParam("ProductID", lProductID);
-                lMainPosID = DataMethods.glGetDBValuePQ(oClientInfo, "MainPosID", "tdSalesOrderPos", sClause, oParams, 0, PublicEnums.wfEnumDataSources.wfDSWeb);
+                lMainPosID = DataMethods.glGetDBValuePQ(oClientInfo, "MainPosID", "tdSalesOrderPos", sClause, oParams, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lMainPosID != 0) oPos.oMember.set_Prop("MainPosID", lMainPosID);
             }
             return true;
@@ -887,17 +887,17 @@ namespace dorrador.TalsaLor.Sales.Shipment
             QueryParams oParams = new QueryParams();
             int lPackageID = RecordID.glGetNextRecordID(oClientInfo, "tdSalesOrderPackages");
 
-            string sShipmentCondition = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCondition", "tdSalesOrders", "OrderID=" + lOrderID, "", PublicEnums.wfEnumDataSources.wfDSWeb);
-            string sShipmentCarrier = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrier", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondition.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            string sShipmentCondition = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCondition", "tdSalesOrders", "OrderID=" + lOrderID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            string sShipmentCarrier = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrier", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondition.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // The empty packaging weight is the starting TotalWeight of a new package. Positions
             // added later raise it.
-            decimal lWeightPackage = DataMethods.gcGetDBValue(oClientInfo, "PackageWeight", "tdPackagesTypes", "PackageTypeID=" + lPackageTypeID.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDSWeb);
+            decimal lWeightPackage = DataMethods.gcGetDBValue(oClientInfo, "PackageWeight", "tdPackagesTypes", "PackageTypeID=" + lPackageTypeID.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The package takes its template from the order's shipment condition. The carrier
             // product is then looked up from that template.
-            string sPackageTemplate = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierTemplate", "tdSalesOrders AS so INNER JOIN tdShipmentConditions AS sc ON so.ShipmentCondition=sc.ShipmentCondName", "OrderID=" + lOrderID, "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            string sPackageTemplate = DataMethods.gsGetDBValue(oClientInfo, "ShipmentCarrierTemplate", "tdSalesOrders AS so INNER JOIN tdShipmentConditions AS sc ON so.ShipmentCondition=sc.ShipmentCondName", "OrderID=" + lOrderID, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-            bool bGenerateSSCC = DataMethods.gbGetDBValue(oClientInfo, "GenerateSSCC", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondition.gs2Sql(), false, PublicEnums.wfEnumDataSources.wfDSWeb);
+            bool bGenerateSSCC = DataMethods.gbGetDBValue(oClientInfo, "GenerateSSCC", "tdShipmentConditions", "ShipmentCondName=" + sShipmentCondition.gs2Sql(), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             string sSSCC = "";
 
@@ -908,7 +908,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 sSSCC = msGenerateSSCC(oClientInfo);
             }
 
-            string sShipmentProduct = DataMethods.gsGetDBValue(oClientInfo, "ShipmentService", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate =" + sPackageTemplate.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDSWeb);
+            string sShipmentProduct = DataMethods.gsGetDBValue(oClientInfo, "ShipmentService", "tdShipmentCarrierTemplates", "ShipmentCarrierTemplate =" + sPackageTemplate.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             oParams.AddParamInt("PackageID", lPackageID);
             oParams.AddParamInt("SalesOrderID", lOrderID);
@@ -988,7 +988,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                     //verpackte Menge abziehen
                     cQuantityTotal = oPos.oMember.get_cProp("Quantity", decimal.Zero) - DataMethods.gcGetDBValue(oClientInfo, "SUM(Quantity) AS Quantity",
                     "tdSalesOrderPackagePos", "SalesOrderPosID=" + lOrderPosIDRunning,
-                    decimal.Zero, PublicEnums.wfEnumDataSources.wfDSWeb);
+                    decimal.Zero, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (cQuantityTotal > decimal.Zero)
                     {
                         List<int> lstadded = glstAddPackagePosition(oClientInfo, lPackageID, lOrderID, lOrderPosIDRunning, cQuantity);
@@ -1197,7 +1197,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             int lPackageID = 0;
             // PackageID is read before the delete because it is needed afterwards to recalculate
             // the package weight.
-            lPackageID = DataMethods.glGetDBValue(oClientInfo, "PackageID", "tdSalesOrderPackagePos", "PackagePosID=" + lPackagePosID, 0, PublicEnums.wfEnumDataSources.wfDSWeb);
+            lPackageID = DataMethods.glGetDBValue(oClientInfo, "PackageID", "tdSalesOrderPackagePos", "PackagePosID=" + lPackagePosID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             DataMethods2.glDBDelete(oClientInfo, "tdSalesOrderPackagePos", "PackagePosID=" + lPackagePosID);
             mUpdatePackageTotalWeight(oClientInfo, lPackageID);
         }

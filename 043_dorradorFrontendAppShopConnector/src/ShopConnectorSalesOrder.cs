@@ -24,8 +24,8 @@ namespace dorrador.FrontendApp.ShopConnector
             string sPayDesc = string.Empty;
             if (lPaymentcondition > 0)
             {
-                sCollectionType = DataMethods.gsGetDBValue(oClientInfo, "CollectionType", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfData);
-                sPayDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfData);
+                sCollectionType = DataMethods.gsGetDBValue(oClientInfo, "CollectionType", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                sPayDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             sReferenceText = sReferenceText.Replace("$OrderID$", sOrderID);
@@ -54,8 +54,8 @@ namespace dorrador.FrontendApp.ShopConnector
             string sPayDesc = string.Empty;
             if (lPaymentcondition > 0)
             {
-                sCollectionType = DataMethods.gsGetDBValue(oClientInfo, "CollectionType", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfData);
-                sPayDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfData);
+                sCollectionType = DataMethods.gsGetDBValue(oClientInfo, "CollectionType", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                sPayDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentcondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             sReferenceText = sReferenceText.Replace("$OrderID$", sOrderID);
@@ -91,7 +91,7 @@ namespace dorrador.FrontendApp.ShopConnector
                 // the shop has one above 0.
                 if (oShopConnectorConfig.oMember.get_bProp("SetDivisionToSalesOrder", false) == true)
                 {
-                    int lDivisionID = DataMethods.glGetDBValue(oClientInfo, "DivisionID", "tdSCShops", "ShopID=" + lShopID.ToString(), 0, PublicEnums.wfEnumDataSources.wfData);
+                    int lDivisionID = DataMethods.glGetDBValue(oClientInfo, "DivisionID", "tdSCShops", "ShopID=" + lShopID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lDivisionID > 0) oSalesOrder.oMember.set_Prop("DivisionNr", lDivisionID);
                 }
 
@@ -105,7 +105,7 @@ namespace dorrador.FrontendApp.ShopConnector
                 // anything.
                 if (DataMethods.gbDBExists(oClientInfo, "ReferenceConnectorOrderID", "tdSalesOrders", "ReferenceConnectorOrderID=" + oOrder.oMember.get_lProp("ConnectorOrderID").ToString()))
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verkaufsbeleg existiert bereits. ConnectorOrderID:" + oOrder.oMember.get_sProp("ConnectorOrderID", ""), null, lShopID, wfEnumEventLogEntryTypes.wfError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verkaufsbeleg existiert bereits. ConnectorOrderID:" + oOrder.oMember.get_sProp("ConnectorOrderID", ""), null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return null;
                 }
 
@@ -118,7 +118,7 @@ namespace dorrador.FrontendApp.ShopConnector
                     sMessage += " " + oOrder.oMember.get_sProp("ShopPaymentMethod", "") + " konnte nicht zugeordnet werden.";
                     sMessage += " ShopOrderID=" + oOrder.oMember.get_sProp("ShopOrderID", "");
 
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
 
                 DynamicObject oParams = new DynamicObject();
@@ -160,7 +160,7 @@ namespace dorrador.FrontendApp.ShopConnector
                     sMessage += " " + oOrder.oMember.get_sProp("CustomerID", "") + " konnte nicht zugeordnet werden.";
                     sMessage += " ShopOrderID=" + oOrder.oMember.get_sProp("ShopOrderID", "");
 
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
 
                     return null;
                 }
@@ -246,7 +246,7 @@ namespace dorrador.FrontendApp.ShopConnector
                     }
                     catch (Exception ex)
                     {
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Ausführung des Sysevent SalesOrderPositions" + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.wfWarning);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Ausführung des Sysevent SalesOrderPositions" + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                     }
                     
                     // Subscribers of the before event may replace product, unit price, quantity,
@@ -433,11 +433,11 @@ namespace dorrador.FrontendApp.ShopConnector
                     String sMessage = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Verkaufsbeleg konnte nicht initial erstellt werden. Bitte prüfen Sie unter anderem die gesetzte Belegart in den Importeinstellungen des Shops");
                     sMessage += oSalesOrder.oMember.get_sProp("Message", "");
                     oClientInfo.oErrors.bAdd(sMessage);
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
                 else
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verkaufsbeleg wurde erstellt.", null, lShopID, wfEnumEventLogEntryTypes.wfInformation);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verkaufsbeleg wurde erstellt.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                     bool bPreventFinalSave = oShopConnectorConfig.oMember.get_bProp("PreventFinalSave", false);
 
                     // The final save runs only when every shop line resolved to a product or the
@@ -449,14 +449,14 @@ namespace dorrador.FrontendApp.ShopConnector
                         {
                             String sMessage = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Verkaufsbeleg konnte nicht final gespeichert werden.");
                             oClientInfo.oErrors.bAdd(sMessage);
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfError);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
                     }
                     else
                     {
                         if (bSetEmptyProducts == true)
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Der Verkaufsauftrag konnte wegen fehlenden Artikeln nicht final gespeichert werden.", null, 0, wfEnumEventLogEntryTypes.wfError);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Der Verkaufsauftrag konnte wegen fehlenden Artikeln nicht final gespeichert werden.", null, 0, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
                     }
                     // The shop order is marked imported whenever the initial save succeeded, even
@@ -465,7 +465,7 @@ namespace dorrador.FrontendApp.ShopConnector
                     oOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfOrderStateImported);
                     if (!oOrder.bSave(oClientInfo))
                     {
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Der Status der Bestellung konnte nicht aktualisiert werden.", null, 0, wfEnumEventLogEntryTypes.wfError);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Der Status der Bestellung konnte nicht aktualisiert werden.", null, 0, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     }
                     else
                     {
@@ -490,7 +490,7 @@ namespace dorrador.FrontendApp.ShopConnector
             {
                 // Any unexpected error is logged and null is returned, the same result as a
                 // skipped duplicate or unmapped customer.
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, exLocal.Message, exLocal, 1, wfEnumEventLogEntryTypes.wfError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, exLocal.Message, exLocal, 1, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return null;
             }
 
@@ -558,7 +558,7 @@ namespace dorrador.FrontendApp.ShopConnector
             }
             catch (Exception exLocal)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, exLocal.Message, exLocal, 1, wfEnumEventLogEntryTypes.wfError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, exLocal.Message, exLocal, 1, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
         }
 

@@ -322,7 +322,7 @@ namespace dorrador.FrontendApp.ShopConnector
                         }
                         else
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehlerhafte Konfiguration der Shopfelder. Bitte Konfiguration (Feldmapping) prüfen.", null, 0, wfEnumEventLogEntryTypes.Information);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehlerhafte Konfiguration der Shopfelder. Bitte Konfiguration (Feldmapping) prüfen.", null, 0, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                             // A duplicate shop field name stops the whole mapping, because without
                             // double fields a second value would have nowhere to go.
                             throw new Exception("Übertragung abgebrochen");
@@ -1450,7 +1450,7 @@ namespace dorrador.FrontendApp.ShopConnector
             {
                 sResult += "BODY: " + sContent + " - ";
             }
-            ShopConnectorGeneral.CreateLogEntry(oClientInfo, sResult, null, lShopID, wfEnumEventLogEntryTypes.Information);
+            ShopConnectorGeneral.CreateLogEntry(oClientInfo, sResult, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
             return true;
         }
         #endregion

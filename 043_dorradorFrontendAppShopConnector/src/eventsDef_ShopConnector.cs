@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -197,7 +197,7 @@ namespace dorrador.FrontendApp.ShopConnector
 
                         if (now >= dtLastTimerExportProductsStocks.AddMinutes(lTimerExportStocks))
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "TimerStockExport Run", null, oFrs2[0].lValue, wfEnumEventLogEntryTypes.wfEventLogDebug);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "TimerStockExport Run", null, oFrs2[0].lValue, wfEnumEventLogEntryTypes.wfEventLogEntryTypeDebug);
                             // The previous run time is the starting point, and the new timestamp
                             // is stored only after the export, so a run that throws is retried on
                             // the next tick.
@@ -241,7 +241,7 @@ namespace dorrador.FrontendApp.ShopConnector
             bool bExportOK = true;
             try
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Start Bestandesexport - Shop: " + lShopID, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogDebug);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Start Bestandesexport - Shop: " + lShopID, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeDebug);
 
                 IShopConnector ishopcon = ShopConnectorGeneral.goGetShopConnectorObject(oClientInfo, osc);
 
@@ -298,7 +298,7 @@ namespace dorrador.FrontendApp.ShopConnector
                                 // else branch below so the next row starts fresh.
                                 bExportOK = false;
 
-                                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "ExportStockAuto - Produkt nicht Webshopfähig: ProductID: " + oRs["ProductID"].lValue + " VariantID: " + oRs["VariantID"].lValue, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogDebug);
+                                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "ExportStockAuto - Produkt nicht Webshopfähig: ProductID: " + oRs["ProductID"].lValue + " VariantID: " + oRs["VariantID"].lValue, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeDebug);
 
                                 string where = "ProductID=" + oRs["ProductID"].lValue;
                                 if (oRs["VariantID"].lValue >= 0)
@@ -446,7 +446,7 @@ namespace dorrador.FrontendApp.ShopConnector
                 int lProductProfileID = mlGetSchemeInProgress(oClientInfo);
                 if (lProductProfileID != 0)
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "TimerProductProfile - Profil aktiv:" + lProductProfileID, null, 0, wfEnumEventLogEntryTypes.wfEventLogAccounting);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "TimerProductProfile - Profil aktiv:" + lProductProfileID, null, 0, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
 
                     //Prüfen ab schmeme couldn´t end, still ongoing
                     string sWhere = "ProductProfileID=" + lProductProfileID + " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
@@ -471,7 +471,7 @@ namespace dorrador.FrontendApp.ShopConnector
                     lNextSchemeStart = mlGetNextWaitingScheme(oClientInfo);
                     if (lNextSchemeStart > 0)
                     {
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "TimerProductProfile - Profil " + lNextSchemeStart + " wird gestartet.", null, 0, wfEnumEventLogEntryTypes.wfEventLogAccounting);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "TimerProductProfile - Profil " + lNextSchemeStart + " wird gestartet.", null, 0, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                         
                         string sErrorMsg = "";
                         // The result and error text are not used; a failed start only shows in

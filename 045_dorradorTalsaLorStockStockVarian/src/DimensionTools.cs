@@ -23,7 +23,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lCurOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "MAX(OrderIndex)",
                                                                        "tdDimensionValues",
                                                                        "DimensionID=" + lDimensionID.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             // Only rows still at index 0 are renumbered, and they are taken in ValueDesc order so
             // new entries are appended alphabetically. Calling this again changes nothing once
             // every row has a non-zero index.
@@ -55,12 +55,12 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lDimensionID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "DimensionID",
                                                                           "tdDimensionValues",
                                                                           "ValueID=" + lValueID.ToString(),
-                                                                          0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                          0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             lCurOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OrderIndex",
                                                                        "tdDimensionValues",
                                                                        "ValueID=" + lValueID.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // The nearest entry above is the largest index below the current one within the same
             // dimension, so gaps in the numbering are skipped. Example: indexes 1, 4, 7 with the
@@ -68,7 +68,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lNewOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "MAX(OrderIndex)",
                                                                        "tdDimensionValues",
                                                                        "DimensionID=" + lDimensionID.ToString() + " AND OrderIndex<" + lCurOrder.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Zero is both the default returned when no row qualifies and the marker for
             // unnumbered rows, so a value with no smaller index, or whose only smaller neighbours
@@ -81,7 +81,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lExValueID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ValueID",
                                                                      "tdDimensionValues",
                                                                      "DimensionID=" + lDimensionID.ToString() + " AND OrderIndex=" + lNewOrder.ToString(),
-                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // The neighbour is moved first, to the current index. Both rows then briefly hold the
             // same index, and only the second update restores distinct positions. The two updates
@@ -107,19 +107,19 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lDimensionID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "DimensionID",
                                                                           "tdDimensionValues",
                                                                           "ValueID=" + lValueID.ToString(),
-                                                                          0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                          0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             lCurOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OrderIndex",
                                                                        "tdDimensionValues",
                                                                        "ValueID=" + lValueID.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // The nearest entry below is the smallest index above the current one within the same
             // dimension. Example: indexes 1, 4, 7 with the value at 1 give 4.
             lNewOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "MIN(OrderIndex)",
                                                                        "tdDimensionValues",
                                                                        "DimensionID=" + lDimensionID.ToString() + " AND OrderIndex>" + lCurOrder.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Zero here means no larger index exists, so the value is already last. Because
             // numbered rows start at 1, a real neighbour never has index 0.
@@ -129,7 +129,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lExValueID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ValueID",
                                                                      "tdDimensionValues",
                                                                      "DimensionID=" + lDimensionID.ToString() + " AND OrderIndex=" + lNewOrder.ToString(),
-                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Same swap as moving up: the neighbour takes the current index before the moved value
             // takes the neighbour's index.
@@ -154,7 +154,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lCurOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "MAX(OrderIndex)",
                                                                        "tdProductDimensions",
                                                                        "ProductID=" + lProductID.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Unlike the value list, no sort order is given here, so unnumbered dimensions get
             // indexes in whatever order the recordset returns them.
@@ -190,14 +190,14 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lCurOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OrderIndex",
                                                                        "tdProductDimensions",
                                                                        "ProductID=" + lProductID.ToString() + " AND DimensionID=" + lDimensionID.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // The neighbour is searched only among this product's dimensions, so the order of each
             // product stays separate.
             lNewOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "MAX(OrderIndex)",
                                                                        "tdProductDimensions",
                                                                        "ProductID=" + lProductID.ToString() + " AND OrderIndex<" + lCurOrder.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Zero means there is no numbered dimension above this one, so it is already at the
             // top for this product.
@@ -207,7 +207,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lExDimensionID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "DimensionID",
                                                                      "tdProductDimensions",
                                                                      "ProductID=" + lProductID.ToString() + " AND OrderIndex=" + lNewOrder.ToString(),
-                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // The neighbour dimension takes the current index first, and the moved dimension then
             // takes the neighbour's index. Both updates are limited to this ProductID.
@@ -235,12 +235,12 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lCurOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "OrderIndex",
                                                                        "tdProductDimensions",
                                                                        "ProductID=" + lProductID.ToString() + " AND DimensionID=" + lDimensionID.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             lNewOrder = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "MIN(OrderIndex)",
                                                                        "tdProductDimensions",
                                                                        "ProductID=" + lProductID.ToString() + " AND OrderIndex>" + lCurOrder.ToString(),
-                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                       0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Zero means there is no larger index for this product, so the dimension is already
             // last.
@@ -250,7 +250,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             lExDimensionID = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "DimensionID",
                                                                      "tdProductDimensions",
                                                                      "ProductID=" + lProductID.ToString() + " AND OrderIndex=" + lNewOrder.ToString(),
-                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.sysCurrentDataSource);
+                                                                     0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Mirror of moving up: the neighbour takes the current index, then the moved dimension
             // takes the neighbour's index.

@@ -83,7 +83,7 @@ namespace dorrador.Sys.Email
             {
                 // Unlike the mail helpers, exceptions here are written to the event log instead of
                 // the client error list.
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return false;

@@ -293,7 +293,7 @@ namespace dorrador.Sys.Email
                             // When rendering returns nothing, the current general error text is
                             // shown in its place, so the user still sees a body part.
                             if (string.IsNullOrEmpty(lsTemp))
-                                lsTemp = oClientinfo.oErrors.sErrText(PublicEnums.wfEnumErrorTypes.GeneralError);
+                                lsTemp = oClientinfo.oErrors.sErrText(dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                             if (!string.IsNullOrEmpty(lsTemp))
                             {
                                 EMailContent oMailContent = new EMailContent();
@@ -596,7 +596,7 @@ namespace dorrador.Sys.Email
 
         public static bool gbGetMailingListAddresses(ClientInfo oClientinfo, int lMailingListID, ref string sTemp, int lAddressType, HashSet<int> oMailingListIDs)
         {
-            Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientinfo, "*", "tdMailingListPos", "MailingListID=" + lMailingListID + " AND AddressType=" + lAddressType, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientinfo, "*", "tdMailingListPos", "MailingListID=" + lMailingListID + " AND AddressType=" + lAddressType, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oRecordset.EOF)
             {
                 var oEMailAddress = new EMailAddress();
@@ -606,7 +606,7 @@ namespace dorrador.Sys.Email
                 bool bUseEMailAddress = true;
                 if (oEMailAddress.lMailingListID != 0)
                 {
-                    bool NoDissolveWithSend = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oEMailAddress.lMailingListID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool));
+                    bool NoDissolveWithSend = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oEMailAddress.lMailingListID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
                     if (!NoDissolveWithSend)
                     {
                         if (oMailingListIDs == null)
@@ -643,7 +643,7 @@ namespace dorrador.Sys.Email
 
         public static bool gbGetMailingListAddressesAlias(ClientInfo oClientinfo, int lMailingListID, ref string sTemp, int lAddressType, HashSet<int> oMailingListIDs)
         {
-            Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientinfo, "*", "tdMailingListPos", "MailingListID=" + lMailingListID + " AND AddressType=" + lAddressType, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            Recordset oRecordset = DataMethods.grsGetDBRecordset(oClientinfo, "*", "tdMailingListPos", "MailingListID=" + lMailingListID + " AND AddressType=" + lAddressType, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!oRecordset.EOF)
             {
                 var oEMailAddress = new EMailAddress();
@@ -653,7 +653,7 @@ namespace dorrador.Sys.Email
                 bool bUseEMailAddress = true;
                 if (oEMailAddress.lMailingListID != 0)
                 {
-                    bool NoDissolveWithSend = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oEMailAddress.lMailingListID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool));
+                    bool NoDissolveWithSend = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oEMailAddress.lMailingListID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
                     if (!NoDissolveWithSend)
                     {
                         if (oMailingListIDs == null)
@@ -691,7 +691,7 @@ namespace dorrador.Sys.Email
         {
             if (oAddress.lMailingListID != 0)
             {
-                bool bSingle = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oAddress.lMailingListID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool));
+                bool bSingle = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oAddress.lMailingListID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 if (bSingle)
                 {
                     if (bAll)
@@ -720,7 +720,7 @@ namespace dorrador.Sys.Email
         {
             if (oAddress.lMailingListID != 0)
             {
-                bool bSingle = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oAddress.lMailingListID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool));
+                bool bSingle = DataTypeFunctions.gbCBool(DataMethods.gsGetDBValueCache(oClientinfo, "NoDissolveWithSend", "tdMailingLists", "MailingListID=" + oAddress.lMailingListID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
                 if (bSingle)
                 {
                     if (bAll)
@@ -839,7 +839,7 @@ namespace dorrador.Sys.Email
                 bool CheckDocAccess = false;
                 {
                     if (DocDocumentsT.gbCheckDocIsPrivate(oClientinfo, oEMailContent.lDocID))
-                        CheckDocAccess = DocPermissions.gbCheckDocPermission(oClientinfo, oEMailContent.lDocID, DocPermissions.AccessRightsEnum.wfRead, sUserInitals);
+                        CheckDocAccess = DocPermissions.gbCheckDocPermission(oClientinfo, oEMailContent.lDocID, DocPermissions.AccessRightsEnum.Read, sUserInitals);
                     else
                     {
                         CheckDocAccess = true;
@@ -958,7 +958,7 @@ namespace dorrador.Sys.Email
 
         public bool gbSaveInfo(ClientInfo oClientInfo)
         {
-            string sUserInitials = DataMethods.gsGetDBValueCache(oClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + lFolderID, oClientInfo.oClientProperties.sCurrentUser, PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            string sUserInitials = DataMethods.gsGetDBValueCache(oClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + lFolderID, oClientInfo.oClientProperties.sCurrentUser, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return gbSaveInfo(oClientInfo, sUserInitials);
         }
 
@@ -975,7 +975,7 @@ namespace dorrador.Sys.Email
                     {
                         sErrText = "Fehler beim Speichern der Nachricht:";
                         sErrText += " Der Ordner '" + Conversions.ToString(lFolderID) + "' wurde gelöscht.";
-                        oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                        oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                         return false;
                     }
                 }
@@ -986,11 +986,11 @@ namespace dorrador.Sys.Email
                     {
                         // MessageProviderID is compared case-sensitively through the collation,
                         // because server IDs that differ only in case count as different mails.
-                        if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdMailInfos", "FolderID=" + lFolderID + " AND MessageProviderID=" + sMessageIDProvider.gs2Sql() + " COLLATE Latin1_General_CS_AS", PublicEnums.wfEnumDataSources.wfDBDataSourcePool))
+                        if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdMailInfos", "FolderID=" + lFolderID + " AND MessageProviderID=" + sMessageIDProvider.gs2Sql() + " COLLATE Latin1_General_CS_AS", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             sErrText = "Fehler beim Speichern der Nachricht: Die Nachricht mit der Server-ID " + sMessageIDProvider;
                             sErrText += " ist bereits vorhanden.";
-                            oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                            oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                             return false;
                         }
                     }
@@ -1003,7 +1003,7 @@ namespace dorrador.Sys.Email
                     // compared up to 255 characters) and folder still match. In that case the old
                     // info row is deleted and re-inserted. Otherwise the mail gets a new ID, and
                     // the old row is left in place.
-                    Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "Subject,MessageID,FolderID,IsDraft", "tdMailInfos", "MailID=" + lMailID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                    Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "Subject,MessageID,FolderID,IsDraft", "tdMailInfos", "MailID=" + lMailID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!rstTemp.EOF)
                     {
                         bool Ok = false;
@@ -1029,7 +1029,7 @@ namespace dorrador.Sys.Email
                 EMailLog.mSaveMailLog(oClientInfo, lMailID, sMailComplete, asMailComplete);
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Mail", "SaveInfo", Conversions.ToString(lMailID), this, ref sErrText))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 
@@ -1187,7 +1187,7 @@ namespace dorrador.Sys.Email
                     lOrderIndex = checked(lOrderIndex + 1);
                 }
 
-                bool bQuotedPrintableCorrection = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' " + "AND PropertyName='WithQuotedPrintableCorrection'", false, PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                bool bQuotedPrintableCorrection = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' " + "AND PropertyName='WithQuotedPrintableCorrection'", false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 StringBuilder sbQuery1 = new StringBuilder("INSERT tdMailContents (");
                 sbQuery1.Append("MailID,");
                 sbQuery1.Append("ContentID,");
@@ -1298,7 +1298,7 @@ namespace dorrador.Sys.Email
                         DataMethods2.glDBUpdate(oClientInfo, "tdDocuments", sQuery, "DocumentID=" + oEMailContent.lDocID);
                         if (bAddPermission)
                             mSetDocumentPermissions(oClientInfo, oEMailContent.lDocID);
-                        mbSetPermissions(oClientInfo, sAddDocumentPermissions, oEMailContent.lDocID, (int)DocPermissions.AccessRightsEnum.wfRead);
+                        mbSetPermissions(oClientInfo, sAddDocumentPermissions, oEMailContent.lDocID, (int)DocPermissions.AccessRightsEnum.Read);
                         sbQuery1 = new StringBuilder(sInsertQuery);
                         sbQuery1.Append(lMailID);
                         sbQuery1.Append(",");
@@ -1327,7 +1327,7 @@ namespace dorrador.Sys.Email
                         string strQuery = "MailID=" + lMailID + " AND ContentID=" + oEMailContent.lContentIDInternal;
                         // An older row with the same MailID and ContentID is removed first, so
                         // re-saving a mail does not hit a duplicate key.
-                        if (DataMethods.gbDBExists(oClientInfo, "ContentID", "tdMailContents", strQuery, PublicEnums.wfEnumDataSources.wfDBDataSourcePool))
+                        if (DataMethods.gbDBExists(oClientInfo, "ContentID", "tdMailContents", strQuery, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                             DataMethods2.glDBDelete(oClientInfo, "tdMailContents", strQuery);
                         DataMethods2.glDBExecute(oClientInfo, sbQuery1.ToString());
                         // The counter is only advanced inside this branch, so an attachment
@@ -1383,7 +1383,7 @@ namespace dorrador.Sys.Email
                     sbQuery1.Append("0");
                     sbQuery1.Append(")");
                     string strQuery = "MailID=" + lMailID + " AND ContentID=" + oMailContent.lContentIDInternal;
-                    if (DataMethods.gbDBExists(oClientInfo, "ContentID", "tdMailContents", strQuery, PublicEnums.wfEnumDataSources.wfDBDataSourcePool))
+                    if (DataMethods.gbDBExists(oClientInfo, "ContentID", "tdMailContents", strQuery, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         DataMethods2.glDBDelete(oClientInfo, "tdMailContents", strQuery);
                     DataMethods2.glDBExecute(oClientInfo, sbQuery1.ToString());
                     lContentIDInternal = lParams[0];
@@ -1393,7 +1393,7 @@ namespace dorrador.Sys.Email
 
                 if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Mail", "SaveInfo", Conversions.ToString(lMailID), this, ref sErrText))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 
@@ -1404,7 +1404,7 @@ namespace dorrador.Sys.Email
                 System.Exception loEx = ex;
                 oClientInfo.LogSysEvent(loEx.ToString());
                 sErrText = "Fehler beim Speichern der Nachricht: " + sErr + StringFunctions.vbCr() + loEx.Message;
-                oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
         }
@@ -1421,7 +1421,7 @@ namespace dorrador.Sys.Email
             {
                 case wfEnumMailPermission.MailDetail:
                     {
-                        Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "UserName,UserType,Permission", "tsSecItemApprovals", "EntityID=9700 AND ItemID=" + lMailID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                        Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "UserName,UserType,Permission", "tsSecItemApprovals", "EntityID=9700 AND ItemID=" + lMailID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rstTemp.EOF)
                         {
                             mbSetPermissions(oClientInfo, rstTemp.get_Item("UserName").sValue + "$,$" + rstTemp.get_Item("UserType").sValue, lDocID, rstTemp.get_Item("Permission").lValue);
@@ -1435,10 +1435,10 @@ namespace dorrador.Sys.Email
                     {
                         // This overwrites sOwner as a side effect with the folder owner, or with
                         // empty when the folder has none.
-                        sOwner = DataMethods.gsGetDBValue(oClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + lFolderID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                        sOwner = DataMethods.gsGetDBValue(oClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + lFolderID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!string.IsNullOrEmpty(sOwner))
-                            mbSetPermissions(oClientInfo, sOwner + "$,$0", lDocID, (int)DocPermissions.AccessRightsEnum.wfRead);
-                        Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "UserName,UserType,Permission", "tsSecItemApprovals", "EntityID=9800 AND ItemID=" + lFolderID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                            mbSetPermissions(oClientInfo, sOwner + "$,$0", lDocID, (int)DocPermissions.AccessRightsEnum.Read);
+                        Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "UserName,UserType,Permission", "tsSecItemApprovals", "EntityID=9800 AND ItemID=" + lFolderID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         while (!rstTemp.EOF)
                         {
                             mbSetPermissions(oClientInfo, rstTemp.get_Item("UserName").sValue + "$,$" + rstTemp.get_Item("UserType").sValue, lDocID, rstTemp.get_Item("Permission").lValue);
@@ -1450,13 +1450,13 @@ namespace dorrador.Sys.Email
 
                 case wfEnumMailPermission.MailPrivate:
                     {
-                        mbSetPermissions(oClientInfo, sOwner + "$,$0", lDocID, (int)DocPermissions.AccessRightsEnum.wfRead);
+                        mbSetPermissions(oClientInfo, sOwner + "$,$0", lDocID, (int)DocPermissions.AccessRightsEnum.Read);
                         break;
                     }
 
                 case wfEnumMailPermission.MailPublic:
                     {
-                        mbSetPermissions(oClientInfo, "*$,$-1", lDocID, (int)DocPermissions.AccessRightsEnum.wfRead);
+                        mbSetPermissions(oClientInfo, "*$,$-1", lDocID, (int)DocPermissions.AccessRightsEnum.Read);
                         break;
                     }
             }
@@ -1496,7 +1496,7 @@ namespace dorrador.Sys.Email
             {
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Mail", "LoadMail", Conversions.ToString(lID), this, ref sErr))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErr, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sErr, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
 
@@ -1507,7 +1507,7 @@ namespace dorrador.Sys.Email
                     sUserInitials = oClientInfo.oClientProperties.sCurrentUser;
                 if (bFromLog)
                     EMailLog.mResaveMailFromLog(oClientInfo, lID);
-                Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailInfos", "MailID=" + Conversions.ToString(lID), "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailInfos", "MailID=" + Conversions.ToString(lID), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // An unknown ID returns true with one empty address in To, CC and BCC each, so
                 // callers can still bind a blank mail form.
                 if (rstTemp.EOF)
@@ -1550,7 +1550,7 @@ namespace dorrador.Sys.Email
                             {
                                 if (lID != 0)
                                 {
-                                    if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdMailInfos", "MailID=" + lID, PublicEnums.wfEnumDataSources.wfDBDataSourcePool))
+                                    if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdMailInfos", "MailID=" + lID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                                     {
                                         if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lFolderID, Permissions.Permissions.wfEnumPermissions.wfRead, sUserInitials, 0, true, true))
                                         {
@@ -1619,7 +1619,7 @@ namespace dorrador.Sys.Email
                 bIsAutoSubmitted = rstTemp.get_Item("IsAutoSubmitted").bValue;
                 // Rows are ordered by OrderIndex, which keeps the To, CC and BCC order written by
                 // gbSaveInfo.
-                rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailAddresses", "MailID=" + lMailID, "", "OrderIndex", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailAddresses", "MailID=" + lMailID, "", "OrderIndex", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 while (!rstTemp.EOF)
                 {
                     var oEMailAddress = new EMailAddress(rstTemp);
@@ -1667,7 +1667,7 @@ namespace dorrador.Sys.Email
 
                 if (bWithoutContent == false)
                 {
-                    rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailContents", "MailID=" + lMailID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                    rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailContents", "MailID=" + lMailID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     while (!rstTemp.EOF)
                     {
                         var oEMailContent = new EMailContent(oClientInfo, rstTemp);
@@ -1708,14 +1708,14 @@ namespace dorrador.Sys.Email
 
                 if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Mail", "LoadMail", Conversions.ToString(lID), this, ref sErr))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErr, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sErr, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
             }
             catch (Exception ex)
             {
                 System.Exception loEx = ex;
-                oClientInfo.oErrors.bAdd(0, loEx.Message, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                oClientInfo.oErrors.bAdd(0, loEx.Message, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 oClientInfo.LogSysEvent(loEx.ToString());
                 return false;
             }
@@ -1759,7 +1759,7 @@ namespace dorrador.Sys.Email
             if (lMailID != 0)
             {
                 if (lFolderID == 0)
-                    lFolderID = DataMethods.glGetDBValue(oClientInfo, "FolderID", "tdMailInfos", "MailID=" + lMailID, 0, PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                    lFolderID = DataMethods.glGetDBValue(oClientInfo, "FolderID", "tdMailInfos", "MailID=" + lMailID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lFolderID > 0 && !ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lFolderID, Permissions.Permissions.wfEnumPermissions.wfDelete, sUserInitials, 0, true, false))
                 {
                     lFolderID = 0;
@@ -1767,7 +1767,7 @@ namespace dorrador.Sys.Email
                     return false;
                 }
 
-                string sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderType", "tdMailfolders", "MailFolderID=" + lFolderID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                string sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderType", "tdMailfolders", "MailFolderID=" + lFolderID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 bool bIsIMAP = sFolderType.StartsWith("mfIMAP");
                 bool bIsEWS = sFolderType.StartsWith("mfEWS");
                 // The server side is only touched for IMAP or EWS folders, whatever the caller
@@ -1793,7 +1793,7 @@ namespace dorrador.Sys.Email
                 }
                 else
                 {
-                    bIsDeletedForMailBox = DataMethods.gbGetDBValue(oClientInfo, "Deleted", "tsMailFolderTypes", "MailFolderTypeName=" + sFolderType.gs2Sql(), false, PublicEnums.wfEnumDataSources.wfDBDataSourceSystem);
+                    bIsDeletedForMailBox = DataMethods.gbGetDBValue(oClientInfo, "Deleted", "tsMailFolderTypes", "MailFolderTypeName=" + sFolderType.gs2Sql(), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
 
                 if (bIsDeletedForMailBox)
@@ -1864,7 +1864,7 @@ namespace dorrador.Sys.Email
             string sErrText = string.Empty;
             if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Mail", "DeleteMail", Conversions.ToString(lMailID), this, ref sErrText))
             {
-                oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
 
@@ -1875,7 +1875,7 @@ namespace dorrador.Sys.Email
             DataMethods2.glDBUpdate(oClientInfo, "tdMailInfos", "FolderID=" + Conversions.ToString(lTrashFolderID) + ",DeleteUserInitials=" + sUserInitials.gs2Sql() + ",DeleteDate=" + DataTools.gsDateTime2Sql(DateTime.Now) + ",DeleteFolderID=" + Conversions.ToString(lFolderID), "MailID=" + Conversions.ToString(lMailID));
             if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Mail", "DeleteMail", Conversions.ToString(lMailID), this, ref sErrText))
             {
-                oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
 
@@ -1892,7 +1892,7 @@ namespace dorrador.Sys.Email
             string sErrText = string.Empty;
             if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Mail", "DeleteCompleteMail", Conversions.ToString(lMailID), this, ref sErrText))
             {
-                oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
             else
@@ -1913,7 +1913,7 @@ namespace dorrador.Sys.Email
                 {
                     // Body binaries are deleted directly, because they never had document rows,
                     // unlike attachments.
-                    DataMethods2.glDBDelete(oClientInfo, "tdDocumentBinary", "DocumentID=" + oBody.lPrivateDocID, PublicEnums.wfEnumDataSources.wfDBDataSourceAll);
+                    DataMethods2.glDBDelete(oClientInfo, "tdDocumentBinary", "DocumentID=" + oBody.lPrivateDocID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
                 }
 
                 // Only a system delete removes the info row. A user delete parks it in folder -2
@@ -1930,7 +1930,7 @@ namespace dorrador.Sys.Email
                 DataMethods2.glDBUpdate(oClientInfo, "tdSupportCasePos", "SendMailID = null", "SendMailID=" + Conversions.ToString(lMailID));
                 if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Mail", "DeleteCompleteMail", Conversions.ToString(lMailID), this, ref sErrText))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
                 else
@@ -1972,11 +1972,11 @@ namespace dorrador.Sys.Email
                 string sErrText = string.Empty;
                 if (!SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Mail", "MoveMail", Conversions.ToString(lMailID), this, ref sErrText))
                 {
-                    oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                    oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 }
                 else
                 {
-                    if (!DataMethods.gbDBExists(oClientInfo, "MailFolderID", "tdMailFolders", "MailFolderID=" + lTargetFolderID, PublicEnums.wfEnumDataSources.wfDBDataSourcePool))
+                    if (!DataMethods.gbDBExists(oClientInfo, "MailFolderID", "tdMailFolders", "MailFolderID=" + lTargetFolderID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         returnValue = false;
                     else
                     {
@@ -2009,7 +2009,7 @@ namespace dorrador.Sys.Email
                         // Under folder permission the owner follows the target folder, and the
                         // document rights below use that owner.
                         if (lMailPermission == wfEnumMailPermission.MailFolder)
-                            sOwner = DataMethods.gsGetDBValue(oClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + lTargetFolderID, "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                            sOwner = DataMethods.gsGetDBValue(oClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + lTargetFolderID, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                         // A mail leaving an IMAP or EWS folder is permanently deleted there by its
                         // provider ID. This runs after the upload or local move, so the mail is
@@ -2026,7 +2026,7 @@ namespace dorrador.Sys.Email
                         // the old values are needed for the delete above.
                         sFolderTypeName = sTargetFolderTypeName;
                         lFolderID = lTargetFolderID;
-                        rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "DocumentID", "tdMailContents", "DocumentID>0 AND MailID=" + lMailID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                        rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "DocumentID", "tdMailContents", "DocumentID>0 AND MailID=" + lMailID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!rstTemp.EOF)
                         {
                             string sPermission = string.Empty;
@@ -2044,14 +2044,14 @@ namespace dorrador.Sys.Email
                                 if (bRemoveMailDocPermissionsOnMove)
                                     DataMethods2.glDBExecute(oClientInfo, "DELETE tsSecItemApprovals WHERE EntityID=6000 AND ItemID=" + lDocID);
                                 mSetDocumentPermissions(oClientInfo, lDocID);
-                                mbSetPermissions(oClientInfo, sPermission, lDocID, (int)DocPermissions.AccessRightsEnum.wfRead);
+                                mbSetPermissions(oClientInfo, sPermission, lDocID, (int)DocPermissions.AccessRightsEnum.Read);
                                 rstTemp.MoveNext();
                             }
                         }
 
                         if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "Mail", "MoveMail", Conversions.ToString(lMailID), this, ref sErrText))
                         {
-                            oClientInfo.oErrors.bAdd(0, sErrText, "", PublicEnums.wfEnumErrorTypes.GeneralError);
+                            oClientInfo.oErrors.bAdd(0, sErrText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                             returnValue = false;
                         }
                         else
@@ -2097,7 +2097,7 @@ namespace dorrador.Sys.Email
                     oQueryParams.AddParamInt("UserType", -1);
                 }
 
-                if (!DataMethods.gbDBExistsPQ(oClientinfo, "EntityID", "tsSecItemApprovals", "EntityID=6000 AND ItemID=@ItemID AND UserName=@UserName AND UserType=@UserType", oQueryParams, PublicEnums.wfEnumDataSources.wfDBDataSourcePool))
+                if (!DataMethods.gbDBExistsPQ(oClientinfo, "EntityID", "tsSecItemApprovals", "EntityID=6000 AND ItemID=@ItemID AND UserName=@UserName AND UserType=@UserType", oQueryParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     try
                     {
@@ -2152,7 +2152,7 @@ namespace dorrador.Sys.Email
             if (!gbHasUnsecureLinks(oClientInfo, oEMailContent))
                 return;
             oEMailContent.sContentBody = StringFunctions.gsReplaceHttpToHttps(oEMailContent.sContentBody);
-            int lReportID = DataMethods.glGetDBValue(oClientInfo, "CustomReportID", "tdFormTemplates", "FormTemplateName='EMail'", 0, PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            int lReportID = DataMethods.glGetDBValue(oClientInfo, "CustomReportID", "tdFormTemplates", "FormTemplateName='EMail'", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sUrl = oClientInfo.sWebPageRoot + "/ie50/system/printvariants/print_output.aspx?OrderType=Report&ClientID=" + oClientInfo.sClientID + "&OrderID=" + Conversions.ToString(lReportID) + "&Preview=True&amp;ReportParams=txtCompareValue=" + Conversions.ToString(lMailID) + "&MailPreviewMode=-1&NoHttpFilter=-1";
             string sInfo = Dictionary.gsTranslate(oClientInfo, "In dieser E-Mail wurden unverschlüsselte Links ersetzt. Sollte die Mail nicht richtig dargestellt werden, kann sie über diesen $1 angezeigt werden.");
             sInfo = StringFunctions.Replace(sInfo, "$1", "<a href='" + sUrl + "' target='_blank'>Link</a>", true);
@@ -2186,7 +2186,7 @@ namespace dorrador.Sys.Email
         internal bool gbAddContacts(ClientInfo oClientinfo)
         {
             bool returnValue = false;
-            Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientinfo, "CreateContact,ContactResult,ContactTopic,ContactType", "tdMailFolders", "MailFolderID=" + lFolderID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientinfo, "CreateContact,ContactResult,ContactTopic,ContactType", "tdMailFolders", "MailFolderID=" + lFolderID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!rstTemp.EOF)
             {
                 int lCreateContact = rstTemp.get_Item("CreateContact").lValue;
@@ -2199,7 +2199,7 @@ namespace dorrador.Sys.Email
                     sContactDesc = StringFunctions.Left(sContactDesc, 100);
                     string sContactDescText = sContentBody();
                     string sDocIDs = sDocumentIDs;
-                    bool bOnlyOneContact = DataMethods.gbGetDBValue(oClientinfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='OnlyOneContact'", false, PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+                    bool bOnlyOneContact = DataMethods.gbGetDBValue(oClientinfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='OnlyOneContact'", false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     var colAddresses = new Collection();
                     if (lCreateContact == -1)
                     {
@@ -2287,7 +2287,7 @@ namespace dorrador.Sys.Email
                 }
             }
 
-            Recordset rstTemp = DataMethods.grsGetDBRecordsetPQ(oClientinfo, "MailID,MailDate,ReceivedDate,Subject", "tdMailInfos", sWhere, oQueryParams, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            Recordset rstTemp = DataMethods.grsGetDBRecordsetPQ(oClientinfo, "MailID,MailDate,ReceivedDate,Subject", "tdMailInfos", sWhere, oQueryParams, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rstTemp.EOF)
             {
                 if (DateTime.Compare(dtDate, DateTime.MinValue) != 0)
@@ -2328,7 +2328,7 @@ namespace dorrador.Sys.Email
             var colToAdd = new Collection();
             var colCCAdd = new Collection();
             var colBCCAdd = new Collection();
-            Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailTemplateAddressListPos", "MailTemplateID=" + lTemplateID, "", "", PublicEnums.wfEnumDataSources.wfDBDataSourcePool);
+            Recordset rstTemp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdMailTemplateAddressListPos", "MailTemplateID=" + lTemplateID, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!rstTemp.EOF)
             {
                 var oEMailAddress = new EMailAddress();

@@ -264,8 +264,8 @@ namespace dorrador.Sys.Email
             }
 
             string sWhere = "UserInitials=" + sUser.gs2Sql();
-            sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers", sWhere, "", PublicEnums.wfEnumDataSources.DB_System);
-            msEMailAlias = DataMethods.gsGetDBValue(oClientInfo, "UserDesc", "tsUsers", sWhere, "", PublicEnums.wfEnumDataSources.DB_System);
+            sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers", sWhere, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+            msEMailAlias = DataMethods.gsGetDBValue(oClientInfo, "UserDesc", "tsUsers", sWhere, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
         }
 
         public void SetUserInfo(ClientInfo oClientInfo)
@@ -471,7 +471,7 @@ namespace dorrador.Sys.Email
         {
             var sEMail = GeneralProperties.gsGetGeneralProperty(oClientInfo, "EMail_DefaultFromAddress");
             if (string.IsNullOrEmpty(sEMail))
-                sEMail = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_DefaultFromAddress'", "", PublicEnums.wfEnumDataSources.DB_System);
+                sEMail = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_DefaultFromAddress'", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return sEMail;
         }
 
@@ -888,7 +888,7 @@ namespace dorrador.Sys.Email
         {
             if (!string.IsNullOrEmpty(sUserInitials))
             {
-                sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers", "UserInitials=" + sUserInitials.gs2Sql(), "", PublicEnums.wfEnumDataSources.DB_System);
+                sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers", "UserInitials=" + sUserInitials.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 lAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdEmployees", "UserAccount=" + sUserInitials.gs2Sql());
                 // When the user has no mail, the employee address is tried.
                 if (string.IsNullOrEmpty(sEMail))

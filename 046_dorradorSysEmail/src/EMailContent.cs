@@ -173,7 +173,7 @@ namespace dorrador.Sys.Email
                 {
                     // LEFT JOIN keeps documents whose type has no row in tsDocumentTypes; Image
                     // and DocumentTypeDesc then come back empty.
-                    Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PrivateDocID,DocumentDesc,DocumentPath,DocumentTypeDesc,t.Image,d.DocumentType", "tdDocuments d LEFT JOIN tsDocumentTypes t on d.DocumentType=t.DocumentTypeID", "d.DocumentID=" + Conversions.ToString(lDocumentID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                    Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "PrivateDocID,DocumentDesc,DocumentPath,DocumentTypeDesc,t.Image,d.DocumentType", "tdDocuments d LEFT JOIN tsDocumentTypes t on d.DocumentType=t.DocumentTypeID", "d.DocumentID=" + Conversions.ToString(lDocumentID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (rs.EOF)
                     {
                         return false;
@@ -197,7 +197,7 @@ namespace dorrador.Sys.Email
                         {
                             //'Wenn sich das Dokument in der Zwischenzeit geändert hat, können infos auch erst hier abweichen.
                             //'Wenn das so ist, dann Infos auf die neue Version richtigstellen.
-                            rs = DataMethods.grsGetDBRecordset(oClientInfo, "DocumentTypeDesc,DocumentPath", "tdDocumentVersions", "DocumentID=" + Conversions.ToString(lDocumentID) + " AND PrivateDocID=" + Conversions.ToString(lPrivateDocID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                            rs = DataMethods.grsGetDBRecordset(oClientInfo, "DocumentTypeDesc,DocumentPath", "tdDocumentVersions", "DocumentID=" + Conversions.ToString(lDocumentID) + " AND PrivateDocID=" + Conversions.ToString(lPrivateDocID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                             // With no matching version row, the current version's data stays as it
                             // is.
                             if (rs.EOF == false)

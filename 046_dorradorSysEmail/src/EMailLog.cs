@@ -63,7 +63,7 @@ namespace dorrador.Sys.Email
             // recorded and the mail stays deleted.
             oMail2.gbDeleteInfo(oClientInfo, true, true, oClientInfo.oClientProperties.sCurrentUser, false, false);
             if (oMail.gbSaveMail(oClientInfo, sTemp, lMailFolderID, "", ref lMailID, false, "", false, b) == false)
-                oClientInfo.oErrors.bAdd(0, "Fehler beim Speichern des E-Mails.", "", PublicEnums.wfEnumErrorTypes.wfError);
+                oClientInfo.oErrors.bAdd(0, "Fehler beim Speichern des E-Mails.", "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
         }
         /// <summary>
         /// The setting MailLogDays = -1 falls back to the general property. A result of 0 turns
@@ -115,16 +115,16 @@ namespace dorrador.Sys.Email
                     sSQL = "CREATE DATABASE " + sLogDB;
                     // Uses the non-transactional call, since CREATE DATABASE cannot run inside a
                     // transaction.
-                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     //'Systemtabelle anlegen
                     sSQL = "CREATE TABLE " + sLogDB + "..tdLogInfo( [KeyID] [int] NOT NULL , [KeyType] [nvarchar] (10) NOT NULL,  [LogInfo] [ntext] NULL,  [LogDate] [datetime] NULL  ) ON [PRIMARY] TEXTIMAGE_ON [PRIMARY] ";
-                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     //'Primary Key anlegen
                     sSQL = "ALTER TABLE " + sLogDB + "..tdLogInfo WITH NOCHECK ADD CONSTRAINT [PK_tdLogInfo] PRIMARY KEY  CLUSTERED ([KeyID],[KeyType])  ON [PRIMARY] ";
-                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                     //'Spalte für binary Typen anlegen
                     sSQL = "ALTER TABLE " + sLogDB + "..tdLogInfo ADD LogInfo2 image NULL ";
-                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                    DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace dorrador.Sys.Email
                         Exception exception = ex;
                         //'Spalte für binary Typen anlegen
                         sSQL = "ALTER TABLE " + sLogDB + "..tdLogInfo ADD LogInfo2 image NULL ";
-                        DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.wfDataSourceDatabase);
+                        DataMethods2.glDBExecuteNoTrans(oClientInfo, sSQL, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                     }
                 }

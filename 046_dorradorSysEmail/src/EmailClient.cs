@@ -7,7 +7,7 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.FileObjects;
 using dorrador.Sys.Document;
 using System.Net.Mail;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using System.IO;
 using dorrador.Sys.Email.SendAsync;
@@ -162,11 +162,11 @@ namespace dorrador.Sys.Email
         protected string msGetEmail(ClientInfo oClientInfo)
         {
             if (bUseSupportAddress)
-                return DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Support'", "", wfEnumDataSources.DataSourceDefaultsOnly);
+                return DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_Support'", "", wfEnumDataSources.wfDataSourceDefault);
             else if (bUseUserAccountAddress)
-                return DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccounts'", "", wfEnumDataSources.DataSourceDefaultsOnly);
+                return DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EMail_UserAccounts'", "", wfEnumDataSources.wfDataSourceDefault);
             else
-                return DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers", "UserInitials=" + Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser), "Support@dorraDor.example", wfEnumDataSources.DataSourceDefaultsOnly);
+                return DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers", "UserInitials=" + Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser), "Support@dorraDor.example", wfEnumDataSources.wfDataSourceDefault);
         }
 
 
@@ -427,7 +427,7 @@ namespace dorrador.Sys.Email
                         catch (Exception ex)
                         {
                             oClientinfo.oErrors.bAdd(ex.Message);
-                            oClientinfo.LogSysEvent("E-Mail attachment format error: " + StringFunctions.vbCrLf() + ex.ToString(), wfEnumEventLogEntryTypes.EventlogError);
+                            oClientinfo.LogSysEvent("E-Mail attachment format error: " + StringFunctions.vbCrLf() + ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                             ctx = null;
                         }
                         if (ctx != null)
@@ -457,7 +457,7 @@ namespace dorrador.Sys.Email
             string Msg = "Folgende E-Mail-Adresse ist ungültig:$1$";
             Msg = Dictionary.gsTranslate(oClientinfo, Msg);
             Msg = StringFunctions.Replace(Msg, "$1$", invalidEmailMsg, true);
-            oClientinfo.oErrors.bAdd(0, Msg, "", wfEnumErrorTypes.ErrorTypeMessageOnly);
+            oClientinfo.oErrors.bAdd(0, Msg, "", wfEnumErrorTypes.wfErrorTypeError);
             return false;
         }
 
@@ -488,7 +488,7 @@ namespace dorrador.Sys.Email
             }
             catch (Exception Ex)
             {
-                BasicFunctions.LogSysEvent("Error creating email alias:" + Ex.Message, "dorrador", wfEnumEventLogEntryTypes.EventlogWarning);
+                BasicFunctions.LogSysEvent("Error creating email alias:" + Ex.Message, "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                 return string.Empty;
             }
         }
@@ -633,7 +633,7 @@ namespace dorrador.Sys.Email
                 string mailoption = "tdMailDefaultProperties";
                 string myquery = "UserID = 'ALL' AND PropertyName='HTMLWithoutTextBody'";
 
-                bool bHTMLWithoutTextBody = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", mailoption, myquery, false, wfEnumDataSources.DataSourceGlobalOnly);
+                bool bHTMLWithoutTextBody = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", mailoption, myquery, false, wfEnumDataSources.wfDataSourceGlobal);
 
                 if (bHTMLWithoutTextBody)
                 {
@@ -673,7 +673,7 @@ namespace dorrador.Sys.Email
                 msg.Headers.Add("message-id", "<" + sMessageID + ">");
 
             // Add database name in encrypted form (if setting is found)
-            bool bAddDBName = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_DBName'", false, wfEnumDataSources.DataSourceDefaultsOnly);
+            bool bAddDBName = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_DBName'", false, wfEnumDataSources.wfDataSourceDefault);
             if (bAddDBName)
             {
                 string encryptedDBName = StringFunctions.gsEncryptString(oClientInfo.oClientProperties.get_sCurrentDatabase(false));
@@ -681,7 +681,7 @@ namespace dorrador.Sys.Email
             }
 
             // Add application name in encrypted form (if setting is found)
-            bool bAddAppName = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_AppName'", false, wfEnumDataSources.DataSourceDefaultsOnly);
+            bool bAddAppName = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_AppName'", false, wfEnumDataSources.wfDataSourceDefault);
             if (bAddAppName)
             {
                 string encryptedAppName = StringFunctions.gsEncryptString(oClientInfo.sAppName);
@@ -831,7 +831,7 @@ namespace dorrador.Sys.Email
                     sSubject = sSubject + StringFunctions.Asc(StringFunctions.Mid(this.sSubject, i, 1)) + " ";
                 sSubject = sSubject + StringFunctions.vbCrLf();
                 oClientInfo.oErrors.bAdd(ex.Message);
-                oClientInfo.LogSysEvent("Error sending email(1): " + StringFunctions.vbCrLf() + sSubject + ex.ToString(), wfEnumEventLogEntryTypes.EventlogError);
+                oClientInfo.LogSysEvent("Error sending email(1): " + StringFunctions.vbCrLf() + sSubject + ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             catch (SmtpException ex)
             {
@@ -856,7 +856,7 @@ namespace dorrador.Sys.Email
                         oClientInfo.oErrors.bAdd(exSocketException.Message);
                     }
                 }
-                oClientInfo.LogSysEvent("Error sending email(2): " + StringFunctions.vbCrLf() + sSubject + ex.ToString(), wfEnumEventLogEntryTypes.EventlogError);
+                oClientInfo.LogSysEvent("Error sending email(2): " + StringFunctions.vbCrLf() + sSubject + ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             catch (Exception ex)
             {
@@ -868,7 +868,7 @@ namespace dorrador.Sys.Email
                     sSubject = sSubject + StringFunctions.Asc(StringFunctions.Mid(this.sSubject, i, 1)) + " ";
                 sSubject = sSubject + StringFunctions.vbCrLf();
                 oClientInfo.oErrors.bAdd(ex.Message);
-                oClientInfo.LogSysEvent("Error sending email(3): " + StringFunctions.vbCrLf() + sSubject + ex.ToString(), wfEnumEventLogEntryTypes.EventlogError);
+                oClientInfo.LogSysEvent("Error sending email(3): " + StringFunctions.vbCrLf() + sSubject + ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return functionReturnValue;
@@ -901,14 +901,14 @@ namespace dorrador.Sys.Email
             {
                 if ((oClientInfo.oClientProperties.get_sCurrentDatabase(false) ?? "") != "")
                 {
-                    if (DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID='ALL' AND PropertyName='LogUsedMailConfig'", false, wfEnumDataSources.DataSourceGlobalOnly))
+                    if (DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID='ALL' AND PropertyName='LogUsedMailConfig'", false, wfEnumDataSources.wfDataSourceGlobal))
                     {
                         string sLogPassword = string.Empty;
-                        if (DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID='ALL' AND PropertyName='LogUsedMailPassword'", false, wfEnumDataSources.DataSourceGlobalOnly))
+                        if (DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID='ALL' AND PropertyName='LogUsedMailPassword'", false, wfEnumDataSources.wfDataSourceGlobal))
                             sLogPassword = "PWD:" + (string.IsNullOrEmpty(sSMTPPwd) ? "" : "********") + StringFunctions.vbCrLf();
 
                         oClientInfo.LogSysEvent("Used EMail configuration:" + sFrom + StringFunctions.vbCrLf() + "Server:" + sSMTPServer + StringFunctions.vbCrLf() + "Port:" + lSMTPPort + StringFunctions.vbCrLf()
-                                                  + "User:" + sSMTPUser + StringFunctions.vbCrLf() + sLogPassword + "SSL:" + bSMTPUseSSL + StringFunctions.vbCrLf() + "Domain:" + sSMTPDomain, wfEnumEventLogEntryTypes.EventlogInformation);
+                                                  + "User:" + sSMTPUser + StringFunctions.vbCrLf() + sLogPassword + "SSL:" + bSMTPUseSSL + StringFunctions.vbCrLf() + "Domain:" + sSMTPDomain, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                     }
                 }
             }
@@ -938,7 +938,7 @@ namespace dorrador.Sys.Email
             qp.AddParamInt("MainID", lFolderID);
             string sQuery = "TempType=@TempType AND UserInitials=@User AND MainID=@MainID";
 
-            var rs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "Text1,Date1", "tsTempGeneral", sQuery, qp, "", "", wfEnumDataSources.DataSourceGlobalOnly);
+            var rs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "Text1,Date1", "tsTempGeneral", sQuery, qp, "", "", wfEnumDataSources.wfDataSourceGlobal);
             DateTime dtExpires = DateTime.MinValue;
             string AccessToken = string.Empty;
             if (!rs.EOF)
@@ -957,7 +957,7 @@ namespace dorrador.Sys.Email
                 AccessToken = result.AccessToken;
                 dtExpires = result.ExpiresOn.DateTime;
                 qp.AddParamDateTime("Date1", dtExpires);
-                if (DataMethods.gbDBExistsPQ(oClientInfo, "MainID", "tsTempGeneral", sQuery, qp, wfEnumDataSources.DataSourceGlobalOnly))
+                if (DataMethods.gbDBExistsPQ(oClientInfo, "MainID", "tsTempGeneral", sQuery, qp, wfEnumDataSources.wfDataSourceGlobal))
                     DataMethods2.glDBUpdatePQ(oClientInfo, "tsTempGeneral", "Date1=@Date1", sQuery, qp);
                 else
                 {
@@ -1028,7 +1028,7 @@ namespace dorrador.Sys.Email
             int glSyncTimeoutDefault;
             try
             {
-                glSyncTimeoutDefault = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='DefaultOutgoingSyncTransferTimeout'", 0, wfEnumDataSources.DataSourceGlobalOnly);
+                glSyncTimeoutDefault = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='DefaultOutgoingSyncTransferTimeout'", 0, wfEnumDataSources.wfDataSourceGlobal);
 
                 // Prüfen, ob die Option datenbankseitig gesetzt wurde, wenn nicht dann Default-Option einsetzen.
                 if (glSyncTimeoutDefault <= 0)
@@ -1049,7 +1049,7 @@ namespace dorrador.Sys.Email
         {
             try
             {
-                return DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='DefaultOutgoingAsyncTransfer'", false, wfEnumDataSources.DataSourceGlobalOnly);
+                return DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='DefaultOutgoingAsyncTransfer'", false, wfEnumDataSources.wfDataSourceGlobal);
             }
             catch (Exception ex)
             {
@@ -1634,7 +1634,7 @@ namespace dorrador.Sys.Email
 
             if (lFolderId != 0)
             {
-                rst = DataMethods.grsGetDBRecordset(oClientInfo, "tdMailFolderProperties.*", "tdMailFolderProperties INNER JOIN tdMailFolders on tdMailFolders.MailFolderID = tdMailFolderProperties.MailFolderID", "MailFolderType='mfOutgoing' AND tdMailFolderProperties.MailFolderID=" + lFolderId, "", "", wfEnumDataSources.DataSourceGlobalOnly);
+                rst = DataMethods.grsGetDBRecordset(oClientInfo, "tdMailFolderProperties.*", "tdMailFolderProperties INNER JOIN tdMailFolders on tdMailFolders.MailFolderID = tdMailFolderProperties.MailFolderID", "MailFolderType='mfOutgoing' AND tdMailFolderProperties.MailFolderID=" + lFolderId, "", "", wfEnumDataSources.wfDataSourceGlobal);
                 lFolder = lFolderId;
 
                 for (; !rst.EOF; rst.MoveNext())
@@ -1710,9 +1710,9 @@ namespace dorrador.Sys.Email
             // then use general settings; else folder settings have priority
             if (string.IsNullOrEmpty(sSMTPServer))
             {
-                if (!string.IsNullOrEmpty(DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='DefaultOutgoingServer'", "", wfEnumDataSources.DataSourceGlobalOnly)))
+                if (!string.IsNullOrEmpty(DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='DefaultOutgoingServer'", "", wfEnumDataSources.wfDataSourceGlobal)))
                 {
-                    rst = DataMethods.grsGetDBRecordset(oClientInfo, "PropertyName,PropertyValue", "tdMailDefaultProperties", "UserID='ALL'", "", "", wfEnumDataSources.DataSourceGlobalOnly);
+                    rst = DataMethods.grsGetDBRecordset(oClientInfo, "PropertyName,PropertyValue", "tdMailDefaultProperties", "UserID='ALL'", "", "", wfEnumDataSources.wfDataSourceGlobal);
                     lFolder = 0;
                     for (; !rst.EOF; rst.MoveNext())
                     {

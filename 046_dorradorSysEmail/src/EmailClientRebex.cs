@@ -119,16 +119,16 @@ namespace dorrador.Sys.Email
 					string sTypeName = FolderFunctions.gsGetFolderTypeName(oClientInfo, lOutgoingMailFolder);
 					if (StringType.StrCmp(sTypeName, "mfEWSSub", false) == 0)
 					{
-						int lXMLFolderId = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdMailFolderProperties", "PropertyName='RootFolderID' AND MailFolderID=" + Conversions.ToString(lOutgoingMailFolder), 0, PublicEnums.wfEnumDataSources.Client);
+						int lXMLFolderId = DataMethods.glGetDBValue(oClientInfo, "PropertyValue", "tdMailFolderProperties", "PropertyName='RootFolderID' AND MailFolderID=" + Conversions.ToString(lOutgoingMailFolder), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lXMLFolderId > 0)
 						{
-							flag = DataMethods.gbDBExists(oClientInfo, "1", "tdMailFolderProperties", "PropertyName='SendWithEWS' AND PropertyValue='-1' AND MailFolderID=" + Conversions.ToString(lXMLFolderId), PublicEnums.wfEnumDataSources.Client);
+							flag = DataMethods.gbDBExists(oClientInfo, "1", "tdMailFolderProperties", "PropertyName='SendWithEWS' AND PropertyValue='-1' AND MailFolderID=" + Conversions.ToString(lXMLFolderId), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						}
 					}
 				}
 				else if (moMailMessage.From.Count > 0)
 				{
-					lOutgoingMailFolder = DataMethods.glGetDBValuePQ(oClientInfo, "f.MailFolderID", "tdMailFolders f INNER JOIN tdMailFolderProperties p ON f.MailFolderID=p.MailFolderID AND p.PropertyName='SendWithEWS' AND p.PropertyValue='-1' INNER JOIN tdMailFolderProperties p2 ON f.MailFolderID = p2.MailFolderID AND p2.PropertyName='User' AND p2.PropertyValue=@EMail", "f.InActive=0", new QueryParams("EMail", moMailMessage.From[0].Address), 0, PublicEnums.wfEnumDataSources.Client);
+					lOutgoingMailFolder = DataMethods.glGetDBValuePQ(oClientInfo, "f.MailFolderID", "tdMailFolders f INNER JOIN tdMailFolderProperties p ON f.MailFolderID=p.MailFolderID AND p.PropertyName='SendWithEWS' AND p.PropertyValue='-1' INNER JOIN tdMailFolderProperties p2 ON f.MailFolderID = p2.MailFolderID AND p2.PropertyName='User' AND p2.PropertyValue=@EMail", "f.InActive=0", new QueryParams("EMail", moMailMessage.From[0].Address), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					flag = lOutgoingMailFolder > 0;
 				}
 				if (flag)
@@ -369,7 +369,7 @@ namespace dorrador.Sys.Email
 					text = "<HTML><HEAD><meta HTTP-EQUIV=\"Content-Type\" CONTENT=\"text/html; CHARSET=utf-8\"></HEAD><BODY>" + text + "</BODY></HTML>";
 				}
 				mailMessage.BodyHtml = text;
-				bool flag = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='HTMLWithoutTextBody'", false, PublicEnums.wfEnumDataSources.Client);
+				bool flag = DataMethods.gbGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "UserID = 'ALL' AND PropertyName='HTMLWithoutTextBody'", false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (!flag)
 				{
 					mailMessage.BodyText = StringFunctions.gsConvertHTML2Plain(text);
@@ -387,12 +387,12 @@ namespace dorrador.Sys.Email
 			{
 				mailMessage.MessageId = (MessageId)sMessageID;
 			}
-			if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_DBName'", false, PublicEnums.wfEnumDataSources.System))
+			if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_DBName'", false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem))
 			{
 				string value = StringFunctions.gsEncryptString(oClientInfo.oClientProperties.get_sCurrentDatabase(false));
 				mailMessage.Headers.Add("DBName", value);
 			}
-			if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_AppName'", false, PublicEnums.wfEnumDataSources.System))
+			if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='EmailClient_AddHeader_AppName'", false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem))
 			{
 				string value2 = StringFunctions.gsEncryptString(oClientInfo.sAppName);
 				mailMessage.Headers.Add("AppName", value2);
@@ -463,7 +463,7 @@ namespace dorrador.Sys.Email
 					{
 						continue;
 					}
-					int num = DataMethods.glGetDBValuePQ(moClientInfo, "MAX(PrivateDocID)", "tdMailContents c inner join tdMailAddresses a on a.MailID=c.MailID", "PrivateDocID<>0 AND ContentTypeName like 'smime.p7_' and AddressEMail=@EMail", new QueryParams("EMail", mailAddress.Address), 0, PublicEnums.wfEnumDataSources.Client);
+					int num = DataMethods.glGetDBValuePQ(moClientInfo, "MAX(PrivateDocID)", "tdMailContents c inner join tdMailAddresses a on a.MailID=c.MailID", "PrivateDocID<>0 AND ContentTypeName like 'smime.p7_' and AddressEMail=@EMail", new QueryParams("EMail", mailAddress.Address), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (num == 0)
 					{
 						throw new Exception(Dictionary.gsTranslate(moClientInfo, "Das Zertifikat für Email") + " " + mailAddress.Address + " " + Dictionary.gsTranslate(moClientInfo, "wurde nicht gefunden"));
@@ -586,7 +586,7 @@ namespace dorrador.Sys.Email
 							QueryParams oQueryParams = new QueryParams("TempType", "MailAccessToken");
 							oQueryParams.AddParamString("mail", sSMTPUser);
 							string sWhere = "t.Text1 IS NOT NULL AND t.Text2 IS NOT NULL AND p.PropertyName='User' AND p.PropertyValue=@mail";
-							FastRecordset fastRecordset = DataMethods.gfrsGetFastRecordsetPQ(moClientInfo, "TOP 1 MainID", "tsTempGeneral t INNER JOIN tdMailFolderProperties p ON p.MailFolderID=t.MainID AND TempType=@TempType", sWhere, oQueryParams, "", "Date1 desc", PublicEnums.wfEnumDataSources.Client);
+							FastRecordset fastRecordset = DataMethods.gfrsGetFastRecordsetPQ(moClientInfo, "TOP 1 MainID", "tsTempGeneral t INNER JOIN tdMailFolderProperties p ON p.MailFolderID=t.MainID AND TempType=@TempType", sWhere, oQueryParams, "", "Date1 desc", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							if (!fastRecordset.EOF)
 							{
 								TokenService tokenService = new TokenService(oClientInfo, fastRecordset[0].lValue);

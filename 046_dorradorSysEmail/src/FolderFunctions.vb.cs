@@ -1,5 +1,6 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
+using Constants = Microsoft.VisualBasic.Constants;
 using dorrador.TalsaLor.Base.General;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
@@ -395,7 +396,7 @@ namespace dorrador.Sys.Email
             }
             catch (Exception ex)
             {
-                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Warning);
+                oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                 gbUpdateMailFolderPropertiesRet = false;
             }
 
@@ -467,7 +468,7 @@ namespace dorrador.Sys.Email
                 // limit configured blocks fetching and returns false.
                 int lMaxErrorCount = GeneralProperties.glGetGeneralProperty(oClientInfo, "MailLogin_MaxErrorCount");
                 if (lMaxErrorCount == 0)
-                    lMaxErrorCount = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='MailLogin_MaxErrorCount'", 0, PublicEnums.wfEnumDataSources.ISSystemData);
+                    lMaxErrorCount = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='MailLogin_MaxErrorCount'", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (lMaxErrorCount < 1)
                     lMaxErrorCount = 10;
                 if (lErrorCount >= lMaxErrorCount)
@@ -481,7 +482,7 @@ namespace dorrador.Sys.Email
         public static Data.Recordset grsGetUserMailFolders(dorrador.Sys.Data.ClientInfo oClientInfo)
         {
             string sIncomeFolders = "";
-            Data.Recordset rsIncome = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsMailFolderTypes", "Income=-1", "", "", PublicEnums.wfEnumDataSources.NoDataSource);
+            Data.Recordset rsIncome = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsMailFolderTypes", "Income=-1", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             while (!rsIncome.EOF)
             {
                 if (sIncomeFolders != "")
@@ -519,7 +520,7 @@ namespace dorrador.Sys.Email
             // wins, then the default stored for 'ALL'.
             if (string.IsNullOrEmpty(value))
             {
-                if (DataTypeFunctions.gbCBool(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='UseRebex'", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ISSystemData)))
+                if (DataTypeFunctions.gbCBool(DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tsSettings", "Setting='UseRebex'", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem)))
                     return true;
                 value = DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties", "PropertyName='UseRebex' AND UserID='ALL'");
             }
@@ -538,7 +539,7 @@ namespace dorrador.Sys.Email
 
             // The enum name is used as a column of tsMailFolderTypes, for example "Draft=-1".
             // Renaming an enum member breaks this lookup.
-            string folderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", lMailFolderTyp + "=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.NoDataSource);
+            string folderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", lMailFolderTyp + "=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
             var prms = new QueryParams("User", sUser);
             prms.AddParamString("FolderType", folderType);
@@ -564,7 +565,7 @@ namespace dorrador.Sys.Email
             {
                 return glGetSpecialFolderRet;
             }
-            Data.Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "MailFolderTypeName,MailFolderTypeDesc", "tsMailFolderTypes", lMailFolderTyp + "=-1", "", "", PublicEnums.wfEnumDataSources.NoDataSource);
+            Data.Recordset rsData = DataMethods.grsGetDBRecordset(oClientInfo, "MailFolderTypeName,MailFolderTypeDesc", "tsMailFolderTypes", lMailFolderTyp + "=-1", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             if (rsData.EOF)
             {
                 return glGetSpecialFolderRet;
@@ -600,7 +601,7 @@ namespace dorrador.Sys.Email
                 }
                 catch (Exception ex)
                 {
-                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Warning);
+                    oClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                 }
 
 
@@ -672,7 +673,7 @@ namespace dorrador.Sys.Email
             // jetzt die EMail des Mitarbeiters auf die Postausgangsordner filtern
             string sEMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdEmployees inner join tdAddresses on tdEmployees.AddressID = tdAddresses.AddressID", "UserAccount=" + sUser.gs2Sql());
             if (string.IsNullOrEmpty(sEMail))
-                sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers ", "UserInitials=" + sUser.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ISSystemData);
+                sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers ", "UserInitials=" + sUser.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             return sEMail;
         }
 
@@ -686,7 +687,7 @@ namespace dorrador.Sys.Email
             {
                 return glGetDraftFolderRet;
             }
-            string sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", "Outgoing=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.NoDataSource);
+            string sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", "Outgoing=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             string sField = "p2.PropertyValue";
             // Returns the IMAPDraftFolderID property of the outgoing folder for this address. The
             // owner's folder is preferred, then a folder of any owner.
@@ -715,7 +716,7 @@ namespace dorrador.Sys.Email
                 return glGetOutgoingFolderRet;
             }
 
-            sFolderTypeName = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", "Outgoing=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.NoDataSource);
+            sFolderTypeName = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", "Outgoing=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
 
             string sField = "f.MailFolderID";
             string sQuery = "tdMailFolders f inner join tdMailFolderProperties p on f.MailFolderID = p.MailFolderID";
@@ -800,8 +801,8 @@ namespace dorrador.Sys.Email
             if (!string.IsNullOrEmpty(sUser))
                 sEMail = DataMethods.gsGetDBValue(oClientInfo, "EMail", "tdEmployees inner join tdAddresses on tdEmployees.AddressID = tdAddresses.AddressID", "UserAccount=" + DataTools.gsStr2Sql(sUser));
             if (string.IsNullOrEmpty(sEMail))
-                sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers ", "UserInitials=" + DataTools.gsStr2Sql(sUser), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.ISSystemData);
-            string sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", "Income=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.NoDataSource);
+                sEMail = DataMethods.gsGetDBValue(oClientInfo, "UserEMail", "tsUsers ", "UserInitials=" + DataTools.gsStr2Sql(sUser), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+            string sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderTypeName", "tsMailFolderTypes", "Income=-1", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault);
             string sClause = "Owner = " + DataTools.gsStr2Sql(sUser);
             sClause = DataTools.gsClauseAnd(sClause, "MailFolderType = " + DataTools.gsStr2Sql(sFolderType));
             // The user's existing income folder is returned first. Without a master folder a plain

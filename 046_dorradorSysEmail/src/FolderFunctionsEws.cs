@@ -4,7 +4,6 @@ using dorrador.Sys.Tools;
 using Microsoft.VisualBasic.CompilerServices;
 using dorrador.Sys.Data;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.Standard;
 using static dorrador.Sys.Data.Extensions;
 
 namespace dorrador.Sys.Email

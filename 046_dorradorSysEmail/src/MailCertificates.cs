@@ -61,7 +61,7 @@ namespace dorrador.Sys.Email
         {
             try
             {
-                FastRecordset oFastRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "CertificateData", "tdMailCertificates", "ID=" + Conversions.ToString(lCertificateID), "", "", PublicEnums.wfEnumDataSources.wfSecondDataSource);
+                FastRecordset oFastRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "CertificateData", "tdMailCertificates", "ID=" + Conversions.ToString(lCertificateID), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (oFastRS.EOF == false)
                     return BasicFunctions.gabDecrypt(oFastRS[0].abyValue, "");
             }
@@ -84,13 +84,13 @@ namespace dorrador.Sys.Email
         {
             try
             {
-                int lCertificateID = DataMethods.glGetDBValue(oClientInfo, "SignCertificate", "tdMailInfos", "MailID=" + Conversions.ToString(lMailID), 0, PublicEnums.wfEnumDataSources.wfSecondDataSource);
+                int lCertificateID = DataMethods.glGetDBValue(oClientInfo, "SignCertificate", "tdMailInfos", "MailID=" + Conversions.ToString(lMailID), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lCertificateID > 0)
-                    return DataMethods.gsGetDBValue(oClientInfo, "CertificateDescription", "tdMailCertificates", "ID=" + Conversions.ToString(lCertificateID), "", PublicEnums.wfEnumDataSources.wfSecondDataSource);
+                    return DataMethods.gsGetDBValue(oClientInfo, "CertificateDescription", "tdMailCertificates", "ID=" + Conversions.ToString(lCertificateID), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else
                 {
                     // search for certificates in tdMailContents
-                    FastRecordset oFastRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "PrivateDocID", "tdMailContents", "ContentTypeName like 'smime.p7_' AND MailID=" + Conversions.ToString(lMailID), "", "", PublicEnums.wfEnumDataSources.wfSecondDataSource);
+                    FastRecordset oFastRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "PrivateDocID", "tdMailContents", "ContentTypeName like 'smime.p7_' AND MailID=" + Conversions.ToString(lMailID), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (oFastRS.EOF == false)
                     {
                         StringBuilder sbCertViews = new StringBuilder();
@@ -204,7 +204,7 @@ namespace dorrador.Sys.Email
             // owned by the current user, with the remembered ID.
             sClause = DataTools.gsClauseAnd(sClause, "ID=" + Conversions.ToString(lCertificateID));
 
-            bool bOK = DataMethods.gbDBExists(oClientInfo, "ID", "tdMailCertificates", sClause, PublicEnums.wfEnumDataSources.wfSecondDataSource);
+            bool bOK = DataMethods.gbDBExists(oClientInfo, "ID", "tdMailCertificates", sClause, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (bOK == false)
                 return false;
 
@@ -220,7 +220,7 @@ namespace dorrador.Sys.Email
                 }
 
                 // no need to doublicate the cert
-                if (DataMethods.gbDBExists(oClientInfo, "id", "tdMailCertificates", "SerialNumber=" + Extensions.gs2Sql(oCert.SerialNumber) + " AND Owner=" + Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser), PublicEnums.wfEnumDataSources.wfSecondDataSource))
+                if (DataMethods.gbDBExists(oClientInfo, "id", "tdMailCertificates", "SerialNumber=" + Extensions.gs2Sql(oCert.SerialNumber) + " AND Owner=" + Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 {
                     oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Zertifikat wurde bereits importiert."));
                     DataMethods2.glDBDelete(oClientInfo, "tdMailCertificates", sClause);
@@ -339,7 +339,7 @@ namespace dorrador.Sys.Email
         public static bool gbHasAnyPrivateCertificate(ClientInfo oClientInfo)
         {
             // An owner value of '*' counts as a certificate shared with all users.
-            bool bOK = DataMethods.gbDBExists(oClientInfo, "ID", "tdMailCertificates", "HasPrivateKey=-1 and Owner IN ('*', " + Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser) + ")", PublicEnums.wfEnumDataSources.wfSecondDataSource);
+            bool bOK = DataMethods.gbDBExists(oClientInfo, "ID", "tdMailCertificates", "HasPrivateKey=-1 and Owner IN ('*', " + Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser) + ")", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return bOK;
         }
 

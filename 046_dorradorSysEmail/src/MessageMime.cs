@@ -121,14 +121,14 @@ namespace dorrador.Sys.Email
                 }
                 sUserKey = DataMethods.gsGetDBValue(oClientInfo, "Owner", "tdMailFolders",
                     "MailFolderID=" + lFolderID.ToString(),
-                    "", wfEnumDataSources.wfOptional);
+                    "", wfEnumDataSources.wfDataSourceClient);
                 // The folder owner is put into the session cache before mSetAddressInfo runs on
                 // the addresses.
                 oClientInfo.oSessionCache.gbSetValue("Mail", "Folder", "User", sUserKey);
                 mSetAddressInfo(oClientInfo);
                 sFolderType = DataMethods.gsGetDBValue(oClientInfo, "MailFolderType", "tdMailFolders",
                     "MailFolderID=" + lFolderID.ToString(),
-                    "", wfEnumDataSources.wfOptional);
+                    "", wfEnumDataSources.wfDataSourceClient);
                 bIncome = DataMethods.gbGetDBValue(oClientInfo, "Income", "tsMailFolderTypes",
                     "MailFolderTypeName=" + sFolderType.gs2Sql(), false);
 
@@ -140,7 +140,7 @@ namespace dorrador.Sys.Email
                         (wfEnumMailPermission)dorrador.Sys.Tools.DataTypeFunctions.glCInt(
                         DataMethods.gsGetDBValue(oClientInfo, "PropertyValue", "tdMailDefaultProperties",
                         "PropertyName='DefaultIncomeMailPermission' AND UserID=" + DataTools.gsStr2Sql(sUserKey),
-                        "", wfEnumDataSources.wfOptional));
+                        "", wfEnumDataSources.wfDataSourceClient));
                         moMail.lMailPermission = eDefaultPermission;
                 }
 
@@ -175,10 +175,10 @@ namespace dorrador.Sys.Email
                 // MasterIgnoreExeption.
                 if (!bParse && bMasterFolder)
                 {
-                    int lMasterIgnoreUnknown = glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdMailFolderProperties", "PropertyName='MasterIgnoreUnknown'  AND MailFolderID=" + lFolderID.ToString(), "", wfEnumDataSources.wfOptional));
+                    int lMasterIgnoreUnknown = glCInt(DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdMailFolderProperties", "PropertyName='MasterIgnoreUnknown'  AND MailFolderID=" + lFolderID.ToString(), "", wfEnumDataSources.wfDataSourceClient));
                     if (lMasterIgnoreUnknown == -1)
                     {
-                        string sMasterIgnoreExeption = DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdMailFolderProperties", "PropertyName='MasterIgnoreExeption'  AND MailFolderID=" + lFolderID.ToString(), "", wfEnumDataSources.wfOptional);
+                        string sMasterIgnoreExeption = DataMethods.gsGetDBValueCache(oClientInfo, "PropertyValue", "tdMailFolderProperties", "PropertyName='MasterIgnoreExeption'  AND MailFolderID=" + lFolderID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                         if (!string.IsNullOrEmpty(sMasterIgnoreExeption))
                         {
                             string[] aMasterIgnoreExeption = StringFunctions.Split(sMasterIgnoreExeption, ";");
@@ -246,7 +246,7 @@ namespace dorrador.Sys.Email
             // An existing record is looked up by its private document. A MailID found here makes
             // the later save update that record.
             var lMailID = DataMethods.glGetDBValue(oClientInfo, "MailID", "tdMailInfos",
-            "PrivateDocID=" + lPrivateDocID.ToString(), 0, wfEnumDataSources.wfOptional);
+            "PrivateDocID=" + lPrivateDocID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             moClientInfo = oClientInfo;
             moMail = new EMail();
@@ -270,7 +270,7 @@ namespace dorrador.Sys.Email
 
             string sUserKey = DataMethods.gsGetDBValue(oClientInfo, "Owner", "tdMailFolders",
                 "MailFolderID=" + lFolderID.ToString(),
-                "", wfEnumDataSources.wfOptional);
+                "", wfEnumDataSources.wfDataSourceClient);
             oClientInfo.oSessionCache.gbSetValue("Mail", "Folder", "User", sUserKey);
             mSetAddressInfo(oClientInfo);
 
@@ -362,7 +362,7 @@ namespace dorrador.Sys.Email
             }            
             mbWriteLog = false;
             msHeaderEncode = DataMethods.gsGetDBValueCache(moClientInfo, "PropertyValue", "tdMailDefaultProperties",
-                "UserID = 'ALL' AND PropertyName='DefaultHeaderEncode'", "", wfEnumDataSources.wfOptional);
+                "UserID = 'ALL' AND PropertyName='DefaultHeaderEncode'", "", wfEnumDataSources.wfDataSourceClient);
 
             if (string.IsNullOrEmpty(msHeaderEncode))
                 msHeaderEncode = "utf-7";
@@ -482,7 +482,7 @@ namespace dorrador.Sys.Email
                             // source folder.
                             oRs = DataMethods.grsGetDBRecordsetPQ(moClientInfo, "MailID,MailDate,ReceivedDate,Subject",
                                 "tdMailInfos", "MessageID=@MessageID AND (OrigFolderID=0 or OrigFolderID = @FolderID)",
-                                oQParams, "", "", wfEnumDataSources.wfOptional);
+                                oQParams, "", "", wfEnumDataSources.wfDataSourceClient);
                         }
                         else
                         {
@@ -515,7 +515,7 @@ namespace dorrador.Sys.Email
                             oQParams.AddParamLong("FolderID", moMail.lFolderID);
                             oRs = DataMethods.grsGetDBRecordsetPQ(moClientInfo, "MailID,MailDate,ReceivedDate,Subject",
                                 "tdMailInfos", "Subject=@Subject AND MailDate=@MailDate AND (OrigFolderID=0 or OrigFolderID = @FolderID)",
-                                oQParams, "", "", wfEnumDataSources.wfOptional);
+                                oQParams, "", "", wfEnumDataSources.wfDataSourceClient);
                         }
 
                         // The loop stops at the first row that sets mlMailExists. A later

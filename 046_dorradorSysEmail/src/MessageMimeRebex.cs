@@ -7,7 +7,7 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
@@ -85,7 +85,7 @@ namespace dorrador.Sys.Email
                 // The log includes the full mail text. The byte form is decoded as UTF-8 when no
                 // string form exists.
                 sText = sText + StringFunctions.vbCrLf() + "MailText der Email: " + BasicFunctions.IIf(string.IsNullOrEmpty(moMail.sMailComplete), Encoding.UTF8.GetString(moMail.asMailComplete), moMail.sMailComplete);
-                moClientInfo.LogSysEvent(sText, wfEnumEventLogEntryTypes.Error);
+                moClientInfo.LogSysEvent(sText, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 moClientInfo.LogSysEvent(ex.ToString());
                 return false;
             }
@@ -111,16 +111,16 @@ namespace dorrador.Sys.Email
 
                 mSetAddressInfo();
 
-                string sMailFolderTypeName = DataMethods.gsGetDBValue(moClientInfo, "MailFolderType", "tdMailFolders", "MailFolderID=" + moMail.lFolderID.ToString(), "", wfEnumDataSources.wfDataSourceCentral);
+                string sMailFolderTypeName = DataMethods.gsGetDBValue(moClientInfo, "MailFolderType", "tdMailFolders", "MailFolderID=" + moMail.lFolderID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
                 bool bIsIncome = DataMethods.gbGetDBValue(moClientInfo, "Income", "tsMailFolderTypes", "MailFolderTypeName=" + sMailFolderTypeName.gs2Sql());
 
                 if (bIsIncome)
                 {
                     // If the folder has no owner, the current user's default permission is used.
-                    string sOwner = DataMethods.gsGetDBValueCache(moClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + moMail.lFolderID.ToString(), moClientInfo.oClientProperties.sCurrentUser, wfEnumDataSources.wfDataSourceCentral);
+                    string sOwner = DataMethods.gsGetDBValueCache(moClientInfo, "Owner", "tdMailFolders", "MailFolderID=" + moMail.lFolderID.ToString(), moClientInfo.oClientProperties.sCurrentUser, wfEnumDataSources.wfDataSourceClient);
                     // The stored property value is converted to an integer and cast to the
                     // permission enum.
-                    wfEnumMailPermission lPermission = (wfEnumMailPermission)DataTypeFunctions.glCInt(DataMethods.gsGetDBValue(moClientInfo, "PropertyValue", "tdMailDefaultProperties", "PropertyName='DefaultIncomeMailPermission' AND UserID=" + DataTools.gsStr2Sql(sOwner), "", wfEnumDataSources.wfDataSourceCentral));
+                    wfEnumMailPermission lPermission = (wfEnumMailPermission)DataTypeFunctions.glCInt(DataMethods.gsGetDBValue(moClientInfo, "PropertyValue", "tdMailDefaultProperties", "PropertyName='DefaultIncomeMailPermission' AND UserID=" + DataTools.gsStr2Sql(sOwner), "", wfEnumDataSources.wfDataSourceClient));
                     moMail.lMailPermission = lPermission;
                 }
 
@@ -204,7 +204,7 @@ namespace dorrador.Sys.Email
                 Exception ex = e;
                 string sText = "unerwarteter Fehler bei der Speicherung der Nachricht mit der ID: " + moMail.lMailID.ToString();
                 sText = sText + StringFunctions.vbCrLf() + "MailText der Email: " + BasicFunctions.IIf(string.IsNullOrEmpty(moMail.sMailComplete), Encoding.UTF8.GetString(moMail.asMailComplete), moMail.sMailComplete);
-                moClientInfo.LogSysEvent(sText, wfEnumEventLogEntryTypes.Error);
+                moClientInfo.LogSysEvent(sText, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 moClientInfo.LogSysEvent(ex.ToString());
             }
             return 0;
@@ -277,7 +277,7 @@ namespace dorrador.Sys.Email
                         // logged, and asContentBody stays null, so the ContentString fallback
                         // below may fill it.
                         if (num > int.MaxValue)
-                            moClientInfo.LogSysEvent(string.Format(Dictionary.gsTranslate(moClientInfo, "'{0}' Datei ist zu groß"), oMailContent.sContentTypeName), wfEnumEventLogEntryTypes.Warning);
+                            moClientInfo.LogSysEvent(string.Format(Dictionary.gsTranslate(moClientInfo, "'{0}' Datei ist zu groß"), oMailContent.sContentTypeName), wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                         else
                         {
                             int length = (int)num;
@@ -292,7 +292,7 @@ namespace dorrador.Sys.Email
             catch (Exception e)
             {
                 Exception ex = e;
-                moClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.Error);
+                moClientInfo.LogSysEvent(ex.ToString(), wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             // The text form is kept as well. It is turned into bytes only when no bytes were read

@@ -74,7 +74,7 @@ namespace dorrador.Sys.Email
 			string sDecryptedPassword = string.Empty;
 			try
 			{
-				sDecryptedPassword = gsGetDBValue(oClientInfo, sPasswordFieldName, sTableName, sClause, "", wfEnumDataSources.EnumDataSources_Auto);
+				sDecryptedPassword = gsGetDBValue(oClientInfo, sPasswordFieldName, sTableName, sClause, "", wfEnumDataSources.wfDataSourceDefault);
 				if (mbPWDIsEncrypted(sDecryptedPassword))
 				{
 					sDecryptedPassword = XmlFunctions.gsXMLDecrypt(sDecryptedPassword, msCryptoKey);
@@ -99,7 +99,7 @@ namespace dorrador.Sys.Email
 			string sDecryptedPassword = string.Empty;
 			try
 			{
-				sDecryptedPassword = gsGetDBValue(oClientInfo, "PropertyValue", msTableName, "MailFolderID=" + Conversions.ToString(lMailFolderID) + " AND PropertyName=" + gsStr2Sql("PWD"), "", wfEnumDataSources.EnumDataSources_Auto);
+				sDecryptedPassword = gsGetDBValue(oClientInfo, "PropertyValue", msTableName, "MailFolderID=" + Conversions.ToString(lMailFolderID) + " AND PropertyName=" + gsStr2Sql("PWD"), "", wfEnumDataSources.wfDataSourceDefault);
 				if (mbPWDIsEncrypted(sDecryptedPassword))
 				{
 					sDecryptedPassword = XmlFunctions.gsXMLDecrypt(sDecryptedPassword, msCryptoKey);

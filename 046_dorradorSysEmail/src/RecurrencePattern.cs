@@ -1,6 +1,5 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Resources;
 using dorrador.Sys.Xml;
 using System;
 using System.Collections.Generic;
@@ -188,7 +187,7 @@ namespace dorrador.Sys.Email
             this.oClientInfo = oClientInfo;
 
             // Hole den Wiederholungseintrag
-            var oRec = DataMethods.grsGetDBRecordset(oClientInfo, "s.*,t.TaskDate,t.TaskDueDate", "tsTaskSeries s inner join tsTasks t ON s.TaskID=t.TaskID", "s.TaskSeriesID=" + Conversions.ToString(lTaskSeriesID), "", "", PublicEnums.wfEnumDataSources.wfBackend);
+            var oRec = DataMethods.grsGetDBRecordset(oClientInfo, "s.*,t.TaskDate,t.TaskDueDate", "tsTaskSeries s inner join tsTasks t ON s.TaskID=t.TaskID", "s.TaskSeriesID=" + Conversions.ToString(lTaskSeriesID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             if (!oRec.EOF)
             {
                 // Wiederholungsfrist

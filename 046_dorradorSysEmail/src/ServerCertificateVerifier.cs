@@ -2,7 +2,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Document;
 using dorrador.Sys.Main;
-using dorrador.Sys.Permission;
 using Microsoft.VisualBasic;
 using System.Web;
 using System.Net.Sockets;

@@ -367,7 +367,7 @@ namespace dorrador.Sys.Email
 
             // The error is recorded only when neither body nor attachments held a calendar.
             var sTemp = Dictionary.gsTranslate(moClientInfo, "Kein Kalender gefunden");
-            moClientInfo.oErrors.bAdd(0, sTemp, "", PublicEnums.wfEnumErrorTypes.Exception, 0);
+            moClientInfo.oErrors.bAdd(0, sTemp, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
             return false;
         }
 
@@ -385,7 +385,7 @@ namespace dorrador.Sys.Email
                 var sTemp = Dictionary.gsTranslate(moClientInfo,
                     "Die E-Mail konnte nicht geladen werden. Fehler beim Setzen des Nachverfolgungskennzeichens. ID:") +
                             Conversions.ToString(lMailID);
-                moClientInfo.oErrors.bAdd(0, sTemp, "", PublicEnums.wfEnumErrorTypes.Exception, 0);
+                moClientInfo.oErrors.bAdd(0, sTemp, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
         }
@@ -968,7 +968,7 @@ namespace dorrador.Sys.Email
                     @"tdResourcePlanningAllocation.PlanningAllocationID=" + Conversions.ToString(lPlanningAllocationID));
 
             var oRst = DataMethods.grsGetDBRecordset(moClientInfo, sQueryColumns, sbQueryTables.ToString(), sClause,
-                "", "", PublicEnums.wfEnumDataSources.DS_SERVER);
+                "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Event fields come from the first row only. Later rows of the same planning only
             // contribute attendees.
@@ -1037,7 +1037,7 @@ namespace dorrador.Sys.Email
                             // Termin auslesen
                             var oRstApps = DataMethods.grsGetDBRecordset(moClientInfo, @"TaskDate,TaskDueDate,TaskCycle",
                                 "tsTasks", "TaskSeriesID=" + Conversions.ToString(lTaskSeriesID), "", "TaskDate",
-                                PublicEnums.wfEnumDataSources.DS_SERVER);
+                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                             if (oRstApps.EOF == false)
                             {
@@ -1147,7 +1147,7 @@ namespace dorrador.Sys.Email
                         // Nicht Serienmäßige Termine, die aber einen Verweis auf die Serie haben
                         int lCurrentTaskID = DataMethods.glGetDBValue(moClientInfo, "TaskID", "tsTaskSeries",
                             @"TaskSeriesID=" + Conversions.ToString(lTaskSeriesID), 0,
-                            PublicEnums.wfEnumDataSources.DS_SERVER);
+                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                         if (lCurrentTaskID > 0)
                         {
                             // Termin wird verändert, da es sich um einen Termin mit Serienteinträgen handelt, ist die UID etwas anders:

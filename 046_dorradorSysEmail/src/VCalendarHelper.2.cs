@@ -1,6 +1,5 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.Permission;
 using dorrador.Sys.Tools;
 using System;
 using System.Globalization;
@@ -297,7 +296,7 @@ namespace dorrador.Sys.Email
                 return 0;
 
             //Adressbucheintrag
-            string sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserEMail=" + sEmail.gs2Sql(), "", PublicEnums.wfEnumDataSources.RemoteDB);
+            string sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserEMail=" + sEmail.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             FastRecordset frs;
             // First stage: a user account with exactly this e-mail leads to the resource through
             // its initials. Only the first resource row is used.
@@ -305,7 +304,7 @@ namespace dorrador.Sys.Email
             {
                 frs = DataMethods.gfrsGetFastRecordset(oClientInfo
                     , "ResourceID,EntityName,EntityID,e.AddressID", @"tdResources r LEFT JOIN tdEmployees e ON e.UserAccount=r.UserInitials", "r.UserInitials=" + sUserInitials.gs2Sql()
-                    , "", "", PublicEnums.wfEnumDataSources.MasterDB);
+                    , "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
                 if (!frs.EOF)
                 {
                     lAddressID = frs[3].lValue;
@@ -318,7 +317,7 @@ namespace dorrador.Sys.Email
             //AdressbucheintragEmail
             frs = DataMethods.gfrsGetFastRecordset(oClientInfo
                 , "ResourceID,EntityName,EntityID,e.AddressID", @"tdResources r LEFT JOIN tdEmployees e ON e.UserAccount=r.UserInitials", "e.AddressID IS NOT NULL OR (EntityID>0 AND EntityName IS NOT NULL)", string.Empty,
-                "e.AddressID desc", PublicEnums.wfEnumDataSources.MasterDB);
+                "e.AddressID desc", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster);
 
             // Second stage: every resource with an employee address or an entity is tried in
             // descending AddressID order. The first whose address lists sEmail in Email or
@@ -337,7 +336,7 @@ namespace dorrador.Sys.Email
                     //AddressID
                     if (lAddressID > 0)
                     {
-                        if (DataMethods.gbDBExists(oClientInfo, "AddressID", "tdAddresses", sWhere + lAddressID.ToString(), PublicEnums.wfEnumDataSources.MasterDB))
+                        if (DataMethods.gbDBExists(oClientInfo, "AddressID", "tdAddresses", sWhere + lAddressID.ToString(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster))
                             return frs[0].lValue;
                     }
 
@@ -350,7 +349,7 @@ namespace dorrador.Sys.Email
 
                         if (lAddressID > 0)
                         {
-                            if (DataMethods.gbDBExists(oClientInfo, "AddressID", "tdAddresses", sWhere + lAddressID.ToString(), PublicEnums.wfEnumDataSources.MasterDB))
+                            if (DataMethods.gbDBExists(oClientInfo, "AddressID", "tdAddresses", sWhere + lAddressID.ToString(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceMaster))
                                 return frs[0].lValue;
                         }
                     }

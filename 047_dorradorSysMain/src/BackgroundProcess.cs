@@ -1,7 +1,6 @@
 using System;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Files;
 
 namespace dorrador.Sys.Main
 {
@@ -39,7 +38,7 @@ namespace dorrador.Sys.Main
             oParams.AddParamInt("CanCancel", DataTypeFunctions.glCInt(bCanCancel));
             oParams.AddParamString("ReferenceType", sReferenceType.gsLeft(50));
 
-            DataMethods2.glDBExecutePQ(moClientInfo, sql, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            DataMethods2.glDBExecutePQ(moClientInfo, sql, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return true;
         }
 
@@ -52,7 +51,7 @@ namespace dorrador.Sys.Main
             QueryParams oParams = new QueryParams();
             oParams.AddParamInt("ProcessID", mlProcessID);
             oParams.AddParamDateTime("StartDate", DateTime.Now);
-            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return true;
         }
 
@@ -65,7 +64,7 @@ namespace dorrador.Sys.Main
             QueryParams oParams = new QueryParams();
             oParams.AddParamInt("ProcessID", mlProcessID);
             oParams.AddParamDateTime("EndDate", DateTime.Now);
-            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return true;
         }
 
@@ -76,7 +75,7 @@ namespace dorrador.Sys.Main
             QueryParams oParams = new QueryParams();
             oParams.AddParamInt("ProcessID", mlProcessID);
             oParams.AddParamInt("RecordCount", lRecordCount);
-            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return true;
         }
 
@@ -90,7 +89,7 @@ namespace dorrador.Sys.Main
             oParams.AddParamInt("ProcessID", mlProcessID);
             oParams.AddParamInt("CurrentRecord", lCurrentRecord);
             oParams.AddParamDateTime("LastProgressDate", DateTime.Now);
-            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return true;
         }
 
@@ -102,7 +101,7 @@ namespace dorrador.Sys.Main
             oParams.AddParamInt("ProcessID", mlProcessID);
             // Unlike bInit, this does not cut the description to 255 characters.
             oParams.AddParamString("ProcessDesc", sProcessDesc);
-            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            DataMethods2.glDBExecuteNoTransPQ(moClientInfo, sql, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             return true;
         }
 
@@ -119,7 +118,7 @@ namespace dorrador.Sys.Main
             oParams.AddParamDateTime("CheckDate", DateTime.Now.AddMinutes(-5)); //Dauerhaft abgestürzte Prozesse berücksichtigen
             string sWhere = "UserName=@UserName AND IsRunning=-1 AND LastProgressDate>@CheckDate";
             if (sReferenceType.bIsNotNullOrEmpty()) sWhere = sWhere.gsClauseAnd("ReferenceType=@ReferenceType");
-            return DataMethods.gbDBExistsPQ(oClientInfo, "ProcessID", "tsBackgroundProcesses WITH (NOLOCK)", sWhere, oParams, PublicEnums.wfEnumDataSources.wfSysDB);
+            return DataMethods.gbDBExistsPQ(oClientInfo, "ProcessID", "tsBackgroundProcesses WITH (NOLOCK)", sWhere, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -134,7 +133,7 @@ namespace dorrador.Sys.Main
             oParams.AddParamDateTime("CheckDate", DateTime.Now.AddMinutes(-5)); //Dauerhaft abgestürzte Prozesse berücksichtigen
             string sWhere = "UserName=@UserName AND IsRunning=-1 AND LastProgressDate>@CheckDate";
             if (sReferenceType.bIsNotNullOrEmpty()) sWhere = sWhere.gsClauseAnd("ReferenceType=@ReferenceType");
-            FastRecordset rs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "RecordCount, CurrentRecord", "tsBackgroundProcesses WITH (NOLOCK)", sWhere, oParams, "", "", PublicEnums.wfEnumDataSources.wfSysDB);
+            FastRecordset rs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "RecordCount, CurrentRecord", "tsBackgroundProcesses WITH (NOLOCK)", sWhere, oParams, "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF) return 0;
             int lRecords = 0;
             int lCurrentRecords = 0;

@@ -6,13 +6,9 @@ using System.Data.OleDb;
 using System.Data;
 
 
-using dorrador.Sys.Databases;
-using dorrador.Sys.Config;
 using dorrador.Sys.Data;
-using dorrador.Sys.Files;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Respources;
 using dorrador.Sys.Email;
 using dorrador.Sys.Permissions;
 
@@ -49,7 +45,7 @@ namespace dorrador.Sys.Main
             sOrgSearch = sSearch;
 
             // Lade Entity in NumberFormat-Entityliste 
-            sNumberFormatEntity = DataMethods.gsGetDBValue(oClientInfo, "SearchEntities", "tsEntities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", PublicEnums.wfEnumDataSources.wfSysDBAppLocal);
+            sNumberFormatEntity = DataMethods.gsGetDBValue(oClientInfo, "SearchEntities", "tsEntities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             // The entity goes first so its own format has priority over the listed search
             // entities.
             if (sNumberFormatEntity.bIsNullOrEmpty()) sNumberFormatEntity = sEntity; else sNumberFormatEntity = sEntity + "," + sNumberFormatEntity;
@@ -57,7 +53,7 @@ namespace dorrador.Sys.Main
             lstNumberFormatEntity = sNumberFormatEntity.Split(',');
             for (lCounter = 0; lCounter <= lstNumberFormatEntity.UBound(); lCounter++)
             {
-                rs = DataMethods.grsGetDBRecordset(oClientInfo, "Numeric,NumberPrefix,NumberDigits,SearchWithoutPrefix,SearchWithoutFormatting", "tdBaseNumberFormats", "EntityName=" + DataTools.gsStr2Sql(lstNumberFormatEntity[lCounter]), "", "", PublicEnums.wfEnumDataSources.wfSysDB);
+                rs = DataMethods.grsGetDBRecordset(oClientInfo, "Numeric,NumberPrefix,NumberDigits,SearchWithoutPrefix,SearchWithoutFormatting", "tdBaseNumberFormats", "EntityName=" + DataTools.gsStr2Sql(lstNumberFormatEntity[lCounter]), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!rs.EOF)
                 {
                     DynamicObject oParams = new DynamicObject();
@@ -138,7 +134,7 @@ namespace dorrador.Sys.Main
 
             string sNumberNew = "";
 
-            rs = DataMethods.grsGetDBRecordset(oClientInfo, "FieldName,Numeric,NumberPrefix,NumberDigits,LowerBound,UpperBound", "tdBaseNumberFormats", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", "", PublicEnums.wfEnumDataSources.wfSysDB);
+            rs = DataMethods.grsGetDBRecordset(oClientInfo, "FieldName,Numeric,NumberPrefix,NumberDigits,LowerBound,UpperBound", "tdBaseNumberFormats", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (rs.EOF)
             {
                 return sSearch;
@@ -192,13 +188,13 @@ namespace dorrador.Sys.Main
                     sUpper = sPrefix + sUpper;
 
                     sField = rs.get_Fields("FieldName").sValue;
-                    sTable = DataMethods.gsGetDBValue(oClientInfo, "DBTableName", "tsEntities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", PublicEnums.wfEnumDataSources.wfSysDBAppLocal);
+                    sTable = DataMethods.gsGetDBValue(oClientInfo, "DBTableName", "tsEntities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                     // The upper end is exclusive here, and only values of exactly prefix plus
                     // lDigits characters count, so numbers stored with another width do not affect
                     // the maximum.
                     sReturn = DataMethods.gsGetDBValue(oClientInfo, "MAX(" + sField + ") As NumberNew", sTable,
-                         sField + " >= " + DataTools.gsStr2Sql(sLower) + " AND " + sField + " < " + DataTools.gsStr2Sql(sUpper) + " AND LEN(" + sField + ")=" + (lDigits + sPrefix.Len()), "", PublicEnums.wfEnumDataSources.wfSysDB);
+                         sField + " >= " + DataTools.gsStr2Sql(sLower) + " AND " + sField + " < " + DataTools.gsStr2Sql(sUpper) + " AND LEN(" + sField + ")=" + (lDigits + sPrefix.Len()), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // When no number exists in the range yet, the lower limit is used, but only if
                     // nothing in the inclusive range, including longer values, already has it.
@@ -209,7 +205,7 @@ namespace dorrador.Sys.Main
                         sWhere = sWhere.gsClauseAnd(sField + "<=" + sUpper.gs2Sql());
                         sWhere = sWhere.gsClauseAnd("LEN(" + sField + ")>=LEN(" + sLower.gs2Sql() + ")");
                         if (sPrefix.bIsNotNullOrEmpty()) sWhere = sWhere.gsClauseAnd(sField + " LIKE " + ((string)(sPrefix + "%")).gsStr2Sql());
-                        if (DataMethods.gbDBExists(oClientInfo, sField, sTable, sWhere, PublicEnums.wfEnumDataSources.wfSysDB) == false) sNumberNew = sLower;
+                        if (DataMethods.gbDBExists(oClientInfo, sField, sTable, sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == false) sNumberNew = sLower;
                     }
                     else
                     {
@@ -222,7 +218,7 @@ namespace dorrador.Sys.Main
                         // The next number can already exist, for example when the maximum was the
                         // exclusive upper end. In that case an error is recorded and "" is
                         // returned.
-                        if (sReturn.NotNullOrSpace() == false || DataMethods.gbDBExists(oClientInfo, sField, sTable, sField + " = " + sReturn.gsStr2Sql(), PublicEnums.wfEnumDataSources.wfSysDB))
+                        if (sReturn.NotNullOrSpace() == false || DataMethods.gbDBExists(oClientInfo, sField, sTable, sField + " = " + sReturn.gsStr2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                         {
                             sNumberNew = "";
                             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Für diese Suche konnte keine freie Nummer ermittelt werden."));

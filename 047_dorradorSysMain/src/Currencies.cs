@@ -85,7 +85,7 @@ namespace dorrador.Sys.Main
 				if ( ! oClientInfo.oSessionCache.gbExistsValue("Currencies","EMUJoinDate",sCurrUnit))
 				{
 					vEMUDate = DataMethods.gvntGetDBValue(oClientInfo,"EMUJoinDate","tdCurrencies","CurrUnit=" + 
-						DataTools.gsStr2Sql(sCurrUnit), null, PublicEnums.wfEnumDataSources.wfDBReadExternal);
+						DataTools.gsStr2Sql(sCurrUnit), null, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     oClientInfo.oSessionCache.gbSetValue("Currencies","EMUJoinDate",sCurrUnit,vEMUDate);
 				}
 				else
@@ -218,7 +218,7 @@ namespace dorrador.Sys.Main
 		public static double gdCurrRateEMU(ClientInfo oClientInfo,string sCurrUnit)
 		{
             object vCurrRate = DataMethods.gvntGetDBValue(oClientInfo,"EMURate","tdCurrencies","CurrUnit=" + 
-												DataTools.gsStr2Sql(sCurrUnit), 0, PublicEnums.wfEnumDataSources.wfDBReadExternal);
+												DataTools.gsStr2Sql(sCurrUnit), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // A missing EMURate gives 0. Callers that divide by it then get an infinite value,
             // which mdCurrCalc turns into 0.
             if(! DataTypeFunctions.IsDBNull( vCurrRate))
@@ -304,14 +304,14 @@ namespace dorrador.Sys.Main
 
             // Get the direction
             if(DataMethods.gbDBExists(oClientInfo,"CurrRateDirection","tdCurrencyRates","CurrUnit=" + DataTools.gsStr2Sql(sCurrUnit) + 
-                "  AND FinancialPeriod>" + (lPeriod/1000*1000).ToString() + " AND FinancialPeriod<" + ((lPeriod/1000+1)*1000).ToString(),PublicEnums.wfEnumDataSources.wfDBReadExternal))
+                "  AND FinancialPeriod>" + (lPeriod/1000*1000).ToString() + " AND FinancialPeriod<" + ((lPeriod/1000+1)*1000).ToString(),dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 bDirection = DataMethods.gbDBExists(oClientInfo,"CurrRateDirection","tdCurrencyRates","CurrUnit=" + 
                             DataTools.gsStr2Sql(sCurrUnit) + "  AND FinancialPeriod>" + (lPeriod/1000*1000).ToString() + " AND FinancialPeriod<" + ((lPeriod/1000+1)*1000).ToString() + " AND CurrRateDirection=-1",
-                            PublicEnums.wfEnumDataSources.wfDBReadExternal);
+                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             else
                 bDirection = DataMethods.gbDBExists(oClientInfo,"CurrRateDirection","tdCurrencyRates","CurrUnit=" + 
                             DataTools.gsStr2Sql(sCurrUnit) + "  AND FinancialPeriod>" + ((lPeriod/1000-1)*1000).ToString() + " AND FinancialPeriod<" + (lPeriod/1000*1000).ToString() + " AND CurrRateDirection=-1",
-                            PublicEnums.wfEnumDataSources.wfDBReadExternal );
+                            dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 
             // The result is "from;rate;to". An inverse direction (-1) puts the foreign unit first.
             // The two gsCurrRateInfo overloads then turn this into "1 A = r B", and they rely on
@@ -332,7 +332,7 @@ namespace dorrador.Sys.Main
 			if (! oSessionCache.gbExistsValue("tdCurrencies","CurrDecimals",sCurrUnit))
                 oSessionCache.gbSetValue("tdCurrencies","CurrDecimals",sCurrUnit,
 					DataMethods.glGetDBValue(oClientInfo,"CurrDecimals","tdCurrencies","CurrUnit=" + 
-						DataTools.gsStr2Sql(sCurrUnit), 2 ,PublicEnums.wfEnumDataSources.wfDBReadExternal));
+						DataTools.gsStr2Sql(sCurrUnit), 2 ,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 		
 			lDecimals = DataTypeFunctions.glCInt( oSessionCache.gvntGetValue("tdCurrencies","CurrDecimals",sCurrUnit,2));
 
@@ -362,7 +362,7 @@ namespace dorrador.Sys.Main
 			if (! oSessionCache.gbExistsValue("tdCurrencies","CurrRound",sCurrUnit))
                 oSessionCache.gbSetValue("tdCurrencies","CurrRound",sCurrUnit,
                     DataMethods.gcGetDBValue(oClientInfo,"CurrRound","tdCurrencies","CurrUnit=" + 
-                        DataTools.gsStr2Sql(sCurrUnit), Convert.ToDecimal(.01), PublicEnums.wfEnumDataSources.wfDBReadExternal) );
+                        DataTools.gsStr2Sql(sCurrUnit), Convert.ToDecimal(.01), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) );
 		
             cCashRound= Convert.ToDecimal( oSessionCache.gvntGetValue("tdCurrencies","CurrRound",sCurrUnit,.01));
 
@@ -386,7 +386,7 @@ namespace dorrador.Sys.Main
 			if( nDecimals < 0)
 			{
 				i = DataMethods.glGetDBValue(oClientInfo,"CurrDecimals","tdCurrencies","CurrUnit=" + 
-										DataTools.gsStr2Sql(sCurrUnit), 2, PublicEnums.wfEnumDataSources.wfDBReadExternal);
+										DataTools.gsStr2Sql(sCurrUnit), 2, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				nDecimals = i;
 			}
 			else
@@ -557,11 +557,11 @@ namespace dorrador.Sys.Main
 
             // The currency counts as used as soon as any booking, purchase order or sales order
             // matches, first by booking date and then by booking period.
-            if (DataMethods.gbDBExists(oClientInfo,"BookingDate", "tdBookingSessionPos", sWhere,PublicEnums.wfEnumDataSources.wfDBReadExternal))
+            if (DataMethods.gbDBExists(oClientInfo,"BookingDate", "tdBookingSessionPos", sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
-            if (DataMethods.gbDBExists(oClientInfo,"BookingDate", "tdPurchaseOrders", sWhere,PublicEnums.wfEnumDataSources.wfDBReadExternal))
+            if (DataMethods.gbDBExists(oClientInfo,"BookingDate", "tdPurchaseOrders", sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
-            if (DataMethods.gbDBExists(oClientInfo,"BookingDate", "tdSalesOrders", sWhere,PublicEnums.wfEnumDataSources.wfDBReadExternal))
+            if (DataMethods.gbDBExists(oClientInfo,"BookingDate", "tdSalesOrders", sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
 
             // Where-String ändern
@@ -570,11 +570,11 @@ namespace dorrador.Sys.Main
                     " AND CurrUnit=" + DataTools.gsStr2Sql(sCurrUnit);
 
             // Prüfen
-            if (DataMethods.gbDBExists(oClientInfo,"BookingPeriod", "tdBookingSessionPos", sWhere,PublicEnums.wfEnumDataSources.wfDBReadExternal))
+            if (DataMethods.gbDBExists(oClientInfo,"BookingPeriod", "tdBookingSessionPos", sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
-            if (DataMethods.gbDBExists(oClientInfo,"BookingPeriod", "tdPurchaseOrders", sWhere,PublicEnums.wfEnumDataSources.wfDBReadExternal))
+            if (DataMethods.gbDBExists(oClientInfo,"BookingPeriod", "tdPurchaseOrders", sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
-            if (DataMethods.gbDBExists(oClientInfo,"BookingPeriod", "tdSalesOrders", sWhere,PublicEnums.wfEnumDataSources.wfDBReadExternal))
+            if (DataMethods.gbDBExists(oClientInfo,"BookingPeriod", "tdSalesOrders", sWhere,dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 return true;
 
             return false;
@@ -583,7 +583,7 @@ namespace dorrador.Sys.Main
         public static string gsGetCurrSign(ClientInfo oClientInfo,string sCurrUnit)
         {
             return DataMethods.gsGetDBValue(oClientInfo,"CurrSign","tdCurrencies","CurrUnit=" + 
-                        DataTools.gsStr2Sql(sCurrUnit), "", PublicEnums.wfEnumDataSources.wfDBReadExternal);
+                        DataTools.gsStr2Sql(sCurrUnit), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
 		
@@ -723,15 +723,15 @@ namespace dorrador.Sys.Main
                 bool bFound;
                 bFound = DataMethods.gbDBExists(oClientInfo,"CurrRateDirection","tdCurrencyRates","CurrUnit=" +
                                 DataTools.gsStr2Sql(sCurrUnit) + " AND FinancialPeriod=" + lPeriod.ToString(),
-                                PublicEnums.wfEnumDataSources.wfDBReadExternal);
+                                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if( bFound)
                     nDirection = DataMethods.glGetDBValue(oClientInfo,"CurrRateDirection","tdCurrencyRates","CurrUnit=" +
                                 DataTools.gsStr2Sql(sCurrUnit) + " AND FinancialPeriod=" + lPeriod.ToString(),
-                                0, PublicEnums.wfEnumDataSources.wfDBReadExternal);
+                                0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 else
                     nDirection = DataMethods.glGetDBValue(oClientInfo,"CurrRateDirection","tdCurrencyRates","CurrUnit=" +
                                 DataTools.gsStr2Sql(sCurrUnit) + " AND FinancialPeriod<=" + lPeriod.ToString() + " ORDER BY FinancialPeriod DESC",
-                                0, PublicEnums.wfEnumDataSources.wfDBReadExternal );
+                                0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
                 oSessionCache.gbSetValue("Currencies","CurrRateDirection",sCurrUnit + lPeriod.ToString(),nDirection);
             }
             return ( nDirection != 0);
@@ -749,7 +749,7 @@ namespace dorrador.Sys.Main
             {
                 // Always the current period, because is a calculation not a booking
                 dRate = DataMethods.gdGetDBValue(oClientInfo,"CurrRate","tdCurrencyRates","CurrUnit=" + 
-					DataTools.gsStr2Sql(sCurrUnit) + " AND FinancialPeriod=" + lPeriod.ToString(), 0 , PublicEnums.wfEnumDataSources.wfDBReadExternal);
+					DataTools.gsStr2Sql(sCurrUnit) + " AND FinancialPeriod=" + lPeriod.ToString(), 0 , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // A missing rate is cached as 0 as well, so it is not read from the database again
                 // in this session.
                 oSessionCache.gbSetValue("Currencies","CurrRate",sCurrUnit + lPeriod.ToString(),dRate);
@@ -774,7 +774,7 @@ namespace dorrador.Sys.Main
 				
                 // Rate to date
                 dRate = DataMethods.gdGetDBValue(oClientInfo,"CurrRate","tdCurrencyRatesDate","CurrUnit=" + 
-					DataTools.gsStr2Sql(sCurrUnit) + " AND BookingDate=" + DataTools.gsDate2Sql(dtDate), 0 , PublicEnums.wfEnumDataSources.wfDBReadExternal);
+					DataTools.gsStr2Sql(sCurrUnit) + " AND BookingDate=" + DataTools.gsDate2Sql(dtDate), 0 , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Check if no date rate exist == 0
                 if( dRate == 0)
@@ -782,7 +782,7 @@ namespace dorrador.Sys.Main
                     // Check if general currency property => Last entry true
                     if(GeneralProperties.gbGetGeneralProperty(oClientInfo,"UseCurrRateLastDateEntry",false))
                         dRate = DataMethods.gdGetDBValue(oClientInfo,"CurrRate","tdCurrencyRatesDate","CurrUnit=" + 
-                            DataTools.gsStr2Sql(sCurrUnit) + " AND BookingDate<=" + DataTools.gsDate2Sql(dtDate) + " ORDER BY BookingDate DESC", 0 , PublicEnums.wfEnumDataSources.wfDBReadExternal);
+                            DataTools.gsStr2Sql(sCurrUnit) + " AND BookingDate<=" + DataTools.gsDate2Sql(dtDate) + " ORDER BY BookingDate DESC", 0 , dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 
                 // Cache the rate

@@ -39,7 +39,7 @@ namespace dorrador.Sys.Main
 					DataTools.gsDateTime2Sql(dtMessageDate) + ",NULL," +
 					lRecordID + "," +
 					lEntityID + ")",
-					PublicEnums.wfEnumDataSources.adExecuteChecked
+					dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient
 			);
 
 			DataMethods2.gbUpdateMemoPQ(oClientInfo, sTable, "Message", sMessage, "EventID=" + lEventID);

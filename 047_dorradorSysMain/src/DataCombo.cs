@@ -139,8 +139,8 @@ namespace dorrador.Sys.Main
 
 				case "Months":		// Monatsliste als "statischer" Recordset
 					rs = new Recordset();
-					rs.AddField(new Field(rs, 0, "MonthID", 4, DataTypeFunctions.wfEnumDataTypes.adInteger));
-					rs.AddField(new Field(rs, 1, "MonthDesc", 30, DataTypeFunctions.wfEnumDataTypes.adVarChar));
+					rs.AddField(new Field(rs, 0, "MonthID", 4, DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger));
+					rs.AddField(new Field(rs, 1, "MonthDesc", 30, DataTypeFunctions.wfEnumDataTypes.wfDataTypeString));
 
 					// MonthID runs 1 to 12, each with its month description.
 					for (int MonatsNummer = 1; MonatsNummer <= 12; MonatsNummer++)
@@ -177,5 +177,10 @@ namespace dorrador.Sys.Main
 			return rs;
 		}
 
+		/// <summary>
+		/// Combo list from its database object (view or table function, e.g. [fget_Name]).
+		/// </summary>
+		private static Recordset grsGetComboList(ClientInfo oClientInfo, string sComboList, ref Recordset rs)
+			=> rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", sComboList, "", "", "");
 	}
 }

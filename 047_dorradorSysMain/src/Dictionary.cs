@@ -321,10 +321,10 @@ namespace dorrador.Sys.Main
 
             sOut = "$&$";
             if (sTableName != "*")
-                sOut = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tsDictionaryDBFields", "LanguageID=" + DataTools.gsStr2Sql(sLanguage) + " AND FieldName=" + DataTools.gsStr2Sql(sFieldName) + " AND TableName=" + DataTools.gsStr2Sql(sTableName), "$&$", PublicEnums.wfEnumDataSources.Meta);
+                sOut = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tsDictionaryDBFields", "LanguageID=" + DataTools.gsStr2Sql(sLanguage) + " AND FieldName=" + DataTools.gsStr2Sql(sFieldName) + " AND TableName=" + DataTools.gsStr2Sql(sTableName), "$&$", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (sOut == "$&$")
-                sOut = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tsDictionaryDBFields", "LanguageID=" + DataTools.gsStr2Sql(sLanguage) + " AND FieldName=" + DataTools.gsStr2Sql(sFieldName) + " AND TableName='*'", "$&$", PublicEnums.wfEnumDataSources.Meta);
+                sOut = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tsDictionaryDBFields", "LanguageID=" + DataTools.gsStr2Sql(sLanguage) + " AND FieldName=" + DataTools.gsStr2Sql(sFieldName) + " AND TableName='*'", "$&$", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (sOut == "$&$" && sTableName != "*")
                 sOut = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tsDictionaryDBFields", "LanguageID=" + DataTools.gsStr2Sql(sLanguage) + " AND FieldName=" + DataTools.gsStr2Sql(sFieldName) + " AND TableName=" + DataTools.gsStr2Sql(sTableName), "$&$", Constants.cDatamainConn);
@@ -454,7 +454,7 @@ namespace dorrador.Sys.Main
             string sfilter = "LanguageID=@Language AND OriginalTerm=@Term AND TermCategory=@Category";
             // This is a parameterised lookup in the user dictionary, falling back to category "*"
             // only when a specific category was given.
-            sOut = DataMethods.gsGetDBValuePQ(oClientInfo, "TranslatedTerm", "tdUserDictionary", sfilter, qp, "$&$", PublicEnums.wfEnumDataSources.Meta);
+            sOut = DataMethods.gsGetDBValuePQ(oClientInfo, "TranslatedTerm", "tdUserDictionary", sfilter, qp, "$&$", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (sOut == "$&$" && sCategory != "*")
             {               
@@ -463,7 +463,7 @@ namespace dorrador.Sys.Main
                 qp.AddParamString("Term", sTerm);
                 qp.AddParamString("Category", "*");
 
-                sOut = DataMethods.gsGetDBValuePQ(oClientInfo, "TranslatedTerm", "tdUserDictionary", sfilter, qp, "$&$", PublicEnums.wfEnumDataSources.Meta);
+                sOut = DataMethods.gsGetDBValuePQ(oClientInfo, "TranslatedTerm", "tdUserDictionary", sfilter, qp, "$&$", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
 
             // When no user entry exists, the system dictionary is consulted without adding entries

@@ -178,29 +178,29 @@ namespace dorrador.Sys.Main
 			{
 				switch (lResultType)
 				{
-					case (int)Main.wfEnumEntityDescType.cplKurzbezeichnung:
-					case (int)Main.wfEnumEntityDescType.cplDescription:
-					case (int)Main.wfEnumEntityDescType.cplDescriptionWithPreText:
-					case (int)Main.wfEnumEntityDescType.cplDescriptionSearch:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndex:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordDesc:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeEntityDescIndex:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeAuto:
 						{
 							sReturn = "";
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescription2:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc:
 						{
 							sReturn = ",";
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescriptionSeperator:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeInternalEntityDescIndex:
 						{
 							sReturn = "$;$";
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplIndexField1:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeIndexField1:
 						{
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplIndexField2:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeIndexField2:
 						{
 							break;
 						}
@@ -216,29 +216,29 @@ namespace dorrador.Sys.Main
 				{
 					switch (lResultType)
 					{
-						case (int)Main.wfEnumEntityDescType.cplKurzbezeichnung:
-						case (int)Main.wfEnumEntityDescType.cplDescription:
-						case (int)Main.wfEnumEntityDescType.cplDescriptionWithPreText:
-						case (int)Main.wfEnumEntityDescType.cplDescriptionSearch:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndex:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordDesc:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeEntityDescIndex:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeAuto:
 							{
 								sReturn = "";
 								break;
 							}
-						case (int)Main.wfEnumEntityDescType.cplDescription2:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc:
 							{
 								sReturn = ",";
 								break;
 							}
-						case (int)Main.wfEnumEntityDescType.cplDescriptionSeperator:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeInternalEntityDescIndex:
 							{
 								sReturn = "$;$";
 								break;
 							}
-						case (int)Main.wfEnumEntityDescType.cplIndexField1:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeIndexField1:
 							{
 								break;
 							}
-						case (int)Main.wfEnumEntityDescType.cplIndexField2:
+						case (int)Main.wfEnumEntityDescType.wfEntityDescTypeIndexField2:
 							{
 								break;
 							}
@@ -269,32 +269,32 @@ namespace dorrador.Sys.Main
 
 				switch (lResultType)
 				{
-					case (int)Main.wfEnumEntityDescType.cplKurzbezeichnung:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndex:
 						{
 							sReturn = sDescriptionField1;
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescription:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordDesc:
 						{
 							sReturn = sDescriptionField2;
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescription2:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc:
 						{
 							sReturn = sDescriptionField1 + ", " + sDescriptionField2;
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescriptionWithPreText:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeEntityDescIndex:
 						{
 							sReturn = sPreText + ": " + sDescriptionField1;
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescriptionSeperator:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeInternalEntityDescIndex:
 						{
 							sReturn = sDescriptionField1 + "$;$" + sDescriptionField2;
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplDescriptionSearch:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeAuto:
 						{
 							if (dorrador.Sys.Tools.StringFunctions.LCase(sDescriptionField1) == dorrador.Sys.Tools.StringFunctions.LCase(sDescriptionField2))
 								sReturn = sDescriptionField1;
@@ -306,11 +306,11 @@ namespace dorrador.Sys.Main
 								sReturn = sDescriptionField1 + ", " + sDescriptionField2;
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplIndexField1:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeIndexField1:
 						{
 							break;
 						}
-					case (int)Main.wfEnumEntityDescType.cplIndexField2:
+					case (int)Main.wfEnumEntityDescType.wfEntityDescTypeIndexField2:
 						{
 							break;
 						}
@@ -416,7 +416,7 @@ namespace dorrador.Sys.Main
 
 			if (dorrador.Sys.Tools.StringFunctions.Right(sValue, 1) == "*")
 			{
-				bool bAutonum = dorrador.Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "Numeric", "tdBaseNumberFormats", "EntityName=" + dorrador.Sys.Data.DataTools.gsStr2Sql(sEntity), false, wfEnumDataSources.wfDataSourceMain);
+				bool bAutonum = dorrador.Sys.Data.DataMethods.gbGetDBValue(oClientInfo, "Numeric", "tdBaseNumberFormats", "EntityName=" + dorrador.Sys.Data.DataTools.gsStr2Sql(sEntity), false, wfEnumDataSources.wfDataSourceClient);
 
 				if (bAutonum)
 					return false;
@@ -527,7 +527,7 @@ namespace dorrador.Sys.Main
 				return 0;
 
 
-			return dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sCheckField, oFRec.get_Item(1).sValue, oFRec.get_Item(0).sValue + " =" + lRecordID.ToString(), 0, wfEnumDataSources.wfDataSourceMain);
+			return dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sCheckField, oFRec.get_Item(1).sValue, oFRec.get_Item(0).sValue + " =" + lRecordID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 		}
 
 		public static string gsGetEntityTable(dorrador.Sys.Data.ClientInfo oClientInfo, string sEntityName)
@@ -681,7 +681,7 @@ namespace dorrador.Sys.Main
 					{
 						int lRessourceID;
 
-						lRessourceID = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ResourceID", "tdResources", "UserInitials=" + dorrador.Sys.Data.Extensions.gs2Sql(sUserName), 0, wfEnumDataSources.wfDataSourceMain);
+						lRessourceID = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "ResourceID", "tdResources", "UserInitials=" + dorrador.Sys.Data.Extensions.gs2Sql(sUserName), 0, wfEnumDataSources.wfDataSourceClient);
 						sClause = dorrador.Sys.Tools.StringFunctions.Replace(sClause, "$ResourceID$", lRessourceID, false);
 					}
 
@@ -739,7 +739,7 @@ namespace dorrador.Sys.Main
 					if (dorrador.Sys.Tools.StringFunctions.InStr(-1, sSearchTable, "JOIN", false) < 1)
 						sSearchTable += " WITH (NOLOCK) ";
 
-					oRec = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "Top " + lLimit.ToString() + " " + dorrador.Sys.Data.Extensions.gs2Sql(sEntity) + ", " + sEntityTable + "." + sEntityIndex + "," + oEntityRec.get_Item("DescriptionField1").sValue + "," + dorrador.Sys.Tools.BasicFunctions.IIf(dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(oEntityRec.get_Item("DescriptionField2").sValue), oEntityRec.get_Item("DescriptionField2").sValue, "''"), sSearchTable, sClause, "", sOrderBy, wfEnumDataSources.wfDataSourceMain);
+					oRec = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "Top " + lLimit.ToString() + " " + dorrador.Sys.Data.Extensions.gs2Sql(sEntity) + ", " + sEntityTable + "." + sEntityIndex + "," + oEntityRec.get_Item("DescriptionField1").sValue + "," + dorrador.Sys.Tools.BasicFunctions.IIf(dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(oEntityRec.get_Item("DescriptionField2").sValue), oEntityRec.get_Item("DescriptionField2").sValue, "''"), sSearchTable, sClause, "", sOrderBy, wfEnumDataSources.wfDataSourceClient);
 
 					return oRec;
 				}

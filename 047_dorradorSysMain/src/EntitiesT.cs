@@ -1,6 +1,6 @@
 using System;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 
 
@@ -40,9 +40,9 @@ namespace dorrador.Sys.Main
             {
                 // These three lookups read tsentities for sEntity. A missing row yields empty
                 // strings, so the later queries are built with an empty table or index field.
-                sGroupField = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(grouptreefield,'')", "tsentities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", wfEnumDataSources.wfMastering);
-                sDBIndexField = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(DBIndexField,'')", "tsentities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", wfEnumDataSources.wfMastering);
-                sTable = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(DBTableName,'')", "tsentities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", wfEnumDataSources.wfMastering);
+                sGroupField = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(grouptreefield,'')", "tsentities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", wfEnumDataSources.wfDataSourceMaster);
+                sDBIndexField = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(DBIndexField,'')", "tsentities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", wfEnumDataSources.wfDataSourceMaster);
+                sTable = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(DBTableName,'')", "tsentities", "EntityName=" + DataTools.gsStr2Sql(sEntity), "", wfEnumDataSources.wfDataSourceMaster);
 
                 if (sGroupField.bIsNullOrEmpty())
                 {
@@ -54,8 +54,8 @@ namespace dorrador.Sys.Main
 
                 // The group value is read before the transaction and before the delete, because
                 // the row it comes from may be gone once the events have run.
-                if (dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", "tsEntityTrees", "subtreefield=" + sGroupField.gs2Sql(), wfEnumDataSources.wfMastering))
-                    sGroupValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(" + sGroupField + ",'')", sTable, sDBIndexField + "=" + DataTools.gsStr2Sql(sIndex), "", wfEnumDataSources.wfData);
+                if (dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", "tsEntityTrees", "subtreefield=" + sGroupField.gs2Sql(), wfEnumDataSources.wfDataSourceMaster))
+                    sGroupValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, "ISNULL(" + sGroupField + ",'')", sTable, sDBIndexField + "=" + DataTools.gsStr2Sql(sIndex), "", wfEnumDataSources.wfDataSourceClient);
 
                 // Every failing event below rolls back this transaction and returns false with the
                 // event's message in sMsg.
@@ -103,7 +103,7 @@ namespace dorrador.Sys.Main
                 // to the caller.
                 if (!sGroupValue.bIsNullOrEmpty())
                 {
-                    if (!dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", sTable, sDBIndexField + "=" + DataTools.gsStr2Sql(sIndex), wfEnumDataSources.wfData))
+                    if (!dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", sTable, sDBIndexField + "=" + DataTools.gsStr2Sql(sIndex), wfEnumDataSources.wfDataSourceClient))
                     {
                         string sMsgDefault = "";
                         mbDeleteGroupTree(oClientInfo, sEntity, sGroupValue, ref sMsgDefault, "", true);
@@ -153,7 +153,7 @@ namespace dorrador.Sys.Main
                 string sQuery, sValue;
 
                 //' Wert des Gruppenfeldes der betreffenden Entität holen.
-                Recordset oRs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsEntities", "EntityName=" + sEntity.gs2Sql(), "", "", wfEnumDataSources.wfMastering);
+                Recordset oRs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsEntities", "EntityName=" + sEntity.gs2Sql(), "", "", wfEnumDataSources.wfDataSourceMaster);
                 if (oRs.EOF) return false;
 
                 string sGroupValue;
@@ -189,7 +189,7 @@ namespace dorrador.Sys.Main
                         sQuery = sIndexField + " = " + DataTypeFunctions.glCInt(sGroup);
                     sQuery = DataTools.gsClauseAnd(sQuery, sDefaultClause);
                     sQuery = DataTools.gsClauseAnd(sQuery, sAdditionalClause, sAdditionalClause.bIsNotNullOrEmpty());
-                    sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sGroupValue, sTable, sQuery, "", wfEnumDataSources.wfData);
+                    sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sGroupValue, sTable, sQuery, "", wfEnumDataSources.wfDataSourceClient);
                 }
                 else
                     sValue = sGroup;

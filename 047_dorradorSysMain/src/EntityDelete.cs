@@ -1,5 +1,5 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Permissions;
 
@@ -34,7 +34,7 @@ namespace dorrador.Sys.Main
             // Single quotes are doubled, because sParams is substituted into literal SQL via $1.
             string sSqlParams = sParams == null ? sParams : sParams.Replace("'", "''");
 
-            Recordset oRs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsEntityDelete", "EntityName=" + DataTools.gsStr2Sql(sEventName), "", "DeleteIndex", wfEnumDataSources.wfMastering);
+            Recordset oRs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsEntityDelete", "EntityName=" + DataTools.gsStr2Sql(sEventName), "", "DeleteIndex", wfEnumDataSources.wfDataSourceMaster);
 
             while (!oRs.EOF)
             {

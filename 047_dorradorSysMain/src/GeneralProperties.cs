@@ -1,6 +1,6 @@
 using System;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 
 namespace dorrador.Sys.Main
@@ -17,7 +17,7 @@ namespace dorrador.Sys.Main
             string sQuery = "PropertyName=" + sProperty.gsStr2Sql() + " AND DivisionNr=" + lDivisionNr + " AND FiscalYear=" + lFiscalyear;
             string sValue = Convert.ToString(vntValue).gsStr2Sql();
 
-            if (DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdGeneralProperties", sQuery, wfEnumDataSources.wfData))
+            if (DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdGeneralProperties", sQuery, wfEnumDataSources.wfDataSourceClient))
             {
                 if (DataMethods2.glDBUpdate(oClientInfo, "tdGeneralProperties", "PropertyValue=" + sValue, sQuery) == 1)
                     return true;
@@ -37,7 +37,7 @@ namespace dorrador.Sys.Main
             object vntReturn;
             string sQuery = "PropertyName=" + sProperty.gsStr2Sql() + " AND DivisionNr=" + lDivisionNr + " AND FiscalYear=" + lFiscalyear;
             // A stored NULL and a missing row both give vntDefault.
-            vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", sQuery, vntDefault, wfEnumDataSources.wfData);
+            vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "PropertyValue", "tdGeneralProperties", sQuery, vntDefault, wfEnumDataSources.wfDataSourceClient);
             if (DataTypeFunctions.IsDBNull(vntReturn))
                 vntReturn = vntDefault;
             return vntReturn;
@@ -157,7 +157,7 @@ namespace dorrador.Sys.Main
 
             object vntReturn;
             string sQuery = "ConstantName=" + sConstant.gsStr2Sql();
-            vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "ConstantValue", "tsSysConstants", sQuery, vntDefault, wfEnumDataSources.wfMastering);
+            vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "ConstantValue", "tsSysConstants", sQuery, vntDefault, wfEnumDataSources.wfDataSourceMaster);
             return vntReturn;
         }
 
@@ -175,7 +175,7 @@ namespace dorrador.Sys.Main
             string sQuery = "PropertyName=" + sProperty.gsStr2Sql();
             sValue = sValue.gsStr2Sql();
 
-            if (DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdGeneralPropertiesMemo", sQuery, wfEnumDataSources.wfData))
+            if (DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdGeneralPropertiesMemo", sQuery, wfEnumDataSources.wfDataSourceClient))
             {
                 if (DataMethods2.glDBUpdate(oClientInfo, "tdGeneralPropertiesMemo", "PropertyMemo=" + sValue, sQuery) == 1)
                     return true;
@@ -194,7 +194,7 @@ namespace dorrador.Sys.Main
 
 
             string sQuery = "PropertyName=" + sProperty.gsStr2Sql();
-            string sReturn = DataMethods.gsGetDBValue(oClientInfo, "PropertyMemo", "tdGeneralPropertiesMemo", sQuery, sDefault, wfEnumDataSources.wfData);
+            string sReturn = DataMethods.gsGetDBValue(oClientInfo, "PropertyMemo", "tdGeneralPropertiesMemo", sQuery, sDefault, wfEnumDataSources.wfDataSourceClient);
             // A stored empty string also gives sDefault.
             if (sReturn.bIsNullOrEmpty())
                 sReturn = sDefault;
@@ -208,7 +208,7 @@ namespace dorrador.Sys.Main
             // when nothing existed.
             string sQuery = "PropertyName=" + sProperty.gsStr2Sql() + " AND DivisionNr=" + lDivisionNr + " AND FiscalYear=" + lFiscalyear;
 
-            if (DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdGeneralProperties", sQuery, wfEnumDataSources.wfData))
+            if (DataMethods.gbDBExists(oClientInfo, "PropertyName", "tdGeneralProperties", sQuery, wfEnumDataSources.wfDataSourceClient))
                 DataMethods2.glDBDelete(oClientInfo, "tdGeneralProperties", sQuery);
 
             return true;

@@ -1,5 +1,5 @@
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 
 namespace dorrador.Sys.Main
@@ -16,7 +16,7 @@ namespace dorrador.Sys.Main
         {
 
             // A missing condition row counts as static, and the order date is returned unchanged.
-            return DataMethods.gbGetDBValue(oClientInfo, "DynamicValuta", "tdPaymentConditions", "ConditionID=" + lConditionID, false, wfEnumDataSources.wfData);
+            return DataMethods.gbGetDBValue(oClientInfo, "DynamicValuta", "tdPaymentConditions", "ConditionID=" + lConditionID, false, wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -43,12 +43,12 @@ namespace dorrador.Sys.Main
 
             // Erst einmal im laufenden Monat nach einem passenden Valuta-Tag suchen
             sClause = "OrderDay>=" + lDay + " AND ConditionID=" + lConditionID;
-            oRs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PaymentMonth,PaymentDay", "tdPaymentConditionValutas", sClause, "", "OrderDay", wfEnumDataSources.wfData);
+            oRs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PaymentMonth,PaymentDay", "tdPaymentConditionValutas", sClause, "", "OrderDay", wfEnumDataSources.wfDataSourceClient);
             if (oRs.EOF)
             {
                 // Evtl. im folgenden Monat nach einem passenden Valuta-Tag suchen
                 sClause = "ConditionID=" + lConditionID;
-                oRs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PaymentMonth,PaymentDay", "tdPaymentConditionValutas", sClause, "", "OrderDay", wfEnumDataSources.wfData);
+                oRs = DataMethods.gfrsGetFastRecordset(oClientInfo, "PaymentMonth,PaymentDay", "tdPaymentConditionValutas", sClause, "", "OrderDay", wfEnumDataSources.wfDataSourceClient);
                 lMonth++;
 
             }

@@ -36,7 +36,7 @@ namespace dorrador.Sys.Main
             string sPeriodDesc;
             string[] aPeriodDesc;
 
-            sPeriodDesc = DataMethods.gsGetDBValue(oClientInfo, "PeriodDesc", "tdPeriods", "Period=" + lPeriod, "", PublicEnums.wfEnumDataSources.DataSource);
+            sPeriodDesc = DataMethods.gsGetDBValue(oClientInfo, "PeriodDesc", "tdPeriods", "Period=" + lPeriod, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             aPeriodDesc = StringFunctions.Split(sPeriodDesc, " ");
             if (BasicFunctions.UBound(aPeriodDesc) != 1)
@@ -77,9 +77,9 @@ namespace dorrador.Sys.Main
             // A period of zero or less means "open end" on that side, which gives the "ab" and
             // "bis" forms below.
             if (lPeriodFrom > 0)
-                sPeriodFrom = Dictionary.gsTranslate(oClientInfo, DataMethods.gsGetDBValue(oClientInfo, "PeriodDesc", "tdPeriods", "Period=" + lPeriodFrom, "", PublicEnums.wfEnumDataSources.DataSource));
+                sPeriodFrom = Dictionary.gsTranslate(oClientInfo, DataMethods.gsGetDBValue(oClientInfo, "PeriodDesc", "tdPeriods", "Period=" + lPeriodFrom, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
             if (lPeriodTo > 0)
-                sPeriodTo = Dictionary.gsTranslate(oClientInfo, DataMethods.gsGetDBValue(oClientInfo, "PeriodDesc", "tdPeriods", "Period=" + lPeriodTo, "", PublicEnums.wfEnumDataSources.DataSource));
+                sPeriodTo = Dictionary.gsTranslate(oClientInfo, DataMethods.gsGetDBValue(oClientInfo, "PeriodDesc", "tdPeriods", "Period=" + lPeriodTo, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
             if (sPeriodFrom.bIsNotNullOrEmpty() && sPeriodTo.bIsNotNullOrEmpty())
             {
@@ -116,11 +116,11 @@ namespace dorrador.Sys.Main
             {
                 // Closing periods are excluded because they share their start date with the last
                 // month and must never be picked for an ordinary date.
-                lReturn = DataMethods.glGetDBValue(oClientInfo, "MAX(Period)", "tdPeriods", "YearEndPeriod=0 AND StartDate<=" + DataTools.gsDate2Sql(dtDate), 0, PublicEnums.wfEnumDataSources.DataSource);
+                lReturn = DataMethods.glGetDBValue(oClientInfo, "MAX(Period)", "tdPeriods", "YearEndPeriod=0 AND StartDate<=" + DataTools.gsDate2Sql(dtDate), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Liegt das Datum vor der ersten Periode, wird die erste Periode genommen
                 if (lReturn == 0)
-                    lReturn = DataMethods.glGetDBValue(oClientInfo, "MIN(Period)", "tdPeriods", "", 0, PublicEnums.wfEnumDataSources.DataSource);
+                    lReturn = DataMethods.glGetDBValue(oClientInfo, "MIN(Period)", "tdPeriods", "", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // The fallback value is cached as well, including zero when no periods exist.
                 oClientInfo.oSessionCache.gbSetValue("Periods", "DateToPeriod", dtDate.ToShortDateString(), lReturn);
@@ -135,7 +135,7 @@ namespace dorrador.Sys.Main
 
         public static bool gbPeriodExists(ClientInfo oClientInfo, int lPeriod)
         {
-            return DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", "Period=" + lPeriod, PublicEnums.wfEnumDataSources.DataSource);
+            return DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", "Period=" + lPeriod, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
 		public static int glGetNextOpenPeriod(ClientInfo oClientInfo, int lPeriod)
@@ -156,7 +156,7 @@ namespace dorrador.Sys.Main
 
             sFilter = "PeriodClosed=0 AND IsLocked=0 AND Period>=" + lPeriod + " AND Period<=" + lFiscalYear + "999";
             // Sortierung nach StartDate statt Period, weil eine Abschlussperiode mit gleichem Datum wie andere Perioden existieren kann.
-            frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "Period", "tdPeriods", sFilter, "", "StartDate", PublicEnums.wfEnumDataSources.DataSource);
+            frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "Period", "tdPeriods", sFilter, "", "StartDate", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// When every remaining period of the year is closed or locked, a closing period is
 			// created and the same filter picks it up; zero comes back if creation fails.
@@ -164,7 +164,7 @@ namespace dorrador.Sys.Main
 			{
 				// Abschlussperiode erzeugen
 				if (PeriodsT.gbCreateClosingPeriod(oClientInfo, lFiscalYear))
-					lReturn = DataMethods.glGetDBValue(oClientInfo, "Period", "tdPeriods", sFilter, 0, PublicEnums.wfEnumDataSources.DataSource);
+					lReturn = DataMethods.glGetDBValue(oClientInfo, "Period", "tdPeriods", sFilter, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				else
 					lReturn = 0;
 			}
@@ -184,11 +184,11 @@ namespace dorrador.Sys.Main
 			DateTime dtReturn;
 			int lDBPeriod;
 			
-			if (DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", "Period=" + lPeriod, PublicEnums.wfEnumDataSources.DataSource))
+			if (DataMethods.gbDBExists(oClientInfo, "Period", "tdPeriods", "Period=" + lPeriod, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
 				lDBPeriod = lPeriod;
 			else
 			{
-				lDBPeriod = DataMethods.glGetDBValue(oClientInfo, "MIN(Period)", "tdPeriods", "", 0, PublicEnums.wfEnumDataSources.DataSource);
+				lDBPeriod = DataMethods.glGetDBValue(oClientInfo, "MIN(Period)", "tdPeriods", "", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lDBPeriod == 0)
                 {
                     throw new wfSysException(Dictionary.gsTranslate(oClientInfo, "Noch keine Perioden angelegt!"));
@@ -197,12 +197,12 @@ namespace dorrador.Sys.Main
 				// The comparison is made only against the first period, so any unknown number
 				// above it maps to the overall last period, including gaps inside the range.
 				if (lPeriod > lDBPeriod) //Datum liegt in der Zukunft
-					lDBPeriod = DataMethods.glGetDBValue(oClientInfo, "MAX(Period)", "tdPeriods", "", 0, PublicEnums.wfEnumDataSources.DataSource);
+					lDBPeriod = DataMethods.glGetDBValue(oClientInfo, "MAX(Period)", "tdPeriods", "", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 			
-			dtReturn = DataMethods.gdtGetDBValue(oClientInfo, "StartDate", "tdPeriods", "Period=" + lDBPeriod, new System.DateTime(0), PublicEnums.wfEnumDataSources.DataSource);
+			dtReturn = DataMethods.gdtGetDBValue(oClientInfo, "StartDate", "tdPeriods", "Period=" + lDBPeriod, new System.DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-            bool bYearEndPeriod = DataMethods.gbGetDBValue(oClientInfo, "YearEndPeriod", "tdPeriods", "Period=" + lDBPeriod, false, PublicEnums.wfEnumDataSources.DataSource);
+            bool bYearEndPeriod = DataMethods.gbGetDBValue(oClientInfo, "YearEndPeriod", "tdPeriods", "Period=" + lDBPeriod, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// The end date is the start plus one month minus one day, e.g. 2024-02-01 gives
 			// 2024-02-29. A closing period returns its start date for both ends, because it is a
@@ -222,7 +222,7 @@ namespace dorrador.Sys.Main
 			
 			// A period counts as locked either by its own flag or when the user lacks write
 			// permission on it.
-			bReturn = DataMethods.gbGetDBValue(oClientInfo, "IsLocked", "tdPeriods", "Period=" + lPeriod, false, PublicEnums.wfEnumDataSources.DataSource);
+			bReturn = DataMethods.gbGetDBValue(oClientInfo, "IsLocked", "tdPeriods", "Period=" + lPeriod, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (bReturn)
                 return true;
@@ -314,13 +314,13 @@ namespace dorrador.Sys.Main
 
 		public static bool gbPeriodClosed(ClientInfo oClientInfo, int lPeriod)
 		{
-			return DataMethods.gbGetDBValue(oClientInfo, "PeriodClosed", "tdPeriods", "Period=" + lPeriod, false, PublicEnums.wfEnumDataSources.DataSource);
+			return DataMethods.gbGetDBValue(oClientInfo, "PeriodClosed", "tdPeriods", "Period=" + lPeriod, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 
 
 		public static bool gbYearEndPeriod(ClientInfo oClientInfo, int lPeriod)
 		{
-            return DataMethods.gbGetDBValue(oClientInfo, "YearEndPeriod", "tdPeriods", "Period=" + lPeriod, false, PublicEnums.wfEnumDataSources.DataSource);
+            return DataMethods.gbGetDBValue(oClientInfo, "YearEndPeriod", "tdPeriods", "Period=" + lPeriod, false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 		}
 
       

@@ -31,7 +31,7 @@ namespace dorrador.Sys.Main
 
 			// The internal currency is set only when the period table is still empty, that is for
 			// the first fiscal year.
-			if (DataMethods.glGetDBCount(oClientInfo, "tdPeriods", "", "*", PublicEnums.wfEnumDataSources.DataSource) == 0)
+			if (DataMethods.glGetDBCount(oClientInfo, "tdPeriods", "", "*", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) == 0)
 			{
 				//Interne Währung ist noch nicht gesetzt
 				if (!GeneralProperties.gbSetGeneralProperty(oClientInfo, "InternalCurrUnit", sCurrency))
@@ -104,7 +104,7 @@ namespace dorrador.Sys.Main
 			{
 				// Continues after the last non-closing period; with none present the year starts
 				// on January 1 of the year encoded in the end period.
-				lLastPeriod = DataMethods.glGetDBValue(oClientInfo, "Max(Period)", "tdPeriods", "YearEndPeriod=0", 0, PublicEnums.wfEnumDataSources.DataSource);
+				lLastPeriod = DataMethods.glGetDBValue(oClientInfo, "Max(Period)", "tdPeriods", "YearEndPeriod=0", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 										
 				// Example: 2024009 gives month 9 of start year 2024, so nine periods 2024001 to
 				// 2024009 are inserted.
@@ -115,7 +115,7 @@ namespace dorrador.Sys.Main
 					dtStartDate	= DataTypeFunctions.DateSerial(lStartYear, 1, 1);
 				else
 				{
-					dtStartDate = DataMethods.gdtGetDBValue(oClientInfo, "StartDate", "tdPeriods", "Period=" + lLastPeriod, new DateTime(0), PublicEnums.wfEnumDataSources.DataSource);
+					dtStartDate = DataMethods.gdtGetDBValue(oClientInfo, "StartDate", "tdPeriods", "Period=" + lLastPeriod, new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					dtStartDate	= DataTypeFunctions.DateAdd("m", 1, dtStartDate);
 				}
 				
@@ -174,7 +174,7 @@ namespace dorrador.Sys.Main
 			// All periods of the year lie between YYYY000 and YYYY999; the closing period gets the
 			// next number after the highest one, e.g. 2024013 after 2024012.
 			sFilter		= "Period<=" + lYear + "999 AND Period>=" + lYear + "000";
-			lMaxPeriod = DataMethods.glGetDBValue(oClientInfo, "MAX(Period)", "tdPeriods", sFilter, 0, PublicEnums.wfEnumDataSources.DataSource);
+			lMaxPeriod = DataMethods.glGetDBValue(oClientInfo, "MAX(Period)", "tdPeriods", sFilter, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			
 			if (lMaxPeriod == 0)
 			{
@@ -271,7 +271,7 @@ namespace dorrador.Sys.Main
             else
             {
                // Tabellen und Felder zur Umrechnung
-               rs = DataMethods.grsGetDBRecordset(oClientInfo, "TableName,FieldNames", "tsConvertEur", "", "", "TableName", PublicEnums.wfEnumDataSources.DataStructure);
+               rs = DataMethods.grsGetDBRecordset(oClientInfo, "TableName,FieldNames", "tsConvertEur", "", "", "TableName", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                
                // Felder umrechnen
                while (!rs.EOF)
@@ -299,7 +299,7 @@ namespace dorrador.Sys.Main
                   sUpdateFields = "";
                   // Customers whose currency joined the EMU by the euro start date are switched to
                   // EUR as a whole.
-                  rs = DataMethods.grsGetDBRecordset(oClientInfo, "CurrUnit", "tdCurrencies", "EMUJoinDate<=" + DataTools.gsDate2Sql(DataTypeFunctions.DateSerial(2002, 1, 1)), "", "", PublicEnums.wfEnumDataSources.DataSource);
+                  rs = DataMethods.grsGetDBRecordset(oClientInfo, "CurrUnit", "tdCurrencies", "EMUJoinDate<=" + DataTools.gsDate2Sql(DataTypeFunctions.DateSerial(2002, 1, 1)), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                   while (!rs.EOF)
                   {
                      if (sUpdateFields.bIsNotNullOrEmpty())
@@ -332,7 +332,7 @@ namespace dorrador.Sys.Main
         {
             int lPrevYear = lYear - 1;
             FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "EUCountry", "tdTaxEUThresholds", 
-                "TaxYear=" + lPrevYear + " AND ThresholdExeeded=-1", "", "", PublicEnums.wfEnumDataSources.DataSource);
+                "TaxYear=" + lPrevYear + " AND ThresholdExeeded=-1", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             while (!frs.EOF)
             {
@@ -342,7 +342,7 @@ namespace dorrador.Sys.Main
                                 " AND TaxYear=" + lYear +
                                 " AND ThresholdExeeded=-1";
                 // Existing rows are skipped, so repeated calls do not insert duplicates.
-                if (!DataMethods.gbDBExists(oClientInfo, "EUCountry", "tdTaxEUThresholds", sWhere, PublicEnums.wfEnumDataSources.DataSource))
+                if (!DataMethods.gbDBExists(oClientInfo, "EUCountry", "tdTaxEUThresholds", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     DataMethods2.glDBExecute(oClientInfo, sSQL);
                 frs.MoveNext();
             }

@@ -31,7 +31,7 @@ namespace dorrador.Sys.Main
 		{
 			Recordset rs;
 
-			rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsPlaceholders", "", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceServerRelease);
+			rs = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsPlaceholders", "", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 			// Every row of tsPlaceholders is checked twice, once under its stored name and once
 			// under the translated name, so a text may mix both languages. Earlier rows replace
@@ -138,7 +138,7 @@ namespace dorrador.Sys.Main
 					if (bNoInActive && sTable == "tdCustomers")
 						sClause = sClause.gsClauseAnd("tdCustomers.InActive=0");
 
-					sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+					sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 				//über Beziehungstabelle ermitteln
 				else
@@ -158,12 +158,12 @@ namespace dorrador.Sys.Main
 					//Wert feststellen
 					if (lRelTyp == 0)
 					{
-						sTmp = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+						sTmp = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						sRelClause =  sRelField+" = "+dorrador.Sys.Data.DataTools.gsStr2Sql(sTmp);
 					}
 					else
 					{
-						lTmp = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sField, sTable, sClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+						lTmp = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sField, sTable, sClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						sRelClause =  sRelField+" = "+lTmp.ToString();
 					}
 			
@@ -180,9 +180,9 @@ namespace dorrador.Sys.Main
 						// and turned into text, so a missing row shows "0" rather than an empty
 						// string.
 						if (lRelFieldValueTyp == 0)
-							sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+							sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						else
-							sValue = System.Convert.ToString(dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient));
+							sValue = System.Convert.ToString(dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 					}
 					else
 					{
@@ -190,19 +190,19 @@ namespace dorrador.Sys.Main
 						// so the destination table must have a column with the same name.
 						if (lRelFieldValueTyp == 0)
 						{
-							sTmp = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+							sTmp = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							sRelClause = sRelFieldValue+" = "+dorrador.Sys.Data.DataTools.gsStr2Sql(sTmp);
 						}
 						else
 						{
-							lTmp = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+							lTmp = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sRelFieldValue, sRelTable, sRelClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							sRelClause = sRelFieldValue+" = "+lTmp.ToString();
 						}
 				
 						if (lRelDestTyp == 0)
-							sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelDestField, sRelDestTable, sRelClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+							sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelDestField, sRelDestTable, sRelClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						else
-							sValue = System.Convert.ToString(dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sRelDestField, sRelDestTable, sRelClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient));
+							sValue = System.Convert.ToString(dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, sRelDestField, sRelDestTable, sRelClause, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 					}
 				}
 			}
@@ -227,7 +227,7 @@ namespace dorrador.Sys.Main
 				else
 					sClause =  "AddressID = "+lAddressID.ToString();
 				
-				sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelField, sRelTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+				sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sRelField, sRelTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (sValue.bIsNullOrEmpty())
 				{
 					if (sTable == "tdContacts")
@@ -235,7 +235,7 @@ namespace dorrador.Sys.Main
 					else
 						sClause =  "AddressID = "+lAddressID.ToString();
 
-					sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+					sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 			}
 
@@ -258,7 +258,7 @@ namespace dorrador.Sys.Main
 				if (dorrador.Sys.Tools.StringFunctions.LCase(sEntityTable) == dorrador.Sys.Tools.StringFunctions.LCase(sTable))
 					bAccept = true;
 				if (bAccept)
-					sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfSysDataSourceClient);
+					sValue = dorrador.Sys.Data.DataMethods.gsGetDBValue(oClientInfo, sField, sTable, sClause, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			}
 
@@ -283,7 +283,7 @@ namespace dorrador.Sys.Main
 				// becomes "". The caller then continues its loop on that empty string.
 				if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "PlaceHolders", "SetCustomPlaceholders2", "", oData,ref  sNewText))
 				{
-					oClientInfo.oErrors.bAdd(0, sNewText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfSysErrorTypeAppCouldntComplete, 0);
+					oClientInfo.oErrors.bAdd(0, sNewText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 					return "";
 				}
 

@@ -34,5 +34,14 @@ namespace dorrador.Sys.Main
 
 		#endregion		
 
+		/// <summary>
+		/// Event phases; the EventType column of tsSysEvents.
+		/// </summary>
+		public enum wfEnumEvents : short
+		{
+			wfevtRaiseBeforeEvent = 1,
+			wfevtRaiseAfterEvent = 2,
+			wfevtRaiseInfoEvent = 3
+		}
 	}
 }

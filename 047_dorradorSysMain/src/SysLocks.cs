@@ -25,7 +25,7 @@ namespace dorrador.Sys.Main
             while (true)
             {
                 // 3.4R5, 3.4R6
-                oClientInfo.oDataConn.gbBeginTrans(oClientInfo, DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                oClientInfo.oDataConn.gbBeginTrans(oClientInfo, DataEnums.wfEnumDataSources.wfDataSourceSystem);
                 // The check runs inside the transaction with a table-exclusive hint, so no other
                 // client can insert a competing row between this check and the insert or update
                 // below; on success the transaction stays open and is committed only at the end.
@@ -33,7 +33,7 @@ namespace dorrador.Sys.Main
                 // A failed check must end its transaction before waiting, otherwise the table lock
                 // would be held during the retry delay and block the current holders from
                 // releasing.
-                oClientInfo.oDataConn.gbCommitTrans(oClientInfo, DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                oClientInfo.oDataConn.gbCommitTrans(oClientInfo, DataEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 // Timeout is in whole seconds and compared with a strict greater-than, so a
                 // timeout of 5 allows attempts for roughly six seconds; a timeout of 0 still tries
@@ -46,20 +46,20 @@ namespace dorrador.Sys.Main
 
             // Rows are keyed by client, database, lock name and object ID, so the same client
             // taking the same lock again only raises LockCount instead of adding a row.
-            if (DataMethods.gbDBExists(oClientInfo, "LockName", "tsClientSysLocks", sWhere, DataEnums.wfEnumDataSources.wfSysDataSourceSystem))
+            if (DataMethods.gbDBExists(oClientInfo, "LockName", "tsClientSysLocks", sWhere, DataEnums.wfEnumDataSources.wfDataSourceSystem))
             {
                 string SQL = "LockCount=LockCount+1";
                 // Re-acquiring as private upgrades an existing row to type 1; a later shared or
                 // exclusive request never downgrades it.
                 if (nLockType == PublicEnums.wfEnumSysLockTypes.wfSysLockTypePrivate) SQL += ",LockType=1";
-                DataMethods2.glDBUpdate(oClientInfo, "tsClientSysLocks", SQL, sWhere, DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                DataMethods2.glDBUpdate(oClientInfo, "tsClientSysLocks", SQL, sWhere, DataEnums.wfEnumDataSources.wfDataSourceSystem);
             }
             else
             {
                 string sFields = "ClientID,DatabaseName,LockName,LockObjectID,UserName,LockType,LockCount";
                 string sValues = DataTools.gsStr2Sql(oClientInfo.sClientID) + "," + DataTools.gsStr2Sql(oClientInfo.oClientProperties.get_sCurrentDatabase(false)) + "," + DataTools.gsStr2Sql(sLockName) + "," + DataTools.gsStr2Sql(sLockID) + "," + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + "," + Convert.ToString((int)nLockType) + ",1";
 
-                DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsClientSysLocks(" + sFields + ") VALUES(" + sValues + ")", DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tsClientSysLocks(" + sFields + ") VALUES(" + sValues + ")", DataEnums.wfEnumDataSources.wfDataSourceSystem);
             }
 
             // 3.4R10 Benachrichtigug für Lock
@@ -69,7 +69,7 @@ namespace dorrador.Sys.Main
             oLock.set_Prop("LockID", sLockID);
             SysEvents.gbRaiseAfterEventObject(oClientInfo, "SysLocks", "SetSysLock", "", oLock);
 
-            return oClientInfo.oDataConn.gbCommitTrans(oClientInfo, DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+            return oClientInfo.oDataConn.gbCommitTrans(oClientInfo, DataEnums.wfEnumDataSources.wfDataSourceSystem);
         }
 
         public static bool gbCheckSysLock(ClientInfo oClientInfo, PublicEnums.wfEnumSysLockTypes nLockType, string sLockName, string sLockID, ref string sErrMsg)
@@ -96,7 +96,7 @@ namespace dorrador.Sys.Main
             // of the same user.
             if (nLockType == PublicEnums.wfEnumSysLockTypes.wfSysLockTypeExclusive)
             {
-                oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere, "", "", DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere, "", "", DataEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 // Set lock if the following holds:
                 // Nobody has set a lock to this object
@@ -125,13 +125,13 @@ namespace dorrador.Sys.Main
 
                 // Set lock if the following holds:
                 // There is a shared lock on this object set by the user
-                oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere + " AND LockType=2", "", "", DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere + " AND LockType=2", "", "", DataEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (oFRS.EOF)
                 {
                     // oder
                     // von anderen Benutzer wurde die Objektsperre gesetzt
 
-                    oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere + " AND UserName<>" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "", "", DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                    oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere + " AND UserName<>" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "", "", DataEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (oFRS.EOF) bLocked = true;
                 }
 
@@ -155,12 +155,12 @@ namespace dorrador.Sys.Main
 
                 // Set lock if the following holds:
                 // There is a shared lock on this object set by the user
-                oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere + " AND LockType=2", "", "", DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", sClientSysLocks, sWhere + " AND LockType=2", "", "", DataEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (oFRS.EOF)
                 {
                     // oder
                     // von anderen Benutzer wurde die Objektsperre gesetzt
-                    oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", "tsClientSysLocks", sWhere + " AND LockType=2 AND UserName<>" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "", "", DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                    oFRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "UserName", "tsClientSysLocks", sWhere + " AND LockType=2 AND UserName<>" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), "", "", DataEnums.wfEnumDataSources.wfDataSourceSystem);
                     if (oFRS.EOF) bLocked = true;
                 }
 
@@ -189,10 +189,10 @@ namespace dorrador.Sys.Main
 
             // Each set increments LockCount by one, so every set needs exactly one release; the
             // row is removed only once the count drops below 1.
-            DataMethods2.glDBUpdate(oClientInfo, "tsClientSysLocks", "LockCount = LockCount-1", sWhere, DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+            DataMethods2.glDBUpdate(oClientInfo, "tsClientSysLocks", "LockCount = LockCount-1", sWhere, DataEnums.wfEnumDataSources.wfDataSourceSystem);
 
             sWhere += " AND LockCount<1";
-            DataMethods2.glDBDelete(oClientInfo, "tsClientSysLocks", sWhere, DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+            DataMethods2.glDBDelete(oClientInfo, "tsClientSysLocks", sWhere, DataEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // 3.4R10 Benachrichtigug für Lock
             DynamicObject oLock = new DynamicObject();
@@ -266,7 +266,7 @@ namespace dorrador.Sys.Main
 
         private static string msErrorMessage(ClientInfo oClientInfo, string sLockName, string sLockID, string sUsers)
         {
-            string sLockDesc = DataMethods.gsGetDBValue(oClientInfo, "LockDesc", "tsSysLocks", "LockName=" + DataTools.gsStr2Sql(sLockName), sLockName, DataEnums.wfEnumDataSources.wfSysDataSourceBase);
+            string sLockDesc = DataMethods.gsGetDBValue(oClientInfo, "LockDesc", "tsSysLocks", "LockName=" + DataTools.gsStr2Sql(sLockName), sLockName, DataEnums.wfEnumDataSources.wfDataSourceSystem);
 
             string sErrMsg;
             string[] arrUsers = StringFunctions.Split(sUsers, ",");
@@ -280,7 +280,7 @@ namespace dorrador.Sys.Main
             // Stored user names are looked up as initials in tsUsers and replaced by the full
             // name; the stored value is kept when no match is found.
             for (int i = 0; i <= BasicFunctions.UBound((Array)arrUsers); i++)
-                arrUsers[i] = DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(arrUsers[i]), arrUsers[i], DataEnums.wfEnumDataSources.wfSysDataSourceSystem);
+                arrUsers[i] = DataMethods.gsGetDBValue(oClientInfo, "UserName", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(arrUsers[i]), arrUsers[i], DataEnums.wfEnumDataSources.wfDataSourceSystem);
 
             sErrMsg = StringFunctions.Replace(sErrMsg, "$2", StringFunctions.Join(arrUsers, ","), true);
             return sErrMsg;

@@ -4,7 +4,7 @@ namespace dorrador.Sys.Main
 using System;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Main;
@@ -105,7 +105,7 @@ public class TableDef
                 // Stored customisations can only tighten the template: IsRequired sets bRequired
                 // to true but never back to false, and Message and FieldFormat replace the
                 // template values only when they are non-empty.
-                Recordset rsFields = DataMethods.grsGetDBRecordset(oClientInfo, "FieldName,IsRequired,Message,FieldFormat", "tsTableDefFields", "TableDefName=" + DataTools.gsStr2Sql(msTableDefName), "", "", wfEnumDataSources.wfSourceCache);
+                Recordset rsFields = DataMethods.grsGetDBRecordset(oClientInfo, "FieldName,IsRequired,Message,FieldFormat", "tsTableDefFields", "TableDefName=" + DataTools.gsStr2Sql(msTableDefName), "", "", wfEnumDataSources.wfDataSourceCache);
                 while (!rsFields.EOF)
                 {
                     // Rows naming a field that is not in the template are ignored, so the stored
@@ -274,7 +274,7 @@ public class TableDef
                     // the two lists no longer line up.
                     switch (oField.lDataType)
                     {
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeString:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                             // Zeichenkette
                             if (bBaseEditUpdateTrimStrings)
                                 sValue = StringFunctions.Trim(sValue);
@@ -282,7 +282,7 @@ public class TableDef
                             // BaseEditUpdateTrimStrings general property was on at bInit.
                             sInsertValues = sInsertValues + DataTools.gsStr2Sql(sValue) + ",";
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeInt:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                             // Ganzzahl
                             if (DataTypeFunctions.IsNumeric(sValue))
                                 sInsertValues = sInsertValues + DataTypeFunctions.glCInt(sValue).ToString() + ",";
@@ -298,7 +298,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeLong:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeLong:
                             // Ganzzahl
                             if (DataTypeFunctions.IsNumeric(sValue))
                                 sInsertValues = sInsertValues + DataTypeFunctions.glCLong(sValue).ToString() + ",";
@@ -314,7 +314,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeDouble:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                             // Zahl
                             if (DataTypeFunctions.IsNumeric(sValue))
                                 sInsertValues = sInsertValues + DataTypeFunctions.Str(System.Convert.ToDouble(sValue)) + ",";
@@ -326,7 +326,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeDate:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
                             // Datum
                             if (DataTypeFunctions.gbDate(sValue))
                                 sInsertValues = sInsertValues + DataTools.gsDate2Sql(sValue) + ",";
@@ -338,7 +338,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeDateTime:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
                             // Datum/Zeight
                             if (DataTypeFunctions.gbDate(sValue))
                                 sInsertValues = sInsertValues + DataTools.gsDateTime2Sql(sValue) + ",";
@@ -350,7 +350,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeTimeOnly:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
                             // Insert and the original-values update loop pass true as the second
                             // gbTime argument; the new-values update loop calls gbTime without it.
                             if (DataTypeFunctions.gbTime(sValue, true))
@@ -482,7 +482,7 @@ public class TableDef
 
                     // Numeric columns with bNullUpdate off get 0 instead of NULL when their node
                     // disappears. All other types, and numeric ones with NULLUPDATE set, get NULL.
-                    if ((oField.lDataType == DataTypeFunctions.wfEnumDataTypes.eTypeInt | oField.lDataType == DataTypeFunctions.wfEnumDataTypes.eTypeLong | oField.lDataType == DataTypeFunctions.wfEnumDataTypes.eTypeDouble) & oField.bNullUpdate == false)
+                    if ((oField.lDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger | oField.lDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeLong | oField.lDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble) & oField.bNullUpdate == false)
                         sUpdateExpression = sUpdateExpression + sFieldName + "=0,";
                     else
                         sUpdateExpression = sUpdateExpression + sFieldName + "=NULL,";
@@ -496,7 +496,7 @@ public class TableDef
                     // The new string value is trimmed before it is compared with the untrimmed
                     // original. A value that differs only in surrounding whitespace therefore
                     // still counts as changed and is written trimmed.
-                    if (oField.lDataType == DataTypeFunctions.wfEnumDataTypes.eTypeString & bBaseEditUpdateTrimStrings)
+                    if (oField.lDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeString & bBaseEditUpdateTrimStrings)
                         sValue = StringFunctions.Trim(sValue);
 
                     // check sFieldName
@@ -531,12 +531,12 @@ public class TableDef
                         // clears the column.
                         switch (oField.lDataType)
                         {
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeString:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                                 // Zeichenkette
 
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsStr2Sql(sValue) + ",";
                                 break;
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeInt:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                                 // Ganzzahl
                                 if (DataTypeFunctions.IsNumeric(sValue))
                                     sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTypeFunctions.glCInt(sValue).ToString() + ",";
@@ -552,7 +552,7 @@ public class TableDef
                                     return false;
                                 }
                                 break;
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeLong:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeLong:
                                 // Ganzzahl
                                 if (DataTypeFunctions.IsNumeric(sValue))
                                     sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTypeFunctions.glCLong(sValue).ToString() + ",";
@@ -568,7 +568,7 @@ public class TableDef
                                     return false;
                                 }
                                 break;
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeDouble:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                                 // Zahl
                                 if (DataTypeFunctions.IsNumeric(sValue))
                                     sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTypeFunctions.Str(System.Convert.ToDouble(sValue)) + ",";
@@ -580,7 +580,7 @@ public class TableDef
                                     return false;
                                 }
                                 break;
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeDate:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
                                 // Datum
                                 if (DataTypeFunctions.gbDate(sValue))
                                     sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsDate2Sql(sValue) + ",";
@@ -592,7 +592,7 @@ public class TableDef
                                     return false;
                                 }
                                 break;
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeDateTime:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
                                 // Datum/Zeit
                                 if (DataTypeFunctions.gbDate(sValue))
                                     sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsDateTime2Sql(sValue) + ",";
@@ -604,7 +604,7 @@ public class TableDef
                                     return false;
                                 }
                                 break;
-                            case DataTypeFunctions.wfEnumDataTypes.eTypeTimeOnly:
+                            case DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
                                 if (DataTypeFunctions.gbTime(sValue, true))
                                     sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsTime2Sql(DataTypeFunctions.gdtTime(sValue)) + ",";
                                 else if (sValue.bIsNullOrEmpty())
@@ -677,14 +677,14 @@ public class TableDef
 
                     switch (oField.lDataType)
                     {
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeString:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeString:
                             // Zeichenkette
                             if (bBaseEditUpdateTrimStrings)
                                 sValue = StringFunctions.Trim(sValue);
 
                             sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsStr2Sql(sValue) + ",";
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeInt:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                             // Ganzzahl
                             if (DataTypeFunctions.IsNumeric(sValue))
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTypeFunctions.glCInt(sValue).ToString() + ",";
@@ -700,7 +700,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeLong:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeLong:
                             // Ganzzahl
                             if (DataTypeFunctions.IsNumeric(sValue))
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTypeFunctions.glCLong(sValue).ToString() + ",";
@@ -716,7 +716,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeDouble:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble:
                             // Zahl
                             if (DataTypeFunctions.IsNumeric(sValue))
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTypeFunctions.Str(System.Convert.ToDouble(sValue)) + ",";
@@ -728,7 +728,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeDate:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate:
                             // Datum
                             if (DataTypeFunctions.gbDate(sValue))
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsDate2Sql(sValue) + ",";
@@ -740,7 +740,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeDateTime:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
                             // Datum/Zeit
                             if (DataTypeFunctions.gbDate(sValue))
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsDateTime2Sql(sValue) + ",";
@@ -752,7 +752,7 @@ public class TableDef
                                 return false;
                             }
                             break;
-                        case DataTypeFunctions.wfEnumDataTypes.eTypeTimeOnly:
+                        case DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime:
                             if (DataTypeFunctions.gbTime(sValue))
                                 sUpdateExpression = sUpdateExpression + sFieldName + "=" + DataTools.gsTime2Sql(DataTypeFunctions.gdtTime(sValue)) + ",";
                             else if (sValue.bIsNullOrEmpty())
@@ -833,8 +833,8 @@ public class TableDef
 
             // msTableDefName is set here only for templates loaded from a file path; an inline XML
             // string leaves it empty, so bInit then skips the tsTableDefFields overrides.
-            msTableDefName = DataMethods.gsGetDBValue(moClientInfo, "TableDefName", "tsDialogDesignerTableDefs", "TableDefPath=" + DataTools.gsStr2Sql(sCompareFileName), "", wfEnumDataSources.wfSourceDB);
-            Recordset rsT = DataMethods.grsGetDBRecordset(moClientInfo, "*", "tsXmlTemplates", xPath, "", "TemplateIndex", wfEnumDataSources.wfSourceDB);
+            msTableDefName = DataMethods.gsGetDBValue(moClientInfo, "TableDefName", "tsDialogDesignerTableDefs", "TableDefPath=" + DataTools.gsStr2Sql(sCompareFileName), "", wfEnumDataSources.wfDataSourceSystem);
+            Recordset rsT = DataMethods.grsGetDBRecordset(moClientInfo, "*", "tsXmlTemplates", xPath, "", "TemplateIndex", wfEnumDataSources.wfDataSourceSystem);
 
             // sAdd starts as the whole file XML, including its root element. If no customisation
             // replaces it, it is compared unchanged at the end and the reload is skipped.
@@ -879,7 +879,7 @@ public class TableDef
                             xPath = "TemplatePath=" + DataTools.gsStr2Sql(rsT.get_Item("ActionSource").sValue);
 
 
-                            Recordset rsChildTemplates = DataMethods.grsGetDBRecordset(moClientInfo, "*", "tsXmlTemplates", xPath, "", "TemplateIndex", wfEnumDataSources.wfSourceDB);
+                            Recordset rsChildTemplates = DataMethods.grsGetDBRecordset(moClientInfo, "*", "tsXmlTemplates", xPath, "", "TemplateIndex", wfEnumDataSources.wfDataSourceSystem);
 
                             while (!rsChildTemplates.EOF)
                             {
@@ -978,9 +978,9 @@ public class TableDef
     {
         sErrorMsg = "";
 
-        string sCheck = DataMethods.gsGetDBValue(moClientInfo, "FormatString", "tsInputFormats", "FormatName=" + DataTools.gsStr2Sql(oField.sFormat), "", wfEnumDataSources.wfSourceCache);
+        string sCheck = DataMethods.gsGetDBValue(moClientInfo, "FormatString", "tsInputFormats", "FormatName=" + DataTools.gsStr2Sql(oField.sFormat), "", wfEnumDataSources.wfDataSourceCache);
         if (sCheck.bIsNullOrEmpty())
-            sCheck = DataMethods.gsGetDBValue(moClientInfo, "FormatString", "tsInputFormats", "FormatDesc=" + DataTools.gsStr2Sql(oField.sFormat), "", wfEnumDataSources.wfSourceCache);
+            sCheck = DataMethods.gsGetDBValue(moClientInfo, "FormatString", "tsInputFormats", "FormatDesc=" + DataTools.gsStr2Sql(oField.sFormat), "", wfEnumDataSources.wfDataSourceCache);
         if (sCheck.bIsNullOrEmpty())
             sCheck = oField.sFormat;
 

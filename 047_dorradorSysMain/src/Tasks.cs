@@ -116,7 +116,7 @@ namespace dorrador.Sys.Main {
                 sWhere += " OR EXISTS(SELECT * FROM tsTaskTeamMembers tm WHERE tt.TeamID=tm.TeamID AND tm.MemberType=-1 AND tm.MemberName IN (" + sGroups + ")) "; //Autorisationsgruppe
             }
 
-            frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "TeamID", "tsTaskTeams tt", sWhere, "", "TeamID", PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "TeamID", "tsTaskTeams tt", sWhere, "", "TeamID", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             while (!frs.EOF) {
                 // Adds the separator before every ID except the first, so the list has no leading
                 // or trailing comma.

@@ -24,7 +24,7 @@ namespace dorrador.Sys.Main
             int lTaxID, lAltTaxID;
             string sMandantCountry = "";
 
-            lTaxID = DataMethods.glGetDBValue(oClientInfo, "Taxation", "tdCustomers", "CustomerID=" + lCustomerID, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            lTaxID = DataMethods.glGetDBValue(oClientInfo, "Taxation", "tdCustomers", "CustomerID=" + lCustomerID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The company's country is read only for taxation 1, the only case where it is
             // compared.
@@ -39,12 +39,12 @@ namespace dorrador.Sys.Main
             else
             {
                 //Steuerberechnung außerhalb des Landes des Mandanten
-                sTaxEUCountry = DataMethods.gsGetDBValue(oClientInfo, "TaxEUCountry", "tdCountries", "CountryID=" + sCountry.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                sTaxEUCountry = DataMethods.gsGetDBValue(oClientInfo, "TaxEUCountry", "tdCountries", "CountryID=" + sCountry.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             // A delivery-country override for this tax ID replaces the customer's tax ID; -1 means
             // no override was found.
-            lAltTaxID = DataMethods.glGetDBValue(oClientInfo, "AltTaxID", "tdTaxBusinessPartnersDelivery", "TaxID=" + lTaxID + " AND SalesTax=-1 AND DeliveryCountry=" + sCountry.gsStr2Sql(), -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            lAltTaxID = DataMethods.glGetDBValue(oClientInfo, "AltTaxID", "tdTaxBusinessPartnersDelivery", "TaxID=" + lTaxID + " AND SalesTax=-1 AND DeliveryCountry=" + sCountry.gsStr2Sql(), -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lAltTaxID == -1)
                 return lTaxID;
@@ -95,7 +95,7 @@ namespace dorrador.Sys.Main
             // switched off.
             try
             {
-                sProductTaxEUCountry = DataMethods.gsGetDBValueCache(oClientInfo, "ProductTaxEUCountry", "tdDivisions", "DivisionID=" + lDivisionNr, "", PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                sProductTaxEUCountry = DataMethods.gsGetDBValueCache(oClientInfo, "ProductTaxEUCountry", "tdDivisions", "DivisionID=" + lDivisionNr, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             catch (Exception)
             {
@@ -103,7 +103,7 @@ namespace dorrador.Sys.Main
             if (sProductTaxEUCountry.bIsNotNullOrEmpty())
             {
                 //Die Artikelsteuergruppe nach Gebiet ermitteln
-                lProductTax = DataMethods.glGetDBValue(oClientInfo, "TaxID", "tdProductTaxes", "ProductID=" + lProduct + " AND EUCountry=" + sProductTaxEUCountry.gsStr2Sql(), -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                lProductTax = DataMethods.glGetDBValue(oClientInfo, "TaxID", "tdProductTaxes", "ProductID=" + lProduct + " AND EUCountry=" + sProductTaxEUCountry.gsStr2Sql(), -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if (sEUCountry.bIsNotNullOrEmpty())
             {
@@ -113,16 +113,16 @@ namespace dorrador.Sys.Main
                 if (bSalesTax)
                 {
                     //Prüfen, ob die Hierarchieschwelle überschritten wurde (rein innerorganisatorisches EU-Land)
-                    bExceeded = DataMethods.gbGetDBValue(oClientInfo, "ThreSholdExeeded", "tdTaxEUThresholds", "EUCountry='99' AND TaxYear=" + (lPeriod / 1000), false, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
-                    bExceeded = bExceeded || DataMethods.gbGetDBValue(oClientInfo, "ThreSholdExeeded", "tdTaxEUThresholds", "EUCountry=" + sEUCountry.gsStr2Sql() + " AND TaxYear=" + (lPeriod / 1000), false, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                    bExceeded = DataMethods.gbGetDBValue(oClientInfo, "ThreSholdExeeded", "tdTaxEUThresholds", "EUCountry='99' AND TaxYear=" + (lPeriod / 1000), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    bExceeded = bExceeded || DataMethods.gbGetDBValue(oClientInfo, "ThreSholdExeeded", "tdTaxEUThresholds", "EUCountry=" + sEUCountry.gsStr2Sql() + " AND TaxYear=" + (lPeriod / 1000), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     //ist For dem Schwellwert oder erlaubt der Handelspartner keinen switch ...
-                    bSwitchTax = DataMethods.gbGetDBValue(oClientInfo, "SwitchProductTax", "tdTaxBusinessPartners", "TaxID=" + lTaxBusinessPartner + " AND SalesTax=" + glCInt(bSalesTax), false, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                    bSwitchTax = DataMethods.gbGetDBValue(oClientInfo, "SwitchProductTax", "tdTaxBusinessPartners", "TaxID=" + lTaxBusinessPartner + " AND SalesTax=" + glCInt(bSalesTax), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // The EU product tax overrides the regional tax only when a threshold is
                     // exceeded and the partner allows switching.
                     if (bExceeded & bSwitchTax)
                         //... andernfalls bestimme die EU-Steuergruppe
-                        lProductTax = DataMethods.glGetDBValue(oClientInfo, "TaxID", "tdProductTaxes", "ProductID=" + lProduct + " AND EUCountry=" + sEUCountry.gsStr2Sql(), -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                        lProductTax = DataMethods.glGetDBValue(oClientInfo, "TaxID", "tdProductTaxes", "ProductID=" + lProduct + " AND EUCountry=" + sEUCountry.gsStr2Sql(), -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 }
             }
@@ -130,7 +130,7 @@ namespace dorrador.Sys.Main
             // Falls back to the product's own taxation, with 1 as the default when the product has
             // no value.
             if (lProductTax == -1)
-                lProductTax = DataMethods.glGetDBValue(oClientInfo, "Taxation", "tdProducts", "ProductID=" + lProduct, 1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                lProductTax = DataMethods.glGetDBValue(oClientInfo, "Taxation", "tdProducts", "ProductID=" + lProduct, 1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // An exceeded threshold selects the threshold column of the matrix, even when no EU
             // product tax was found.
@@ -148,7 +148,7 @@ namespace dorrador.Sys.Main
             sWhere = "TaxProduct=" + lProductTax + " AND TaxBusinessPartner=" + lTaxBusinessPartner + " AND SalesTax=" + glCInt(bSalesTax);
 
             // With no matching matrix row the result is 0.
-            return DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, sFieldName, "tdTaxMatrix", sWhere, "0", PublicEnums.wfEnumDataSources.wfDataSrcDatabase));
+            return DataTypeFunctions.glCInt(DataMethods.gsGetDBValueCache(oClientInfo, sFieldName, "tdTaxMatrix", sWhere, "0", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
         }
         #endregion
 
@@ -167,12 +167,12 @@ namespace dorrador.Sys.Main
             if (sEUCountry.bIsNotNullOrEmpty())
             {
                 sWhereSort = sWhere + " AND TaxEUCountry=" + sEUCountry.gsStr2Sql() + " ORDER BY StartDate DESC";
-                lResult = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", sWhereSort, -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                lResult = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", sWhereSort, -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else
             {
                 sWhereSort = sWhere + " AND TaxEUCountry IS NULL ORDER BY StartDate DESC";
-                lResult = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", sWhereSort, -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                lResult = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", sWhereSort, -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             // The fallback search ignores the country and returns 0, not -1, when nothing is
@@ -180,7 +180,7 @@ namespace dorrador.Sys.Main
             if (lResult == -1)
             {
                 sWhere = sWhere + " ORDER BY StartDate DESC";
-                lResult = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+                lResult = DataMethods.glGetDBValue(oClientInfo, "TaxKey", "tdTaxKeys", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             return lResult;
@@ -189,7 +189,7 @@ namespace dorrador.Sys.Main
         public static decimal gcGetTaxRate(ClientInfo oClientInfo, int lTaxGroup, String sEUCountry, System.DateTime dtDate)
         {
             int lTaxKey = glGetTaxKey(oClientInfo, lTaxGroup, sEUCountry, dtDate);
-            return DataMethods.gcGetDBValuePQ(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=@TaxKey", new QueryParams("TaxKey", lTaxKey), 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            return DataMethods.gcGetDBValuePQ(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=@TaxKey", new QueryParams("TaxKey", lTaxKey), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static decimal gcGetTaxValue(ClientInfo oClientInfo, int lTaxGroup, String sEUCountry, System.DateTime dtDate, decimal cValue, bool bNet = true)
@@ -207,7 +207,7 @@ namespace dorrador.Sys.Main
             SessionCache oSCache = oClientInfo.oSessionCache;
 
             if (!oSCache.gbExistsValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey)))
-                oSCache.gbSetValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey), DataMethods.gcGetDBValue(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase));
+                oSCache.gbSetValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey), DataMethods.gcGetDBValue(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
             return gcCCur(oSCache.gvntGetValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey), 0));
         }
@@ -228,12 +228,12 @@ namespace dorrador.Sys.Main
             SessionCache oSCache = oClientInfo.oSessionCache;
 
             if (!oSCache.gbExistsValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey)))
-                oSCache.gbSetValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey), DataMethods.gcGetDBValue(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase));
+                oSCache.gbSetValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey), DataMethods.gcGetDBValue(oClientInfo, "TaxRate", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
             cRate = gcCCur(oSCache.gvntGetValue("tdTaxKeys", "TaxRate", Convert.ToString(lTaxKey), 0));
 
             if (!oSCache.gbExistsValue("tdTaxKeys", "TaxCalculation", Convert.ToString(lTaxKey)))
-                oSCache.gbSetValue("tdTaxKeys", "TaxCalculation", Convert.ToString(lTaxKey), DataMethods.glGetDBValue(oClientInfo, "TaxCalculation", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase));
+                oSCache.gbSetValue("tdTaxKeys", "TaxCalculation", Convert.ToString(lTaxKey), DataMethods.glGetDBValue(oClientInfo, "TaxCalculation", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
             lKind = glCInt(oSCache.gvntGetValue("tdTaxKeys", "TaxCalculation", Convert.ToString(lTaxKey), 0));
 
@@ -282,7 +282,7 @@ namespace dorrador.Sys.Main
 
             string sWhere = "TaxAppType=" + lAppType + " AND Taxkey=" + lTaxKey + " AND (StartDate IS NULL OR Startdate<=" + dtDate.gsDate2Sql() + ")";
             sWhere = sWhere + " ORDER BY StartDate Desc";
-            return DataMethods.glGetDBValue(oClientInfo, "TaxCode", "tdTaxKeysTaxCodes", sWhere, -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            return DataMethods.glGetDBValue(oClientInfo, "TaxCode", "tdTaxKeysTaxCodes", sWhere, -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static int glGetTaxKeyTaxCode2(ClientInfo oClientInfo, int lAppType, int lTaxKey, System.DateTime dtDate = default(System.DateTime))
@@ -293,7 +293,7 @@ namespace dorrador.Sys.Main
 
             string sWhere = "TaxAppType=" + lAppType + " AND Taxkey=" + lTaxKey + " AND (StartDate IS NULL OR Startdate<=" + dtDate.gsDate2Sql() + ")";
             sWhere = sWhere + " ORDER BY StartDate Desc";
-            return DataMethods.glGetDBValue(oClientInfo, "TaxCode2", "tdTaxKeysTaxCodes", sWhere, -1, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            return DataMethods.glGetDBValue(oClientInfo, "TaxCode2", "tdTaxKeysTaxCodes", sWhere, -1, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static int glGetTaxKeyTaxCode3(ClientInfo oClientInfo, int lAppType, int lTaxKey, System.DateTime dtDate)
@@ -304,7 +304,7 @@ namespace dorrador.Sys.Main
             string sWhere = "TaxAppType=" + lAppType + " AND Taxkey=" + lTaxKey + " AND (StartDate IS NULL OR Startdate<=" + dtDate.gsDate2Sql() + ")";
             sWhere = sWhere + " ORDER BY StartDate Desc";
             // Unlike the other variants, this one returns 0 when nothing is found.
-            return DataMethods.glGetDBValue(oClientInfo, "TaxCode3", "tdTaxKeysTaxCodes", sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            return DataMethods.glGetDBValue(oClientInfo, "TaxCode3", "tdTaxKeysTaxCodes", sWhere, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace dorrador.Sys.Main
 
             string sWhere = "TaxAppType=" + lAppType + " AND Taxkey=" + lTaxKey + " AND (StartDate IS NULL OR Startdate<=" + dtDate.gsDate2Sql() + ")";
             sWhere = sWhere + " ORDER BY StartDate Desc";
-            return DataMethods.gsGetDBValue(oClientInfo, "TaxCode", "tdTaxKeysTaxCodes", sWhere, "-1", PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            return DataMethods.gsGetDBValue(oClientInfo, "TaxCode", "tdTaxKeysTaxCodes", sWhere, "-1", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static string gsGetTaxKeyTaxCode2(ClientInfo oClientInfo, int lAppType, int lTaxKey, System.DateTime dtDate = default(System.DateTime))
@@ -327,7 +327,7 @@ namespace dorrador.Sys.Main
 
             string sWhere = "TaxAppType=" + lAppType + " AND Taxkey=" + lTaxKey + " AND (StartDate IS NULL OR Startdate<=" + dtDate.gsDate2Sql() + ")";
             sWhere = sWhere + " ORDER BY StartDate Desc";
-            return DataMethods.gsGetDBValue(oClientInfo, "TaxCode2", "tdTaxKeysTaxCodes", sWhere, "-1", PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            return DataMethods.gsGetDBValue(oClientInfo, "TaxCode2", "tdTaxKeysTaxCodes", sWhere, "-1", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
         #endregion
 
@@ -340,8 +340,8 @@ namespace dorrador.Sys.Main
         public static string gsGetTaxGroupDesc(ClientInfo oClientInfo, int lTaxKey)
         {
 
-            int lTaxGroup = DataMethods.glGetDBValue(oClientInfo, "TaxGroup", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
-            string sResult = DataMethods.gsGetDBValue(oClientInfo, "TaxGroupDesc", "tdTaxGroups", "TaxGroup=" + lTaxGroup, "", PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            int lTaxGroup = DataMethods.glGetDBValue(oClientInfo, "TaxGroup", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            string sResult = DataMethods.gsGetDBValue(oClientInfo, "TaxGroupDesc", "tdTaxGroups", "TaxGroup=" + lTaxGroup, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return sResult;
         }
@@ -349,7 +349,7 @@ namespace dorrador.Sys.Main
         #region Abfrage TaxCalculation eines Steuerschlüssels
         public static int glGetTaxCalculation(ClientInfo oClientInfo, int lTaxKey)
         {
-            int lResult = DataMethods.glGetDBValue(oClientInfo, "TaxCalculation", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, PublicEnums.wfEnumDataSources.wfDataSrcDatabase);
+            int lResult = DataMethods.glGetDBValue(oClientInfo, "TaxCalculation", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lResult;
         }

@@ -49,11 +49,11 @@ namespace dorrador.Sys.Main
             if (oClientInfo == null) return null;
             if (oClientInfo.oErrors.lCount() > 0)
             {
-                BasicFunctions.LogSysEvent(sAppName + ": " + oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.Error);
+                BasicFunctions.LogSysEvent(sAppName + ": " + oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 if (oClientInfo.sClientID.bIsNotNullOrEmpty())
                 {
                     string sWhere = "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID);
-                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, PublicEnums.wfEnumDataSources.SP_Client);
+                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
 
                 return null;
@@ -66,7 +66,7 @@ namespace dorrador.Sys.Main
                 if (oClientInfo.sClientID.bIsNotNullOrEmpty())
                 {
                     string sWhere = "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID);
-                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, PublicEnums.wfEnumDataSources.SP_Client);
+                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
 
                 return null;
@@ -105,11 +105,11 @@ namespace dorrador.Sys.Main
 
             if (oClientInfo.oErrors.lCount() > 0)
             {
-                BasicFunctions.LogSysEvent(sAppName + ": " + oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.Error);
+                BasicFunctions.LogSysEvent(sAppName + ": " + oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 if (oClientInfo.sClientID.bIsNotNullOrEmpty())
                 {
                     sWhere = "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID);
-                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, PublicEnums.wfEnumDataSources.SP_Client);
+                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
 
                 return null;
@@ -123,13 +123,13 @@ namespace dorrador.Sys.Main
 
             // Only entries of type Error count here, so warnings added by the edition or database
             // step do not stop the login.
-            if (oClientInfo.oErrors.lCount(PublicEnums.wfEnumErrorTypes.Error) > 0)
+            if (oClientInfo.oErrors.lCount(dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError) > 0)
             {
-                BasicFunctions.LogSysEvent(oClientInfo.oErrors.sErrText() + " " + sDatabase + " " + sAppName, "dorrador", wfEnumEventLogEntryTypes.Error);
+                BasicFunctions.LogSysEvent(oClientInfo.oErrors.sErrText() + " " + sDatabase + " " + sAppName, "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 if (oClientInfo.sClientID.bIsNotNullOrEmpty())
                 {
                     sWhere = "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID);
-                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, PublicEnums.wfEnumDataSources.SP_Client);
+                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
 
                 return null;
@@ -161,11 +161,11 @@ namespace dorrador.Sys.Main
             }
             catch (Exception oEx)
             {
-                BasicFunctions.LogSysEvent(oEx.Message, "dorrador", wfEnumEventLogEntryTypes.Error);
+                BasicFunctions.LogSysEvent(oEx.Message, "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 if (oClientInfo.sClientID.bIsNotNullOrEmpty())
                 {
                     sWhere = "ClientID=" + DataTools.gsStr2Sql(oClientInfo.sClientID);
-                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, PublicEnums.wfEnumDataSources.SP_Client);
+                    DataMethods2.glDBDelete(oClientInfo, "tsClients", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 }
 
                 // Only this path disposes the ClientInfo. The earlier failure paths just drop it.
@@ -227,7 +227,7 @@ namespace dorrador.Sys.Main
                 return null;
             }
 
-            Recordset oRec = DataMethods.grsGetDBRecordset(oClientInfo, "InActive,LoginFailures,UserInitials,UserPwd", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUser), "", "", PublicEnums.wfEnumDataSources.SP_Client);
+            Recordset oRec = DataMethods.grsGetDBRecordset(oClientInfo, "InActive,LoginFailures,UserInitials,UserPwd", "tsUsers", "UserName=" + DataTools.gsStr2Sql(sUser), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Every exit after this point must log off oClientInfo, or the temporary Webshop
             // session stays open.
@@ -272,7 +272,7 @@ namespace dorrador.Sys.Main
             // Überprüfen, ob der Benutzer Zugriff auf die DB hat
             sWhere = "ud.UserID=" + DataTools.gsStr2Sql(oRec["UserInitials"].sValue) + " AND ud.DatabaseName=" + DataTools.gsStr2Sql(sDatabaseName);
 
-            if (DataMethods.gbDBExists(oClientInfo, "UserID", "tsUserDatabases ud INNER JOIN tsDatabases d ON ud.DatabaseName=d.DatabaseName", sWhere, PublicEnums.wfEnumDataSources.SP_Client) != true)
+            if (DataMethods.gbDBExists(oClientInfo, "UserID", "tsUserDatabases ud INNER JOIN tsDatabases d ON ud.DatabaseName=d.DatabaseName", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem) != true)
             {
                 ClientLogin.gbLogoff(oClientInfo);
                 sErrText = "Zugriff auf die Datenbank nicht zugelassen";
@@ -296,7 +296,7 @@ namespace dorrador.Sys.Main
 
             // The reset runs through the new session. That is why it comes after the login and not
             // before.
-            DataMethods2.glDBUpdate(oClientInfoDB, "tsUsers", "LoginFailures=0", "UserName=" + DataTools.gsStr2Sql(sUser), PublicEnums.wfEnumDataSources.SP_Client);
+            DataMethods2.glDBUpdate(oClientInfoDB, "tsUsers", "LoginFailures=0", "UserName=" + DataTools.gsStr2Sql(sUser), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             int expireDays = glGetExpireDays(oClientInfoDB);
             // 0 means expired, and the new session is closed again. -1 means no expiry applies.
@@ -328,7 +328,7 @@ namespace dorrador.Sys.Main
         {
             string sWhere = "UserName = " + oClientInfo.oClientProperties.sCurrentUser.gsStr2Sql();
 
-            if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsClientHistory", sWhere, PublicEnums.wfEnumDataSources.SP_Client))
+            if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsClientHistory", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem))
             {
                 return false;
             }
@@ -347,7 +347,7 @@ namespace dorrador.Sys.Main
                      "DatabaseName=" + oClientInfo.oClientProperties.get_sCurrentDatabase(false).gsStr2Sql();
 
 
-            if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsClientHistory", sWhere, PublicEnums.wfEnumDataSources.SP_Client))
+            if (DataMethods.gbDBExists(oClientInfo, "UserName", "tsClientHistory", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem))
             {
                 return false;
             }
@@ -440,14 +440,14 @@ namespace dorrador.Sys.Main
             if (oClientInfo == null) return null;
             if (oClientInfo.oErrors.lCount() > 0)
             {
-                BasicFunctions.LogSysEvent(oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.Error);
+                BasicFunctions.LogSysEvent(oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return null;
             }
 
             ClientLogin.gbInitLogin(oClientInfo);
 
-            int lDiv = DataMethods.glGetDBValue(oClientInfo, "DivisionNr", "tsBusinessLinkAccess", "AccessArea=" + DataTools.gsStr2Sql(sAccessArea), 0, PublicEnums.wfEnumDataSources.SP_Client);
-            string sDB = DataMethods.gsGetDBValue(oClientInfo, "DatabaseName", "tsBusinessLinkAccess", "AccessArea=" + DataTools.gsStr2Sql(sAccessArea), "", PublicEnums.wfEnumDataSources.SP_Client);
+            int lDiv = DataMethods.glGetDBValue(oClientInfo, "DivisionNr", "tsBusinessLinkAccess", "AccessArea=" + DataTools.gsStr2Sql(sAccessArea), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+            string sDB = DataMethods.gsGetDBValue(oClientInfo, "DatabaseName", "tsBusinessLinkAccess", "AccessArea=" + DataTools.gsStr2Sql(sAccessArea), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Both a division and a database must be configured. A missing row returns the
             // defaults 0 and "", so it is rejected too.
@@ -458,7 +458,7 @@ namespace dorrador.Sys.Main
 
             if (oClientInfo.oErrors.lCount() > 0)
             {
-                BasicFunctions.LogSysEvent(oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.Error);
+                BasicFunctions.LogSysEvent(oClientInfo.oErrors.sErrText(), "dorrador", wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return null;
             }
             ClientLogin.gbUpdateClientInfo(oClientInfo);
@@ -485,16 +485,16 @@ namespace dorrador.Sys.Main
         {
             // Überprüfen, ob die Versionen mit der GDB übereinstimmen
 
-            FastRecordset oFRec = DataMethods.gfrsGetFastRecordset(oClientInfo, "VersionID", "tsDBVersions", "DataSource=" + (int)PublicEnums.wfEnumDataSources.SP_Client, "", "VersionIndex", PublicEnums.wfEnumDataSources.SP_GDB);
+            FastRecordset oFRec = DataMethods.gfrsGetFastRecordset(oClientInfo, "VersionID", "tsDBVersions", "DataSource=" + (int)dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem, "", "VersionIndex", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             string sText;
 
             while (oFRec.EOF == false)
             {
-                if (DataMethods.gbDBExists(oClientInfo, "VersionID", "tsDBVersions", "VersionID=" + oFRec[0].sValue.gsStr2Sql(), PublicEnums.wfEnumDataSources.SP_Client) != true)
+                if (DataMethods.gbDBExists(oClientInfo, "VersionID", "tsDBVersions", "VersionID=" + oFRec[0].sValue.gsStr2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem) != true)
                 {
                     sText = Dictionary.gsTranslate(oClientInfo,"Die Globale Datenbank ist nicht aktuell ($1). Bitte wenden Sie sich an Ihren Systemadministrator.");
                     sText = sText.Replace("$1", oFRec[0].sValue, true);
-                    oClientInfo.oErrors.bAdd(0, sText, "", PublicEnums.wfEnumErrorTypes.Error);
+                    oClientInfo.oErrors.bAdd(0, sText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
                 oFRec.MoveNext();
@@ -502,15 +502,15 @@ namespace dorrador.Sys.Main
 
             // Überprüfen, ob die Versionen mit der genannten DB übereinstimmen
 
-            oFRec = DataMethods.gfrsGetFastRecordset(oClientInfo, "VersionID", "tsDBVersions", "DataSource=" + (int)PublicEnums.wfEnumDataSources.SP_Database, "", "VersionIndex", PublicEnums.wfEnumDataSources.SP_GDB);
+            oFRec = DataMethods.gfrsGetFastRecordset(oClientInfo, "VersionID", "tsDBVersions", "DataSource=" + (int)dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient, "", "VersionIndex", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
             while (oFRec.EOF == false)
             {
-                if (DataMethods.gbDBExists(oClientInfo, "VersionID", "tsDBVersions", "VersionID=" + oFRec[0].sValue.gsStr2Sql(), PublicEnums.wfEnumDataSources.SP_Database) != true)
+                if (DataMethods.gbDBExists(oClientInfo, "VersionID", "tsDBVersions", "VersionID=" + oFRec[0].sValue.gsStr2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) != true)
                 {
                     sText = Dictionary.gsTranslate(oClientInfo,"Die angegebene Datenbank ist nicht aktuell ($1). Bitte wenden Sie sich an Ihren Systemadministrator.");
                     sText = sText.Replace("$1", oFRec[0].sValue, true);
-                    oClientInfo.oErrors.bAdd(0, sText, "", PublicEnums.wfEnumErrorTypes.Error);
+                    oClientInfo.oErrors.bAdd(0, sText, "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                     return false;
                 }
                 oFRec.MoveNext();
@@ -531,7 +531,7 @@ namespace dorrador.Sys.Main
 
             try
             {
-                int lLogID = RecordID.glGetNextRecordID(oClientInfo, "tdLogSendPwd", PublicEnums.wfEnumDataSources.SP_Client);
+                int lLogID = RecordID.glGetNextRecordID(oClientInfo, "tdLogSendPwd", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 sSql = "INSERT tdLogSendPwd(LogID,UserInitials,DatabaseName,AddressID,ContactID,Email,SendDate,SendType,LogIP)";
                 // $1$ is replaced before any later number, so no value can contain another
                 // placeholder. Example: LogID 12 gives "VALUES(12,$2$,..." before $2$ is handled.
@@ -546,7 +546,7 @@ namespace dorrador.Sys.Main
                 sSql = sSql.Replace("$8$", lType, true);
                 sSql = sSql.Replace("$9$", sLogIP.gsStr2Sql(), true);
 
-                DataMethods2.glDBExecute(oClientInfo, sSql, PublicEnums.wfEnumDataSources.SP_Client);
+                DataMethods2.glDBExecute(oClientInfo, sSql, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 return true;
             }
@@ -571,7 +571,7 @@ namespace dorrador.Sys.Main
             bool bHasAlphaUp = false;
 
             //Blacklist
-            if (DataMethods.gbDBExistsPQ(oClientInfo, "Password", "tsPasswordBlackList", "Password=@Password", new QueryParams("Password", sPassword), PublicEnums.wfEnumDataSources.SP_Client))
+            if (DataMethods.gbDBExistsPQ(oClientInfo, "Password", "tsPasswordBlackList", "Password=@Password", new QueryParams("Password", sPassword), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem))
             {
                 sMsg = Dictionary.gsTranslate(oClientInfo, "Dieses Kennwort steht auf der Blacklist und darf daher nicht verwendet werden.");
                 return false;
@@ -715,7 +715,7 @@ namespace dorrador.Sys.Main
 
             // sUser is the login name here. It is then replaced by the initials, because
             // tsClientHistory and tsUserDatabases use initials.
-            oUserRec = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials,LoginFailures,LoginFailureDate", "tsUsers", "UserName=" + sUser.gsStr2Sql(), "", "", PublicEnums.wfEnumDataSources.SP_Client);
+            oUserRec = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials,LoginFailures,LoginFailureDate", "tsUsers", "UserName=" + sUser.gsStr2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (oUserRec.EOF)
             {
@@ -731,12 +731,12 @@ namespace dorrador.Sys.Main
             sUser = oUserRec["UserInitials"].sValue;
 
             // Zugriff auf die letzte DB des Users
-            oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsClientHistory", "UserName=" + sUser.gsStr2Sql() + " AND DatabaseName<>'*'", "", "HistoryID DESC", PublicEnums.wfEnumDataSources.SP_Client);
+            oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsClientHistory", "UserName=" + sUser.gsStr2Sql() + " AND DatabaseName<>'*'", "", "HistoryID DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (!oRec.EOF) sDB = oRec[0].sValue; else
             {
                 //wenn nicht vorher an irgendeiner DB angemeldet war, wird hier eine Initial-DB gesucht
-                oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsUserDatabases", "UserID=" + sUser.gsStr2Sql(), "", "DatabaseName DESC", PublicEnums.wfEnumDataSources.SP_Client);
+                oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsUserDatabases", "UserID=" + sUser.gsStr2Sql(), "", "DatabaseName DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
                 if (!oRec.EOF) sDB = oRec[0].sValue;
             }
@@ -809,14 +809,14 @@ namespace dorrador.Sys.Main
             // The values are cut to 100, 5 and 30 characters, which keeps them within the column
             // sizes. The result is always true, and exceptions are not caught.
             string sSql = "INSERT INTO tsLoginErrors(ErrID,ErrDate,LoginText,ErrCode,IPAddress) VALUES(" +
-             RecordID.glGetNextRecordID(oClientInfo, "tsLoginErrors", PublicEnums.wfEnumDataSources.SP_Client) + ", " +
+             RecordID.glGetNextRecordID(oClientInfo, "tsLoginErrors", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem) + ", " +
              DateTime.Now.gs2Sql(true) + ", " +
              StringFunctions.Left(sLoginText, 100).gs2Sql() + ", " +
              StringFunctions.Left(sErrType, 5).gs2Sql() + ", " +
              StringFunctions.Left(sIP, 30).gs2Sql() + ")";
 
 
-            DataMethods2.glDBExecute(oClientInfo, sSql, PublicEnums.wfEnumDataSources.SP_Client);
+            DataMethods2.glDBExecute(oClientInfo, sSql, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             return true;
 
@@ -830,30 +830,30 @@ namespace dorrador.Sys.Main
         {
             //Fehlschläge im Userrecord hochzählen
 
-            DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "LoginFailures=LoginFailures+1, LoginFailureDate=" + DateTime.Now.gsDateTime2Sql(), "UserName=" + sUserLogin.gsStr2Sql(), PublicEnums.wfEnumDataSources.SP_Client);
+            DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "LoginFailures=LoginFailures+1, LoginFailureDate=" + DateTime.Now.gsDateTime2Sql(), "UserName=" + sUserLogin.gsStr2Sql(), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 
             int iFailures;
             string sUserInitials, sSubject, sBody, sTo = "", sFrom, sDB = "";
 
-            iFailures = DataMethods.glGetDBValue(oClientInfo, "LoginFailures", "tsUsers", "UserName=" + sUserLogin.gsStr2Sql(), 0, PublicEnums.wfEnumDataSources.SP_Client);
+            iFailures = DataMethods.glGetDBValue(oClientInfo, "LoginFailures", "tsUsers", "UserName=" + sUserLogin.gsStr2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // Below 10 failures, only the counter is raised and no mail is sent.
             if (iFailures < 10) return true;
 
 
             // Informationen über den Benutzer holen
-            sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserName=" + sUserLogin.gsStr2Sql(), "", PublicEnums.wfEnumDataSources.SP_Client);
+            sUserInitials = DataMethods.gsGetDBValue(oClientInfo, "UserInitials", "tsUsers", "UserName=" + sUserLogin.gsStr2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (sUserInitials.bIsNullOrEmpty()) return true;
 
             // Zugriff auf die letzte DB des Users
-            Recordset oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsClientHistory", "UserName=" + sUserInitials.gsStr2Sql() + " AND DatabaseName<>'*'", "", "HistoryID DESC", PublicEnums.wfEnumDataSources.SP_Client);
+            Recordset oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsClientHistory", "UserName=" + sUserInitials.gsStr2Sql() + " AND DatabaseName<>'*'", "", "HistoryID DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (!oRec.EOF) sDB = oRec[0].sValue; else
             {
                 //wenn nicht vorher an irgendeiner DB angemeldet war, wird hier eine Initial-DB gesucht
-                oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsUserDatabases", "UserID=" + sUserInitials.gsStr2Sql(), "", "DatabaseName DESC", PublicEnums.wfEnumDataSources.SP_Client);
+                oRec = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 DatabaseName", "tsUserDatabases", "UserID=" + sUserInitials.gsStr2Sql(), "", "DatabaseName DESC", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 if (!oRec.EOF) sDB = oRec[0].sValue;
             }
 
@@ -883,7 +883,7 @@ namespace dorrador.Sys.Main
             oMail.sTo = sTo;
             oMail.sSubject = sSubject;
             oMail.sBody = sBody;
-            oMail.lMailFormat = Email.wfEnumBodyFormat.wfHTMLFormat;
+            oMail.lMailFormat = Email.wfEnumBodyFormat.HTML;
             // The result of bSend is ignored, and the method reports true anyway.
             oMail.bSend(oClientInfo);
 
@@ -919,18 +919,18 @@ namespace dorrador.Sys.Main
             // An expiry of 0 or less switches expiry off and gives -1.
             if (lDaysValid <= 0) return -1;
 
-            bool bPwdNotExpires = DataMethods.gbGetDBValue(oClientInfo, "PwdNotExpires", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), false, PublicEnums.wfEnumDataSources.SP_Client);
+            bool bPwdNotExpires = DataMethods.gbGetDBValue(oClientInfo, "PwdNotExpires", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), false, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (bPwdNotExpires == true) return -1;
 
-            DateTime dt = DataMethods.gdtGetDBValue(oClientInfo, "LastPwdChangeDate", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), new DateTime(0), PublicEnums.wfEnumDataSources.SP_Client);
+            DateTime dt = DataMethods.gdtGetDBValue(oClientInfo, "LastPwdChangeDate", "tsUsers", "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), new DateTime(0), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // A missing change date starts the clock now and writes it back. The first check
             // therefore never finds the password expired.
             if (!dt.gbDate())
             {
                 dt = DateTime.Now;
-                DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "LastPwdChangeDate=" + DataTools.gsDateTime2Sql(dt), "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), PublicEnums.wfEnumDataSources.SP_Client);
+                DataMethods2.glDBUpdate(oClientInfo, "tsUsers", "LastPwdChangeDate=" + DataTools.gsDateTime2Sql(dt), "UserInitials=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
             }
 
             dt = dt.AddDays(lDaysValid);
@@ -1193,7 +1193,7 @@ namespace dorrador.Sys.Main
         /// </summary>
         public static bool gbIsWebserviceUser(ClientInfo oClientInfo)
         {
-            string sEdition = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsUserEditions", "UserName=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", PublicEnums.wfEnumDataSources.SP_Client);
+            string sEdition = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsUserEditions", "UserName=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (sEdition.Contains("SVD") || sEdition.Contains("SVB") || sEdition.Contains("SVE")) return true;
 
@@ -1202,7 +1202,7 @@ namespace dorrador.Sys.Main
 
         public static bool gbIsServiceONUser(ClientInfo oClientInfo)
         {
-            string sEdition = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsUserEditions", "UserName=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", PublicEnums.wfEnumDataSources.SP_Client);
+            string sEdition = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsUserEditions", "UserName=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (sEdition.Contains("TAB")) return true;
 
@@ -1211,7 +1211,7 @@ namespace dorrador.Sys.Main
 
         public static bool gbIsNoEditionUser(ClientInfo oClientInfo)
         {
-            string sEdition = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsUserEditions", "UserName=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", PublicEnums.wfEnumDataSources.SP_Client);
+            string sEdition = DataMethods.gsGetDBValue(oClientInfo, "Edition", "tsUserEditions", "UserName=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // No edition row, or the marker "x" in any letter case, counts as no edition.
             if (sEdition.bIsNullOrEmpty()) return true;
@@ -1241,7 +1241,7 @@ namespace dorrador.Sys.Main
             // positions in sLang are used below.
             Dictionary.gbTranslateArray(oClientInfoOld, ref sLang);
 
-            string sUser = DataMethods.gsGetDBValue(oClientInfoOld, "UserName", "tsUsers", "UserInitials=" + oClientInfoOld.oClientProperties.sCurrentUser.gs2Sql(), "", PublicEnums.wfEnumDataSources.SP_Client);
+            string sUser = DataMethods.gsGetDBValue(oClientInfoOld, "UserName", "tsUsers", "UserInitials=" + oClientInfoOld.oClientProperties.sCurrentUser.gs2Sql(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             SysEvents.gbRaiseBeforeEventObject(oClientInfoOld, "Workplace", "Logout", "", null);
 
@@ -1265,7 +1265,7 @@ namespace dorrador.Sys.Main
 
             string sWhere = "ud.UserID=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " AND ud.DatabaseName=" + DataTools.gsStr2Sql(sDatabase);
 
-            if (DataMethods.gbDBExists(oClientInfo, "UserID", "tsUserDatabases ud INNER JOIN tsDatabases d ON ud.DatabaseName=d.DatabaseName", sWhere, PublicEnums.wfEnumDataSources.SP_Client) != true)
+            if (DataMethods.gbDBExists(oClientInfo, "UserID", "tsUserDatabases ud INNER JOIN tsDatabases d ON ud.DatabaseName=d.DatabaseName", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem) != true)
             {
                 sErrorMsg = sLang[5];
                 ClientLogin.gbLogoff(oClientInfo);

@@ -53,13 +53,13 @@ namespace dorrador.Sys.Main
 	    {
                 if (bUpdate)
                     DataMethods2.glDBUpdate(oClientInfo, "tsUserPreferencesGlobal", "PrefValue=" + sValue, sWhere,
-                                             PublicEnums.wfEnumDataSources.Registry);
+                                             dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                 else
                 {
                     // Global preferences live in the registry data source and carry no DivisionNr.
                     String sSQL = "INSERT INTO tsUserPreferencesGlobal(UserName,Preference,PrefValue)" +
                                    "VALUES(" + DataTools.gsStr2Sql(sUser) + "," + DataTools.gsStr2Sql(sPreference) + "," + sValue + ")";
-                    DataMethods2.glDBExecute(oClientInfo, sSQL, PublicEnums.wfEnumDataSources.Registry);
+                    DataMethods2.glDBExecute(oClientInfo, sSQL, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                 }
 	    }
             else
@@ -167,7 +167,7 @@ namespace dorrador.Sys.Main
             if (bGlobal)
             {
                 vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "PrefValue", "tsUserPreferencesGlobal", sWhere,
-                                             vntDefault, PublicEnums.wfEnumDataSources.Registry);
+                                             vntDefault, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             }
             else
             {
@@ -177,10 +177,10 @@ namespace dorrador.Sys.Main
                 // Wenn Userpräferenz sele existiert, diese zurück geben, ansonsten erst nach evt. GroupPräferenz suchen!
                 if (bWithUserGroups)
                 {
-                    if (DataMethods.gbDBExists(oClientInfo, "PrefValue", "tsUserPreferences", sWhere, PublicEnums.wfEnumDataSources.Database))
+                    if (DataMethods.gbDBExists(oClientInfo, "PrefValue", "tsUserPreferences", sWhere, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                     {
                         vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "PrefValue", "tsUserPreferences", sWhere,
-                                                                 vntDefault, PublicEnums.wfEnumDataSources.Database);
+                                                                 vntDefault, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
                     else
                     {
@@ -208,7 +208,7 @@ namespace dorrador.Sys.Main
                 else
                 {
                     vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "PrefValue", "tsUserPreferences", sWhere,
-                                                             vntDefault, PublicEnums.wfEnumDataSources.Database);
+                                                             vntDefault, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
             }
@@ -226,7 +226,7 @@ namespace dorrador.Sys.Main
                 sWhere += " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr.ToString();
 
             vntReturn = DataMethods.gvntGetDBValue(oClientInfo, "PrefValue", "tsUserGroupPreferences", sWhere,
-		                vntDefault, PublicEnums.wfEnumDataSources.Database);
+		                vntDefault, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return vntReturn;
         }
@@ -681,15 +681,15 @@ namespace dorrador.Sys.Main
             oParams.AddParamDateTime("SendDate", DateTime.Now);
 
             Boolean bExists = DataMethods.gbDBExistsPQ(oClientInfo, "UserLogin", sTable, sWhere, oParams,
-                PublicEnums.wfEnumDataSources.Registry);
+                dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
             if (bExists)
             {		// Check if user has to wait some minutes
-                int iCnt = DataMethods.glGetDBValuePQ(oClientInfo, "SendCount", sTable, sWhere, oParams, 0, PublicEnums.wfEnumDataSources.Registry);
+                int iCnt = DataMethods.glGetDBValuePQ(oClientInfo, "SendCount", sTable, sWhere, oParams, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
                 if (iCnt > 2)
                 {
-                    DateTime dtSent = DataMethods.gdtGetDBValuePQ(oClientInfo, "SendDate", sTable, sWhere, oParams, DataTypeFunctions.dtNull, PublicEnums.wfEnumDataSources.Registry);
+                    DateTime dtSent = DataMethods.gdtGetDBValuePQ(oClientInfo, "SendDate", sTable, sWhere, oParams, DataTypeFunctions.dtNull, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
                     // The wait grows by 5 minutes for each send beyond the second: SendCount 3
                     // blocks for 5 minutes after the last send, 4 blocks for 10, 5 blocks for 15.
@@ -706,7 +706,7 @@ namespace dorrador.Sys.Main
                 // minute validity in gbCheckPwdLossCode count from the latest send, and any
                 // earlier code is overwritten.
                 String sUpdate = "SendCount=SendCount+1, PwdCode=@PwdCode, SendDate=@SendDate";
-                DataMethods2.glDBUpdatePQ(oClientInfo, sTable, sUpdate, sWhere, oParams, PublicEnums.wfEnumDataSources.Registry);
+                DataMethods2.glDBUpdatePQ(oClientInfo, sTable, sUpdate, sWhere, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             }
             else
             {
@@ -714,7 +714,7 @@ namespace dorrador.Sys.Main
                 // waiting.
                 oParams.AddParamInt("SendCount", 0);
                 String sInsert = "INSERT INTO tdLogSendPwdCodes(UserLogin,SendDate,SendCount,PwdCode) VALUES(@UserLogin,@SendDate,@SendCount,@PwdCode)";
-                DataMethods2.glDBExecutePQ(oClientInfo, sInsert, oParams, PublicEnums.wfEnumDataSources.Registry);
+                DataMethods2.glDBExecutePQ(oClientInfo, sInsert, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             }
 
             return sCode;
@@ -733,7 +733,7 @@ namespace dorrador.Sys.Main
 		            QueryParams oParams = new QueryParams("UserLogin", sUserLogin);
 
 		            Boolean bRemove = false;
-            String sCodeDB = DataMethods.gsGetDBValuePQ(oClientInfo, "PwdCode", sTable, sWhere, oParams, "", PublicEnums.wfEnumDataSources.Registry);
+            String sCodeDB = DataMethods.gsGetDBValuePQ(oClientInfo, "PwdCode", sTable, sWhere, oParams, "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
             // With no row for the login the lookup yields "", which the empty check above already
             // rejected, so an unknown login always fails here.
@@ -746,7 +746,7 @@ namespace dorrador.Sys.Main
             }
             if (bReturn)
             {
-                DateTime dtRec = DataMethods.gdtGetDBValuePQ(oClientInfo, "SendDate", sTable, sWhere, oParams, DataTypeFunctions.dtNull, PublicEnums.wfEnumDataSources.Registry);
+                DateTime dtRec = DataMethods.gdtGetDBValuePQ(oClientInfo, "SendDate", sTable, sWhere, oParams, DataTypeFunctions.dtNull, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
                 // Codes are valid for 15 minutes after SendDate; an expired code is voided as
                 // well.
                 if (dtRec.AddMinutes(15) < DateTime.Now)
@@ -761,13 +761,13 @@ namespace dorrador.Sys.Main
 
             if (bRemove)
             {
-                DataMethods2.glDBUpdatePQ(oClientInfo, sTable, "PwdCode='-1'", sWhere, oParams, PublicEnums.wfEnumDataSources.Registry);
+                DataMethods2.glDBUpdatePQ(oClientInfo, sTable, "PwdCode='-1'", sWhere, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             }
             else
             {
                 // A correct, unexpired check without reset clears SendCount, which lifts the send
                 // throttle while leaving the code valid for the final reset call.
-                DataMethods2.glDBUpdatePQ(oClientInfo, sTable, "SendCount=0", sWhere, oParams, PublicEnums.wfEnumDataSources.Registry);
+                DataMethods2.glDBUpdatePQ(oClientInfo, sTable, "SendCount=0", sWhere, oParams, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
             }
 
             return bReturn;
@@ -805,7 +805,7 @@ namespace dorrador.Sys.Main
 
             sLanguage = gsGetUserLanguage(oClientInfo, oClientInfo.sAppName, sUserID);
 
-            FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "d.DatabaseName", "tsUserDatabases ud INNER JOIN tsDatabases d ON ud.DatabaseName=d.DatabaseName", "d.IsLocked=0 and ud.UserID=" + sUserID.gs2Sql(), "", "", PublicEnums.wfEnumDataSources.Registry);
+            FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "d.DatabaseName", "tsUserDatabases ud INNER JOIN tsDatabases d ON ud.DatabaseName=d.DatabaseName", "d.IsLocked=0 and ud.UserID=" + sUserID.gs2Sql(), "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceGlobal);
 
             if (rs.EOF)
             {

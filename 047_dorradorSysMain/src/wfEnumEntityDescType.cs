@@ -24,6 +24,11 @@ namespace dorrador.Sys.Main
         /// </summary>
         wfEntityDescTypeEntityDescIndex = 4,
         /// <summary>
+        /// Nur das erste bzw. zweite Indexfeld
+        /// </summary>
+        wfEntityDescTypeIndexField1 = 5,
+        wfEntityDescTypeIndexField2 = 6,
+        /// <summary>
         /// interne nur für clientseitige Bildung, nicht für Weitergabe an .we6 bestimmt
         /// </summary>
         wfEntityDescTypeInternalEntityDescIndex = 7,

@@ -62,7 +62,7 @@ namespace dorrador.Sys.Main
                     sResult = Dictionary.gsTranslate(oClientInfo, "Die eigene Kundennummer bei diesem Lieferanten ist nicht korrekt hinterlegt.");
                     return false;
                 }
-                lRequestEntity = (int)PublicEnums.wfEntityTypes.teCustomers;
+                lRequestEntity = (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.teCustomers;
             }
 
             DynamicObject oDO = new DynamicObject();
@@ -111,7 +111,7 @@ namespace dorrador.Sys.Main
             }
             // The journal entry is written whether the call returned or threw; in the second case
             // the exception text is the message. The early returns above write no entry.
-            glWriteSendJournal(oClientInfo, sMethod, lSupplierID, (int)PublicEnums.wfEntityTypes.teSuppliers, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
+            glWriteSendJournal(oClientInfo, sMethod, lSupplierID, (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.teSuppliers, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
             return bResult;
         }
 
@@ -161,7 +161,7 @@ namespace dorrador.Sys.Main
                     sResult = Dictionary.gsTranslate(oClientInfo, "Die eigene Lieferantennummer bei diesem Kunden ist nicht korrekt hinterlegt.");
                     return false;
                 }
-                lRequestEntity = (int)PublicEnums.wfEntityTypes.teSuppliers;
+                lRequestEntity = (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.teSuppliers;
             }
 
             DynamicObject oDO = new DynamicObject();
@@ -202,7 +202,7 @@ namespace dorrador.Sys.Main
             {
                 sResult = oException.Message;
             }
-            glWriteSendJournal(oClientInfo, sMethod, lCustomerID, (int)PublicEnums.wfEntityTypes.teCustomers, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
+            glWriteSendJournal(oClientInfo, sMethod, lCustomerID, (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.teCustomers, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
             return bResult;
         }
 
@@ -251,7 +251,7 @@ namespace dorrador.Sys.Main
                     sResult = Dictionary.gsTranslate(oClientInfo, "Die eigene Referenznummer bei diesem Partner ist nicht korrekt hinterlegt.");
                     return false;
                 }
-                lRequestEntity = (int)PublicEnums.wfEntityTypes.tePartners;
+                lRequestEntity = (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.tePartners;
             }
 
             DynamicObject oDO = new DynamicObject();
@@ -299,7 +299,7 @@ namespace dorrador.Sys.Main
             {
                 sResult = oException.Message;
             }
-            glWriteSendJournal(oClientInfo, sMethod, lPartnerID, (int)PublicEnums.wfEntityTypes.tePartners, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
+            glWriteSendJournal(oClientInfo, sMethod, lPartnerID, (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.tePartners, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
             return bResult;
         }
 
@@ -346,7 +346,7 @@ namespace dorrador.Sys.Main
                     sResult = Dictionary.gsTranslate(oClientInfo, "Die eigene Referenznummer bei diesem Partner ist nicht korrekt hinterlegt.");
                     return false;
                 }
-                lRequestEntity = (int)PublicEnums.wfEntityTypes.tePartners;
+                lRequestEntity = (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.tePartners;
             }
 
             DynamicObject oDO = new DynamicObject();
@@ -397,7 +397,7 @@ namespace dorrador.Sys.Main
             {
                 sResult = oException.Message;
             }
-            glWriteSendJournal(oClientInfo, sMethod, lPartnerID, (int)PublicEnums.wfEntityTypes.tePartners, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
+            glWriteSendJournal(oClientInfo, sMethod, lPartnerID, (int)dorrador.Sys.Data.PublicEnums.wfEntityTypes.tePartners, lReferenceID, lReferenceEntityID, bResult, sResult, sSendData);
             return bResult;
         }
 
@@ -565,7 +565,7 @@ namespace dorrador.Sys.Main
             // are read once per session and method.
             if (oClientInfo.oSessionCache.gbExistsValue("Main", "BusinessLinkMethodDesc", sMethod)) return (String)oClientInfo.oSessionCache.gsGetValue("Main", "BusinessLinkMethodDesc", sMethod, "");
 
-            String sMethodDesc = DataMethods.gsGetDBValue(oClientInfo, "MethodDesc", "tsBusinessLinkMethods", "MethodName=" + DataTools.gsStr2Sql(sMethod), "", PublicEnums.wfEnumDataSources.wfESLinkedTables);
+            String sMethodDesc = DataMethods.gsGetDBValue(oClientInfo, "MethodDesc", "tsBusinessLinkMethods", "MethodName=" + DataTools.gsStr2Sql(sMethod), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             sMethodDesc = Dictionary.gsTranslate(oClientInfo, sMethodDesc);
             oClientInfo.oSessionCache.gbSetValue("Main", "BusinessLinkMethodDesc", sMethod, sMethodDesc);
@@ -670,7 +670,7 @@ namespace dorrador.Sys.Main
             // gets the command only once per window, because each add removes an identical earlier
             // row.
             Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "MemberName", "tsUserGroupMembers", "MemberType=0 AND UserGroup IN (" + sGroupMembers + ")",
-                                                     "MemberName", "", PublicEnums.wfEnumDataSources.wfESLinkedTables);
+                                                     "MemberName", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             while (!oRS.EOF)
             {

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.Permission;
 using dorrador.IRptInterface.Constants;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 {
@@ -48,7 +48,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             // -1 is the default when no row matches, which marks case A (insert) below; any status
             // other than 1 is reset to 0 in place.
             lStatus = DataMethods.glGetDBValue(oClientInfo, "TransferStatus", "tdTransferAccounting",
-                sWhere, -1, PublicEnums.wfEnumDataSources.db);
+                sWhere, -1, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // The transaction is committed rather than rolled back here, but nothing has been
             // written yet at this point.
@@ -99,7 +99,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
             //Anwendung holen
             int lApplication = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings"
-                , "Setting='Application' AND DivisionNr=" + lDivision.ToString(), 0, PublicEnums.wfEnumDataSources.db);
+                , "Setting='Application' AND DivisionNr=" + lDivision.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             // Purchase credits look up TransferTypePurchase first and fall back to the general
             // TransferType; every other type uses TransferType alone.
@@ -116,7 +116,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                     int lFMSPurchaseTransferType = DataMethods.glGetDBValue(oClientInfo, "FMSTransferTypePurchase",
                         "tdPurchaseOrderPayments popa " +
                         " LEFT JOIN tdPaymentConditions pc ON popa.PaymentCondition=pc.ConditionID"
-                        ,"IsDefault=-1 AND OrderID=" + lItemID.ToString(),0,PublicEnums.wfEnumDataSources.db);
+                        ,"IsDefault=-1 AND OrderID=" + lItemID.ToString(),0,PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     //keine Übergabe...
                     if (lFMSPurchaseTransferType == 1)
@@ -136,12 +136,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 {
                     sTransferSetting = DataMethods.gsGetDBValue(oClientInfo, "SettingValue",
                                     "tdTransferAccountingSettings",
-                                    "Setting='TransferTypePurchase' " + sDivisionWhere, "", PublicEnums.wfEnumDataSources.db);
+                                    "Setting='TransferTypePurchase' " + sDivisionWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (sTransferSetting.bIsNullOrEmpty())
                         sTransferSetting = DataMethods.gsGetDBValue(oClientInfo, "SettingValue",
                                         "tdTransferAccountingSettings",
-                                        "Setting='TransferType' " + sDivisionWhere, "", PublicEnums.wfEnumDataSources.db);
+                                        "Setting='TransferType' " + sDivisionWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     // Only the exact setting value "1" turns on direct transfer; an empty or
                     // missing setting means queued only.
@@ -157,7 +157,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                     int lFMSSalesTransferType = DataMethods.glGetDBValue(oClientInfo, "FMSTransferTypeSales",
                         "tdSalesOrderPayments sopa " +
                         " LEFT JOIN tdPaymentConditions pc ON sopa.PaymentCondition=pc.ConditionID"
-                        , "IsDefault=-1 AND OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.db);
+                        , "IsDefault=-1 AND OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     //keine Übergabe...
                     if (lFMSSalesTransferType == 1)
@@ -176,13 +176,13 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 if(!bHandled)
                     bDirectTransfer = (DataMethods.gsGetDBValue(oClientInfo, "SettingValue",
                                         "tdTransferAccountingSettings",
-                                        "Setting='TransferType' " + sDivisionWhere, "", PublicEnums.wfEnumDataSources.db) == "1");
+                                        "Setting='TransferType' " + sDivisionWhere, "", PublicEnums.wfEnumDataSources.wfDataSourceClient) == "1");
 
                 //POS: prüfen, ob der fest einem POS zugeordnete Auftrag setting abweichend direkt übergeben werden soll
                 if (!bDirectTransfer && lTransferType == (int)AccConstants.TransferValues.cnSalesRevenue && lApplication == 7)
                 {
                     int lPOSID = DataMethods.glGetDBValue(oClientInfo, "POSPointOfSaleID", "tdSalesOrders",
-                        "OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.db);
+                        "OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lPOSID != 0)
                         bDirectTransfer = GeneralProperties.gbGetGeneralProperty(oClientInfo, "POS_DirectFMSTransfer", false);
@@ -201,7 +201,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 // new ID is already set.
                 if (lTransferID == 0)
                     lTransferID = DataMethods.glGetDBValue(oClientInfo, "TransferID", "tdTransferAccounting",
-                                sWhere, 0, PublicEnums.wfEnumDataSources.db);
+                                sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 bool bOK;
                 DateTime dtBookingDate = DateTime.MinValue;
@@ -210,18 +210,18 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 if (lTransferType == (int)AccConstants.TransferValues.cnSalesRevenue)
                 {
                     dtBookingDate = DataMethods.gdtGetDBValue(oClientInfo, "BookingDate", "tdSalesOrders",
-                        "OrderID=" + lItemID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.db);
+                        "OrderID=" + lItemID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     lBookingPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdSalesOrders",
-                        "OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.db);
+                        "OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 else if(lTransferType == (int)AccConstants.TransferValues.cnPurchaseCredit)
                 {
                     dtBookingDate = DataMethods.gdtGetDBValue(oClientInfo, "BookingDate", "tdPurchaseOrders",
-                        "OrderID=" + lItemID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.db);
+                        "OrderID=" + lItemID.ToString(), new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     lBookingPeriod = DataMethods.glGetDBValue(oClientInfo, "BookingPeriod", "tdPurchaseOrders",
-                        "OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.db);
+                        "OrderID=" + lItemID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
 
                 // The booking date and period are passed through the session cache, so they must
@@ -256,7 +256,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             sWhere = "ItemType=" + lTransferType.ToString() + " AND ItemID=" + lItemID.ToString();
 
             return DataMethods.glGetDBValue(oClientInfo, "TransferStatus", "tdTransferAccounting",
-                sWhere, 0, PublicEnums.wfEnumDataSources.db);
+                sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         public static int glGetTransferID(ClientInfo oClientInfo, int lTransferType, int lItemID)
@@ -266,7 +266,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             sWhere = "ItemType=" + lTransferType.ToString() + " AND ItemID=" + lItemID.ToString();
 
             return DataMethods.glGetDBValue(oClientInfo, "TransferID", "tdTransferAccounting",
-                sWhere, 0, PublicEnums.wfEnumDataSources.db);
+                sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
 
@@ -319,7 +319,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             // rather than by item type and ID; with no entry this is 0 and both deletes match by 0
             // or by the where clause.
             int lTransferID = DataMethods.glGetDBValue(oClientInfo, "TransferID", "tdTransferAccounting",
-                sWhere, 0, PublicEnums.wfEnumDataSources.db);
+                sWhere, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             //Übergabe-Fehlerlisten-Einträge löschen:
             DataMethods2.glDBDelete(oClientInfo, "tdTransferAccountingBatchItems",

@@ -4,6 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting
@@ -521,7 +522,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 return true;
             }
 
-            bOnlyChangedBaseData = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OnlyChangedBaseData' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, false, PublicEnums.wfEnumDataSources.wfData);
+            bOnlyChangedBaseData = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OnlyChangedBaseData' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             sClause = DataTools.gsClauseAnd(sClause, XmlFunctions.gsBuildClauseFromXML(sClauseX, sXmlParams));
             sGroup = XmlFunctions.gsGetXMLText(sXmlParams, "cboCustomerGroup", "");
@@ -535,7 +536,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 }
                 else
                 {
-                    sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", $"CustomerGroupName={sGroup.gs2Sql()}", "", PublicEnums.wfEnumDataSources.wfData);
+                    sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "CustomerGroupTree", "tdCustomerGroups", $"CustomerGroupName={sGroup.gs2Sql()}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sGroupTree.bIsNotNullOrEmpty())
                     {
                         sClause = DataTools.gsClauseAnd(sClause, $"CustomerGroup IN (SELECT CustomerGroupName FROM tdCustomerGroups WHERE CustomerGroupTree LIKE {(sGroupTree + "%").gs2Sql()})");
@@ -558,7 +559,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             sKernelTables = "tdCustomers";
             if (bOnlyChangedBaseData)
             {
-                dLastDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='LastCustDate' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfData);
+                dLastDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='LastCustDate' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // If no earlier transfer date is stored, the default DateTime(0) fails this check
                 // and all matching customers are selected.
                 if (DataTypeFunctions.gbDate(dLastDate))
@@ -573,7 +574,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 }
             }
 
-            oRs = DataMethods.grsGetDBRecordset(oClientInfo, "CustomerID", sKernelTables, sClause, "", "CustomerNumber", PublicEnums.wfEnumDataSources.wfData);
+            oRs = DataMethods.grsGetDBRecordset(oClientInfo, "CustomerID", sKernelTables, sClause, "", "CustomerNumber", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (oRs.EOF)
             {
                 sList = Dictionary.gsTranslate(oClientInfo, "Kein zu übertragender Kunde in der angegebenen Auswahl vorhanden.");
@@ -628,7 +629,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 return true;
             }
 
-            bOnlyChangedBaseData = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OnlyChangedBaseData' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, false, PublicEnums.wfEnumDataSources.wfData);
+            bOnlyChangedBaseData = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OnlyChangedBaseData' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             sClause = DataTools.gsClauseAnd(sClause, XmlFunctions.gsBuildClauseFromXML(sClauseX, sXmlParams));
             sGroup = XmlFunctions.gsGetXMLText(sXmlParams, "cboSupplierGroup", "");
@@ -640,7 +641,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 }
                 else
                 {
-                    sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", $"SupplierGroupName={sGroup.gs2Sql()}", "", PublicEnums.wfEnumDataSources.wfData);
+                    sGroupTree = DataMethods.gsGetDBValue(oClientInfo, "SupplierGroupTree", "tdSupplierGroups", $"SupplierGroupName={sGroup.gs2Sql()}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (sGroupTree.bIsNotNullOrEmpty())
                     {
                         sClause = DataTools.gsClauseAnd(sClause, $"SupplierGroup IN (SELECT SupplierGroupName FROM tdSupplierGroups WHERE SupplierGroupTree LIKE {(sGroupTree + "%").gs2Sql()})");
@@ -659,7 +660,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             sKernelTables = "tdSuppliers";
             if (bOnlyChangedBaseData)
             {
-                dLastDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='LastSuppDate' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfData);
+                dLastDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='LastSuppDate' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (DataTypeFunctions.gbDate(dLastDate))
                 {
                     // Changes to the supplier, its address or its supplier bank data since the
@@ -669,7 +670,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 }
             }
 
-            oRs = DataMethods.grsGetDBRecordset(oClientInfo, "SupplierID", sKernelTables, sClause, "", "SupplierNumber", PublicEnums.wfEnumDataSources.wfData);
+            oRs = DataMethods.grsGetDBRecordset(oClientInfo, "SupplierID", sKernelTables, sClause, "", "SupplierNumber", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (oRs.EOF)
             {
                 sList = Dictionary.gsTranslate(oClientInfo, "Kein zu übertragender Lieferant in der angegebenen Auswahl vorhanden.");
@@ -715,7 +716,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 return true;
             }
 
-            bool bOnlyChangedBaseData = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OnlyChangedBaseData' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, false, PublicEnums.wfEnumDataSources.wfData);
+            bool bOnlyChangedBaseData = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OnlyChangedBaseData' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             string sClause = string.Empty;
             string sClauseX = "txtImpersonalAccFromExt:AccountNumber>='$1';txtImpersonalAccToExt:AccountNumber<='$1'";
@@ -724,7 +725,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             QueryParams oQueryParams = new QueryParams();
             if (bOnlyChangedBaseData)
             {
-                DateTime dLastDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='LastImpersonalAccountDate' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfData);
+                DateTime dLastDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='LastImpersonalAccountDate' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (DataTypeFunctions.gbDate(dLastDate))
                 {
                     oQueryParams.AddParamDate("ChangeDate", dLastDate);
@@ -743,7 +744,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 sClause = Extensions.gsClauseAnd(sClause, $"(DivisionNr=0 OR DivisionNr=@Division)");
             }
 
-            FastRecordset frs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "AccountID", "tdImpersonalAccounts", sClause, oQueryParams, "", "AccountNumber", PublicEnums.wfEnumDataSources.wfData);
+            FastRecordset frs = DataMethods.gfrsGetFastRecordsetPQ(oClientInfo, "AccountID", "tdImpersonalAccounts", sClause, oQueryParams, "", "AccountNumber", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (frs.EOF)
             {
                 sList = Dictionary.gsTranslate(oClientInfo, "Kein zu übertragender Sachkontenummer in der angegebenen Auswahl vorhanden.");
@@ -768,9 +769,9 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
         /// </summary>
         private static void mSaveDate(ClientInfo oClientInfo, string sProp)
         {
-            DateTime dDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting=" + sProp.gs2Sql() + " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfData);
+            DateTime dDate = DataMethods.gdtGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting=" + sProp.gs2Sql() + " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, new DateTime(0), PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-            if (!DataMethods.gbDBExists(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting=" + sProp.gs2Sql() + " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, PublicEnums.wfEnumDataSources.wfData))
+            if (!DataMethods.gbDBExists(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting=" + sProp.gs2Sql() + " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr, PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 // The row is inserted without a value so that the update below can handle both new
                 // and existing rows.

@@ -5,7 +5,7 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.Sys.Xml;
-using dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 {
@@ -22,7 +22,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
         public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, wfEnumRptInfoStrings nInfoString)
         {
-            if (nInfoString == wfEnumRptInfoStrings.SubCaption)
+            if (nInfoString == wfEnumRptInfoStrings.wfRptInfoGroupHeader)
             {
                 int lBatchID = (int)DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", ""));
                 // Batch ID 0 groups the items that were handed over directly, without a batch.
@@ -48,22 +48,22 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
         {
 
             clsRptHeader oHeader = new clsRptHeader();
-            oHeader.gAddItem("100", "Typ", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("80", "Belegnummer", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("120", "Belegart", wfEnumAligns.left, "", pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("80", "Belegdatum", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("80", "Status", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("80", "Datum", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("*", "Meldung", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("70", "Externe ID", wfEnumAligns.left, "", 0);
-            oHeader.gAddItem("120", "Belegbetrag Netto", wfEnumAligns.right, "", pclsRptHeader.NoWrap + pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("120", "Belegbetrag Steuer", wfEnumAligns.right, "", pclsRptHeader.NoWrap + pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("120", "Belegbetrag Brutto", wfEnumAligns.right, "", pclsRptHeader.NoWrap + pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("50", "Wkz", wfEnumAligns.left, "", pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("120", "Beleg Kurzbez", wfEnumAligns.left, "", pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("120", "Beleg Betreff", wfEnumAligns.left, "", pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("120", "Ihr Beleg", wfEnumAligns.left, "", pclsRptHeader.PrintUpper);
-            oHeader.gAddItem("120", "Kunde/Lieferant", wfEnumAligns.left, "", pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("100", "Typ", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("80", "Belegnummer", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("120", "Belegart", wfEnumAligns.wfEnumAlignsLeft, "", pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("80", "Belegdatum", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("80", "Status", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("80", "Datum", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("*", "Meldung", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("70", "Externe ID", wfEnumAligns.wfEnumAlignsLeft, "", 0);
+            oHeader.gAddItem("120", "Belegbetrag Netto", wfEnumAligns.wfEnumAlignsRight, "", pclsRptHeader.NoWrap + pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("120", "Belegbetrag Steuer", wfEnumAligns.wfEnumAlignsRight, "", pclsRptHeader.NoWrap + pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("120", "Belegbetrag Brutto", wfEnumAligns.wfEnumAlignsRight, "", pclsRptHeader.NoWrap + pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("50", "Wkz", wfEnumAligns.wfEnumAlignsLeft, "", pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("120", "Beleg Kurzbez", wfEnumAligns.wfEnumAlignsLeft, "", pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("120", "Beleg Betreff", wfEnumAligns.wfEnumAlignsLeft, "", pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("120", "Ihr Beleg", wfEnumAligns.wfEnumAlignsLeft, "", pclsRptHeader.PrintUpper);
+            oHeader.gAddItem("120", "Kunde/Lieferant", wfEnumAligns.wfEnumAlignsLeft, "", pclsRptHeader.PrintUpper);
 
             oHeader.gbTranslateDescriptions(oClientInfo);
             return oHeader;
@@ -75,7 +75,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             StringBuilder oSbFields = new StringBuilder();
             string sTables;
 
-            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfisetPSRpVariable);
+            lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
 
             // rptGroupValue is the batch ID. The report passes it to the subcaption and the group
             // footer, and sorting by BatchID first keeps each batch's rows together.
@@ -195,7 +195,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
         public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
         {
-            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfisetPSRpVariable);
+            int lPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             int lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(), msGetClause(oClientInfo, sParams), "*");
             // This is ceiling division. For example, 101 rows with a page size of 50 give 100 / 50
             // + 1 = 3 pages. With no rows it returns 0 pages instead of 1.
@@ -253,12 +253,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
             // Footer items are positional. There must be one per header column, in header order,
             // or the totals shift under the wrong columns.
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 100 Typ
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 80 Belegnummer
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 120 Belegart
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 80 Belegdatum
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 80 Status
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 80 Datum
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 100 Typ
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 80 Belegnummer
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 120 Belegart
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 80 Belegdatum
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 80 Status
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 80 Datum
 
             string sDesc = Dictionary.gsTranslate(oClientInfo, "Verarbeitet") + ": ";
             // A count of exactly one uses the singular text. Zero and higher counts use the
@@ -273,19 +273,19 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             // then the processed gross total, in the internal currency.
             sDesc += " " + DataTypeFunctions.gsFormatNumber(cProcessedGross - cProcessedNet, 2) +
                      " / " + DataTypeFunctions.gsFormatNumber(cProcessedGross, 2) + " " + sCurrUnitInternal;
-            oFooter.gAddItem(sDesc, wfEnumAligns.left, "");        // * Meldung
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 70 Externe ID
+            oFooter.gAddItem(sDesc, wfEnumAligns.wfEnumAlignsLeft, "");        // * Meldung
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 70 Externe ID
 
             // Net is derived as gross minus tax. For example, 119.00 gross and 19.00 tax give
             // 100.00.
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSumGrossProc - cSumTaxProc, 2), wfEnumAligns.right, "");  //Netto
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSumTaxProc, 2), wfEnumAligns.right, "");       //Steuer
-            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSumGrossProc, 2), wfEnumAligns.right, "");     //Brutto
-            oFooter.gAddItem(sCurrUnitInternal, wfEnumAligns.left, "");   //Waehrung
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 120 Beleg Kurzbez
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 120 Beleg Betreff
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 120 Ihr Beleg
-            oFooter.gAddItem("", wfEnumAligns.right, "");          // 120 Kunde/Lieferant
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSumGrossProc - cSumTaxProc, 2), wfEnumAligns.wfEnumAlignsRight, "");  //Netto
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSumTaxProc, 2), wfEnumAligns.wfEnumAlignsRight, "");       //Steuer
+            oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cSumGrossProc, 2), wfEnumAligns.wfEnumAlignsRight, "");     //Brutto
+            oFooter.gAddItem(sCurrUnitInternal, wfEnumAligns.wfEnumAlignsLeft, "");   //Waehrung
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 120 Beleg Kurzbez
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 120 Beleg Betreff
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 120 Ihr Beleg
+            oFooter.gAddItem("", wfEnumAligns.wfEnumAlignsRight, "");          // 120 Kunde/Lieferant
 
             return oFooter;
         }

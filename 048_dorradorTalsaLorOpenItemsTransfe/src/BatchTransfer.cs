@@ -127,7 +127,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             // On success only warning texts are stored, on failure the full error text; both are
             // limited to 255 characters.
             if (bResult)
-                sWhereOld += "1," + oClientInfo.oErrors.sErrText(Sys.Data.PublicEnums.wfEnumErrorTypes.stErrTypeWarning).gs2Sql(255);
+                sWhereOld += "1," + oClientInfo.oErrors.sErrText(Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeWarning).gs2Sql(255);
             else
                 sWhereOld += "2," + DataTools.gsStr2Sql(StringFunctions.Left(oClientInfo.oErrors.sErrText(), 255));
             sWhereOld += "," + DataTools.gsStr2Sql(sExternalID) + ")";
@@ -310,7 +310,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
             if (oRecordSet.EOF)
             {
-                oClientInfo.oErrors.bAdd(0, Sys.Main.Dictionary.gsTranslate(oClientInfo, "Keine offenen Übergabesätze vorhanden!"), "", Sys.Data.PublicEnums.wfEnumErrorTypes.stErrTypeWarning);
+                oClientInfo.oErrors.bAdd(0, Sys.Main.Dictionary.gsTranslate(oClientInfo, "Keine offenen Übergabesätze vorhanden!"), "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeWarning);
                 return 0;
             }
 

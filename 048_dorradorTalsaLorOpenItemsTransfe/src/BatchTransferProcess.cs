@@ -181,7 +181,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             if (!oInterface.gbStartTransfer(oClientInfo, vntTransfer, oTransferParams, bHardReset))
             {
                 // interne Fehlermeldung, falls keine andere Meldung vorliegt
-                if (oClientInfo.oErrors.lCount() == 0) oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler bei Fibu-Übergabe: Datenheader konnte nicht geschrieben werden"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.Error);
+                if (oClientInfo.oErrors.lCount() == 0) oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler bei Fibu-Übergabe: Datenheader konnte nicht geschrieben werden"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 
                 // Keeps any message the interface already added and only falls back to a generic
                 // error.
@@ -231,7 +231,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             {
                 oClientInfo.oErrors.bAdd(0,
                                     Dictionary.gsTranslate(oClientInfo, "Keine offenen Übergabesätze vorhanden!"), "",
-                                    dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.Debug);
+                                    dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeWarning);
                 return false;
             }
 

@@ -53,10 +53,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             if (bShowDivision( oClientInfo))
                 oHeader.gAddItem("*", "Betriebsstätte");
 
-            oHeader.gAddItem("120", "Bezeichnung", EnumRPT.wfEnumAligns.Left, "", EnumRPT.wfEnumOptions.WordBreak);
-            oHeader.gAddItem("80", "Betrag", EnumRPT.wfEnumAligns.Right, "", EnumRPT.wfEnumOptions.WordBreak);
-            oHeader.gAddItem("40", "Wkz", EnumRPT.wfEnumAligns.Left, "", EnumRPT.wfEnumOptions.WordBreak);
-            oHeader.gAddItem("120", "Kunden-/Lieferantennr.", EnumRPT.wfEnumAligns.Left, "", EnumRPT.wfEnumOptions.WordBreak);
+            oHeader.gAddItem("120", "Bezeichnung", EnumRPT.wfEnumAligns.wfEnumAlignsLeft, "", EnumRPT.wfEnumOptions.WordBreak);
+            oHeader.gAddItem("80", "Betrag", EnumRPT.wfEnumAligns.wfEnumAlignsRight, "", EnumRPT.wfEnumOptions.WordBreak);
+            oHeader.gAddItem("40", "Wkz", EnumRPT.wfEnumAligns.wfEnumAlignsLeft, "", EnumRPT.wfEnumOptions.WordBreak);
+            oHeader.gAddItem("120", "Kunden-/Lieferantennr.", EnumRPT.wfEnumAligns.wfEnumAlignsLeft, "", EnumRPT.wfEnumOptions.WordBreak);
 
             oHeader.gbTranslateDescriptions(oClientInfo);
 
@@ -82,7 +82,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                             " ORDER BY " + sOrder + ",hiddenTransferID";
 
             // Recordset zurückgeben
-            int lResCount = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.PrintRpt);
+            int lResCount = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             // Only one page is fetched. glGetRptPageCount must build an identical query, or the
             // page count and the page contents will differ.
             var rs = DataMethods.grsGetDBRecordsetPageDirect(oClientInfo, lPage, lResCount, sSQL);
@@ -119,7 +119,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             // The full result is loaded here just to read RecordCount.
             var rs = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSQL);
 
-            int lResCount = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.PrintRpt);
+            int lResCount = Settings.glGetPageSize(oClientInfo, dorrador.Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
             int lRecCount = rs.RecordCount;
 
             if (lRecCount > 0)

@@ -219,7 +219,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
                 // The natural key is OpenItemNr plus CustomerID. The match ignores DivisionNr,
                 // although new records are written with the current division.
-                lOpenItemID = glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + gsStr2Sql(sNumber) + " AND CustomerID=" + glCInt(sItemID), 0, dsSysMainData);
+                lOpenItemID = glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + gsStr2Sql(sNumber) + " AND CustomerID=" + glCInt(sItemID), 0, wfDataSourceClient);
                 bNewRecord = (lOpenItemID == 0);
 
                 if (bNewRecord)
@@ -257,7 +257,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 
                     // The address is copied from the customer at insert time. Updates never change
                     // it.
-                    lAddressID = glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID, 0, dsSysMainData);
+                    lAddressID = glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID, 0, wfDataSourceClient);
 
                     sIns += ",AddressID";
                     sSql += "," + lAddressID;
@@ -401,9 +401,9 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                     // Only sub-records with BookingSource 2, which this import creates, are
                     // matched by BookingID or DocumentNr.
                     if (lBookingID != 0)
-                        lOpenItemSubID = glGetDBValue(oClientInfo, "OpenItemSubID", "tdOpenItemsDebtSub", "BookingSource=2 AND BookingID=" + lBookingID + " AND OpenItemID=" + lOpenItemID, 0, dsSysMainData);
+                        lOpenItemSubID = glGetDBValue(oClientInfo, "OpenItemSubID", "tdOpenItemsDebtSub", "BookingSource=2 AND BookingID=" + lBookingID + " AND OpenItemID=" + lOpenItemID, 0, wfDataSourceClient);
                     else if (bIsNotNullOrEmpty(sDocumentNr))
-                        lOpenItemSubID = glGetDBValue(oClientInfo, "OpenItemSubID", "tdOpenItemsDebtSub", "BookingSource=2 AND DocumentNr=" + gsStr2Sql(sDocumentNr) + " AND OpenItemID=" + lOpenItemID, 0, dsSysMainData);
+                        lOpenItemSubID = glGetDBValue(oClientInfo, "OpenItemSubID", "tdOpenItemsDebtSub", "BookingSource=2 AND DocumentNr=" + gsStr2Sql(sDocumentNr) + " AND OpenItemID=" + lOpenItemID, 0, wfDataSourceClient);
                     else
                         lOpenItemSubID = 0;
 
@@ -414,7 +414,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                     {
                         dAmount = gcCCur(gsGetXMLSubNodeText(oSubItem, "Invoiced", ""));
                         if (dAmount > 0m)
-                            lOpenItemSubID = glGetDBValue(oClientInfo, "OpenItemSubID", "tdOpenItemsDebtSub", "BookingSource=0 AND BookingID<>0 AND OpenItemID=" + lOpenItemID + " AND Invoiced=" + Str(dAmount), 0, dsSysMainData);
+                            lOpenItemSubID = glGetDBValue(oClientInfo, "OpenItemSubID", "tdOpenItemsDebtSub", "BookingSource=0 AND BookingID<>0 AND OpenItemID=" + lOpenItemID + " AND Invoiced=" + Str(dAmount), 0, wfDataSourceClient);
                     }
 
                     // A record adopted through the amount match is updated in place, but its

@@ -3,6 +3,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 {
     /// <summary>
@@ -161,13 +162,13 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             {
                 // The message text is translated into the user's language and the supplier ID is
                 // appended.
-                oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen der Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorDatabase, 0);
+                oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen der Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
             oXMLData = new XmlDocument();
             if (!oXMLData.loadXML(sResXML))
             {
-                oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Auswerten der Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorDatabase, 0);
+                oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Auswerten der Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                 return false;
             }
             foreach (XmlNode tempLoopVar_oOpenItemNode in oXMLData.documentElement.selectNodes("OpenItem"))
@@ -269,7 +270,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                     // items already written earlier in this loop stay in the table.
                     if ((DataMethods2.glDBExecute(oClientInfo, sCondStmt) == 0))
                     {
-                        oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Einfügen des Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorDatabase, 0);
+                        oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Einfügen des Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                         return false;
                     }
                 }
@@ -319,7 +320,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                     // Update data
                     if ((DataMethods2.glDBUpdate(oClientInfo, "tdOpenItemsCredMain", sCondStmt, ("OpenItemID=" + lOpenItemID.ToString())) == 0))
                     {
-                        oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Aktualisieren des Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorDatabase, 0);
+                        oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Aktualisieren des Offenen Posten für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                         return false;
                     }
                 }
@@ -399,7 +400,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                         sCondStmt = ("INSERT INTO tdOpenItemsCredSub(" + sField + ") VALUES(" + sValues + ")");
                         if ((DataMethods2.glDBExecute(oClientInfo, sCondStmt) == 0))
                         {
-                            oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Einfügen des Offenen Posten Satzes für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorDatabase, 0);
+                            oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Einfügen des Offenen Posten Satzes für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                             return false;
                         }
                     }
@@ -429,7 +430,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                         // items written.
                         if ((DataMethods2.glDBUpdate(oClientInfo, "tdOpenItemsCredSub", sCondStmt, ("OpenItemSubID=" + lOpenItemSubID.ToString())) == 0))
                         {
-                            oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Aktualisieren des Offenen Posten Satzes für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorDatabase, 0);
+                            oClientInfo.oErrors.bAdd(0, (Dictionary.gsTranslate(oClientInfo, "Fehler beim Aktualisieren des Offenen Posten Satzes für Lieferant ") + sItemID), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
                             return false;
                         }
                     }

@@ -10,6 +10,7 @@ using dorrador.Sys.Document;
 using dorrador.TalsaLor.Accounting.Main;
 using dorrador.TalsaLor.Sales.Orders;
 using dorrador.TalsaLor.Purchase.Orders;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 {
@@ -29,12 +30,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			clsTransfer oTrs = (clsTransfer)oTransfer;
 
 			if (oTransfer == null) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Verarbeiten der Buchung: Schnittstelle nicht initialisiert"), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Verarbeiten der Buchung: Schnittstelle nicht initialisiert"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
-			rstTransfer = DataMethods.grsGetDBRecordset(oClientInfo, "ItemType,ItemID", "tdTransferAccounting", "TransferID=" + Convert.ToString(lTransferID), "", "", PublicEnums.wfEnumDataSources.ecDataDB);
+			rstTransfer = DataMethods.grsGetDBRecordset(oClientInfo, "ItemType,ItemID", "tdTransferAccounting", "TransferID=" + Convert.ToString(lTransferID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (rstTransfer.EOF) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Verarbeiten der Buchung: TransferID ungültig"), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Verarbeiten der Buchung: TransferID ungültig"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 			lItemType = rstTransfer.get_Fields("ItemType").lValue;
@@ -57,13 +58,13 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			clsTransfer oTrs = (clsTransfer)oTransfer;
 
 			if (oTransfer == null) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Löschen der Buchung: Schnittstelle nicht initialisiert"), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Interner Fehler beim Löschen der Buchung: Schnittstelle nicht initialisiert"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 
-			sExternalID = DataMethods.gsGetDBValue(oClientInfo, "ExternalID", "tdTransferAccountingBatchItems", "BatchItemID=" + Convert.ToString(lBatchItemID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+			sExternalID = DataMethods.gsGetDBValue(oClientInfo, "ExternalID", "tdTransferAccountingBatchItems", "BatchItemID=" + Convert.ToString(lBatchItemID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (sExternalID.bIsNullOrEmpty()) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Buchungsverweis konnte nicht ermittelt werden. Die Buchung wurde nicht gelöscht."), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Buchungsverweis konnte nicht ermittelt werden. Die Buchung wurde nicht gelöscht."), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 
@@ -82,7 +83,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				if (DataTypeFunctions.glCInt(sExternalIDs[lLoop]) < 0) bReturn = true;
 				else {
 					if (DataTypeFunctions.glCInt(sExternalIDs[lLoop]) == 0) {
-						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Buchungsverweis konnte nicht ermittelt werden. Die Buchung wurde nicht gelöscht."), "", PublicEnums.wfEnumErrorTypes.SysError);
+						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Buchungsverweis konnte nicht ermittelt werden. Die Buchung wurde nicht gelöscht."), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 						return false;
 					}
 					lPosID = DataTypeFunctions.glCInt(sExternalIDs[lLoop]);
@@ -97,7 +98,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					} else bReturn = true;
 
 					if (! bReturn) {
-						if (oClientInfo.oErrors.lCount() == 0) oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Unbekannter Fehler beim Löschen der Buchung $1").Replace("$1", sExternalIDs[lLoop]), "", PublicEnums.wfEnumErrorTypes.SysError);
+						if (oClientInfo.oErrors.lCount() == 0) oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Unbekannter Fehler beim Löschen der Buchung $1").Replace("$1", sExternalIDs[lLoop]), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 						return false;
 					}
 				}
@@ -114,11 +115,11 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				// Only sessions this transfer created itself are cleaned up, and only while they
 				// still have no positions. Sessions that were reused are never deleted here.
 				if (oTrs.bSessionCreatedSales) {
-					if (! DataMethods.gbDBExists(oClientInfo, "PosID", "tdBookingSessionPos", "SessionID=" + Convert.ToString(oTrs.lSessionIDSales), PublicEnums.wfEnumDataSources.ecDataDB))
+					if (! DataMethods.gbDBExists(oClientInfo, "PosID", "tdBookingSessionPos", "SessionID=" + Convert.ToString(oTrs.lSessionIDSales), PublicEnums.wfEnumDataSources.wfDataSourceClient))
 						DataMethods2.glDBDelete(oClientInfo, "tdBookingSessions", "SessionID=" + Convert.ToString(oTrs.lSessionIDSales));
 				}
 				if (oTrs.bSessionCreatedPurchase) {
-					if (! DataMethods.gbDBExists(oClientInfo, "PosID", "tdBookingSessionPos", "SessionID=" + Convert.ToString(oTrs.lSessionIDPurchase), PublicEnums.wfEnumDataSources.ecDataDB))
+					if (! DataMethods.gbDBExists(oClientInfo, "PosID", "tdBookingSessionPos", "SessionID=" + Convert.ToString(oTrs.lSessionIDPurchase), PublicEnums.wfEnumDataSources.wfDataSourceClient))
 						DataMethods2.glDBDelete(oClientInfo, "tdBookingSessions", "SessionID=" + Convert.ToString(oTrs.lSessionIDPurchase));
 				}
 
@@ -142,7 +143,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			oTrs.lAppType = 7; // FMS
 			oTrs.lSettingDivisionNr = lSettingDivisionNr;
 
-			lBookingJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingJournalID' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			lBookingJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingJournalID' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lBookingJournalID == 0) {
 				oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Bitte geben Sie ein Buchungsjournal für die Übergabe an."));
 				return null;
@@ -159,7 +160,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					int lPeriodF = Period.glDate2Period(oClientInfo, dtDateFrom);
 					int lPeriodT = Period.glDate2Period(oClientInfo, dtDateTo);
 					if (lPeriodF != lPeriodT) {
-						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Buchungs-Übergaben können nicht periodenübergreifend vorgenommen werden. Bitte wählen Sie die Datumseingrenzung innerhalb einer Periode."), "", PublicEnums.wfEnumErrorTypes.SysError);
+						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Buchungs-Übergaben können nicht periodenübergreifend vorgenommen werden. Bitte wählen Sie die Datumseingrenzung innerhalb einer Periode."), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 						return null;
 					}
 					lYear = lPeriodF;
@@ -174,7 +175,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			}
 			oTrs.lBookingPeriod = lYear;
 			oTrs.dtBookingDate = dtBookingDate;
-			oTrs.lBookingDivisionNr = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			oTrs.lBookingDivisionNr = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// A booking division of 0 means the setting division itself is booked.
 			if (oTrs.lBookingDivisionNr == 0) oTrs.lBookingDivisionNr = lSettingDivisionNr;
 
@@ -186,10 +187,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			// A value in the session cache for CurrentTransferAccountingBatchFirst suppresses the
 			// per-batch session setting, so an open session is looked for and reused.
 			if (lLoop == -1) {
-				bSessionPerBatch = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='TransferFMSCreateNewSession' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+				bSessionPerBatch = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='TransferFMSCreateNewSession' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 
-			bool bSessionSalesPurch = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='TransferFMSSalesPurchaseDifferentSession' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			bool bSessionSalesPurch = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='TransferFMSSalesPurchaseDifferentSession' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			if (! bSessionPerBatch) {
 				// Only a session that is not fixed and matches division, journal, date and period
@@ -197,7 +198,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				// sales session and 2 the purchase session.
 				sOrderBy = "SessionType=2  AND DivisionNr=" + Convert.ToString(oTrs.lBookingDivisionNr) + " AND BookingJournalID=" + Convert.ToString(lBookingJournalID) + " AND BookingDate=" + DataTools.gsDate2Sql(dtBookingDate) + " AND BookingPeriod=" + Convert.ToString(lYear) + " AND IsFixed=0";
 				if (bSessionSalesPurch) sOrderBy = Extensions.gsClauseAnd(sOrderBy, "ReferenceID=1");
-				oTrs.lSessionIDSales = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdBookingSessions", sOrderBy, 0, PublicEnums.wfEnumDataSources.ecDataDB);
+				oTrs.lSessionIDSales = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdBookingSessions", sOrderBy, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 			if (oTrs.lSessionIDSales == 0) {
 				sDesc = msGetBookingSessionDesc(oClientInfo, dtBookingDate, true);
@@ -216,15 +217,15 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				oTrs.bSessionCreatedSales = true;
 			}
 
-			oTrs.sBookingTextSales = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextSales' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.bUseOwnNumberForSG = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseOwnNumberForSG' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.bUseOwnNumberForSR = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseOwnNumberForSR' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.bUseDefaultAccountOnEmptyRevenueCodes = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseDefaultAccountOnEmptyRevenueCodes' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.bUseCurrentDivisionAccountTransform = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseCurrentDivisionAccountTransform' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.bSetDefaultCostCenterOnEmpty = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='SetDefaultCostCenterAccountTransform' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.bSetDefaultCostObjectiveOnEmpty = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='SetDefaultCostObjectiveAccountTransform' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			oTrs.sBookingTextSales = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextSales' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.bUseOwnNumberForSG = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseOwnNumberForSG' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.bUseOwnNumberForSR = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseOwnNumberForSR' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.bUseDefaultAccountOnEmptyRevenueCodes = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseDefaultAccountOnEmptyRevenueCodes' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.bUseCurrentDivisionAccountTransform = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseCurrentDivisionAccountTransform' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.bSetDefaultCostCenterOnEmpty = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='SetDefaultCostCenterAccountTransform' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.bSetDefaultCostObjectiveOnEmpty = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='SetDefaultCostObjectiveAccountTransform' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-			lBookingJournalIDPurchase = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingJournalIDPurchase' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			lBookingJournalIDPurchase = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingJournalIDPurchase' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lBookingJournalIDPurchase == 0) {
 				oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Bitte geben Sie ein Buchungsjournal für die Übergabe der Einkaufsbelege an."));
 				return null;
@@ -233,7 +234,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			if (! bSessionPerBatch) {
 				sOrderBy = "SessionType=2  AND DivisionNr=" + Convert.ToString(oTrs.lBookingDivisionNr) + " AND BookingJournalID=" + Convert.ToString(lBookingJournalIDPurchase) + " AND BookingDate=" + DataTools.gsDate2Sql(dtBookingDate) + " AND BookingPeriod=" + Convert.ToString(lYear) + " AND IsFixed=0";
 				if (bSessionSalesPurch) sOrderBy = Extensions.gsClauseAnd(sOrderBy, "ReferenceID=2");
-				oTrs.lSessionIDPurchase = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdBookingSessions", sOrderBy, 0, PublicEnums.wfEnumDataSources.ecDataDB);
+				oTrs.lSessionIDPurchase = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdBookingSessions", sOrderBy, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 			if (oTrs.lSessionIDPurchase == 0) {
 				sDesc = msGetBookingSessionDesc(oClientInfo, dtBookingDate, false);
@@ -252,8 +253,8 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				oTrs.bSessionCreatedPurchase = true;
 			}
 
-			oTrs.sBookingTextPurchase = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextPurchase' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.ecDataDB);
-			oTrs.sTaskUser = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingWarningUser' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.ecDataDB);
+			oTrs.sBookingTextPurchase = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextPurchase' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			oTrs.sTaskUser = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingWarningUser' AND DivisionNr=" + Convert.ToString(lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			return oTrs;
 		}
@@ -265,7 +266,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 
 			if (oTransfer == null) return false;
 			if (! Sys.Permissions.Editions.gbCheckDBEditions(oClientInfo, "FMS,KFM2")) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Bitte lizenzieren Sie das Modul dorrador.FMS zum Verwenden dieser Schnittstelle."), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Bitte lizenzieren Sie das Modul dorrador.FMS zum Verwenden dieser Schnittstelle."), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 
@@ -276,11 +277,11 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			dtBatchDate = oProperties.get_dtProp("DateFrom", new DateTime());
 			dtBatchDate2 = oProperties.get_dtProp("DateTo", new DateTime());
 			if (! DataTypeFunctions.gbDate(dtBatchDate) || ! DataTypeFunctions.gbDate(dtBatchDate2)) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Keine gültige Datumsangabe."), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Keine gültige Datumsangabe."), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 			if (Period.glDate2Period(oClientInfo, dtBatchDate) != Period.glDate2Period(oClientInfo, dtBatchDate2)) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Buchungs-Übergaben können nicht periodenübergreifend vorgenommen werden. Bitte wählen Sie die Datumseingrenzung innerhalb einer Periode."), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Buchungs-Übergaben können nicht periodenübergreifend vorgenommen werden. Bitte wählen Sie die Datumseingrenzung innerhalb einer Periode."), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 
@@ -318,7 +319,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			SessionPos oPos = null;
 
 			if (! oOrder.gbLoad(oClientInfo, lOrderID, false)) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen des Belegs $1").Replace("$1", Convert.ToString(lOrderID)), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen des Belegs $1").Replace("$1", Convert.ToString(lOrderID)), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 			int lPeriod = oTransfer.lBookingPeriod;
@@ -326,7 +327,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			// documents from another period are refused.
 			if (oClientInfo.oSessionCache.gbExistsValue("Accounting", "Transfer", "BookingPeriod")) lPeriod = oClientInfo.oSessionCache.glGetValue("Accounting", "Transfer", "BookingPeriod", lPeriod);
 			if (oOrder.oMember.get_lProp("BookingPeriod", 0) != lPeriod) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Beleg liegt außerhalb der gewählten Periode"), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Beleg liegt außerhalb der gewählten Periode"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 
@@ -341,7 +342,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			int lOrderType;
 			DynamicObject oParams;
 			bool bPaymentBooking, bDirectPayment;
-			lStockAccType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseProductStockBooking'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			lStockAccType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseProductStockBooking'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// An order with a zero sum is still transferred if a product or item position has
 			// turnover, or if stock postings are enabled. Otherwise "-1" records an empty transfer
 			// as done.
@@ -358,7 +359,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				}
 			} else bTransferOrder = true;
 
-			lOrderType = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(oOrder.oMember.get_lProp("OrderType", 0)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			lOrderType = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(oOrder.oMember.get_lProp("OrderType", 0)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// The order type's Financials value drives the signs. A value of 1 (credit note) swaps
 			// the debit and credit sides. Values 2 and 3 (cancellations) keep the sides but negate
 			// the amounts.
@@ -387,7 +388,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					// "$10" and "$11" are replaced before "$1". Otherwise "$1" would also match
 					// the start of "$10" and "$11" and corrupt them.
 					if (sOrderType.Contains("$10")) {
-						sOrderType = sOrderType.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.ecDataDB) : string.Empty);
+						sOrderType = sOrderType.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.wfDataSourceClient) : string.Empty);
 					}
 					if (sOrderType.Contains("$11")) {
 						sOrderType = sOrderType.Replace("$11", oOrder.oMember.get_sProp("PaymentRefInfo", ""));
@@ -438,8 +439,8 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				if (oOrder.oMember.get_lProp("InvoiceTo", 0) != 0) lCustomerID = oOrder.oMember.get_lProp("InvoiceTo", 0);
 				if (oOrder.oMember.get_lProp("CentralTransactor", 0) != 0) {
 					int lTransactorID = oOrder.oMember.get_lProp("CentralTransactor", 0);
-					if (DataMethods.glGetDBValue(oClientInfo, "TakeOpenItems", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.ecDataDB) != 0) {
-						int lTransactorCustomerID = DataMethods.glGetDBValue(oClientInfo, "TransactorCustomerID", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					if (DataMethods.glGetDBValue(oClientInfo, "TakeOpenItems", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient) != 0) {
+						int lTransactorCustomerID = DataMethods.glGetDBValue(oClientInfo, "TransactorCustomerID", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lTransactorCustomerID != 0) lCustomerID = lTransactorCustomerID;
 					}
 				}
@@ -579,9 +580,9 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				}
 
 				if (bIsCreditNote) {
-					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDSwap'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDSwap'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				} else {
-					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateID'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateID'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				}
 				if (lBookingType == 0) {
 					if (! oPos.bInitTemplateValuesFromAccounts(oClientInfo)) {
@@ -622,10 +623,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					if ((bIsCredit || bIsCreditNote) && lBookingOrderID == 0) {
 						lBookingOrderID = oOrder.oMember.get_lProp("ReferenceOrderID", 0);
 						if (lBookingOrderID > 0) {
-							int lRefReferenceType = DataMethods.glGetDBValue(oClientInfo, "OrderType", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-							int lFinancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(lRefReferenceType), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+							int lRefReferenceType = DataMethods.glGetDBValue(oClientInfo, "OrderType", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+							int lFinancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(lRefReferenceType), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							if (lFinancials != 0) {
-								string sOrderNumberRef = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+								string sOrderNumberRef = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 								if (sOrderNumberRef.bIsNotNullOrEmpty()) sOrderNumberCredit = sOrderNumberRef;
 							}
 						}
@@ -710,7 +711,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			bPaymentBooking = bReturn;
 			bDirectPayment = false;
 			if (bPaymentBooking) {
-				int lDirectPayment = DataMethods.glGetDBValue(oClientInfo, "DirectPayment", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(oOrder.oMember.get_lProp("OrderType", 0)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+				int lDirectPayment = DataMethods.glGetDBValue(oClientInfo, "DirectPayment", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(oOrder.oMember.get_lProp("OrderType", 0)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				// DirectPayment -1 books every payment. A value of 1 books only payments whose
 				// collection type is marked for direct payment. Any other value books none, and
 				// the setting CreatePaymentBookings must also be on.
@@ -720,7 +721,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					bDirectPayment = true;
 				} else bPaymentBooking = false;
 			}
-			if (bPaymentBooking) bPaymentBooking = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='CreatePaymentBookings'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			if (bPaymentBooking) bPaymentBooking = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='CreatePaymentBookings'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			oParams = new DynamicObject();
 			oParams.set_Prop("Order", oOrder);
@@ -732,7 +733,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				lLoop = 0;
 				foreach (SalesOrderPayment oPayment in oOrder.Payments) {
 					if (bDirectPayment) {
-						if (! DataMethods.gbDBExists(oClientInfo, "ct.DirectPayment", "tdCollectionTypes ct", "ct.CollectionTypeID=" + Extensions.gs2Sql(oPayment.oMember.get_sProp("CollectionType", "")) + " AND ct.DirectPayment=-1", PublicEnums.wfEnumDataSources.ecDataDB)) continue;
+						if (! DataMethods.gbDBExists(oClientInfo, "ct.DirectPayment", "tdCollectionTypes ct", "ct.CollectionTypeID=" + Extensions.gs2Sql(oPayment.oMember.get_sProp("CollectionType", "")) + " AND ct.DirectPayment=-1", PublicEnums.wfEnumDataSources.wfDataSourceClient)) continue;
 					}
 					oPos = new SessionPos();
 					oPos.bInitSessionValues(oClientInfo, oTransfer.lSessionIDSales);
@@ -748,7 +749,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					if (oOrder.oMember.get_lProp("InvoiceTo", 0) != 0) lCustomerID = oOrder.oMember.get_lProp("InvoiceTo", 0);
 					if (oOrder.oMember.get_lProp("CentralTransactor", 0) != 0) {
 						int lTransactorID = oOrder.oMember.get_lProp("CentralTransactor", 0);
-						if (DataMethods.glGetDBValue(oClientInfo, "TakeOpenItems", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.ecDataDB) != 0) lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TransactorCustomerID", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						if (DataMethods.glGetDBValue(oClientInfo, "TakeOpenItems", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient) != 0) lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TransactorCustomerID", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					}
 					oPos.oMember.set_Prop("CreditAccount", lCustomerID);
 					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecCustomer);
@@ -764,7 +765,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 						return false;
 					}
 
-					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPaymentDebt'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPaymentDebt'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (lBookingType == 0) {
 						if (! oPos.bInitTemplateValuesFromAccounts(oClientInfo)) {
 							oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Initialisieren der Buchungsschablone für Zahlungen. Es wurde keine Übergabe-Schablone angegeben und die automatische Ermittlung lieferte kein eindeutiges Ergebnis."));
@@ -798,7 +799,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					if (curCashDiscountPercent1 > 0) {
 						// Cash discount is taken off at the first rate and rounded commercially to
 						// two places. Example: 100.00 at 2% books 98.00 paid and 2.00 discount.
-						curCashDiscountPercent = DataTypeFunctions.gcRound((curPaymentSum * curCashDiscountPercent1) / 100, 2, DataTypeFunctions.wfEnumRoundMode.ecRoundCommercial);
+						curCashDiscountPercent = DataTypeFunctions.gcRound((curPaymentSum * curCashDiscountPercent1) / 100, 2, DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial);
 						curPaymentSum -= curCashDiscountPercent;
 					}
 					if ((bIsCredit || bIsCreditNote) && lBookingOrderID == 0) {
@@ -811,10 +812,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 						if ((bIsCredit || bIsCreditNote) && lBookingOrderID == 0) {
 							lBookingOrderID = oOrder.oMember.get_lProp("ReferenceOrderID", 0);
 							if (lBookingOrderID > 0) {
-								int lRefReferenceType = DataMethods.glGetDBValue(oClientInfo, "OrderType", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-								int lFinancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(lRefReferenceType), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+								int lRefReferenceType = DataMethods.glGetDBValue(oClientInfo, "OrderType", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+								int lFinancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + Convert.ToString(lRefReferenceType), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 								if (lFinancials != 0) {
-									string sOrderNumberRef = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+									string sOrderNumberRef = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + Convert.ToString(lBookingOrderID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 									if (sOrderNumberRef.bIsNotNullOrEmpty()) sOrderNumberCredit = sOrderNumberRef;
 								}
 							}
@@ -855,7 +856,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			if (! bIsCreditNote && lStockAccType != 0) {
 				string sTextMatchcode, sTextProduct;
 
-				string sOrderText = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextStockOut'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.ecDataDB);
+				string sOrderText = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextStockOut'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				bool bErrorOnStockBooking = false;
 				Sys.Tools.Collection oAccCategoryStock = mcolGetGroupedSalesOrderPosStock(oTransfer, oClientInfo, oOrder.lOrderID, lStockAccType == 1, ref bErrorOnStockBooking);
 				if (bErrorOnStockBooking) {
@@ -865,7 +866,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				foreach (GroupedOrderPosStock oAccCat3 in oAccCategoryStock) {
 					sTextMatchcode = sOrderText;
 					if (sTextMatchcode.Contains("$10")) {
-						sTextMatchcode = sTextMatchcode.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.ecDataDB) : string.Empty);
+						sTextMatchcode = sTextMatchcode.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.wfDataSourceClient) : string.Empty);
 					}
 					if (sTextMatchcode.Contains("$11")) { 
 						sTextMatchcode = sTextMatchcode.Replace("$11", oOrder.oMember.get_sProp("PaymentRefInfo", ""));
@@ -878,12 +879,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					sTextMatchcode = sTextMatchcode.Replace("$9", oOrder.oMember.get_sProp("Name2", ""));
 					if (StringFunctions.InStr(-1, sTextMatchcode, "$5", true) > 0) {
 						sTextProduct = "";
-						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						sTextMatchcode = sTextMatchcode.Replace("$5", sTextProduct);
 					}
 					if (StringFunctions.InStr(-1, sTextMatchcode, "$6", true) > 0) {
 						sTextProduct = "";
-						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						sTextMatchcode = sTextMatchcode.Replace("$6", sTextProduct);
 					}
 					sTextMatchcode = StringFunctions.Left(sTextMatchcode, 200);
@@ -939,7 +940,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 						}
 						oPos.oCostAccs.bAdd(oCostAcc);
 					}
-					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDStockOut'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDStockOut'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (lBookingType == 0) {
 						if (! oPos.bInitTemplateValuesFromAccounts(oClientInfo)) {
 							oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Initialisieren der Buchungsschablone. Es wurde keine Bestandsabgangs-Schablone angegeben und die automatische Ermittlung lieferte kein eindeutiges Ergebnis."));
@@ -982,14 +983,14 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				}
 				if (sOrders.bIsNotNullOrEmpty()) {
 					string sWhere = "sot.Fincancials = -3 AND so.CustomerID=" + Convert.ToString(oOrder.oMember.get_lProp("CustomerID", 0)) + " AND so.ReferenceOrderID IN (SELECT InitialOrderID FROM tdSalesOrderMainPos WHERE MainPositionID IN (" + sOrders + "))";
-					Recordset rstPayReqs = DataMethods.grsGetDBRecordset(oClientInfo, "so.OrderNumber", "tdSalesOrders so INNER JOIN tdSalesOrderTypes sot ON so.OrderType=sot.OrderType", sWhere, "", "", PublicEnums.wfEnumDataSources.ecDataDB);
+					Recordset rstPayReqs = DataMethods.grsGetDBRecordset(oClientInfo, "so.OrderNumber", "tdSalesOrders so INNER JOIN tdSalesOrderTypes sot ON so.OrderType=sot.OrderType", sWhere, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					while (! rstPayReqs.EOF) {
 						string sWhere2;
 						if (oOrder.oMember.get_lProp("InvoiceTo", 0) != 0) sWhere2 = " CustomerID IN (" + Convert.ToString(oOrder.oMember.get_lProp("CustomerID", 0)) + "," + Convert.ToString(oOrder.oMember.get_lProp("InvoiceTo", 0)) + ")";
 						else sWhere2 = " CustomerID = " + Convert.ToString(oOrder.oMember.get_lProp("CustomerID", 0));
 
-						int lOpenItemID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + Extensions.gs2Sql(rstPayReqs.get_Fields("OrderNumber").sValue) + " AND " + sWhere2, 0, PublicEnums.wfEnumDataSources.ecDataDB);
-						decimal curOpenSum = DataMethods.gcGetDBValue(oClientInfo, "SumInvoicedInternal - SumCashDiscountInternal - SumPayedInternal", "tdOpenItemsDebtMain", "OpenItemID=" + Convert.ToString(lOpenItemID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						int lOpenItemID = DataMethods.glGetDBValue(oClientInfo, "OpenItemID", "tdOpenItemsDebtMain", "OpenItemNr=" + Extensions.gs2Sql(rstPayReqs.get_Fields("OrderNumber").sValue) + " AND " + sWhere2, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+						decimal curOpenSum = DataMethods.gcGetDBValue(oClientInfo, "SumInvoicedInternal - SumCashDiscountInternal - SumPayedInternal", "tdOpenItemsDebtMain", "OpenItemID=" + Convert.ToString(lOpenItemID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (curOpenSum != 0) {
 							sWhere2 = OpenItemBooking.gsOpenItemCompleteDebt(oClientInfo, lOpenItemID, 0, 0, 0, oTransfer.lSessionIDSales, Dictionary.gsTranslate(oClientInfo, "Ausbuchen Anzahlungs-OP"), 1, oOrder.oMember.get_dtProp("BookingDate", new DateTime()));
 							if (sWhere2.bIsNullOrEmpty()) {
@@ -1006,7 +1007,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			// Document Reference
 			if (StringFunctions.Left(sSessionPosIDs, 1) == ";") sSessionPosIDs = StringFunctions.Mid(sSessionPosIDs, 2);
 			if (! string.IsNullOrEmpty(sSessionPosIDs)) {
-				Recordset rstDoc = DataMethods.grsGetDBRecordset(oClientInfo, "d.DocumentID", "tdDocumentReferences dr INNER JOIN tsDocumentReferenceTypes drt ON dr.TypeID=drt.TypeID AND drt.EntityName='SalesOrders' INNER JOIN tdDocuments d ON dr.DocumentID=d.DocumentID LEFT JOIN tdDocumentGroups dg ON d.DocumentGroup=dg.DocumentGroupName", "dg.AddAccountingReference=-1 AND dr.ReferenceID=" + Convert.ToString(lOrderID), "", "", PublicEnums.wfEnumDataSources.ecDataDB);
+				Recordset rstDoc = DataMethods.grsGetDBRecordset(oClientInfo, "d.DocumentID", "tdDocumentReferences dr INNER JOIN tsDocumentReferenceTypes drt ON dr.TypeID=drt.TypeID AND drt.EntityName='SalesOrders' INNER JOIN tdDocuments d ON dr.DocumentID=d.DocumentID LEFT JOIN tdDocumentGroups dg ON d.DocumentGroup=dg.DocumentGroupName", "dg.AddAccountingReference=-1 AND dr.ReferenceID=" + Convert.ToString(lOrderID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (! rstDoc.EOF) {
 					string[] sReferences = sSessionPosIDs.Split(';');
 					foreach (string sReference in sReferences) {
@@ -1050,13 +1051,13 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			bool bIsCredit = false;
 
 			if (! oOrder.gbLoad(oClientInfo, lOrderID, false)) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen des Belegs $1").Replace("$1", Convert.ToString(lOrderID)), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler beim Lesen des Belegs $1").Replace("$1", Convert.ToString(lOrderID)), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 			int lPeriod = oTransfer.lBookingPeriod;
 			if (oClientInfo.oSessionCache.gbExistsValue("Accounting", "Transfer", "BookingPeriod")) lPeriod = oClientInfo.oSessionCache.glGetValue("Accounting", "Transfer", "BookingPeriod", lPeriod);
 			if (oOrder.oMember.get_lProp("BookingPeriod", 0) != lPeriod) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Beleg liegt außerhalb der gewählten Periode"), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Der Beleg liegt außerhalb der gewählten Periode"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return false;
 			}
 
@@ -1085,7 +1086,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			// Purchase credit notes (Financials value 1) swap the sides. Cancellations (2) keep
 			// the sides and negate the amounts.
 			bTransferOrder = true;
-			int lOrderType = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + Convert.ToString(oOrder.oMember.get_lProp("OrderType", 0)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			int lOrderType = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + Convert.ToString(oOrder.oMember.get_lProp("OrderType", 0)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			string sOrderType, sReferenceText;
 			switch (lOrderType) {
 				case 1: // Creditnote
@@ -1104,7 +1105,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			if (oTransfer.sBookingTextPurchase.bIsNotNullOrEmpty()) {
 				sOrderType = oTransfer.sBookingTextPurchase;
 				if (sOrderType.Contains("$10")) {
-					sOrderType = sOrderType.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.ecDataDB) : string.Empty);
+					sOrderType = sOrderType.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.wfDataSourceClient) : string.Empty);
 				}
 				sOrderType = sOrderType.Replace("$1", sReferenceText);
 				sOrderType = sOrderType.Replace("$2", oOrder.oMember.get_sProp("OrderNumber", ""));
@@ -1124,7 +1125,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			oPos.oMember.set_Prop("DivisionNr", oTransfer.lBookingDivisionNr);
 			oPos.oMember.set_Prop("DocumentNumber", oOrder.oMember.get_sProp("OrderNumber", ""));
 			dtSupplierDate = DateTime.MinValue;
-			if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='PurchaseSupplierDateAsOrderDate' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB)) {
+			if (DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='PurchaseSupplierDateAsOrderDate' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
 				dtSupplierDate = oOrder.oMember.get_dtProp("SupplierDate", new DateTime());
 			}
 			// The supplier date is used only when the setting is on and a date is actually set.
@@ -1141,7 +1142,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			oPos.oMember.set_Prop("TaxEUCountry", oOrder.oMember.get_sProp("TaxEUCountry", ""));
 			if (oOrder.oMember.get_lProp("PeriodAdjustmentFrom", 0) > 0) oPos.oMember.set_Prop("PeriodAdjustmentFrom", oOrder.oMember.get_lProp("PeriodAdjustmentFrom", 0));
 			if (oOrder.oMember.get_lProp("PeriodAdjustmentTo", 0) > 0) oPos.oMember.set_Prop("PeriodAdjustmentTo", oOrder.oMember.get_lProp("PeriodAdjustmentTo", 0));
-			bPurchaseReferenceToDocumentNumber = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='PurchaseReferenceToDocumentNumber' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			bPurchaseReferenceToDocumentNumber = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='PurchaseReferenceToDocumentNumber' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// With this setting the supplier's reference number becomes the document number, and
 			// the own number moves to DocumentNumber2.
 			if (bPurchaseReferenceToDocumentNumber) {
@@ -1263,8 +1264,8 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				}
 			}
 
-			if (bInputOrder) lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPurchaseSwap'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-			else lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPurchase'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			if (bInputOrder) lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPurchaseSwap'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			else lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPurchase'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lBookingType == 0) {
 				if (! oPos.bInitTemplateValuesFromAccounts(oClientInfo)) {
 					oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Initialisieren der Buchungsschablone. Es wurde keine Übergabe-Schablone angegeben und die automatische Ermittlung lieferte kein eindeutiges Ergebnis."));
@@ -1285,7 +1286,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				return false;
 			}
 
-			bool bEnsureOpenItemReference = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OpenItemNumberPurchaseReference'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			bool bEnsureOpenItemReference = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='OpenItemNumberPurchaseReference'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			int lLoop = 0;
 			foreach (PurchaseOrderPayment oPayment in oOrder.Payments) {
@@ -1304,7 +1305,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				if ((bIsCredit || bInputOrder) && lBookingOrderID == 0) {
 					lBookingOrderID = oOrder.oMember.get_lProp("ReferenceOrderID", 0);
 					if (lBookingOrderID > 0) {
-						sOrderNumberCredit = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdPurchaseOrders", "OrderID=" + Convert.ToString(lBookingOrderID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+						sOrderNumberCredit = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdPurchaseOrders", "OrderID=" + Convert.ToString(lBookingOrderID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						// If the referenced order has no number, the order falls back to its own
 						// number.
 						if (sOrderNumberCredit.bIsNullOrEmpty()) {
@@ -1372,11 +1373,11 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			} else bReturn = true;
 
 			// Invoice for Stock
-			lStockAccType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseProductStockBooking'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			lStockAccType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseProductStockBooking'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			if (lStockAccType != 0) {
 				string sTextMatchcode, sTextProduct;
 
-				string sOrderText = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextStockIn'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.ecDataDB);
+				string sOrderText = DataMethods.gsGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTextStockIn'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				oAccCategory = mcolGetGroupedPurchaseOrderPosStock(oTransfer, oClientInfo, oOrder, lStockAccType == 1);
 				if (oAccCategory == null) {
 					oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
@@ -1385,7 +1386,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				foreach (GroupedOrderPosStock oAccCat3 in oAccCategory) {
 					sTextMatchcode = sOrderText;
 					if (sTextMatchcode.Contains("$10")) {
-						sTextMatchcode = sTextMatchcode.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.ecDataDB) : string.Empty);
+						sTextMatchcode = sTextMatchcode.Replace("$10", oOrder.oMember.get_lProp("ProjectID", 0) > 0 ? DataMethods.gsGetDBValue(oClientInfo, "ProjectNumber", "tdProjects", "ProjectID=" + Convert.ToString(oOrder.oMember.get_lProp("ProjectID", 0)), "", PublicEnums.wfEnumDataSources.wfDataSourceClient) : string.Empty);
 					}
 					sTextMatchcode = sTextMatchcode.Replace("$1", sReferenceText);
 					sTextMatchcode = sTextMatchcode.Replace("$2", oOrder.oMember.get_sProp("OrderNumber", ""));
@@ -1395,12 +1396,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					sTextMatchcode = sTextMatchcode.Replace("$9", oOrder.oMember.get_sProp("Name2", ""));
 					if (StringFunctions.InStr(-1, sTextMatchcode, "$5", true) > 0) {
 						sTextProduct = "";
-						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						sTextMatchcode = sTextMatchcode.Replace("$5", sTextProduct);
 					}
 					if (StringFunctions.InStr(-1, sTextMatchcode, "$6", true) > 0) {
 						sTextProduct = "";
-						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.ecDataDB);
+						if (oAccCat3.lProductID != 0) sTextProduct = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdProducts", "ProductID=" + Convert.ToString(oAccCat3.lProductID), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						sTextMatchcode = sTextMatchcode.Replace("$6", sTextProduct);
 					}
 					sTextMatchcode = StringFunctions.Left(sTextMatchcode, 200);
@@ -1463,8 +1464,8 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 						}
 						oPos.oCostAccs.bAdd(oCostAcc);
 					}
-					if (bInputOrder) lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDStockInSwap'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-					else lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDStockIn'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					if (bInputOrder) lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDStockInSwap'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+					else lBookingType = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDStockIn'  AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (lBookingType == 0) {
 						if (! oPos.bInitTemplateValuesFromAccounts(oClientInfo)) {
 							oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Initialisieren der Buchungsschablone. Es wurde keine Bestandszugangs-Schablone angegeben und die automatische Ermittlung lieferte kein eindeutiges Ergebnis."));
@@ -1496,7 +1497,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 
 			// Document Reference
 			if (! string.IsNullOrEmpty(sSessionPosIDs)) {
-				Recordset rstDoc = DataMethods.grsGetDBRecordset(oClientInfo, "d.DocumentID", "tdDocumentReferences dr INNER JOIN tsDocumentReferenceTypes drt ON dr.TypeID=drt.TypeID AND drt.EntityName='PurchaseOrders' INNER JOIN tdDocuments d ON dr.DocumentID=d.DocumentID LEFT JOIN tdDocumentGroups dg ON d.DocumentGroup=dg.DocumentGroupName", "dg.AddAccountingReference=-1 AND dr.ReferenceID=" + Convert.ToString(lOrderID), "", "", PublicEnums.wfEnumDataSources.ecDataDB);
+				Recordset rstDoc = DataMethods.grsGetDBRecordset(oClientInfo, "d.DocumentID", "tdDocumentReferences dr INNER JOIN tsDocumentReferenceTypes drt ON dr.TypeID=drt.TypeID AND drt.EntityName='PurchaseOrders' INNER JOIN tdDocuments d ON dr.DocumentID=d.DocumentID LEFT JOIN tdDocumentGroups dg ON d.DocumentGroup=dg.DocumentGroupName", "dg.AddAccountingReference=-1 AND dr.ReferenceID=" + Convert.ToString(lOrderID), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (! rstDoc.EOF) {
 					string[] sReferences = sSessionPosIDs.Split(';');
 					foreach (string sReference in sReferences) {
@@ -1542,7 +1543,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			sAccTemplate = TaxKeysTaxCodes.gsGetAccountTemplate(oClientInfo, true, lTaxKey, oTransfer.lAccountTransformDivisionNr);
 			lTemplateAcc = TaxKeysTaxCodes.glGetDefaultAccount(oClientInfo, true, lTaxKey, oTransfer.lAccountTransformDivisionNr);
 			if (lTemplateAcc == 0) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Kontenzuordnung für Steuerschlüssel $1 fehlt").Replace("$1", Convert.ToString(lTaxKey)), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Kontenzuordnung für Steuerschlüssel $1 fehlt").Replace("$1", Convert.ToString(lTaxKey)), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return null;
 			}
 
@@ -1560,17 +1561,17 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					// Payment requests and their cancellations always book to the fixed account
 					// for requested prepayments.
 					if (lBookingType == -3 || lBookingType == 3) { // PayReq, Cancellation PayReq
-						lAccount = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts", "AccountName='PrePayReq' AND DivisionNr=" + Convert.ToString(oSalesOrder.oMember.get_lProp("DivisionNr", 0)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						lAccount = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts", "AccountName='PrePayReq' AND DivisionNr=" + Convert.ToString(oSalesOrder.oMember.get_lProp("DivisionNr", 0)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lAccount == 0) {
 							string sError = Dictionary.gsTranslate(oClientInfo, "Bitte hinterlegen Sie unter Rechnungswesen/Finanzbuchhaltung/Grundlagen/Festkonten das Konto für \"Angeforderte Anzahlungen\".");
-							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.SysError);
+							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 							return null;
 						}
 					} else if (lBookingType == -4 && (oPos.oMember.get_lProp("PositionFlags", 0) & 4) != 0) { // Final Invoice, interim invoice position
 						lAccount = dorrador.TalsaLor.Accounting.Main.BasicFunctions.glGetDefaultAccount(oClientInfo, wfEnumDefaultAccountTypes.ecPayReqRevenue, lTaxKey, oSalesOrder.oMember.get_lProp("DivisionNr", 0));
 						if (lAccount == 0) {
 							string sError = Dictionary.gsTranslate(oClientInfo, "Bitte hinterlegen Sie unter Rechnungswesen/Finanzbuchhaltung/Grundlagen/Standardkonten das Konto für \"Erhaltene Anzahlungen\" für Steuerschlüssel $1.").Replace("$1", Convert.ToString(lTaxKey));
-							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.SysError);
+							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 							return null;
 						}
 						bUseImpersonalAccount = true;
@@ -1579,10 +1580,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 							   (msHasCodes(oClientInfo, sAccTemplate, oSalesOrder.oMember.get_sProp("RevenueCode", ""), oPos.oMember.get_sProp("RevenueCode", "")) || !oTransfer.bUseDefaultAccountOnEmptyRevenueCodes)) {
 						sRevenueCode = msFillRevenueTemplate(oClientInfo, sAccTemplate, oSalesOrder.oMember.get_sProp("RevenueCode", ""), oPos.oMember.get_sProp("RevenueCode", ""));
 						if (sRevenueCode.bIsNullOrEmpty()) return null;
-						lAccount = DataMethods.glGetDBValue(oClientInfo, "AccountID", "tdImpersonalAccounts", "AccountNumber=" + DataTools.gsStr2Sql(sRevenueCode) + " AND (DivisionNr=0 OR DivisionNr=" + Convert.ToString(oTransfer.lBookingDivisionNr) + ")", 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						lAccount = DataMethods.glGetDBValue(oClientInfo, "AccountID", "tdImpersonalAccounts", "AccountNumber=" + DataTools.gsStr2Sql(sRevenueCode) + " AND (DivisionNr=0 OR DivisionNr=" + Convert.ToString(oTransfer.lBookingDivisionNr) + ")", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lAccount == 0) {
 							string sError = Dictionary.gsTranslate(oClientInfo, "Erlöskonto $1 nicht angelegt (Pos $2).").Replace("$1", sRevenueCode).Replace("$2", oPos.oMember.get_sProp("PosNumber", ""));
-							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.SysError);
+							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 							return null;
 						}
 					} else lAccount = lTemplateAcc;
@@ -1596,7 +1597,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					oParams.set_Prop("Account", lAccount);
 					SysEvents.gbRaiseAfterEventObject(oClientInfo, "TransferAccountingFMS", "SalesPosAccount", "", oParams);
 					if (oParams.get_sProp("CancelText", "").bIsNotNullOrEmpty()) {
-						oClientInfo.oErrors.bAdd(0, oParams.get_sProp("CancelText", ""), "", PublicEnums.wfEnumErrorTypes.SysError);
+						oClientInfo.oErrors.bAdd(0, oParams.get_sProp("CancelText", ""), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 						return null;
 					}
 					// The account may be replaced by an event handler. A CancelText set by a
@@ -1687,7 +1688,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			sAccTemplate = TaxKeysTaxCodes.gsGetAccountTemplate(oClientInfo, false, lTaxKey, oTransfer.lAccountTransformDivisionNr);
 			lTemplateAcc = TaxKeysTaxCodes.glGetDefaultAccount(oClientInfo, false, lTaxKey, oTransfer.lAccountTransformDivisionNr);
 			if (lTemplateAcc == 0) {
-				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Kontenzuordnung für Steuerschlüssel $1 fehlt").Replace("$1", Convert.ToString(lTaxKey)), "", PublicEnums.wfEnumErrorTypes.SysError);
+				oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Kontenzuordnung für Steuerschlüssel $1 fehlt").Replace("$1", Convert.ToString(lTaxKey)), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 				return null;
 			}
 
@@ -1710,10 +1711,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 							   (msHasCodes(oClientInfo, sAccTemplate, oPurchaseOrder.oMember.get_sProp("ExpenseCode", ""), oPos.oMember.get_sProp("ExpenseCode", "")) || !oTransfer.bUseDefaultAccountOnEmptyRevenueCodes)) {
 						sRevenueCode = msFillRevenueTemplate(oClientInfo, sAccTemplate, oPurchaseOrder.oMember.get_sProp("ExpenseCode", ""), oPos.oMember.get_sProp("ExpenseCode", ""));
 						if (sRevenueCode.bIsNullOrEmpty()) return null;
-						lAccount = DataMethods.glGetDBValue(oClientInfo, "AccountID", "tdImpersonalAccounts", "AccountNumber=" + DataTools.gsStr2Sql(sRevenueCode) + " AND (DivisionNr=0 OR DivisionNr=" + Convert.ToString(oTransfer.lBookingDivisionNr) + ")", 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						lAccount = DataMethods.glGetDBValue(oClientInfo, "AccountID", "tdImpersonalAccounts", "AccountNumber=" + DataTools.gsStr2Sql(sRevenueCode) + " AND (DivisionNr=0 OR DivisionNr=" + Convert.ToString(oTransfer.lBookingDivisionNr) + ")", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lAccount == 0) {
 							string sError = Dictionary.gsTranslate(oClientInfo, "Aufwandskonto $1 nicht angelegt (Pos $2).").Replace("$1", sRevenueCode).Replace("$2", oPos.oMember.get_sProp("PosNumber", ""));
-							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.SysError);
+							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 							return null;
 						}
 					} else lAccount = lTemplateAcc;
@@ -1727,7 +1728,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					oParams.set_Prop("Account", lAccount);
 					SysEvents.gbRaiseAfterEventObject(oClientInfo, "TransferAccountingFMS", "PurchasePosAccount", "", oParams);
 					if (oParams.get_sProp("CancelText", "").bIsNotNullOrEmpty()) {
-						oClientInfo.oErrors.bAdd(0, oParams.get_sProp("CancelText", ""), "", PublicEnums.wfEnumErrorTypes.SysError);
+						oClientInfo.oErrors.bAdd(0, oParams.get_sProp("CancelText", ""), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 						return null;
 					}
 					lAccount = oParams.get_lProp("Account", 0);
@@ -1813,7 +1814,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				// placeholder is reported as an error but still written in, cut from the right.
 				if (StringFunctions.Left(sRevenueCode, 1) == "0") sRevenueCode = StringFunctions.Mid(sRevenueCode, 2);
 				if (lLen > 0) {
-					if (StringFunctions.Len(sRevenueCode) > lLen) oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei Konten-Erlöscode-Ermittlung") + " " + sRevenueTemplate + " " + sRevenueCode, "", PublicEnums.wfEnumErrorTypes.SysError);
+					if (StringFunctions.Len(sRevenueCode) > lLen) oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Fehler bei Konten-Erlöscode-Ermittlung") + " " + sRevenueTemplate + " " + sRevenueCode, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 					sTemplate = sTemplate.Replace(new string(Convert.ToChar(sReplace), lLen), StringFunctions.Right("00000" + sRevenueCode, lLen));
 				}
 			}
@@ -1834,9 +1835,9 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			lDivision = oTransfer.lBookingDivisionNr;
 			sCollType = oPayment.oMember.get_sProp("CollectionType", "");
 			if (sCollType.bIsNotNullOrEmpty()) {
-				lDebitAccount = DataMethods.glGetDBValue(oClientInfo, "PaymentAccountID", "tdCollectionTypeAccounts", "DivisionNr=" + Convert.ToString(lDivision) + " AND CollectionType=" + Extensions.gs2Sql(sCollType), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+				lDebitAccount = DataMethods.glGetDBValue(oClientInfo, "PaymentAccountID", "tdCollectionTypeAccounts", "DivisionNr=" + Convert.ToString(lDivision) + " AND CollectionType=" + Extensions.gs2Sql(sCollType), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lDebitAccount != 0) return lDebitAccount;
-				lDebitAccount = DataMethods.glGetDBValue(oClientInfo, "PaymentAccountID", "tdCollectionTypes", "CollectionTypeID=" + Extensions.gs2Sql(sCollType), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+				lDebitAccount = DataMethods.glGetDBValue(oClientInfo, "PaymentAccountID", "tdCollectionTypes", "CollectionTypeID=" + Extensions.gs2Sql(sCollType), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (lDebitAccount != 0) return lDebitAccount;
 			}
 			
@@ -1862,11 +1863,11 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			SalesOrderPosMethods.gbResolveCombinations(oClientInfo, oSalesOrder, false, null);
 			lOrderCostCenter = oSalesOrder.oMember.get_lProp("CostCenter", 0);
 			lOrderCostObjective = oSalesOrder.oMember.get_lProp("CostObjective", 0);
-			int lDefAccStockIn = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultStockInAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-			int lDefAccStockOut = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultStockOutAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-			bool bBookStockAccPos = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingSinglePos' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			int lValuation = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingValuation' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-			bool bErrorOnNullValue = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingErrorOnNullValue' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			int lDefAccStockIn = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultStockInAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			int lDefAccStockOut = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultStockOutAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			bool bBookStockAccPos = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingSinglePos' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			int lValuation = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingValuation' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			bool bErrorOnNullValue = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingErrorOnNullValue' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			int lOrderProject;
 			bool bTaken;
 			foreach (SalesOrderPos oPos in oSalesOrder.Positions) {
@@ -1875,7 +1876,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				lProductID = oPos.oMember.get_lProp("ProductID", 0);
 				bool bSingle = true;
 				if (lPosType != 1 && lPosType != 2) bSingle = false;
-				if (bSingle && ! bAll) bSingle = DataMethods.gbGetDBValue(oClientInfo, "UseProductStockBooking", "tdProducts", "ProductID=" + Convert.ToString(lProductID), false, PublicEnums.wfEnumDataSources.ecDataDB);
+				if (bSingle && ! bAll) bSingle = DataMethods.gbGetDBValue(oClientInfo, "UseProductStockBooking", "tdProducts", "ProductID=" + Convert.ToString(lProductID), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				// Combined sum positions are skipped, so that their resolved parts are not counted
 				// twice.
 				if (oPos.oMember.get_lProp("CombinationsMark", 0) == 1) bSingle = false; // sum combined position
@@ -1886,11 +1887,11 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					if (oPos.oMember.get_lProp("CostObjective", 0) == 0) lCostObject = lOrderCostObjective;
 					else lCostObject = oPos.oMember.get_lProp("CostObjective", 0);
 					lOrderProject = oSalesOrder.oMember.get_lProp("ProjectID", 0);
-					lAccount = DataMethods.glGetDBValue(oClientInfo, "ProductStockAccountID", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lAccount = DataMethods.glGetDBValue(oClientInfo, "ProductStockAccountID", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					// For sales, the stock account is credited and the cost account debited.
 					// Per-product accounts fall back to the division defaults.
 					if (lAccount == 0) lAccount = lDefAccStockIn;
-					lAccount2 = DataMethods.glGetDBValue(oClientInfo, "ProductCostAccountID", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lAccount2 = DataMethods.glGetDBValue(oClientInfo, "ProductCostAccountID", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (lAccount2 == 0) lAccount2 = lDefAccStockOut;
 					bTaken = false;
 					// With single-position booking every position gets its own group, and the
@@ -1944,12 +1945,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			lOrderCostCenter = oPurchaseOrder.oMember.get_lProp("CostCenter", 0);
 			lOrderCostObjective = oPurchaseOrder.oMember.get_lProp("CostObjective", 0);
 
-			bool bBookStockAccPos = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingSinglePos' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
-			int lDefAccStockIn = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultStockInAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
-			bool bUseInventoryChange = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseInventoryChange' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.ecDataDB);
+			bool bBookStockAccPos = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='ProductStockBookingSinglePos' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			int lDefAccStockIn = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultStockInAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
+			bool bUseInventoryChange = DataMethods.gbGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='UseInventoryChange' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			int lDefAccInventoryChange = 0;
 			if (bUseInventoryChange) {
-				lDefAccInventoryChange = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultInventoryChangeAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+				lDefAccInventoryChange = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='DefaultInventoryChangeAccountID' AND DivisionNr=" + Convert.ToString(oTransfer.lSettingDivisionNr), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 
 			oAccCategory = new Sys.Tools.Collection();
@@ -1958,12 +1959,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				lTaxKey = oPos.oMember.get_lProp("TaxKey", 0);
 				bool bSingle = true;
 				if (lPosType != 1 && lPosType != 2) bSingle = false;
-				if (bSingle && ! bAll) bSingle = DataMethods.gbGetDBValue(oClientInfo, "UseProductStockBooking", "tdProducts", "ProductID=" + Convert.ToString(oPos.oMember.get_lProp("ProductID", 0)), false, PublicEnums.wfEnumDataSources.ecDataDB);
+				if (bSingle && ! bAll) bSingle = DataMethods.gbGetDBValue(oClientInfo, "UseProductStockBooking", "tdProducts", "ProductID=" + Convert.ToString(oPos.oMember.get_lProp("ProductID", 0)), false, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (bSingle) {
 					sAccTemplate = TaxKeysTaxCodes.gsGetAccountTemplate(oClientInfo, false, lTaxKey, oTransfer.lAccountTransformDivisionNr);
 					lTemplateAcc = TaxKeysTaxCodes.glGetDefaultAccount(oClientInfo, false, lTaxKey, oTransfer.lAccountTransformDivisionNr);
 					if (lTemplateAcc == 0) {
-						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Kontenzuordnung für Steuerschlüssel $1 fehlt").Replace("$1", Convert.ToString(lTaxKey)), "", PublicEnums.wfEnumErrorTypes.SysError);
+						oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(oClientInfo, "Kontenzuordnung für Steuerschlüssel $1 fehlt").Replace("$1", Convert.ToString(lTaxKey)), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 						return null;
 					}
 					if (oPos.oMember.get_lProp("CostCenter", 0) == 0) lCostCenter = lOrderCostCenter;
@@ -1974,12 +1975,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					// With inventory change on, the per-product inventory-change account replaces
 					// the expense account and must resolve to a value other than 0.
 					if (bUseInventoryChange) {
-						lAccount = DataMethods.glGetDBValue(oClientInfo, "ProductInventoryChangeAccountID", "tdProducts", "ProductID=" + Convert.ToString(oPos.oMember.get_lProp("ProductID", 0)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						lAccount = DataMethods.glGetDBValue(oClientInfo, "ProductInventoryChangeAccountID", "tdProducts", "ProductID=" + Convert.ToString(oPos.oMember.get_lProp("ProductID", 0)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lAccount == 0) {
 							lAccount = lDefAccInventoryChange;
 							if (lAccount == 0) {
 								string sError = Dictionary.gsTranslate(oClientInfo, "Bestandsveränderungskonto nicht angelegt.") + " " + oPos.oMember.get_sProp("ProductNumber", "");
-								oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.SysError);
+								oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 								return null;
 							}
 						}
@@ -1989,14 +1990,14 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 							   (msHasCodes(oClientInfo, sAccTemplate, oPurchaseOrder.oMember.get_sProp("ExpenseCode", ""), oPos.oMember.get_sProp("ExpenseCode", "")) || !oTransfer.bUseDefaultAccountOnEmptyRevenueCodes)) {
 						sRevenueCode = msFillRevenueTemplate(oClientInfo, sAccTemplate, oPurchaseOrder.oMember.get_sProp("ExpenseCode", ""), oPos.oMember.get_sProp("ExpenseCode", ""));
 						if (sRevenueCode.bIsNullOrEmpty()) return null;
-						lAccount = DataMethods.glGetDBValue(oClientInfo, "AccountID", "tdImpersonalAccounts", "AccountNumber=" + DataTools.gsStr2Sql(sRevenueCode) + " AND (DivisionNr=0 OR DivisionNr=" + Convert.ToString(oTransfer.lBookingDivisionNr) + ")", 0, PublicEnums.wfEnumDataSources.ecDataDB);
+						lAccount = DataMethods.glGetDBValue(oClientInfo, "AccountID", "tdImpersonalAccounts", "AccountNumber=" + DataTools.gsStr2Sql(sRevenueCode) + " AND (DivisionNr=0 OR DivisionNr=" + Convert.ToString(oTransfer.lBookingDivisionNr) + ")", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						if (lAccount == 0) {
 							string sError = Dictionary.gsTranslate(oClientInfo, "Aufwandskonto $1 nicht angelegt (Pos $2).").Replace("$1", sRevenueCode).Replace("$2", oPos.oMember.get_sProp("PosNumber", ""));
-							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.SysError);
+							oClientInfo.oErrors.bAdd(0, sError, "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
 							return null;
 						}
 					} else lAccount = lTemplateAcc;
-					lAccount2 = DataMethods.glGetDBValue(oClientInfo, "ProductStockAccountID", "tdProducts", "ProductID=" + Convert.ToString(oPos.oMember.get_lProp("ProductID", 0)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					lAccount2 = DataMethods.glGetDBValue(oClientInfo, "ProductStockAccountID", "tdProducts", "ProductID=" + Convert.ToString(oPos.oMember.get_lProp("ProductID", 0)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (lAccount2 == 0) lAccount2 = lDefAccStockIn;
 					bool bFound = false;
 					if (! bBookStockAccPos) {
@@ -2035,7 +2036,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			for (int lLoop = 0; lLoop <= 50; lLoop++) {
 				if (lLoop == 0) sTest = sTestDesc;
 				else sTest = sTestDesc + "_" + lLoop.ToString();
-				if (! DataMethods.gbDBExists(oClientInfo, "SessionDesc", "tdBookingSessions", "SessionDesc=" + Extensions.gs2Sql(sTest), PublicEnums.wfEnumDataSources.ecDataDB)) return sTest;
+				if (! DataMethods.gbDBExists(oClientInfo, "SessionDesc", "tdBookingSessions", "SessionDesc=" + Extensions.gs2Sql(sTest), PublicEnums.wfEnumDataSources.wfDataSourceClient)) return sTest;
 			}
 			return sTestDesc;
 		}
@@ -2052,18 +2053,18 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			lProductID = oPos.oMember.get_lProp("ProductID", 0);
 			if (lProductID == 0) return 0;
 			lVariantID = 0;
-			bool bVariant = DataMethods.glGetDBValue(oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.ecDataDB) != 0;
+			bool bVariant = DataMethods.glGetDBValue(oClientInfo, "VariantPrices", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient) != 0;
 			if (bVariant) {
 				if (oPos.Variants.Count() > 0) lVariantID = ((SalesOrderPosVar)oPos.Variants[0]).oMember.get_lProp("VariantID", 0);
 			}
 			sIDName = "ProductID=" + Convert.ToString(lProductID);
-			bool bDivisionDep = DataMethods.glGetDBValue(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.ecDataDB) != 0;
+			bool bDivisionDep = DataMethods.glGetDBValue(oClientInfo, "DivisionDependency", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient) != 0;
 			if (bDivisionDep) sIDName += " AND DivisionNr=" + Convert.ToString(oSalesOrder.oMember.get_lProp("DivisionNr", 0));
 			else sIDName += " AND DivisionNr=0";
 
 			decimal curValuation;
 			sFieldName = dorrador.TalsaLor.Stock.StockValuation.Valuation.gsGetValuationPriceField(oClientInfo, (dorrador.TalsaLor.Stock.StockValuation.Valuation.wfEnumStockRevenueBase)lValuation);
-			curValuation = DataMethods.gcGetDBValue(oClientInfo, sFieldName, "tdProductStockInfo", Extensions.gsClauseAnd(sIDName, "VariantID=" + Convert.ToString(lVariantID)), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+			curValuation = DataMethods.gcGetDBValue(oClientInfo, sFieldName, "tdProductStockInfo", Extensions.gsClauseAnd(sIDName, "VariantID=" + Convert.ToString(lVariantID)), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			// An empty variant record falls back to the base record for calculated fields, and for
 			// valuation fields when the product's RevenueBase is 5 or 8.
 			if (curValuation == 0 && lVariantID != 0) {
@@ -2071,11 +2072,11 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				bool lTakeAlwaysBasic = false;
 				if (StringFunctions.LCase(StringFunctions.Left(sFieldName, 4)) == "calc") lTakeAlwaysBasic = true;
 				else if (StringFunctions.LCase(StringFunctions.Left(sFieldName, 9)) == "valuation") {
-					int lValueBase = DataMethods.glGetDBValue(oClientInfo, "RevenueBase", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					int lValueBase = DataMethods.glGetDBValue(oClientInfo, "RevenueBase", "tdProducts", "ProductID=" + Convert.ToString(lProductID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					if (lValueBase == 5 || lValueBase == 8) lTakeAlwaysBasic = true;
 				}
 				if (lTakeAlwaysBasic == true)
-					curValuation = DataMethods.gcGetDBValue(oClientInfo, sFieldName, "tdProductStockInfo", Extensions.gsClauseAnd(sIDName, "VariantID=0"), 0, PublicEnums.wfEnumDataSources.ecDataDB);
+					curValuation = DataMethods.gcGetDBValue(oClientInfo, sFieldName, "tdProductStockInfo", Extensions.gsClauseAnd(sIDName, "VariantID=0"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 			}
 			return curValuation;
 		}

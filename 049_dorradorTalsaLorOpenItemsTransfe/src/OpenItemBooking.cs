@@ -150,7 +150,7 @@ public class OpenItemBooking
         // before a session exists.
         int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
             "Setting='BookingJournalIDPaymentDebt' AND DivisionNr=" + lDivisionNr, 
-            0, PublicEnums.wfEnumDataSources.Server);
+            0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if(lJournalID == 0)
         {
             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Buchungsjournal für die Übergabe der Debitorenzahlungen ist nicht konfiguriert."));
@@ -166,7 +166,7 @@ public class OpenItemBooking
         if (bUseOPDivisionNr)
             lDivisionNrTarget = lDivisionNrOP;
         else
-            lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (lDivisionNrTarget == 0)
             lDivisionNrTarget = lDivisionNr;
@@ -218,9 +218,9 @@ public class OpenItemBooking
         // Negative payments read a separate template setting. Both settings are keyed by the
         // requesting division, not the target division.
         if (bNeg)
-            lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPaymentDebtNeg'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPaymentDebtNeg'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         else
-            lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPaymentDebt'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingTemplateIDPaymentDebt'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (lBookingTemplateID == 0)
         {
@@ -386,7 +386,7 @@ public class OpenItemBooking
         string sOpenItemNr = rs[1].sValue;
         int lDivisionNrOP = rs[2].lValue;
 
-        int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingJournalIDPaymentCred' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+        int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingJournalIDPaymentCred' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lJournalID == 0)
         {
             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Buchungsjournal für die Übergabe der Kreditorenzahlungen ist nicht konfiguriert."));
@@ -401,7 +401,7 @@ public class OpenItemBooking
         if (bUseOPDivisionNr)
             lDivisionNrTarget = lDivisionNrOP;
         else
-            lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         
         if (lDivisionNrTarget == 0)
             lDivisionNrTarget = lDivisionNr;
@@ -431,7 +431,7 @@ public class OpenItemBooking
         oSessionpos.oMember.set_Prop(SessionPos.cnCurrUnit, sCurrUnit);
 
         int lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", 
-            "Setting='BookingTemplateIDPaymentCred'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            "Setting='BookingTemplateIDPaymentCred'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lBookingTemplateID == 0)
         {
             if (!oSessionpos.bInitTemplateValuesFromAccounts(oClientInfo))
@@ -498,7 +498,7 @@ public class OpenItemBooking
         // date, session ID, MaxRecordID + 1. Example: session 57 and MaxRecordID 1233 end in
         // "-57-1234". The number is read, not reserved.
         if (vSessionPos.oMember.get_sProp(SessionPos.cnDocumentNumber, "").bIsNullOrEmpty())
-            vSessionPos.oMember.set_Prop(SessionPos.cnDocumentNumber, dtPaymentDate.ToShortDateString() + "-" + lSessionID + "-" + (DataMethods.glGetDBValue(oClientInfo, "MaxRecordID", "tsRecordIDs", "TableName='tdOpenItemClearingBatchPos'", 0, PublicEnums.wfEnumDataSources.Server) + 1));
+            vSessionPos.oMember.set_Prop(SessionPos.cnDocumentNumber, dtPaymentDate.ToShortDateString() + "-" + lSessionID + "-" + (DataMethods.glGetDBValue(oClientInfo, "MaxRecordID", "tsRecordIDs", "TableName='tdOpenItemClearingBatchPos'", 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient) + 1));
         
         string sCurrUnit = oOpInfo.oMember.get_sProp(OpenItemInfo.cnCurrUnit, "");
         // The highest cash discount allowed on the payment date is taken in full. The payment is
@@ -539,13 +539,13 @@ public class OpenItemBooking
             {
                 lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
                     "Setting='BookingTemplateIDPaymentDebt' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr,
-                    0, PublicEnums.wfEnumDataSources.Server);
+                    0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             else
             {
                 lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
                     "Setting='BookingTemplateIDPaymentCred' AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr,
-                    0, PublicEnums.wfEnumDataSources.Server);
+                    0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if (lBookingTemplateID > 0)
                 vSessionPos.bInitTemplateValues(oClientInfo, lBookingTemplateID);
@@ -782,7 +782,7 @@ public class OpenItemBooking
         }
 
         int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", 
-            "Setting='BookingJournalIDPaymentDebt' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            "Setting='BookingJournalIDPaymentDebt' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lJournalID == 0)
         {
             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Buchungsjournal für die Übergabe der Debitorenzahlungen ist nicht konfiguriert."));
@@ -796,7 +796,7 @@ public class OpenItemBooking
             lDivisionNrTarget = lDivisionNrOp;
         else
             lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (lDivisionNrTarget == 0)
             lDivisionNrTarget = lDivisionNr;
@@ -848,7 +848,7 @@ public class OpenItemBooking
                 if (bVATNotDue)
                 {
                     lAccountID = DataMethods.glGetDBValue(oClientInfo, PublicNames.ImpersonalAccountID, "tdBookingAccounts",
-                        PublicNames.AccountName + "='" + PublicProperties.cnDefAccountPrePayReq + "' AND DivisionNr=" + lDivisionNrTarget, 0, PublicEnums.wfEnumDataSources.Server);
+                        PublicNames.AccountName + "='" + PublicProperties.cnDefAccountPrePayReq + "' AND DivisionNr=" + lDivisionNrTarget, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lAccountID == 0)
                     {
                         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
@@ -895,7 +895,7 @@ public class OpenItemBooking
 
             //Buchungsschablone für Mehrsteuersätze
             int lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", 
-                "Setting='BookingTemplateIDPaymentCompleteDebt'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingTemplateIDPaymentCompleteDebt'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lBookingTemplateID == 0)
             {
                 if (!oSessionpos.bInitTemplateValuesFromAccounts(oClientInfo))
@@ -1040,7 +1040,7 @@ public class OpenItemBooking
         }
 
         int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", 
-            "Setting='BookingJournalIDPaymentCred' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            "Setting='BookingJournalIDPaymentCred' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lJournalID == 0)
         {
             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Buchungsjournal für die Übergabe der Kreditorenzahlungen ist nicht konfiguriert."));
@@ -1053,7 +1053,7 @@ public class OpenItemBooking
         if (bUseOPDivisionNr)
             lDivisionNrTarget = lDivisionNrOp;
         else
-            lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (lDivisionNrTarget == 0)
             lDivisionNrTarget = lDivisionNr;
@@ -1125,7 +1125,7 @@ public class OpenItemBooking
             oSessionpos.oMember.set_Prop(SessionPos.cnCurrUnit, sCurrUnit);
 
             int lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings", 
-                "Setting='BookingTemplateIDPaymentCompleteCred'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingTemplateIDPaymentCompleteCred'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lBookingTemplateID == 0)
             {
                 if (!oSessionpos.bInitTemplateValuesFromAccounts(oClientInfo))
@@ -1229,7 +1229,7 @@ public class OpenItemBooking
         // the client's division.
         int lDivisionNr = rs.get_Item("DivisionNr").lValue;
         int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-            "Setting='BookingJournalIDPaymentDebt' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            "Setting='BookingJournalIDPaymentDebt' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lJournalID == 0)
         {
             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Buchungsjournal für die Übergabe der Debitorenzahlungen ist nicht konfiguriert."));
@@ -1243,7 +1243,7 @@ public class OpenItemBooking
             lDivisionNrTarget = lDivisionNr;           
         else
             lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lDivisionNrTarget == 0)
             lDivisionNrTarget = lDivisionNr;
             
@@ -1280,7 +1280,7 @@ public class OpenItemBooking
             // The account is chosen by fixed account name in the target division. A missing
             // account ends the method before any position is saved.
             lAccountID = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts",
-                "AccountName='CurrWin' AND DivisionNr=" + lDivisionNrTarget, 0, PublicEnums.wfEnumDataSources.Server);
+                "AccountName='CurrWin' AND DivisionNr=" + lDivisionNrTarget, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lAccountID == 0)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Festkonto für Kursgewinne nicht angegeben."));
@@ -1290,7 +1290,7 @@ public class OpenItemBooking
         else
         {
             lAccountID = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts",
-                "AccountName='CurrLoss' AND DivisionNr=" + lDivisionNrTarget, 0, PublicEnums.wfEnumDataSources.Server);
+                "AccountName='CurrLoss' AND DivisionNr=" + lDivisionNrTarget, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lAccountID == 0)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Festkonto für Kursverluste nicht angegeben."));
@@ -1313,7 +1313,7 @@ public class OpenItemBooking
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Sach);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingTemplateIDOpenItemCurrRateWinDebt'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingTemplateIDOpenItemCurrRateWinDebt'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
         else
         {
@@ -1322,7 +1322,7 @@ public class OpenItemBooking
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kund);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lCustomerId);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingTemplateIDOpenItemCurrRateLossDebt'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingTemplateIDOpenItemCurrRateLossDebt'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         // The foreign-currency amount is booked as 0 and only the internal amount carries the
@@ -1414,7 +1414,7 @@ public class OpenItemBooking
         // division.
         int lDivisionNr = rs.get_Item("DivisionNr").lValue;
         int lJournalID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-            "Setting='BookingJournalIDPaymentCred' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+            "Setting='BookingJournalIDPaymentCred' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lJournalID == 0)
         {
             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Das Buchungsjournal für die Übergabe der Kreditorenzahlungen ist nicht konfiguriert."));
@@ -1428,7 +1428,7 @@ public class OpenItemBooking
             lDivisionNrTarget = lDivisionNr;
         else
             lDivisionNrTarget = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingDivision' AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (lDivisionNrTarget == 0)
             lDivisionNrTarget = lDivisionNr;
 
@@ -1463,7 +1463,7 @@ public class OpenItemBooking
             // The fixed account is looked up by name in the target division. If it is missing, the
             // session stays created without a position.
             lAccountID = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts",
-                "AccountName='CurrLoss' AND DivisionNr=" + lDivisionNrTarget, 0, PublicEnums.wfEnumDataSources.Server);
+                "AccountName='CurrLoss' AND DivisionNr=" + lDivisionNrTarget, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lAccountID == 0)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Festkonto für Kursverluste nicht angegeben."));
@@ -1473,7 +1473,7 @@ public class OpenItemBooking
         else
         {
             lAccountID = DataMethods.glGetDBValue(oClientInfo, "ImpersonalAccountID", "tdBookingAccounts",
-                "AccountName='CurrWin' AND DivisionNr=" + lDivisionNrTarget, 0, PublicEnums.wfEnumDataSources.Server);
+                "AccountName='CurrWin' AND DivisionNr=" + lDivisionNrTarget, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lAccountID == 0)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Festkonto für Kursgewinne nicht angegeben."));
@@ -1496,7 +1496,7 @@ public class OpenItemBooking
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kred);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lSupplierID);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingTemplateIDOpenItemCurrRateLossCred'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingTemplateIDOpenItemCurrRateLossCred'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
         else
         {
@@ -1505,7 +1505,7 @@ public class OpenItemBooking
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Sach);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
-                "Setting='BookingTemplateIDOpenItemCurrRateWinCred'  AND DivisionNr=" + lDivisionNr, 0, PublicEnums.wfEnumDataSources.Server);
+                "Setting='BookingTemplateIDOpenItemCurrRateWinCred'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
 
         // The foreign amount is 0 and the internal amount holds the whole difference. The open

@@ -104,7 +104,7 @@ namespace dorrador.FrontendSystem.AspReporting
             // Retrieve Company Info from DB
             bool bCompanyInfo = DataMethods.gbGetDBValue(oClientInfo, "CompanyInfo", "tsReportingPage",
                 "ReportingName=" + DataTools.gsStr2Sql(sCurrentReport), false,
-                PublicEnums.wfEnumDataSources.wfSystemDataDB);
+                PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // initialize the Report-object
             oClientInfo.oSessionCache.gbSetValue("AspReporting", sCurrentReport, "GetCsvExport", "-1");
@@ -123,7 +123,7 @@ namespace dorrador.FrontendSystem.AspReporting
                 // no data!
                 if (sRptInfo.bIsNullOrEmpty())
                     sRptInfo = oReport.gsGetRptInfoString(oClientInfo, sParams,
-                        RptEnums.wfEnumRptInfoStrings.wfRptInfoNoPages);
+                        RptEnums.wfEnumRptInfoStrings.wfRptInfoNoContent);
 
                 if (sRptInfo.bIsNullOrEmpty())
                     sRptInfo = Dictionary.gsTranslate(oClientInfo, "Keine Daten für aktuelle Auswahl vorhanden.");
@@ -307,7 +307,7 @@ namespace dorrador.FrontendSystem.AspReporting
                         "</RptGroupValue></DlgParams>", true);
                         // Then use HTML-Function to retrieve a Header:
                         sGroupHTML = oReport.gsGetRptInfoString(oClientInfo, sParamsMod,
-                            RptEnums.wfEnumRptInfoStrings.wfRptInfoNoEntries);
+                            RptEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader);
                         // Finally Split Entity part
                         lPos2 = StringFunctions.InStr(1, sGroupHTML, "$entity", false);
                         if (lPos2 > 0)
@@ -349,7 +349,7 @@ namespace dorrador.FrontendSystem.AspReporting
                     {
                         // A null number is written as 0 with two decimals, unless the column has
                         // the NotActiveWhen0 style, in which case the cell stays empty.
-                        if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfNumberType &&
+                        if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble &&
                          (oHeader.nStyles & (int)RptEnums.wfEnumRptHeaderStyles.wfRptHeaderNotActiveWhen0) == 0)
                             sNew = DataTypeFunctions.gsFormatNumber(0, 2);
                         else
@@ -357,7 +357,7 @@ namespace dorrador.FrontendSystem.AspReporting
                     }
                     else
                         // Special treatment for supported field types
-                        if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfNumberType)
+                        if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble)
                         {
                             // Style precedence for numbers is ZeroDigits (blank on zero), then
                             // RawNumber (unformatted value), then the column's number format, then
@@ -373,7 +373,7 @@ namespace dorrador.FrontendSystem.AspReporting
                             else
                                 sNew = DataTypeFunctions.gsFormatNumber(rs.get_Fields(lColKey).cValue, 2);
                         }
-                        else if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfDateType)
+                        else if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate)
                         {
                             // Values that are not valid dates produce an empty cell before any
                             // date style is checked.
@@ -504,7 +504,7 @@ namespace dorrador.FrontendSystem.AspReporting
             {
                 string sCurrentDivisionDesc = DataMethods.gsGetDBValue(oClientInfo, "DivisionDesc", "tdDivisions",
                     "DivisionID=" + oClientInfo.oClientProperties.lDivisionNr, "",
-                    PublicEnums.wfEnumDataSources.wfUserDB);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // The division is only appended when a description exists for the client's
                 // division number.
                 if (sCurrentDivisionDesc.bIsNotNullOrEmpty())
@@ -545,7 +545,7 @@ namespace dorrador.FrontendSystem.AspReporting
             // optional columns applies.
             bool bHasSettings = DataMethods.gbGetDBValue(oClientInfo, "UserSettings", "tsReportingPage",
                 "ReportingName=" + DataTools.gsStr2Sql(sReportName), false,
-                PublicEnums.wfEnumDataSources.wfSystemDataDB);
+                PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             if (bHasSettings == false)
                 return;
@@ -556,13 +556,13 @@ namespace dorrador.FrontendSystem.AspReporting
             string sSelectedEntity = oClientInfo.oSessionCache.gsGetValue("Reporting", "Settings", "Name", sReportName);
             int lSettingID = DataMethods.glGetDBValue(oClientInfo, "SettingID", "tsReportingSettings",
                 "ReportingSettingName=" + DataTools.gsStr2Sql(sSelectedEntity) + " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser), 0,
-                PublicEnums.wfEnumDataSources.wfUserDB);
+                PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (lSettingID == 0)
                 return;
 
             FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "CompanyInfo", "tsReportingSettings",
-                "SettingID=" + lSettingID, "", "", PublicEnums.wfEnumDataSources.wfUserDB);
+                "SettingID=" + lSettingID, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             if (rs.EOF == false)
             {
@@ -578,7 +578,7 @@ namespace dorrador.FrontendSystem.AspReporting
                 // report's own caption.
                 rs = DataMethods.gfrsGetFastRecordset(oClientInfo, "ShowCol,NewDesc", "tsReportingSettingCols",
                     "SettingID=" + lSettingID + " AND ColDesc=" + DataTools.gsStr2Sql(oRptHeaderItem.sDesc), "", "",
-                    PublicEnums.wfEnumDataSources.wfUserDB);
+                    PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (rs.EOF == false)
                 {
@@ -683,7 +683,7 @@ namespace dorrador.FrontendSystem.AspReporting
             var rs = DataMethods.grsGetDBRecordset(oClientInfo,
                 "IsLandscape,PDFPageFormat,ReportingDesc", "tsReportingPage",
                 "ReportingName=" + sReportName.gs2Sql(), "", "",
-                PublicEnums.wfEnumDataSources.wfSystemDataDB);
+                PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
             // #27275: Ensure that we do have a resulting Recordset
             if (rs.EOF)

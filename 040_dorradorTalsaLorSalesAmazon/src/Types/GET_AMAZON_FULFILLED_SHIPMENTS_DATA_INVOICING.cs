@@ -4,7 +4,6 @@ using System.Linq;
 using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.TypeConversion;
-using dorrador.Sys.SystemInformation.Context;
 using CsvHelper.Configuration.Attributes;
 
 namespace dorrador.TalsaLor.Sales.Amazon.Types

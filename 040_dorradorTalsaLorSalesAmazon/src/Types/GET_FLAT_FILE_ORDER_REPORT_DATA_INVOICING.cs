@@ -2,7 +2,6 @@ using System;
 using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.TypeConversion;
-using dorrador.Sys.SystemInformation.Context;
 using CsvHelper.Configuration.Attributes;
 
 namespace dorrador.TalsaLor.Sales.Amazon.Types

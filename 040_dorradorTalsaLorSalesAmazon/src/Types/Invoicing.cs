@@ -1,4 +1,3 @@
-using dorrador.Sys.TalsaLor;
 using System;
 
 namespace dorrador.TalsaLor.Sales.Amazon.Types

@@ -279,7 +279,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             // The order type's Fincancials value is stored on the order first because the sign
             // handling in later steps reads it from there.
-            oOrder.oMember.set_Prop("Fincancials", DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.Performance));
+            oOrder.oMember.set_Prop("Fincancials", DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient));
             // This global setting decides whether header and line billing periods are added.
             oOrder.oMember.set_Prop("AddBillingSpecifiedPeriod", dorrador.Sys.Main.GeneralProperties.gbGetGeneralProperty(oClientInfo, "AddBillingSpecifiedPeriod", false, 0, 0));
 
@@ -426,7 +426,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 // Only product position types 1, 2 and 3 with a positive tax key and a lower
                 // PosIndex are searched, newest first.
                 string sClause = "PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString();
-                FastRecordset frsTest = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", sClause, string.Empty, "PosIndex desc", PublicEnums.wfEnumDataSources.Performance);
+                FastRecordset frsTest = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", sClause, string.Empty, "PosIndex desc", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!frsTest.EOF)
                 {
                     lTaxKey = frsTest[0].lValue;
@@ -591,10 +591,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             // is used.
             if (oOrder.oMember.get_bProp("AddBillingSpecifiedPeriod", false))
             {
-                int lBillingOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdSalesOrderPos", "OrderPosID=" + oPos.oMember.get_lProp("ReferencePosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+                int lBillingOrderID = DataMethods.glGetDBValue(oClientInfo, "OrderID", "tdSalesOrderPos", "OrderPosID=" + oPos.oMember.get_lProp("ReferencePosID", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lBillingOrderID > 0)
                 {
-                    FastRecordset frsBillingData = DataMethods.gfrsGetFastRecordset(oClientInfo, "StartDate,EndDate", "tdSalesOrderContractResults", "OrderID=" + lBillingOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.Performance);
+                    FastRecordset frsBillingData = DataMethods.gfrsGetFastRecordset(oClientInfo, "StartDate,EndDate", "tdSalesOrderContractResults", "OrderID=" + lBillingOrderID.ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!frsBillingData.EOF)
                     {
                         oLineItem.SpecifiedLineTradeSettlement.BillingSpecifiedPeriod = mGetBillingSpecifiedPeriod(frsBillingData[0].dtValue, frsBillingData[1].dtValue);
@@ -717,10 +717,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 int lVariantID = varpos.oMember.get_lProp("VariantID", 0);
                 if (lVariantID > 0)
                 {
-                    string sDesc = DataMethods.gsGetDBValue(oClientInfo, "CustomerVariantDesc", "tdProductCustomerVariants", "ProductID=" + lProductID.ToString() + " AND VariantID=" + lVariantID.ToString() + " AND CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                    string sDesc = DataMethods.gsGetDBValue(oClientInfo, "CustomerVariantDesc", "tdProductCustomerVariants", "ProductID=" + lProductID.ToString() + " AND VariantID=" + lVariantID.ToString() + " AND CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (string.IsNullOrEmpty(sDesc))
                     {
-                        sDesc = DataMethods.gsGetDBValue(oClientInfo, "VariantDesc", "tdProductVariants", "VariantID=" + lVariantID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                        sDesc = DataMethods.gsGetDBValue(oClientInfo, "VariantDesc", "tdProductVariants", "VariantID=" + lVariantID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     }
 
                     if (!string.IsNullOrEmpty(sDesc))
@@ -774,7 +774,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             if (oOrder.oMember.get_bProp("AddBillingSpecifiedPeriod", false))
             {
-                FastRecordset frsContractdata = DataMethods.gfrsGetFastRecordset(oClientInfo, "StartDate,EndDate", "tdSalesOrderContractResults", "OrderID=" + oOrder.oMember.get_lProp("OrderID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.Performance);
+                FastRecordset frsContractdata = DataMethods.gfrsGetFastRecordset(oClientInfo, "StartDate,EndDate", "tdSalesOrderContractResults", "OrderID=" + oOrder.oMember.get_lProp("OrderID", 0).ToString(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!frsContractdata.EOF)
                 {
                     oSettlement.BillingSpecifiedPeriod = mGetBillingSpecifiedPeriod(frsContractdata[0].dtValue, frsContractdata[1].dtValue);
@@ -950,7 +950,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 int lPaymentCondition = oPayment.oMember.get_lProp("PaymentCondition", 0);
                 if (lPaymentCondition > 0)
                 {
-                    string sCondition = DataMethods.gsGetDBValue(oClientInfo, "coalesce(ConditionDesc,ConditionShortDesc)", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                    string sCondition = DataMethods.gsGetDBValue(oClientInfo, "coalesce(ConditionDesc,ConditionShortDesc)", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(sCondition))
                     {
                         TradePaymentTermsType oPaymentTerms = new TradePaymentTermsType()
@@ -1081,7 +1081,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 DynamicObject oBankAcc = null;
 
                 //Zahlungsart
-                Recordset rsCollection = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes", "CollectionTypeID=" + oDefaultPayment.oMember.get_sProp("CollectionType", "").gs2Sql(), "", "", PublicEnums.wfEnumDataSources.Performance);
+                Recordset rsCollection = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes", "CollectionTypeID=" + oDefaultPayment.oMember.get_sProp("CollectionType", "").gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 if (!rsCollection.EOF)
                 {
@@ -1174,7 +1174,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 int lPaymentCondition = oDefaultPayment.oMember.get_lProp("PaymentCondition", 0);
                 if (lPaymentCondition > 0)
                 {
-                    string sCondition = DataMethods.gsGetDBValue(oClientInfo, "coalesce(ConditionDesc,ConditionShortDesc)", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                    string sCondition = DataMethods.gsGetDBValue(oClientInfo, "coalesce(ConditionDesc,ConditionShortDesc)", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(sCondition))
                     {
                         int lPaymentTarget = oDefaultPayment.oMember.get_lProp("PaymentTarget", 0);
@@ -1254,7 +1254,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 dtOrderDate = oMember.get_dtProp("BookingDate", new DateTime(0));
             }
 
-            int wfDocumentCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+            int wfDocumentCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             DocumentCodeContentType wfType;
             // The order type's configured document code wins when it parses to an enum member
             // named "Item" plus the number. Otherwise the code is chosen from the order type, and
@@ -1391,7 +1391,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                         int lInvoiceTo = oMember.get_lProp("InvoiceTo", 0);
                         if (lInvoiceTo != 0)
                         {
-                            sIDString = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                            sIDString = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         }
                         break;
                     }
@@ -1455,7 +1455,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 }
                 else
                 {
-                    string sISOCountry = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + CountryID.gs2Sql(), "", PublicEnums.wfEnumDataSources.Performance);
+                    string sISOCountry = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + CountryID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(sISOCountry) && Enum.TryParse<CountryIDContentType>(sISOCountry.ToUpper(), out country))
                     {
                         oTradeParty.PostalTradeAddress.CountryID = new CountryIDType()
@@ -1526,13 +1526,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             DynamicObject combinedGeneralProperties = ZUGFeRDHelper.getMainGeneralProperties(oClientInfo, lDivisionNr);
             DynamicObject oMainGP = ZUGFeRDHelper.getMainGeneralProperties(oClientInfo, 0);
 
-            string sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+            string sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (string.IsNullOrEmpty(sTaxNumber))
             {
                 sTaxNumber = oMainGP.get_sProp("TaxNumber", "");
             }
 
-            string sUStIDNr = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+            string sUStIDNr = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (string.IsNullOrEmpty(sUStIDNr))
             {
                 sUStIDNr = oMainGP.get_sProp("EUVATNumber", "");
@@ -1625,7 +1625,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                     }
                     else
                     {
-                        string sISOCountry = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + CountryID.gs2Sql(), "", PublicEnums.wfEnumDataSources.Performance);
+                        string sISOCountry = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + CountryID.gs2Sql(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (!string.IsNullOrEmpty(sISOCountry) && Enum.TryParse<CountryIDContentType>(sISOCountry.ToUpper(), out country))
                         {
                             oTradeParty.PostalTradeAddress.CountryID = new CountryIDType()
@@ -1685,7 +1685,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             // number under which the customer knows the seller.
             if (oSellerTradeParty.GlobalID == null)
             {
-                string sID = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                string sID = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!string.IsNullOrEmpty(sID))
                 {
                     oSellerTradeParty.ID = new IDType[1];
@@ -1718,10 +1718,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             // InvoiceTo customer. A DUNS, when present, replaces the customer number.
             if (lInvoiceTo != 0 || !string.IsNullOrEmpty(sPAName))
             {
-                string sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                string sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (string.IsNullOrEmpty(sDUNS))
                 {
-                    string sCustomerNr = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                    string sCustomerNr = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(sCustomerNr))
                     {
                         oBuyerTradeParty.ID = new IDType[1];
@@ -1742,7 +1742,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             }
             else
             {
-                string sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                string sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (string.IsNullOrEmpty(sDUNS))
                 {
                     string sCustomerNr = oMember.get_sProp("CustomerNumber", "");
@@ -1786,7 +1786,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             }
             else
             {
-                string sEMail = DataMethods.gsGetDBValue(oClientInfo, "a.EMail", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                string sEMail = DataMethods.gsGetDBValue(oClientInfo, "a.EMail", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!string.IsNullOrEmpty(sEMail))
                 {
                     oBuyerTradeParty.URIUniversalCommunication = new UniversalCommunicationType()
@@ -1834,7 +1834,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             string sContractReferenceOrderNumber = DataMethods.gsGetDBValue(oClientInfo,
                                                                       "c.ContractNumber",
                                                                       "tdSalesOrderContractResults r inner join tdSalesOrderContracts c ON r.ContractID=c.ContractID",
-                                                                       "r.OrderID=" + lOrderID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                                                                       "r.OrderID=" + lOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sContractReferenceOrderNumber.bIsNotNullOrEmpty())
             {
                 oAgr.ContractReferencedDocument = new ReferencedDocumentType
@@ -1869,7 +1869,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                     Recordset rsReferrencedOrder = DataMethods.grsGetDBRecordset(oClientInfo,
                                                                           "OrderNumber,OrderType,OrderID",
                                                                           "tdSalesOrders",
-                                                                          sClause, "", "", PublicEnums.wfEnumDataSources.Performance);
+                                                                          sClause, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 
                     ReferencedDocumentType referencedInvoiceDocument = null;
@@ -2111,7 +2111,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             {
                 if (!string.IsNullOrWhiteSpace(customerNr))
                 {
-                    lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "CustomerNumber=" + customerNr.gs2Sql(), 0, PublicEnums.wfEnumDataSources.Performance);
+                    lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "CustomerNumber=" + customerNr.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lCustomerID > 0)
                     {
                         return lCustomerID;
@@ -2130,7 +2130,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                         continue;
                     }
                     string sIBAN = oMean.PayerPartyDebtorFinancialAccount.IBANID.Value;
-                    lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, ZUGFeRDHelper.msGetScanBankDataClause(sIBAN), 0, PublicEnums.wfEnumDataSources.Performance);
+                    lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, ZUGFeRDHelper.msGetScanBankDataClause(sIBAN), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lCustomerID > 0)
                     {
                         return lCustomerID;
@@ -2144,7 +2144,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             {
                 if (!string.IsNullOrWhiteSpace(customerName))
                 {
-                    lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1=" + customerName.gs2Sql(), 0, PublicEnums.wfEnumDataSources.Performance);
+                    lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1=" + customerName.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lCustomerID > 0)
                     {
                         return lCustomerID;
@@ -2178,11 +2178,11 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                             switch (taxId.schemeID)
                             {
                                 case "VA":
-                                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "EUVATNumber=" + taxId.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.Performance);
+                                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "EUVATNumber=" + taxId.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     break;
 
                                 case "FC":
-                                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "TaxNumber=" + taxId.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.Performance);
+                                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "TaxNumber=" + taxId.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                     break;
                             }
                             if (lSupplierID > 0)
@@ -2205,7 +2205,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                         if (oMean.PayeePartyCreditorFinancialAccount.IBANID != null)
                         {
                             sIBAN = oMean.PayeePartyCreditorFinancialAccount.IBANID.Value;
-                            lSupplierID = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID", "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID", ZUGFeRDHelper.msGetScanBankDataClause(sIBAN).gsClauseAnd("s.InActive=0"), 0, PublicEnums.wfEnumDataSources.Performance);
+                            lSupplierID = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID", "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID", ZUGFeRDHelper.msGetScanBankDataClause(sIBAN).gsClauseAnd("s.InActive=0"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                             if (lSupplierID > 0)
                             {
@@ -2222,7 +2222,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             {
                 if (!string.IsNullOrWhiteSpace(id))
                 {
-                    FastRecordset frsSupplier = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", id.gs2Sql() + "=ReferenceNumber AND InActive=0", "", "", PublicEnums.wfEnumDataSources.Performance);
+                    FastRecordset frsSupplier = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", id.gs2Sql() + "=ReferenceNumber AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // Reference lookups count only when exactly one active supplier matches, so
                     // ambiguous numbers fall through.
                     if (!frsSupplier.EOF && frsSupplier.RecordCount == 1)
@@ -2239,7 +2239,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             {
                 if (!string.IsNullOrWhiteSpace(id))
                 {
-                    FastRecordset frsSupplier = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", id.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", PublicEnums.wfEnumDataSources.Performance);
+                    FastRecordset frsSupplier = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", id.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!frsSupplier.EOF && frsSupplier.RecordCount == 1)
                     {
                         lSupplierID = frsSupplier[0].lValue;
@@ -2259,7 +2259,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 {
                     // The name matches Name1 plus Name2 joined by a space, or the first non-null
                     // name alone.
-                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, "s.InActive=0 AND (coalesce(a.Name1 + ' ' + a.Name2,a.Name1,a.Name2)=" + name.gs2Sql() + " OR ISNULL(a.Name1,a.Name2)=" + name.gs2Sql() + ")", 0, PublicEnums.wfEnumDataSources.Performance);
+                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, "s.InActive=0 AND (coalesce(a.Name1 + ' ' + a.Name2,a.Name1,a.Name2)=" + name.gs2Sql() + " OR ISNULL(a.Name1,a.Name2)=" + name.gs2Sql() + ")", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lSupplierID > 0)
                     {
                         return lSupplierID;
@@ -2271,7 +2271,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             {
                 if (!string.IsNullOrWhiteSpace(sId))
                 {
-                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, sId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND s.InActive=0", 0, PublicEnums.wfEnumDataSources.Performance);
+                    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, sId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND s.InActive=0", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lSupplierID > 0)
                     {
                         return lSupplierID;
@@ -2281,7 +2281,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             lSupplierID = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID",
                         "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID",
-                        "i.ZugferdInvoiceNumber=" + this.GetInvoiceNumber().gs2Sql(255), 0, PublicEnums.wfEnumDataSources.Performance);
+                        "i.ZugferdInvoiceNumber=" + this.GetInvoiceNumber().gs2Sql(255), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             return lSupplierID;
         }
@@ -2297,7 +2297,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             oPurchaseOrder = Purchase.Orders.PurchaseOrderMethods2.goCreatePurchaseOrder(oClientInfo, lOrderType, "", lSupplier, false);
 
-            int lFinance = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+            int lFinance = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             bool bFinance = lFinance > 0;
 
             int lCreatePositionsError = 0;
@@ -2374,7 +2374,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             if (oConditions == null)
             {
-                int lDefaultPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+                int lDefaultPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 //Try to get value via Invoice
                 oConditions = this.GetPaymentConditions(oClientInfo, lDefaultPaymentCondition);
             }
@@ -2427,7 +2427,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             SupplyChainTradeTransactionType transaction = this.mDocument.SupplyChainTradeTransaction;
 
-            if (!string.IsNullOrEmpty(sCurrencyUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrencyUnit.gs2Sql(), PublicEnums.wfEnumDataSources.Performance))
+            if (!string.IsNullOrEmpty(sCurrencyUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrencyUnit.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oPurchaseOrder.oMember.set_Prop("CurrUnit", sCurrencyUnit);
             }
@@ -2481,7 +2481,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             if (lReferenceOrderID > 0)
             {
                 oPurchaseOrder.oMember.set_Prop("ReferenceOrderID", lReferenceOrderID);
-                int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+                int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lProjectID > 0)
                 {
                     oPurchaseOrder.oMember.set_Prop("ProjectID", lProjectID);
@@ -2895,7 +2895,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             if (lSupplierID != 0)
             {
                 lReferenceOrderID = ZUGFeRDHelper.lGetReferenceOrderID(oClientInfo, (int)ZUGFeRDEnums.wfSalesOrderType.Purchase_Order, mDocument.SupplyChainTradeTransaction, lSupplierID);
-                lDefaultPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+                lDefaultPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
 
             var sellerTradePartys = this.GetSellerTradeParty();
@@ -2988,8 +2988,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
             int lPaymentConditionID = 0;
             if (lSupplierID > 0)
             {
-                oTempOrder.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.Performance));
-                lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.Performance);
+                oTempOrder.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+                lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 oTempOrder.set_Prop("PaymentConditionID", lPaymentConditionID);
             }
 
@@ -2997,7 +2997,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
 
             SupplyChainTradeTransactionType transaction = this.mDocument.SupplyChainTradeTransaction;
 
-            if (!string.IsNullOrEmpty(sCurrencyUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrencyUnit.gs2Sql(), PublicEnums.wfEnumDataSources.Performance))
+            if (!string.IsNullOrEmpty(sCurrencyUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrencyUnit.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 oTempOrder.set_Prop("CurrUnit", sCurrencyUnit);
             }
@@ -3240,7 +3240,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.XRechnung20
                 ReferencedDocumentType oReference = new ReferencedDocumentType() { TypeCode = new DocumentCodeType() { Value = DocumentCodeContentType.Item916 } };
                 oReferencedDocument[oReferencedDocument.GetUpperBound(0)] = oReference;
 
-                string sOrderNumber = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", PublicEnums.wfEnumDataSources.Performance);
+                string sOrderNumber = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 string sFilename = sOrderNumber + ".pdf";
 
                 oReference.AttachmentBinaryObject = new BinaryObjectType() { Value = oPDF.oPDFStream(), filename = sFilename, mimeCode = "application/pdf" };

@@ -11,6 +11,7 @@ using dorrador.Sys.Tools;
 using dorrador.TalsaLor.Sales.Orders;
 using dorrador.TalsaLor.Documents;
 using dorrador.TalsaLor.Purchase.Orders;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
 {
@@ -369,7 +370,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             // Fincancials is copied from the order type onto the order first. Totals, taxes,
             // quantities and payment means read it afterwards to decide signs and lookups.
             oOrder.oMember.set_Prop("Fincancials", DataMethods.glGetDBValue(oClientInfo, "Fincancials",
-               "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client));
+               "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient));
             mAddGuidelineSpecifiedDocumentContextParameter(oOrder.oMember);
             mAddHeaderExchangedDocument(oOrder.oMember);
             // The delivery part must exist before the agreement part. mAddReferencedDocuments
@@ -683,7 +684,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             mSetTradePartyFromGeneralProperties(oClientInfo, seller, lDivisionNr);
             // The customer's ReferenceNumber is written as the seller ID, and only when set.
             string reference = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber",
-                "tdCustomers", "CustomerID=" + lCustomer.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                "tdCustomers", "CustomerID=" + lCustomer.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!string.IsNullOrEmpty(reference))
             {
                 seller.ID.Add(new IDType(reference));
@@ -692,7 +693,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             TradePartyType buyer = agreementType.BuyerTradeParty;
             // The buyer gets a global ID only when the customer's address has a DUNSNumber.
             string globalID = DataMethods.gsGetDBValue(oClientInfo,
-                "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomer.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomer.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (!string.IsNullOrEmpty(globalID))
                 buyer.GlobalID.Add(new IDType(globalID, "0060"));
             // The empty prefix reads the plain order fields (City, Street, …) and adds the contact
@@ -738,13 +739,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 if(lInvoiceTo > 0)
                 {
                     sBuyerReference = DataMethods.gsGetDBValue(oClientInfo,
-                        "BuyerReference", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        "BuyerReference", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
             }
             if(string.IsNullOrWhiteSpace(sBuyerReference))
             { 
                 sBuyerReference = DataMethods.gsGetDBValue(oClientInfo,
-                    "BuyerReference", "tdCustomers", "CustomerID=" + oMember.get_lProp("CustomerID", 0).ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                    "BuyerReference", "tdCustomers", "CustomerID=" + oMember.get_lProp("CustomerID", 0).ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             if(!string.IsNullOrWhiteSpace(sBuyerReference))
             {
@@ -922,13 +923,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             DynamicObject oProp = ZUGFeRDHelper.getMainGeneralProperties(oClientInfo, 0);
 
             // TaxNumber und EUVATNumber bei der Division?
-            string taxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+            string taxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Tax numbers come from the division table first and only then from the general
             // properties of division 0.
             if (string.IsNullOrEmpty(taxNumber))
                 taxNumber = oProp.get_sProp("TaxNumber", "");
 
-            string euVatNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+            string euVatNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (string.IsNullOrEmpty(euVatNumber))
                 euVatNumber = oProp.get_sProp("EUVATNumber", "");
 
@@ -1003,7 +1004,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                     int lCustomer = oMember.get_lProp("InvoiceTo", 0);
                     if(lCustomer != 0)
                         sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", 
-                        "tdCustomers", "CustomerID=" + lCustomer.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        "tdCustomers", "CustomerID=" + lCustomer.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     break;
                 case "SA":
                     break;
@@ -1250,9 +1251,9 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 if (paymentCondition > 0)
                 {
                     sPaymentTermsDescription = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc",
-                        "tdPaymentConditions", "ConditionID=" + paymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        "tdPaymentConditions", "ConditionID=" + paymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     string sPaymentTermsDescriptionTmp = DataMethods.gsGetDBValue(oClientInfo, "ConditionShortDesc",
-                        "tdPaymentConditions", "ConditionID=" + paymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        "tdPaymentConditions", "ConditionID=" + paymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!string.IsNullOrEmpty(sPaymentTermsDescriptionTmp))                        
                         tradePaymentDescription= new TextType(sPaymentTermsDescriptionTmp);
                 }
@@ -1389,7 +1390,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
 			{
                 SalesOrderPayment oPayment = oPayments.oDefaultPayment;
                 Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes",
-                    "CollectionTypeID=" + oPayment.oMember.get_sProp("CollectionType", "").gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                    "CollectionTypeID=" + oPayment.oMember.get_sProp("CollectionType", "").gs2Sql(), "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                 // Priority: credit card, then payment system, then bank account (direct debit),
                 // then PaymentAllowed (cheque), otherwise Unknown.
@@ -1571,7 +1572,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 // position with a key. If there is none, no tax category is written.
                 int lPosIndex = oPos.oMember.get_lProp("PosIndex", 0);
                 int lOrderID = oPos.oMember.get_lProp("OrderID", 0);
-                FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", "PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString(), string.Empty, "PosIndex desc", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                FastRecordset frs = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", "PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString(), string.Empty, "PosIndex desc", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (!frs.EOF)
                 {
                     lTaxKey = frs[0].lValue;
@@ -1845,7 +1846,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 if (!string.IsNullOrWhiteSpace(sTradePartyId))
                 {
                     lCustomerId = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, 
-                        "CustomerNumber=" + sTradePartyId.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        "CustomerNumber=" + sTradePartyId.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lCustomerId > 0)
                         return lCustomerId;
                 }
@@ -1861,7 +1862,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 string sDebtorGermanBankleitzahlID = oPhpuPayMeansType.PayerSpecifiedDebtorFinancialInstitution.GermanBankleitzahlID.Value;
                 lCustomerId = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, 
                     ZUGFeRDHelper.msGetScanBankDataClause(sDebtorBankAccountID, sDebtorGermanBankleitzahlID, sIBAN),
-                    0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                    0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lCustomerId > 0)
                     return lCustomerId;
             }
@@ -1872,7 +1873,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 if (!string.IsNullOrWhiteSpace(sTradePartyName))
                 {
                     lCustomerId = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1="+sTradePartyName.gs2Sql(),
-                        0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lCustomerId > 0)
                         return lCustomerId;
                 }
@@ -1911,11 +1912,11 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                         {
                             case "VA":
                                 lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers",
-                                    "EUVATNumber=" + id.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                                    "EUVATNumber=" + id.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 break;
                             case "FC":
                                 lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers",
-                                    "TaxNumber=" + id.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                                    "TaxNumber=" + id.Value.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                                 break;
                         }
                         if (lSupplierId > 0)
@@ -1946,7 +1947,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                         lSupplierId = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID",
                             "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID",
                             ZUGFeRDHelper.msGetScanBankDataClause(sCreditorBankAccountID, sCreditorGermanBankleitzahlID, sIBAN).gsClauseAnd("s.InActive=0"),
-                            0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                            0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (lSupplierId > 0)
                             return lSupplierId;
                     }
@@ -1957,7 +1958,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             {
                 if (!string.IsNullOrWhiteSpace(sTradePartyId))
                 {
-                    FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sTradePartyId.gs2Sql() + "=ReferenceNumber AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                    FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sTradePartyId.gs2Sql() + "=ReferenceNumber AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     // A number counts only when exactly one active supplier carries it. Several
                     // matches are treated like none.
                     if (!rs.EOF && rs.RecordCount== 1)
@@ -1975,7 +1976,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 {
                     // Seller IDs are compared against both ReferenceNumber and SupplierNumber. The
                     // match must again be unique.
-                    FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sTradePartyId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                    FastRecordset rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sTradePartyId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (!rs.EOF && rs.RecordCount == 1)
                     {
                         lSupplierId = rs[0].lValue;
@@ -1994,7 +1995,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                     // Name2. So both a full name and a bare Name1 from the document are found.
                     lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, 
                         "s.InActive=0 AND (coalesce(a.Name1 + ' ' + a.Name2,a.Name1,a.Name2)=" + sTradePartyName.gs2Sql() + " OR ISNULL(a.Name1,a.Name2)=" + sTradePartyName.gs2Sql() + ")",
-                        0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lSupplierId > 0)
                         return lSupplierId;
                 }
@@ -2005,14 +2006,14 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 {
                     lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, 
                         sTradePartyName.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND s.InActive=0",
-                        0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                        0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lSupplierId > 0)
                         return lSupplierId;
                 }
             }
 
             // Duplicate prevention
-            lSupplierId = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", "i.ZugferdInvoiceNumber=" + GetInvoiceNumber().gs2Sql(255), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+            lSupplierId = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", "i.ZugferdInvoiceNumber=" + GetInvoiceNumber().gs2Sql(255), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             // Zero when no lookup matched, including the one via earlier imports with the same
             // invoice number.
             return lSupplierId;
@@ -2037,7 +2038,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             PurchaseOrder oOrder = null;
             oOrder = PurchaseOrderMethods2.goCreatePurchaseOrder(oClientInfo, lOrderType,string.Empty,lSupplier,false);
             int lFincancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials",
-               "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+               "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             int lPosCreateErr = 0;
             List<string> oPosCreateWarnings = new List<string>();                        
 
@@ -2093,7 +2094,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 oPayCon = ZUGFeRDHelper.PaymentConditions.GetInstance(oClientInfo, sPaymentConditions);
             if(oPayCon == null)
             {
-                int DefaultPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                int DefaultPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 // Hole Zahlungsbedingungen
                 oPayCon = this.GetPaymentConditions(oClientInfo, DefaultPaymentCondition);
             }
@@ -2143,7 +2144,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             SupplyChainTradeTransactionType oSupplyChainTradeTransaction = this.CrossIndustryDocumentType.SpecifiedSupplyChainTradeTransaction;
             // The currency is taken only when it exists in tdCurrencies. Otherwise the order keeps
             // its own currency.
-            if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo,"1","tdCurrencies","CurrUnit=" + sCurrUnit.gs2Sql(), PublicEnums.wfEnumDataSources.wfiSource_Client))
+            if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo,"1","tdCurrencies","CurrUnit=" + sCurrUnit.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 oOrder.oMember.set_Prop("CurrUnit", sCurrUnit);
 
             if (oSupplyChainTradeTransaction.ApplicableSupplyChainTradeAgreement.Count > 0)
@@ -2185,7 +2186,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             if (lReferenceOrderID > 0)
             {
                     oOrder.oMember.set_Prop("ReferenceOrderID", lReferenceOrderID);
-                    int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                    int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lProjectID > 0)
                     {
                         oOrder.oMember.set_Prop("ProjectID", lProjectID);
@@ -2596,7 +2597,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             if (lSupplier != 0)
             {
                 lReferenceOrderID = ZUGFeRDHelper.lGetReferenceOrderID(oClientInfo, 5, this.CrossIndustryDocumentType.SpecifiedSupplyChainTradeTransaction, lSupplier);
-                lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             }
             ZUGFeRDHelper.PaymentConditions oPayCon = GetPaymentConditions(oClientInfo, lPaymentConditionID);
             ZUGFeRDHelper.TradePartyType oSellerParty = new ZUGFeRDHelper.TradePartyType(this.GetSellerTradeParty());
@@ -2675,14 +2676,14 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
             int lPaymentConditionID = 0;
             if(lSupplierID > 0)
             {
-                oTempAccountingImport.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client));
-                lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfiSource_Client);
+                oTempAccountingImport.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+                lPaymentConditionID = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 oTempAccountingImport.set_Prop("PaymentConditionID", lPaymentConditionID);
             }
                 
             string sCurrUnit = this.CurrUnit;
             SupplyChainTradeTransactionType oSupplyChainTradeTransaction = this.CrossIndustryDocumentType.SpecifiedSupplyChainTradeTransaction;
-            if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), PublicEnums.wfEnumDataSources.wfiSource_Client))
+            if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
                 oTempAccountingImport.set_Prop("CurrUnit", sCurrUnit);
             if (oSupplyChainTradeTransaction.ApplicableSupplyChainTradeSettlement.PaymentReference != null && oSupplyChainTradeTransaction.ApplicableSupplyChainTradeSettlement.PaymentReference.Count > 0)
                 oTempAccountingImport.set_Prop("idcDtaRefNr", oSupplyChainTradeTransaction.ApplicableSupplyChainTradeSettlement.PaymentReference[0].Value);
@@ -2792,7 +2793,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD1
                 // Picks the tax percentage used by the most staged lines. With a tie, which one
                 // comes first is left to the database.
                 Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 TaxPercent", "tdZUGFeRDTempAccountingImportPos", "TempAccountingImportID=" + lTempAccountingImportID.ToString(),
-                                    "TaxPercent", "Count(*) DESC", PublicEnums.wfEnumDataSources.wfiSource_Client);
+                                    "TaxPercent", "Count(*) DESC", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 
                 if (rs.RecordCount > 0)
                 {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 {
@@ -228,7 +229,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 				this.mlSchema = lSchema;
 
       //== Add Fincancials
-      oOrder.oMember.set_Prop("Fincancials", DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.Database));
+      oOrder.oMember.set_Prop("Fincancials", DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient));
 
 			this.mAddGuidelineSpecifiedDocumentContextParameter(oOrder.oMember);
       // Delivery must run before the agreement step. It creates SupplyChainTradeTransaction, which
@@ -356,7 +357,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 				int lOrderID = oPos.oMember.get_lProp("OrderID", 0);
 				var rsMainPos = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos",
 						"PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString(),
-						string.Empty, "PosIndex desc", PublicEnums.wfEnumDataSources.Database);
+						string.Empty, "PosIndex desc", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 				// When no preceding taxed position exists, CategoryTradeTax stays unset.
 				if (!rsMainPos.EOF)
@@ -716,10 +717,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       if (lInvoiceTo != 0)
       {
         string sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID",
-            "c.CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+            "c.CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (string.IsNullOrEmpty(sDUNS))
         {
-          string sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+          string sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (!string.IsNullOrEmpty(sCustomerNumber))
           {
             applicableHeaderTradeSettlement.InvoiceeTradeParty = new TradePartyType { ID = new IDType { Value = sCustomerNumber } };
@@ -891,8 +892,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
         TextType tePaymentConditionDesc = null;
         if (lPaymentCondition > 0)
         {
-          sPaymentConditionDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.Database);
-          string sPaymentConditionShortDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionShortDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+          sPaymentConditionDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
+          string sPaymentConditionShortDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionShortDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (!string.IsNullOrEmpty(sPaymentConditionShortDesc))
           {
             tePaymentConditionDesc = new TextType { Value = sPaymentConditionShortDesc };
@@ -1122,7 +1123,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
         Orders.SalesOrderPayment oDefaultPayment = oPayments.oDefaultPayment;
         Recordset rsCollectionType = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes",
               "CollectionTypeID=" + Sys.Data.Extensions.gs2Sql(oDefaultPayment.oMember.get_sProp("CollectionType", "")), "", "",
-              PublicEnums.wfEnumDataSources.Database);
+              PublicEnums.wfEnumDataSources.wfDataSourceClient);
         if (!rsCollectionType.EOF)
         {
           int lXInvoiceCode = rsCollectionType.get_Item("XInvoiceCode").lValue;
@@ -1231,7 +1232,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
         dtOrderDate = oMember.get_dtProp("BookingDate", new DateTime(0));
       }
 
-      int lInvoiceTypeCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.Database);
+      int lInvoiceTypeCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.get_lProp("OrderType", 0).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
       // A missing or unmapped stored code falls back to a type derived from the sign and the order
       // type.
       if (lInvoiceTypeCode == 0 || !Enum.TryParse("Item" + lInvoiceTypeCode.ToString(), out DocumentCodeContentType invoiceTypeCode))
@@ -1359,7 +1360,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
         }
         else
         {
-          string sISO = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + Extensions.gs2Sql(sCountry), "", PublicEnums.wfEnumDataSources.Database);
+          string sISO = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + Extensions.gs2Sql(sCountry), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (!string.IsNullOrEmpty(sISO))
           {
             if (Enum.TryParse(sISO.ToUpper(), out CountryIDContentType oISOCountryCode))
@@ -1417,7 +1418,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
           int lInvoiceTo = oMember.get_lProp("InvoiceTo", 0);
           if (lInvoiceTo != 0)
           {
-            sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+            sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
           }
           break;
         case "SA":
@@ -1529,13 +1530,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
     {
       DynamicObject oDivision = ZUGFeRDHelper.getMainGeneralProperties(oClientInfo, lDivisionNr);
       DynamicObject oMain = ZUGFeRDHelper.getMainGeneralProperties(oClientInfo, 0);
-      string sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+      string sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (string.IsNullOrEmpty(sTaxNumber))
       {
         sTaxNumber = oMain.get_sProp("TaxNumber", "");
       }
 
-      string sEuVatNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+      string sEuVatNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (string.IsNullOrEmpty(sEuVatNumber))
       {
         sEuVatNumber = oMain.get_sProp("EUVATNumber", "");
@@ -1664,7 +1665,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       int lCustomerID = oMember.get_lProp("CustomerID", 0);
       // The customer's reference number is written as the seller id. It is the number the customer
       // knows the seller by.
-      string sReferenceNumber = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+      string sReferenceNumber = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (!string.IsNullOrEmpty(sReferenceNumber))
       {
         supplyChainTradeAgreement.SellerTradeParty.ID = new IDType { Value = sReferenceNumber };
@@ -1673,7 +1674,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       var buyerTradePartyType = supplyChainTradeAgreement.BuyerTradeParty;
       this.mSetTradePartyAddress(oClientInfo, buyerTradePartyType, oMember, string.Empty);
       string sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID",
-          "c.CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+          "c.CustomerID=" + lCustomerID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       if (!string.IsNullOrEmpty(sDUNS))
       {
         buyerTradePartyType.GlobalID = new IDType[1];
@@ -1708,13 +1709,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
         int lInvoiceTo = oMember.get_lProp("InvoiceTo", 0);
         if (lInvoiceTo > 0)
         {
-          buyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+          buyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
       }
       if (string.IsNullOrWhiteSpace(buyerReference))
       {
         // defined an order customer?
-        buyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + oMember.get_lProp("CustomerID", 0).ToString(), "", PublicEnums.wfEnumDataSources.Database);
+        buyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + oMember.get_lProp("CustomerID", 0).ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       }
 
       if (!string.IsNullOrWhiteSpace(buyerReference))
@@ -1742,7 +1743,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
           strFilter += string.Join(",", allReferencedOrderIDs);
           strFilter += ")";
 
-          var rs = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,OrderType,BookingDate", "tdSalesOrders", strFilter, "", "", PublicEnums.wfEnumDataSources.Database);
+          var rs = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,OrderType,BookingDate", "tdSalesOrders", strFilter, "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
           ReferencedDocumentType[] arrAdditionalReferencedDocument = null;
           while (!rs.EOF)
@@ -1912,7 +1913,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       {
         if (!string.IsNullOrWhiteSpace(id))
         {
-          res = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "CustomerNumber=" + Extensions.gs2Sql(id), 0, PublicEnums.wfEnumDataSources.Database);
+          res = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "CustomerNumber=" + Extensions.gs2Sql(id), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (res > 0)
           {
             return res;
@@ -1932,7 +1933,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 
           string iBan = paymentMean.PayerPartyDebtorFinancialAccount.IBANID.Value;
 
-          res = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, ZUGFeRDHelper.msGetScanBankDataClause(iBan), 0, PublicEnums.wfEnumDataSources.Database);
+          res = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, ZUGFeRDHelper.msGetScanBankDataClause(iBan), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (res > 0)
           {
             return res;
@@ -1947,7 +1948,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       {
         if (!string.IsNullOrWhiteSpace(name))
         {
-          res = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1=" + Extensions.gs2Sql(name), 0, PublicEnums.wfEnumDataSources.Database);
+          res = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1=" + Extensions.gs2Sql(name), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
           if (res > 0)
           {
             return res;
@@ -1980,11 +1981,11 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 							switch (oID.schemeID)
 							{
 								case "VA":
-									lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "EUVATNumber=" + Extensions.gs2Sql(oID.Value), 0, PublicEnums.wfEnumDataSources.Database);
+									lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "EUVATNumber=" + Extensions.gs2Sql(oID.Value), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 									break;
 
 								case "FC":
-									lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "TaxNumber=" + Extensions.gs2Sql(oID.Value), 0, PublicEnums.wfEnumDataSources.Database);
+									lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "TaxNumber=" + Extensions.gs2Sql(oID.Value), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 									break;
 
 								default:
@@ -2010,7 +2011,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 						if (oType.PayeePartyCreditorFinancialAccount.IBANID != null)
 						{
 							iBan = oType.PayeePartyCreditorFinancialAccount.IBANID.Value;
-							lSupplierID = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID", "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID", Extensions.gsClauseAnd(ZUGFeRDHelper.msGetScanBankDataClause(iBan), "s.InActive=0"), 0, PublicEnums.wfEnumDataSources.Database);
+							lSupplierID = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID", "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID", Extensions.gsClauseAnd(ZUGFeRDHelper.msGetScanBankDataClause(iBan), "s.InActive=0"), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							if (lSupplierID > 0)
 							{
 								return lSupplierID;
@@ -2026,7 +2027,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       			{
 			    			if (!string.IsNullOrWhiteSpace(orderTakerId))
 				    		{
-					    		var rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", Extensions.gs2Sql(orderTakerId) + "=ReferenceNumber AND InActive=0", "", "", PublicEnums.wfEnumDataSources.Database);
+					    		var rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", Extensions.gs2Sql(orderTakerId) + "=ReferenceNumber AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						    	// A reference id matching more than one supplier is treated as
 						    	// ambiguous and skipped.
 						    	if (!rs.EOF && rs.RecordCount == 1)
@@ -2041,7 +2042,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 					    var sellerTradePartyIds = GetSellerTradePartyIds();
 					    foreach (var sellerId in sellerTradePartyIds) {
 						    if (!string.IsNullOrWhiteSpace(sellerId)) {
-							    var rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", Extensions.gs2Sql(sellerId) + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", PublicEnums.wfEnumDataSources.Database);
+							    var rs = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", Extensions.gs2Sql(sellerId) + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							    if (!rs.EOF && rs.RecordCount == 1) {
 								    lSupplierID = rs[0].lValue;
 								    if (lSupplierID > 0) {
@@ -2056,7 +2057,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 					    var sellerNames = GetSellerTradePartyNames();
 					    foreach (var name in sellerNames) {
 						    if (!string.IsNullOrWhiteSpace(name)) {
-							    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, "s.InActive=0 AND (coalesce(a.Name1 + ' ' + a.Name2,a.Name1,a.Name2)=" + Extensions.gs2Sql(name) + " OR ISNULL(a.Name1,a.Name2)=" + Extensions.gs2Sql(name) + ")", 0, PublicEnums.wfEnumDataSources.Database);
+							    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, "s.InActive=0 AND (coalesce(a.Name1 + ' ' + a.Name2,a.Name1,a.Name2)=" + Extensions.gs2Sql(name) + " OR ISNULL(a.Name1,a.Name2)=" + Extensions.gs2Sql(name) + ")", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							    if (lSupplierID > 0) {
 								    return lSupplierID;
 							    }
@@ -2065,7 +2066,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 
 					    foreach (var referenceId in sellerTradePartyIds) {
 						    if (!string.IsNullOrWhiteSpace(referenceId)) {
-							    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, Extensions.gs2Sql(referenceId) + " IN (ReferenceNumber,SupplierNumber) AND s.InActive=0", 0, PublicEnums.wfEnumDataSources.Database);
+							    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, Extensions.gs2Sql(referenceId) + " IN (ReferenceNumber,SupplierNumber) AND s.InActive=0", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							    if (lSupplierID > 0) {
 								    return lSupplierID;
 							    }
@@ -2074,7 +2075,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 
 					    // The last resort returns 0 when no earlier import of this invoice number
 					    // exists.
-					    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", "i.ZugferdInvoiceNumber=" + Extensions.gs2Sql(GetInvoiceNumber(), 255), 0, PublicEnums.wfEnumDataSources.Database);
+					    lSupplierID = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", "i.ZugferdInvoiceNumber=" + Extensions.gs2Sql(GetInvoiceNumber(), 255), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					    return lSupplierID;
 				    }
 
@@ -2087,7 +2088,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
     public int lCreateOrder(ClientInfo oClientInfo, int lSupplier, int lOrderType)
     {
       var purchaseOrder = TalsaLor.Purchase.Orders.PurchaseOrderMethods2.goCreatePurchaseOrder(oClientInfo, lOrderType, "", lSupplier, false);
-      int Fincancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, PublicEnums.wfEnumDataSources.Database);
+      int Fincancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
       bool bNegative = Fincancials > 0;
 
       int errres = 0;
@@ -2148,7 +2149,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       }
 
       if (paymentConditions == null) {
-        int lSupplierPaymentConditions = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.Database);
+        int lSupplierPaymentConditions = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
         paymentConditions = this.GetPaymentConditions(oClientInfo, lSupplierPaymentConditions);
       }
 
@@ -2196,7 +2197,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
       var sCurr = this.CurrUnit;
       // The currency is taken only when it exists locally. Otherwise the purchase order keeps its
       // default.
-      if (!string.IsNullOrEmpty(sCurr) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurr.gs2Sql(), PublicEnums.wfEnumDataSources.Database)) {
+      if (!string.IsNullOrEmpty(sCurr) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurr.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
         purchaseOrder.oMember.set_Prop("CurrUnit", sCurr);
       }
 
@@ -2243,7 +2244,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 
       if (lReferenceOrderID > 0) {
         purchaseOrder.oMember.set_Prop("ReferenceOrderID", lReferenceOrderID);
-        var iProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.Database);
+        var iProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
         if (iProjectID > 0) {
           purchaseOrder.oMember.set_Prop("ProjectID", iProjectID);
@@ -2567,7 +2568,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 						    var iPaymentConditions = 0;
 						    if (supplierID != 0) {
 							    referenceOrderID = ZUGFeRDHelper.lGetReferenceOrderID(oClientInfo, (int)ZUGFeRDEnums.wfOrderType.Order, this.CrossIndustryDocumentType.SupplyChainTradeTransaction, supplierID);
-							    iPaymentConditions = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + supplierID.ToString(), 0, PublicEnums.wfEnumDataSources.Database);
+							    iPaymentConditions = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + supplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						    }
 
 						    var paymentConditions = this.GetPaymentConditions(oClientInfo, iPaymentConditions);
@@ -2646,13 +2647,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 
 						    int lPaymentConditions = 0;
 						    if (lSupplierID > 0) {
-							    oMap.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.Database));
-							    lPaymentConditions = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.Database);
+							    oMap.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient));
+							    lPaymentConditions = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							    oMap.set_Prop("PaymentConditionID", lPaymentConditions);
 						    }
 
 						    var sCurr = this.CurrUnit;
-						    if (!string.IsNullOrEmpty(sCurr) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurr.gs2Sql(), PublicEnums.wfEnumDataSources.Database)) {
+						    if (!string.IsNullOrEmpty(sCurr) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurr.gs2Sql(), PublicEnums.wfEnumDataSources.wfDataSourceClient)) {
 							    oMap.set_Prop("CurrUnit", sCurr);
 						    }
 
@@ -2769,7 +2770,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 
 						    // The most frequent tax rate becomes the header tax key. Positions
 						    // with that key are reset to NULL so they inherit it.
-						    var rs = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 TaxPercent", "tdZUGFeRDTempAccountingImportPos", "TempAccountingImportID=" + lTempAccountingImportID.ToString(), "TaxPercent", "Count(*) DESC", PublicEnums.wfEnumDataSources.Database);
+						    var rs = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 TaxPercent", "tdZUGFeRDTempAccountingImportPos", "TempAccountingImportID=" + lTempAccountingImportID.ToString(), "TaxPercent", "Count(*) DESC", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						    if (rs.RecordCount > 0) {
 							    string sKey = ZUGFeRDMethods.gsGetTaxKey(oClientInfo, rs.get_Item("TaxPercent").cValue);
 							    if (sKey.Length > 0) {
@@ -2829,7 +2830,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD2
 							    Array.Resize(ref arrReferencedDocumentType, arrReferencedDocumentType.Length + 1);
 							    var oNewType = new ReferencedDocumentType();
 							    arrReferencedDocumentType[arrReferencedDocumentType.GetUpperBound(0)] = oNewType;
-							    string sName = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", PublicEnums.wfEnumDataSources.Database);
+							    string sName = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
 							    oNewType.AttachmentBinaryObject = new BinaryObjectType { Value = oPDF.oPDFStream(), filename = sName + ".pdf", mimeCode = "application/pdf" };
 							    oNewType.Name = new TextType[1];
 							    oNewType.Name[0] = new TextType { Value = sName };

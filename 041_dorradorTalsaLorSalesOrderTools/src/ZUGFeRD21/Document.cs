@@ -1,4 +1,4 @@
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -211,7 +211,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       // Fincancials is copied onto the order first, because every later step reads it to decide
       // whether to negate quantities and amounts.
       oOrder.oMember.Prop["Fincancials"] = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.lProp["OrderType"].ToString(),
-        0, wfEnumDataSources.dsCurrentClient);
+        0, wfEnumDataSources.wfDataSourceClient);
 
       // Order matters: delivery creates SupplyChainTradeTransaction, settlement must exist before
       // positions and charges are attached, and the monetary summation must come last because it
@@ -329,7 +329,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         int lOrderID = oPos.oMember.lProp["OrderID"];
         // The sum position takes the tax of the nearest preceding product position (highest
         // PosIndex below its own). Its own tax key only decides whether a tax is attached at all.
-        FastRecordset oTaxRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", "PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString(), string.Empty, "PosIndex desc", wfEnumDataSources.dsCurrentClient);
+        FastRecordset oTaxRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", "PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString(), string.Empty, "PosIndex desc", wfEnumDataSources.wfDataSourceClient);
         if (!oTaxRS.EOF)
         {
           lTaxKey = oTaxRS[0].lValue;
@@ -408,7 +408,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       String sPriceUnitCode = null;
       if (!String.IsNullOrEmpty(sPriceBaseUnit))
       {
-        sPriceUnitCode = DataMethods.gsGetDBValue(oClientInfo, "UnitCode", "tdUnits", "UnitName=" + sPriceBaseUnit.gs2Sql(), null, wfEnumDataSources.dsCurrentClient);
+        sPriceUnitCode = DataMethods.gsGetDBValue(oClientInfo, "UnitCode", "tdUnits", "UnitName=" + sPriceBaseUnit.gs2Sql(), null, wfEnumDataSources.wfDataSourceClient);
       }
       decimal cPriceS = oPos.oMember.cProp["PriceS"];
       decimal cDiscountS = oPos.oMember.cProp["DiscountS"];
@@ -507,12 +507,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
       DateTime dtDeliveryDate = oPos.oMember.dtProp["DeliveryDate"];
       String sOrderOutgoingNumber = DataMethods.gsGetDBValue(oClientInfo, "so.OrderNumber",
-        "tdSalesOrders so INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND OrderTypeInitials='LS' AND sop.MainPosID=" + oPos.oMember.lProp["MainPosID"].ToString(), "", "", wfEnumDataSources.dsCurrentClient);
+        "tdSalesOrders so INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND OrderTypeInitials='LS' AND sop.MainPosID=" + oPos.oMember.lProp["MainPosID"].ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrWhiteSpace(sOrderOutgoingNumber))
       {
         sOrderOutgoingNumber = DataMethods.gsGetDBValue(oClientInfo, "so.OrderNumber",
           "tdSalesOrders so INNER JOIN tdSalesOrderTypes t ON t.OrderType=so.OrderType AND t.StateOutput IN (2,3) INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND sop.MainPosID=" + oPos.oMember.lProp["MainPosID"].ToString(),
-          "", "", wfEnumDataSources.dsCurrentClient);
+          "", "", wfEnumDataSources.wfDataSourceClient);
       }
       if (!String.IsNullOrWhiteSpace(sOrderOutgoingNumber))
       {
@@ -599,10 +599,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       int lInvoiceTo = oOrder.oMember.lProp["InvoiceTo"];
       if (lInvoiceTo != 0)
       {
-        String sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lInvoiceTo.ToString(), "", wfEnumDataSources.dsCurrentClient);
+        String sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lInvoiceTo.ToString(), "", wfEnumDataSources.wfDataSourceClient);
         if (String.IsNullOrEmpty(sDUNS))
         {
-          String sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", wfEnumDataSources.dsCurrentClient);
+          String sCustomerNumber = DataMethods.gsGetDBValue(oClientInfo, "CustomerNumber", "tdCustomers", "CustomerID=" + lInvoiceTo.ToString(), "", wfEnumDataSources.wfDataSourceClient);
           if (!String.IsNullOrEmpty(sCustomerNumber))
           {
             oHeaderTradeSettlement.InvoiceeTradeParty = new TradePartyType() { ID = new IDType[1] { new IDType() { Value = sCustomerNumber } } };
@@ -757,8 +757,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         TextType oStatementText = null;
         if (lPaymentCondition > 0)
         {
-          sConditionShortDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", wfEnumDataSources.dsCurrentClient);
-          String sConditionShortDesc2 = DataMethods.gsGetDBValue(oClientInfo, "ConditionShortDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", wfEnumDataSources.dsCurrentClient);
+          sConditionShortDesc = DataMethods.gsGetDBValue(oClientInfo, "ConditionDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", wfEnumDataSources.wfDataSourceClient);
+          String sConditionShortDesc2 = DataMethods.gsGetDBValue(oClientInfo, "ConditionShortDesc", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", wfEnumDataSources.wfDataSourceClient);
           if (!String.IsNullOrEmpty(sConditionShortDesc2))
           {
             oStatementText = new TextType() { Value = sConditionShortDesc2 };
@@ -992,7 +992,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         SalesOrderPayment oPayment = oPayments.oDefaultPayment;
 
         DynamicObject oSEPAMandat = null;
-        Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes", "CollectionTypeID=" + oPayment.oMember.sProp["CollectionType"].gs2Sql(), "", "", wfEnumDataSources.dsCurrentClient);
+        Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes", "CollectionTypeID=" + oPayment.oMember.sProp["CollectionType"].gs2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
         if (!oRS.EOF)
         {
           int lXInvoiceCode = oRS.get_Item("XInvoiceCode").lValue;
@@ -1070,7 +1070,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           if (lPaymentCondition > 0)
           {
             // The long description is preferred, and the short one is used when it is null.
-            String oDesc = DataMethods.gsGetDBValue(oClientInfo, "coalesce(ConditionDesc,ConditionShortDesc)", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", wfEnumDataSources.dsCurrentClient);
+            String oDesc = DataMethods.gsGetDBValue(oClientInfo, "coalesce(ConditionDesc,ConditionShortDesc)", "tdPaymentConditions", "ConditionID=" + lPaymentCondition.ToString(), "", wfEnumDataSources.wfDataSourceClient);
             if (!String.IsNullOrEmpty(oDesc))
             {
               TradePaymentTermsType oTradePaymentTermsType = new TradePaymentTermsType() { Description = new TextType() { Value = oDesc } };
@@ -1122,7 +1122,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         dtOrderDate = oMember.dtProp["BookingDate"];
       }
-      int lDocumentCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.lProp["OrderType"].ToString(), 0, wfEnumDataSources.dsCurrentClient);
+      int lDocumentCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.lProp["OrderType"].ToString(), 0, wfEnumDataSources.wfDataSourceClient);
       DocumentCodeContentType oDocumentCode;
       // A stored code that is zero or has no matching enum member falls back to a type chosen from
       // Fincancials and OrderType.
@@ -1245,7 +1245,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         }
         else
         {
-          String sCountryISO2 = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + sCountry.gs2Sql(), "", wfEnumDataSources.dsCurrentClient);
+          String sCountryISO2 = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + sCountry.gs2Sql(), "", wfEnumDataSources.wfDataSourceClient);
           if (!String.IsNullOrEmpty(sCountryISO2))
           {
             if (Enum.TryParse(sCountryISO2.ToUpper(), out oCountryCode))
@@ -1304,12 +1304,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       // Division values fall back to the main entry (division 0). DUNS is always taken from the
       // main entry.
       DynamicObject oMainGeneralProperties = ZUGFeRDHelper.getMainGeneralProperties(oClientInfo, 0);
-      String sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", wfEnumDataSources.dsCurrentClient);
+      String sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrEmpty(sTaxNumber))
       {
         sTaxNumber = oMainGeneralProperties.sProp["TaxNumber"];
       }
-      String sVATNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", wfEnumDataSources.dsCurrentClient);
+      String sVATNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrEmpty(sVATNumber))
       {
         sVATNumber = oMainGeneralProperties.sProp["EUVATNumber"];
@@ -1387,7 +1387,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           }
           else
           {
-            String sCountryISO2 = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + sCountry.gs2Sql(), "", wfEnumDataSources.dsCurrentClient);
+            String sCountryISO2 = DataMethods.gsGetDBValue(oClientInfo, "CountryISO2", "tdCountries", "CountryID=" + sCountry.gs2Sql(), "", wfEnumDataSources.wfDataSourceClient);
             if (!String.IsNullOrEmpty(sCountryISO2))
             {
               if (Enum.TryParse(sCountryISO2.ToUpper(), out oCountryCode))
@@ -1446,7 +1446,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       // order's customer.
       if (oHeaderTradeAgreement.SellerTradeParty.GlobalID == null)
       {
-        String sReferenceNumber = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.dsCurrentClient);
+        String sReferenceNumber = DataMethods.gsGetDBValue(oClientInfo, "ReferenceNumber", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
         if (!String.IsNullOrEmpty(sReferenceNumber))
         {
           oHeaderTradeAgreement.SellerTradeParty.ID = new IDType[1] { new IDType() { Value = sReferenceNumber } };
@@ -1455,7 +1455,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
       TradePartyType oTradeParty = oHeaderTradeAgreement.BuyerTradeParty;
       String sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber",
-        "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.dsCurrentClient);
+        "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrEmpty(sDUNS))
       {
         String sCustomerNumber = oMember.sProp["CustomerNumber"];
@@ -1519,12 +1519,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         int lCustomerID = oMember.lProp["InvoiceTo"];
         if (lCustomerID > 0)
         {
-          sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.dsCurrentClient);
+          sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
         }
       }
       if (string.IsNullOrWhiteSpace(sBuyerReference))
       {
-        sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + oMember.lProp["CustomerID"].ToString(), "", wfEnumDataSources.dsCurrentClient);
+        sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + oMember.lProp["CustomerID"].ToString(), "", wfEnumDataSources.wfDataSourceClient);
       }
       if (!string.IsNullOrWhiteSpace(sBuyerReference))
       {
@@ -1554,7 +1554,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           String sWhereClause = "OrderID IN (";
           sWhereClause += String.Join(",", oReferenceOrders);
           sWhereClause += ")";
-          Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,OrderType,OrderID", "tdSalesOrders", sWhereClause, "", "", wfEnumDataSources.dsCurrentClient);
+          Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "OrderNumber,OrderType,OrderID", "tdSalesOrders", sWhereClause, "", "", wfEnumDataSources.wfDataSourceClient);
           ReferencedDocumentType oInvoiceReferencedDocument = CrossIndustryDocumentType.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement.InvoiceReferencedDocument;
           while (!oRS.EOF)
           {
@@ -1749,7 +1749,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         if (!String.IsNullOrWhiteSpace(sBuyerId))
         {
-          lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "CustomerNumber=" + sBuyerId.gs2Sql(), 0, wfEnumDataSources.dsCurrentClient);
+          lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "CustomerNumber=" + sBuyerId.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
           if (lCustomerID > 0)
           {
             return lCustomerID;
@@ -1766,7 +1766,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           if (oTradeSettlementPaymentMeansType.PayerPartyDebtorFinancialAccount == null || oTradeSettlementPaymentMeansType.PayerPartyDebtorFinancialAccount.IBANID == null)
             continue;
           string sBankIBAN = oTradeSettlementPaymentMeansType.PayerPartyDebtorFinancialAccount.IBANID.Value;
-          lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, ZUGFeRDHelper.msGetScanBankDataClause(sBankIBAN), 0, wfEnumDataSources.dsCurrentClient);
+          lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, ZUGFeRDHelper.msGetScanBankDataClause(sBankIBAN), 0, wfEnumDataSources.wfDataSourceClient);
           if (lCustomerID > 0)
           {
             return lCustomerID;
@@ -1780,7 +1780,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         if (!String.IsNullOrWhiteSpace(sBuyerTradePartyName))
         {
-          lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1=" + sBuyerTradePartyName.gs2Sql(), 0, wfEnumDataSources.dsCurrentClient);
+          lCustomerID = DataMethods.glGetDBValue(oClientinfo, "CustomerID", sTable, "Name1=" + sBuyerTradePartyName.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
           if (lCustomerID > 0)
           {
             return lCustomerID;
@@ -1809,10 +1809,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               switch (oID.schemeID)
               {
                 case "VA":
-                  lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "EUVATNumber=" + oID.Value.gs2Sql(), 0, wfEnumDataSources.dsCurrentClient);
+                  lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "EUVATNumber=" + oID.Value.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
                   break;
                 case "FC":
-                  lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "TaxNumber=" + oID.Value.gs2Sql(), 0, wfEnumDataSources.dsCurrentClient);
+                  lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", "tdSuppliers", "TaxNumber=" + oID.Value.gs2Sql(), 0, wfEnumDataSources.wfDataSourceClient);
                   break;
               }
               if (lSupplierId > 0)
@@ -1835,7 +1835,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
             if (oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount.IBANID != null)
             {
               sBankIBAN = oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount.IBANID.Value;
-              lSupplierId = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID", "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID", ZUGFeRDHelper.msGetScanBankDataClause(sBankIBAN).gsClauseAnd("s.InActive=0"), 0, wfEnumDataSources.dsCurrentClient);
+              lSupplierId = DataMethods.glGetDBValue(oClientinfo, "s.SupplierID", "tdBankDataS INNER JOIN tdSuppliers s ON s.SupplierID=tdBankDataS.SupplierID", ZUGFeRDHelper.msGetScanBankDataClause(sBankIBAN).gsClauseAnd("s.InActive=0"), 0, wfEnumDataSources.wfDataSourceClient);
               if (lSupplierId > 0)
               {
                 return lSupplierId;
@@ -1850,7 +1850,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         if (!String.IsNullOrWhiteSpace(sBuyerId))
         {
-          FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sBuyerId.gs2Sql() + "=ReferenceNumber AND InActive=0", "", "", wfEnumDataSources.dsCurrentClient);
+          FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sBuyerId.gs2Sql() + "=ReferenceNumber AND InActive=0", "", "", wfEnumDataSources.wfDataSourceClient);
           if (!oRS.EOF && oRS.RecordCount == 1)
           {
             lSupplierId = oRS[0].lValue;
@@ -1865,7 +1865,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         if (!String.IsNullOrWhiteSpace(sSellerId))
         {
-          FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sSellerId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", wfEnumDataSources.dsCurrentClient);
+          FastRecordset oRS = DataMethods.gfrsGetFastRecordset(oClientinfo, "SupplierID", "tdSuppliers", sSellerId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber) AND InActive=0", "", "", wfEnumDataSources.wfDataSourceClient);
           if (!oRS.EOF && oRS.RecordCount == 1)
           {
             lSupplierId = oRS[0].lValue;
@@ -1884,7 +1884,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         if (!String.IsNullOrWhiteSpace(sSellerTradePartyName))
         {
           lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, "s.InActive=0 AND (coalesce(a.Name1 + ' ' + a.Name2,a.Name1,a.Name2)=" + sSellerTradePartyName.gs2Sql()
-              + " OR ISNULL(a.Name1,a.Name2)=" + sSellerTradePartyName.gs2Sql() + ")", 0, wfEnumDataSources.dsCurrentClient);
+              + " OR ISNULL(a.Name1,a.Name2)=" + sSellerTradePartyName.gs2Sql() + ")", 0, wfEnumDataSources.wfDataSourceClient);
           if (lSupplierId > 0)
           {
             return lSupplierId;
@@ -1896,7 +1896,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         if (!String.IsNullOrWhiteSpace(sSellerId))
         {
-          lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, sSellerId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber)" + " AND s.InActive=0", 0, wfEnumDataSources.dsCurrentClient);
+          lSupplierId = DataMethods.glGetDBValue(oClientinfo, "SupplierID", sTable, sSellerId.gs2Sql() + " IN (ReferenceNumber,SupplierNumber)" + " AND s.InActive=0", 0, wfEnumDataSources.wfDataSourceClient);
           if (lSupplierId > 0)
           {
             return lSupplierId;
@@ -1904,7 +1904,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         }
       }
 
-      lSupplierId = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", "i.ZugferdInvoiceNumber=" + GetInvoiceNumber().gs2Sql(255), 0, wfEnumDataSources.dsCurrentClient);
+      lSupplierId = DataMethods.glGetDBValue(oClientinfo, "p.SupplierID", "tdZUGFeRDImport i inner join tdPurchaseOrders p on p.OrderID=i.OrderID", "i.ZugferdInvoiceNumber=" + GetInvoiceNumber().gs2Sql(255), 0, wfEnumDataSources.wfDataSourceClient);
 
       return lSupplierId;
     }
@@ -1919,7 +1919,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       PurchaseOrder oOrder = null;
 
       oOrder = PurchaseOrderMethods2.goCreatePurchaseOrder(oClientInfo, lOrderType, "", lSupplier, false);
-      int lFinancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, wfEnumDataSources.dsCurrentClient);
+      int lFinancials = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdPurchaseOrderTypes", "OrderType=" + lOrderType.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
       bool bFincancials = lFinancials > 0;
 
       int lErr = 0;
@@ -1988,7 +1988,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
       if (oDefinedPaymentConditions == null)
       {
-        int lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, wfEnumDataSources.dsCurrentClient);
+        int lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplier.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
         oDefinedPaymentConditions = GetPaymentConditions(oClientInfo, lPaymentCondition);
       }
       if (oDefinedPaymentConditions != null && oDefinedPaymentConditions.Conditions.Count > 0)
@@ -2037,7 +2037,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
       string sCurrUnit = CurrUnit;
       SupplyChainTradeTransactionType oSupplyChainTradeTransaction = this.mDocument.SupplyChainTradeTransaction;
-      if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), wfEnumDataSources.dsCurrentClient))
+      if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
       {
         oOrder.oMember.Prop["CurrUnit"] = sCurrUnit;
       }
@@ -2092,7 +2092,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       if (lReferenceOrderID > 0)
       {
         oOrder.oMember.Prop["ReferenceOrderID"] = lReferenceOrderID;
-        int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, wfEnumDataSources.dsCurrentClient);
+        int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
         if (lProjectID > 0)
         {
           oOrder.oMember.Prop["ProjectID"] = lProjectID;
@@ -2484,7 +2484,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       if (lSupplierId != 0)
       {
         lReferenceOrderID = ZUGFeRDHelper.lGetReferenceOrderID(oClientInfo, 5, this.mDocument.SupplyChainTradeTransaction, lSupplierId);
-        lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierId.ToString(), 0, wfEnumDataSources.dsCurrentClient);
+        lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierId.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
       }
 
       ZUGFeRDHelper.PaymentConditions oPaymentConditions = this.GetPaymentConditions(oClientInfo, lPaymentCondition);
@@ -2573,14 +2573,14 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       int lPaymentCondition = 0;
       if (lSupplierID > 0)
       {
-        oTempAccountingImport.Prop["ImpersonalAccountID"] = DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.dsCurrentClient);
-        lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.dsCurrentClient);
+        oTempAccountingImport.Prop["ImpersonalAccountID"] = DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
+        lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
         oTempAccountingImport.Prop["PaymentConditionID"] = lPaymentCondition;
       }
 
       string sCurrUnit = CurrUnit;
       SupplyChainTradeTransactionType oSupplyChainTradeTransaction = this.mDocument.SupplyChainTradeTransaction;
-      if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), wfEnumDataSources.dsCurrentClient))
+      if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
       {
         oTempAccountingImport.Prop["CurrUnit"] = sCurrUnit;
       }
@@ -2719,7 +2719,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       // The most frequent tax rate among the lines becomes the header tax key. Lines with that key
       // are then cleared so that only differing lines keep their own key.
       Recordset oVatRS = DataMethods.grsGetDBRecordset(oClientInfo, "TOP 1 TaxPercent",
-        "tdZUGFeRDTempAccountingImportPos", "TempAccountingImportID=" + lTempAccountingImportID.ToString(), "TaxPercent", "Count(*) DESC", wfEnumDataSources.dsCurrentClient);
+        "tdZUGFeRDTempAccountingImportPos", "TempAccountingImportID=" + lTempAccountingImportID.ToString(), "TaxPercent", "Count(*) DESC", wfEnumDataSources.wfDataSourceClient);
       if (oVatRS.RecordCount > 0)
       {
         string sTaxKey = ZUGFeRDMethods.gsGetTaxKey(oClientInfo, oVatRS.get_Item("TaxPercent").cValue);
@@ -2793,7 +2793,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         Array.Resize(ref oReferencedDocumentTypes, oReferencedDocumentTypes.Length + 1);
         ReferencedDocumentType oReferencedDocumentType = new ReferencedDocumentType();
         oReferencedDocumentTypes[oReferencedDocumentTypes.GetUpperBound(0)] = oReferencedDocumentType;
-        string sPOName = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", wfEnumDataSources.dsCurrentClient);
+        string sPOName = DataMethods.gsGetDBValue(oClientInfo, "OrderNumber", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
         oReferencedDocumentType.AttachmentBinaryObject = new BinaryObjectType() { Value = oPDFDocument.oPDFStream(), filename = sPOName + ".pdf", mimeCode = "application/pdf" };
         oReferencedDocumentType.Name = new TextType[1] { new TextType() { Value = sPOName } };
         oReferencedDocumentType.TypeCode = new DocumentCodeType() { Value = DocumentCodeContentType.Item916 };

@@ -60,7 +60,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry
                     (
                         oClientInfo, "Verbindung hergestellt", null, lShopID,
-                        wfEnumEventLogEntryTypes.InformationEvent
+                        wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation
                     );
                     // Callers compare against "OK". Any other return is the error text.
                     return "OK";
@@ -73,14 +73,14 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     }
                     dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo,
                         sErrMessage + " - Status: " + restResponse.StatusCode.ToString(), null, lShopID,
-                        wfEnumEventLogEntryTypes.ErrorEvent);
+                        wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
             }
             catch (Exception ex)
             {
                 dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo,
                     sErrMessage + ex.Message, null, lShopID,
-                    wfEnumEventLogEntryTypes.ErrorEvent);
+                    wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return sErrMessage;
@@ -179,7 +179,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             (
                                 oClientInfo,
                                 $"Fehler beim der Katalogübertragung. Kennzeichen für das Matching nicht gefüllt.", null,
-                                shopID, wfEnumEventLogEntryTypes.ErrorEvent
+                                shopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                             );
                         }
                         else
@@ -271,7 +271,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             {
                                 string sErrMessage = $"Fehler beim Export der Übersetzung des Katalogs. Katalogname={catalogName} CatalogID={catalogID.ToString()} " +
                                     $"Language={keyValues.Value}";
-                                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sErrMessage, null, shopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sErrMessage, null, shopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                             }
                         }
                     }
@@ -280,7 +280,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             catch (Exception exc)
             {
                 string sErrMessage = $"Fehler beim Export des Katalogs. Katalogname={catalogName} CatalogID={catalogID.ToString()}";
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sErrMessage, exc, shopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sErrMessage, exc, shopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
 
@@ -377,7 +377,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             var response = shopwareClient.Execute(request);
             if (!response.IsSuccessful)
             {
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Löschen des Katalogs (" + lShopCatalogID.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Löschen des Katalogs (" + lShopCatalogID.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -404,7 +404,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 if (response.ErrorMessage != null)
                 {
                     string sErrMessage = response.ErrorMessage;
-                    dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sErrMessage, null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                    dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sErrMessage, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
                 return false;
             }
@@ -553,7 +553,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             }
                             catch
                             {
-                                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Datenfehler Artikelexport ({productNumber}) - {productsResponse.Content}", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Datenfehler Artikelexport ({productNumber}) - {productsResponse.Content}", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                                 throw new Exception("Fehler beim Anfragen des Produktes in Shopware.");
                             }
                         }
@@ -568,7 +568,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             (
                                 oClientInfo,
                                 $"Fehler Artikelexport ({productNumber}) - Matching über Attribut nicht möglich, da kein Attribut angegeben ist.", null,
-                                lShopID, wfEnumEventLogEntryTypes.ErrorEvent
+                                lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                             );
                             return 0;
                         }
@@ -580,7 +580,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                            (
                                oClientInfo,
                                $"Fehler Artikelexport ({productNumber}) - Matching über Attribut nicht möglich, da im Artikel kein Wert für das Attribut {sMatchingAttribut.gs2Sql()} hinterlegt ist", null,
-                               lShopID, wfEnumEventLogEntryTypes.ErrorEvent
+                               lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                            );
                             return 0;
                         }                        
@@ -618,7 +618,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 {
                     dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo,
                            $"Artikelupdate nicht aktiv ({productNumber})", null, lShopID,
-                           wfEnumEventLogEntryTypes.ErrorEvent);
+                           wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return scProduct.oMember.get_lProp("ShopProductID", 0);
                 }
 
@@ -743,7 +743,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 if (article.TaxId == 0)
                 {
                     dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler Artikelexport ({productNumber}) - Steuer-ID ist nicht verknüpft: {rsProduct["Taxation"].lValue}", null, lShopID,
-                                               wfEnumEventLogEntryTypes.ErrorEvent);
+                                               wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return 0;
                 }
                 // Add common informations
@@ -835,7 +835,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             (
                                     oClientInfo,
                                     errormessage, null,
-                                    lShopID, wfEnumEventLogEntryTypes.ErrorEvent
+                                    lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                             );                  
                     return 0;                    
                 }
@@ -875,7 +875,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                            (
                                oClientInfo,
                                $"Datenfehler Artikelexport ({productNumber}) - {productResponse.Content}", null,
-                               lShopID, wfEnumEventLogEntryTypes.ErrorEvent
+                               lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                            );
                    
                 }
@@ -907,7 +907,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             {
                 dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo,                                 
                                 $"Fehler Artikelexport ({productNumber}) - {exc.Message}", null,
-                               lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                               lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return idFieldValue;
         }
@@ -924,7 +924,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             
             if (!productsResponse.IsSuccessful)
             {
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Produkts ({lShopProductID.ToString()})", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Produkts ({lShopProductID.ToString()})", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -1050,7 +1050,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             iProductsLinkedError = iProductsLinkedError + 1;
                             bError = true;
                             ShopConnectorGeneral.CreateLogEntry(oClientInfo, "",
-                                exc, iShopID, wfEnumEventLogEntryTypes.WarningEvent);
+                                exc, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                         }
                         // The count includes sub products that failed the check.
                         iProductsLinkedCount = iProductsLinkedCount + 1;
@@ -1085,7 +1085,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                             iProductsLinkedError = iProductsLinkedError + 1;
                             bError = true;
                             ShopConnectorGeneral.CreateLogEntry(oClientInfo, "",
-                                exc, iShopID, wfEnumEventLogEntryTypes.WarningEvent);
+                                exc, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                         }
                         iProductsLinkedCount = iProductsLinkedCount + 1;
                         rsSubProducts.MoveNext();
@@ -1142,7 +1142,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     iProductsLinkedError = iProductsLinkedError + 1;
                     bError = true;
                     ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikelverbindung konnte nicht übermittelt werden: Hautpartikel: " + strProductHandle,
-                       exc, iShopID, wfEnumEventLogEntryTypes.WarningEvent);
+                       exc, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                 }
                 #endregion
                 iProductsProcessed = iProductsProcessed + 1;
@@ -1221,7 +1221,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                         if(splitNames.Count() > 2)
                         {
                             ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Mapping von '" + productDataField + "'. Nur eine Ebene erlaubt.",
-                                    null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                                    null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                             break;
                         }
                         var internalVariableName = splitNames.Last();                       
@@ -1379,7 +1379,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     {
                         ShopwareResultObject respo = JsonConvert.DeserializeObject<ShopwareResultObject>(response.Content, SerializeSettings);
                         dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(clientInfo, "Fehler bei der Übertragung der Artikelbilder (ID:" + lProductID + ") - " + response.StatusDescription, null,
-                                            lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                                            lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         continue;
                     }                    
                 }
@@ -1412,7 +1412,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 {                    
                     ShopConnectorGeneral.CreateLogEntry(oClientInfo,
                        $"Fehler beim Aktualisieren der Lagerbestände. Produkt({productNumber}) ist noch nicht übertragen worden und kann nicht gefunden werden.", null,
-                       lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                       lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }
 
@@ -1440,7 +1440,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     {
                         ShopConnectorGeneral.CreateLogEntry(oClientInfo,
                             $"Lagerbestand konnte nicht übermittelt werden. ( {productNumber} )", null, 
-                            lShopID, wfEnumEventLogEntryTypes.WarningEvent);
+                            lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
                         return false;
                     }                 
                     //only save when stock is processed
@@ -1451,7 +1451,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             catch (Exception _exception)
             {
                 ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Aktualisieren der Lagerbestände. ({productNumber}).", 
-                    _exception, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                    _exception, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return true;
@@ -1490,7 +1490,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     }
                     catch
                     {
-                        dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Datenfehler Artikelexport ({productNumber}) - {productsResponse.Content}", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                        dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Datenfehler Artikelexport ({productNumber}) - {productsResponse.Content}", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         throw new Exception("Fehler beim Anfragen des Produktes in Shopware.");
                     }
                 }
@@ -1526,7 +1526,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             catch (Exception ex)
             {
                 string strMessage = "Fehler beim Ermitteln des Bestandes. Artikelnummer =" + productNumber;
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, strMessage, ex, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, strMessage, ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oProduct;
         }
@@ -1837,7 +1837,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             {
                 dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, 
                     $"Fehler Auftragsimport - {ex.Message} - {response.Content.Substring(0, Math.Min(200, response.Content.Length))}", null,
-                    lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                    lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -1964,7 +1964,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                     //finalization
                     if (customerID == 0) { dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo,
                             $"Fehler Auftragsimport - Der Kunde konnte nicht angelegt werden ({order.order.customerId})", null,
-                            lShopID, wfEnumEventLogEntryTypes.ErrorEvent); }
+                            lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError); }
                 }
                 
                 //if user has changed any information, then new information will be saved to his account; update his information
@@ -1988,7 +1988,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 if (shopCurrency.bIsNullOrEmpty())
                 {
                     ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler Auftragsimport - Währung nicht gemappt. ({orderCurrency})",
-                       null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                       null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }                
 
@@ -2088,7 +2088,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                                     (
                                         oClientInfo,
                                         $"Fehler Bestellimport ({position.articleNumber}) - Matching über ProductNumber nicht möglich.", null,
-                                        lShopID, wfEnumEventLogEntryTypes.InformationEvent
+                                        lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation
                                     );
                             }
                         }
@@ -2100,7 +2100,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                                     (
                                         oClientInfo,
                                         $"Fehler Bestellimport ({position.articleNumber}) - Matching über Attribut nicht möglich, da kein Attribut anegegben ist.", null,
-                                        lShopID, wfEnumEventLogEntryTypes.ErrorEvent
+                                        lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                                     );
                             }
                             else
@@ -2142,7 +2142,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                                (
                                    oClientInfo,
                                    $"Fehler Auftragsimport - Position konnte nicht eingefügt werden. ({position.articleNumber})", null,
-                                   lShopID, wfEnumEventLogEntryTypes.ErrorEvent
+                                   lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError
                                );
                     }
                 }
@@ -2157,7 +2157,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             catch (Exception exc)
             {
                 // Exceptions are only logged, and bRetVal stays true.
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler Auftragsimport (OrderID: {sShopOrderID}) - ", exc, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler Auftragsimport (OrderID: {sShopOrderID}) - ", exc, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return bRetVal;
@@ -2318,7 +2318,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             if (!scConnectorOrder.bLoad(oClientInfo, lConnectorOrderID))
             {
                 ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Bestellstatus ({shopOrderNumber}). Connector-Order konnte nicht aus der Datenbank geladen werden.",
-                    null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                    null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -2338,7 +2338,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 if (!productResponse.IsSuccessful)
                 {
                     ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Übertragen des Bestellstatus ({shopOrderNumber})", null, 
-                        lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                        lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }                
                 //Set new STATE
@@ -2346,7 +2346,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 if(!scConnectorOrder.bSave(oClientInfo))
                 {
                     ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Speichern des Bestellstatus ({shopOrderNumber}) in die Datenbank.", null, 
-                        lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                        lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
             }
 
@@ -2355,7 +2355,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             if (!scConnectorOrder.bSave(oClientInfo))
             {
                 ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Speichern des Bestellstatus ({shopOrderNumber}) in die Datenbank.", null, 
-                    lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                    lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -2393,7 +2393,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             var customerResponse = shopwareClient.Execute(request);
             if (!customerResponse.IsSuccessful)
             {
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Löschen der Adresse(" + id.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Löschen der Adresse(" + id.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -2410,7 +2410,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
             var customerResponse = shopwareClient.Execute(request);
             if (!customerResponse.IsSuccessful)
             {
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Löschen des Katalogs (" + id.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Löschen des Katalogs (" + id.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -2508,7 +2508,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
 
                         if (!customerResponse.IsSuccessful)
                         {
-                            dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Übertragen des Kunden ({dorradorCustomer.Number})", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                            dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Übertragen des Kunden ({dorradorCustomer.Number})", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                             return 0;
                         }
 
@@ -2549,7 +2549,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                         }
                         else
                         {
-                            dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Übertragen des Kunden ({dorradorCustomer.Number}) {response.data.message}", null, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                            dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Übertragen des Kunden ({dorradorCustomer.Number}) {response.data.message}", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                             return 0;
                         }
                     }
@@ -2560,7 +2560,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V5_4_6
                 string sMessage;
                 sMessage = string.Concat("Fehler beim Export der Kundendaten. Kundennummer=", customerNumber, " CustomerID=", customerID.ToString());
 
-                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, exc, lShopID, wfEnumEventLogEntryTypes.ErrorEvent);
+                dorrador.FrontendApp.ShopConnector.ShopConnectorGeneral.CreateLogEntry(oClientInfo, sMessage, exc, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
 

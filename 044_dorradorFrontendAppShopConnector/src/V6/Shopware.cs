@@ -62,7 +62,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
 
                 if (response.IsSuccessful)
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verbindung hergestellt", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verbindung hergestellt", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                     return "OK";
                 }
 
@@ -73,11 +73,11 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
                 {
                     errorMessage = response.ErrorMessage;
                 }
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, errorMessage + " - Status: " + response.StatusCode.ToString(), null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, errorMessage + " - Status: " + response.StatusCode.ToString(), null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, errorMessage + ex.Message, null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, errorMessage + ex.Message, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return errorMessage;
@@ -133,12 +133,12 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
                 }
                 else
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Es wurden keine Bestellungen gefunden.", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Es wurden keine Bestellungen gefunden.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                 }
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellungen konnten nicht abgeholt werden. Ein Fehler ist aufgetreten.", ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellungen konnten nicht abgeholt werden. Ein Fehler ist aufgetreten.", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -298,7 +298,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Abfragen des Anlegen des Belegs. (ShopConnectorOrderID:'" + lConnectorOrderID.ToString() + "'", ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Abfragen des Anlegen des Belegs. (ShopConnectorOrderID:'" + lConnectorOrderID.ToString() + "'", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -336,7 +336,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport -  (ConnectorOrderID: " + lConnectorOrderID.ToString() + ")", ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport -  (ConnectorOrderID: " + lConnectorOrderID.ToString() + ")", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             return bImportOrder;
@@ -394,7 +394,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
                 ShopConnectorOrder connectorOrder = new ShopConnectorOrder();
                 if (!connectorOrder.bLoad(oClientInfo, lConnectorOrderID))
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Bestellstatus ({sShopOrderNumber}). Connector-Order konnte nicht aus der Datenbank geladen werden.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Bestellstatus ({sShopOrderNumber}). Connector-Order konnte nicht aus der Datenbank geladen werden.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }
 
@@ -404,14 +404,14 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
                 //Bestellung speichern 
                 if (!connectorOrder.bSave(oClientInfo))
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Speichern des Bestellstatus ({sShopOrderNumber}) in die Datenbank.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Speichern des Bestellstatus ({sShopOrderNumber}) in die Datenbank.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }
             }
 
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Auftragsstatus der Rechnung im Shopsystem ({sShopOrderNumber}). ", ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Auftragsstatus der Rechnung im Shopsystem ({sShopOrderNumber}). ", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -459,7 +459,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             CategoryResource categoryResource = new CategoryResource(service);
             if (!categoryResource.Delete(oClientInfo, lShopID, sShopCatalogID))
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Katalogs ({sShopCatalogID})", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Katalogs ({sShopCatalogID})", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -529,7 +529,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
                         if (String.IsNullOrEmpty(sCatalogAssignmentAttribute))
                         {
                             // Abbrechen und Logeintrag anlegen
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim der Katalogübertragung. Kennzeichen für das Matching nicht gefüllt.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim der Katalogübertragung. Kennzeichen für das Matching nicht gefüllt.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
                         else
                         {
@@ -597,7 +597,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             catch (Exception ex)
             {
                 string errorMessage = $"Fehler beim Export des Katalogs. Katalogname={sCatalogName} CatalogID={lCatalogID}";
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, errorMessage, ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, errorMessage, ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
 
@@ -724,7 +724,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             ProductResource productResource = new ProductResource(service);
             if (!productResource.Delete(oClientInfo, lShopID, sShopProductID))
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Produkts ({sShopProductID})", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Produkts ({sShopProductID})", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -753,7 +753,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikelverbindung konnte nicht übermittelt werden: " + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.Warning);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikelverbindung konnte nicht übermittelt werden: " + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
             }
 
             return false;
@@ -784,7 +784,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Artikelexport (" + sProductNumber + ") - ", ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Artikelexport (" + sProductNumber + ") - ", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
 
@@ -810,7 +810,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             if (!shopProperties.bLoad(oClientInfo, lShopID))
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "UpdateStock - Fehler beim Laden der shopspezifischen Configuration"));
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             bool overrideStockBackorderOnLowStock = shopProperties.oMember.get_bProp("OverrideStockBackorderOnLowStock");
@@ -823,7 +823,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Artikel-Lagerbestand konnte nicht übermittelt werden: {ex.Message}", ex,lShopID,wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Artikel-Lagerbestand konnte nicht übermittelt werden: {ex.Message}", ex,lShopID,wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }            
 
             return false;

@@ -10,7 +10,7 @@ using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Product;
 using dorrador.FrontendApp.ShopConnectorShopware.V6_4.Resource;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Service;
 using dorrador.Sys.Data;
-using dorrador.Sys.Data.PublicEnums;
+using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
@@ -63,7 +63,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                 IRestResponse response = serv.Request(oClientInfo, lShopID, Method.GET, "product/?limit=1", null, null);
                 if (response.IsSuccessful)
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verbindung hergestellt", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Verbindung hergestellt", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                     // Callers must compare against exactly "OK"; any other string is an error
                     // text.
                     return "OK";
@@ -74,12 +74,12 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                     {
                         oResult = response.ErrorMessage;
                     }
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, oResult + " - "+"Status: "+response.StatusCode.ToString(), null, lShopID, wfEnumEventLogEntryTypes.Error);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, oResult + " - "+"Status: "+response.StatusCode.ToString(), null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, oResult + ex.Message, null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, oResult + ex.Message, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return oResult;
         }
@@ -133,11 +133,11 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                     return true;
                 else
                     ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Es wurden keine Bestellungen gefunden.", null, iShopID,
-                        wfEnumEventLogEntryTypes.Information);
+                        wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellungen konnten nicht abgeholt werden. Ein Fehler ist aufgetreten.", ex, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellungen konnten nicht abgeholt werden. Ein Fehler ist aufgetreten.", ex, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;
@@ -179,7 +179,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             {
                 // lConnectorOrderID is logged as it was before the failing call, so it may still
                 // hold the caller's input value.
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport -  (ConnectorOrderID: " + lConnectorOrderID.ToString() + ")", e, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport -  (ConnectorOrderID: " + lConnectorOrderID.ToString() + ")", e, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             return bSuccess;
         }
@@ -217,7 +217,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                 "ReferenceConnectorOrderID", 
                 "tdSalesOrders", 
                 "ReferenceConnectorOrderID=" + lConnectorOrderID, 
-                wfEnumDataSources.ocsAll)
+                wfEnumDataSources.wfDataSourceClient)
                 )
             return true;
             
@@ -312,7 +312,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                     oSO.oMember.set_Prop("VATNumber", oBillingAddr.vatId);
                     // A missing customer or address yields 0, and mbMatchAddress then reports no
                     // match.
-                    int iAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + oShopConnectorOrder.oMember.get_lProp("CustomerID", 0).ToString(), 0, wfEnumDataSources.ocsAll);
+                    int iAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + oShopConnectorOrder.oMember.get_lProp("CustomerID", 0).ToString(), 0, wfEnumDataSources.wfDataSourceClient);
                     
 
                     // customer address is different from the delivery address
@@ -368,7 +368,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             {
                 // Every exception in the block, including missing deliveries or addresses, is
                 // logged here and returns false.
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Abfragen des Anlegen des Belegs. (ShopConnectorOrderID:'" + lConnectorOrderID.ToString() + "'", e, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Abfragen des Anlegen des Belegs. (ShopConnectorOrderID:'" + lConnectorOrderID.ToString() + "'", e, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -382,7 +382,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
         /// </summary>
         public bool mbMatchAddress(ClientInfo oClientInfo, int lAddressID, int lShopID, DynamicObject oAddress)
         {
-            Recordset oAddrRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID, "", "", wfEnumDataSources.ocsAll);
+            Recordset oAddrRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "AddressID=" + lAddressID, "", "", wfEnumDataSources.wfDataSourceClient);
             if (!oAddrRS.EOF)
             {
                 if (!oAddrRS["Name1"].sValue.Equals(oAddress.get_sProp("Name1", ""))) return false;
@@ -432,8 +432,8 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
 
             // The shop order ID is a string and goes through gs2Sql for quoting; the shop ID is
             // numeric and is appended as it is.
-            int lConnectorOrderID = DataMethods.glGetDBValue(oClientInfo, "ConnectorOrderID", "tdSCOrders", "ShopOrderID = " + sShopOrderID.gs2Sql() + " AND ShopID = " + iShopID, 0, wfEnumDataSources.ocsAll);
-            string sOrderNumber = DataMethods.gsGetDBValue(oClientInfo, "ShopOrderNumber", "tdSCOrders", "ShopOrderID = " + sShopOrderID.gs2Sql() + " AND ShopID = " + iShopID, "", wfEnumDataSources.ocsAll);
+            int lConnectorOrderID = DataMethods.glGetDBValue(oClientInfo, "ConnectorOrderID", "tdSCOrders", "ShopOrderID = " + sShopOrderID.gs2Sql() + " AND ShopID = " + iShopID, 0, wfEnumDataSources.wfDataSourceClient);
+            string sOrderNumber = DataMethods.gsGetDBValue(oClientInfo, "ShopOrderNumber", "tdSCOrders", "ShopOrderID = " + sShopOrderID.gs2Sql() + " AND ShopID = " + iShopID, "", wfEnumDataSources.wfDataSourceClient);
 
             try
             {
@@ -454,7 +454,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                 ShopConnectorOrder oConnectorOrder = new ShopConnectorOrder();
                 if (!oConnectorOrder.bLoad(oClientInfo, lConnectorOrderID))
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Bestellstatus ({sOrderNumber}). Connector-Order konnte nicht aus der Datenbank geladen werden.", null, iShopID, wfEnumEventLogEntryTypes.Error);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Bestellstatus ({sOrderNumber}). Connector-Order konnte nicht aus der Datenbank geladen werden.", null, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }
 
@@ -463,13 +463,13 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
 
                 if (!oConnectorOrder.bSave(oClientInfo))
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Speichern des Bestellstatus ({sOrderNumber}) in die Datenbank.", null, iShopID, wfEnumEventLogEntryTypes.Error);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Speichern des Bestellstatus ({sOrderNumber}) in die Datenbank.", null, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Auftragsstatus der Rechnung im Shopsystem ({sOrderNumber}). ", ex, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Setzen des Auftragsstatus der Rechnung im Shopsystem ({sOrderNumber}). ", ex, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -509,7 +509,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             // Only a false return is handled; an exception from Delete is not caught here.
             if (!oCategoryRes.Delete(oClientInfo, iShopID, sShopProductCatalogID))
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Katalogs ({sShopProductCatalogID})", null, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Katalogs ({sShopProductCatalogID})", null, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -534,7 +534,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             // LanguageID of the shop's default language (ShopDefaultLanguage = -1); this selects
             // the description joined below. The methods further down use ShopValue instead, the
             // key the shop uses.
-            string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "LanguageID", "tdSCShopLanguages", "ShopID=" + lShopID.ToString() + " AND ShopDefaultLanguage = -1", "", wfEnumDataSources.ocsAll);
+            string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "LanguageID", "tdSCShopLanguages", "ShopID=" + lShopID.ToString() + " AND ShopDefaultLanguage = -1", "", wfEnumDataSources.wfDataSourceClient);
             string sCatalogParentID = oParams.get_sProp("RootCatalogID", "");
             string sDefaultCatalogLayout = "";
             string sShopCatalogParentID = string.Empty;
@@ -565,7 +565,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                 rsCatalogInfo = DataMethods.grsGetDBRecordset(oClientInfo, "tdProductCatalogs.CatalogName, tdProductCatalogs.CatalogDesc, tdProductCatalogs.CatalogTree, tdProductCatalogDesc.DescriptionText",
                           "tdProductCatalogs LEFT JOIN tdProductCatalogDesc ON tdProductCatalogs.CatalogID = tdProductCatalogDesc.CatalogID AND tdProductCatalogDesc.Language = " + sLanguage.gs2Sql(),
                           "tdProductCatalogs.CatalogID=" + lCatalogID,
-                          "", "", wfEnumDataSources.ocsAll);
+                          "", "", wfEnumDataSources.wfDataSourceClient);
                 // EOF means the CatalogID does not exist; the LEFT JOIN keeps the row even when
                 // the default language has no description.
                 if (rsCatalogInfo.EOF) throw new Exception("Fehler beim Lesen der Katalogdaten aus der Datenbank.");
@@ -613,13 +613,13 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
                         // creates a new category.
                         if (string.IsNullOrEmpty(sMatchingAttribute))
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim der Katalogübertragung. Kennzeichen für das Matching nicht gefüllt.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim der Katalogübertragung. Kennzeichen für das Matching nicht gefüllt.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
                         else
                         {
                             // The attribute value is read from column "ATTR_" plus the configured
                             // name and is used as the shop category ID for the lookup.
-                            sMatchingAttributeValue = DataMethods.gsGetDBValue(oClientInfo, "ATTR_" + sMatchingAttribute, "tdAttributeValues", "RecordID=" + lCatalogID + " AND EntityID=2100", "", wfEnumDataSources.ocsAll);
+                            sMatchingAttributeValue = DataMethods.gsGetDBValue(oClientInfo, "ATTR_" + sMatchingAttribute, "tdAttributeValues", "RecordID=" + lCatalogID + " AND EntityID=2100", "", wfEnumDataSources.wfDataSourceClient);
                             if (!string.IsNullOrEmpty(sMatchingAttributeValue))
                             {
                                 RestService restService = GetRestService(oClientInfo, lShopID);
@@ -682,7 +682,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             catch (Exception e)
             {
                 string sLogMessage = "Fehler beim Export des Katalogs. Katalogname=" + sCatalogName + " CatalogID=" + lCatalogID.ToString();
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, sLogMessage, e, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, sLogMessage, e, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
             return 1;
@@ -707,7 +707,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             }
 
             Dictionary<string, TranslationEntity> dTranslations = moGetCatalogTranslations(oClientInfo, lCatalogID, lShopID, sCatalogName);
-            string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "ShopValue", "tdSCShopLanguages", "ShopID=" + lShopID.ToString() + " AND ShopDefaultLanguage = -1", "", wfEnumDataSources.ocsAll);
+            string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "ShopValue", "tdSCShopLanguages", "ShopID=" + lShopID.ToString() + " AND ShopDefaultLanguage = -1", "", wfEnumDataSources.wfDataSourceClient);
             // A non-empty translation for the shop's default language overrides the name and
             // description passed in.
             sCatalogName = dTranslations.ContainsKey(sLanguage) && !string.IsNullOrEmpty(dTranslations[sLanguage].Name) ? dTranslations[sLanguage].Name : sCatalogName;
@@ -740,7 +740,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             // Translations are keyed by the shop's language value, so the default language is
             // looked up through ShopValue, not LanguageID.
             Dictionary<string, TranslationEntity> dTranslations = moGetCatalogTranslations(oClientInfo, lCatalogID, lShopID, sCatalogName); 
-            string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "ShopValue", "tdSCShopLanguages", "ShopID=" + lShopID.ToString() + " AND ShopDefaultLanguage = -1", "", wfEnumDataSources.ocsAll);
+            string sLanguage = DataMethods.gsGetDBValue(oClientInfo, "ShopValue", "tdSCShopLanguages", "ShopID=" + lShopID.ToString() + " AND ShopDefaultLanguage = -1", "", wfEnumDataSources.wfDataSourceClient);
             sCatalogName = dTranslations.ContainsKey(sLanguage) && !string.IsNullOrEmpty(dTranslations[sLanguage].Name) ? dTranslations[sLanguage].Name : sCatalogName;
             sCatalogDesc = dTranslations.ContainsKey(sLanguage) && !string.IsNullOrEmpty(dTranslations[sLanguage].Description) ? dTranslations[sLanguage].Description : sCatalogDesc;
 
@@ -796,7 +796,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             string sJoinfromTables = " [tdSCShopLanguages] scsl inner join tdProductCatalogDesc pcd on scsl.LanguageID = pcd.Language ";
             string sSelectedAttributes = " LanguageID, ShopValue, CatalogDesc, DescriptionText, DescriptionTextLong, MetaDescription, MetaKeywords, CatalogTitle, Language";
             string sWhereCondition = DataTools.gsClauseAnd(string.Empty, "pcd.CatalogID=" + lCatalogID.ToString() + " and ShopID=" + lShopID.ToString());
-            Recordset rsCatalogTranslations = DataMethods.grsGetDBRecordset(oClientInfo, sSelectedAttributes, sJoinfromTables, sWhereCondition, "", "", wfEnumDataSources.ocsAll);
+            Recordset rsCatalogTranslations = DataMethods.grsGetDBRecordset(oClientInfo, sSelectedAttributes, sJoinfromTables, sWhereCondition, "", "", wfEnumDataSources.wfDataSourceClient);
 
             return rsCatalogTranslations;
         }
@@ -823,7 +823,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             }
             catch (Exception e)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Produkts ({sShopProductID})", e, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler beim Löschen des Produkts ({sShopProductID})", e, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -843,11 +843,11 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             // chkExportSubCatalogProducts nodes must exist; a missing node throws before the try
             // block.
             int iProductProfileID = DataTypeFunctions.glCInt(oxmlDoc.selectSingleNode("//*/txtProductProfileID").text);
-            int iShopID = DataMethods.glGetDBValue(oClientInfo, "ShopID", "tdSCProductProfiles", "ProductProfileID=" + iProductProfileID.ToString(), 0, wfEnumDataSources.ocsAll);
+            int iShopID = DataMethods.glGetDBValue(oClientInfo, "ShopID", "tdSCProductProfiles", "ProductProfileID=" + iProductProfileID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
 
             int iFilterProductCatalogID = DataTypeFunctions.glCInt(oxmlDoc.selectSingleNode("//*/txtFilterProductCatalogID").text);
             // The catalog tree is read here but is not passed to the adapter.
-            string strFilterProductCatalogStructure = DataMethods.gsGetDBValue(oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + iFilterProductCatalogID.ToString(), "", wfEnumDataSources.ocsAll);
+            string strFilterProductCatalogStructure = DataMethods.gsGetDBValue(oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + iFilterProductCatalogID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
             bool bIncludeChildCatalogsProducts = DataTypeFunctions.gbCBool(oxmlDoc.selectSingleNode("//*/chkExportSubCatalogProducts").text);
 
             try
@@ -857,7 +857,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikelverbindung konnte nicht übermittelt werden: " + ex.Message, ex, iShopID, wfEnumEventLogEntryTypes.Warning);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikelverbindung konnte nicht übermittelt werden: " + ex.Message, ex, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeWarning);
             }
             return false;
         }
@@ -876,10 +876,10 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             XmlDocument oxmlDoc = new XmlDocument();
             oxmlDoc.loadXML(sParams);
             int iProductProfileID = DataTypeFunctions.glCInt(oxmlDoc.selectSingleNode("//*/txtProductProfileID").text);
-            int iShopID = DataMethods.glGetDBValue(oClientInfo, "ShopID", "tdSCProductProfiles", "ProductProfileID=" + iProductProfileID.ToString(), 0, wfEnumDataSources.ocsAll);
+            int iShopID = DataMethods.glGetDBValue(oClientInfo, "ShopID", "tdSCProductProfiles", "ProductProfileID=" + iProductProfileID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
             string sShopProductID = null;
 
-            string sProductNumber = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", wfEnumDataSources.ocsAll);
+            string sProductNumber = DataMethods.gsGetDBValue(oClientInfo, "ProductNumber", "tdProducts", "ProductID=" + lProductID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
 
             try
             {
@@ -897,7 +897,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             }
             catch (Exception e)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler Artikelexport ({sProductNumber}) - ", e, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Fehler Artikelexport ({sProductNumber}) - ", e, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
             return 1;
@@ -929,7 +929,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             if (!oShopConnectorConfigProperties.bLoad(oClientInfo, iShopID))
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "UpdateStock - Fehler beim Laden der shopspezifischen Configuration"));
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             bool bOverrideStockBackorderOnLowStock = oShopConnectorConfigProperties.oMember.get_bProp("OverrideStockBackorderOnLowStock", false);
 
@@ -954,7 +954,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
             }
             catch (Exception e)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikel-Lagerbestand konnte nicht übermittelt werden: " + e.Message, e, iShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Artikel-Lagerbestand konnte nicht übermittelt werden: " + e.Message, e, iShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
             return true;

@@ -4,7 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.AspTools;
+using PublicEnums = dorrador.Sys.Main.PublicEnums;
 
 namespace dorrador.FrontendSystem.AspDialog
 {
@@ -56,7 +56,7 @@ namespace dorrador.FrontendSystem.AspDialog
 
 		    // read customer dialogs
 		    sWhere = "DialogPath=" + DataTools.gsStr2Sql(sFileNameShort);
-		    oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsXmlDialogs", sWhere, "", "DialogIndex", PublicEnums.wfEnumDataSources.wfDBSystem);
+		    oRs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsXmlDialogs", sWhere, "", "DialogIndex", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem);
 
 		    bool bExists = false;
 		    bool bShow;
@@ -97,7 +97,7 @@ namespace dorrador.FrontendSystem.AspDialog
 						    break;
 					    case 2: // Parent Path
 						    sWhere = "DialogPath=" + DataTools.gsStr2Sql(oRs.get_Item("ActionSource").sValue);
-						    Recordset oRsS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsXmlDialogs", sWhere, "", "DialogIndex", PublicEnums.wfEnumDataSources.wfDBWorkbench);
+						    Recordset oRsS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsXmlDialogs", sWhere, "", "DialogIndex", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						    while (!oRsS.EOF)
 						    {
 							    if (AddInModules.gbModulePermission(oClientInfo, oRsS.get_Item("PartnerID").sValue, oRsS.get_Item("ModuleID").sValue, ""))

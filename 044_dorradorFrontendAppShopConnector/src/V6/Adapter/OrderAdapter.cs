@@ -13,6 +13,7 @@ using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Search;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Search.Filter;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Resource;
 using AddressType = dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Customer.Address.AddressType;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
 {
@@ -144,7 +145,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
             // lade die Bestellung aus der Connector Datenbank
 
             string sFilter = "ShopID=" + lShopID + " and ShopOrderID=" + order.Id.gs2Sql();
-            lConnectorOrderID = DataMethods.glGetDBValue(oClientInfo, "ConnectorOrderID", "tdSCOrders", sFilter, 0, PublicEnums.wfEnumDataSources.gwConnectorDB);
+            lConnectorOrderID = DataMethods.glGetDBValue(oClientInfo, "ConnectorOrderID", "tdSCOrders", sFilter, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
             ShopConnectorOrder connectorOrder = new ShopConnectorOrder();
 
             // wennd die Bestellung schon importiert wurde
@@ -244,16 +245,16 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 lBillingAddressID = ShopConnectorAddress.glGetAddressID(oClientInfo, lShopID, customerAddress.id ?? "");
                 if (lBillingAddressID == 0)
                 {
-                    lBillingAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID, 0, PublicEnums.wfEnumDataSources.gwConnectorDB);
+                    lBillingAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + lCustomerID, 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 }
                 if (updateAdresses && lBillingAddressID > 0)
                 {
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Kundenadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionUpdate);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Kundenadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                         mbUpdateAddress(oClientInfo, lShopID, lBillingAddressID, customerAddress, order.OrderCustomer.email, isBusiness, dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Customer.Address.AddressType.Billing);
                 }
                 if (updateAdresses && lShippingAddressID > 0)
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Lieferadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionUpdate);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Lieferadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                     mbUpdateAddress(oClientInfo, lShopID, lShippingAddressID, orderShippingAddress, order.OrderCustomer.email, isBusiness, dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Customer.Address.AddressType.Shipping);
                 }
                 
@@ -270,7 +271,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
             if (lCustomerID == 0)
             {
                 // The import still continues, so the order is stored with CustomerID 0.
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Es konnte kein Kunde angelegt oder zugeordnet werden.", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Es konnte kein Kunde angelegt oder zugeordnet werden.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
 
             // reine Gastkunden haben keine Stammadresse, hier bestimmte Liefer bzw. Rechnungsadresse anlegen
@@ -288,7 +289,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
             // inserted and can be imported again later.
             if (orderCurrencyCode.bIsNullOrEmpty())
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Währung nicht gemappt. (" + orderCurrencyId + ")", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Währung nicht gemappt. (" + orderCurrencyId + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return 0;
             }
 
@@ -315,7 +316,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport Zusatzdaten (OrderID: " + order.Id + ") - ", ex, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport Zusatzdaten (OrderID: " + order.Id + ") - ", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             if (isNewOrder)
             {
@@ -365,7 +366,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                     var connectorProduct = new ShopConnectorProduct();
                     if (sAssignmentField == "ProductNumber")
                     {
-                        lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber = " + product.product.ProductNumber.gs2Sql(), 0, PublicEnums.wfEnumDataSources.gwConnectorDB);
+                        lProductID = DataMethods.glGetDBValue(oClientInfo, "ProductID", "tdProducts", "ProductNumber = " + product.product.ProductNumber.gs2Sql(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                         if (lProductID != 0)
                         {
                             connectorProduct.oMember.set_Prop("ProductID", lProductID);
@@ -381,21 +382,21 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                         }
                         else
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + product.product.ProductNumber + ") - Matching über ProductNumber nicht möglich.", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionUpdate);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + product.product.ProductNumber + ") - Matching über ProductNumber nicht möglich.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                         }
                     }
                     else if (sAssignmentField == "Attribute")
                     {
                         if (string.IsNullOrEmpty(sAttribute))
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + product.product.ProductNumber + ") - Matching über Attribut nicht möglich, da kein Attribut anegegben ist.", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + product.product.ProductNumber + ") - Matching über Attribut nicht möglich, da kein Attribut anegegben ist.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
                         else
                         {
                             // EntityID 2000 limits the attribute lookup to the entity type the
                             // shown code queries, and the found RecordID is used as the product
                             // ID.
-                            lProductID = DataMethods.glGetDBValue(oClientInfo, "RecordID", "tdAttributeValues", "ATTR_" + sAttribute + " = " + product.productId.gs2Sql() + " AND EntityID=2000", 0, PublicEnums.wfEnumDataSources.gwConnectorDB);
+                            lProductID = DataMethods.glGetDBValue(oClientInfo, "RecordID", "tdAttributeValues", "ATTR_" + sAttribute + " = " + product.productId.gs2Sql() + " AND EntityID=2000", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                             if (lProductID != 0)
                             {
                                 connectorProduct.oMember.set_Prop("ProductID", lProductID);
@@ -415,7 +416,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 if (!oMagentoConfig.bLoad(oClientInfo, lShopID))
                 {
                     oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration"));
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
                 var oPosition = new ShopConnectorOrderPosition();
                 oPosition.oMember.set_Prop("ShopID", lShopID);
@@ -435,7 +436,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 // positions missing.
                 if (!oPosition.bInsert(oClientInfo))
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Position konnte nicht eingefügt werden. (" + product.productId + ")", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Position konnte nicht eingefügt werden. (" + product.productId + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
             }
 
@@ -447,7 +448,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 // The customer's main address is read again from tdCustomers so that the new
                 // delivery address is linked to the stored main address rather than to the local
                 // variable.
-                lBillingAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + connectorOrder.oMember.get_lProp("CustomerID", 0), 0, PublicEnums.wfEnumDataSources.gwConnectorDB);
+                lBillingAddressID = DataMethods.glGetDBValue(oClientInfo, "AddressID", "tdCustomers", "CustomerID=" + connectorOrder.oMember.get_lProp("CustomerID", 0), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (lBillingAddressID > 0)
                 {
                     // LinkType 0 is the only link type written here; both IDs are integers, so the
@@ -458,7 +459,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 }
                 else
                 {
-                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Verknüpfung Lieferadresse. Keine Stammadresse für Kunde gefunden (" + connectorOrder.oMember.get_lProp("CustomerID", 0).ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Verknüpfung Lieferadresse. Keine Stammadresse für Kunde gefunden (" + connectorOrder.oMember.get_lProp("CustomerID", 0).ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 }
             }
             DynamicObject oParams = new DynamicObject();
@@ -487,14 +488,14 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
 
             if (sOrderState.bIsNullOrEmpty())
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellstatus wird nicht aktualisiert - Verknüpfung Bestellstatus nicht gefunden (OrderStateID: " + lOrderStateID.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellstatus wird nicht aktualisiert - Verknüpfung Bestellstatus nicht gefunden (OrderStateID: " + lOrderStateID.ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
             var result = OrderResource.ChangeStatus(oClientInfo, lShopID, lShopOrderID, sOrderState);
             if (result == null)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Setzen des Bestellstatus (" + lShopOrderID + "). Unbekannter Fehler beim Setzen des Bestellstatus im Shop.", null, lShopID, wfEnumEventLogEntryTypes.wfElemActionError);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Setzen des Bestellstatus (" + lShopOrderID + "). Unbekannter Fehler beim Setzen des Bestellstatus im Shop.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
@@ -609,7 +610,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 sStreet2 = address.additionalAddressLine1;
                 // A country mapped for this shop wins; otherwise the ISO code is used directly,
                 // for example "DE" when no mapping row exists.
-                string sCountryCode = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdSCShopCountries", "ShopID=" + lShopID + " AND ShopValue=" + DataTools.gsStr2Sql(address.country.Iso), "", PublicEnums.wfEnumDataSources.gwConnectorDB);
+                string sCountryCode = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdSCShopCountries", "ShopID=" + lShopID + " AND ShopValue=" + DataTools.gsStr2Sql(address.country.Iso), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sCountryCode.Length > 0)
                 {
                     sCountryID = sCountryCode;
@@ -634,7 +635,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
                 sLastName = shippingAddress.lastName;
                 sStreet = shippingAddress.street;
                 sStreet2 = shippingAddress.additionalAddressLine1;
-                string sCountryCode = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdSCShopCountries", "ShopID=" + lShopID + " AND ShopValue=" + DataTools.gsStr2Sql(shippingAddress.country.Iso), "", PublicEnums.wfEnumDataSources.gwConnectorDB);
+                string sCountryCode = DataMethods.gsGetDBValue(oClientInfo, "CountryID", "tdSCShopCountries", "ShopID=" + lShopID + " AND ShopValue=" + DataTools.gsStr2Sql(shippingAddress.country.Iso), "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 if (sCountryCode.Length > 0)
                 {
                     sCountryID = sCountryCode;

@@ -157,7 +157,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Service
                 return restClient.Execute(request);
             }catch(Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler bei der Ausführung eines Request: " + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.LOG_ERROR);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler bei der Ausführung eines Request: " + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return null;
             }
             
@@ -183,13 +183,13 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Service
 
             if (bLogging)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Request: " + strBody, null, lShopID, wfEnumEventLogEntryTypes.LOG_INFO);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Request: " + strBody, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
             }
             IRestResponse res = Send(oClientInfo, lShopID, GetRequest(oClientInfo, lShopID, method, uri, body, parameters));
 
             if (bLogging)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Response: " + res.Content, null, lShopID, wfEnumEventLogEntryTypes.LOG_INFO);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Response: " + res.Content, null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
             }
             return res;
         }
@@ -234,7 +234,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Service
             }
             catch (Exception ex)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim hinzufügen von Parametern: " + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.LOG_ERROR);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim hinzufügen von Parametern: " + ex.Message, ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
             }
             
 

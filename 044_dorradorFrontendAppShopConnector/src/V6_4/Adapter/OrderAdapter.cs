@@ -282,13 +282,13 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
 
                         if (updateAdresses && lCustomerAddressID > 0)
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Kundenadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Kundenadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                             mbUpdateAddress(oClientInfo, lShopID, lCustomerAddressID, billingAddress, order.OrderCustomer.email, bIsB2BOrderBillingAddress, AddressType.Billing);
                         }
 
                         if (updateAdresses && lShippingAddressID > 0)
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Lieferadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Auftragsimport - Lieferadresse in Stammdaten aktualisiert. (Auftrag" + order.OrderNumber + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                             mbUpdateAddress(oClientInfo, lShopID, lShippingAddressID, shippingAddress, order.OrderCustomer.email, bIsB2BOrderShippingAddress, AddressType.Shipping);
                         }
 
@@ -329,7 +329,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                     // CustomerID 0.
                     if (lCustomerID == 0)
                     {
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Es konnte kein Kunde angelegt oder zugeordnet werden.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Es konnte kein Kunde angelegt oder zugeordnet werden.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                     }
 
                     // A new shipping address is created only for a real, non-guest customer and
@@ -349,7 +349,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                     // positions are written.
                     if (orderCurrencyCode.bIsNullOrEmpty())
                     {
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Währung nicht gemappt. (" + orderCurrency + ")", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Währung nicht gemappt. (" + orderCurrency + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         lMagentoID = 0;
                     }
                     else
@@ -376,7 +376,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                         sccOrder.oMember.set_Prop("Data", sData);
                         sccOrder.oMember.set_Prop("ContactID", lContactID);
 
-                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Order Source ({order.Id}): {sData}", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, $"Order Source ({order.Id}): {sData}", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
 
                         try
                         {
@@ -384,7 +384,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                         }
                         catch (Exception ex)
                         {
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport Zusatzdaten (OrderID: " + order.Id + ") - ", ex, lShopID, wfEnumEventLogEntryTypes.Error);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport Zusatzdaten (OrderID: " + order.Id + ") - ", ex, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
 
                         // isNew is always true in this branch, so the order is inserted with state
@@ -407,7 +407,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                         if (!oPropMRS.bLoad(oClientInfo, lShopID))
                         {
                             oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration"));
-                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Laden der shopspezifischen Configuration", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                         }
 
                         // Existing positions are removed first so that rewriting the lines never
@@ -451,7 +451,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                                     // points to another product.
                                     if (lProductIDVoucher == 0)
                                     {
-                                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport - Kein Artikel für Gutscheine hinterlegt.", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                                        ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport - Kein Artikel für Gutscheine hinterlegt.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                                         continue;
                                     }
                                     else if (lProductIDVoucher > 0 && lProductIDVoucherTemp == 0)
@@ -463,7 +463,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                                         oProduct.oMember.set_Prop("SyncDate", DateTime.Now);
                                         if (!oProduct.bInsert(oClientInfo))
                                         {
-                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Verknüpfen des Gutschein-Produktes.", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Verknüpfen des Gutschein-Produktes.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                                         }
                                     }
                                     else if (lProductIDVoucher > 0 && lProductIDVoucherTemp > 0 && lProductIDVoucher != lProductIDVoucherTemp)
@@ -479,7 +479,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                                         oProduct.oMember.set_Prop("SyncDate", DateTime.Now);
                                         if (!oProduct.bInsert(oClientInfo))
                                         {
-                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Verknüpfen des Gutschein-Produktes.", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Verknüpfen des Gutschein-Produktes.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                                         }
                                     }
 
@@ -523,7 +523,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                                         }
                                         else
                                         {
-                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + item.product.ProductNumber + ")" + " - Matching über ProductNumber nicht möglich.", null, lShopID, wfEnumEventLogEntryTypes.Information);
+                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + item.product.ProductNumber + ")" + " - Matching über ProductNumber nicht möglich.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeInformation);
                                         }
                                     }
                                     else if (sAssignmentField == "Attribute")
@@ -531,7 +531,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                                         //Abgleich über Attribut aus Auftrag mit dem angegebenen Attribut
                                         if (String.IsNullOrEmpty(sAttribute))
                                         {
-                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + item.product.ProductNumber + ")" + " - Matching über Attribut nicht möglich, da kein Attribut anegegben ist.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                                            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Bestellimport (" + item.product.ProductNumber + ")" + " - Matching über Attribut nicht möglich, da kein Attribut anegegben ist.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                                         }
                                         else
                                         {
@@ -646,7 +646,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                                 // imported.
                                 if (!oOrderPosition.bInsert(oClientInfo))
                                 {
-                                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Position konnte nicht eingefügt werden. (" + item.productId + ")", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                                    ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Position konnte nicht eingefügt werden. (" + item.productId + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                                 }
                             }
                         }
@@ -664,7 +664,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                             }
                             else
                             {
-                                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Verknüpfung Lieferadresse. Keine Stammadresse für Kunde gefunden (" + sccOrder.oMember.get_lProp("CustomerID", 0).ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler Auftragsimport - Verknüpfung Lieferadresse. Keine Stammadresse für Kunde gefunden (" + sccOrder.oMember.get_lProp("CustomerID", 0).ToString() + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                             }
                         }
 
@@ -701,13 +701,13 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
 
             if (orderStatus.bIsNullOrEmpty())
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellstatus wird nicht aktualisiert - Verknüpfung Bestellstatus nicht gefunden (OrderStateID: " + lOrderStateID + ")", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Bestellstatus wird nicht aktualisiert - Verknüpfung Bestellstatus nicht gefunden (OrderStateID: " + lOrderStateID + ")", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 
             if (OrderResource.ChangeStatus(oClientInfo, lShopID, sShopOrderID, orderStatus) == null)
             {
-                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Setzen des Bestellstatus (" + sShopOrderID + "). Unbekannter Fehler beim Setzen des Bestellstatus im Shop.", null, lShopID, wfEnumEventLogEntryTypes.Error);
+                ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Fehler beim Setzen des Bestellstatus (" + sShopOrderID + "). Unbekannter Fehler beim Setzen des Bestellstatus im Shop.", null, lShopID, wfEnumEventLogEntryTypes.wfEventLogEntryTypeError);
                 return false;
             }
 

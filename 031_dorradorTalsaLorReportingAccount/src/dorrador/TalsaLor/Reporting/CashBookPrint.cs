@@ -45,18 +45,18 @@ namespace dorrador.TalsaLor.Reporting
             public clsRptHeader goGetRptHeader(ClientInfo oClientInfo, string sParams)
             {
                 clsRptHeader oHeader = new clsRptHeader();
-                oHeader.gAddItem("30", "Pos", PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("120", "Buchungsart", PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfAlignLeft);
-                oHeader.gAddItem("80", "Einnahme", PublicEnums.wfEnumAligns.wfAlignRight, "", 80);
-                oHeader.gAddItem("80", "Ausgabe", PublicEnums.wfEnumAligns.wfAlignRight, "", 80);
-                oHeader.gAddItem("60", "Steuersatz", PublicEnums.wfEnumAligns.wfAlignRight, "", 16);
-                oHeader.gAddItem("80", "Saldo", PublicEnums.wfEnumAligns.wfAlignRight, "", 200 + 8);
-                oHeader.gAddItem("80", "Gegenkontonr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-                oHeader.gAddItem("80", "Steuerschl.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-                oHeader.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
-                oHeader.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfAlignLeft, "", 512);
+                oHeader.gAddItem("30", "Pos", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("70", "Datum", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("120", "Buchungsart", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("*", "Buchungstext", PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oHeader.gAddItem("80", "Einnahme", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 80);
+                oHeader.gAddItem("80", "Ausgabe", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 80);
+                oHeader.gAddItem("60", "Steuersatz", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 16);
+                oHeader.gAddItem("80", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", 200 + 8);
+                oHeader.gAddItem("80", "Gegenkontonr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oHeader.gAddItem("80", "Steuerschl.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oHeader.gAddItem("100", "KSt.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
+                oHeader.gAddItem("100", "KTr.", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
                 oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
                 return oHeader;
             }
@@ -182,18 +182,18 @@ namespace dorrador.TalsaLor.Reporting
                 // branch in the body.
                 Decimal cInput = DataMethods.gcGetDBValue(oClientInfo, "SUM(BookingAmount)", "tdCashBookPos", "CashBookID=" + lCashBookID.ToString() + " AND BookingPeriod=" + lPeriod.ToString() + " AND BookingDirection<>0");
                 Decimal cOutput = DataMethods.gcGetDBValue(oClientInfo, "SUM(BookingAmount)", "tdCashBookPos", "CashBookID=" + lCashBookID.ToString() + " AND BookingPeriod=" + lPeriod.ToString() + " AND BookingDirection=0");
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cInput, 2), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cOutput, 2), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cCashBookEnd, 2), PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
-                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfAlignRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(Dictionary.gsTranslate(oClientInfo, "Gesamt"), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cInput, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cOutput, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem(DataTypeFunctions.gsFormatNumber(cCashBookEnd, 2), PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oFooter.gAddItem("", PublicEnums.wfEnumAligns.wfEnumAlignsRight);
                 return oFooter;
             }
 

@@ -31,7 +31,7 @@ namespace dorrador.TalsaLor.Reporting
                 // run before the header, body, caption or info string; those read the fields it
                 // sets.
                 GetUserInput(oClientInfo, sParams);
-                mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReport);
+                mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 int lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo), msGetClause(oClientInfo), "*");
                 // Rounds the page count up: e.g. 45 rows at 20 per page gives (44 / 20) + 1 = 3
                 // pages. Zero rows give zero pages without dividing.
@@ -53,18 +53,18 @@ namespace dorrador.TalsaLor.Reporting
                 clsRptHeader oRptHeader = new clsRptHeader();
 
                 if (mbAllContactsOfCompany == true)
-                    oRptHeader.gAddItem("100", "Ansprechpartner", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
+                    oRptHeader.gAddItem("100", "Ansprechpartner", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
-                oRptHeader.gAddItem("100", "Veranstaltung", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem("100", "Veranstaltungsgruppe", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem("100", "Veranstaltungsort", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem("100", "Datum von", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignCenter, "", 32);
-                oRptHeader.gAddItem("100", "Datum bis", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignCenter, "", 32);
+                oRptHeader.gAddItem("100", "Veranstaltung", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("100", "Veranstaltungsgruppe", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("100", "Veranstaltungsort", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("100", "Datum von", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 32);
+                oRptHeader.gAddItem("100", "Datum bis", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsCenter, "", 32);
 
                 // Convert.ToInt32 throws on an empty or non-numeric cboParticipateState, so this
                 // header, the body and the clause all need that field to hold a number.
                 if (Convert.ToInt32(msParticipateState) == 1)
-                    oRptHeader.gAddItem("100", "Teilnahmestatus", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
+                    oRptHeader.gAddItem("100", "Teilnahmestatus", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
 
                 oRptHeader.gbTranslateDescriptions(oClientInfo);
 
@@ -236,7 +236,7 @@ namespace dorrador.TalsaLor.Reporting
             public int glGetRptPageCount(ClientInfo oClientInfo, string sParams, ref string sInfoText)
             {
                 GetUserInput(oClientInfo, sParams);
-                mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReport);
+                mlPageSize = Settings.glGetPageSize(oClientInfo, Sys.Main.PublicEnums.wfEnumPageSize.wfPageSizeReporting);
                 // The count is the number of address sources, which is also the number of rows the
                 // query returns, one per source.
                 int lCount = DataMethods.glGetDBCount(oClientInfo, msGetTables(oClientInfo), "", "*");
@@ -257,13 +257,13 @@ namespace dorrador.TalsaLor.Reporting
             {
                 clsRptHeader oRptHeader = new clsRptHeader();
 
-                oRptHeader.gAddItem("100", "Adressherkunft", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem( "70", "Anzahl Adressen", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem( "70", "Anzahl Interessenten", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem( "70", "Anzahl Kunden", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignLeft);
-                oRptHeader.gAddItem("120", "Prozentsatz Interessenten zu Adresse", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oRptHeader.gAddItem("120", "Prozentsatz Interessenten zu Kunden", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
-                oRptHeader.gAddItem("120", "Prozentsatz Kunden zu Adresse", wfIRptInterface.PublicEnums.wfEnumAligns.wfAlignRight);
+                oRptHeader.gAddItem("100", "Adressherkunft", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem( "70", "Anzahl Adressen", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem( "70", "Anzahl Interessenten", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem( "70", "Anzahl Kunden", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsLeft);
+                oRptHeader.gAddItem("120", "Prozentsatz Interessenten zu Adresse", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptHeader.gAddItem("120", "Prozentsatz Interessenten zu Kunden", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
+                oRptHeader.gAddItem("120", "Prozentsatz Kunden zu Adresse", wfIRptInterface.PublicEnums.wfEnumAligns.wfEnumAlignsRight);
 
                 oRptHeader.gbTranslateDescriptions(oClientInfo);
 
