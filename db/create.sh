@@ -11,8 +11,8 @@ psu "-tc \"SELECT 1 FROM pg_roles WHERE rolname='dorrador'\"" | grep -q 1 || psu
 [ "$1" = "--reset" ] && psu "-c 'DROP DATABASE IF EXISTS dorrador'"
 if ! psu "-tc \"SELECT 1 FROM pg_database WHERE datname='dorrador'\"" | grep -q 1; then
   psu "-c 'CREATE DATABASE dorrador OWNER dorrador'"
-  for f in stubs/SqlServer/functions.sql db/schema.sql db/data.sql; do
-    [ -f "$f" ] && PGPASSWORD=dorrador psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U dorrador -d dorrador -f "$f"
+  for f in stubs/SqlServer/functions.sql db/schema.sql db/schema-*.sql db/data.sql db/data-*.sql; do
+    [ -f "$f" ] && PGOPTIONS="-c client_min_messages=warning" PGPASSWORD=dorrador psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U dorrador -d dorrador -f "$f"
   done
 fi
 true

@@ -104,3 +104,223 @@ INSERT INTO tsUserGroupMembers (UserGroup, MemberName, MemberType) VALUES ('AL00
 INSERT INTO tsSecBaseData (PropertyName, PropertyValue) VALUES ('AdminUser', 'ADM'), ('UsePermissions', '-1');
 INSERT INTO tsDatabases (DatabaseName, Edition, Country) VALUES ('dorrador', 'CRM7,WWS145,MIS5', 'DE');
 INSERT INTO tsUserEditions (UserName, UserType, Edition) VALUES ('ADM', 0, 'CRM7,WWS145,MIS5');
+-- Accounting: the SEPA output event handlers of 005, DATEV online settings (the stand-in on 127.0.0.1).
+-- The SEPA output events are raised by the payment batch pages with a DynamicObject (OutputType 2 = SEPA file, BatchID, BankAccountID, BookingDate …).
+INSERT INTO tsSysEvents (EventPublisher, EventName, EventType, EventIndex, ComponentName, ClassName) VALUES
+('PaymentBatches', 'Output', 1, 10, 'dorrador.TalsaLor.Accounting.PaymentSEPA', 'dorrador.TalsaLor.Accounting.PaymentSEPA.SEPAPayment'),
+('PaymentDebtBatches', 'Output', 1, 10, 'dorrador.TalsaLor.Accounting.PaymentSEPA', 'dorrador.TalsaLor.Accounting.PaymentSEPA.SEPADebtPayment'),
+('DebitAdviceBatches', 'Output', 1, 10, 'dorrador.TalsaLor.Accounting.PaymentSEPA', 'dorrador.TalsaLor.Accounting.PaymentSEPA.SEPAAdvice');
+INSERT INTO tsSettings (Setting, SettingValue) VALUES
+('DATEVOnline.URL', 'http://127.0.0.1:8093/datev/platform/v2'), ('DATEVOnline.TokenURL', 'http://127.0.0.1:8093/datev/token'),
+('DATEVOnline.ClientID', 'dorrador'), ('DATEVOnline.ClientSecret', ''), ('DATEVOnline.RefreshToken', 'unset')
+ON CONFLICT (Setting) DO NOTHING;
+-- Stock: standard movement types (the parts use 1/2 as positive/negative correction, 16 stock-out, 22 stock-in from outside processing),
+-- the usual weight units and the stock properties read by the purchase valuation.
+INSERT INTO tdStockMovementTypes (MovementID, MovementName, MovementDesc, MenuPosition, AddPosition, RemovePosition, TransferWarehouse) VALUES
+(1, 'Zugang', 'Zugang (Korrektur +)', 1, -1, 0, 0),
+(2, 'Abgang', 'Abgang (Korrektur -)', 2, 0, -1, 0),
+(3, 'Umlagern', 'Umlagerung', 3, 0, 0, -1),
+(16, 'Ausbuchen', 'Ausbuchung', 0, 0, -1, 0),
+(22, 'ZugangFF', 'Zugang Fremdfertigung', 0, -1, 0, 0)
+ON CONFLICT (MovementID) DO NOTHING;
+INSERT INTO tdUnits (UnitName, UnitDesc, KgConversion) VALUES ('Stk', 'Stück', 0), ('kg', 'Kilogramm', 1), ('g', 'Gramm', 0.001), ('t', 'Tonne', 1000)
+ON CONFLICT (UnitName) DO NOTHING;
+INSERT INTO tdStockProperties (PropertyName, PropertyValue) VALUES ('StockValuationPurchasePriceType', '0'), ('StockValuationPurchaseRecalcInvoiceMEK', '0'), ('AllowNegativeStock', '0')
+ON CONFLICT (PropertyName) DO NOTHING;
+-- Report pages of 038 that use the stock classes (011 MainReporting finds the class by ReportingName).
+INSERT INTO tsReportingPage (ReportingName, ReportingDesc, BusinessComponent, BusinessTask, BusinessTaskFullName) VALUES
+ ('HistoricValuation', 'HistoricValuation', 'wfRptStockInfo', 'HistoricValuation', 'dorrador.TalsaLor.Reporting.StockInfo.HistoricValuation'),
+ ('MovementList', 'MovementList', 'wfRptStockInfo', 'MovementList', 'dorrador.TalsaLor.Reporting.StockInfo.MovementList'),
+ ('ProductAvailList', 'ProductAvailList', 'wfRptStockInfo', 'ProductAvailList', 'dorrador.TalsaLor.Reporting.StockInfo.ProductAvailList'),
+ ('SessionPosList', 'SessionPosList', 'wfRptStockInfo', 'SessionPosList', 'dorrador.TalsaLor.Reporting.StockInfo.SessionPosList'),
+ ('StockChargeIndex', 'StockChargeIndex', 'wfRptStockInfo', 'StockChargeIndex', 'dorrador.TalsaLor.Reporting.StockInfo.StockChargeIndex'),
+ ('StockChargeIndexAll', 'StockChargeIndexAll', 'wfRptStockInfo', 'StockChargeIndexAll', 'dorrador.TalsaLor.Reporting.StockInfo.StockChargeIndexAll'),
+ ('StockProductList', 'StockProductList', 'wfRptStockInfo', 'StockProductList', 'dorrador.TalsaLor.Reporting.StockInfo.StockProductList'),
+ ('StockWarehouseList', 'StockWarehouseList', 'wfRptStockInfo', 'StockWarehouseList', 'dorrador.TalsaLor.Reporting.StockInfo.StockWarehouseList'),
+ ('WarehouseDevices', 'WarehouseDevices', 'wfRptStockInfo', 'WarehouseDevices', 'dorrador.TalsaLor.Reporting.StockInfo.WarehouseDevices'),
+ ('WarehouseExpiration', 'WarehouseExpiration', 'wfRptStockInfo', 'WarehouseExpiration', 'dorrador.TalsaLor.Reporting.StockInfo.WarehouseExpiration'),
+ ('WarehouseValuation', 'WarehouseValuation', 'wfRptStockInfo', 'WarehouseValuation', 'dorrador.TalsaLor.Reporting.StockInfo.WarehouseValuation')
+ON CONFLICT (ReportingName) DO NOTHING;
+-- Entities the change log names (tsEntities.EntityName -> EntityID).
+INSERT INTO tsEntities (EntityID, EntityName) VALUES (1000, 'Addresses'), (1050, 'Contacts'), (1100, 'Customers'), (1200, 'Suppliers'), (2000, 'Products'),
+  (3000, 'SalesOrders'), (4000, 'PurchaseOrders'), (6100, 'Projects'), (13100, 'Devices') ON CONFLICT DO NOTHING;
+-- Mail folder types (046): the Outgoing/Income/Deleted/Draft flags choose the special folders.
+INSERT INTO tsMailFolderTypes (MailFolderTypeName, MailFolderTypeDesc, Income, Outgoing, Deleted, Draft) VALUES
+ ('mfIncome', 'Posteingang', -1, 0, 0, 0), ('mfOutgoing', 'Postausgang', 0, -1, 0, 0), ('mfDeleted', 'Gelöschte Objekte', 0, 0, -1, 0), ('mfDraft', 'Entwürfe', 0, 0, 0, -1),
+ ('mfMainFolder', 'Postfach', 0, 0, 0, 0), ('mfIMAP', 'IMAP-Postfach', 0, 0, 0, 0), ('mfIMAPSub', 'IMAP-Ordner', 0, 0, 0, 0), ('mfEWS', 'Exchange-Postfach', 0, 0, 0, 0), ('mfEWSSub', 'Exchange-Ordner', 0, 0, 0, 0)
+ON CONFLICT DO NOTHING;
+-- Report pages (011 MainReporting finds the class by ReportingName; BusinessTaskFullName names it).
+INSERT INTO tsReportingPage (ReportingName, ReportingDesc, BusinessComponent, BusinessTask, BusinessTaskFullName) VALUES
+ ('SEPAAdviceReport', 'SEPAAdviceReport', 'PaymentSEPA', 'SEPAAdviceReport', 'dorrador.TalsaLor.Accounting.PaymentSEPA.SEPAAdviceReport'),
+ ('SEPAPaymentReport', 'SEPAPaymentReport', 'PaymentSEPA', 'SEPAPaymentReport', 'dorrador.TalsaLor.Accounting.PaymentSEPA.SEPAPaymentReport'),
+ ('SEPAPaymentReportDebt', 'SEPAPaymentReportDebt', 'PaymentSEPA', 'SEPAPaymentReportDebt', 'dorrador.TalsaLor.Accounting.PaymentSEPA.SEPAPaymentReportDebt'),
+ ('CalculationBatches', 'CalculationBatches', 'Projects', 'CalculationBatches', 'dorrador.TalsaLor.Projects.CalculationBatches'),
+ ('AccountSheet', 'AccountSheet', 'wfRptAccounting', 'AccountSheet', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheet'),
+ ('AccountSheetCust', 'AccountSheetCust', 'wfRptAccounting', 'AccountSheet', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheet'),
+ ('AccountSheetSupp', 'AccountSheetSupp', 'wfRptAccounting', 'AccountSheet', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheet'),
+ ('AccountSheetPeriod', 'AccountSheetPeriod', 'wfRptAccounting', 'AccountSheetPeriod', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheetPeriod'),
+ ('AccountSheets', 'AccountSheets', 'wfRptAccounting', 'AccountSheets', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheets'),
+ ('AccountSheetsCust', 'AccountSheetsCust', 'wfRptAccounting', 'AccountSheets', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheets'),
+ ('AccountSheetsSupp', 'AccountSheetsSupp', 'wfRptAccounting', 'AccountSheets', 'dorrador.TalsaLor.Reporting.Accounting.AccountSheets'),
+ ('BalanceAcc', 'BalanceAcc', 'wfRptAccounting', 'BalanceAcc', 'dorrador.TalsaLor.Reporting.Accounting.BalanceAcc'),
+ ('BalanceCust', 'BalanceCust', 'wfRptAccounting', 'BalanceCust', 'dorrador.TalsaLor.Reporting.Accounting.BalanceCust'),
+ ('BalanceSupp', 'BalanceSupp', 'wfRptAccounting', 'BalanceSupp', 'dorrador.TalsaLor.Reporting.Accounting.BalanceSupp'),
+ ('BookingJournal', 'BookingJournal', 'wfRptAccounting', 'BookingJournal', 'dorrador.TalsaLor.Reporting.Accounting.BookingJournal'),
+ ('BookingLog', 'BookingLog', 'wfRptAccounting', 'BookingLog', 'dorrador.TalsaLor.Reporting.Accounting.BookingLog'),
+ ('CostJournal', 'CostJournal', 'wfRptAccounting', 'CostJournal', 'dorrador.TalsaLor.Reporting.Accounting.CostJournal'),
+ ('CostCenterJournal', 'CostCenterJournal', 'wfRptAccounting', 'CostJournal', 'dorrador.TalsaLor.Reporting.Accounting.CostJournal'),
+ ('CostObjectiveJournal', 'CostObjectiveJournal', 'wfRptAccounting', 'CostJournal', 'dorrador.TalsaLor.Reporting.Accounting.CostJournal'),
+ ('DatevOnlineTechnicalLog', 'DatevOnlineTechnicalLog', 'wfRptAccounting', 'DatevOnlineTechnicalLog', 'dorrador.TalsaLor.Reporting.Accounting.DatevOnlineTechnicalLog'),
+ ('DatevOnlineTransferReport', 'DatevOnlineTransferReport', 'wfRptAccounting', 'DatevOnlineTransferReport', 'dorrador.TalsaLor.Reporting.Accounting.DatevOnlineTransferReport'),
+ ('DatevTransferReport', 'DatevTransferReport', 'wfRptAccounting', 'DatevTransferReport', 'dorrador.TalsaLor.Reporting.Accounting.DatevTransferReport'),
+ ('PeriodBalanceAcc', 'PeriodBalanceAcc', 'wfRptAccounting', 'PeriodBalanceAcc', 'dorrador.TalsaLor.Reporting.Accounting.PeriodBalanceAcc'),
+ ('PeriodBalanceCust', 'PeriodBalanceCust', 'wfRptAccounting', 'PeriodBalanceCust', 'dorrador.TalsaLor.Reporting.Accounting.PeriodBalanceCust'),
+ ('PeriodBalanceSupp', 'PeriodBalanceSupp', 'wfRptAccounting', 'PeriodBalanceSupp', 'dorrador.TalsaLor.Reporting.Accounting.PeriodBalanceSupp'),
+ ('PeriodBalanceVersusOpenItemsCred', 'PeriodBalanceVersusOpenItemsCred', 'wfRptAccounting', 'PeriodBalanceVersusOpenItemsCred', 'dorrador.TalsaLor.Reporting.Accounting.PeriodBalanceVersusOpenItemsCred'),
+ ('PeriodBalanceVersusOpenItemsDebt', 'PeriodBalanceVersusOpenItemsDebt', 'wfRptAccounting', 'PeriodBalanceVersusOpenItemsDebt', 'dorrador.TalsaLor.Reporting.Accounting.PeriodBalanceVersusOpenItemsDebt'),
+ ('PeriodLog', 'PeriodLog', 'wfRptAccounting', 'PeriodLog', 'dorrador.TalsaLor.Reporting.Accounting.PeriodLog'),
+ ('SessionJournal', 'SessionJournal', 'wfRptAccounting', 'SessionJournal', 'dorrador.TalsaLor.Reporting.Accounting.SessionJournal'),
+ ('TaxEUReportList', 'TaxEUReportList', 'wfRptAccounting', 'TaxEUReportList', 'dorrador.TalsaLor.Reporting.Accounting.TaxEUReportList'),
+ ('VATDeclaration', 'VATDeclaration', 'wfRptAccounting', 'VATDeclaration', 'dorrador.TalsaLor.Reporting.Accounting.VATDeclaration'),
+ ('VATEUCustomersList', 'VATEUCustomersList', 'wfRptAccounting', 'VATEUCustomersList', 'dorrador.TalsaLor.Reporting.Accounting.VATEUCustomersList'),
+ ('VATEURevenueList', 'VATEURevenueList', 'wfRptAccounting', 'VATEURevenueList', 'dorrador.TalsaLor.Reporting.Accounting.VATEURevenueList'),
+ ('VATEURevenueListPreview', 'VATEURevenueListPreview', 'wfRptAccounting', 'VATEURevenueListPreview', 'dorrador.TalsaLor.Reporting.Accounting.VATEURevenueListPreview'),
+ ('VATEUSuppliersList', 'VATEUSuppliersList', 'wfRptAccounting', 'VATEUSuppliersList', 'dorrador.TalsaLor.Reporting.Accounting.VATEUSuppliersList'),
+ ('VATJournal', 'VATJournal', 'wfRptAccounting', 'VATJournal', 'dorrador.TalsaLor.Reporting.Accounting.VATJournal'),
+ ('VATJournalIn', 'VATJournalIn', 'wfRptAccounting', 'VATJournalIn', 'dorrador.TalsaLor.Reporting.Accounting.VATJournalIn'),
+ ('VATJournalPayment', 'VATJournalPayment', 'wfRptAccounting', 'VATJournalPayment', 'dorrador.TalsaLor.Reporting.Accounting.VATJournalPayment'),
+ ('VATJournalPaymentIn', 'VATJournalPaymentIn', 'wfRptAccounting', 'VATJournalPaymentIn', 'dorrador.TalsaLor.Reporting.Accounting.VATJournalPaymentIn'),
+ ('VATJournalSum', 'VATJournalSum', 'wfRptAccounting', 'VATJournalSum', 'dorrador.TalsaLor.Reporting.Accounting.VATJournalSum'),
+ ('AssetBookingBatches', 'AssetBookingBatches', 'wfRptAssets', 'AssetBookingBatches', 'dorrador.TalsaLor.Reporting.Assets.AssetBookingBatches'),
+ ('AssetBookingJournalPos', 'AssetBookingJournalPos', 'wfRptAssets', 'AssetBookingJournalPos', 'dorrador.TalsaLor.Reporting.Assets.AssetBookingJournalPos'),
+ ('AssetBookingTransferProtocol', 'AssetBookingTransferProtocol', 'wfRptAssets', 'AssetBookingTransferProtocol', 'dorrador.TalsaLor.Reporting.Assets.AssetBookingTransferProtocol'),
+ ('AssetBookingTransfered', 'AssetBookingTransfered', 'wfRptAssets', 'AssetBookingTransfered', 'dorrador.TalsaLor.Reporting.Assets.AssetBookingTransfered'),
+ ('AssetPools', 'AssetPools', 'wfRptAssets', 'AssetPools', 'dorrador.TalsaLor.Reporting.Assets.AssetPools'),
+ ('AssetsByAccount', 'AssetsByAccount', 'wfRptAssets', 'AssetsByAccount', 'dorrador.TalsaLor.Reporting.Assets.AssetsByAccount'),
+ ('AssetsByBookingType', 'AssetsByBookingType', 'wfRptAssets', 'AssetsByBookingType', 'dorrador.TalsaLor.Reporting.Assets.AssetsByBookingType'),
+ ('AssetsByType', 'AssetsByType', 'wfRptAssets', 'AssetsByType', 'dorrador.TalsaLor.Reporting.Assets.AssetsByType'),
+ ('AttributesList', 'AttributesList', 'wfRptCRMBaseLists', 'AttributesList', 'dorrador.TalsaLor.Reporting.CRMBaseLists.AttributesList'),
+ ('ContactsList', 'ContactsList', 'wfRptCRMBaseLists', 'ContactsList', 'dorrador.TalsaLor.Reporting.CRMBaseLists.ContactsList'),
+ ('ContactsPhonesList', 'ContactsPhonesList', 'wfRptCRMBaseLists', 'ContactsPhonesList', 'dorrador.TalsaLor.Reporting.CRMBaseLists.ContactsPhonesList'),
+ ('NotesList', 'NotesList', 'wfRptCRMBaseLists', 'NotesList', 'dorrador.TalsaLor.Reporting.CRMBaseLists.NotesList'),
+ ('ProspectContactsList', 'ProspectContactsList', 'wfRptCRMBaseLists', 'ProspectContactsList', 'dorrador.TalsaLor.Reporting.CRMBaseLists.ProspectContactsList'),
+ ('ProspectsList', 'ProspectsList', 'wfRptCRMBaseLists', 'ProspectsList', 'dorrador.TalsaLor.Reporting.CRMBaseLists.ProspectsList'),
+ ('AktivitiesList', 'AktivitiesList', 'wfRptCRMMarketLists', 'AktivitiesList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.AktivitiesList'),
+ ('AttribAddrsList', 'AttribAddrsList', 'wfRptCRMMarketLists', 'AttribAddrsList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.AttribAddrsList'),
+ ('EventParticipantConfirmations', 'EventParticipantConfirmations', 'wfRptCRMMarketLists', 'EventParticipantConfirmations', 'dorrador.TalsaLor.Reporting.CRMMarketLists.EventParticipantConfirmations'),
+ ('EventParticipants', 'EventParticipants', 'wfRptCRMMarketLists', 'EventParticipants', 'dorrador.TalsaLor.Reporting.CRMMarketLists.EventParticipants'),
+ ('GroupsAddrsList', 'GroupsAddrsList', 'wfRptCRMMarketLists', 'GroupsAddrsList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.GroupsAddrsList'),
+ ('QuestionnaireListAddress', 'QuestionnaireListAddress', 'wfRptCRMMarketLists', 'QuestionnaireListAddress', 'dorrador.TalsaLor.Reporting.CRMMarketLists.QuestionnaireListAddress'),
+ ('QuestionnaireListQuestionnaire', 'QuestionnaireListQuestionnaire', 'wfRptCRMMarketLists', 'QuestionnaireListQuestionnaire', 'dorrador.TalsaLor.Reporting.CRMMarketLists.QuestionnaireListQuestionnaire'),
+ ('TargetsAddrsList', 'TargetsAddrsList', 'wfRptCRMMarketLists', 'TargetsAddrsList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.TargetsAddrsList'),
+ ('TargetsContactsList', 'TargetsContactsList', 'wfRptCRMMarketLists', 'TargetsContactsList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.TargetsContactsList'),
+ ('EMailAddrsList', 'EMailAddrsList', 'wfRptCRMMarketLists', 'EMailAddrsList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.EMailAddrsList'),
+ ('EMailList', 'EMailList', 'wfRptCRMMarketLists', 'EMailList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.EMailList'),
+ ('EMailSendList', 'EMailSendList', 'wfRptCRMMarketLists', 'EMailSendList', 'dorrador.TalsaLor.Reporting.CRMMarketLists.EMailSendList'),
+ ('ContactParticipatedEvents', 'ContactParticipatedEvents', 'wfRptCRMMarketLists', 'ContactParticipatedEvents', 'dorrador.TalsaLor.Reporting.CRMMarketLists.ContactParticipatedEvents'),
+ ('AddressSourceQuality', 'AddressSourceQuality', 'wfRptCRMMarketLists', 'AddressSourceQuality', 'dorrador.TalsaLor.Reporting.CRMMarketLists.AddressSourceQuality'),
+ ('OpenItemsCred', 'OpenItemsCred', 'wfRptOpenItems', 'OpenItemsCred', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsCred'),
+ ('OpenItemsCredHist', 'OpenItemsCredHist', 'wfRptOpenItems', 'OpenItemsCredHist', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsCredHist'),
+ ('OpenItemsCredSub', 'OpenItemsCredSub', 'wfRptOpenItems', 'OpenItemsCredSub', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsCredSub'),
+ ('OpenItemsDebt', 'OpenItemsDebt', 'wfRptOpenItems', 'OpenItemsDebt', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsDebt'),
+ ('OpenItemsDebtHist', 'OpenItemsDebtHist', 'wfRptOpenItems', 'OpenItemsDebtHist', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsDebtHist'),
+ ('OpenItemsDebtSub', 'OpenItemsDebtSub', 'wfRptOpenItems', 'OpenItemsDebtSub', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsDebtSub'),
+ ('OpenItemsDueDateOverview', 'OpenItemsDueDateOverview', 'wfRptOpenItems', 'OpenItemsDueDateOverview', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsDueDateOverview'),
+ ('OpenItemsImpAcHist', 'OpenItemsImpAcHist', 'wfRptOpenItems', 'OpenItemsImpAcHist', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsImpAcHist'),
+ ('OpenItemsPayments', 'OpenItemsPayments', 'wfRptOpenItems', 'OpenItemsPayments', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsPayments'),
+ ('OpenItemsPaymentsCred', 'OpenItemsPaymentsCred', 'wfRptOpenItems', 'OpenItemsPaymentsCred', 'dorrador.TalsaLor.Reporting.OpenItems.OpenItemsPaymentsCred'),
+ ('PaymentReceiptOpenItemsDebt', 'PaymentReceiptOpenItemsDebt', 'wfRptOpenItems', 'PaymentReceiptOpenItemsDebt', 'dorrador.TalsaLor.Reporting.OpenItems.PaymentReceiptOpenItemsDebt'),
+ ('AmazonUploadOrdersLog', 'AmazonUploadOrdersLog', 'wfRptAmazon', 'AmazonUploadOrdersLog', 'dorrador.TalsaLor.Reporting.Amazon.AmazonUploadOrdersLog'),
+ ('CentralTransactorsBatch', 'CentralTransactorsBatch', 'wfRptSalesOrders', 'CentralTransactorsBatch', 'dorrador.TalsaLor.Reporting.SalesOrders.CentralTransactorsBatch'),
+ ('CentralTransactorsList', 'CentralTransactorsList', 'wfRptSalesOrders', 'CentralTransactorsList', 'dorrador.TalsaLor.Reporting.SalesOrders.CentralTransactorsList'),
+ ('ChargeableDeliveries', 'ChargeableDeliveries', 'wfRptSalesOrders', 'ChargeableDeliveries', 'dorrador.TalsaLor.Reporting.SalesOrders.ChargeableDeliveries'),
+ ('DelayedOrders', 'DelayedOrders', 'wfRptSalesOrders', 'DelayedOrders', 'dorrador.TalsaLor.Reporting.SalesOrders.DelayedOrders'),
+ ('DeliverableOrders', 'DeliverableOrders', 'wfRptSalesOrders', 'DeliverableOrders', 'dorrador.TalsaLor.Reporting.SalesOrders.DeliverableOrders'),
+ ('InputJournal', 'InputJournal', 'wfRptSalesOrders', 'InputJournal', 'dorrador.TalsaLor.Reporting.SalesOrders.InputJournal'),
+ ('InvoiceJournal', 'InvoiceJournal', 'wfRptSalesOrders', 'InvoiceJournal', 'dorrador.TalsaLor.Reporting.SalesOrders.InvoiceJournal'),
+ ('InvoiceJournalFinal', 'InvoiceJournalFinal', 'wfRptSalesOrders', 'InvoiceJournalFinal', 'dorrador.TalsaLor.Reporting.SalesOrders.InvoiceJournalFinal'),
+ ('InvoiceJournalInfo', 'InvoiceJournalInfo', 'wfRptSalesOrders', 'InvoiceJournalInfo', 'dorrador.TalsaLor.Reporting.SalesOrders.InvoiceJournalInfo'),
+ ('NotInvoicedDeliveries', 'NotInvoicedDeliveries', 'wfRptSalesOrders', 'NotInvoicedDeliveries', 'dorrador.TalsaLor.Reporting.SalesOrders.NotInvoicedDeliveries'),
+ ('OpenOffers', 'OpenOffers', 'wfRptSalesOrders', 'OpenOffers', 'dorrador.TalsaLor.Reporting.SalesOrders.OpenOffers'),
+ ('OrderJournal', 'OrderJournal', 'wfRptSalesOrders', 'OrderJournal', 'dorrador.TalsaLor.Reporting.SalesOrders.OrderJournal'),
+ ('OrderStates', 'OrderStates', 'wfRptSalesOrders', 'OrderStates', 'dorrador.TalsaLor.Reporting.SalesOrders.OrderStates'),
+ ('ProjectOrders', 'ProjectOrders', 'wfRptSalesOrders', 'ProjectOrders', 'dorrador.TalsaLor.Reporting.SalesOrders.ProjectOrders'),
+ ('RptIntrastatLog', 'RptIntrastatLog', 'wfRptSalesOrders', 'RptIntrastatLog', 'dorrador.TalsaLor.Reporting.SalesOrders.RptIntrastatLog'),
+ ('SalesCompletedOrders', 'SalesCompletedOrders', 'wfRptSalesOrders', 'SalesCompletedOrders', 'dorrador.TalsaLor.Reporting.SalesOrders.SalesCompletedOrders'),
+ ('SalesDailyInvoices', 'SalesDailyInvoices', 'wfRptSalesOrders', 'SalesDailyInvoices', 'dorrador.TalsaLor.Reporting.SalesOrders.SalesDailyInvoices'),
+ ('SalesOrderPosFinacialList', 'SalesOrderPosFinacialList', 'wfRptSalesOrders', 'SalesOrderPosFinacialList', 'dorrador.TalsaLor.Reporting.SalesOrders.SalesOrderPosFinacialList'),
+ ('SalesOrdersInterim', 'SalesOrdersInterim', 'wfRptSalesOrders', 'SalesOrdersInterim', 'dorrador.TalsaLor.Reporting.SalesOrders.SalesOrdersInterim'),
+ ('HistoricValuation', 'HistoricValuation', 'wfRptStockInfo', 'HistoricValuation', 'dorrador.TalsaLor.Reporting.StockInfo.HistoricValuation'),
+ ('MovementList', 'MovementList', 'wfRptStockInfo', 'MovementList', 'dorrador.TalsaLor.Reporting.StockInfo.MovementList'),
+ ('ProductAvailList', 'ProductAvailList', 'wfRptStockInfo', 'ProductAvailList', 'dorrador.TalsaLor.Reporting.StockInfo.ProductAvailList'),
+ ('RptTargetStocksOpen', 'RptTargetStocksOpen', 'wfRptStockInfo', 'RptTargetStocksOpen', 'dorrador.TalsaLor.Reporting.StockInfo.RptTargetStocksOpen'),
+ ('SessionPosList', 'SessionPosList', 'wfRptStockInfo', 'SessionPosList', 'dorrador.TalsaLor.Reporting.StockInfo.SessionPosList'),
+ ('StockChargeIndex', 'StockChargeIndex', 'wfRptStockInfo', 'StockChargeIndex', 'dorrador.TalsaLor.Reporting.StockInfo.StockChargeIndex'),
+ ('StockChargeIndexAll', 'StockChargeIndexAll', 'wfRptStockInfo', 'StockChargeIndexAll', 'dorrador.TalsaLor.Reporting.StockInfo.StockChargeIndexAll'),
+ ('StockChargeTrace', 'StockChargeTrace', 'wfRptStockInfo', 'StockChargeTrace', 'dorrador.TalsaLor.Reporting.StockInfo.StockChargeTrace'),
+ ('StockProductList', 'StockProductList', 'wfRptStockInfo', 'StockProductList', 'dorrador.TalsaLor.Reporting.StockInfo.StockProductList'),
+ ('StockProductPurchaseInfo', 'StockProductPurchaseInfo', 'wfRptStockInfo', 'StockProductPurchaseInfo', 'dorrador.TalsaLor.Reporting.StockInfo.StockProductPurchaseInfo'),
+ ('StockSerialNumberIndex', 'StockSerialNumberIndex', 'wfRptStockInfo', 'StockSerialNumberIndex', 'dorrador.TalsaLor.Reporting.StockInfo.StockSerialNumberIndex'),
+ ('StockSerialNumberIndexAll', 'StockSerialNumberIndexAll', 'wfRptStockInfo', 'StockSerialNumberIndexAll', 'dorrador.TalsaLor.Reporting.StockInfo.StockSerialNumberIndexAll'),
+ ('StockSerialNumberTrace', 'StockSerialNumberTrace', 'wfRptStockInfo', 'StockSerialNumberTrace', 'dorrador.TalsaLor.Reporting.StockInfo.StockSerialNumberTrace'),
+ ('StockSerialNumberTraceAll', 'StockSerialNumberTraceAll', 'wfRptStockInfo', 'StockSerialNumberTraceAll', 'dorrador.TalsaLor.Reporting.StockInfo.StockSerialNumberTraceAll'),
+ ('StockShelfLifeList', 'StockShelfLifeList', 'wfRptStockInfo', 'StockShelfLifeList', 'dorrador.TalsaLor.Reporting.StockInfo.StockShelfLifeList'),
+ ('StockWarehouseList', 'StockWarehouseList', 'wfRptStockInfo', 'StockWarehouseList', 'dorrador.TalsaLor.Reporting.StockInfo.StockWarehouseList'),
+ ('WarehouseDevices', 'WarehouseDevices', 'wfRptStockInfo', 'WarehouseDevices', 'dorrador.TalsaLor.Reporting.StockInfo.WarehouseDevices'),
+ ('WarehouseExpiration', 'WarehouseExpiration', 'wfRptStockInfo', 'WarehouseExpiration', 'dorrador.TalsaLor.Reporting.StockInfo.WarehouseExpiration'),
+ ('WarehouseValuation', 'WarehouseValuation', 'wfRptStockInfo', 'WarehouseValuation', 'dorrador.TalsaLor.Reporting.StockInfo.WarehouseValuation'),
+ ('BatchReport', 'BatchReport', 'TransferAccounting', 'BatchReport', 'dorrador.TalsaLor.OpenItems.TransferAccounting.BatchReport'),
+ ('OpenReport', 'OpenReport', 'TransferAccounting', 'OpenReport', 'dorrador.TalsaLor.OpenItems.TransferAccounting.OpenReport')
+ON CONFLICT (ReportingName) DO NOTHING;
+-- Portal demo data: the portal session user (Shop / WebShop, password 'web': UserPwd = Base64(SHA-256('SHOP:web'))),
+-- the basic element types, and a demo portal "demo" with one page and a few elements (web.aspx?Key=demo/home.aspx).
+INSERT INTO tsUsers (UserInitials, UserName, UserPwd, InActive, LoginFailures, UserLanguage, UserDesc, PwdNotExpires) VALUES
+('Shop', 'WebShop', 'YZq/FsguE8XG+lXxFhIBFLHR5Xsw78YPH+O9Zp5RzzM=', 0, 0, 'DE', 'Web portal', -1);
+INSERT INTO tsUserEditions (UserName, UserType, Edition) VALUES ('Shop', 0, 'CRM7,WWS145,MIS5');
+INSERT INTO tdWPElementTypes (TypeID, TypeName, BusinessComponent, BusinessTaskFullName, IsContainer, AllowRobotCommands) VALUES
+(1, 'HTML', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.HTML', 0, 0),
+(2, 'Paragraph', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.Paragraph', 0, 0),
+(3, 'H1', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.H1', 0, 0),
+(4, 'HR', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.HR', 0, 0),
+(5, 'Link', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.Link', 0, 0),
+(6, 'Img', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.Img', 0, 0),
+(7, 'PageContainer', 'dorrador.FrontendApp.WebPortal.Elements.Base', 'dorrador.FrontendApp.WebPortal.Elements.Base.PageContainer', -1, 0),
+(8, 'Folder', 'dorrador.FrontendApp.WebPortal.Elements.Sys', 'dorrador.FrontendApp.WebPortal.Elements.Sys.Folder', -1, 0),
+(9, 'LogIn', 'dorrador.FrontendApp.WebPortal.Elements.Sys', 'dorrador.FrontendApp.WebPortal.Elements.Sys.LogIn', 0, 0),
+(10, 'LogOff', 'dorrador.FrontendApp.WebPortal.Elements.Sys', 'dorrador.FrontendApp.WebPortal.Elements.Sys.LogOff', 0, 0),
+(11, 'SetParameter', 'dorrador.FrontendApp.WebPortal.Elements.Sys', 'dorrador.FrontendApp.WebPortal.Elements.Sys.SetParameter', 0, 0),
+(12, 'ParamText', 'dorrador.FrontendApp.WebPortal.Elements.Sys', 'dorrador.FrontendApp.WebPortal.Elements.Sys.ParamText', 0, 0),
+(13, 'CookieRequest', 'dorrador.FrontendApp.WebPortal.Elements.Sys', 'dorrador.FrontendApp.WebPortal.Elements.Sys.CookieRequest', 0, 0);
+INSERT INTO tdWPLogValues (LogValueID, ValueName) VALUES (3, 'ProductID'), (4, 'CurrentCatalogID'), (5, 'TextID'), (6, 'TextGroup'), (8, 'HelpTopic');
+INSERT INTO tdWebPortals (EntryID, PortalID, PortalName, PortalDesc, DatabaseName, DivisionNr, LanguageID) VALUES (1, 1, 'demo', 'Demo portal', 'dorrador', 0, 'D');
+INSERT INTO tdWPPortals (PortalID, PortalName, PortalDesc, DefaultTitle, DefaultLanguage, StartPage, DocType, UseLogging) VALUES (1, 'demo', 'Demo portal', 'Demo', 'D', 1, '5', -1);
+INSERT INTO tdWPPages (PageID, PortalID, PageDesc, ParentPage, PageIndex, ShowInMenu) VALUES (1, 1, 'Home', 0, 1, -1);
+INSERT INTO tdWPPageNames (EntryID, PageID, LanguageID, PageName) VALUES (1, 1, 'D', 'home');
+INSERT INTO tdWPElements (ElementID, PageID, ParentElement, ElementType, ElementName, ElementIndex, OverwriteElementID, InheritMode, ShowCondition, CheckRights) VALUES
+(1, 1, 0, 3, 'Title', 1, 0, 0, 0, 0),
+(2, 1, 0, 8, 'Content', 2, 0, 0, 0, 0),
+(3, 1, 2, 2, 'Welcome', 1, 0, 0, 0, 0),
+(4, 1, 2, 4, 'Line', 2, 0, 0, 0, 0),
+(5, 1, 2, 1, 'Footer', 3, 0, 0, 0, 0),
+(6, 1, 0, 9, 'Login', 3, 0, 0, 4, 0),
+(7, 1, 0, 10, 'Logoff', 4, 0, 0, 3, 0),
+(8, 1, 0, 13, 'Cookies', 5, 0, 0, 0, 0),
+(9, 1, 2, 2, 'Summer', 4, 0, 0, 100, 0);
+-- Show conditions: 3 logged in, 4 not logged in (built in); 100 portal parameter Campaign = summer (ConditionEvent).
+INSERT INTO tdWPShowConditions (ConditionID, ConditionDesc, GeneralType) VALUES (100, 'Campaign summer', 'wpparam');
+INSERT INTO tdWPShowConditionParams (ConditionID, ValueName, CompareType, CompareValue, DataType) VALUES (100, 'Campaign', '==', 'summer', 200);
+INSERT INTO tdWPElementProperties (ElementID, PropertyName, PropertyValue) VALUES (6, 'AcceptEMail', '-1'), (8, 'TargetPageID', '1');
+INSERT INTO tdWPElementTexts (ElementID, TextName, LanguageID, TextContent, TextContentLong) VALUES
+(1, 'Text', 'D', 'Willkommen im Demo-Portal', NULL),
+(3, 'Text', 'D', 'Dies ist die erste Seite des Portals.', 'Dies ist die erste Seite des Portals.'),
+(5, 'Text', 'D', NULL, '<p class="footer">dorrador demo</p>'),
+(9, 'Text', 'D', 'Sommeraktion', 'Sommeraktion');
+INSERT INTO tsRecordIDs (TableName, LastID) VALUES ('tdWPElements', 9), ('tdWPPages', 1), ('tdWPPageNames', 1), ('tdWebPortals', 1)
+ON CONFLICT (TableName) DO UPDATE SET LastID = GREATEST(tsRecordIDs.LastID, EXCLUDED.LastID);
+-- SEO audit: the portal text checks (group 40).
+INSERT INTO tdSEOCheckTasks (TaskID, ParentTaskID, TaskDesc) VALUES (40, 0, 'Portaltexte'), (41, 40, 'Doppelte Direktnamen'),
+(42, 40, 'Texte ohne Direktname'), (43, 40, 'Texte ohne Meta-Beschreibung'), (44, 40, 'Texte ohne Meta-Keywords'), (45, 40, 'Textbilder ohne Alt-Text');
+-- ERP web front end: the order page is saved as PDF by 009's handler when a page raises PDFDocument/OrderPage (after)
+-- with DataSourceType, OrderID and PageHTML.
+INSERT INTO tsSysEvents (EventPublisher, EventName, EventType, EventIndex, ComponentName, ClassName) VALUES
+('PDFDocument', 'OrderPage', 2, 900, 'dorrador.Sys.Print.PdfDocument', 'dorrador.Sys.Print.PdfDocument.Events');

@@ -1,4 +1,4 @@
--- Framework tables (dorrador.Sys.Data and the login), plainest form. T-SQL booleans are int -1/0.
+-- The schema: the tables and columns the jobs use, in their plainest form (T-SQL booleans are int -1/0, money numeric(19,4)).
 CREATE TABLE tsClients (
   ClientID varchar(50) PRIMARY KEY,
   AppName varchar(100),
@@ -34,34 +34,145 @@ CREATE TABLE tsUserDatabases (
   DatabaseName varchar(100),
   PRIMARY KEY (UserID, DatabaseName)
 );
--- Sys.Main / Sys.Permissions: event and process registrations, settings, users, permissions, entities.
-CREATE TABLE IF NOT EXISTS tsSysEvents (EventPublisher varchar(100) NOT NULL, EventName varchar(100) NOT NULL, EventType int NOT NULL,
-  EventIndex int NOT NULL DEFAULT 0, ComponentName varchar(255), ClassName varchar(255) NOT NULL, PartnerID varchar(50), ModuleID varchar(50));
-CREATE TABLE IF NOT EXISTS tsServerProcesses (ProcessName varchar(100) PRIMARY KEY, ProcessDesc varchar(255), ComponentName varchar(255), ClassName varchar(255) NOT NULL);
-CREATE TABLE IF NOT EXISTS tsSettings (Setting varchar(100) PRIMARY KEY, SettingValue text);
-CREATE TABLE IF NOT EXISTS tsBackgroundProcesses (ProcessID int PRIMARY KEY, UserName varchar(50), ProcessDesc varchar(255), CanCancel int DEFAULT 0,
-  ReferenceType varchar(50), StartDate timestamp, EndDate timestamp, LastProgressDate timestamp, IsRunning int DEFAULT 0, RecordCount int DEFAULT 0, CurrentRecord int DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tsUsers (UserInitials varchar(50) PRIMARY KEY, UserName varchar(100), UserPwd varchar(255), InActive int DEFAULT 0,
-  LoginFailures int DEFAULT 0, LoginFailureDate timestamp, UserLanguage varchar(10), UserDesc varchar(255), UserName1 varchar(100), UserName2 varchar(100),
-  UserFunction varchar(100), UserEMail varchar(255), UserTelephone varchar(50), UserMobilePhone varchar(50), UserFax varchar(50), AspDatabaseName varchar(100),
-  PwdNotExpires int DEFAULT 0, LastPwdChangeDate timestamp, UseTwoFactorAuth int DEFAULT 0, TwoFactorAuthSecretKey varchar(100), LastAuthenticationCode varchar(50));
-CREATE TABLE IF NOT EXISTS tsUserEditions (UserName varchar(50) PRIMARY KEY, UserType int DEFAULT 0, Edition varchar(255));
-CREATE TABLE IF NOT EXISTS tsDatabases (DatabaseName varchar(100) PRIMARY KEY, Edition varchar(255), Country varchar(10), PackageID int DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tsUserGroupMembers (UserGroup varchar(50) NOT NULL, MemberName varchar(50) NOT NULL, MemberType int NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tsSecBaseData (PropertyName varchar(100) PRIMARY KEY, PropertyValue varchar(255));
-CREATE TABLE IF NOT EXISTS tsSecPermissions (PermissionName varchar(255) NOT NULL, UserName varchar(50) NOT NULL, UserType int NOT NULL DEFAULT 0, Permission int NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tsSecItemApprovals (EntityID int NOT NULL, ItemID int NOT NULL, UserName varchar(50) NOT NULL, UserType int NOT NULL DEFAULT 0, Permission int NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tsAddInModules (PartnerID varchar(50) NOT NULL, ModuleID varchar(50) NOT NULL, ModuleDesc varchar(255), InActive int DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tsEntities (EntityID int PRIMARY KEY, EntityName varchar(100) NOT NULL, ItemDescription varchar(255), DBTableName varchar(100),
-  DBIndexField varchar(100), DBIndexFieldType int DEFAULT 0, ExternalIndexField varchar(100), DescriptionField varchar(255), DescriptionTable varchar(255),
-  DescriptionClause varchar(255), DBDefaultClause varchar(255), DBInActiveField varchar(100), UniqueField varchar(100), DataSource int DEFAULT 0, GroupTreeField varchar(100));
-CREATE TABLE IF NOT EXISTS tsEntityTrees (EntityName varchar(100), SubTreeField varchar(100));
-CREATE TABLE IF NOT EXISTS tsEntityDelete (EntityName varchar(100) NOT NULL, DeleteIndex int NOT NULL DEFAULT 0, PartnerID varchar(50), ModuleID varchar(50),
-  ExistsQuery text, TrueAction text, FalseAction text, MessageText varchar(255), DataSource int DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tdPeriods (Period int PRIMARY KEY, FiscalYear int, PeriodDesc varchar(50), StartDate timestamp, EndDate timestamp,
-  YearEndPeriod int DEFAULT 0, PeriodClosed int DEFAULT 0, IsLocked int DEFAULT 0);
--- Tables of the framework parts 052 and 060-067 (documents, binary storage, workflow rules, data views, notifications).
-CREATE TABLE IF NOT EXISTS tdDocuments (
+CREATE TABLE tsSysEvents (
+  EventPublisher varchar(100) NOT NULL,
+  EventName varchar(100) NOT NULL,
+  EventType int NOT NULL,
+  EventIndex int NOT NULL DEFAULT 0,
+  ComponentName varchar(255),
+  ClassName varchar(255) NOT NULL,
+  PartnerID varchar(50),
+  ModuleID varchar(50)
+);
+CREATE TABLE tsServerProcesses (
+  ProcessName varchar(100) PRIMARY KEY,
+  ProcessDesc varchar(255),
+  ComponentName varchar(255),
+  ClassName varchar(255) NOT NULL
+);
+CREATE TABLE tsSettings (
+  Setting varchar(100) PRIMARY KEY,
+  SettingValue text
+);
+CREATE TABLE tsBackgroundProcesses (
+  ProcessID int PRIMARY KEY,
+  UserName varchar(50),
+  ProcessDesc varchar(255),
+  CanCancel int DEFAULT 0,
+  ReferenceType varchar(50),
+  StartDate timestamp,
+  EndDate timestamp,
+  LastProgressDate timestamp,
+  IsRunning int DEFAULT 0,
+  RecordCount int DEFAULT 0,
+  CurrentRecord int DEFAULT 0
+);
+CREATE TABLE tsUsers (
+  UserInitials varchar(50) PRIMARY KEY,
+  UserName varchar(100),
+  UserPwd varchar(255),
+  InActive int DEFAULT 0,
+  LoginFailures int DEFAULT 0,
+  LoginFailureDate timestamp,
+  UserLanguage varchar(10),
+  UserDesc varchar(255),
+  UserName1 varchar(100),
+  UserName2 varchar(100),
+  UserFunction varchar(100),
+  UserEMail varchar(255),
+  UserTelephone varchar(50),
+  UserMobilePhone varchar(50),
+  UserFax varchar(50),
+  AspDatabaseName varchar(100),
+  PwdNotExpires int DEFAULT 0,
+  LastPwdChangeDate timestamp,
+  UseTwoFactorAuth int DEFAULT 0,
+  TwoFactorAuthSecretKey varchar(100),
+  LastAuthenticationCode varchar(50)
+);
+CREATE TABLE tsUserEditions (
+  UserName varchar(50) PRIMARY KEY,
+  UserType int DEFAULT 0,
+  Edition varchar(255)
+);
+CREATE TABLE tsDatabases (
+  DatabaseName varchar(100) PRIMARY KEY,
+  Edition varchar(255),
+  Country varchar(10),
+  PackageID int DEFAULT 0
+);
+CREATE TABLE tsUserGroupMembers (
+  UserGroup varchar(50) NOT NULL,
+  MemberName varchar(50) NOT NULL,
+  MemberType int NOT NULL DEFAULT 0
+);
+CREATE TABLE tsSecBaseData (
+  PropertyName varchar(100) PRIMARY KEY,
+  PropertyValue varchar(255)
+);
+CREATE TABLE tsSecPermissions (
+  PermissionName varchar(255) NOT NULL,
+  UserName varchar(50) NOT NULL,
+  UserType int NOT NULL DEFAULT 0,
+  Permission int NOT NULL DEFAULT 0
+);
+CREATE TABLE tsSecItemApprovals (
+  EntityID int NOT NULL,
+  ItemID int NOT NULL,
+  UserName varchar(50) NOT NULL,
+  UserType int NOT NULL DEFAULT 0,
+  Permission int NOT NULL DEFAULT 0
+);
+CREATE TABLE tsAddInModules (
+  PartnerID varchar(50) NOT NULL,
+  ModuleID varchar(50) NOT NULL,
+  ModuleDesc varchar(255),
+  InActive int DEFAULT 0
+);
+CREATE TABLE tsEntities (
+  EntityID int PRIMARY KEY,
+  EntityName varchar(100) NOT NULL,
+  ItemDescription varchar(255),
+  DBTableName varchar(100),
+  DBIndexField varchar(100),
+  DBIndexFieldType int DEFAULT 0,
+  ExternalIndexField varchar(100),
+  DescriptionField varchar(255),
+  DescriptionTable varchar(255),
+  DescriptionClause varchar(255),
+  DBDefaultClause varchar(255),
+  DBInActiveField varchar(100),
+  UniqueField varchar(100),
+  DataSource int DEFAULT 0,
+  GroupTreeField varchar(100)
+);
+CREATE TABLE tsEntityTrees (
+  EntityName varchar(100),
+  SubTreeField varchar(100)
+);
+CREATE TABLE tsEntityDelete (
+  EntityName varchar(100) NOT NULL,
+  DeleteIndex int NOT NULL DEFAULT 0,
+  PartnerID varchar(50),
+  ModuleID varchar(50),
+  ExistsQuery text,
+  TrueAction text,
+  FalseAction text,
+  MessageText varchar(255),
+  DataSource int DEFAULT 0
+);
+CREATE TABLE tdPeriods (
+  Period int PRIMARY KEY,
+  FiscalYear int,
+  PeriodDesc varchar(50),
+  StartDate timestamp,
+  EndDate timestamp,
+  YearEndPeriod int DEFAULT 0,
+  PeriodClosed int DEFAULT 0,
+  IsLocked int DEFAULT 0,
+  ReOpened int DEFAULT 0
+);
+CREATE TABLE tdDocuments (
   DocumentID int PRIMARY KEY,
   DocumentPath varchar(500),
   DocumentDesc varchar(255),
@@ -79,7 +190,7 @@ CREATE TABLE IF NOT EXISTS tdDocuments (
   CreationDate timestamp,
   CreationUser varchar(50)
 );
-CREATE TABLE IF NOT EXISTS tdDocumentReferences (
+CREATE TABLE tdDocumentReferences (
   DocumentID int NOT NULL,
   ReferenceID int NOT NULL,
   TypeID int NOT NULL,
@@ -87,17 +198,2182 @@ CREATE TABLE IF NOT EXISTS tdDocumentReferences (
   ShowLanguage varchar(10),
   PRIMARY KEY (DocumentID, ReferenceID, TypeID)
 );
-CREATE TABLE IF NOT EXISTS tdDocumentBinary (
+CREATE TABLE tdDocumentBinary (
   PrivateDocID int PRIMARY KEY,
   BinaryData bytea,
   FileName varchar(255)
 );
-CREATE TABLE IF NOT EXISTS tsDocumentTypes (
+CREATE TABLE tsDocumentTypes (
   DocumentTypeID int PRIMARY KEY,
   DocumentType varchar(50),
   DocumentTypeDescIIS varchar(100),
   FileExtensions varchar(100),
   Image int DEFAULT 0
+);
+CREATE TABLE tsDocumentReferenceTypes (
+  TypeID int PRIMARY KEY,
+  TypeDesc varchar(100),
+  EntityName varchar(100),
+  MainGroupID int DEFAULT 0
+);
+CREATE TABLE tdWorkflowRules (
+  RuleID int PRIMARY KEY,
+  EventID int NOT NULL,
+  EntityID int DEFAULT 0,
+  ActionName varchar(100),
+  ActionParams text,
+  InActive int DEFAULT 0
+);
+CREATE TABLE tdDataViews (
+  DataViewID int PRIMARY KEY,
+  DataViewName varchar(100),
+  DataSource varchar(1000),
+  WhereClause varchar(2000),
+  OrderBy varchar(500)
+);
+CREATE TABLE tdDataViewFields (
+  DataViewID int NOT NULL,
+  FieldID int NOT NULL,
+  FieldName varchar(255),
+  FieldDesc varchar(255),
+  SortIndex int DEFAULT 0,
+  PRIMARY KEY (DataViewID, FieldID)
+);
+CREATE TABLE tsNotifications (
+  NotificationID int PRIMARY KEY,
+  UserName varchar(50),
+  NotificationType varchar(50),
+  RecordID int,
+  CreationDate timestamp,
+  ReadState int DEFAULT 0
+);
+CREATE TABLE tsReportingPage (
+  ReportingName varchar(100) PRIMARY KEY,
+  ReportingDesc varchar(255),
+  BusinessComponent varchar(255),
+  BusinessTask varchar(255),
+  BusinessTaskFullName varchar(255),
+  RecordsPerPage int DEFAULT 0,
+  FontSize varchar(20),
+  FixedLineHeight int DEFAULT 0,
+  CompanyInfo int DEFAULT 0,
+  IsLandscape int DEFAULT 0,
+  UserColWidths varchar(1000),
+  UserSettings int DEFAULT 0,
+  PDFPageFormat varchar(20)
+);
+CREATE TABLE tsReportingPageDialogs (
+  ReportingName varchar(100) NOT NULL,
+  TemplateName varchar(255)
+);
+CREATE TABLE tsReportingSettings (
+  SettingID int PRIMARY KEY,
+  ReportingSettingName varchar(255) NOT NULL,
+  UserName varchar(50) NOT NULL,
+  RecordsPerPage int DEFAULT 0,
+  FontSize varchar(20),
+  CompanyInfo int,
+  IsLandscape int,
+  FixedLineHeight int
+);
+CREATE TABLE tsReportingSettingCols (
+  SettingID int NOT NULL,
+  ColDesc varchar(255) NOT NULL,
+  ShowCol int DEFAULT -1,
+  ColWidth varchar(20),
+  NewDesc varchar(255)
+);
+CREATE TABLE tdAttributes (
+  AttributeName varchar(50) PRIMARY KEY,
+  AttributeDesc varchar(255),
+  AttributeType int DEFAULT 0,
+  AttributeGroup varchar(50),
+  SortKey int DEFAULT 0
+);
+CREATE TABLE tdAttributeTargets (
+  AttributeName varchar(50) NOT NULL,
+  AttributeEntity int NOT NULL
+);
+CREATE TABLE tdAttributeValues (
+  EntityID int NOT NULL,
+  RecordID int NOT NULL
+);
+CREATE TABLE tsEntityOptionalFields (
+  EntityName varchar(100) NOT NULL,
+  PosIndex int NOT NULL,
+  FieldName varchar(1000) NOT NULL,
+  FieldDesc varchar(255),
+  FieldTranslation varchar(255),
+  FieldType int DEFAULT 0,
+  PartnerID varchar(50),
+  ModuleID varchar(50)
+);
+CREATE TABLE tdCustomers (
+  CustomerID int PRIMARY KEY,
+  CustomerNumber varchar(20),
+  CustomerGroup varchar(50),
+  Division int DEFAULT 0,
+  InActive int DEFAULT 0,
+  AddressID int,
+  PriceList int DEFAULT 0,
+  DiscountList int DEFAULT 0,
+  PaymentConditions int DEFAULT 0,
+  CurrencyUnit varchar(10),
+  Taxation int DEFAULT 0,
+  Matchcode varchar(50),
+  CentralTransactor int,
+  CreationDate timestamp,
+  CreationUser varchar(50)
+);
+CREATE TABLE tdCustomerGroups (
+  CustomerGroupName varchar(50) PRIMARY KEY,
+  CustomerGroupTree varchar(255)
+);
+CREATE TABLE tdBankData (
+  BankDataID int PRIMARY KEY,
+  CustomerID int,
+  Bank varchar(100),
+  BankNumber varchar(20),
+  BankAccountNumber varchar(30),
+  BankAccountOwner varchar(100),
+  BankIBAN varchar(34),
+  BankBIC varchar(11),
+  SEPAMandat varchar(35),
+  SEPADate timestamp,
+  SEPASequenceType int DEFAULT 0,
+  DefaultBank int DEFAULT 0,
+  DebitAdviceAllowed int DEFAULT 0,
+  ErrorCodeID int,
+  MandateCheckDate timestamp,
+  ChangeDate timestamp,
+  CreationDate timestamp
+);
+CREATE TABLE tdBankAccounts (
+  BankAccountID int PRIMARY KEY,
+  IBAN varchar(34),
+  BIC varchar(11),
+  BankXSD2 text,
+  CompanyIdentifier varchar(35),
+  CMMNumber varchar(35),
+  SEPA_AddPostalAddress int DEFAULT 0,
+  AddressID int,
+  AccountHolder varchar(100),
+  BankAccountDesc varchar(100)
+);
+CREATE TABLE tdDebitAdviceBatches (
+  BatchID int PRIMARY KEY,
+  BatchNumber varchar(30),
+  BookingDate timestamp,
+  DueDate timestamp,
+  BatchState int DEFAULT 0,
+  OutputType int DEFAULT 0,
+  BankAccountID int,
+  OutputContent bytea,
+  OutputFileName varchar(255),
+  OutputReportData text
+);
+CREATE TABLE tdDebitAdviceBatchPos (
+  PosID int PRIMARY KEY,
+  BatchID int,
+  OpenItemID int,
+  CustomerBankID int,
+  DebitAdviceDesc varchar(255),
+  CurrUnit varchar(3),
+  DebitAdviceAmount numeric(19,4),
+  SumPosID int
+);
+CREATE TABLE tdDebitAdviceBaseData (
+  BaseDataName varchar(50),
+  DivisionNr int DEFAULT 0,
+  BaseDataValue varchar(255)
+);
+CREATE TABLE tdTransferAccountingSettings (
+  Setting varchar(100),
+  DivisionNr int DEFAULT 0,
+  SettingValue varchar(255)
+);
+CREATE TABLE tdTransferAccountingFiles (
+  FileID int PRIMARY KEY,
+  FileName varchar(255),
+  FileContent text,
+  DATEVGuid varchar(50)
+);
+CREATE TABLE tdDATEVTechnicalLog (
+  Date timestamp,
+  UserName varchar(50),
+  Description varchar(255),
+  StatusCode int,
+  Message text,
+  Type varchar(20),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdTransferAccounting (
+  TransferID int PRIMARY KEY,
+  ItemType int,
+  ItemID int,
+  TransferStatus int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  LogDate timestamp,
+  TransferDate timestamp,
+  ExternalID varchar(50),
+  ErrorMessage varchar(255)
+);
+CREATE TABLE tdTransferAccountingBatches (
+  BatchID int PRIMARY KEY,
+  UserID varchar(50),
+  BatchDesc varchar(255),
+  BatchDate timestamp,
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdTransferAccountingBatchItems (
+  BatchItemID int PRIMARY KEY,
+  BatchID int,
+  TransferID int,
+  TransferDate timestamp,
+  TargetApp int,
+  TransferStatus int,
+  ErrorMessage varchar(255),
+  ExternalID varchar(50)
+);
+CREATE TABLE tdTransferAccountingApps (
+  AppID int PRIMARY KEY,
+  AppComponent varchar(100),
+  AppDesc varchar(255)
+);
+CREATE TABLE tdGeneralProperties (
+  PropertyName varchar(100) NOT NULL,
+  FiscalYear int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  PropertyValue varchar(1000)
+);
+CREATE TABLE tdAddresses (
+  AddressID int PRIMARY KEY,
+  Name1 varchar(100),
+  Name2 varchar(100),
+  Street varchar(100),
+  Street2 varchar(100),
+  PostalCode varchar(20),
+  City varchar(100),
+  Country int,
+  InActive int DEFAULT 0,
+  NoNewsletters int DEFAULT 0,
+  Matchcode varchar(50),
+  PhoneNr varchar(50),
+  FaxNr varchar(50),
+  AddressNumber varchar(20),
+  AddrRepresentativeID int,
+  EMail varchar(255),
+  CMSEntry int DEFAULT 0,
+  Language varchar(10),
+  AllowPortalURLLogin int DEFAULT 0,
+  FromImport int DEFAULT 0,
+  CreationDate timestamp,
+  CreationUser varchar(50)
+);
+CREATE TABLE tdCountries (
+  CountryID int PRIMARY KEY,
+  CountryISO2 varchar(2),
+  TaxEUCountry varchar(2),
+  CountryGroup varchar(50)
+);
+CREATE TABLE tdOpenItemsDebtMain (
+  OpenItemID int PRIMARY KEY,
+  OpenItemNr varchar(50),
+  CustomerID int,
+  VATNOTDue int DEFAULT 0,
+  AddressID int,
+  DivisionNr int DEFAULT 0,
+  Period int,
+  BookingID int,
+  BookingSource int DEFAULT 0,
+  InitialDate timestamp,
+  DueDate timestamp,
+  DueDateCashDiscount1 timestamp,
+  DueDateCashDiscount2 timestamp,
+  CashDiscountPercentage1 numeric(19,4) DEFAULT 0,
+  CashDiscountPercentage2 numeric(19,4) DEFAULT 0,
+  PaymentCondition int DEFAULT 0,
+  CollectionType varchar(20),
+  RepresentativeID int DEFAULT 0,
+  CurrUnit varchar(10),
+  DocumentNr varchar(50),
+  MemoText text,
+  ReferenceText varchar(255),
+  SumInvoiced numeric(19,4) DEFAULT 0,
+  SumInvoicedInternal numeric(19,4) DEFAULT 0,
+  SumPayed numeric(19,4) DEFAULT 0,
+  SumPayedInternal numeric(19,4) DEFAULT 0,
+  SumCashDiscount numeric(19,4) DEFAULT 0,
+  SumInvoicedCashDiscountable numeric(19,4) DEFAULT 0,
+  HasSumCashDiscountable int DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  OPBankDataID int DEFAULT 0,
+  CreditCard varchar(50),
+  CreditCardNumber varchar(50),
+  CreditCardCheckNumber varchar(10),
+  CreditCardValidTo int DEFAULT 0,
+  CreditCardPermission varchar(50),
+  CreditCardHolder varchar(100),
+  Completed int DEFAULT 0
+);
+CREATE TABLE tdSuppliers (
+  SupplierID int PRIMARY KEY,
+  SupplierNumber varchar(20),
+  AddressID int
+);
+CREATE TABLE tdOpenItemsCredMain (
+  OpenItemID int PRIMARY KEY,
+  OpenItemNr varchar(50),
+  SupplierID int,
+  AddressID int,
+  DivisionNr int DEFAULT 0,
+  Period int,
+  BookingID int,
+  BookingSource int DEFAULT 0,
+  InitialDate timestamp,
+  DueDate timestamp,
+  DueDateCashDiscount1 timestamp,
+  DueDateCashDiscount2 timestamp,
+  CashDiscountPercentage1 numeric(19,4) DEFAULT 0,
+  CashDiscountPercentage2 numeric(19,4) DEFAULT 0,
+  PaymentCondition int DEFAULT 0,
+  CollectionType varchar(20),
+  RepresentativeID int DEFAULT 0,
+  CurrUnit varchar(10),
+  DocumentNr varchar(50),
+  MemoText text,
+  ReferenceText varchar(255),
+  SumInvoiced numeric(19,4) DEFAULT 0,
+  SumInvoicedInternal numeric(19,4) DEFAULT 0,
+  SumPayed numeric(19,4) DEFAULT 0,
+  SumPayedInternal numeric(19,4) DEFAULT 0,
+  SumCashDiscount numeric(19,4) DEFAULT 0,
+  SumInvoicedCashDiscountable numeric(19,4) DEFAULT 0,
+  HasSumCashDiscountable int DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  OPBankDataID int DEFAULT 0,
+  CreditCard varchar(50),
+  CreditCardNumber varchar(50),
+  CreditCardCheckNumber varchar(10),
+  CreditCardValidTo int DEFAULT 0,
+  CreditCardPermission varchar(50),
+  CreditCardHolder varchar(100),
+  Completed int DEFAULT 0,
+  VATNotDue int DEFAULT 0
+);
+CREATE TABLE tdBankDataS (
+  BankDataID int PRIMARY KEY,
+  SupplierID int,
+  BankAccountOwner varchar(100),
+  BankIBAN varchar(34),
+  BankBIC varchar(11)
+);
+CREATE TABLE tdPaymentBatches (
+  BatchID int PRIMARY KEY,
+  BatchNumber varchar(30),
+  DueDate timestamp,
+  OutputType int DEFAULT 0,
+  BankAccountID int,
+  OutputContent bytea,
+  OutputFileName varchar(255),
+  OutputReportData text
+);
+CREATE TABLE tdPaymentBatchPos (
+  PosID int PRIMARY KEY,
+  BatchID int,
+  OpenItemID int,
+  SupplierBankID int,
+  PaymentDesc varchar(255),
+  CurrUnit varchar(3),
+  PaymentAmount numeric(19,4),
+  SumPosID int
+);
+CREATE TABLE tdPaymentDebtBatches (
+  BatchID int PRIMARY KEY,
+  BatchNumber varchar(30),
+  DueDate timestamp,
+  OutputType int DEFAULT 0,
+  BankAccountID int,
+  OutputContent bytea,
+  OutputFileName varchar(255),
+  OutputReportData text
+);
+CREATE TABLE tdPaymentDebtBatchPos (
+  PosID int PRIMARY KEY,
+  BatchID int,
+  OpenItemID int,
+  CustomerBankID int,
+  PaymentDesc varchar(255),
+  CurrUnit varchar(3),
+  PaymentAmount numeric(19,4),
+  SumPosID int
+);
+CREATE TABLE tdAssets (
+  AssetID int PRIMARY KEY,
+  AssetIDVirtualPool int DEFAULT 0,
+  AssetNumber varchar(50),
+  AssetAccrualVariantName varchar(50),
+  CurrentValue numeric(19,4)
+);
+CREATE TABLE tdPeriodLog (
+  LogID int PRIMARY KEY,
+  UserName varchar(50),
+  Period int,
+  IsLocked int,
+  LogDate timestamp
+);
+CREATE TABLE tdYearsClosed (
+  YearNumber int,
+  DivisionNr int DEFAULT 0,
+  IsClosed int DEFAULT 0
+);
+CREATE TABLE tdBookingSessions (
+  SessionID int PRIMARY KEY,
+  SessionDesc varchar(100),
+  SessionType int DEFAULT 0,
+  BookingPeriod int,
+  BookingJournalID int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  IsFixed int DEFAULT 0
+);
+CREATE TABLE tdBookingSessionPos (
+  PosID int PRIMARY KEY,
+  SessionID int,
+  PosState int DEFAULT 0,
+  PosStateText text,
+  BookingDate timestamp,
+  DocumentNumber varchar(50),
+  DocumentDate timestamp,
+  BookingText varchar(255),
+  DebitAccount int,
+  DebitAccountType int,
+  CreditAccount int,
+  CreditAccountType int,
+  CurrUnit varchar(10),
+  BookingAmount numeric(19,4),
+  BookingAmountInternal numeric(19,4),
+  DatevBatchID int
+);
+CREATE TABLE tdBookingJournalPos (
+  PosID int PRIMARY KEY,
+  JournalID int,
+  SessionPosID int,
+  AccountID int,
+  AccountType int,
+  ContraAccountID int,
+  ContraAccountType int,
+  BookingDate timestamp,
+  BookingPeriod int,
+  DivisionNr int DEFAULT 0,
+  CurrUnit varchar(10),
+  DebitAmount numeric(19,4) DEFAULT 0,
+  CreditAmount numeric(19,4) DEFAULT 0,
+  BalanceCarry numeric(19,4) DEFAULT 0,
+  DebitAmountInternal numeric(19,4) DEFAULT 0,
+  CreditAmountInternal numeric(19,4) DEFAULT 0,
+  BalanceCarryInternal numeric(19,4) DEFAULT 0,
+  JournalPosType int DEFAULT 0,
+  OpenItemID int,
+  OpenItemTaxKey int,
+  OpenItemPayment numeric(19,4) DEFAULT 0,
+  BookingText varchar(255),
+  BookingMemo text,
+  DocumentDate timestamp,
+  DocumentNumber varchar(50),
+  DocumentNumber2 varchar(50),
+  EUTriangularTrade varchar(10),
+  CurrRate numeric(19,6) DEFAULT 1,
+  TaxType int DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  TaxAmount numeric(19,4) DEFAULT 0,
+  TaxAmountInternal numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdImpersonalAccounts (
+  AccountID int PRIMARY KEY,
+  CurrUnit varchar(10),
+  VATDeclarationPos varchar(10),
+  AdditionalVATDeclarationPos varchar(10),
+  AccountNumber varchar(20),
+  AccountDesc varchar(255)
+);
+CREATE TABLE tdTaxKeys (
+  TaxKey int PRIMARY KEY,
+  PaymentVATDeclarationPos varchar(10),
+  TaxRate numeric(19,4) DEFAULT 0,
+  TaxGroup int DEFAULT 0,
+  StartDate timestamp,
+  TaxEUCountry varchar(10)
+);
+CREATE TABLE tdVATDeclarationPos (
+  PosNr varchar(10) PRIMARY KEY,
+  CalcPosNr varchar(10),
+  IsTaxPos int DEFAULT 0,
+  IsPurchasePos int DEFAULT 0,
+  ChangeSign int DEFAULT 0,
+  NoNegative int DEFAULT 0,
+  VATShowOnly int DEFAULT 0,
+  TaxKey int
+);
+CREATE TABLE tdVATDeclarationList (
+  ListID int PRIMARY KEY,
+  DivisionNr int DEFAULT 0,
+  UserName varchar(50),
+  CreationDate timestamp,
+  ListYear int,
+  ListMonth int,
+  ListQuarter int,
+  IsNotPeriodClosed int
+);
+CREATE TABLE tdVATDeclarationListPos (
+  PosID int PRIMARY KEY,
+  ListID int,
+  VATPosNr varchar(10),
+  Amount numeric(19,4)
+);
+CREATE TABLE tdBookingJournalPosTax (
+  PosID int PRIMARY KEY,
+  JournalPosID int,
+  SessionPosID int,
+  SplitPosID int DEFAULT 0,
+  TaxType int DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  NetAmount numeric(19,4) DEFAULT 0,
+  NetAmountInternal numeric(19,4) DEFAULT 0,
+  TaxAmount numeric(19,4) DEFAULT 0,
+  TaxAmountInternal numeric(19,4) DEFAULT 0,
+  GrossAmount numeric(19,4) DEFAULT 0,
+  GrossAmountInternal numeric(19,4) DEFAULT 0,
+  PosFlags int DEFAULT 0,
+  PrePayment int DEFAULT 0
+);
+CREATE TABLE tdBookingJournalCostAcc (
+  PosID int PRIMARY KEY,
+  JournalPosID int,
+  SessionPosID int,
+  SessionPosSplitID int,
+  ImpersonalAccountID int,
+  BookingDate timestamp,
+  BookingPeriod int,
+  DivisionNr int DEFAULT 0,
+  CurrUnit varchar(10),
+  CostCenter int DEFAULT 0,
+  CostObjective int DEFAULT 0,
+  ProjectID int DEFAULT 0,
+  DebitAmount numeric(19,4) DEFAULT 0,
+  DebitAmountInternal numeric(19,4) DEFAULT 0,
+  CreditAmount numeric(19,4) DEFAULT 0,
+  CreditAmountInternal numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSalesOrderTypes (
+  OrderType int PRIMARY KEY,
+  OrderTypeDesc varchar(100),
+  TypeDesc varchar(100),
+  OrderTypeInitials varchar(10),
+  IsOffer int DEFAULT 0,
+  Fincancials int DEFAULT 0,
+  WarehouseStock int DEFAULT 0,
+  StateOutput int DEFAULT 0,
+  RevenueStat int DEFAULT 0,
+  DirectPayment int DEFAULT 0,
+  DocumentCodeContentType int DEFAULT 0,
+  HeaderText text,
+  FooterText text,
+  LastNumber int DEFAULT 0
+);
+CREATE TABLE tdSalesOrders (
+  OrderID int PRIMARY KEY,
+  OrderType int,
+  OrderNumber varchar(50),
+  OrderDate timestamp,
+  BookingDate timestamp,
+  BookingPeriod int,
+  CustomerID int DEFAULT 0,
+  InvoiceTo int DEFAULT 0,
+  ProspectID int DEFAULT 0,
+  IsProspect int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  AddressID int,
+  CustomerNumber varchar(20),
+  CustomerGroup varchar(50),
+  Matchcode varchar(100),
+  Name1 varchar(100),
+  Name2 varchar(100),
+  Street varchar(100),
+  Street2 varchar(100),
+  PostalCode varchar(20),
+  City varchar(100),
+  Country varchar(10),
+  DeliveryAddressID int DEFAULT 0,
+  DAName1 varchar(100),
+  DAName2 varchar(100),
+  DAStreet varchar(100),
+  DAStreet2 varchar(100),
+  DAPostalCode varchar(20),
+  DACity varchar(100),
+  DACountry varchar(10),
+  PaymentAddressID int DEFAULT 0,
+  PAName1 varchar(100),
+  PAName2 varchar(100),
+  PAStreet varchar(100),
+  PAStreet2 varchar(100),
+  PAPostalCode varchar(20),
+  PACity varchar(100),
+  PACountry varchar(10),
+  Language varchar(10),
+  CurrUnit varchar(10),
+  CurrRate numeric(19,6) DEFAULT 1,
+  PriceType int DEFAULT 0,
+  Taxation int DEFAULT 0,
+  TaxEUCountry varchar(10),
+  PaymentCondition int DEFAULT 0,
+  ShipmentCondition varchar(50),
+  DeliveryDate timestamp,
+  ProjectID int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  RepresentativeID int DEFAULT 0,
+  OrderState int DEFAULT 0,
+  ManualOrderState int DEFAULT 0,
+  OrderCompleted int DEFAULT 0,
+  ReferenceOrderID int DEFAULT 0,
+  OrderSource varchar(50),
+  ReferenceText varchar(255),
+  ReferenceSign varchar(100),
+  ReferenceOrderNumber varchar(100),
+  MemoText text,
+  HeaderText text,
+  FooterText text,
+  OrderSum numeric(19,4) DEFAULT 0,
+  TaxSum numeric(19,4) DEFAULT 0,
+  OrderSumGross numeric(19,4) DEFAULT 0,
+  CentralTransactor int DEFAULT 0,
+  UserName varchar(50),
+  CreationDate timestamp,
+  ChangeDate timestamp
+);
+CREATE TABLE tdSalesOrderPos (
+  OrderPosID int PRIMARY KEY,
+  OrderID int NOT NULL,
+  PosIndex int,
+  PosNumber varchar(20),
+  PosType int,
+  MainPosID int DEFAULT 0,
+  ProductID int DEFAULT 0,
+  ProductNumber varchar(50),
+  ProductGroup varchar(50),
+  Name1 varchar(255),
+  Name2 varchar(255),
+  PosText text,
+  Quantity numeric(19,4) DEFAULT 0,
+  Unit varchar(10),
+  BaseUnit varchar(10),
+  UnitConversion numeric(19,6) DEFAULT 1,
+  BaseQuantity numeric(19,4) DEFAULT 0,
+  Price numeric(19,4) DEFAULT 0,
+  PriceUnit numeric(19,4) DEFAULT 1,
+  ManualPrice int DEFAULT 0,
+  Discount numeric(19,4) DEFAULT 0,
+  DiscountID int DEFAULT 0,
+  PriceS numeric(19,4) DEFAULT 0,
+  DiscountS numeric(19,4) DEFAULT 0,
+  Turnover numeric(19,4) DEFAULT 0,
+  CombinationsMark int DEFAULT 0,
+  ValuationPrice numeric(19,4) DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  WarehouseID int DEFAULT 0,
+  DeliveryDate timestamp,
+  ProjectID int DEFAULT 0,
+  CostCenter varchar(50),
+  CostObjective varchar(50),
+  HasVariants int DEFAULT 0,
+  HasSerialNumbers int DEFAULT 0,
+  IsInternalPos int DEFAULT 0,
+  PosWeight numeric(19,4) DEFAULT 0,
+  PositionFlags int DEFAULT 0,
+  PosCompleted int DEFAULT 0,
+  CouponNumberID int DEFAULT 0,
+  CouponNumberIDSales int DEFAULT 0,
+  ReferenceOrderID int DEFAULT 0,
+  ReferencePosID int DEFAULT 0
+);
+CREATE TABLE tdSalesOrderPosVariants (
+  PosVarID int PRIMARY KEY,
+  OrderPosID int NOT NULL,
+  VariantID int DEFAULT 0,
+  Quantity numeric(19,4) DEFAULT 0,
+  VariantWeight numeric(19,4) DEFAULT 0,
+  SerialNumbers text
+);
+CREATE TABLE tdSalesOrderTaxes (
+  OrderID int NOT NULL,
+  TaxKey int NOT NULL,
+  TaxRate numeric(19,4) DEFAULT 0,
+  TaxBase numeric(19,4) DEFAULT 0,
+  TaxValue numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSalesOrderPayments (
+  PaymentID int PRIMARY KEY,
+  OrderID int NOT NULL,
+  PaymentCondition int,
+  CollectionType int,
+  CashDiscountPercent1 numeric(19,4),
+  CashDiscountPercent2 numeric(19,4),
+  CashDiscountDuration1 int,
+  CashDiscountDuration2 int,
+  PaymentTarget int,
+  BankDataID int DEFAULT 0,
+  CreditCard varchar(50),
+  CreditCardNumber varchar(50),
+  CreditCardValidTo int,
+  CreditCardHolder varchar(100),
+  CreditCardCheckNumber varchar(10)
+);
+CREATE TABLE tdPaymentConditions (
+  ConditionID int PRIMARY KEY,
+  ConditionDesc varchar(100),
+  CollectionType int DEFAULT 0,
+  CashDiscountPercent1 numeric(19,4) DEFAULT 0,
+  CashDiscountPercent2 numeric(19,4) DEFAULT 0,
+  CashDiscountDuration1 int DEFAULT 0,
+  CashDiscountDuration2 int DEFAULT 0,
+  PaymentTarget int DEFAULT 0
+);
+CREATE TABLE tdCollectionTypes (
+  CollectionTypeID int PRIMARY KEY,
+  CollectionTypeDesc varchar(100),
+  IsCreditCard int DEFAULT 0,
+  IsCreditCardPayment int DEFAULT 0,
+  HasBankAccountPayment int DEFAULT 0
+);
+CREATE TABLE tdCurrencies (
+  CurrUnit varchar(10) PRIMARY KEY,
+  CurrRate numeric(19,6) DEFAULT 1
+);
+CREATE TABLE tdDiscounts (
+  DiscountID int PRIMARY KEY,
+  DiscountDesc varchar(100),
+  DiscountPercent numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPriceLists (
+  PriceListID int PRIMARY KEY,
+  PriceListDesc varchar(100),
+  CurrUnit varchar(10),
+  PriceType int DEFAULT 0,
+  IsDefault int DEFAULT 0,
+  ReplacePriceListID int DEFAULT 0,
+  ReplaceDate timestamp,
+  ActionOf int DEFAULT 0,
+  ValidFrom timestamp,
+  ValidTo timestamp
+);
+CREATE TABLE tdPriceListProducts (
+  PriceListID int NOT NULL,
+  ProductID int NOT NULL,
+  VariantID int DEFAULT 0,
+  Unit varchar(10) DEFAULT '',
+  MinQuantity numeric(19,4) DEFAULT 0,
+  Price numeric(19,4) DEFAULT 0,
+  ValidFrom timestamp,
+  ValidTo timestamp
+);
+CREATE TABLE tdDiscountListProducts (
+  DiscountListID int NOT NULL,
+  ProductID int NOT NULL,
+  MinQuantity numeric(19,4) DEFAULT 0,
+  Discount numeric(19,4) DEFAULT 0,
+  ValidFrom timestamp
+);
+CREATE TABLE tdCoupons (
+  CouponID int PRIMARY KEY,
+  CouponDesc varchar(100),
+  ProductID int,
+  MultiUse int DEFAULT 0,
+  ValidFrom timestamp,
+  ValidTo timestamp,
+  CouponValue numeric(19,4) DEFAULT 0,
+  CouponPercent numeric(19,4) DEFAULT 0,
+  MinPosSum numeric(19,4) DEFAULT 0,
+  CurrUnit varchar(10),
+  PriceType int DEFAULT 0
+);
+CREATE TABLE tdCouponNumbers (
+  NumberID int PRIMARY KEY,
+  CouponID int NOT NULL,
+  CouponNumber varchar(50),
+  CouponUsed int DEFAULT 0,
+  UsedDate timestamp,
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0
+);
+CREATE TABLE tdProducts (
+  ProductID int PRIMARY KEY,
+  ProductNumber varchar(50),
+  Matchcode varchar(100),
+  Name1 varchar(255),
+  Name2 varchar(255),
+  BaseUnit varchar(10),
+  ProductGroup varchar(50),
+  PriceUnit numeric(19,4) DEFAULT 1,
+  SalesPrice numeric(19,4) DEFAULT 0,
+  ValuationPrice numeric(19,4) DEFAULT 0,
+  Taxation int DEFAULT 1,
+  BaseDecimals int DEFAULT 0,
+  StockUnit varchar(10),
+  ProductType int DEFAULT 0,
+  DivisionDependency int DEFAULT 0,
+  VariantPrices int DEFAULT 0,
+  RevenueBase int DEFAULT 0,
+  WeightUnit varchar(10),
+  ProductWeight numeric(19,6) DEFAULT 0,
+  MatchcodeAdd varchar(100),
+  EANNumber varchar(50),
+  ManufacturerNumber varchar(100),
+  MainSupplier int DEFAULT 0,
+  InActive int DEFAULT 0,
+  ManufacturerID int DEFAULT 0,
+  MemoText text
+);
+CREATE TABLE tdTaxMatrix (
+  TaxProduct int NOT NULL,
+  TaxBusinessPartner int NOT NULL,
+  SalesTax int NOT NULL,
+  TaxGroup int DEFAULT 0,
+  TaxGroupThreshold int DEFAULT 0
+);
+CREATE TABLE tdProductCombinations (
+  MainProductID int NOT NULL,
+  SubProductID int NOT NULL,
+  Quantity numeric(19,4) DEFAULT 1,
+  VariantID int DEFAULT 0
+);
+CREATE TABLE tdProductDesc (
+  ProductID int NOT NULL,
+  Language varchar(10) NOT NULL,
+  Name1 varchar(255),
+  Name2 varchar(255),
+  PRIMARY KEY (ProductID, Language)
+);
+CREATE TABLE tdShipmentConditions (
+  ShipmentCondName varchar(50) PRIMARY KEY,
+  ShipmentCondDesc varchar(255),
+  CalculationBase int DEFAULT 0,
+  IncludesVAT int DEFAULT 0
+);
+CREATE TABLE tdShipmentCountries (
+  ShipmentCondName varchar(50) NOT NULL,
+  CountryID varchar(10) NOT NULL,
+  ExemptAmount numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdShipmentCountryScalePrices (
+  ShipmentCondName varchar(50) NOT NULL,
+  CountryID varchar(10) NOT NULL,
+  ScaleAmount numeric(19,4) DEFAULT 0,
+  SalesAmount numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdShipmentCountryGroups (
+  ShipmentCondName varchar(50) NOT NULL,
+  CountryGroupName varchar(50) NOT NULL,
+  ExemptAmount numeric(19,4) DEFAULT 0,
+  SalesAmount numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdShipmentCountryGroupPrices (
+  ShipmentCondName varchar(50) NOT NULL,
+  CountryGroupName varchar(50) NOT NULL,
+  ScaleAmount numeric(19,4) DEFAULT 0,
+  SalesAmount numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdManufacturers (
+  ManufacturerID int PRIMARY KEY,
+  ManufacturerName varchar(100)
+);
+CREATE TABLE tdProductGroups (
+  ProductGroupName varchar(50) PRIMARY KEY,
+  ProductGroupDesc varchar(255),
+  ProductGroupTree varchar(255)
+);
+CREATE TABLE tdProductTypes (
+  ProductTypeID int PRIMARY KEY,
+  ProductTypeDesc varchar(100),
+  IsStock int DEFAULT 0
+);
+CREATE TABLE tdUnits (
+  UnitName varchar(10) PRIMARY KEY,
+  UnitDesc varchar(100),
+  KgConversion numeric(19,9) DEFAULT 0
+);
+CREATE TABLE tdProductUnits (
+  ProductID int NOT NULL,
+  Unit varchar(10) NOT NULL,
+  UnitConversion numeric(19,6) DEFAULT 1,
+  UnitDecimals int DEFAULT 0,
+  UnitEANNumber varchar(50),
+  PRIMARY KEY (ProductID, Unit)
+);
+CREATE TABLE tdProductVariants (
+  VariantID int PRIMARY KEY,
+  ProductID int,
+  MainVariantID int DEFAULT 0,
+  VariantDesc varchar(255),
+  EANNumber varchar(50),
+  IsExpired int DEFAULT 0
+);
+CREATE TABLE tdDimensionTypes (
+  DimensionTypeID int PRIMARY KEY,
+  IsCharge int DEFAULT 0,
+  IsSerialNumber int DEFAULT 0
+);
+CREATE TABLE tdDimensions (
+  DimensionID int PRIMARY KEY,
+  DimensionType int,
+  DimensionName varchar(100),
+  DimensionDesc varchar(255),
+  Mandetory int DEFAULT 0
+);
+CREATE TABLE tdProductDimensions (
+  ProductID int NOT NULL,
+  DimensionID int NOT NULL,
+  OrderIndex int DEFAULT 0,
+  DefaultValueID int DEFAULT 0,
+  PRIMARY KEY (ProductID, DimensionID)
+);
+CREATE TABLE tdDimensionValues (
+  ValueID int PRIMARY KEY,
+  DimensionID int,
+  ValueDesc varchar(255),
+  OrderIndex int DEFAULT 0,
+  IsExpired int DEFAULT 0
+);
+CREATE TABLE tdDimensionCombinations (
+  VariantID int NOT NULL,
+  DimensionID int NOT NULL,
+  DimensionValueID int,
+  PRIMARY KEY (VariantID, DimensionID)
+);
+CREATE TABLE tdWarehouses (
+  WarehouseID int PRIMARY KEY,
+  WarehouseDesc varchar(100),
+  ParentID int DEFAULT 0,
+  MainParentID int,
+  WarehouseGroup varchar(50),
+  NoDispo int DEFAULT 0,
+  AllowNegativeStock int DEFAULT 0,
+  WarehouseType int DEFAULT 0,
+  WarehouseDeviceType int DEFAULT 0
+);
+CREATE TABLE tdWarehouseGroups (
+  WarehouseGroupName varchar(50) PRIMARY KEY,
+  WarehouseGroupTree varchar(255)
+);
+CREATE TABLE tdWarehouseDeviceTypes (
+  DeviceType int PRIMARY KEY,
+  DeviceTypeDesc varchar(100)
+);
+CREATE TABLE tdProductStockNotifications (
+  ProductID int NOT NULL,
+  VariantID int NOT NULL DEFAULT 0,
+  DivisionNr int NOT NULL DEFAULT 0,
+  StockNotification numeric(19,6) DEFAULT 0,
+  StockNotificationMax numeric(19,6) DEFAULT 0,
+  PRIMARY KEY (ProductID, VariantID, DivisionNr)
+);
+CREATE TABLE tdWarehouseDivisions (
+  WarehouseID int NOT NULL,
+  DivisionID int NOT NULL,
+  PRIMARY KEY (WarehouseID, DivisionID)
+);
+CREATE TABLE tdStockProperties (
+  PropertyName varchar(100) PRIMARY KEY,
+  PropertyValue varchar(255)
+);
+CREATE TABLE tdStockMovementTypes (
+  MovementID int PRIMARY KEY,
+  MovementName varchar(10),
+  MovementDesc varchar(100),
+  MenuPosition int DEFAULT 0,
+  AddPosition int DEFAULT 0,
+  RemovePosition int DEFAULT 0,
+  TransferWarehouse int DEFAULT 0
+);
+CREATE TABLE tdStockSessions (
+  SessionID int PRIMARY KEY,
+  SessionDesc varchar(255),
+  EditDate timestamp,
+  MovementDate timestamp,
+  UserName varchar(50),
+  DivisionNr int DEFAULT 0,
+  MovementType int DEFAULT 0,
+  ProcessMode int DEFAULT 0,
+  ReadOnly int DEFAULT 0
+);
+CREATE TABLE tdStockSessionPos (
+  PosID int PRIMARY KEY,
+  SessionID int,
+  DivisionNr int DEFAULT 0,
+  ProductID int,
+  SourceWarehouseID int DEFAULT 0,
+  TargetWarehouseID int DEFAULT 0,
+  Quantity numeric(19,6) DEFAULT 0,
+  Unit varchar(10),
+  Price numeric(19,4) DEFAULT 0,
+  MovementType int,
+  EditDate timestamp,
+  MovementDate timestamp,
+  ReferenceInfo varchar(100),
+  ReferenceEntity varchar(100),
+  PosState int DEFAULT 0,
+  ProductInfo text,
+  StockInfoID int DEFAULT 0,
+  ReservationPosID int DEFAULT 0,
+  SoapAPILogID int DEFAULT 0
+);
+CREATE TABLE tdStockMain (
+  StockMainID int PRIMARY KEY,
+  ProductID int,
+  DivisionNr int DEFAULT 0,
+  PosID int,
+  MovementDate timestamp,
+  Quantity numeric(19,6) DEFAULT 0,
+  Price numeric(19,6) DEFAULT 0
+);
+CREATE TABLE tdStockWarehouses (
+  StockWarehouseID int PRIMARY KEY,
+  StockMainID int,
+  WarehouseID int,
+  VariantID int DEFAULT 0,
+  WarehouseQuantity numeric(19,6) DEFAULT 0,
+  WarehouseUnit varchar(10)
+);
+CREATE TABLE tdStockJournalMain (
+  JournalMainID int PRIMARY KEY,
+  PosID int,
+  ProductID int,
+  StockMainID int,
+  DivisionNr int DEFAULT 0,
+  MovementDate timestamp,
+  QuantityAdded numeric(19,6) DEFAULT 0,
+  QuantityRemoved numeric(19,6) DEFAULT 0,
+  Price numeric(19,6) DEFAULT 0,
+  Unit varchar(10)
+);
+CREATE TABLE tdStockJournalWarehouse (
+  JournalWarehouseID int PRIMARY KEY,
+  JournalMainID int,
+  WarehouseID int,
+  VariantID int DEFAULT 0,
+  QuantityAdded numeric(19,6) DEFAULT 0,
+  QuantityRemoved numeric(19,6) DEFAULT 0,
+  Unit varchar(10),
+  InternalProductValue numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdStockSerialNumbers (
+  StockWarehouseID int NOT NULL,
+  IdentGroup int NOT NULL,
+  PRIMARY KEY (StockWarehouseID, IdentGroup)
+);
+CREATE TABLE tdStockJournalSerialNumbers (
+  JournalWarehouseID int NOT NULL,
+  IdentGroup int NOT NULL,
+  PRIMARY KEY (JournalWarehouseID, IdentGroup)
+);
+CREATE TABLE tsTempStockHistoricValuation (
+  ProductID int,
+  WarehouseID int,
+  VariantID int DEFAULT 0,
+  Quantity numeric(19,6) DEFAULT 0,
+  Price numeric(19,6) DEFAULT 0
+);
+CREATE TABLE tdProductStockInfo (
+  ProductID int NOT NULL,
+  VariantID int NOT NULL DEFAULT 0,
+  DivisionNr int NOT NULL DEFAULT 0,
+  Stock numeric(19,6) DEFAULT 0,
+  ValuationPrice numeric(19,6) DEFAULT 0,
+  MeanPurchasePrice numeric(19,6) DEFAULT 0,
+  AverageStockPrice numeric(19,6) DEFAULT 0,
+  LastPurchasePrice numeric(19,6) DEFAULT 0,
+  AveragePurchasePrice numeric(19,6) DEFAULT 0,
+  CalcPurchasePrice numeric(19,6) DEFAULT 0,
+  CalcPurchasePrice2 numeric(19,6) DEFAULT 0,
+  AverageManufacturingPrice numeric(19,6) DEFAULT 0,
+  LastManufacturingPrice numeric(19,6) DEFAULT 0,
+  MainWarehouse int DEFAULT 0,
+  ManufacturingWarehouseIn int DEFAULT 0,
+  ManufacturingWarehouseOut int DEFAULT 0,
+  PRIMARY KEY (ProductID, VariantID, DivisionNr)
+);
+CREATE TABLE tdProductPlanning (
+  PlanningID int PRIMARY KEY,
+  OrderPosID int DEFAULT 0,
+  OrderPosID2 int DEFAULT 0,
+  PlanningType int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  DeliveryDate timestamp,
+  Quantity numeric(19,6) DEFAULT 0,
+  MainPosID int DEFAULT 0,
+  ProjectID int DEFAULT 0,
+  AssignedQuantity numeric(19,6) DEFAULT 0,
+  ReservationPosID int DEFAULT 0
+);
+CREATE TABLE tdStockReservations (
+  ReservationID int PRIMARY KEY,
+  ReservationNumber varchar(50),
+  ReservationDate timestamp,
+  DivisionNr int DEFAULT 0,
+  AddressID int DEFAULT 0
+);
+CREATE TABLE tdStockReservationPositions (
+  ReservationPosID int PRIMARY KEY,
+  ReservationID int,
+  ProductID int,
+  RelReferenceID int DEFAULT 0,
+  RelReferenceEntityID int DEFAULT 0,
+  BaseQuantity numeric(19,6) DEFAULT 0,
+  Quantity numeric(19,6) DEFAULT 0,
+  Unit varchar(10),
+  ReservationUntil timestamp,
+  DeliveryDate timestamp
+);
+CREATE TABLE tdStockReservationPositionVariants (
+  ReservationPosID int NOT NULL,
+  MainVariantID int NOT NULL,
+  BaseQuantity numeric(19,6) DEFAULT 0
+);
+CREATE TABLE tdStockReservationPosAssignments (
+  ReservationPosAssignID int PRIMARY KEY,
+  ReservationPosID int NOT NULL,
+  AssignDate timestamp
+);
+CREATE TABLE tdStockReservationAssignStocks (
+  AssignStockID int PRIMARY KEY,
+  ReservationPosAssignID int NOT NULL,
+  WarehouseID int,
+  VariantID int DEFAULT 0,
+  BaseQuantity numeric(19,6) DEFAULT 0,
+  QuantityRemoved numeric(19,6) DEFAULT 0
+);
+CREATE TABLE tdSerialNumbers (
+  IdentGroup int PRIMARY KEY,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  DimensionID int DEFAULT 0,
+  SerialNumber varchar(100),
+  StockWarehouseID int DEFAULT 0,
+  isUsed int DEFAULT 0,
+  isPreselected int DEFAULT 0
+);
+CREATE TABLE tdInventory (
+  InventoryID int PRIMARY KEY,
+  InventoryDesc varchar(100),
+  IsClosed int DEFAULT 0,
+  StockSessionID int DEFAULT 0,
+  Memo text
+);
+CREATE TABLE tdInventoryPos (
+  PosID int PRIMARY KEY,
+  InventoryID int,
+  WarehouseID int,
+  ProductID int,
+  FixVariantID int DEFAULT 0,
+  StockCount numeric(19,6) DEFAULT 0,
+  BalanceCount numeric(19,6),
+  AverageValue numeric(19,4) DEFAULT 0,
+  Locked int DEFAULT 0
+);
+CREATE TABLE tdPurchaseOrderTypes (
+  OrderType int PRIMARY KEY,
+  Fincancials int DEFAULT 0
+);
+CREATE TABLE tdPurchaseOrders (
+  OrderID int PRIMARY KEY,
+  OrderType int,
+  BookingDate timestamp
+);
+CREATE TABLE tdPurchaseOrderPos (
+  OrderPosID int PRIMARY KEY,
+  OrderID int,
+  ProductID int,
+  BaseQuantity numeric(19,6) DEFAULT 0,
+  InternalTurnover numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tsChangeLog (
+  LogID int PRIMARY KEY,
+  EntityID int DEFAULT 0,
+  RecordID int,
+  SubEntity varchar(100),
+  FieldName varchar(128),
+  OldValue text,
+  NewValue text,
+  ChangeType int,
+  ChangeDate timestamp,
+  UserName varchar(50)
+);
+CREATE TABLE tsChangeLogEntities (
+  EntityID int PRIMARY KEY,
+  WithValues int DEFAULT 0
+);
+CREATE TABLE tsTasks (
+  TaskID int PRIMARY KEY,
+  TaskType int DEFAULT 0,
+  TaskCycle int DEFAULT 0,
+  TaskDesc varchar(1000),
+  TaskCommand varchar(255),
+  UserName varchar(50),
+  CreatorName varchar(50),
+  TaskDate timestamp,
+  TaskDueDate timestamp,
+  CreationDate timestamp,
+  TaskState int DEFAULT 0,
+  ResourcePlanningID int DEFAULT 0,
+  TaskSeriesID int DEFAULT 0
+);
+CREATE TABLE tdResourceTypes (
+  ResourceTypeID int PRIMARY KEY,
+  ResourceTypeDesc varchar(100),
+  AutoAgree int DEFAULT 0
+);
+CREATE TABLE tdResources (
+  ResourceID int PRIMARY KEY,
+  ResourceTypeID int DEFAULT 0,
+  ResourceDesc varchar(255),
+  UserInitials varchar(50),
+  TimeModelID int DEFAULT 0,
+  ResourceGroupID int DEFAULT 0,
+  CostCenter varchar(50),
+  DivisionID int DEFAULT 0,
+  EntityName varchar(100),
+  EntityID int DEFAULT 0,
+  InActive int DEFAULT 0
+);
+CREATE TABLE tdTimeModelEntries (
+  TimeModelID int NOT NULL,
+  IsDay int DEFAULT -1,
+  IsDate timestamp,
+  FromTime timestamp,
+  ToTime timestamp,
+  Available int DEFAULT -1
+);
+CREATE TABLE tdResourcePlannings (
+  PlanningID int PRIMARY KEY,
+  PlanningDesc varchar(255),
+  PlanningType int DEFAULT 0,
+  FromTime timestamp,
+  ToTime timestamp,
+  Owner varchar(50),
+  CreationDate timestamp
+);
+CREATE TABLE tdResourcePlanningAllocation (
+  PlanningID int NOT NULL,
+  PlanningAllocationID int NOT NULL,
+  ResourceID int,
+  FromTime timestamp,
+  ToTime timestamp,
+  PlanningAllocationDesc varchar(255),
+  Amount numeric(19,4) DEFAULT 0,
+  State int DEFAULT 0,
+  PRIMARY KEY (PlanningID, PlanningAllocationID)
+);
+CREATE TABLE tdResourceAllocation (
+  AllocationID int PRIMARY KEY,
+  AllocationPlanID int,
+  PlanningAllocationID int,
+  ResourceID int,
+  FromTime timestamp,
+  ToTime timestamp,
+  AllocationDesc varchar(255),
+  AllocationReminderDate timestamp
+);
+CREATE TABLE tdResourcePlanningLog (
+  LogID int PRIMARY KEY,
+  PlanningID int,
+  PlanningAllocationID int,
+  LogDate timestamp,
+  UserName varchar(50),
+  LogText text
+);
+CREATE TABLE tdPrintForms (
+  FormID int PRIMARY KEY,
+  FormDesc varchar(255),
+  FormArea varchar(100),
+  FormType int DEFAULT 0,
+  IsDefault int DEFAULT 0,
+  FormDefinition text,
+  SystemForm int DEFAULT 0,
+  Manual varchar(50),
+  DesignType int DEFAULT 0,
+  PageSize varchar(20),
+  PDFBackgroundDoc int DEFAULT 0,
+  PDFBackgroundDocFirstPage int DEFAULT 0,
+  PDFAppendDoc int DEFAULT 0,
+  PDFMarginLeftCM numeric(19,4) DEFAULT 0,
+  PDFMarginRightCM numeric(19,4) DEFAULT 0,
+  PDFMarginTopCM numeric(19,4) DEFAULT 0,
+  PDFMarginBottomCM numeric(19,4) DEFAULT 0,
+  PDFFixWidthCM numeric(19,4) DEFAULT 0,
+  PDFFixHeightCM numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSmartReports (
+  ReportID int PRIMARY KEY,
+  ReportDesc varchar(255),
+  FormArea varchar(100),
+  FormType int DEFAULT 0,
+  IsDefault int DEFAULT 0,
+  PDFBackgroundDoc int DEFAULT 0,
+  PDFBackgroundDocFirstPage int DEFAULT 0,
+  PDFAppendDoc int DEFAULT 0,
+  PDFNoBackgroundColors int DEFAULT 0,
+  UseIEEngine int DEFAULT 0
+);
+CREATE TABLE tdCustomReports (
+  ReportID int PRIMARY KEY,
+  ReportDesc varchar(255),
+  DataSourceType int DEFAULT 0,
+  FormID int DEFAULT 0,
+  UserDataviewID int DEFAULT 0,
+  Owner varchar(50),
+  ReportingPage varchar(100)
+);
+CREATE TABLE tdPrinterDefinitions (
+  PrinterDefID int PRIMARY KEY,
+  PrinterDesc varchar(100),
+  PrinterName varchar(255)
+);
+CREATE TABLE tdPrintBatches (
+  BatchID int PRIMARY KEY,
+  BatchLabel varchar(255),
+  BatchType int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  UserName varchar(50),
+  CreationDate timestamp,
+  Printed int DEFAULT 0,
+  PrinterDefID int DEFAULT 0,
+  PrintDate timestamp
+);
+CREATE TABLE tdPrintBatchData (
+  DataID int PRIMARY KEY,
+  BatchID int,
+  BatchType int DEFAULT 0,
+  OrderType varchar(50),
+  RecordID int DEFAULT 0,
+  FormID varchar(20),
+  DataDesc varchar(255),
+  Params text
+);
+CREATE TABLE tdDesignerSections (
+  SectionID int PRIMARY KEY,
+  SectionDesc varchar(255),
+  SectionDefinition text
+);
+CREATE TABLE tdSalesContacts (
+  ContactID int PRIMARY KEY,
+  AddressID int,
+  ContactDate timestamp,
+  ContactType int,
+  ContactTopic int,
+  ContactDesc varchar(255),
+  ContactDescText text,
+  UserName varchar(50),
+  RepresentativeID varchar(50),
+  SalesProject varchar(100),
+  ContactPartner int DEFAULT 0,
+  ContactPartnerDesc varchar(50),
+  ContactResult int,
+  ResultComment varchar(255),
+  ResultComment2 varchar(255),
+  ProjectID int,
+  CreationDate timestamp,
+  CreationUser varchar(50),
+  ChangeDate timestamp,
+  ChangeUser varchar(50)
+);
+CREATE TABLE tdSalesContactResults (
+  ResultID int PRIMARY KEY,
+  ResultDesc varchar(100),
+  FollowUpDays int DEFAULT 0
+);
+CREATE TABLE tdMarketingScores (
+  ScoreID int PRIMARY KEY,
+  AddressID int,
+  ContactID int DEFAULT 0,
+  ObjectType int,
+  ObjectID int,
+  ScoreValue numeric(19,4),
+  ScoreDate timestamp
+);
+CREATE TABLE tdMarketingTargetGroups (
+  TargetGroupID int PRIMARY KEY,
+  TargetGroupDesc varchar(255)
+);
+CREATE TABLE tdMarketingTargetAssignments (
+  TargetGroupID int NOT NULL,
+  AddressID int NOT NULL,
+  ContactID int NOT NULL DEFAULT 0,
+  PRIMARY KEY (TargetGroupID, AddressID, ContactID)
+);
+CREATE TABLE tdDevices (
+  DeviceID int PRIMARY KEY,
+  DeviceNumber varchar(50),
+  DeviceDesc varchar(255),
+  ProductID int DEFAULT 0,
+  VariantID int DEFAULT 0,
+  DimensionID int DEFAULT 0,
+  SerialNumber varchar(100),
+  IdentGroup int DEFAULT 0,
+  CustomerID int DEFAULT 0,
+  SupplierID int DEFAULT 0,
+  ProjectID int DEFAULT 0,
+  LocationAddressID int DEFAULT 0,
+  SalesOrderContractID int DEFAULT 0,
+  DeviceStateID int DEFAULT 0,
+  CreationDate timestamp,
+  CreationUser varchar(50)
+);
+CREATE TABLE tdDevicePartAssignments (
+  AssignmentID int PRIMARY KEY,
+  DeviceID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  IdentGroup int DEFAULT 0,
+  Quantity numeric(19,4),
+  AssignmentDate timestamp
+);
+CREATE TABLE tdProductSuppliers (
+  ProductID int NOT NULL,
+  SupplierID int NOT NULL,
+  PurchaseUnit varchar(20),
+  Price numeric(19,4) DEFAULT 0,
+  PriceUnit numeric(19,4) DEFAULT 1,
+  PriceDecimals int DEFAULT 2,
+  CurrUnit varchar(10),
+  Discount numeric(19,4) DEFAULT 0,
+  ProductPurchaseNumber varchar(100),
+  DescriptionText text,
+  ProcurementTime int DEFAULT 0,
+  MinQuantity numeric(19,4) DEFAULT 0,
+  ExternalProduction int DEFAULT 0,
+  Comment varchar(255),
+  Discountable int,
+  PRIMARY KEY (ProductID, SupplierID)
+);
+CREATE TABLE tdProductSupplierPrices (
+  PriceID int PRIMARY KEY,
+  SupplierID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  Quantity numeric(19,4),
+  Price numeric(19,4)
+);
+CREATE TABLE tdProductSupplierDiscounts (
+  DiscountID int PRIMARY KEY,
+  SupplierID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  Quantity numeric(19,4),
+  Discount numeric(19,4)
+);
+CREATE TABLE tdBaseNumberFormats (
+  EntityName varchar(100) PRIMARY KEY,
+  FieldName varchar(100),
+  Numeric int DEFAULT 0,
+  NumberPrefix varchar(20),
+  NumberDigits int DEFAULT 0,
+  LowerBound varchar(50),
+  UpperBound varchar(50)
+);
+CREATE TABLE tdOpenItemsDebtSub (
+  OpenItemSubID int PRIMARY KEY,
+  OpenItemID int,
+  BookingID int,
+  BookingSource int DEFAULT 0,
+  BookingDate timestamp,
+  DocumentNr varchar(50),
+  DocumentDate timestamp,
+  Invoiced numeric(19,4) DEFAULT 0,
+  InvoicedInternal numeric(19,4) DEFAULT 0,
+  Payed numeric(19,4) DEFAULT 0,
+  PayedInternal numeric(19,4) DEFAULT 0,
+  CashDiscount numeric(19,4) DEFAULT 0,
+  CashDiscountInternal numeric(19,4) DEFAULT 0,
+  AccountID int DEFAULT 0,
+  Booked int DEFAULT -1
+);
+CREATE TABLE tdOpenItemsImpAcMain (
+  OpenItemID int PRIMARY KEY,
+  OpenItemNr varchar(50),
+  AccountID int,
+  DivisionNr int DEFAULT 0,
+  Period int,
+  CurrUnit varchar(10),
+  BookingID int,
+  BookingSource int DEFAULT 0,
+  DocumentNr varchar(50),
+  Completed int DEFAULT 0
+);
+CREATE TABLE tdOpenItemsImpAcSub (
+  OpenItemSubID int PRIMARY KEY,
+  OpenItemID int,
+  BookingID int,
+  BookingSource int DEFAULT 0,
+  BookingDate timestamp,
+  DocumentNr varchar(50),
+  DocumentDate timestamp,
+  Debt numeric(19,4) DEFAULT 0,
+  DebtInternal numeric(19,4) DEFAULT 0,
+  Cred numeric(19,4) DEFAULT 0,
+  CredInternal numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdOpenItemsCredSub (
+  OpenItemSubID int PRIMARY KEY,
+  OpenItemID int,
+  BookingID int,
+  BookingSource int DEFAULT 0,
+  BookingDate timestamp,
+  DocumentNr varchar(50),
+  DocumentDate timestamp,
+  Invoiced numeric(19,4) DEFAULT 0,
+  InvoicedInternal numeric(19,4) DEFAULT 0,
+  Payed numeric(19,4) DEFAULT 0,
+  PayedInternal numeric(19,4) DEFAULT 0,
+  CashDiscount numeric(19,4) DEFAULT 0,
+  CashDiscountInternal numeric(19,4) DEFAULT 0,
+  AccountID int DEFAULT 0,
+  Booked int DEFAULT -1
+);
+CREATE TABLE tdContacts (
+  ContactID int PRIMARY KEY,
+  AddressID int,
+  InActive int DEFAULT 0,
+  NoNewsletters int DEFAULT 0,
+  EMail varchar(255),
+  FirstName varchar(100),
+  LastName varchar(100),
+  CMSEntry int DEFAULT 0,
+  Language varchar(10),
+  AllowPortalURLLogin int DEFAULT 0
+);
+CREATE TABLE tsMailFolderTypes (
+  MailFolderTypeName varchar(50) PRIMARY KEY,
+  MailFolderTypeDesc varchar(255),
+  Income int DEFAULT 0,
+  Outgoing int DEFAULT 0,
+  Deleted int DEFAULT 0,
+  Draft int DEFAULT 0,
+  CreateManual int DEFAULT 0,
+  Spam int DEFAULT 0,
+  BusinessTask varchar(255),
+  BusinessTaskFullName varchar(255)
+);
+CREATE TABLE tdMailFolders (
+  MailFolderID int PRIMARY KEY,
+  MailFolderName varchar(255),
+  MailFolderDesc varchar(255),
+  MailFolderType varchar(50),
+  Owner varchar(50),
+  ParentFolderID int DEFAULT 0,
+  MasterFolderID int DEFAULT 0,
+  InActive int DEFAULT 0,
+  Synchronize int DEFAULT 0,
+  SupportFolder int DEFAULT 0,
+  Invoice int DEFAULT 0,
+  PurchaseOrder int DEFAULT 0,
+  CreateContact int DEFAULT 0,
+  ContactType int DEFAULT 0,
+  ContactTopic int DEFAULT 0,
+  ContactResult int DEFAULT 0
+);
+CREATE TABLE tdMailFolderProperties (
+  MailFolderID int NOT NULL,
+  PropertyName varchar(100) NOT NULL,
+  PropertyValue text,
+  PRIMARY KEY (MailFolderID, PropertyName)
+);
+CREATE TABLE tdMailFolderTrees (
+  Owner varchar(50),
+  MailFolderID int
+);
+CREATE TABLE tdMailDefaultProperties (
+  UserID varchar(50) NOT NULL,
+  PropertyName varchar(100) NOT NULL,
+  PropertyValue text,
+  PRIMARY KEY (UserID, PropertyName)
+);
+CREATE TABLE tdMailInfos (
+  MailID int PRIMARY KEY,
+  FolderID int,
+  MessageID varchar(800),
+  MessageProviderID varchar(255),
+  Subject varchar(255),
+  MailDate timestamp,
+  ContentType varchar(255),
+  ContentBoundary varchar(255),
+  PrivateDocID int DEFAULT 0,
+  Priority int DEFAULT 1,
+  MailPermission int DEFAULT 0,
+  Owner varchar(50),
+  IsDraft int DEFAULT 0,
+  OrigFolderID int,
+  ReceivedDate timestamp,
+  ToSendNotification int DEFAULT 0,
+  AddionalInfo text,
+  AnswerMailID int DEFAULT 0,
+  MailType varchar(50),
+  MailTypeParam varchar(255),
+  FromAdd varchar(255),
+  IsSigned int,
+  IsEncrypted int,
+  ServerReceivedDate timestamp,
+  IsAutoSubmitted int,
+  MailSize int,
+  SignCertificate int
+);
+CREATE TABLE tdMailAddresses (
+  MailAddressID serial PRIMARY KEY,
+  MailID int,
+  AddressType int,
+  AddressEMail varchar(255),
+  AddressAlias varchar(255),
+  AddressID int DEFAULT 0,
+  SalesContactID int DEFAULT 0,
+  MailingListID int DEFAULT 0,
+  OrderIndex int DEFAULT 0,
+  PrivateMailAddressID int DEFAULT 0
+);
+CREATE TABLE tdMailContents (
+  MailID int NOT NULL,
+  ContentID int NOT NULL,
+  ContentIDProvider varchar(255),
+  ContentType varchar(255),
+  ContentTypeCharset varchar(50),
+  ContentTypeName varchar(255),
+  ContentTypeBoundary varchar(255),
+  ContentTransferEncoding varchar(50),
+  ContentDisposition varchar(50),
+  ContentDispositionFileName varchar(255),
+  PrivateDocID int DEFAULT 0,
+  DocumentID int DEFAULT 0,
+  PRIMARY KEY (MailID, ContentID)
+);
+CREATE TABLE tdMailCertificates (
+  ID int PRIMARY KEY,
+  Owner varchar(50),
+  CertificateDescription varchar(255),
+  CertificateData bytea,
+  aPwd bytea,
+  HasPrivateKey int DEFAULT 0
+);
+CREATE TABLE tdMailTemplates (
+  MailTemplateID int PRIMARY KEY,
+  MailTemplateName varchar(100),
+  MailTemplateFrom varchar(255),
+  MailTemplateSubject varchar(255),
+  MailTemplateText text,
+  MailTemplateDocuments varchar(255),
+  CreateContact int DEFAULT 0,
+  ContactDesc varchar(255),
+  ContactType varchar(20),
+  ContactTopic varchar(20),
+  ContactResult varchar(20)
+);
+CREATE TABLE tdMailTemplateAddressListPos (
+  MailTemplateID int NOT NULL,
+  AddressType int,
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  SubMailingListID int DEFAULT 0
+);
+CREATE TABLE tsTempGeneral (
+  TempType varchar(50),
+  UserInitials varchar(50),
+  MainID int,
+  Date1 timestamp,
+  Text1 text,
+  Text2 text
+);
+CREATE TABLE tdDatevTransferBatches (
+  BatchID int PRIMARY KEY,
+  CreationDate timestamp,
+  UserName varchar(50),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdAmazonOrdersUpload (
+  AmazonOrderID varchar(50),
+  Marketplace varchar(50),
+  OrderNumber varchar(50),
+  DocumentType varchar(20),
+  UploadDateTime timestamp,
+  UploadStatus varchar(50),
+  ErrorMessage varchar(1000),
+  UserName varchar(50)
+);
+CREATE TABLE tsDictionary (
+  LanguageID varchar(10),
+  OriginalTerm varchar(255),
+  TermCategory varchar(50),
+  TranslatedTerm varchar(255),
+  LogState int DEFAULT 0
+);
+CREATE TABLE tsUserPreferences (
+  UserName varchar(50) NOT NULL,
+  Preference varchar(255) NOT NULL,
+  PrefValue varchar(1000),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tsUserPreferencesGlobal (
+  UserName varchar(50) NOT NULL,
+  Preference varchar(255) NOT NULL,
+  PrefValue varchar(1000)
+);
+CREATE TABLE tdDivisions (
+  DivisionID int PRIMARY KEY,
+  DivisionDesc varchar(255),
+  ProductTaxEUCountry varchar(10)
+);
+CREATE TABLE tdAssetBookingBatches (
+  BatchID int PRIMARY KEY,
+  BatchDesc varchar(255),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdAssetBookingBatchErrPos (
+  AssetID int,
+  BatchID int,
+  ErrorText varchar(1000)
+);
+CREATE TABLE tdAssetAccrualVariants (
+  AssetAccrualVariantName varchar(50) PRIMARY KEY,
+  AssetAccrualVariantDesc varchar(255)
+);
+CREATE TABLE tdAssetBookings (
+  AssetBookingID int PRIMARY KEY,
+  AssetID int,
+  BatchID int,
+  ErrorText varchar(1000),
+  BookingDate timestamp,
+  BookingText varchar(255),
+  BookingAmount numeric(19,4),
+  BookingPosID int,
+  BookingType int
+);
+CREATE TABLE tdCentralTransactors (
+  TransactorID int PRIMARY KEY,
+  TransactorName varchar(50),
+  TransactorDesc varchar(255)
+);
+CREATE TABLE tdProspects (
+  ProspectID int PRIMARY KEY,
+  ProspectNumber varchar(20),
+  AddressID int,
+  MatchcodeAdd varchar(50),
+  ProspectGroup varchar(50),
+  ProspectSource varchar(50),
+  Representative int,
+  InActive int DEFAULT 0
+);
+CREATE TABLE tdRepresentatives (
+  RepresentativeID int PRIMARY KEY,
+  RepresentativeNumber varchar(20),
+  AddressID int
+);
+CREATE TABLE tdCMSRobots (
+  BlockRobot int DEFAULT 0,
+  RobotKey int,
+  RobotUserAgent varchar(255)
+);
+CREATE TABLE tdCMSUserRights (
+  GroupID int,
+  PermChange int DEFAULT 0,
+  PermDenied int DEFAULT 0,
+  PermRead int DEFAULT 0,
+  RecordEntityID int,
+  RecordID int
+);
+CREATE TABLE tdCMSUsers (
+  CMSAccount int,
+  CMSAccountType int
+);
+CREATE TABLE tdCMSUsersPassword (
+  CMSAccount int,
+  CMSAccountType int,
+  ChangeDate timestamp,
+  FailedLogins int,
+  IsPasswordSetByUser int DEFAULT 0,
+  LastFailedAttempt timestamp,
+  LockedUntil timestamp,
+  Password varchar(255),
+  PasswordResetToken varchar(255),
+  TwoFactorAuthenticationSecretKey varchar(255),
+  TwoFactorAuthenticationState int,
+  PasswordResetTokenValidTo timestamp
+);
+CREATE TABLE tdWPCookiePolicies (
+  CookieGUID varchar(255),
+  CookiePolicy int,
+  CookiePolicyDetails varchar(255),
+  CookieSetDate timestamp,
+  PortalID int,
+  RemoteIP varchar(255)
+);
+CREATE TABLE tdWPElementProperties (
+  ElementID int,
+  PropertyName varchar(255),
+  PropertyValue varchar(255)
+);
+CREATE TABLE tdWPElementStyles (
+  ElementID int,
+  SubName varchar(100),
+  StyleTag varchar(255),
+  StyleContent text
+);
+CREATE TABLE tdWPElementTexts (
+  ElementID int,
+  LanguageID varchar(255),
+  TextContent text,
+  TextContentLong text,
+  TextName varchar(255)
+);
+CREATE TABLE tdWPElementTypes (
+  TypeID int,
+  TypeName varchar(255),
+  AllowRobotCommands int DEFAULT 0,
+  BusinessComponent varchar(255),
+  BusinessTaskFullName varchar(255),
+  InitialName varchar(255),
+  IsContainer int
+);
+CREATE TABLE tdWPElements (
+  ElementID int,
+  PageID int,
+  ParentElement int,
+  CheckRights int DEFAULT 0,
+  ElementIndex int,
+  ElementName varchar(255),
+  ElementType int,
+  InheritMode int DEFAULT 0,
+  OverwriteElementID int,
+  ShowCondition int,
+  ShowDateFrom timestamp,
+  ShowDateTo timestamp,
+  StyleText text
+);
+CREATE TABLE tdWPGeneralDirectNames (
+  DirectCallName varchar(255),
+  EntityID int,
+  MetaDescription varchar(255),
+  MetaKeywords varchar(255),
+  RecordID int
+);
+CREATE TABLE tdWPImportIDs (
+  NewID int,
+  OrigID int,
+  RecordID int,
+  PortalID int,
+  TypeID int,
+  ImportSessionID int
+);
+CREATE TABLE tdWPImportSessions (
+  SessionDate timestamp,
+  SessionDesc varchar(255),
+  SessionID int
+);
+CREATE TABLE tdWPLog (
+  PortalID int,
+  ContactID int,
+  LastLogPosID int,
+  LogDate timestamp,
+  AddressID int,
+  ClientID varchar(255),
+  FirstHit timestamp,
+  FirstLogPosID int,
+  HostName varchar(255),
+  LogID int,
+  MarketingKey varchar(255),
+  Referer text,
+  RefererShort text,
+  RemoteIP varchar(255),
+  RepeatVisitor int DEFAULT 0,
+  UserAgent text,
+  WPPageCount int
+);
+CREATE TABLE tdWPLogPos (
+  ClickDate timestamp,
+  LeaveDate timestamp,
+  LogID int,
+  LogPosID int,
+  LogValue varchar(255),
+  NextLogPosID int,
+  PageID int,
+  TextID int
+);
+CREATE TABLE tdWPLogPosInfos (
+  LogID int,
+  LogPosID int,
+  LogType int,
+  MarketingKey varchar(255),
+  SearchClause text,
+  campaign varchar(255),
+  content text,
+  medium varchar(255),
+  source varchar(255),
+  term varchar(255)
+);
+CREATE TABLE tdWPLogValues (
+  LogValueID int,
+  AllowedByLoginSQL text,
+  ValueName varchar(255)
+);
+CREATE TABLE tdWPLoginParameterFails (
+  EntryID int,
+  FailDate timestamp,
+  RemoteIP varchar(255)
+);
+CREATE TABLE tdWPPageNames (
+  EntryID int,
+  LanguageID varchar(255),
+  PageID int,
+  PageName varchar(255)
+);
+CREATE TABLE tdWPPageRedirects (
+  ConditionID int,
+  PageID int,
+  TargetPageID int,
+  SortIndex int
+);
+CREATE TABLE tdWPPageTexts (
+  LanguageID varchar(255),
+  PageID int,
+  TextContent text,
+  TextContentLong text,
+  TextName varchar(255)
+);
+CREATE TABLE tdWPPages (
+  AllowPortalURLLogin int DEFAULT 0,
+  BadDetailCallAction int,
+  CanonicalURL varchar(255),
+  CheckRights int DEFAULT 0,
+  DetailNotAllowedPageID int,
+  DrawOnlyElements int DEFAULT 0,
+  FallbackPage int,
+  HTMLHeaderText text,
+  InheritContainer int,
+  InheritsLayout int DEFAULT 0,
+  IsIntranetPage int,
+  LogValueID int,
+  MarketingScore numeric(19,4),
+  MenuAction int,
+  PageDesc varchar(255),
+  PageID int,
+  PageIndex int,
+  ParentPage int,
+  PortalID int,
+  RedirectPage int,
+  ShowCondition int,
+  ShowInMenu int DEFAULT 0,
+  StyleText text,
+  TextGroupASPageName int DEFAULT 0,
+  UseParentPageDirectName int DEFAULT 0
+);
+CREATE TABLE tdWPPortalFrameAncestor (
+  PortalID int,
+  AncestorURL varchar(255)
+);
+CREATE TABLE tdWPPortalJQueryIncludes (
+  PortalID int,
+  SortIndex int,
+  IncludeDesc varchar(255),
+  IncludePath varchar(255),
+  IncludeID int
+);
+CREATE TABLE tdWPPortalTexts (
+  IncludePosition int,
+  LanguageID varchar(255),
+  PortalID int,
+  SortIndex int,
+  TextContent text,
+  TextContentLong text,
+  TextName varchar(255)
+);
+CREATE TABLE tdWPPortals (
+  AddJQueryFirst int DEFAULT 0,
+  AddLanguageMetaTag int DEFAULT 0,
+  AllowPortalURLLogin int DEFAULT 0,
+  BadURLSuffix varchar(255),
+  Charset varchar(255),
+  DefaultLanguage varchar(255),
+  DefaultTitle varchar(255),
+  DocType varchar(20),
+  DontUseCookies int DEFAULT 0,
+  ErrorPageNotFound int,
+  ErrorPagePermission int,
+  FallbackShopID int,
+  FixRedirectPageID int,
+  Framework varchar(255),
+  HTMLHeaderText text,
+  HTMLHeaderText1 text,
+  HTMLPreHeaderText text,
+  HTMLTagAdd text,
+  HostCountryID varchar(255),
+  JQueryInclude varchar(255),
+  JQueryUIInclude varchar(255),
+  JQueryUITheme varchar(255),
+  LabelTag varchar(255),
+  LinkURL varchar(255),
+  LinkURLSSL varchar(255),
+  MultipleProductDetailPages int DEFAULT 0,
+  PasswordChangePageID int,
+  PasswordSetByUserRequired int DEFAULT 0,
+  PortalDesc varchar(255),
+  PortalID int,
+  PortalName varchar(255),
+  ProductCatalogHierarchy varchar(255),
+  ProductDetailPage int,
+  ProductSearchCacheFields varchar(255),
+  ProductSearchCacheStartCatalog varchar(255),
+  RedirectOtherDomains int DEFAULT 0,
+  SearchGetParamUsage varchar(255),
+  SearchValueCombination varchar(255),
+  SetCatalogID int,
+  StartPage int,
+  UseAbsoluteLinks int DEFAULT 0,
+  UseApprovals int DEFAULT 0,
+  UseFrameAncestors int DEFAULT 0,
+  UseGlobalCache int DEFAULT 0,
+  UseLogging int DEFAULT 0,
+  UsePageLeaveLogging int DEFAULT 0,
+  UseProductSearchCache int DEFAULT 0,
+  CompressCSS int DEFAULT 0
+);
+CREATE TABLE tdWPShowConditionParams (
+  ConditionID int,
+  CompareType varchar(10),
+  CompareValue varchar(255),
+  DataType int,
+  ValueName varchar(255)
+);
+CREATE TABLE tdWPShowConditions (
+  ConditionID int,
+  ConditionDesc varchar(255),
+  BusinessComponent varchar(255),
+  BusinessTaskFullName varchar(255),
+  GeneralType varchar(50),
+  SQLClause text
+);
+CREATE TABLE tdWPTextContents (
+  DirectCallName varchar(255),
+  LanguageID varchar(255),
+  MetaDescription varchar(255),
+  MetaKeywords varchar(255),
+  TextHeader text,
+  TextID int,
+  TextLong text,
+  TextShort text
+);
+CREATE TABLE tdWPTextGroupDirectNames (
+  DirectCallName varchar(255),
+  Language varchar(255),
+  MetaDescription varchar(255),
+  MetaKeywords varchar(255),
+  TextGroupName varchar(255)
+);
+CREATE TABLE tdWPTextGroupWPPages (
+  GroupName varchar(255),
+  PortalID int,
+  PageID int,
+  TextGroupName varchar(255)
+);
+CREATE TABLE tdWPTextGroups (
+  DirectCallName varchar(255),
+  GroupDesc varchar(255),
+  GroupName varchar(255),
+  GroupTree varchar(255)
+);
+CREATE TABLE tdWPTexts (
+  Inactive int DEFAULT 0,
+  TextDesc text,
+  TextGroup varchar(255),
+  TextID int
+);
+CREATE TABLE tdWebPortals (
+  DatabaseName varchar(255),
+  DivisionNr int,
+  EntryID int,
+  LanguageID varchar(255),
+  PortalDesc varchar(255),
+  PortalID int,
+  PortalName varchar(255)
+);
+CREATE TABLE tdWebPortalURLFilter (
+  HostURL varchar(255),
+  DBName varchar(100)
+);
+CREATE TABLE tdSEOCheckTasks (
+  TaskID int PRIMARY KEY,
+  ParentTaskID int DEFAULT 0,
+  TaskDesc varchar(255)
+);
+CREATE TABLE tdSEOCheckProfileTasks (
+  ProfileID int NOT NULL,
+  TaskID int NOT NULL,
+  IsEnabled int DEFAULT 0,
+  LastRunDate timestamp
+);
+CREATE TABLE tdSEOCheckTaskSettings (
+  ProfileID int NOT NULL,
+  TaskID int NOT NULL,
+  PropertyName varchar(100) NOT NULL,
+  PropertyValue text
+);
+CREATE TABLE tdSEOCheckResults (
+  PosID int PRIMARY KEY,
+  ProfileID int,
+  TaskID int,
+  RecordID varchar(50),
+  EntityID int,
+  InfoMsg text,
+  TaskCommand text
+);
+CREATE TABLE tsTwoFactorEmergencyCodes (
+  CodeID int PRIMARY KEY,
+  UserInitials varchar(50),
+  CodeIndex int,
+  Code varchar(20),
+  CodeUsed int DEFAULT 0
+);
+CREATE TABLE tdWPImageSizes (
+  SizeName varchar(50) PRIMARY KEY,
+  SizeDesc varchar(100),
+  Width int DEFAULT 0,
+  Height int DEFAULT 0
+);
+CREATE TABLE tdWebShopProductImages (
+  MainDocumentID int,
+  ImageDocumentID int,
+  ImageSizeName varchar(50),
+  CreatedByWizzard int DEFAULT 0
+);
+CREATE TABLE tdBaseImports (
+  ImportID int PRIMARY KEY,
+  ImportType varchar(50),
+  ImportName varchar(60),
+  ImportDesc varchar(255),
+  UserInitials varchar(50),
+  ImportDate timestamp,
+  ImportEndDate timestamp
+);
+CREATE TABLE tdBaseImportErrorLines (
+  ImportErrorID int PRIMARY KEY,
+  ImportID int,
+  ImportLine text
+);
+CREATE TABLE tdBaseImportDuplicateLines (
+  ImportDuplicateID int PRIMARY KEY,
+  ImportID int,
+  ImportLine text
+);
+CREATE TABLE tdBaseImportBaseDataCreated (
+  ImportDataID int PRIMARY KEY,
+  ImportID int,
+  Entity varchar(100),
+  KeyName varchar(100),
+  KeyDisplay varchar(255)
 );
 INSERT INTO tsDocumentTypes (DocumentTypeID, DocumentType, DocumentTypeDescIIS, FileExtensions, Image) VALUES
   (1, 'Image', 'image/jpeg', ';jpg;jpeg;', -1),
@@ -114,12 +2390,6 @@ INSERT INTO tsDocumentTypes (DocumentTypeID, DocumentType, DocumentTypeDescIIS, 
   (27, 'Image', 'image/png', ';png;', -1),
   (28, 'Image', 'image/bmp', ';bmp;', -1)
 ON CONFLICT DO NOTHING;
-CREATE TABLE IF NOT EXISTS tsDocumentReferenceTypes (
-  TypeID int PRIMARY KEY,
-  TypeDesc varchar(100),
-  EntityName varchar(100),
-  MainGroupID int DEFAULT 0
-);
 INSERT INTO tsDocumentReferenceTypes (TypeID, TypeDesc, EntityName, MainGroupID) VALUES
   (2, 'Artikel', 'Products', 0),
   (3, 'Kataloge', 'ProductCatalogs', 0),
@@ -128,48 +2398,3 @@ INSERT INTO tsDocumentReferenceTypes (TypeID, TypeDesc, EntityName, MainGroupID)
   (21, 'Warenkorbpositionen', 'ShoppingCartPositions', 0),
   (45, 'Buchungen', 'SessionPos', 0)
 ON CONFLICT DO NOTHING;
-CREATE TABLE IF NOT EXISTS tdWorkflowRules (
-  RuleID int PRIMARY KEY,
-  EventID int NOT NULL,
-  EntityID int DEFAULT 0,
-  ActionName varchar(100),
-  ActionParams text,
-  InActive int DEFAULT 0
-);
-CREATE TABLE IF NOT EXISTS tdDataViews (
-  DataViewID int PRIMARY KEY,
-  DataViewName varchar(100),
-  DataSource varchar(1000),
-  WhereClause varchar(2000),
-  OrderBy varchar(500)
-);
-CREATE TABLE IF NOT EXISTS tdDataViewFields (
-  DataViewID int NOT NULL,
-  FieldID int NOT NULL,
-  FieldName varchar(255),
-  FieldDesc varchar(255),
-  SortIndex int DEFAULT 0,
-  PRIMARY KEY (DataViewID, FieldID)
-);
-CREATE TABLE IF NOT EXISTS tsNotifications (
-  NotificationID int PRIMARY KEY,
-  UserName varchar(50),
-  NotificationType varchar(50),
-  RecordID int,
-  CreationDate timestamp,
-  ReadState int DEFAULT 0
-);
--- Reporting: the report runner (011 MainReporting/MainExport) and the report interface (053 ReportingTools).
-CREATE TABLE IF NOT EXISTS tsReportingPage (ReportingName varchar(100) PRIMARY KEY, ReportingDesc varchar(255), BusinessComponent varchar(255),
-  BusinessTask varchar(255), BusinessTaskFullName varchar(255), RecordsPerPage int DEFAULT 0, FontSize varchar(20), FixedLineHeight int DEFAULT 0,
-  CompanyInfo int DEFAULT 0, IsLandscape int DEFAULT 0, UserColWidths varchar(1000), UserSettings int DEFAULT 0, PDFPageFormat varchar(20));
-CREATE TABLE IF NOT EXISTS tsReportingPageDialogs (ReportingName varchar(100) NOT NULL, TemplateName varchar(255));
-CREATE TABLE IF NOT EXISTS tsReportingSettings (SettingID int PRIMARY KEY, ReportingSettingName varchar(255) NOT NULL, UserName varchar(50) NOT NULL,
-  RecordsPerPage int DEFAULT 0, FontSize varchar(20), CompanyInfo int, IsLandscape int, FixedLineHeight int);
-CREATE TABLE IF NOT EXISTS tsReportingSettingCols (SettingID int NOT NULL, ColDesc varchar(255) NOT NULL, ShowCol int DEFAULT -1, ColWidth varchar(20), NewDesc varchar(255));
--- Attributes (Kennzeichen): tdAttributeValues has one column Attr_<AttributeName> per attribute, added when the attribute is created.
-CREATE TABLE IF NOT EXISTS tdAttributes (AttributeName varchar(50) PRIMARY KEY, AttributeDesc varchar(255), AttributeType int DEFAULT 0, AttributeGroup varchar(50), SortKey int DEFAULT 0);
-CREATE TABLE IF NOT EXISTS tdAttributeTargets (AttributeName varchar(50) NOT NULL, AttributeEntity int NOT NULL);
-CREATE TABLE IF NOT EXISTS tdAttributeValues (EntityID int NOT NULL, RecordID int NOT NULL);
-CREATE TABLE IF NOT EXISTS tsEntityOptionalFields (EntityName varchar(100) NOT NULL, PosIndex int NOT NULL, FieldName varchar(1000) NOT NULL,
-  FieldDesc varchar(255), FieldTranslation varchar(255), FieldType int DEFAULT 0, PartnerID varchar(50), ModuleID varchar(50));

@@ -96,6 +96,7 @@ namespace dorrador.Tests
             var l = mDb.Rows(@"SELECT AddressID, STUFF((SELECT ',' + ProspectNumber FROM tdProspects WHERE tdProspects.AddressID = tdAddresses.AddressID ORDER BY ProspectNumber FOR XML PATH('')),1,1,'') as ProspectNumber
                 FROM tdAddresses ORDER BY AddressID");
             Assert.Equal(new object[] { "P1,P2", "P3", DBNull.Value }, new[] { l[0][1], l[1][1], l[2][1] });
+            Assert.Equal(0, mDb.Rows("IF EXISTS(SELECT AddressID FROM tdAddresses WHERE AddressID=-1) SELECT 1 ELSE SELECT 0")[0][0]);
             string sSql = @"IF NOT EXISTS (SELECT * from tdShipmentCarrierTracking where (ShipmentCarrier='DPD'  AND TrackingNumber='0815') and StatusInfo like 'Zugestellt' COLLATE Latin1_General_CS_AS)
                 BEGIN
                 Insert Into tdShipmentCarrierTracking (ShipmentCarrier,Trackingnumber,StatusInfo,StatusDate) VALUES ('DPD','0815','Zugestellt','20240131')

@@ -26,7 +26,9 @@ namespace dorrador.FrontendApp.WebPortal.Base
         wfPage = 5500,
         wfElement = 5600,
         wfDocuments = 6000,
-        wfForumGroups = 5400
+        wfForumGroups = 5400,
+        CRMEvent = 7500,
+        KBRecord = 7900
     }
 
     public enum wfEnumPortalSearchType

@@ -111,15 +111,15 @@ namespace dorrador.FrontendApp.WebPortal.Base
             // compare like with like, e.g. integer "007" becomes "7" and dates become tick counts.
             switch (oRS[3].lValue)
             {
-                case (int)PublicEnums.wfDataType.wfInteger:
+                case (int)DataTypeFunctions.wfEnumDataTypes.wfDataTypeInteger:
                     sValue = DataTypeFunctions.glCInt(sValue).ToString();
                     sValue2 = oRS[2].lValue.ToString();
                     break;
-                case (int)PublicEnums.wfDataType.wfCurrency:
+                case (int)DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency:
                     sValue = DataTypeFunctions.gcCCur(sValue).gsFormatNumber(FormatNumberType.Number).ToString();
                     sValue2 = oRS[2].cValue.gsFormatNumber(FormatNumberType.Number).ToString();
                     break;
-                case (int)PublicEnums.wfDataType.wfDateTime:
+                case (int)DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
                     sValue = DataTypeFunctions.gdtCDate(sValue).Ticks.ToString();
                     sValue2 = oRS[2].dtValue.Ticks.ToString();
                     break;

@@ -5,7 +5,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using Newtonsoft.Json;
 using dorrador.Sys.Tools;
-using dorrador.Subsystems.MailTools;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Base
@@ -134,7 +133,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
             return lPageID;
         }
         public static string gsGetPageLink(PortalInfo oPortalInfo, Int32 lPageID, Int32 lTextID, Boolean bForceSSL, String sAddParams,
-            Int32 lCmdElementID, Int32 lProductID, Int32 lProductCatalogID, string sTextGroupName, bool bForceAbsolute)
+            Int32 lCmdElementID, Int32 lProductID, Int32 lProductCatalogID, string sTextGroupName, bool bForceAbsolute = false)
         {
             return Links.gsGetPageLink(oPortalInfo, lPageID, lTextID, bForceSSL, sAddParams, lCmdElementID, lProductID, lProductCatalogID, sTextGroupName, bForceAbsolute, false);
         }

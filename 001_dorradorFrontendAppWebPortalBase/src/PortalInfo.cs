@@ -1,5 +1,4 @@
 using dorrador.Sys.Tools;
-using dorrador.FrontendApp.WebPortal.BaseMailTools;
 using System.Web;
 
 namespace dorrador.FrontendApp.WebPortal.Base

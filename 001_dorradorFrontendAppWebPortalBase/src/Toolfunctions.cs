@@ -11,16 +11,16 @@ using dorrador.Sys.Xml;
 using System.Security.Cryptography;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Document;
-using dorrador.Sys.Permissions.Permissions;
+using static dorrador.Sys.Permissions.Permissions;
 using dorrador.Sys.Email;
 using Newtonsoft.Json.Linq;
 
 namespace dorrador.FrontendApp.WebPortal.Base
 {
-	public class Toolfunctions
+	public partial class Toolfunctions
 	{
 
-		public static string gsGetElementText(PortalInfo oPortalInfo, int lElementID, string sTextName, bool bLong)
+		public static string gsGetElementText(PortalInfo oPortalInfo, int lElementID, string sTextName, bool bLong = false)
 		{
             // Short texts come from the global cache only outside edit mode, so editors see
             // current values; long texts always go to the database.
@@ -71,7 +71,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			return sClass;
 		}
 
-		public static string gsGetPageText(PortalInfo oPortalInfo, int lPageID, string sTextName, bool bLong)
+		public static string gsGetPageText(PortalInfo oPortalInfo, int lPageID, string sTextName, bool bLong = false)
 		{		
 			string sWhere="PageID="+lPageID.ToString()+ " AND TextName=" + DataTools.gsStr2Sql(sTextName);
 			string sField;
@@ -181,7 +181,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 			return sCSSPath;
 		}
 
-		public static bool gbSaveLoginParamsCookie(PortalInfo oPortalInfo, string sLogin, string sPWD, int lElementID, int lCookieExpireDays)
+		public static bool gbSaveLoginParamsCookie(PortalInfo oPortalInfo, string sLogin, string sPWD, int lElementID, int lCookieExpireDays = 0)
 		{
 			try
 			{
@@ -282,7 +282,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 		}
 
 
-		public static string gsGetImagePath(PortalInfo oPortalInfo, bool bLocalMode, bool bSSL)
+		public static string gsGetImagePath(PortalInfo oPortalInfo, bool bLocalMode, bool bSSL = false)
 		{
 			string sImagePath;
 			ClientInfo oClientInfo=oPortalInfo.oClientInfo;
@@ -1596,7 +1596,7 @@ namespace dorrador.FrontendApp.WebPortal.Base
 
 			FastString sContent=new FastString();
 		
-			sContent.bAppend(oVCal.ToString(VCalendarHelper.wfMethod.wfRequest));						
+			sContent.bAppend(oVCal.ToString(VCalendarHelper.wfMethod.REQUEST));						
 
 			// Returns the new private document's ID, turned into a system document.
 			lRetval=DocumentTools.glStr2PrivateDocument(oPortalInfo.oClientInfo, "calendar.ics", sContent, "calendar.ics");				

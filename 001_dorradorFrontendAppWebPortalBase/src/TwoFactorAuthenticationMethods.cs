@@ -4,7 +4,6 @@ using System.Web.UI;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
-using dorrador.LogicLayer;
 
 namespace dorrador.FrontendApp.WebPortal.Base
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Xml;
-using dorrador.LogicLayer;
 
 
 namespace dorrador.FrontendApp.WebPortal.Base

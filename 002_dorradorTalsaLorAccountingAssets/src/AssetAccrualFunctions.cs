@@ -682,7 +682,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             switch (AccrualVariantType)
             {
                 // Linear
-                case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfLinear:
+                case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeLinear:
 
                     // Prüfung ob wegen bestehendem Abschreibung-Wechseldatum ggf. ein
                     // Wechsel von Abschreibungsvariante (z.B. linear->gleichbleibend auf Monate gerechnet)
@@ -732,12 +732,12 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
                     break;
 
-                    case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfDegressiv:
+                    case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeDeclining:
                     // Ermittele den Wert anhand der degressiven Funktion
                     cResult = gcCalcDecliningAccrualValue(oClientInfo, lAssetID, lPeriod,0);
                     break;
 
-                    case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfTableLinear:
+                    case (int)wfEnumAssetAccrualVariantType.wfLinearTable:
                     // Ermittele den Wert anhand der linearen Funktion
                     cResult = gcCalcLinearTableAccrualValue(oClientInfo, lAssetID, lPeriod);
                     break;
@@ -759,7 +759,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfLinearCumulating:
                     break;
 
-                case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfPool:
+                case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypePool:
                     // Pool kann über ABsA nicht abgeschrieben werden
                     return 0;
 
@@ -965,10 +965,10 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 AssetBookingPos oAssetBookingPos = new AssetBookingPos();
                 oAssetBookingPos.bInitNew(oClientInfo, dtPostingDate);
                 oAssetBookingPos.oMember.set_Prop("BookingPeriod", lPeriod);
-                int iAccrualBookingType = (int)PublicEnums.wfEnumAssetBookingType.wfAccrual;
+                int iAccrualBookingType = (int)wfEnumAssetBookingType.wfBookingTypeAccrual;
                 oAssetBookingPos.oMember.set_Prop("BookingType", iAccrualBookingType);
                 // KoSt LVL3 nur bei AbSa-Lauf
-                if (iAccrualBookingType == (int)PublicEnums.wfEnumAssetBookingType.wfAccrual)
+                if (iAccrualBookingType == (int)wfEnumAssetBookingType.wfBookingTypeAccrual)
                 {
                     oAssetBookingPos.oMember.set_Prop("CostCenter", rsAssetsToAccrual["AssetAfACostCenterID"].lValue);
                     oAssetBookingPos.oMember.set_Prop("CostObjective", rsAssetsToAccrual["AssetAfACostObjectiveID"].lValue);
@@ -1001,7 +1001,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 oAssetBookingPos.oMember.set_Prop("DocumentNumber", fsBuildBookingPosDocumentNumber(oClientInfo,
                     lAssetID,
                     lPeriod,
-                    (int)PublicEnums.wfEnumAssetBookingType.wfAccrual));
+                    (int)wfEnumAssetBookingType.wfBookingTypeAccrual));
                 oAssetBookingPos.oMember.set_Prop("DebitAccount", rsAssetsToAccrual["AccrualAccountID"].lValue);
                 oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
                 oAssetBookingPos.oMember.set_Prop("CreditAccount", rsAssetsToAccrual["AssetAccountID"].lValue);
@@ -1028,11 +1028,11 @@ namespace dorrador.TalsaLor.Accounting.Assets
             int lAssetBookingType)
         {
             string sNumberPrefix;
-            if (lAssetBookingType == (int)PublicEnums.wfEnumAssetBookingType.wfAccrual)
+            if (lAssetBookingType == (int)wfEnumAssetBookingType.wfBookingTypeAccrual)
                 sNumberPrefix = gsGetGeneralProperty(oClientInfo, "AccrualDocumentNumberPrefix");
-            else if (lAssetBookingType == (int)PublicEnums.wfEnumAssetBookingType.wfTransferAddition)
+            else if (lAssetBookingType == (int)wfEnumAssetBookingType.wfBookingTypeTransferAddition)
                 sNumberPrefix = gsGetGeneralProperty(oClientInfo, "TransferAdditionDocumentNumberPrefix");
-            else if (lAssetBookingType == (int)PublicEnums.wfEnumAssetBookingType.wfTransferRetirement)
+            else if (lAssetBookingType == (int)wfEnumAssetBookingType.wfBookingTypeTransferRetirement)
                 sNumberPrefix = gsGetGeneralProperty(oClientInfo, "TransferRetirementDocumentNumberPrefix");
             else
                 sNumberPrefix = string.Empty;
@@ -1254,7 +1254,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // The PoolBookingType property can override the retirement booking type; values below
             // 1 fall back to the standard type.
             if (lUmbBookingType < 1)
-                lUmbBookingType = (int)PublicEnums.wfEnumAssetBookingType.wfTransferRetirement;
+                lUmbBookingType = (int)wfEnumAssetBookingType.wfBookingTypeTransferRetirement;
             oAssetBookingPos.oMember.set_Prop("BookingType", lUmbBookingType);
             oAssetBookingPos.oMember.set_Prop("CostCenter", rsAsset["AssetCostCenterID"].lValue);
             oAssetBookingPos.oMember.set_Prop("CostObjective", rsAsset["AssetCostObjectiveID"].lValue);
@@ -1267,7 +1267,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                                             oClientInfo,
                                                             lAssetID,
                                                             lPeriod,
-                                                            (int)PublicEnums.wfEnumAssetBookingType.wfTransferRetirement));
+                                                            (int)wfEnumAssetBookingType.wfBookingTypeTransferRetirement));
 
             oAssetBookingPos.oMember.set_Prop("DebitAccount", rsAsset["AssetAccountID"].lValue);
             oAssetBookingPos.oMember.set_Prop("CreditAccount", glGetGeneralProperty(oClientInfo, "DefaultPoolTransferAccount"));
@@ -1316,7 +1316,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             AssetBookingPos oAssetBookingPos = new AssetBookingPos();
             oAssetBookingPos.bInitNew(oClientInfo, AssetAccrualDateFunctions.gdtGetBookingDateFromPeriod(oClientInfo, lPeriod));
             oAssetBookingPos.oMember.set_Prop("BookingPeriod", lPeriod);
-            oAssetBookingPos.oMember.set_Prop("BookingType", (int)PublicEnums.wfEnumAssetBookingType.wfTransferAddition);
+            oAssetBookingPos.oMember.set_Prop("BookingType", (int)wfEnumAssetBookingType.wfBookingTypeTransferAddition);
             oAssetBookingPos.oMember.set_Prop("CostCenter", rsAsset["AssetCostCenterID"].lValue);
             oAssetBookingPos.oMember.set_Prop("CostObjective", rsAsset["AssetCostObjectiveID"].lValue);
             oAssetBookingPos.oMember.set_Prop("BookingText",
@@ -1332,7 +1332,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                                             oClientInfo,
                                                             lAssetID,
                                                             lPeriod,
-                                                            (int)PublicEnums.wfEnumAssetBookingType.wfTransferAddition));
+                                                            (int)wfEnumAssetBookingType.wfBookingTypeTransferAddition));
 
             oAssetBookingPos.oMember.set_Prop("DebitAccount", glGetGeneralProperty(oClientInfo, "DefaultPoolTransferAccount"));
             oAssetBookingPos.oMember.set_Prop("CreditAccount", rsPoolAsset["AssetAccountID"].lValue);

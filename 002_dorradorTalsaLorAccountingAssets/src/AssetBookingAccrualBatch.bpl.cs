@@ -264,7 +264,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                 if (dtValidAccrualChangeDate < dtPurchaseDate)
                                     dtValidAccrualChangeDate = dtPurchaseDate;
                                 string sWhere = "AssetID=" + lAssetID.ToString();
-                                sWhere = sWhere.gsClauseAnd("BookingType=" + ((long)wfEnumAssetBookingType.AssetAccrual).ToString());
+                                sWhere = sWhere.gsClauseAnd("BookingType=" + ((long)wfEnumAssetBookingType.wfBookingTypeAccrual).ToString());
                                 sWhere = sWhere.gsClauseAnd("BookingDate>=" + dtValidAccrualChangeDate.gs2Sql());
                                 // The switch is skipped if accrual bookings already exist on or
                                 // after the change date, because those bookings were made under
@@ -466,7 +466,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                         // Counts this year's accrual bookings for the asset. The
                                         // correction scales with that count: amount × count ×
                                         // percent / 100 / 12.
-                                        int lPeriodCount = DataMethods.glGetDBCount(oClientInfo, "tdAssetBookings", "BookingType=" + ((long)wfEnumAssetBookingType.AssetAccrual).ToString()
+                                        int lPeriodCount = DataMethods.glGetDBCount(oClientInfo, "tdAssetBookings", "BookingType=" + ((long)wfEnumAssetBookingType.wfBookingTypeAccrual).ToString()
                                           + " AND AssetID=" + lAssetID.ToString() + " AND BookingPeriod>" + sYear + "000 AND BookingPeriod<" + sYear + "999", "*", wfEnumDataSources.wfDataSourceClient);
                                         if (lPeriodCount > 0)
                                         {
@@ -501,7 +501,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             // The regular accrual booking is made after any correction entries for the same asset
             // and batch.
-            AssetBookingPos oAssetBookingPos = mGetAssetBookingPos(oClientInfo, rsAsset, lPeriod, lAssetBookingBatchID, (int)wfEnumAssetBookingType.AssetAccrual);
+            AssetBookingPos oAssetBookingPos = mGetAssetBookingPos(oClientInfo, rsAsset, lPeriod, lAssetBookingBatchID, (int)wfEnumAssetBookingType.wfBookingTypeAccrual);
             oAssetBookingPos.oMember.set_Prop("BookingText", String.Format(Dictionary.gsTranslate(oClientInfo, "Abschreibungsbuchung laut Abschreibungsvariante. Anlage {0}"),
                                                                         sAssetNumber));
 
@@ -535,7 +535,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             oAssetBookingPos.oMember.set_Prop("BookingPeriod", lPeriod);
             oAssetBookingPos.oMember.set_Prop("BookingType", lBookingType);
             // Buchung zur AfA-Kostenstelle/-objekt falls vorhanden, 0002303
-            if (lBookingType == (int)wfEnumAssetBookingType.AssetAccrual)
+            if (lBookingType == (int)wfEnumAssetBookingType.wfBookingTypeAccrual)
             {
                 oAssetBookingPos.oMember.set_Prop("CostCenter", rsAsset["AssetAfACostCenterID"].lValue);
                 oAssetBookingPos.oMember.set_Prop("CostObjective", rsAsset["AssetAfACostObjectiveID"].lValue);

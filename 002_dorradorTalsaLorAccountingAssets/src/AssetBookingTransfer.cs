@@ -264,7 +264,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             oSessionPos.oMember.set_Prop("BookingDate", rsAssetBooking["BookingDate"].dtValue);
             oSessionPos.oMember.set_Prop("BookingPeriod", rsAssetBooking["BookingPeriod"].lValue);
             oSessionPos.oMember.set_Prop("BookingText", rsAssetBooking["BookingText"].sValue);
-            oSessionPos.oMember.set_Prop("SessionPosSource", wfEnumSessionPosSource.wfEnumSessionPosSourceAssets);
+            oSessionPos.oMember.set_Prop("SessionPosSource", wfEnumSessionPosSources.wfEnumSessionPosSourceAssets);
 
             oSessionPos.oMember.set_Prop("CreditAccountType", rsAssetBooking["CreditAccountType"].lValue);
             oSessionPos.oMember.set_Prop("DebitAccountType", rsAssetBooking["DebitAccountType"].lValue);

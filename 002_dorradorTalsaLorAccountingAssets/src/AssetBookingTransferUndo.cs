@@ -117,12 +117,12 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
                 // Only positions that originated from the asset transfer are undone. A position
                 // from another source is left alone and is not counted at all.
-                if (lSessionPosSource == (Int32)wfEnumSessionPosSource.wfEnumSessionPosSourceAssets)
+                if (lSessionPosSource == (Int32)wfEnumSessionPosSources.wfEnumSessionPosSourceAssets)
                 {
                     SessionPos oSessionPos = new SessionPos();
                     // Load, undo and delete run in sequence. The || short-circuits, so any failure
                     // stops the remaining steps and marks an error.
-                    bErr = (oSessionPos.bLoad(oClientInfo, lBookingPosID, true) == false || oSessionPos.bUndoProcess(oClientInfo, (Int32)wfEnumSessionPosSource.wfEnumSessionPosSourceAssets) == false || SessionPos.bDelete(oClientInfo, lBookingPosID) == false);
+                    bErr = (oSessionPos.bLoad(oClientInfo, lBookingPosID, true) == false || oSessionPos.bUndoProcess(oClientInfo, (Int32)wfEnumSessionPosSources.wfEnumSessionPosSourceAssets) == false || SessionPos.bDelete(oClientInfo, lBookingPosID) == false);
                 }
                 else
                 {

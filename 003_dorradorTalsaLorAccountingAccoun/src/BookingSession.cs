@@ -135,7 +135,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			{
 				// Invoices get their default payment open items from the position; every other
 				// open item type gets a single item built here.
-				if (eOpenItemType == wfEnumOpenItemTypes.wfOpenItemTypeIncomingInvoice || eOpenItemType == wfEnumOpenItemTypes.wfOpenItemTypeOutgoingInvoice)
+				if (eOpenItemType == wfEnumOpenItemTypes.wfEnumOpenItemTypeCreation || eOpenItemType == wfEnumOpenItemTypes.wfEnumOpenItemTypeCreation)
 				{
 					oSessionPos.bInitDefaultPaymentOpenItems(oClientInfo);
 					if (lPaymentCondition != 0)
@@ -282,7 +282,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 				Session oSession = SessionMethods.goCreateNewSession(oClientInfo, lDivisionNr, sSessionDesc, wfEnumSessionTypes.wfSessionTypeBookingSkr04);
 				oSession.oMember.set_Prop("BookingDate", dtBookingDate);
 				oSession.oMember.set_Prop("BookingPeriod", lBookingPeriod);
-				oSession.oMember.set_Prop("ProcessType", DataTypeFunctions.glCInt(wfEnumProcessTypes.wfProcessTypeDatev));
+				oSession.oMember.set_Prop("ProcessType", DataTypeFunctions.glCInt(wfEnumProcessTypes.wfEnumProcessTypeBatch));
 				oSession.oMember.set_Prop("UserName", oParams.get_sProp("UserName", ""));
 				if (lBookingJournalID != 0) oSession.oMember.set_Prop("BookingJournalID", lBookingJournalID);
 				if (oSession.bInsert(oClientInfo)) return oSession.oMember.get_lProp("SessionID", 0);
@@ -306,46 +306,46 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			if (string.IsNullOrWhiteSpace(sAccountNumber))
 			{
 				lAccountID = 0;
-				return wfEnumAccountTypes.wfAccountTypeNone;
+				return wfEnumAccountTypes.wfEnumAccountTypeNone;
 			}
 
 			// Sachkonto
 			QueryParams oParams = new QueryParams("Account", sAccountNumber);
 			oParams.AddParamInt("DivisionNr", lDivisionNr);
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=@DivisionNr AND @Account=AccountNumber", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeImpersonal;
 
 			// DATEV Nummern beachten.
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=@DivisionNr AND @Account=DATEVAccount", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeImpersonal;
 
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=0 AND @Account=AccountNumber", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeImpersonal;
 
 			// DATEV Nummern beachten.
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "AccountID", "tdImpersonalAccounts", "DivisionNr=0 AND @Account=DATEVAccount", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDefinable;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeImpersonal;
 
 
 			// Debitor
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "CustomerNumber=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDebtor;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeDebitor;
 
 			// DATEV Nummern beachten.
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "DatevAccount=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeDebtor;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeDebitor;
 
 
 			// Kreditor
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "SupplierNumber=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeCreditor;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeCreditor;
 
 			// DATEV Nummern beachten.
 			lAccountID = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "DatevAccount=@Account", oParams, 0, wfEnumDataSources.wfDataSourceDefault);
-			if (lAccountID != 0) return wfEnumAccountTypes.wfAccountTypeCreditor;
+			if (lAccountID != 0) return wfEnumAccountTypes.wfEnumAccountTypeCreditor;
 
 
-			return wfEnumAccountTypes.wfAccountTypeNone;
+			return wfEnumAccountTypes.wfEnumAccountTypeNone;
 		}
 
 		public static int glGetCostCenterId(ClientInfo oClientInfo, string sCostCenterNumber)

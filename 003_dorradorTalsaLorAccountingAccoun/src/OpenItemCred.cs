@@ -365,7 +365,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
             oPos.bInitTemplateValuesFromAccounts(oClientInfo);
             if (oPos.oMember.get_lProp(SessionPos.Properties.OpenItemType, 0) == 0)
             {
-                oPos.oMember.set_Prop(SessionPos.Properties.OpenItemType, (int)wfEnumOpenItemTypes.customersInvoice);
+                oPos.oMember.set_Prop(SessionPos.Properties.OpenItemType, (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeCreation);
             }
             SessionPosOpenItem oOpenItem = new SessionPosOpenItem();
             oOpenItem.bInitCreation(oClientInfo, oPos);

@@ -335,7 +335,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
             // type. Unlike suppliers, no paid amount is set here.
             if (oPos.oMember.get_lProp(SessionPos.Properties.OpenItemType, 0) == 0)
             {
-                oPos.oMember.set_Prop(SessionPos.Properties.OpenItemType, (int)wfEnumOpenItemTypes.customersInvoice);
+                oPos.oMember.set_Prop(SessionPos.Properties.OpenItemType, (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeCreation);
             }
             SessionPosOpenItem oOpenItem = new SessionPosOpenItem();
             oOpenItem.bInitCreation(oClientInfo, oPos);

@@ -1,5 +1,4 @@
 using System;
-using wfOpenItemAccounting;
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;

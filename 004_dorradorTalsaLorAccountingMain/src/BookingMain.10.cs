@@ -30,13 +30,13 @@ namespace dorrador.TalsaLor.Accounting.Main
 
             // The customer check comes first. When both the customer check and the supplier check
             // could match, the customer path wins.
-            if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCustomer ||
-                oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCustomer)
+            if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor ||
+                oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
             {
                 bCustomer = true;
                 // When the customer is on the debit side, the amounts are inverted so the postings
                 // below still balance.
-                if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCustomer)
+                if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
                 {
                     lCustomerID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
                     bInvert = true;
@@ -48,12 +48,12 @@ namespace dorrador.TalsaLor.Accounting.Main
                 lGroupAccountID = mlGetCustomerGroupAccountID(oClientInfo, lCustomerID
                     , oSessionPos.oMember.get_lProp("DivisionNr", 0));
             }
-            else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeSupplier ||
-                oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeSupplier)
+            else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor ||
+                oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
             {
                 // For suppliers, inversion applies when the supplier is on the credit side, which
                 // is the opposite side from customers.
-                if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeSupplier)
+                if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
                 {
                     lSupplierID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
                     bInvert = true;
@@ -246,7 +246,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                         oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
 
-                        oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonalAccount);
+                        oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("AccountID", lBruttoAccountID);
                         oJournalPos.oMember.set_Prop("OpenItemID", lBookingItemID);
                         if (bCustomer)
@@ -261,7 +261,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("DebitAmount", sumCashDiscount - vatCashDiscount);
                                 oJournalPos.oMember.set_Prop("DebitAmountInternal", sumCashDiscountInternal - vatCashDiscountInternal);
                             }
-                            oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCustomer);
+                            oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor);
                             oJournalPos.oMember.set_Prop("ContraAccountID", lCustomerID);
                         }
                         else
@@ -276,7 +276,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("CreditAmount", sumCashDiscount - vatCashDiscount);
                                 oJournalPos.oMember.set_Prop("CreditAmountInternal", sumCashDiscountInternal - vatCashDiscountInternal);
                             }
-                            oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeSupplier);
+                            oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor);
                             oJournalPos.oMember.set_Prop("ContraAccountID", lSupplierID);
                         }
 
@@ -353,7 +353,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade", ""));
                                 oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                                 oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-                                oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonalAccount);
+                                oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                 oJournalPos.oMember.set_Prop("AccountID", lTaxAutoAccountID);
                                 oJournalPos.oMember.set_Prop("OpenItemID", lBookingItemID);
                                 if (bCustomer)
@@ -368,7 +368,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         oJournalPos.oMember.set_Prop("DebitAmount", vatCashDiscount);
                                         oJournalPos.oMember.set_Prop("DebitAmountInternal", vatCashDiscountInternal);
                                     }
-                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCustomer);
+                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor);
                                     oJournalPos.oMember.set_Prop("ContraAccountID", lCustomerID);
                                 }
                                 else
@@ -383,7 +383,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         oJournalPos.oMember.set_Prop("CreditAmount", vatCashDiscount);
                                         oJournalPos.oMember.set_Prop("CreditAmountInternal", vatCashDiscountInternal);
                                     }
-                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeSupplier);
+                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor);
                                     oJournalPos.oMember.set_Prop("ContraAccountID", lSupplierID);
                                 }
 
@@ -413,7 +413,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade", ""));
                         oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                         oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonalAccount);
+                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("ContraAccountID", lBruttoAccountID);
                         oJournalPos.oMember.set_Prop("TaxKey", lTaxKey);
                         oJournalPos.oMember.set_Prop("TaxAmount", vatCashDiscount);
@@ -433,7 +433,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                             }
                             // Customer write-offs are tagged with the due-VAT tax type. Supplier
                             // write-offs are tagged with the input-VAT type further down.
-                            oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCustomer);
+                            oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor);
                             oJournalPos.oMember.set_Prop("AccountID", lCustomerID);
                             oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeDueVat);
                         }
@@ -449,7 +449,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("DebitAmount", sumCashDiscount);
                                 oJournalPos.oMember.set_Prop("DebitAmountInternal", sumCashDiscountInternal);
                             }
-                            oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeSupplier);
+                            oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor);
                             oJournalPos.oMember.set_Prop("AccountID", lSupplierID);
                             oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeIncVat);
                         }
@@ -479,9 +479,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                         oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
 
-                        oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonalAccount);
+                        oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("AccountID", lGroupAccountID);
-                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonalAccount);
+                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("ContraAccountID", lBruttoAccountID);
                         oJournalPos.oMember.set_Prop("TaxKey", lTaxKey);
                         oJournalPos.oMember.set_Prop("TaxAmount", vatCashDiscount);

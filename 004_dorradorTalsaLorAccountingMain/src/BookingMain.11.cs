@@ -80,11 +80,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 			// Customer is tested first, so a position with both a customer and a supplier side is
 			// treated as a customer booking. j holds the sign, +1 for customer and -1 for
 			// supplier, applied to the result later.
-			if (oSessionPos.oMember.get_lProp("CreditAccountType") == (int)PositionAccType.Customer
-				|| oSessionPos.oMember.get_lProp("DebitAccountType") == (int)PositionAccType.Customer)
+			if (oSessionPos.oMember.get_lProp("CreditAccountType") == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor
+				|| oSessionPos.oMember.get_lProp("DebitAccountType") == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 			{
 				bIsCustomer = true;
-				if (oSessionPos.oMember.get_lProp("DebitAccountType") == (int)PositionAccType.Customer)
+				if (oSessionPos.oMember.get_lProp("DebitAccountType") == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 				{
 					lDebitAccount = oSessionPos.oMember.get_lProp("DebitAccount");
 				}
@@ -94,10 +94,10 @@ namespace dorrador.TalsaLor.Accounting.Main
 				lGroupAccountID = mlGetCustomerGroupAccountID(oClientInfo, lDebitAccount, oSessionPos.oMember.get_lProp("DivisionNr"));
 				j = 1;
 			}
-			else if (oSessionPos.oMember.get_lProp("CreditAccountType") == (int)PositionAccType.Supplier
-				|| oSessionPos.oMember.get_lProp("DebitAccountType") == (int)PositionAccType.Supplier)
+			else if (oSessionPos.oMember.get_lProp("CreditAccountType") == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor
+				|| oSessionPos.oMember.get_lProp("DebitAccountType") == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 			{
-				if (oSessionPos.oMember.get_lProp("CreditAccountType") == (int)PositionAccType.Supplier)
+				if (oSessionPos.oMember.get_lProp("CreditAccountType") == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 				{
 					lCreditAccount = oSessionPos.oMember.get_lProp("CreditAccount");
 				}
@@ -269,7 +269,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 				oJournalPos.oMember.set_Prop("CurrRate", dRate);
 
-				oJournalPos.oMember.set_Prop("ContraAccountType", (int)PositionAccType.CashBox);
+				oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				oJournalPos.oMember.set_Prop("ContraAccountID", lContraAccountID);
 
 				// In a reversal the amount is stored with the opposite sign on the same side, so
@@ -308,13 +308,13 @@ namespace dorrador.TalsaLor.Accounting.Main
 				if (bIsCustomer)
 				{
 					// Wechselkursdifferenz auf Kunde
-					oJournalPos.oMember.set_Prop("AccountType", (int)PositionAccType.Customer);
+					oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 					oJournalPos.oMember.set_Prop("AccountID", lDebitAccount);
 				}
 				else
 				{
 					// Wechselkursdifferenz auf Lieferant
-					oJournalPos.oMember.set_Prop("AccountType", (int)PositionAccType.Supplier);
+					oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 					oJournalPos.oMember.set_Prop("AccountID", lCreditAccount);
 				}
 
@@ -345,10 +345,10 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 				oJournalPos.oMember.set_Prop("CurrRate", dRate);
 
-				oJournalPos.oMember.set_Prop("AccountType", (int)PositionAccType.CashBox);
+				oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				oJournalPos.oMember.set_Prop("AccountID", lGroupAccountID);
 
-				oJournalPos.oMember.set_Prop("ContraAccountType", (int)PositionAccType.CashBox);
+				oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				oJournalPos.oMember.set_Prop("ContraAccountID", lContraAccountID);
 
 				if (bFullWay)
@@ -408,7 +408,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 				oJournalPos.oMember.set_Prop("CurrRate", dRate);
 
-				oJournalPos.oMember.set_Prop("AccountType", (int)PositionAccType.CashBox);
+				oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				oJournalPos.oMember.set_Prop("AccountID", lContraAccountID);
 
 				if (bFullWay)
@@ -444,13 +444,13 @@ namespace dorrador.TalsaLor.Accounting.Main
 				if (bIsCustomer)
 				{
 					// Wechselkursdifferenz auf Kunde
-					oJournalPos.oMember.set_Prop("ContraAccountType", (int)PositionAccType.Customer);
+					oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 					oJournalPos.oMember.set_Prop("ContraAccountID", lDebitAccount);
 				}
 				else
 				{
 					// Wechselkursdifferenz auf Lieferant
-					oJournalPos.oMember.set_Prop("ContraAccountType", (int)PositionAccType.Supplier);
+					oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 					oJournalPos.oMember.set_Prop("ContraAccountID", lCreditAccount);
 				}
 
@@ -554,7 +554,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
 			// Processed positions are blocked only when the general property
 			// Accounting_Booking_NoChangeBookings is set.
-			if (oPos.oMember.get_lProp("PosState") == (int)AccDefs.eBookingSessionProcessState.BSPS_Processed)
+			if (oPos.oMember.get_lProp("PosState") == (int)wfEnumPosStates.wfEnumPosStateProcessed)
 			{
 				if (GeneralProperties.gbGetGeneralProperty(
 				 oClientInfo, "Accounting_Booking_NoChangeBookings", false, oClientInfo.oClientProperties.lDivisionNr, 0))
@@ -678,7 +678,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			// Buchungssitzungsposition
 			oPos.oMember.set_Prop("PosStateText", "");
 			// Resetting the state to none lets the position be booked again.
-			oPos.oMember.set_Prop("PosState", (int)AccDefs.eBookingSessionProcessState.BSPS_None);
+			oPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateNew);
 			oPos.bUpdatePosState(oClientInfo);
 
 			// Commit

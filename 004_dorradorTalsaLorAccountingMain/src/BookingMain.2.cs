@@ -5,9 +5,6 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 
-using dorrador.TalsaLor.OpenItemAccounting.OpenItems;
-using dorrador.TalsaLor.OpenItemAccounting.OpenItems.BusinessEntity;
-using dorrador.TalsaLor.OpenItemAccounting.OpenItems.BusinessEntity.Standard;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -24,10 +21,10 @@ namespace dorrador.TalsaLor.Accounting.Main
             // PrePayment is tested as a bit inside the session position flags, so other flag bits
             // set alongside it do not stop a booking from counting as a prepayment. The result is
             // used on every tax line written below.
-            if ((oSessionPos.oMember.get_lProp(SessionPos.sSessionPosFlags, 0) & (Convert.ToInt32(SessionPosType.PrePayment))) != 0) bPrePayment = true;
+            if ((oSessionPos.oMember.get_lProp(SessionPos.sSessionPosFlags, 0) & (Convert.ToInt32(wfEnumSessionPosFlags.wfEnumSessionPosFlagPrePaymentInvoice))) != 0) bPrePayment = true;
 
             //Einzelposten pro Split
-            if (oSessionPos.oMember.get_lProp(SessionPos.sDebitAccountType, 0) == Convert.ToInt32(AccountType.Debitor) && oSessionPos.oMember.get_lProp(SessionPos.sDebitAccount, 0) == 0)
+            if (oSessionPos.oMember.get_lProp(SessionPos.sDebitAccountType, 0) == Convert.ToInt32(wfEnumAccountTypes.wfEnumAccountTypeDebitor) && oSessionPos.oMember.get_lProp(SessionPos.sDebitAccount, 0) == 0)
             {
                 // If there are no splits, or every split amount is zero, no line is written and
                 // the method still returns true.
@@ -50,10 +47,10 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop(JournalPos.sJournalID, oSessionPos.oMember.get_lProp(SessionPos.sJournalID, 0));
                         oJournalPos.oMember.set_Prop(JournalPos.sSessionPosID, oSessionPos.oMember.get_lProp(SessionPos.sPosID, 0));
                         oJournalPos.oMember.set_Prop(JournalPos.sDivisionNr, oSessionPos.oMember.get_lProp(SessionPos.sDivisionNr, 0));
-                        oJournalPos.oMember.set_Prop(JournalPos.sJournalPosType, Convert.ToInt32(JournalPosType.Normal));
+                        oJournalPos.oMember.set_Prop(JournalPos.sJournalPosType, Convert.ToInt32(wfEnumJournalPosTypes.wfEnumJournalPosTypeMainDebitLine));
                         oJournalPos.oMember.set_Prop(JournalPos.sBookingDate, oSessionPos.oMember.get_dtProp(SessionPos.sBookingDate, new DateTime(0)));
                         oJournalPos.oMember.set_Prop(JournalPos.sBookingPeriod, oSessionPos.oMember.get_lProp(SessionPos.sBookingPeriod, 0));
-                        oJournalPos.oMember.set_Prop(JournalPos.sAccountType, Convert.ToInt32(AccountType.Debitor));
+                        oJournalPos.oMember.set_Prop(JournalPos.sAccountType, Convert.ToInt32(wfEnumAccountTypes.wfEnumAccountTypeDebitor));
                         oJournalPos.oMember.set_Prop(JournalPos.sAccountID, oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sAccountID, 0));
                         oJournalPos.oMember.set_Prop(JournalPos.sContraAccountType, oSessionPos.oMember.get_lProp(SessionPos.sCreditAccountType, 0));
                         oJournalPos.oMember.set_Prop(JournalPos.sContraAccountID, oSessionPos.oMember.get_lProp(SessionPos.sCreditAccount, 0));
@@ -68,7 +65,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                         // Tax type and tax key are set on the line only for output tax. With input
                         // tax they stay unset, and no tax line follows.
-                        if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Output))
+                        if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit))
                         {
                             oJournalPos.oMember.set_Prop(JournalPos.sTaxType, oSessionPos.oMember.get_lProp(SessionPos.sTaxType, 0));
                             oJournalPos.oMember.set_Prop(JournalPos.sTaxKey, oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sTaxKey, 0));
@@ -76,7 +73,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                         if (oSessionPos.oMember.get_bProp(SessionPos.sBookingSplitNet, false))
                         {
-                            if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Input))
+                            if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit))
                             {
                                 // For input tax with net split amounts, the split amount is
                                 // debited as it stands, and no tax amount is put on the line.
@@ -97,7 +94,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         }
                         else
                         {
-                            if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Input))
+                            if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit))
                             {
                                 // For input tax with gross split amounts, tax is removed to leave
                                 // the net amount. For example, 119 minus 19 gives 100.
@@ -144,7 +141,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oSessionPosSplit.oMember.set_Prop("tmpFirstJournalPos", oJournalPos.oMember.get_lProp(JournalPos.sPosID, 0));
 
                         //Steuer
-                        if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Output)
+                        if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
                             && oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sTaxKey, 0) != 0)
                         {
                             // The calculation method comes from each split's own tax key. It is
@@ -190,7 +187,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                             }
 
                             //Ist-Besteuert: Steuer neu berechnen
-                            if (lTaxCalculation == (int)Tax.TaxCalculation.Accrual)
+                            if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn)
                             {
                                 // Under accrual calculation the tax is worked out again from the
                                 // booking amount of the split, with both flags true. It is rounded
@@ -210,13 +207,13 @@ namespace dorrador.TalsaLor.Accounting.Main
                             if (!oJournalPosTax.bSave(oClientInfo)) return (false);
 
                             //Differenzbesteuerung? für jeden MWSt-Satz = 0 zwei Steuerposten erzeugen 0=0%+10%
-                            if (lTaxCalculation == (int)Tax.TaxCalculation.Accrual
-                                && oJournalPosTax.oMember.get_lProp(JournalPosTax.sTaxType, 0) == (int)Tax.TaxType.Gross)
+                            if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn
+                                && oJournalPosTax.oMember.get_lProp(JournalPosTax.sTaxType, 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeSales)
                             {
                                 // With accrual calculation and gross tax type, a second tax line
                                 // of type Net is written with every amount negated. For example,
                                 // tax 19, net 100 and gross 119 become -19, -100 and -119.
-                                oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxType, (int)Tax.TaxType.Net);
+                                oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxType, (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                                 oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmount, -oJournalPosTax.oMember.get_cProp(JournalPosTax.sTaxAmount, decimal.Zero));
                                 oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmountInternal, -oJournalPosTax.oMember.get_cProp(JournalPosTax.sTaxAmountInternal, decimal.Zero));
 
@@ -252,7 +249,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop(JournalPos.sJournalID, oSessionPos.oMember.get_lProp(SessionPos.sJournalID, 0));
                 oJournalPos.oMember.set_Prop(JournalPos.sSessionPosID, oSessionPos.oMember.get_lProp(SessionPos.sPosID, 0));
                 oJournalPos.oMember.set_Prop(JournalPos.sDivisionNr, oSessionPos.oMember.get_lProp(SessionPos.sDivisionNr, 0));
-                oJournalPos.oMember.set_Prop(JournalPos.sJournalPosType, Convert.ToInt32(JournalPosType.Normal));
+                oJournalPos.oMember.set_Prop(JournalPos.sJournalPosType, Convert.ToInt32(wfEnumJournalPosTypes.wfEnumJournalPosTypeMainDebitLine));
                 oJournalPos.oMember.set_Prop(JournalPos.sBookingDate, oSessionPos.oMember.get_dtProp(SessionPos.sBookingDate, new DateTime(0)));
                 oJournalPos.oMember.set_Prop(JournalPos.sBookingPeriod, oSessionPos.oMember.get_lProp(SessionPos.sBookingPeriod, 0));
                 oJournalPos.oMember.set_Prop(JournalPos.sAccountType, oSessionPos.oMember.get_lProp(SessionPos.sDebitAccountType, 0));
@@ -268,7 +265,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop(JournalPos.sCurrUnit, oSessionPos.oMember.get_sProp(SessionPos.sCurrUnit, ""));
                 oJournalPos.oMember.set_Prop(JournalPos.sCurrRate, oSessionPos.oMember.get_dProp(SessionPos.sCurrRate, 0.0));
 
-                if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Output))
+                if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit))
                 {
                     oJournalPos.oMember.set_Prop(JournalPos.sTaxType, oSessionPos.oMember.get_lProp(SessionPos.sTaxType, 0));
                     oJournalPos.oMember.set_Prop(JournalPos.sTaxKey, oSessionPos.oMember.get_lProp(SessionPos.sTaxKey, 0));
@@ -277,7 +274,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 // For input tax the debit amount is net, booking minus tax. For example, 119 minus
                 // 19 gives 100. Otherwise the gross booking amount is debited and the tax is
                 // stored on the line.
-                if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Input))
+                if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit))
                 {
                     oJournalPos.oMember.set_Prop(JournalPos.sDebitAmount, oSessionPos.oMember.get_cProp(SessionPos.sBookingAmount, decimal.Zero) - oSessionPos.oMember.get_cProp(SessionPos.sTaxAmount, decimal.Zero));
                     oJournalPos.oMember.set_Prop(JournalPos.sDebitAmountInternal, oSessionPos.oMember.get_cProp(SessionPos.sBookingAmountInternal, decimal.Zero) - oSessionPos.oMember.get_cProp(SessionPos.sTaxAmountInternal, decimal.Zero));
@@ -310,13 +307,13 @@ namespace dorrador.TalsaLor.Accounting.Main
                 if (!bRet) return (false);
 
                 //MIT Steuer
-                if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(TaxDirection.Output)
+                if (oSessionPos.oMember.get_lProp(SessionPos.sTaxDirection, 0) == Convert.ToInt32(wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
                     && oJournalPos.oMember.get_lProp(JournalPos.sTaxType, 0) != 0
                     && oJournalPos.oMember.get_lProp(JournalPos.sTaxKey, 0) != 0)
                 {
 
                     //Filiale?
-                    if (oSessionPos.oMember.get_lProp(SessionPos.sCreditAccountType, 0) == Convert.ToInt32(AccountType.Debitor)
+                    if (oSessionPos.oMember.get_lProp(SessionPos.sCreditAccountType, 0) == Convert.ToInt32(wfEnumAccountTypes.wfEnumAccountTypeDebitor)
                         && oSessionPos.oMember.get_lProp(SessionPos.sCreditAccount, 0) == 0)
                     {
 
@@ -359,7 +356,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 }
 
                                 //Ist-Besteuert: Steuer neu berechnen
-                                if (lTaxCalculation == (int)Tax.TaxCalculation.Accrual)
+                                if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn)
                                 {
                                     oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmount, Currencies.gcCurrRound(oClientInfo, Tax.gcGetTaxValue2(oClientInfo, oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sTaxKey, 0), oSessionPosSplit.oMember.get_cProp(SessionPosSplit.sBookingAmount, decimal.Zero), true, true), oSessionPos.oMember.get_sProp(SessionPos.sCurrUnit, ""))); //Bruttoausgabe //GrossAmount
                                     oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmountInternal, Currencies.gcCurrRound(oClientInfo, Tax.gcGetTaxValue2(oClientInfo, oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sTaxKey, 0), oSessionPosSplit.oMember.get_cProp(SessionPosSplit.sBookingAmountInternal, decimal.Zero), true, true), Currencies.gsCurrUnitInternal(oClientInfo, oSessionPos.oMember.get_lProp(SessionPos.sBookingPeriod, 0)))); //Bruttoausgabe //GrossAmount
@@ -370,16 +367,16 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 // This is an equality test, not a bit test. The SkontoLink flag is
                                 // passed on only when the split flags hold exactly that value and
                                 // no other bit.
-                                if (oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sSplitPosFlags, 0) == (int)SessionPosSplit.SessionPosSplitFlags.SkontoLink)
+                                if (oSessionPosSplit.oMember.get_lProp(SessionPosSplit.sSplitPosFlags, 0) == (int)wfEnumSessionPosSplitFlags.wfEnumSessionPosSplitFlagSkontoLink)
                                 oJournalPosTax.oMember.set_Prop(JournalPosTax.sPosFlags, (int)JournalPosTax.JournalPosTaxFlags.SkontoLink);
 
                                 if (!oJournalPosTax.bSave(oClientInfo)) return (false);
 
                                 //Differenzbesteuerung? für jeden MWSt-Satz = 0 zwei Steuerposten erzeugen 0=0%+10%
-                                if (lTaxCalculation == (int)Tax.TaxCalculation.Accrual
-                                && oJournalPosTax.oMember.get_lProp(JournalPosTax.sTaxType, 0) == (int)Tax.TaxType.Gross)
+                                if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn
+                                && oJournalPosTax.oMember.get_lProp(JournalPosTax.sTaxType, 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeSales)
                                 {
-                                    oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxType, (int)Tax.TaxType.Net);
+                                    oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxType, (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                                     oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmount, -oJournalPosTax.oMember.get_cProp(JournalPosTax.sTaxAmount, decimal.Zero));
                                     oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmountInternal, -oJournalPosTax.oMember.get_cProp(JournalPosTax.sTaxAmountInternal, decimal.Zero));
 
@@ -423,7 +420,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPosTax.oMember.set_Prop(JournalPosTax.sGrossAmountInternal, oSessionPos.oMember.get_cProp(SessionPos.sBookingAmountInternal, decimal.Zero));
 
                         //Ist-Besteuert: Steuer neu berechnen
-                        if (lTaxCalculation == (int)Tax.TaxCalculation.Accrual)
+                        if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn)
                         {
                             // The accrual recalculation here replaces only the tax amounts, so the
                             // net amount worked out above is left as it was.
@@ -436,12 +433,12 @@ namespace dorrador.TalsaLor.Accounting.Main
                         if (!oJournalPosTax.bSave(oClientInfo)) return (false);
 
                         //Differenzbesteuerung? für jeden MWSt-Satz = 0 zwei Steuerposten erzeugen 0=0%+10%
-                        if (lTaxCalculation == (int)Tax.TaxCalculation.Accrual
-                            && oJournalPosTax.oMember.get_lProp(JournalPosTax.sTaxType, 0) == (int)Tax.TaxType.Gross)
+                        if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn
+                            && oJournalPosTax.oMember.get_lProp(JournalPosTax.sTaxType, 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeSales)
                         {
                             // This is the same reversal as in the split paths: a second line of
                             // type Net with tax, net and gross all negated.
-                            oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxType, (int)Tax.TaxType.Net);
+                            oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxType, (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                             oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmount, -oJournalPosTax.oMember.get_cProp(JournalPosTax.sTaxAmount, decimal.Zero));
                             oJournalPosTax.oMember.set_Prop(JournalPosTax.sTaxAmountInternal, -oJournalPosTax.oMember.get_cProp(JournalPosTax.sTaxAmountInternal, decimal.Zero));
 

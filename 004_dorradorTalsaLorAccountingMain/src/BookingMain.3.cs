@@ -69,7 +69,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                         oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0));
                         //Steuer-Eigenschaften nur bei BU-Ausgangssteuer
-                        if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxDirection.taxDirectionOut)
+                        if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
                         {
                             oJournalPos.oMember.set_Prop("TaxType", oSessionPos.oMember.get_lProp("TaxType", 0));
                             oJournalPos.oMember.set_Prop("TaxKey", oSessionPosSplit.oMember.get_lProp("TaxKey", 0));
@@ -136,7 +136,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                         //Steuer-Hauptkontenposition
                         //Nur bei BU-Ausgangssteuer
-                        if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxDirection.taxDirectionOut)
+                        if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
                         {
                             if (oSessionPosSplit.oMember.get_lProp("TaxKey", 0) != 0)
                             {
@@ -188,9 +188,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     return false;
                                 }
                                 //Wenn Saldensteuer für Ausgangsrechnung umgekehrt vorsteuern
-                                if (lTaxCalc == (int)dorrador.Sys.Main.Tax.wfEnumTaxCalculations.taxCalcGrossOn && oJournalPosTax.oMember.get_lProp("TaxType", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypeCollected)
+                                if (lTaxCalc == (int)dorrador.Sys.Main.Tax.wfEnumTaxCalculations.taxCalcGrossOn && oJournalPosTax.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeSales)
                                 {
-                                    oJournalPosTax.oMember.set_Prop("TaxType", (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypePayable);
+                                    oJournalPosTax.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                                     oJournalPosTax.oMember.set_Prop("TaxAmount", -oJournalPosTax.oMember.get_cProp("TaxAmount", 0));
                                     oJournalPosTax.oMember.set_Prop("TaxAmountInternal", -oJournalPosTax.oMember.get_cProp("TaxAmountInternal", 0));
                                     oJournalPosTax.oMember.set_Prop("NetAmount", -oJournalPosTax.oMember.get_cProp("NetAmount", 0));
@@ -445,7 +445,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                 oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0));
                 //Steuer-Eigenschaften nur bei BU-Ausgangssteuer
-                if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxDirection.taxDirectionOut)
+                if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
                 {
                     oJournalPos.oMember.set_Prop("TaxType", oSessionPos.oMember.get_lProp("TaxType", 0));
                     oJournalPos.oMember.set_Prop("TaxKey", oSessionPos.oMember.get_lProp("TaxKey", 0));
@@ -479,8 +479,8 @@ namespace dorrador.TalsaLor.Accounting.Main
                 if (oJournalPos.bSave(oClientInfo) == false) return false;
 
                 //KASSENBUCHBUCHUNGEN
-                if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxDirection.taxDirectionOut
-                    && oJournalPos.oMember.get_lProp("TaxType", 0) != (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypeNone
+                if (oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit
+                    && oJournalPos.oMember.get_lProp("TaxType", 0) != (int)wfEnumTaxTypes.wfEnumTaxTypeNone
                     && oJournalPos.oMember.get_lProp("TaxKey", 0) != 0)
                 {
                     // Debit account type 1 with account 0 means the debit side is split, so one
@@ -530,8 +530,8 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 if (bPrePayment) oJournalPosTax.oMember.set_Prop("PrePayment", -1);
                                 // Requires SplitPosFlags to equal the flag exactly, not just
                                 // contain it.
-                                if (oSessionPosSplit.oMember.get_lProp("SplitPosFlags", 0) == (int)BookingSessionPosSplits.wfEnumSessionPosSplitFlags.sfDeductibleBusinessExpense)
-                                    oJournalPosTax.oMember.set_Prop("PosFlags", (int)BookingJournalPos.wfEnumJournalPosFlags.pfDeductibleBusinessExpense); //Betriebsausgabezuordnung
+                                if (oSessionPosSplit.oMember.get_lProp("SplitPosFlags", 0) == (int)wfEnumSessionPosSplitFlags.wfEnumSessionPosSplitFlagDeductibleBusinessExpense)
+                                    oJournalPosTax.oMember.set_Prop("PosFlags", (int)JournalPosTax.JournalPosTaxFlags.DeductibleBusinessExpense); //Betriebsausgabezuordnung
 
                                 //Save
                                 if (oJournalPosTax.bSave(oClientInfo) == false)
@@ -539,9 +539,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     return false;
                                 }
                                 //Wenn Saldensteuer für Ausgangsrechnung umgekehrt vorsteuern
-                                if (lTaxCalc == (int)dorrador.Sys.Main.Tax.wfEnumTaxCalculations.taxCalcGrossOn && oJournalPosTax.oMember.get_lProp("TaxType", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypeCollected)
+                                if (lTaxCalc == (int)dorrador.Sys.Main.Tax.wfEnumTaxCalculations.taxCalcGrossOn && oJournalPosTax.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeSales)
                                 {
-                                    oJournalPosTax.oMember.set_Prop("TaxType", (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypePayable);
+                                    oJournalPosTax.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                                     oJournalPosTax.oMember.set_Prop("TaxAmount", -oJournalPosTax.oMember.get_cProp("TaxAmount", 0));
                                     oJournalPosTax.oMember.set_Prop("TaxAmountInternal", -oJournalPosTax.oMember.get_cProp("TaxAmountInternal", 0));
                                     oJournalPosTax.oMember.set_Prop("NetAmount", -oJournalPosTax.oMember.get_cProp("NetAmount", 0));
@@ -594,9 +594,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                             return false;
                         }
                         //Wenn Saldensteuer für Ausgangsrechnung umgekehrt vorsteuern
-                        if (lTaxCalc == 2 && oJournalPosTax.oMember.get_lProp("TaxType", 0) == (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypeCollected)
+                        if (lTaxCalc == 2 && oJournalPosTax.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeSales)
                         {
-                            oJournalPosTax.oMember.set_Prop("TaxType", (int)dorrador.Sys.Main.Tax.wfEnumTaxTypes.taxTypePayable);
+                            oJournalPosTax.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                             oJournalPosTax.oMember.set_Prop("TaxAmount", -oJournalPosTax.oMember.get_cProp("TaxAmount", 0));
                             oJournalPosTax.oMember.set_Prop("TaxAmountInternal", -oJournalPosTax.oMember.get_cProp("TaxAmountInternal", 0));
                             oJournalPosTax.oMember.set_Prop("NetAmount", -oJournalPosTax.oMember.get_cProp("NetAmount", 0));

@@ -24,11 +24,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 			JournalPos oJournalPos = new JournalPos();
 			int lAccountID = 0;
 
-			if(oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountType.wfEnumAccountTypeAccount)
+			if(oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal)
 				return true; // Generisches Sammelkonto
 
 			// Sollkonto ermitteln
-			if(oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountType.wfEnumAccountTypeCustomer)
+			if(oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 			{
 				lAccountID = mlGetCustomerGroupAccountID(
 					oClientInfo, oSessionPos.oMember.get_lProp("DebitAccount", 0)
@@ -41,7 +41,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 					return false;
 				}
 			}
-			else if(oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountType.wfEnumAccountTypeSupplier)
+			else if(oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 			{
 				lAccountID = mlGetSupplierGroupAccountID(
 					oClientInfo, oSessionPos.oMember.get_lProp("DebitAccount", 0)
@@ -73,7 +73,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			// A missing date falls back to DateTime ticks 0 rather than failing.
 			oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
 			oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
-			oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountType.wfEnumAccountTypeAccount);
+			oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 			oJournalPos.oMember.set_Prop("AccountID", lAccountID);
 			oJournalPos.oMember.set_Prop("ContraAccountType", oSessionPos.oMember.get_lProp("CreditAccountType", 0));
 			oJournalPos.oMember.set_Prop("ContraAccountID", oSessionPos.oMember.get_lProp("CreditAccount", 0));
@@ -87,7 +87,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
 
 			// Steuern nur übernehmen, wenn sie auf dem Debitor gebucht werden sollen.
-			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirectionType.wfEnumTaxDirectionTypeCredit)
+			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
 			{
 				// Tax type and key are taken over only when the tax sits on the opposite side
 				// (credit). In that case this line keeps the gross amount and also records the tax
@@ -96,7 +96,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("TaxKey", oSessionPos.oMember.get_lProp("TaxKey", 0));
 			}
 
-			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirectionType.wfEnumTaxDirectionTypeDebit)
+			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit)
 			{
 				// When the tax is booked on the debit side, this line carries only the net amount,
 				// because mbWriteMainTaxLine books the tax to the tax account on the same side.
@@ -136,11 +136,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 			JournalPos   oJournalPos = new JournalPos();
 			int lAccountID = 0;
 
-			if(oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountType.wfEnumAccountTypeAccount)
+			if(oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal)
 				return true; // Generisches Sammelkonto
 
 			// Habenkonto ermitteln
-			if(oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountType.wfEnumAccountTypeCustomer)
+			if(oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 			{
 				lAccountID = mlGetCustomerGroupAccountID(
 					oClientInfo, oSessionPos.oMember.get_lProp("CreditAccount", 0)
@@ -153,7 +153,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 					return false;
 				}
 			}
-			else if(oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountType.wfEnumAccountTypeSupplier)
+			else if(oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 			{
 				lAccountID = mlGetSupplierGroupAccountID(
 					oClientInfo, oSessionPos.oMember.get_lProp("CreditAccount", 0)
@@ -181,7 +181,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosType.wfEnumJournalPosTypeDebitCreditAdvisingCredit);
 			oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
 			oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
-			oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountType.wfEnumAccountTypeAccount);
+			oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 			oJournalPos.oMember.set_Prop("AccountID", lAccountID);
 			oJournalPos.oMember.set_Prop("ContraAccountType", oSessionPos.oMember.get_lProp("DebitAccountType", 0));
 			oJournalPos.oMember.set_Prop("ContraAccountID", oSessionPos.oMember.get_lProp("DebitAccount", 0));
@@ -195,7 +195,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
 
 			// Steuern nur übernehmen, wenn sie auf dem Kreditor gebucht werden sollen.
-			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirectionType.wfEnumTaxDirectionTypeDebit)
+			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit)
 			{
 				// Tax type and key are taken over only when the tax sits on the opposite side
 				// (debit). This line then stays gross and records the tax amount.
@@ -203,7 +203,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("TaxKey", oSessionPos.oMember.get_lProp("TaxKey", 0));
 			}
 
-			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirectionType.wfEnumTaxDirectionTypeCredit)
+			if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
 			{
 				// When the tax is booked on the credit side, this line carries only the net
 				// amount; the tax goes to the tax account through mbWriteMainTaxLine. For example,
@@ -243,7 +243,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 		/// </summary>
 		private static bool mbWriteMainTaxLine(ClientInfo oClientInfo, SessionPos oSessionPos, ref string sErr)
 		{
-			if(oSessionPos.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxType.wfEnumTaxTypeNone)
+			if(oSessionPos.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxTypes.wfEnumTaxTypeNone)
 				return true;
 
 			// Steuern werden selbst gerechnet
@@ -285,7 +285,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
 						
 						// Steuer-Standardkonto unbedingt anhand der Steuerart! ermitteln
-						if(oSessionPos.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxType.wfEnumTaxTypePurchase)
+						if(oSessionPos.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxTypes.wfEnumTaxTypePurchase)
 							eDefAccountType = wfEnumDefaultAccountTypes.wfEnumDefaultAccountTypePurchaseVATAuto;
 						else
 							eDefAccountType = wfEnumDefaultAccountTypes.wfEnumDefaultAccountTypeSalesVATAuto;
@@ -310,11 +310,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 							return false;
 						}
 			
-						oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountType.wfEnumAccountTypeAccount);
+						oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 						oJournalPos.oMember.set_Prop("AccountID", lTaxAccountID);
 
 						// Buchungssatz für die MwSt ist immer so, wie beim VK/EK
-						if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirectionType.wfEnumTaxDirectionTypeDebit)
+						if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit)
 						{
 							oJournalPos.oMember.set_Prop("DebitAmount", oSplit.oMember.get_cProp("TaxAmount", 0.0m));
 							oJournalPos.oMember.set_Prop("DebitAmountInternal", oSplit.oMember.get_cProp("TaxAmountInternal", 0.0m));
@@ -360,7 +360,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
 
 				// Steuer-Standardkonto unbedingt anhand der Steuerart! ermitteln
-				if(oSessionPos.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxType.wfEnumTaxTypePurchase)
+				if(oSessionPos.oMember.get_lProp("TaxType", 0) == (int)wfEnumTaxTypes.wfEnumTaxTypePurchase)
 					eDefAccountType = wfEnumDefaultAccountTypes.wfEnumDefaultAccountTypePurchaseVATAuto;
 				else
 					eDefAccountType = wfEnumDefaultAccountTypes.wfEnumDefaultAccountTypeSalesVATAuto;
@@ -385,11 +385,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 					return false;
 				}
 			
-				oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountType.wfEnumAccountTypeAccount);
+				oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				oJournalPos.oMember.set_Prop("AccountID", lTaxAccountID);
 
 				// Buchungssatz für die MwSt ist immer so, wie beim VK/EK
-				if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirectionType.wfEnumTaxDirectionTypeDebit)
+				if(oSessionPos.oMember.get_lProp("TaxDirection", 0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit)
 				{
 					oJournalPos.oMember.set_Prop("DebitAmount", oSessionPos.oMember.get_cProp("TaxAmount", 0.0m));
 					oJournalPos.oMember.set_Prop("DebitAmountInternal", oSessionPos.oMember.get_cProp("TaxAmountInternal", 0.0m));

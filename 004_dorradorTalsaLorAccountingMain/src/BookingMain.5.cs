@@ -39,11 +39,11 @@ namespace dorrador.TalsaLor.Accounting.Main
             if (oSessionPos.oMember.get_lProp("TaxType",0) == (int)wfEnumTaxTypes.wfEnumTaxTypeNone)
                 return true;
             // bUsTax is decided once for the position and applies to every split below.
-            if (oSessionPos.oMember.get_lProp("DebitAccountType",0) == (int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeSupplier)
+            if (oSessionPos.oMember.get_lProp("DebitAccountType",0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
                 bUsTax = true;
-            else if (oSessionPos.oMember.get_lProp("DebitAccountType",0) == (int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp && 
-                     oSessionPos.oMember.get_lProp("CreditAccountType",0) == (int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp && 
-                     oSessionPos.oMember.get_lProp("TaxDirection",0) == (int)wfEnumBookingTaxDirectionTypes.wfEnumBookingTaxDirectionTypeCredit)
+            else if (oSessionPos.oMember.get_lProp("DebitAccountType",0) == (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal && 
+                     oSessionPos.oMember.get_lProp("CreditAccountType",0) == (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal && 
+                     oSessionPos.oMember.get_lProp("TaxDirection",0) == (int)wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit)
                 bUsTax = true;
             // A TaxKey of -1 on the position means each split carries its own tax key. One pair of
             // lines is written per qualifying split instead of one pair for the whole position.
@@ -118,9 +118,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                         // The netto line debits AccountID with ContraAccountID as its counterpart.
                         // The calc line written next mirrors it, with the accounts reversed and
                         // the same amounts on the credit side, so each pair balances to zero.
-                        oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                        oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("AccountID",lTaxAccount);
-                        oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                        oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("ContraAccountID",lReserveAccount);
                         oJournalPos.oMember.set_Prop("DebitAmount",cTaxAmount);
                         oJournalPos.oMember.set_Prop("DebitAmountInternal",cTaxAmountInt);
@@ -144,9 +144,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("EUTriangularTrade",oSessionPos.oMember.get_sProp("EUTriangularTrade",""));
                         oJournalPos.oMember.set_Prop("CurrUnit",oSessionPos.oMember.get_sProp("CurrUnit",""));
                         oJournalPos.oMember.set_Prop("CurrRate",oSessionPos.oMember.get_dProp("CurrRate",0.0));
-                        oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                        oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("AccountID",lReserveAccount);
-                        oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                        oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                         oJournalPos.oMember.set_Prop("ContraAccountID",lTaxAccount);
                         oJournalPos.oMember.set_Prop("CreditAmount",cTaxAmount);
                         oJournalPos.oMember.set_Prop("CreditAmountInternal",cTaxAmountInt);
@@ -213,9 +213,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                     lTaxAccount = lReserveAccount;
                     lReserveAccount = lContraAccount;
                 }
-                oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                 oJournalPos.oMember.set_Prop("AccountID",lTaxAccount);
-                oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                 oJournalPos.oMember.set_Prop("ContraAccountID",lReserveAccount);
                 oJournalPos.oMember.set_Prop("DebitAmount",cTaxAmount);
                 oJournalPos.oMember.set_Prop("DebitAmountInternal",cTaxAmountInt);
@@ -235,9 +235,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop("EUTriangularTrade",oSessionPos.oMember.get_sProp("EUTriangularTrade",""));
                 oJournalPos.oMember.set_Prop("CurrUnit",oSessionPos.oMember.get_sProp("CurrUnit",""));
                 oJournalPos.oMember.set_Prop("CurrRate",oSessionPos.oMember.get_dProp("CurrRate",0.0));
-                oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                oJournalPos.oMember.set_Prop("AccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                 oJournalPos.oMember.set_Prop("AccountID",lReserveAccount);
-                oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp);
+                oJournalPos.oMember.set_Prop("ContraAccountType",(int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                 oJournalPos.oMember.set_Prop("ContraAccountID",lTaxAccount);
                 oJournalPos.oMember.set_Prop("CreditAmount",cTaxAmount);
                 oJournalPos.oMember.set_Prop("CreditAmountInternal",cTaxAmountInt);
@@ -411,7 +411,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     // The account-type check runs only once a non-zero debit assignment exists. A
                     // non-impersonal debit account with no debit amounts is therefore not
                     // rejected.
-                    if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) != (int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp) 
+                    if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) != (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal) 
                     {
 						sErr = Dictionary.gsTranslate(oClientInfo, "Das Kostenjournal kann nur für Sachkonten geschrieben werden.");
 						return false;
@@ -438,7 +438,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     // The same rule applies on the credit side. Entries already saved for the
                     // debit side of this or earlier assignments stay written when this returns
                     // false.
-                    if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) != (int)wfEnumLedgerAccountType.wfEnumLedgerAccountTypeImp)
+                    if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) != (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal)
                     {
 						sErr = Dictionary.gsTranslate(oClientInfo, "Das Kostenjournal kann nur für Sachkonten geschrieben werden.");
 						return false;

@@ -53,22 +53,22 @@ namespace dorrador.TalsaLor.Accounting.Main
             // The debit side is checked before the credit side, so the debit account wins when
             // both sides are debtor or creditor accounts. The other side of the line always
             // becomes the contra account passed to the payment booking.
-            if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumBookingJournalDetailAccountType.wfBJDAT_DebitorAccount)
+            if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
             {
                 lBuDebtorID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
             }
-            else if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumBookingJournalDetailAccountType.wfBJDAT_CreditorAccount)
+            else if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
             {
                 lBuCrediterID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
             }
-            else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumBookingJournalDetailAccountType.wfBJDAT_DebitorAccount)
+            else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
             {
                 lBuDebtorID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
             }
-            else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumBookingJournalDetailAccountType.wfBJDAT_CreditorAccount)
+            else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
             {
                 lBuCrediterID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("DebitAccount", 0);

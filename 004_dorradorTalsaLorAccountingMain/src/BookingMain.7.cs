@@ -150,9 +150,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("DocumentNumber", oSessionPos.oMember.get_sProp("DocumentNumber", ""));
                                     oJournalPos.oMember.set_Prop("DocumentNumber2", oSessionPos.oMember.get_sProp("DocumentNumber2", ""));
                                     oJournalPos.oMember.set_Prop("CurrUnit", sBookingCurrUnit);
-                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("ContraAccountID", lVATAccountID_NotDue);
-                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("AccountID", lVATAccountID);
                                     oJournalPos.oMember.set_Prop("DebitAmount", cAmount);
                                     oJournalPos.oMember.set_Prop("DebitAmountInternal", cAmountInternal);
@@ -184,9 +184,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("DocumentNumber", oSessionPos.oMember.get_sProp("DocumentNumber", ""));
                                     oJournalPos.oMember.set_Prop("DocumentNumber2", oSessionPos.oMember.get_sProp("DocumentNumber2", ""));
                                     oJournalPos.oMember.set_Prop("CurrUnit", sBookingCurrUnit);
-                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("ContraAccountID", lVATAccountID);
-                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("AccountID", lVATAccountID_NotDue);
                                     oJournalPos.oMember.set_Prop("CreditAmount", cAmount);
                                     oJournalPos.oMember.set_Prop("CreditAmountInternal", cAmountInternal);
@@ -298,9 +298,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("DocumentNumber", oSessionPos.oMember.get_sProp("DocumentNumber", ""));
                                     oJournalPos.oMember.set_Prop("DocumentNumber2", oSessionPos.oMember.get_sProp("DocumentNumber2", ""));
                                     oJournalPos.oMember.set_Prop("CurrUnit", sBookingCurrUnit);
-                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("ContraAccountID", lVATAccountID_NotDue);
-                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("AccountID", lVATAccountID);
                                     oJournalPos.oMember.set_Prop("CreditAmount", cAmount);
                                     oJournalPos.oMember.set_Prop("CreditAmountInternal", cAmountInternal);
@@ -330,9 +330,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("DocumentNumber", oSessionPos.oMember.get_sProp("DocumentNumber", ""));
                                     oJournalPos.oMember.set_Prop("DocumentNumber2", oSessionPos.oMember.get_sProp("DocumentNumber2", ""));
                                     oJournalPos.oMember.set_Prop("CurrUnit", sBookingCurrUnit);
-                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("ContraAccountID", lVATAccountID);
-                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                    oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                     oJournalPos.oMember.set_Prop("AccountID", lVATAccountID_NotDue);
                                     oJournalPos.oMember.set_Prop("DebitAmount", cAmount);
                                     oJournalPos.oMember.set_Prop("DebitAmountInternal", cAmountInternal);
@@ -415,9 +415,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         oJournalPos.oMember.set_Prop("DocumentNumber", oSessionPos.oMember.get_sProp("DocumentNumber", ""));
                                         oJournalPos.oMember.set_Prop("DocumentNumber2", oSessionPos.oMember.get_sProp("DocumentNumber2", ""));
                                         oJournalPos.oMember.set_Prop("CurrUnit", sBookingCurrUnit);
-                                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                         oJournalPos.oMember.set_Prop("ContraAccountID", lAccountMiscID);
-                                        oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                        oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                         oJournalPos.oMember.set_Prop("AccountID", lPrePayVATAccount);
                                         oJournalPos.oMember.set_Prop("CreditAmount", cAmount);
                                         oJournalPos.oMember.set_Prop("CreditAmountInternal", cAmountInternal);
@@ -448,9 +448,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         oJournalPos.oMember.set_Prop("DocumentNumber", oSessionPos.oMember.get_sProp("DocumentNumber", ""));
                                         oJournalPos.oMember.set_Prop("DocumentNumber2", oSessionPos.oMember.get_sProp("DocumentNumber2", ""));
                                         oJournalPos.oMember.set_Prop("CurrUnit", sBookingCurrUnit);
-                                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                        oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                         oJournalPos.oMember.set_Prop("ContraAccountID", lPrePayVATAccount);
-                                        oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                        oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                         oJournalPos.oMember.set_Prop("AccountID", lAccountMiscID);
                                         oJournalPos.oMember.set_Prop("DebitAmount", cAmount);
                                         oJournalPos.oMember.set_Prop("DebitAmountInternal", cAmountInternal);
@@ -617,9 +617,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                 oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade", ""));
                                                 oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                                                 oJournalPos.oMember.set_Prop("CurrRate", dRate);
-                                                oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                                oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                                 oJournalPos.oMember.set_Prop("AccountID", lAccountMiscID);
-                                                oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                                oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                                 oJournalPos.oMember.set_Prop("ContraAccountID", lAccIDCurr);
                                                 // Only internal amounts are posted; the
                                                 // booking-currency amount is set to 0 because the
@@ -682,9 +682,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                 oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade", ""));
                                                 oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit", ""));
                                                 oJournalPos.oMember.set_Prop("CurrRate", dRate);
-                                                oJournalPos.oMember.set_Prop("AccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                                oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                                 oJournalPos.oMember.set_Prop("AccountID", lAccIDCurr);
-                                                oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfAccountTypes.wfAccountTypeAccount);
+                                                oJournalPos.oMember.set_Prop("ContraAccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                                                 oJournalPos.oMember.set_Prop("ContraAccountID", lAccountMiscID);
                                                 if (bRev)
                                                 {

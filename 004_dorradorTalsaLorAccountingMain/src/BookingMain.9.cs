@@ -4,8 +4,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 
-using dorrador.TalsaLor.Accounting.Basic;
-using dorrador.TalsaLor.Accounting.Data;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -49,14 +47,14 @@ namespace dorrador.TalsaLor.Accounting.Main
 			bool bDebcred = Functions.FALSE;
 
 			// set values depending on account type
-			if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == LXAccountTypes.wfEnumAccountTypeCustomer || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == LXAccountTypes.wfEnumAccountTypeCustomer)
+			if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeDebitor || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 			{
 				// customer
 				bIsCustomer = Functions.TRUE;
 				// The customer account is taken from whichever side has customer type, and
 				// bIsDebitAccount records that it was the debit side. This controls the sign
 				// reversal further down.
-				if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == LXAccountTypes.wfEnumAccountTypeCustomer)
+				if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 				{
 					lDebitAccountID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
 					bIsDebitAccount = Functions.TRUE;
@@ -70,10 +68,10 @@ namespace dorrador.TalsaLor.Accounting.Main
 				// splits. A result of 0 is not checked before the parallel booking.
 				lCustomerGroupAccountID = mlGetCustomerGroupAccountID(oClientInfo, lDebitAccountID, oSessionPos.oMember.get_lProp("DivisionNr", 0));				
 			}
-			else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == LXAccountTypes.wfEnumAccountTypeSupplier || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == LXAccountTypes.wfEnumAccountTypeSupplier)
+			else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeCreditor || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 			{
 				// supplier
-				if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == LXAccountTypes.wfEnumAccountTypeSupplier)
+				if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 				{
 					lCreditAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
 					bIsDebitAccount = Functions.TRUE;
@@ -244,7 +242,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade"));
 						oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 						oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-						oJournalPos.oMember.set_Prop("AccountType", LXAccountTypes.wfEnumAccountTypeCashBox);
+						oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 						oJournalPos.oMember.set_Prop("AccountID", lCashDiscountAccount);
 						oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemAccountID);
 
@@ -265,7 +263,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 								oJournalPos.oMember.set_Prop("DebitAmount", cCashDiscount - cTaxValue);
 								oJournalPos.oMember.set_Prop("DebitAmountInternal", cCashDiscountInternal - cTaxValueInternal);
 							}
-							oJournalPos.oMember.set_Prop("ContraAccountType", LXAccountTypes.wfEnumAccountTypeCustomer);
+							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 							oJournalPos.oMember.set_Prop("ContraAccountID", lDebitAccountID);
 						}
 						else
@@ -280,7 +278,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 								oJournalPos.oMember.set_Prop("CreditAmount", cCashDiscount - cTaxValue);
 								oJournalPos.oMember.set_Prop("CreditAmountInternal", cCashDiscountInternal - cTaxValueInternal);
 							}
-							oJournalPos.oMember.set_Prop("ContraAccountType", LXAccountTypes.wfEnumAccountTypeSupplier);
+							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 							oJournalPos.oMember.set_Prop("ContraAccountID", lCreditAccountID);
 						}
 
@@ -312,7 +310,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPosTax.oMember.set_Prop("JournalPosID", oJournalPos.oMember.get_lProp("PosID", 0));
 							oJournalPosTax.oMember.set_Prop("SessionPosID", oJournalPos.oMember.get_lProp("SessionPosID", 0));
 							oJournalPosTax.oMember.set_Prop("SplitPosID", 0);
-							oJournalPosTax.oMember.set_Prop("TaxType", Functions.mlIIf(Functions.bIsTrue(bIsCustomer), LXTaxTypes.wfEnumTaxTypeOutput, LXTaxTypes.wfEnumTaxTypeInput));
+							oJournalPosTax.oMember.set_Prop("TaxType", Functions.mlIIf(Functions.bIsTrue(bIsCustomer), wfEnumTaxTypes.wfEnumTaxTypeSales, wfEnumTaxTypes.wfEnumTaxTypePurchase));
 							oJournalPosTax.oMember.set_Prop("TaxKey", lTaxKey);
 							// Stored with the sign flipped against the journal amounts, because
 							// the discount reduces the original tax. Example: discount 11.90 with
@@ -324,7 +322,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPosTax.oMember.set_Prop("NetAmountInternal", -(cCashDiscountInternal - cTaxValueInternal));
 							oJournalPosTax.oMember.set_Prop("GrossAmount", -cCashDiscount);
 							oJournalPosTax.oMember.set_Prop("GrossAmountInternal", -cCashDiscountInternal);
-							oJournalPosTax.oMember.set_Prop("PosFlags", LXJournalPosTaxFlags.wfEnumJournalPosTaxFlagCashDiscount);
+							oJournalPosTax.oMember.set_Prop("PosFlags", JournalPosTax.JournalPosTaxFlags.SkontoLink);
 
 							if (!oJournalPosTax.bSave(oClientInfo))
 							{
@@ -353,7 +351,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 								oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade"));
 								oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 								oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-								oJournalPos.oMember.set_Prop("AccountType", LXAccountTypes.wfEnumAccountTypeCashBox);
+								oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 								oJournalPos.oMember.set_Prop("AccountID", lTaxAccount);
 								oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemAccountID);
 
@@ -369,7 +367,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 										oJournalPos.oMember.set_Prop("DebitAmount", cTaxValue);
 										oJournalPos.oMember.set_Prop("DebitAmountInternal", cTaxValueInternal);
 									}
-									oJournalPos.oMember.set_Prop("ContraAccountType", LXAccountTypes.wfEnumAccountTypeCustomer);
+									oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 									oJournalPos.oMember.set_Prop("ContraAccountID", lDebitAccountID);
 								}
 								else
@@ -384,7 +382,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 										oJournalPos.oMember.set_Prop("CreditAmount", cTaxValue);
 										oJournalPos.oMember.set_Prop("CreditAmountInternal", cTaxValueInternal);
 									}
-									oJournalPos.oMember.set_Prop("ContraAccountType", LXAccountTypes.wfEnumAccountTypeSupplier);
+									oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 									oJournalPos.oMember.set_Prop("ContraAccountID", lCreditAccountID);
 								}
 
@@ -426,7 +424,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPosTax.oMember.set_Prop("SplitPosID", 0);
 							// Output and input reverse-charge records come as a pair with opposite
 							// signs, so together they net to zero tax.
-							oJournalPosTax.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeOutput);
+							oJournalPosTax.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeSales);
 							oJournalPosTax.oMember.set_Prop("TaxKey", lTaxKey);
 							oJournalPosTax.oMember.set_Prop("TaxAmount", cTaxNet);
 							oJournalPosTax.oMember.set_Prop("TaxAmountInternal", cTaxNetInternal);
@@ -437,7 +435,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							// 19.00 give GrossAmount 119.00.
 							oJournalPosTax.oMember.set_Prop("GrossAmount", cCashDiscount + cTaxNet);
 							oJournalPosTax.oMember.set_Prop("GrossAmountInternal", cCashDiscountInternal + cTaxNetInternal);
-							oJournalPosTax.oMember.set_Prop("PosFlags", LXJournalPosTaxFlags.wfEnumJournalPosTaxFlagCashDiscount);
+							oJournalPosTax.oMember.set_Prop("PosFlags", JournalPosTax.JournalPosTaxFlags.SkontoLink);
 
 							if (!oJournalPosTax.bSave(oClientInfo))
 							{
@@ -451,7 +449,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPosTax.oMember.set_Prop("JournalPosID", oJournalPos.oMember.get_lProp("PosID", 0));
 							oJournalPosTax.oMember.set_Prop("SessionPosID", oJournalPos.oMember.get_lProp("SessionPosID", 0));
 							oJournalPosTax.oMember.set_Prop("SplitPosID", 0);
-							oJournalPosTax.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeInput);
+							oJournalPosTax.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypePurchase);
 							oJournalPosTax.oMember.set_Prop("TaxKey", lTaxKey);
 							oJournalPosTax.oMember.set_Prop("TaxAmount", -cTaxNet);
 							oJournalPosTax.oMember.set_Prop("TaxAmountInternal", -cTaxNetInternal);
@@ -459,7 +457,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPosTax.oMember.set_Prop("NetAmountInternal", -cCashDiscountInternal);
 							oJournalPosTax.oMember.set_Prop("GrossAmount", -cCashDiscount - cTaxNet);
 							oJournalPosTax.oMember.set_Prop("GrossAmountInternal", -cCashDiscountInternal - cTaxNetInternal);
-							oJournalPosTax.oMember.set_Prop("PosFlags", LXJournalPosTaxFlags.wfEnumJournalPosTaxFlagCashDiscount);
+							oJournalPosTax.oMember.set_Prop("PosFlags", JournalPosTax.JournalPosTaxFlags.SkontoLink);
 
 							if (!oJournalPosTax.bSave(oClientInfo))
 							{
@@ -484,14 +482,14 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade"));
 							oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 							oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 							oJournalPos.oMember.set_Prop("AccountID", lTaxAccount);
 							// The tax account is credited and the reverse-charge account debited
 							// with the same amount, and the next position books the opposite side.
 							// Both postings must be saved, or the pair no longer balances.
 							oJournalPos.oMember.set_Prop("CreditAmount", cTaxNet);
 							oJournalPos.oMember.set_Prop("CreditAmountInternal", cTaxNetInternal);
-							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 							oJournalPos.oMember.set_Prop("ContraAccountID", lReverseChargeAccount);
 							oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemAccountID);
 
@@ -518,11 +516,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade"));
 							oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 							oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 							oJournalPos.oMember.set_Prop("AccountID", lReverseChargeAccount);
 							oJournalPos.oMember.set_Prop("DebitAmount", cTaxNet);
 							oJournalPos.oMember.set_Prop("DebitAmountInternal", cTaxNetInternal);
-							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 							oJournalPos.oMember.set_Prop("ContraAccountID", lTaxAccount);
 							oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemAccountID);
 
@@ -553,16 +551,16 @@ namespace dorrador.TalsaLor.Accounting.Main
 
 						if (Functions.bIsTrue(bIsCustomer))
 						{
-							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeCustomer);
+							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 							oJournalPos.oMember.set_Prop("AccountID", lDebitAccountID);
-							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 							oJournalPos.oMember.set_Prop("ContraAccountID", lCashDiscountAccount);
 						}
 						else
 						{
-							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeSupplier);
+							oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 							oJournalPos.oMember.set_Prop("AccountID", lCreditAccountID);
-							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+							oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 							oJournalPos.oMember.set_Prop("ContraAccountID", lCashDiscountAccount);
 						}
 						// Tax key and amount are carried on the gross position for reporting,
@@ -584,7 +582,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 								oJournalPos.oMember.set_Prop("CreditAmount", cCashDiscount);
 								oJournalPos.oMember.set_Prop("CreditAmountInternal", cCashDiscountInternal);
 							}
-							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeOutput);
+							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeSales);
 						}
 						else
 						{
@@ -598,7 +596,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 								oJournalPos.oMember.set_Prop("DebitAmount", cCashDiscount);
 								oJournalPos.oMember.set_Prop("DebitAmountInternal", cCashDiscountInternal);
 							}
-							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeInput);
+							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypePurchase);
 						}
 
 						if (!oJournalPos.bSave(oClientInfo))
@@ -624,7 +622,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						oJournalPos.oMember.set_Prop("EUTriangularTrade", oSessionPos.oMember.get_sProp("EUTriangularTrade"));
 						oJournalPos.oMember.set_Prop("CurrUnit", oSessionPos.oMember.get_sProp("CurrUnit"));
 						oJournalPos.oMember.set_Prop("CurrRate", oSessionPos.oMember.get_dProp("CurrRate", 0.0));
-						oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+						oJournalPos.oMember.set_Prop("AccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 
 						// For suppliers the group amount goes to the side opposite the supplier's
 						// gross position, and for customers likewise. Keep both in step when
@@ -660,7 +658,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							}
 						}
 
-						oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeCashBox);
+						oJournalPos.oMember.set_Prop("ContraAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 						oJournalPos.oMember.set_Prop("ContraAccountID", lCashDiscountAccount);
 						oJournalPos.oMember.set_Prop("TaxKey", lTaxKey);
 						oJournalPos.oMember.set_Prop("TaxAmount", cTaxValue);
@@ -669,11 +667,11 @@ namespace dorrador.TalsaLor.Accounting.Main
 
 						if (Functions.bIsTrue(bIsCustomer))
 						{
-							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeOutput);
+							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeSales);
 						}
 						else
 						{
-							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeInput);
+							oJournalPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypePurchase);
 						}
 
 						if (!oJournalPos.bSave(oClientInfo))

@@ -28,7 +28,7 @@ namespace dorrador.TalsaLor.Accounting.Main
       {
         // Fehler verarbeiten
         oSessionPos.oMember.set_Prop("PosStateText", oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState",(int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState",(int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -54,7 +54,7 @@ namespace dorrador.TalsaLor.Accounting.Main
       {
         // Fehler verarbeiten
         oSessionPos.oMember.set_Prop("PosStateText", oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -67,7 +67,7 @@ namespace dorrador.TalsaLor.Accounting.Main
       {
         // Fehler melden
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Kein Buchungsjournal für die Sitzung angegeben.") );
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         // These state updates before the transaction is opened are written to the database at
         // once. No rollback applies to them.
         oSessionPos.bUpdatePosState(oClientInfo);
@@ -78,7 +78,7 @@ namespace dorrador.TalsaLor.Accounting.Main
       {
         // Fehler melden
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Ungültiges Buchungsjournal für die Sitzung angegeben."));
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -90,7 +90,7 @@ namespace dorrador.TalsaLor.Accounting.Main
       {
         // Fehler verarbeiten
         oSessionPos.oMember.set_Prop("PosStateText", oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -101,7 +101,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         // No transaction is open at this point, so there is nothing to roll back. Only the entry's
         // state is updated.
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Starten der Datenbank-Transaktion."));
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -117,7 +117,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         // therefore written outside the discarded transaction and are kept. If the order were
         // swapped, the state change would be lost with the rollback. Every later failure branch
         // follows the same order.
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -129,7 +129,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Sammelkonten-Haben-Journalposition.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText() );
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -144,7 +144,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         // The writers run in a fixed sequence inside one transaction. A failure at any step
         // discards all journal lines written by earlier steps, so an entry is never left partly
         // booked.
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -156,7 +156,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Haben-Journalposition.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -168,7 +168,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Steuer-Journalposition.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -180,7 +180,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der EU-Steuer-Journalposition.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -194,7 +194,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Kursdifferenz-Positionen.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
         // The error text joins three parts with line breaks: the translated step message, the last
         // step ID from the writer, and the collected error text.
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -208,7 +208,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Offenen Posten.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
         // Open items are written only after the debit, credit, tax and currency difference lines,
         // and before discount and write-off lines.
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -220,7 +220,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Skonto-Positionen.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -232,7 +232,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der OP-Ausbuchungs-Positionen.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -244,7 +244,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der IST-Versteuerung-Umsatzsteuer.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -258,7 +258,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Umsatzsteuerfälligkeiten.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
         // Tax due lines are the last step before cost lines, and they run for every entry,
         // including balance carry entries.
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -274,7 +274,7 @@ namespace dorrador.TalsaLor.Accounting.Main
           oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
           // Fehler melden und zurückspringen
           oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Verarbeiten der Kosten-Journalposition.") + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sLastProcID + dorrador.Sys.Tools.StringFunctions.vbCrLf() + oClientInfo.oErrors.sErrText());
-          oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+          oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
           oSessionPos.bUpdatePosState(oClientInfo);
           return false;
         }
@@ -295,7 +295,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         oClientInfo.oDataConn.gbRollbackTrans(oClientInfo);
         // Fehler melden und zurückspringen
         oSessionPos.oMember.set_Prop("PosStateText", oDynobj.get_sProp("ErrText"));
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }
@@ -304,7 +304,7 @@ namespace dorrador.TalsaLor.Accounting.Main
       oSessionPos.oMember.set_Prop("PosStateText", "");
       // The booked state is written inside the transaction before the commit. It is stored
       // together with the journal lines and only takes effect if the commit succeeds.
-      oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateBooked);
+      oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateProcessed);
       oSessionPos.bUpdatePosState(oClientInfo);
       
       //  DB-Transaktion abschließen
@@ -313,7 +313,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         // If the commit fails, the entry is set back to not-booked with its own message. This
         // state update runs after the failed commit.
         oSessionPos.oMember.set_Prop("PosStateText", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Abschließen der Datenbank-Transaktion"));
-        oSessionPos.oMember.set_Prop("PosState", (int)EnumSessionPosState.esSessionPosStateNotBook);
+        oSessionPos.oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateError);
         oSessionPos.bUpdatePosState(oClientInfo);
         return false;
       }

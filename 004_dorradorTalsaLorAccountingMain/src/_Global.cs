@@ -91,6 +91,8 @@ namespace dorrador.TalsaLor.Accounting.Main
 
     public enum wfEnumSessionPosSplitFlags
     {
+        wfEnumSessionPosSplitFlagSkontoLink = 1,
+        wfEnumSessionPosSplitFlagDeductibleBusinessExpense = 2,
         wfEnumSessionPosFlagPrePaymentPos = 4
     }
 

@@ -6,7 +6,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
-using wfrptinterface;
 
 namespace dorrador.TalsaLor.Accounting.PaymentSEPA
 {

@@ -86,16 +86,16 @@ namespace dorrador.FrontendApp.AspGeneral
                 bHasChild = false;
                 // The child check counts direct children without the permission clause, so a node
                 // may show an expander even when all of its children are hidden from this user.
-                if (oRecordset.Fields("DocumentGroupTree").sValue.bIsNotNullOrEmpty()
+                if (oRecordset.Fields["DocumentGroupTree"].sValue.bIsNotNullOrEmpty()
                     && DataMethods.glGetDBCount(oClientInfo, "tdDocumentGroups",
-                                         "DocumentGroupTree Like " + (oRecordset.Fields("DocumentGroupTree").sValue + "____.").gs2Sql(), "*", wfEnumDataSources.wfDataSourceSystem) > 0)
+                                         "DocumentGroupTree Like " + (oRecordset.Fields["DocumentGroupTree"].sValue + "____.").gs2Sql(), "*", wfEnumDataSources.wfDataSourceSystem) > 0)
                 {
                     bHasChild = true;
                 }
 
-                sNodeText = Dictionary.gsTranslateUserLanguage(oClientInfo, oRecordset.Fields("DocumentGroupDesc").sValue);
-                oNode = new AspTreeViewNode(oRecordset.Fields("DocumentGroupName").sValue, sNodeText, bHasChild , true);
-                oNode.sData = oRecordset.Fields("DocumentGroupName").sValue;
+                sNodeText = Dictionary.gsTranslateUserLanguage(oClientInfo, oRecordset.Fields["DocumentGroupDesc"].sValue);
+                oNode = new AspTreeViewNode(oRecordset.Fields["DocumentGroupName"].sValue, sNodeText, bHasChild , true);
+                oNode.sData = oRecordset.Fields["DocumentGroupName"].sValue;
                 // The name is XML-encoded because it is carried as node data in the tree's XML.
                 oNode.sData = XmlFunctions.gsXMLEncode(oNode.sData);
                 colNodes.Add(oNode);

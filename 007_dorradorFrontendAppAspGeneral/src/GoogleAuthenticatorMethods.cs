@@ -41,8 +41,8 @@ namespace dorrador.FrontendApp.AspGeneral
             while (oRS.EOF == false)
             {
                 // Used codes stay in the list but are struck through.
-                if (oRS.Fields("CodeUsed").bValue) sECodes += "<STRIKE>" + oRS.Fields("CodeIndex").sValue + ". " + oRS.Fields("Code").sValue + "</STRIKE>";
-                else sECodes += oRS.Fields("CodeIndex").sValue + ". " + oRS.Fields("Code").sValue;
+                if (oRS.Fields["CodeUsed"].bValue) sECodes += "<STRIKE>" + oRS.Fields["CodeIndex"].sValue + ". " + oRS.Fields["Code"].sValue + "</STRIKE>";
+                else sECodes += oRS.Fields["CodeIndex"].sValue + ". " + oRS.Fields["Code"].sValue;
                 sECodes += "<br>";
 
                 oRS.MoveNext();
@@ -165,13 +165,13 @@ namespace dorrador.FrontendApp.AspGeneral
                 // entered in list order.
                 if (oRS.EOF == false)
                 {
-                    if (oRS.Fields("Code").sValue == sAuthenticatorCode)
+                    if (oRS.Fields["Code"].sValue == sAuthenticatorCode)
                     {
                         bEmergency = true;
                         bIsCorrectPIN = true;
                         // The code is marked as used immediately, so each emergency code works
                         // only once.
-                        DataMethods2.glDBUpdate(oClientInfo, "tsTwoFactorEmergencyCodes", "CodeUsed=-1", "CodeID=" + oRS.Fields("CodeID").lValue, wfEnumDataSources.wfDataSourceSystem); //Code verbrennen...
+                        DataMethods2.glDBUpdate(oClientInfo, "tsTwoFactorEmergencyCodes", "CodeUsed=-1", "CodeID=" + oRS.Fields["CodeID"].lValue, wfEnumDataSources.wfDataSourceSystem); //Code verbrennen...
                         int iAnz = DataMethods.glGetDBCount(oClientInfo, "tsTwoFactorEmergencyCodes","UserInitials=" + oClientInfo.oClientProperties.sCurrentUser.gs2Sql() + " AND CodeUsed=0","CodeID", wfEnumDataSources.wfDataSourceSystem);
                         if (iAnz == 0) sValidationMsg = "Der letzte Notfallcode wurde akzeptiert. Bitte holen Sie sich über die Benutzereinstellungen die neuen Notfallcodes.";
                         else sValidationMsg = "Der Notfallcode wurde akzeptiert. Bitte streichen Sie den Code von Ihrer Liste.";

@@ -1,8 +1,8 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.FrontendApp.AspTools;
 using dorrador.Sys.Permissions;
+using PublicEnums = dorrador.Sys.Data.PublicEnums;
 using System;
 using System.Net;
 
@@ -332,7 +332,7 @@ namespace dorrador.FrontendApp.AspGeneral
 
                             switch (rsFields["FieldType"].lValue)
                             {
-                                case (int)PublicEnums.wfFieldTypes.DatTDateTime:
+                                case (int)DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime:
                                     DateTime dtmFieldValue = DataMethods.gdtGetDBValue(oClientInfo,
                                                                                         FieldName,
                                                                                         sTable,
@@ -432,7 +432,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                 sValue = Entities.gsGetEntityDesc(oClientInfo,
                                                                     rsAttributes["FieldEntity"].sValue,
                                                                     sValue,
-                                                                    (int)PublicEnums.wfDescrTypes.wfShortDescr);
+                                                                    (int)wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
                                 break;
 
                             default:
@@ -912,7 +912,7 @@ namespace dorrador.FrontendApp.AspGeneral
                                 int lRepID = DataTypeFunctions.glCInt(sRepIDparts[i]);
                                 if (lRepID > 0)
                                 {
-                                    string sRepDesc = Entities.gsGetEntityDesc(oClientInfo, "Representatives", lRepID, (int)PublicEnums.wfDescrTypes.wfShortDescr);
+                                    string sRepDesc = Entities.gsGetEntityDesc(oClientInfo, "Representatives", lRepID, (int)wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
                                     if (Extensions.bIsNotNullOrEmpty(sValue))
                                         sValue += ", ";
                                     sValue += sRepDesc;

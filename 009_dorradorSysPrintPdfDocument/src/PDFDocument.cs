@@ -590,7 +590,7 @@ namespace dorrador.Sys.Print.PdfDocument
                 bool bUseChrome = false;
 
                 if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "PDFEngineChrome", false, 0, 0) ||
-                    Main.Settings.gsGetSetting(oClientInfo, "PDFEngineChrome", "")._gbCBool()
+                    Main.Settings.gsGetSetting(oClientInfo, "PDFEngineChrome", "").gbCBool()
                     )
                 {
                     bUseChrome = true;
@@ -598,7 +598,7 @@ namespace dorrador.Sys.Print.PdfDocument
 
                 if (lSmartReportID != 0 &&
                     (GeneralProperties.gbGetGeneralProperty(oClientInfo, "PDFEngineChromeSR", false, 0, 0) ||
-                    Main.Settings.gsGetSetting(oClientInfo, "PDFEngineChromeSR", "")._gbCBool())
+                    Main.Settings.gsGetSetting(oClientInfo, "PDFEngineChromeSR", "").gbCBool())
                     )
                 {
                     bUseChrome = true;

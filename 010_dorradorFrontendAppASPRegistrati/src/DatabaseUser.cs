@@ -404,7 +404,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 				lAddressNumber = 1;
 				sOurCustomerNumber = "Abo-A";
 				if (msCountry.bIsNullOrEmpty()) {
-					msCountry = Settings.gsGetSetting(oClientInfo,"SaaSCountryDefault","");
+					msCountry = Sys.Main.Settings.gsGetSetting(oClientInfo,"SaaSCountryDefault","");
 				}
 				if (msCountry.bIsNullOrEmpty()) {
 					msCountry = "DE";
@@ -1185,7 +1185,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			}
 			if (lMailType == 0) {
 				if (bHTMLMailFormat) { 
-					sProdServer = Settings.gsGetSetting(oClientInfo,"SaaSServerLink","");
+					sProdServer = Sys.Main.Settings.gsGetSetting(oClientInfo,"SaaSServerLink","");
 					if (sProdServer.bIsNullOrEmpty()) {
 						sProdServer = "www.portal.example/SaaS";
 					}
@@ -1355,7 +1355,7 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			} else { 
 				sLineFeed = StringFunctions.vbCrLf();
 			}
-			string sProdServer = Settings.gsGetSetting(oClientInfo, "SaaSServerLink", "");
+			string sProdServer = Sys.Main.Settings.gsGetSetting(oClientInfo, "SaaSServerLink", "");
 			if (sProdServer.bIsNullOrEmpty()) {
 				sProdServer = "cloud.portal.example/dorrador";
 			}
@@ -1427,9 +1427,9 @@ namespace dorrador.FrontendApp.ASPRegistration {
 			}
 			var oEmailClient = oEmail;
 			if (bHTMLFormat) { 
-				oEmailClient.lMailFormat = wfEnumBodyFormat.wfHTMLBodyFormat;
+				oEmailClient.lMailFormat = wfEnumBodyFormat.HTML;
 			} else { 
-				oEmailClient.lMailFormat = wfEnumBodyFormat.wfTextBodyFormat;
+				oEmailClient.lMailFormat = wfEnumBodyFormat.Text;
 			}
 
 			//New Version using EmailMethods/EmailClient with BusinessLogic

@@ -678,9 +678,9 @@ namespace dorrador.FrontendApp.ASPRegistration
 					sTo = sTo + ";" + sAbo;
 			}
 			if (bHTMLFormat)
-				oEmail.lMailFormat = wfEnumBodyFormat.wfMailBodyHTML;
+				oEmail.lMailFormat = wfEnumBodyFormat.HTML;
 			else
-				oEmail.lMailFormat = wfEnumBodyFormat.wfMailBodyNormal;
+				oEmail.lMailFormat = wfEnumBodyFormat.Text;
 			DynamicObject oDyn = new DynamicObject();
 			oDyn.set_Prop("From", sFrom);
 			oDyn.set_Prop("To", sTo);
@@ -699,7 +699,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			oEmail.sBCC = sBCC;
 			if (bAddCloudAttachments==true) {
 				string sFilePath;
-				sFilePath = Settings.gsGetSetting(oClientInfo, "CloudRegDocumentsPath", "");
+				sFilePath = Sys.Main.Settings.gsGetSetting(oClientInfo, "CloudRegDocumentsPath", "");
 				if (sFilePath.bIsNotNullOrEmpty()) {
 					oEmail.bAttachFile(sFilePath + "\\ABV_PublicCloud.pdf", "Allgemeine und Besondere Vertragsbedingungen Public Cloud.pdf");
 					oEmail.bAttachFile(sFilePath + "\\Preise_PublicCloud.pdf", "Nutzungsbedingungen und Preise Public Cloud.pdf");
@@ -1305,7 +1305,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 
 		// Web-Service
 		string sURL;
-		sURL = Settings.gsGetSetting(oClientInfo, "CloudRegisterServiceURL", "");
+		sURL = Sys.Main.Settings.gsGetSetting(oClientInfo, "CloudRegisterServiceURL", "");
 		string sError;
 		sError = "";
 		if (sURL.bIsNullOrEmpty()) {
@@ -1411,7 +1411,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 
 		// Web-Service
 		string sURL;
-		sURL = Settings.gsGetSetting(oClientInfo, "CloudRegisterServiceURL", "");
+		sURL = Sys.Main.Settings.gsGetSetting(oClientInfo, "CloudRegisterServiceURL", "");
 		string sError;
 		sError = "";
 		if (sURL.bIsNullOrEmpty()) {

@@ -484,7 +484,7 @@ namespace dorrador.FrontendApp.ASPRegistration
       // Matches the two initials followed by exactly three characters. An underscore in the
       // initials is wrapped as [_] so LIKE reads it as a literal and not as a single-character
       // wildcard.
-      var oRS = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials", "tdHostingUsers", "UserInitials LIKE " + (sFilterIni + "___").gs2Sql(), "", "UserInitials", PublicEnums.wfEnumDataSources.wfDataSourceClient, "");
+      var oRS = DataMethods.grsGetDBRecordset(oClientInfo, "UserInitials", "tdHostingUsers", "UserInitials LIKE " + (sFilterIni + "___").gs2Sql(), "", "UserInitials", PublicEnums.wfEnumDataSources.wfDataSourceClient);
       int lMaxValue = 0;
       int lActValue = 0;
       // Rows come sorted by UserInitials, so the loop tracks the highest suffix in an unbroken

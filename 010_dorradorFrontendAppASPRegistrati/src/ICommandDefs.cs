@@ -1,5 +1,3 @@
-using wTools;
-using wTools.Extensions;
 
 namespace dorrador.FrontendApp.ASPRegistration
 {

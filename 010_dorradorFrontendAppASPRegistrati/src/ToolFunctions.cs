@@ -20,7 +20,7 @@ using static dorrador.Sys.Xml.XmlFunctions;
 
 namespace dorrador.FrontendApp.ASPRegistration
 {
-	public class ToolFunctions
+	public partial class ToolFunctions
 	{
 		public static bool bDebugMode = false;
 		private static string msServer = "";
@@ -1404,7 +1404,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			string sSubject = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Ihre neuen Zugangsdaten");
 			string sBody = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Sie haben neue Zugangsdaten angefordert.") + "<br><br>" + dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Hier sind Ihre Zugangsdaten: ") + "<br><br>" + dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Server: ") + sWebRoot + "<br>" + dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Benutzername: ") + sUserName + "<br>" + dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Kennwort: ") + sPassword + "<br><br><br>";
 			EmailClient oEmailClient = oMail;
-			oEmailClient.lMailFormat = wfEnumBodyFormat.wfBodyFormatHTML;
+			oEmailClient.lMailFormat = wfEnumBodyFormat.HTML;
 			DynamicObject ofDynamicObject = new DynamicObject();
 			ofDynamicObject.set_Prop("From", sFrom);
 			ofDynamicObject.set_Prop("To", sTo);
@@ -1521,7 +1521,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			}
 			sBody += sSignature;
 			EmailClient oEmailClient = oMail;
-			oEmailClient.lMailFormat = wfEnumBodyFormat.wfBodyFormatHTML;
+			oEmailClient.lMailFormat = wfEnumBodyFormat.HTML;
 			DynamicObject ofDynamicObject = new DynamicObject();
 			ofDynamicObject.set_Prop("From", sFrom);
 			ofDynamicObject.set_Prop("To", sTo);
@@ -1613,7 +1613,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			sBody = ((lOldPackageID > lNewPackageID) ? (sBody + " Die Änderungen werden nach 6 Monaten automatisch berücksichtigt und wir werden nach der Änderungsfrist den verminderten Betrag monatlich einziehen<br><br>Viel Erfolg mit Ihrem neuen Abonnement wünscht Ihnen Ihre<br><br>") : (sBody + " Wir werden diesen Betrag automatisch ab dem nächsten Monat einziehen.<br><br>Viel Erfolg mit Ihrem erweiterten Service wünscht Ihnen Ihre<br><br>"));
 			sBody += "<b>dorrador Abo-Verwaltung</b><br><br><br><b>dorrador</b> International GmbH<br>Musterstraße 1<br>12345 Musterstadt<br>Internet: <a href='http://www.dorrador.example'>www.dorrador.example</a><br>E-Mail : <a href='mailto:abo@dorrador.example'>Abo@dorrador.example</a> <br>Telefon: +49(0)30 1234 5670<br>Telefax: +49(0)30 1234 5679<br></font><font face='arial' size='1'><u>Geschäftsführung:</u><br>Max Mustermann, Erika Musterfrau<br>AG Musterstadt - HR B 000000<br>USt-ID: DE 000 000 000<br></font><font size='1' face='arial' color='red'>dorrador.my software</font><br>";
 			EmailClient emailClient = oMail2;
-			emailClient.lMailFormat = wfEnumBodyFormat.wfBodyFormatHTML;
+			emailClient.lMailFormat = wfEnumBodyFormat.HTML;
 			DynamicObject ofDynamicObject = new DynamicObject();
 			ofDynamicObject.set_Prop("From", sFrom);
 			ofDynamicObject.set_Prop("To", sTo);
@@ -1649,7 +1649,7 @@ namespace dorrador.FrontendApp.ASPRegistration
 			sSubject = dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Abonnement geändert");
 			sBody = StringFunctions.Replace(StringFunctions.Replace(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "In nachfolgender Datenbank wurde das Abonnement von $1 zu $2 gewechselt."), "$1", sOldPackage, true), "$2", sNewPackage, true) + StringFunctions.vbCrLf() + StringFunctions.vbCrLf() + "Datenbank :" + oClientInfo.oClientProperties.get_sCurrentDatabase(false) + StringFunctions.vbCrLf() + "Server :" + ToolFunctions.msServer + StringFunctions.vbCrLf() + "Kunde :" + ToolFunctions.msGetProperty(oClientInfo, "DatabaseDesc") + StringFunctions.vbCrLf() + "Straße :" + ToolFunctions.msGetProperty(oClientInfo, "Street") + StringFunctions.vbCrLf() + "PLZ/Ort :" + ToolFunctions.msGetProperty(oClientInfo, "PostalCode") + " " + ToolFunctions.msGetProperty(oClientInfo, "City") + StringFunctions.vbCrLf() + "Ansprechpartner :" + ToolFunctions.msGetProperty(oClientInfo, "ContactFirstName") + " " + ToolFunctions.msGetProperty(oClientInfo, "ContactLastName") + StringFunctions.vbCrLf() + "Telefon :" + ToolFunctions.msGetProperty(oClientInfo, "ContactPhoneNr") + StringFunctions.vbCrLf() + "Mobiltelefon :" + ToolFunctions.msGetProperty(oClientInfo, "ContactMobilePhone") + StringFunctions.vbCrLf() + "e-Mail :" + ToolFunctions.msGetProperty(oClientInfo, "ContactEMail") + StringFunctions.vbCrLf();
 			EmailClient emailClient2 = oMail;
-			emailClient2.lMailFormat = wfEnumBodyFormat.wfBodyFormatText;
+			emailClient2.lMailFormat = wfEnumBodyFormat.Text;
 			emailClient2.sFrom = sFrom;
 			emailClient2.sTo = sTo;
 			emailClient2.sSubject = sSubject;
@@ -2310,11 +2310,11 @@ namespace dorrador.FrontendApp.ASPRegistration
 			EmailClient emailClient2 = emailClient;
 			if (bHtml)
 			{
-				emailClient2.lMailFormat = wfEnumBodyFormat.wfBodyFormatHTML;
+				emailClient2.lMailFormat = wfEnumBodyFormat.HTML;
 			}
 			else
 			{
-				emailClient2.lMailFormat = wfEnumBodyFormat.wfBodyFormatText;
+				emailClient2.lMailFormat = wfEnumBodyFormat.Text;
 			}
 			string sContractFile;
 			if (lPackageID == 1 && lUserCount == 3)

@@ -1367,6 +1367,8 @@ namespace dorrador.FrontendSystem
                                 {
                                     var oHeaderItemTemp = (clsRptHeaderItem)oHeader.gcolGetItems().get_Item(lHeaderIdx);
                                     sType = rsData.get_Fields(lOuterCounter).Type;
+                                    // money/decimal fields come as Currency: they are numbers like Double
+                                    if (sType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency) sType = DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble;
 
                                     if (DataTypeFunctions.IsDBNull(
                                         rsData.get_Fields(lOuterCounter).Value))

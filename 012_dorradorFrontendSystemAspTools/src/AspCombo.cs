@@ -1,6 +1,5 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using dorrador.FrontendSystem.ASPCMS;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;

@@ -2611,7 +2611,7 @@ namespace dorrador.FrontendSystem.AspTools
                                                 if (Operators.CompareString(sEntityCtl, "", false) != 0)
                                                 {
                                                     int lLinkRowIndex = oACol.lRowIndex;
-                                                    int iIndex = moCols.get_lCol(sEntityCtl);
+                                                    int iIndex = moCols.lCol(sEntityCtl);
                                                     if (iIndex < 0)
                                                         moClientInfo.LogSysEvent("ListView: sLinkCol " + sEntityCtl + " not found");
                                                     else

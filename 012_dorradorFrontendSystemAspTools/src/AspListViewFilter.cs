@@ -272,9 +272,9 @@ namespace dorrador.FrontendSystem.AspTools
             else
             {
                 if (lEntityDescType == 1)
-                    sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)Entities.wfEnumEntityDescTypes.wfEntityDescTypeFull);
+                    sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
                 else
-                    sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)Entities.wfEnumEntityDescTypes.wfEntityDescTypeShort);
+                    sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
                 sVal = StringFunctions.Replace(sVal, "$1", DataTools.gsStr2Sql(sCmpVal));
             }
             return sVal;
@@ -319,9 +319,9 @@ namespace dorrador.FrontendSystem.AspTools
                 else
                 {
                     if (lEntityDescType == 1)
-                        sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)Entities.wfEnumEntityDescTypes.wfEntityDescTypeFull);
+                        sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
                     else
-                        sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)Entities.wfEnumEntityDescTypes.wfEntityDescTypeShort);
+                        sCmpVal = Entities.gsGetEntityDesc(moListView.moClientInfo, sEntity, sCmpVal, (int)wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
                     sCmpVal = DataTools.gsStr2Sql(sCmpVal);
                 }
 

@@ -6,11 +6,7 @@ using System.Web.UI;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.Sys.Main.Functions;
-using dorrador.Sys.Main.License;
 using dorrador.Sys.Permissions;
-using dorrador.Sys.Main.SysProperties;
-using dorrador.FrontendSystem.Document;
 
 using dorrador.FrontendApp.CMS.ASPCMS;
 using dorrador.FrontendApp.CMS;

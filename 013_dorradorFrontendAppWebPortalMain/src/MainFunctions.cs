@@ -209,7 +209,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                 ClientLogin.gbLogoff(oClientInfoNew);
 
                 // reinit
-                oClientInfo = Sys.Main.Tools.goLoginUser("WebShop", StringFunctions.gsEncryptString("web"), sDatabase, sAppName, lDivision, System.DateTime.MinValue);
+                oClientInfo = Sys.Main.Tools.goLoginUser("WebShop", "web", sDatabase, sAppName, lDivision, System.DateTime.MinValue);
                 if (oClientInfo != null)
                 {
                     bNewSession = true;
@@ -305,13 +305,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
 
                         string sSameSiteMode = GeneralProperties.gsGetGeneralProperty(oClientInfo, "WebportalCookieSameSiteMode_" + lPortalID.ToString(), string.Empty);
                         if (!string.IsNullOrWhiteSpace(sSameSiteMode))
-                        {
-                            var eMode = (SameSiteMode)Enum.Parse(typeof(SameSiteMode), sSameSiteMode);
-                            Response.Cookies["ClientID"].SameSite = eMode;
-                            Response.Cookies["ClientID"].Secure = true;
-                            Response.Cookies["ClientID_" + sPortal].SameSite = eMode;
-                            Response.Cookies["ClientID_" + sPortal].Secure = true;
-                        }
+                            mSetSameSite(Response, sPortal, sSameSiteMode);
                         Response.Cookies["ClientID"].HttpOnly = true;
                         Response.Cookies["ClientID_" + sPortal].HttpOnly = true;
 
@@ -363,7 +357,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
             {
                 HttpCookie oPolicyCookie = oPortalInfo.oRequest.Cookies["wfPortalCookiePolicy_" + oPortalInfo.lPortalID.ToString()];
                 if (oPolicyCookie == null)
-                    oPortalInfo.lCookiePolicy = wfCookiePolicy.wfPortalCookiePolicyUnknown;
+                    oPortalInfo.lCookiePolicy = wfCookiePolicy.Unset;
                 else
                 {
                     oPortalInfo.sCookiePolicyDetails = oPolicyCookie.Values["wfPolicyDetails"];
@@ -371,7 +365,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
                 }
             }
             else
-                oPortalInfo.lCookiePolicy = wfCookiePolicy.wfPortalCookiePolicyNegotiable;
+                oPortalInfo.lCookiePolicy = wfCookiePolicy.Unset;
             
             
             // Portal Language
@@ -1144,6 +1138,16 @@ namespace dorrador.FrontendApp.WebPortal.Main
 
                 return true;
             }
+        }
+
+        /// <summary>SameSite of the session cookies (own method: Mono's System.Web lacks SameSiteMode, so only a portal that sets it needs it).</summary>
+        private static void mSetSameSite(HttpResponse Response, string sPortal, string sSameSiteMode)
+        {
+            var eMode = (SameSiteMode)Enum.Parse(typeof(SameSiteMode), sSameSiteMode);
+            Response.Cookies["ClientID"].SameSite = eMode;
+            Response.Cookies["ClientID"].Secure = true;
+            Response.Cookies["ClientID_" + sPortal].SameSite = eMode;
+            Response.Cookies["ClientID_" + sPortal].Secure = true;
         }
 
         private static bool mbPortalsDiff(ClientInfo oClientInfo, string sOldPortal, string sNewPortal)

@@ -660,7 +660,7 @@ namespace dorrador.FrontendApp.WebPortal.Main
             int lParentPageID = Toolfunctions.glGetPageSetting(oPortalInfo, lPageID, "ParentPage");
 
             if(bCheckRights)
-                bHasRights = Toolfunctions.gbCheckRights(oPortalInfo, lPageID, wfEnumRecordEntityIDs.WPPage);
+                bHasRights = Toolfunctions.gbCheckRights(oPortalInfo, lPageID, wfEnumRecordEntityIDs.wfPage);
             else
                 bHasRights = true; //Rechteprüfung ist deaktiviert 
 

@@ -7,6 +7,7 @@ namespace dorrador.FrontendApp.AspWorkflow
     using dorrador.Sys.Main;
     using dorrador.Sys.Tools;
     using dorrador.Sys.Xml;
+    using PublicEnums = dorrador.Sys.Data.PublicEnums;
     using dorrador.FrontendApp.Print;
 
     /// <summary>
@@ -304,12 +305,12 @@ namespace dorrador.FrontendApp.AspWorkflow
                             {
                                 case "SalesOrders":
                                     lDocumentID = ToolFunctions.glCreateOrderDocument(oClientInfo, lEntityRecordID, lOrderDocumentID,
-                                        ToolFunctions.wfEnumOrderType.SalesOrder, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup);
+                                        ToolFunctions.wfEnumOrderType.wfSalesOrder, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup);
                                     break;
 
                                 case "PurchaseOrders":
                                     lDocumentID = ToolFunctions.glCreateOrderDocument(oClientInfo, lEntityRecordID, lOrderDocumentID,
-                                        ToolFunctions.wfEnumOrderType.PurchaseOrder, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup);
+                                        ToolFunctions.wfEnumOrderType.wfOrderTypePurchase, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup);
                                     break;
 
                             }
@@ -341,12 +342,12 @@ namespace dorrador.FrontendApp.AspWorkflow
                             {
                                 case "SalesOrders":
                                     lDocumentID = ToolFunctions.glCreateOrderDocument(oClientInfo, lEntityRecordID, 0,
-                                        ToolFunctions.wfEnumOrderType.SalesOrder, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup, lOrderDocumentID);
+                                        ToolFunctions.wfEnumOrderType.wfSalesOrder, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup, lOrderDocumentID);
                                     break;
 
                                 case "PurchaseOrders":
                                     lDocumentID = ToolFunctions.glCreateOrderDocument(oClientInfo, lEntityRecordID, 0,
-                                        ToolFunctions.wfEnumOrderType.PurchaseOrder, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup, lOrderDocumentID);
+                                        ToolFunctions.wfEnumOrderType.wfOrderTypePurchase, true, "", "", sPermissionGroup, true, sOrderMailDocumentGroup, lOrderDocumentID);
                                     break;
 
                             }

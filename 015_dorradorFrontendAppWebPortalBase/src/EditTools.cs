@@ -79,7 +79,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             return sValue;
         }
 
-        public static bool gbSetElementTextTrans(ClientInfo oClientInfo, int lElementID, string sTextName, string sText, bool bLong)
+        public static bool gbSetElementTextTrans(ClientInfo oClientInfo, int lElementID, string sTextName, string sText, bool bLong = false)
         {
             int lPageID = DataMethods.glGetDBValue(oClientInfo, "PageID", "tdWPElements", "ElementID=" + lElementID.ToString());
             int lPortalID = DataMethods.glGetDBValue(oClientInfo, "PortalID", "tdWPPages", "PageID=" + lPageID.ToString());
@@ -210,10 +210,10 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             sData = "PropertyValue=" + DataTools.gsStr2Sql(sPropertyValue);
             DataMethods2.glDBUpdate(oClientInfo, sTable, sData, sWhere);
-            DynamicObject oLogData = new DynamicObject()
-                .set_Prop("ElementID", lElementID)
-                .set_Prop("PropertyName", sPropertyName)
-                .set_Prop("PropertyValue", sPropertyValue);
+            DynamicObject oLogData = new DynamicObject();
+            oLogData.set_Prop("ElementID", lElementID);
+            oLogData.set_Prop("PropertyName", sPropertyName);
+            oLogData.set_Prop("PropertyValue", sPropertyValue);
 
             // The event fires only after the value is stored, and carries the element, name and
             // value.
@@ -353,7 +353,8 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
 
             DynamicObject oLogData;
             int lElementTypeID = DataMethods.glGetDBValue(oClientInfo, "ElementType", "tdWPElements", "ElementID=" + lElementID.ToString());
-            oLogData = new DynamicObject().set_Prop("ElementID", lElementID).set_Prop("ElementTypeID", lElementTypeID);
+            oLogData = new DynamicObject();
+            oLogData.set_Prop("ElementID", lElementID); oLogData.set_Prop("ElementTypeID", lElementTypeID);
 
             Sys.Main.SysEvents.gbRaiseBeforeEventObject(oClientInfo, "Webportal", "WPElementDelete", lElementID.ToString(), oLogData);
 

@@ -151,7 +151,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
             {
                 string sSourcePath = UpdateTools.gsGetImgFilePath(oClientInfo, sOldName);
                 string sTargetPath = UpdateTools.gsGetImgFilePath(oClientInfo, sPortalName);
-                FileObjects.FileSystem.CopyFolder(sSourcePath, sTargetPath);
+                dorrador.Sys.FileObjects.FileSystem.CopyFolder(sSourcePath, sTargetPath);
             }
 
             return true;
@@ -274,13 +274,13 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
         private static void mImportPortalImages(ClientInfo oClientInfo, int lPortalID, string sPath)
         {
             // Imgzip importieren falls vorhanden
-            if (FileObjects.FileSystem.FileExists(sPath + @"\webportalimg.zip"))
+            if (dorrador.Sys.FileObjects.FileSystem.FileExists(sPath + @"\webportalimg.zip"))
             {
                 string sTargetImgPath = UpdateTools.gsGetImgFilePath(oClientInfo, lPortalID);
                 // Drops the last three characters of the image path to get the folder that
                 // receives the zip.
                 sTargetImgPath = StringFunctions.Left(sTargetImgPath, StringFunctions.Len(sTargetImgPath) - 3);
-                FileObjects.FileSystem.CopyFile(sPath + @"\webportalimg.zip", sTargetImgPath + @"\webportalimg.zip", true);
+                dorrador.Sys.FileObjects.FileSystem.CopyFile(sPath + @"\webportalimg.zip", sTargetImgPath + @"\webportalimg.zip", true);
                 if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "UseWPImportLogging", false))
                 {
                     oClientInfo.LogSysEvent("::: Extraction Img Zip for PortalID: " + lPortalID.ToString() + " and TargetFullPath: " + sTargetImgPath + " :::");

@@ -6,8 +6,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.Xml;
-using dorrador.BusinessLogic.WebShop;
-using dorrador.BusinessLogic.WebShop.Products;
 
 
 namespace dorrador.FrontendApp.WebPortal.BaseUpdates

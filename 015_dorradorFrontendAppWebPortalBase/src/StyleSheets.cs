@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
-using dorrador.FrontendApp.General;
 using dorrador.Sys.Main;
 using dorrador.Sys.FileObjects;
 using System.Threading;

@@ -206,7 +206,7 @@ namespace dorrador.FrontendApp.WebPortal.BaseUpdates
                     documentIdx.Add(documents.Fields[0].lValue);
                     documents.MoveNext();
                 }
-                DocMainTools.bConvertWebshopImages(oClientInfo, documentIdx, (ImageDocuments.ImageConverterActionType)lOverrideType, sizeList, sKeepResolutionSizes, sNoEnlargeSizes);
+                DocMainTools.bConvertWebshopImages(oClientInfo, documentIdx, (AspGeneral.ImageDocuments.ImageConverterActionType)lOverrideType, sizeList, sKeepResolutionSizes, sNoEnlargeSizes);
 
                 foreach (var idx in documentIdx)
                 {

@@ -1,6 +1,6 @@
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
-using dorrador.TalsaLor.Base.Updates;
+using wfIBaseUpdate = dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys;

@@ -1,3 +1,4 @@
+using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
 

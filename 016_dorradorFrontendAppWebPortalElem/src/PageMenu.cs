@@ -91,7 +91,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                 // (not 0), and the rights check runs only when CheckRights is set, so each costly
                 // call is skipped once the entry is already hidden.
                 if (bws && frsSubPages[5].lValue != 0) { bws = Toolfunctions.gbCheckShowCondition(moPortalInfo, frsSubPages[5].lValue, 0, frsSubPages[0].lValue); }
-                if (bws && frsSubPages[4].bValue) { bws = Toolfunctions.gbCheckRights(moPortalInfo, frsSubPages[0].lValue, wfEnumRecordEntityIDs.tdWPPages); }
+                if (bws && frsSubPages[4].bValue) { bws = Toolfunctions.gbCheckRights(moPortalInfo, frsSubPages[0].lValue, wfEnumRecordEntityIDs.wfPage); }
                 if (bws)
                 {
                     string Anzeigename = Toolfunctions.gsGetPageText(moPortalInfo, frsSubPages[0].lValue, "PageDesc");// PageDesc

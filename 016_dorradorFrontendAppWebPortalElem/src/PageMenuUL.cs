@@ -133,7 +133,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
                 // The visibility rules here must match mbHasSubPages, otherwise a has-sub class or
                 // a nested list may appear with no visible entries in it.
                 if (bws && frsSubPages[5].lValue != 0) { bws = Toolfunctions.gbCheckShowCondition(moPortalInfo, frsSubPages[5].lValue, 0, frsSubPages[0].lValue); }
-                if (bws && frsSubPages[4].bValue) { bws = Toolfunctions.gbCheckRights(moPortalInfo, frsSubPages[0].lValue, wfEnumRecordEntityIDs.tdWPPages); }
+                if (bws && frsSubPages[4].bValue) { bws = Toolfunctions.gbCheckRights(moPortalInfo, frsSubPages[0].lValue, wfEnumRecordEntityIDs.wfPage); }
                 if (bws)
                 {
                     string Anzeigename = Toolfunctions.gsGetPageText(moPortalInfo, frsSubPages[0].lValue, "PageDesc");
@@ -274,7 +274,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Base
             {
                 bool bws = frsPage[2].bValue; // ShowInMenu
                 if (bws && frsPage[5].lValue != 0) { bws = Toolfunctions.gbCheckShowCondition(moPortalInfo, frsPage[5].lValue, 0, frsPage[0].lValue); }
-                if (bws && frsPage[4].bValue) { bws = Toolfunctions.gbCheckRights(moPortalInfo, frsPage[0].lValue, wfEnumRecordEntityIDs.tdWPPages); }
+                if (bws && frsPage[4].bValue) { bws = Toolfunctions.gbCheckRights(moPortalInfo, frsPage[0].lValue, wfEnumRecordEntityIDs.wfPage); }
                 if (bws) { return true; }
                 frsPage.MoveNext();
             }

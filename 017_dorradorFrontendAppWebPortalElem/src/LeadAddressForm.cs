@@ -37,7 +37,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             osHTML.bAppend(" id=\"" + sElementName + "\"");
             if (sClass.bIsNotNullOrEmpty()) osHTML.bAppend(" class=\"" + sClass + "\"");
-            osHTML.bAppend(">" + Sys.Tools.StringFunctions.vbCrLf());
+            osHTML.bAppend(">" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
 
             string sEditLink = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL", false));
             osHTML.bAppend("<form id=\"frm" + sElementName + "\"  method=\"post\" action=\"" + sEditLink + "\">");
@@ -54,7 +54,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             //Command
             osHTML.bAppend("<input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + mlElementID.ToString() + "\" >");
             osHTML.bAppend("</form>");
-            osHTML.bAppend("</div>" + Sys.Tools.StringFunctions.vbCrLf());
+            osHTML.bAppend("</div>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
 
             return true;
         }
@@ -80,7 +80,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 return false;
             }
 
-            lPartnerID = DataMethods.glGetDBValue(oClientInfo, "PartnerID", "tdPartners", "InActive=0 AND AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            lPartnerID = DataMethods.glGetDBValue(oClientInfo, "PartnerID", "tdPartners", "InActive=0 AND AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (lPartnerID == 0)
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Ihre Partner-ID konnte nicht ermittelt werden."));
@@ -146,7 +146,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             if (oNewDynValues.get_sProp("MemoText", "").bIsNullOrEmpty()) oNewDynValues.set_Prop("MemoText", oNewDynValues.get_sProp("AddressMemo", ""));
 
             //Vertriebsgebietskennung
-            string sCompanyNumber = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdAddresses", "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            string sCompanyNumber = DataMethods.gsGetDBValue(oClientInfo, "Matchcode", "tdAddresses", "AddressID=" + moPortalInfo.oLogInInfo.lAddressID.ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             string sPrefix = moProps.get_sProp("DescPrefix", "").Left(20);
             if (sPrefix.bIsNotNullOrEmpty()) sPrefix += " ";
             string sMarketingDesc = sPrefix + sCompanyNumber.Left(25) + "./" + oNewDynValues.get_sProp("Matchcode", "").Left(35) + ".";
@@ -168,7 +168,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             int lNextAddressID, lNextNumber;
             string sAddressKeys, sAddressValues, sNextAddressNumber;
-            Sys.Data.Recordset orsAddresses;
+            dorrador.Sys.Data.Recordset orsAddresses;
             bool blnInsert;
 
             sAddressKeys = "";
@@ -176,33 +176,33 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             lNextAddressID = 0;
             sNextAddressNumber = "";
 
-            orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
-            blnInsert = Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewDynValues, orsAddresses, "AddressID", ref sAddressKeys, ref sAddressValues);
+            orsAddresses = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdAddresses", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            blnInsert = dorrador.Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewDynValues, orsAddresses, "AddressID", ref sAddressKeys, ref sAddressValues);
             if (blnInsert && sAddressKeys.bIsNotNullOrEmpty())
             {
-                lNextAddressID = Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdAddresses");
+                lNextAddressID = dorrador.Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdAddresses");
 
-                sNextAddressNumber = Sys.Main.GeneralProperties.gsGetGeneralProperty(oClientInfo, "Template_WebshopAddressNumber");
+                sNextAddressNumber = dorrador.Sys.Main.GeneralProperties.gsGetGeneralProperty(oClientInfo, "Template_WebshopAddressNumber");
                 if (sNextAddressNumber.bIsNullOrEmpty()) sNextAddressNumber = "*";
-                sNextAddressNumber = Sys.Main.BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo, sNextAddressNumber, "Addresses");
+                sNextAddressNumber = dorrador.Sys.Main.BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo, sNextAddressNumber, "Addresses");
 
                 sAddressKeys = sAddressKeys + ",AddressID,AddressNumber";
-                sAddressValues = sAddressValues + "," + lNextAddressID.ToString() + ", " + Sys.Data.DataTools.gsStr2Sql(sNextAddressNumber);
+                sAddressValues = sAddressValues + "," + lNextAddressID.ToString() + ", " + dorrador.Sys.Data.DataTools.gsStr2Sql(sNextAddressNumber);
 
                 if (sAddressKeys.bIsNotNullOrEmpty())
                 {
-                    if (Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationDate", true) == 0)
+                    if (dorrador.Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationDate", true) == 0)
                     {
                         sAddressKeys = sAddressKeys + ",CreationDate";
-                        sAddressValues = sAddressValues + "," + Sys.Data.DataTools.gsDateTime2Sql(DateTime.Now);
+                        sAddressValues = sAddressValues + "," + dorrador.Sys.Data.DataTools.gsDateTime2Sql(DateTime.Now);
                     }
-                    if (Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationUser", true) == 0)
+                    if (dorrador.Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationUser", true) == 0)
                     {
                         sAddressKeys = sAddressKeys + ",CreationUser";
-                        sAddressValues = sAddressValues + "," + Sys.Data.DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
+                        sAddressValues = sAddressValues + "," + dorrador.Sys.Data.DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
                     }
                 }
-                Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddresses(" + sAddressKeys + ") VALUES(" + sAddressValues + ")");
+                dorrador.Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddresses(" + sAddressKeys + ") VALUES(" + sAddressValues + ")");
                 oNewDynValues.set_Prop("AddressID", lNextAddressID);
             }
 
@@ -228,27 +228,27 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 if (oNewDynValues.get_sProp("Language", "").bIsNullOrEmpty()) oNewDynValues.set_Prop("Language", oNewDynValues.get_sProp("AddressLanguage", ""));
                 if (oNewDynValues.get_sProp("Language", "").bIsNullOrEmpty()) oNewDynValues.set_Prop("Language", moPortalInfo.sLanguage);
 
-                orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
-                blnInsert = Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewDynValues, orsAddresses, "AddressID,ContactID,Street,Country,PostalCode,City", ref sAddressKeys, ref sAddressValues);
+                orsAddresses = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdContacts", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                blnInsert = dorrador.Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oNewDynValues, orsAddresses, "AddressID,ContactID,Street,Country,PostalCode,City", ref sAddressKeys, ref sAddressValues);
                 if (blnInsert && sAddressKeys.bIsNotNullOrEmpty())
                 {
-                    lNextNumber = Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdContacts");
+                    lNextNumber = dorrador.Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdContacts");
                     sAddressKeys = sAddressKeys + ",ContactID,AddressID,MainContact";
                     sAddressValues = sAddressValues + "," + lNextNumber.ToString() + "," + lNextAddressID.ToString() + ",-1";
                     if (sAddressKeys.bIsNotNullOrEmpty())
                     {
-                        if (Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationDate", true) == 0)
+                        if (dorrador.Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationDate", true) == 0)
                         {
                             sAddressKeys = sAddressKeys + ",CreationDate";
-                            sAddressValues = sAddressValues + "," + Sys.Data.DataTools.gsDateTime2Sql(DateTime.Now);
+                            sAddressValues = sAddressValues + "," + dorrador.Sys.Data.DataTools.gsDateTime2Sql(DateTime.Now);
                         }
-                        if (Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationUser", true) == 0)
+                        if (dorrador.Sys.Tools.StringFunctions.InStr(1, sAddressKeys, "CreationUser", true) == 0)
                         {
                             sAddressKeys = sAddressKeys + ",CreationUser";
-                            sAddressValues = sAddressValues + "," + Sys.Data.DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
+                            sAddressValues = sAddressValues + "," + dorrador.Sys.Data.DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser);
                         }
                     }
-                    Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdContacts(" + sAddressKeys + ") VALUES(" + sAddressValues + ")");
+                    dorrador.Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdContacts(" + sAddressKeys + ") VALUES(" + sAddressValues + ")");
                 }
             }
 
@@ -260,9 +260,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             DynamicObject oDyn = new DynamicObject();
 
-            int lLeadID = Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdLeads");
+            int lLeadID = dorrador.Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdLeads");
             oDyn.set_Prop("LeadID", lLeadID);
-            oDyn.set_Prop("LeadNumber", Sys.Main.BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo, "*", "Leads"));
+            oDyn.set_Prop("LeadNumber", dorrador.Sys.Main.BaseNumberFormat.gsFormatBaseNumberNew(oClientInfo, "*", "Leads"));
             oDyn.set_Prop("LeadDesc", ("Portallead: " + oNewDynValues.get_sProp("Matchcode", "")).Left(50));
             oDyn.set_Prop("LeadSource", moProps.get_lProp("LeadSource", 0));
             oDyn.set_Prop("LeadState", moProps.get_lProp("LeadState", 0));
@@ -282,11 +282,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             oDyn.set_Prop("DivisionNr", oClientInfo.oClientProperties.lDivisionNr);
 
             sAddressKeys = ""; sAddressValues = "";
-            orsAddresses = Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
-            blnInsert = Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsAddresses, "", ref sAddressKeys, ref sAddressValues);
+            orsAddresses = dorrador.Sys.Data.DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdLeads", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            blnInsert = dorrador.Sys.Data.DynamicObjectTools.gbBuildInsertExpression(oClientInfo, oDyn, orsAddresses, "", ref sAddressKeys, ref sAddressValues);
             if (blnInsert && sAddressKeys.bIsNotNullOrEmpty())
             {
-                Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdLeads(" + sAddressKeys + ") VALUES(" + sAddressValues + ")");
+                dorrador.Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdLeads(" + sAddressKeys + ") VALUES(" + sAddressValues + ")");
                 mSaveLeadAttributeValues(ref oNewDynValues, oClientInfo, lNextAddressID);
             }
             else
@@ -296,15 +296,15 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             }
 
             //TransferRecord erzeugen
-            string sSQL = "INSERT INTO tdLeadTransfers(TransferID,LeadID,PartnerID,TransferDate, LastContactDate, NextContactDate)  VALUES ( " + Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdLeadTransfers") + ", " + lLeadID + ", " + lPartnerID + ", " + Sys.Data.Extensions.gs2Sql(DateTime.Today) + "," + Sys.Data.Extensions.gs2Sql(DateTime.Today) + "," + Sys.Data.Extensions.gs2Sql(DateTime.Today.AddDays(3)) + ")";
-            Sys.Data.DataMethods2.glDBExecute(oClientInfo, sSQL);
+            string sSQL = "INSERT INTO tdLeadTransfers(TransferID,LeadID,PartnerID,TransferDate, LastContactDate, NextContactDate)  VALUES ( " + dorrador.Sys.Data.RecordID.glGetNextRecordID(oClientInfo, "tdLeadTransfers") + ", " + lLeadID + ", " + lPartnerID + ", " + dorrador.Sys.Data.Extensions.gs2Sql(DateTime.Today) + "," + dorrador.Sys.Data.Extensions.gs2Sql(DateTime.Today) + "," + dorrador.Sys.Data.Extensions.gs2Sql(DateTime.Today.AddDays(3)) + ")";
+            dorrador.Sys.Data.DataMethods2.glDBExecute(oClientInfo, sSQL);
 
             //Verknüpfung herstellen
             int lAddressLinkType = moProps.get_lProp("AddressLinkType", 0);
             if (lAddressLinkType != 0)
             {
                 sSQL = "INSERT INTO tdDeliveryAddresses(AddressID,DeliveryAddressID,LinkType) VALUES(" + moPortalInfo.oLogInInfo.lAddressID.ToString() + ", " + lNextAddressID.ToString() + ", " + lAddressLinkType.ToString() + ") ";
-                Sys.Data.DataMethods2.glDBExecute(oClientInfo, sSQL);
+                dorrador.Sys.Data.DataMethods2.glDBExecute(oClientInfo, sSQL);
             }
 
             //Adreßkontakt anlegen (Historie)
@@ -314,8 +314,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             if (lContactCause != 0 && lContactType != 0 && lContactResult != 0)
             {
                 int lNewSalesContact = TalsaLor.CRM.Marketing.Activities.glCreateSalesContact(oClientInfo, lNextAddressID, lContactType, lContactResult, sMarketingDesc, lContactCause, DateTime.Now, 0);
-                Sys.Data.DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", oNewDynValues.get_sProp("ContactDescText", ""), "ContactID=" + lNewSalesContact.ToString());
-                Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdSalesContacts", "ContactPartnerDesc=" + Sys.Data.Extensions.gs2Sql(sCompanyNumber, 50) + ",CreationDate=" + Sys.Data.Extensions.gs2Sql(DateTime.Now, true) + ",CreationUser=" + Sys.Data.Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser), "ContactID=" + lNewSalesContact.ToString());
+                dorrador.Sys.Data.DataMethods2.gbUpdateMemo(oClientInfo, "tdSalesContacts", "ContactDescText", oNewDynValues.get_sProp("ContactDescText", ""), "ContactID=" + lNewSalesContact.ToString());
+                dorrador.Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdSalesContacts", "ContactPartnerDesc=" + dorrador.Sys.Data.Extensions.gs2Sql(sCompanyNumber, 50) + ",CreationDate=" + dorrador.Sys.Data.Extensions.gs2Sql(DateTime.Now, true) + ",CreationUser=" + dorrador.Sys.Data.Extensions.gs2Sql(oClientInfo.oClientProperties.sCurrentUser), "ContactID=" + lNewSalesContact.ToString());
             }
 
             //Industry Sector adden
@@ -360,8 +360,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                         lIndustrySectorID = DataTypeFunctions.glCInt(sPropName.Replace("wfAddressIndustrySector_", string.Empty));
                         if (lIndustrySectorID > 0)
                         {
-                            if (!Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", "tdAddressSectors", "AddressID=" + lAddressID + " AND IndustrySectorID=" + lIndustrySectorID, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
-                                Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddressSectors (AddressID,IndustrySectorID) VALUES (" + lAddressID + "," + lIndustrySectorID + ")");
+                            if (!dorrador.Sys.Data.DataMethods.gbDBExists(oClientInfo, "*", "tdAddressSectors", "AddressID=" + lAddressID + " AND IndustrySectorID=" + lIndustrySectorID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
+                                dorrador.Sys.Data.DataMethods2.glDBExecute(oClientInfo, "INSERT INTO tdAddressSectors (AddressID,IndustrySectorID) VALUES (" + lAddressID + "," + lIndustrySectorID + ")");
                         }
                     }
                 }
@@ -384,7 +384,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 if (sPropName.StartsWith("Attr_"))
                 {
                     sPropName = sPropName.Replace("Attr_", "");
-                    lAttributeType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + sPropName.gs2Sql(), 0, Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                    lAttributeType = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes", "AttributeName=" + sPropName.gs2Sql(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (lAttributeType == 4)
                         TalsaLor.Base.Attributes.AttributeFields.gbSetAttributeValue(oClientInfo, 1000, lAddressID, sPropName, DataTypeFunctions.gbCBool(oProperty.vntValue));
@@ -411,7 +411,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             for (int lLoop = 0; lLoop <= oDynForm.lPropertyCount - 1; lLoop++)
             {
                 oDynProp = oDynForm.get_oProperty(lLoop);
-                osTaskInfo.bAppend(oDynProp.sName + ": " + DataTypeFunctions.gsCStr(oDynProp.vntValue) + Sys.Tools.StringFunctions.vbCrLf());
+                osTaskInfo.bAppend(oDynProp.sName + ": " + DataTypeFunctions.gsCStr(oDynProp.vntValue) + dorrador.Sys.Tools.StringFunctions.vbCrLf());
             }
 
             //Anlegen
@@ -461,7 +461,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             string sQuote = "";
             string sSignature = "";
 
-            osBody.bAppend(TalsaLor.Base.MailTools.MailTools.gsGetTemplateText(oClientInfo, oProps.get_lProp("MailTemplateInfo", 0), (Sys.Email.EMailAddress)null, ref sSubject, ref sSignature));
+            osBody.bAppend(TalsaLor.Base.MailTools.MailTools.gsGetTemplateText(oClientInfo, oProps.get_lProp("MailTemplateInfo", 0), (dorrador.Sys.Email.EMailAddress)null, ref sSubject, ref sSignature));
             sSubject = sDesc;
 
             //AdressInfo in HTML hängen...
@@ -485,7 +485,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             //To
             TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, oProps.get_lProp("MailTemplateInfo", 0), ref coTo, ref coCC, ref coBCC);
-            foreach (Sys.Email.EMailAddress oEmail in coTo)
+            foreach (dorrador.Sys.Email.EMailAddress oEmail in coTo)
             {
                 if (sTo.bIsNotNullOrEmpty()) sTo += ";";
                 sTo += oEmail.sAddress;
@@ -493,7 +493,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             //CC
             TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, oProps.get_lProp("MailTemplateInfo", 0), ref coTo, ref coCC, ref coBCC);
-            foreach (Sys.Email.EMailAddress oEmail in coCC)
+            foreach (dorrador.Sys.Email.EMailAddress oEmail in coCC)
             {
                 if (sCC.bIsNotNullOrEmpty()) sCC += ";";
                 sCC += oEmail.sAddress;
@@ -501,13 +501,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             //BCC
             TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, oProps.get_lProp("MailTemplateInfo", 0), ref coTo, ref coCC, ref coBCC);
-            foreach (Sys.Email.EMailAddress oEmail in coBCC)
+            foreach (dorrador.Sys.Email.EMailAddress oEmail in coBCC)
             {
                 if (sBCC.bIsNotNullOrEmpty()) sBCC += ";";
                 sBCC += oEmail.sAddress;
             }
 
-            sSignature = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + oProps.get_lProp("MailTemplateInfo", 0).ToString(), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            sSignature = DataMethods.gsGetDBValue(oClientInfo, "MailTemplateFrom", "tdMailTemplates", "MailTemplateID=" + oProps.get_lProp("MailTemplateInfo", 0).ToString(), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sSignature.bIsNullOrEmpty()) sSignature = "info@portal.example";
             int lWorkflowID = 0;
             int lArtmailID = 0;
@@ -518,19 +518,19 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
         private object msGetContactField(ClientInfo oClientInfo, string sField, DynamicObject oDyn)
         {
             string sValue = "";
-            if (sField == "FormOfAddress") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdFormOfAddress", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
-            else if (sField == "ContactName") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdContactName", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            if (sField == "FormOfAddress") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdFormOfAddress", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            else if (sField == "ContactName") sValue = DataMethods.gsGetDBValue(oClientInfo, "StdContactName", "tdAddressTitles", "TitleID=" + DataTools.gsStr2Sql(oDyn.get_sProp("AddrTitle", "")), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
             if (sValue.bIsNullOrEmpty()) return "";
             else
             {
-                sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactLastName$", oDyn.get_sProp("LastName", ""), true);
-                sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactFirstName$", oDyn.get_sProp("FirstName", ""), true);
-                sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactAddrTitle$", oDyn.get_sProp("AddrTitle", ""), true);
+                sValue = dorrador.Sys.Tools.StringFunctions.Replace(sValue, "$ContactLastName$", oDyn.get_sProp("LastName", ""), true);
+                sValue = dorrador.Sys.Tools.StringFunctions.Replace(sValue, "$ContactFirstName$", oDyn.get_sProp("FirstName", ""), true);
+                sValue = dorrador.Sys.Tools.StringFunctions.Replace(sValue, "$ContactAddrTitle$", oDyn.get_sProp("AddrTitle", ""), true);
                 string sContactTitle = oDyn.get_sProp("ContactTitle", "");
-                if (sContactTitle.bIsNotNullOrEmpty()) sContactTitle = DataMethods.gsGetDBValue(oClientInfo, "ContactTitleDesc", "tdContactTitles", "ContactTitleName=" + DataTools.gsStr2Sql(sContactTitle), "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
-                sValue = Sys.Tools.StringFunctions.Replace(sValue, "$ContactTitle$", sContactTitle, true);
-                sValue = Sys.Tools.StringFunctions.Replace(sValue, "   ", " ", true); //Remove double-spaces
-                sValue = Sys.Tools.StringFunctions.Replace(sValue, "  ", " ", true); //Remove double-spaces
+                if (sContactTitle.bIsNotNullOrEmpty()) sContactTitle = DataMethods.gsGetDBValue(oClientInfo, "ContactTitleDesc", "tdContactTitles", "ContactTitleName=" + DataTools.gsStr2Sql(sContactTitle), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+                sValue = dorrador.Sys.Tools.StringFunctions.Replace(sValue, "$ContactTitle$", sContactTitle, true);
+                sValue = dorrador.Sys.Tools.StringFunctions.Replace(sValue, "   ", " ", true); //Remove double-spaces
+                sValue = dorrador.Sys.Tools.StringFunctions.Replace(sValue, "  ", " ", true); //Remove double-spaces
                 sValue = sValue.Left(100);
                 return sValue;
             }

@@ -19,7 +19,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             int lCaseID = Toolfunctions.glGetWebPortalParam(moPortalInfo, "CaseID");
             if (lCaseID == 0)
             {
-                moPortalInfo.oClientInfo.oErrors.bAdd(Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo,
+                moPortalInfo.oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo,
                     "Es konnte keine Supportfall-ID ermittelt werden.", moPortalInfo.sLanguage));
                 return true;
             }
@@ -29,8 +29,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             {
                 oDynValues = new DynamicObject();
                 string sSQLFields = DataSourceFunctions.gsGetDataSourceSQLFields(moPortalInfo, "SupportCases");
-                DynamicObjectTools.gbInit(oDynValues, Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, sSQLFields, "tdSupportCases", $"CaseID={lCaseID}",
-                    "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
+                DynamicObjectTools.gbInit(oDynValues, dorrador.Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, sSQLFields, "tdSupportCases", $"CaseID={lCaseID}",
+                    "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient));
             }
             moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentDynValues", oDynValues);
             moPortalInfo.oClientInfo.oSessionCache.gbSetValue("WebPortal", "Form", "CurrentRecord", null);
@@ -48,7 +48,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             string sText = gsGetShortText("CmdSend");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sText))
-                sText = Sys.Main.Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Absenden", moPortalInfo.sLanguage);
+                sText = dorrador.Sys.Main.Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Absenden", moPortalInfo.sLanguage);
             osHTML.bAppend($"<input type=\"submit\" value=\"{sText}\"");
             if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sButtonClass))
                 osHTML.bAppend($" class=\"{sButtonClass}\"");
@@ -97,7 +97,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             string sUpdate = string.Empty;
             DynamicObjectTools.gbBuildUpdateExpression(moPortalInfo.oClientInfo, oDynForm,
-                Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdSupportCases", $"CaseID={lCaseID}",
+                dorrador.Sys.Data.DataMethods.grsGetDBRecordset(moPortalInfo.oClientInfo, "*", "tdSupportCases", $"CaseID={lCaseID}",
                 "", "", PublicEnums.wfEnumDataSources.wfDataSourceClient), "CaseID, EMailCheck", ref sUpdate);
 
             if (bCompledCase)
@@ -113,7 +113,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             }
 
             if (!string.IsNullOrEmpty(sUpdate))
-                Sys.Data.DataMethods2.glDBUpdate(moPortalInfo.oClientInfo, "tdSupportCases",
+                dorrador.Sys.Data.DataMethods2.glDBUpdate(moPortalInfo.oClientInfo, "tdSupportCases",
                     sUpdate, $"CaseID={lCaseID}");
 
             if (lTargetPageID > 0)

@@ -26,7 +26,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             if (!moPortalInfo.oLogInInfo.bLoggedIn)
             {
-                moPortalInfo.oClientInfo.oErrors.bAdd(Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo,
+                moPortalInfo.oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo,
                     "Bitte melden Sie sich an, um einen Supportfall erfassen zu können.", moPortalInfo.sLanguage));
                 return true;
             }
@@ -49,7 +49,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 
             string sText = gsGetShortText("CmdSend");
             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sText))
-                sText = Sys.Main.Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Absenden", moPortalInfo.sLanguage);
+                sText = dorrador.Sys.Main.Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Absenden", moPortalInfo.sLanguage);
             osHTML.bAppend($"<button type=\"submit\"");
             if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sButtonClass))
                 osHTML.bAppend($" class=\"{sButtonClass}\"");
@@ -108,11 +108,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                         sError = Toolfunctions.gsGetElementText(moPortalInfo, this.mlElementID, $"CheckField_{sName}", false);
                         if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sError))
                         {
-                            sError = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo,
+                            sError = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo,
                                 "Bitte geben Sie einen Wert für das Feld $1 an.", moPortalInfo.sLanguage);
                             string sFieldDesc = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields",
                                 $"DataSourceName='SupportCases' AND FieldName={DataTools.gsStr2Sql(sName)}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
-                            sFieldDesc = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sFieldDesc, moPortalInfo.sLanguage);
+                            sFieldDesc = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sFieldDesc, moPortalInfo.sLanguage);
                             sError = StringFunctions.Replace(sError, "$1", sFieldDesc);
                         }
                         oClientInfo.oErrors.bAdd(sError);
@@ -126,11 +126,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                             sError = Toolfunctions.gsGetElementText(moPortalInfo, this.mlElementID, $"CheckFieldLen_{sName}", false);
                             if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sError))
                             {
-                                sError = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo,
+                                sError = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo,
                                     "Bitte geben Sie im Feld $1 mindestens $2 Zeichen an.", moPortalInfo.sLanguage);
                                 string sFieldDesc = DataMethods.gsGetDBValue(oClientInfo, "FieldDesc", "tdWPDataSourceFields",
                                     $"DataSourceName='SupportCases' AND FieldName={DataTools.gsStr2Sql(sName)}", "", PublicEnums.wfEnumDataSources.wfDataSourceClient);
-                                sFieldDesc = Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sFieldDesc, moPortalInfo.sLanguage);
+                                sFieldDesc = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, sFieldDesc, moPortalInfo.sLanguage);
                                 sError = StringFunctions.Replace(sError, "$1", sFieldDesc);
                                 sError = StringFunctions.Replace(sError, "$2", lLen);
                             }
@@ -167,12 +167,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 oDynForm.set_Prop("Category3", oProps.sProp("Category3"));
 
             if (oDynForm.sProp("CaseDesc").bIsNullOrEmpty())
-                oDynForm.set_Prop("CaseDesc", Sys.Main.Dictionary.gsTranslate(oClientInfo, "Neuer Supportfall"));
+                oDynForm.set_Prop("CaseDesc", dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Neuer Supportfall"));
 
             var oCase = new SupportCase();
             if (!oCase.gbNew(oClientInfo))
             {
-                oClientInfo.oErrors.bAdd(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Initialisieren des Supportfalles."));
+                oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Initialisieren des Supportfalles."));
                 return false;
             }
             lCaseID = oCase.oMembers.lProp("CaseID", 0);
@@ -181,12 +181,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             oCase.gbSetXml(oClientInfo, oDynForm.gsXml());
             if (!oCase.gbSave(oClientInfo))
             {
-                oClientInfo.oErrors.bAdd(Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Speichern des Supportfalles."));
+                oClientInfo.oErrors.bAdd(dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Fehler beim Speichern des Supportfalles."));
                 return false;
             }
 
             Toolfunctions.gbSetWebPortalParam(moPortalInfo, "CaseID", lCaseID);
-            Toolfunctions.gbSaveLogResult(moPortalInfo, Sys.Main.Dictionary.gsTranslate(oClientInfo, "Supportfall angelegt"), 7600, lCaseID);
+            Toolfunctions.gbSaveLogResult(moPortalInfo, dorrador.Sys.Main.Dictionary.gsTranslate(oClientInfo, "Supportfall angelegt"), 7600, lCaseID);
 
             mSaveSupportCaseAttributeValues(ref oDynForm, oClientInfo, lCaseID);
 
@@ -214,7 +214,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             oEventData.set_Prop("CaseNumber", sCaseNumber);
             oEventData.set_Prop("DocumentIDs", sUploadDocsIDs);
             string sResult = "";
-            Sys.Main.SysEvents.gbRaiseAfterEventObject(moPortalInfo.oClientInfo, "WebPortal",
+            dorrador.Sys.Main.SysEvents.gbRaiseAfterEventObject(moPortalInfo.oClientInfo, "WebPortal",
                 "SupportCaseForm_SupportCaseCreated", string.Empty, oEventData, ref sResult);
 
             moPortalInfo.oClientInfo.oErrors.bClear();
@@ -239,7 +239,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                 if (sName.StartsWith("Attr_"))
                 {
                     sName = sName.Replace("Attr_", "");
-                    int lType = Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes",
+                    int lType = dorrador.Sys.Data.DataMethods.glGetDBValue(oClientInfo, "AttributeType", "tdAttributes",
                         $"AttributeName={sName.gs2Sql()}", 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                     if (lType == 4)
                         AttributeFields.gbSetAttributeValue(oClientInfo, 7600, lCaseID, sName, DataTypeFunctions.gbCBool(oProp.vntValue));

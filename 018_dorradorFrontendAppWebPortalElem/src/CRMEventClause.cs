@@ -49,9 +49,9 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
 	/// Adds a CRM event group condition to the "CRMEvent" data source when the list being built has
 	/// a group stored by CRMEventClause.
 	/// </summary>
-	public class EventCRMEventClause : Sys.Main.ISysEvents2 {
+	public class EventCRMEventClause : dorrador.Sys.Main.ISysEvents2 {
 
-		public void OnBefore(Sys.Data.ClientInfo oClientInfo, string sPublisher, string sEventName, string sParams, object oParam, ref bool bCancel, ref string sMsg) {
+		public void OnBefore(dorrador.Sys.Data.ClientInfo oClientInfo, string sPublisher, string sEventName, string sParams, object oParam, ref bool bCancel, ref string sMsg) {
 			if(sPublisher!="WebPortal" || sEventName != "DataSourceGeneralClause") return;
 			if(sParams != "CRMEvent") return;
 
@@ -80,10 +80,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists {
 			if(lsClause.bIsNotNullOrEmpty()) oParams.Prop("Clause", lsClause);
 		}
 
-		public void OnAfter(Sys.Data.ClientInfo oClientInfo, string sPublisher, string sEventName, string sParams, object oParam, ref bool bError, ref string sMsg) {
+		public void OnAfter(dorrador.Sys.Data.ClientInfo oClientInfo, string sPublisher, string sEventName, string sParams, object oParam, ref bool bError, ref string sMsg) {
 		}
 
-		public void OnInfo(Sys.Data.ClientInfo oClientInfo, string sPublisher, string sEventName, string sParams, object oParam, ref string sMsg) {
+		public void OnInfo(dorrador.Sys.Data.ClientInfo oClientInfo, string sPublisher, string sEventName, string sParams, object oParam, ref string sMsg) {
 		}
 
 	}

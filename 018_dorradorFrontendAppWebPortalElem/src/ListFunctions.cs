@@ -63,7 +63,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
             // "1=2" selects no rows, so the query only supplies the column layout; every row is
             // added below.
-            trsProductScales = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "'' AS " + Enums.sColumnName(Enums.ePriceList.PriceQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductDiscountQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductDiscountQuantVariant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPrice2Quant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPrice2QuantVariant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPriceQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPriceQuantVariant), "tdPriceListProducts", "1=2", "", "", Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
+            trsProductScales = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "'' AS " + Enums.sColumnName(Enums.ePriceList.PriceQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductDiscountQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductDiscountQuantVariant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPrice2Quant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPrice2QuantVariant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPriceQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPriceQuantVariant), "tdPriceListProducts", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
             var sQuantityClause = Shop.ProductFunctions.gsGetProductScaleQuantities(oPortalInfo);
 

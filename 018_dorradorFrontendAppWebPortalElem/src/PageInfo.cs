@@ -13,7 +13,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
         /// Renders the page text of the linked list as a single label. $1 is replaced with the
         /// current page and $2 with the page count.
         /// </summary>
-        public override bool bDraw(Sys.Tools.FastString osHTML)
+        public override bool bDraw(dorrador.Sys.Tools.FastString osHTML)
         {
             if (!bReadProps()) return false;
 
@@ -61,8 +61,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                 lPage = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ListPage_" + sListID);
                 lCount = Toolfunctions.glGetWebPortalParam(moPortalInfo, "ListPageCount_" + sListID);
 
-                sText = Sys.Tools.StringFunctions.Replace(sText, "$1", lPage, true);
-                sText = Sys.Tools.StringFunctions.Replace(sText, "$2", lCount, true);
+                sText = dorrador.Sys.Tools.StringFunctions.Replace(sText, "$1", lPage, true);
+                sText = dorrador.Sys.Tools.StringFunctions.Replace(sText, "$2", lCount, true);
             }
 
             osHTML.bAppend("<" + moPortalInfo.sLabelTag + " ");
@@ -71,7 +71,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
 
             osHTML.bAppend(">");
             osHTML.bAppend(sText);
-            osHTML.bAppend("</" + moPortalInfo.sLabelTag + ">" + Sys.Tools.StringFunctions.vbCrLf());
+            osHTML.bAppend("</" + moPortalInfo.sLabelTag + ">" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
 
             return true;
         }

@@ -16,7 +16,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
         /// "Page=n&amp;ListIDString=&lt;key&gt;" and is handled by bExecuteCmd on the following
         /// request.
         /// </summary>
-        public override bool bDraw(Sys.Tools.FastString osHTML)
+        public override bool bDraw(dorrador.Sys.Tools.FastString osHTML)
         {
             if (!bReadProps()) return false;
 
@@ -242,7 +242,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
         /// Has the same structure and paging rules as PageNav.bDraw, but each link wraps an image.
         /// The page text is written inside an anchor without an href, not inside the label tag.
         /// </summary>
-        public override bool bDraw(Sys.Tools.FastString osHTML)
+        public override bool bDraw(dorrador.Sys.Tools.FastString osHTML)
         {
             if (!bReadProps()) return false;
 
@@ -354,7 +354,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                     osHTML.bAppend(" /");
                 osHTML.bAppend(">");
 
-                osHTML.bAppend("</a>" + Sys.Tools.StringFunctions.vbCrLf());
+                osHTML.bAppend("</a>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
 
 
                 // Previous is clamped at page 1, as in PageNav.
@@ -396,7 +396,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                     osHTML.bAppend(" /");
                 osHTML.bAppend(">");
 
-                osHTML.bAppend("</a>" + Sys.Tools.StringFunctions.vbCrLf());
+                osHTML.bAppend("</a>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
             }
 
             if (sText.bIsNotNullOrEmpty())
@@ -407,7 +407,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                 osHTML.bAppend(">");
 
                 osHTML.bAppend(sText);
-                osHTML.bAppend("</a>" + Sys.Tools.StringFunctions.vbCrLf());
+                osHTML.bAppend("</a>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
             }
 
             if (lListID != 0)
@@ -456,7 +456,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                     osHTML.bAppend(" /");
                 osHTML.bAppend(">");
 
-                osHTML.bAppend("</a>" + Sys.Tools.StringFunctions.vbCrLf());
+                osHTML.bAppend("</a>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
 
 
                 sCMD = "Page=" + lCount;
@@ -493,7 +493,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                     osHTML.bAppend(" /");
                 osHTML.bAppend(">");
 
-                osHTML.bAppend("</a>" + Sys.Tools.StringFunctions.vbCrLf());
+                osHTML.bAppend("</a>" + dorrador.Sys.Tools.StringFunctions.vbCrLf());
             }
 
             return true;

@@ -8,7 +8,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
     /// <summary>Dieses Template stellt eine Eingabezeile und einen Button bereit<br />
     /// um einen Artikel in den Warenkorb zu legen</summary>
     //********************************************************************
-    public class AddToShoppingCart : Base.WPElement
+    public class AddToShoppingCart : WebPortal.Base.WPElement
     {
       /// <summary>Das HTML wird erzeugt<br />
       /// 
@@ -27,8 +27,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         bool bWithInput, bWithAnchor, bWithUnits, bWithInputPreselected, bOnlySalesUnit, bCheckSalesMinQuantity, bCheckSalesBundleQuantity;
         string sUsageType;
         string sAnchorName = "";
-        int lProductID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
-        int lVariantID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID");
+        int lProductID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
+        int lVariantID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID");
 
         if (bReadProps() == false) return false;
 
@@ -46,22 +46,22 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         bCheckSalesBundleQuantity = oProps.get_bProp("CheckSalesBundleQuantity");
 
         sButtonClass = oProps.get_sProp("WPFormatButtonExt");
-        if (Sys.Data.Extensions.bIsNullOrEmpty(sButtonClass)) sButtonClass = oProps.get_sProp("ClassButton");
+        if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sButtonClass)) sButtonClass = oProps.get_sProp("ClassButton");
 
         sInputClass = oProps.get_sProp("WPFormatInputExt");
-        if (Sys.Data.Extensions.bIsNullOrEmpty(sInputClass)) sInputClass = oProps.get_sProp("ClassInput");
+        if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sInputClass)) sInputClass = oProps.get_sProp("ClassInput");
 
         sLabelClass = oProps.get_sProp("WPFormatLabelExt");
-        if (Sys.Data.Extensions.bIsNullOrEmpty(sLabelClass)) sLabelClass = oProps.get_sProp("ClassLabel");
+        if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sLabelClass)) sLabelClass = oProps.get_sProp("ClassLabel");
 
         sLabelMEClass = oProps.get_sProp("WPFormatLabelMEExt");
-        if (Sys.Data.Extensions.bIsNullOrEmpty(sLabelMEClass)) sLabelMEClass = oProps.get_sProp("ClassLabelME");
+        if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sLabelMEClass)) sLabelMEClass = oProps.get_sProp("ClassLabelME");
 
         sUnitsClass = oProps.get_sProp("WPFormatUnitsExt");
-        if (Sys.Data.Extensions.bIsNullOrEmpty(sUnitsClass)) sUnitsClass = oProps.get_sProp("ClassUnits");
+        if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sUnitsClass)) sUnitsClass = oProps.get_sProp("ClassUnits");
 
         sFormClass = oProps.get_sProp("WPFormatFormExt");
-        if (Sys.Data.Extensions.bIsNullOrEmpty(sFormClass)) sFormClass = oProps.get_sProp("ClassForm");
+        if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sFormClass)) sFormClass = oProps.get_sProp("ClassForm");
 
         //Evtl.Image-Button
         sImageSrc = oProps.get_sProp("ImagePath");
@@ -72,13 +72,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         //Bei Verwendung in einer Bestellposition Artikel und Variante aus der Position ermitteln
         if (sUsageType == "SalesOrderPos")
         {
-          int lOrderPosID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "OrderPosID");
+          int lOrderPosID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "OrderPosID");
           // Without an order position there is nothing to add, so the element draws nothing but
           // still reports success.
           if (lOrderPosID == 0) return true;
 
-          Sys.Data.FastRecordset orOrderPosFRS =
-            Sys.Data.DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo,
+          dorrador.Sys.Data.FastRecordset orOrderPosFRS =
+            dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo,
                                                      "Pos.ProductID,PosVar.VariantID,Pos.Quantity",
                                                      "tdSalesOrderPos Pos LEFT JOIN tdSalesOrderPosVariants PosVar ON PosVar.OrderPosID = Pos.OrderPosID",
                                                       "Pos.OrderPosID=" + lOrderPosID);
@@ -91,32 +91,32 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         }
 
         //Bild im Button anzeigen
-        if (Sys.Data.Extensions.bIsNotNullOrEmpty(sImageSrc))
-          sImageSrc = Base.Toolfunctions.gsGetImagePath(moPortalInfo, true) + "/" + sImageSrc;
+        if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sImageSrc))
+          sImageSrc = WebPortal.Base.Toolfunctions.gsGetImagePath(moPortalInfo, true) + "/" + sImageSrc;
 
         //Ziel-Link erzeugen
         if (lTargetPage == 0) lTargetPage = moPage.lCurrentPageID;
 
         // On product, catalog and article text pages the post goes back to the same page with that
         // page's key, so after the post the same product, catalog or text is shown.
-        int lLogValueID = Base.Toolfunctions.glGetPageSetting(moPortalInfo, lTargetPage, "LogValueID");
+        int lLogValueID = WebPortal.Base.Toolfunctions.glGetPageSetting(moPortalInfo, lTargetPage, "LogValueID");
         switch (lLogValueID)
         {
           case 3:  //Produkt
             {
-              sTargetLink = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"), "", 0, lProductID);
+              sTargetLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"), "", 0, lProductID);
               break;
             }
           case 4:  //Katalog
             {
-              int lCatalogID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
-              sTargetLink = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"), "", 0, 0, lCatalogID);
+              int lCatalogID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
+              sTargetLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"), "", 0, 0, lCatalogID);
               break;
             }
           case 5:  //Artikeltext
             {
-              int lTextID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "TextID");
-              sTargetLink = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, lTextID, oProps.get_bProp("SSL"), "", 0, 0, 0);
+              int lTextID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "TextID");
+              sTargetLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, lTextID, oProps.get_bProp("SSL"), "", 0, 0, 0);
               break;
             }
         
@@ -125,17 +125,17 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         // Other page types, or a link builder that gives nothing back, fall back to the plain
         // current page link.
         if (string.IsNullOrEmpty(sTargetLink))
-          sTargetLink = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"));
+          sTargetLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"));
 
         //Textbausteinevents
-        sUserEvents = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "UserEvents", true);
+        sUserEvents = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "UserEvents", true);
 
         //Anker erzeugen
         if (bWithAnchor)
         {
           // The anchor uses the portal ProductID, not the position's one, so it matches what the
           // product page itself uses.
-          sAnchorName = "anchor_" + sElementName + Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID").ToString();
+          sAnchorName = "anchor_" + sElementName + WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID").ToString();
           osHTML.bAppend("<a name=\"" + sAnchorName + "\" ></a>");
           // The form posts back to the anchor, so the page scrolls to this element after adding.
           sTargetLink += "#" + sAnchorName;
@@ -145,7 +145,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         osHTML.bAppend("<form ");
 
         osHTML.bAppend(" method=\"post\" action=\"" + sTargetLink + "\"");
-        if (Sys.Data.Extensions.bIsNotNullOrEmpty(sFormClass))
+        if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sFormClass))
           osHTML.bAppend(" class=\"" + sFormClass + "\" ");
 
         osHTML.bAppend(">");
@@ -155,11 +155,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         if (bWithInput)
         {
           sInputMEText = gsGetShortText("LabelText");
-          if (Sys.Data.Extensions.bIsNotNullOrEmpty(sInputMEText))
+          if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sInputMEText))
           {
             osHTML.bAppend("<span ");
             if (!bNoID) osHTML.bAppend(" id=\"" + sElementName + "_Label\"");
-            if (Sys.Data.Extensions.bIsNotNullOrEmpty(sLabelClass))
+            if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sLabelClass))
               osHTML.bAppend(" class=\"" + sLabelClass + "\" ");
 
             osHTML.bAppend(">");
@@ -204,7 +204,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           osHTML.bAppend(" name=\"" + sElementName + "_Value\"");
 
 
-          if (Sys.Data.Extensions.bIsNotNullOrEmpty(sInputClass))
+          if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sInputClass))
             osHTML.bAppend(" class=\"" + sInputClass + "\"");
 
           if (!string.IsNullOrEmpty(sUserEvents)) osHTML.bAppend(" " + sUserEvents + " ");
@@ -216,8 +216,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         //Einheiteneingabe erzeugen
         if (bWithUnits && bWithInput)
         {
-          Sys.Data.FastRecordset oFRS =
-            Sys.Data.DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo,
+          dorrador.Sys.Data.FastRecordset oFRS =
+            dorrador.Sys.Data.DataMethods.gfrsGetFastRecordset(moPortalInfo.oClientInfo,
                                                      "PU.Unit, U.UnitDesc, PU.UnitConversion, ISNULL(WSPU.HideUnitConversion,0) AS HideUnitConversion",
                                                      "tdProductUnits PU INNER JOIN tdUnits U ON PU.Unit=U.UnitName LEFT JOIN tdWebShopProductUnits WSPU ON WSPU.Unit=PU.Unit AND WSPU.ProductID=" + lProductID,
                                                       "PU.ProductID=" + lProductID + " AND ISNULL(WSPU.HideInWebShop,0)=0",
@@ -252,10 +252,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             bool bDefaultUnitSelected = false;
 
-            string sBaseUnit = Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID);
+            string sBaseUnit = dorrador.Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "BaseUnit", "tdProducts", "ProductID=" + lProductID);
 
-            string sUnitDesc = Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + Sys.Data.Extensions.gs2Sql(sBaseUnit));
-            sUnitDesc = Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, sUnitDesc, moPortalInfo.sLanguage);
+            string sUnitDesc = dorrador.Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "UnitDesc", "tdUnits", "UnitName=" + dorrador.Sys.Data.Extensions.gs2Sql(sBaseUnit));
+            sUnitDesc = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, sUnitDesc, moPortalInfo.sLanguage);
 
             string sDefaultUnit=string.Empty;
             bool bDefaultSalesUnitFound = false;
@@ -265,8 +265,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // sales unit, OnlySalesUnit is turned off so the list is not left empty.
             if (bOnlySalesUnit | bWithInputPreselected)
             {
-              sSalesUnit = Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "SalesUnit", "tdProducts", "ProductID=" + lProductID);
-              if (Sys.Data.Extensions.bIsNotNullOrEmpty(sSalesUnit))
+              sSalesUnit = dorrador.Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "SalesUnit", "tdProducts", "ProductID=" + lProductID);
+              if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sSalesUnit))
               {
                 if (bWithInputPreselected)
                 {
@@ -287,15 +287,15 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             {
 
               //Default-Einheit bestimmen
-              sDefaultUnit = Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Unit", "tdWebShopProductUnits", "ProductID=" + lProductID + " AND IsDefault=-1");
+              sDefaultUnit = dorrador.Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "Unit", "tdWebShopProductUnits", "ProductID=" + lProductID + " AND IsDefault=-1");
 
-              if (Sys.Data.Extensions.bIsNotNullOrEmpty(sDefaultUnit))
+              if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sDefaultUnit))
                 bDefaultSalesUnitFound = true;
             }
 
 
             //Basiseinheit als feste Auswahl
-            if (!bOnlySalesUnit && !Sys.Data.DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "HideInWebShop", "tdWebShopProductUnits", "ProductID=" + lProductID + " AND Unit=" + Sys.Data.Extensions.gs2Sql(sBaseUnit)))
+            if (!bOnlySalesUnit && !dorrador.Sys.Data.DataMethods.gbGetDBValue(moPortalInfo.oClientInfo, "HideInWebShop", "tdWebShopProductUnits", "ProductID=" + lProductID + " AND Unit=" + dorrador.Sys.Data.Extensions.gs2Sql(sBaseUnit)))
             {
               osHTML.bAppend("<option ");
 
@@ -341,7 +341,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
                   osHTML.bAppend(">");
 
-                  osHTML.bAppend(Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, oFRS[1].sValue, moPortalInfo.sLanguage));
+                  osHTML.bAppend(dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, oFRS[1].sValue, moPortalInfo.sLanguage));
 
                   // The conversion to the base unit is shown unless hidden, e.g. "Box (12 Piece)".
                   if (oFRS[3].bValue==false)
@@ -370,13 +370,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         sText = gsGetShortText("AddText");
 
         //Button-Image anzeigen
-        if (Sys.Data.Extensions.bIsNotNullOrEmpty(sImageSrc))
+        if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sImageSrc))
           osHTML.bAppend("<input type=\"image\" src=\"" + sImageSrc + "\"");
         else
           osHTML.bAppend("<input type=\"submit\" value=\"" + sText + "\"");
 
         if (!bNoID) osHTML.bAppend(" id=\"" + sElementName + "\"");
-        if (Sys.Data.Extensions.bIsNotNullOrEmpty(sButtonClass))
+        if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sButtonClass))
           osHTML.bAppend(" class=\"" + sButtonClass + "\"");
 
         osHTML.bAppend(">");
@@ -428,8 +428,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           if (moPortalInfo.oLogInInfo.bLoggedIn == false)
           {
             string sErrorText = gsGetShortText("TextLoginRequired");
-            if (Sys.Data.Extensions.bIsNullOrEmpty(sErrorText))
-              sErrorText = Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Bitte melden Sie sich an, um einen Artikel in den Warenkorb zu legen.", moPortalInfo.sLanguage);
+            if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sErrorText))
+              sErrorText = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Bitte melden Sie sich an, um einen Artikel in den Warenkorb zu legen.", moPortalInfo.sLanguage);
 
             moPortalInfo.oClientInfo.oErrors.bAdd(sErrorText);
 
@@ -448,7 +448,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         int lWebshopID = oProps.get_lProp("WebshopID");
         // The shop is set before adding, so the item is priced and stored for that shop.
         if (lWebshopID > 0)
-          Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "Shop_CurrentShopID", lWebshopID);
+          WebPortal.Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "Shop_CurrentShopID", lWebshopID);
 
 
         //Menge ermitteln
@@ -456,7 +456,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           sSelectedUnit = moPortalInfo.oRequest.Form[sElementName + "_Unit"];
 
         if (oProps.get_bProp("WithInput"))
-          cQuantity = Sys.Tools.DataTypeFunctions.gcCCur(moPortalInfo.oRequest.Form[sElementName + "_Value"]);
+          cQuantity = dorrador.Sys.Tools.DataTypeFunctions.gcCCur(moPortalInfo.oRequest.Form[sElementName + "_Value"]);
 
         // An empty or non-numeric field gives 0, which is read as one piece; a negative amount
         // stays negative unless NoNegativeNumbers is set.
@@ -467,7 +467,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           cQuantity = 1;
 
         //Produkt in den Warenkorb legen
-        lProductID = Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtProductID"]);
+        lProductID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtProductID"]);
 
         if (lProductID != 0)
         {
@@ -519,7 +519,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           }
 
           //Prüfen ob Pflicht-Dimensionen vorhanden sind
-          if (Sys.Data.DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID",
+          if (dorrador.Sys.Data.DataMethods.gbDBExists(moPortalInfo.oClientInfo, "ProductID", "tdProductDimensions pd INNER JOIN tdDimensions d ON pd.DimensionID=d.DimensionID",
             "ProductID=" + lProductID + " AND Mandetory <> 0"))
           {
             lVariantID = mlGetVariantID(moPortalInfo, lProductID, bDefaultVariante);
@@ -533,8 +533,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           if (lVariantID == -1)
           {
             string sErrorText = gsGetShortText("TextVariantsRequired");
-            if (Sys.Data.Extensions.bIsNullOrEmpty(sErrorText))
-              sErrorText = Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Bitte wählen Sie eine Variante aus.");
+            if (dorrador.Sys.Data.Extensions.bIsNullOrEmpty(sErrorText))
+              sErrorText = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Bitte wählen Sie eine Variante aus.");
 
             moPortalInfo.oClientInfo.oErrors.bAdd(sErrorText);
 
@@ -553,7 +553,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           if (string.IsNullOrWhiteSpace(sWK_TextInfo))
             sWK_TextInfo = moPortalInfo.oRequest.Form["TextInfo_" + lProductID.ToString()];
 
-          if (Sys.Data.Extensions.bIsNotNullOrEmpty(sWK_TextInfo))
+          if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sWK_TextInfo))
           {
             // Commas at both ends are stripped, e.g. ",red,blue," becomes "red,blue".
             while (sWK_TextInfo.EndsWith(","))
@@ -572,22 +572,22 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           // then skipped.
           if (lPosID == 0) return false;
 
-          if (Sys.Data.Extensions.bIsNotNullOrEmpty(sWK_TextInfo))
+          if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sWK_TextInfo))
           {
-            string sDBTextInfo = Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextInfo", "tdWPShoppingCartPos", "PosID=" + lPosID);
+            string sDBTextInfo = dorrador.Sys.Data.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "TextInfo", "tdWPShoppingCartPos", "PosID=" + lPosID);
             // An existing note on the position is kept and the new one is appended on a new line
             // after it, converted from HTML to plain text.
-            if (Sys.Data.Extensions.bIsNotNullOrEmpty(sDBTextInfo))
-              sDBTextInfo += Sys.Tools.StringFunctions.vbCrLf();
+            if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sDBTextInfo))
+              sDBTextInfo += dorrador.Sys.Tools.StringFunctions.vbCrLf();
 
-            sDBTextInfo += Sys.Tools.StringFunctions.gsConvertHTML2Plain(sWK_TextInfo);
-            Sys.Data.DataMethods2.gbUpdateMemo(moPortalInfo.oClientInfo, "tdWPShoppingCartPos", "TextInfo", sDBTextInfo, "PosID=" + lPosID);
+            sDBTextInfo += dorrador.Sys.Tools.StringFunctions.gsConvertHTML2Plain(sWK_TextInfo);
+            dorrador.Sys.Data.DataMethods2.gbUpdateMemo(moPortalInfo.oClientInfo, "tdWPShoppingCartPos", "TextInfo", sDBTextInfo, "PosID=" + lPosID);
           }
       
           //Infotext setzen
           sWK_TextInfo = gsGetShortText("InfoText");
-          if (Sys.Data.Extensions.bIsNotNullOrEmpty(sWK_TextInfo))
-            Base.Toolfunctions.gbSetInfoText(moPortalInfo, sWK_TextInfo);
+          if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sWK_TextInfo))
+            WebPortal.Base.Toolfunctions.gbSetInfoText(moPortalInfo, sWK_TextInfo);
 
         }
 
@@ -603,7 +603,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
           lRemovePosID = 0;
           lCurrentShoppingCart = ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, lCartType);
           if (lCurrentShoppingCart != 0)
-            lRemovePosID = Sys.Data.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", "ShoppingCartID=" + lCurrentShoppingCart + " AND ProductID=" + lProductID + " AND VariantID=" + lVariantID);
+            lRemovePosID = dorrador.Sys.Data.DataMethods.glGetDBValue(moPortalInfo.oClientInfo, "PosID", "tdWPShoppingCartPos", "ShoppingCartID=" + lCurrentShoppingCart + " AND ProductID=" + lProductID + " AND VariantID=" + lVariantID);
 
           if (lRemovePosID != 0)
             ShopFunctions.gbRemovePos(moPortalInfo, lRemovePosID);
@@ -627,7 +627,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
       /// Der Textbaustein AddText wird angelegt</summary>
       /// <param name="oClientInfo">Provider-Objekt</param>
       /// <returns></returns>
-      public override bool bOnInsertNewElement(Sys.Data.ClientInfo oClientInfo)
+      public override bool bOnInsertNewElement(dorrador.Sys.Data.ClientInfo oClientInfo)
       {
         BaseUpdates.EditTools.gbSetElementTextTrans(oClientInfo, mlElementID, "AddText", "In den Warenkorb", false);
         return true;
@@ -641,12 +641,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
       /// <param name="lProductID">Artikel-ID</param>
       /// <param name="bDefaultVariante">Standardvariante verwenden</param>
       /// <returns>VariantID</returns>
-      private int mlGetVariantID(Base.PortalInfo moPortalInfo, int lProductID, bool bDefaultVariante)
+      private int mlGetVariantID(WebPortal.Base.PortalInfo moPortalInfo, int lProductID, bool bDefaultVariante)
       {
         int lVariantID = 0;
 
         //Variante aus Varianten-Box holen
-        lVariantID = Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["VariantID"]);
+        lVariantID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["VariantID"]);
         // Order of sources: the variant box, then the order position's txtVariantID, the cart's
         // txtVariantID, dimension fields, the portal VariantID, and last the default variant.
         if (lVariantID != 0) return lVariantID;
@@ -654,14 +654,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         //eventuell in der Bestellposition angegeben
         if (oProps.get_sProp("UsageType") == "SalesOrderPos")
         {
-          lVariantID = Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtVariantID"]);
+          lVariantID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtVariantID"]);
           if (lVariantID != 0) return lVariantID;
         }
 
         //Variante evtl. aus dem Formular übernehmen. Falls 
         //der eigene Varianteninput aber angezeigt wird, hat dieser Vorrang!!
         if (oProps.get_bProp("VariantFromCart", false) && !(lVariantID > 0))
-          lVariantID = Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtVariantID"]);
+          lVariantID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtVariantID"]);
 
         //Variante aus den Dimensionsfeldern ermitteln
         int I;
@@ -671,27 +671,27 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         {
           string sFieldName = moPortalInfo.oRequest.Form.Keys[I];
           // Fields named "DimensionID_<n>" are joined as "n-value" pairs by "_", e.g. "3-12_5-7".
-          if (Sys.Tools.StringFunctions.LCase(Sys.Tools.StringFunctions.Left(sFieldName, 12)) == "dimensionid_")
+          if (dorrador.Sys.Tools.StringFunctions.LCase(dorrador.Sys.Tools.StringFunctions.Left(sFieldName, 12)) == "dimensionid_")
           {
-            int lDimension = Sys.Tools.DataTypeFunctions.glCInt(Sys.Tools.StringFunctions.Mid(sFieldName, 13));
-            int lDimensionValue = Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form[I]);
+            int lDimension = dorrador.Sys.Tools.DataTypeFunctions.glCInt(dorrador.Sys.Tools.StringFunctions.Mid(sFieldName, 13));
+            int lDimensionValue = dorrador.Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form[I]);
             
-            if (Sys.Data.Extensions.bIsNotNullOrEmpty(sDimValues)) sDimValues += "_";
+            if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sDimValues)) sDimValues += "_";
             sDimValues += lDimension.ToString() + "-" + lDimensionValue.ToString();
           }
         }
 
         // A variant found from dimension fields overrides the value taken from txtVariantID above.
-        if (Sys.Data.Extensions.bIsNotNullOrEmpty(sDimValues))
+        if (dorrador.Sys.Data.Extensions.bIsNotNullOrEmpty(sDimValues))
           lVariantID = TalsaLor.Stock.StockVariants.StockVariant.glGetVariantID(moPortalInfo.oClientInfo, lProductID, sDimValues);
 
         //Bei Bestellungsvarianten kann man Sachen in den Wahrenkorb legen
         if (!(lVariantID > 0))
         {
           // The portal VariantID is only used when it belongs to this product.
-          int POS_ShoppingCart=Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID" );
+          int POS_ShoppingCart=WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID" );
           if (POS_ShoppingCart>0){
-            if (Sys.Data.DataMethods.gbDBExists(moPortalInfo.oClientInfo,"VariantID", "tdProductVariants", "VariantID=" + POS_ShoppingCart + " AND ProductID=" + lProductID ))
+            if (dorrador.Sys.Data.DataMethods.gbDBExists(moPortalInfo.oClientInfo,"VariantID", "tdProductVariants", "VariantID=" + POS_ShoppingCart + " AND ProductID=" + lProductID ))
               lVariantID=POS_ShoppingCart;
           }
         }

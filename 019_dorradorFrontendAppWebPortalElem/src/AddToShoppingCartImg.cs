@@ -10,7 +10,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	/// <summary>
 	/// Formelement zum Einfügen eines Artikels in den Warenkorb (als Bild)
 	/// </summary>
-	public class AddToShoppingCartImg : Base.WPElement
+	public class AddToShoppingCartImg : WebPortal.Base.WPElement
 	{
 		// zeichnet das Element
 		public override bool bDraw(wfToolkit.FastString osHTML)
@@ -42,14 +42,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			sHeight = oProps.get_sProp("Height", "");
 			bNoID = oProps.get_bProp("NoID", false);
 
-			if (sImageToAddToCartPath.bIsNotNullOrEmpty()) sImagePath = Base.Toolfunctions.gsGetImagePath(moPortalInfo, true, false) + "/" + sImageToAddToCartPath;
+			if (sImageToAddToCartPath.bIsNotNullOrEmpty()) sImagePath = WebPortal.Base.Toolfunctions.gsGetImagePath(moPortalInfo, true, false) + "/" + sImageToAddToCartPath;
 			string sReturnUrlParam;   // Parameter für URL mit auf der seite zurückzukehren
 
 			// Wird gerade ein Artikel im Warenkorb geändert? falls ja, wird der Artikel überschrieben, falls nicht wird ein neuer hinzugefügt
 			if (moPortalInfo.oClientInfo.oSessionCache.gsGetValue("WebPortal", "CurrentFormRecordID", "Name", "") == "ShoppingCartPosID")
 			{
 				// PosID prüfen -> auf dieser seite zurückkehren unter berücksichtigung der PosID
-				int lShoppingCartPosID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID");
+				int lShoppingCartPosID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID");
 
 				if (lShoppingCartPosID != 0)
 				{
@@ -63,16 +63,16 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			else
 			{
 				// ShoppingCart PosID nicht prüfen
-				lProductID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
+				lProductID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
 				sReturnUrlParam = "ShoppingCartPosID=0&ProductID=" + lProductID;
 			}
 
-			sLink = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL", false), sReturnUrlParam, lElementID);
+			sLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL", false), sReturnUrlParam, lElementID);
 
 			// Zusatztexte aus den String-Eigenschaften des Elements holen
-			sAltText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "AltText", false);
-			sTitleText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "TitleText", false);
-			sAfterText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "AfterText", false);
+			sAltText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "AltText", false);
+			sTitleText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "TitleText", false);
+			sAfterText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "AfterText", false);
 
 			// Ausgabe
 			osHTML.bAppend("<a " );
@@ -130,7 +130,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 				// nicht eingeloggt?
 				if (!moPortalInfo.oLogInInfo.bLoggedIn)
 				{
-					string sErrText = Base.Toolfunctions.gsGetElementText(moPortalInfo, lElementID, "TextLoginRequired", false);
+					string sErrText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, lElementID, "TextLoginRequired", false);
 					if (sErrText.bIsNullOrEmpty()) sErrText = wfSysMain.Dictionary.gsTranslateUserLanguage(moPortalInfo.oClientInfo, "Bitte melden Sie sich an, um einen Artikel in den Warenkorb zu legen.", moPortalInfo.sLanguage);
 					moPortalInfo.oClientInfo.oErrors.bAdd(sErrText);
 					return false;
@@ -143,10 +143,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
 			// WebShopID merken im WebPortalParam
 			int lWebshopID = oProps.get_lProp("WebshopID", 0);
-			if (lWebshopID > 0) Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "Shop_CurrentShopID", lWebshopID);
+			if (lWebshopID > 0) WebPortal.Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "Shop_CurrentShopID", lWebshopID);
 
 			// PosID aus URL holen, bei Positionsbearbeitung
-			lPosID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID");
+			lPosID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartPosID");
 			if (lPosID != 0)
 			{
 				// Update Position when existing
@@ -163,10 +163,10 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			}
 
 			// ProduktID aus URL holen
-			lProductID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
+			lProductID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ProductID");
 
 			// Variante aus URL holen
-			lVariantID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID");
+			lVariantID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "VariantID");
 
 			// prüfen, ob die Variante tatsächlich zum Produkt gehört
 			if (lVariantID > 0)

@@ -7,7 +7,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	/// <summary>
 	/// Formelement für Link auf die Warengruppe
 	/// </summary>
-	public class CatalogLink : Base.WPElement
+	public class CatalogLink : WebPortal.Base.WPElement
 	{
 		// zeichnet das Element
 		public override bool bDraw(wfToolkit.FastString osHTML)
@@ -56,7 +56,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			else if (lCatalogType == 2)
 			{
 				// übergeordnete Warengruppe
-				lCatalogID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
+				lCatalogID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
 				string sTree = wfSysData.DataMethods.gsGetDBValue(moPortalInfo.oClientInfo, "CatalogTree", "tdProductCatalogs", "CatalogID=" + lCatalogID, "", wfSysData.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 				if (sTree.Length < 6)
 				{
@@ -77,7 +77,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			else if (lCatalogType == 4)
 			{
 				// Link auf aktuelle Warengruppe
-				lCatalogID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
+				lCatalogID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CurrentCatalogID");
 			}
 
 			// Warengruppenbild betimmen
@@ -86,7 +86,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			switch (lImageType)
 			{
 				case 0:
-					if (!string.IsNullOrEmpty(sImagePath)) sImagePath = Base.Toolfunctions.gsGetImagePath(moPortalInfo, true, false) + "/" + sImagePath;
+					if (!string.IsNullOrEmpty(sImagePath)) sImagePath = WebPortal.Base.Toolfunctions.gsGetImagePath(moPortalInfo, true, false) + "/" + sImagePath;
 					break;
 
 				case 1:
@@ -114,7 +114,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 				}
 
 				string sNewWinDimAndScaling = "";
-				sImagePath = Base.Toolfunctions.gsGetDocumentPortalPath(moPortalInfo, bSSL, lDocumentID, false, "", ref sNewWinDimAndScaling, "", bRelative);
+				sImagePath = WebPortal.Base.Toolfunctions.gsGetDocumentPortalPath(moPortalInfo, bSSL, lDocumentID, false, "", ref sNewWinDimAndScaling, "", bRelative);
 			}
 			else if (lImageType > 0)
 			{
@@ -123,14 +123,14 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			}
 
 			// Link erstellen
-			sText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "Text", false);
+			sText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "Text", false);
 
 			// Webseiten-Link
 			if (lTargetPageID != 0)
 			{
 				string sParams = string.Empty;
 				if(lCatalogID == 0) sParams = "CurrentCatalogID=0";
-				sLink = Base.Links.gsGetPageLink(moPortalInfo, lTargetPageID, 0, false, sParams, 0, 0, lCatalogID);
+				sLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, lTargetPageID, 0, false, sParams, 0, 0, lCatalogID);
 			}
 
 			// ergänzen: Wenn ein # am Anfang im Link steht, wird es als Anker angezeigt

@@ -7,7 +7,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 	/// <summary>
 	/// Formelement zum löschen des Warenkorbs
 	/// </summary>
-	public class ClearShoppingCart : Base.WPElement
+	public class ClearShoppingCart : WebPortal.Base.WPElement
 	{
 		// zeichnet das Element
 		public override bool bDraw(wfToolkit.FastString osHTML)
@@ -21,11 +21,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			wfToolkit.DynamicObject oProps = base.oProps;
 			sClass = oProps.get_sProp("WPFormatExt", "");
 			if (sClass.bIsNullOrEmpty()) sClass = oProps.get_sProp("Class", "");
-			sText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "Text", false);
+			sText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "Text", false);
 
 			// Link zur aktuellen Seite
-			string sParams = "ShoppingCartID=" + Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartID").ToString();
-			sLink = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, false, sParams, lElementID);
+			string sParams = "ShoppingCartID=" + WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartID").ToString();
+			sLink = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, false, sParams, lElementID);
 
 			// Ausgabe
 			osHTML.bAppend("<a href=\"" + sLink + "\" " );
@@ -43,7 +43,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			if (!bReadProps()) return false;
 
 			// Warenkorb löschen (der WPParam der CurrentShoppingCart muss schon gefüllt sein)
-			bool bRetVal = WebPortal.Shop.ShoppingCartFunctions.gbClearShoppingCart(moPortalInfo, Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartID"));
+			bool bRetVal = WebPortal.Shop.ShoppingCartFunctions.gbClearShoppingCart(moPortalInfo, WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShoppingCartID"));
 			if (bRetVal)
 			{
 				int lPageID = oProps.get_lProp("TargetPage", 0);

@@ -112,7 +112,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			{
 				// One payment whose collection type has HasBankAccountPayment set is enough. With
 				// no payments at all the form is not shown.
-				if(DataMethods.gbDBExists(moPortalInfo.oClientInfo, "HasBankAccountPayment", "tdCollectionTypes", "HasBankAccountPayment<>0 AND CollectionTypeID=" + DataTools.gsStr2Sql(oSalesOrderPayment.oMember.sProp("CollectionType")), PublicEnums.wfEnumDataSources.wfDataSourceDefault))
+				if(DataMethods.gbDBExists(moPortalInfo.oClientInfo, "HasBankAccountPayment", "tdCollectionTypes", "HasBankAccountPayment<>0 AND CollectionTypeID=" + DataTools.gsStr2Sql(oSalesOrderPayment.oMember.sProp("CollectionType")), dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceDefault))
 					bSelectedPaymentIsIPaymentEnabled = true;
 			}	// foreach(SalesOrderPayment oSalesOrderPayment in oSalesOrder.Payments)
 

@@ -795,13 +795,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 {
                     iDocRetValMsg = Print.ToolFunctions.glCreateOrderDocument(
                         oPortalInfo.oClientInfo, lOrderID, 0,
-                        Print.ToolFunctions.wfEnumOrderType.enWoOrder_Invoice, true,
+                        Print.ToolFunctions.wfEnumOrderType.wfSalesOrder, true,
                         string.Empty, string.Empty, string.Empty, true, string.Empty,
                         lSmartReportID);
                 }else{
                     iDocRetValMsg = Print.ToolFunctions.glCreateOrderDocument(
 						    oPortalInfo.oClientInfo, lOrderID, lPrintFormID,
-						    Print.ToolFunctions.wfEnumOrderType.enWoOrder_Invoice, true,
+						    Print.ToolFunctions.wfEnumOrderType.wfSalesOrder, true,
 						    "", "", "", true);
                 }
 				if(iDocRetValMsg != 0)

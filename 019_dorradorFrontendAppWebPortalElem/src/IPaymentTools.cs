@@ -534,7 +534,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             lSuccessPageID = oElement.oProps.get_lProp("SuccessPageID", 0);
             lFailurePageID = oElement.oProps.get_lProp("FailurePageID", 0);
 
-            bool bDebug = Sys.Main.GeneralProperties.gbGetGeneralProperty(oPortalInfo.oClientInfo, "Webportal_IPayment_ExtendedLogging", false, 0);
+            bool bDebug = dorrador.Sys.Main.GeneralProperties.gbGetGeneralProperty(oPortalInfo.oClientInfo, "Webportal_IPayment_ExtendedLogging", false, 0);
 
 
             if (bDebug)
@@ -746,11 +746,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                     {
                         if (lReport > 0)
                         {
-                            lResult = dorrador.FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oPortalInfo.oClientInfo, lOrderNumber, 0, dorrador.FrontendApp.Print.ToolFunctions.wfEnumOrderType.Order, true, string.Empty, string.Empty, string.Empty, true, string.Empty, lReport);
+                            lResult = dorrador.FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oPortalInfo.oClientInfo, lOrderNumber, 0, dorrador.FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfSalesOrder, true, string.Empty, string.Empty, string.Empty, true, string.Empty, lReport);
                         }
                         else
                         {
-                            lResult = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oPortalInfo.oClientInfo, lOrderNumber, lForm, FrontendApp.Print.ToolFunctions.wfEnumOrderType.Order, true, "", "", "", true);
+                            lResult = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oPortalInfo.oClientInfo, lOrderNumber, lForm, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfSalesOrder, true, "", "", "", true);
 
                         }
                         if (lResult != 0)
@@ -931,7 +931,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             // CC,BCC,TO -> Kassenartikel sollen immer in den gleichen Infotext-Header, wenn gesetzt kann für die WEbshopartikel eigene einzelne Eintragung erfolgen
             sTO = oProps.get_sProp("MailTemplateInfoTo");
             dorrador.TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, oProps.get_lProp("MailTemplateInfo"), ref aTO, ref aCC, ref aBCC);
-            foreach (Sys.Email.EMailAddress oMailAddress in aTO)
+            foreach (dorrador.Sys.Email.EMailAddress oMailAddress in aTO)
             {
                 if (sTO.bIsNotNullOrEmpty())
                     sTO += ";";
@@ -939,7 +939,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
 
             dorrador.TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, oProps.get_lProp("MailTemplateInfo"), ref aTO, ref aCC, ref aBCC);
-            foreach (Sys.Email.EMailAddress oMailAddress in aCC)
+            foreach (dorrador.Sys.Email.EMailAddress oMailAddress in aCC)
             {
                 if (sCC.bIsNotNullOrEmpty())
                     sCC += ";";
@@ -947,7 +947,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
 
             dorrador.TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, oProps.get_lProp("MailTemplateInfo"), ref aTO, ref aCC, ref aBCC);
-            foreach (Sys.Email.EMailAddress oMailAddress in aBCC)
+            foreach (dorrador.Sys.Email.EMailAddress oMailAddress in aBCC)
             {
                 if (sBCC.bIsNotNullOrEmpty())
                     sBCC += ";";
@@ -1117,7 +1117,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             {
                 // CC,BCC,TO -> Kassenartikel sollen immer in den gleichen Infotext-Header, wenn gesetzt kann für die WEbshopartikel eigene einzelne Eintragung erfolgen
                 dorrador.TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, lTemplateID, ref aTO, ref aCC, ref aBCC);
-                foreach (Sys.Email.EMailAddress oMailAddressNew in aTO)
+                foreach (dorrador.Sys.Email.EMailAddress oMailAddressNew in aTO)
                 {
                     if (str_TO.bIsNotNullOrEmpty())
                         str_TO += ";";
@@ -1125,7 +1125,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 }
 
                 dorrador.TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, lTemplateID, ref aTO, ref aCC, ref aBCC);
-                foreach (Sys.Email.EMailAddress oMailAddressNew in aCC)
+                foreach (dorrador.Sys.Email.EMailAddress oMailAddressNew in aCC)
                 {
                     if (str_CC.bIsNotNullOrEmpty())
                         str_CC += ";";
@@ -1133,7 +1133,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 }
 
                 dorrador.TalsaLor.Base.MailTools.MailTools.gbGetTemplateAdresses(oClientInfo, lTemplateID, ref aTO, ref aCC, ref aBCC);
-                foreach (Sys.Email.EMailAddress oMailAddressNew in aBCC)
+                foreach (dorrador.Sys.Email.EMailAddress oMailAddressNew in aBCC)
                 {
                     if (str_BCC.bIsNotNullOrEmpty())
                         str_BCC += ";";

@@ -129,7 +129,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             if (lOrderID == 0 && lShoppingCartID == 0)
             {
-                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg oder Warenkorb nicht konfiguriert"), string.Empty, Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
+                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg oder Warenkorb nicht konfiguriert"), string.Empty, dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
 
@@ -143,7 +143,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
             if (!oOrder.gbLoad(moPortalInfo.oClientInfo, lOrderID, false, !bCartListing))
             {
-                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg konnte nicht geladen werden"), "", Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
+                moPortalInfo.oClientInfo.oErrors.bAdd(0, Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Beleg konnte nicht geladen werden"), "", dorrador.Sys.Data.PublicEnums.wfEnumErrorTypes.wfErrorTypeError);
                 return false;
             }
 
@@ -477,11 +477,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             {
                 try
                 {
-                    var sLogString = "PayPal (410) Execute Call for RawURL: " + moPortalInfo.oRequest.RawUrl + Sys.Tools.StringFunctions.vbCrLf() + Sys.Tools.StringFunctions.vbCrLf();
-                    sLogString += "ID: " + Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "ID")) + Sys.Tools.StringFunctions.vbCrLf();
+                    var sLogString = "PayPal (410) Execute Call for RawURL: " + moPortalInfo.oRequest.RawUrl + dorrador.Sys.Tools.StringFunctions.vbCrLf() + dorrador.Sys.Tools.StringFunctions.vbCrLf();
+                    sLogString += "ID: " + dorrador.Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "ID")) + dorrador.Sys.Tools.StringFunctions.vbCrLf();
                     sLogString += "NR: " + Toolfunctions.gsGetWebPortalParam(moPortalInfo, "NR");
                     sLogString += "R: " + Toolfunctions.gsGetWebPortalParam(moPortalInfo, "R");
-                    sLogString += "S: " + Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "S"));
+                    sLogString += "S: " + dorrador.Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "S"));
                     moPortalInfo.oClientInfo.LogSysEvent(sLogString);
                 }
                 catch (Exception ex)
@@ -503,7 +503,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             bool bResultIsValid = false;
 
             // Id aus dem Parameter-String
-            int lOrderID = Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "ID"));
+            int lOrderID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "ID"));
 
             // Nummer aus dem Parameter-String
             var sOrderNr = Toolfunctions.gsGetWebPortalParam(moPortalInfo, "NR");
@@ -512,12 +512,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             var sOrderState = Toolfunctions.gsGetWebPortalParam(moPortalInfo, "R");
 
             // Shop-ID aus dem Parameter-String
-            int lShopID = Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "S"));
+            int lShopID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(Toolfunctions.gsGetWebPortalParam(moPortalInfo, "S"));
 
             if (sOrderState == "N")
             {
                 var sPaymentStatus = moPortalInfo.oRequest.Form["payment_status"];
-                if (Sys.Tools.StringFunctions.UCase(sPaymentStatus) == "COMPLETED")
+                if (dorrador.Sys.Tools.StringFunctions.UCase(sPaymentStatus) == "COMPLETED")
                 {
                     sOrderState = "S";
                 }
@@ -535,7 +535,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 {
                     moPortalInfo.oClientInfo.LogSysEvent("PayPal Notification Call - State: " + sPaymentStatus);
                 }
-                if (Sys.Tools.StringFunctions.UCase(sPaymentStatus) == "COMPLETED")
+                if (dorrador.Sys.Tools.StringFunctions.UCase(sPaymentStatus) == "COMPLETED")
                 {
                     sOrderState = "SC";
                 }
@@ -546,7 +546,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             }
 
             string sExeWorking = "PayPalExecuteWorking_" + lOrderID;
-            long sOldExeTimeTicks = Sys.Tools.DataTypeFunctions.glCLong(Toolfunctions.gsGetWebPortalParam(moPortalInfo, sExeWorking));
+            long sOldExeTimeTicks = dorrador.Sys.Tools.DataTypeFunctions.glCLong(Toolfunctions.gsGetWebPortalParam(moPortalInfo, sExeWorking));
             if (sOldExeTimeTicks > 0)
             {
                 DateTime tOld = DateTime.Now;
@@ -586,8 +586,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                         sKeyValue += " " + sKeyName + " = " + moPortalInfo.oRequest.Form[li] + dorrador.Sys.Tools.StringFunctions.vbCrLf();
                     }
 
-                    moPortalInfo.oClientInfo.LogSysEvent("PayPal KeyValue-Pairs: " + Sys.Tools.StringFunctions.vbCrLf() + sKeyValue +
-                                              Sys.Tools.StringFunctions.vbCrLf() + "_ KeyCount: " + moPortalInfo.oRequest.Form.Keys.Count);
+                    moPortalInfo.oClientInfo.LogSysEvent("PayPal KeyValue-Pairs: " + dorrador.Sys.Tools.StringFunctions.vbCrLf() + sKeyValue +
+                                              dorrador.Sys.Tools.StringFunctions.vbCrLf() + "_ KeyCount: " + moPortalInfo.oRequest.Form.Keys.Count);
                 }
                 catch (Exception ex)
                 {
@@ -615,7 +615,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 if (sOrderState == "S")
                 {
                     // Bezahl-Success
-                    decimal cPayed = Sys.Tools.DataTypeFunctions.gcCCur(Sys.Tools.StringFunctions.Replace(Sys.Tools.StringFunctions.Replace(moPortalInfo.oRequest.Form["mc_gross"], ",", "", true), ".", ",", true));
+                    decimal cPayed = dorrador.Sys.Tools.DataTypeFunctions.gcCCur(dorrador.Sys.Tools.StringFunctions.Replace(dorrador.Sys.Tools.StringFunctions.Replace(moPortalInfo.oRequest.Form["mc_gross"], ",", "", true), ".", ",", true));
                     decimal cOrdSum = DataMethods.gcGetDBValue(moPortalInfo.oClientInfo, "OrderSumGross", "tdSalesOrders", "OrderID=" + lOrderID.ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
                     if (bResultIsValid && (cPayed != cOrdSum))
@@ -748,7 +748,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 							}
 						
 							// Prüfe die Bezahlsumme durch PayPal
-							decimal cPayed = Sys.Tools.DataTypeFunctions.gcCCur(Sys.Tools.StringFunctions.Replace(Sys.Tools.StringFunctions.Replace(moPortalInfo.oRequest.Form["mc_gross"], ",", "", true), ".", ",", true));
+							decimal cPayed = dorrador.Sys.Tools.DataTypeFunctions.gcCCur(dorrador.Sys.Tools.StringFunctions.Replace(dorrador.Sys.Tools.StringFunctions.Replace(moPortalInfo.oRequest.Form["mc_gross"], ",", "", true), ".", ",", true));
 							string sPayPalUID = moPortalInfo.oRequest.Form["txn_id"];						
         					decimal cOrderSum = oOrder.oMember.get_cProp("OrderSumGross", 0M);
 					    
@@ -866,12 +866,12 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 {
                     if (lSmartReportID > 0)
                     {
-                        lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lOrderID, 0, ToolFunctions.wfEnumOrderType.SALES_ORDERS, true, string.Empty, string.Empty, string.Empty, true, string.Empty, lSmartReportID);
+                        lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lOrderID, 0, ToolFunctions.wfEnumOrderType.wfSalesOrder, true, string.Empty, string.Empty, string.Empty, true, string.Empty, lSmartReportID);
 
                     }
                     else
                     {
-                        lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lOrderID, lPrintFormID, ToolFunctions.wfEnumOrderType.SALES_ORDERS, true, "", "", "", true);
+                        lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lOrderID, lPrintFormID, ToolFunctions.wfEnumOrderType.wfSalesOrder, true, "", "", "", true);
                     }
 
                     if (lDocumentID != 0) sDocumentID = lDocumentID.ToString();

@@ -4,10 +4,9 @@ using dorrador.Sys.Tools;
 using SYSM = dorrador.Sys.Main;
 using DAT = dorrador.Sys.Data.DataMethods;
 using UT = dorrador.FrontendApp.WebPortal.Base.Toolfunctions;
-using DATSTK = dorrador.StockManagement.Data;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop;
-    public class PrintOrder : Base.WPElement {
+    public class PrintOrder : WebPortal.Base.WPElement {
         public override bool bDraw(FastString osHTML) {
             var bln = bReadProps();
             if (!bln) {

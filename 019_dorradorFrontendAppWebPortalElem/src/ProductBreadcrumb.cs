@@ -4,11 +4,10 @@ using SYSM = dorrador.Sys.Main;
 using DAT = dorrador.Sys.Data.DataMethods;
 using DATTOOL = dorrador.Sys.Data.DataTools;
 using UT = dorrador.FrontendApp.WebPortal.Base.Toolfunctions;
-using DATSTK = dorrador.StockManagement.Data;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop;
 
-public class ProductBreadcrumb : Base.WPElement {
+public class ProductBreadcrumb : WebPortal.Base.WPElement {
     public override bool bDraw(FastString osHTML) {
         int lProductID;
         bool bOnlyFirstCatalog;
@@ -159,7 +158,7 @@ public class ProductBreadcrumb : Base.WPElement {
             string sUrl;
             FastString osHTML = new FastString();
 
-            sUrl = Base.Links.gsGetPageLink(moPortalInfo, mlDestinationPageID, 0, false, "", 0, 0, lCatalogID);
+            sUrl = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, mlDestinationPageID, 0, false, "", 0, 0, lCatalogID);
             osHTML.bAppend("<a ");
             osHTML.bAppend(" id=\"" + sElementName + "_A" + mlDestinationPageID.ToString() + "\"");
             if (msClassElement.bIsNotNullOrEmpty()) {

@@ -4,11 +4,10 @@ using dorrador.Sys.Tools;
 using SYSM = dorrador.Sys.Main;
 using DAT = dorrador.Sys.Data.DataMethods;
 using UT = dorrador.FrontendApp.WebPortal.Base.Toolfunctions;
-using DATSTK = dorrador.StockManagement.Data;
 
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop;
-public class ProductBundleCalculator : Base.WPElement {
+public class ProductBundleCalculator : WebPortal.Base.WPElement {
     public override bool bDraw(FastString osHTML) {
         bool bln = bReadProps();
         if (!bln) {

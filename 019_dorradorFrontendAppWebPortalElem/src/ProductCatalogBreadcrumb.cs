@@ -4,10 +4,9 @@ using SYSM = dorrador.Sys.Main;
 using DAT = dorrador.Sys.Data.DataMethods;
 using DATTOOL = dorrador.Sys.Data.DataTools;
 using UT = dorrador.FrontendApp.WebPortal.Base.Toolfunctions;
-using DATSTK = dorrador.StockManagement.Data;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop {
-    public class ProductCatalogBreadcrumb : Base.WPElement {
+    public class ProductCatalogBreadcrumb : WebPortal.Base.WPElement {
         public override bool bDraw(FastString osHTML) {
             int lCurrentCatalogID;
             string sLabelText;
@@ -123,7 +122,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop {
                 string sUrl = "";
                 FastString osHTML = new FastString();
 
-                sUrl = Base.Links.gsGetPageLink(moPortalInfo, mlDestinationPageID, 0, false, "", 0, 0, lCatalogID);
+                sUrl = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, mlDestinationPageID, 0, false, "", 0, 0, lCatalogID);
                 osHTML.bAppend("<a ");
                 osHTML.bAppend(" id=\"" + sElementName + "_A" + mlDestinationPageID.ToString() + "\"");
                 if (msClassElement.bIsNotNullOrEmpty()) {

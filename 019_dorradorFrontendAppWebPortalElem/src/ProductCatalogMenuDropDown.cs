@@ -184,7 +184,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
                 // A linked portal page without access rights hides the whole entry, including its
                 // subcatalogs. The method still reports success, so the caller keeps going.
-                bool bPageRights = Toolfunctions.gbCheckRights(moPortalInfo, linkedPageID, wfEnumRecordEntityIDs.wfePortalPage);
+                bool bPageRights = Toolfunctions.gbCheckRights(moPortalInfo, linkedPageID, wfEnumRecordEntityIDs.wfPage);
                 if (!bPageRights)
                     return true;
 
@@ -350,7 +350,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             string sLink = "";
             if (linkedPageID != 0)
             {
-                bool bPageRights = Toolfunctions.gbCheckRights(moPortalInfo, linkedPageID, wfEnumRecordEntityIDs.wfePortalPage);
+                bool bPageRights = Toolfunctions.gbCheckRights(moPortalInfo, linkedPageID, wfEnumRecordEntityIDs.wfPage);
                 // Without access rights, only this entry is left out. Its siblings still render.
                 if (!bPageRights)
                     return true;

@@ -20,7 +20,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
         /// Renders the form; returns false only when properties cannot be read, and true with no
         /// output when no product is in context.
         /// </summary>
-        public override bool bDraw(Sys.Tools.FastString osHTML)
+        public override bool bDraw(dorrador.Sys.Tools.FastString osHTML)
         {
             ClientInfo oClientInfo = moPortalInfo.oClientInfo;
             if (bReadProps() == false) return false;

@@ -80,7 +80,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 int lTargetPage;
 
                 // Aktionsdaten holen:
-                int lShoppingCartPosID = Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtShoppingCartPosID"]);
+                int lShoppingCartPosID = dorrador.Sys.Tools.DataTypeFunctions.glCInt(moPortalInfo.oRequest.Form["txtShoppingCartPosID"]);
                 // The form field is 0 when the request came from the link variant, so fall back to
                 // the portal parameter; if both are 0 nothing is removed.
                 if (lShoppingCartPosID == 0)

@@ -710,11 +710,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                             {
                                 if (lReportID > 0)
                                 {
-                                    lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lFinalSalesOrderID, 0, ToolFunctions.wfEnumOrderType.SalesOrder, true, string.Empty, string.Empty, string.Empty, true, string.Empty, lReportID);
+                                    lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lFinalSalesOrderID, 0, ToolFunctions.wfEnumOrderType.wfSalesOrder, true, string.Empty, string.Empty, string.Empty, true, string.Empty, lReportID);
                                 }
                                 else
                                 {
-                                    lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lFinalSalesOrderID, lPrintFormID, ToolFunctions.wfEnumOrderType.SalesOrder, true, "", "", "", true);
+                                    lDocumentID = ToolFunctions.glCreateOrderDocument(moPortalInfo.oClientInfo, lFinalSalesOrderID, lPrintFormID, ToolFunctions.wfEnumOrderType.wfSalesOrder, true, "", "", "", true);
                                 }
                                 if (lDocumentID != 0) sAttachment = lDocumentID.ToString();
                             }

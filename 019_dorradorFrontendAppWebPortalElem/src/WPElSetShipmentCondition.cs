@@ -44,8 +44,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 }
             }
 
-            sBtnCaption = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonText", false);
-            sLnk = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
+            sBtnCaption = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonText", false);
+            sLnk = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
             osHTML.bAppend("<form method=\"post\" action=\"" + sLnk + "\">");
             osHTML.bAppend("<input type=\"submit\" value=\"" + sBtnCaption + "\"");  //do not change
             osHTML.bAppend(" id=\"" + sElementName + "\"");
@@ -53,7 +53,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             osHTML.bAppend(">");
             // The condition name comes from the portal parameter and is HTML-encoded because it
             // goes into an attribute value.
-            osHTML.bAppend("<input type=\"hidden\" name=\"txtShipmentCondName\" value=\"" + System.Net.WebUtility.HtmlEncode(Base.Toolfunctions.gsGetWebPortalParam(moPortalInfo, "ShipmentCondName")) + "\" >");
+            osHTML.bAppend("<input type=\"hidden\" name=\"txtShipmentCondName\" value=\"" + System.Net.WebUtility.HtmlEncode(WebPortal.Base.Toolfunctions.gsGetWebPortalParam(moPortalInfo, "ShipmentCondName")) + "\" >");
             // The element ID tells the portal which element's bExecuteCmd handles the post.
             osHTML.bAppend("<input type=\"hidden\" name=\"txtWebPortalCmd\" value=\"" + mlElementID + "\" >");
             osHTML.bAppend("</form>");
@@ -95,22 +95,22 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             string sBtnClass, sBtnText, sBtnTitle;
             int lCustomerID;
-            lCustomerID = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CustomerID");
+            lCustomerID = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "CustomerID");
             // In select mode a positive CustomerID parameter is needed to know which customer the
             // button is for. In reset mode the button is only shown while a customer is set.
             if (lCustomerID <= 0 && oProps.bProp("ResetMode") == false) return false;
 
-            if (oProps.bProp("ResetMode") && Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShopOrderCustomer") == 0) return false;
+            if (oProps.bProp("ResetMode") && WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShopOrderCustomer") == 0) return false;
 
-            sBtnText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonText", false);
-            sBtnTitle = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonTitle", false);
+            sBtnText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonText", false);
+            sBtnTitle = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "ButtonTitle", false);
             sBtnClass = oProps.sProp("WPFormatButtonExt");
             if (sBtnClass.bIsNullOrEmpty()) sBtnClass = oProps.sProp("ClassButton");
             if (oProps.bProp("ResetMode") == false)
             {
                 // The active class marks the button of the customer who is currently chosen. The
                 // non-short-circuit & evaluates both operands, which gives the same result here.
-                if (lCustomerID == Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShopOrderCustomer") &
+                if (lCustomerID == WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "ShopOrderCustomer") &
                     oProps.sProp("ClassButtonActive").bIsNotNullOrEmpty())
                 {
                     // A space separates the active class from the base class, but it is only added
@@ -120,7 +120,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                 }
             }
 
-            var sAction = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
+            var sAction = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
             osHTML.bAppend("<form method=\"post\" action=\"" + sAction + "\">");
             osHTML.bAppend("<button type=\"submit\"");  //do not change
             osHTML.bAppend(" id=\"" + sElementName + "\"");
@@ -155,11 +155,11 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                     "CustomerID=" + lRepCustomerID + " AND " + "Representative=" + moPortalInfo.oLogInInfo.lRepresentativeID) == false
                 ) return false;
 
-                Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShopOrderCustomer", lRepCustomerID);
+                WebPortal.Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShopOrderCustomer", lRepCustomerID);
             }
             else
             {
-                Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShopOrderCustomer", 0);
+                WebPortal.Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShopOrderCustomer", 0);
             }
 
             int lShoppingCartID = WebPortal.Shop.ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo);
@@ -191,8 +191,8 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             int lTarget = oProps.lProp("TargetPageID");
             if (lTarget != 0) moPortalInfo.lTargetPage = lTarget;
 
-            string sSuccessText = Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "SuccessText", false);
-            if (sSuccessText.bIsNotNullOrEmpty()) Base.Toolfunctions.gbSetInfoText(moPortalInfo, sSuccessText);
+            string sSuccessText = WebPortal.Base.Toolfunctions.gsGetElementText(moPortalInfo, mlElementID, "SuccessText", false);
+            if (sSuccessText.bIsNotNullOrEmpty()) WebPortal.Base.Toolfunctions.gbSetInfoText(moPortalInfo, sSuccessText);
 
             return true;
         }
@@ -237,13 +237,13 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             if (oProps.lProp("ShoppingCartType") > 0)
                 lShoppingCartType = oProps.lProp("ShoppingCartType");
             else
-                lShoppingCartType = Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "Shop_CurrentShoppingCartType");
+                lShoppingCartType = WebPortal.Base.Toolfunctions.glGetWebPortalParam(moPortalInfo, "Shop_CurrentShoppingCartType");
             if (lShoppingCartType == 0) lShoppingCartType = 1;
 
             lShoppingCartID = WebPortal.Shop.ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, lShoppingCartType);
             // The cart ID is published as a portal parameter so the child elements can refer to
             // it.
-            Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShoppingCartID", lShoppingCartID);
+            WebPortal.Base.Toolfunctions.gbSetWebPortalParam(moPortalInfo, "ShoppingCartID", lShoppingCartID);
 
             var sSource = oProps.sProp("DataSource");
             // For the cart-sum data source the row is limited to the current cart of this type
@@ -265,7 +265,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             //Datensatz holen
             Elements.Forms.FormTools.gbGetDataSourceRecord(moPortalInfo, sSource, lElementID, sClauseName, sDataSourceWhereClause);
 
-            sLnk = Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
+            sLnk = WebPortal.Base.Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
             // The multipart enctype allows the child elements inside this form to post files.
             osHTML.bAppend("<form method=\"post\" enctype=\"multipart/form-data\" action=\"" + sLnk + "\" ");
             osHTML.bAppend(" id=\"" + sElementName + "\" ");

@@ -8,7 +8,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// Renders its children at once and hands the wrapper div to the script loader, which can
     /// refresh the content in the browser after the page has loaded.
     /// </summary>
-    public class AJAXContainer : Base.WPElement
+    public class AJAXContainer : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         public override bool bDraw(FastString osHTML)
         {

@@ -6,7 +6,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// Either renders its children inline, or renders a placeholder and has the browser fetch the
     /// children once the document is ready.
     /// </summary>
-    public class AJAXUpdateContainer : Base.WPElement
+    public class AJAXUpdateContainer : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         public override bool bDraw(FastString osHTML)
         {
@@ -50,7 +50,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 // arrives, drawn only if the current user is allowed to see it.
                 int lLoadAfterDocumentReadyElementID = oProps.lProp("LoadAfterDocumentReadyElementID", 0);
 
-                if (lLoadAfterDocumentReadyElementID > 0 && Base.WPElement.gbElementIsAllowed(moPortalInfo, lLoadAfterDocumentReadyElementID))
+                if (lLoadAfterDocumentReadyElementID > 0 && dorrador.FrontendApp.WebPortal.Base.WPElement.gbElementIsAllowed(moPortalInfo, lLoadAfterDocumentReadyElementID))
                 {
                     bDrawElement(osHTML, lLoadAfterDocumentReadyElementID);
                 }

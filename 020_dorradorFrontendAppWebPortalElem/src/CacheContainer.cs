@@ -12,7 +12,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// Stores the rendered children in tsTempWPCache, one row per element and key, and replays them
     /// together with the script includes they registered until CacheTime minutes have passed.
     /// </summary>
-    public class CacheContainer : Base.WPElement
+    public class CacheContainer : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         public override bool bDraw(FastString osHTML)
         {

@@ -4,17 +4,15 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.Main.CacheManagement;
 
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.FrontendApp.WebPortal.Communication;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
 {
     /**
-	<summary>This class is used be the CMS to display a ChangePassword element on the website. It draws the formular to change the password of the logged in account (or of the account found by a password reset link) and stores the new password. (see Base.WPElement for more details)</summary>
+	<summary>This class is used be the CMS to display a ChangePassword element on the website. It draws the formular to change the password of the logged in account (or of the account found by a password reset link) and stores the new password. (see dorrador.FrontendApp.WebPortal.Base.WPElement for more details)</summary>
 	<example></example>
 	<revision version="1.0">Created.</revision>
 	<returns cls="" type="">-</returns>

@@ -8,7 +8,7 @@ using dorrador.FrontendApp.WebPortal.Base;
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
 {
     /**
-	<summary>This class is used be the CMS to display a ConditionField element on the website. It draws its child elements only if the configured conditions are fulfilled. (see Base.WPElement for more details)
+	<summary>This class is used be the CMS to display a ConditionField element on the website. It draws its child elements only if the configured conditions are fulfilled. (see dorrador.FrontendApp.WebPortal.Base.WPElement for more details)
     
     Properties for  this Class
     @Condition              integer     //ID of the condition to check in displays this element. If ZERO or not set it is always fulfilled

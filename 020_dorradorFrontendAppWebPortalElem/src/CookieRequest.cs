@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.FrontendApp.WebPortal.Communication;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
 {

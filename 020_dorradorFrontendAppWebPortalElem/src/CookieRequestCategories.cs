@@ -102,7 +102,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             osHTML.bAppend(">");
 
 
-            string sActionURL= Links.gsGetPageLink(this.moPortalInfo, this.moPage.lCurrentPageID, 0, false, "wfCookiePolicy=" + (Int32)wfCookiePolicy.Custom, this.lElementID);
+            string sActionURL= Links.gsGetPageLink(this.moPortalInfo, this.moPage.lCurrentPageID, 0, false, "wfCookiePolicy=" + (Int32)wfCookiePolicy.Details, this.lElementID);
             osHTML.bAppend("<form method=\"post\"  " + (String.IsNullOrEmpty(sFormFormat) ? "" : " class=\"" + sFormFormat + "\" ") +  " action=\"" + sActionURL + "\">");
 
             //"Alle"
@@ -119,7 +119,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 
                 osHTML.bAppend(" onclick=\"gSetAllCookieCategories('" + this.sElementName + "_allcategories','" + this.sElementName + "');\" ");
 
-                if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Custom && moPortalInfo.sCookiePolicyDetails.Contains("0"))
+                if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Details && moPortalInfo.sCookiePolicyDetails.Contains("0"))
                 {
                     osHTML.bAppend(" checked");
                 }
@@ -140,7 +140,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             if (!String.IsNullOrWhiteSpace(sRadiobuttonFormat))
                 osHTML.bAppend(" class=\"" + sRadiobuttonFormat + "\" ");
 			
-			if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Custom && moPortalInfo.sCookiePolicyDetails.Contains("1"))
+			if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Details && moPortalInfo.sCookiePolicyDetails.Contains("1"))
 			{
                 osHTML.bAppend(" checked");
 			}
@@ -165,7 +165,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 if (!String.IsNullOrWhiteSpace(sRadiobuttonFormat))
                     osHTML.bAppend(" class=\"" + sRadiobuttonFormat + "\" ");
 				
-				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Custom && moPortalInfo.sCookiePolicyDetails.Contains("2"))
+				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Details && moPortalInfo.sCookiePolicyDetails.Contains("2"))
 				{
                     osHTML.bAppend(" checked");
 				}
@@ -189,7 +189,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 if (!String.IsNullOrWhiteSpace(sRadiobuttonFormat))
                     osHTML.bAppend(" class=\"" + sRadiobuttonFormat + "\" ");
 				
-				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Custom && moPortalInfo.sCookiePolicyDetails.Contains("3"))
+				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Details && moPortalInfo.sCookiePolicyDetails.Contains("3"))
 				{
                     osHTML.bAppend(" checked");
 				}
@@ -213,7 +213,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 if (!String.IsNullOrWhiteSpace(sRadiobuttonFormat))
                     osHTML.bAppend(" class=\"" + sRadiobuttonFormat + "\" ");
 				
-				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Custom && moPortalInfo.sCookiePolicyDetails.Contains("4"))
+				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Details && moPortalInfo.sCookiePolicyDetails.Contains("4"))
 				{
                     osHTML.bAppend(" checked");
 				}
@@ -238,7 +238,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 if (!String.IsNullOrWhiteSpace(sRadiobuttonFormat))
                     osHTML.bAppend(" class=\"" + sRadiobuttonFormat + "\" ");
 				
-				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Custom && moPortalInfo.sCookiePolicyDetails.Contains("5"))
+				if (moPortalInfo.lCookiePolicy == wfCookiePolicy.Details && moPortalInfo.sCookiePolicyDetails.Contains("5"))
 				{
                     osHTML.bAppend(" checked");
 				}
@@ -281,7 +281,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                     
             DynamicObject oProps = this.oProps;
 
-            if(Toolfunctions.glGetWebPortalParam(moPortalInfo, "wfCookiePolicy") == (int)(wfCookiePolicy.Custom))
+            if(Toolfunctions.glGetWebPortalParam(moPortalInfo, "wfCookiePolicy") == (int)(wfCookiePolicy.Details))
             {			
                 string sCategories = "";
                 
@@ -339,7 +339,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 }
                     
 
-                return Toolfunctions.gbSaveCookiePolicy(  moPortalInfo, DataTypeFunctions.glCInt((Int32) wfCookiePolicy.Custom) ,sCategories);
+                return Toolfunctions.gbSaveCookiePolicy(  moPortalInfo, DataTypeFunctions.glCInt((Int32) wfCookiePolicy.Details) ,sCategories);
                     
             }
             else 

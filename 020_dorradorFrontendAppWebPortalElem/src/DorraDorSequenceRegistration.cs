@@ -1,7 +1,6 @@
 using System;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
-using dorrador.Sys.Main.Service;
 using dorrador.Sys.Main;
 
 using dorrador.FrontendApp.WebPortal.Base;

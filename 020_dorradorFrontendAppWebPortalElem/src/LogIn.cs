@@ -6,7 +6,6 @@ using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal;
 using dorrador.FrontendApp.WebPortal.Base;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
-using dorrador.FrontendApp.WebPortal.Elements.Forms;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
@@ -111,7 +110,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             }
 
             string sActionTarget;
-            sActionTarget = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, ((WPPageBase)oPage).oProps.get_bProp("SSL"));
+            sActionTarget = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID, 0, oProps.get_bProp("SSL"));
 
             osHTML.bAppend("<form method=\"post\" action=\"" + sActionTarget + "\" ");
 
@@ -142,7 +141,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 osHTML.bAppend("<input type=\"hidden\" name=\"txtCmd\" value=\"TwoFactorAuthentication\" >");
 
                 if (oProps.get_bProp("TwoFactorAuthenticationForAllUsers", false) &&
-                    TwoFactorAuthenticationMethods.glGetTwoFactorAuthenticationState(moPortalInfo) == TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.Inactive)
+                    TwoFactorAuthenticationMethods.glGetTwoFactorAuthenticationState(moPortalInfo) == TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.NotSelected)
                 {
                     osHTML.bAppend("<div id=\"TwoFactorAuthentication-QRCode\">");
                     osHTML.bAppend(GoogleAuthenticationMethods.gsGetQRCodeHTML(moPortalInfo, oProps.get_bProp("TwoFactorAuthenticationShowEmergencyCodes", false)));
@@ -403,7 +402,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                 bLoginWasSuccessful = true;
 
                 if (oProps.get_bProp("TwoFactorAuthenticationForAllUsers", false) &&
-                    TwoFactorAuthenticationMethods.glGetTwoFactorAuthenticationState(moPortalInfo) == TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.Inactive)
+                    TwoFactorAuthenticationMethods.glGetTwoFactorAuthenticationState(moPortalInfo) == TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.NotSelected)
                 {
                     int lAccountType = 1000;
                     int lAccountID = moPortalInfo.oLogInInfo.lAddressID;
@@ -413,7 +412,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
                         lAccountID = moPortalInfo.oLogInInfo.lContactID;
                     }
                     DataMethods2.glDBUpdate(moPortalInfo.oClientInfo, "tdCMSUsersPassword",
-                                            "TwoFactorAuthenticationState=" + ((int)TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.InputVerified).ToString(),
+                                            "TwoFactorAuthenticationState=" + ((int)TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.Activated).ToString(),
                                             "CMSAccount=" + lAccountID.ToString() +
                                             " AND CMSAccountType=" + lAccountType.ToString());
                 }
@@ -645,6 +644,6 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     {
         return TwoFactorAuthenticationMethods.gbUseTwoFactorAuthentication(moPortalInfo) ||
              (oProps.get_bProp("TwoFactorAuthenticationForAllUsers", false) &&
-                TwoFactorAuthenticationMethods.glGetTwoFactorAuthenticationState(moPortalInfo) != TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.InputVerified);
+                TwoFactorAuthenticationMethods.glGetTwoFactorAuthenticationState(moPortalInfo) != TwoFactorAuthenticationMethods.wfEnumTwoFactorAuthenticationState.Activated);
     }
 }}

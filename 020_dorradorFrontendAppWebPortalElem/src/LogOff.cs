@@ -27,7 +27,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
             osHTML.bAppend("<form method=\"post\" action=\"" + sPageLink + "\">");
 
             sText = Toolfunctions.gsGetElementText(moPortalInfo, this.mlElementID, "CmdLogoff");
-            if (sText.bIsNullOrEmpty()) sText = Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Abmelden", moPortalInfo.sLanguage);
+            if (sText.bIsNullOrEmpty()) sText = dorrador.Sys.Main.Dictionary.gsTranslate(moPortalInfo.oClientInfo, "Abmelden", moPortalInfo.sLanguage);
             osHTML.bAppend("<input type=\"submit\" value=\"" + sText + "\"");            
             osHTML.bAppend(" id=\"" + this.sElementName + "\"");
             if (sClass.bIsNotNullOrEmpty()) osHTML.bAppend(" class=\"" + sClass + "\"");

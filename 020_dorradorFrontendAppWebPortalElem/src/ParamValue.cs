@@ -3,7 +3,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.Sys.Main.Service;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Sys
 {

@@ -7,7 +7,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// <summary>
     /// Methode zur Erzeugung allgemeiner JS-Funktionen für den lokalen Server
     /// </summary>
-    public class ServerMethod : Base.WPElement
+    public class ServerMethod : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         /// <summary>
         /// Erzeugt den HTML-Code

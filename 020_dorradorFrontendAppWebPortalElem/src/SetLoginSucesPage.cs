@@ -8,7 +8,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// <summary>
     /// Merkt die aktuelle Seite als Zielseite nach einem erfolgreichen Login
     /// </summary>
-    public class SetLoginSucesPage : Base.WPElement
+    public class SetLoginSucesPage : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         /// <summary>
         /// Erzeugt den HTML-Code

@@ -8,7 +8,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// <summary>
     /// Setzt einen WebPortal Parameter auf einen frei wählbaren Wert
     /// </summary>
-    public class SetParameter : Base.WPElement
+    public class SetParameter : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         /// <summary>
         /// Erzeugt den HTML-Code

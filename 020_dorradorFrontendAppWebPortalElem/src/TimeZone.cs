@@ -10,7 +10,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// <summary>
     /// Zeigt die aktuelle Zeitzone an
     /// </summary>
-    public class TimeZone : Base.WPElement
+    public class TimeZone : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         /// <summary>
         /// Erzeugt den HTML-Code

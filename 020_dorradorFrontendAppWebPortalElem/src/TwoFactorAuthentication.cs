@@ -16,7 +16,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// lassen können, den Status der Zwei-Faktor-Authentifizierung ändern
     /// können und den Status speichern können
     /// </summary>
-    public class TwoFactorAuthentication : Base.WPElement
+    public class TwoFactorAuthentication : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// <summary>
     /// Zeigt die Nachricht an ob ein Anwender angemeldet ist
     /// </summary>
-    public class UserDesc : Base.WPElement
+    public class UserDesc : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         /// <summary>
         /// Erzeugt den HTML-Code

@@ -8,7 +8,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Sys
     /// <summary>
     /// Wird aktualisiert wenn eine Artikelvariante ausgewählt wird.
     /// </summary>
-    public class VariantDetailUpdatePanel : Base.WPElement
+    public class VariantDetailUpdatePanel : dorrador.FrontendApp.WebPortal.Base.WPElement
     {
         /// <summary>
         /// Erzeugt den HTML-Code

@@ -2,7 +2,6 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.TalsaLor.Sales.Main;
 
 using dorrador.TalsaLor.Sales.Coupons;
 

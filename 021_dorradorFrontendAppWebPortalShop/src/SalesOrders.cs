@@ -539,7 +539,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             while (!rsShoppingCartPos.EOF)
             {
                 oPosition = new SalesOrderPos();
-                oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.SALES_POS_STANDARD);
+                oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 
                 var oDVAddPos = new Sys.Tools.DynamicObject();
                 oDVAddPos.set_Prop("PortalInfo", oPortalInfo);
@@ -760,7 +760,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     lDescTextTypeWS == (int)Sys.Main.PublicEnums.wfEnumDesctTextType.SHOP_DESCTEXT_TYPE_BOTH)
                 {
                     oPosition = new SalesOrderPos();
-                    oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.SALES_POS_TEXT); // Textposition wird als solche gekennzeichnet
+                    oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.wfSalesPosText); // Textposition wird als solche gekennzeichnet
 
                     oPosition.oMember.set_Prop("PosText", oCart.oMember.get_sProp("DescText", ""));
 
@@ -1064,7 +1064,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             {
 
                 oPosition = new SalesOrderPos();
-                oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.SALES_POS_STANDARD);
+                oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 
                 // Taxitiontype beachten: im besonderen bei Export in nicht VSt-Basis-Länder muss
                 // Versandart in Auftrag speziell zugeordnet werden - hier ohne Forcierung des TaxKey wird der "Haupt"-TaxKey verwendet,
@@ -1107,7 +1107,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     oPosition.oMember.set_Prop("TaxKey", oCart.glGetMainTaxKey(oPortalInfo));
 
                 if (bShipment)
-                    oPosition.oMember.set_Prop("PositionFlags", PublicEnums.wfEnumSalesPosFlags.SPF_IS_SHIPMENT_COST);
+                    oPosition.oMember.set_Prop("PositionFlags", PublicEnums.wfEnumSalesPosFlags.wfSPFPackageCosts);
 
                 oOrder.Positions.bAdd(oPosition);
 
@@ -1199,7 +1199,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                         cFactor = 100 / cTotal * rsCartGrouped.get_Item(0).cValue;
 
                     oPosition = new SalesOrderPos();
-                    oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.SALES_POS_STANDARD);
+                    oPosition.gbNew(oPortalInfo.oClientInfo, PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 
                     lShippmentPaymentProductIDTemp = Sys.Data.DataMethods.glGetDBValue(oPortalInfo.oClientInfo, "TargetProductID", "tdWPPerquisiteProducts",
                         "OriginProductID=" + lShippmentPaymentProductID + " AND TaxKey= " + rsCartGrouped.get_Item(1).lValue, lShippmentPaymentProductID);
@@ -1249,7 +1249,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
                     oPosition.oMember.set_Prop("TaxKey", rsCartGrouped.get_Item(1).lValue);
 
                     if (bShipment)
-                        oPosition.oMember.set_Prop("PositionFlags", PublicEnums.wfEnumSalesPosFlags.SPF_IS_SHIPMENT_COST);
+                        oPosition.oMember.set_Prop("PositionFlags", PublicEnums.wfEnumSalesPosFlags.wfSPFPackageCosts);
 
                     oOrder.Positions.bAdd(oPosition);
 

@@ -147,7 +147,7 @@ namespace dorrador.TalsaLor.Base.General
                 // with its planning, task log and series rows. The given appointment is kept.
                 sWhere = "TaskSeriesID=" + oApp.oMember.get_lProp("TaskSeriesID", 0) +
                     " AND TaskID<>" + lAppointmentID;
-                Recordset rsApp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks", sWhere, view_DataSource: PublicEnums.wfEnumDataSources.wfDataSourceSystem);
+                Recordset rsApp = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tsTasks", sWhere, nDataSource: PublicEnums.wfEnumDataSources.wfDataSourceSystem);
                 while (!rsApp.EOF)
                 {
                     Resources.ToolFunctions.gbDelTask(oClientInfo, DataTypeFunctions.gsCStr(rsApp["TaskID"].lValue), true, false);
@@ -664,8 +664,8 @@ namespace dorrador.TalsaLor.Base.General
             if (!oApp.gbLoad(oClientInfo, lAppointmentID)) return 0;
 
             //Dauer berechnen
-            lDateDuration = DataTypeFunctions.DateDiff("s", oApp.oMember.get_dtProp("TaskDate", new DateTime()), oApp.oMember.get_dtProp("TaskDueDate", new DateTime()));
-            if (DataTypeFunctions.gbDate(oApp.oMember.get_dtProp("ReminderDate", new DateTime()))) lReminderDuration = DataTypeFunctions.DateDiff("s", oApp.oMember.get_dtProp("TaskDate", new DateTime()), oApp.oMember.get_dtProp("ReminderDate", new DateTime()));
+            lDateDuration = (int)DataTypeFunctions.DateDiff("s", oApp.oMember.get_dtProp("TaskDate", new DateTime()), oApp.oMember.get_dtProp("TaskDueDate", new DateTime()));
+            if (DataTypeFunctions.gbDate(oApp.oMember.get_dtProp("ReminderDate", new DateTime()))) lReminderDuration = (int)DataTypeFunctions.DateDiff("s", oApp.oMember.get_dtProp("TaskDate", new DateTime()), oApp.oMember.get_dtProp("ReminderDate", new DateTime()));
             //neuen tag 
             oApp.oMember.set_Prop("TaskDate", dtDestinationDate);
             // The element is saved as a single appointment without a cycle, so the saved element
@@ -683,7 +683,7 @@ namespace dorrador.TalsaLor.Base.General
             // TaskID is cleared before saving, and the ID glSave returns is passed back. A failed
             // load returns 0.
             oApp.oMember.set_Prop("TaskID", 0);
-            int tmpValue = oApp.glSave(oClientInfo, ManualSave: false);
+            int tmpValue = oApp.glSave(oClientInfo, bSendAgreementTasks: false);
             oApp = null;
             return tmpValue;
         }
@@ -709,7 +709,7 @@ namespace dorrador.TalsaLor.Base.General
             if (!oApp.gbLoad(oClientInfo, lAppointmentID)) return 0;
 
             //Dauer berechnen
-            lDateDuration = DataTypeFunctions.DateDiff("s", oApp.oMember.get_dtProp("TaskDate", new DateTime()), oApp.oMember.get_dtProp("TaskDueDate", new DateTime()));
+            lDateDuration = (int)DataTypeFunctions.DateDiff("s", oApp.oMember.get_dtProp("TaskDate", new DateTime()), oApp.oMember.get_dtProp("TaskDueDate", new DateTime()));
 
 
             //neuen tag 
@@ -719,7 +719,7 @@ namespace dorrador.TalsaLor.Base.General
             oApp.oMember.set_Prop("TaskDueDate", dtDestinationDate);
             oApp.oMember.set_Prop("TaskID", 0);
 
-            int tmpValue = oApp.glSave(oClientInfo, ManualSave: false);
+            int tmpValue = oApp.glSave(oClientInfo, bSendAgreementTasks: false);
             oApp = null;
             return tmpValue;
         }

@@ -18,8 +18,7 @@ namespace dorrador.TalsaLor.Base.General
         [System.Runtime.CompilerServices.IndexerName("oItem")]
         public TaskUser this[int lIndex]
         {
-            // The index is boxed to object so the collection looks it up by position, not by key.
-            get { return (TaskUser)mcolPositions[lIndex as object]; }
+            get { return (TaskUser)mcolPositions[lIndex]; }
         }
 
 

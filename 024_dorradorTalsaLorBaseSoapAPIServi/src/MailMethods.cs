@@ -39,12 +39,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
       if (lOrderID != 0)
       {
         if (lSmartReportID != 0)
-          lDocumentID = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oClientInfo, oEmail.OrderID, 0, FrontendApp.Print.ToolFunctions.wfEnumOrderType.PrintoutView,
+          lDocumentID = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oClientInfo, oEmail.OrderID, 0, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfSalesOrder,
             true, "", "", "", true, "", lSmartReportID);
         else
         {
           lSmartReportID = mlGetSmartReportID(oClientInfo, lOrderID);
-          lDocumentID = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oClientInfo, oEmail.OrderID, 0, FrontendApp.Print.ToolFunctions.wfEnumOrderType.PrintoutView,
+          lDocumentID = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oClientInfo, oEmail.OrderID, 0, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfSalesOrder,
             true, "", "", "", true, "", lSmartReportID);
         }
 

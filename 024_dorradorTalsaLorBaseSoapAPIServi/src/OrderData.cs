@@ -703,7 +703,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     // mbAddCoupon, which also marks the coupon as used.
                     if (oOrderPosition.CouponNumberID == 0)
                     {
-                        wfEnumSalesPosTypes oPosType = wfEnumSalesPosTypes.wfProductPos;
+                        wfEnumSalesPosTypes oPosType = wfEnumSalesPosTypes.wfSalesPosProduct;
                         SalesOrderPos oPos = new SalesOrderPos();
                         int lProductID = 0;
 
@@ -716,7 +716,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                             switch (oOrderPosition.PosType)
                             {
                                 case 1:
-                                    oPosType = wfEnumSalesPosTypes.wfProductPos;
+                                    oPosType = wfEnumSalesPosTypes.wfSalesPosProduct;
                                     break;
 
                                 case 3:
@@ -724,21 +724,21 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                     break;
 
                                 case 4:
-                                    oPosType = wfEnumSalesPosTypes.wfTextPos;
+                                    oPosType = wfEnumSalesPosTypes.wfSalesPosText;
                                     break;
 
                                 case 5:
-                                    oPosType = wfEnumSalesPosTypes.wfSumPos;
+                                    oPosType = wfEnumSalesPosTypes.cgSalesPosTypeSumPos;
                                     break;
 
                                 case 7:
-                                    oPosType = wfEnumSalesPosTypes.wfParentPos;
+                                    oPosType = wfEnumSalesPosTypes.cgSalesPosTypeTitle;
                                     break;
                             }
 
                             oPos.gbNew(oClientInfo, oPosType);
 
-                            if (oPosType == wfEnumSalesPosTypes.wfProductPos || oPosType == wfEnumSalesPosTypes.wfFreePos)
+                            if (oPosType == wfEnumSalesPosTypes.wfSalesPosProduct || oPosType == wfEnumSalesPosTypes.wfFreePos)
                             {
                                 // Produkt finden
                                 lProductID = oOrderPosition.ProductID;
@@ -815,7 +815,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         }
 
                         // Weiterverarbeitung der sonstigen Felder
-                        if (oPosType == wfEnumSalesPosTypes.wfProductPos || oPosType == wfEnumSalesPosTypes.wfFreePos)
+                        if (oPosType == wfEnumSalesPosTypes.wfSalesPosProduct || oPosType == wfEnumSalesPosTypes.wfFreePos)
                         {
                             if (oOrderPosition.Name1.Length > 0)
                             {
@@ -1024,12 +1024,12 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                             // later positions and the coupon minimum check see up-to-date sums.
                             SalesOrderMethods.gbRecalcOrder(oClientInfo, oSalesOrder);
                         }
-                        else if (oPosType == wfEnumSalesPosTypes.wfTextPos || oPosType == wfEnumSalesPosTypes.wfParentPos)
+                        else if (oPosType == wfEnumSalesPosTypes.wfSalesPosText || oPosType == wfEnumSalesPosTypes.cgSalesPosTypeTitle)
                         {
                             if (oOrderPosition.Name1.Length > 0) oPos.oMember.Prop("Name1", oOrderPosition.Name1);
                             if (oOrderPosition.PosText.Length > 0) oPos.oMember.Prop("PosText", oOrderPosition.PosText);
                         }
-                        else if (oPosType == wfEnumSalesPosTypes.wfSumPos)
+                        else if (oPosType == wfEnumSalesPosTypes.cgSalesPosTypeSumPos)
                         {
                             if (oOrderPosition.Name1.Length > 0) oPos.oMember.Prop("Name1", oOrderPosition.Name1);
                             if (oOrderPosition.PosText.Length > 0) oPos.oMember.Prop("PosText", oOrderPosition.PosText);
@@ -1224,7 +1224,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                 int lFormID = 0, lSmartreportID = 0;
 
                                 string sResult;
-                                sResult = ToolFunctions.gsGetFormsToPrint(oClientInfo, oSalesOrder.lOrderID.ToString(), "Sales", false, ToolFunctions.wfEnumPrintFormTypes.wfPrintormAcknowledgement, true);
+                                sResult = ToolFunctions.gsGetFormsToPrint(oClientInfo, oSalesOrder.lOrderID.ToString(), "Sales", false, ToolFunctions.wfEnumPrintFormTypes.wfFormTypeConfirmation, true);
 
                                 if (sResult.bIsNotNullOrEmpty())
                                 {
@@ -1245,7 +1245,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                                 }
 
                                 int lRet;
-                                lRet = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oClientInfo, oSalesOrder.lOrderID, lFormID, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfOrderType, true, "", "", "", true, "", lSmartreportID);
+                                lRet = FrontendApp.Print.ToolFunctions.glCreateOrderDocument(oClientInfo, oSalesOrder.lOrderID, lFormID, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfSalesOrder, true, "", "", "", true, "", lSmartreportID);
                                 // The created document ID is passed to the mail as a string. It
                                 // stays empty when document creation returned 0.
                                 if (lRet != 0) sOrderPDF = lRet.ToString();
@@ -2083,7 +2083,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // position and the usage share this ID.
             lNumberID = CouponMethods.glSetCouponUsed(oClientInfo, lNumberID, lAddressID);
 
-            oPos.gbNew(oClientInfo, wfEnumSalesPosTypes.wfProductPos);
+            oPos.gbNew(oClientInfo, wfEnumSalesPosTypes.wfSalesPosProduct);
 
             SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, lProductID, false);
 
@@ -2208,11 +2208,11 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     if (lFormID.Equals(0) && lSmartReportID.Equals(0))
                     {
                         string sResult;
-                        sResult = ToolFunctions.gsGetFormsToPrint(oClientInfo, lOrderID.ToString(), "SalesOrders", false, ToolFunctions.wfEnumPrintFormTypes.wfPrintormOrder, true);
+                        sResult = ToolFunctions.gsGetFormsToPrint(oClientInfo, lOrderID.ToString(), "SalesOrders", false, ToolFunctions.wfEnumPrintFormTypes.wfFormTypeOrderForm, true);
 
                         if (sResult == "")
                         {
-                            sResult = ToolFunctions.gsGetFormsToPrint(oClientInfo, lOrderID.ToString(), "SalesOrders", false, ToolFunctions.wfEnumPrintFormTypes.wfPrintormAcknowledgement, true);
+                            sResult = ToolFunctions.gsGetFormsToPrint(oClientInfo, lOrderID.ToString(), "SalesOrders", false, ToolFunctions.wfEnumPrintFormTypes.wfFormTypeConfirmation, true);
                         }
 
                         if (sResult == "")
@@ -2250,7 +2250,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                     }
 
-                    bytPDF = FrontendApp.Print.ToolFunctions.gabCreateOrderPDF(oClientInfo, lOrderID, lFormID, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfOrderType, true, lSmartReportID);
+                    bytPDF = FrontendApp.Print.ToolFunctions.gabCreateOrderPDF(oClientInfo, lOrderID, lFormID, FrontendApp.Print.ToolFunctions.wfEnumOrderType.wfSalesOrder, true, lSmartReportID);
 
 
                 }

@@ -11,7 +11,6 @@ using dorrador.Sys.Workflow;
 using dorrador.TalsaLor.CRM.Sales;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Document;
-using dorrador.Sys.Main.Forms.ApplicationForms;
 
 namespace dorrador.TalsaLor.CRM.Main
 {

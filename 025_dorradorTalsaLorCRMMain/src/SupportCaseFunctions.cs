@@ -405,7 +405,7 @@ namespace dorrador.TalsaLor.CRM.Main
                 var sError = "";
                 // The delete event runs after the commit, so a failing handler is only logged and
                 // the method still returns true.
-                if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "SupportCase", "Delete", Convert.ToString(lCaseID), null, out sError) 
+                if (!SysEvents.gbRaiseAfterEventObject(oClientInfo, "SupportCase", "Delete", Convert.ToString(lCaseID), null, ref sError) 
                     && sError.bIsNotNullOrEmpty())
                     oClientInfo.LogSysEvent(sError);
   
@@ -570,7 +570,7 @@ namespace dorrador.TalsaLor.CRM.Main
             if (oRS.EOF) return false;
 
             var oArgs = new DynamicObject();
-            DynamicObjectTools.gbInit(ref oArgs, ref oRS);
+            DynamicObjectTools.gbInit(oArgs, oRS);
             oArgs.set_Prop("EntityName", "SupportCases");
             oArgs.set_Prop("RecordID", lCaseID);
 

@@ -1,6 +1,7 @@
 #region
 
 using dorrador.Sys.Data;
+using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using System;
 

@@ -4,7 +4,6 @@ namespace dorrador.TalsaLor.CRM.Main
     using System;
     using dorrador.Sys.Data;
     using ClientInfo = dorrador.Sys.Data.ClientInfo;
-    using PublicEnums = dorrador.Sys.Data.PublicEnums;
     using Recordset = dorrador.Sys.Data.Recordset;
     using SysEvents = dorrador.Sys.Main.SysEvents;
     using Dictionary = dorrador.Sys.Main.Dictionary;
@@ -16,7 +15,6 @@ namespace dorrador.TalsaLor.CRM.Main
     using DynamicObjectTools = dorrador.Sys.Data.DynamicObjectTools;
     using FastRecordset = dorrador.Sys.Data.FastRecordset;
     using DocDocumentsT = dorrador.Sys.Document.DocDocumentsT;
-    using SupportCaseFunctions = dorrador.TalsaLor.CRM.Main.SupportCaseFunctions;
 
     public class SupportCasePosFunctions
     {

@@ -1,12 +1,6 @@
-using dorrador.TalsaLor.Base.DevicesServices;
 using dorrador.TalsaLor.Base.MailTools;
 using dorrador.TalsaLor.CRM.Main;
-using dorrador.TalsaLor.Projects.ProjectTimes;
-using dorrador.TalsaLor.Sales.Activities;
-using dorrador.TalsaLor.Sales.CRM;
 using dorrador.TalsaLor.Sales.Orders;
-using dorrador.TalsaLor.Sales.SalesTools;
-using dorrador.TalsaLor.Sales.WorkFlow;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
@@ -741,7 +735,7 @@ namespace dorrador.TalsaLor.CRM.Main
             if (!string.IsNullOrEmpty(sQuestion))
             {
                 SalesOrderPos oPos = new SalesOrderPos();
-                oPos.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
+                oPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
                 oPos.oMember.set_Prop("PosText", sQuestion);
                 oOrder.Positions.bAdd(oPos);
             }
@@ -929,7 +923,7 @@ namespace dorrador.TalsaLor.CRM.Main
             foreach (int lProductID in oReplaceSupportProducts.Keys)
             {
                 SalesOrderPos oPos = new SalesOrderPos();
-                oPos.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
+                oPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                 SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, lProductID, true);
                 // setze bei Bedarf die Produktbeschreibungen neu
                 gbSetNameSales(oClientInfo, oPos, oReplaceSupportProducts, lProductID, lCaseID, "Name1");

@@ -1603,7 +1603,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 						cStateSum = DataMethods.gcGetDBValue(oclientinfo, "SUM(Quantity)", "tdProductPlanning", "PlanningType=6 AND OrderPosID=" + oPPSOrderPos.oMember.get_lProp("PPSOrderPosID", 0).ToString(), 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 						// The planned sum is converted into the position unit before it is
 						// subtracted from the base quantity.
-						ProductUnits.ProductUnit.gbConvertToTargetUnit(oclientinfo, cStateSum, oPPSOrderPos.oMember.get_sProp("PosUnit",""), oPPSOrderPos.oMember.get_lProp("ReferenceKeyID",0), ref cBaseQuantity);
+						Base.ProductUnits.ProductUnit.gbConvertToTargetUnit(oclientinfo, cStateSum, oPPSOrderPos.oMember.get_sProp("PosUnit",""), oPPSOrderPos.oMember.get_lProp("ReferenceKeyID",0), ref cBaseQuantity);
 						cAbsQuantityChange -= cBaseQuantity;
 						if (!PPSOrderProductPlannungFunctions.gbOrderPosChangeProductPlanning(oclientinfo, oPPSOrderPos, cAbsQuantityChange, true)) return false;
 					}

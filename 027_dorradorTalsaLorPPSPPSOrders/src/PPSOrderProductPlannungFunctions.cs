@@ -96,13 +96,13 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				&& oPPSOrderPos.lReferenceIsFixed == PPSEnums.wfEnumPPSOrderReferenceIsFixed.wfEnumPPSOrderReferenceIsFixedIntegrated)
 				return true;
 
-			decimal fixed_cQuantity;
+			decimal fixed_cQuantity = 0;
 			string sPosUnit = DataMethods.gsGetDBValue(oclientinfo, "PosUnit", "tdPPSOrderPositions", String.Concat("PPSOrderPosID=", lPPSOrderPosID), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
 			// The quantity is converted to the product's base unit when conversion succeeds.
 			// Otherwise it is kept in the position unit, which means rows for the same product can
 			// then hold mixed units.
-			if (ProductUnit.gbConvertToBaseUnit(oclientinfo, cQuantity, sPosUnit, lReferenceKeyID, out fixed_cQuantity))
+			if (ProductUnit.gbConvertToBaseUnit(oclientinfo, cQuantity, sPosUnit, lReferenceKeyID, ref fixed_cQuantity))
 				cQuantity = fixed_cQuantity;
 
 			// Stock-return positions are booked with a negated quantity. The sign check in the
@@ -462,10 +462,10 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				&& oPPSOrderPos.lReferenceIsFixed == PPSEnums.wfEnumPPSOrderReferenceIsFixed.wfEnumPPSOrderReferenceIsFixedIntegrated)
 				return true;
 
-			decimal fixed_cQuantity;
+			decimal fixed_cQuantity = 0;
 			string sPosUnit = DataMethods.gsGetDBValue(oclientinfo, "PosUnit", "tdPPSOrderPositions", String.Concat("PPSOrderPosID=", lPPSOrderPosID), "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-			if (ProductUnit.gbConvertToBaseUnit(oclientinfo, cQuantity, sPosUnit, lReferenceKeyID, out fixed_cQuantity))
+			if (ProductUnit.gbConvertToBaseUnit(oclientinfo, cQuantity, sPosUnit, lReferenceKeyID, ref fixed_cQuantity))
 				cQuantity = fixed_cQuantity;
 
 			try

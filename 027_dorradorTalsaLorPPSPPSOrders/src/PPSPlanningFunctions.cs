@@ -8,8 +8,6 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main.DataDisplay;
 using dorrador.TalsaLor;
 using dorrador.TalsaLor.Crm.CrmCore;
-using dorrador.TalsaLor.Manufacturing.Products;
-using dorrador.TalsaLor.Manufacturing.Variants;
 using dorrador.TalsaLor.Resources;
 using dorrador.TalsaLor.Basics.Attributes;
 using dorrador.TalsaLor.Manufacturing.Components;

@@ -433,7 +433,7 @@ namespace dorrador.TalsaLor.Projects
                                         if (bGroupAddOns)
                                         {
                                             oAddOnPosition = new SalesOrderPos();
-                                            oAddOnPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeText);
+                                            oAddOnPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeTitle);
                                             oAddOnPosition.oMember.set_Prop("Name1", StringFunctions.Left(msGetAddOnGroupDesc(oClientInfo, sAddOnGroupDesc,oSalesOrder.oMember.get_sProp("Language")), 100));
                                             oSalesOrder.Positions.bAdd(oAddOnPosition);
                                             oAddOnPosition.oMember.set_Prop("PosNumber", oSalesOrder.gsGetNextPositionNumberPos(oClientInfo, oAddOnPosition));
@@ -441,7 +441,7 @@ namespace dorrador.TalsaLor.Projects
                                         while (!oAddOnRS.EOF)
                                         {
                                             oAddOnPosition = new SalesOrderPos();
-                                            oAddOnPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.Article);
+                                            oAddOnPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                                             SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oAddOnPosition, oAddOnRS.get_Item("AddOnProduct").lValue);
                                             oAddOnPosition.oMember.set_Prop("Quantity", oAddOnRS.get_Item("AddOnAmount").dValue);
                                             if (oAddOnRS.get_Item("PriceNew").cValue != 0m)
@@ -479,7 +479,7 @@ namespace dorrador.TalsaLor.Projects
                                         if (bGroupAddOns)
                                         {
                                             oAddOnPosition = new SalesOrderPos();
-                                            oAddOnPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeTextSum);
+                                            oAddOnPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeSumPos);
                                             oAddOnPosition.oMember.set_Prop("Name1", Dictionary.gsTranslateUserLanguage(oClientInfo, "Zulagensumme", oSalesOrder.oMember.get_sProp("Language")));
                                             oSalesOrder.Positions.bAdd(oAddOnPosition);
                                             oAddOnPosition.oMember.set_Prop("PosNumber", oSalesOrder.gsGetNextPositionNumberPos(oClientInfo, oAddOnPosition));
@@ -511,7 +511,7 @@ namespace dorrador.TalsaLor.Projects
                                 if (!string.IsNullOrEmpty(sProjectPosDelivery))
                                 {
                                     var oProjectPos = new SalesOrderPos();
-                                    oProjectPos.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeTextDelivery);
+                                    oProjectPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
                                     oProjectPos.oMember.set_Prop("Name1", sProjectPosDelivery);
                                     oProjectPos.oMember.set_Prop("PosText", sProjectPosText);
                                     // The project delivery text is inserted at index 1 rather than
@@ -716,7 +716,7 @@ namespace dorrador.TalsaLor.Projects
                     if (! string.IsNullOrEmpty(sProjectPosDelivery))
                     {
                         SalesOrderPos oProjectPos = new SalesOrderPos();
-                        oProjectPos.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeTextDelivery);
+                        oProjectPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
                         oProjectPos.oMember.set_Prop("Name1", sProjectPosDelivery);
                         oProjectPos.oMember.set_Prop("PosText", sProjectPosText);
                         oSalesOrder.Positions.bAdd(oProjectPos, 1);
@@ -736,7 +736,7 @@ namespace dorrador.TalsaLor.Projects
                             if (oTimeToCalculateDataset.get_Item("WorkingTimeSum").dValue != 0.0)
                             {
                                 // echte Position anlegen
-                                oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.Article);
+                                oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                                 SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPosition, lProductID);
                                 // The time type's calc unit, when set, overrides the product unit.
                                 // That unit is also the target of the conversion below.
@@ -801,7 +801,7 @@ namespace dorrador.TalsaLor.Projects
                             }
                             else
                             {
-                                oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeTextDelivery);
+                                oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
                                 // The combined time type text is cut to 50 characters.
                                 oPosition.oMember.set_Prop("Name1", StringFunctions.Left(oTimeToCalculateDataset.get_Item("TimeTypeDesc").sValue + ", " + Dictionary.gsTranslateUserLanguage(oClientInfo, "ohne Berechnung", oSalesOrder.oMember.get_sProp("Language")), 50));
                                 if (bSplitIntoResources2 | bSplitIntoDays)
@@ -938,7 +938,7 @@ namespace dorrador.TalsaLor.Projects
                     if (bGroupAddOns & !oProjectOrderPosRS.EOF)
                     {
                         oPosition = new SalesOrderPos();
-                        oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeText);
+                        oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeTitle);
                         oPosition.oMember.set_Prop("Name1", StringFunctions.Left(sAddOnGroupDesc, 100));
                         oSalesOrder.Positions.bAdd(oPosition);
                         oPosition.oMember.set_Prop("PosNumber", oSalesOrder.gsGetNextPositionNumberPos(oClientInfo, oPosition));
@@ -951,7 +951,7 @@ namespace dorrador.TalsaLor.Projects
                         if (oProjectOrderPosRS.get_Item("ProductID").lValue != 0 && DataTypeFunctions.gbCBool(oProjectOrderPosRS.get_Item("UseInCalc").lValue) && !DataTypeFunctions.gbCBool(oProjectOrderPosRS.get_Item("IsCalculated").lValue))
                         {
                             oPosition = new SalesOrderPos();
-                            oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.Article);
+                            oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                             SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPosition, oProjectOrderPosRS.get_Item("ProductID").lValue);
                             oPosition.oMember.set_Prop("Quantity", oProjectOrderPosRS.get_Item("Quantity").dValue);
                             SalesOrderPosMethods.gbRefreshProductPrice(oClientInfo, oSalesOrder, oPosition);
@@ -1027,7 +1027,7 @@ namespace dorrador.TalsaLor.Projects
                             if (bGroupAddOns)
                             {
                                 oPosition = new SalesOrderPos();
-                                oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeText);
+                                oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeTitle);
                                 oPosition.oMember.set_Prop("Name1", StringFunctions.Left(msGetAddOnGroupDesc(oClientInfo, sAddOnGroupDesc, oSalesOrder.oMember.get_sProp("Language")), 100));
                                 oSalesOrder.Positions.bAdd(oPosition);
                                 oPosition.oMember.set_Prop("PosNumber", oSalesOrder.gsGetNextPositionNumberPos(oClientInfo, oPosition));
@@ -1036,7 +1036,7 @@ namespace dorrador.TalsaLor.Projects
                             while (!oAddOnRS.EOF)
                             {
                                 oPosition = new SalesOrderPos();
-                                oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.Article);
+                                oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                                 SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPosition, oAddOnRS.get_Item("AddOnProduct").lValue);
                                 oPosition.oMember.set_Prop("Quantity", oAddOnRS.get_Item("AddOnAmount").dValue);
                                 if (oAddOnRS.get_Item("PriceNew").cValue != 0m)
@@ -1072,7 +1072,7 @@ namespace dorrador.TalsaLor.Projects
                             if (bGroupAddOns)
                             {
                                 oPosition = new SalesOrderPos();
-                                oPosition.gbNew(oClientInfo, PublicEnums.wfEnumSalesPosTypes.FreeTextSum);
+                                oPosition.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeSumPos);
                                 oPosition.oMember.set_Prop("Name1", StringFunctions.Left(sAddOnGroupDesc, 100));
                                 oSalesOrder.Positions.bAdd(oPosition);
                                 oPosition.oMember.set_Prop("PosNumber", oSalesOrder.gsGetNextPositionNumberPos(oClientInfo, oPosition));

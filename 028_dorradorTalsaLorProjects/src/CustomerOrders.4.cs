@@ -392,7 +392,7 @@ namespace dorrador.TalsaLor.Projects
 									//Dummy-Position mit Zulagenbezeichnung einfuellen
 									if (bGroupAddOns) {
 										oAddOnPos = new SalesOrderPos();
-										oAddOnPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.Headline);
+										oAddOnPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeTitle);
 										oAddOnPos.oMember.set_Prop("Name1", StringFunctions.Left(msGetAddOnGroupDesc(oClientInfo, sAddOnGroupDesc, oOrder.oMember.get_sProp("Language", "")), 100));
 										oOrder.Positions.bAdd(oAddOnPos);
 									}
@@ -400,7 +400,7 @@ namespace dorrador.TalsaLor.Projects
 									while (!RS_AddOns.EOF) {
 										
 										oAddOnPos = new SalesOrderPos();
-										oAddOnPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.Product);
+										oAddOnPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 										SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oAddOnPos, RS_AddOns.get_Item("AddOnProduct").lValue);
 										oAddOnPos.oMember.set_Prop("Quantity", RS_AddOns.get_Item("AddOnAmount").dValue);
 										// A stored PriceNew of 0 counts as "no override", and the
@@ -431,7 +431,7 @@ namespace dorrador.TalsaLor.Projects
 									
 									if (bGroupAddOns) {
 										oAddOnPos = new SalesOrderPos();
-										oAddOnPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.PartialSum);
+										oAddOnPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeSumPos);
 										oAddOnPos.oMember.set_Prop("Name1", dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, "Zulagensumme", oOrder.oMember.get_sProp("Language", "")));
 										oOrder.Positions.bAdd(oAddOnPos);
 									}
@@ -600,7 +600,7 @@ namespace dorrador.TalsaLor.Projects
 						// of a priced product position.
 						if (RS.get_Item("WorkingTimeSum").dValue != 0) {
 							//Position anlegen
-							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.Product);
+							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 							SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, lProductID);
 							
 							//Mengeneinheit
@@ -654,7 +654,7 @@ namespace dorrador.TalsaLor.Projects
 							}
 						} else {
 							//Position anlegen
-							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.RemarkPos);
+							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
 							oPos.oMember.set_Prop("Name1", StringFunctions.Left(RS.get_Item("TimeTypeDesc").sValue + ", " + dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oClientInfo, "ohne Berechnung", oOrder.oMember.get_sProp("Language", "")), 50));
 
 							if (bSplitIntoResources && !string.IsNullOrEmpty(sTextTemplate))
@@ -797,7 +797,7 @@ namespace dorrador.TalsaLor.Projects
 						//Dummy-Position mit Zulagenbezeichnung einfuellen
 						if (bGroupAddOns) {
 							oPos = new SalesOrderPos();
-							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.Headline);
+							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeTitle);
 							oPos.oMember.set_Prop("Name1", StringFunctions.Left(msGetAddOnGroupDesc(oClientInfo, sAddOnGroupDesc, oOrder.oMember.get_sProp("Language", "")), 100));
 							oOrder.Positions.bAdd(oPos);
 						}
@@ -805,7 +805,7 @@ namespace dorrador.TalsaLor.Projects
 						while (!RS_AddOns.EOF) {
 
 							oPos = new SalesOrderPos();
-							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.Product);
+							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 							SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, RS_AddOns.get_Item("AddOnProduct").lValue);
 							oPos.oMember.set_Prop("Quantity", RS_AddOns.get_Item("AddOnAmount").dValue);
 							if (RS_AddOns.get_Item("PriceNew").cValue != 0) {
@@ -839,7 +839,7 @@ namespace dorrador.TalsaLor.Projects
 						if (bGroupAddOns) {
 							oPos = new SalesOrderPos();
 							//partielle Summer einfuegen
-							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.PartialSum);
+							oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeSumPos);
 							
 							// Unlike in phase one, this partial sum uses the untranslated group
 							// text.

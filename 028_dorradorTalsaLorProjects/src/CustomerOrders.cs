@@ -176,7 +176,7 @@ namespace dorrador.TalsaLor.Projects
             int lProductID = rs.get_Item("ProductID").lValue;
             int lCaseID = rs.get_Item("CaseID").lValue;
             SalesOrderPos oPos = new SalesOrderPos();
-            oPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeProduct);
+            oPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
             if (SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPos, lProductID) == false)
                 return false;
 
@@ -345,7 +345,7 @@ namespace dorrador.TalsaLor.Projects
                 {
                     int lProductID = oAddOnRecordset.get_Item("ProductID").lValue;
                     SalesOrderPos oPos = new SalesOrderPos();
-                    oPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeProduct);
+                    oPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                     SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPos, lProductID);
                     decimal cAmount = oAddOnRecordset.get_Item("AddOnAmount").cValue;
                     oPos.oMember.set_Prop("Quantity", cAmount);
@@ -378,7 +378,7 @@ namespace dorrador.TalsaLor.Projects
         {
             int lProductID = rs.get_Item("ProductID").lValue;
             SalesOrderPos oPos = new SalesOrderPos();
-            oPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeProduct);
+            oPos.gbNew(oClientInfo, Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
             if (SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPos, lProductID) == false)
                 return false;
 

@@ -78,7 +78,7 @@ namespace dorrador.TalsaLor.Projects
                         // The entity lookup is only made for positive customer IDs; a null or
                         // missing key gives 0 and goes straight to the fallback text.
                         if (DataTypeFunctions.glCInt(tsGroupValue) > 0)
-                            tsText = Entities.gsGetEntityDesc(oClientInfo, "Customers", DataTypeFunctions.glCInt(tsGroupValue), Sys.Main.wfEnumEntityDescType.iwfMatchCode);
+                            tsText = Entities.gsGetEntityDesc(oClientInfo, "Customers", DataTypeFunctions.glCInt(tsGroupValue), Sys.Main.wfEnumEntityDescType.wfEntityDescTypeIndexField2);
                         if (tsText.bIsNullOrEmpty()) tsText = Dictionary.gsTranslate(oClientInfo, "Ohne Kundenangabe");
                         break;
                 }
@@ -284,14 +284,14 @@ namespace dorrador.TalsaLor.Projects
                         default:
                             // Other entity types resolve their name through the entity table and
                             // use the generic matchcode lookup.
-                            tsMatchcode = Entities.gsGetEntityDesc(oClientInfo, Sys.Main.Entities.gsGetEntityName(oClientInfo, rsRet.get_Fields("MyEntityID").lValue), rsRet.get_Fields("RecordID").lValue, Sys.Main.wfEnumEntityDescType.iwfMatchCode);
+                            tsMatchcode = Entities.gsGetEntityDesc(oClientInfo, Sys.Main.Entities.gsGetEntityName(oClientInfo, rsRet.get_Fields("MyEntityID").lValue), rsRet.get_Fields("RecordID").lValue, Sys.Main.wfEnumEntityDescType.wfEntityDescTypeIndexField2);
                             break;
                     }
                     if (tsMatchcode.bIsNotNullOrEmpty()) tsMatchcode = "<font size=1>" + tsMatchcode + "</font><br>";
                     tsOrderNumber = Entities.gsGetEntityDesc(oClientInfo,
                                    Sys.Main.Entities.gsGetEntityName(oClientInfo, rsRet.get_Fields("MyEntityID").lValue),
                                    rsRet.get_Fields("RecordID").lValue,
-                                   Sys.Main.wfEnumEntityDescType.iwfDescription);
+                                   Sys.Main.wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
                     rsRet.get_Fields("RecordID").Value = tsMatchcode;
                     rsRet.get_Fields("RecordDesc").Value = tsOrderNumber;
                 }

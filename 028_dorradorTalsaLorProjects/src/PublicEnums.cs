@@ -2,6 +2,11 @@ namespace dorrador.TalsaLor.Projects
 {
     public class PublicEnums
     {
+        /// <summary>Belegart des erzeugten Verkaufsbelegs (tdSalesOrderTypes.OrderType); 1 = Auftrag</summary>
+        public enum wfEnumOrderTypes
+        {
+            wfSalesOrder = 1
+        }
 
 
         /// <summary>

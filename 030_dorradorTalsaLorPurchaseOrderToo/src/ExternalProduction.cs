@@ -6,10 +6,8 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
 using dorrador.TalsaLor.PPS.PPSOrders;
-using dorrador.TalsaLor.Stock.StockDialogs;
 using dorrador.TalsaLor.Stock.StockJournal;
 using dorrador.TalsaLor.Stock.StockMain;
-using dorrador.TalsaLor.Stock.StockSessions;
 using dorrador.TalsaLor.Stock.StockValuation;
 using dorrador.TalsaLor.Base.General;
 using dorrador.TalsaLor.Stock.StockVariants;
@@ -621,7 +619,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools {
                                     decimal cExternalPrice;
                                     string sMessage;
 
-                                    lStockedInHeaderState = ProductionOrderFunctions.glGetProductionStateID(oClientInfo, true, ComponentEnums.wfEnumComponentPosTypes.wfComponet, ProductionOrderFunctions.wfEnumProductionStateTypes.tlPopliststateTypeOrderState);
+                                    lStockedInHeaderState = ProductionOrderFunctions.glGetProductionStateID(oClientInfo, true, ComponentEnums.wfEnumComponentPosTypes.wfComponent, ProductionOrderFunctions.wfEnumProductionStateTypes.tlPopliststateTypeOrderState);
                                     cExternalPrice = oPos.oMember.get_cProp("InternalTurnover");
                                     // For stock components, the referenced production order's
                                     // header is set directly to the State2 quantity.

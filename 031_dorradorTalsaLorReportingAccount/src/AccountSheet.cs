@@ -9,6 +9,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
     using System;
     using dorrador.TalsaLor.Accounting.Main;
     using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+    using BasicFunctions = dorrador.TalsaLor.Accounting.Main.BasicFunctions;
 
     public class AccountSheet : IRptInterface
     {
@@ -40,7 +41,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                 sRptCaption = sRptCaption + " " + Dictionary.gsTranslate(oClientInfo, "bis") + " " + sDateTo;
             if (Extensions.bIsNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions")))
                 sRptCaption = sRptCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " "
-                    + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.edtShort);
+                    + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeRecordIndex);
             else
                 sRptCaption = sRptCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
 
@@ -322,13 +323,13 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                 switch (sRpt)
                 {
                     case "AccountSheetCust":
-                        nAccountType = wfEnumAccountTypes.atCustomer;
+                        nAccountType = wfEnumAccountTypes.wfEnumAccountTypeDebitor;
                         break;
                     case "AccountSheetSupp":
-                        nAccountType = wfEnumAccountTypes.atSupplier;
+                        nAccountType = wfEnumAccountTypes.wfEnumAccountTypeCreditor;
                         break;
                     default:
-                        nAccountType = wfEnumAccountTypes.atAccount;
+                        nAccountType = wfEnumAccountTypes.wfEnumAccountTypeImpersonal;
                         break;
                 }
                 // JIRA 3518 bei Datumssprung inner Periode stimmen die Salden nicht

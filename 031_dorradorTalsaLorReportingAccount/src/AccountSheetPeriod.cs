@@ -31,7 +31,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 		public string gsGetRptCaption(ClientInfo oClientInfo, string sParams)
 		{
 			string sCaption = null;
-			sCaption = Dictionary.gsTranslate(oClientInfo, "Kassenbuch für Sachkonto") + " " + Entities.gsGetEntityDesc(oClientInfo, "ImpersonalAccounts", mlAccountID, wfEnumEntityDescType.Matchcode);
+			sCaption = Dictionary.gsTranslate(oClientInfo, "Kassenbuch für Sachkonto") + " " + Entities.gsGetEntityDesc(oClientInfo, "ImpersonalAccounts", mlAccountID, wfEnumEntityDescType.wfEntityDescTypeIndexField2);
 			string sDateFrom = XmlFunctions.gsGetXMLText(sParams, "txtDateFrom", "");
 			string sDateTo = XmlFunctions.gsGetXMLText(sParams, "txtDateTo", "");
 			sCaption = sCaption + "<BR>";
@@ -40,7 +40,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			if (DataTypeFunctions.gbDate(sDateTo))
 				sCaption = sCaption + " " + Dictionary.gsTranslate(oClientInfo, "bis") + " " + sDateTo;
 			if (mbDivision)
-				sCaption = sCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.Number);
+				sCaption = sCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeRecordIndex);
 			else
 				sCaption = sCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
 			return sCaption;
@@ -117,7 +117,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			string sContraEntity = string.Empty;
 			// The balance is taken up to the day before the start date, so a booking on
 			// txtDateFrom counts only in the rows and never twice.
-			mcSaldo = Balance.gcGetAccountBalance(oClientInfo, mlAccountID,  wfEnumAccountTypes.ImpersonalAccount, lDivisionNr, DataTypeFunctions.gdtCDate(sDateFrom).AddDays(-1), ref sContraEntity);
+			mcSaldo = Balance.gcGetAccountBalance(oClientInfo, mlAccountID,  wfEnumAccountTypes.wfEnumAccountTypeImpersonal, lDivisionNr, DataTypeFunctions.gdtCDate(sDateFrom).AddDays(-1), ref sContraEntity);
 			string sOrder = XmlFunctions.gsGetXMLText(sParams, "cboOrder", "");
 			// cboOrder is appended to the SQL as text. Only letters, digits, underscores, dots,
 			// commas and spaces pass; anything else drops the ordering.
@@ -137,7 +137,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			// Columns 14 and 15 are the row's own balance (carry + debit - credit, with NULL read
 			// as 0) and a placeholder 0 that is overwritten below. Their positions must stay
 			// fixed.
-			sFields += ") AS Number,j.SessionPosID AS EntityBookingSessionPos,j.SessionPosID,j.DocumentNumber,j.DocumentNumber2,j.BookingText,j.ContraAccountID AS Entity_HiddenContraEntity,CASE j.ContraAccountType " + " WHEN " + ((int) wfEnumAccountTypes.ImpersonalAccount).ToString() + " THEN i.AccountNumber " + " WHEN " + ((int) wfEnumAccountTypes.Customer).ToString() + " THEN c.CustomerNumber " + " WHEN " + ((int) wfEnumAccountTypes.Supplier).ToString() + " THEN s.SupplierNumber END AS ContraNumber " + ", CASE j.ContraAccountType " + " WHEN " + ((int) wfEnumAccountTypes.ImpersonalAccount).ToString() + " THEN i.AccountDesc " + " WHEN " + ((int) wfEnumAccountTypes.Customer).ToString() + " THEN a1.Matchcode " + " WHEN " + ((int) wfEnumAccountTypes.Supplier).ToString() + " THEN a2.Matchcode END AS ContraDesc " + ", CASE j.ContraAccountType " + " WHEN " + ((int) wfEnumAccountTypes.ImpersonalAccount).ToString() + " THEN 'ImpersonalAccounts' " + " WHEN " + ((int) wfEnumAccountTypes.Customer).ToString() + " THEN 'Customers' " + " WHEN " + ((int) wfEnumAccountTypes.Supplier).ToString() + " THEN 'Suppliers' END AS HiddenContraEntity " + ", j.DebitAmountInternal, j.CreditAmountInternal" + ",(ISNULL(j.BalanceCarryInternal,0) + ISNULL(j.DebitAmountInternal,0) - ISNULL(j.CreditAmountInternal,0)),0";
+			sFields += ") AS Number,j.SessionPosID AS EntityBookingSessionPos,j.SessionPosID,j.DocumentNumber,j.DocumentNumber2,j.BookingText,j.ContraAccountID AS Entity_HiddenContraEntity,CASE j.ContraAccountType " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeImpersonal).ToString() + " THEN i.AccountNumber " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeDebitor).ToString() + " THEN c.CustomerNumber " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeCreditor).ToString() + " THEN s.SupplierNumber END AS ContraNumber " + ", CASE j.ContraAccountType " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeImpersonal).ToString() + " THEN i.AccountDesc " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeDebitor).ToString() + " THEN a1.Matchcode " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeCreditor).ToString() + " THEN a2.Matchcode END AS ContraDesc " + ", CASE j.ContraAccountType " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeImpersonal).ToString() + " THEN 'ImpersonalAccounts' " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeDebitor).ToString() + " THEN 'Customers' " + " WHEN " + ((int) wfEnumAccountTypes.wfEnumAccountTypeCreditor).ToString() + " THEN 'Suppliers' END AS HiddenContraEntity " + ", j.DebitAmountInternal, j.CreditAmountInternal" + ",(ISNULL(j.BalanceCarryInternal,0) + ISNULL(j.DebitAmountInternal,0) - ISNULL(j.CreditAmountInternal,0)),0";
 			string sRpt = XmlFunctions.gsGetXMLText(sParams, "REPORT", "");
 			// The document subquery runs only when the Dok. column is visible. It marks a row with
 			// 'x' when at least one reference of type 45 exists.
@@ -280,7 +280,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 				return "1=2";
 			DateTime dtDateFrom = DataTypeFunctions.gdtCDate(sDateFrom);
 			DateTime dtDateTo = DataTypeFunctions.gdtCDate(sDateTo);
-			string sClause = "j.AccountType=" + ((int) wfEnumAccountTypes.ImpersonalAccount).ToString() + " AND j.AccountID=" + mlAccountID.ToString();
+			string sClause = "j.AccountType=" + ((int) wfEnumAccountTypes.wfEnumAccountTypeImpersonal).ToString() + " AND j.AccountID=" + mlAccountID.ToString();
 			sClause = sClause + " AND j.BookingDate>=" + Extensions.gs2Sql(dtDateFrom);
 			sClause = sClause + " AND j.BookingDate<=" + Extensions.gs2Sql(dtDateTo);
 			if (mbDivision)
@@ -303,7 +303,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			if (mlAccountID == 0)
 				return "1=2";
 			int lPeriod = Period.glDate2Period(oClientInfo, dtBookingDate);
-			string sClause = "j.AccountType=" + ((int) wfEnumAccountTypes.ImpersonalAccount).ToString() + " AND j.AccountID=" + mlAccountID.ToString();
+			string sClause = "j.AccountType=" + ((int) wfEnumAccountTypes.wfEnumAccountTypeImpersonal).ToString() + " AND j.AccountID=" + mlAccountID.ToString();
 			sClause = sClause + " AND j.BookingDate<" + Extensions.gs2Sql(dtBookingDate) + " AND j.BookingPeriod>=" + DataTypeFunctions.glCInt(((int) lPeriod / 1000) + "001");
 			if (mbDivision)
 				sClause = sClause + " AND j.DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr;

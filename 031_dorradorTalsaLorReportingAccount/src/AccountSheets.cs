@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "").bIsNullOrEmpty())
                 functionReturnValue = functionReturnValue + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " +
-                    Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.EntityDesc);
+                    Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
             else
                 functionReturnValue = functionReturnValue + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
 
@@ -79,7 +79,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
                 string sReturn;
 
-                sReturn = "$Entity" + sGroupEntity + "$ " + Main.Entities.gsGetEntityDesc(oClientInfo, sGroupEntity, lAccountID, wfEnumEntityDescType.EntityShort) + "$pagebreak$";
+                sReturn = "$Entity" + sGroupEntity + "$ " + Main.Entities.gsGetEntityDesc(oClientInfo, sGroupEntity, lAccountID, wfEnumEntityDescType.wfEntityDescTypeRecordIndex) + "$pagebreak$";
                 return sReturn;
             }
             else
@@ -307,7 +307,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             grsGetRptBody = DataMethods.grsGetDBRecordset(oClientInfo, sFields, sTables, sClause, string.Empty, sOrder, DataEnums.wfEnumDataSources.wfDataSourceClient);
 
             
-            nBookingAccountType = dcm.wfEnumAccountTypes.bookEntity ;
+            nBookingAccountType = dcm.wfEnumAccountTypes.wfEnumAccountTypeNone ;
             dtDate = wfFunctions.gdtCDate(XmlFunctions.gsGetXMLText(sParams, "txtDateFrom", ""));
             lDivisionNr = 0;
             lPeriod = Main.Period.glDate2Period(oClientInfo, dtDate);
@@ -318,13 +318,13 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                 switch (sReport)
                 {
                     case "AccountSheetsCust":
-                        nBookingAccountType = dcm.wfEnumAccountTypes.bookCustomer;
+                        nBookingAccountType = dcm.wfEnumAccountTypes.wfEnumAccountTypeDebitor;
                         break;
                     case "AccountSheetsSupp":
-                        nBookingAccountType = dcm.wfEnumAccountTypes.bookSupplier;
+                        nBookingAccountType = dcm.wfEnumAccountTypes.wfEnumAccountTypeCreditor;
                         break;
                     default:
-                        nBookingAccountType = dcm.wfEnumAccountTypes.bookAccount;
+                        nBookingAccountType = dcm.wfEnumAccountTypes.wfEnumAccountTypeImpersonal;
                         break;
                 }
 

@@ -23,12 +23,12 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             if (vntJournalID == 0)
                 sRC = (Dictionary.gsTranslate(oClientInfo, "Buchungsjournal übergreifend über alle Journale"));
             else
-                sRC = (Dictionary.gsTranslate(oClientInfo, "Buchungsjournal") + (" " + Entities.gsGetEntityDesc(oClientInfo, "BookingJournals", vntJournalID, wfEnumEntityDescType.wfDescTypeSmart)));
+                sRC = (Dictionary.gsTranslate(oClientInfo, "Buchungsjournal") + (" " + Entities.gsGetEntityDesc(oClientInfo, "BookingJournals", vntJournalID, wfEnumEntityDescType.wfEntityDescTypeAuto)));
             int vntBookingSession = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "txtBookingSession", ""));
             if (vntBookingSession != 0)
             {
                 sRC += "<BR>";
-                sRC += (Dictionary.gsTranslate(oClientInfo, "Buchungssitzung") + (" " + Entities.gsGetEntityDesc(oClientInfo, "BookingSessions", vntBookingSession, wfEnumEntityDescType.wfDescTypeLong)));
+                sRC += (Dictionary.gsTranslate(oClientInfo, "Buchungssitzung") + (" " + Entities.gsGetEntityDesc(oClientInfo, "BookingSessions", vntBookingSession, wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc)));
             }
             sRC += "<BR>";
             if (DataTypeFunctions.gbDate(sDateFrom))
@@ -36,7 +36,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             if (DataTypeFunctions.gbDate(sDateTo))
                 sRC += (" " + Dictionary.gsTranslate(oClientInfo, "bis") + (" " + sDateTo));
             if (Extensions.bIsNullOrEmpty(XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "")))
-                sRC = (sRC + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + (" " + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfDescTypeLong)));
+                sRC = (sRC + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + (" " + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc)));
             else
                 sRC += "<BR>" + Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
             return sRC;

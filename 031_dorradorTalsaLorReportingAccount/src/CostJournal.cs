@@ -42,7 +42,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
                     break;
             }
 
-            sCostEntityDesc = sCostEntityDesc + " " + dorrador.Sys.Main.Entities.gsGetEntityDesc(oClientInfo, sCostEntity, lCostEntityID, dorrador.Sys.Main.wfEnumEntityDescType.Full);
+            sCostEntityDesc = sCostEntityDesc + " " + dorrador.Sys.Main.Entities.gsGetEntityDesc(oClientInfo, sCostEntity, lCostEntityID, dorrador.Sys.Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
             return sCostEntityDesc;
         }
 

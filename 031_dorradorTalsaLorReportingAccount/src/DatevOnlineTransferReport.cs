@@ -1,7 +1,6 @@
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.Sys.Main.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;

@@ -44,9 +44,9 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			clsRptHeader oHeader = new clsRptHeader();
 			oHeader.gAddItem("70", "Kundennr.");
 			oHeader.gAddItem("*", "Matchcode");
-			oHeader.gAddItem("80", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
-			oHeader.gAddItem("80", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
-			oHeader.gAddItem("80", "Abweichung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Saldo", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oHeader.gAddItem("80", "Rest OP", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oHeader.gAddItem("80", "Abweichung", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
 			oHeader.gAddItem("40", "Wkz");
 
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");

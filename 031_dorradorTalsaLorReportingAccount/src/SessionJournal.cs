@@ -21,7 +21,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             int lSessionID = DataTypeFunctions.glCInt(XmlFunctions.gsGetXMLText(sParams, "txtSessionID", ""));
 
-            sCaption = Dictionary.gsTranslate(oClientInfo, "Sitzungsprotokoll") + " " + Entities.gsGetEntityDesc(oClientInfo, "BookingSessions", lSessionID, wfEnumEntityDescType.wfEntityDescLong);
+            sCaption = Dictionary.gsTranslate(oClientInfo, "Sitzungsprotokoll") + " " + Entities.gsGetEntityDesc(oClientInfo, "BookingSessions", lSessionID, wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
 
             return sCaption;
         }

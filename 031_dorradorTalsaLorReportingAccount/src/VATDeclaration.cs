@@ -72,8 +72,8 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 			clsRptHeader oHeader = new clsRptHeader();
 			oHeader.gAddItem("60", "Pos.");
 			oHeader.gAddItem("*", "Bezeichnung");
-			oHeader.gAddItem("80", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
-			oHeader.gAddItem("80", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)wfEnumDataTypes.wfNumber);
+			oHeader.gAddItem("80", "Betrag", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
+			oHeader.gAddItem("80", "Steuer", PublicEnums.wfEnumAligns.wfEnumAlignsRight, "", (int)PublicEnums.wfEnumHeaderDataType.wfHeaderTypeNumber);
 			
 			oHeader.gbTranslateDescriptions(oClientInfo, "", "*");
 

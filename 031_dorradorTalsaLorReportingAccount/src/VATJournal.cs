@@ -46,7 +46,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             if (XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "").bIsNullOrEmpty())
             {
-                msRptCaption = msRptCaption + "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Sys.Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.EntityDesc_Mask); ;
+                msRptCaption = msRptCaption + "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Sys.Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeEntityDescIndex); ;
             }
             else
             {

@@ -5,6 +5,7 @@ using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Accounting.Main;
 using PublicEnums = dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
+using BasicFunctions = dorrador.TalsaLor.Accounting.Main.BasicFunctions;
 
 namespace dorrador.TalsaLor.Reporting.Accounting
 {
@@ -20,7 +21,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
 
             // The extra caption suffix depends only on the client's taxation-method setting, not
             // on sParams.
-            if (BasicFunctions.gbGetTaxationMethodNotDue(oClientInfo))
+            if (BasicFunctions.gbGetTaxationMethodNotDue(oClientInfo, false))
                 sRptCaption = sRptCaption + " (" + Dictionary.gsTranslate(oClientInfo, "nicht fällig") + ")";
 
             sRptCaption += "<BR>";
@@ -31,7 +32,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             // An empty chkAllDivisions means a single division: the client's current division,
             // matching the filter in msGetClause.
             if (XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "").bIsNullOrEmpty())
-                sRptCaption = sRptCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfDescription);
+                sRptCaption = sRptCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
             else
                 sRptCaption = sRptCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
 

@@ -35,7 +35,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting
             {
                 sCaption = sCaption + "<BR>" + Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " "
                     + Entities.gsGetEntityDesc(oClientInfo, "Divisions",
-                        oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.Desc1);
+                        oClientInfo.oClientProperties.lDivisionNr, wfEnumEntityDescType.wfEntityDescTypeRecordDesc);
             }
             else
             {

@@ -44,7 +44,7 @@ namespace dorrador.TalsaLor.Reporting.Accounting {
 				sCaption += Dictionary.gsTranslate(oClientInfo, "Periode") + ": " + Period.gsGetPeriodsCaption(oClientInfo, lPeriodFrom, lPeriodTo);
 			}
 
-			if (Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "").bIsNullOrEmpty()) sCaption += "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Sys.Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, Sys.Main.wfEnumEntityDescType.wfShortName);
+			if (Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions", "").bIsNullOrEmpty()) sCaption += "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Sys.Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, Sys.Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndex);
 			else sCaption += "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
 
 			return sCaption;

@@ -398,7 +398,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
                             break;
 
                         case 3:
-                            sValue = "Sachkonto Anlagegut: " + Entities.gsGetEntityDesc(oClientInfo, 7200, sDesc, Sys.Main.PublicEnums.wfEnumEntityDesc.Public);
+                            sValue = "Sachkonto Anlagegut: " + Entities.gsGetEntityDesc(oClientInfo, 7200, sDesc, Sys.Main.wfEnumEntityDescType.wfEntityDescTypeAuto);
                             break;
 
                     }

@@ -209,7 +209,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
       string sWhere = "AssetID=" + lAssetID;
       // Only depreciation bookings count. The amount is taken net of tax (booking amount minus tax
       // amount).
-      sWhere = DataTools.gsClauseAnd(sWhere, "BookingType=" + (int)dorrador.Sys.Main.PublicEnums.wfEnumAssetTransactionTypes.wfAssetDepreciation);
+      sWhere = DataTools.gsClauseAnd(sWhere, "BookingType=" + (int)dorrador.TalsaLor.Accounting.Assets.wfEnumAssetBookingType.wfBookingTypeAccrual);
       return DataMethods.gcGetDBValue(oClientInfo, "(BookingAmountInternal-TaxAmountInternal)", "tdAssetBookings", sWhere);
     }
 
@@ -218,7 +218,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
     //===============================================================
     {
       string sWhere = "AssetID=" + lAssetID;
-      sWhere = DataTools.gsClauseAnd(sWhere, "BookingType=" + (int)dorrador.Sys.Main.PublicEnums.wfEnumAssetTransactionTypes.wfTransfer);
+      sWhere = DataTools.gsClauseAnd(sWhere, "BookingType=" + (int)dorrador.TalsaLor.Accounting.Assets.wfEnumAssetBookingType.wfBookingTypeTransferRetirement);
       string retirementPrefix = GeneralProperties.gsGetGeneralProperty(oClientInfo, "TransferRetirementDocumentNumberPrefix");
       // When a retirement document prefix is configured, only transfer bookings whose document
       // number starts with it are used. With no prefix, every transfer booking of the asset

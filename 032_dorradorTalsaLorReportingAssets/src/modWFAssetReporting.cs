@@ -1,5 +1,6 @@
 using System;
 using dorrador.TalsaLor.Reporting.wfIRptInterface;
+using static dorrador.Sys.Data.ClauseExtensions;
 using static dorrador.Sys.Data.Extensions;
 using static dorrador.Sys.Data.DataTools;
 using dorrador.Sys.Tools;

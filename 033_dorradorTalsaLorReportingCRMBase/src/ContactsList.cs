@@ -17,7 +17,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 		string IRptInterface.gsGetRptCaption(ClientInfo oClientInfo, string sParams)
 		{
-			if (sParams.XReadValue("chkGroupAddresses").bIsNullOrEmpty())
+			if (sParams.gsGetXMLText("chkGroupAddresses").bIsNullOrEmpty())
 				return Dictionary.gsTranslate(oClientInfo, "Ansprechpartnerliste");
 			else
 				return Dictionary.gsTranslate(oClientInfo, "Ansprechpartnerliste nach Adressen gruppiert");
@@ -27,7 +27,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 		{
 			if (nInfoString == PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader) {
 				Recordset rs;
-				string sSql = "SELECT Matchcode FROM tdAddresses WHERE AddressID=" + sParams.XReadValue("RptGroupValue").gs2Sql();
+				string sSql = "SELECT Matchcode FROM tdAddresses WHERE AddressID=" + sParams.gsGetXMLText("RptGroupValue").gs2Sql();
 				rs = DataMethods.grsGetDBRecordsetDirect(oClientInfo, sSql);
 				string sMatchcode = rs.Fields["Matchcode"].sValue;
 				return "$EntityAddresses$" + sMatchcode;
@@ -40,9 +40,9 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			clsRptHeader oRptHeader = new clsRptHeader();
 
 			oRptHeader.gAddItem("60", "Nummer");
-			if (sParams.XReadValue("chkGroupAddresses").bIsNullOrEmpty())
+			if (sParams.gsGetXMLText("chkGroupAddresses").bIsNullOrEmpty())
 				oRptHeader.gAddItem("140", "Adr.Kurzbezeichnung");
-			if (sParams.XReadValue("chkShowMatches").bIsNotNullOrEmpty())
+			if (sParams.gsGetXMLText("chkShowMatches").bIsNotNullOrEmpty())
 				oRptHeader.gAddItem("140", "Anspr.Kurzbezeichnung");
 			oRptHeader.gAddItem("20", "Anrede");
 			oRptHeader.gAddItem("40", "Titel(k)", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
@@ -88,7 +88,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			oRptHeader.gAddItem("100", "Abw. Ort", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			oRptHeader.gAddItem("100", "Abw. Land", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 			oRptHeader.gAddItem("100", "Adr.Adressnummer", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
-			if (sParams.XReadValue("chkGroupAddresses").bIsNullOrEmpty()) {
+			if (sParams.gsGetXMLText("chkGroupAddresses").bIsNullOrEmpty()) {
 				oRptHeader.gAddItem("100", "Adr.Name", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 				oRptHeader.gAddItem("100", "Adr.Straße", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
 				oRptHeader.gAddItem("100", "Adr.PLZ", PublicEnums.wfEnumAligns.wfEnumAlignsLeft, "", 512);
@@ -116,10 +116,10 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 			sRest = "";
 
-			if (sParams.XReadValue("chkGroupAddresses").bIsNullOrEmpty())
+			if (sParams.gsGetXMLText("chkGroupAddresses").bIsNullOrEmpty())
 			{
 				sFields = " tdContacts.ContactID AS EntityContacts, tdContacts.ContactNumber,  tdContacts.AddressID AS EntityAddresses, tdAddresses.Matchcode, ";
-				if (sParams.XReadValue("chkShowMatches").bIsNotNullOrEmpty())
+				if (sParams.gsGetXMLText("chkShowMatches").bIsNotNullOrEmpty())
 					sFields += "tdContacts.Matchcode as conMatchcode, ";
 				else
 					sRest += "tdContacts.Matchcode,";
@@ -133,7 +133,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			else
 			{
 				sFields = " tdAddresses.AddressID AS RptGroupAddressID,  tdContacts.ContactID AS EntityContacts, tdContacts.ContactNumber, ";
-				if (sParams.XReadValue("chkShowMatches").bIsNotNullOrEmpty())
+				if (sParams.gsGetXMLText("chkShowMatches").bIsNotNullOrEmpty())
 					sFields += "tdContacts.Matchcode as conMatchcode, ";
 				else
 					sRest += "tdContacts.Matchcode,";
@@ -147,7 +147,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 			sFields += ",tdContacts.Position, tdContactPositions.ContactPositionDesc, tdContacts.PositionText, tdAddresses.FormOfAddress, tdAddresses.ContactName,  tdContacts.FormOfAddress, tdContacts.ContactName, tdUserLanguages.LanguageDesc, tdAddresses.PhoneNr, tdAddresses.FaxNr, tdAddresses.EMail, tdAddresses.Homepage, tdAddresses.MobilePhone,tdAddresses.PhoneNrPrivate, tdAddresses.PhoneNr2, tdAddresses.CarPhone";
 			sFields += ", tdContacts.CompanyStreet, tdContacts.CompanyPostalCode, tdContacts.CompanyCity, cc.CountryDesc, tdAddresses.AddressNumber ";
-			if (sParams.XReadValue("chkGroupAddresses").bIsNullOrEmpty())
+			if (sParams.gsGetXMLText("chkGroupAddresses").bIsNullOrEmpty())
 				sFields += ",ISNULL(tdAddresses.Name1,'') + ' ' + ISNULL(tdAddresses.Name2,''),tdAddresses.Street,tdAddresses.PostalCode,tdAddresses.City,ca.CountryDesc";
 
 			sFields +=", CASE WHEN tdAddresses.CMSEntry=-1 THEN 'x' ELSE '' END AS Portal";
@@ -166,7 +166,7 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 			sTables += msAttrTable;
 
-			switch (sParams.XReadValue("cboOrder"))
+			switch (sParams.gsGetXMLText("cboOrder"))
 			{
 				case "AdrMatchcode":
 					sOrderBy = "tdAddresses.Matchcode";
@@ -249,9 +249,9 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			string sRelation;
 			short lUse;
 			string sDummy;
-			bool bShowInactive = sParams.XReadValue("chkShowInactive").bIsNotNullOrEmpty();
+			bool bShowInactive = sParams.gsGetXMLText("chkShowInactive").bIsNotNullOrEmpty();
 
-			bool myFavorite = sParams.XReadValue("chkIsMyFavorite").bIsNotNullOrEmpty();
+			bool myFavorite = sParams.gsGetXMLText("chkIsMyFavorite").bIsNotNullOrEmpty();
 			sRelation = "txtMatchcodeFrom:tdAddresses.Matchcode>='$1';txtMatchcodeTo:tdAddresses.Matchcode<='$1'";
 			sClause = sClause.gsClauseAnd(sParams.XBuildClauseFromXML(sRelation));
 
@@ -261,16 +261,16 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 			sRelation = "txtCustomerFromExt:tdCustomers.CustomerNumber>='$1';txtCustomerToExt:tdCustomers.CustomerNumber<='$1'";
 			sClause = sClause.gsClauseAnd(sParams.XBuildClauseFromXML(sRelation));
 
-			sDummy = sParams.XReadValue("cboContactGroup");
+			sDummy = sParams.gsGetXMLText("cboContactGroup");
 			if (sDummy.bIsNotNullOrEmpty()) sClause = sClause.gsClauseAnd("tdContacts.ContactGroup = " + sDummy.gs2Sql());
 
-			sDummy = sParams.XReadValue("cboDepartment");
+			sDummy = sParams.gsGetXMLText("cboDepartment");
 			if (sDummy.bIsNotNullOrEmpty()) sClause = sClause.gsClauseAnd("tdContacts.Department = " + sDummy.gs2Sql());
 
-			sDummy = sParams.XReadValue("cboPosition");
+			sDummy = sParams.gsGetXMLText("cboPosition");
 			if (sDummy.bIsNotNullOrEmpty()) sClause = sClause.gsClauseAnd("tdContacts.Position = " + sDummy.gs2Sql());
 
-			lUse = Convert.ToInt16(sParams.XReadValue("cboUse"));
+			lUse = Convert.ToInt16(sParams.gsGetXMLText("cboUse"));
 			switch (lUse)
 			{
 				case 1:
@@ -295,8 +295,8 @@ namespace dorrador.TalsaLor.Reporting.CRMBaseLists
 
 			}
 
-			sClause = sClause.gsClauseAnd(sParams.XReadValue("FilterClause"));
-			sClause = sClause.gsClauseAnd(sParams.XReadValue("AttributeClause"));
+			sClause = sClause.gsClauseAnd(sParams.gsGetXMLText("FilterClause"));
+			sClause = sClause.gsClauseAnd(sParams.gsGetXMLText("AttributeClause"));
 
 			if (bShowInactive == false)
 			{

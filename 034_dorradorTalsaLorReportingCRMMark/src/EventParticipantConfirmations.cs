@@ -31,10 +31,10 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 				// A one-day event shows a single date; otherwise the start and end dates are shown
 				// as a range.
-				if(oRs.Fields("CRMEventDate").dtValue == oRs.Fields("CRMEventDateTo").dtValue)
-					sInfoString = Dictionary.gsTranslate(oClientInfo, "Veranstaltung: ") + oRs.Fields("CRMEventName").sValue + " (" + oRs.Fields("CRMEventDate").dtValue +")";
+				if(oRs.get_Fields("CRMEventDate").dtValue == oRs.get_Fields("CRMEventDateTo").dtValue)
+					sInfoString = Dictionary.gsTranslate(oClientInfo, "Veranstaltung: ") + oRs.get_Fields("CRMEventName").sValue + " (" + oRs.get_Fields("CRMEventDate").dtValue +")";
 				else
-					sInfoString = Dictionary.gsTranslate(oClientInfo, "Veranstaltung: ") + oRs.Fields("CRMEventName").sValue + " (" + oRs.Fields("CRMEventDate").dtValue+ " - " + oRs.Fields("CRMEventDateTo").dtValue +")";
+					sInfoString = Dictionary.gsTranslate(oClientInfo, "Veranstaltung: ") + oRs.get_Fields("CRMEventName").sValue + " (" + oRs.get_Fields("CRMEventDate").dtValue+ " - " + oRs.get_Fields("CRMEventDateTo").dtValue +")";
 
 				// The entity prefix is placed before the manager text is appended, so it always
 				// leads the finished string.
@@ -42,8 +42,8 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 
 				// The manager part is added only when a name is set, so no empty "Leiter:" label
 				// appears.
-				if (oRs.Fields("CRMEventManager").sValue.Length > 0)
-					sInfoString = sInfoString + "; " + Dictionary.gsTranslate(oClientInfo, "Leiter:")+ " " + oRs.Fields("CRMEventManager").sValue;
+				if (oRs.get_Fields("CRMEventManager").sValue.Length > 0)
+					sInfoString = sInfoString + "; " + Dictionary.gsTranslate(oClientInfo, "Leiter:")+ " " + oRs.get_Fields("CRMEventManager").sValue;
 			}
 
 			return sInfoString;

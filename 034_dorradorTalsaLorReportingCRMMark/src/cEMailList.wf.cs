@@ -11,7 +11,6 @@ namespace dorrador.TalsaLor.Reporting.CRMMarketLists
 	using dorrador.Sys.Main;
 	using static dorrador.Sys.Main.PublicEnums;
 	using dorrador.Sys.Permissions;
-	using dorrador.Sys.Permissions.PublicEnums;
 	using dorrador.Sys.Tools;
 	using static dorrador.Sys.Tools.DataTypeFunctions;
     using dorrador.Sys.Xml;

@@ -43,7 +43,7 @@ namespace dorrador.TalsaLor.Reporting.OpenItems
 			sCaption += sCalcDate;
 
 			if (Sys.Data.Extensions.bIsNullOrEmpty(Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "chkAllDivisions")))
-				sCaption += "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Sys.Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, Sys.Main.wfEnumEntityDescType.NRDesc);
+				sCaption += "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Betriebsstätte") + " " + Sys.Main.Entities.gsGetEntityDesc(oClientInfo, "Divisions", oClientInfo.oClientProperties.lDivisionNr, Sys.Main.wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
 			else
 				sCaption += "<BR>" + Sys.Main.Dictionary.gsTranslate(oClientInfo, "Alle Betriebsstätten");
 

@@ -33,9 +33,9 @@ namespace dorrador.TalsaLor.Reporting.SalesOrders
         
         if (!rs.EOF)
         {
-          retval = "$EntityProjects$ " + Dictionary.gsTranslate(oClientInfo, "Projekt:") + " " + Entities.gsGetEntityDesc(oClientInfo, "Projects", lProjectID, wfEnumEntityDescType.EntityDesc_ShortLong);
+          retval = "$EntityProjects$ " + Dictionary.gsTranslate(oClientInfo, "Projekt:") + " " + Entities.gsGetEntityDesc(oClientInfo, "Projects", lProjectID, wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
           if (!DataTypeFunctions.IsDBNull(rs.get_Fields("ProjectManager").Value)) retval = retval + " / " + Dictionary.gsTranslate(oClientInfo, "Verantwortlich:") + " " + User.gsGetUserDesc(oClientInfo, rs.get_Fields("ProjectManager").sValue);
-          if (!DataTypeFunctions.IsDBNull(rs.get_Fields("CustomerID").Value)) retval = retval + " / " + Dictionary.gsTranslate(oClientInfo, "Auftraggeber:") + " " + Entities.gsGetEntityDesc(oClientInfo, "Customers", rs.get_Fields("CustomerID").lValue, wfEnumEntityDescType.EntityDesc_ShortLong);
+          if (!DataTypeFunctions.IsDBNull(rs.get_Fields("CustomerID").Value)) retval = retval + " / " + Dictionary.gsTranslate(oClientInfo, "Auftraggeber:") + " " + Entities.gsGetEntityDesc(oClientInfo, "Customers", rs.get_Fields("CustomerID").lValue, wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
           if (rs.get_Fields("IsCompleted").bValue) retval = retval + " / " + Dictionary.gsTranslate(oClientInfo, "Status: Abgeschlossen");
           else retval = retval + " / " + Dictionary.gsTranslate(oClientInfo, "Status: Offen");
 

@@ -16,14 +16,8 @@ using dorrador.TalsaLor.Reporting.wfIRptInterface;
 using static dorrador.TalsaLor.Reporting.wfIRptInterface.PublicEnums;
 
 using dorrador.TalsaLor.Stock;
-using dorrador.TalsaLor.Stock.Reservation;
-using dorrador.TalsaLor.Stock.Queries;
 
-using dorrador.TalsaLor.Basics.Units;
-using dorrador.TalsaLor.Aspect.Sales;
-using dorrador.TalsaLor.SalesOrders;
 
-using dorrador.Sys.Main.Config;
 
 namespace dorrador.TalsaLor.Reporting.SalesOrders
 {

@@ -23,7 +23,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
 		public string gsGetRptInfoString(ClientInfo oClientInfo, string sParams, wfIRptInterface.PublicEnums.wfEnumRptInfoStrings nInfoString)
 		{
 			if (nInfoString == wfIRptInterface.PublicEnums.wfEnumRptInfoStrings.wfRptInfoGroupHeader) {
-				var sArtikel = Entities.gsGetEntityDesc(oClientInfo, "Products", Convert.ToString(dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")), (int)Entities.PublicEnums.wfEnumEntityDisplay.wfENTITY_DISPLAY_IDENTNO);
+				var sArtikel = Entities.gsGetEntityDesc(oClientInfo, "Products", Convert.ToString(dorrador.Sys.Xml.XmlFunctions.gsGetXMLText(sParams, "RptGroupValue", "")), (int)wfEnumEntityDescType.wfEntityDescTypeIndexField1);
                 sArtikel = "$EntityProducts$" + sArtikel;
                 return sArtikel;
 			} else {

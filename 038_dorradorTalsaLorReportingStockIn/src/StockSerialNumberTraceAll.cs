@@ -113,7 +113,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             while (!rsRV.EOF)
             {
                 if (rsRV.get_Fields("ReferenceInfo").sValue.bIsNotNullOrEmpty())
-                    rsRV.get_Fields("ReferenceInfo").Value = Entities.gsGetEntityDesc(oClientInfo, rsRV.get_Fields("hiddenEntityType").sValue, rsRV.get_Fields("ReferenceInfo").sValue, wfEnumEntityProperties.wplEntityDescShort);
+                    rsRV.get_Fields("ReferenceInfo").Value = Entities.gsGetEntityDesc(oClientInfo, rsRV.get_Fields("hiddenEntityType").sValue, rsRV.get_Fields("ReferenceInfo").sValue, wfEnumEntityDescType.wfEntityDescTypeRecordIndex);
                 rsRV.MoveNext();
             }
             return rsRV;

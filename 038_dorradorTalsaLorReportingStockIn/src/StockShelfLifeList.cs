@@ -64,7 +64,7 @@ namespace dorrador.TalsaLor.Reporting.StockInfo
             string sErrHTML = "<div width=\"100%\" title=\"" + Dictionary.gsTranslate(oClientInfo, "Berechnung nicht möglich") + "\"><img SRC=\"../../images/Stock/Position_Error.gif\"></div>";
             sFields = "'' AS EntityProducts, '' AS ProductNumber, '' AS Matchcode, '' AS VariantDesc, '' AS InitialBooking, '' AS InitialStock, '' AS AverageStock, '' AS BaseUnit, '' AS Removal, '' AS TurnOverFrequ, '' AS TurnOverFequPerYear, '' AS AverageStockPeriod";
             sTables = msTempTable + " t JOIN tdProducts p ON p.ProductID =  t.ID1 LEFT JOIN tdProductVariants pv ON p.ProductID = pv.ProductID AND pv.VariantID = t.ID2";
-            sValue = gsGetXMLText(sParams, "cboOrder").sCStr();
+            sValue = gsGetXMLText(sParams, "cboOrder").gsCStr();
             if (sValue.bIsNullOrEmpty()) sValue = "ProductNumber";
             sValue = sValue + ", VariantID";
             rsRV = DataMethods.grsGetDBRecordsetPage(oClientInfo, lPage, lPageSize, "*", sTables, msGetTempTableClause(oClientInfo), "", sValue);

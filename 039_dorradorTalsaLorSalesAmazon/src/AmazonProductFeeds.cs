@@ -6,7 +6,6 @@ using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Document;
-using dorrador.Stock.Main;
 using dorrador.TalsaLor.Stock.StockVariants;
 using dorrador.TalsaLor.Stock;
 

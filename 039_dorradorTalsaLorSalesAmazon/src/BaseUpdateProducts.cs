@@ -1,6 +1,5 @@
 using System;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
-using dorrador.TalsaLor.Base.Updates.wfIBaseUpdates;
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;

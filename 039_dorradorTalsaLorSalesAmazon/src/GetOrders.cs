@@ -932,7 +932,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
                 // Belegposition anlegen
                 SalesOrderPos oPos = new SalesOrderPos();
-                if ( !oPos.gbNew( oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.spsItem ) )
+                if ( !oPos.gbNew( oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct ) )
                 {
                     Tools.gWriteLog( oClientInfo, "Belegposition konnte nicht erzeugt werden", "", "" );
                     return -1;
@@ -1335,7 +1335,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
                 // Belegposition anlegen
                 SalesOrderPos oPos = new SalesOrderPos();
-                if ( !oPos.gbNew( oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.spsItem ) )
+                if ( !oPos.gbNew( oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct ) )
                 {
                     Tools.gWriteLog( oClientInfo, "Belegposition konnte nicht erzeugt werden", "", "" );
                     return -1;

@@ -871,7 +871,7 @@ namespace dorrador.TalsaLor.Sales.Amazon {
                 }
                 oSalesPos = new SalesOrderPos();
 
-                if (!oSalesPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfAPTProduct)) {
+                if (!oSalesPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct)) {
                     Tools.gWriteLog(oClientInfo, "Belegposition konnte nicht erzeugt werden", "", "");
                     return -1;
                 }
@@ -1158,7 +1158,7 @@ namespace dorrador.TalsaLor.Sales.Amazon {
                 }
                 oSalesPos = new SalesOrderPos();
 
-                if (!oSalesPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfAPTProduct)) {
+                if (!oSalesPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct)) {
                     Tools.gWriteLog(oClientInfo, "Belegposition konnte nicht erzeugt werden", "", "");
                     return -1;
                 }

@@ -799,7 +799,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             if (lShipmentProdID == 0) return true;
 
             oOrderPos = new SalesOrderPos();
-            oOrderPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.enuAppOrderPosProduct);
+            oOrderPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
             if (!SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oOrderPos, lShipmentProdID, false))
             {
                 oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Der Versandartikel konnte nicht gesetzt werden."));
@@ -839,7 +839,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             //Nur eintragen wenn Shipment Discount auch existiert
             SalesOrderPos oOrderPos = new SalesOrderPos();
-            oOrderPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.enuAppOrderPosProduct);
+            oOrderPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 
             if (!SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oOrderPos, lShipDiscProdID, false))
             {
@@ -880,7 +880,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             //Nur eintragen wenn Promotion Discount auch existiert
             SalesOrderPos oOrderPos = new SalesOrderPos();
-            oOrderPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.enuAppOrderPosProduct);
+            oOrderPos.gbNew(oClientInfo, TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
 
             if (!SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oOrderPos, lPromDiscprodID, false))
             {

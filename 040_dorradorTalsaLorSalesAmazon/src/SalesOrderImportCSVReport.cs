@@ -9,7 +9,7 @@ using CsvHelper;
 using CsvHelper.Configuration;
 using dorrador.TalsaLor.Base.General;
 using dorrador.TalsaLor.Sales.Orders;
-using dorrador.TalsaLor.Sales.Orders.PublicEnums;
+using static dorrador.TalsaLor.Sales.Orders.PublicEnums;
 using dorrador.TalsaLor.Sales.OrderTools;
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
@@ -1372,7 +1372,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
                 if (mbAllowManualPosType)
                 {
-                    oEnuPosType = wfEnumSalesPosTypes.TextSinglePos;
+                    oEnuPosType = wfEnumSalesPosTypes.wfSalesPosText;
                 }
                 else
                 {
@@ -1381,7 +1381,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             else
             {
-                oEnuPosType = wfEnumSalesPosTypes.Product;
+                oEnuPosType = wfEnumSalesPosTypes.wfSalesPosProduct;
             }
 
             // The position is appended at the current end of the list.

@@ -340,7 +340,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                 // PosNumber is set for every position type; the non-product branch sets it again.
                 oSOpos.oMember.set_Prop("PosNumber", oPOpos.oMember.get_sProp("PosNumber"));
 
-                if (oPOpos.oMember.get_lProp("PosType") == (int)Orders.PublicEnums.wfEnumSalesPosTypes.ProdPos)
+                if (oPOpos.oMember.get_lProp("PosType") == (int)Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct)
                 {
                     // EAN prüfen
                     lProductID = 0;

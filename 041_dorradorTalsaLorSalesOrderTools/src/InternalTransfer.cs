@@ -210,7 +210,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 					// InternalTransfer_AllPosTypes is set; discount positions also get their
 					// DiscountID.
 					if ( bCompleteAll ) {
-						if ( cSOPos.oMember.get_lProp("PosType", 0) == (int)Orders.PublicEnums.wfEnumSalesPosTypes.wfPOSType_Discount ) {
+						if ( cSOPos.oMember.get_lProp("PosType", 0) == (int)Orders.PublicEnums.wfEnumSalesPosTypes.cgSalesPosTypeSumPos ) {
 							SalesOrderPosMethods.gbSetDiscount(oClientInfo, cSOrder, cSOPos, cPOPos.oMember.get_lProp("DiscountID", 0));
 						}
 						cSOPos.oMember.set_Prop("Name1", cPOPos.oMember.get_sProp("Name1"));

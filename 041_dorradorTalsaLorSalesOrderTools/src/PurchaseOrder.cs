@@ -650,7 +650,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                 dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes posType = (dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes)purchasePos.oMember.get_lProp("PosType", 0);
                 // Only product positions are taken over. Texts, subtotals and other types are
                 // skipped.
-                if (posType == dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfESPTProduct)
+                if (posType == dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct)
                 {
                     bAdd = true;
                 }

@@ -722,7 +722,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             if (oPos == null)
             {
                 oPos = new SalesOrderPos();
-                oPos.gbNew(oClientInfo, wfEnumSalesPosTypes.wfSPTStandard);
+                oPos.gbNew(oClientInfo, wfEnumSalesPosTypes.wfSalesPosProduct);
                 //Standardwerte für den Artikel setzen
                 dorrador.TalsaLor.Sales.Orders.SalesOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, lProductID, false);
                 oOrder.Positions.bAdd(oPos, -1);

@@ -383,7 +383,7 @@ namespace dorrador.FrontendApp.ShopConnector
                     if (lComment == -1) // Position
                     {
                         SalesOrderPos oPos = new SalesOrderPos();
-                        oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfInfo);
+                        oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosText);
                         oPos.oMember.set_Prop("Name1", oShopConnectorConfig.oMember.get_sProp("CommentTextPraefix", ""));
                         oPos.oMember.set_Prop("PosText", "<DIV>" + oOrder.oMember.get_sProp("ShopCustomerComment", "") + "</DIV>");
                         oSalesOrder.Positions.bAdd(oPos);
@@ -507,7 +507,7 @@ namespace dorrador.FrontendApp.ShopConnector
             try
             {
                 SalesOrderPos oPos = new SalesOrderPos();
-                oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfProduct);
+                oPos.gbNew(oClientInfo, dorrador.TalsaLor.Sales.Orders.PublicEnums.wfEnumSalesPosTypes.wfSalesPosProduct);
                 SalesOrderPosMethods.gbSetProduct(oClientInfo, oSalesOrder, oPos, lProductID);
                 oPos.oMember.set_Prop("Quantity", cQuantity);
 

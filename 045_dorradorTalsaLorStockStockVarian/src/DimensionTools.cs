@@ -32,7 +32,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             while (!rs.EOF)
             {
                 lCurOrder++;
-                Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdDimensionValues", "OrderIndex=" + lCurOrder.ToString(), "ValueID=" + rs.get_Fields(0).get_Value().ToString());
+                Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdDimensionValues", "OrderIndex=" + lCurOrder.ToString(), "ValueID=" + rs.get_Fields(0).Value.ToString());
                 rs.MoveNext();
             }
 
@@ -168,7 +168,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
                 // ProductID is part of the filter because the same DimensionID can belong to
                 // several products, and each product keeps its own order.
                 Sys.Data.DataMethods2.glDBUpdate(oClientInfo, "tdProductDimensions", "OrderIndex=" + lCurOrder.ToString(),
-                    "ProductID=" + lProductID.ToString() + " AND DimensionID=" + rs.get_Fields(0).get_Value().ToString());
+                    "ProductID=" + lProductID.ToString() + " AND DimensionID=" + rs.get_Fields(0).Value.ToString());
                 rs.MoveNext();
             }
 

@@ -1568,7 +1568,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
                         {
                             // Recursion happens before the row is overwritten, so it uses the
                             // prefix and clause of the previous value.
-                            sCombination = gsGetVariantCombination(oClientInfo, lProductID, sCombination, gsFormString, formString, bIDs);
+                            sCombination = StockVariant.gsGetVariantCombination(oClientInfo, lProductID, sCombination, gsFormString, formString, bIDs);
 
                             // Once the dimension changes, every value of the first dimension has
                             // been expanded, so the recursion result is complete.
@@ -3066,7 +3066,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
             int lWarehouse = -1;
             int lWarehouse2;
 
-            foreach (var oPos in oVarInfo.VariantPositions)
+            foreach (VariantInfoPos oPos in oVarInfo.VariantPositions)
             {
                 foreach (var oGroup in oPos.IdentGroups)
                 {
@@ -3100,7 +3100,7 @@ namespace dorrador.TalsaLor.Stock.StockVariants
 
             if (sWarehouses != "0")
             {
-                foreach (var oPos in oVarInfo.VariantPositions)
+                foreach (VariantInfoPos oPos in oVarInfo.VariantPositions)
                 {
                     foreach (var oGroup in oPos.IdentGroups)
                     {

@@ -1536,7 +1536,7 @@ namespace dorrador.Sys.Email
                     {
                         case wfEnumMailPermission.MailDetail:
                             {
-                                if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9700, lID, Permissions.Permissions.wfEnumPermissions.wfRead, sUserInitials, 0, true, true))
+                                if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9700, lID, Permissions.Permissions.wfEnumPermissions.wfPermissionRead, sUserInitials, 0, true, true))
                                 {
                                     sErr = "Sie haben keine Leseberechtigungen.";
                                     sErrText = Dictionary.gsTranslate(oClientInfo, sErr);
@@ -1552,7 +1552,7 @@ namespace dorrador.Sys.Email
                                 {
                                     if (DataMethods.gbDBExists(oClientInfo, "MailID", "tdMailInfos", "MailID=" + lID, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient))
                                     {
-                                        if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lFolderID, Permissions.Permissions.wfEnumPermissions.wfRead, sUserInitials, 0, true, true))
+                                        if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lFolderID, Permissions.Permissions.wfEnumPermissions.wfPermissionRead, sUserInitials, 0, true, true))
                                         {
                                             sErr = "Sie haben keine Leseberechtigungen.";
                                             sErrText = Dictionary.gsTranslate(oClientInfo, sErr);
@@ -1760,7 +1760,7 @@ namespace dorrador.Sys.Email
             {
                 if (lFolderID == 0)
                     lFolderID = DataMethods.glGetDBValue(oClientInfo, "FolderID", "tdMailInfos", "MailID=" + lMailID, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
-                if (lFolderID > 0 && !ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lFolderID, Permissions.Permissions.wfEnumPermissions.wfDelete, sUserInitials, 0, true, false))
+                if (lFolderID > 0 && !ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lFolderID, Permissions.Permissions.wfEnumPermissions.wfPermissionDelete, sUserInitials, 0, true, false))
                 {
                     lFolderID = 0;
                     oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Sie haben keine ausreichenden Berechtigungen."));

@@ -1006,7 +1006,7 @@ namespace dorrador.Sys.Email
                 sContentType = sContentType.Substring(i + 5);
 
                 // first char must be a "
-                char QuotaChar = StringFunctions.Chr(34);
+                string QuotaChar = StringFunctions.Chr(34);
                 if (!(sContentType.StartsWith(QuotaChar.ToString()) & sContentType.EndsWith(QuotaChar.ToString())))
                 {
                     return string.Empty;

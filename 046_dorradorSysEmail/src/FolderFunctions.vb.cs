@@ -854,7 +854,7 @@ namespace dorrador.Sys.Email
             // 9800 = Postfach
             if (!(lMailFolderID == -1 | lMailFolderID == 0))
             {
-                if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lMailFolderID, Permissions.Permissions.wfEnumPermissions.Read, sUserInitials))
+                if (!ItemApprovals.gbCheckItemPermission(oClientInfo, 9800, lMailFolderID, Permissions.Permissions.wfEnumPermissions.wfPermissionRead, sUserInitials))
                 {
                     oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Sie haben keine ausreichenden Berechtigungen."));
                     return false;

@@ -327,7 +327,7 @@ namespace dorrador.Sys.Email
 				//'Prüfe ob das Ziel unterhalb der Quelle liegt
 				if ( Operators.CompareString( sSourceFolderTree, sTargetFolderTree.Left( sSourceFolderTree.Length ), false ) == 0 )
 				{
-					sInfo = "Die maximale Verschachtelungstiefe ist erreicht.".Translate( oClientInfo );
+					sInfo = Dictionary.gsTranslate(oClientInfo, "Die maximale Verschachtelungstiefe ist erreicht.");
 					return false;
 				}
 				else
@@ -346,7 +346,7 @@ namespace dorrador.Sys.Email
 								//'als MaximaleOrdnerTiefe ist, dann mecker
 								if ( checked( sTargetFolderTree.Length + rs.get_Item( "FolderTree" ).sValue.Length - sSourceFolderTree.Length ) == lMaxLength )
 								{
-									sInfo = "Die maximale Verschachtelungstiefe ist erreicht.".Translate( oClientInfo );
+									sInfo = Dictionary.gsTranslate(oClientInfo, "Die maximale Verschachtelungstiefe ist erreicht.");
 									return false;
 								}
 								rs.MoveNext();
@@ -431,7 +431,7 @@ namespace dorrador.Sys.Email
 					// because the child would need one more level.
 					if ( sFolderTree_S.Length == lMaxLength )
 					{
-						sInfo = "Die maximale Verschachtelungstiefe ist erreicht.".Translate( oClientInfo );
+						sInfo = Dictionary.gsTranslate(oClientInfo, "Die maximale Verschachtelungstiefe ist erreicht.");
 						return false;
 					}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
@@ -177,7 +178,7 @@ namespace dorrador.Sys.Email
             oMailProvider = moGetMailProvider(oClientInfo: oClientInfo, lFolderID: lFolderID);
             if (oMailProvider is null)
                 return false;
-            return oMailProvider.gbRenameFolder(oClientInfo: oClientInfo, lFolderID: lFolderID, sNewFolderName: sNewFolderName);
+            return oMailProvider.gbRenameFolder(oClientInfo: oClientInfo, lFolderID: lFolderID, sNewFolderName: sNewFolderName, oParams: null);
         }
 
         // '''<summary>
@@ -190,7 +191,7 @@ namespace dorrador.Sys.Email
             oMailProvider = moGetMailProvider(oClientInfo: oClientInfo, lFolderID: lFolderID);
             if (oMailProvider is null)
                 return false;
-            return oMailProvider.gbDeleteFolder(oClientInfo: oClientInfo, lFolderID: lFolderID);
+            return oMailProvider.gbDeleteFolder(oClientInfo: oClientInfo, lFolderID: lFolderID, oParams: null);
         }
 
         // '''<summary>
@@ -364,7 +365,7 @@ namespace dorrador.Sys.Email
         // '''<param name="lFolderID"></param>
         // '''<param name="lMailID"></param>
         // '''<remarks></remarks>
-        public static bool gbDeleteMail(ClientInfo oClientInfo, int lFolderID, int lMailID, DynamicObject oParams)
+        public static bool gbDeleteMail(ClientInfo oClientInfo, int lFolderID, int lMailID, DynamicObject oParams = null)
         {
             IMailFolderImap oMailProvider;
             oMailProvider = moGetMailProvider(oClientInfo: oClientInfo, lFolderID: lFolderID);
@@ -428,7 +429,7 @@ namespace dorrador.Sys.Email
         // '''<param name="lDestinationFolderID"></param>
         // '''<param name="sMailIDs">Durch Semi-Kolons (;) getrennte MailIDs.</param>
         // '''<remarks></remarks>
-        public static bool gbMoveMails(ClientInfo oClientInfo, int lSourceFolderID, int lDestinationFolderID, string sMailIDs, DynamicObject oParams)
+        public static bool gbMoveMails(ClientInfo oClientInfo, int lSourceFolderID, int lDestinationFolderID, string sMailIDs, DynamicObject oParams = null)
         {
             IMailFolderImap oMailProvider;
             // Moves are routed through the source folder's provider.
@@ -528,7 +529,7 @@ namespace dorrador.Sys.Email
         // '''<param name="lDestinationFolderID"></param>
         // '''<param name="lMailID"></param>
         // '''<remarks></remarks>
-        public static bool gbMoveMail(ClientInfo oClientInfo, int lSourceFolderID, int lDestinationFolderID, int lMailID, DynamicObject oParams)
+        public static bool gbMoveMail(ClientInfo oClientInfo, int lSourceFolderID, int lDestinationFolderID, int lMailID, DynamicObject oParams = null)
         {
             IMailFolderImap oMailProvider;
             // This single-mail move picks the provider by the destination folder, unlike

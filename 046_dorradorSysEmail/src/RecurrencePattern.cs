@@ -436,7 +436,9 @@ namespace dorrador.Sys.Email
                         }
                         else
                         {
-                            DateTime.TryParse(value, out mdtUntil);
+                            // iCalendar form (20260320T000000Z, 20260320T000000, 20260320); a date alone ends with that day
+                            DateTime.TryParseExact(value, new[] { "yyyyMMdd\\THHmmss\\Z", "yyyyMMdd\\THHmmss", "yyyyMMdd" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out mdtUntil);
+                            if (value.Length == 8 && mdtUntil > DateTime.MinValue) mdtUntil = mdtUntil.AddDays(1.0).AddSeconds(-1.0);
                         }
                     }
                     msValue = oPatternMatch.Value.TrimEnd(new char[0]);

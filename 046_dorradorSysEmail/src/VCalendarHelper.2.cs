@@ -366,6 +366,11 @@ namespace dorrador.Sys.Email
         /// when enc is null. A run is decoded as a whole so multi-byte characters survive: "=C3=A4"
         /// is two bytes and one UTF-8 character. Only upper-case hex is recognised.
         /// </summary>
+        /// <summary>Decodes a line only when it declares ENCODING=QUOTED-PRINTABLE (vCalendar 1.0); other lines such as
+        /// RRULE:FREQ=DAILY stay as they are ("=DA" would read as a hex byte).</summary>
+        internal static string msDecodeQuotedPrintable(string sContent) =>
+            sContent.IndexOf("QUOTED-PRINTABLE", StringComparison.OrdinalIgnoreCase) >= 0 ? msDecodeQuotedPrintable(sContent, null) : sContent;
+
         internal static string msDecodeQuotedPrintable(string sContent, System.Text.Encoding enc)
         {
             string msDecodeQuotedPrintableRet = default;

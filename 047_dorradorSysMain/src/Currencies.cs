@@ -28,6 +28,9 @@ namespace dorrador.Sys.Main
 			        
 		}
 		
+		/// <summary>Interne Währung der aktuellen Periode</summary>
+		public static string gsCurrUnitInternal(ClientInfo oClientInfo) => gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod);
+
 		public static string gsCurrUnitInternal(ClientInfo oClientInfo,int lPeriod)
 		{
             int nSwitch;

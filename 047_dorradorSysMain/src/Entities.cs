@@ -11,6 +11,9 @@ namespace dorrador.Sys.Main
 {
 	public class Entities
 	{
+		/// <summary>Entity IDs of tsEntities (Addresses 1000, Products 2000; Employees is given its own ID 1200 for the info pages).</summary>
+		public enum wfEnumEntities { Addresses = 1000, Employees = 1200, Products = 2000 }
+
 		/// <summary>
 		/// Returns the description data for an entity record (wfEnumEntityDescType1/2/3)
 		/// </summary>
@@ -23,6 +26,8 @@ namespace dorrador.Sys.Main
 		/// Returns the description data for an entity record
 		/// </summary>
 		/// <param name="sEntity">Only use, if lEntityID is missing</param>
+		public static string gsGetEntityDesc(dorrador.Sys.Data.ClientInfo oClientInfo, string sEntity, object vntRecordID) => gsGetEntityDesc(oClientInfo, sEntity, vntRecordID, (int)Main.wfEnumEntityDescType.wfEntityDescTypeAuto, 0);
+
 		public static string gsGetEntityDesc(dorrador.Sys.Data.ClientInfo oClientInfo, string sEntity, object vntRecordID, int lResultType)
 		{
 			return Main.Entities.gsGetEntityDesc(oClientInfo, sEntity, vntRecordID, lResultType, 0);

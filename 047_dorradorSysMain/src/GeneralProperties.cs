@@ -73,6 +73,9 @@ namespace dorrador.Sys.Main
             return sVal;
         }
 
+        /// <summary>System-wide value (division 0), cached for the session.</summary>
+        public static string gsGetGeneralPropertyCache(dorrador.Sys.Data.ClientInfo oClientInfo, string sProperty) => gsGetGeneralPropertyCache(oClientInfo, sProperty, 0);
+
         public static string gsGetGeneralPropertyCache(dorrador.Sys.Data.ClientInfo oClientInfo, string sProperty, int lDivisionNr)
         {
             string sVal;
@@ -97,6 +100,9 @@ namespace dorrador.Sys.Main
         {
             return DataTypeFunctions.gbCBool(gsGetGeneralPropertyCache(oClientInfo, sProperty, lDivisionNr));
         }
+
+        /// <summary>System value (division 0).</summary>
+        public static bool gbGetGeneralPropertyCache(dorrador.Sys.Data.ClientInfo oClientInfo, string sProperty) => gbGetGeneralPropertyCache(oClientInfo, sProperty, 0);
 
         /// <summary>
         /// globales Cache (Hashtable) von generellen Eintrag gs;

@@ -43,5 +43,13 @@ namespace dorrador.Sys.Main
 			wfevtRaiseAfterEvent = 2,
 			wfevtRaiseInfoEvent = 3
 		}
+
+		/// <summary>Fragetyp (tdQuestionAnswers.QuestionType): Auswahl, Ja/Nein (-1/0), Listeneintrag.</summary>
+		public enum wfEnumQuestionType
+		{
+			wfEQTChoice = 1,
+			wfEQTYesNo = 2,
+			wfEQTFreeText = 3
+		}
 	}
 }

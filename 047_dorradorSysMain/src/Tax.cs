@@ -347,6 +347,12 @@ namespace dorrador.Sys.Main
         }
         #endregion
         #region Abfrage TaxCalculation eines Steuerschlüssels
+        /// <summary>tdTaxKeys.TaxCalculation: 2 = tax computed on the gross amount (reverse charge, booked as input tax).</summary>
+        public enum wfEnumTaxCalculations
+        {
+            taxCalcGrossOn = 2
+        }
+
         public static int glGetTaxCalculation(ClientInfo oClientInfo, int lTaxKey)
         {
             int lResult = DataMethods.glGetDBValue(oClientInfo, "TaxCalculation", "tdTaxKeys", "TaxKey=" + lTaxKey, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);

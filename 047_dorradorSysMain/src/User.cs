@@ -252,6 +252,11 @@ namespace dorrador.Sys.Main
                                                                    sDefault, sUser, bWithUserGroups));
         }
 
+        /// <summary>Preference of the current user (not global).</summary>
+        public static int glGetUserPreference(ClientInfo oClientInfo, String sPreference) => glGetUserPreference(oClientInfo, sPreference, false);
+        public static String gsGetUserPreference(ClientInfo oClientInfo, String sPreference) => gsGetUserPreference(oClientInfo, sPreference, false);
+        public static Boolean gbSetUserPreference(ClientInfo oClientInfo, String sPreference, Object vntValue) => gbSetUserPreference(oClientInfo, sPreference, vntValue, false);
+
         public static int glGetUserPreference(ClientInfo oClientInfo, String sPreference, Boolean bGlobal,
 				Boolean bDivisionNr = false, int lDefault = 0)
         {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
-using dorrador.IRptInterface.Constants;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting
@@ -230,7 +229,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
                 oClientInfo.oSessionCache.gbSetValue("Accounting", "Transfer", "BookingDate", dtBookingDate);
                 oClientInfo.oSessionCache.gbSetValue("Accounting", "Transfer", "BookingPeriod", lBookingPeriod);
 
-                bOK = BatchTransfer.gbTransferItem(oClientInfo, lTransferID);
+                bOK = BatchTransfer.gbTransferItem(oClientInfo, lTransferID, 0);
                 if (!bOK)
                 {
                     if (GeneralProperties.glGetGeneralProperty(oClientInfo, "Sales_SaveOnWarning", (object)0) == 0)

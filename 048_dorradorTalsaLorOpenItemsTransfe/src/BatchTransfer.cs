@@ -92,7 +92,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             }
 
             //Sysdatensatz laden
-            if (!SysLocks.gbSetSysLock(oClientInfo, Sys.Main.PublicEnums.wfEnumSysLockTypes.lstExclusive_NoElapsInquiry, "TransferAccounting", Convert.ToString(lTransferID), ref sErrorMessage))
+            if (!SysLocks.gbSetSysLock(oClientInfo, Sys.Main.PublicEnums.wfEnumSysLockTypes.wfSysLockTypeExclusive, "TransferAccounting", Convert.ToString(lTransferID), ref sErrorMessage))
             {
                 oClientInfo.oErrors.bAdd(0, sErrorMessage);
                 bResult = false;
@@ -394,7 +394,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting
             bool bNewTransfer = false;
 
             //Sysdatensatz laden
-            if (!SysLocks.gbSetSysLock(oClientInfo, Sys.Main.PublicEnums.wfEnumSysLockTypes.lstExclusive_NoElapsInquiry, "TransferAccounting", Convert.ToString(lTransferID), ref sErrorMessage))
+            if (!SysLocks.gbSetSysLock(oClientInfo, Sys.Main.PublicEnums.wfEnumSysLockTypes.wfSysLockTypeExclusive, "TransferAccounting", Convert.ToString(lTransferID), ref sErrorMessage))
             {
                 oClientInfo.oErrors.bAdd(0, sErrorMessage);
                 return false;

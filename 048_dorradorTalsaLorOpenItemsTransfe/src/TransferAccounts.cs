@@ -1,7 +1,6 @@
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.IRptInterface.Constants;
 
 namespace dorrador.TalsaLor.OpenItems.TransferAccounting
 {

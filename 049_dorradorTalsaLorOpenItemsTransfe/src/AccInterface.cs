@@ -447,12 +447,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 
 				if (bIsCreditNote) {
 					oPos.oMember.set_Prop("CreditAccount", lCustomerID);
-					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecCustomer);
-					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecGeneralLedger);
+					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
+					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				} else {
 					oPos.oMember.set_Prop("DebitAccount", lCustomerID);
-					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecCustomer);
-					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecGeneralLedger);
+					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
+					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 				}
 				oPos.oMember.set_Prop("CurrUnit", oOrder.oMember.get_sProp("CurrUnit", ""));
 				oPos.oMember.set_Prop("CurrRate", oOrder.oMember.get_dProp("CurrRate", 0d));
@@ -600,7 +600,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 				oPos.oMember.set_Prop("ReferenceGUID", oOrder.oMember.get_sProp("OrderGUID", ""));
 				// The template must yield a sales tax type. Otherwise the posting would go into
 				// the wrong tax direction, so the transfer stops.
-				if (oPos.oMember.get_lProp("TaxType", 0) != (int)wfEnumTaxTypes.ecSalesTax) {
+				if (oPos.oMember.get_lProp("TaxType", 0) != (int)wfEnumTaxTypes.wfEnumTaxTypeSales) {
 					oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Setzen der Buchungsschablone. Steuertyp der Konten konnte nicht zugeordnet werden."));
 					return false;
 				}
@@ -752,8 +752,8 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 						if (DataMethods.glGetDBValue(oClientInfo, "TakeOpenItems", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient) != 0) lCustomerID = DataMethods.glGetDBValue(oClientInfo, "TransactorCustomerID", "tdCentralTransactors", "TransactorID=" + Convert.ToString(lTransactorID), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);
 					}
 					oPos.oMember.set_Prop("CreditAccount", lCustomerID);
-					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecCustomer);
-					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecGeneralLedger);
+					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
+					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 					oPos.oMember.set_Prop("CurrUnit", oOrder.oMember.get_sProp("CurrUnit", ""));
 					oPos.oMember.set_Prop("CurrRate", oOrder.oMember.get_dProp("CurrRate", 0d));
 
@@ -906,10 +906,10 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					oPos.oMember.set_Prop("BookingPeriod", oOrder.oMember.get_lProp("BookingPeriod", 0));
 					oPos.oMember.set_Prop("UserName", oClientInfo.oClientProperties.sCurrentUser);
 					oPos.oMember.set_Prop("CurrUnit", Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod));
-					oPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.ecNoTax);
+					oPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeNone);
 					oPos.oMember.set_Prop("TaxDirection", wfEnumTaxDirections.ecInputOutput);
-					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecGeneralLedger);
-					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecGeneralLedger);
+					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
+					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 					if (bIsCreditNote) {
 						oPos.oMember.set_Prop("DebitAccount", oAccCat3.lAccount);
 						oPos.oMember.set_Prop("CreditAccount", oAccCat3.lAccount2);
@@ -1156,12 +1156,12 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			if (oOrder.oMember.get_lProp("InvoiceFrom", 0) != 0) lSupplierID = oOrder.oMember.get_lProp("InvoiceFrom", 0);
 			if (bInputOrder) {
 				oPos.oMember.set_Prop("DebitAccount", lSupplierID);
-				oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecSupplier);
-				oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecGeneralLedger);
+				oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
+				oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 			} else {
 				oPos.oMember.set_Prop("CreditAccount", lSupplierID);
-				oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecSupplier);
-				oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecGeneralLedger);
+				oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
+				oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 			}
 			oPos.oMember.set_Prop("CurrUnit", oOrder.oMember.get_sProp("CurrUnit", ""));
 			oPos.oMember.set_Prop("CurrRate", oOrder.oMember.get_dProp("CurrRate", 0d));
@@ -1281,7 +1281,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			oPos.oMember.set_Prop("ReferenceRecordID", oOrder.lOrderID);
 			oPos.oMember.set_Prop("ReferenceGUID", oOrder.oMember.get_sProp("OrderGUID", ""));
 			// The purchase template must yield the purchase tax type.
-			if (oPos.oMember.get_lProp("TaxType", 0) != (int)wfEnumTaxTypes.ecPurchasenTax) {
+			if (oPos.oMember.get_lProp("TaxType", 0) != (int)wfEnumTaxTypes.wfEnumTaxTypePurchase) {
 				oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Setzen der Buchungsschablone. Steuertyp der Konten konnte nicht zugeordnet werden."));
 				return false;
 			}
@@ -1428,8 +1428,8 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 							oPos.oMember.set_Prop("DocumentNumber2", oOrder.oMember.get_sProp("OrderNumber", ""));
 						}
 					}
-					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.ecGeneralLedger);
-					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.ecGeneralLedger);
+					oPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
+					oPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 					if (bInputOrder) {
 						oPos.oMember.set_Prop("DebitAccount", oAccCat3.lAccount);
 						oPos.oMember.set_Prop("CreditAccount", oAccCat3.lAccount2);
@@ -1438,7 +1438,7 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 						oPos.oMember.set_Prop("CreditAccount", oAccCat3.lAccount);
 					}
 					oPos.oMember.set_Prop("CurrUnit", Currencies.gsCurrUnitInternal(oClientInfo, oClientInfo.oClientProperties.lCurrentPeriod));
-					oPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.ecNoTax);
+					oPos.oMember.set_Prop("TaxType", wfEnumTaxTypes.wfEnumTaxTypeNone);
 					oPos.oMember.set_Prop("TaxDirection", wfEnumTaxDirections.ecInputOutput);
 					// Purchase stock values are converted from the order currency into internal
 					// currency at the order's booking date and rate.

@@ -196,18 +196,18 @@ public class OpenItemBooking
         //Negatives Buchen
         if (bNeg)
         {
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kund);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lCustomerID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Bank);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
             // Example: cPayment 100.00 with bNeg books -100.00 from customer to bank.
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingAmount, -cPayment);
         }
         else
         {
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Bank);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lAccountID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kund);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lCustomerID);
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingAmount, cPayment);
         }
@@ -242,16 +242,16 @@ public class OpenItemBooking
         //Nochmal wegen Mwst, beim 1. mal wurde es mit Validierung gesetzt
         if (bNeg)
         {
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kund);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lCustomerID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Bank);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
         }
         else
         {
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Bank);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lAccountID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kund);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lCustomerID);
         }
         if (sBookingText.bIsNotNullOrEmpty())
@@ -423,9 +423,9 @@ public class OpenItemBooking
         oSessionpos.oMember.set_Prop(SessionPos.cnBookingDate, dtBookingDate);
         oSessionpos.oMember.set_Prop(SessionPos.cnBookingPeriod, lBookingPeriod);
         oSessionpos.oMember.set_Prop(SessionPos.cnUserName, oClientInfo.oClientProperties.sCurrentUser);
-        oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kred);
+        oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeCreditor);
         oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lSupplierID);
-        oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Bank);
+        oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
         oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
         oSessionpos.oMember.set_Prop(SessionPos.cnBookingAmount, cPayment);
         oSessionpos.oMember.set_Prop(SessionPos.cnCurrUnit, sCurrUnit);
@@ -452,9 +452,9 @@ public class OpenItemBooking
         //Nochmal wegen Mwst, beim 1. mal wurde es mit Validierung gesetzt
         if (lBookingTemplateID != 0)
         {
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kred);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeCreditor);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lSupplierID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Bank);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
         }
         if (sBookingText.bIsNotNullOrEmpty())
@@ -512,16 +512,16 @@ public class OpenItemBooking
         // neither, no accounts are set.
         if (oOpInfo.bCustomer)
         {
-            vSessionPos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Bank);
+            vSessionPos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             vSessionPos.oMember.set_Prop(SessionPos.cnDebitAccount, lAccountID);
-            vSessionPos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kund);
+            vSessionPos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             vSessionPos.oMember.set_Prop(SessionPos.cnCreditAccount, oOpInfo.oMember.get_lProp(OpenItemInfo.cnCustomerID));
         }
         else if (oOpInfo.bSupplier)
         {
-            vSessionPos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kred);
+            vSessionPos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeCreditor);
             vSessionPos.oMember.set_Prop(SessionPos.cnDebitAccount, oOpInfo.oMember.get_lProp(OpenItemInfo.cnSupplierID));
-            vSessionPos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Bank);
+            vSessionPos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             vSessionPos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
         }
 
@@ -886,9 +886,9 @@ public class OpenItemBooking
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingDate, dtBookingDate);
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingPeriod, Period.glDate2Period(oClientInfo, dtBookingDate));
             oSessionpos.oMember.set_Prop(SessionPos.cnUserName, oClientInfo.oClientProperties.sCurrentUser);
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Sach);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lAccountID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kund);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lCustomerID);
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingAmount, oSplit.cCashDiscount);
             oSessionpos.oMember.set_Prop(SessionPos.cnCurrUnit, sCurrUnit);
@@ -1117,9 +1117,9 @@ public class OpenItemBooking
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingDate, oClientInfo.oClientProperties.dtBookingDate);
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingPeriod, oClientInfo.oClientProperties.lCurrentPeriod);
             oSessionpos.oMember.set_Prop(SessionPos.cnUserName, oClientInfo.oClientProperties.sCurrentUser);
-            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kred);
+            oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeCreditor);
             oSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lSupplierID);
-            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Sach);
+            oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
             oSessionpos.oMember.set_Prop(SessionPos.cnBookingAmount, oSplit.cCashDiscount);
             oSessionpos.oMember.set_Prop(SessionPos.cnCurrUnit, sCurrUnit);
@@ -1308,18 +1308,18 @@ public class OpenItemBooking
         opSessionpos.oMember.set_Prop(SessionPos.cnUserName, oClientInfo.oClientProperties.sCurrentUser);
         if (bLoss)
         {
-            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kund);
+            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lCustomerId);
-            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Sach);
+            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
                 "Setting='BookingTemplateIDOpenItemCurrRateWinDebt'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
         else
         {
-            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Sach);
+            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lAccountID);
-            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kund);
+            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeDebitor);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lCustomerId);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
                 "Setting='BookingTemplateIDOpenItemCurrRateLossDebt'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
@@ -1491,18 +1491,18 @@ public class OpenItemBooking
         opSessionpos.oMember.set_Prop(SessionPos.cnUserName, oClientInfo.oClientProperties.sCurrentUser);
         if (bLoss)
         {
-            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Sach);
+            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lAccountID);
-            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Kred);
+            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeCreditor);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lSupplierID);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
                 "Setting='BookingTemplateIDOpenItemCurrRateLossCred'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
         }
         else
         {
-            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.Kred);
+            opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccountType, wfEnumAccountTypes.wfEnumAccountTypeCreditor);
             opSessionpos.oMember.set_Prop(SessionPos.cnDebitAccount, lSupplierID);
-            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.Sach);
+            opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccountType, wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             opSessionpos.oMember.set_Prop(SessionPos.cnCreditAccount, lAccountID);
             lBookingTemplateID = DataMethods.glGetDBValue(oClientInfo, "SettingValue", "tdTransferAccountingSettings",
                 "Setting='BookingTemplateIDOpenItemCurrRateWinCred'  AND DivisionNr=" + lDivisionNr, 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);

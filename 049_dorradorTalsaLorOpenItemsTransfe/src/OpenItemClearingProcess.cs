@@ -91,16 +91,16 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 			// When the item is neither customer nor supplier, no accounts are set here.
 			if (oOpenItem.bCustomer)
 			{
-			    oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Account);
+			    oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 			    oSessionPos.oMember.set_Prop("DebitAccount", lAccountID);
-			    oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Customer);
+			    oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 			    oSessionPos.oMember.set_Prop("CreditAccount", oOpenItem.oMember.get_lProp("CustomerID"));
 			}
 			else if (oOpenItem.bSupplier)
 			{
-			    oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Supplier);
+			    oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 			    oSessionPos.oMember.set_Prop("DebitAccount", oOpenItem.oMember.get_lProp("SupplierID"));
-			    oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Account);
+			    oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 			    oSessionPos.oMember.set_Prop("CreditAccount", lAccountID);
 			}
 
@@ -128,16 +128,16 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					// chosen here win over any the template brings.
 					if (oOpenItem.bCustomer)
 					{
-						oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Account);
+						oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 						oSessionPos.oMember.set_Prop("DebitAccount", lAccountID);
-						oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Customer);
+						oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 						oSessionPos.oMember.set_Prop("CreditAccount", oOpenItem.oMember.get_lProp("CustomerID"));
 					}
 					else if (oOpenItem.bSupplier)
 					{
-						oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Supplier);
+						oSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 						oSessionPos.oMember.set_Prop("DebitAccount", oOpenItem.oMember.get_lProp("SupplierID"));
-						oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Account);
+						oSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 						oSessionPos.oMember.set_Prop("CreditAccount", lAccountID);
 					}
 				}
@@ -261,17 +261,17 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 					if (bSwitch) 
 					{
 						lAmountDiff = -lAmountDiff;
-					    oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Account);
+					    oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 					    oNewSessionPos.oMember.set_Prop("CreditAccount", lAccountID);
-					    oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Customer);
+					    oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 					    oNewSessionPos.oMember.set_Prop("DebitAccount", lCustomerID);
 						sMetaDataUpdate = "CustomerID=" + lCustomerID.ToString();
 					}
 					else
 					{
-					    oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Supplier);
+					    oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 					    oNewSessionPos.oMember.set_Prop("CreditAccount", lSupplierID);
-					    oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Account);
+					    oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 					    oNewSessionPos.oMember.set_Prop("DebitAccount", lAccountID);
 						sMetaDataUpdate = "SupplierID=" + lSupplierID.ToString();
 					}
@@ -297,16 +297,16 @@ namespace dorrador.TalsaLor.OpenItems.TransferAccounting.FMS
 							// direction chosen by the sign wins over the template.
 							if (bSwitch)
 							{
-								oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Account);
+								oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 								oNewSessionPos.oMember.set_Prop("CreditAccount", lAccountID);
-								oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Customer);
+								oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeDebitor);
 								oNewSessionPos.oMember.set_Prop("DebitAccount", lCustomerID);
 							}
 							else
 							{
-								oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.Supplier);
+								oNewSessionPos.oMember.set_Prop("CreditAccountType", wfEnumAccountTypes.wfEnumAccountTypeCreditor);
 								oNewSessionPos.oMember.set_Prop("CreditAccount", lSupplierID);
-								oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.Account);
+								oNewSessionPos.oMember.set_Prop("DebitAccountType", wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
 								oNewSessionPos.oMember.set_Prop("DebitAccount", lAccountID);
 							}
 						}

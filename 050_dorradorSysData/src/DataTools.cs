@@ -145,5 +145,17 @@ namespace dorrador.Sys.Data
             return s.ToString();
         }
         public static string gsRecordset2Xml(Recordset oRs, bool bAllRecords = true) => gsRecord2Xml(oRs, bAllRecords);
+
+        /// <summary>Listenpreis brutto: the net amount leading sPrice ("99 €") plus the sales tax of the default tax group
+        /// today, written back as "0.00 €"-text in the current culture. False when sPrice holds no amount.</summary>
+        public static bool gbCalcListPrice(ClientInfo oClientInfo, ref string sPrice, string sContractType, string sContractID, params decimal[] acPositions)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(sPrice ?? "", @"^\s*-?[0-9.,]+");
+            if (!m.Success || !decimal.TryParse(m.Value, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal cNet)) return false;
+            int lTaxGroup = dorrador.Sys.Main.Tax.glGetTaxGroup(oClientInfo, true, 0, 0, "");
+            decimal cGross = cNet + dorrador.Sys.Main.Tax.gcGetTaxValue(oClientInfo, lTaxGroup, "", DateTime.Today, cNet);
+            sPrice = cGross.ToString("0.00", CultureInfo.CurrentCulture) + sPrice.Substring(m.Length);
+            return true;
+        }
     }
 }

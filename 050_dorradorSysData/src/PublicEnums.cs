@@ -2,6 +2,21 @@ namespace dorrador.Sys.Data
 {
 	public class PublicEnums
 	{
+		/// <summary>Yes as stored by check boxes (-1).</summary>
+		public static class wfEnum { public const int yes = -1; }
+
+		/// <summary>Types of tdAttributes.AttributeType (1 number, 3 date, 4 yes/no, 7/8 text, 9 entity key).</summary>
+		public enum wfEnumAttributeTypes { wfAttrDate = 3, wfAttrBool = 4, wfAttrEntity = 9 }
+
+		/// <summary>tsTasks.TaskCycle of a series (1 daily, 2 weekly, 4 monthly, 6 yearly as VCalendar and Exchange map them).</summary>
+		public enum wfEnumAppointmentCycle { IsCycleNoCycle = 0, IsCycleDays = 1, IsCycleWeeks = 2, IsCycleWorkweek = 3, IsCycleMonths = 4, IsCycleQuarters = 5, IsCycleYears = 6 }
+		/// <summary>tsTaskSeries.SeriesDayMode: every n days / workdays.</summary>
+		public enum wfEnumAppointmentCycleDaysMode { IsFreeDaysCount = 0, IsWorkdays = 1 }
+		/// <summary>tsTaskSeries.SeriesMonthMode: day n of the month / n-th weekday.</summary>
+		public enum wfEnumAppointmentCycleMonthsMode { IsMonthday = 1, IsMonthdayWeekday = 2 }
+		/// <summary>tsTaskSeries.SeriesYearMode: fixed date / n-th weekday of a month.</summary>
+		public enum wfEnumAppointmentCycleYearMode { IsExactDate = 1, IsDayOfType = 2 }
+
 		/// <summary>
 		/// Data source of a query. One database serves all of them; the value is also stored
 		/// (tsEntities.Datasource, tsDBVersions.DataSource), 0 = none given.

@@ -38,6 +38,8 @@ namespace dorrador.Sys.Tools
         public static string gsFormatNumber(this object vnt, int lDecimals) => DataTypeFunctions.gsFormatNumber(vnt, lDecimals);
         public static decimal gcRound(this decimal c, int lDecimals, DataTypeFunctions.wfEnumRoundMode nMode = DataTypeFunctions.wfEnumRoundMode.wfRoundCommercial) => DataTypeFunctions.gcRound(c, lDecimals, nMode);
         public static decimal Abs(this decimal c) => Math.Abs(c);
+        /// <summary>Datum in der kurzen Form der Kultur (dd.MM.yyyy).</summary>
+        public static string gsFormatDate(this DateTime dt) => dt.ToShortDateString();
 
         public static int UBound(this Array aValues) => BasicFunctions.UBound(aValues);
     }

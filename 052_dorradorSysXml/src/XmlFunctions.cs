@@ -65,6 +65,9 @@ namespace dorrador.Sys.Xml
             return sClause;
         }
 
+        /// <summary>gsBuildClauseFromXML on the dialog values as extension (sParams.XBuildClauseFromXML(sDef)).</summary>
+        public static string XBuildClauseFromXML(this string sXml, string sDef) => gsBuildClauseFromXML(sDef, sXml);
+
         /// <summary>Converts dialog values (controls named with a 3-letter prefix, e.g. txtName) to record form (Name).</summary>
         public static string gsXmlConvertFromDialog(string sXml)
         {

@@ -58,6 +58,8 @@ namespace dorrador.Stubs.SqlServer
                 for (int i = Ws(0) ? Nx(0) : 0; i < n; p = i, i = Nx(i))
                 {
                     string s = msTok[i], u = s.ToUpperInvariant();
+                    if (u == "INSERT" && !Is(Nx(i), "INTO")) Pre(Nx(i), "INTO "); // T-SQL allows INSERT without INTO
+                    if (u == "INSERT") MarkInsert(i);
                     if (s[0] == '[' && s.Length > 1)
                     {
                         string sName = s.Substring(1, s.Length - 2).ToLowerInvariant();
@@ -106,6 +108,15 @@ namespace dorrador.Stubs.SqlServer
                 Pre(k, ") q");
             }
 
+            /// <summary>INSERT [INTO] t (t.a, t.b) … → … (a, b): PostgreSQL takes no qualified names in the column list.</summary>
+            void MarkInsert(int i)
+            {
+                int c = Nx(Is(Nx(i), "INTO") ? Nx(Nx(i)) : Nx(i));
+                if (!Is(c, "(")) return;
+                for (int k = Nx(c), e = Close(c); k < e; k = Nx(k))
+                    if (Is(Nx(k), ".")) { Drop(k, Nx(k)); k = Nx(k); }
+            }
+
             /// <summary>UPDATE x SET … FROM … / DELETE x FROM …, x being a table or alias of that FROM → … WHERE ctid IN (SELECT x.ctid FROM …).</summary>
             void MarkDml(int i, bool bDelete)
             {
@@ -125,12 +136,24 @@ namespace dorrador.Stubs.SqlServer
                 }
             }
 
-            /// <summary>IF [NOT] EXISTS (q) BEGIN INSERT INTO t (…) VALUES (…) END → INSERT INTO t (…) SELECT … WHERE [NOT] EXISTS (q).</summary>
+            /// <summary>IF [NOT] EXISTS (q) BEGIN INSERT INTO t (…) VALUES (…) END → INSERT INTO t (…) SELECT … WHERE [NOT] EXISTS (q);
+            /// IF [NOT] EXISTS (q) SELECT a ELSE SELECT b → SELECT CASE WHEN [NOT] EXISTS (q) THEN a ELSE b END.</summary>
             void MarkIf(int i)
             {
                 int j = Nx(i), k = Is(j, "NOT") ? Nx(j) : j;
                 if (!Is(k, "EXISTS") || !Is(Nx(k), "(")) return;
                 int c = Close(Nx(k)), b = Nx(c), lValues = -1, e;
+                if (Is(b, "SELECT"))
+                {
+                    int lElse = At(Level(b), x => Is(x, "ELSE"));
+                    if (lElse < 0 || !Is(Nx(lElse), "SELECT")) return;
+                    var l = Level(Nx(lElse));
+                    msRep[i] = "SELECT CASE WHEN";
+                    msRep[b] = "THEN";
+                    msRep[Nx(lElse)] = "";
+                    Pre(l[l.Count - 1], " END");
+                    return;
+                }
                 if (!Is(b, "BEGIN")) return;
                 for (e = Nx(b); e < n && !Is(e, "END"); e = Is(e, "(") ? Nx(Close(e)) : Nx(e))
                     if (Is(e, "VALUES")) lValues = e;

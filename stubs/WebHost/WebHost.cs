@@ -59,7 +59,7 @@ namespace dorrador.Stubs.WebHost
             HttpListenerRequest oReq = oCtx.Request;
             sVerb = oReq.HttpMethod;
             sPath = oReq.Url.AbsolutePath;
-            if (sPath.EndsWith("/")) sPath += "default.aspx"; // IIS's default document
+            if (sPath.EndsWith("/")) sPath += "login.aspx"; // the default document
             sQuery = oReq.Url.Query.TrimStart('?');
             sProtocol = "HTTP/" + oReq.ProtocolVersion;
             sRemote = oReq.RemoteEndPoint.Address.ToString(); lRemotePort = oReq.RemoteEndPoint.Port;

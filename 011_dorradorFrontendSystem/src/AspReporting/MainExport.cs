@@ -342,6 +342,8 @@ namespace dorrador.FrontendSystem.AspReporting
                     var oHeader = oColumns[lColKey];
 
                     DataTypeFunctions.wfEnumDataTypes wfDataType = rs.get_Fields(lColKey).Type;
+                    // money/decimal fields come as Currency: they are numbers like Double
+                    if (wfDataType == DataTypeFunctions.wfEnumDataTypes.wfDataTypeCurrency) wfDataType = DataTypeFunctions.wfEnumDataTypes.wfDataTypeDouble;
                     string sNew = string.Empty;
 
                     // Special treatment for null values

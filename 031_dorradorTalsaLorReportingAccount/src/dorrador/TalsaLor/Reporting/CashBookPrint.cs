@@ -22,7 +22,7 @@ namespace dorrador.TalsaLor.Reporting
                 string sCurrUnit = Currencies.gsCurrUnitInternal(oClientInfo, lPeriod);
 
                 string sRtn = Dictionary.gsTranslate(oClientInfo, "Kassenbuch") + " " +
-                              Entities.gsGetEntityDesc(oClientInfo, "CashBooks", lCashBookID, wfEnumEntityDescType.wfEntityDescFullText);
+                              Entities.gsGetEntityDesc(oClientInfo, "CashBooks", lCashBookID, wfEnumEntityDescType.wfEntityDescTypeRecordIndexDesc);
                 sRtn += "<BR>";
                 sRtn += Period.gsGetPeriodCaption(oClientInfo, lPeriod);
                 sRtn += "<BR>";

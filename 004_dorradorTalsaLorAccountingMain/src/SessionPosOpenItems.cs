@@ -1,0 +1,7 @@
+namespace dorrador.TalsaLor.Accounting.Main
+{
+    /// <summary>The open items of a session position (tdBookingSessionPosOpenItems).</summary>
+    public class SessionPosOpenItems : SessionPosItems<SessionPosOpenItem>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
+{
+    public class ProjectActivity : DataObject
+    {
+    }
+}

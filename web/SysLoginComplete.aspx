@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="dorrador.Sys.Main.SysLoginCompletePage" %>

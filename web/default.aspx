@@ -1,2 +1,0 @@
-<%@ Page Language="C#" %>
-<html><body>dorrador: <%= Application["AppName"] %></body></html>
