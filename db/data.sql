@@ -103,6 +103,7 @@ INSERT INTO tsUsers (UserInitials, UserName, UserPwd, InActive, LoginFailures, U
 INSERT INTO tsUserGroupMembers (UserGroup, MemberName, MemberType) VALUES ('AL001', 'ADM', 0);
 INSERT INTO tsSecBaseData (PropertyName, PropertyValue) VALUES ('AdminUser', 'ADM'), ('UsePermissions', '-1');
 INSERT INTO tsDatabases (DatabaseName, Edition, Country) VALUES ('dorrador', 'CRM7,WWS145,MIS5', 'DE');
+INSERT INTO tsUserDatabases (UserID, DatabaseName) VALUES ('ADM', 'dorrador');
 INSERT INTO tsUserEditions (UserName, UserType, Edition) VALUES ('ADM', 0, 'CRM7,WWS145,MIS5');
 -- Accounting: the SEPA output event handlers of 005, DATEV online settings (the stand-in on 127.0.0.1).
 -- The SEPA output events are raised by the payment batch pages with a DynamicObject (OutputType 2 = SEPA file, BatchID, BankAccountID, BookingDate …).
@@ -324,3 +325,66 @@ INSERT INTO tdSEOCheckTasks (TaskID, ParentTaskID, TaskDesc) VALUES (40, 0, 'Por
 -- with DataSourceType, OrderID and PageHTML.
 INSERT INTO tsSysEvents (EventPublisher, EventName, EventType, EventIndex, ComponentName, ClassName) VALUES
 ('PDFDocument', 'OrderPage', 2, 900, 'dorrador.Sys.Print.PdfDocument', 'dorrador.Sys.Print.PdfDocument.Events');
+-- Base.General / CRM.Main: entities the support cases use (unique case number check, attributes, hiring times).
+INSERT INTO tsEntities (EntityID, EntityName, DBTableName, DBIndexField, DBIndexFieldType, DataSource) VALUES
+(7600, 'SupportCases', 'tdSupportCases', 'CaseID', 0, 2) ON CONFLICT DO NOTHING;
+-- Einkauf: Belegarten, die die Werkzeuge anlegen (Preisanfrage 1, Bestellung 2, Mahnung 5), mit ihren Nummernkreisen.
+INSERT INTO tdOrderNumberRanges (NumberRange, NumberInitials, DelimiterChar, StartNumber, DigitsYear, DigitsNumber) VALUES
+  ('PRQ', 'AN', '-', 1, 2, 5), ('PO', 'BE', '-', 1, 2, 5), ('PRM', 'MA', '-', 1, 2, 5) ON CONFLICT DO NOTHING;
+INSERT INTO tdPurchaseOrderTypes (OrderType, TypeInitials, TypeDesc, TypePrintDesc, NumberRange, StateInput, StateOutput, IsOffer, RevenueStat, QuantityStat) VALUES
+  (1, 'AN', 'Preisanfrage', 'Preisanfrage', 'PRQ', 0, 0, -1, 0, 0),
+  (2, 'BE', 'Bestellung', 'Bestellung', 'PO', 0, 1, 0, 1, 1),
+  (5, 'MA', 'Mahnung', 'Liefermahnung', 'PRM', 0, 0, 0, 0, 0) ON CONFLICT DO NOTHING;
+-- Shop connector (J74): the product export process (timer handlers are in data.sql), the Shopware connector classes by version.
+INSERT INTO tsServerProcesses (ProcessName, ProcessDesc, ComponentName, ClassName) VALUES
+('ShopConnectorProductExport', 'ShopConnector: Produktexport', 'dorrador.FrontendApp.ShopConnector', 'dorrador.FrontendApp.ShopConnector.ShopConnectorProductExport');
+INSERT INTO tdSCShopTypeVersions (ShopTypeVersionID, ShopTypeID, VersionName, ClassName) VALUES
+(1, 1, 'Shopware 5', 'dorrador.FrontendApp.ShopConnectorShopware.V5_4_6.Shopware'),
+(2, 1, 'Shopware 6', 'dorrador.FrontendApp.ShopConnectorShopware.V6.Shopware'),
+(3, 1, 'Shopware 6.4', 'dorrador.FrontendApp.ShopConnectorShopware.V6_4.Shopware');
+-- Portal element types of the CRM elements (017, type IDs 1700…) and the list elements (018, 1800…); the class is found by its full name.
+INSERT INTO tdWPElementTypes (TypeID, TypeName, BusinessComponent, BusinessTaskFullName, IsContainer, AllowRobotCommands) VALUES
+(1701, 'ContractOrderAddress', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.ContractOrderAddress', 0, 0),
+(1702, 'FormAppointmentCancel', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.FormAppointmentCancel', 0, 0),
+(1703, 'FromAppointmentChoose', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.FromAppointmentChoose', 0, 0),
+(1704, 'LeadAddressForm', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.LeadAddressForm', 0, 0),
+(1705, 'LeadContactEdit', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.LeadContactEdit', 0, 0),
+(1706, 'LeadContactForm', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.LeadContactForm', 0, 0),
+(1707, 'LeadSearch', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.LeadSearch', 0, 0),
+(1708, 'PublicAppointmentChooseNav', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.PublicAppointmentChooseNav', 0, 0),
+(1709, 'PublicAppointmentClause', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.PublicAppointmentClause', 0, 0),
+(1710, 'SelectedTimeSlotInfo', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SelectedTimeSlotInfo', 0, 0),
+(1711, 'SendICSMail', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SendICSMail', 0, 0),
+(1712, 'SetSupportCaseReference', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SetSupportCaseReference', 0, 0),
+(1713, 'SupportCaseActionClause', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseActionClause', 0, 0),
+(1714, 'SupportCaseActionForm', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseActionForm', 0, 0),
+(1715, 'SupportCaseClause', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseClause', 0, 0),
+(1716, 'SupportCaseCommentForm', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseCommentForm', 0, 0),
+(1717, 'SupportCaseEdit', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseEdit', 0, 0),
+(1718, 'SupportCaseForm', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseForm', 0, 0),
+(1719, 'SupportCasePosEMail', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCasePosEMail', 0, 0),
+(1720, 'SupportCaseReferences', 'dorrador.FrontendApp.WebPortal.Elements.CRM', 'dorrador.FrontendApp.WebPortal.Elements.CRM.SupportCaseReferences', 0, 0),
+(1801, 'CRMEventClause', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.CRMEventClause', 0, 0),
+(1802, 'CRMEventList', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.CRMEventList', 0, 0),
+(1803, 'DBList', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.DBList', 0, 0),
+(1804, 'DataViewList', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.DataViewList', 0, 0),
+(1805, 'FormList', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.FormList', -1, 0),
+(1806, 'FormListCounter', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.FormListCounter', 0, 0),
+(1807, 'ListDateClause', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.ListDateClause', 0, 0),
+(1808, 'ListFilterField', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.ListFilterField', 0, 0),
+(1809, 'PageInfo', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.PageInfo', 0, 0),
+(1810, 'PageNav', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.PageNav', 0, 0),
+(1811, 'PageNavImg', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.PageNavImg', 0, 0),
+(1812, 'PageNavNumbers', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.PageNavNumbers', 0, 0),
+(1813, 'RecordCount', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.RecordCount', 0, 0),
+(1814, 'RecordInfo', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.RecordInfo', 0, 0),
+(1815, 'SalesOrderClause', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.SalesOrderClause', 0, 0),
+(1816, 'SalesOrderPosList', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.SalesOrderPosList', 0, 0),
+(1817, 'SetOrderField', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.SetOrderField', 0, 0),
+(1818, 'SetOrderFieldDirect', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.SetOrderFieldDirect', 0, 0),
+(1819, 'SetOrderFieldLinks', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.SetOrderFieldLinks', 0, 0),
+(1820, 'SetUserClause', 'dorrador.FrontendApp.WebPortal.Elements.Lists', 'dorrador.FrontendApp.WebPortal.Elements.Lists.SetUserClause', 0, 0);
+-- Web shop: cart types and the shop event registration the core data lacks (the page's product check after the header is drawn).
+INSERT INTO tdWPShoppingCartTypes (TypeID, TypeDesc) VALUES (1, 'Warenkorb'), (2, 'Merkzettel'), (3, 'Anfrage'), (4, 'Bestellt');
+INSERT INTO tsSysEvents (EventPublisher, EventName, EventType, EventIndex, ComponentName, ClassName) VALUES
+('WebPortal', 'DrawPageHeader', 2, 285, 'dorrador.FrontendApp.WebPortal.Shop', 'dorrador.FrontendApp.WebPortal.Shop.DrawPageEvent');

@@ -323,7 +323,22 @@ CREATE TABLE tdCustomers (
   Matchcode varchar(50),
   CentralTransactor int,
   CreationDate timestamp,
-  CreationUser varchar(50)
+  CreationUser varchar(50),
+  Discount numeric(19,4) DEFAULT 0,
+  PriceListID int DEFAULT 0,
+  DiscountListID int DEFAULT 0,
+  InvoiceTo int DEFAULT 0,
+  PriceGroup varchar(50),
+  CreditLimit numeric(19,4) DEFAULT 0,
+  ShipmentCondition varchar(50),
+  GroupAccount varchar(20),
+  PriceType int DEFAULT 0,
+  TaxEUCountry varchar(2),
+  EUVATNumber varchar(50),
+  ChangeDate timestamp,
+  ABCCategory varchar(1),
+  DefaultShipmentAddress int DEFAULT 0,
+  DefaultPaymentAddress int DEFAULT 0
 );
 CREATE TABLE tdCustomerGroups (
   CustomerGroupName varchar(50) PRIMARY KEY,
@@ -346,7 +361,8 @@ CREATE TABLE tdBankData (
   ErrorCodeID int,
   MandateCheckDate timestamp,
   ChangeDate timestamp,
-  CreationDate timestamp
+  CreationDate timestamp,
+  BankCountry varchar(3)
 );
 CREATE TABLE tdBankAccounts (
   BankAccountID int PRIMARY KEY,
@@ -468,7 +484,27 @@ CREATE TABLE tdAddresses (
   AllowPortalURLLogin int DEFAULT 0,
   FromImport int DEFAULT 0,
   CreationDate timestamp,
-  CreationUser varchar(50)
+  CreationUser varchar(50),
+  POBox varchar(50),
+  POPostalCode varchar(20),
+  POCity varchar(100),
+  Homepage varchar(255),
+  AddrTitle varchar(50),
+  MapLat numeric(19,6) DEFAULT 0,
+  MapLng numeric(19,6) DEFAULT 0,
+  FormOfAddress varchar(100),
+  ContactName varchar(100),
+  MarketingAttribute varchar(50),
+  IsFavorite int DEFAULT 0,
+  AddressGroup varchar(10),
+  NewsletterRegistrationState int DEFAULT 0,
+  NewsletterRegistrationDate timestamp,
+  NewsletterReferenceType int DEFAULT 0,
+  NewsletterReferenceID int DEFAULT 0,
+  NewsletterRegistrationComment varchar(255),
+  IsPrivateAddress int DEFAULT 0,
+  ChangeDate timestamp,
+  MatchcodeAdd varchar(50)
 );
 CREATE TABLE tdCountries (
   CountryID int PRIMARY KEY,
@@ -519,7 +555,27 @@ CREATE TABLE tdOpenItemsDebtMain (
 CREATE TABLE tdSuppliers (
   SupplierID int PRIMARY KEY,
   SupplierNumber varchar(20),
-  AddressID int
+  AddressID int,
+  PaymentConditions int DEFAULT 0,
+  ABCCategory varchar(1),
+  LastActivity timestamp,
+  SupplierGroup varchar(50),
+  Taxation int DEFAULT 0,
+  CurrencyUnit varchar(10),
+  PriceType int DEFAULT 0,
+  TaxEUCountry varchar(10),
+  EUVATNumber varchar(30),
+  TourID int DEFAULT 0,
+  ReferenceNumber varchar(50),
+  CostCenter varchar(20),
+  CostObjective varchar(20),
+  ExpenseCode varchar(20),
+  DeliveryCondition int DEFAULT 0,
+  ShipmentCondition int DEFAULT 0,
+  Representative varchar(50),
+  SalesDistrictID int DEFAULT 0,
+  InvoiceFrom int DEFAULT 0,
+  Division int DEFAULT 0
 );
 CREATE TABLE tdOpenItemsCredMain (
   OpenItemID int PRIMARY KEY,
@@ -634,7 +690,11 @@ CREATE TABLE tdBookingSessions (
   BookingPeriod int,
   BookingJournalID int DEFAULT 0,
   DivisionNr int DEFAULT 0,
-  IsFixed int DEFAULT 0
+  IsFixed int DEFAULT 0,
+  BookingDate timestamp,
+  UserName varchar(50),
+  ProcessType int DEFAULT 0,
+  ReferenceID int DEFAULT 0
 );
 CREATE TABLE tdBookingSessionPos (
   PosID int PRIMARY KEY,
@@ -652,7 +712,30 @@ CREATE TABLE tdBookingSessionPos (
   CurrUnit varchar(10),
   BookingAmount numeric(19,4),
   BookingAmountInternal numeric(19,4),
-  DatevBatchID int
+  DatevBatchID int,
+  DivisionNr int DEFAULT 0,
+  UserName varchar(50),
+  BookingPeriod int,
+  DocumentNumber2 varchar(50),
+  BookingMemo text,
+  ReferenceText varchar(255),
+  CurrRate numeric(19,6) DEFAULT 1,
+  FixCurrAmount int DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  TaxType int DEFAULT 0,
+  TaxDirection int DEFAULT 0,
+  TaxAmount numeric(19,4) DEFAULT 0,
+  TaxAmountInternal numeric(19,4) DEFAULT 0,
+  BookingSplitNet int DEFAULT 0,
+  BalanceCarry int DEFAULT 0,
+  EUTriangularTrade varchar(10),
+  OpenItemType int DEFAULT 0,
+  SessionPosFlags int DEFAULT 0,
+  SessionPosSource int DEFAULT 0,
+  BookingTemplateID int DEFAULT 0,
+  ReferenceEntityID int DEFAULT 0,
+  ReferenceID int DEFAULT 0,
+  ReferenceID2 int DEFAULT 0
 );
 CREATE TABLE tdBookingJournalPos (
   PosID int PRIMARY KEY,
@@ -694,7 +777,13 @@ CREATE TABLE tdImpersonalAccounts (
   VATDeclarationPos varchar(10),
   AdditionalVATDeclarationPos varchar(10),
   AccountNumber varchar(20),
-  AccountDesc varchar(255)
+  AccountDesc varchar(255),
+  TaxKey int DEFAULT 0,
+  OpenItemAccount int DEFAULT 0,
+  CostCenter int DEFAULT 0,
+  CostObjective int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  DATEVAccount varchar(20)
 );
 CREATE TABLE tdTaxKeys (
   TaxKey int PRIMARY KEY,
@@ -762,7 +851,9 @@ CREATE TABLE tdBookingJournalCostAcc (
   DebitAmount numeric(19,4) DEFAULT 0,
   DebitAmountInternal numeric(19,4) DEFAULT 0,
   CreditAmount numeric(19,4) DEFAULT 0,
-  CreditAmountInternal numeric(19,4) DEFAULT 0
+  CreditAmountInternal numeric(19,4) DEFAULT 0,
+  BookingSource int DEFAULT 0,
+  CostSessionPosID int DEFAULT 0
 );
 CREATE TABLE tdSalesOrderTypes (
   OrderType int PRIMARY KEY,
@@ -848,7 +939,19 @@ CREATE TABLE tdSalesOrders (
   CentralTransactor int DEFAULT 0,
   UserName varchar(50),
   CreationDate timestamp,
-  ChangeDate timestamp
+  ChangeDate timestamp,
+  CollectiveInvoiceTypeOrder varchar(50),
+  ConsignmentWarehouse int DEFAULT 0,
+  ContactName varchar(100),
+  DeliveryCondition varchar(50),
+  ManualOpenItemNumber varchar(50),
+  OrderCompleted1 int DEFAULT 0,
+  OrderTypeDesc varchar(100),
+  OrderTypeInitials varchar(10),
+  PartDelivery int DEFAULT 0,
+  PriceList int DEFAULT 0,
+  ValutaDate timestamp,
+  WeightSum numeric(19,4) DEFAULT 0
 );
 CREATE TABLE tdSalesOrderPos (
   OrderPosID int PRIMARY KEY,
@@ -893,7 +996,10 @@ CREATE TABLE tdSalesOrderPos (
   CouponNumberID int DEFAULT 0,
   CouponNumberIDSales int DEFAULT 0,
   ReferenceOrderID int DEFAULT 0,
-  ReferencePosID int DEFAULT 0
+  ReferencePosID int DEFAULT 0,
+  Devices varchar(255),
+  HasMainVariants int DEFAULT 0,
+  PosCompleted1 int DEFAULT 0
 );
 CREATE TABLE tdSalesOrderPosVariants (
   PosVarID int PRIMARY KEY,
@@ -925,7 +1031,9 @@ CREATE TABLE tdSalesOrderPayments (
   CreditCardNumber varchar(50),
   CreditCardValidTo int,
   CreditCardHolder varchar(100),
-  CreditCardCheckNumber varchar(10)
+  CreditCardCheckNumber varchar(10),
+  IsDefault int DEFAULT 0,
+  PaymentSum numeric(19,4) DEFAULT 0
 );
 CREATE TABLE tdPaymentConditions (
   ConditionID int PRIMARY KEY,
@@ -942,7 +1050,9 @@ CREATE TABLE tdCollectionTypes (
   CollectionTypeDesc varchar(100),
   IsCreditCard int DEFAULT 0,
   IsCreditCardPayment int DEFAULT 0,
-  HasBankAccountPayment int DEFAULT 0
+  HasBankAccountPayment int DEFAULT 0,
+  PaymentSystem int DEFAULT 0,
+  HasBankAccount int DEFAULT 0
 );
 CREATE TABLE tdCurrencies (
   CurrUnit varchar(10) PRIMARY KEY,
@@ -1030,7 +1140,20 @@ CREATE TABLE tdProducts (
   MainSupplier int DEFAULT 0,
   InActive int DEFAULT 0,
   ManufacturerID int DEFAULT 0,
-  MemoText text
+  MemoText text,
+  ABCCategory varchar(1),
+  IsManual int DEFAULT 0,
+  NotCashDiscountable int DEFAULT 0,
+  CostCenter varchar(20),
+  CostObjective varchar(20),
+  ExpenseCode varchar(20),
+  PurchaseAccountID int DEFAULT 0,
+  QuantityFormula varchar(255),
+  ProductNetWeight numeric(19,6) DEFAULT 0,
+  IsInternalPos int DEFAULT 0,
+  SalesUnit varchar(10),
+  ChangeDate timestamp,
+  ProductState int DEFAULT 0
 );
 CREATE TABLE tdTaxMatrix (
   TaxProduct int NOT NULL,
@@ -1313,7 +1436,8 @@ CREATE TABLE tdProductPlanning (
   MainPosID int DEFAULT 0,
   ProjectID int DEFAULT 0,
   AssignedQuantity numeric(19,6) DEFAULT 0,
-  ReservationPosID int DEFAULT 0
+  ReservationPosID int DEFAULT 0,
+  IsConfirmed int DEFAULT 0
 );
 CREATE TABLE tdStockReservations (
   ReservationID int PRIMARY KEY,
@@ -1382,19 +1506,71 @@ CREATE TABLE tdInventoryPos (
 );
 CREATE TABLE tdPurchaseOrderTypes (
   OrderType int PRIMARY KEY,
-  Fincancials int DEFAULT 0
+  Fincancials int DEFAULT 0,
+  TypeInitials varchar(10),
+  TypeDesc varchar(100),
+  TypePrintDesc varchar(100),
+  NumberRange varchar(20),
+  StateInput int DEFAULT 0,
+  StateOutput int DEFAULT 0,
+  WarehouseStock int DEFAULT 0,
+  RevenueStat int DEFAULT 0,
+  InitialOrder int DEFAULT 0,
+  CreateInDialog int DEFAULT 0,
+  MenuPosition int DEFAULT 0,
+  Validity int DEFAULT 0,
+  ShowPrices int DEFAULT 0,
+  PlanningOperation int DEFAULT 0,
+  IsOffer int DEFAULT 0,
+  QuantityStat int DEFAULT 0,
+  CurrRateRefresh int DEFAULT 0,
+  DefaultState int DEFAULT 0,
+  NoTransform int DEFAULT 0,
+  SetCompleted int DEFAULT 0,
+  ShowDeliveryDate int DEFAULT 0,
+  HeaderText text,
+  FooterText text
 );
 CREATE TABLE tdPurchaseOrders (
   OrderID int PRIMARY KEY,
   OrderType int,
-  BookingDate timestamp
+  BookingDate timestamp,
+  SupplierID int DEFAULT 0,
+  OrderNumber varchar(30),
+  BookingPeriod int DEFAULT 0,
+  OrderState int DEFAULT 0,
+  ApprovalID int DEFAULT 0,
+  ApprovalLevelID int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  UserName varchar(50),
+  CurrUnit varchar(10),
+  CurrRate float DEFAULT 1,
+  OrderSumGross numeric(19,4) DEFAULT 0,
+  TaxSum numeric(19,4) DEFAULT 0,
+  StockSessionID int DEFAULT 0,
+  TmpXmlOrder text,
+  DeliveryDateConfirmation timestamp
 );
 CREATE TABLE tdPurchaseOrderPos (
   OrderPosID int PRIMARY KEY,
   OrderID int,
   ProductID int,
   BaseQuantity numeric(19,6) DEFAULT 0,
-  InternalTurnover numeric(19,4) DEFAULT 0
+  InternalTurnover numeric(19,4) DEFAULT 0,
+  PosType int DEFAULT 1,
+  PosDeleted int DEFAULT 0,
+  PosIndex int DEFAULT 0,
+  PosNumber varchar(20),
+  Quantity numeric(19,6) DEFAULT 0,
+  MainPosID int DEFAULT 0,
+  DeliveryDate timestamp,
+  DeliveryRequestDate timestamp,
+  DeliveryDateConfirmed int DEFAULT 0,
+  CountDeliveryDateChange int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  Unit varchar(10),
+  BaseUnit varchar(10),
+  Name1 varchar(255)
 );
 CREATE TABLE tsChangeLog (
   LogID int PRIMARY KEY,
@@ -1425,7 +1601,28 @@ CREATE TABLE tsTasks (
   CreationDate timestamp,
   TaskState int DEFAULT 0,
   ResourcePlanningID int DEFAULT 0,
-  TaskSeriesID int DEFAULT 0
+  TaskSeriesID int DEFAULT 0,
+  TaskText text,
+  TaskDone int DEFAULT 0,
+  ReminderDate timestamp,
+  TaskLocation varchar(100),
+  Importance int DEFAULT 0,
+  IsPrivate int DEFAULT 0,
+  PercentComplete numeric(19,4) DEFAULT 0,
+  ChangeDate timestamp,
+  ChangeUser varchar(50),
+  ImportedFromExchangeConnectionID int DEFAULT 0,
+  TaskUID varchar(255),
+  Remind int DEFAULT 0,
+  TaskTeam int DEFAULT 0,
+  CalendarID int DEFAULT 0,
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  EntityName varchar(50),
+  EntityID int DEFAULT 0,
+  TaskTimeFrom varchar(10),
+  TaskTimeTo varchar(10),
+  TaskCycleCount int DEFAULT 0
 );
 CREATE TABLE tdResourceTypes (
   ResourceTypeID int PRIMARY KEY,
@@ -1653,6 +1850,10 @@ CREATE TABLE tdProductSuppliers (
   ExternalProduction int DEFAULT 0,
   Comment varchar(255),
   Discountable int,
+  BundleQuantity numeric(19,6) DEFAULT 0,
+  OrderUnit varchar(10),
+  ProductPurchaseName1 varchar(255),
+  ProductPurchaseName2 varchar(255),
   PRIMARY KEY (ProductID, SupplierID)
 );
 CREATE TABLE tdProductSupplierPrices (
@@ -2375,6 +2576,1309 @@ CREATE TABLE tdBaseImportBaseDataCreated (
   KeyName varchar(100),
   KeyDisplay varchar(255)
 );
+CREATE TABLE tdBookingSessionPosSplit (
+  SplitPosID int PRIMARY KEY,
+  SessionPosID int,
+  AccountID int,
+  BookingAmount numeric(19,4) DEFAULT 0,
+  BookingAmountInternal numeric(19,4) DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  TaxAmount numeric(19,4) DEFAULT 0,
+  TaxAmountInternal numeric(19,4) DEFAULT 0,
+  SplitBookingText varchar(255),
+  SplitPosFlags int DEFAULT 0,
+  CostCenter int DEFAULT 0,
+  CostObjective int DEFAULT 0,
+  ProjectID int DEFAULT 0
+);
+CREATE TABLE tdBookingSessionPosOpenItems (
+  OpenItemPosID int PRIMARY KEY,
+  SessionPosID int,
+  IsAccOpenItem int DEFAULT 0,
+  OpenItemNumber varchar(50),
+  TaxKey int DEFAULT 0,
+  ValutaDate timestamp,
+  PaymentCondition int DEFAULT 0,
+  PaymentTarget int DEFAULT 0,
+  CollectionType varchar(20),
+  CashDiscountPercent1 numeric(19,4) DEFAULT 0,
+  CashDiscountDuration1 int DEFAULT 0,
+  CashDiscountPercent2 numeric(19,4) DEFAULT 0,
+  CashDiscountDuration2 int DEFAULT 0,
+  InvoicedAmount numeric(19,4) DEFAULT 0,
+  InvoicedAmountInternal numeric(19,4) DEFAULT 0,
+  InvoicedCashDiscountable numeric(19,4) DEFAULT 0,
+  HasSumCashDiscountable int DEFAULT 0,
+  PayedAmount numeric(19,4) DEFAULT 0,
+  PayedAmountInternal numeric(19,4) DEFAULT 0,
+  CashDiscount numeric(19,4) DEFAULT 0,
+  CashDiscountInternal numeric(19,4) DEFAULT 0,
+  RemainAmount numeric(19,4) DEFAULT 0,
+  RemainAmountInternal numeric(19,4) DEFAULT 0,
+  SetCompleted int DEFAULT 0,
+  CompletedAccountID int DEFAULT 0,
+  ClearingAccountID int DEFAULT 0,
+  OpenItemID int DEFAULT 0,
+  BankDataID int DEFAULT 0,
+  RepresentativeID int DEFAULT 0,
+  CreditCard varchar(50),
+  CreditCardNumber varchar(50),
+  CreditCardValidTo int DEFAULT 0,
+  CreditCardPermission varchar(50),
+  CreditCardHolder varchar(100),
+  CreditCardCheckNumber varchar(10)
+);
+CREATE TABLE tdBookingSessionPosCostAcc (
+  PosID int PRIMARY KEY,
+  SessionPosID int,
+  CostCenter int DEFAULT 0,
+  CostObjective int DEFAULT 0,
+  ProjectID int DEFAULT 0,
+  DebitAmount numeric(19,4) DEFAULT 0,
+  DebitAmountInternal numeric(19,4) DEFAULT 0,
+  CreditAmount numeric(19,4) DEFAULT 0,
+  CreditAmountInternal numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdBookingSessionPosSourceTypes (
+  SourceID int PRIMARY KEY,
+  SourceDesc varchar(100)
+);
+CREATE TABLE tdBookingTemplates (
+  TemplateID int PRIMARY KEY,
+  TemplateDesc varchar(100),
+  ShortName varchar(20),
+  InActive int DEFAULT 0,
+  DebitAccount int DEFAULT 0,
+  DebitAccountType int DEFAULT 0,
+  CreditAccount int DEFAULT 0,
+  CreditAccountType int DEFAULT 0,
+  OpenItemType int DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  BookingText varchar(255)
+);
+CREATE TABLE tdBookingJournals (
+  JournalID int PRIMARY KEY,
+  JournalDesc varchar(100),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdBookingAccounts (
+  AccountName varchar(50),
+  DivisionNr int DEFAULT 0,
+  ImpersonalAccountID int
+);
+CREATE TABLE tdGroupAccounts (
+  GroupAccountName varchar(50) PRIMARY KEY,
+  ImpersonalAccountID int
+);
+CREATE TABLE tdGroupAccountsS (
+  GroupAccountName varchar(50) PRIMARY KEY,
+  ImpersonalAccountID int
+);
+CREATE TABLE tdCustomerDivisionData (
+  CustomerID int,
+  DivisionNr int DEFAULT 0,
+  GroupAccount varchar(50)
+);
+CREATE TABLE tdSupplierDivisionData (
+  SupplierID int,
+  DivisionNr int DEFAULT 0,
+  GroupAccount varchar(50)
+);
+CREATE TABLE tdAdjustmentBookingMainPos (
+  PosID int PRIMARY KEY,
+  SrcSessionPosID int,
+  MainSessionPosID int
+);
+CREATE TABLE tdAdjustmentBookingSubPos (
+  PosID int PRIMARY KEY,
+  MainPosID int,
+  SubSessionPosID int
+);
+CREATE TABLE tsTempImportBookingSession (
+  ImportPosID int PRIMARY KEY,
+  ImportUserInitials varchar(50),
+  DivisionNr int DEFAULT 0,
+  BookingDate timestamp,
+  DocumentDate timestamp,
+  DocumentNumber varchar(50),
+  DocumentNumber2 varchar(50),
+  DebitAccountID int DEFAULT 0,
+  DebitAccountType int DEFAULT 0,
+  CreditAccountID int DEFAULT 0,
+  CreditAccountType int DEFAULT 0,
+  BookingAmount numeric(19,4) DEFAULT 0,
+  BookingText varchar(255),
+  BookingMemo text,
+  TaxKey varchar(20),
+  CurrUnit varchar(10),
+  CurrRate numeric(19,6) DEFAULT 1,
+  BookingTemplate varchar(100),
+  PaymentCondition int DEFAULT 0,
+  CostCenterId int DEFAULT 0,
+  CostObjectiveId int DEFAULT 0,
+  ProjectID int DEFAULT 0
+);
+CREATE TABLE tsTempImportBookingSessionAttr (
+  PosID int,
+  Name varchar(100),
+  Value varchar(255)
+);
+CREATE TABLE tdOpenItemClearingBatches (
+  BatchID int PRIMARY KEY,
+  SessionID int,
+  CustomerID int DEFAULT 0,
+  SupplierID int DEFAULT 0
+);
+CREATE TABLE tdOpenItemClearingBatchPos (
+  PosID int PRIMARY KEY,
+  BatchID int,
+  CreationDate timestamp,
+  SessionPosID int
+);
+CREATE TABLE tdSNCDivisions (
+  Code varchar(20),
+  DivisionID int
+);
+CREATE TABLE tdSNCRevenueExpenditureCodes (
+  ID int PRIMARY KEY,
+  DivisionNr int DEFAULT 0,
+  Account varchar(20),
+  Code varchar(10),
+  TaxCode varchar(10),
+  AccountID int DEFAULT 0,
+  ExpenseAccountID int DEFAULT 0
+);
+CREATE TABLE tdBookingImportTaxCodes (
+  BookingTemplateID int,
+  DivisionNr int DEFAULT 0,
+  Code varchar(20),
+  TaxKey int
+);
+CREATE TABLE tsTaskUsers (
+  TaskID int,
+  UserInitials varchar(50),
+  TaskDone int DEFAULT 0
+);
+CREATE TABLE tsTaskLog (
+  TaskID int,
+  LogDate timestamp,
+  UserName varchar(50),
+  LogText text
+);
+CREATE TABLE tdExchangeConnections (
+  ExchangeConnectionID int PRIMARY KEY,
+  ConnectionDesc varchar(100),
+  Mailaddress varchar(255),
+  Loginname varchar(255),
+  LoginPassword varchar(500),
+  TenantName varchar(255),
+  ClientId varchar(255),
+  ClientSecret varchar(500),
+  OwnerUserInitial varchar(50),
+  InActive int DEFAULT 0,
+  CreationDate timestamp,
+  CreationUser varchar(50),
+  SyncDataType varchar(20),
+  SyncDirection int DEFAULT 0,
+  AddressSyncFromDorrador varchar(20),
+  CalendarExchangeFolderID varchar(500),
+  ResourceID int DEFAULT 0,
+  TransferPreviousItems int DEFAULT 0,
+  LogInfo int DEFAULT 0,
+  ErrorCount int DEFAULT 0,
+  LastErrorDate timestamp,
+  SetInaktivOption int DEFAULT 0,
+  TransferIsRunning int DEFAULT 0,
+  LastTransferStart timestamp,
+  LastSyncDate timestamp,
+  SyncState text,
+  LastDays int
+);
+CREATE TABLE tdExchangeRecordItems (
+  ExchangeRecordItemID int PRIMARY KEY,
+  ExchangeConnectionID int,
+  EntityID int,
+  RecordID int,
+  ExchangeItemID varchar(500),
+  LastSyncDate timestamp
+);
+CREATE TABLE tdExchangePendingDeletes (
+  PendingDeleteItemID int PRIMARY KEY,
+  DeletedExchangeItemID varchar(500),
+  Entity varchar(20),
+  ExchangeConnectionID int
+);
+CREATE TABLE tdExchangeURLs (
+  Domain varchar(255) PRIMARY KEY,
+  ExchangeURL varchar(500)
+);
+CREATE TABLE tdExchangeFolders (
+  DomainName varchar(255),
+  isPublic int,
+  FolderType varchar(20),
+  FolderID varchar(500),
+  PublicFolderName varchar(255),
+  Mailaddress varchar(255)
+);
+CREATE TABLE tdMoveFiles (
+  MoveKey varchar(50) PRIMARY KEY,
+  MoveSource varchar(500),
+  MoveTarget varchar(500),
+  MoveInterval int DEFAULT 0,
+  MoveNextTime timestamp
+);
+CREATE TABLE tdIBANBatches (
+  BatchID int PRIMARY KEY,
+  UserName varchar(50),
+  StartDate timestamp,
+  BatchDesc varchar(50),
+  BatchType int DEFAULT 0
+);
+CREATE TABLE tdIBANBatchPos (
+  PosID int PRIMARY KEY,
+  BatchID int,
+  BankDataID int,
+  BankDataType int DEFAULT 0,
+  BankNumber varchar(20),
+  AccountNumber varchar(30),
+  BICOrig varchar(11),
+  IBANOrig varchar(34),
+  BICNew varchar(11),
+  IBANNew varchar(34),
+  CheckState int DEFAULT 0
+);
+CREATE TABLE tsBankNumbers (
+  CountryID varchar(3),
+  BankNumber varchar(20),
+  BankBIC varchar(11),
+  BankName varchar(100)
+);
+CREATE TABLE tdSupportCases (
+  CaseID int PRIMARY KEY,
+  CaseNumber varchar(50),
+  CaseDesc varchar(100),
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  CreationDate timestamp,
+  CreationUser varchar(50),
+  TakingUser varchar(50),
+  HandlingUser varchar(50),
+  IsActive int DEFAULT 0,
+  CasePriority int DEFAULT 0,
+  CaseState int DEFAULT 0,
+  Category1 int DEFAULT 0,
+  SupportSource int DEFAULT 0,
+  SupportDepartment int DEFAULT 0,
+  DueDate timestamp,
+  CompletedDate timestamp,
+  ChangeDate timestamp,
+  ChangeUser varchar(50),
+  SupportQuestion text,
+  SupportReply text
+);
+CREATE TABLE tdSupportCasePos (
+  PosID int PRIMARY KEY,
+  CaseID int,
+  PosDate timestamp,
+  PosDueDate timestamp,
+  PosType int DEFAULT 0,
+  PosDesc varchar(255),
+  PosState int DEFAULT 0,
+  PosComment text,
+  CreationUser varchar(50),
+  UserName varchar(50),
+  MailID int DEFAULT 0,
+  SendMailID int DEFAULT 0
+);
+CREATE TABLE tdSupportCaseGeneralProperties (
+  PropertyName varchar(100) PRIMARY KEY,
+  PropertyValue varchar(1000)
+);
+CREATE TABLE tdSupportCasePosTypes (
+  TypeID int PRIMARY KEY,
+  TypeDesc varchar(100)
+);
+CREATE TABLE tdSupportPosMethodTypes (
+  EntityName varchar(50),
+  MethodName varchar(50),
+  PosTypeID int
+);
+CREATE TABLE tdSupportCaseLinks (
+  CaseID int,
+  LinkedCaseID int
+);
+CREATE TABLE tdSupportCaseAssignCategories (
+  CaseID int,
+  CategoryID int,
+  MyCategoryID int
+);
+CREATE TABLE tdHiringTimes (
+  HiringTimeID int PRIMARY KEY,
+  EntityID int,
+  RecordID int
+);
+CREATE TABLE tdSupportTimeBalanceTypes (
+  TypeID int PRIMARY KEY,
+  TypeDesc varchar(100),
+  Interval int DEFAULT 0,
+  Expires int DEFAULT 0,
+  Amount numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSupportTimeBalances (
+  BalanceID int PRIMARY KEY,
+  CustomerID int,
+  TypeID int,
+  StartDate timestamp,
+  EndDate timestamp,
+  InActive int DEFAULT 0,
+  Chargeable int DEFAULT 0,
+  SalesOrderPosID int DEFAULT 0
+);
+CREATE TABLE tdSupportTimeBalanceActivities (
+  ActivityID int PRIMARY KEY,
+  BalanceID int,
+  Amount numeric(19,4) DEFAULT 0,
+  Date timestamp,
+  Type int DEFAULT 0,
+  RecordID int,
+  EntityID int
+);
+CREATE TABLE tsTaskSeries (
+  TaskSeriesID int PRIMARY KEY,
+  TaskID int,
+  SeriesEndDate timestamp,
+  TaskCycleCount int DEFAULT 0,
+  SeriesDayMode int DEFAULT 0,
+  SeriesDayCount int DEFAULT 0,
+  SeriesWeekCount int DEFAULT 0,
+  Monday int DEFAULT 0,
+  Tuesday int DEFAULT 0,
+  Wednesday int DEFAULT 0,
+  Thursday int DEFAULT 0,
+  Friday int DEFAULT 0,
+  Saturday int DEFAULT 0,
+  Sunday int DEFAULT 0,
+  SeriesMonthMode int DEFAULT 0,
+  SeriesMonthCount int DEFAULT 0,
+  SeriesMonthDayCount int DEFAULT 0,
+  SeriesMonthWeekID int DEFAULT 0,
+  SeriesMonthDayID int DEFAULT 0,
+  SeriesYearMode int DEFAULT 0,
+  SeriesYearCount int DEFAULT 0,
+  SeriesYearDayCount int DEFAULT 0,
+  SeriesYearMonthID int DEFAULT 0,
+  SeriesYearWeekID int DEFAULT 0,
+  SeriesYearDayID int DEFAULT 0
+);
+CREATE TABLE tsSoapAPILog (
+  LogID int PRIMARY KEY,
+  DatabaseName varchar(100),
+  MethodID int DEFAULT 0,
+  UserName varchar(50),
+  CallStart timestamp,
+  CallEnd timestamp,
+  TimeElapsed int DEFAULT 0,
+  CallIP varchar(50),
+  ErrMsg text
+);
+CREATE TABLE tsSecSoapAPIPermissionUsers (
+  MethodID int NOT NULL,
+  UserName varchar(50) NOT NULL,
+  UserType int DEFAULT 0,
+  UserRightCall int DEFAULT 0
+);
+CREATE TABLE tdDeliveryAddresses (
+  AddressID int NOT NULL,
+  DeliveryAddressID int NOT NULL,
+  LinkType int DEFAULT 0
+);
+CREATE TABLE tdSalesOrderStates (
+  StateID int PRIMARY KEY,
+  StateDesc varchar(100)
+);
+CREATE TABLE tdSalesOrderAddresses (
+  OrderID int PRIMARY KEY,
+  SAName1 varchar(100),
+  SAName2 varchar(100),
+  SAStreet varchar(100),
+  SAStreet2 varchar(100),
+  SAPostalCode varchar(20),
+  SACity varchar(100),
+  SACountry int,
+  SAContactName varchar(100),
+  PAName1 varchar(100),
+  PAName2 varchar(100),
+  PAStreet varchar(100),
+  PAStreet2 varchar(100),
+  PAPostalCode varchar(20),
+  PACity varchar(100),
+  PACountry int,
+  PAContactName varchar(100)
+);
+CREATE TABLE tdPPSGeneralProperties (
+  PropertyName varchar(100) PRIMARY KEY,
+  PropertyValue varchar(255)
+);
+CREATE TABLE tdPPSOrderConfigTemplateValues (
+  PPSOrderConfigID int NOT NULL,
+  PropertyName varchar(100) NOT NULL,
+  PropertyValue varchar(255),
+  PRIMARY KEY (PPSOrderConfigID, PropertyName)
+);
+CREATE TABLE tdPPSOrders (
+  PPSOrderID int PRIMARY KEY,
+  PPSOrderNumber varchar(50),
+  PPSOrderConfigID int DEFAULT 0,
+  ComponentID int DEFAULT 0,
+  ProductID int DEFAULT 0,
+  VariantID int DEFAULT 0,
+  DescriptionText varchar(255),
+  BaseQuantity numeric(19,4) DEFAULT 0,
+  BaseUnit varchar(10),
+  ParentPPSOrderID int DEFAULT 0,
+  ParentPPSOrderPosID int DEFAULT 0,
+  MainPPSOrderID int DEFAULT 0,
+  OrderSubLevel int DEFAULT 0,
+  OrderPosPrefix varchar(50),
+  SalesOrderPosID int DEFAULT 0,
+  MainSalesOrderPosID int DEFAULT 0,
+  PPSProposalID int DEFAULT 0,
+  ProjectID int DEFAULT 0,
+  IsTemporary int DEFAULT 0,
+  IsClosed int DEFAULT 0,
+  IsDirectProposal int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  ScrapPercentage numeric(19,4) DEFAULT 0,
+  ScrapProductID int DEFAULT 0,
+  ScrapVariantID int DEFAULT 0,
+  ScrapUnit varchar(10),
+  ScrapWarehouseID int DEFAULT 0,
+  WarehouseIn int DEFAULT 0,
+  ReservationID int DEFAULT 0,
+  PPSVariantMatching int DEFAULT 0,
+  NextEnddate timestamp,
+  CreationDate timestamp,
+  CreationUser varchar(50)
+);
+CREATE TABLE tdPPSOrderStates (
+  PPSOrderID int PRIMARY KEY,
+  State_1 numeric(19,4) DEFAULT 0,
+  State1 numeric(19,4) DEFAULT 0,
+  State2 numeric(19,4) DEFAULT 0,
+  State3 numeric(19,4) DEFAULT 0,
+  State4 numeric(19,4) DEFAULT 0,
+  State5 numeric(19,4) DEFAULT 0,
+  StatePrint numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPPSOrderPositions (
+  PPSOrderPosID int PRIMARY KEY,
+  PPSOrderID int NOT NULL,
+  ParentPosID int DEFAULT 0,
+  PosIndex int DEFAULT 0,
+  PosNumber varchar(50),
+  OrderPosIndex int DEFAULT 0,
+  ComponentPosID int DEFAULT 0,
+  ComponentPosTypeID int DEFAULT 0,
+  ReferenceKeyID int DEFAULT 0,
+  ReferenceKeyVariantID int DEFAULT 0,
+  ReferenceIsFixed int DEFAULT 0,
+  PPSSubOrderID int DEFAULT 0,
+  DescriptionText varchar(255),
+  PosQuantity numeric(19,4) DEFAULT 0,
+  PosUnit varchar(10),
+  ComponentQuantity numeric(19,4) DEFAULT 0,
+  BaseComponentQuantity numeric(19,6) DEFAULT 0,
+  BaseQuantity numeric(19,4) DEFAULT 0,
+  BaseUnit varchar(10),
+  BaseDecimals int DEFAULT 0,
+  IsQuantityFixed int DEFAULT 0,
+  ExternalProduction int DEFAULT 0,
+  KeepTogether int DEFAULT 0,
+  KeepTogetherState2 int DEFAULT 0,
+  KeepTogetherState3 int DEFAULT 0,
+  KeepTogetherState4 int DEFAULT 0,
+  KeepTogetherState5 int DEFAULT 0,
+  ReduceQuantityType int DEFAULT 0,
+  ShowConfirm int DEFAULT -1,
+  ShowPrint int DEFAULT -1,
+  WorkCenterID int DEFAULT 0,
+  CreationDate timestamp,
+  CreationUser varchar(50)
+);
+CREATE TABLE tdPPSOrderPosStates (
+  PPSOrderPosID int PRIMARY KEY,
+  State1 numeric(19,4) DEFAULT 0,
+  State2 numeric(19,4) DEFAULT 0,
+  State3 numeric(19,4) DEFAULT 0,
+  State4 numeric(19,4) DEFAULT 0,
+  State5 numeric(19,4) DEFAULT 0,
+  StatePrint numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPPSOrderPosTimes (
+  PPSOrderPosTimeID int PRIMARY KEY,
+  PPSOrderPosID int NOT NULL,
+  TimeTypeID int DEFAULT 0,
+  TimeValue numeric(19,4) DEFAULT 0,
+  TimeUnit varchar(10),
+  BaseTimeValue numeric(19,4) DEFAULT 0,
+  ResourceID int DEFAULT 0,
+  ResourceGroupID int DEFAULT 0,
+  ResourceCatalogID int DEFAULT 0,
+  WorkProcessResourceTimeID int DEFAULT 0,
+  CostTypeID int DEFAULT 0,
+  WagePerTime numeric(19,4) DEFAULT 0,
+  WageTimeUnit varchar(10)
+);
+CREATE TABLE tdPPSOrderPosCosts (
+  PPSOrderPosCostID int PRIMARY KEY,
+  PPSOrderPosID int NOT NULL,
+  CostTypeID int DEFAULT 0,
+  CostValue numeric(19,4) DEFAULT 0,
+  ResourceID int DEFAULT 0,
+  WorkProcessResourceCostID int DEFAULT 0
+);
+CREATE TABLE tdPPSJournalOrderStates (
+  PPSJournalID int DEFAULT 0,
+  PPSOrderID int NOT NULL,
+  StateField varchar(20),
+  Quantity numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPPSOrderCalculation (
+  PPSOrderID int NOT NULL,
+  PPSOrderPosID int DEFAULT 0,
+  PPSJournalID int DEFAULT 0
+);
+CREATE TABLE tdPPSProposals (
+  PPSProposalID int PRIMARY KEY,
+  ProductID int DEFAULT 0,
+  VariantID int DEFAULT 0,
+  Unit varchar(10),
+  Quantity numeric(19,4) DEFAULT 0,
+  BaseQuantity numeric(19,4) DEFAULT 0,
+  QuantityPPSOrder numeric(19,4) DEFAULT 0,
+  QuantityPurchaseOrder numeric(19,4) DEFAULT 0,
+  SupplierID int DEFAULT 0,
+  PPSOrderConfigID int DEFAULT 0,
+  SalesOrderPosID int DEFAULT 0,
+  ProjectID int DEFAULT 0,
+  IsClosed int DEFAULT 0
+);
+CREATE TABLE tdPPSProposalOrders (
+  PPSProposalOrderID int PRIMARY KEY,
+  PPSProposalID int NOT NULL,
+  PPSOrderID int DEFAULT 0,
+  OrderID int DEFAULT 0,
+  BaseQuantity numeric(19,4) DEFAULT 0,
+  QuantityPurchaseOrder numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPPSProposalReferences (
+  PPSProposalReferenceID int PRIMARY KEY,
+  PPSProposalID int NOT NULL,
+  PlanningType varchar(10),
+  OrderPosID varchar(20)
+);
+CREATE TABLE tdComponentPosExternalProductionTypes (
+  ExternalProductionTypeID int PRIMARY KEY,
+  ComponentPosTypeID int DEFAULT 0,
+  IsDefault int DEFAULT 0,
+  IsStockReturn int DEFAULT 0,
+  IsExternalProduction int DEFAULT 0,
+  IsInformation int DEFAULT 0
+);
+CREATE TABLE tdHiringTimeTypes (
+  TimeTypeID int PRIMARY KEY,
+  TimeTypeDesc varchar(100),
+  ProductID int DEFAULT 0,
+  CalcUnit varchar(10)
+);
+CREATE TABLE tdPurchaseOrderPosReferences (
+  OrderPosID int NOT NULL,
+  ReferenceType int DEFAULT 0,
+  ReferenceID int DEFAULT 0
+);
+CREATE TABLE tdOrderApprovals (
+  ApprovalID int PRIMARY KEY,
+  ApprovalDesc varchar(100),
+  ForbidOwnUser int DEFAULT 0,
+  InActive int DEFAULT 0
+);
+CREATE TABLE tdOrderApprovalLevels (
+  LevelID int PRIMARY KEY,
+  ApprovalID int NOT NULL,
+  OrderValue numeric(19,4) DEFAULT 0,
+  UserName varchar(50),
+  InActive int DEFAULT 0
+);
+CREATE TABLE tdOrderApprovalLevelUsers (
+  LevelID int NOT NULL,
+  UserName varchar(50) NOT NULL
+);
+CREATE TABLE tdOrderApprovalLevelUserGroups (
+  LevelID int NOT NULL,
+  UserGroup varchar(50) NOT NULL
+);
+CREATE TABLE tdOrderStateLog (
+  LogID int PRIMARY KEY,
+  OrderID int NOT NULL,
+  AreaID int DEFAULT 1,
+  ActionType int,
+  OrderState int DEFAULT 0,
+  ApprovalLevelID int DEFAULT 0,
+  UserName varchar(50),
+  UserName2 varchar(50),
+  LogDate timestamp
+);
+CREATE TABLE tdOrderNumberRanges (
+  NumberRange varchar(20) PRIMARY KEY,
+  NumberInitials varchar(10),
+  DelimiterChar varchar(5),
+  IncludeDivision int DEFAULT 0,
+  StartNumber int DEFAULT 1,
+  DigitsYear int DEFAULT 4,
+  DigitsNumber int DEFAULT 5,
+  DigitsDivision int DEFAULT 0,
+  OrderNumberTemplate varchar(50)
+);
+CREATE TABLE tdOrderNumberRangeNumbers (
+  NumberRange varchar(20) NOT NULL,
+  FiscalYear int NOT NULL,
+  DivisionNr int NOT NULL DEFAULT 0,
+  OrderNumber int NOT NULL,
+  PRIMARY KEY (NumberRange, FiscalYear, DivisionNr)
+);
+CREATE TABLE tdStatPurchaseSuppliers (
+  OrderID int NOT NULL,
+  SupplierID int NOT NULL,
+  PurchasePeriod int NOT NULL,
+  Turnover numeric(19,4) DEFAULT 0,
+  Quantity numeric(19,6) DEFAULT 0
+);
+CREATE TABLE tdStatPurchaseDetail (
+  OrderID int NOT NULL,
+  OrderPosID int NOT NULL,
+  SupplierID int,
+  ProductID int,
+  PurchasePeriod int,
+  Quantity numeric(19,6) DEFAULT 0,
+  Turnover numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPriceRequestProducts (
+  RequestID int NOT NULL,
+  ProductID int NOT NULL,
+  BaseQuantity numeric(19,6) DEFAULT 0,
+  BaseUnit varchar(10),
+  VariantID int DEFAULT 0
+);
+CREATE TABLE tdPriceRequestSuppliers (
+  RequestID int NOT NULL,
+  SupplierID int NOT NULL
+);
+CREATE TABLE tdPriceRequestJournal (
+  RequestID int NOT NULL,
+  OrderID int NOT NULL,
+  CreationDate timestamp
+);
+CREATE TABLE tsPlaceholders (
+  PlaceholderName varchar(50) PRIMARY KEY,
+  PlaceholderDesc varchar(100),
+  PlaceholderType int DEFAULT 0,
+  PlaceholderField varchar(255),
+  PlaceholderTable varchar(100),
+  PlaceholderRelTyp int DEFAULT 0,
+  PlaceholderRelTable varchar(100),
+  PlaceholderRelField varchar(100),
+  PlaceholderRelFieldValue varchar(255),
+  PlaceholderRelFieldValueTyp int DEFAULT 0,
+  PlaceholderRelDestTyp int DEFAULT 0,
+  PlaceholderRelDestTable varchar(100),
+  PlaceholderRelDestField varchar(100),
+  PlaceHolderTableClause varchar(255),
+  PlaceHolderRelTableClause varchar(255),
+  PartnerID varchar(50),
+  ModuleID varchar(50)
+);
+CREATE TABLE tdDocumentGroups (
+  DocumentGroupName varchar(100) PRIMARY KEY,
+  AddPurchaseOrderReference int DEFAULT 0
+);
+CREATE TABLE tdPurchaseOrderTypeDivisions (
+  OrderType int NOT NULL,
+  DivisionNr int NOT NULL,
+  IsForbidden int DEFAULT 0,
+  TargetDivision int DEFAULT 0
+);
+CREATE TABLE tdPurchaseOrderPayments (
+  PaymentID int NOT NULL,
+  OrderID int NOT NULL,
+  PaymentTarget int DEFAULT 0,
+  ValutaDate timestamp,
+  PaymentSum numeric(19,4) DEFAULT 0,
+  IsDefault int DEFAULT 0,
+  IsFixedDate int DEFAULT 0,
+  CollectionType int DEFAULT 0,
+  PaymentAccountID int DEFAULT 0
+);
+CREATE TABLE tdPurchaseOrderTaxes (
+  OrderID int NOT NULL,
+  TaxKey int DEFAULT 0,
+  TaxRate numeric(19,4) DEFAULT 0,
+  TaxBase numeric(19,4) DEFAULT 0,
+  TaxSum numeric(19,4) DEFAULT 0,
+  TaxValue numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdPurchaseOrderStates (
+  OrderID int NOT NULL,
+  OrderPosID int DEFAULT 0,
+  State1 numeric(19,6) DEFAULT 0,
+  State2 numeric(19,6) DEFAULT 0,
+  State3 numeric(19,6) DEFAULT 0,
+  State4 numeric(19,6) DEFAULT 0
+);
+CREATE TABLE tdSCShopTypeVersions (
+  ShopTypeVersionID int PRIMARY KEY,
+  ShopTypeID int DEFAULT 0,
+  VersionName varchar(50),
+  ClassName varchar(255)
+);
+CREATE TABLE tdSCShops (
+  ShopID int PRIMARY KEY,
+  ShopName varchar(100),
+  ShopTypeVersionID int DEFAULT 0,
+  DivisionID int DEFAULT 0,
+  APIURL varchar(255),
+  APIUserName varchar(100),
+  APIPassword varchar(255),
+  APIWebsiteTLS varchar(10),
+  AutomaticOrderImportActive int DEFAULT 0,
+  AutomaticOrderImportMinutesBack int DEFAULT 0,
+  TimerOrderImport int DEFAULT 0,
+  TimerOrderImportLastExec timestamp,
+  OrderImportFromDate timestamp,
+  ImportOrderStateIDs varchar(255),
+  SalesOrderImportConfig int DEFAULT 0,
+  SalesOrderImportCustomerConfig int DEFAULT 0,
+  SalesOrderTypeID int DEFAULT 0,
+  NewSalesOrderState int DEFAULT 0,
+  OrderEmployeeID int DEFAULT 0,
+  OrderSource varchar(50),
+  OrderReferenceText varchar(255),
+  ManualOpenItemNumberReferenceText varchar(255),
+  CommentTextOrderPos int DEFAULT 0,
+  CommentTextPraefix varchar(100),
+  PreventFinalSave int DEFAULT 0,
+  SetDivisionToSalesOrder int DEFAULT 0,
+  UseDorraDorPrice int DEFAULT 0,
+  UseShopShipmentCosts int DEFAULT 0,
+  TemplateProductID int DEFAULT 0,
+  TemplateCustomerNumber varchar(50),
+  TemplateAddressNumber varchar(50),
+  GuestCustomerID int DEFAULT 0,
+  GuestCustomerUsage int DEFAULT 0,
+  B2CB2BDifferentiationConfig int DEFAULT 0,
+  B2BNameFieldConfig int DEFAULT 0,
+  B2BMatchcodeFieldConfig int DEFAULT 0,
+  B2CNameFieldConfig int DEFAULT 0,
+  B2CMatchcodeFieldConfig int DEFAULT 0,
+  B2CIsPrivateAddress int DEFAULT 0,
+  B2BTemplateCustomerID int DEFAULT 0,
+  B2CTemplateCustomerID int DEFAULT 0,
+  B2BContactConfig int DEFAULT 0,
+  B2CContactConfig int DEFAULT 0,
+  CompanyAddrTitle varchar(50),
+  CustomerAssignmentField varchar(50),
+  CustomerAssignmentAttribute varchar(50),
+  ProductAssignmentField varchar(50),
+  ProductAssignmentAttribute varchar(50),
+  CatalogAssignmentField varchar(50),
+  CatalogAssignmentAttribute varchar(50),
+  ExportProductStocks int DEFAULT 0,
+  ExportProductStocksTimer int DEFAULT 0,
+  ExportProductStocksLastExec timestamp,
+  AutoUpdateWebshopProductsOnly int DEFAULT 0,
+  ProductStockWarehouseID varchar(50),
+  ProductStockCalc int DEFAULT 0,
+  NegativeProductStockConfig int DEFAULT 0,
+  NegativeProductStockAttribute varchar(50),
+  NullProductStockConfig int DEFAULT 0,
+  NullProductStockAttribute varchar(50),
+  TimerPurgeLastExec timestamp
+);
+CREATE TABLE tdSCShopProperties (
+  ShopID int PRIMARY KEY,
+  RequestLogging int DEFAULT 0,
+  StoreviewID varchar(255),
+  ProductIDVoucher int DEFAULT 0,
+  ProductPriceField int DEFAULT 0,
+  OverrideStockBackorderOnLowStock int DEFAULT 0
+);
+CREATE TABLE tdSCShopCurrencies (
+  ShopID int,
+  ShopValue varchar(100),
+  CurrUnit varchar(10)
+);
+CREATE TABLE tdSCLog (
+  LogID serial PRIMARY KEY,
+  ShopID int,
+  LogType int,
+  Message text,
+  UserName varchar(50),
+  InsertDate timestamp
+);
+CREATE TABLE tdSCOrders (
+  ConnectorOrderID int PRIMARY KEY,
+  ShopID int,
+  ShopOrderID varchar(100),
+  ShopOrderNumber varchar(100),
+  OrderState int DEFAULT 0,
+  ShopState varchar(50),
+  SAState varchar(50),
+  CustomerID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  ShopCustomerID varchar(100),
+  CustomerState int DEFAULT 0,
+  CustomerAccountMode int DEFAULT 0,
+  ShopLanguage varchar(20),
+  CurrCode varchar(10),
+  ShopPaymentAddress varchar(100),
+  ShopShippingAddress varchar(100),
+  ShopPaymentMethod varchar(100),
+  ShopShippingMethod varchar(100),
+  PaymentRefInfo varchar(255),
+  ShipmentCost numeric(19,4) DEFAULT 0,
+  ShipmentCostNet numeric(19,4) DEFAULT 0,
+  GrandTotal numeric(19,4) DEFAULT 0,
+  ShopCustomerComment text,
+  Data text,
+  CreationDate timestamp,
+  UpdateDate timestamp,
+  SalesOrderID int DEFAULT 0
+);
+CREATE TABLE tdSCOrderPos (
+  ConnectorOrderPositionID int PRIMARY KEY,
+  ConnectorOrderID int,
+  ShopID int,
+  PositionNumber int DEFAULT 0,
+  ShopProductID varchar(100),
+  ShopVariantID varchar(100),
+  ShopProductNumber varchar(100),
+  ShopPosText varchar(500),
+  AdditionalText text,
+  CouponNumber varchar(100),
+  PosMatchType int DEFAULT 0,
+  WarehouseID int DEFAULT 0,
+  PositionQuantity numeric(19,4) DEFAULT 0,
+  PositionUnitPrice numeric(19,4) DEFAULT 0,
+  PositionDiscount numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSCProducts (
+  ShopID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  ShopProductID varchar(100),
+  ShopVariantID varchar(100),
+  SyncDate timestamp
+);
+CREATE TABLE tdSCCustomers (
+  ShopID int,
+  CustomerID int,
+  ShopCustomerID varchar(100),
+  SyncDate timestamp
+);
+CREATE TABLE tdSCAddresses (
+  ShopID int,
+  AddressID int,
+  ShopAddressID varchar(100),
+  SyncDate timestamp
+);
+CREATE TABLE tdSCCatalogs (
+  ShopID int,
+  CatalogID int,
+  ShopCatalogID varchar(100),
+  ShopLevelParentID varchar(100),
+  ShopLevelParentPosition int DEFAULT 0,
+  SyncDate timestamp
+);
+CREATE TABLE tdSCStocks (
+  ShopID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  InsertDate timestamp
+);
+CREATE TABLE tdSCStockTransactions (
+  ShopID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  InsertDate timestamp
+);
+CREATE TABLE tdSCOrderStates (
+  ShopID int,
+  OrderStateID int,
+  ShopOrderState varchar(100)
+);
+CREATE TABLE tdSCPaymentMethods (
+  ShopID int,
+  ShopPaymentMethod varchar(100),
+  ConditionID int
+);
+CREATE TABLE tdSCPaymentConditions (
+  ConditionID int PRIMARY KEY,
+  SalesOrderTypeID int DEFAULT 0,
+  ProductID int DEFAULT 0
+);
+CREATE TABLE tdSCPaymentConditionPrices (
+  ShopID int,
+  ConditionID int,
+  CountryID varchar(10),
+  Price numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSCShipmentMethods (
+  ShopID int,
+  ShopShippingMethod varchar(100),
+  ShipmentCondName varchar(50)
+);
+CREATE TABLE tdSCShipmentConditions (
+  ShipmentCondName varchar(50) PRIMARY KEY,
+  ProductID int DEFAULT 0
+);
+CREATE TABLE tdSCShipmentConditionPrices (
+  ShopID int,
+  ShipmentCondName varchar(50),
+  CountryID varchar(10),
+  Price numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdSCProductProfiles (
+  ProductProfileID int PRIMARY KEY,
+  ShopID int,
+  Inactive int DEFAULT 0,
+  FilterProductID int DEFAULT 0,
+  FilterProductCatalogID int DEFAULT 0,
+  FilterProductGroup int DEFAULT 0,
+  FilterManufacturerID int DEFAULT 0,
+  ExportSubCatalogProducts int DEFAULT 0,
+  ExportSubProductGroups int DEFAULT 0,
+  ExportOnlyChangedProducts int DEFAULT 0,
+  LastStartTime timestamp,
+  LastEndTime timestamp,
+  LastTimerTick timestamp
+);
+CREATE TABLE tdSCProfileSchedules (
+  ScheduleID int PRIMARY KEY,
+  ProductProfileID int,
+  StartTimeHour int DEFAULT 0,
+  StartTimeDays int DEFAULT 8
+);
+CREATE TABLE tdSCProductProfileLog (
+  ProductProfileID int,
+  ProductID int,
+  Result int DEFAULT 0,
+  UserName varchar(50),
+  InsertDate timestamp
+);
+CREATE TABLE tdSCProductFields (
+  FieldID int PRIMARY KEY,
+  FieldName varchar(100),
+  TableName varchar(100),
+  FieldType int DEFAULT 0,
+  FieldDesc varchar(255)
+);
+CREATE TABLE tdSCShopTypeFields (
+  ShopTypeFieldID int PRIMARY KEY,
+  ShopTypeID int DEFAULT 0,
+  FieldName varchar(100),
+  FieldDesc varchar(255)
+);
+CREATE TABLE tdSCProductProfileFieldAssignments (
+  AssignmentID serial PRIMARY KEY,
+  ProductProfileID int,
+  FieldID int,
+  ShopTypeFieldID int,
+  ShopFieldName varchar(100),
+  FixText varchar(500),
+  ValueMapping int DEFAULT 0,
+  ForceEmpty int DEFAULT 0,
+  MaxFieldLength int DEFAULT 0,
+  Decimals int DEFAULT 0,
+  Param1Name varchar(50),
+  Param1Value varchar(255),
+  Param2Name varchar(50),
+  Param2Value varchar(255),
+  Param3Name varchar(50),
+  Param3Value varchar(255),
+  Param4Name varchar(50),
+  Param4Value varchar(255)
+);
+CREATE TABLE tdSCProductProfileFieldMappings (
+  mfValue varchar(255),
+  ShopValue varchar(255)
+);
+CREATE TABLE tdProductCatalogs (
+  CatalogID int PRIMARY KEY,
+  CatalogName varchar(100),
+  CatalogDesc varchar(255),
+  CatalogTree varchar(100),
+  CatalogTitle varchar(255),
+  ParentCatalog int DEFAULT 0,
+  DirectCallName varchar(255),
+  DocumentIDSmall int DEFAULT 0,
+  DocumentIDLarge int DEFAULT 0
+);
+CREATE TABLE tdProductCatalogProducts (
+  CatalogID int,
+  ProductID int,
+  OrderField int DEFAULT 0
+);
+CREATE TABLE tdWebshopProducts (
+  ProductID int PRIMARY KEY,
+  HideProduct int DEFAULT 0,
+  DirectCallName varchar(255),
+  WebDescription text
+);
+CREATE TABLE tdWPDataSources (
+  DataSourceName varchar(100) PRIMARY KEY,
+  DBTables text,
+  DefaultClause text,
+  SettingClause text,
+  ItemClause varchar(255),
+  SelectAllFields int DEFAULT 0,
+  OrderField varchar(255),
+  GroupField varchar(255),
+  FilterEntity int DEFAULT 0,
+  UseWebshopProductFields int DEFAULT 0
+);
+CREATE TABLE tdWPDataSourceFields (
+  DataSourceName varchar(100),
+  FieldName varchar(100),
+  SQLField varchar(255),
+  FieldDesc varchar(100)
+);
+CREATE TABLE tdWPDataSourceClauses (
+  ClauseName varchar(100) PRIMARY KEY,
+  DataSourceName varchar(100),
+  SQLClause text,
+  ClauseDesc varchar(100)
+);
+CREATE TABLE tdWPDataSourceOrderFields (
+  OrderFieldID int PRIMARY KEY,
+  DataSourceName varchar(100),
+  OrderFieldDesc varchar(100),
+  OrderFieldSQL varchar(255),
+  OrderFieldDirection int DEFAULT 0
+);
+CREATE TABLE tdShipmentCarriers (
+  ShipmentCarrier varchar(50) PRIMARY KEY,
+  ShipmentCarrierLive int DEFAULT 0,
+  ShipmentCarrierUser varchar(100),
+  ShipmentCarrierPassword varchar(255),
+  ShipmentCarrierLanguage varchar(10),
+  ShipmentCarrierAuthToken varchar(255) DEFAULT '',
+  ShipmentCarrierAuthTokenValidDate timestamp,
+  ShipmentCarrierReference varchar(255),
+  TrackingStatusTimerUpdate int DEFAULT 0,
+  UseExternalSender int DEFAULT 0
+);
+CREATE TABLE tdShipmentCarrierTracking (
+  ShipmentCarrier varchar(50),
+  TrackingNumber varchar(50),
+  StatusInfo text,
+  StatusDate timestamp,
+  ContactInfo varchar(255),
+  ShipmentInfo varchar(255),
+  CurrentStatus int DEFAULT 0,
+  InsertDate timestamp
+);
+CREATE TABLE tdShipmentCarrierLog (
+  CarrierLogID int PRIMARY KEY,
+  ShipmentCondition varchar(50),
+  OrderID varchar(50),
+  OrderNumber varchar(50),
+  EntryDate timestamp,
+  UserInitials varchar(20),
+  EntryText text,
+  ErrorCode varchar(50),
+  TrackingNumber varchar(50),
+  ShipmentCarrier varchar(50),
+  PackageType varchar(50),
+  ShipmentTemplate varchar(50)
+);
+CREATE TABLE tdCRMEvents (
+  CRMEventID int PRIMARY KEY,
+  CRMEventName varchar(255),
+  CRMEventDescShort varchar(255),
+  CRMEventDate timestamp,
+  CRMEventDateTo timestamp,
+  CRMEventCity varchar(100),
+  CRMEventGroup varchar(50),
+  CRMEventManager varchar(50),
+  MetaDescription varchar(255),
+  MetaKeywords varchar(255)
+);
+CREATE TABLE tdWPShops (
+  ShopID int PRIMARY KEY,
+  ShopName varchar(100),
+  DivisionNr int DEFAULT 0,
+  TemplateCustomer int DEFAULT 0,
+  StartCatalog int DEFAULT 0,
+  RedirectPageType int DEFAULT 0,
+  ShowSubCatalogs int DEFAULT 0,
+  ShowNoSubCatalogsStart int DEFAULT 0,
+  NoShipmentCondAdr int DEFAULT 0,
+  NoShipmentCosts int DEFAULT 0,
+  IgnoreCouponForShippingCost int DEFAULT 0,
+  MaxCouponAmount numeric(19,4) DEFAULT 0,
+  OldPriceListID int DEFAULT 0,
+  OrderPriceList int DEFAULT 0,
+  OrderReferenceText varchar(255),
+  OrderSource varchar(50),
+  PaymentTaxitionType int DEFAULT 0,
+  ShipmentTaxitionType int DEFAULT 0,
+  SalesOrderType int DEFAULT 0,
+  SeperateRepresentativeCustomerCarts int DEFAULT 0,
+  WarehouseID int DEFAULT 0,
+  CartDecimals int DEFAULT 2,
+  OrderArchiveDocuments int DEFAULT 0
+);
+CREATE TABLE tdWPShopPaymentConditions (
+  ShopID int NOT NULL,
+  ConditionID int NOT NULL,
+  SortIndex int DEFAULT 0
+);
+CREATE TABLE tdWPShopShipmentConditions (
+  ShopID int NOT NULL,
+  ShipmentCondName varchar(50) NOT NULL,
+  SortIndex int DEFAULT 0
+);
+CREATE TABLE tdWPShoppingCartTypes (
+  TypeID int PRIMARY KEY,
+  TypeDesc varchar(100)
+);
+CREATE TABLE tdWPShoppingCarts (
+  ShoppingCartID int PRIMARY KEY,
+  CartType int DEFAULT 1,
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  ShopID int DEFAULT 0,
+  PortalID int DEFAULT 0,
+  RepresentativeCustomerID int DEFAULT 0,
+  DeliveryAddressID int DEFAULT 0,
+  PaymentAddressID int DEFAULT 0,
+  ShipmentCondition varchar(50),
+  PaymentCondition int DEFAULT 0,
+  ShipmentCost numeric(19,4) DEFAULT 0,
+  ShipmentValue numeric(19,4) DEFAULT 0,
+  ShipmentExemptAmount numeric(19,4) DEFAULT 0,
+  ShipmentExemptAmountMissingSum numeric(19,4) DEFAULT 0,
+  PaymentCost numeric(19,4) DEFAULT 0,
+  PaymentValue numeric(19,4) DEFAULT 0,
+  CartSumNet numeric(19,4) DEFAULT 0,
+  CartSumGross numeric(19,4) DEFAULT 0,
+  TaxSum numeric(19,4) DEFAULT 0,
+  WeightS numeric(19,6) DEFAULT 0,
+  CurrUnit varchar(10),
+  DescText text,
+  ReferenceText varchar(255),
+  ReferenceSign varchar(255),
+  ReferenceOrderNumber varchar(100),
+  DeliveryDate timestamp,
+  OrderID int DEFAULT 0,
+  OrderDate timestamp,
+  CreationDate timestamp,
+  ChangeDate timestamp
+);
+CREATE TABLE tdWPShoppingCartPos (
+  PosID int PRIMARY KEY,
+  ShoppingCartID int NOT NULL,
+  MainPosID int DEFAULT 0,
+  LinkedPosID int DEFAULT 0,
+  ProductID int DEFAULT 0,
+  VariantID int DEFAULT 0,
+  Quantity numeric(19,4) DEFAULT 0,
+  Unit varchar(10),
+  Price numeric(19,4) DEFAULT 0,
+  Discount numeric(19,4) DEFAULT 0,
+  PriceS numeric(19,4) DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  TaxRate numeric(19,4) DEFAULT 0,
+  TaxAmount numeric(19,4) DEFAULT 0,
+  Name1 varchar(255),
+  TextInfo text,
+  FixedPos int DEFAULT 0,
+  NoOrderPos int DEFAULT 0,
+  CouponNumberID int,
+  SaleCouponID int DEFAULT 0,
+  SaleCouponNumberID int DEFAULT 0,
+  SaleCouponLayoutID int DEFAULT 0,
+  ProductOrderLock int DEFAULT 0,
+  ProductOrderLockInfoText varchar(255),
+  CreationDate timestamp
+);
+CREATE TABLE tdWPShoppingCartPayment (
+  ShoppingCartID int PRIMARY KEY,
+  Bank varchar(100),
+  BankIBAN varchar(34),
+  BankBIC varchar(11),
+  BankAccountOwner varchar(100)
+);
+CREATE TABLE tdProductStates (
+  StateID int PRIMARY KEY,
+  StateDesc varchar(100),
+  WebPortalLock int DEFAULT 0,
+  PurchaseOrderLock int DEFAULT 0,
+  PurchaseOrderLockDesc varchar(255)
+);
+CREATE TABLE tdPaymentConditionCountries (
+  ConditionID int NOT NULL,
+  CountryID varchar(10) NOT NULL,
+  PriceType int DEFAULT 0,
+  Price numeric(19,4) DEFAULT 0,
+  CurrUnit varchar(10),
+  AddPercent numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdWPMailReminders (
+  MailReminderID int PRIMARY KEY,
+  InActive int DEFAULT 0,
+  AutomaticMailingActive int DEFAULT 0,
+  MailTemplateID int DEFAULT 0,
+  ShoppingCartTypeID int DEFAULT 0,
+  DateFrom timestamp,
+  DelayValue int DEFAULT 0,
+  DelayType int DEFAULT 0,
+  AutomaticMailingTestAddressID int DEFAULT 0,
+  PortalID int DEFAULT 0,
+  CreateContact int DEFAULT 0,
+  ContactType varchar(50),
+  ContactTopic varchar(50),
+  ContactResult varchar(50),
+  ContactDesc varchar(255)
+);
+CREATE TABLE tdWPMailReminderMails (
+  MailReminderMailID int PRIMARY KEY,
+  MailReminderID int,
+  ShoppingCartID int,
+  MailID int
+);
+CREATE TABLE tdWPProductNotifications (
+  NotificationID int PRIMARY KEY,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  EMail varchar(255),
+  RegistrationDate timestamp,
+  ElementID int DEFAULT 0,
+  LanguageID varchar(10),
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  CustomerID int DEFAULT 0,
+  LoggedIn int DEFAULT 0,
+  IsCompleted int DEFAULT 0,
+  LastCheckDate timestamp
+);
+CREATE TABLE tdSmartReportSections (
+  ReportID int NOT NULL,
+  SectionID int NOT NULL,
+  SectionType int DEFAULT 0,
+  SortIndex int DEFAULT 0,
+  SectionSQL text,
+  SectionHTML text
+);
 INSERT INTO tsDocumentTypes (DocumentTypeID, DocumentType, DocumentTypeDescIIS, FileExtensions, Image) VALUES
   (1, 'Image', 'image/jpeg', ';jpg;jpeg;', -1),
   (2, 'PDF', 'application/pdf', ';pdf;', 0),
@@ -2398,3 +3902,8 @@ INSERT INTO tsDocumentReferenceTypes (TypeID, TypeDesc, EntityName, MainGroupID)
   (21, 'Warenkorbpositionen', 'ShoppingCartPositions', 0),
   (45, 'Buchungen', 'SessionPos', 0)
 ON CONFLICT DO NOTHING;
+CREATE OR REPLACE FUNCTION spwfGetNextNumberRangeNumber(snumberrange text, lfiscalyear int, ldivision int, INOUT lnumber int, lstartnumber int) AS $$
+  INSERT INTO tdOrderNumberRangeNumbers (NumberRange, FiscalYear, DivisionNr, OrderNumber) VALUES (snumberrange, lfiscalyear, ldivision, GREATEST(lstartnumber, 1))
+  ON CONFLICT (NumberRange, FiscalYear, DivisionNr) DO UPDATE SET OrderNumber = GREATEST(tdOrderNumberRangeNumbers.OrderNumber + 1, lstartnumber)
+  RETURNING OrderNumber;
+$$ LANGUAGE sql;

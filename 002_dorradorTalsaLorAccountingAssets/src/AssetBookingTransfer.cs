@@ -80,7 +80,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // Reuses an open (IsFixed=0) transfer session only when type, journal, period,
             // division, user and description all match. Repeated runs by the same user for the
             // same period therefore add to one session instead of creating new ones.
-            String sSessionSql = "IsFixed=0 AND SessionType=" + (Int32)(dorrador.TalsaLor.Accounting.Main.wfEnumSessionType.wfEnumSessionTypeAssetBookingTransfer) +
+            String sSessionSql = "IsFixed=0 AND SessionType=" + (Int32)(dorrador.TalsaLor.Accounting.Main.wfEnumSessionTypes.wfEnumSessionTypeAssetBookingTransfer) +
                                  " AND BookingJournalID=" + lBookingJournalID + " AND BookingPeriod=" + lBookingPeriod + " AND DivisionNr=" + oClientInfo.oClientProperties.lDivisionNr +
                                  " AND UserName=" + DataTools.gsStr2Sql(oClientInfo.oClientProperties.sCurrentUser) + " AND SessionDesc=" + DataTools.gsStr2Sql(sNewSessionDesc);
 
@@ -95,7 +95,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
                 Session oSession = new Session();
                 DynamicObject oSessionMember = oSession.oMember;
-                oSessionMember.set_Prop("SessionType", dorrador.TalsaLor.Accounting.Main.wfEnumSessionType.wfEnumSessionTypeAssetBookingTransfer);
+                oSessionMember.set_Prop("SessionType", dorrador.TalsaLor.Accounting.Main.wfEnumSessionTypes.wfEnumSessionTypeAssetBookingTransfer);
                 oSessionMember.set_Prop("DivisionNr", oClientInfo.oClientProperties.lDivisionNr);
                 oSessionMember.set_Prop("UserName", oClientInfo.oClientProperties.sCurrentUser);
                 oSessionMember.set_Prop("SessionDesc", sNewSessionDesc);

@@ -7,10 +7,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using dorrador.Sys.PublicEnums;
-using dorrador.TalsaLor.Main;
-using dorrador.TalsaLor.SalesOrderTools;
-using dorrador.KonfiPay.Application.Import;
 using System.Linq.Expressions;
 
 namespace dorrador.TalsaLor.Accounting.AccountingImport

@@ -5,8 +5,6 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.TalsaLor.Accounting.Main;
-using dorrador.TalsaLor.Accounting.Payments;
-using dorrador.TalsaLor.Accounting.Import;
 using dorrador.TalsaLor.Base.Attributes;
 using static dorrador.Sys.Data.PublicEnums;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
@@ -165,7 +163,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 					}
 					oOpenItem.oMember.set_Prop("OpenItemNumber", sDocumentNumber);
 
-					if (eOpenItemType == wfEnumOpenItemTypes.wfOpenItemTypeFinancialCharges)
+					if (eOpenItemType == wfEnumOpenItemTypes.wfEnumOpenItemTypeFinancialCharges)
 					{
 						// Financial charges are recorded as an open item with the sign reversed,
 						// e.g. a booking amount of 50.00 gives an invoiced amount of -50.00, in
@@ -420,8 +418,8 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 			if (oSessionPos.oMember.get_lProp("TaxType", 0) != 0)
 			{
 				int lTaxKey = oSessionPos.oMember.get_lProp("TaxKey", 0);
-				oSessionPos.oMember.set_Prop("TaxAmount", Currencies.gcCurrRound(oClientInfo, Tax.gcGetTaxValue2(oClientInfo, lTaxKey, oSessionPos.oMember.get_cProp("BookingAmount", 0m), false), oSessionPos.oMember.get_sProp("CurrUnit", "")));
-				oSessionPos.oMember.set_Prop("TaxAmountInternal", Currencies.gcCurrRound(oClientInfo, Tax.gcGetTaxValue2(oClientInfo, lTaxKey, oSessionPos.oMember.get_cProp("BookingAmountInternal", 0m), false), Currencies.gsCurrUnitInternal(oClientInfo, oSessionPos.oMember.get_lProp("BookingPeriod", 0))));
+				oSessionPos.oMember.set_Prop("TaxAmount", Currencies.gcCurrRound(oClientInfo, Sys.Main.Tax.gcGetTaxValue2(oClientInfo, lTaxKey, oSessionPos.oMember.get_cProp("BookingAmount", 0m), false), oSessionPos.oMember.get_sProp("CurrUnit", "")));
+				oSessionPos.oMember.set_Prop("TaxAmountInternal", Currencies.gcCurrRound(oClientInfo, Sys.Main.Tax.gcGetTaxValue2(oClientInfo, lTaxKey, oSessionPos.oMember.get_cProp("BookingAmountInternal", 0m), false), Currencies.gsCurrUnitInternal(oClientInfo, oSessionPos.oMember.get_lProp("BookingPeriod", 0))));
 			}
 		}
 	}

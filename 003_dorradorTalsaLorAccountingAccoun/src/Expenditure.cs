@@ -102,7 +102,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 				if (TaxRates.TryGetValue(sTaxKey, out rate))
 					cTax = cAmount * rate;
 				else
-					cTax = Tax.gcGetTaxValue2(oClientInfo, lTax, cAmount, true);
+					cTax = Sys.Main.Tax.gcGetTaxValue2(oClientInfo, lTax, cAmount, true);
 				cTax = Math.Round(cTax, 2);
 				// With net booking the tax stays separate; otherwise the booking amount includes
 				// it.

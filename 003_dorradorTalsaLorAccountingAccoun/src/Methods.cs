@@ -78,7 +78,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 		 /// <param name="lBookingJournalID">Buchungsjournal</param>
 		 /// <param name="lSessionType"></param>
 		 /// <returns>Id der Session</returns>
-		public static int glGetSessionId(ClientInfo oClientInfo, int lDivisionId, string sSessionDesc, DateTime dtBookingDate, int lBookingJournalID, ref int lBookingPeriod, int lSessionType)
+		public static int glGetSessionId(ClientInfo oClientInfo, int lDivisionId, string sSessionDesc, DateTime dtBookingDate, int lBookingJournalID, ref int lBookingPeriod, int lSessionType = 0)
 		{
 			// The period is derived from the booking date and returned through the ref parameter
 			// even when the check below fails.

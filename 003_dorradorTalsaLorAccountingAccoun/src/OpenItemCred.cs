@@ -230,7 +230,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
             {
                 if (bConvertNumber)
                 {
-                    string sSupplierNumber = Accounting.AccountingImport.Methods.msGetBaseNumber(oClientInfo, "Suppliers", accountNumber);
+                    string sSupplierNumber = msGetBaseNumber(oClientInfo, "Suppliers", accountNumber);
                     if (!IsNullOrEmpty(sSupplierNumber))
                         lRefId = DataMethods.glGetDBValuePQ(oClientInfo, "SupplierID", "tdSuppliers", "SupplierNumber=@Account", new QueryParams("Account", sSupplierNumber));
                 }

@@ -203,7 +203,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
             {
                 if (bConvertNumber)
                 {
-                    string sCustomerNumber = Accounting.AccountingImport.Methods.msGetBaseNumber(oClientInfo, "Customers", accountNumber);
+                    string sCustomerNumber = msGetBaseNumber(oClientInfo, "Customers", accountNumber);
                     if (!IsNullOrEmpty(sCustomerNumber))
                         lRefId = DataMethods.glGetDBValuePQ(oClientInfo, "CustomerID", "tdCustomers", "CustomerNumber=@Account", new QueryParams("Account", sCustomerNumber));
                 }

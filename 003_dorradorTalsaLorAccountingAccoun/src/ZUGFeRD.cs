@@ -459,7 +459,7 @@ namespace dorrador.TalsaLor.Accounting.AccountingImport
 						string sUserGroup = GeneralProperties.gsGetGeneralProperty(oClientInfo, "EmailInvoice_PermissionUserGroup");
 						if (!string.IsNullOrEmpty(sUserGroup))
 						{
-							ItemApprovals.gbSetItemApproval(oClientInfo, 6000, lDocumentID, Permissions.wfEnumPermissions.Show, sUserGroup);
+							ItemApprovals.gbSetItemApproval(oClientInfo, 6000, lDocumentID, Permissions.wfEnumPermissions.wfPermissionRead, sUserGroup);
 						}
 
 						if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "EmailInvoice_SetDocumentsNotSystem"))

@@ -234,7 +234,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         // Every position copies the session's dates, texts, document numbers,
                         // currency and rate. Only the position type, the accounts and the amounts
                         // differ between them.
-                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOIPayment);
+                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOpenItemCompletedDebtCred);
                         oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", System.DateTime.MinValue));
                         oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                         oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -342,7 +342,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                 oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                 oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOIPaymentTax);
+                                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOpenItemCompletedTax);
                                 oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", System.DateTime.MinValue));
                                 oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                                 oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -402,7 +402,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                         oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                         oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeDiscount);
+                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOpenItemCompletedMain);
                         oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", System.DateTime.MinValue));
                         oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                         oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -435,7 +435,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                             // write-offs are tagged with the input-VAT type further down.
                             oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor);
                             oJournalPos.oMember.set_Prop("AccountID", lCustomerID);
-                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeDueVat);
+                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeSales);
                         }
                         else
                         {
@@ -451,7 +451,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                             }
                             oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor);
                             oJournalPos.oMember.set_Prop("AccountID", lSupplierID);
-                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeIncVat);
+                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                         }
                         if (oJournalPos.bSave(oClientInfo) == false)
                         {
@@ -467,7 +467,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                         oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                         oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOIPaymentTotal);
+                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeOpenItemCompletedMainDebtCred);
                         oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", System.DateTime.MinValue));
                         oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                         oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -499,7 +499,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("CreditAmount", sumCashDiscount);
                                 oJournalPos.oMember.set_Prop("CreditAmountInternal", sumCashDiscountInternal);
                             }
-                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeDueVat);
+                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeSales);
                         }
                         else
                         {
@@ -513,7 +513,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                 oJournalPos.oMember.set_Prop("DebitAmount", sumCashDiscount);
                                 oJournalPos.oMember.set_Prop("DebitAmountInternal", sumCashDiscountInternal);
                             }
-                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypeIncVat);
+                            oJournalPos.oMember.set_Prop("TaxType", (int)wfEnumTaxTypes.wfEnumTaxTypePurchase);
                         }
                         if (oJournalPos.bSave(oClientInfo) == false)
                         {

@@ -40,16 +40,16 @@ namespace dorrador.TalsaLor.Accounting.Main
 			// Document items (DocIn/DocOut) go on with bFullPayment false. Of the account items,
 			// only AccountOut and AccountIn with a negative booking amount count as full
 			// settlement; any other account item books no difference.
-			if ((oSessionPos.oMember.get_lProp("OpenItemType") != (int)OpenItemTypes.DocIn)
-				&& (oSessionPos.oMember.get_lProp("OpenItemType") != (int)OpenItemTypes.DocOut))
+			if ((oSessionPos.oMember.get_lProp("OpenItemType") != (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeCreationNeg)
+				&& (oSessionPos.oMember.get_lProp("OpenItemType") != (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeCreation))
 			{
 				// --------------------------------------------------------------
 				// beim Ausgleich auf Ausgang bzw. Ausbuchen auf Eingang
 				//	=> offener Betrag negativ => volle Ausgleichung
 				// --------------------------------------------------------------
 				if ((oSessionPos.oMember.get_cProp("BookingAmount") < 0 &&
-					oSessionPos.oMember.get_lProp("OpenItemType") == (int)OpenItemTypes.AccountIn) ||
-					(oSessionPos.oMember.get_lProp("OpenItemType") == (int)OpenItemTypes.AccountOut))
+					oSessionPos.oMember.get_lProp("OpenItemType") == (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeAccountIn) ||
+					(oSessionPos.oMember.get_lProp("OpenItemType") == (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeAccountOut))
 				{
 					bFullPayment = true;
 				}
@@ -257,7 +257,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID"));
 				oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID"));
 				oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr"));
-				oJournalPos.oMember.set_Prop("JournalPosType", (int)AccDefs.eJournalPosType.JPT_CurrWin);
+				oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinDebtCred);
 				oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate"));
 				oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod"));
 				oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -333,7 +333,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID"));
 				oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID"));
 				oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr"));
-				oJournalPos.oMember.set_Prop("JournalPosType", (int)AccDefs.eJournalPosType.JPT_CurrWinColl);
+				oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinMain);
 				oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate"));
 				oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod"));
 				oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -396,7 +396,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID"));
 				oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID"));
 				oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr"));
-				oJournalPos.oMember.set_Prop("JournalPosType", (int)AccDefs.eJournalPosType.JPT_CurrWinBal);
+				oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinDebtCred2);
 				oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate"));
 				oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod"));
 				oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));

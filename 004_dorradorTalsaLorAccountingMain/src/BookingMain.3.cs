@@ -53,7 +53,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                         oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                         oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.ptJournalPosBook);
+                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeMainCreditLine);
                         oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", DateTime.MinValue));
                         oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                         oJournalPos.oMember.set_Prop("AccountType", 1);
@@ -298,7 +298,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                     oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                     oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.ptJournalPosAdjust_CurrForeign);
+                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinMain);
                                     oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", DateTime.MinValue));
                                     oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                                     oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -363,7 +363,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                     oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                     oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.ptJournalPosAdjust_CurrForeignContra);
+                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinDebtCred2);
                                     oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", DateTime.MinValue));
                                     oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                                     oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -429,7 +429,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                 oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                 oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.ptJournalPosBook);
+                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeMainCreditLine);
                 oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", DateTime.MinValue));
                 oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                 oJournalPos.oMember.set_Prop("AccountType", oSessionPos.oMember.get_lProp("CreditAccountType", 0));

@@ -69,7 +69,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 			oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 			oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-			oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosType.wfEnumJournalPosTypeDebitCreditAdvisingDebit);
+			oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeDebtCredDebitLine);
 			// A missing date falls back to DateTime ticks 0 rather than failing.
 			oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
 			oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
@@ -178,7 +178,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 			oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 			oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 			oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-			oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosType.wfEnumJournalPosTypeDebitCreditAdvisingCredit);
+			oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeDebtCredCreditLine);
 			oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
 			oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 			oJournalPos.oMember.set_Prop("AccountType", (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
@@ -254,9 +254,9 @@ namespace dorrador.TalsaLor.Accounting.Main
 			bool bManualAccountingTax = false;
 			// The manual tax accounting flag is passed into the default account lookup, so it can
 			// select a different account.
-			if ((oSessionPos.oMember.get_lProp("SessionPosFlags", 0) & (int)wfEnumSessionPosFlags.wfEnumSessionPosFlagsManualTaxAccounting) != 0) bManualAccountingTax = true;
+			if ((oSessionPos.oMember.get_lProp("SessionPosFlags", 0) & (int)wfEnumSessionPosFlags.wfEnumSessionPosFlagManualTaxAccounting) != 0) bManualAccountingTax = true;
 
-			if(oSessionPos.oMember.get_lProp("TaxKey", 0) == (int)wfEnumTaxKey.wfEnumTaxKeyMore)
+			if(oSessionPos.oMember.get_lProp("TaxKey", 0) == (int)wfEnumTaxKeys.wfEnumTaxKeyMore)
 			{				
 				// Steuern für Hauptbuchungssätze splitten
 				string sDefaultAccountError;
@@ -272,7 +272,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 						oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 						oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-						oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosType.wfEnumJournalPosTypeDebitCreditAdvisingMainTax);
+						oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeMainTaxLine);
 						oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
 						oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 						oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -347,7 +347,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 				oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 				oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-				oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosType.wfEnumJournalPosTypeDebitCreditAdvisingMainTax);
+				oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeMainTaxLine);
 				oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
 				oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 				oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.TalsaLor.Config;
-using dorrador.Tools.General;
 using dorrador.TalsaLor.Accounting;
 
 namespace dorrador.TalsaLor.Accounting.Main
@@ -52,7 +50,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 foreach (SessionPosSplit oSplit in oSessionPos.oSplits) 
                 {
                     lTax = dorrador.Sys.Main.Tax.glGetTaxCalculation(oClientInfo, oSplit.oMember.get_lProp("TaxKey",0));
-                    if (lTax == (int)wfEnumTaxCalculationTypes.wfEnumTaxCalculationTypeNettoAmount) 
+                    if (lTax == (int)Tax.wfEnumTaxCalculations.taxCalcNetAmount) 
                     {
                         // Tax is taken from the split's own BookingAmount and its own TaxKey, then
                         // rounded in the position's currency. The internal amount below is rounded
@@ -66,13 +64,13 @@ namespace dorrador.TalsaLor.Accounting.Main
                     // Both the calculation type and a non-zero amount are required. The type check
                     // also keeps a split that is not netto from reusing cTaxAmount left over from
                     // an earlier split.
-                    if (lTax == (int)wfEnumTaxCalculationTypes.wfEnumTaxCalculationTypeNettoAmount && (cTaxAmount != 0 || cTaxAmountInt != 0)) 
+                    if (lTax == (int)Tax.wfEnumTaxCalculations.taxCalcNetAmount && (cTaxAmount != 0 || cTaxAmountInt != 0)) 
                     {
                         oJournalPos = new JournalPos();
                         oJournalPos.oMember.set_Prop("JournalID",oSessionPos.oMember.get_lProp("JournalID",0));
                         oJournalPos.oMember.set_Prop("SessionPosID",oSessionPos.oMember.get_lProp("PosID",0));
                         oJournalPos.oMember.set_Prop("DivisionNr",oSessionPos.oMember.get_lProp("DivisionNr",0));
-                        oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTyes.wfEnumJournalPosTyesEUTaxNetto);
+                        oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTypes.wfEnumJournalPosTypeEUTaxLineDebit);
                         oJournalPos.oMember.set_Prop("BookingDate",oSessionPos.oMember.get_dtProp("BookingDate",DateTime.MinValue));
                         oJournalPos.oMember.set_Prop("BookingPeriod",oSessionPos.oMember.get_lProp("BookingPeriod",0));
                         oJournalPos.oMember.set_Prop("BookingText",oSessionPos.oMember.get_sProp("BookingText",""));
@@ -133,7 +131,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                         oJournalPos.oMember.set_Prop("JournalID",oSessionPos.oMember.get_lProp("JournalID",0));
                         oJournalPos.oMember.set_Prop("SessionPosID",oSessionPos.oMember.get_lProp("PosID",0));
                         oJournalPos.oMember.set_Prop("DivisionNr",oSessionPos.oMember.get_lProp("DivisionNr",0));
-                        oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTyes.wfEnumJournalPosTyesEUTaxCalc);
+                        oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTypes.wfEnumJournalPosTypeEUTaxLineCredit);
                         oJournalPos.oMember.set_Prop("BookingDate",oSessionPos.oMember.get_dtProp("BookingDate",DateTime.MinValue));
                         oJournalPos.oMember.set_Prop("BookingPeriod",oSessionPos.oMember.get_lProp("BookingPeriod",0));
                         oJournalPos.oMember.set_Prop("BookingText",oSessionPos.oMember.get_sProp("BookingText",""));
@@ -162,7 +160,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 lTax = dorrador.Sys.Main.Tax.glGetTaxCalculation(oClientInfo, oSessionPos.oMember.get_lProp("TaxKey",0));
                 // Only netto-amount tax calculation produces EU tax lines. Any other calculation
                 // type counts as success with nothing written.
-                if (lTax != (int)wfEnumTaxCalculationTypes.wfEnumTaxCalculationTypeNettoAmount)
+                if (lTax != (int)Tax.wfEnumTaxCalculations.taxCalcNetAmount)
                     return true;
                 cTaxAmount =dorrador.Sys.Main.Tax.gcGetTaxValue2(oClientInfo, oSessionPos.oMember.get_lProp("TaxKey",0),oSessionPos.oMember.get_cProp("BookingAmount",0), true, true);
                 cTaxAmount = Currencies.gcCurrRound(oClientInfo, cTaxAmount, oSessionPos.oMember.get_sProp("CurrUnit",""));
@@ -176,7 +174,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop("JournalID",oSessionPos.oMember.get_lProp("JournalID",0));
                 oJournalPos.oMember.set_Prop("SessionPosID",oSessionPos.oMember.get_lProp("PosID",0));
                 oJournalPos.oMember.set_Prop("DivisionNr",oSessionPos.oMember.get_lProp("DivisionNr",0));
-                oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTyes.wfEnumJournalPosTyesEUTaxNetto);
+                oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTypes.wfEnumJournalPosTypeEUTaxLineDebit);
                 oJournalPos.oMember.set_Prop("BookingDate",oSessionPos.oMember.get_dtProp("BookingDate",DateTime.MinValue));
                 oJournalPos.oMember.set_Prop("BookingPeriod",oSessionPos.oMember.get_lProp("BookingPeriod",0));
                 oJournalPos.oMember.set_Prop("BookingText",oSessionPos.oMember.get_sProp("BookingText",""));
@@ -224,7 +222,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 oJournalPos.oMember.set_Prop("JournalID",oSessionPos.oMember.get_lProp("JournalID",0));
                 oJournalPos.oMember.set_Prop("SessionPosID",oSessionPos.oMember.get_lProp("PosID",0));
                 oJournalPos.oMember.set_Prop("DivisionNr",oSessionPos.oMember.get_lProp("DivisionNr",0));
-                oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTyes.wfEnumJournalPosTyesEUTaxCalc);
+                oJournalPos.oMember.set_Prop("JournalPosType",(int)wfEnumJournalPosTypes.wfEnumJournalPosTypeEUTaxLineCredit);
                 oJournalPos.oMember.set_Prop("BookingDate",oSessionPos.oMember.get_dtProp("BookingDate",DateTime.MinValue));
                 oJournalPos.oMember.set_Prop("BookingPeriod",oSessionPos.oMember.get_lProp("BookingPeriod",0));
                 oJournalPos.oMember.set_Prop("BookingText",oSessionPos.oMember.get_sProp("BookingText",""));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Main;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
-using dorrador.TalsaLor.dtOpenItems;
 using dorrador.TalsaLor.OpenItems;
 using dorrador.TalsaLor.OpenItems.Accounting;
 using static dorrador.Sys.Data.PublicEnums;
@@ -41,36 +40,38 @@ namespace dorrador.TalsaLor.Accounting.Main
 
             // With OIHandling nothing beyond the clearing-account items is written, and the method
             // still reports success.
-            if (oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumBookingJournalPos.wfEnumBJP_OIHandling) return true;
+            if (oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeOIHandling) return true;
 
-            // In bank mode (ReaBank or RePostBank), existing items are never edited. Instead, the
+            // For a payment (or negative payment), existing items are never edited. Instead, the
             // paid amount and cash discount of each entry are booked against the item as a
             // payment.
-            if (oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumBookingJournalPos.wfEnumBJP_ReaBank ||
-                oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumBookingJournalPos.wfEnumBJP_RePostBank) bReaBankA = true;
+            if (oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumOpenItemTypes.wfEnumOpenItemTypePayment ||
+                oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumOpenItemTypes.wfEnumOpenItemTypePaymentNeg) bReaBankA = true;
 
 
             // The debit side is checked before the credit side, so the debit account wins when
             // both sides are debtor or creditor accounts. The other side of the line always
-            // becomes the contra account passed to the payment booking.
+            // becomes the contra account passed to the payment booking. Below, lBuDebtorID runs
+            // the supplier items (tdOpenItemsCredMain) and lBuCrediterID the customer items, so a
+            // customer account goes to lBuCrediterID and a supplier account to lBuDebtorID.
             if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
-            {
-                lBuDebtorID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
-                lContraAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
-            }
-            else if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
             {
                 lBuCrediterID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
             }
+            else if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
+            {
+                lBuDebtorID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
+                lContraAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
+            }
             else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
             {
-                lBuDebtorID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
+                lBuCrediterID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
             }
             else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
             {
-                lBuCrediterID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
+                lBuDebtorID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
                 lContraAccountID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
             }
             else
@@ -81,12 +82,11 @@ namespace dorrador.TalsaLor.Accounting.Main
                 return false;
             }
 
-            // The taxation-method lookup gets false on the debtor path and true on the creditor
-            // path. The import flag forces "not due" on only when the line is not on the debtor
-            // path.
+            // The taxation-method lookup gets false (purchase) for a supplier and true (sales) for a
+            // customer. The import flag forces "not due" on only for a customer.
             if (lBuDebtorID > 0)//für Debitor
                 bTaxationMethodNotDue = BasicFunctions.gbGetTaxationMethodNotDue(oClientInfo, false);
-            else if ((oSessionPos.oMember.get_lProp("SessionPosFlags", 0) & (int)wfEnumSessionPos.wfSPF_AA_ImportOP_WithoutVatNotDue) != 0)
+            else if ((oSessionPos.oMember.get_lProp("SessionPosFlags", 0) & (int)wfEnumSessionPosFlags.wfEnumSessionPosFlagImportOpenItemWithoutVATNotDue) != 0)
                 bTaxationMethodNotDue = true;
             else
                 bTaxationMethodNotDue = BasicFunctions.gbGetTaxationMethodNotDue(oClientInfo, true);
@@ -104,7 +104,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                     OpenItem oNewOpenItem = new OpenItem();
                     oNewOpenItem.sOpenItemNr = oSPOI.oMember.get_sProp("OpenItemNumber", "");
                     oNewOpenItem.lBookingID = oSessionPos.oMember.get_lProp("PosID", 0);
-                    oNewOpenItem.lBookingSource = (int)wfEnumBookingSources.wfEnumBS_Main;
+                    oNewOpenItem.lBookingSource = (int)wfEnumSessionPosSources.wfEnumSessionPosSourceFMS;
                     oNewOpenItem.dtBookingDate = oSessionPos.oMember.get_dtProp("BookingDate", (DateTime)default(DateTime));
                     oNewOpenItem.lDivisionNr = oSessionPos.oMember.get_lProp("DivisionNr", 0);
                     oNewOpenItem.lPeriod = oSessionPos.oMember.get_lProp("BookingPeriod", 0);
@@ -219,7 +219,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                           oSessionPos.oMember.get_sProp("DocumentNumber", ""),
                           true,
                           oSessionPos.oMember.get_lProp("PosID", 0),
-                          (int)wfEnumBookingSources.wfEnumBS_Main,
+                          (int)wfEnumSessionPosSources.wfEnumSessionPosSourceFMS,
                           ref cRemainAmount, ref cRemainInternalAmount,
                           oSessionPos.oMember.get_dtProp("BookingDate", (DateTime)default(DateTime)),
                           oSPOI.oMember.get_cProp("PayedAmountInternal", (decimal)0),
@@ -256,7 +256,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                     oNewOpenItem.sOpenItemNr = oSPOI.oMember.get_sProp("OpenItemNumber", "");
                     oNewOpenItem.lBookingID = oSessionPos.oMember.get_lProp("PosID", 0);
-                    oNewOpenItem.lBookingSource = (int)wfEnumBookingSources.wfEnumBS_Main;
+                    oNewOpenItem.lBookingSource = (int)wfEnumSessionPosSources.wfEnumSessionPosSourceFMS;
                     oNewOpenItem.dtBookingDate = oSessionPos.oMember.get_dtProp("BookingDate", (DateTime)default(DateTime));
                     oNewOpenItem.lDivisionNr = oSessionPos.oMember.get_lProp("DivisionNr", 0);
                     oNewOpenItem.lPeriod = oSessionPos.oMember.get_lProp("BookingPeriod", 0);
@@ -328,7 +328,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                             {
                                 // Imported items without VAT due get VATNotDue=3. All other new
                                 // items created under the taxation method get -1.
-                                if ((oSessionPos.oMember.get_lProp("SessionPosFlags", 0) & (int)wfEnumSessionPos.wfSPF_AA_ImportOP_WithoutVatNotDue) != 0)
+                                if ((oSessionPos.oMember.get_lProp("SessionPosFlags", 0) & (int)wfEnumSessionPosFlags.wfEnumSessionPosFlagImportOpenItemWithoutVATNotDue) != 0)
                                     DataMethods2.glDBUpdate(oClientInfo, "tdOpenItemsDebtMain", "VATNotDue=3", "OpenItemID=" + lXXXID);
                                 else
                                     DataMethods2.glDBUpdate(oClientInfo, "tdOpenItemsDebtMain", "VATNotDue=-1", "OpenItemID=" + lXXXID);
@@ -357,7 +357,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                           oSessionPos.oMember.get_sProp("DocumentNumber", ""),
                           true,
                           oSessionPos.oMember.get_lProp("PosID", 0),
-                          (int)wfEnumBookingSources.wfEnumBS_Main,
+                          (int)wfEnumSessionPosSources.wfEnumSessionPosSourceFMS,
                           ref cRemainAmount, ref cRemainInternalAmount,
                           oSessionPos.oMember.get_dtProp("BookingDate", (DateTime)default(DateTime)),
                           oSPOI.oMember.get_cProp("PayedAmountInternal", (decimal)0),
@@ -436,7 +436,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                 {
                     sOpenItemNr = oSPOI.oMember.get_sProp("OpenItemNumber", ""),
                     lBookingID = oSessionPos.oMember.get_lProp("PosID", 0),
-                    lBookingSource = (int)wfEnumBookingSources.wfEnumBS_Main,
+                    lBookingSource = (int)wfEnumSessionPosSources.wfEnumSessionPosSourceFMS,
                     dtBookingDate = oSessionPos.oMember.get_dtProp("BookingDate", (DateTime)default(DateTime)),
                     lDivisionNr = oSessionPos.oMember.get_lProp("DivisionNr", 0),
                     lPeriod = oSessionPos.oMember.get_lProp("BookingPeriod", 0),

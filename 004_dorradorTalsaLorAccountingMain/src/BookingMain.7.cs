@@ -138,7 +138,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                     oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                     oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayVATIn);
+                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeVATDuePaymentCust);
                                     oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemID);
                                     oJournalPos.oMember.set_Prop("OpenItemTaxKey", lTaxKey);
                                     oJournalPos.oMember.set_Prop("OpenItemPayment", oSplit.cPayment);
@@ -172,7 +172,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                     oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                     oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayVATInSettle);
+                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeVATDuePaymentCust2);
                                     oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemID);
                                     oJournalPos.oMember.set_Prop("OpenItemTaxKey", lTaxKey);
                                     oJournalPos.oMember.set_Prop("OpenItemPayment", oSplit.cPayment);
@@ -232,7 +232,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 
                                 // With WithCash, the tax contained in the cash discount becomes
                                 // due together with the payment tax.
-                                if (lVATNotDueOption == (int)wfEnumOpenItemVATNotDue.wfEnumOpenItemVATNotDueWithCash)
+                                if (lVATNotDueOption == (int)wfEnumOpenItemVAT.wfEnumOpenItemVATNotDue)
                                 {
                                     cAmountInternal += Currencies.gcCurrRoundCash(oClientInfo,
                                                                                   Tax.gcGetTaxValue2(oClientInfo, lTaxKey, oSplit.cCashDiscountInternal, false),
@@ -286,7 +286,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
                                     // Credits the due sales tax account against the not-due
                                     // account.
-                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayVATOut);
+                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeVATDuePaymentSupp);
                                     oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemID);
                                     oJournalPos.oMember.set_Prop("OpenItemTaxKey", lTaxKey);
                                     oJournalPos.oMember.set_Prop("OpenItemPayment", oSplit.cPayment);
@@ -318,7 +318,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                     oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                     oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                     oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayVATOutSettle);
+                                    oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeVATDuePaymentSupp2);
                                     oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemID);
                                     oJournalPos.oMember.set_Prop("OpenItemTaxKey", lTaxKey);
                                     oJournalPos.oMember.set_Prop("OpenItemPayment", oSplit.cPayment);
@@ -357,7 +357,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                              "tdOpenItemsDebtMain",
                                                              "OpenItemID=" + lOpenItemID,
                                                              0,
-                                                             PublicEnums.wfEnumDataSources.wfDataSourceClient) == (int)wfEnumOpenItemVATNotDue.wfEnumOpenItemVATNotDueWithCash)
+                                                             PublicEnums.wfEnumDataSources.wfDataSourceClient) == (int)wfEnumOpenItemVAT.wfEnumOpenItemVATNotDue)
                                 {
                                     // PrePayReq is the fixed account for requested prepayments in
                                     // this division. Without it the method stops with a setup
@@ -403,7 +403,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                         oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                         oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayPost);
+                                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePrePaymentCust);
                                         oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemID);
                                         oJournalPos.oMember.set_Prop("OpenItemTaxKey", lTaxKey);
                                         oJournalPos.oMember.set_Prop("OpenItemPayment", oSplit.cPayment);
@@ -436,7 +436,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                         oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                         oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                         oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayPostSettle);
+                                        oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePrePaymentCust2);
                                         oJournalPos.oMember.set_Prop("OpenItemID", lOpenItemID);
                                         oJournalPos.oMember.set_Prop("OpenItemTaxKey", lTaxKey);
                                         oJournalPos.oMember.set_Prop("OpenItemPayment", oSplit.cPayment);
@@ -606,7 +606,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                 oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                                 oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                                 oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayCurrDif);
+                                                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinPrePayment);
                                                 oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
                                                 oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                                                 oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));
@@ -671,7 +671,7 @@ namespace dorrador.TalsaLor.Accounting.Main
                                                 oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
                                                 oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
                                                 oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-                                                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypePayCurrDifSettle);
+                                                oJournalPos.oMember.set_Prop("JournalPosType", (int)wfEnumJournalPosTypes.wfEnumJournalPosTypeCurrWinPrePayment2);
                                                 oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0L)));
                                                 oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
                                                 oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText", ""));

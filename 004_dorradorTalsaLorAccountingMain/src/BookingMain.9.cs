@@ -13,7 +13,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 		{
 			// Only the two open item types checked here produce cash discount postings. Any other
 			// type returns success without writing anything.
-			if (oSessionPos.oMember.get_lProp("OpenItemType", 0) != 2 && (!(oSessionPos.oMember.get_lProp("OpenItemType", 0)==LXOpenItemTypes.wfEnumOpenItemTypeExpense)))
+			if (oSessionPos.oMember.get_lProp("OpenItemType", 0) != 2 && (!(oSessionPos.oMember.get_lProp("OpenItemType", 0)==(int)wfEnumOpenItemTypes.wfEnumOpenItemTypeExpense)))
 			{
 				// nothing to do
 				return Functions.TRUE;
@@ -47,14 +47,14 @@ namespace dorrador.TalsaLor.Accounting.Main
 			bool bDebcred = Functions.FALSE;
 
 			// set values depending on account type
-			if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeDebitor || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeDebitor)
+			if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 			{
 				// customer
 				bIsCustomer = Functions.TRUE;
 				// The customer account is taken from whichever side has customer type, and
 				// bIsDebitAccount records that it was the debit side. This controls the sign
 				// reversal further down.
-				if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeDebitor)
+				if (oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor)
 				{
 					lDebitAccountID = oSessionPos.oMember.get_lProp("DebitAccount", 0);
 					bIsDebitAccount = Functions.TRUE;
@@ -68,10 +68,10 @@ namespace dorrador.TalsaLor.Accounting.Main
 				// splits. A result of 0 is not checked before the parallel booking.
 				lCustomerGroupAccountID = mlGetCustomerGroupAccountID(oClientInfo, lDebitAccountID, oSessionPos.oMember.get_lProp("DivisionNr", 0));				
 			}
-			else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeCreditor || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeCreditor)
+			else if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor || oSessionPos.oMember.get_lProp("DebitAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 			{
 				// supplier
-				if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == wfEnumAccountTypes.wfEnumAccountTypeCreditor)
+				if (oSessionPos.oMember.get_lProp("CreditAccountType", 0) == (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor)
 				{
 					lCreditAccountID = oSessionPos.oMember.get_lProp("CreditAccount", 0);
 					bIsDebitAccount = Functions.TRUE;
@@ -91,7 +91,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 				return Functions.FALSE;
 			}
 
-			if (oSessionPos.oMember.get_lProp("OpenItemType", 0) == LXOpenItemTypes.wfEnumOpenItemTypeExpense)
+			if (oSessionPos.oMember.get_lProp("OpenItemType", 0) == (int)wfEnumOpenItemTypes.wfEnumOpenItemTypeExpense)
 			{
 				bDebcred = Functions.TRUE;
 			}
@@ -162,7 +162,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							// Reverse charge needs a second account, the sales VAT account for the
 							// same key, so the tax can be posted as both output and input.
 							lTaxCalculation = Tax.glGetTaxCalculation(oClientInfo, lTaxKey);
-							if (lTaxCalculation == LXTaxCalculation.wfEnumTaxCalcReverseCharge)
+							if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn)
 							{
 								lReverseChargeAccount = BasicFunctions.glGetDefaultAccount(oClientInfo, wfEnumDefaultAccountTypes.wfEnumDefaultAccountTypeSalesVATAuto, lTaxKey, oSessionPos.oMember.get_lProp("DivisionNr", 0), oSessionPos.oMember.get_dtProp("BookingDate"));
 							}
@@ -198,7 +198,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						// Missing tax account is an error only when it would be used: a nonzero
 						// tax key that yields a tax amount or uses reverse charge. A tax key of 0
 						// never needs a tax account, so splits without tax pass this check.
-						if ((lTaxKey != 0) && (lTaxAccount == 0) && (cTaxValue != 0 || lTaxCalculation == LXTaxCalculation.wfEnumTaxCalcReverseCharge))
+						if ((lTaxKey != 0) && (lTaxAccount == 0) && (cTaxValue != 0 || lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn))
 						{
 							sTemp = Dictionary.gsTranslate(oClientInfo, "Das Standardsteuerkonto für Steuerschlüssel $1 konnte nicht ermittelt werden.");
 							sTemp = StringFunctions.Replace(sTemp, "$1", lTaxKey.ToString(), true);
@@ -214,7 +214,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						}
 						// Checked after the generic checks so the message can name the missing
 						// sales VAT account specifically.
-						if (lTaxCalculation == LXTaxCalculation.wfEnumTaxCalcReverseCharge && lReverseChargeAccount == 0)
+						if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn && lReverseChargeAccount == 0)
 						{
 							sTemp = Dictionary.gsTranslate(oClientInfo, "Das Standardsteuerkonto USt. für Steuerschlüssel $1 konnte nicht ermittelt werden.");
 							sTemp = StringFunctions.Replace(sTemp, "$1", lTaxKey.ToString(), true);
@@ -231,7 +231,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						// Every position below copies the same header fields from the session
 						// position and links to the open item, so they can be found and reversed
 						// together.
-						oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalTypeCashDiscountItem);
+						oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalPosTypeCashDiscountMain);
 						oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0)));
 						oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 						oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -340,7 +340,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 								oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
 								// The tax position uses the customer tax type even for suppliers.
 								// The direction comes from the debit and credit amounts below.
-								oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalTypeIncTaxCustomer);
+								oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalPosTypeCashDiscountTax);
 								oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0)));
 								oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 								oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -395,7 +395,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						}
 
 						//reverse charge booking
-						if (lTaxCalculation == LXTaxCalculation.wfEnumTaxCalcReverseCharge)
+						if (lTaxCalculation == (int)Tax.wfEnumTaxCalculations.taxCalcGrossOn)
 						{
 							// The two extra arguments change what gcGetTaxValue2 returns, so the
 							// discount is treated as the base here. The result is the
@@ -471,7 +471,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 							oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 							oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-							oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalTypeReverseCharge);
+							oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalPosTypeCashDiscountEUTax);
 							oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0)));
 							oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 							oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -505,7 +505,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 							oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 							oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 							oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-							oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalTypeReverseChargeReverse);
+							oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalPosTypeCashDiscountEUTax2);
 							oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0)));
 							oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 							oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -537,7 +537,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 						oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 						oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-						oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalTypeGrossDiscItem);
+						oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalPosTypeCashDiscountDebtCred);
 						oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0)));
 						oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 						oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));
@@ -611,7 +611,7 @@ namespace dorrador.TalsaLor.Accounting.Main
 						oJournalPos.oMember.set_Prop("JournalID", oSessionPos.oMember.get_lProp("JournalID", 0));
 						oJournalPos.oMember.set_Prop("SessionPosID", oSessionPos.oMember.get_lProp("PosID", 0));
 						oJournalPos.oMember.set_Prop("DivisionNr", oSessionPos.oMember.get_lProp("DivisionNr", 0));
-						oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalTypeParallelPos);
+						oJournalPos.oMember.set_Prop("JournalPosType", wfEnumJournalPosTypes.wfEnumJournalPosTypeCashDiscountMainDebtCred);
 						oJournalPos.oMember.set_Prop("BookingDate", oSessionPos.oMember.get_dtProp("BookingDate", new DateTime(0)));
 						oJournalPos.oMember.set_Prop("BookingPeriod", oSessionPos.oMember.get_lProp("BookingPeriod", 0));
 						oJournalPos.oMember.set_Prop("BookingText", oSessionPos.oMember.get_sProp("BookingText"));

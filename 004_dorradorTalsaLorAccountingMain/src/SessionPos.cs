@@ -2,7 +2,6 @@ using System;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.TalsaLor.OpenItems.Accounting;
 
 namespace dorrador.TalsaLor.Accounting.Main
 {
@@ -22,6 +21,13 @@ namespace dorrador.TalsaLor.Accounting.Main
             public const string BookingDate = "BookingDate", BookingPeriod = "BookingPeriod", CurrUnit = "CurrUnit", CurrRate = "CurrRate";
         }
 
+        public const string sPosID = "PosID", sJournalID = "JournalID", sDivisionNr = "DivisionNr", sSessionPosFlags = "SessionPosFlags", sBalanceCarry = "BalanceCarry";
+        public const string sDebitAccount = "DebitAccount", sDebitAccountType = "DebitAccountType", sCreditAccount = "CreditAccount", sCreditAccountType = "CreditAccountType";
+        public const string sBookingAmount = "BookingAmount", sBookingAmountInternal = "BookingAmountInternal", sBookingSplitNet = "BookingSplitNet", sBookingDate = "BookingDate";
+        public const string sBookingPeriod = "BookingPeriod", sBookingText = "BookingText", sBookingMemo = "BookingMemo", sDocumentDate = "DocumentDate", sDocumentNumber = "DocumentNumber";
+        public const string sDocumentNumber2 = "DocumentNumber2", sEUTriangularTrade = "EUTriangularTrade", sCurrUnit = "CurrUnit", sCurrRate = "CurrRate";
+        public const string sTaxKey = "TaxKey", sTaxType = "TaxType", sTaxDirection = "TaxDirection", sTaxAmount = "TaxAmount", sTaxAmountInternal = "TaxAmountInternal";
+
         const string msTable = "tdBookingSessionPos", msSplits = "tdBookingSessionPosSplit", msOpenItems = "tdBookingSessionPosOpenItems", msCostAccs = "tdBookingSessionPosCostAcc";
         const int mlImpersonal = (int)wfEnumAccountTypes.wfEnumAccountTypeImpersonal, mlDebitor = (int)wfEnumAccountTypes.wfEnumAccountTypeDebitor, mlCreditor = (int)wfEnumAccountTypes.wfEnumAccountTypeCreditor;
 
@@ -35,6 +41,16 @@ namespace dorrador.TalsaLor.Accounting.Main
         public bool bCreditSplit => oMember.get_lProp("CreditAccountType", 0) == mlImpersonal && oMember.get_lProp("CreditAccount", 0) == 0;
         /// <summary>The debit side is spread over the splits (impersonal account 0).</summary>
         public bool bDebitSplit => oMember.get_lProp("DebitAccountType", 0) == mlImpersonal && oMember.get_lProp("DebitAccount", 0) == 0;
+
+        /// <summary>Starts a new, empty position (state new, rate 1) without splits, open items or cost assignments.</summary>
+        public bool bInit()
+        {
+            oMember.gbClear();
+            oSplits.mcol.Clear(); oOpenItems.mcol.Clear(); oAccOpenItems.mcol.Clear(); oCostAccs.mcol.Clear();
+            oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateNew);
+            oMember.set_Prop("CurrRate", 1m);
+            return true;
+        }
 
         /// <summary>Loads the position; with bLoadItems also its splits, open items and cost assignments.</summary>
         public bool bLoad(ClientInfo oClientInfo, int lPosID, bool bLoadItems = true)
@@ -59,12 +75,17 @@ namespace dorrador.TalsaLor.Accounting.Main
         }
 
         /// <summary>
-        /// Rebuilds the derived values: tax sums of the splits, missing internal amounts (at the position's
+        /// Rebuilds the derived values (a booked position refuses): tax sums of the splits, missing internal amounts (at the position's
         /// own ratio, 1:1 without one), and the tax type and side (tax on the impersonal side; sales tax
         /// when that is the credit side).
         /// </summary>
         public bool bRecalc(ClientInfo oClientInfo)
         {
+            if (oMember.get_lProp("PosState", 0) == (int)wfEnumPosStates.wfEnumPosStateProcessed)
+            {
+                oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Die Buchungsposition ist bereits gebucht."));
+                return false;
+            }
             decimal cAmount = oMember.get_cProp("BookingAmount", 0);
             if (!oMember.bPropExists("BookingAmountInternal") || (oMember.get_cProp("BookingAmountInternal", 0) == 0 && cAmount != 0)) oMember.set_Prop("BookingAmountInternal", cAmount);
             decimal cRatio = cAmount == 0 ? 1 : oMember.get_cProp("BookingAmountInternal", 0) / cAmount;
@@ -82,11 +103,17 @@ namespace dorrador.TalsaLor.Accounting.Main
             else mInternal(oMember, "TaxAmount", cRatio);
             foreach (SessionPosOpenItem o in oOpenItems) { mInternal(o.oMember, "InvoicedAmount", cRatio); mInternal(o.oMember, "PayedAmount", cRatio); mInternal(o.oMember, "CashDiscount", cRatio); }
             foreach (SessionPosCostAcc o in oCostAccs) { mInternal(o.oMember, "DebitAmount", cRatio); mInternal(o.oMember, "CreditAmount", cRatio); }
+            mSetTaxType(oMember.get_lProp("TaxType", 0) == 0);
+            return true;
+        }
+
+        /// <summary>Tax side and (with bType) tax type: the tax sits on the impersonal side; sales tax when that is the credit side.</summary>
+        void mSetTaxType(bool bType)
+        {
             bool bTax = oMember.get_lProp("TaxKey", 0) != 0 || oMember.get_cProp("TaxAmount", 0) != 0;
             bool bCreditTax = oMember.get_lProp("CreditAccountType", 0) == mlImpersonal && oMember.get_lProp("DebitAccountType", 0) != mlImpersonal;
             oMember.set_Prop("TaxDirection", (int)(!bTax ? wfEnumTaxDirections.wfEnumTaxTypeDirectionNone : bCreditTax ? wfEnumTaxDirections.wfEnumTaxTypeDirectionCredit : wfEnumTaxDirections.wfEnumTaxTypeDirectionDebit));
-            if (oMember.get_lProp("TaxType", 0) == 0 && bTax) oMember.set_Prop("TaxType", (int)(bCreditTax ? wfEnumTaxTypes.wfEnumTaxTypeSales : wfEnumTaxTypes.wfEnumTaxTypePurchase));
-            return true;
+            if (bType) oMember.set_Prop("TaxType", (int)(!bTax ? wfEnumTaxTypes.wfEnumTaxTypeNone : bCreditTax ? wfEnumTaxTypes.wfEnumTaxTypeSales : wfEnumTaxTypes.wfEnumTaxTypePurchase));
         }
 
         static void mInternal(DynamicObject o, string sField, decimal cRatio)
@@ -96,7 +123,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         }
 
         /// <summary>
-        /// Whether the position can be booked: not booked yet, in an existing, open period, with an amount,
+        /// Whether the position can be booked: in an existing, open period, with an amount,
         /// both accounts (or splits for a split side), and splits that add up to the amount.
         /// </summary>
         public bool bValidate(ClientInfo oClientInfo) => mbValidate(oClientInfo, true, true);
@@ -105,8 +132,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         {
             string sErr = "";
             int lPeriod = oMember.get_lProp("BookingPeriod", 0);
-            if (oMember.get_lProp("PosState", 0) == (int)wfEnumPosStates.wfEnumPosStateProcessed) sErr = "Die Buchungsposition ist bereits gebucht.";
-            else if (bValidateBookingPeriod && !Period.gbPeriodExists(oClientInfo, lPeriod)) sErr = "Die Buchungsperiode existiert nicht.";
+            if (bValidateBookingPeriod && !Period.gbPeriodExists(oClientInfo, lPeriod)) sErr = "Die Buchungsperiode existiert nicht.";
             else if (bValidateBookingPeriod && Period.gbPeriodClosed(oClientInfo, lPeriod)) sErr = "Die Buchungsperiode ist abgeschlossen.";
             else if (bValidateAmount && oMember.get_cProp("BookingAmount", 0) == 0) sErr = "Kein Buchungsbetrag angegeben.";
             else if ((oMember.get_lProp("DebitAccount", 0) == 0 && !bDebitSplit) || (oMember.get_lProp("CreditAccount", 0) == 0 && !bCreditSplit)) sErr = "Soll- und Habenkonto müssen angegeben werden.";
@@ -147,24 +173,25 @@ namespace dorrador.TalsaLor.Accounting.Main
         /// <summary>
         /// Saves the position with its items (new ones get their IDs; the items are written anew). Without
         /// bValidateAmount a zero amount or unbalanced split is accepted; without bValidateBookingPeriod a closed period.
+        /// A position that fails the checks is saved all the same, marked with PosState error and the reason (false).
         /// </summary>
         public bool bSave(ClientInfo oClientInfo, bool bValidateAmount = true, bool bValidateBookingPeriod = true)
         {
-            bRecalc(oClientInfo);
-            if (oMember.get_lProp("PosState", 0) == (int)wfEnumPosStates.wfEnumPosStateProcessed)
-            {
-                oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Die Buchungsposition ist bereits gebucht."));
-                return false;
-            }
-            if (!mbValidate(oClientInfo, bValidateAmount, bValidateBookingPeriod)) return false;
+            if (!bRecalc(oClientInfo)) return false;
+            int lErrors = oClientInfo.oErrors.lCount();
+            bool bValid = mbValidate(oClientInfo, bValidateAmount, bValidateBookingPeriod);
+            oMember.set_Prop("PosState", (int)(bValid ? wfEnumPosStates.wfEnumPosStateNew : wfEnumPosStates.wfEnumPosStateError));
+            oMember.set_Prop("PosStateText", bValid ? "" : oClientInfo.oErrors.oItem(lErrors).sText);
+            foreach (DynamicObjectProperty p in oMember) if (p.vntValue is Enum e) oMember.set_Prop(p.sName, Convert.ToInt32(e));
             if (!oMember.bPropExists("UserName")) oMember.set_Prop("UserName", oClientInfo.oClientProperties.sCurrentUser);
             int lPosID = oMember.get_lProp("PosID", 0);
             bool bOwnTrans = !oClientInfo.oDataConn.gbInTrans();
             if (bOwnTrans) oClientInfo.oDataConn.gbBeginTrans(oClientInfo);
             bool bOk;
+            int lNewID = 0;
             if (lPosID == 0)
             {
-                lPosID = RecordID.glGetNextRecordID(oClientInfo, msTable);
+                lPosID = lNewID = RecordID.glGetNextRecordID(oClientInfo, msTable);
                 oMember.set_Prop("PosID", lPosID);
                 bOk = lPosID > 0 && DynamicObjectTools.gbInsertTable(oClientInfo, oMember, msTable, "");
             }
@@ -178,8 +205,9 @@ namespace dorrador.TalsaLor.Accounting.Main
                 foreach (SessionPosCostAcc o in oCostAccs) bOk = bOk && mbInsertItem(oClientInfo, o.oMember, msCostAccs, "PosID", lPosID);
             }
             if (bOwnTrans) { if (bOk) oClientInfo.oDataConn.gbCommitTrans(oClientInfo); else oClientInfo.oDataConn.gbRollbackTrans(oClientInfo); }
+            if (!bOk && lNewID != 0) oMember.set_Prop("PosID", 0);
             if (!bOk) oClientInfo.oErrors.bAdd(Dictionary.gsTranslate(oClientInfo, "Fehler beim Speichern der Buchungsposition."));
-            return bOk;
+            return bOk && bValid;
         }
 
         static bool mbInsertItem(ClientInfo oClientInfo, DynamicObject o, string sTable, string sKey, int lPosID)
@@ -202,33 +230,8 @@ namespace dorrador.TalsaLor.Accounting.Main
             return DataMethods2.glDBDelete(oClientInfo, msTable, "PosID=" + lPosID) == 1;
         }
 
-        /// <summary>
-        /// Cancels the booking of the position (source lSource): its journal, tax and cost lines and the open
-        /// items it created or paid go, and it is new again. A fixed session or an item paid since refuses.
-        /// </summary>
-        public bool bUndoProcess(ClientInfo oClientInfo, int lSource)
-        {
-            int lPosID = oMember.get_lProp("PosID", 0);
-            string sErr = "";
-            if (oMember.get_lProp("SessionPosSource", 0) != lSource) sErr = Dictionary.gsTranslate(oClientInfo, "Die Buchungsposition stammt aus einer anderen Quelle.");
-            else if (DataMethods.gbGetDBValue(oClientInfo, "IsFixed", "tdBookingSessions", "SessionID=" + oMember.get_lProp("SessionID", 0))) sErr = Dictionary.gsTranslate(oClientInfo, "Die Buchungssitzung ist bereits festgeschrieben.");
-            if (sErr.Length > 0) { oClientInfo.oErrors.bAdd(sErr); return false; }
-            if (oMember.get_lProp("PosState", 0) != (int)wfEnumPosStates.wfEnumPosStateProcessed) return true;
-            bool bOwnTrans = !oClientInfo.oDataConn.gbInTrans();
-            if (bOwnTrans) oClientInfo.oDataConn.gbBeginTrans(oClientInfo);
-            bool bOk = OIDebtAccounting.gbDeleteOpenItem(oClientInfo, lPosID, true, ref sErr) && OICredAccounting.gbDeleteOpenItem(oClientInfo, lPosID, true, ref sErr)
-                && OIAccounting.gbDeleteOpenItem(oClientInfo, lPosID, true);
-            if (bOk)
-            {
-                foreach (string s in new[] { "tdBookingJournalPosTax", "tdBookingJournalCostAcc", "tdBookingJournalPos" }) DataMethods2.glDBDelete(oClientInfo, s, "SessionPosID=" + lPosID);
-                oMember.set_Prop("PosState", (int)wfEnumPosStates.wfEnumPosStateNew);
-                oMember.set_Prop("PosStateText", "");
-                bOk = bUpdatePosState(oClientInfo);
-            }
-            if (bOwnTrans) { if (bOk) oClientInfo.oDataConn.gbCommitTrans(oClientInfo); else oClientInfo.oDataConn.gbRollbackTrans(oClientInfo); }
-            if (!bOk) oClientInfo.oErrors.bAdd(sErr.Length > 0 ? sErr : Dictionary.gsTranslate(oClientInfo, "Fehler beim Rücksetzen der Buchungsposition."));
-            return bOk;
-        }
+        /// <summary>Cancels the booking of the position (made by source lSource): journal lines and open items go, it is new again.</summary>
+        public bool bUndoProcess(ClientInfo oClientInfo, int lSource) => BookingMain.mbUndoBookSessionPos(oClientInfo, this, lSource);
 
         /// <summary>A new position of session lSessionID: its division, period, booking date and the user.</summary>
         public bool bInitSessionValues(ClientInfo oClientInfo, int lSessionID)
@@ -251,7 +254,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             return true;
         }
 
-        /// <summary>Takes accounts, types, tax key, open item type and text of booking template lTemplateID (text only when none is set).</summary>
+        /// <summary>Takes accounts, types, tax key, open item type and text of booking template lTemplateID (text only when none is set), and the tax type they give.</summary>
         public bool bInitTemplateValues(ClientInfo oClientInfo, int lTemplateID)
         {
             Recordset rs = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdBookingTemplates", "TemplateID=" + lTemplateID);
@@ -264,6 +267,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             foreach (string s in new[] { "DebitAccount", "CreditAccount", "TaxKey" }) if (rs[s].lValue != 0) oMember.set_Prop(s, rs[s].lValue);
             if (oMember.get_sProp("BookingText", "").Length == 0) oMember.set_Prop("BookingText", rs["BookingText"].sValue);
             oMember.set_Prop("BookingTemplateID", lTemplateID);
+            mSetTaxType(true);
             return true;
         }
 
@@ -278,7 +282,7 @@ namespace dorrador.TalsaLor.Accounting.Main
         /// <summary>
         /// The account types from the accounts (impersonal account, customer or supplier) and the open item type
         /// they give: customer debit = invoice, customer credit = payment, supplier credit = incoming invoice,
-        /// supplier debit = payment out. sErr names an account that is not found.
+        /// supplier debit = payment out; and the tax type. sErr names an account that is not found.
         /// </summary>
         public bool bInitTemplateValuesFromAccounts(ClientInfo oClientInfo, ref string sErr)
         {
@@ -300,6 +304,7 @@ namespace dorrador.TalsaLor.Accounting.Main
             wfEnumOpenItemTypes n = lDebit == mlDebitor ? wfEnumOpenItemTypes.wfEnumOpenItemTypeCreation : lCredit == mlCreditor ? wfEnumOpenItemTypes.wfEnumOpenItemTypeCreationNeg
                 : lCredit == mlDebitor ? wfEnumOpenItemTypes.wfEnumOpenItemTypePayment : lDebit == mlCreditor ? wfEnumOpenItemTypes.wfEnumOpenItemTypePaymentNeg : wfEnumOpenItemTypes.wfEnumOpenItemTypeNone;
             oMember.set_Prop("OpenItemType", (int)n);
+            mSetTaxType(true);
             return true;
         }
 

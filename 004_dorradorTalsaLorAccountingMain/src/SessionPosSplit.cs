@@ -11,6 +11,9 @@ namespace dorrador.TalsaLor.Accounting.Main
             public const string AccountID = "AccountID", BookingAmount = "BookingAmount", TaxKey = "TaxKey", CostCenter = "CostCenter", CostObjective = "CostObjective";
         }
 
+        public const string sSplitPosID = "SplitPosID", sAccountID = "AccountID", sBookingAmount = "BookingAmount", sBookingAmountInternal = "BookingAmountInternal";
+        public const string sTaxKey = "TaxKey", sTaxAmount = "TaxAmount", sTaxAmountInternal = "TaxAmountInternal", sSplitBookingText = "SplitBookingText", sSplitPosFlags = "SplitPosFlags";
+
         public DynamicObject oMember { get; } = new DynamicObject();
 
         /// <summary>Takes over the division, tax key and currency of the session position.</summary>

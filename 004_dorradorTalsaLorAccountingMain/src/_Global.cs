@@ -56,7 +56,12 @@ namespace dorrador.TalsaLor.Accounting.Main
         wfEnumOpenItemTypeCreation = 1,
         wfEnumOpenItemTypePayment = 2,
         wfEnumOpenItemTypeCreationNeg = 3,
-        wfEnumOpenItemTypePaymentNeg = 4
+        wfEnumOpenItemTypePaymentNeg = 4,
+        wfEnumOpenItemTypeAccountIn = 5,
+        wfEnumOpenItemTypeAccountOut = 6,
+        wfEnumOpenItemTypeExpense = 7,
+        wfEnumOpenItemTypeFinancialCharges = 8,
+        wfEnumOpenItemTypeOIHandling = 9
     }
 
     /// <summary>
@@ -77,6 +82,13 @@ namespace dorrador.TalsaLor.Accounting.Main
         wfEnumPosStateError = 2
     }
 
+    /// <summary>tdBookingSessions.SessionType.</summary>
+    public enum wfEnumSessionTypes
+    {
+        wfSessionTypeBookingSkr04 = 0,
+        wfEnumSessionTypeAssetBookingTransfer = 3
+    }
+
     public enum wfEnumProcessTypes
     {
         wfEnumProcessTypeDialog = 0,
@@ -86,7 +98,15 @@ namespace dorrador.TalsaLor.Accounting.Main
     public enum wfEnumSessionPosFlags
     {
         wfEnumSessionPosFlagPrePaymentInvoice = 1,
-        wfEnumSessionPosFlagPrePaymentFinalInvoice = 2
+        wfEnumSessionPosFlagPrePaymentFinalInvoice = 2,
+        wfEnumSessionPosFlagManualTaxAccounting = 8,
+        wfEnumSessionPosFlagImportOpenItemWithoutVATNotDue = 16
+    }
+
+    /// <summary>TaxKey -1 of a position: several tax keys, one per split.</summary>
+    public enum wfEnumTaxKeys
+    {
+        wfEnumTaxKeyMore = -1
     }
 
     public enum wfEnumSessionPosSplitFlags

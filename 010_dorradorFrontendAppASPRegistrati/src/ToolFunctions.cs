@@ -20,7 +20,7 @@ using static dorrador.Sys.Xml.XmlFunctions;
 
 namespace dorrador.FrontendApp.ASPRegistration
 {
-	public partial class ToolFunctions
+	public class ToolFunctions
 	{
 		public static bool bDebugMode = false;
 		private static string msServer = "";
@@ -2441,6 +2441,30 @@ namespace dorrador.FrontendApp.ASPRegistration
 		{
 			wfUserCountRaise = 1,
 			wfUserCountLower
+		}
+
+		/// <summary>
+		/// Kopiert die Datenbank sSrcDB (Server sSrcServer) als sDestDB auf den Server sDestServer: Sicherung der Quelle
+		/// ins Temp-Verzeichnis, dann Rücksicherung unter dem neuen Namen (DB-Benutzer der AppInstance sAppInstance).
+		/// </summary>
+		private static bool gbCopyDatabase(string sDestServer, string sDestDB, string sSrcServer, string sSrcDB, string sAppInstance)
+		{
+			var oAdminInfo = new AdminInfo();
+			oAdminInfo.InitFromRegistry(sAppInstance);
+			string sFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), sSrcDB + "_copy.bak");
+			string sOldServer = sServer;
+			try
+			{
+				sServer = sSrcServer;
+				if (!gbBackupDatabase(oAdminInfo, sSrcDB, sFile)) return false;
+				sServer = sDestServer;
+				return gbRestoreDatabase(oAdminInfo, sDestDB, sFile, "", "", true);
+			}
+			finally
+			{
+				sServer = sOldServer;
+				if (System.IO.File.Exists(sFile)) System.IO.File.Delete(sFile);
+			}
 		}
 	}
 }

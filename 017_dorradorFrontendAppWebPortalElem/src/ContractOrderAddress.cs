@@ -4,9 +4,7 @@ using dorrador.Sys.Data;
 using dorrador.TalsaLor.Resources;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.FrontendApp.WebPortal.Base.OrderExtension;
 using dorrador.Sys.Email;
-using dorrador.Sys.Email.Tools;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 

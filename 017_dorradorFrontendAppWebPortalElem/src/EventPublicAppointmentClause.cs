@@ -5,7 +5,6 @@ using dorrador.Sys.Data;
 using dorrador.TalsaLor.Resources;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
-using dorrador.FrontendApp.WebPortal.Base.OrderExtension;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.CRM
 {

@@ -1,5 +1,4 @@
 using System;
-using dorrador.Basic.Attributes;
 using dorrador.Sys.Data;
 using dorrador.Sys.Email;
 using dorrador.Sys.Main;

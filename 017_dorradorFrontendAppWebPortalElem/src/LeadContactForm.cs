@@ -9,7 +9,6 @@ using dorrador.Sys.Main;
 using dorrador.Sys.Email;
 using dorrador.TalsaLor.CRM.Sales;
 using dorrador.TalsaLor.CRM.Marketing;
-using dorrador.TalsaLor.Base.ImportExport.Import;
 using dorrador.TalsaLor.Base.MailTools;
 using static System.Collections.Specialized.BitVector32;
 using dorrador.FrontendApp.WebPortal.BaseUpdates;

@@ -1,5 +1,4 @@
 using System;
-using dorrador.Basic.Attributes;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
@@ -80,7 +79,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             string sText = moPortalInfo.oRequest.Form["txtText"];
             StringFunctions.gbRemoveXSS(ref sText);
             Toolfunctions.gbSetWebPortalParam(moPortalInfo, "PartnerleadClause_SearchClause", sText);
-            Toolfunctions.gbCreateSearchLog(moPortalInfo, sText, wfEnumPortalSearchType.wfPartnerSearch);
+            Toolfunctions.gbCreateSearchLog(moPortalInfo, sText, wfEnumPortalSearchType.Lead);
 
             if (base.oProps.get_lProp("TargetPage") != 0) moPortalInfo.lTargetPage = base.oProps.get_lProp("TargetPage");
             return true;

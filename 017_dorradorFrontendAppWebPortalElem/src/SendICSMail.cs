@@ -113,10 +113,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
                     lMailTemplateID,
                     null,
                     ref sMailSubject,
-                    ref sMailAttachements,
-                    string.Empty,
-                    false,
-                    this.moPortalInfo.sLanguage);
+                    ref sMailAttachements);
                 sMailFrom = DataMethods.gsGetDBValue(
                     this.moPortalInfo.oClientInfo,
                     "MailTemplateFrom",

@@ -6,7 +6,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using static dorrador.Sys.Data.PublicEnums;
-using wfInt = dorrador.Sys.Main.Interop;
 using l = dorrador.FrontendApp.WebPortal.Base.Links;
 using dorrador.FrontendApp.WebPortal.Base;
 using pr = dorrador.FrontendApp.WebPortal.Base.Toolfunctions;

@@ -93,7 +93,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.CRM
             string sIgnoreWordOrder = oProps.get_bProp("IgnoreWordOrder") ? "-1" : "0";
             mto.gbSetWebPortalParam(moPortalInfo, "SupportCaseClause_SearchClauseWordOrder", sIgnoreWordOrder);
 
-            mto.gbCreateSearchLog(moPortalInfo, sValue, wp.wfEnumPortalSearchType.wfSupportCases);
+            mto.gbCreateSearchLog(moPortalInfo, sValue, wp.wfEnumPortalSearchType.SupportCase);
             if (base.oProps.get_lProp("TargetPage", 0) != 0) moPortalInfo.lTargetPage = base.oProps.get_lProp("TargetPage", 0);
 
             return true;

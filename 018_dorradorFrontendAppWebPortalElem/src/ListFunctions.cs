@@ -40,7 +40,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
                 // building it costs a call that most clauses do not need.
                 if (StringFunctions.InStr(-1, sSettingClause, "$ProductClause$", false) != 0)
                 {
-                    var sProdClause = Shop.ProductFunctions.gsGetProductListClause(oPortalInfo);
+                    var sProdClause = dorrador.FrontendApp.WebPortal.Shop.ProductFunctions.gsGetProductListClause(oPortalInfo);
                     // An empty product clause becomes "1=1" so the surrounding expression stays
                     // valid and the placeholder no longer filters anything.
                     if (!sProdClause.bIsNotNullOrEmpty()) sProdClause = "1=1";
@@ -65,7 +65,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Lists
             // added below.
             trsProductScales = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "'' AS " + Enums.sColumnName(Enums.ePriceList.PriceQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductDiscountQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductDiscountQuantVariant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPrice2Quant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPrice2QuantVariant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPriceQuant) + ", '' AS " + Enums.sColumnName(Enums.ePriceList.ProductPriceQuantVariant), "tdPriceListProducts", "1=2", "", "", dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);
 
-            var sQuantityClause = Shop.ProductFunctions.gsGetProductScaleQuantities(oPortalInfo);
+            var sQuantityClause = dorrador.FrontendApp.WebPortal.Shop.ProductFunctions.gsGetProductScaleQuantities(oPortalInfo);
 
             if (!String.IsNullOrEmpty(sQuantityClause))
             {

@@ -118,7 +118,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
                         decimal cTotalQuantity;
                         cTotalQuantity = 0;
                         FastString oCommandos = new FastString();
-                        foreach (var oPos in oOrder.Positions)
+                        foreach (SalesOrderPos oPos in oOrder.Positions)
                         {
                             if (bLog)
                                 this.moPortalInfo.oClientInfo.LogSysEvent("GoogleAnalytics eCommerce - Running throught order pos.");

@@ -26,7 +26,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop;
             lSmartReportID = oProps.get_lProp("SmartReportID");
             switch (lParamType) {
                 case 0: {
-                        int lReferencedShoppingCartID = WebPortal.Shop.ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, WebPortal.Shop.ShoppingCartFunctions.Enum.ShoppingCartState.OrderCompleted);
+                        int lReferencedShoppingCartID = WebPortal.Shop.ShoppingCartFunctions.glGetCurrentShoppingCart(moPortalInfo, (int)dorrador.Sys.wfEnumCartTypes.WPSHOPPINGCART_STORED);
                         if (lReferencedShoppingCartID != 0) {
                             lOrderID = DAT.glGetDBValue(moPortalInfo.oClientInfo, "OrderID", "tdWPShoppingCarts", "ShoppingCartID=" + lReferencedShoppingCartID.ToString(),
                                 0, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient);

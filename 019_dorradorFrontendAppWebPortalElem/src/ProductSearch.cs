@@ -199,7 +199,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 
             Toolfunctions.gbSetWebPortalParam(this.moPortalInfo, "ProductSearchSubmitted", "-1");
 
-            Toolfunctions.gbCreateSearchLog(this.moPortalInfo, sText, wfEnumPortalSearchType.Products);
+            Toolfunctions.gbCreateSearchLog(this.moPortalInfo, sText, wfEnumPortalSearchType.Product);
 
             // In the SQL variant, * becomes the SQL wildcard % and single quotes are doubled so
             // the value can sit in a quoted SQL literal. Example: O'Neil* becomes O''Neil%.

@@ -131,7 +131,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 			sImage = oProps.get_sProp("Image" + sLevel);
 			// The image path is always prefixed, so src is written even when no image is set for
 			// the level.
-			sImage = Toolfunctions.gsGetImagePath(moPortalInfo) + "/" + sImage;
+			sImage = Toolfunctions.gsGetImagePath(moPortalInfo, true) + "/" + sImage;
 
 			osHTML.bAppend("<img ");
 			if (!bNoID)

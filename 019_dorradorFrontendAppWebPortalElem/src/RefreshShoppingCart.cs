@@ -94,7 +94,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 					if (!DataTypeFunctions.gbCCur(sValue, out cQuantity))
 					{
 						moPortalInfo.oClientInfo.bAddUserError("Fehler beim Aktualisieren", "Fehler beim Aktualisieren ist aufgetreten. Bitte überprüfen Sie Ihre Eingaben.");
-						moPortalInfo.sRedirectLink = Toolfunctions.gsGetRefreshLink(moPortalInfo);
+						moPortalInfo.sRedirectLink = Links.gsGetPageLink(moPortalInfo, moPage.lCurrentPageID);
 						return true;
 					}
 
@@ -122,18 +122,18 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
 					}
 					else
 					{
-						DynamicObject oParams = new DynamicObject();
+						DynamicObject oQtyParams = new DynamicObject();
 
-						oParams.set_Prop("PortalInfo", moPortalInfo);
-						oParams.set_Prop("ShoppingCartID", lShoppingCartID);
-						oParams.set_Prop("PosID", lPosID);
-						oParams.set_Prop("Quantity", cQuantity);
+						oQtyParams.set_Prop("PortalInfo", moPortalInfo);
+						oQtyParams.set_Prop("ShoppingCartID", lShoppingCartID);
+						oQtyParams.set_Prop("PosID", lPosID);
+						oQtyParams.set_Prop("Quantity", cQuantity);
 
-						// Event handlers may change the quantity through oParams, so the value is
+						// Event handlers may change the quantity through oQtyParams, so the value is
 						// read back before checking and saving.
-						SysEvents.gbRaiseBeforeEventObject(moPortalInfo.oClientInfo, "WebPortalElementRefreshShoppingCart", "CheckQuantity", "", oParams);
+						SysEvents.gbRaiseBeforeEventObject(moPortalInfo.oClientInfo, "WebPortalElementRefreshShoppingCart", "CheckQuantity", "", oQtyParams);
 
-						cQuantity = oParams.get_cProp("Quantity");
+						cQuantity = oQtyParams.get_cProp("Quantity");
 
 						if (bCheckQuantityBundle || bCheckQuantityMin)
 						{

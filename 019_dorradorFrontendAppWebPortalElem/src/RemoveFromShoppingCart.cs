@@ -3,7 +3,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.FrontendApp.WebPortal;
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.FrontendApp.WebPortal.Assistants;
 using dorrador.FrontendApp.WebPortal.Shop;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop

@@ -7,11 +7,8 @@ using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Main;
 using dorrador.FrontendApp.WebPortal;
 using dorrador.FrontendApp.WebPortal.Base;
-using dorrador.FrontendApp.WebPortal.Webpages.Elements;
-using dorrador.FrontendApp.WebPortal.Shop;
-using dorrador.FrontendApp.WebPortal.Webpages;
 using dorrador.FrontendApp.WebPortal.Base.Enums;
-using dorrador.FrontendApp.WebPortal.Assistants;
+using dorrador.FrontendApp.WebPortal.Shop;
 using dorrador.TalsaLor.Accounting.PaymentSEPA;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop

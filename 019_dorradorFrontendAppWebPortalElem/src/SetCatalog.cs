@@ -12,7 +12,6 @@ using static dorrador.Sys.Tools.StringFunctions;
 using static dorrador.Sys.Main.Dictionary;
 using static dorrador.Sys.Main.VBCompatibility;
 using static dorrador.Sys.Data.DataMethods;
-using MYXMLHTTP = dorrador.Sys.Main.XMLFunctions.MYXMLHTTP;
 using static dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.FrontendApp.WebPortal.Elements.Shop

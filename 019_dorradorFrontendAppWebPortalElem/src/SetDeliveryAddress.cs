@@ -12,7 +12,6 @@ using static dorrador.Sys.Tools.StringFunctions;
 using static dorrador.Sys.Main.Dictionary;
 using static dorrador.Sys.Main.VBCompatibility;
 using static dorrador.Sys.Data.DataMethods;
-using XMLFunctions = dorrador.Sys.Main.XMLFunctions;
 using dorrador.FrontendApp.WebPortal.Shop;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 

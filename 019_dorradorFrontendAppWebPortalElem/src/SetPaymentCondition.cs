@@ -49,7 +49,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             Recordset recordset = ShopFunctions.grsGetAllowedPaymentConditions(this.moPortalInfo);
             List<DynamicObject> list = recordset.goDynObjectList();
             int lActivePaymentConditionID = 0;
-            int num3 = ShoppingCartFunctions.glGetCurrentShoppingCart(this.moPortalInfo, ShoppingCartFunctions.CartTypeID.ShoppingCart);
+            int num3 = ShoppingCartFunctions.glGetCurrentShoppingCart(this.moPortalInfo, (int)dorrador.Sys.wfEnumCartTypes.WPSHOPPINGCART_SHOPPING);
             if (num3 > 0 && DataMethods.gbDBExists(this.moPortalInfo.oClientInfo, "1", "tdWPShoppingCarts", "ShoppingCartID=" + num3.ToString() + " AND CartType =" + 1.ToString(), PublicEnums.wfEnumDataSources.wfDataSourceClient))
             {
                 lActivePaymentConditionID = DataMethods.glGetDBValue(this.moPortalInfo.oClientInfo, "PaymentCondition", "tdWPShoppingCarts", "ShoppingCartID=" + ShoppingCartFunctions.glGetCurrentShoppingCart(this.moPortalInfo).ToString(), 0, PublicEnums.wfEnumDataSources.wfDataSourceClient);

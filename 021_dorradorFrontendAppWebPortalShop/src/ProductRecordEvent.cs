@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.Data;
-using dorrador.TalsaLor.Base.SalesOrders;
-using dorrador.TalsaLor.Base.Prices;
 using dorrador.TalsaLor.Base.ProductUnits;
 using dorrador.FrontendApp.WebPortal.Base;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
@@ -261,7 +259,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         rs["SysProductPriceMax2"].Value = DataTypeFunctions.gsFormatNumber(cPriceS, iPriceDecimals);
 
       int lTaxKey = ProductFunctions.glGetTaxKey(oPortalInfo, lProductID);
-      decimal cTaxRate = Main.Tax.gcGetTaxRate2(oPortalInfo.oClientInfo, lTaxKey);
+      decimal cTaxRate = dorrador.Sys.Main.Tax.gcGetTaxRate2(oPortalInfo.oClientInfo, lTaxKey);
 
       if (rs.Fields.get_bItemExists("SysTaxRate"))
         rs["SysTaxRate"].Value = cTaxRate;
@@ -271,9 +269,9 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
 
       if (rs.Fields.get_bItemExists("BaseUnitDesc"))
-        rs["BaseUnitDesc"].Value = Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["BaseUnitDesc"].sValue, oPortalInfo.sLanguage);
+        rs["BaseUnitDesc"].Value = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["BaseUnitDesc"].sValue, oPortalInfo.sLanguage);
       if (rs.Fields.get_bItemExists("SalesUnitDesc"))
-        rs["SalesUnitDesc"].Value = Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["SalesUnitDesc"].sValue, oPortalInfo.sLanguage);
+        rs["SalesUnitDesc"].Value = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["SalesUnitDesc"].sValue, oPortalInfo.sLanguage);
 
       if (rs.Fields.get_bItemExists("SysProductPrice2Net") || rs.Fields.get_bItemExists("SysProductPrice2Gross"))
       {
@@ -281,7 +279,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         // The tax value is taken from cPriceS2 and read as net or gross according to the shop
         // setting. With net prices 100 at 19 percent gives gross 119; with gross prices 119 gives
         // net 119 - 19 = 100.
-        decimal cTaxValue = Main.Tax.gcGetTaxValue2(oPortalInfo.oClientInfo, lTaxKey, cPriceS2, bNetPrices);
+        decimal cTaxValue = dorrador.Sys.Main.Tax.gcGetTaxValue2(oPortalInfo.oClientInfo, lTaxKey, cPriceS2, bNetPrices);
         cTaxValue = DataTypeFunctions.gcRound(cTaxValue, iPriceDecimals);
 
         if (bNetPrices)
@@ -339,7 +337,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
         // Formatted first and then rounded to the currency's cash rounding, so the field ends up
         // holding the cash-rounded amount rather than the formatted string.
         rs["SysPriceSNoDiscount"].Value = DataTypeFunctions.gsFormatNumber(rs["Quantity"].cValue * cPrice, iPriceDecimals);
-        rs["SysPriceSNoDiscount"].Value = Main.Currencies.gcCurrRoundCash(oPortalInfo.oClientInfo, rs["SysPriceSNoDiscount"].cValue, ShoppingCartFunctions.gsGetCurrUnit(oPortalInfo));
+        rs["SysPriceSNoDiscount"].Value = dorrador.Sys.Main.Currencies.gcCurrRoundCash(oPortalInfo.oClientInfo, rs["SysPriceSNoDiscount"].cValue, ShoppingCartFunctions.gsGetCurrUnit(oPortalInfo));
       }
 
       // Unit price after the line discount; SysPriceS is quantity times this price, e.g. 3 * 9.50
@@ -350,12 +348,12 @@ namespace dorrador.FrontendApp.WebPortal.Shop
 
 
       rs["SysPriceS"].Value = DataTypeFunctions.gsFormatNumber(rs["Quantity"].cValue * cPrice, iPriceDecimals);
-      rs["SysPriceS"].Value = Main.Currencies.gcCurrRoundCash(oPortalInfo.oClientInfo, rs["SysPriceS"].cValue, ShoppingCartFunctions.gsGetCurrUnit(oPortalInfo));
+      rs["SysPriceS"].Value = dorrador.Sys.Main.Currencies.gcCurrRoundCash(oPortalInfo.oClientInfo, rs["SysPriceS"].cValue, ShoppingCartFunctions.gsGetCurrUnit(oPortalInfo));
 
       if (rs.Fields.get_bItemExists("VariantDesc"))
-        rs["VariantDesc"].Value = Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["VariantDesc"].sValue, oPortalInfo.sLanguage);
+        rs["VariantDesc"].Value = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["VariantDesc"].sValue, oPortalInfo.sLanguage);
       if (rs.Fields.get_bItemExists("UnitDesc"))
-        rs["UnitDesc"].Value = Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["UnitDesc"].sValue, oPortalInfo.sLanguage);
+        rs["UnitDesc"].Value = dorrador.Sys.Main.Dictionary.gsTranslateUserLanguage(oPortalInfo.oClientInfo, rs["UnitDesc"].sValue, oPortalInfo.sLanguage);
     }
 
     private void mFillCartSumFields(PortalInfo oPortalInfo, Recordset rs)
@@ -457,7 +455,7 @@ namespace dorrador.FrontendApp.WebPortal.Shop
     private void mFillOpenItemsDebtSum(PortalInfo oPortalInfo, Recordset rs)
     {
       // The debt sum is shown in the internal currency, not in the shop's display currency.
-      rs["InternalCurrUnit"].Value = Main.Currencies.gsCurrUnitInternal(oPortalInfo.oClientInfo);
+      rs["InternalCurrUnit"].Value = dorrador.Sys.Main.Currencies.gsCurrUnitInternal(oPortalInfo.oClientInfo);
     }
   }
 }

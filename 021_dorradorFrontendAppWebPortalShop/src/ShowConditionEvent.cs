@@ -665,15 +665,15 @@ public class ShowConditionEvent : ISysEvents2
 						else
 							{
 							if(lConditionID == 169) //alle Cookies ausgewählt
-								po.Prop("Show", oPortalInfo.lCookiePolicy != wfCookiePolicy.None);		
+								po.Prop("Show", oPortalInfo.lCookiePolicy != wfCookiePolicy.Unset);		
 							if(lConditionID == 170) //keine Cookies ausgewählt
-								po.Prop("Show", oPortalInfo.lCookiePolicy == wfCookiePolicy.None);
+								po.Prop("Show", oPortalInfo.lCookiePolicy == wfCookiePolicy.Unset);
 
 							if(lConditionID == 171) //nur technische Cookies erlaubt
-								po.Prop("Show", oPortalInfo.lCookiePolicy == wfCookiePolicy.Technical);
+								po.Prop("Show", oPortalInfo.lCookiePolicy == wfCookiePolicy.Declined);
 
 							if(lConditionID == 172) //technische Cookies und Statistik-Cookies erlaubt
-								po.Prop("Show", oPortalInfo.lCookiePolicy == wfCookiePolicy.Statistics);
+								po.Prop("Show", oPortalInfo.lCookiePolicy == wfCookiePolicy.Allowed);
 
 							if(lConditionID == 177) //Artikelsuche
 								po.Prop("Show", !string.IsNullOrWhiteSpace(Toolfunctions.gsGetWebPortalParam(oPortalInfo, "CurrentProductSearchString")));
@@ -695,10 +695,10 @@ public class ShowConditionEvent : ISysEvents2
 							{
 								// Show for Statistics. Under Personalized, show only when the
 								// chosen details contain "1". Every other policy hides.
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Statistics);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Allowed);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = oPortalInfo.sCookiePolicyDetails.Contains("1");
 									}
@@ -709,10 +709,10 @@ public class ShowConditionEvent : ISysEvents2
 							{
 								// The counterpart of 218: show for Technical, or under
 								// Personalized when the details lack "1".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Technical);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Declined);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = !oPortalInfo.sCookiePolicyDetails.Contains("1");
 									}
@@ -722,10 +722,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 220)
 							{
 								// Same pattern as 218 with detail "2".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Statistics);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Allowed);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = oPortalInfo.sCookiePolicyDetails.Contains("2");
 									}
@@ -735,10 +735,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 221)
 							{
 								// Same pattern as 219 with detail "2".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Technical);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Declined);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = !oPortalInfo.sCookiePolicyDetails.Contains("2");
 									}
@@ -748,10 +748,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 222)
 							{
 								// Same pattern as 218 with detail "3".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Statistics);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Allowed);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = oPortalInfo.sCookiePolicyDetails.Contains("3");
 									}
@@ -761,10 +761,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 223)
 							{
 								// Same pattern as 219 with detail "3".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Technical);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Declined);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = !oPortalInfo.sCookiePolicyDetails.Contains("3");
 									}
@@ -774,10 +774,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 224)
 							{
 								// Same pattern as 218 with detail "4".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Statistics);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Allowed);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = oPortalInfo.sCookiePolicyDetails.Contains("4");
 									}
@@ -787,10 +787,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 225)
 							{
 								// Same pattern as 219 with detail "4".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Technical);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Declined);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = !oPortalInfo.sCookiePolicyDetails.Contains("4");
 									}
@@ -800,10 +800,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 226)
 							{
 								// Same pattern as 218 with detail "5".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Statistics);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Allowed);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = oPortalInfo.sCookiePolicyDetails.Contains("5");
 									}
@@ -813,10 +813,10 @@ public class ShowConditionEvent : ISysEvents2
 							if (lConditionID == 227)
 							{
 								// Same pattern as 219 with detail "5".
-								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Technical);
+								bool bShow = (oPortalInfo.lCookiePolicy == wfCookiePolicy.Declined);
 								if (!bShow)
 								{
-									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Personalized)
+									if (oPortalInfo.lCookiePolicy == wfCookiePolicy.Details)
 									{
 										bShow = !oPortalInfo.sCookiePolicyDetails.Contains("5");
 									}

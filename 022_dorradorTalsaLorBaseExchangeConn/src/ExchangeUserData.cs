@@ -1,5 +1,4 @@
 using Microsoft.Exchange.WebServices.Data;
-using dorrador.TalsaLor.Properties;
 using dorrador.Sys.Data;
 using System;
 using System.Security;

@@ -1,4 +1,3 @@
-using Microsoft.Exchange.WebServices.Autodiscover;
 using Microsoft.Exchange.WebServices.Data;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;

@@ -5,7 +5,6 @@ using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
 using Microsoft.Exchange.WebServices.Data;
 using dorrador.TalsaLor.Base.General;
-using dorrador.TalsaLor.Base.Resources;
 using Task = Microsoft.Exchange.WebServices.Data.Task;
 using LocalTask = dorrador.TalsaLor.Base.General.Task;
 

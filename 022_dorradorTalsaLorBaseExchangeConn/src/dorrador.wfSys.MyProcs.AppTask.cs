@@ -5,7 +5,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.TalsaLor.Base.General.Exchangeconnector;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 #nullable disable
 

@@ -4,7 +4,6 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
-using dorrador.TalsaLor.Base.General.Exchangeconnector;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 

@@ -1,7 +1,6 @@
 using dorrador.TalsaLor.Base.General;
 using dorrador.TalsaLor.Base.SoapAPI.DataTypes;
 using dorrador.TalsaLor.Base.SoapAPI.Methods;
-using dorrador.TalsaLor.Base.Update;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Tools;
@@ -326,7 +325,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     string sFoundAddressIDs = string.Empty;
                     if (!bIgnoreDoubleCheck)
                     {
-                        bool bAdressExists = DoubleCheck.gbDoubleCheck(oClientInfo, (int)wfEnumDoubleCheckMasterData.EnumAddresses, oDyn, out sFoundAddressIDs);
+                        bool bAdressExists = DoubleCheck.gbDoubleCheck(oClientInfo, (int)wfEnumDoubleCheckMasterData.EnumAddresses, oDyn, ref sFoundAddressIDs);
                         if (bAdressExists)
                         {
                             List<DataTypes.Customer> lstExistingCustomers = new List<Customer>();

@@ -81,7 +81,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                     // Doublecheck durchführen
                     if (!bIgnoreDoubleCheck)
                     {
-                        bool bAdressExists = DoubleCheck.gbDoubleCheck(oClientInfo, (int)wfEnumDoubleCheckMasterData.EnumAddresses, oDyn, out sFoundAddressIDs);
+                        bool bAdressExists = DoubleCheck.gbDoubleCheck(oClientInfo, (int)wfEnumDoubleCheckMasterData.EnumAddresses, oDyn, ref sFoundAddressIDs);
 
                         if (bAdressExists)
                         {

@@ -2117,7 +2117,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
         /// <param name="lstAllowEmptyOrZeroAsFieldValue">Liste der Felder, dessen Inhalte auch Null oder 0 sein können.</param>
         /// <param name="bIsUpdateProductMethod">Neuanlage (false) oder Update (true) des Artikels.</param>
         /// <returns>ResponseProduct.</returns>
-        public static ResponseProduct goPutProduct(ClientInfo oClientInfo, Product oProduct, List<Field> lstAllowEmptyOrZeroAsFieldValue = null,
+        public static ResponseProduct goPutProduct(ClientInfo oClientInfo, Product oProduct, List<DataTypes.Field> lstAllowEmptyOrZeroAsFieldValue = null,
             bool bIsUpdateProductMethod = false)
         {
             var oResponse = new ResponseProduct();
@@ -2129,7 +2129,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             {
                 if (lstAllowEmptyOrZeroAsFieldValue == null)
                 {
-                    lstAllowEmptyOrZeroAsFieldValue = new List<Field>();
+                    lstAllowEmptyOrZeroAsFieldValue = new List<DataTypes.Field>();
                 }
 
                 oClientInfo.oDataConn.gbBeginTrans(oClientInfo);

@@ -473,7 +473,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
                 foreach (PurchaseOrderPosition oPosition in oOrder.PurchaseOrderPositions)
                 {
-                    PurchasePosTypes nPosType = PurchasePosTypes.wfOrderPosNormalProduct;
+                    PurchasePosTypes nPosType = PurchasePosTypes.wfPurchasePosTypeProduct;
 
                     PurchaseOrderPos oPurchaseOrderPos = new PurchaseOrderPos();
 
@@ -484,17 +484,17 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         // positions.
                         switch (oPosition.PosType)
                         {
-                            case (int)PurchasePosTypes.wfOrderPosNormalProduct:
-                                nPosType = PurchasePosTypes.wfOrderPosNormalProduct;
+                            case (int)PurchasePosTypes.wfPurchasePosTypeProduct:
+                                nPosType = PurchasePosTypes.wfPurchasePosTypeProduct;
                                 break;
-                            case (int)PurchasePosTypes.wfOrderPosText:
-                                nPosType = PurchasePosTypes.wfOrderPosText;
+                            case (int)PurchasePosTypes.wfPurchasePosTypeText:
+                                nPosType = PurchasePosTypes.wfPurchasePosTypeText;
                                 break;
                         }
                         
                         oPurchaseOrderPos.gbNew(oClientInfo, nPosType);
 
-                        if (nPosType == PurchasePosTypes.wfOrderPosNormalProduct)
+                        if (nPosType == PurchasePosTypes.wfPurchasePosTypeProduct)
                         {
                             int lProductID = oPosition.ProductID;
                             if (lProductID == 0)
@@ -567,7 +567,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
 
 
 
-                    if (nPosType == PurchasePosTypes.wfOrderPosNormalProduct)
+                    if (nPosType == PurchasePosTypes.wfPurchasePosTypeProduct)
                     {
                         //Name1
                         if (oPosition.Name1.Length > 0)
@@ -657,7 +657,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
                         // trigger it.
                         PurchaseOrderMethods.gbRecalcOrder(oClientInfo, oPurchaseOrder);
                     }
-                    else if (nPosType == PurchasePosTypes.wfOrderPosText)
+                    else if (nPosType == PurchasePosTypes.wfPurchasePosTypeText)
                     {
 
                         // Text positions overwrite all three text fields unconditionally, so an

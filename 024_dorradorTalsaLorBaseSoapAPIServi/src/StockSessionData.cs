@@ -270,7 +270,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.Service
             // DateTime.Now and the server's culture decide the date text, while the session dates
             // use the booking date. Changing the culture changes the description, so existing
             // sessions would no longer be found.
-            string sSessionDesc = "Lagersitzung " + DateTime.Now.ToShortDateString() + " " + User.gsGetUserDesc(oClientInfo, sUserName);
+            string sSessionDesc = "Lagersitzung " + DateTime.Now.ToShortDateString() + " " + dorrador.Sys.Main.User.gsGetUserDesc(oClientInfo, sUserName);
 
             // Prüfen, ob es schon eine Lagersitzung gibt
             lSessionID = DataMethods.glGetDBValue(oClientInfo, "SessionID", "tdStockSessions", "SessionDesc=" + DataTools.gsStr2Sql(StringFunctions.Left(sSessionDesc, 50)), 0);

@@ -1071,7 +1071,7 @@ namespace dorrador.TalsaLor.CRM.Main
             if (!string.IsNullOrEmpty(sQuestion))
             {
                 dorrador.TalsaLor.Purchase.Orders.PurchaseOrderPos oPos = new dorrador.TalsaLor.Purchase.Orders.PurchaseOrderPos();    
-                oPos.gbNew(oClientInfo, dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosText);
+                oPos.gbNew(oClientInfo, dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeText);
                 oPos.oMember.set_Prop("PosText", sQuestion);
                 oOrder.Positions.bAdd(oPos);
             }
@@ -1196,7 +1196,7 @@ namespace dorrador.TalsaLor.CRM.Main
             foreach (int lProductID in oReplaceSupportProducts.Keys)
             {
                 dorrador.TalsaLor.Purchase.Orders.PurchaseOrderPos oPos = new dorrador.TalsaLor.Purchase.Orders.PurchaseOrderPos();
-                oPos.gbNew(oClientInfo, dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosProduct);
+                oPos.gbNew(oClientInfo, dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeProduct);
                 dorrador.TalsaLor.Purchase.Orders.PurchaseOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPos, lProductID, true);
                 // setze bei Bedarf die Produktbeschreibungen neu
                 gbSetNamePurchase(oClientInfo, oPos, oReplaceSupportProducts, lProductID, lCaseID, "Name1");

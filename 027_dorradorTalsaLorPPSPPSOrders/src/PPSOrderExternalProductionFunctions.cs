@@ -389,7 +389,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 PurchaseOrderMethodsT.glSavePurchaseOrder(oclientInfo, oOrder, false);
 
                 oOrderPos = new PurchaseOrderPos();
-                if (!oOrderPos.gbNew(oclientInfo, dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePositionTypeArticle))
+                if (!oOrderPos.gbNew(oclientInfo, dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeProduct))
                     return false;
                 if (!PurchaseOrderPosMethods.gbSetProduct(oclientInfo, oOrder, oOrderPos, lProductID, true))
                     return false;

@@ -144,7 +144,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				{
 					// vorhandenen Dispositionseintrag ergänzen
 					sUpDate = "Quantity = Quantity + " + DataTypeFunctions.Str(cQuantity);
-					if (DataMethods2.glDBUpdate(oclientinfo, dbname: "tdProductPlanning", dbset: sUpDate, dbwhere: "PlanningID=" + lPlanningID) == 0)
+					if (DataMethods2.glDBUpdate(oclientinfo, "tdProductPlanning", sUpDate, "PlanningID=" + lPlanningID) == 0)
 					{
 						sErrorMessage = Dictionary.gsTranslate(oclientinfo, "Der Dispositionseintrag kann nicht erstellt werden: Fehler beim Aktualisieren");
 						oclientinfo.oErrors.bAdd(sErrorMessage);
@@ -262,7 +262,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				{
 					// vorhandenen Dispositionseintrag ergänzen
 					sUpDate = "Quantity = Quantity + " + DataTypeFunctions.Str(-1 * cQuantity) + ",DeliveryDate=" + DataTools.gsDate2Sql(dtDeliveryDate);
-					if (DataMethods2.glDBUpdate(oclientinfo, dbname: "tdProductPlanning", dbset: sUpDate, dbwhere: "PlanningID=" + lPlanningID) == 0)
+					if (DataMethods2.glDBUpdate(oclientinfo, "tdProductPlanning", sUpDate, "PlanningID=" + lPlanningID) == 0)
 					{
 						sErrorMessage = Dictionary.gsTranslate(oclientinfo, "Der Dispositionseintrag kann nicht erstellt werden: Fehler beim Aktualisieren");
 						oclientinfo.oErrors.bAdd(sErrorMessage);
@@ -501,7 +501,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 				{
 					// vorhandenen Dispositionseintrag ergänzen
 					sUpDate = "Quantity = Quantity + " + DataTypeFunctions.Str(cQuantity);
-					if (DataMethods2.glDBUpdate(oclientinfo, dbname: "tdProductPlanning", dbset: sUpDate, dbwhere: "PlanningID=" + lPlanningID) == 0)
+					if (DataMethods2.glDBUpdate(oclientinfo, "tdProductPlanning", sUpDate, "PlanningID=" + lPlanningID) == 0)
 					{
 						sErrorMessage = Dictionary.gsTranslate(oclientinfo, "Der Dispositionseintrag kann nicht erstellt werden: Fehler beim Aktualisieren");
 						oclientinfo.oErrors.bAdd(sErrorMessage);

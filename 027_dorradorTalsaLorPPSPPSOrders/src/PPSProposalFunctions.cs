@@ -6,9 +6,9 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Main;
-using dorrador.TalsaLor.PPS.PPSOrders.PublicEnums;
+using dorrador.TalsaLor.PPS.PPSEnums;
 using static dorrador.Sys.Data.PublicEnums;
-using dorrador.TalsaLor.Purchase.Orders.PublicEnums;
+using static dorrador.TalsaLor.Purchase.Orders.PublicEnums;
 using dorrador.TalsaLor.Purchase.Orders;
 using dorrador.TalsaLor.Base.ProductUnits;
 
@@ -163,8 +163,8 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
 
                 // Direct creation is skipped when the product has any supplier rows. After that
                 // the switch only runs for products without suppliers.
-                if (lRequestPurchaseOrder == (int)PublicEnums.wfEnumPPSProperty.E_OrderPurchaseProposalCreateDirect ||
-                    lRequestPurchaseOrder == (int)PublicEnums.wfEnumPPSProperty.E_OrderPurchaseProposalCreateDirectPurchase)
+                if (lRequestPurchaseOrder == (int)PPSEnums.wfEnumPPSProperty.E_OrderPurchaseProposalCreateDirect ||
+                    lRequestPurchaseOrder == (int)PPSEnums.wfEnumPPSProperty.E_OrderPurchaseProposalCreateDirectPurchase)
                 {
                     if (DataMethods.gbDBExists(oClientInfo, "*", "tdProductSuppliers", "ProductID="+ lProductID.ToString(), wfEnumDataSources.wfDataSourceClient))
                         lRequestPurchaseOrder = 0;
@@ -475,7 +475,7 @@ namespace dorrador.TalsaLor.PPS.PPSOrders
                 if (!bUseExistingOrder) oOrder = PurchaseOrderMethods2.goCreatePurchaseOrder(oClientInfo, 2, "", lSupplierID, false);
 
                 PurchaseOrderPos oPosition = new PurchaseOrderPos();
-                oPosition.gbNew(oClientInfo, wfEnumPurchasePosTypes.Product);
+                oPosition.gbNew(oClientInfo, wfEnumPurchasePosTypes.wfPurchasePosTypeProduct);
 
                 PurchaseOrderPosMethods.gbSetProduct(oClientInfo, oOrder, oPosition, lProductID, true);
                 PurchaseOrderPosMethods.gbSetProductUnit(oClientInfo, oOrder, oPosition, sUnit);

@@ -716,8 +716,8 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     int lPosType = oPosTemp.oMember.get_lProp("PosType");
                     var sPosNumber = oPosTemp.oMember.get_sProp("PosNumber");
                     // Aus den Specials die die Positionsnummer inkrementieren einen Schritt mit umsetzen
-                    if ((lPosType == (int)wfEnumPurchaseOrderPosTypes.Slot
-                        || lPosType == (int)wfEnumPurchaseOrderPosTypes.Admin)
+                    if ((lPosType == (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeProduct
+                        || lPosType == (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeManual)
                         && sPosNumber.bIsNotNullOrEmpty())
                     {
                         sOldPosNumber = sPosNumber;
@@ -761,15 +761,15 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // leads the second discount back to the BeginDiscount.
             int lDiscountDepthCounter = 0;
             // Wenn eine Rabattposition in der Mitte der Aufträge auftaucht 
-            if (oInitialPos.oMember.get_lProp("PosType")==(int)wfEnumPurchaseOrderPosTypes.Discount && oInitialPos.oMember.get_lProp("DiscountType")==0){
+            if (oInitialPos.oMember.get_lProp("PosType")==(int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeSum && oInitialPos.oMember.get_lProp("DiscountType")==0){
                 for(int lCounter = lPos -1; lCounter>=0; lCounter+=-1) {
                     var oPosTemp = Positions[lCounter];
                     if (oPosTemp.oMember.get_lProp("PosDeleted")==0){
                         // zähle Rabatt Zähler runter
-                        if (oPosTemp.oMember.get_lProp("PosType")==(int)wfEnumPurchaseOrderPosTypes.Discount && oPosTemp.oMember.get_lProp("DiscountType")==0) {
+                        if (oPosTemp.oMember.get_lProp("PosType")==(int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeSum && oPosTemp.oMember.get_lProp("DiscountType")==0) {
                           lDiscountDepthCounter--;
                         // zähle Rabatt Zähler hoch und setze ihn auf die nächste Rabatt Position zurück
-                        }else if (oPosTemp.oMember.get_lProp("PosType")==(int)wfEnumPurchaseOrderPosTypes.BeginDiscount){
+                        }else if (oPosTemp.oMember.get_lProp("PosType")==(int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeGrouptitle){
                             // The depth is never above 0 here, so lDiscountDepthCounter++ only
                             // brings a negative depth back toward 0 for each enclosing
                             // BeginDiscount.
@@ -795,14 +795,14 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     // line above the insert point. Directly after a BeginDiscount, ".0" is
                     // appended so that the next number is a sub-number. For example, "3" becomes
                     // "3.0" before the increment.
-                    if ((lPosType == (int)wfEnumPurchaseOrderPosTypes.Slot 
-                        || lPosType == (int)wfEnumPurchaseOrderPosTypes.Admin 
-                        || lPosType == (int)wfEnumPurchaseOrderPosTypes.Discount)
+                    if ((lPosType == (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeProduct 
+                        || lPosType == (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeManual 
+                        || lPosType == (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeSum)
                         && sPosNumber.bIsNotNullOrEmpty())
                     {
                         // Aus den Specials die die Positionsnummer inkrementieren einen Schritt mit umsetzen
                         return PurchaseOrderTools.gsGetNextPositionNumber(oClienInfo, sPosNumber);
-                      }else if (lPosType == (int)wfEnumPurchaseOrderPosTypes.BeginDiscount){
+                      }else if (lPosType == (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeGrouptitle){
                         // Wenn Rabattposition dann Zwischenwert einfügen
                         return PurchaseOrderTools.gsGetNextPositionNumber(oClienInfo, sPosNumber + ".0");
                       }

@@ -225,7 +225,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                 sGroup = rsR.get_Item("UserGroup").sValue;
                 // Group members are resolved recursively through nested groups and listed by their
                 // initials.
-                rsUsers = dorraDor.FrontendSystem.Permission.ToolFunctions.grsGetRecursiveGroupUsers(oClientInfo, sGroup);
+                rsUsers = dorrador.FrontendSystem.Permission.ToolFunctions.grsGetRecursiveGroupUsers(oClientInfo, sGroup);
                 while (!rsUsers.EOF)
                 {
                     sUser = rsUsers.get_Item("UserInitials").sValue;

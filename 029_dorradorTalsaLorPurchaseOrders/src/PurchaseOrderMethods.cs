@@ -705,7 +705,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
                             if (bPreviousCharge && lDiscountCalcType == 0 && oPoS.oMember.get_lProp("DiscountType", 0) == 0 && oPoS.oMember.get_lProp("tmpSumLevel", 0) == 0)
                             {
-                                oPoS.oMember.set_Prop("DiscountCalcType", PublicEnums.wfEnumPurchasePosDiscountCalcType.wfPurchasePosDiscountCalcTypePos);
+                                oPoS.oMember.set_Prop("DiscountCalcType", (int)PublicEnums.wfEnumPurchasePosDiscountCalcType.wfPurchasePosDiscountCalcTypePos);
                             }
 
                             // Only a directly preceding top-level charge line counts. Any other

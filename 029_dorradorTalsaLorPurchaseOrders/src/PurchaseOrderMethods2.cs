@@ -705,7 +705,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
                     // In multi-source documents, subtotals of calc type 1 are switched to the
                     // reference-position calc type so that they sum per source block.
                     if (pPos.oMember.GetProp("DiscountCalcType", 0) == 1)
-                        pPos.oMember.SetProp("DiscountCalcType", PublicEnums.wfEnumPurchasePosDiscountCalcType.wfPurchasePosDiscountCalcTypeRefPos);
+                        pPos.oMember.SetProp("DiscountCalcType", (int)PublicEnums.wfEnumPurchasePosDiscountCalcType.wfPurchasePosDiscountCalcTypeRefPos);
                 }
             }
 

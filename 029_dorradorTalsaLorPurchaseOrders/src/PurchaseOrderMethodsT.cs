@@ -19,7 +19,7 @@ public class PurchaseOrderMethodsT
     /// fully (numbering, state, stock, planning, accounting). Without it, only the header, the
     /// positions' indexes and the XML snapshot are stored.
     /// </summary>
-    public static Int32 glSavePurchaseOrder(ClientInfo oClientInfo, PurchaseOrder oPurchaseOrder, Boolean bFinal)
+    public static Int32 glSavePurchaseOrder(ClientInfo oClientInfo, PurchaseOrder oPurchaseOrder, Boolean bFinal = false)
     {
         try
         {

@@ -44,7 +44,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
             // Clears all fields, references and variants first, so a reused line keeps nothing
             // from its previous state.
             mbClear();
-            oMember.set_Prop("PosType", lPosType);
+            oMember.set_Prop("PosType", (int)lPosType);
             return true;
         }
 

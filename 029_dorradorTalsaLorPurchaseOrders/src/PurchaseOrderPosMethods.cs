@@ -4,12 +4,6 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
-using dorrador.TalsaLor.Base.Unit;
-using dorrador.TalsaLor.Base.Projects;
-using dorrador.TalsaLor.Base.GeneralSupply;
-using dorrador.TalsaLor.Base.Products;
-using dorrador.TalsaLor.Base.Document;
-using dorrador.TalsaLor.Base.Texts;
 using dorrador.TalsaLor.Purchase.Prices;
 using dorrador.TalsaLor.Base.ProductUnits;
 using dorrador.TalsaLor.Base.Attributes;
@@ -389,7 +383,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 
 			// The position type is changed before the lookup, so it stays changed even when the
 			// discount does not exist and false is returned.
-			oPos.oMember.set_Prop("PosType", PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeSum);
+			oPos.oMember.set_Prop("PosType", (int)PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeSum);
 
 			var rsProduct = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdDiscounts", "DiscountID=" + lDiscountID);
 			if (rsProduct.EOF) return false;

@@ -6,11 +6,8 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Main;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
-using dorrador.TalsaLor.Base.Reporting;
 using System.Data;
-using dorrador.TalsaLor.Purchase.General;
 using dorrador.TalsaLor.Base.Attributes;
-using dorrador.TalsaLor.Base.Forms;
 
 namespace dorrador.TalsaLor.Purchase.Orders
 {

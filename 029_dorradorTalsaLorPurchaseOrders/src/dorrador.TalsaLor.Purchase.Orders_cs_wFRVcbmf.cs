@@ -138,7 +138,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
 				} else {
-					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString() + " AND Unit=" + DataTools.gsStr2Sql( (object) sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
+					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + oPos.get_lProp( "ProductID", 0 ).ToString() + " AND Unit=" + DataTools.gsStr2Sql( sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 					if (cConversionVariant <= Decimal.Zero)
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
@@ -288,7 +288,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 						oPurchasePos.oMember.set_Prop( "PosNumber", (object) PosNumber );
 					}
 
-					oPurchaseOrder.Positions.bAdd( (object) oPurchasePos, PosIndex );
+					oPurchaseOrder.Positions.bAdd( oPurchasePos, PosIndex );
 					if (PosIndex > -1)
 						PosIndex++;
 
@@ -314,7 +314,7 @@ namespace dorrador.TalsaLor.Purchase.Orders
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;
 				} else {
-					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + ProductID + " AND Unit=" + DataTools.gsStr2Sql( (object) sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
+					cConversionVariant = DataMethods.gcGetDBValue( oClientInfo, "UnitConversion", "tdProductUnits", "ProductID=" + ProductID + " AND Unit=" + DataTools.gsStr2Sql( sUnitVariant ), Decimal.Zero, dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceClient );
 					if (cConversionVariant <= Decimal.Zero)
 						cConversionVariant = Decimal.One;
 					cBaseQuantity = cQuantity * cConversionVariant;

@@ -224,7 +224,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
         {
             PurchaseOrderPos oPos = new PurchaseOrderPos();
 
-            oPos.gbNew(oClientinfo, wfPurchaseOrders.PublicEnums.wfEnumPurchasePosTypes.Product);
+            oPos.gbNew(oClientinfo, wfPurchaseOrders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeProduct);
             if (!PurchaseOrderPosMethods.gbSetProduct(oClientinfo, oOrder, oPos, rsProducts[0].lValue, true)) {
                 oClientinfo.oErrors.bAdd(Dictionary.gsTranslate(oClientinfo, "Fehler beim Initialisieren der Preisanfrageposition: Artikel konnte nicht gesetzt werden."));
                 return;

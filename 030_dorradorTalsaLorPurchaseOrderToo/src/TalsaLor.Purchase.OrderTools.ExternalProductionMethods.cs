@@ -584,7 +584,7 @@ namespace dorrador.TalsaLor.Purchase.OrderTools
 					if (rsProducts.get_Item("ShowProviding").bValue)
 					{
 						oPos = new TalsaLor.Purchase.Orders.PurchaseOrderPos();
-						if (!oPos.gbNew(oclientinfo, TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfProduct))
+						if (!oPos.gbNew(oclientinfo, TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes.wfPurchasePosTypeProduct))
 						{
 							oclientinfo.oErrors.bAdd(0, Dictionary.gsTranslate(oclientinfo, "Fehler bei Initialisierung der Position des Warenbegleitscheines"), "", PublicEnums.wfEnumErrorTypes.wfErrorTypeError, 0);
 							return 0;

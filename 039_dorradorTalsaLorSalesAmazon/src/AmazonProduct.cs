@@ -62,7 +62,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         /// <param name="lProductID"></param>
         /// <param name="lVariantID"></param>
         /// <returns></returns>
-        public bool bLoad(ClientInfo oClientInfo, int lMarketplaceID, int lProductID, int lVariantID)
+        public bool bLoad(ClientInfo oClientInfo, int lMarketplaceID, int lProductID, int lVariantID = 0)
         {
             // Loads without requesting FBA, so products with Fulfillmenttype 2 are treated as
             // non-FBA.
@@ -344,7 +344,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 				sTemp = StringFunctions.Left(rsProductVariant.get_Item("VariantText").sValue, 2000);
 			if (string.IsNullOrEmpty(sTemp))
 			{				
-				sTemp = DataMethods.gsGetDBValue(oClientInfo, "DescriptionText", "tdProductDesc", "ProductID="+lProductID + " AND Language=" + oClientInfo.oClientProperties.sCurrentLanguage.qs());
+				sTemp = DataMethods.gsGetDBValue(oClientInfo, "DescriptionText", "tdProductDesc", "ProductID="+lProductID + " AND Language=" + oClientInfo.oClientProperties.sCurrentLanguage.gs2Sql());
 				sTemp = StringFunctions.Left(StringFunctions.gsConvertHTML2Plain(sTemp), 2000);
 			}
 			if (!string.IsNullOrEmpty(sTemp))

@@ -149,7 +149,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             // If another run holds the lock, the task returns silently without logging and tries
             // again on the next timer run.
             string sError = "";
-            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.Dynamic, "AMWS_TimerUpdatePrice", "0", ref sError))
+            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.wfSysLockTypeExclusive, "AMWS_TimerUpdatePrice", "0", ref sError))
             {
                 return;
             }
@@ -279,7 +279,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // The lock is taken before anything is read, so two overlapping timer runs never send
             // stock feeds at the same time.
-            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.Dynamic, "AMWS_TimerUpdateStock", "0", ref sError))
+            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.wfSysLockTypeExclusive, "AMWS_TimerUpdateStock", "0", ref sError))
             {
                 return;
             }
@@ -394,7 +394,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // Fulfillment has only the FeedsAPI path, so marketplaces without a NetConnAccountID
             // get no shipping confirmations from this task.
-            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.Dynamic, "AMWS_TimerUpdateFulfillment", "0", ref sError))
+            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.wfSysLockTypeExclusive, "AMWS_TimerUpdateFulfillment", "0", ref sError))
             {
                 return;
             }
@@ -468,7 +468,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
 
             // This lock name also appears in the release inside the OnBefore catch block for the
             // import.
-            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.Dynamic, "AMWS_TimeImportOrders", "0", ref sError))
+            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.wfSysLockTypeExclusive, "AMWS_TimeImportOrders", "0", ref sError))
             {
                 return;
             }
@@ -577,7 +577,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             string sError = "";
             // The upload works in two steps, preparation and transfer, both under this single
             // lock.
-            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.Dynamic, "AMWS_UploadOrders", "0", ref sError))
+            if (!SysLocks.gbSetSysLock(oClientInfo, wfEnumSysLockTypes.wfSysLockTypeExclusive, "AMWS_UploadOrders", "0", ref sError))
             {
                 return;
             }

@@ -82,7 +82,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             moConfig.WithServiceURL( "https://mws-eu.amazonservices.com/Orders/2013-09-01" ); // Marketplacespezifische Serviceadresse
             if ( !moConfig.IsSetServiceURL() )
             {
-                oClientInfo.oErrors.bAdd( Main.Dictionary.gsTranslate( oClientInfo, "Amazon MWS Url am Marktplatz nicht hinterlegt" ) );
+                oClientInfo.oErrors.bAdd( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Amazon MWS Url am Marktplatz nicht hinterlegt" ) );
                 return false;
             }
             mlMaxRecordCount = Tools.glGetAmazonProperty( oClientInfo, "MaxGetOrderRecordsPerFeed" );
@@ -102,7 +102,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch ( Exception e )
             {
-                oClientInfo.oErrors.bAdd( Main.Dictionary.gsTranslate( oClientInfo, "Amazon MWS UserAgentHeader konnte nicht erzeugt werden" ) + ": " + e.Message );
+                oClientInfo.oErrors.bAdd( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Amazon MWS UserAgentHeader konnte nicht erzeugt werden" ) + ": " + e.Message );
                 return false;
             }
 
@@ -134,7 +134,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch ( Exception e )
             {
-                oClientInfo.oErrors.bAdd( Main.Dictionary.gsTranslate( oClientInfo, "Amazon MWS WebServiceOrderClient konnte nicht erzeugt werden" ) + ": " + e.Message );
+                oClientInfo.oErrors.bAdd( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Amazon MWS WebServiceOrderClient konnte nicht erzeugt werden" ) + ": " + e.Message );
                 return false;
             }
 
@@ -175,7 +175,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch ( Exception e )
             {
-                Tools.gWriteLog( oClientInfo, Main.Dictionary.gsTranslate( oClientInfo, "Beim Ausführen von GetOrderList() ist ein Fehler aufgetreten: " + e.Message ), "ImportAmazonOrders", sAmazonOrderIDs );
+                Tools.gWriteLog( oClientInfo, Sys.Main.Dictionary.gsTranslate( oClientInfo, "Beim Ausführen von GetOrderList() ist ein Fehler aufgetreten: " + e.Message ), "ImportAmazonOrders", sAmazonOrderIDs );
                 return false;
             }
 
@@ -768,7 +768,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch ( Exception e)
             {
-                oClientInfo.oErrors.bAdd( Main.Dictionary.gsTranslate( oClientInfo, "Eine abweichende Lieferanschrift konnte dem Beleg nicht hinterlegt werden" ) + ": " + e.Message );
+                oClientInfo.oErrors.bAdd( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Eine abweichende Lieferanschrift konnte dem Beleg nicht hinterlegt werden" ) + ": " + e.Message );
             }
 
             // Rest von Beleg setzen
@@ -894,7 +894,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     catch
                     {
                         Tools.gWriteLog( oClientInfo, "Artikelzuordnung konnte nicht hergestellt werden", "", "" );
-                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg="+DataTools.gsStr2Sql(Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID="+DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
+                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg="+DataTools.gsStr2Sql(Sys.Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID="+DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
                         return -1;
                     }
                 }
@@ -920,7 +920,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     catch
                     {
                         Tools.gWriteLog( oClientInfo, "Artikelzuordnung konnte nicht hergestellt werden", "", "" );
-                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg=" + DataTools.gsStr2Sql( Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID=" + DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
+                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg=" + DataTools.gsStr2Sql( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID=" + DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
                         return -1;
                     }
                 }
@@ -1087,7 +1087,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                                     "D",
                                                                     dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem );
                     Tasks.glCreateEntityTask( oClientInfo,
-                                              Main.Dictionary.gsTranslate( oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sUserLang ),
+                                              Sys.Main.Dictionary.gsTranslate( oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sUserLang ),
                                               sNotifyUser,
                                               "SalesOrders",
                                               lSalesOrderID,
@@ -1182,7 +1182,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
             }
             catch ( Exception e)
             {
-                oClientInfo.oErrors.bAdd( Main.Dictionary.gsTranslate( oClientInfo, "Eine abweichende Lieferanschrift konnte dem Beleg nicht hinterlegt werden" ) + ": " + e.Message );
+                oClientInfo.oErrors.bAdd( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Eine abweichende Lieferanschrift konnte dem Beleg nicht hinterlegt werden" ) + ": " + e.Message );
             }
 
             // Rest von Beleg setzen
@@ -1298,7 +1298,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     catch
                     {
                         Tools.gWriteLog( oClientInfo, "Artikelzuordnung konnte nicht hergestellt werden", "", "" );
-                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg="+DataTools.gsStr2Sql(Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID="+DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
+                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg="+DataTools.gsStr2Sql(Sys.Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID="+DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
                         return -1;
                     }
                 }
@@ -1323,7 +1323,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                     catch
                     {
                         Tools.gWriteLog( oClientInfo, "Artikelzuordnung konnte nicht hergestellt werden", "", "" );
-                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg=" + DataTools.gsStr2Sql( Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID=" + DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
+                        DataMethods2.glDBUpdate( oClientInfo, "tdAmazonOrders", "ErrMsg=" + DataTools.gsStr2Sql( Sys.Main.Dictionary.gsTranslate( oClientInfo, "Artikel konnte nicht zugeordnet werden" ) ), "AmazonOrderID=" + DataTools.gsStr2Sql( oAmazonOrder.AmazonOrderId ) );
                         return -1;
                     }
                 }
@@ -1607,7 +1607,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
                                                                     "D",
                                                                     dorrador.Sys.Data.PublicEnums.wfEnumDataSources.wfDataSourceSystem );
                     Tasks.glCreateEntityTask( oClientInfo,
-                                              Main.Dictionary.gsTranslate( oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sUserLang ),
+                                              Sys.Main.Dictionary.gsTranslate( oClientInfo, "Amazonbestellung konnte nicht verarbeitet werden", sUserLang ),
                                               sNotifyUser,
                                               "SalesOrders",
                                               lSalesOrderID,

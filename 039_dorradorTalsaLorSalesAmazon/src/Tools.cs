@@ -304,7 +304,7 @@ namespace dorrador.TalsaLor.Sales.Amazon
         /// </summary>
         /// <param name="oClientInfo"></param>
         /// <param name="sWebServiceType">See PublicEnums.enuWebServiceTypes</param>
-        public static bool gbNextCallPossible(ClientInfo oClientInfo, string sWebServiceType, string sFeedType, Int32 lMarketplaceID)
+        public static bool gbNextCallPossible(ClientInfo oClientInfo, string sWebServiceType, string sFeedType = "", Int32 lMarketplaceID = 0)
         {
             decimal cWebServiceQuota = gcGetAmazonProperty(oClientInfo, "RestoreRate_" + sWebServiceType);
             DateTime dtLastCallTime = gdtGetLastCallTime(oClientInfo, sWebServiceType, sFeedType, lMarketplaceID,true);

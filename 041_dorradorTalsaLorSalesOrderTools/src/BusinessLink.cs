@@ -38,7 +38,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             int lProductID, lSupplierID, lState;
             bool bOK;
 
-            PurchaseOrder oOrder = new PurchaseOrder();
+            Purchase.Orders.PurchaseOrder oOrder = new Purchase.Orders.PurchaseOrder();
 
             if (lOrderID == 0)
             {
@@ -170,7 +170,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             // order. When oDyn is null, the call parameters are read from the request journal
             // entry. Returns false with sResult set and saves nothing on any failure before the
             // save step.
-            PurchaseOrder oPO = new PurchaseOrder();
+            Purchase.Orders.PurchaseOrder oPO = new Purchase.Orders.PurchaseOrder();
             SalesOrder oSO = new SalesOrder();
             SalesOrderPos oSOpos;
             SalesOrderPosVar oSOposVar;

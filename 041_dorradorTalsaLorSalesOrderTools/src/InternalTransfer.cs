@@ -79,7 +79,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
 			bool bCompleteAll;
 			bool bPosKeepPrice;
 			bool bPosText;
-			PurchaseOrder cPOrder = new PurchaseOrder();
+			Purchase.Orders.PurchaseOrder cPOrder = new Purchase.Orders.PurchaseOrder();
 			SalesOrder cSOrder = new SalesOrder();
 
 			if ( !cPOrder.gbLoad(oClientInfo, lPurchaseOrderID, false) ) 

@@ -754,7 +754,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             int lLastIndex = purchaseOrder.Positions.lCount() - 1;
             for (int i = 0; i <= lLastIndex; i++)
             {
-                if (purchaseOrder.Positions.get_oItem(i).oMember.get_lProp("OrderPosID", 0) == lOrderPosID)
+                if (purchaseOrder.Positions[i].oMember.get_lProp("OrderPosID", 0) == lOrderPosID)
                 {
                     lInsertIndex = i + 1;
                     break;

@@ -20,13 +20,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools
             // Only the call whose parameter string is "-1" is handled; every other call returns
             // without reading the purchase order.
             if (sParams != "-1") return;
-            PurchaseOrder oPurchaseOrder;
+            Purchase.Orders.PurchaseOrder oPurchaseOrder;
             bool bRewriteSaleValuationPrice = GeneralProperties.gbGetGeneralProperty(oClientInfo, "RewritePurchasePricesToSales", false);
             bool bRewriteInvoiceSaleValuationPrice = GeneralProperties.gbGetGeneralProperty(oClientInfo, "RewriteInvoicePurchasePricesToSales", false);
             // Both general properties default to false, so nothing is rewritten unless at least
             // one is switched on.
             if (!bRewriteSaleValuationPrice && !bRewriteInvoiceSaleValuationPrice) return;
-            oPurchaseOrder = (PurchaseOrder)oParam;
+            oPurchaseOrder = (Purchase.Orders.PurchaseOrder)oParam;
             // The order type is looked up in tdPurchaseOrderTypes by the purchase order's
             // OrderType; StockIn is controlled by one property, the two invoice types by the
             // other.

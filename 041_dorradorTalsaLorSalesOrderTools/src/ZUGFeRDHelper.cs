@@ -3396,7 +3396,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
         /// before-event can supply the whole text instead. Errors are logged, and the text built so
         /// far is returned.
         /// </summary>
-        internal static string sGetPaymentText(ClientInfo oClientInfo, PurchaseOrder oPurchaseOrder)
+        internal static string sGetPaymentText(ClientInfo oClientInfo, Purchase.Orders.PurchaseOrder oPurchaseOrder)
         {
             StringBuilder stringBuilder = new StringBuilder();
             string sLanguage;

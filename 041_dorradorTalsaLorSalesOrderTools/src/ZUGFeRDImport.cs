@@ -899,7 +899,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools
                 switch (wfOrderType)
                 {
                     case ZUGFeRDEnums.wfOrderType.Purchase:
-                        bSuccess = PurchaseOrderPosMethods2.gbNewPos2(oClientInfo, (PurchaseOrder)oOrder, lPosIndex, (dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes)lPosType, lProductId, ref lPosID);
+                        bSuccess = PurchaseOrderPosMethods2.gbNewPos2(oClientInfo, (Purchase.Orders.PurchaseOrder)oOrder, lPosIndex, (dorrador.TalsaLor.Purchase.Orders.PublicEnums.wfEnumPurchasePosTypes)lPosType, lProductId, ref lPosID);
                         break;
                     default:
                         break;

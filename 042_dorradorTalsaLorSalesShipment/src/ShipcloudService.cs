@@ -15,7 +15,6 @@ using dorrador.Sys.Tools;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Document;
-using dorrador.Asp.Print;
 using PublicEnums = dorrador.Sys.Data.PublicEnums;
 
 namespace dorrador.TalsaLor.Sales.Shipment

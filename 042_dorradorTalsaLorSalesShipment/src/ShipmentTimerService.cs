@@ -31,7 +31,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
             string shipmentCarrier = "DPD";
             // If the lock is already held, another refresh is running, so the method returns
             // without releasing a lock it does not own.
-            if (!SysLocks.gbSetSysLock(oClientInfo, wfPublicEnums.wfEnumSysLockTypes.intern, "TimerUpdateShipment", shipmentCarrier, ref sLockID))
+            if (!SysLocks.gbSetSysLock(oClientInfo, wfPublicEnums.wfEnumSysLockTypes.wfSysLockTypeExclusive, "TimerUpdateShipment", shipmentCarrier, ref sLockID))
             {
                 return;
             }

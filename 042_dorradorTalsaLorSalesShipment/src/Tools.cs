@@ -362,7 +362,7 @@ namespace dorrador.TalsaLor.Sales.Shipment
                 // The document is stored as a private PDF, and its permissions are set before it
                 // is linked.
                 int lDocumentID = DocumentTools.glBin2PrivateDocument(oClientInfo, sPDFName, oPDF, sPDFDesc, "application/pdf", 0, 0, true);
-                ItemApprovals.gbSetItemApproval(oClientInfo, 6000, lDocumentID, Permissions.wfEnumPermissions.wfpUpdateDelete, "AL001", -1);
+                ItemApprovals.gbSetItemApproval(oClientInfo, 6000, lDocumentID, Permissions.wfEnumPermissions.wfPermissionUpdateDelete, "AL001", -1);
                 int lDocRefTypID = 0;
                 lDocRefTypID = DataMethods.glGetDBValue(oClientInfo, "TypeID", "tsDocumentReferenceTypes", "EntityName='SalesOrders'", -1, PublicEnums.wfEnumDataSources.wfDataSourceClient);
                 //Verknüpfe Beleg mit PDF

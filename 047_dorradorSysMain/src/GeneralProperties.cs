@@ -91,6 +91,8 @@ namespace dorrador.Sys.Main
             return sVal;
         }
 
+        public static int glGetGeneralPropertyCache(dorrador.Sys.Data.ClientInfo oClientInfo, string sProperty) => glGetGeneralPropertyCache(oClientInfo, sProperty, 0);
+
         public static int glGetGeneralPropertyCache(dorrador.Sys.Data.ClientInfo oClientInfo, string sProperty, int lDivisionNr)
         {
             return DataTypeFunctions.glCInt(gsGetGeneralPropertyCache(oClientInfo, sProperty, lDivisionNr));

@@ -7,6 +7,9 @@ namespace dorrador.Sys.Main
 	
 	public class PublicEnums
 	{
+		/// <summary>Where the shop cart's DescText goes in the order (GeneralProperty WebportalShop_DescTextType).</summary>
+		public enum wfEnumDesctTextType { SHOP_DESCTEXT_TYPE_POSTEXT = 0, SHOP_DESCTEXT_TYPE_MEMO = 1, SHOP_DESCTEXT_TYPE_BOTH = 2 }
+
 		#region wfEnumPageSize (enum)
 
 		/// <summary>

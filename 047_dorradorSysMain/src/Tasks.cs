@@ -10,6 +10,9 @@ namespace dorrador.Sys.Main {
 
 		#region Erstellen einer Aufgabe via EntityName + RecordID
 
+        public static int glCreateEntityTask(ClientInfo oClientInfo, string sTaskDesc, string sUserName, string sEntityName, Object vntRecordID) =>
+            glCreateEntityTask(oClientInfo, sTaskDesc, sUserName, sEntityName, vntRecordID, "");
+
         public static int glCreateEntityTask(ClientInfo oClientInfo, string sTaskDesc, string sUserName, string sEntityName, Object vntRecordID, string sTaskText) {
             return Tasks.glCreateEntityTask(oClientInfo, sTaskDesc, sUserName, sEntityName, vntRecordID, sTaskText,  System.DateTime.Now);
         }

@@ -350,6 +350,7 @@ namespace dorrador.Sys.Main
         /// <summary>tdTaxKeys.TaxCalculation: 2 = tax computed on the gross amount (reverse charge, booked as input tax).</summary>
         public enum wfEnumTaxCalculations
         {
+            taxCalcNetAmount = 1,
             taxCalcGrossOn = 2
         }
 

@@ -25,6 +25,8 @@ namespace dorrador.Sys.Data
 
         public static bool bIsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
         public static bool bIsNotNullOrEmpty(this string s) => !string.IsNullOrEmpty(s);
+        /// <summary>StringFunctions.Replace as extension (bBinaryMode false: ignoring case).</summary>
+        public static string gsReplace(this string s, string sFind, object vntReplace, bool bBinaryMode = true) => StringFunctions.Replace(s, sFind, vntReplace, bBinaryMode);
         public static string gsIfNullOrEmptyOtherwise(this string s, string sOtherwise) => string.IsNullOrEmpty(s) ? sOtherwise : s;
         public static bool bContainsIgnoreCase(this string s, string sPart) => (s ?? "").IndexOf(sPart ?? "", StringComparison.OrdinalIgnoreCase) >= 0;
         /// <summary>The first lLen characters (all when shorter).</summary>

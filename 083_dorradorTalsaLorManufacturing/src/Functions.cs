@@ -1,3 +1,4 @@
+using dorrador.TalsaLor.Stock.StockMain;
 using System;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
@@ -10,7 +11,7 @@ namespace dorrador.TalsaLor.Manufacturing.Components
     /// ValidFrom/ValidTo) and their positions tdComponentPos (ParentID 0 = top level; Quantity per
     /// one unit of the bill in ComponentPosUnit).
     /// </summary>
-    public static partial class Functions
+    public static class Functions
     {
         /// <summary>The released bill valid today of the product: the variant's own first, else the product's; highest version. 0 when none.</summary>
         public static int glGetReleasedComponent(ClientInfo oClientInfo, int lProductID, int lVariantID)
@@ -94,5 +95,10 @@ namespace dorrador.TalsaLor.Manufacturing.Components
                 gbDeleteComponentPos(oClientInfo, lComponentID, oChild.get_lProp("ComponentPosID"), nDeleteType);
             return DataMethods2.glDBDeletePQ(oClientInfo, "tdComponentPos", "ComponentID=@ID AND ComponentPosID=@Pos", oParams) == 1;
         }
+
+        /// <summary>Stock of the product for the release check: on hand (lStockProofType 0) or available at dtProofDate.</summary>
+        public static decimal gcGetProductStock(ClientInfo oClientInfo, int lProductID, int lVariantID, DateTime dtProofDate, int lStockProofType) =>
+            lStockProofType == 0 ? StockProductInfo.gcGetProductStock(oClientInfo, lProductID, lVariantID, "")
+                : StockProductInfo.gcGetProductAvailableStock(oClientInfo, lProductID, lVariantID, "", -1, 0, 0, oClientInfo.oClientProperties.lDivisionNr, dtProofDate);
     }
 }

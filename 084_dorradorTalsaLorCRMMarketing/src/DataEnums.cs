@@ -7,7 +7,7 @@ namespace dorrador.TalsaLor.CRM.Marketing
         public enum tyMarketingScoreObject { Page = 1 }
 
         /// <summary>Log value of a portal page (tdWPLogValues.LogValueID); Product = page shows the product of the ProductID parameter.</summary>
-        public enum tyLogValue { Product = 1 }
+        public enum tyLogValue { Product = 3 }
 
         /// <summary>Kind of entry in tdWPLastProducts.Type: viewed or put into the basket.</summary>
         public enum tyWebPortalLastProductType { View = 0, Basket = 1 }

@@ -67,6 +67,8 @@ namespace dorrador.Stubs.SqlServer
                         else msRep[i] = "\"" + sName.Replace("\"", "\"\"") + "\"";
                     }
                     else if (u.StartsWith("N'")) msRep[i] = s.Substring(1);
+                    else if (s[0] == '\'' && Is(p, "AS")) msRep[i] = "\"" + s.Substring(1, s.Length - 2).Replace("''", "'").ToLowerInvariant() + "\""; // AS 'alias'
+
                     else if (u == "WITH" && Is(Nx(i), "(") && Hint(Nx(Nx(i)))) Drop(i, Close(Nx(i)));
                     else if (s == "(" && Is(Nx(i), "NOLOCK")) Drop(i, Close(i));
                     else if (u == "COLLATE") Drop(i, Nx(i));

@@ -37,6 +37,7 @@ namespace dorrador.Stubs.WebHost
 
         public void ProcessRequest(ListenerRequest oRequest)
         {
+            AppDomain.CurrentDomain.FirstChanceException += (o, e) => Console.Error.WriteLine("FCE: " + e.Exception.GetType() + ": " + e.Exception.Message);
             var oWorker = new WorkerRequest(oRequest);
             HttpRuntime.ProcessRequest(oWorker);
             oWorker.mDone.WaitOne(TimeSpan.FromMinutes(5));
@@ -104,13 +105,15 @@ namespace dorrador.Stubs.WebHost
         public WorkerRequest(ListenerRequest oReq) : base(oReq.sPath.TrimStart('/'), oReq.sQuery, null) { mReq = oReq; }
 
         public override string GetUriPath() { return mReq.sPath; }
+        public override string GetFilePath() { return mReq.sPath; }
+        public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, mReq.sPath.TrimStart('/').Replace('/', Path.DirectorySeparatorChar)); }
         public override string GetHttpVerbName() { return mReq.sVerb; }
         public override string GetHttpVersion() { return mReq.sProtocol; }
         public override string GetRemoteAddress() { return mReq.sRemote; }
         public override int GetRemotePort() { return mReq.lRemotePort; }
         public override string GetLocalAddress() { return mReq.sLocal; }
         public override int GetLocalPort() { return mReq.lLocalPort; }
-        public override string GetServerName() { return GetKnownRequestHeader(HeaderHost) ?? mReq.sLocal; }
+        public override string GetServerName() { return (GetKnownRequestHeader(HeaderHost) ?? mReq.sLocal).Split(':')[0]; }
         public override byte[] GetPreloadedEntityBody() { return mReq.aBody; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
         public override int GetTotalEntityBodyLength() { return mReq.aBody.Length; }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class CustomerGroup : DataObject
     {
+        public string CustomerGroupName { get => mS("CustomerGroupName"); set => mSet("CustomerGroupName", value); }
     }
 }

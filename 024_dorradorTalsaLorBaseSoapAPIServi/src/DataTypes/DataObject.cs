@@ -14,7 +14,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
         protected string mS(string sName) => oDyn.get_sProp(sName);
         protected int mL(string sName) => oDyn.get_lProp(sName);
         protected decimal mC(string sName) => oDyn.get_cProp(sName);
-        protected double mD(string sName) => oDyn.get_dProp(sName);
         protected bool mB(string sName) => oDyn.get_bProp(sName);
         protected DateTime mDt(string sName) => oDyn.get_dtProp(sName);
         protected void mSet(string sName, object vntValue) => oDyn.set_Prop(sName, vntValue);

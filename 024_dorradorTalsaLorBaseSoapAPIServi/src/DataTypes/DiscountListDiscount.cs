@@ -5,5 +5,10 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class DiscountListDiscount : DataObject
     {
+        public decimal Discount { get => mC("Discount"); set => mSet("Discount", value); }
+        public int DiscountListID { get => mL("DiscountListID"); set => mSet("DiscountListID", value); }
+        public decimal Quantity { get => mC("Quantity"); set => mSet("Quantity", value); }
+        public DiscountListDiscount() { }
+        public DiscountListDiscount(int lDiscountListID, decimal cQuantity, decimal cDiscount) { DiscountListID = lDiscountListID; Quantity = cQuantity; Discount = cDiscount; }
     }
 }

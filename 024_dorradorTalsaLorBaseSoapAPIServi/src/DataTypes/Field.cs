@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class Field : DataObject
     {
+        public string FieldName { get => mS("FieldName"); set => mSet("FieldName", value); }
     }
 }

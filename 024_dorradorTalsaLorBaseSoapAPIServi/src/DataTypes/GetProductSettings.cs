@@ -5,5 +5,8 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class GetProductSettings : DataObject
     {
+        public bool GetDocuments { get => mB("GetDocuments"); set => mSet("GetDocuments", value); }
+        public GetProductSettings() { }
+        public GetProductSettings(bool bGetDocuments) { GetDocuments = bGetDocuments; }
     }
 }

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
-    public class InventoryPosResult : DataObject
+    public class InventoryPosResult : InventoryPos
     {
+
     }
 }

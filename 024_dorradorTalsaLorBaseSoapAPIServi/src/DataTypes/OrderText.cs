@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class OrderText : DataObject
     {
+        public List<OrderTextLanguage> OrderTextLanguages { get; set; } = new List<OrderTextLanguage>();
     }
 }

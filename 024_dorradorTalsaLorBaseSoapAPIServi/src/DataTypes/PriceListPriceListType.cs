@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class PriceListPriceListType : DataObject
     {
+        public string PriceListTypeDesc { get => mS("PriceListTypeDesc"); set => mSet("PriceListTypeDesc", value); }
+        public int PriceListTypeID { get => mL("PriceListTypeID"); set => mSet("PriceListTypeID", value); }
     }
 }

@@ -5,5 +5,9 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ProductType : DataObject
     {
+        public string ProductTypeDesc { get => mS("ProductTypeDesc"); set => mSet("ProductTypeDesc", value); }
+        public string ProductTypeID { get => mS("ProductTypeID"); set => mSet("ProductTypeID", value); }
+        public ProductType() { }
+        public ProductType(string sProductTypeID, string sProductTypeDesc) { ProductTypeID = sProductTypeID; ProductTypeDesc = sProductTypeDesc; }
     }
 }

@@ -5,5 +5,8 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ProjectGroup : DataObject
     {
+        public string ProjectGroupDesc { get => mS("ProjectGroupDesc"); set => mSet("ProjectGroupDesc", value); }
+        public string ProjectGroupName { get => mS("ProjectGroupName"); set => mSet("ProjectGroupName", value); }
+        public string ProjectGroupTree { get => mS("ProjectGroupTree"); set => mSet("ProjectGroupTree", value); }
     }
 }

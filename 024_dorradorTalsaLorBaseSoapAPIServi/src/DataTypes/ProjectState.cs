@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ProjectState : DataObject
     {
+        public string ProjectStateDesc { get => mS("ProjectStateDesc"); set => mSet("ProjectStateDesc", value); }
+        public string ProjectStateName { get => mS("ProjectStateName"); set => mSet("ProjectStateName", value); }
     }
 }

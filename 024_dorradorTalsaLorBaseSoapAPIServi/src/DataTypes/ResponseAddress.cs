@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseAddress : SoapAPIResponse
     {
+        public Address Address { get; set; }
     }
 }

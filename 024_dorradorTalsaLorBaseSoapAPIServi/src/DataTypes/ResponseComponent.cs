@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseComponent : SoapAPIResponse
     {
+        public Component Component { get; set; }
+        public DateTime ResponseTime { get; set; } = DateTime.Now;
     }
 }

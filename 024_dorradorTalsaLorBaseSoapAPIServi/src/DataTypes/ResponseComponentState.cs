@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseComponentState : SoapAPIResponse
     {
+        public Component.wfEnumComponentState ComponentState { get; set; }
     }
 }

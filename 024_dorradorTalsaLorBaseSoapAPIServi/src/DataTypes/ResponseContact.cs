@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseContact : SoapAPIResponse
     {
+        public Contact Contact { get; set; }
     }
 }

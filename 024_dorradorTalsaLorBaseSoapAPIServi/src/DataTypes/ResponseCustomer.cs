@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseCustomer : SoapAPIResponse
     {
+        public Customer Customer { get; set; }
+        public List<Customer> ExistingCustomers { get; set; } = new List<Customer>();
     }
 }

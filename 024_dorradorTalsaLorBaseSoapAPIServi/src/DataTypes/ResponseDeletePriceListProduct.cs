@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseDeletePriceListProduct : SoapAPIResponse
     {
+
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseDeleteProductReservation : SoapAPIResponse
     {
+        public List<ProductStockReservation> ProductStockReservations { get; set; } = new List<ProductStockReservation>();
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseFastComponentPos : SoapAPIResponse
     {
+        public DateTime ResponseTime { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseHiringTime : SoapAPIResponse
     {
+        public HiringTime HiringTime { get; set; }
     }
 }

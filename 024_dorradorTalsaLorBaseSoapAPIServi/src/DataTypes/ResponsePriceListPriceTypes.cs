@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponsePriceListPriceTypes : SoapAPIResponse
     {
+        public List<PriceListPriceListType> PriceListTypes { get; set; } = new List<PriceListPriceListType>();
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponsePriceListProducts : SoapAPIResponse
     {
+        public List<PriceListProduct> PriceListProducts { get; set; } = new List<PriceListProduct>();
     }
 }

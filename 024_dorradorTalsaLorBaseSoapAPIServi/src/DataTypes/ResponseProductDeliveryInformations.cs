@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseProductDeliveryInformations : SoapAPIResponse
     {
+        public DateTime NextDeliveryDate { get; set; }
+        public decimal NextDeliveryQuantity { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseProductStockValue : SoapAPIResponse
     {
+        public ProductStockValue ProductStockValue { get; set; }
     }
 }

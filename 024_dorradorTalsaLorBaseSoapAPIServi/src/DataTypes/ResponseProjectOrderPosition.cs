@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseProjectOrderPosition : SoapAPIResponse
     {
+        public ProjectOrderPosition ProjectOrderPosition { get; set; }
     }
 }

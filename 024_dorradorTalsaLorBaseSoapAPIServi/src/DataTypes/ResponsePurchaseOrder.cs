@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponsePurchaseOrder : SoapAPIResponse
     {
+        public PurchaseOrder PurchaseOrder { get; set; }
     }
 }

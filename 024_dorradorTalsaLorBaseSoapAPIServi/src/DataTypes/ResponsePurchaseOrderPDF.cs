@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponsePurchaseOrderPDF : SoapAPIResponse
     {
+        public PurchaseOrderPDF PurchaseOrderPDF { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseSalesContact : SoapAPIResponse
     {
+        public SalesContact SalesContact { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseStockSessionPos : SoapAPIResponse
     {
+        public StockSessionPos StockSessionPos { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class ResponseSupplier : SoapAPIResponse
     {
+        public List<Supplier> ExistingSuppliers { get; set; } = new List<Supplier>();
+        public Supplier Supplier { get; set; }
     }
 }

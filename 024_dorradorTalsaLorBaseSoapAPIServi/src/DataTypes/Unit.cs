@@ -5,5 +5,7 @@ namespace dorrador.TalsaLor.Base.SoapAPI.DataTypes
 {
     public class Unit : DataObject
     {
+        public string UnitDesc { get => mS("UnitDesc"); set => mSet("UnitDesc", value); }
+        public string UnitName { get => mS("UnitName"); set => mSet("UnitName", value); }
     }
 }

@@ -210,8 +210,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
     {
       // Fincancials is copied onto the order first, because every later step reads it to decide
       // whether to negate quantities and amounts.
-      oOrder.oMember.Prop["Fincancials"] = DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.lProp["OrderType"].ToString(),
-        0, wfEnumDataSources.wfDataSourceClient);
+      oOrder.oMember.set_Prop("Fincancials", DataMethods.glGetDBValue(oClientInfo, "Fincancials", "tdSalesOrderTypes", "OrderType=" + oOrder.oMember.get_lProp("OrderType").ToString(),
+        0, wfEnumDataSources.wfDataSourceClient));
 
       // Order matters: delivery creates SupplyChainTradeTransaction, settlement must exist before
       // positions and charges are attached, and the monetary summation must come last because it
@@ -231,8 +231,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
     private void mHandlePositions(ClientInfo oClientInfo, SalesOrder oOrder)
     {
-      String sCurrUnit = oOrder.oMember.sProp["CurrUnit"];
-      bool bPriceType = oOrder.oMember.bProp["PriceType"];
+      String sCurrUnit = oOrder.oMember.get_sProp("CurrUnit");
+      bool bPriceType = oOrder.oMember.get_bProp("PriceType");
       // Recalculation runs before the positions are read, because the per-line prices and sums
       // below come from the recalculated order.
       if (bPriceType)
@@ -246,9 +246,9 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         // Deleted and internal positions never reach the document. Types other than 1, 2, 3 and 5
         // are ignored silently.
-        if (oPos.oMember.lProp["PosDeleted"] != 0 || oPos.oMember.bProp["IsInternalPos"])
+        if (oPos.oMember.get_lProp("PosDeleted") != 0 || oPos.oMember.get_bProp("IsInternalPos"))
           continue;
-        int lPosType = oPos.oMember.lProp["PosType"];
+        int lPosType = oPos.oMember.get_lProp("PosType");
         switch (lPosType)
         {
           case 1:
@@ -274,15 +274,15 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
     private TradeAllowanceChargeType mGetSumPosition(ClientInfo oClientInfo, SalesOrderPos oPos, String sCurrUnit)
     {
 
-      decimal cDiscountSum = oPos.oMember.cProp["DiscountS"];
+      decimal cDiscountSum = oPos.oMember.get_cProp("DiscountS");
       // Sum positions without a discount amount produce no allowance or charge.
       if (cDiscountSum == 0)
         return null;
-      decimal cDiscount = oPos.oMember.cProp["Discount"];
-      int lDiscountType = oPos.oMember.lProp["DiscountType"];
-      decimal cPrice = oPos.oMember.cProp["Price"];
-      string sName1 = oPos.oMember.sProp["name1"];
-      int lTaxKey = oPos.oMember.lProp["TaxKey"];
+      decimal cDiscount = oPos.oMember.get_cProp("Discount");
+      int lDiscountType = oPos.oMember.get_lProp("DiscountType");
+      decimal cPrice = oPos.oMember.get_cProp("Price");
+      string sName1 = oPos.oMember.get_sProp("name1");
+      int lTaxKey = oPos.oMember.get_lProp("TaxKey");
 
       TradeAllowanceChargeType oTradeAllowance = new TradeAllowanceChargeType();
       oTradeAllowance.ChargeIndicator = new IndicatorType();
@@ -325,8 +325,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
       if (lTaxKey > 0)
       {
-        int lPosIndex = oPos.oMember.lProp["PosIndex"];
-        int lOrderID = oPos.oMember.lProp["OrderID"];
+        int lPosIndex = oPos.oMember.get_lProp("PosIndex");
+        int lOrderID = oPos.oMember.get_lProp("OrderID");
         // The sum position takes the tax of the nearest preceding product position (highest
         // PosIndex below its own). Its own tax key only decides whether a tax is attached at all.
         FastRecordset oTaxRS = DataMethods.gfrsGetFastRecordset(oClientInfo, "TOP 1 TaxKey", "tdSalesOrderPos", "PosType IN (1,2,3) AND TaxKey>0 AND OrderID=" + lOrderID.ToString() + " AND PosIndex<" + lPosIndex.ToString(), string.Empty, "PosIndex desc", wfEnumDataSources.wfDataSourceClient);
@@ -359,24 +359,24 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       oSupplyChainTradeLineItemType.SpecifiedLineTradeAgreement = new LineTradeAgreementType();
       oSupplyChainTradeLineItemType.SpecifiedTradeProduct = new TradeProductType();
 
-      oSupplyChainTradeLineItemType.AssociatedDocumentLineDocument.LineID = new IDType() { Value = oPos.oMember.sProp["PosIndex"] };
+      oSupplyChainTradeLineItemType.AssociatedDocumentLineDocument.LineID = new IDType() { Value = oPos.oMember.get_sProp("PosIndex") };
 
-      int lProductID = oPos.oMember.lProp["ProductID"];
+      int lProductID = oPos.oMember.get_lProp("ProductID");
 
-      String sEANNumber = ZUGFeRDHelper.sGetProductEANNumber(oClientInfo, lProductID, oPos.oMember.sProp["Unit"]);
+      String sEANNumber = ZUGFeRDHelper.sGetProductEANNumber(oClientInfo, lProductID, oPos.oMember.get_sProp("Unit"));
       if (!String.IsNullOrEmpty(sEANNumber))
       {
         oSupplyChainTradeLineItemType.SpecifiedTradeProduct.GlobalID = new IDType() { Value = sEANNumber, schemeID = "0160"};
       }
       NoteType[] oNotes = null;
 
-      String sPosName = oPos.oMember.sProp["name1"];
+      String sPosName = oPos.oMember.get_sProp("name1");
       if (!String.IsNullOrEmpty(sPosName))
       {
         oSupplyChainTradeLineItemType.SpecifiedTradeProduct.Name = new TextType() { Value = sPosName };
       }
 
-      String sPosText = oPos.oMember.sProp["PosText"];
+      String sPosText = oPos.oMember.get_sProp("PosText");
       if (!String.IsNullOrEmpty(sPosText))
       {
         sPosText = StringFunctions.gsConvertHTML2Plain(sPosText);
@@ -384,7 +384,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           oSupplyChainTradeLineItemType.SpecifiedTradeProduct.Description = new TextType() { Value = sPosText };
       }
 
-      String name2 = oPos.oMember.sProp["name2"];
+      String name2 = oPos.oMember.get_sProp("name2");
       if (!String.IsNullOrEmpty(name2))
       {
         oNotes = new NoteType[1];
@@ -394,12 +394,12 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
 
 
-      decimal cQuantity = oPos.oMember.cProp["Quantity"];
-      int lPriceDecimals = oPos.oMember.lProp["PriceDecimals"];
-      decimal cTurnover = oPos.oMember.cProp["Turnover"];
-      decimal cPrice = oPos.oMember.cProp["Price"];
-      decimal cPriceUnit = oPos.oMember.cProp["PriceUnit"];
-      String sPriceBaseUnit = oPos.oMember.sProp["PriceBaseUnit"];
+      decimal cQuantity = oPos.oMember.get_cProp("Quantity");
+      int lPriceDecimals = oPos.oMember.get_lProp("PriceDecimals");
+      decimal cTurnover = oPos.oMember.get_cProp("Turnover");
+      decimal cPrice = oPos.oMember.get_cProp("Price");
+      decimal cPriceUnit = oPos.oMember.get_cProp("PriceUnit");
+      String sPriceBaseUnit = oPos.oMember.get_sProp("PriceBaseUnit");
 
       if (cPriceUnit == 0)
       {
@@ -410,13 +410,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         sPriceUnitCode = DataMethods.gsGetDBValue(oClientInfo, "UnitCode", "tdUnits", "UnitName=" + sPriceBaseUnit.gs2Sql(), null, wfEnumDataSources.wfDataSourceClient);
       }
-      decimal cPriceS = oPos.oMember.cProp["PriceS"];
-      decimal cDiscountS = oPos.oMember.cProp["DiscountS"];
-      decimal cDiscount = oPos.oMember.cProp["Discount"];
-      int lTaxKey = oPos.oMember.lProp["TaxKey"];
-      String sUnit = oPos.oMember.sProp["Unit"];
+      decimal cPriceS = oPos.oMember.get_cProp("PriceS");
+      decimal cDiscountS = oPos.oMember.get_cProp("DiscountS");
+      decimal cDiscount = oPos.oMember.get_cProp("Discount");
+      int lTaxKey = oPos.oMember.get_lProp("TaxKey");
+      String sUnit = oPos.oMember.get_sProp("Unit");
 
-      if (oOrder.oMember.lProp["Fincancials"] > 0)
+      if (oOrder.oMember.get_lProp("Fincancials") > 0)
       {
         cQuantity = -cQuantity;
       }
@@ -479,8 +479,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
 
 
-      String sProductNumber = oPos.oMember.sProp["ProductNumber"];
-      String sReferenceNumber = oPos.oMember.sProp["ReferenceNumber"];
+      String sProductNumber = oPos.oMember.get_sProp("ProductNumber");
+      String sReferenceNumber = oPos.oMember.get_sProp("ReferenceNumber");
 
 
       if (sProductNumber.bIsNotNullOrEmpty())
@@ -490,7 +490,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         oSupplyChainTradeLineItemType.SpecifiedTradeProduct.BuyerAssignedID = new IDType() { Value = sReferenceNumber };
       }
 
-      oSupplyChainTradeLineItemType.SpecifiedTradeProduct.IncludedReferencedProduct = mAddReferencedProductItems(oClientInfo, oPos, oOrder.oMember.lProp["CustomerID"]);
+      oSupplyChainTradeLineItemType.SpecifiedTradeProduct.IncludedReferencedProduct = mAddReferencedProductItems(oClientInfo, oPos, oOrder.oMember.get_lProp("CustomerID"));
 
       oSupplyChainTradeLineItemType.SpecifiedLineTradeSettlement.SpecifiedTradeSettlementLineMonetarySummation = new TradeSettlementLineMonetarySummationType();
       var oLineMonetarySummation = oSupplyChainTradeLineItemType.SpecifiedLineTradeSettlement.SpecifiedTradeSettlementLineMonetarySummation;
@@ -498,20 +498,20 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       // negated for credit notes, the same as the quantity.
       decimal cLineTotalAmount = cPriceS + cDiscountS;
       decimal cTotalAllowanceChargeAmount = cDiscountS;
-      if (oOrder.oMember.lProp["Fincancials"] > 0)
+      if (oOrder.oMember.get_lProp("Fincancials") > 0)
       {
         cLineTotalAmount = -cLineTotalAmount;
         cTotalAllowanceChargeAmount = -cTotalAllowanceChargeAmount;
       }
       oLineMonetarySummation.LineTotalAmount = new AmountType() { Value = cLineTotalAmount, currencyID = null };
 
-      DateTime dtDeliveryDate = oPos.oMember.dtProp["DeliveryDate"];
+      DateTime dtDeliveryDate = oPos.oMember.get_dtProp("DeliveryDate");
       String sOrderOutgoingNumber = DataMethods.gsGetDBValue(oClientInfo, "so.OrderNumber",
-        "tdSalesOrders so INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND OrderTypeInitials='LS' AND sop.MainPosID=" + oPos.oMember.lProp["MainPosID"].ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
+        "tdSalesOrders so INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND OrderTypeInitials='LS' AND sop.MainPosID=" + oPos.oMember.get_lProp("MainPosID").ToString(), "", "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrWhiteSpace(sOrderOutgoingNumber))
       {
         sOrderOutgoingNumber = DataMethods.gsGetDBValue(oClientInfo, "so.OrderNumber",
-          "tdSalesOrders so INNER JOIN tdSalesOrderTypes t ON t.OrderType=so.OrderType AND t.StateOutput IN (2,3) INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND sop.MainPosID=" + oPos.oMember.lProp["MainPosID"].ToString(),
+          "tdSalesOrders so INNER JOIN tdSalesOrderTypes t ON t.OrderType=so.OrderType AND t.StateOutput IN (2,3) INNER JOIN tdSalesOrderPos sop ON sop.OrderID=so.OrderID AND sop.MainPosID=" + oPos.oMember.get_lProp("MainPosID").ToString(),
           "", "", wfEnumDataSources.wfDataSourceClient);
       }
       if (!String.IsNullOrWhiteSpace(sOrderOutgoingNumber))
@@ -532,14 +532,14 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
     private ReferencedProductType[] mAddReferencedProductItems(ClientInfo oClientInfo, SalesOrderPos oPos, int lCustomerID)
     {
-      int lProductID = oPos.oMember.lProp["ProductID"];
-      bool bHasVariants = oPos.oMember.bProp["HasVariants"];
+      int lProductID = oPos.oMember.get_lProp("ProductID");
+      bool bHasVariants = oPos.oMember.get_bProp("HasVariants");
       if (lProductID == 0 || !bHasVariants)
       {
         return null;
       }
 
-      String sUnit = oPos.oMember.sProp["Unit"];
+      String sUnit = oPos.oMember.get_sProp("Unit");
       String sQuantityUnitCode = ZUGFeRDHelper.QuantityCodes.sGetQuantityUnitCodeFromUnit(sUnit);
 
       List<ReferencedProductType> oReferencedProductTypes = new List<ReferencedProductType>();
@@ -552,7 +552,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           oReferencedProduct.UnitQuantity = new QuantityType()
           {
             unitCode = sQuantityUnitCode,
-            Value = oPosVar.oMember.cProp["Quantity"]
+            Value = oPosVar.oMember.get_cProp("Quantity")
           };
 
           oReferencedProduct.Name = new TextType() { Value = referencedProductType.Name };
@@ -577,7 +577,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
     private void mAddApplicableSupplyChainTradeSettlement(ClientInfo oClientInfo, SalesOrder oOrder)
     {
-      String sCurrUnit = oOrder.oMember.sProp["CurrUnit"];
+      String sCurrUnit = oOrder.oMember.get_sProp("CurrUnit");
       CrossIndustryDocumentType.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement = new HeaderTradeSettlementType();
       var oHeaderTradeSettlement = CrossIndustryDocumentType.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement;
 
@@ -586,17 +586,17 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       {
         oHeaderTradeSettlement.InvoiceCurrencyCode = new CurrencyCodeType() { Value = oCurrencyCode };
       }
-      DateTime dtOrderDate = oOrder.oMember.dtProp["OrderDate"];
+      DateTime dtOrderDate = oOrder.oMember.get_dtProp("OrderDate");
       if (dtOrderDate == DateTime.MinValue)
       {
-        dtOrderDate = oOrder.oMember.dtProp["BookingDate"];
+        dtOrderDate = oOrder.oMember.get_dtProp("BookingDate");
       }
 
 
 
-      oHeaderTradeSettlement.PaymentReference = new TextType() { Value = oOrder.oMember.sProp["OrderNumber"] + " " + dtOrderDate.ToString("yyyyMMdd", ZUGFeRDHelper.oCulture) };
+      oHeaderTradeSettlement.PaymentReference = new TextType() { Value = oOrder.oMember.get_sProp("OrderNumber") + " " + dtOrderDate.ToString("yyyyMMdd", ZUGFeRDHelper.oCulture) };
 
-      int lInvoiceTo = oOrder.oMember.lProp["InvoiceTo"];
+      int lInvoiceTo = oOrder.oMember.get_lProp("InvoiceTo");
       if (lInvoiceTo != 0)
       {
         String sDUNS = DataMethods.gsGetDBValue(oClientInfo, "a.DUNSNumber", "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lInvoiceTo.ToString(), "", wfEnumDataSources.wfDataSourceClient);
@@ -614,7 +614,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         }
       }
 
-      String sPAName = ZUGFeRDHelper.sGetName(oOrder.oMember.sProp["PAName1"], oOrder.oMember.sProp["PAName2"]);
+      String sPAName = ZUGFeRDHelper.sGetName(oOrder.oMember.get_sProp("PAName1"), oOrder.oMember.get_sProp("PAName2"));
       if (!String.IsNullOrEmpty(sPAName))
       {
         if (oHeaderTradeSettlement.InvoiceeTradeParty == null)
@@ -644,10 +644,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
     private void mAddMonetarySummation(ClientInfo oClientInfo, SalesOrder oOrder)
     {
       SupplyChainTradeTransactionType oSupplyChainTradeTransaction = mDocument.SupplyChainTradeTransaction;
-      String sCurrUnit = oOrder.oMember.sProp["CurrUnit"];
-      decimal cSumGross = oOrder.oMember.cProp["OrderSumGross"];
-      decimal cTaxSum = oOrder.oMember.cProp["TaxSum"];
-      if (oOrder.oMember.lProp["Fincancials"] > 0)
+      String sCurrUnit = oOrder.oMember.get_sProp("CurrUnit");
+      decimal cSumGross = oOrder.oMember.get_cProp("OrderSumGross");
+      decimal cTaxSum = oOrder.oMember.get_cProp("TaxSum");
+      if (oOrder.oMember.get_lProp("Fincancials") > 0)
       {
         cTaxSum = -cTaxSum;
         cSumGross = -cSumGross;
@@ -731,28 +731,28 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
     {
       List<TradePaymentTermsType> oTradePaymentTermsTypes = new List<TradePaymentTermsType>();
 
-      String sCurrUnit = oOrder.oMember.sProp["CurrUnit"];
-      DateTime dtBookingDate = oOrder.oMember.dtProp["BookingDate"];
-      decimal cSumGross = oOrder.oMember.cProp["OrderSumGross"];
+      String sCurrUnit = oOrder.oMember.get_sProp("CurrUnit");
+      DateTime dtBookingDate = oOrder.oMember.get_dtProp("BookingDate");
+      decimal cSumGross = oOrder.oMember.get_cProp("OrderSumGross");
 
       foreach (SalesOrderPayment oPayment in oOrder.Payments)
       {
-        int lPaymentTarget = oPayment.oMember.lProp["PaymentTarget"];
-        int lCashDiscountDuration1 = oPayment.oMember.lProp["CashDiscountDuration1"];
-        int lCashDiscountDuration2 = oPayment.oMember.lProp["CashDiscountDuration2"];
-        decimal cCashDiscountPercent1 = oPayment.oMember.cProp["CashDiscountPercent1"];
-        decimal cCashDiscountPercent2 = oPayment.oMember.cProp["CashDiscountPercent2"];
-        decimal cPaySum = oPayment.oMember.cProp["PaymentSum"];
+        int lPaymentTarget = oPayment.oMember.get_lProp("PaymentTarget");
+        int lCashDiscountDuration1 = oPayment.oMember.get_lProp("CashDiscountDuration1");
+        int lCashDiscountDuration2 = oPayment.oMember.get_lProp("CashDiscountDuration2");
+        decimal cCashDiscountPercent1 = oPayment.oMember.get_cProp("CashDiscountPercent1");
+        decimal cCashDiscountPercent2 = oPayment.oMember.get_cProp("CashDiscountPercent2");
+        decimal cPaySum = oPayment.oMember.get_cProp("PaymentSum");
         TradePaymentTermsType oTradePaymentTermsType;
 
-        DateTime dtValutaDate = oPayment.oMember.dtProp["ValutaDate"];
+        DateTime dtValutaDate = oPayment.oMember.get_dtProp("ValutaDate");
         // A missing valuta date falls back to the booking date. Every due date is counted from it.
         if (dtValutaDate == DateTime.MinValue)
         {
           dtValutaDate = dtBookingDate;
         }
 
-        int lPaymentCondition = oPayment.oMember.lProp["PaymentCondition"];
+        int lPaymentCondition = oPayment.oMember.get_lProp("PaymentCondition");
         String sConditionShortDesc=null;
         TextType oStatementText = null;
         if (lPaymentCondition > 0)
@@ -914,8 +914,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
     private TradeTaxType[] mGetApplicableTradeTax(ClientInfo oClientInfo, SalesOrder oOrder)
     {
-      bool bNegativInvoice = oOrder.oMember.lProp["Fincancials"] > 0;
-      bool bPriceType = oOrder.oMember.bProp["PriceType"];
+      bool bNegativInvoice = oOrder.oMember.get_lProp("Fincancials") > 0;
+      bool bPriceType = oOrder.oMember.get_bProp("PriceType");
       List<TradeTaxType> oTradeTaxTypes = new List<TradeTaxType>();
       foreach (SalesOrderTax oTax in oOrder.Taxes)
       {
@@ -992,7 +992,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         SalesOrderPayment oPayment = oPayments.oDefaultPayment;
 
         DynamicObject oSEPAMandat = null;
-        Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes", "CollectionTypeID=" + oPayment.oMember.sProp["CollectionType"].gs2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
+        Recordset oRS = DataMethods.grsGetDBRecordset(oClientInfo, "*", "tdCollectionTypes", "CollectionTypeID=" + oPayment.oMember.get_sProp("CollectionType").gs2Sql(), "", "", wfEnumDataSources.wfDataSourceClient);
         if (!oRS.EOF)
         {
           int lXInvoiceCode = oRS.get_Item("XInvoiceCode").lValue;
@@ -1013,40 +1013,40 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
                 if (lXInvoiceCode == 48) //karte
                 {
                   // Only the first 6 card digits are written.
-                  String sCardID = StringFunctions.Left(oPayment.oMember.sProp["CreditCardNumber"], 6);
-                  String sCardholderName = oPayment.oMember.sProp["CreditCardHolder"];
+                  String sCardID = StringFunctions.Left(oPayment.oMember.get_sProp("CreditCardNumber"), 6);
+                  String sCardholderName = oPayment.oMember.get_sProp("CreditCardHolder");
                   oTradeSettlementPaymentMeansType.ApplicableTradeSettlementFinancialCard = new TradeSettlementFinancialCardType() { ID = new IDType() { Value = sCardID }, CardholderName = new TextType() { Value = sCardholderName } };
                 }
                 else if (oRS.get_Item("DebitAdviceAllowed").bValue && (lXInvoiceCode == 49 || lXInvoiceCode == 59)) //lastschrift
                 {
                   //ZUGFeRDID 59, SEPA Lastschriftmandat
 
-                  int lCustomerID = oOrder.oMember.lProp["CustomerID"];
-                  int lBankDataID = oOrder.oMember.lProp["BankDataID"];
+                  int lCustomerID = oOrder.oMember.get_lProp("CustomerID");
+                  int lBankDataID = oOrder.oMember.get_lProp("BankDataID");
                   if (lBankDataID == 0)
-                    lBankDataID = oPayment.oMember.lProp["BankDataID"];
+                    lBankDataID = oPayment.oMember.get_lProp("BankDataID");
                   oSEPAMandat = ZUGFeRDHelper.getCustomerBankData(oClientInfo, lBankDataID, lCustomerID);
-                  String sIBAN = oSEPAMandat.sProp["BankIBAN"];
+                  String sIBAN = oSEPAMandat.get_sProp("BankIBAN");
 
                   if (!String.IsNullOrEmpty(sIBAN))
                   {
-                    oTradeSettlementPaymentMeansType.PayerPartyDebtorFinancialAccount = new DebtorFinancialAccountType() { IBANID = new IDType() { Value = oSEPAMandat.sProp["BankIBAN"] } };
+                    oTradeSettlementPaymentMeansType.PayerPartyDebtorFinancialAccount = new DebtorFinancialAccountType() { IBANID = new IDType() { Value = oSEPAMandat.get_sProp("BankIBAN") } };
                   }
                 }
                 else
                 {
-                  int lDivisionNr = oOrder.oMember.lProp["DivisionNr"];
+                  int lDivisionNr = oOrder.oMember.get_lProp("DivisionNr");
                   DynamicObject oBankAccount = ZUGFeRDHelper.getBankAccount(oClientInfo, sCurrUnit, lDivisionNr);
                   if (oBankAccount.lPropertyCount > 0)
                   {
                     oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount = new CreditorFinancialAccountType();
-                    if (oBankAccount.sProp["BankAccountOwner"].bIsNotNullOrEmpty())
-                      oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount.AccountName = new TextType() { Value = oBankAccount.sProp["BankAccountOwner"] };
-                    if (oBankAccount.sProp["BankIBAN"].bIsNotNullOrEmpty())
-                      oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount.IBANID = new IDType() { Value = oBankAccount.sProp["BankIBAN"] };
-                    if (oBankAccount.sProp["BankBIC"].bIsNotNullOrEmpty())
+                    if (oBankAccount.get_sProp("BankAccountOwner").bIsNotNullOrEmpty())
+                      oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount.AccountName = new TextType() { Value = oBankAccount.get_sProp("BankAccountOwner") };
+                    if (oBankAccount.get_sProp("BankIBAN").bIsNotNullOrEmpty())
+                      oTradeSettlementPaymentMeansType.PayeePartyCreditorFinancialAccount.IBANID = new IDType() { Value = oBankAccount.get_sProp("BankIBAN") };
+                    if (oBankAccount.get_sProp("BankBIC").bIsNotNullOrEmpty())
                     {
-                      oTradeSettlementPaymentMeansType.PayeeSpecifiedCreditorFinancialInstitution = new CreditorFinancialInstitutionType() { BICID = new IDType() { Value = oBankAccount.sProp["BankBIC"] } };
+                      oTradeSettlementPaymentMeansType.PayeeSpecifiedCreditorFinancialInstitution = new CreditorFinancialInstitutionType() { BICID = new IDType() { Value = oBankAccount.get_sProp("BankBIC") } };
                     }
                   }
                 }
@@ -1059,14 +1059,14 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         // after the credit-note sign flip. They replace any terms set earlier, and are themselves
         // overwritten by the terms built in mAddSpecifiedTradePaymentTerms when that method adds
         // any.
-        decimal cTotalSalesOrderValue = oOrder.oMember.cProp["OrderSumGross"];
-        if (oOrder.oMember.lProp["Fincancials"] > 0)
+        decimal cTotalSalesOrderValue = oOrder.oMember.get_cProp("OrderSumGross");
+        if (oOrder.oMember.get_lProp("Fincancials") > 0)
         {
           cTotalSalesOrderValue = -cTotalSalesOrderValue;
         }
         if (cTotalSalesOrderValue > 0)
         {
-          int lPaymentCondition = oPayment.oMember.lProp["PaymentCondition"];
+          int lPaymentCondition = oPayment.oMember.get_lProp("PaymentCondition");
           if (lPaymentCondition > 0)
           {
             // The long description is preferred, and the short one is used when it is null.
@@ -1074,7 +1074,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
             if (!String.IsNullOrEmpty(oDesc))
             {
               TradePaymentTermsType oTradePaymentTermsType = new TradePaymentTermsType() { Description = new TextType() { Value = oDesc } };
-              decimal cPaySum = oPayment.oMember.cProp["PaymentSum"];
+              decimal cPaySum = oPayment.oMember.get_cProp("PaymentSum");
               if (cPaySum != 0 && cPaySum != cTotalSalesOrderValue)
               {
                 //Ratenzahlung 
@@ -1086,7 +1086,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
                 if (oSEPAMandat != null)
                 {
                   //ZUGFeRDID 59, SEPA Lastschriftmandat
-                  String sMandatCode = oSEPAMandat.sProp["SEPAMandat"];
+                  String sMandatCode = oSEPAMandat.get_sProp("SEPAMandat");
                   if (!String.IsNullOrEmpty(sMandatCode))
                   {
                     oTradePaymentTermsType.DirectDebitMandateID = new IDType() { Value = sMandatCode };
@@ -1108,7 +1108,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       CrossIndustryDocumentType.ExchangedDocumentContext = new ExchangedDocumentContextType();
       var oExchangedDocumentContext = CrossIndustryDocumentType.ExchangedDocumentContext;
       oExchangedDocumentContext.GuidelineSpecifiedDocumentContextParameter = new DocumentContextParameterType() { ID = new IDType() { Value = sDocumentContextParameterType } };
-      String sReferenceText = oMember.sProp["ReferenceText"];
+      String sReferenceText = oMember.get_sProp("ReferenceText");
       if (!string.IsNullOrWhiteSpace(sReferenceText))
       {
         oExchangedDocumentContext.BusinessProcessSpecifiedDocumentContextParameter = new DocumentContextParameterType() { ID = new IDType() { Value = sReferenceText } };
@@ -1117,32 +1117,32 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
     private void mAddHeaderExchangedDocument(ClientInfo oClientInfo, DynamicObject oMember)
     {
-      DateTime dtOrderDate = oMember.dtProp["OrderDate"];
+      DateTime dtOrderDate = oMember.get_dtProp("OrderDate");
       if (dtOrderDate == DateTime.MinValue)
       {
-        dtOrderDate = oMember.dtProp["BookingDate"];
+        dtOrderDate = oMember.get_dtProp("BookingDate");
       }
-      int lDocumentCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.lProp["OrderType"].ToString(), 0, wfEnumDataSources.wfDataSourceClient);
+      int lDocumentCode = DataMethods.glGetDBValue(oClientInfo, "DocumentCodeContentType", "tdSalesOrderTypes", "OrderType=" + oMember.get_lProp("OrderType").ToString(), 0, wfEnumDataSources.wfDataSourceClient);
       DocumentCodeContentType oDocumentCode;
       // A stored code that is zero or has no matching enum member falls back to a type chosen from
       // Fincancials and OrderType.
       if (lDocumentCode == 0 || !Enum.TryParse("Item" + lDocumentCode.ToString(), out oDocumentCode))
       {
-        if (oMember.lProp["Fincancials"] > 0)
+        if (oMember.get_lProp("Fincancials") > 0)
         {
           oDocumentCode = DocumentCodeContentType.Item384;
         }
         else
         {
-          if (oMember.lProp["OrderType"] == 24) //Vorauszahlung
+          if (oMember.get_lProp("OrderType") == 24) //Vorauszahlung
           {
             oDocumentCode = DocumentCodeContentType.Item386;
           }
-          else if (oMember.lProp["OrderType"] == 23) //Shopverkauf
+          else if (oMember.get_lProp("OrderType") == 23) //Shopverkauf
           {
             oDocumentCode = DocumentCodeContentType.Item325;
           }
-          else if (oMember.lProp["OrderType"] == 9) //Proformarechnung
+          else if (oMember.get_lProp("OrderType") == 9) //Proformarechnung
           {
             oDocumentCode = DocumentCodeContentType.Item381;
           }
@@ -1154,7 +1154,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
       CrossIndustryDocumentType.ExchangedDocument = new ExchangedDocumentType()
       {
-        ID = new IDType() { Value = oMember.sProp["OrderNumber"] },
+        ID = new IDType() { Value = oMember.get_sProp("OrderNumber") },
         TypeCode = new DocumentCodeType() { Value = oDocumentCode },
         LanguageID = null,
         IssueDateTime = new DateTimeType()
@@ -1164,13 +1164,13 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       };
 
       NoteType[] oNotes = null;
-      if (oMember.sProp["HeaderText"].bIsNotNullOrEmpty())
+      if (oMember.get_sProp("HeaderText").bIsNotNullOrEmpty())
       {
         if (oNotes == null)
           oNotes = new NoteType[1];
-        oNotes[0] = new NoteType() { Content = new TextType() { Value = oMember.sProp["HeaderText"] } };
+        oNotes[0] = new NoteType() { Content = new TextType() { Value = oMember.get_sProp("HeaderText") } };
       }
-      if (oMember.sProp["FooterText"].bIsNotNullOrEmpty())
+      if (oMember.get_sProp("FooterText").bIsNotNullOrEmpty())
       {
         if (oNotes == null)
         {
@@ -1181,7 +1181,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           // The footer note follows the header note when both are present.
           Array.Resize(ref oNotes, oNotes.Length + 1);
         }
-        oNotes[oNotes.GetUpperBound(0)] = new NoteType() { Content = new TextType() { Value = oMember.sProp["FooterText"] } };
+        oNotes[oNotes.GetUpperBound(0)] = new NoteType() { Content = new TextType() { Value = oMember.get_sProp("FooterText") } };
       }
       CrossIndustryDocumentType.ExchangedDocument.IncludedNote = oNotes;
     }
@@ -1192,7 +1192,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       CrossIndustryDocumentType.SupplyChainTradeTransaction.ApplicableHeaderTradeDelivery = new HeaderTradeDeliveryType();
 
       var oHeaderTradeDelivery = CrossIndustryDocumentType.SupplyChainTradeTransaction.ApplicableHeaderTradeDelivery;
-      String sSAName = ZUGFeRDHelper.sGetName(oMember.sProp["SAName1"], oMember.sProp["SAName2"]);
+      String sSAName = ZUGFeRDHelper.sGetName(oMember.get_sProp("SAName1"), oMember.get_sProp("SAName2"));
       if (!String.IsNullOrEmpty(sSAName))
       {
         oHeaderTradeDelivery.ShipToTradeParty = new TradePartyType();
@@ -1202,7 +1202,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       else
       {
         // Without a ship-to name, the main address is used as the ship-to party.
-        String sName = ZUGFeRDHelper.sGetName(oMember.sProp["Name1"], oMember.sProp["Name2"]);
+        String sName = ZUGFeRDHelper.sGetName(oMember.get_sProp("Name1"), oMember.get_sProp("Name2"));
         if (!String.IsNullOrEmpty(sName))
         {
           oHeaderTradeDelivery.ShipToTradeParty = new TradePartyType();
@@ -1211,7 +1211,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         }
       }
 
-      DateTime dtDeliveryDate = oMember.dtProp["DeliveryDate"];
+      DateTime dtDeliveryDate = oMember.get_dtProp("DeliveryDate");
       if (dtDeliveryDate > DateTime.MinValue)
       {
         DateTimeTypeDateTimeString dt = new DateTimeTypeDateTimeString();
@@ -1223,11 +1223,11 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
     private void mSetPostalTradeAddress(ClientInfo oClientInfo, TradePartyType oTradeParty, DynamicObject oMember, String sPrefix)
     {
-      String sCity = oMember.sProp[sPrefix + "City"];
-      String sCountry = oMember.sProp[sPrefix + "Country"];
-      String sStreet = oMember.sProp[sPrefix + "Street"];
-      String sStreet2 = oMember.sProp[sPrefix + "Street2"];
-      String sPostalCode = oMember.sProp[sPrefix + "PostalCode"];
+      String sCity = oMember.get_sProp(sPrefix + "City");
+      String sCountry = oMember.get_sProp(sPrefix + "Country");
+      String sStreet = oMember.get_sProp(sPrefix + "Street");
+      String sStreet2 = oMember.get_sProp(sPrefix + "Street2");
+      String sPostalCode = oMember.get_sProp(sPrefix + "PostalCode");
 
       oTradeParty.PostalTradeAddress = new TradeAddressType();
       if (!String.IsNullOrEmpty(sCity))
@@ -1307,39 +1307,39 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       String sTaxNumber = DataMethods.gsGetDBValue(oClientInfo, "TaxNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrEmpty(sTaxNumber))
       {
-        sTaxNumber = oMainGeneralProperties.sProp["TaxNumber"];
+        sTaxNumber = oMainGeneralProperties.get_sProp("TaxNumber");
       }
       String sVATNumber = DataMethods.gsGetDBValue(oClientInfo, "EUVATNumber", "tdDivisions", "DivisionID=" + lDivisionNr.ToString(), "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrEmpty(sVATNumber))
       {
-        sVATNumber = oMainGeneralProperties.sProp["EUVATNumber"];
+        sVATNumber = oMainGeneralProperties.get_sProp("EUVATNumber");
       }
 
-      String sStreet = oGeneralProperties.sProp["Street"];
+      String sStreet = oGeneralProperties.get_sProp("Street");
       if (String.IsNullOrEmpty(sStreet))
       {
-        sStreet = oMainGeneralProperties.sProp["Street"];
+        sStreet = oMainGeneralProperties.get_sProp("Street");
       }
 
-      String sCity = oGeneralProperties.sProp["City"];
+      String sCity = oGeneralProperties.get_sProp("City");
       if (String.IsNullOrEmpty(sCity))
       {
-        sCity = oMainGeneralProperties.sProp["City"];
+        sCity = oMainGeneralProperties.get_sProp("City");
       }
-      String sPostalCode = oGeneralProperties.sProp["PostalCode"];
+      String sPostalCode = oGeneralProperties.get_sProp("PostalCode");
       if (String.IsNullOrEmpty(sPostalCode))
       {
-        sPostalCode = oMainGeneralProperties.sProp["PostalCode"];
+        sPostalCode = oMainGeneralProperties.get_sProp("PostalCode");
       }
-      String sDUNS = oMainGeneralProperties.sProp["DUNSNumber"];
+      String sDUNS = oMainGeneralProperties.get_sProp("DUNSNumber");
       if (!String.IsNullOrEmpty(sDUNS))
       {
         oTradeParty.GlobalID = new IDType[1] { new IDType() { Value=sDUNS,schemeID="0060" } };
       }
-      String sDatabaseDesc = oGeneralProperties.sProp["DatabaseDesc"];
+      String sDatabaseDesc = oGeneralProperties.get_sProp("DatabaseDesc");
       if (String.IsNullOrEmpty(sDatabaseDesc))
       {
-        sDatabaseDesc = oMainGeneralProperties.sProp["DatabaseDesc"];
+        sDatabaseDesc = oMainGeneralProperties.get_sProp("DatabaseDesc");
       }
       if (!String.IsNullOrEmpty(sDatabaseDesc))
       {
@@ -1352,23 +1352,23 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         oTradeParty.Description = new TextType() { Value = sDescription };
       }
 
-      String sEMail = oGeneralProperties.sProp["EMail"];
+      String sEMail = oGeneralProperties.get_sProp("EMail");
       if (String.IsNullOrEmpty(sEMail))
       {
-        sEMail = oMainGeneralProperties.sProp["EMail"];
+        sEMail = oMainGeneralProperties.get_sProp("EMail");
       }
 
-      String sPhone = oGeneralProperties.sProp["PhoneNr"];
+      String sPhone = oGeneralProperties.get_sProp("PhoneNr");
       if (String.IsNullOrEmpty(sPhone))
-        sPhone = oMainGeneralProperties.sProp["PhoneNr"];
+        sPhone = oMainGeneralProperties.get_sProp("PhoneNr");
 
-      String sFaxNr = oGeneralProperties.sProp["FaxNr"];
+      String sFaxNr = oGeneralProperties.get_sProp("FaxNr");
       if (String.IsNullOrEmpty(sFaxNr))
-        sFaxNr = oMainGeneralProperties.sProp["FaxNr"];
+        sFaxNr = oMainGeneralProperties.get_sProp("FaxNr");
 
-      String sCountry = oGeneralProperties.sProp["Country"];
+      String sCountry = oGeneralProperties.get_sProp("Country");
       if (String.IsNullOrEmpty(sCountry))
-        sCountry = oMainGeneralProperties.sProp["Country"];
+        sCountry = oMainGeneralProperties.get_sProp("Country");
 
       oTradeParty.DefinedTradeContact = mGetTradeContact(String.Empty, sDatabaseDesc, sEMail, sPhone, sFaxNr);
 
@@ -1436,8 +1436,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       };
 
 
-      int lDivisionNr = oMember.lProp["DivisionNr"];
-      int lCustomerID = oMember.lProp["CustomerID"];
+      int lDivisionNr = oMember.get_lProp("DivisionNr");
+      int lCustomerID = oMember.get_lProp("CustomerID");
 
 
 
@@ -1458,7 +1458,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         "tdAddresses a INNER JOIN tdCustomers c ON a.AddressID=c.AddressID", "c.CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
       if (String.IsNullOrEmpty(sDUNS))
       {
-        String sCustomerNumber = oMember.sProp["CustomerNumber"];
+        String sCustomerNumber = oMember.get_sProp("CustomerNumber");
         if (!String.IsNullOrEmpty(sCustomerNumber))
         {
           oTradeParty.ID = new IDType[1] { new IDType() { Value = sCustomerNumber } };
@@ -1469,7 +1469,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         oTradeParty.GlobalID = new IDType[1] {new IDType() {Value = sDUNS,schemeID="0060"}};
 
       }
-      String sName = ZUGFeRDHelper.sGetName(oMember.sProp["Name1"], oMember.sProp["Name2"]);
+      String sName = ZUGFeRDHelper.sGetName(oMember.get_sProp("Name1"), oMember.get_sProp("Name2"));
 
       if (!String.IsNullOrEmpty(sName))
       {
@@ -1479,7 +1479,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
 
 
-      int lContactID = oMember.lProp["ContactID"];
+      int lContactID = oMember.get_lProp("ContactID");
       if (lContactID != 0)
       {
         ZUGFeRDHelper.TradeContact oTradeContact = new ZUGFeRDHelper.TradeContact(oClientInfo, lContactID);
@@ -1489,7 +1489,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         }
       }
 
-      mAddSpecifiedTaxRegistration(oTradeParty, oMember.sProp["VATNumber"], ZUGFeRDEnums.wfTaxCodes.VA);
+      mAddSpecifiedTaxRegistration(oTradeParty, oMember.get_sProp("VATNumber"), ZUGFeRDEnums.wfTaxCodes.VA);
 
 
 
@@ -1502,10 +1502,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       HeaderTradeAgreementType oHeaderTradeAgreement = CrossIndustryDocumentType.SupplyChainTradeTransaction.ApplicableHeaderTradeAgreement;
 
 
-      String sReferenceOrderNumber = oMember.sProp["ReferenceOrderNumber"];
+      String sReferenceOrderNumber = oMember.get_sProp("ReferenceOrderNumber");
       if (string.IsNullOrWhiteSpace(sReferenceOrderNumber))
       {
-        sReferenceOrderNumber = oMember.sProp["ReferenceText"];
+        sReferenceOrderNumber = oMember.get_sProp("ReferenceText");
       }
 
       if (!string.IsNullOrWhiteSpace(sReferenceOrderNumber))
@@ -1513,10 +1513,10 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         oHeaderTradeAgreement.BuyerOrderReferencedDocument = new ReferencedDocumentType() { IssuerAssignedID = new IDType() { Value = sReferenceOrderNumber } };
       }
 
-      String sBuyerReference = oMember.sProp["BuyerReference"];
+      String sBuyerReference = oMember.get_sProp("BuyerReference");
       if (string.IsNullOrWhiteSpace(sBuyerReference))
       {
-        int lCustomerID = oMember.lProp["InvoiceTo"];
+        int lCustomerID = oMember.get_lProp("InvoiceTo");
         if (lCustomerID > 0)
         {
           sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + lCustomerID.ToString(), "", wfEnumDataSources.wfDataSourceClient);
@@ -1524,7 +1524,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
       if (string.IsNullOrWhiteSpace(sBuyerReference))
       {
-        sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + oMember.lProp["CustomerID"].ToString(), "", wfEnumDataSources.wfDataSourceClient);
+        sBuyerReference = DataMethods.gsGetDBValue(oClientInfo, "BuyerReference", "tdCustomers", "CustomerID=" + oMember.get_lProp("CustomerID").ToString(), "", wfEnumDataSources.wfDataSourceClient);
       }
       if (!string.IsNullOrWhiteSpace(sBuyerReference))
       {
@@ -1532,11 +1532,11 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
 
 
-      bool bFinancials = oMember.lProp["Fincancials"] > 0;
-      int lOrderID = oMember.lProp["OrderID"];
+      bool bFinancials = oMember.get_lProp("Fincancials") > 0;
+      int lOrderID = oMember.get_lProp("OrderID");
       HashSet<int> oReferenceOrders = new HashSet<int>();
       SalesOrderTools.GetReferenceOrdersFromAllPos(oClientInfo, lOrderID, oReferenceOrders);
-      int lReferenceOrderID = oMember.lProp["ReferenceOrderID"];
+      int lReferenceOrderID = oMember.get_lProp("ReferenceOrderID");
       if (lReferenceOrderID > 0 && !oReferenceOrders.Contains(lReferenceOrderID))
       {
         oReferenceOrders.Add(lReferenceOrderID);
@@ -1928,20 +1928,20 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
       if (this.mDocument.ExchangedDocument.ID != null)
       {
-        oOrder.oMember.Prop["ReferenceOrderNumber"] = this.mDocument.ExchangedDocument.ID.Value;
+        oOrder.oMember.set_Prop("ReferenceOrderNumber", this.mDocument.ExchangedDocument.ID.Value);
       }
       if (this.mDocument.ExchangedDocument.LanguageID != null && this.mDocument.ExchangedDocument.LanguageID.Length > 0)
       {
-        oOrder.oMember.Prop["Language"] = ZUGFeRDHelper.sConvertZUGFeRDLanguage(this.mDocument.ExchangedDocument.LanguageID[0].Value);
+        oOrder.oMember.set_Prop("Language", ZUGFeRDHelper.sConvertZUGFeRDLanguage(this.mDocument.ExchangedDocument.LanguageID[0].Value));
       }
 
-      oOrder.oMember.Prop["HeaderText"] = this.mDocument.ExchangedDocument.sGetIncludedNote();
+      oOrder.oMember.set_Prop("HeaderText", this.mDocument.ExchangedDocument.sGetIncludedNote());
 
       if (mDocument.ExchangedDocumentContext != null)
       {
         if (mDocument.ExchangedDocumentContext.BusinessProcessSpecifiedDocumentContextParameter != null &&
           mDocument.ExchangedDocumentContext.BusinessProcessSpecifiedDocumentContextParameter.ID != null)
-          oOrder.oMember.Prop["ReferenceText"] = mDocument.ExchangedDocumentContext.BusinessProcessSpecifiedDocumentContextParameter.ID.Value;
+          oOrder.oMember.set_Prop("ReferenceText", mDocument.ExchangedDocumentContext.BusinessProcessSpecifiedDocumentContextParameter.ID.Value);
       }
 
       DateTime dtInvoiceDate = this.InvoiceDate;
@@ -1959,23 +1959,23 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         dtDueDate = dtInvoiceDate;
       }
 
-      oOrder.oMember.Prop["OrderDate"] = dtInvoiceDate;
-      oOrder.oMember.Prop["BookingDate"] = dtBuyerOrderDate;
-      oOrder.oMember.Prop["DeliveryDate"] = dtDeliveryDate;
-      oOrder.oMember.Prop["ValutaDate"] = dtDueDate;
+      oOrder.oMember.set_Prop("OrderDate", dtInvoiceDate);
+      oOrder.oMember.set_Prop("BookingDate", dtBuyerOrderDate);
+      oOrder.oMember.set_Prop("DeliveryDate", dtDeliveryDate);
+      oOrder.oMember.set_Prop("ValutaDate", dtDueDate);
 
       // Setting 1 moves the invoice date to SupplierDate, and setting 2 moves it to BookingDate.
       // In both cases OrderDate becomes the client's booking date.
       int lInvoiceDateSource = GeneralProperties.glGetGeneralProperty(oClientInfo, "ZUGFeRDOrderDateSource", null, 0, 0);
       if (lInvoiceDateSource == 1)
       {
-        oOrder.oMember.Prop["OrderDate"] = oClientInfo.oClientProperties.dtBookingDate;
-        oOrder.oMember.Prop["SupplierDate"] = dtInvoiceDate;
+        oOrder.oMember.set_Prop("OrderDate", oClientInfo.oClientProperties.dtBookingDate);
+        oOrder.oMember.set_Prop("SupplierDate", dtInvoiceDate);
       }
       else if (lInvoiceDateSource == 2)
       {
-        oOrder.oMember.Prop["OrderDate"] = oClientInfo.oClientProperties.dtBookingDate;
-        oOrder.oMember.Prop["BookingDate"] = dtInvoiceDate;
+        oOrder.oMember.set_Prop("OrderDate", oClientInfo.oClientProperties.dtBookingDate);
+        oOrder.oMember.set_Prop("BookingDate", dtInvoiceDate);
       }
 
       // Conditions prepared in the session win, otherwise the supplier's default condition is
@@ -2008,7 +2008,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               if (bFirst)
               {
                 oOrder.Payments.bClear();
-                oPayment.oMember.Prop["IsDefault"] =  (int)wfEnumTrueFalseValue.True;
+                oPayment.oMember.set_Prop("IsDefault", (int)wfEnumTrueFalseValue.True);
                 bFirst = false;
               }
 
@@ -2016,17 +2016,17 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               {
                 if (oPaymentCondition.dtValutaDate != dtInvoiceDate)
                 {
-                  oPayment.oMember.Prop["IsFixedDate"] = (int)wfEnumTrueFalseValue.True;
+                  oPayment.oMember.set_Prop("IsFixedDate", (int)wfEnumTrueFalseValue.True);
                 }
-                oPayment.oMember.Prop["ValutaDate"] = oPaymentCondition.dtValutaDate;
+                oPayment.oMember.set_Prop("ValutaDate", oPaymentCondition.dtValutaDate);
               }
               if (oPaymentCondition.cPaymentSum > 0)
               {
-                oPayment.oMember.Prop["PaymentSum"] = oPaymentCondition.cPaymentSum;
+                oPayment.oMember.set_Prop("PaymentSum", oPaymentCondition.cPaymentSum);
               }
               if (oPaymentCondition.lAssigned != 1)
               {
-                oPayment.oMember.Prop["ConditionDesc"] = oPaymentCondition.sConditionDesc;
+                oPayment.oMember.set_Prop("ConditionDesc", oPaymentCondition.sConditionDesc);
               }
 
               oOrder.Payments.bAdd(oPayment);
@@ -2039,7 +2039,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       SupplyChainTradeTransactionType oSupplyChainTradeTransaction = this.mDocument.SupplyChainTradeTransaction;
       if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
       {
-        oOrder.oMember.Prop["CurrUnit"] = sCurrUnit;
+        oOrder.oMember.set_Prop("CurrUnit", sCurrUnit);
       }
 
       HeaderTradeAgreementType oHeaderTradeAgreement = oSupplyChainTradeTransaction.ApplicableHeaderTradeAgreement;
@@ -2060,7 +2060,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
                 // VAT IDs of 16 characters or more are not copied.
                 if (!string.IsNullOrEmpty(sTaxID) && sTaxID.Length < 16)
                 {
-                  oOrder.oMember.Prop["VATNumber"] = sTaxID;
+                  oOrder.oMember.set_Prop("VATNumber", sTaxID);
                 }
                 break;
               case "FC":
@@ -2086,16 +2086,16 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       int lReferenceOrderID = ClientValues.glGetClientValue(oClientInfo, "ZUGFeRD_ReferenceOrderID");
       if (lReferenceOrderID == 0)
       {
-        lReferenceOrderID = ZUGFeRDHelper.lGetReferenceOrderID(oClientInfo, oOrder.oMember.lProp["OrderType"], mDocument.SupplyChainTradeTransaction, lSupplier);
+        lReferenceOrderID = ZUGFeRDHelper.lGetReferenceOrderID(oClientInfo, oOrder.oMember.get_lProp("OrderType"), mDocument.SupplyChainTradeTransaction, lSupplier);
       }
 
       if (lReferenceOrderID > 0)
       {
-        oOrder.oMember.Prop["ReferenceOrderID"] = lReferenceOrderID;
+        oOrder.oMember.set_Prop("ReferenceOrderID", lReferenceOrderID);
         int lProjectID = DataMethods.glGetDBValue(oClientInfo, "ProjectID", "tdPurchaseOrders", "OrderID=" + lReferenceOrderID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
         if (lProjectID > 0)
         {
-          oOrder.oMember.Prop["ProjectID"] = lProjectID;
+          oOrder.oMember.set_Prop("ProjectID", lProjectID);
           if (GeneralProperties.gbGetGeneralProperty(oClientInfo, "SalesSetProjectAttributes", false))
           {
             PurchaseOrderMethods.gbSetProjectAttributes(oClientInfo, oOrder);
@@ -2136,25 +2136,25 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           String sPosText = oLineItem.AssociatedDocumentLineDocument.sGetTotalContent();
           if (sPosText.bIsNotNullOrEmpty())
           {
-            if (oOrderPos.oMember.sProp["Name2"] != sPosText && oOrderPos.oMember.sProp["Name1"] != sPosText)
+            if (oOrderPos.oMember.get_sProp("Name2") != sPosText && oOrderPos.oMember.get_sProp("Name1") != sPosText)
             {
-              oOrderPos.oMember.Prop["PosText"] = sPosText;
+              oOrderPos.oMember.set_Prop("PosText", sPosText);
             }
           }
           // Kind 4 takes short plain text of up to 50 characters with no "<" as its name.
           if (lKindOfProduct == 4)
           {
-            oOrderPos.oMember.Prop["PosNumber"] = string.Empty;
+            oOrderPos.oMember.set_Prop("PosNumber", string.Empty);
             if (sPosText.Length <= 50 && !sPosText.Contains("<"))
             {
-              oOrderPos.oMember.Prop["Name1"] = sPosText;
-              oOrderPos.oMember.Prop["PosText"] = String.Empty;
+              oOrderPos.oMember.set_Prop("Name1", sPosText);
+              oOrderPos.oMember.set_Prop("PosText", String.Empty);
             }
           }
           else
           {
-            oOrderPos.oMember.Prop["Discount"] = 0;
-            oOrderPos.oMember.Prop["Name1"] = oTradeProduct.Name.Value;
+            oOrderPos.oMember.set_Prop("Discount", 0);
+            oOrderPos.oMember.set_Prop("Name1", oTradeProduct.Name.Value);
 
             if (oLineItem.SpecifiedLineTradeDelivery.BilledQuantity != null)
             {
@@ -2162,9 +2162,9 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               sQuantityUnitCode = ZUGFeRDHelper.QuantityCodes.sGetUnitFromQuantityUnitCode(sQuantityUnitCode); 
               if (!String.IsNullOrEmpty(sQuantityUnitCode))
               {
-                if (String.IsNullOrEmpty(oOrderPos.oMember.sProp["Unit"]))
+                if (String.IsNullOrEmpty(oOrderPos.oMember.get_sProp("Unit")))
                 {
-                  oOrderPos.oMember.Prop["Unit"] = sQuantityUnitCode;
+                  oOrderPos.oMember.set_Prop("Unit", sQuantityUnitCode);
                 }
               }
             }
@@ -2206,9 +2206,9 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
             }
             if (oLineItem.SpecifiedLineTradeSettlement.ApplicableTradeTax != null)
             {
-              if (!ZUGFeRDHelper.bValidatePositionTax(oClientInfo, oLineItem.SpecifiedLineTradeSettlement.ApplicableTradeTax, oOrderPos.oMember.lProp["TaxKey"]))
+              if (!ZUGFeRDHelper.bValidatePositionTax(oClientInfo, oLineItem.SpecifiedLineTradeSettlement.ApplicableTradeTax, oOrderPos.oMember.get_lProp("TaxKey")))
               {
-                oDefErrs.Add(oOrderPos.oMember.sProp["PosNumber"]);
+                oDefErrs.Add(oOrderPos.oMember.get_sProp("PosNumber"));
               }
             }
 
@@ -2234,7 +2234,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
               if (dtPosDeliveryDate > DateTime.MinValue)
               {
-                oOrderPos.oMember.Prop["DeliveryDate"] = dtPosDeliveryDate;
+                oOrderPos.oMember.set_Prop("DeliveryDate", dtPosDeliveryDate);
               }
 
               // The running sum covers only kinds 1 and 2, together with the charge amounts added
@@ -2255,7 +2255,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               {
                 cPriceUnit = 1;
               }
-              oOrderPos.oMember.Prop["PriceUnit"] = cPriceUnit;
+              oOrderPos.oMember.set_Prop("PriceUnit", cPriceUnit);
               if (bIsPriceSource)
               {
                 if (cPriceG != cPriceN && cPriceG != 0)
@@ -2265,7 +2265,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
                   decimal cDiscount = Math.Round(DataTypeFunctions.gcCCur(new decimal(100) * (1 - (cPriceN / cPriceG))), 1);
                   if (cDiscount != 0)
                   {
-                    oOrderPos.oMember.Prop["Discount"] = cDiscount;
+                    oOrderPos.oMember.set_Prop("Discount", cDiscount);
                   }
                 }
               }
@@ -2300,26 +2300,26 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
                 }
                 if (bIsCharge)
                 {
-                  oOrderPos.oMember.Prop["DiscountType"] = ZUGFeRDEnums.wfPosDiscountType.ExtraCharge;
+                  oOrderPos.oMember.set_Prop("DiscountType", ZUGFeRDEnums.wfPosDiscountType.ExtraCharge);
                 }
                 else
                 {
                   cShippingAmount = cShippingAmount * (-1);
                 }
                 cPriceSum += cShippingAmount;
-                oOrderPos.oMember.Prop["name1"] = oTradeAllowanceCharge.Reason.Value;
+                oOrderPos.oMember.set_Prop("name1", oTradeAllowanceCharge.Reason.Value);
 
                 ZUGFeRDImport.mSetPosPrice(oClientInfo, oOrderPos.oMember, cShippingAmount, 1);
 
                 decimal cDiscount = oTradeAllowanceCharge.CalculationPercent.Value;
-                oOrderPos.oMember.Prop["Discount"] = cDiscount;
+                oOrderPos.oMember.set_Prop("Discount", cDiscount);
                 if (cBasisAmount == cPriceS)
                 {
-                  oOrderPos.oMember.Prop["DiscountCalcType"] = ZUGFeRDEnums.wfPosDiscountCalcType.Pos;
+                  oOrderPos.oMember.set_Prop("DiscountCalcType", ZUGFeRDEnums.wfPosDiscountCalcType.Pos);
                 }
                 else
                 {
-                  oOrderPos.oMember.Prop["DiscountCalcType"] = ZUGFeRDEnums.wfPosDiscountCalcType.All;
+                  oOrderPos.oMember.set_Prop("DiscountCalcType", ZUGFeRDEnums.wfPosDiscountCalcType.All);
                 }
                 oTradeAllowanceCharges.RemoveAt(i);
                 break;
@@ -2377,7 +2377,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         PurchaseOrderPos oOrderPos = oOrder.Positions[lPosIndex];
         lPosIndex++;
         if (oTradeAllowanceCharge.Reason != null)
-          oOrderPos.oMember.Prop["name1"] = oTradeAllowanceCharge.Reason.Value;
+          oOrderPos.oMember.set_Prop("name1", oTradeAllowanceCharge.Reason.Value);
 
         ZUGFeRDImport.mSetPosPrice(oClientInfo, oOrderPos.oMember, cShippingAmount, 1);
 
@@ -2385,19 +2385,19 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
         {
           if (bIsCharge)
           {
-            oOrderPos.oMember.Prop["DiscountType"] = ZUGFeRDEnums.wfPosDiscountType.ExtraCharge;
+            oOrderPos.oMember.set_Prop("DiscountType", ZUGFeRDEnums.wfPosDiscountType.ExtraCharge);
           }
-          oOrderPos.oMember.Prop["DiscountCalcType"] = ZUGFeRDEnums.wfPosDiscountCalcType.All;
+          oOrderPos.oMember.set_Prop("DiscountCalcType", ZUGFeRDEnums.wfPosDiscountCalcType.All);
           decimal cDiscount = 0;
           if (oTradeAllowanceCharge.CalculationPercent != null)
             cDiscount = oTradeAllowanceCharge.CalculationPercent.Value;
-          oOrderPos.oMember.Prop["Discount"] = cDiscount;
+          oOrderPos.oMember.set_Prop("Discount", cDiscount);
         }
         else
         {
-          if (!ZUGFeRDHelper.bValidatePositionTax(oClientInfo, oTradeAllowanceCharge.CategoryTradeTax, oOrderPos.oMember.lProp["TaxKey"]))
+          if (!ZUGFeRDHelper.bValidatePositionTax(oClientInfo, oTradeAllowanceCharge.CategoryTradeTax, oOrderPos.oMember.get_lProp("TaxKey")))
           {
-            oDefErrs.Add(oOrderPos.oMember.sProp["PosNumber"]);
+            oDefErrs.Add(oOrderPos.oMember.get_sProp("PosNumber"));
           }
         }
       }
@@ -2413,14 +2413,14 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           PurchaseOrderPos oOrderPos = oOrder.Positions[lPosIndex];
           lPosIndex++;
           if (oLogisticsServiceCharge.Description != null)
-            oOrderPos.oMember.Prop["name1"] = oLogisticsServiceCharge.Description.Value;
+            oOrderPos.oMember.set_Prop("name1", oLogisticsServiceCharge.Description.Value);
           decimal cAmount = 0;
           if (oLogisticsServiceCharge.AppliedAmount != null)
             cAmount = oLogisticsServiceCharge.AppliedAmount.Value;
           ZUGFeRDImport.mSetPosPrice(oClientInfo, oOrderPos.oMember, cAmount, 1);
-          if (!ZUGFeRDHelper.bValidatePositionTax(oClientInfo, oLogisticsServiceCharge.AppliedTradeTax, oOrderPos.oMember.lProp["TaxKey"]))
+          if (!ZUGFeRDHelper.bValidatePositionTax(oClientInfo, oLogisticsServiceCharge.AppliedTradeTax, oOrderPos.oMember.get_lProp("TaxKey")))
           {
-            oDefErrs.Add(oOrderPos.oMember.sProp["PosNumber"]);
+            oDefErrs.Add(oOrderPos.oMember.get_sProp("PosNumber"));
           }
         }
       }
@@ -2437,7 +2437,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
           sErrText = Dictionary.gsTranslate(oClientInfo, "Bitte prüfen Sie die Steuer für die folgende Positionen");
         }
         sErrText = sErrText + ": " + String.Join(",", oDefErrs);            
-        oOrder.oMember.Prop["MemoText"] = sErrText;
+        oOrder.oMember.set_Prop("MemoText", sErrText);
       }
 
       // The warning and error counts are stored in the session for the caller.
@@ -2449,9 +2449,9 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
 
       DynamicObject oDynamicObject = new DynamicObject();
-      oDynamicObject.Prop["Order"] = oOrder.oMember;
-      oDynamicObject.Prop["OrderType"] = ZUGFeRDEnums.wfOrderType.Purchase;
-      oDynamicObject.Prop["ZugferdDocument"] = this.mDocument;
+      oDynamicObject.set_Prop("Order", oOrder.oMember);
+      oDynamicObject.set_Prop("OrderType", ZUGFeRDEnums.wfOrderType.Purchase);
+      oDynamicObject.set_Prop("ZugferdDocument", this.mDocument);
       SysEvents.gbRaiseAfterEventObject(oClientInfo, "Zugferd", "SaveOrder", string.Empty, oDynamicObject);
       // A failed first save is retried with the second argument set to false.
       int lOrderID = PurchaseOrderMethodsT.glSavePurchaseOrder(oClientInfo, oOrder);
@@ -2556,39 +2556,39 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
       }
 
       DynamicObject oTempAccountingImport = new DynamicObject();
-      oTempAccountingImport.Prop["DocumentID"] = lDocumentID;
-      oTempAccountingImport.Prop["SupplierID"] = lSupplierID;
-      oTempAccountingImport.Prop["DocumentDate"] = dtInvoiceDate;
-      oTempAccountingImport.Prop["BookingDate"] = dtBuyerOrderDate;
-      oTempAccountingImport.Prop["OrigOrderNumber"] = sInvoiceNumber;
-      oTempAccountingImport.Prop["BookingText"] = "ZUGFeRD EK-Beleg " + sInvoiceNumber;
+      oTempAccountingImport.set_Prop("DocumentID", lDocumentID);
+      oTempAccountingImport.set_Prop("SupplierID", lSupplierID);
+      oTempAccountingImport.set_Prop("DocumentDate", dtInvoiceDate);
+      oTempAccountingImport.set_Prop("BookingDate", dtBuyerOrderDate);
+      oTempAccountingImport.set_Prop("OrigOrderNumber", sInvoiceNumber);
+      oTempAccountingImport.set_Prop("BookingText", "ZUGFeRD EK-Beleg " + sInvoiceNumber);
 
-      oTempAccountingImport.Prop["TotalAmount"] = 0;
+      oTempAccountingImport.set_Prop("TotalAmount", 0);
 
       if (lMailID > 0)
       {
-        oTempAccountingImport.Prop["MailID"] = lMailID;
+        oTempAccountingImport.set_Prop("MailID", lMailID);
       }
 
       int lPaymentCondition = 0;
       if (lSupplierID > 0)
       {
-        oTempAccountingImport.Prop["ImpersonalAccountID"] = DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
+        oTempAccountingImport.set_Prop("ImpersonalAccountID", DataMethods.glGetDBValue(oClientInfo, "DefaultImpersonalAccountID", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.wfDataSourceClient));
         lPaymentCondition = DataMethods.glGetDBValue(oClientInfo, "PaymentConditions", "tdSuppliers", "SupplierID=" + lSupplierID.ToString(), 0, wfEnumDataSources.wfDataSourceClient);
-        oTempAccountingImport.Prop["PaymentConditionID"] = lPaymentCondition;
+        oTempAccountingImport.set_Prop("PaymentConditionID", lPaymentCondition);
       }
 
       string sCurrUnit = CurrUnit;
       SupplyChainTradeTransactionType oSupplyChainTradeTransaction = this.mDocument.SupplyChainTradeTransaction;
       if (!string.IsNullOrEmpty(sCurrUnit) && DataMethods.gbDBExists(oClientInfo, "1", "tdCurrencies", "CurrUnit=" + sCurrUnit.gs2Sql(), wfEnumDataSources.wfDataSourceClient))
       {
-        oTempAccountingImport.Prop["CurrUnit"] = sCurrUnit;
+        oTempAccountingImport.set_Prop("CurrUnit", sCurrUnit);
       }
       if (mDocument.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement != null)
       {
         if (mDocument.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement.PaymentReference != null)
         {
-          oTempAccountingImport.Prop["idcDtaRefNr"] = mDocument.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement.PaymentReference.Value;
+          oTempAccountingImport.set_Prop("idcDtaRefNr", mDocument.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement.PaymentReference.Value);
         }
         String sPaymentMeansCode = null;
         if (mDocument.SupplyChainTradeTransaction.ApplicableHeaderTradeSettlement.SpecifiedTradeSettlementPaymentMeans != null)
@@ -2614,7 +2614,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               // The first condition that differs from the supplier default replaces it.
               if (oPaymentCondition.lConditionID != lPaymentCondition)
               {
-                oTempAccountingImport.Prop["PaymentConditionID"] = oPaymentCondition.lConditionID;
+                oTempAccountingImport.set_Prop("PaymentConditionID", oPaymentCondition.lConditionID);
                 break;
               }
             }
@@ -2644,7 +2644,7 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
               cTotalAmount += oAmount.Value;
             }
           }
-          oTempAccountingImport.Prop["TotalAmount"] = cTotalAmount;
+          oTempAccountingImport.set_Prop("TotalAmount", cTotalAmount);
         }
       }
       string sUserCondition;
@@ -2663,8 +2663,8 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
 
 
       Int32 lTempAccountingImportID = RecordID.glGetNextRecordID(oClientInfo, "tdZUGFeRDTempAccountingImport");
-      oTempAccountingImport.Prop["TempAccountingImportID"] = lTempAccountingImportID;
-      oTempAccountingImport.Prop["UserInitials"] = sUser;
+      oTempAccountingImport.set_Prop("TempAccountingImportID", lTempAccountingImportID);
+      oTempAccountingImport.set_Prop("UserInitials", sUser);
 
       String sInsertExpression = DynamicObjectTools.gsBuildInsertExpression(oClientInfo, oTempAccountingImport, "tdZUGFeRDTempAccountingImport");
       DataMethods2.glDBExecute(oClientInfo, sInsertExpression);
@@ -2678,32 +2678,32 @@ namespace dorrador.TalsaLor.Sales.OrderTools.ZUGFeRD21
             DynamicObject oProduct = new DynamicObject();
             if (product.SpecifiedTradeProduct != null && product.SpecifiedTradeProduct.Name != null)
             {
-              oProduct.Prop["PosName"] = product.SpecifiedTradeProduct.Name.Value;
-              if (oProduct.sProp["PosName"].Length > 100)
+              oProduct.set_Prop("PosName", product.SpecifiedTradeProduct.Name.Value);
+              if (oProduct.get_sProp("PosName").Length > 100)
               {
-                oProduct.Prop["PosName"] = oProduct.sProp["PosName"].gsLeft(100);
+                oProduct.set_Prop("PosName", oProduct.get_sProp("PosName").gsLeft(100));
               }
             }
             if (product.SpecifiedLineTradeSettlement != null)
             {
               if (product.SpecifiedLineTradeSettlement.ApplicableTradeTax != null)
               {
-                oProduct.Prop["TaxPercent"] = ZUGFeRDImport.cGetTaxRate(oClientInfo, product.SpecifiedLineTradeSettlement.ApplicableTradeTax);
-                oProduct.Prop["TaxKey"] = DataTypeFunctions.glCInt(ZUGFeRDMethods.gsGetTaxKey(oClientInfo, oProduct.cProp["TaxPercent"]));
+                oProduct.set_Prop("TaxPercent", ZUGFeRDImport.cGetTaxRate(oClientInfo, product.SpecifiedLineTradeSettlement.ApplicableTradeTax));
+                oProduct.set_Prop("TaxKey", DataTypeFunctions.glCInt(ZUGFeRDMethods.gsGetTaxKey(oClientInfo, oProduct.get_cProp("TaxPercent"))));
               }
               if (product.SpecifiedLineTradeSettlement.SpecifiedTradeSettlementLineMonetarySummation != null)
               {
                 decimal cSum = 0;
                 if (product.SpecifiedLineTradeSettlement.SpecifiedTradeSettlementLineMonetarySummation.LineTotalAmount != null)
                   cSum = product.SpecifiedLineTradeSettlement.SpecifiedTradeSettlementLineMonetarySummation.LineTotalAmount.Value;
-                oProduct.Prop["Amount"] = cSum;
+                oProduct.set_Prop("Amount", cSum);
               }
             }
             // Lines with a zero amount are not stored. A failing line is logged and skipped.
-            if (oProduct.cProp["Amount"] != 0)
+            if (oProduct.get_cProp("Amount") != 0)
             {
-              oProduct.Prop["TempAccountingImportPosID"] = RecordID.glGetNextRecordID(oClientInfo, "tdZUGFeRDTempAccountingImportPos");
-              oProduct.Prop["TempAccountingImportID"] = lTempAccountingImportID;
+              oProduct.set_Prop("TempAccountingImportPosID", RecordID.glGetNextRecordID(oClientInfo, "tdZUGFeRDTempAccountingImportPos"));
+              oProduct.set_Prop("TempAccountingImportID", lTempAccountingImportID);
 
               sInsertExpression = DynamicObjectTools.gsBuildInsertExpression(oClientInfo, oProduct, "tdZUGFeRDTempAccountingImportPos");
               DataMethods2.glDBExecute(oClientInfo, sInsertExpression);

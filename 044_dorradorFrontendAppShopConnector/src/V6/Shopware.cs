@@ -18,7 +18,7 @@ using System.Linq;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6
 {
-    public class Shopware : IShopConnector
+    public partial class Shopware : IShopConnector
     {
         #region Interfaceschnittstelle
 
@@ -161,7 +161,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             string sShopOrderID = connectorOrder.oMember.get_sProp("ShopOrderID");
 
             //Inaktive Bestellstati nicht anlegen.
-            if (connectorOrder.oMember.get_lProp("OrderState") >= (int)wfEnumOrderState.Rejected)
+            if (connectorOrder.oMember.get_lProp("OrderState") >= (int)wfEnumOrderState.wfOrderStateCanceled)
             {
                 return true;
             }

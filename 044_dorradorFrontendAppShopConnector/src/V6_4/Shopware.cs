@@ -19,7 +19,7 @@ using TranslationEntity = dorrador.FrontendApp.ShopConnectorShopware.V6.Entities
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
 {
-    public class Shopware : IShopConnector
+    public partial class Shopware : IShopConnector
     {
         /// <summary>
 		/// Schließt Verbindung zum Shop
@@ -209,7 +209,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
 
             // An order already at SalesOrder state or beyond counts as done and returns true, so
             // calling this again creates no second document.
-            if (oShopConnectorOrder.oMember.get_lProp("OrderState", 0) >= (int)wfEnumOrderState.SalesOrder) return true;
+            if (oShopConnectorOrder.oMember.get_lProp("OrderState", 0) >= (int)wfEnumOrderState.wfOrderStateImported) return true;
 
             // Second duplicate guard: if any sales order already references this connector order,
             // report success and stop.
@@ -350,7 +350,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
 
                 // For orders in Order state a save with true is tried first. If it yields ID 0,
                 // the order is saved again with false, and that result is not checked.
-                if (oSO.oMember.get_lProp("OrderState", 0) == (int)wfEnumOrderState.Order)
+                if (oSO.oMember.get_lProp("OrderState", 0) == (int)wfEnumOrderState.wfOrderStateImported)
                 {
                     iSalesOrderID = SalesOrderMethodsT.glSaveSalesOrder(oClientInfo, oSO, true);
 

@@ -321,12 +321,12 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Adapter
             if (isNewOrder)
             {
                 // New orders start in the importing state; the insert result is not checked.
-                connectorOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfefsOrderImporting);
+                connectorOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfOrderStateNew);
                 connectorOrder.bInsert(oClientInfo);
             }
             else
             {
-                connectorOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfefsOrderAddressChecked);
+                connectorOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfOrderStateUpdated);
                 if (!connectorOrder.bSave(oClientInfo))
                 {
                     // Reached only when the order was already in the connector database, which

@@ -391,12 +391,12 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Adapter
                         // "import started".
                         if (isNew)
                         {
-                            sccOrder.oMember.set_Prop("OrderState", wfEnumOrderState.setimportstarted);
+                            sccOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfOrderStateNew);
                             sccOrder.bInsert(oClientInfo);
                         }
                         else
                         {
-                            sccOrder.oMember.set_Prop("OrderState", wfEnumOrderState.setimportfinished);
+                            sccOrder.oMember.set_Prop("OrderState", wfEnumOrderState.wfOrderStateUpdated);
                             if (!sccOrder.bSave(oClientInfo))
                             {
                                 return 0;

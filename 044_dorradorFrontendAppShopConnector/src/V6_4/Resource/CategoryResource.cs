@@ -31,7 +31,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Resource
             var response = this.restService.Request(oClientInfo, lShopID, Method.GET, this.resourcePath , null);
             if (response.IsSuccessful)
             {
-                var responseBody = JsonConvert.DeserializeObject<V6.Response.Response<Entities.Data<CategoryEntity>>>(response.Content);
+                var responseBody = JsonConvert.DeserializeObject<V6.Response.Response<V6.Entities.Data<CategoryEntity>>>(response.Content);
                 return responseBody.Data.Attributes;
             }
             else
@@ -64,7 +64,7 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4.Resource
             var response = this.restService.Request(oClientInfo, lShopID, Method.GET, string.Format(this.resourcePath + "/{0}", id), null);
             if (response.IsSuccessful)
             {
-                var responseBody = JsonConvert.DeserializeObject<V6.Response.Response<Entities.Data<CategoryEntity>>>(response.Content);
+                var responseBody = JsonConvert.DeserializeObject<V6.Response.Response<V6.Entities.Data<CategoryEntity>>>(response.Content);
                 return responseBody.Data.Attributes;
             }
             else

@@ -2,6 +2,7 @@ using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Category;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Order;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Search;
+using dorrador.FrontendApp.ShopConnectorShopware.V6.Resource;
 using dorrador.FrontendApp.ShopConnectorShopware.V6.Service;
 using Newtonsoft.Json;
 using RestSharp;

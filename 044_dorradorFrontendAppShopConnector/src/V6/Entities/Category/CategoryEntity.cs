@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using dorrador.FrontendApp.ShopConnectorApi;
 using System.Collections.Generic;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Category;

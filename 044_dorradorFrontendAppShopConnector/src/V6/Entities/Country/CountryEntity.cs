@@ -1,7 +1,6 @@
 #nullable disable
 
 using Newtonsoft.Json;
-using dorrador.FrontendApp.ShopConnectorApi;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Country;
 

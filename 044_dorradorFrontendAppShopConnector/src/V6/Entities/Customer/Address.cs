@@ -2,7 +2,6 @@
 
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using dorrador.FrontendApp.ShopConnectorApi;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Customer;
 

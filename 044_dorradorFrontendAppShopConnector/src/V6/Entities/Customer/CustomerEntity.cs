@@ -1,5 +1,4 @@
 using System;
-using dorrador.FrontendApp.ShopConnectorApi;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6.Entities.Customer;
 

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="dorrador.TalsaLor.Base.SoapAPI.Service.SoapAPI" %>
