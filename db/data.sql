@@ -388,3 +388,8 @@ INSERT INTO tdWPElementTypes (TypeID, TypeName, BusinessComponent, BusinessTaskF
 INSERT INTO tdWPShoppingCartTypes (TypeID, TypeDesc) VALUES (1, 'Warenkorb'), (2, 'Merkzettel'), (3, 'Anfrage'), (4, 'Bestellt');
 INSERT INTO tsSysEvents (EventPublisher, EventName, EventType, EventIndex, ComponentName, ClassName) VALUES
 ('WebPortal', 'DrawPageHeader', 2, 285, 'dorrador.FrontendApp.WebPortal.Shop', 'dorrador.FrontendApp.WebPortal.Shop.DrawPageEvent');
+-- Time units of the PPS times (UnitFactor = seconds per unit).
+INSERT INTO tdTimeUnits (UnitName, UnitDesc, UnitFactor) VALUES ('s', 'Sekunden', 1), ('m', 'Minuten', 60), ('h', 'Stunden', 3600), ('d', 'Tage', 86400)
+ON CONFLICT (UnitName) DO NOTHING;
+-- The SOFORT API address (a setting read by 019 SOFORTTransaction): the local stand-in stubs/SOFORT, prefix http://127.0.0.1:8095/sofort/.
+INSERT INTO tsSettings (Setting, SettingValue) VALUES ('SOFORTApiURL', 'http://127.0.0.1:8095/sofort/api/xml');

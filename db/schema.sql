@@ -669,7 +669,29 @@ CREATE TABLE tdAssets (
   AssetIDVirtualPool int DEFAULT 0,
   AssetNumber varchar(50),
   AssetAccrualVariantName varchar(50),
-  CurrentValue numeric(19,4)
+  CurrentValue numeric(19,4),
+  AssetDesc varchar(255),
+  AssetGroupName varchar(50),
+  AssetStateName varchar(50),
+  Lifetime int DEFAULT 0,
+  LifetimePercental numeric(19,4) DEFAULT 0,
+  PurchaseDate timestamp,
+  PurchasePrice numeric(19,4) DEFAULT 0,
+  DepreciationStart timestamp,
+  RetirementDate timestamp,
+  AssetAccountID int DEFAULT 0,
+  AccrualAccountID int DEFAULT 0,
+  AssetAccrualTableID int DEFAULT 0,
+  IsVirtualPool int DEFAULT 0,
+  DivisionNr int DEFAULT 0,
+  AccrualVariantChangeDate timestamp,
+  LinearVariantName varchar(50),
+  LastCarryingAmount numeric(19,4) DEFAULT 0,
+  AssetCostCenterID int DEFAULT 0,
+  AssetCostObjectiveID int DEFAULT 0,
+  AssetAfACostCenterID int DEFAULT 0,
+  AssetAfACostObjectiveID int DEFAULT 0,
+  SetNotExist int DEFAULT 0
 );
 CREATE TABLE tdPeriodLog (
   LogID int PRIMARY KEY,
@@ -791,7 +813,8 @@ CREATE TABLE tdTaxKeys (
   TaxRate numeric(19,4) DEFAULT 0,
   TaxGroup int DEFAULT 0,
   StartDate timestamp,
-  TaxEUCountry varchar(10)
+  TaxEUCountry varchar(10),
+  TaxCalculation int DEFAULT 0
 );
 CREATE TABLE tdVATDeclarationPos (
   PosNr varchar(10) PRIMARY KEY,
@@ -1153,7 +1176,8 @@ CREATE TABLE tdProducts (
   IsInternalPos int DEFAULT 0,
   SalesUnit varchar(10),
   ChangeDate timestamp,
-  ProductState int DEFAULT 0
+  ProductState int DEFAULT 0,
+  GetsDiscount int DEFAULT 0
 );
 CREATE TABLE tdTaxMatrix (
   TaxProduct int NOT NULL,
@@ -2127,12 +2151,15 @@ CREATE TABLE tsUserPreferencesGlobal (
 CREATE TABLE tdDivisions (
   DivisionID int PRIMARY KEY,
   DivisionDesc varchar(255),
-  ProductTaxEUCountry varchar(10)
+  ProductTaxEUCountry varchar(10),
+  DivisionTemplateCustomer int DEFAULT 0
 );
 CREATE TABLE tdAssetBookingBatches (
   BatchID int PRIMARY KEY,
   BatchDesc varchar(255),
-  DivisionNr int DEFAULT 0
+  DivisionNr int DEFAULT 0,
+  BookingDate timestamp,
+  UserName varchar(50)
 );
 CREATE TABLE tdAssetBookingBatchErrPos (
   AssetID int,
@@ -2141,7 +2168,9 @@ CREATE TABLE tdAssetBookingBatchErrPos (
 );
 CREATE TABLE tdAssetAccrualVariants (
   AssetAccrualVariantName varchar(50) PRIMARY KEY,
-  AssetAccrualVariantDesc varchar(255)
+  AssetAccrualVariantDesc varchar(255),
+  AccrualType int DEFAULT 0,
+  BookingInterval int DEFAULT 0
 );
 CREATE TABLE tdAssetBookings (
   AssetBookingID int PRIMARY KEY,
@@ -2152,7 +2181,26 @@ CREATE TABLE tdAssetBookings (
   BookingText varchar(255),
   BookingAmount numeric(19,4),
   BookingPosID int,
-  BookingType int
+  BookingType int,
+  BookingPeriod int,
+  BookingAmountInternal numeric(19,4) DEFAULT 0,
+  TaxAmountInternal numeric(19,4) DEFAULT 0,
+  TaxAmount numeric(19,4) DEFAULT 0,
+  TaxKey int DEFAULT 0,
+  PosDate timestamp,
+  DocumentNumber varchar(50),
+  DebitAccount int DEFAULT 0,
+  DebitAccountType int DEFAULT 0,
+  CreditAccount int DEFAULT 0,
+  CreditAccountType int DEFAULT 0,
+  CostCenter int DEFAULT 0,
+  CostObjective int DEFAULT 0,
+  CurrUnit varchar(10),
+  AssetAccrualVariantName varchar(50),
+  UserName varchar(50),
+  DivisionNr int DEFAULT 0,
+  NotTransferable int DEFAULT 0,
+  TransferErrorText varchar(1000)
 );
 CREATE TABLE tdCentralTransactors (
   TransactorID int PRIMARY KEY,
@@ -3631,7 +3679,8 @@ CREATE TABLE tdWebshopProducts (
   ProductID int PRIMARY KEY,
   HideProduct int DEFAULT 0,
   DirectCallName varchar(255),
-  WebDescription text
+  WebDescription text,
+  LastSearchCache timestamp
 );
 CREATE TABLE tdWPDataSources (
   DataSourceName varchar(100) PRIMARY KEY,
@@ -3735,7 +3784,11 @@ CREATE TABLE tdWPShops (
   SeperateRepresentativeCustomerCarts int DEFAULT 0,
   WarehouseID int DEFAULT 0,
   CartDecimals int DEFAULT 2,
-  OrderArchiveDocuments int DEFAULT 0
+  OrderArchiveDocuments int DEFAULT 0,
+  CreateNewCustomer int DEFAULT 0,
+  FormatSEPAMandat varchar(100),
+  UseCustomerDivisionsId int DEFAULT 0,
+  AddObligatoryProducts int DEFAULT 0
 );
 CREATE TABLE tdWPShopPaymentConditions (
   ShopID int NOT NULL,
@@ -3878,6 +3931,455 @@ CREATE TABLE tdSmartReportSections (
   SortIndex int DEFAULT 0,
   SectionSQL text,
   SectionHTML text
+);
+CREATE TABLE tdTimeUnits (
+  UnitName varchar(10) PRIMARY KEY,
+  UnitDesc varchar(50),
+  UnitFactor numeric(19,4) DEFAULT 1
+);
+CREATE TABLE tdAssetBookingTypes (
+  TypeID int PRIMARY KEY,
+  TypeDesc varchar(255),
+  IsCalcPurchase int DEFAULT 0,
+  BookingDirection int DEFAULT 0,
+  AttributionType int DEFAULT 0,
+  SignRevers int DEFAULT 0,
+  BookingTemplateID int DEFAULT 0
+);
+CREATE TABLE tdAssetStates (
+  AssetStateName varchar(50) PRIMARY KEY,
+  AssetStateDesc varchar(255),
+  AssetAccrualLock int DEFAULT 0
+);
+CREATE TABLE tdAssetAccrualRates (
+  VariantName varchar(50),
+  Year int,
+  Rate numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdAmazonProperties (
+  PropertyName varchar(100),
+  PropertyValue varchar(255),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdAmazonMarketplaces (
+  MarketplaceID int PRIMARY KEY,
+  AmazonMarketplaceID varchar(50),
+  MarketplaceName varchar(100),
+  AmazonMerchantID varchar(255),
+  AmazonAccessKey varchar(255),
+  AmazonSecretKey varchar(255),
+  AmazonMWSToken varchar(255),
+  AmazonMWSUrl varchar(255),
+  NetConnAccountID varchar(100),
+  FBASalesChannel varchar(100),
+  OrderSourcePrime varchar(50),
+  PriceListID int DEFAULT 0,
+  OrderTypeID int DEFAULT 0
+);
+CREATE TABLE tdAmazonSystemMarketplaces (
+  MarketplaceKey varchar(50) PRIMARY KEY,
+  MarketplaceName varchar(100),
+  MarketplaceMWSURL varchar(255)
+);
+CREATE TABLE tdAmazonMWSProtocol (
+  CallID int PRIMARY KEY,
+  AmazonRequestID varchar(100),
+  FeedSubmissionID varchar(100),
+  CallTime timestamp,
+  SubmitTime timestamp,
+  SuccessTime varchar(40),
+  WebServiceType varchar(50),
+  FeedType varchar(100),
+  ProcessingStatus varchar(50),
+  IsManuallyCalled int DEFAULT 0,
+  LogSendFile varchar(255),
+  LogReceiveFile varchar(255),
+  MarketplaceID int DEFAULT 0,
+  Records int DEFAULT 0
+);
+CREATE TABLE tdAmazonMarketplaceProducts (
+  MarketplaceProductID int PRIMARY KEY,
+  MarketplaceID int,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  ActiveCallID int,
+  LastSubmit timestamp
+);
+CREATE TABLE tdEmployees (
+  EmployeeID int PRIMARY KEY,
+  AddressID int DEFAULT 0,
+  UserAccount varchar(50)
+);
+CREATE TABLE tdPartners (
+  PartnerID int PRIMARY KEY,
+  AddressID int DEFAULT 0,
+  InActive int DEFAULT 0
+);
+CREATE TABLE tdLeads (
+  LeadID int PRIMARY KEY,
+  LeadNumber varchar(50),
+  LeadDesc varchar(50),
+  LeadSource int DEFAULT 0,
+  LeadState int DEFAULT 0,
+  AddressID int DEFAULT 0,
+  FirstContactDate timestamp,
+  LastContactDate timestamp,
+  NextDueDate timestamp,
+  TransferDate timestamp,
+  Result varchar(50),
+  PartnerID int DEFAULT 0,
+  MemoText text,
+  CreationDate timestamp,
+  CreationUser varchar(50),
+  SenderPartnerID int DEFAULT 0,
+  ReceiverPartnerID int DEFAULT 0,
+  UserName varchar(50),
+  DivisionNr int DEFAULT 0
+);
+CREATE TABLE tdLeadTransfers (
+  TransferID int PRIMARY KEY,
+  LeadID int,
+  PartnerID int,
+  TransferDate timestamp,
+  LastContactDate timestamp,
+  NextContactDate timestamp
+);
+CREATE TABLE tdPublicAppointmentProposals (
+  PublicProposalID int PRIMARY KEY,
+  Description varchar(255),
+  DescriptionLong text,
+  Location varchar(255),
+  Duration int DEFAULT 0,
+  DurationBefore int DEFAULT 0,
+  DurationAfter int DEFAULT 0,
+  ReminderMinutes int DEFAULT 0,
+  MailTemplateID int DEFAULT 0,
+  AppointmentType int DEFAULT 0,
+  DateFirstProposal timestamp,
+  DateLastProposal timestamp,
+  ProposalSpan int DEFAULT 0,
+  TimeModelID int DEFAULT 0,
+  FirstProposalDelay int DEFAULT 0,
+  PorposalOffset int DEFAULT 0,
+  ResourceID int DEFAULT 0,
+  ResourceCatalogID int DEFAULT 0
+);
+CREATE TABLE tdPublicAppointmentBookings (
+  BookingID int PRIMARY KEY,
+  PublicProposalID int,
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  CreationDate timestamp,
+  ResourceID int DEFAULT 0,
+  FromDate timestamp,
+  ToDate timestamp,
+  TaskID int DEFAULT 0,
+  BeforeTaskID int DEFAULT 0,
+  AfterTaskID int DEFAULT 0,
+  CaseID int DEFAULT 0,
+  State int DEFAULT 0,
+  CancelComment varchar(1024)
+);
+CREATE TABLE tdWebShopProductDesc (
+  ProductID int NOT NULL,
+  Language varchar(10) NOT NULL,
+  WebDescription text,
+  Description text
+);
+CREATE TABLE tdCustomerPaymentConditions (
+  CustomerID int NOT NULL,
+  ConditionID int NOT NULL
+);
+CREATE TABLE tdCustomerShipmentConditions (
+  CustomerID int NOT NULL,
+  ShipmentCondName varchar(50) NOT NULL
+);
+CREATE TABLE tdWPShopPaymentOrderTypes (
+  ShopID int NOT NULL,
+  ConditionID int NOT NULL,
+  OrderType int DEFAULT 0,
+  OrderState int DEFAULT 0
+);
+CREATE TABLE tdCountryGroups (
+  CountryGroupName varchar(50) NOT NULL,
+  CountryID varchar(10),
+  DefaultCustomer int DEFAULT 0,
+  DefaultCustomerVATID varchar(50)
+);
+CREATE TABLE tdCouponPrintLayouts (
+  LayoutID int PRIMARY KEY,
+  SmartReportID int DEFAULT 0
+);
+CREATE TABLE tdCustomerGroupPaymentConditions (
+  CustomerGroupName varchar(50) NOT NULL,
+  ConditionID int NOT NULL
+);
+CREATE TABLE tdCustomerGroupShipmentConditions (
+  CustomerGroupName varchar(50) NOT NULL,
+  ShipmentCondName varchar(50) NOT NULL
+);
+CREATE TABLE tdPaymentConditionDesc (
+  ConditionID int NOT NULL,
+  LanguageID varchar(10) NOT NULL,
+  ShortDesc varchar(255),
+  LongDesc text
+);
+CREATE TABLE tdProductCatalogDesc (
+  CatalogID int NOT NULL,
+  Language varchar(10) NOT NULL,
+  CatalogDesc varchar(255),
+  CatalogTitle varchar(255),
+  DirectCallName varchar(255),
+  MetaDescription text,
+  MetaKeywords text
+);
+CREATE TABLE tdProductCatalogWPPages (
+  CatalogID int NOT NULL,
+  PortalID int NOT NULL,
+  PageID int DEFAULT 0
+);
+CREATE TABLE tdProductCustomerVariants (
+  ProductID int NOT NULL,
+  CustomerID int DEFAULT 0,
+  VariantID int DEFAULT 0,
+  CustomerPurchaseNumber varchar(100),
+  CustomerVariantDesc varchar(255)
+);
+CREATE TABLE tdProductCustomers (
+  ProductID int NOT NULL,
+  CustomerID int NOT NULL,
+  ReferenceNumber varchar(100),
+  Name1 varchar(255),
+  Name2 varchar(255),
+  DescriptionText text,
+  PriceText varchar(255),
+  PriceDate timestamp,
+  PriceDecimals int DEFAULT 2,
+  CurrUnit varchar(10),
+  CustomerUnit varchar(10),
+  CustSalesMinQuantity numeric(19,4) DEFAULT 0
+);
+CREATE TABLE tdProductGroupDesc (
+  ProductGroupName varchar(50) NOT NULL,
+  Language varchar(10) NOT NULL,
+  ProductGroupDesc varchar(255)
+);
+CREATE TABLE tdProductProducts (
+  MainProductID int NOT NULL,
+  SubProductID int NOT NULL,
+  ProductID int,
+  ProductNumber varchar(50),
+  RelationType int DEFAULT 0,
+  Quantity numeric(19,4) DEFAULT 1,
+  Unit varchar(10),
+  IsQuantityFixed int DEFAULT 0,
+  IsInternal int DEFAULT 0,
+  AdditionalInformation text
+);
+CREATE TABLE tdShipmentCountryZones (
+  ZoneID int PRIMARY KEY,
+  ShipmentCondName varchar(50),
+  CountryID varchar(10),
+  HideInPortal int DEFAULT 0
+);
+CREATE TABLE tdShipmentCountryZonePostalCodes (
+  ZoneID int NOT NULL,
+  PostalCodeFrom varchar(20),
+  PostalCodeTo varchar(20)
+);
+CREATE TABLE tdWPLastProducts (
+  EntryID int PRIMARY KEY,
+  PortalID int,
+  ClientID varchar(100),
+  AddressID int DEFAULT 0,
+  ContactID int DEFAULT 0,
+  CartID int DEFAULT 0,
+  ProductID int,
+  VariantID int DEFAULT 0,
+  Type int DEFAULT 0,
+  EntryDate timestamp
+);
+CREATE TABLE tdWPPerquisiteProducts (
+  OriginProductID int NOT NULL,
+  TargetProductID int NOT NULL
+);
+CREATE TABLE tdWPProductSearchCache (
+  EntryID int PRIMARY KEY,
+  SearchTerm varchar(255),
+  LanguageID varchar(10),
+  ProductID int
+);
+CREATE TABLE tdWPSearchProductFields (
+  FieldID int PRIMARY KEY,
+  FieldSQL varchar(255),
+  FieldDesc varchar(255)
+);
+CREATE TABLE tdWPShopProductOrderLocks (
+  ShopProductOrderLockID int PRIMARY KEY,
+  ShowConditionID int DEFAULT 0,
+  ReverseCondition int DEFAULT 0
+);
+CREATE TABLE tdWPShopProductOrderLockTexts (
+  ShopProductOrderLockID int NOT NULL,
+  LanguageID varchar(10) NOT NULL,
+  InfoText text,
+  GeneralErrorText text
+);
+CREATE TABLE tdWPTextDocuments (
+  TextID int NOT NULL,
+  DocumentID int NOT NULL,
+  PosIndex int DEFAULT 0
+);
+CREATE TABLE tdWebShopCatalogAssigns (
+  ShopID int NOT NULL,
+  CatalogID int NOT NULL
+);
+CREATE TABLE tdWebShopCatalogApprovals (
+  CatalogID int NOT NULL,
+  ProductID int DEFAULT 0,
+  CustomerID int DEFAULT 0,
+  CustomerGroupName varchar(50),
+  RepresentativeID int DEFAULT 0,
+  RepresentativeGroupName varchar(50),
+  ManualRemoved int DEFAULT 0
+);
+CREATE TABLE tdWebShopProductApprovals (
+  ProductID int NOT NULL,
+  CatalogID int DEFAULT 0,
+  CustomerID int DEFAULT 0,
+  CustomerNumber varchar(20),
+  CustomerGroupName varchar(50),
+  RepresentativeID int DEFAULT 0,
+  RepresentativeGroupName varchar(50),
+  ManualRemoved int DEFAULT 0
+);
+CREATE TABLE tdWebShopProductDocuments (
+  PosID int PRIMARY KEY,
+  ProductID int NOT NULL,
+  DocumentID int NOT NULL,
+  Master int DEFAULT 0,
+  Detail int DEFAULT 0
+);
+CREATE TABLE tdWebShopProductUnits (
+  ProductID int NOT NULL,
+  Unit varchar(10) NOT NULL,
+  HideInWebShop int DEFAULT 0,
+  HideUnitConversion int DEFAULT 0
+);
+CREATE TABLE tdProductDocumentImportPlan (
+  EntryID int PRIMARY KEY,
+  FileFullName varchar(1000)
+);
+CREATE TABLE tdProductDocumentImport (
+  ImportID int PRIMARY KEY,
+  ImportDesc varchar(255),
+  ImportDate timestamp,
+  UserName varchar(50),
+  Settings text
+);
+CREATE TABLE tdProductDocumentImportPos (
+  PosID int PRIMARY KEY,
+  ImportID int,
+  FileFullName varchar(1000),
+  ProductID int,
+  ProductNumber varchar(50),
+  NewDocumentID int,
+  ErrorText varchar(500)
+);
+CREATE TABLE tdWPPortalSiteMaps (
+  MainID int PRIMARY KEY,
+  PortalID int,
+  LastMod timestamp,
+  ChangeFreq varchar(20),
+  UseTimerservice int DEFAULT 0
+);
+CREATE TABLE tdWebShopProductDirectNames (
+  ProductID int,
+  LanguageID varchar(10),
+  DirectCallName varchar(255),
+  MetaKeywords varchar(1000),
+  MetaDescription varchar(1000)
+);
+CREATE TABLE tsWorkplaceTabs (
+  TabID int PRIMARY KEY,
+  TabDesc varchar(255),
+  Edition varchar(255),
+  NotEdition varchar(255)
+);
+CREATE TABLE tsWorkplaceTabRows (
+  TabID int,
+  RowID int,
+  RowHeight varchar(20),
+  Edition varchar(255),
+  NotEdition varchar(255)
+);
+CREATE TABLE tsWorkplaceTabCols (
+  TabID int,
+  RowID int,
+  ColID int,
+  ColWidth varchar(20),
+  InfoViewName varchar(100),
+  Edition varchar(255),
+  NotEdition varchar(255),
+  ColSpan int DEFAULT 0
+);
+CREATE TABLE tsInfoViews (
+  InfoViewName varchar(100) PRIMARY KEY,
+  Caption varchar(255),
+  SqlFields text,
+  SqlFrom text,
+  SqlWhere text,
+  SqlOrder varchar(255)
+);
+CREATE TABLE tdWorkplacePages (
+  PageName varchar(100) PRIMARY KEY,
+  PageDesc varchar(255),
+  CMSGroupID int DEFAULT 0,
+  Changeable int DEFAULT 0,
+  PageIndex int DEFAULT 0,
+  Edition varchar(255),
+  PageType int DEFAULT 0,
+  IsOptional int DEFAULT 0
+);
+CREATE TABLE tdWorkplacePageUsers (
+  UserName varchar(50),
+  PageName varchar(100),
+  CMSSiteID int DEFAULT 0,
+  ShowType int DEFAULT 0,
+  ChangeType int DEFAULT 0
+);
+CREATE TABLE tdWorkplacePageUserGroups (
+  GroupName varchar(50),
+  PageName varchar(100),
+  ShowType int DEFAULT 0,
+  ChangeType int DEFAULT 0
+);
+CREATE TABLE tdWorkplaceUserSettings (
+  UserName varchar(50),
+  PageName varchar(100),
+  PageIndex int DEFAULT 0,
+  ShowPage int DEFAULT 0
+);
+CREATE TABLE tdCMSSites (
+  SiteID int PRIMARY KEY,
+  SiteDesc varchar(255),
+  LayoutID int,
+  MainSiteGroupID int
+);
+CREATE TABLE tdCMSSiteGroups (
+  SiteGroupID int PRIMARY KEY,
+  SiteTypeID int,
+  ListLayoutID int
+);
+CREATE TABLE tdCMSLayouts (
+  LayoutID int PRIMARY KEY,
+  LayoutDesc varchar(255),
+  SiteTypeID int,
+  DesignerID int
+);
+CREATE TABLE tdCMSSiteGroupSites (
+  SiteID int,
+  SiteGroupID int
 );
 INSERT INTO tsDocumentTypes (DocumentTypeID, DocumentType, DocumentTypeDescIIS, FileExtensions, Image) VALUES
   (1, 'Image', 'image/jpeg', ';jpg;jpeg;', -1),

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using dorrador.FrontendApp.ShopConnector;
+using MarketplaceWebService.Model;
 using dorrador.Stubs.Shopware;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
@@ -10,23 +11,30 @@ using Xunit;
 namespace dorrador.Tests
 {
     /// <summary>Shop connector (043/044, J74) against the local Shopware 6 stand-in: order import and stock export by the timer,
-    /// product export as server process, the purge of the shop log.</summary>
+    /// product export as server process, the purge of the shop log. Amazon (039, J72) against the MWS stand-in: feed status.</summary>
     public sealed class ConnectorsTests : IDisposable
     {
         private const string msApp = "ConnectorsTests";
-        private const string msApi = "http://127.0.0.1:18931/api/";
+        private readonly string msApi;
         private readonly ClientInfo moClientInfo;
-        private readonly ShopwareServer moShop = new ShopwareServer(msApi);
+        private readonly ShopwareServer moShop;
 
         private const string msCleanup = @"DELETE FROM tdSCShops WHERE ShopID BETWEEN 901 AND 909; DELETE FROM tdSCShopCurrencies WHERE ShopID BETWEEN 901 AND 909;
             DELETE FROM tdSCOrderPos WHERE ShopID BETWEEN 901 AND 909; DELETE FROM tdSCOrders WHERE ShopID BETWEEN 901 AND 909; DELETE FROM tdSCProducts WHERE ShopID BETWEEN 901 AND 909;
             DELETE FROM tdSCStocks WHERE ShopID BETWEEN 901 AND 909; DELETE FROM tdSCLog WHERE ShopID BETWEEN 901 AND 909; DELETE FROM tdSCProductProfiles WHERE ProductProfileID=903;
             DELETE FROM tdSCProductProfileFieldAssignments WHERE ProductProfileID=903; DELETE FROM tdSCProductFields WHERE FieldID IN (99301,99302);
-            DELETE FROM tdProducts WHERE ProductID BETWEEN 99200 AND 99399; DELETE FROM tdStockWarehouses WHERE StockMainID BETWEEN 99200 AND 99299; DELETE FROM tdStockMain WHERE StockMainID BETWEEN 99200 AND 99299;";
+            DELETE FROM tdProducts WHERE ProductID BETWEEN 99200 AND 99399; DELETE FROM tdStockWarehouses WHERE StockMainID BETWEEN 99200 AND 99299; DELETE FROM tdStockMain WHERE StockMainID BETWEEN 99200 AND 99299;
+            DELETE FROM tdAmazonMarketplaces WHERE MarketplaceID=905; DELETE FROM tdAmazonMWSProtocol WHERE MarketplaceID=905; DELETE FROM tdAmazonMarketplaceProducts WHERE MarketplaceID=905;
+            DELETE FROM tdAmazonProperties WHERE PropertyName IN ('MockSession','AuthEncryption');";
 
         public ConnectorsTests()
         {
             Exec(msCleanup);
+            var oPort = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            oPort.Start();
+            msApi = "http://127.0.0.1:" + ((System.Net.IPEndPoint)oPort.LocalEndpoint).Port + "/api/";
+            oPort.Stop();
+            moShop = new ShopwareServer(msApi);
             moClientInfo = Tools.goLoginUser("admin", "admin", "dorrador", msApp);
         }
 
@@ -46,7 +54,7 @@ namespace dorrador.Tests
             }
         }
 
-        private static void Shop(int lShopID, string sColumns, string sValues) =>
+        private void Shop(int lShopID, string sColumns, string sValues) =>
             Exec("INSERT INTO tdSCShops (ShopID, ShopTypeVersionID, APIURL, APIUserName, APIPassword" + sColumns + ") VALUES (" + lShopID + ", 3, '" + msApi + "', 'id', 'secret'" + sValues + ")");
 
         private string Value(string sField, string sTable, string sWhere) => DataMethods.gsGetDBValue(moClientInfo, sField, sTable, sWhere, "");
@@ -121,6 +129,27 @@ namespace dorrador.Tests
             SysEvents.gbRaiseTimerEvent(moClientInfo);
             Assert.Equal("neu", Value("Message", "tdSCLog", "ShopID=904"));
             Assert.NotEqual("", Value("TimerPurgeLastExec", "tdSCShops", "ShopID=904"));
+        }
+
+        [Fact]
+        public void FeedStatusMarksDoneSubmissionsAndReleasesTheirProducts()
+        {
+            Exec(@"INSERT INTO tdAmazonProperties (PropertyName, PropertyValue) VALUES ('MockSession', '1'), ('AuthEncryption', '0');
+                INSERT INTO tdAmazonMarketplaces (MarketplaceID, AmazonMarketplaceID, AmazonMerchantID, AmazonMWSToken, PriceListID, OrderTypeID) VALUES (905, 'A1PA6795UKMFR9', 'M905', 'amzn.mws.905', 1, 1);
+                INSERT INTO tdAmazonMarketplaceProducts (MarketplaceProductID, MarketplaceID, ProductID, ActiveCallID) VALUES (99501, 905, 99501, 99501);");
+            var oFeed = new SubmitFeedRequest().WithMerchant("M905").WithFeedType("_POST_INVENTORY_AVAILABILITY_DATA_")
+                .WithFeedContent(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("<AmazonEnvelope><Message/></AmazonEnvelope>")));
+            string sID = new MarketplaceWebService.Mock.MarketplaceWebServiceMock().SubmitFeed(oFeed).SubmitFeedResult.FeedSubmissionInfo.FeedSubmissionId;
+            Exec("INSERT INTO tdAmazonMWSProtocol (CallID, FeedSubmissionID, CallTime, WebServiceType, FeedType, ProcessingStatus, MarketplaceID) VALUES (99501, '" + sID
+                + "', now(), 'SubmitFeed', '_POST_INVENTORY_AVAILABILITY_DATA_', '_SUBMITTED_', 905)");
+
+            var oStatus = new dorrador.TalsaLor.Sales.Amazon.GetFeedSubmissions();
+            Assert.True(oStatus.gbInit(moClientInfo, 905), moClientInfo.oErrors.sErrText());
+            Assert.True(oStatus.gbUpdateSubmissionStates(moClientInfo));
+
+            Assert.Equal("_DONE_", Value("ProcessingStatus", "tdAmazonMWSProtocol", "CallID=99501"));
+            Assert.NotEqual("", Value("SuccessTime", "tdAmazonMWSProtocol", "CallID=99501"));
+            Assert.Equal("", Value("ActiveCallID", "tdAmazonMarketplaceProducts", "MarketplaceProductID=99501"));
         }
     }
 }

@@ -70,6 +70,8 @@ namespace dorrador.Tests
             Assert.Equal("-", XmlFunctions.gsGetXMLSubNodeText(null, "VALUE", "-"));
             Assert.Equal("<DlgParams><Name>Bob</Name><ProductID>5</ProductID></DlgParams>",
                 XmlFunctions.gsXmlConvertFromDialog("<DlgParams><txtName>Bob</txtName><cboProductID>5</cboProductID></DlgParams>"));
+            Assert.Equal("<Pages><XmlMasterPage2><DlgParams><Name>Bob</Name></DlgParams></XmlMasterPage2></Pages>",
+                XmlFunctions.gsXmlConvertFromDialog("<Pages><XmlMasterPage2><DlgParams><txtName>Bob</txtName></DlgParams></XmlMasterPage2></Pages>"));
             Assert.Equal("a &lt; &amp;b", XmlFunctions.gsXMLEncode("a < &b"));
             Assert.Equal("a < &b", XmlFunctions.gsXMLDecode("a &lt; &amp;b"));
         }

@@ -8,7 +8,7 @@ bash db/create.sh --reset
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 export MONO_IOMAP=all
 set +e
-mono "$pkgs/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/dorrador.Tests.dll -noshadow -xml tests/bin/results.xml
+mono "$pkgs/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/dorrador.Tests.dll -noshadow -parallel none -xml tests/bin/results.xml
 rc=$?
 set -e
 python3 - <<'PY'

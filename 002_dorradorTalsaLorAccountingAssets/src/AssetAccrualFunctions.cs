@@ -183,9 +183,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // The per-year interval is used when the caller forces yearly accrual or the asset's
             // interval is 0.
             if (bAccrualIntervalYear || (rs["BookingInterval"].lValue == 0))
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear;
             else
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth;
 
             // Die Rate wird aus dem Anlagenstamm der Anlage bzw. aus der Abschreibungstafel bezogen.
 
@@ -305,9 +305,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             int lBookingInterval;
             if (bAccrualIntervalYear || (rs["BookingInterval"].lValue == 0))
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear;
             else
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth;
 
             int lAssetID = rs["AssetID"].lValue;
 
@@ -442,9 +442,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             int lBookingInterval;
             if (bAccrualIntervalYear || (rs["BookingInterval"].lValue == 0))
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear;
             else
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth;
 
             DateTime dtRetirementDate = rs["RetirementDate"].dtValue;
 
@@ -453,7 +453,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             int lMonthCount = 1;
             if (!rs.EOF)
             {
-                if (lBookingInterval == (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear)
+                if (lBookingInterval == (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear)
                 {
                     lMonthCount = AssetAccrualDateFunctions.glGetAccrualMonthCount(
                                     oClientInfo,
@@ -492,7 +492,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                     // Only positive bookings after the first row, in BookingDate
                                     // order, are moved to 1 January of their year. The first row
                                     // keeps its real date.
-                                    if ((rs.AbsolutePosition > 0) && (rs["BookingDirection"].lValue == (int)PublicEnums.wfEnumBookingDirection.wfPositive))
+                                    if ((rs.AbsolutePosition > 0) && (rs["BookingDirection"].lValue == (int)wfBookingDirection.Increase))
                                     {
                                         // bei Mehrbeträgen und Umbuchungen vom Anlangenkonto wird immer von einer Buchung am 01.01. ausgegegangen
                                         // Da die Umbuchung die dann erstmals hier auftaucht kann aber bereits für eine der vorangegangenen Buchungen Teile enthalten
@@ -508,7 +508,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                         // A booking later than the purchase is spread over only
                                         // the months still left. Example: 24 months after purchase
                                         // with lifetime 5 leaves 36 months.
-                                        lRemainingPeriods -= DataTypeFunctions.DateDiff(
+                                        lRemainingPeriods -= (int)DataTypeFunctions.DateDiff(
                                                                     "m", dtPurchaseDate, dtBookingDate);
                                     }
 
@@ -518,7 +518,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                     if (lRemainingPeriods > 0)
                                     {
                                         int lMonthCountBonification = 1;
-                                        if (lBookingInterval == (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear)
+                                        if (lBookingInterval == (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear)
                                         {
                                             lMonthCountBonification =
                                               AssetAccrualDateFunctions.glGetAccrualMonthCount(
@@ -570,9 +570,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             int lBookingInterval;
             if (bAccrualIntervalYear || (rs["BookingInterval"].lValue == 0))
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear;
             else
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth;
 
             // Remaining value spread evenly. Example: 3600 over 36 months gives 100 per month.
             decimal cAccrualValue = cRemainingAssetValue / lRemainingLifetimeMonths;
@@ -616,9 +616,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             int lBookingInterval;
             if (bAccrualIntervalYear || (rs["BookingInterval"].lValue == 0))
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear;
             else
-                lBookingInterval = (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth;
+                lBookingInterval = (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth;
 
             DateTime dtAccrualDate = AssetAccrualDateFunctions.gdtConvertPeriodToDate(oClientInfo, lPeriod);
             int lLifetimeYear = ((dtAccrualDate.Year - dtPurchaseDate.Year) + 1);
@@ -743,7 +743,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                     break;
 
                 // Kumulierende Abschreibung degressiv (wie Abschreibungsvariante linear)
-                case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfDegressivCujmulating:
+                case (int)wfEnumAssetAccrualVariantType.wfDegressivCumulating:
                     // This variant books the whole current value. The cap below can still reduce
                     // it to leave LastCarryingAmount.
                     cResult =
@@ -756,7 +756,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                     break;
 
                 // Kumulierende Abschreibung linear (wird nicht behandelt)
-                case (int)PublicEnums.wfEnumAssetAccrualVariantType.wfLinearCumulating:
+                case (int)wfEnumAssetAccrualVariantType.wfLinearCumulating:
                     break;
 
                 case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypePool:
@@ -1003,9 +1003,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
                     lPeriod,
                     (int)wfEnumAssetBookingType.wfBookingTypeAccrual));
                 oAssetBookingPos.oMember.set_Prop("DebitAccount", rsAssetsToAccrual["AccrualAccountID"].lValue);
-                oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
+                oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                 oAssetBookingPos.oMember.set_Prop("CreditAccount", rsAssetsToAccrual["AssetAccountID"].lValue);
-                oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
+                oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
                 oAssetBookingPos.oMember.set_Prop("BookingAmount", DataTypeFunctions.gsCStr(cAccrualValue));
                 oAssetBookingPos.oMember.set_Prop("CurrUnit", sCurUnit);
                 oAssetBookingPos.oMember.set_Prop("AssetAccrualVariantName", rsAssetsToAccrual["AssetAccrualVariantName"].sValue);
@@ -1216,11 +1216,11 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // accrual year-end period. When neither applies, an empty clause is returned and no
             // interval filter is added.
             if (bPeriodIsRealMonthAndYearEnd && bPeriodIsRealMonth)
-                sClause = DataTools.gsClauseAnd(sClause, "BookingInterval IN (" + (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth + "," + (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear + ")");
+                sClause = DataTools.gsClauseAnd(sClause, "BookingInterval IN (" + (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth + "," + (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear + ")");
             else if (bPeriodIsRealMonthAndYearEnd && !bPeriodIsRealMonth)
-                sClause = DataTools.gsClauseAnd(sClause, "BookingInterval=" + (int)PublicEnums.wfEnumAssetBookingInterval.wfPerYear);
+                sClause = DataTools.gsClauseAnd(sClause, "BookingInterval=" + (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear);
             else if (bPeriodIsRealMonth && !bPeriodIsRealMonthAndYearEnd)
-                sClause = DataTools.gsClauseAnd(sClause, "BookingInterval=" + (int)PublicEnums.wfEnumAssetBookingInterval.wfPerMonth);
+                sClause = DataTools.gsClauseAnd(sClause, "BookingInterval=" + (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth);
 
             return sClause;
         }
@@ -1271,8 +1271,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             oAssetBookingPos.oMember.set_Prop("DebitAccount", rsAsset["AssetAccountID"].lValue);
             oAssetBookingPos.oMember.set_Prop("CreditAccount", glGetGeneralProperty(oClientInfo, "DefaultPoolTransferAccount"));
-            oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
-            oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
+            oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
+            oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oAssetBookingPos.oMember.set_Prop("BookingAmount", cBookingValue);
             oAssetBookingPos.oMember.set_Prop("CurrUnit", Currencies.gsCurrUnitInternal(oClientInfo, lPeriod));
             oAssetBookingPos.bProcessItem(oClientInfo);
@@ -1336,8 +1336,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             oAssetBookingPos.oMember.set_Prop("DebitAccount", glGetGeneralProperty(oClientInfo, "DefaultPoolTransferAccount"));
             oAssetBookingPos.oMember.set_Prop("CreditAccount", rsPoolAsset["AssetAccountID"].lValue);
-            oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
-            oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)PublicEnums.wfEnumAssetBookingAccountType.wfMaterialLedgerAcc);
+            oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
+            oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oAssetBookingPos.oMember.set_Prop("BookingAmount", cBookingValue);
             oAssetBookingPos.oMember.set_Prop("CurrUnit", Currencies.gsCurrUnitInternal(oClientInfo, lPeriod));
             oAssetBookingPos.bProcessItem(oClientInfo);

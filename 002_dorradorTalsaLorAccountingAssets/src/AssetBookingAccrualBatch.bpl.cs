@@ -196,9 +196,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
 
             int lAccrualType = rsAsset["AccrualType"].lValue;
             int lBookingInterval = rsAsset["BookingInterval"].lValue;
-            // The period is parsed from the whole sParams string, unlike bOpenServerProcess, which
-            // splits it first.
-            int lPeriod = DataTypeFunctions.glCInt(sParams);
+            // The period is the first part of sParams ("period;corrective"), as in bOpenServerProcess.
+            int lPeriod = DataTypeFunctions.glCInt(sParams.Split(';')[0]);
 
             DateTime dtDepreciationStart = rsAsset["DepreciationStart"].dtValue;
             // Assets whose depreciation starts after this period get no booking yet. This is not
@@ -210,7 +209,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             }
 
             // Wechsel von der degressiven zur linearen Abschreibung prüfen
-            if (lAccrualType == (int)wfEnumAssetAccrualTypes.AccrualDeclining)
+            if (lAccrualType == (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeDeclining)
             {
                 DateTime dtChangeDate = rsAsset["AccrualVariantChangeDate"].dtValue;
                 string sLinearVarName = rsAsset["LinearVariantName"].sValue;
@@ -219,7 +218,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 if (dtChangeDate == DataTypeFunctions.dtNull
                     && !string.IsNullOrEmpty(sLinearVarName)
                     && DataMethods.gbDBExists(oClientInfo, "1", "tdAssetAccrualVariants",
-                        "AccrualType=" + ((long)wfEnumAssetAccrualTypes.AccrualLinear).ToString()
+                        "AccrualType=" + ((long)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeLinear).ToString()
                         + " AND AssetAccrualVariantName=" + sLinearVarName.gs2Sql()
                         + " AND BookingInterval=" + lBookingInterval.ToString(), wfEnumDataSources.wfDataSourceClient))
                 {
@@ -278,8 +277,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                         + ",AssetAccrualVariantName=" + sLinearVariantName.gs2Sql(), "AssetID=" + lAssetID.ToString()) == 1)
                                     {
                                         rsAsset["AssetAccrualVariantName"].Value = sLinearVariantName;
-                                        rsAsset["AccrualType"].Value = (int)wfEnumAssetAccrualTypes.AccrualLinear;
-                                        lAccrualType = (int)wfEnumAssetAccrualTypes.AccrualLinear;
+                                        rsAsset["AccrualType"].Value = (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeLinear;
+                                        lAccrualType = (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeLinear;
                                         Base.Updates.General.ChangeLogMethods.gbWriteChangeLogChange(oClientInfo, "Assets", lAssetID.ToString(), "",
                                         Dictionary.gsTranslate(oClientInfo, "Lineare Abschreibung ab"), "", dtValidAccrualChangeDate.ToShortDateString());
                                     }
@@ -308,7 +307,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // booked once in bCloseServerProcess.
             switch (lAccrualType)
             {
-                case (int)wfEnumAssetAccrualTypes.AccrualPool:
+                case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypePool:
                     // Wird am Ende des Abschreibungslaufs einmalig verarbeitet.
                     return AssetAccrualFunctions.fbAddAssetToPool(oClientInfo, lAssetBookingBatchID, lPeriod, lAssetID);
             }
@@ -326,7 +325,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // stored in years and converted to months, e.g. 5 years gives 60 months.
             if (dtPurchaseDateVar > DateTime.MinValue && lLifetimeInMonths > 0)
             {
-                if (lAccrualType == (long)wfEnumAssetAccrualTypes.AccrualLinear)
+                if (lAccrualType == (long)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeLinear)
                 {
                     Recordset rs = AssetAccrualFunctions.rsGetAssetAccrualData(oClientInfo, lAssetID, lPeriod);
                     string sCurrUnit = Currencies.gsCurrUnitInternal(oClientInfo, lPeriod);
@@ -342,10 +341,10 @@ namespace dorrador.TalsaLor.Accounting.Assets
                             int lAttribType = rs["AttributionType"].lValue;
                             // die vorjahres Zwischenbuchungen fließen in die Neuberechnung mit ein. Ausklammern
                             // hier werden die Jahresabschreibungsbuchungen, sowie ggf. die Zwischenbuchungen im lfd. Jahr geholt
-                            if ((lBookingInterval == (int)wfEnumBookingInterval.AssetBookingIntervalYearly
+                            if ((lBookingInterval == (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalYear
                                 && (dtBookingDate.Year > dtPurchaseDateVar.Year
                                 && String.Equals(lPeriod.ToString().Substring(0, 4), dtBookingDate.Year.ToString(), StringComparison.OrdinalIgnoreCase)))
-                            || (lBookingInterval == (int)wfEnumBookingInterval.AssetBookingIntervalMonthly
+                            || (lBookingInterval == (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth
                                 && lBookingPeriod == lPeriod))
                             {
                                 // Abschreibungsbetragskorrektur (nur übernehmen, falls ungleich 0)
@@ -354,9 +353,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                 // Absolute position: the correction is the months since purchase
                                 // times the monthly share, e.g. 6 × round(1,200 / 60) = 6 × 20 =
                                 // 120.
-                                if (lAttribType == (int)wfEnumAccrualPeriodAttribution.PeriodAttributionAbsolutePosition)
+                                if (lAttribType == (int)wfAttributionType.A)
                                 {
-                                    int lPeriodDiff = DataTypeFunctions.DateDiff("m", dtPurchaseDateVar, dtBookingDate);
+                                    int lPeriodDiff = (int)DataTypeFunctions.DateDiff("m", dtPurchaseDateVar, dtBookingDate);
                                     if (lPeriodDiff > 0)
                                     {
                                         cBookAmountCorrection = lPeriodDiff * Currencies.gcCurrRound(oClientInfo, (cBookAmount / lLifetimeInMonths), sCurrUnit);
@@ -366,9 +365,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                 {
                                     // For other attributions the correction applies only to
                                     // monthly positive bookings that are not the first record.
-                                    if (lBookingInterval == (int)wfEnumBookingInterval.AssetBookingIntervalMonthly
+                                    if (lBookingInterval == (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth
                                         && rs.AbsolutePosition > 0
-                                        && rs["BookingDirection"].lValue == (int)wfEnumAssetBookingDirection.AssetBookingDirectionPlus)
+                                        && rs["BookingDirection"].lValue == (int)wfBookingDirection.Increase)
                                     {
                                         DateTime dtDiffDate;
                                         // Months are counted from 1 January of the booking year,
@@ -382,7 +381,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                             dtDiffDate = dtPurchaseDateVar;
                                         }
 
-                                        int lPeriodDiff = DataTypeFunctions.DateDiff("m", dtDiffDate, dtBookingDate);
+                                        int lPeriodDiff = (int)DataTypeFunctions.DateDiff("m", dtDiffDate, dtBookingDate);
                                         if (lPeriodDiff > 0)
                                         {
                                             int lLifeTime = lLifetimeInMonths;
@@ -393,7 +392,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                                 // The remaining lifetime excludes the months between
                                                 // purchase and 1 January, e.g. 60 − 4 = 56, so each
                                                 // month's share is amount / 56.
-                                                lLifeTime -= DataTypeFunctions.DateDiff("m", dtPurchaseDateVar, dtDiffDate);
+                                                lLifeTime -= (int)DataTypeFunctions.DateDiff("m", dtPurchaseDateVar, dtDiffDate);
                                             }
 
                                             if (lLifeTime > 0)
@@ -407,14 +406,14 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                 if (cBookAmountCorrection != decimal.Zero)
                                 {
                                     // Primanota-21836: Abschreibungsbetragskorrektur erfolgt auf separate Kontierungszeile
-                                    AssetBookingPos oAssetBookingPosCorrection = mGetAssetBookingPos(oClientInfo, rsAsset, lPeriod, lAssetBookingBatchID, (int)wfEnumAssetBookingType.AssetAccrualCorrection);
+                                    AssetBookingPos oAssetBookingPosCorrection = mGetAssetBookingPos(oClientInfo, rsAsset, lPeriod, lAssetBookingBatchID, (int)wfEnumAssetBookingType.wfBookingTypeAccrualCorrection);
                                     // A negative correction is booked as a positive maintain entry
                                     // with debit and credit swapped, so the amount is never
                                     // negative.
                                     if (cBookAmountCorrection < decimal.Zero)
                                     {
                                         cBookAmountCorrection = -cBookAmountCorrection;
-                                        oAssetBookingPosCorrection.oMember.set_Prop("BookingType", (int)wfEnumAssetBookingType.AssetAccrualMaintain);
+                                        oAssetBookingPosCorrection.oMember.set_Prop("BookingType", (int)wfEnumAssetBookingType.wfBookingTypeAccrualMaintain);
                                         oAssetBookingPosCorrection.oMember.set_Prop("DebitAccount", rsAsset["AssetAccountID"].lValue);
                                         oAssetBookingPosCorrection.oMember.set_Prop("CreditAccount", rsAsset["AccrualAccountID"].lValue);
                                     }
@@ -430,8 +429,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 }
                 else
                 {
-                    if (lAccrualType == (long)wfEnumAssetAccrualTypes.AccrualDeclining
-                        && lBookingInterval == (int)wfEnumBookingInterval.AssetBookingIntervalMonthly)
+                    if (lAccrualType == (long)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeDeclining
+                        && lBookingInterval == (int)wfEnumAssetAccrualInterval.wfAssetAccrualIntervalMonth)
                     {
                         // Periods appear to have the form yyyy plus a suffix. yyyy000 to yyyy999
                         // covers every period of that year.
@@ -458,7 +457,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                     {
                                         dtDiffDate = dtPurchaseDateVar;
                                     }
-                                    int lPeriodDiff = DataTypeFunctions.DateDiff("m", dtDiffDate, dtBookingDate);
+                                    int lPeriodDiff = (int)DataTypeFunctions.DateDiff("m", dtDiffDate, dtBookingDate);
                                     if (lPeriodDiff > 0)
                                     {
                                         decimal cBookAmountCorrection;
@@ -476,11 +475,11 @@ namespace dorrador.TalsaLor.Accounting.Assets
                                         if (cBookAmountCorrection != decimal.Zero)
                                         {
                                             // Primanota-21836: Abschreibungsbetragskorrektur erfolgt auf separate Kontierungszeile
-                                            AssetBookingPos oAssetBookingPosCorrection = mGetAssetBookingPos(oClientInfo, rsAsset, lPeriod, lAssetBookingBatchID, (int)wfEnumAssetBookingType.AssetAccrualCorrection);
+                                            AssetBookingPos oAssetBookingPosCorrection = mGetAssetBookingPos(oClientInfo, rsAsset, lPeriod, lAssetBookingBatchID, (int)wfEnumAssetBookingType.wfBookingTypeAccrualCorrection);
                                             if (cBookAmountCorrection < decimal.Zero)
                                             {
                                                 cBookAmountCorrection = -cBookAmountCorrection;
-                                                oAssetBookingPosCorrection.oMember.set_Prop("BookingType", (int)wfEnumAssetBookingType.AssetAccrualMaintain);
+                                                oAssetBookingPosCorrection.oMember.set_Prop("BookingType", (int)wfEnumAssetBookingType.wfBookingTypeAccrualMaintain);
                                                 oAssetBookingPosCorrection.oMember.set_Prop("DebitAccount", rsAsset["AssetAccountID"].lValue);
                                                 oAssetBookingPosCorrection.oMember.set_Prop("CreditAccount", rsAsset["AccrualAccountID"].lValue);
                                             }
@@ -558,8 +557,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // diese Kontierung geht von einer positiven Buchung aus, im AssetBookingBatch werden ggf Soll und Haben vertauscht
             oAssetBookingPos.oMember.set_Prop("DebitAccount", rsAsset["AccrualAccountID"].lValue);
             oAssetBookingPos.oMember.set_Prop("CreditAccount", rsAsset["AssetAccountID"].lValue);
-            oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)PublicEnums.wfEnumImpersonalAccountTypes.eOPos);
-            oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)PublicEnums.wfEnumImpersonalAccountTypes.eOPos);
+            oAssetBookingPos.oMember.set_Prop("CreditAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
+            oAssetBookingPos.oMember.set_Prop("DebitAccountType", (int)dorrador.TalsaLor.Accounting.Main.wfEnumAccountTypes.wfEnumAccountTypeImpersonal);
             oAssetBookingPos.oMember.set_Prop("CurrUnit", Currencies.gsCurrUnitInternal(oClientInfo, lPeriod));
             oAssetBookingPos.oMember.set_Prop("AssetAccrualVariantName", rsAsset["AssetAccrualVariantName"].sValue);
 
@@ -574,7 +573,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
         {
             // Am Ende des Abschreibungslaufes, falls in Geschäftsjahresende: 
             // wird der Abschreibungspool erst am Ende des Abschreibungslaufs verarbeitet, somit wird die Verarbeitung erst im bCloseServerProcess initiiert
-            int iPeriod = DataTypeFunctions.glCInt(sParams);
+            int iPeriod = DataTypeFunctions.glCInt(sParams.Split(';')[0]);
             // The pool accrual runs only when the period ends the accrual year, and after all
             // items so that every pool member has been added.
             if (AssetAccrualDateFunctions.gbPeriodAccrualYearEndPeriod(oClientInfo, iPeriod))
@@ -649,8 +648,8 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // depreciation missing.
             sWhere = sWhere.gsClauseAnd("tdAssets.CurrentValue>tdAssets.LastCarryingAmount");
             // Pool and correction variants are excluded; pools are booked collectively.
-            sWhere = sWhere.gsClauseAnd("tdAssetAccrualVariants.AccrualType NOT IN (" + ((long)wfEnumAssetAccrualTypes.AccrualPool).ToString()
-                + "," + ((long)wfEnumAssetAccrualTypes.AccrualCorrection).ToString() + ")");
+            sWhere = sWhere.gsClauseAnd("tdAssetAccrualVariants.AccrualType NOT IN (" + ((long)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypePool).ToString()
+                + "," + ((long)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeCorrection).ToString() + ")");
             sWhere = sWhere.gsClauseAnd("tdAssets.InActive=0");
 
             string sFields = "tdAssets.AssetID,tdAssets.AssetNumber,tdAssets.AccrualVariantChangeDate,tdAssets.LastCarryingAmount,tdAssets.CurrentValue,tdAssetAccrualVariants.AccrualType";
@@ -663,7 +662,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
                 decimal cAssetAccrualValue;
                 switch (rs["AccrualType"].lValue)
                 {
-                    case (int)wfEnumAssetAccrualTypes.AccrualLinear:
+                    case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeLinear:
                         {
                             DateTime dtAccrualChangeDate = rs["AccrualVariantChangeDate"].dtValue;
                             // After a switch to linear, the amount is based on the value and
@@ -681,20 +680,20 @@ namespace dorrador.TalsaLor.Accounting.Assets
                             break;
                         }
 
-                    case (int)wfEnumAssetAccrualTypes.AccrualDeclining:
+                    case (int)wfEnumAssetAccrualVariantType.wfAssetAccrualVariantTypeDeclining:
                         {
                             cAssetAccrualValue = AssetAccrualFunctions.gcCalcDecliningAccrualValue(oClientInfo, lAssetID, lPeriodMax, decimal.Zero, false);
                             break;
                         }
 
-                    case (int)wfEnumAssetAccrualTypes.AccrualLinearTable:
+                    case (int)wfEnumAssetAccrualVariantType.wfLinearTable:
                         {
                             cAssetAccrualValue = AssetAccrualFunctions.gcCalcLinearTableAccrualValue(oClientInfo, lAssetID, lPeriodMax, false);
                             break;
                         }
 
                     // Depreciation-less types use the whole current value as the amount.
-                    case (int)wfEnumAssetAccrualTypes.AccrualDepreciationLess:
+                    case (int)wfEnumAssetAccrualVariantType.wfNoAmortization:
                         {
                             cAssetAccrualValue = rs["CurrentValue"].cValue;
                             break;

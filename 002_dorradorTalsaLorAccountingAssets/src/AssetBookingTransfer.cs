@@ -394,9 +394,9 @@ namespace dorrador.TalsaLor.Accounting.Assets
             // Max und Min ermitteln und für Refresh im Client in ClientValues speichern
             if (lBookingErr > 0)
             {
-                // Here sParams is converted whole, unlike the ";"-split used in the other methods.
+                // The period is the first part of sParams, as in the other methods.
                 // The date range lets the client refresh its view to the failed postings.
-                Int32 lBookingPeriod = DataTypeFunctions.glCInt(sParams);
+                Int32 lBookingPeriod = DataTypeFunctions.glCInt(sParams.Split(';')[0]);
                 String sMinMaxSqlFilter = "NotTransferable=0 AND BookingPeriod=" + lBookingPeriod;
                                           
                 DateTime dtDateFrom = DataMethods.gdtGetDBValue(oClientInfo, "MIN(BookingDate)", "tdAssetBookings", sMinMaxSqlFilter, default(DateTime), wfEnumDataSources.wfDataSourceClient);

@@ -51,10 +51,13 @@ namespace dorrador.TalsaLor.Accounting.Assets
         wfAssetAccrualVariantTypeDecLin = 5,
         wfNoAmortization = 6,
         wfLinearTable = 7,
+        wfLinearCumulating = 8,
+        wfDegressivCumulating = 9,
+        wfAssetAccrualVariantTypeCorrection = 10,
     }
 
     /// <summary>
-    /// Type 9 marks accrual bookings, used to detect already accrued assets.
+    /// Type 9 marks accrual bookings, used to detect already accrued assets; 12/16 its corrections (report filters 9,12,16).
     /// </summary>
     public enum wfEnumAssetBookingType : int
     {
@@ -62,5 +65,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
         wfBookingTypeTransferAddition = 8,
         wfBookingTypeAccrual = 9,
         wfBookingTypeAccrualSpecial = 10,
+        wfBookingTypeAccrualCorrection = 12,
+        wfBookingTypeAccrualMaintain = 16,
     }
 }

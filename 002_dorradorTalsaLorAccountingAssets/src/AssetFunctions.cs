@@ -134,7 +134,7 @@ namespace dorrador.TalsaLor.Accounting.Assets
         public static int glCreateAssetBookingBatch(ClientInfo oClientInfo, string sParams)
         {
             int lBatchID = 0;
-            int lAccrualMonth = sParams.glCInt() ;
+            int lAccrualMonth = sParams.Split(';')[0].glCInt();
             if (lAccrualMonth == 0)
             {
                 oClientInfo.oErrors.bAdd(oClientInfo.gsTranslate("Fehler bei der Parameterübergabe."));

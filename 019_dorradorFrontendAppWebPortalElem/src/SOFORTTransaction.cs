@@ -300,7 +300,7 @@ namespace dorrador.FrontendApp.WebPortal.Elements.Shop
             string sReason2;
             string sReason1;
             string sExecuteState;
-            string sTargetURL = "https://api.sofort.com/api/xml";
+            string sTargetURL = dorrador.Sys.Main.Settings.gsGetSetting(moPortalInfo.oClientInfo, "SOFORTApiURL", "https://api.sofort.com/api/xml");
             string sTransactionNumber;
             string sTargetLinkSuccess;
             string sTargetLinkAbort;

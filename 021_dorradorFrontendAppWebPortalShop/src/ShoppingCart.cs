@@ -41,12 +41,26 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             return 0;
         }
 
-        /// <summary>Summen der bestellbaren Positionen: netto, brutto, Steuer (Positionssummen sind je nach Preisart netto oder brutto), Gewicht.</summary>
+        /// <summary>Gutscheinpositionen auf die Warensumme (tmpPosSum) bepreisen (negativ, Steuer des Hauptsteuerschlüssels), dann die Summen der bestellbaren
+        /// Positionen: netto, brutto, Steuer (Positionssummen sind je nach Preisart netto oder brutto), Gewicht.</summary>
         public bool bRecalc(PortalInfo oPortalInfo)
         {
+            var oCI = oPortalInfo.oClientInfo;
+            bool bNet = ShoppingCartFunctions.gbNetPrices(oPortalInfo);
+            decimal cPosSum = DataMethods.gcGetDBValue(oCI, "SUM(PriceS)", "tdWPShoppingCartPos", "ShoppingCartID=" + mlID + " AND NoOrderPos=0 AND ISNULL(CouponNumberID,0)=0", 0m);
+            oMember.set_Prop("tmpPosSum", cPosSum);
+            var frs = DataMethods.gfrsGetFastRecordset(oCI, "PosID, CouponNumberID", "tdWPShoppingCartPos", "ShoppingCartID=" + mlID + " AND CouponNumberID>0", "", "PosID");
+            int lTaxKey = glGetMainTaxKey(oPortalInfo);
+            while (!frs.EOF)
+            {
+                decimal cCoupon = -Coupons.gcGetCouponPrice(oPortalInfo, frs[1].lValue, cPosSum, bNet, lTaxKey, ShoppingCartFunctions.gsGetCurrUnit(oPortalInfo));
+                cPosSum += cCoupon;
+                DataMethods2.glDBUpdate(oCI, "tdWPShoppingCartPos", "Quantity=1, Discount=0, Price=" + cCoupon.gs2Sql() + ", PriceS=" + cCoupon.gs2Sql() + ", TaxKey=" + lTaxKey
+                    + ", TaxRate=" + Tax.gcGetTaxRate2(oCI, lTaxKey).gs2Sql() + ", TaxAmount=" + Tax.gcGetTaxValue2(oCI, lTaxKey, cCoupon, bNet).gs2Sql(), "PosID=" + frs[0].lValue);
+                frs.MoveNext();
+            }
             var rs = DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "SUM(PriceS) AS S, SUM(TaxAmount) AS T", "tdWPShoppingCartPos", "ShoppingCartID=" + mlID + " AND NoOrderPos=0", "", "");
             decimal cSum = rs.EOF ? 0m : rs[0].cValue, cTax = rs.EOF ? 0m : rs[1].cValue;
-            bool bNet = ShoppingCartFunctions.gbNetPrices(oPortalInfo);
             oMember.set_Prop("CartSumNet", bNet ? cSum : cSum - cTax);
             oMember.set_Prop("CartSumGross", bNet ? cSum + cTax : cSum);
             oMember.set_Prop("TaxSum", cTax);

@@ -31,13 +31,13 @@ namespace dorrador.FrontendApp.WebPortal.Shop
             return DynamicObjectTools.gbInit(oMember, DataMethods.grsGetDBRecordset(oPortalInfo.oClientInfo, "*", "tdWPShoppingCartPos", "PosID=" + lPosID, "", ""));
         }
 
-        /// <summary>Preis und Rabatt zur Menge neu, daraus Positionssumme und Steuer (Festpositionen bleiben).</summary>
+        /// <summary>Preis und Rabatt zur Menge neu, daraus Positionssumme und Steuer (Fest- und Gutscheinpositionen behalten ihren Preis).</summary>
         public bool bRefreshPrices(PortalInfo oPortalInfo)
         {
             int lProductID = oMember.get_lProp("ProductID", 0), lVariantID = oMember.get_lProp("VariantID", 0);
             decimal cQuantity = oMember.get_cProp("Quantity", 0m);
             string sUnit = oMember.get_sProp("Unit", "");
-            if (oMember.get_lProp("FixedPos", 0) == 0 && lProductID != 0)
+            if (oMember.get_lProp("FixedPos", 0) == 0 && oMember.get_lProp("CouponNumberID", 0) == 0 && lProductID != 0)
             {
                 oMember.set_Prop("Price", ProductFunctions.gcGetProductPrice(oPortalInfo, lProductID, lVariantID, cQuantity, sUnit));
                 oMember.set_Prop("Discount", ProductFunctions.gcGetProductDiscount(oPortalInfo, lProductID, lVariantID, cQuantity, sUnit));

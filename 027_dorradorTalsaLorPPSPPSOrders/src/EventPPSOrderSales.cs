@@ -1,5 +1,4 @@
 using System;
-using dorrador.Global;
 using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
-using dorrador.TalsaLor.PPS.PPSOrderHistories;
 using dorrador.TalsaLor.PPS.PPSEnums;
 using dorrador.TalsaLor.Stock.StockVariants;
 using dorrador.Sys.Main;

@@ -5,13 +5,9 @@ using dorrador.Sys.Data;
 using dorrador.Sys.Main;
 using dorrador.Sys.Permissions;
 using dorrador.Sys.Tools;
-using dorrador.Sys.Main.DataDisplay;
 using dorrador.TalsaLor;
-using dorrador.TalsaLor.Crm.CrmCore;
 using dorrador.TalsaLor.Resources;
-using dorrador.TalsaLor.Basics.Attributes;
 using dorrador.TalsaLor.Manufacturing.Components;
-using dorrador.Components;
 
 namespace dorrador.TalsaLor.PPS.PPSOrders
 {

@@ -320,7 +320,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
                     // get no row and no calculation for that year.
                     if (oAsset.DepreciationStartDate > dtPeriodEndDate) continue;
 
-                    decimal cPurchasePrice = AssetAccrualPlan.gcGetPurchasePrice(oClientInfo, oAsset.AssetID, dtPeriodEndDate);
+                    decimal cPurchasePrice = AssetFunctions.gcGetCurrentPurchasePrice(oClientInfo, oAsset.AssetID, dtPeriodEndDate);
                     if (bDisplayYear)
                     {
                         rsData.AddNew();
@@ -366,7 +366,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
                             oAsset.cDegrLinBookingValue = 0;
                             cBookingValue = TalsaLor.Accounting.Assets.AssetAccrualFunctions.gcCalcPoolAccrualValue(oClientInfo, oAsset.PurchasePrice, oAsset.Lifetime, oAsset.AssetID);
                         }
-                        else cBookingValue = AssetAccrualPlan.gcCalcLinearAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, true);
+                        else cBookingValue = AssetAccrualFunctions.gcCalcLinearAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, true);
                     }
                     else cBookingValue = 0;
                     // Rounds the accrual to two places and caps it so the remaining book value
@@ -406,7 +406,7 @@ namespace dorrador.TalsaLor.Reporting.Assets
                         }
                         else
                         {
-                            cBookingValue = AssetAccrualPlan.gcCalcDecliningAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, oAsset.cDegrBookingValue, true);
+                            cBookingValue = AssetAccrualFunctions.gcCalcDecliningAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, oAsset.cDegrBookingValue, true);
                         }
                     }
                     else cBookingValue = 0;
@@ -449,11 +449,11 @@ namespace dorrador.TalsaLor.Reporting.Assets
                             // mcGetBookingValue caps it.
                             if (lYear < oAsset.AccrualChange.Year)
                             {
-                                cBookingValue = AssetAccrualPlan.gcCalcDecliningAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, oAsset.cDegrLinBookingValue, true);
+                                cBookingValue = AssetAccrualFunctions.gcCalcDecliningAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, oAsset.cDegrLinBookingValue, true);
                             }
                             else cBookingValue = oAsset.cChangedAccrualValue;
                         }
-                        else cBookingValue = AssetAccrualPlan.gcCalcLinearAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, true);
+                        else cBookingValue = AssetAccrualFunctions.gcCalcLinearAccrualValue(oClientInfo, oAsset.AssetID, lPeriod, true);
                     }
                     else cBookingValue = 0;
                     oAsset.cDegrLinBookingValue = mcGetBookingValue(oAsset.cDegrLinBookingValue, ref cBookingValue, oAsset.LastCarryingAmount);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using dorrador.TalsaLor.Base.Updates.wfIBaseUpdate;
-using dorrador.TalsaLor.Sales.Amazon.wfSalesAmazon;
 using dorrador.Sys.Data;
 using static dorrador.Sys.Data.PublicEnums;
 using dorrador.Sys.Tools;

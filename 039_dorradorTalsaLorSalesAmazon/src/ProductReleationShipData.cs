@@ -1,12 +1,9 @@
 using System;
 
-using dorrador.SalesAmazon;
 using dorrador.Sys.Xml;
 using dorrador.Sys.Data;
 using dorrador.Sys.Tools;
 
-using dorrador.SalesAmazon.MarketplaceWebServiceOrders;
-using dorrador.SalesAmazon.MarketplaceWebServiceOrders.Model;
 
 namespace dorrador.TalsaLor.Sales.Amazon
 {

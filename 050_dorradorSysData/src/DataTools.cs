@@ -40,6 +40,7 @@ namespace dorrador.Sys.Data
                 case DateTime dt: return gsDateTime2Sql(dt);
                 case string s: return gsStr2Sql(s);
                 case byte[] a: return "'\\x" + BitConverter.ToString(a).Replace("-", "") + "'";
+                case Enum e: return Convert.ToInt64(e).ToString(CultureInfo.InvariantCulture);
                 case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
                 default: return gsStr2Sql(vnt.ToString());
             }

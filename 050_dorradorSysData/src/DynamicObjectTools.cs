@@ -29,10 +29,16 @@ namespace dorrador.Sys.Data
                 var oProp = oDyn.get_oProperty(i);
                 Field f = oRs?.get_Unsafe(oProp.sName);
                 if ((oRs == null || f != null) && !oSkip.Contains(oProp.sName))
-                    a.Add(new KeyValuePair<string, string>(f?.Name ?? oProp.sName, DataTools.gsValue2Sql(oProp.vntValue)));
+                    a.Add(new KeyValuePair<string, string>(f?.Name ?? oProp.sName, mbEmptyNonText(f, oProp.vntValue) ? msEmptyValue(f) : DataTools.gsValue2Sql(oProp.vntValue)));
             }
             return a;
         }
+
+        /// <summary>"" into a number or date column: what SQL Server makes of it (0, 1900-01-01), which PostgreSQL would refuse.</summary>
+        private static bool mbEmptyNonText(Field f, object vnt) => f != null && vnt is string s && s.Length == 0
+            && f.Type != DataTypeFunctions.wfEnumDataTypes.wfDataTypeString && f.Type != DataTypeFunctions.wfEnumDataTypes.wfDataTypeBinary;
+        private static string msEmptyValue(Field f) => f.Type == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDate || f.Type == DataTypeFunctions.wfEnumDataTypes.wfDataTypeDateTime
+            || f.Type == DataTypeFunctions.wfEnumDataTypes.wfDataTypeTime ? DataTools.gsValue2Sql(new DateTime(1900, 1, 1)) : "0";
 
         /// <summary>Appends "col,…" and "value,…" for an INSERT (oRs: a recordset of the table, e.g. WHERE 1=2).</summary>
         public static bool gbBuildInsertExpression(ClientInfo oClientInfo, DynamicObject oDyn, Recordset oRs, string sSkipFields, ref string sFields, ref string sValues)

@@ -74,16 +74,21 @@ namespace dorrador.Sys.Xml
             XmlDocument oDoc = new XmlDocument();
             if (!oDoc.loadXML(sXml)) return sXml;
             System.Xml.XmlDocument oSrc = (System.Xml.XmlDocument)oDoc.moNode, oDst = new System.Xml.XmlDocument();
-            System.Xml.XmlElement oRoot = oDst.CreateElement(oSrc.DocumentElement.Name);
-            oDst.AppendChild(oRoot);
-            foreach (System.Xml.XmlNode oNode in oSrc.DocumentElement.ChildNodes)
-            {
-                if (oNode.NodeType != System.Xml.XmlNodeType.Element) continue;
-                string sName = oNode.Name;
-                if (sName.Length > 3 && char.IsLower(sName, 0) && char.IsLower(sName, 1) && char.IsLower(sName, 2) && !char.IsLower(sName, 3)) sName = sName.Substring(3);
-                oRoot.AppendChild(oDst.CreateElement(sName)).InnerText = oNode.InnerText;
-            }
+            oDst.AppendChild(mConvertFromDialog(oDst, oSrc.DocumentElement, true));
             return oDst.OuterXml;
+        }
+
+        /// <summary>Copies an element with its sub-elements (e.g. XmlMasterPage2/DlgParams); control names lose their prefix.</summary>
+        private static System.Xml.XmlElement mConvertFromDialog(System.Xml.XmlDocument oDst, System.Xml.XmlNode oNode, bool bRoot = false)
+        {
+            string sName = oNode.Name;
+            if (!bRoot && sName.Length > 3 && char.IsLower(sName, 0) && char.IsLower(sName, 1) && char.IsLower(sName, 2) && !char.IsLower(sName, 3)) sName = sName.Substring(3);
+            System.Xml.XmlElement oElem = oDst.CreateElement(sName);
+            bool bChildren = false;
+            foreach (System.Xml.XmlNode oChild in oNode.ChildNodes)
+                if (oChild.NodeType == System.Xml.XmlNodeType.Element) { oElem.AppendChild(mConvertFromDialog(oDst, oChild)); bChildren = true; }
+            if (!bChildren) oElem.InnerText = oNode.InnerText;
+            return oElem;
         }
 
         /// <summary>Escapes &amp; &lt; &gt; " ' for XML text and attributes.</summary>

@@ -18,7 +18,7 @@ using System.Linq;
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6
 {
-    public partial class Shopware : IShopConnector
+    public class Shopware : IShopConnector
     {
         #region Interfaceschnittstelle
 
@@ -829,5 +829,22 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6
             return false;
         }
         #endregion
+    
+
+        private static bool mbNotSupported(ClientInfo oClientInfo, DynamicObject oParams, string sFunction)
+        {
+            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Shopware 6: " + sFunction + " wird nicht unterstützt.", null, oParams.get_lProp("ShopID", 0));
+            return false;
+        }
+
+        public bool gbGetCatalogProductList(ClientInfo oClientInfo, DynamicObject oParams) => mbNotSupported(oClientInfo, oParams, "gbGetCatalogProductList");
+
+        public bool gbImportCatalog(ClientInfo oClientInfo, DynamicObject oParams) => mbNotSupported(oClientInfo, oParams, "gbImportCatalog");
+
+        public string gsExecuteRequest(ClientInfo oClientInfo, DynamicObject oParams)
+        {
+            mbNotSupported(oClientInfo, oParams, "gsExecuteRequest");
+            return "";
+        }
     }
 }

@@ -19,7 +19,7 @@ using TranslationEntity = dorrador.FrontendApp.ShopConnectorShopware.V6.Entities
 
 namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
 {
-    public partial class Shopware : IShopConnector
+    public class Shopware : IShopConnector
     {
         /// <summary>
 		/// Schließt Verbindung zum Shop
@@ -961,5 +961,22 @@ namespace dorrador.FrontendApp.ShopConnectorShopware.V6_4
         }
         
         #endregion Stock
+    
+
+        private static bool mbNotSupported(ClientInfo oClientInfo, DynamicObject oParams, string sFunction)
+        {
+            ShopConnectorGeneral.CreateLogEntry(oClientInfo, "Shopware 6: " + sFunction + " wird nicht unterstützt.", null, oParams.get_lProp("ShopID", 0));
+            return false;
+        }
+
+        public bool gbGetCatalogProductList(ClientInfo oClientInfo, DynamicObject oParams) => mbNotSupported(oClientInfo, oParams, "gbGetCatalogProductList");
+
+        public bool gbImportCatalog(ClientInfo oClientInfo, DynamicObject oParams) => mbNotSupported(oClientInfo, oParams, "gbImportCatalog");
+
+        public string gsExecuteRequest(ClientInfo oClientInfo, DynamicObject oParams)
+        {
+            mbNotSupported(oClientInfo, oParams, "gsExecuteRequest");
+            return "";
+        }
     }
 }
