@@ -19,6 +19,15 @@ CREATE TABLE tsClientHistory (
   LastAccess timestamp,
   LogoffDate timestamp
 );
+CREATE TABLE tsClientSysLocks (
+  ClientID varchar(50),
+  DatabaseName varchar(100),
+  LockName varchar(255),
+  LockObjectID varchar(255),
+  UserName varchar(50),
+  LockType int DEFAULT 0,
+  LockCount int DEFAULT 0
+);
 CREATE TABLE tsClientValues (
   ClientID varchar(50),
   ValueName varchar(255),

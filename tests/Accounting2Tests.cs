@@ -17,10 +17,10 @@ namespace dorrador.Tests
         public Accounting2Tests()
         {
             moClientInfo = Sys.Main.Tools.goLoginUser("admin", "admin", "dorrador", "Accounting2Tests");
-            Exec("DELETE FROM tdPeriods WHERE Period=202603; INSERT INTO tdPeriods (Period, FiscalYear, StartDate, EndDate) VALUES (202603, 2026, '2026-03-01', '2026-03-31');"
+            Exec("DELETE FROM tdPeriods WHERE Period=2026003; INSERT INTO tdPeriods (Period, FiscalYear, StartDate, EndDate) VALUES (2026003, 2026, '2026-03-01', '2026-03-31');"
                 + "DELETE FROM tdImpersonalAccounts WHERE AccountID IN (98400, 98140); INSERT INTO tdImpersonalAccounts (AccountID) VALUES (98400), (98140);"
                 + "DELETE FROM tdBookingJournals WHERE JournalID=981; INSERT INTO tdBookingJournals (JournalID) VALUES (981);"
-                + "DELETE FROM tdBookingSessions WHERE SessionID=981; INSERT INTO tdBookingSessions (SessionID, BookingPeriod, BookingJournalID, BookingDate) VALUES (981, 202603, 981, '2026-03-10');"
+                + "DELETE FROM tdBookingSessions WHERE SessionID=981; INSERT INTO tdBookingSessions (SessionID, BookingPeriod, BookingJournalID, BookingDate) VALUES (981, 2026003, 981, '2026-03-10');"
                 + "DELETE FROM tdCustomers WHERE CustomerID=98001; INSERT INTO tdCustomers (CustomerID) VALUES (98001);"
                 + "DELETE FROM tdOpenItemsDebtSub WHERE OpenItemID IN (SELECT OpenItemID FROM tdOpenItemsDebtMain WHERE CustomerID=98001); DELETE FROM tdOpenItemsDebtMain WHERE CustomerID=98001;"
                 + "DELETE FROM tdBookingAccounts WHERE AccountName='DebGrpAcc'; INSERT INTO tdBookingAccounts (AccountName, DivisionNr, ImpersonalAccountID) VALUES ('DebGrpAcc', 0, 98140);"
@@ -108,13 +108,13 @@ namespace dorrador.Tests
         [Fact]
         public void TheBookingSessionProcessBooksPreparedImportRowsIntoAPeriodSession()
         {
-            Exec("DELETE FROM tsTempImportBookingSession; DELETE FROM tdBookingSessions WHERE SessionDesc='SNC (202603)';"
+            Exec("DELETE FROM tsTempImportBookingSession; DELETE FROM tdBookingSessions WHERE SessionDesc='SNC (2026003)';"
                 + "DELETE FROM tdTaxKeys WHERE TaxKey=981; INSERT INTO tdTaxKeys (TaxKey, TaxRate) VALUES (981, 19);"
                 + "INSERT INTO tsTempImportBookingSession (ImportPosID, ImportUserInitials, BookingDate, DocumentNumber, DebitAccountID, DebitAccountType, CreditAccountID, CreditAccountType, BookingAmount, TaxKey, CurrUnit, CurrRate) VALUES "
                 + "(1, 'ADM', '2026-03-12', 'R-77', 98001, 2, 98400, 1, 119, '981', 'EUR', 1)");
             string sMsg = "";
             Assert.True(ProcessFunctions.gbRunServerProcess(moClientInfo, "BookingSession", "<r><txtSessionDesc>SNC</txtSessionDesc><txtBookingDate>2026-03-12</txtBookingDate><txtUserName/><txtBookingJournalID>981</txtBookingJournalID></r>", ref sMsg), sMsg + moClientInfo.oErrors.sErrText());
-            object vntSession = Exec("SELECT SessionID FROM tdBookingSessions WHERE SessionDesc='SNC (202603)' AND BookingJournalID=981 AND BookingPeriod=202603");
+            object vntSession = Exec("SELECT SessionID FROM tdBookingSessions WHERE SessionDesc='SNC (2026003)' AND BookingJournalID=981 AND BookingPeriod=2026003");
             Assert.NotNull(vntSession);
             // the invoice row: sales tax out of the gross amount, and the customer's open item over the gross amount
             Assert.Equal("R-77:119.0000:19.0000:1", Convert.ToString(Exec("SELECT DocumentNumber || ':' || BookingAmount || ':' || TaxAmount || ':' || TaxType FROM tdBookingSessionPos WHERE SessionID=" + vntSession)));
@@ -143,7 +143,7 @@ namespace dorrador.Tests
         {
             Exec("DELETE FROM tdSNCDivisions; INSERT INTO tdSNCDivisions (Code, DivisionID) VALUES ('BK01', 1); DELETE FROM tdSNCRevenueExpenditureCodes;"
                 + "UPDATE tdImpersonalAccounts SET AccountNumber=CASE AccountID WHEN 98400 THEN '4400' ELSE '1200' END, DivisionNr=0 WHERE AccountID IN (98400, 98140);"
-                + "DELETE FROM tdBookingSessions WHERE SessionDesc='SNC (202603)'");
+                + "DELETE FROM tdBookingSessions WHERE SessionDesc='SNC (2026003)'");
             string sLine = string.Join(";", new[] { "SH40", "0000004400", "0000001200", "B-SH1", "15.03.26", "Miete", "", "BK01", "EUR", "1", "2", "", "", "1", "119.00", "0.00", "119.00", "0.00" }.Select(x => "\"" + x + "\""));
             int lDocID = Sys.Document.DocumentTools.glBin2PrivateDocument(moClientInfo, "buchungen.snc", System.Text.Encoding.Default.GetBytes("\"SNC\"\r\n" + sLine + "\r\n"), "SNC", "text/plain", 0, 0, true);
             var aoItems = Import.gbReadFile(moClientInfo, lDocID);
@@ -151,8 +151,8 @@ namespace dorrador.Tests
             int lSessionID = 0;
             int lPosID = aoItems[0].glCreateSessionPos(moClientInfo, "SNC", 981, ref lSessionID, false, 4, 0, (int)wfEnumKBestImportBookingDateType.wfekitOrderDate, new DateTime(2026, 3, 1));
             Assert.True(lPosID > 0, moClientInfo.oErrors.sErrText());
-            Assert.Equal("1:202603:98400:1:98140:1:119.0000:B-SH1:2026-03-15", Convert.ToString(Exec("SELECT DivisionNr || ':' || BookingPeriod || ':' || DebitAccount || ':' || DebitAccountType || ':' || CreditAccount || ':' || CreditAccountType || ':' || BookingAmount || ':' || DocumentNumber || ':' || to_char(BookingDate, 'YYYY-MM-DD') FROM tdBookingSessionPos WHERE PosID=" + lPosID)));
-            Assert.Equal("SNC (202603)", Convert.ToString(Exec("SELECT SessionDesc FROM tdBookingSessions WHERE SessionID=" + lSessionID)));
+            Assert.Equal("1:2026003:98400:1:98140:1:119.0000:B-SH1:2026-03-15", Convert.ToString(Exec("SELECT DivisionNr || ':' || BookingPeriod || ':' || DebitAccount || ':' || DebitAccountType || ':' || CreditAccount || ':' || CreditAccountType || ':' || BookingAmount || ':' || DocumentNumber || ':' || to_char(BookingDate, 'YYYY-MM-DD') FROM tdBookingSessionPos WHERE PosID=" + lPosID)));
+            Assert.Equal("SNC (2026003)", Convert.ToString(Exec("SELECT SessionDesc FROM tdBookingSessions WHERE SessionID=" + lSessionID)));
         }
     }
 }

@@ -16,66 +16,10 @@ namespace dorrador.Tests
     /// <summary>Portal lists (018), CRM elements (017) through 013's chain on a page of the demo portal; shipment (042) with the DPD stand-ins.</summary>
     public sealed class PortalCrmShipmentTests
     {
-        private static string msDB => Environment.GetEnvironmentVariable("DORRADOR_DB") ?? "Host=127.0.0.1;Port=5432;Database=dorrador;Username=dorrador;Password=dorrador";
+        private static object mvntDB(string sSql) => PortalTests.mvntDB(sSql);
 
-        private static object mvntDB(string sSql)
-        {
-            using (var oConn = new NpgsqlConnection(msDB))
-            {
-                oConn.Open();
-                using (var oCmd = new NpgsqlCommand(sSql, oConn)) return oCmd.ExecuteScalar();
-            }
-        }
-
-        private sealed class Request : HttpWorkerRequest
-        {
-            private readonly string msQuery, msCookie; private readonly byte[] mab;
-            public Request(string sQuery, string sForm, string sCookie) { msQuery = sQuery; msCookie = sCookie; mab = sForm == null ? null : System.Text.Encoding.UTF8.GetBytes(sForm); }
-            public override string GetUriPath() => "/web.aspx";
-            public override string GetFilePath() => "/web.aspx";
-            public override string GetAppPath() => "/";
-            public override string GetAppPathTranslated() => Path.GetTempPath();
-            public override string GetFilePathTranslated() => Path.Combine(Path.GetTempPath(), "web.aspx");
-            public override string MapPath(string sPath) => Path.Combine(Path.GetTempPath(), sPath.TrimStart('/'));
-            public override string GetQueryString() => msQuery;
-            public override string GetRawUrl() => "/web.aspx?" + msQuery;
-            public override string GetHttpVerbName() => mab == null ? "GET" : "POST";
-            public override string GetHttpVersion() => "HTTP/1.1";
-            public override string GetRemoteAddress() => "127.0.0.1";
-            public override int GetRemotePort() => 40000;
-            public override string GetLocalAddress() => "127.0.0.1";
-            public override int GetLocalPort() => 80;
-            public override string GetKnownRequestHeader(int i) => i == HeaderUserAgent ? "PortalCrmTests" : i == HeaderContentType && mab != null ? "application/x-www-form-urlencoded" : i == HeaderContentLength && mab != null ? mab.Length.ToString() : i == HeaderHost ? "127.0.0.1" : i == HeaderCookie ? msCookie : null;
-            public override byte[] GetPreloadedEntityBody() => mab;
-            public override bool IsEntireEntityBodyIsPreloaded() => true;
-            public override void SendStatus(int lStatus, string s) { }
-            public override void SendKnownResponseHeader(int i, string s) { }
-            public override void SendUnknownResponseHeader(string sName, string s) { }
-            public override void SendResponseFromMemory(byte[] ab, int l) { }
-            public override void SendResponseFromFile(string s, long l1, long l2) { }
-            public override void SendResponseFromFile(IntPtr p, long l1, long l2) { }
-            public override void FlushResponse(bool b) { }
-            public override void EndOfRequest() { }
-        }
-
-        /// <summary>What web.aspx does: session, portal, command, page; returns the HTML.</summary>
-        private static string msCallPage(string sQuery, out PortalInfo oPortalInfo, string sForm = null, string sClientID = null)
-        {
-            var oApplication = (HttpApplicationState)Activator.CreateInstance(typeof(HttpApplicationState), true);
-            oApplication["AppName"] = "PortalCrmTests";
-            var oContext = new HttpContext(new Request(sQuery, sForm, sClientID == null ? null : "ClientID_demo=" + sClientID));
-            HttpRequest oRequest = oContext.Request;
-            oRequest.Browser = new HttpBrowserCapabilities { Capabilities = new Hashtable(StringComparer.OrdinalIgnoreCase) { ["cookies"] = "true", ["type"] = "Test", ["browser"] = "Test", ["version"] = "1.0", ["majorver"] = "1", ["minorver"] = "0" } };
-            string sErrText = "";
-            ClientInfo oClientInfo = MainFunctions.goGetClientInfo(oRequest, oApplication, oContext.Response, ref sErrText);
-            Assert.True(oClientInfo != null, sErrText);
-            oPortalInfo = MainFunctions.goGetPortalInfo(oClientInfo, oRequest, oContext.Response);
-            MainFunctions.gbExecuteCommand(oPortalInfo);
-            int lPageID = MainFunctions.glGetPage(oPortalInfo, oRequest);
-            var osHTML = new FastString();
-            Assert.True(PageFunctions.bDrawPage(oPortalInfo, lPageID, osHTML), oClientInfo.oErrors.sErrText());
-            return osHTML.sString;
-        }
+        private static string msCallPage(string sQuery, out PortalInfo oPortalInfo, string sForm = null, string sClientID = null) =>
+            PortalTests.msCallPage(sQuery, out oPortalInfo, sForm, sClientID, "PortalCrmTests");
 
         /// <summary>A page of the demo portal named sName holding the elements (ID, parent, type, name) with their properties.</summary>
         private static void mPage(int lPageID, string sName, string sElements, string sProps)
@@ -200,6 +144,22 @@ namespace dorrador.Tests
             Assert.True(vntMailID != null, oPortalInfo.oClientInfo.oErrors.sErrText());
             Assert.Equal(1L, Convert.ToInt64(mvntDB($"SELECT COUNT(*) FROM tdMailAddresses WHERE MailID={vntMailID} AND AddressEMail='crm9307@example.test'")));
             Assert.Equal(1L, Convert.ToInt64(mvntDB($"SELECT COUNT(*) FROM tdMailContents WHERE MailID={vntMailID} AND ContentTypeName='calendar.ics'")));
+        }
+
+        [Fact]
+        public void DpdTrackingStoresStatusHistory()
+        {
+            msCallPage("Key=demo/home.aspx", out PortalInfo oPortalInfo);
+            ClientInfo oClientInfo = oPortalInfo.oClientInfo;
+            string sLabel = dorrador.Stubs.DPD.DpdStandIn.sNewParcel("Classic");
+            dorrador.Stubs.DPD.DpdStandIn.Parcels[sLabel].colStatus.Add(new System.Collections.Generic.KeyValuePair<DateTime, string>(DateTime.Now, "Delivered."));
+            mvntDB("DELETE FROM tdShipmentCarriers WHERE ShipmentCarrier='DPD'; DELETE FROM tdShipmentCarrierTracking WHERE ShipmentCarrier='DPD';"
+                + "INSERT INTO tdShipmentCarriers (ShipmentCarrier, ShipmentCarrierUser, ShipmentCarrierPassword, ShipmentCarrierLanguage) VALUES ('DPD', 'delis1', '"
+                + dorrador.TalsaLor.Sales.Shipment.ShipmentCarrier.bEncrytDPDLogin(oClientInfo, "pw1") + "', 'de_DE')");
+            Assert.True(dorrador.TalsaLor.Sales.Shipment.ShipmentCarrier.bCreateShipment(oClientInfo, "DPD", sLabel, true));
+            Assert.True(dorrador.Stubs.DPD.DpdStandIn.bValidToken((string)mvntDB("SELECT ShipmentCarrierAuthToken FROM tdShipmentCarriers WHERE ShipmentCarrier='DPD'")));
+            Assert.Equal("Order information has been transmitted to DPD.\n|0|Classic,Delivered.\n|1|Classic",
+                mvntDB($"SELECT string_agg(StatusInfo || '|' || CurrentStatus || '|' || ShipmentInfo, ',' ORDER BY CurrentStatus) FROM tdShipmentCarrierTracking WHERE TrackingNumber='{sLabel}'").ToString().Replace("\r", ""));
         }
     }
 }

@@ -16,7 +16,7 @@ namespace dorrador.Tests
     {
         private static string msDB => Environment.GetEnvironmentVariable("DORRADOR_DB") ?? "Host=127.0.0.1;Port=5432;Database=dorrador;Username=dorrador;Password=dorrador";
 
-        private static object mvntDB(string sSql)
+        internal static object mvntDB(string sSql)
         {
             using (var oConn = new NpgsqlConnection(msDB))
             {
@@ -58,10 +58,10 @@ namespace dorrador.Tests
         }
 
         /// <summary>What web.aspx does: session, portal, command, page; returns the HTML.</summary>
-        private static string msCallPage(string sQuery, out PortalInfo oPortalInfo, string sForm = null, string sClientID = null)
+        internal static string msCallPage(string sQuery, out PortalInfo oPortalInfo, string sForm = null, string sClientID = null, string sAppName = "PortalTests")
         {
             var oApplication = (HttpApplicationState)Activator.CreateInstance(typeof(HttpApplicationState), true);
-            oApplication["AppName"] = "PortalTests";
+            oApplication["AppName"] = sAppName;
             var oContext = new HttpContext(new Request(sQuery, sForm, sClientID == null ? null : "ClientID_demo=" + sClientID));
             HttpRequest oRequest = oContext.Request;
             oRequest.Browser = new HttpBrowserCapabilities { Capabilities = new Hashtable(StringComparer.OrdinalIgnoreCase) { ["cookies"] = "true", ["type"] = "Test", ["browser"] = "Test", ["version"] = "1.0", ["majorver"] = "1", ["minorver"] = "0" } };
