@@ -9,9 +9,6 @@ namespace dorrador.TalsaLor.Accounting.Main
         /// <summary>A record without PosID gets the next one and is inserted, otherwise its row is updated; errors go to oErrors.</summary>
         internal static bool gbSave(ClientInfo oClientInfo, DynamicObject oMember, string sTable)
         {
-            // enum values set by the writers are stored as their numbers
-            for (int i = 0; i < oMember.lPropertyCount; i++)
-                if (oMember.get_oProperty(i).vntValue is System.Enum e) oMember.set_Prop(oMember.get_oProperty(i).sName, System.Convert.ToInt32(e));
             int lPosID = oMember.get_lProp("PosID", 0);
             bool bOk;
             if (lPosID == 0)

@@ -25,16 +25,8 @@ namespace dorrador.FrontendApp.ShopConnector
             return sWhere;
         }
 
-        /// <summary>Enum-Werte (z. B. wfEnumOrderState) als Zahl schreiben.</summary>
-        private void mEnums2Int()
-        {
-            for (int i = 0; i < oMember.lPropertyCount; i++)
-                if (oMember.get_oProperty(i).vntValue is System.Enum e) oMember.set_Prop(oMember.get_oProperty(i).sName, System.Convert.ToInt32(e));
-        }
-
         public bool bInsert(ClientInfo oClientInfo)
         {
-            mEnums2Int();
             if (!msKeys.Contains(",") && oMember.get_lProp(msKeys, 0) == 0)
                 oMember.set_Prop(msKeys, RecordID.glGetNextRecordID(oClientInfo, msTable));
             return DynamicObjectTools.gbInsertTable(oClientInfo, oMember, msTable, "");
@@ -44,7 +36,6 @@ namespace dorrador.FrontendApp.ShopConnector
         public bool bSave(ClientInfo oClientInfo)
         {
             if (!msKeys.Contains(",") && oMember.get_lProp(msKeys, 0) == 0) return bInsert(oClientInfo);
-            mEnums2Int();
             if (DataMethods.gbDBExists(oClientInfo, "*", msTable, msKeyWhere()))
                 return DynamicObjectTools.gbUpdateTable(oClientInfo, oMember, msTable, msKeyWhere(), msKeys);
             return bInsert(oClientInfo);
